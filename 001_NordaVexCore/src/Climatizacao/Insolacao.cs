@@ -1,0 +1,7 @@
+namespace NordaVex.Core.Climatizacao;
+
+public enum Insolacao
+{
+    Manha,
+    Tarde,
+}

@@ -1,0 +1,61 @@
+namespace NordaVex.Core.Eletrica;
+
+public enum AmbienteDeHabitacao
+{
+    Banheiro,
+    CozinhaCopaServicoLavanderia,
+    Varanda,
+    SalaOuDormitorio,
+    Outro,
+}
+
+public enum EsquemaDeAterramento
+{
+    TT,
+    TnS,
+    TnCS,
+}
+
+public enum GrupoDeDemanda
+{
+    IluminacaoETomadas,
+    AquecimentoDeAgua,
+    SecadoraLavaLoucaMicroondas,
+    FogaoEForno,
+    ArCondicionado,
+    Motor,
+    SoldaERaioX,
+}
+
+public enum Isolacao
+{
+    Pvc70,
+    EprXlpe90,
+}
+
+public enum MetodoDeReferencia
+{
+    A1,
+    A2,
+    B1,
+    B2,
+    C,
+    D,
+}
+
+public enum SistemaDeFornecimento
+{
+    Monofasico,
+    Bifasico,
+    Trifasico,
+}
+
+public enum UsoDaUnidade
+{
+    Residencia,
+    Comercio,
+    Escritorio,
+    Escola,
+    Hospital,
+    Hotel,
+}

@@ -1,0 +1,7 @@
+namespace NordaVex.Core.Gas;
+
+public enum TipoDeGas
+{
+    Natural,
+    Glp,
+}

@@ -1,0 +1,8 @@
+namespace NordaVex.Core.Geo;
+
+public enum GeoFeatureKind
+{
+    Ponto,
+    Linha,
+    Poligono,
+}

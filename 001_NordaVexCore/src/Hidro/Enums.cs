@@ -1,0 +1,53 @@
+namespace NordaVex.Core.Hidro;
+
+public enum Aparelho
+{
+    BaciaSanitaria,
+    BanheiraResidencial,
+    Bebedouro,
+    Bide,
+    ChuveiroResidencial,
+    ChuveiroColetivo,
+    LavatorioResidencial,
+    LavatorioUsoGeral,
+    MictorioValvulaDeDescarga,
+    MictorioCaixaDeDescarga,
+    MictorioDescargaAutomatica,
+    PiaDeCozinhaResidencial,
+    PiaDeCozinhaIndustrialPreparacao,
+    PiaDeCozinhaIndustrialPanelas,
+    TanqueDeLavarRoupas,
+    MaquinaDeLavarLoucas,
+    MaquinaDeLavarRoupas,
+}
+
+public enum DispositivoHidro
+{
+    CaixaDeInspecao,
+    CaixaDeGordura,
+    TuboDeQueda,
+    CondutorPluvial,
+    CaixaDeAreia,
+}
+
+public enum MaterialDeCalha
+{
+    PlasticoFibrocimentoAcoMetaisNaoFerrosos,
+    FerroFundidoConcretoAlisadoAlvenariaRevestida,
+    CeramicaConcretoNaoAlisado,
+    AlvenariaDeTijolosNaoRevestida,
+}
+
+public enum SistemaDeRede
+{
+    AguaFria,
+    Esgoto,
+    Pluvial,
+}
+
+public enum TipoDeArea
+{
+    PavimentadaEmpocamentoToleravel,
+    CoberturaOuTerraco,
+    CoberturaOndeNaoSeTolerarTransbordamento,
+}

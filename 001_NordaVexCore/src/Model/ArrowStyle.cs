@@ -1,0 +1,9 @@
+namespace NordaVex.Core.Model;
+
+public enum ArrowStyle
+{
+    Fechada,
+    Obliquo,
+    Ponto,
+    Nenhuma,
+}

@@ -1,0 +1,13 @@
+namespace NordaVex.Core.Navigation;
+
+public enum ProjectNodeKind
+{
+    Grupo,
+    Planta,
+    TresDimensoes,
+    VistaGerada,
+    Prancha,
+    EspacoDoModelo,
+    NovaPrancha,
+    Aviso,
+}

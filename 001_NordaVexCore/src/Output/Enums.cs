@@ -1,0 +1,31 @@
+namespace NordaVex.Core.Output;
+
+public enum DrawingUnit
+{
+    Milimetro,
+    Centimetro,
+    Metro,
+}
+
+public enum PlotAreaKind
+{
+    Prancha,
+    Extensao,
+    Vista,
+    Janela,
+    Selecao,
+}
+
+public enum PlotColorMode
+{
+    Cores,
+    PretoEBranco,
+    TonsDeCinza,
+}
+
+public enum PlotOrientation
+{
+    Automatica,
+    Paisagem,
+    Retrato,
+}

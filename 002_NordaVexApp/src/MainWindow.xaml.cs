@@ -1,0 +1,446 @@
+using System;
+
+namespace NordaVex.App
+{
+    public partial class MainWindow : System.Windows.Window
+    {
+        private int _desenhosEmBranco;
+        private System.Nullable<(NordaVex.Core.Building.BuildingElement, object, NordaVex.Core.Geometry.Point2)> _alcaDeElemento;
+        private System.Nullable<(System.Guid, object)> _alcaDeElementoSobOCursor;
+        private NordaVex.Core.Geometry.Point2 _destinoDaAlcaDeElemento;
+        private System.Nullable<(NordaVex.Core.Building.BuildingElement, object)> _alcaDeElemento3D;
+        private System.Nullable<(System.Guid, object)> _alcaDeElemento3DSobOCursor;
+        private NordaVex.Core.Geometry.Point2 _destinoDeElemento3D;
+        private System.Windows.Point _pressaoDeElemento3D;
+        private bool _arrasteDeElemento3DPassouDoLimiar;
+        private System.Nullable<(NordaVex.Core.Building.BuildingElement, NordaVex.Core.Building.WallHandle, NordaVex.Core.Geometry.Point2)> _alcaDoModelo;
+        private System.Nullable<(System.Guid, NordaVex.Core.Building.WallHandle)> _alcaDoModeloSobOCursor;
+        private NordaVex.Core.Geometry.Point2 _destinoDaAlcaDoModelo;
+        private static readonly SkiaSharp.SKColor CorAlcaDoModelo;
+        private System.Nullable<(NordaVex.Core.Building.WallElement, NordaVex.Core.Building.WallHandle)> _alca3D;
+        private NordaVex.Core.Geometry.Point2 _destino3D;
+        private System.Windows.Point _pressaoAlca3D;
+        private bool _arraste3DPassouDoLimiar;
+        private System.Nullable<(System.Guid, NordaVex.Core.Building.WallHandle)> _alcaDeParede3DSobOCursor;
+        private static readonly System.Text.RegularExpressions.Regex RotuloDeArea;
+        private static readonly System.Collections.Generic.List<NordaVex.Core.Model.Entity> Prancheta;
+        private static NordaVex.Core.Geometry.Point2 _baseDaPrancheta;
+        private System.Nullable<NordaVex.Core.Building.ElementKind> _barraEspecie;
+        private bool _barraPorta;
+        private bool _montandoBarra;
+        private bool _centralizarVao;
+        private static readonly (string, string, string)[] SimbolosDeTolerancia;
+        private bool _expandindoGrupos;
+        private bool _scriptCancelado;
+        private const string CriarNovoEstilo = "(criar um novo…)";
+        private const string CamadaDasMarcas = "FLEX-COMPAT";
+        private static readonly System.Globalization.CultureInfo Pt;
+        private NordaVex.Ai.Copiloto _copiloto;
+        private NordaVex.Ai.ClienteClaude _clienteIa;
+        private System.Threading.CancellationTokenSource _cancelarIa;
+        private bool _iaPensando;
+        private static string _manual;
+        private const float AlturaDaCaixaJuntoAoCursor = 22f;
+        private const int MaximoDeFantasmas = 400;
+        private NordaVex.Core.Building.FormatoDaEscada _formatoDaEscada;
+        private System.Nullable<NordaVex.App.Structural.PerfisCalculados> _perfisDoCalculo;
+        private const string PrefixoDeMuro = "PAR-MURO";
+        private const string PrefixoDeCalcada = "PIS-CAL";
+        private int _abaDaFaixa;
+        private NordaVex.App.Editing.AbaDaFaixa _abaContextual;
+        private bool _larguraDaFaixaLigada;
+        private bool _faixaEspiada;
+        private System.Windows.Shapes.Path _setaDoModoDaFaixa;
+        private const double AlturaMinimaDoHistorico = 22d;
+        private const double AlturaMaximaDoHistorico = 400d;
+        private static readonly (string, string, NordaVex.Core.Building.FormaDaTesoura)[] PalavrasDaForma;
+        private static readonly (string, string, NordaVex.Core.Building.PadraoDeDiagonais)[] PalavrasDasDiagonais;
+        private NordaVex.Core.Building.FormaDaTesoura _tesouraForma;
+        private NordaVex.Core.Building.PadraoDeDiagonais _tesouraPadrao;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosHidro;
+        private const double IntensidadePluvialMmH = 150d;
+        private int _projetosNovos;
+        private NordaVex.Core.Eletrica.UsoDaUnidade _usoDaUnidade;
+        private System.Guid _circuitoAtual;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeLogica;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeSeguranca;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeAutomacao;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeLuz;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeComando;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeTomada;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeAr;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeGas;
+        private NordaVex.Core.Licenca.Direitos _direitosDeTeste;
+        private const string AbaDeAjuda = "Ajuda";
+        private static readonly (string, string)[] Paletas;
+        private NordaVex.Core.Building.ModoDeReconhecimento _modoDeModelar;
+        private bool _manterODesenhoAoModelar;
+        private bool _hachurarParedes;
+        private bool _remontandoNavegador;
+        private System.Windows.Controls.TextBox _caixaOQueFazer;
+        private System.Windows.Controls.ListBox _listaOQueFazer;
+        private System.Windows.Controls.TextBlock _rodapeOQueFazer;
+        private bool _componentesMontados;
+        private bool _preenchendoElemento;
+        private const string CamadaDaForma = "FLEX-FORMA";
+        private const string CamadaDaArmacao = "FLEX-ARMACAO";
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeTomadaDeUsoGeral;
+        private static readonly (NordaVex.Core.Eletrica.MetodoDeReferencia, string)[] MetodosDeInstalacao;
+        private bool _preenchendoPropriedades;
+        private MainWindow.JogoDeSeletores _seletoresDaPaleta;
+        private MainWindow.JogoDeSeletores _seletoresDaFaixa;
+        private const int MilissegundosParaFixar = 500;
+        private System.Nullable<NordaVex.Core.Editing.TrackingResult> _rastreioAtual;
+        private System.Nullable<NordaVex.Core.Geometry.SnapPoint> _candidatoAFixar;
+        private System.Nullable<NordaVex.Core.Geometry.Point2> _recemFixado;
+        private long _paradoDesde;
+        private System.Windows.Threading.DispatcherTimer _relogioDoRastreio;
+        private System.Nullable<NordaVex.Core.Geometry.Point2> _ultimoPontoDeClique;
+        private int _indiceNaPilha;
+        private System.Nullable<NordaVex.Core.Geometry.Point2> _arrasteDaSelecao;
+        private NordaVex.Core.Geometry.Point2 _arrasteAcumulado;
+        private static readonly NordaVex.Core.Building.Disciplina[] OrdemDasDisciplinas;
+        private System.Nullable<(System.Windows.Controls.TextBox, NordaVex.Core.Geometry.Point2, (double, double), System.Action<string>, System.Action)> _caixaDaSobreposicao;
+        private bool _orbitando;
+        private bool _deslocando3D;
+        private bool _arrastandoSecao;
+        private System.Windows.Point _mouse3D;
+        private System.Windows.Point _pressao3D;
+        private System.Collections.Generic.Dictionary<System.Guid, NordaVex.Core.Building.Disciplina> _mapaFederado;
+        private NordaVex.Core.Geometry3.Mesh3 _malhaDoMapaFederado;
+        private double _profundidadeDoCorte;
+        private int _cortesFeitos;
+        private static readonly System.Globalization.CultureInfo Ptbr;
+        private static readonly SkiaSharp.SKColor FundoEscuro;
+        private static readonly SkiaSharp.SKColor CorSelecao;
+        private static readonly SkiaSharp.SKColor CorAuxiliar;
+        private static readonly SkiaSharp.SKColor CorRealce;
+        private static readonly SkiaSharp.SKColor CorAlca;
+        private const double TolerânciaPixels = 10d;
+        private const double LimiarDeArrastePixels = 5d;
+        private NordaVex.App.Documents.DrawingTab _aba;
+        private NordaVex.App.Editing.Tool _tool;
+        private NordaVex.Core.Editing.UndoTransaction _transacao;
+        private bool _comandoRodando;
+        private int _comandoAtual;
+        private bool _panning;
+        private System.Windows.Point _lastMouse;
+        private System.Windows.Point _dragStart;
+        private bool _arrastandoSelecao;
+        private bool _janelaEsperandoSegundoClique;
+        private System.Nullable<NordaVex.Core.Geometry.SnapPoint> _engateAtual;
+        private NordaVex.Core.Geometry.Point2 _cursorMundo;
+        private System.Nullable<NordaVex.Core.Geometry.Point2> _medicaoInicio;
+        private NordaVex.Core.Geometry.Point2 _medicaoAtual;
+        private double _ultimaLarguraColunaTabela;
+        private System.Nullable<NordaVex.App.Editing.AppCommand> _ultimoComando;
+        private NordaVex.Core.Model.Entity _sobOCursor;
+        private System.Nullable<(NordaVex.Core.Model.Entity, int, NordaVex.Core.Geometry.Point2, NordaVex.Core.Model.Entity)> _alcaArrastada;
+        private System.Nullable<(NordaVex.Core.Model.Entity, int, NordaVex.Core.Geometry.Point2)> _alcaSobOCursor;
+        private System.Nullable<NordaVex.Core.Geometry.Point2> _ancoraDoArraste;
+        private System.Windows.Point _pressao;
+        private bool _arrastePassouDoLimiar;
+        private bool _cursorNoDesenho;
+        private NordaVex.App.Palettes.DocaDePaletas _doca;
+        private const int MaximoDeVistasGuardadas = 25;
+        internal System.Windows.Controls.Border CabecalhoDoProjeto;
+        internal System.Windows.Controls.TextBlock ProjetoNome;
+        internal System.Windows.Controls.TextBlock ProjetoSubtitulo;
+        internal System.Windows.Controls.ScrollViewer RolagemDasPilulas;
+        internal System.Windows.Controls.StackPanel PilulasDeDisciplina;
+        internal System.Windows.Controls.Button ChipDoPavimento;
+        internal System.Windows.Controls.Border SeletorDeVista;
+        internal System.Windows.Controls.StackPanel BotoesDeVista;
+        internal System.Windows.Controls.StackPanel AbasDaFaixa;
+        internal System.Windows.Controls.ScrollViewer RolagemDaFaixa;
+        internal System.Windows.Controls.StackPanel GruposDaFaixa;
+        internal System.Windows.Controls.Border BarraDeOpcoes;
+        internal System.Windows.Controls.StackPanel ItensDaBarra;
+        internal System.Windows.Controls.Border BarraDeAbas;
+        internal System.Windows.Controls.StackPanel AbasDeDesenho;
+        internal System.Windows.Controls.TextBlock CoordsText;
+        internal System.Windows.Controls.Button CamadaAtualBotao;
+        internal System.Windows.Shapes.Rectangle CamadaAtualAmostra;
+        internal System.Windows.Controls.TextBlock CamadaAtualNome;
+        internal System.Windows.Controls.Button EscalaBotao;
+        internal System.Windows.Controls.TextBlock EscalaTexto;
+        internal System.Windows.Controls.Primitives.StatusBarItem LicencaItem;
+        internal System.Windows.Controls.Button LicencaBotao;
+        internal System.Windows.Controls.TextBlock LicencaTexto;
+        internal System.Windows.Controls.Primitives.StatusBarItem AtualizacaoItem;
+        internal System.Windows.Controls.Button AtualizacaoBotao;
+        internal System.Windows.Controls.TextBlock AtualizacaoTexto;
+        internal System.Windows.Controls.Primitives.ToggleButton OrtoBotao;
+        internal System.Windows.Controls.Primitives.ToggleButton PolarBotao;
+        internal System.Windows.Controls.Primitives.ToggleButton EngateBotao;
+        internal System.Windows.Controls.Primitives.ToggleButton RastreioBotao;
+        internal System.Windows.Controls.Primitives.ToggleButton DinamicaBotao;
+        internal System.Windows.Controls.Primitives.ToggleButton EspessuraBotao;
+        internal System.Windows.Controls.Primitives.ToggleButton GradeBotao;
+        internal System.Windows.Controls.TextBlock InfoText;
+        internal System.Windows.Controls.Border MolduraDaLinhaDeComando;
+        internal System.Windows.Controls.TextBlock PromptText;
+        internal System.Windows.Controls.TextBox CommandBox;
+        internal System.Windows.Controls.Primitives.Popup SugestoesPopup;
+        internal System.Windows.Controls.ListBox SugestoesLista;
+        internal System.Windows.Controls.Border MolduraDoHistorico;
+        internal System.Windows.Controls.TextBox HistoricoBox;
+        internal System.Windows.Controls.Primitives.Thumb DivisorDoHistorico;
+        internal System.Windows.Controls.Border BarraDeLayouts;
+        internal System.Windows.Controls.StackPanel AbasDeLayout;
+        internal System.Windows.Controls.Border RailDoProjeto;
+        internal System.Windows.Controls.StackPanel FerramentasDoRail;
+        internal System.Windows.Controls.StackPanel AtalhosDoRail;
+        internal System.Windows.Controls.ColumnDefinition ColunaDoDivisor;
+        internal System.Windows.Controls.ColumnDefinition ColunaDoPainel;
+        internal SkiaSharp.Views.WPF.SKElement CanvasView;
+        internal System.Windows.Controls.Canvas CamadaWpf;
+        internal System.Windows.Controls.Border PainelOQueFazer;
+        internal System.Windows.Controls.Border InicioDoProjeto;
+        internal System.Windows.Controls.StackPanel ConteudoDoInicio;
+        internal System.Windows.Controls.GridSplitter DivisorDireito;
+        internal System.Windows.Controls.Border PainelDireito;
+        internal System.Windows.Controls.Grid GradeDePaletas;
+        internal NordaVex.App.Palettes.Paleta PaletaNavegador;
+        internal System.Windows.Controls.TreeView NavegadorArvore;
+        internal NordaVex.App.Palettes.Paleta PaletaCamadas;
+        internal System.Windows.Controls.DataGrid LayersGrid;
+        internal NordaVex.App.Palettes.Paleta PaletaPropriedades;
+        internal System.Windows.Controls.TextBlock PropResumo;
+        internal System.Windows.Controls.TextBlock PropSemSelecao;
+        internal System.Windows.Controls.StackPanel ElemRolagem;
+        internal System.Windows.Controls.TextBlock ElemTitulo;
+        internal System.Windows.Controls.TextBlock ElemResumo;
+        internal System.Windows.Controls.ComboBox ElemTipoCombo;
+        internal System.Windows.Controls.Button ElemEditarTipoBotao;
+        internal System.Windows.Controls.TextBlock ElemSemSelecao;
+        internal System.Windows.Controls.StackPanel PropSecaoGeral;
+        internal System.Windows.Controls.Grid PropGrade;
+        internal System.Windows.Controls.ComboBox PropCamada;
+        internal System.Windows.Controls.ComboBox PropCor;
+        internal System.Windows.Controls.ComboBox PropTipoDeLinha;
+        internal System.Windows.Controls.ComboBox PropEspessura;
+        internal System.Windows.Controls.StackPanel ElemSecaoCampos;
+        internal System.Windows.Controls.Grid ElemCampos;
+        internal System.Windows.Controls.StackPanel PropSecaoGeometria;
+        internal System.Windows.Controls.Grid PropGeometria;
+        internal System.Windows.Controls.TextBlock PropMedidas;
+        internal System.Windows.Controls.StackPanel ElemSecaoOrcamento;
+        internal System.Windows.Controls.ItemsControl ElemComposicoes;
+        internal System.Windows.Controls.TextBlock ElemRodape;
+        internal NordaVex.App.Palettes.Paleta PaletaComponentes;
+        internal System.Windows.Controls.ListBox ListaDeComponentes;
+        internal NordaVex.App.Palettes.Paleta PaletaCopiloto;
+        internal System.Windows.Controls.StackPanel IaSemChave;
+        internal System.Windows.Controls.Button IaConfigurarBotao;
+        internal System.Windows.Controls.Grid IaEntrada;
+        internal System.Windows.Controls.TextBox IaPergunta;
+        internal System.Windows.Controls.Button IaEnviarBotao;
+        internal System.Windows.Controls.TextBlock IaRodape;
+        internal System.Windows.Controls.ScrollViewer IaRolagem;
+        internal System.Windows.Controls.ItemsControl IaConversa;
+        NordaVex.App.Documents.DrawingTab AcrescentarAba(NordaVex.App.Editing.DrawingSession sessao, NordaVex.App.Documents.CadSource origem)
+        {
+            NordaVex.App.Documents.DrawingTab aba = new NordaVex.App.Documents.DrawingTab(base.Dispatcher, sessao, origem) { Unidade = _unidadePadrao };
+            // Every session gets the window's gate for allowing commands and its handler for
+            // refused ones, so these rules apply the same way in every tab.
+            sessao.PodeExecutar = new System.Func<NordaVex.Core.Editing.DrawingCommand, bool>(PodeExecutarNaSessao);
+            sessao.Recusado += new System.Action<NordaVex.Core.Editing.DrawingCommand>(AoRecusarNaSessao);
+            // The tab's context may change while the tab is in the background; the prompt is
+            // rebuilt only when this tab is the active one. Reference equality is used so the
+            // comparison never depends on an overridden Equals.
+            aba.Contexto.Mudou += new System.Action(() => { if ((object)_aba == (object)aba) { AtualizarPergunta(); }return; });
+            // Scene rebuilds are scheduled per tab and not done at once, so background tabs keep
+            // their scene current as well.
+            sessao.SceneChanged += new System.Action(() => { AgendarReconstrucaoDaSessao(aba); return; });
+            // The tab is only added to the list; the caller decides whether to activate it.
+            _abas.Add(aba);
+            return aba;
+        }
+        void AtivarAba(NordaVex.App.Documents.DrawingTab? aba)
+        {
+            // Leaving a tab drops everything bound to it: its prompt context, any overlay, the
+            // open undo transaction and the running tool. Bumping _comandoAtual lets a command
+            // that is still waiting see it is stale. Reactivating the same tab skips this and only
+            // refreshes.
+            if ((object)_aba != (object)aba) { _aba?.Contexto.Abandonar(); LimparSobreposicao(); EncerrarTransacao(); _tool = null; _comandoRodando = false; _comandoAtual++; CanvasView.Cursor = System.Windows.Input.Cursors.Arrow; }
+            // The refreshes below all read the new _aba (and the session built from it), so the
+            // assignment must come before them.
+            _aba = aba;
+            AplicarEngates();
+            AtualizarPainelDeCamadas();
+            AtualizarBarraDeAbas();
+            AtualizarAbasDeLayout();
+            // Any measurement in progress is cancelled even when the same tab is reactivated.
+            CancelarMedicao();
+            AtualizarPergunta();
+            AtualizarTitulo();
+            AtualizarPaletaDePropriedades();
+            AbrirNavegadorSeHouverPrancha();
+            AtualizarNavegador();
+            CanvasView.InvalidateVisual();
+        }
+        /// <summary>
+        /// The counter only grows, so a blank-drawing name is never reused within a run, even after
+        /// earlier blank tabs are closed.
+        /// </summary>
+        void NovoDesenho() { NordaVex.App.Documents.DrawingTab aba = NovaAbaEmBranco($"Desenho{++_desenhosEmBranco}.dwg"); Registrar("Desenho novo criado (" + System.IO.Path.GetFileName(aba.Source.Caminho) + "). Salvar vai perguntar onde guardá-lo."); }
+        NordaVex.App.Documents.DrawingTab NovaAbaEmBranco(string nomeDoArquivo, NordaVex.Core.Output.DrawingUnit? unidade = null)
+        {
+            // An empty ACadSharp document supplies the default layer table, and its layers are
+            // copied into the model with white colour.
+            ACadSharp.CadDocument dargacad = new ACadSharp.CadDocument();
+            NordaVex.Core.Model.Document documento = new NordaVex.Core.Model.Document();
+            foreach (ACadSharp.Tables.Layer camada in dargacad.Layers)
+            {
+                documento.Layers.Add(new NordaVex.Core.Model.Layer { Name = camada.Name, Color = new NordaVex.Core.Model.ColorRgb(255, 255, 255) });
+            }
+            // Guarantees layer "0" exists when the ACadSharp document brings no layers, so the
+            // drawing always has at least one layer.
+            if (documento.Layers.Count == 0)
+            {
+                documento.Layers.Add(new NordaVex.Core.Model.Layer { Name = "0" });
+            }
+            // The path is a proposal in My Documents; NuncaSalvo below makes Salvar ask where to
+            // store the file instead of writing there silently.
+            string caminho = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), nomeDoArquivo);
+            documento.FilePath = caminho;
+            // A new drawing has nothing in the arrays and an empty id set, since no file was read.
+            NordaVex.App.Documents.CadSource origem = new NordaVex.App.Documents.CadSource(dargacad, caminho, System.Array.Empty<string>(), new System.Collections.Generic.HashSet<ulong>());
+            NordaVex.App.Documents.DrawingTab aba = AcrescentarAba(new NordaVex.App.Editing.DrawingSession(documento), origem);
+            aba.NuncaSalvo = true;
+            // An explicit unit overrides the default that AcrescentarAba gave the tab.
+            if (unidade != null) { aba.Unidade = unidade.Value; }
+            // The scene is recorded before activation so the first paint after AtivarAba already
+            // has something to draw.
+            aba.DefinirCena(DocumentRenderer.Record(documento, _ui.FundoClaro, 0, false, false));
+            AtivarAba(aba);
+            return aba;
+        }
+        bool FecharAba(NordaVex.App.Documents.DrawingTab aba)
+        {
+            if (aba.TemAlteracoes)
+            {
+                // Unsaved changes trigger a three-way prompt; Cancelar leaves the tab open and
+                // returns false so a caller closing several tabs can stop.
+                NordaVex.App.Dialogs.RespostaTripla resposta = NordaVex.App.Dialogs.Dialogos.PerguntarTresSaidas(this, "O desenho " + aba.Titulo + " tem alterações não salvas. Deseja salvá-las?", "NordaVex", "Salvar", "Não salvar", "Cancelar");
+                if (resposta == NordaVex.App.Dialogs.RespostaTripla.Cancelar) { return false; }
+                if (resposta == NordaVex.App.Dialogs.RespostaTripla.Sim)
+                {
+                    // Salvar works on the active tab, so the tab being closed is made active only
+                    // for the save call and the previous one is put back right after, without
+                    // going through AtivarAba and its panel refreshes.
+                    NordaVex.App.Documents.DrawingTab? anterior = _aba;
+                    _aba = aba;
+                    Salvar(aba.Source.Caminho);
+                    // Whether the save worked is read from the tab's own state after the call, not
+                    // from a return value: if the user cancels the file dialog or the write fails,
+                    // TemAlteracoes stays true and the tab is kept open.
+                    bool guardado = !aba.TemAlteracoes;
+                    _aba = anterior;
+                    if (!guardado) { return false; }
+                }
+            }
+            // The position is taken before removal so the tab that slides into that slot becomes
+            // active; Clamp moves to the new last tab when the closed one was last. Example:
+            // closing index 2 of 3 leaves 2 tabs, and Clamp(2, 0, 1) picks index 1.
+            int posicao = _abas.IndexOf(aba);
+            _abas.Remove(aba);
+            // The tab is removed from the list before Dispose, so no refresh triggered later can
+            // reach a disposed tab through _abas.
+            aba.Dispose();
+            // _aba is cleared first so AtivarAba sees a change of tab and the teardown of the old
+            // one is skipped: Abandonar is not called on a disposed tab. The null passed when no
+            // tabs remain hides the tab bar and the sheet bar.
+            if ((object)_aba == (object)aba) { _aba = null; AtivarAba(_abas.Count == 0 ? null : _abas[System.Math.Clamp(posicao, 0, _abas.Count - 1)]); }
+            else { AtualizarBarraDeAbas(); }
+            return true;
+        }
+        void AlternarAba(int passo)
+        {
+            // Nothing to cycle with fewer than two tabs or with no active one, and IndexOf would
+            // return -1 for a null tab.
+            if (_abas.Count < 2 || _aba == null) { return; }
+            // Adding Count before the modulo keeps the index non-negative when stepping backwards.
+            // Example: with 4 tabs, from index 0 and passo -1, (0 - 1 + 4) % 4 = 3, the last tab.
+            // This holds for passo no smaller than -Count.
+            int atual = _abas.IndexOf(_aba), proxima = (atual + passo + _abas.Count) % _abas.Count;
+            AtivarAba(_abas[proxima]);
+        }
+        void AtualizarBarraDeAbas()
+        {
+            AbasDeDesenho.Children.Clear();
+            // The bar is collapsed when no drawing is open, so its empty frame does not take
+            // space.
+            BarraDeAbas.Visibility = _abas.Count > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            foreach (NordaVex.App.Documents.DrawingTab aba in _abas)
+            {
+                bool ativa = (object)aba == (object)_aba;
+                System.Windows.Controls.TextBlock nome = new System.Windows.Controls.TextBlock { Text = aba.TituloComMarca, Foreground = ativa ? (System.Windows.Media.Brush)FindResource("TextoNormal") : (System.Windows.Media.Brush)FindResource("TextoApagado"), VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new System.Windows.Thickness(9, 0, 6, 0) };
+                // Tag holds the tab and the handler captures the same tab per loop iteration, so
+                // each close button always acts on its own drawing.
+                System.Windows.Controls.Button fechar = new System.Windows.Controls.Button { Content = "✕", FontSize = TolerânciaPixels, Width = 18, Height = 18, Padding = new System.Windows.Thickness(0), Margin = new System.Windows.Thickness(0, 0, 4, 0), Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new System.Windows.Thickness(0), Foreground = (System.Windows.Media.Brush)FindResource("TextoApagado"), VerticalAlignment = System.Windows.VerticalAlignment.Center, ToolTip = "Fechar este desenho (Ctrl+W)", Tag = aba };
+                fechar.Click += new System.Windows.RoutedEventHandler((object _, System.Windows.RoutedEventArgs _) => { FecharAba(aba); return; });
+                System.Windows.Controls.StackPanel etiqueta = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+                etiqueta.Children.Add(nome);
+                etiqueta.Children.Add(fechar);
+                System.Windows.Controls.Border bordaDaAba = new System.Windows.Controls.Border { Child = etiqueta, Background = ativa ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 30, 30)) : System.Windows.Media.Brushes.Transparent, BorderBrush = (System.Windows.Media.Brush)FindResource("LinhaDivisoria"), BorderThickness = new System.Windows.Thickness(1, 1, 1, 0), Margin = new System.Windows.Thickness(0, 0, 2, 0), Padding = new System.Windows.Thickness(0, 3, 0, 3), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = aba.Source.Caminho };
+                // Clicking a tab's border activates it. A click on the close button raises Click
+                // and closes the tab.
+                bordaDaAba.MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler((object _, System.Windows.Input.MouseButtonEventArgs _) => { AtivarAba(aba); return; });
+                AbasDeDesenho.Children.Add(bordaDaAba);
+            }
+        }
+        void AtualizarAbasDeLayout()
+        {
+            AtualizarBarraDeEspacos();
+            AtualizarNavegador();
+        }
+        void AtualizarBarraDeEspacos()
+        {
+            // Can run before the XAML fields are set up, so a null panel is a normal case and
+            // nothing is built.
+            if (AbasDeLayout == null) { return; }
+            AbasDeLayout.Children.Clear();
+            // With no session there is no document, and the sheet bar is hidden entirely.
+            NordaVex.Core.Model.Document? documento = _session?.Document;
+            BarraDeLayouts.Visibility = documento == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+            if (documento == null) { return; }
+            // Model space is the first tab and is the focused one when no layout is active.
+            AbasDeLayout.Children.Add(AbaDeEspaco("Modelo", documento.ActiveLayout == null, null));
+            // Sheet tabs follow the document's layout order; a sheet is focused when it is the
+            // active layout, compared by reference.
+            foreach (NordaVex.Core.Model.Layout prancha in documento.Layouts) { AbasDeLayout.Children.Add(AbaDeEspaco(prancha.Name, documento.ActiveLayout == (object)prancha, prancha)); }
+            // The "+" button runs the same NovoLayout command as the typed command, so both paths
+            // create a sheet the same way.
+            System.Windows.Controls.Button novulo = new System.Windows.Controls.Button { Content = "+", Width = AlturaMinimaDoHistorico, Height = 20, Padding = new System.Windows.Thickness(0), Margin = new System.Windows.Thickness(4, 0, 0, 0), Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new System.Windows.Thickness(0), ToolTip = "Nova prancha (comando LAYOUT)" };
+            novulo.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "TextoApagado");
+            novulo.Click += new System.Windows.RoutedEventHandler((object _, System.Windows.RoutedEventArgs _) => { ExecutarComando(NordaVex.App.Editing.AppCommand.NovoLayout); return; });
+            AbasDeLayout.Children.Add(novulo);
+        }
+        System.Windows.Controls.Border AbaDeEspaco(string nome, bool emFoco, NordaVex.Core.Model.Layout? prancha)
+        {
+            System.Windows.Controls.TextBlock texto = new System.Windows.Controls.TextBlock { Text = nome, FontSize = 11.5, Margin = new System.Windows.Thickness(TolerânciaPixels, 2, TolerânciaPixels, 3), FontWeight = emFoco ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal };
+            texto.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, emFoco ? "TextoNormal" : "TextoApagado");
+            // The underline is 2 px only on the focused tab; Tag carries the sheet, or null for
+            // model space.
+            System.Windows.Controls.Border borda = new System.Windows.Controls.Border { Child = texto, BorderThickness = new System.Windows.Thickness(0, 0, 0, emFoco ? 2 : 0), Margin = new System.Windows.Thickness(0, 0, 1, 0), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = prancha == null ? "Espaço do modelo — desenhe aqui em escala real" : $"Prancha {prancha.Name} — {prancha.DescreverPapel()}\n" + "Duplo clique renomeia; botão direito tem mais opções.", Tag = prancha };
+            borda.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, emFoco ? "FundoDaAbaAtiva" : "FundoDaAba");
+            borda.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "Destaque");
+            borda.MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler((object _, System.Windows.Input.MouseButtonEventArgs e) =>
+            {
+                // A double click renames only real sheets; model space cannot be renamed, so a
+                // double click there just activates it. The first click of a double click has
+                // already activated the sheet before the rename starts.
+                if (e.ClickCount == 2 && prancha != null) { RenomearLayout(prancha); } else { AtivarEspaco(prancha); }
+                // Handled stops the press from reaching parent elements, so the click does nothing
+                // else.
+                e.Handled = true;
+                return;
+            });
+            // The context menu is built for this tab's sheet; null stands for model space.
+            borda.ContextMenu = MenuDaAbaDeEspaco(prancha);
+            return borda;
+        }
+    }
+}
