@@ -2,7 +2,6 @@ using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
-using NordaVex.Io.Pdf;
 using SkiaSharp;
 
 namespace NordaVex.App;
@@ -60,7 +59,7 @@ public static class DocumentRenderer
         double unidadesPorMilimetro = 0,
         bool paraImpressao = false,
         bool realcarModelo = false,
-        NordaVex.Core.Output.PlotColorMode modoDeCor = NordaVex.Core.Output.PlotColorMode.Atual,
+        NordaVex.Core.Output.PlotColorMode modoDeCor = NordaVex.Core.Output.PlotColorMode.Cores,
         Func<Entity, bool>? apagada = null)
     {
         // The colour mode and the filter are reset in the finally block, so a caller that throws
@@ -68,7 +67,7 @@ public static class DocumentRenderer
         _modoDeCor = modoDeCor;
         _apagada = apagada;
         try { return RecordComModo(doc, fundoClaro, unidadesPorMilimetro, paraImpressao, realcarModelo); }
-        finally { _modoDeCor = NordaVex.Core.Output.PlotColorMode.Atual; _apagada = null; }
+        finally { _modoDeCor = NordaVex.Core.Output.PlotColorMode.Cores; _apagada = null; }
     }
 
     /// <summary>Como <see cref="Record"/>, mas gravado em blocos reaproveitáveis (ver <see cref="CenaEmBlocos"/>).</summary>
@@ -103,7 +102,7 @@ public static class DocumentRenderer
         // These statics are read all the way down the DrawEntity chain, so they have to be set
         // before any recording. The colour mode is forced to Atual because the block cache key
         // does not include it.
-        _modoDeCor = NordaVex.Core.Output.PlotColorMode.Atual;
+        _modoDeCor = NordaVex.Core.Output.PlotColorMode.Cores;
         _apagada = apagada;
         _estilosDeTexto = doc.TextStyles;
         _padroes = doc.HatchPatterns;
@@ -432,7 +431,7 @@ public static class DocumentRenderer
         var visivel = cor.ContrastAgainst(fundoClaro);
         switch (_modoDeCor)
         {
-            case PlotColorMode.Preto:
+            case PlotColorMode.PretoEBranco:
                 return SKColors.Black;
             case PlotColorMode.TonsDeCinza:
                 // Rec. 601 luma darkened by 20%. White gives 255 × 0.8 = 204, so nothing light
@@ -571,10 +570,10 @@ public static class DocumentRenderer
         c.DrawLine((float)g.LinhaInicio.X, (float)g.LinhaInicio.Y, (float)g.LinhaFim.X, (float)g.LinhaFim.Y, stroke);
 
         fill.Color = cor;
-        // ponta inclinada (ver ArrowStyle.Tick): um traço curto, mais grosso que o da cota
+        // ponta inclinada (ver ArrowStyle.Obliquo): um traço curto, mais grosso que o da cota
         var pincelDaFlecha = stroke;
         SKPaint? deFlecha = null;
-        if (d.Arrow == ArrowStyle.Tick)
+        if (d.Arrow == ArrowStyle.Obliquo)
         {
             deFlecha = stroke.Clone();
             deFlecha.StrokeWidth = (float)Math.Max(stroke.StrokeWidth * 2.2, d.ArrowSize * 0.09);
@@ -706,14 +705,14 @@ public static class DocumentRenderer
     /// traço inclinado, ponto ou nada. Com <paramref name="tamanho"/> ≤ 0 ou pontos coincidentes, nenhuma ponta.
     /// </summary>
     private static void DrawArrow(SKCanvas c, Point2 ponta, Point2 oposta, double tamanho, SKPaint fill,
-        ArrowStyle estilo = ArrowStyle.Arrow, SKPaint? stroke = null)
+        ArrowStyle estilo = ArrowStyle.Fechada, SKPaint? stroke = null)
     {
         double dx = oposta.X - ponta.X, dy = oposta.Y - ponta.Y;
         double dist = Math.Sqrt(dx * dx + dy * dy);
-        if (dist < 1e-12 || tamanho <= 0 || estilo == ArrowStyle.None) return;
+        if (dist < 1e-12 || tamanho <= 0 || estilo == ArrowStyle.Nenhuma) return;
         double ux = dx / dist, uy = dy / dist;
 
-        if (estilo == ArrowStyle.Tick)
+        if (estilo == ArrowStyle.Obliquo)
         {
             // um traço a 45° da cota, do tamanho de uma seta, centrado na ponta
             double meio = tamanho * 0.5;
@@ -725,7 +724,7 @@ public static class DocumentRenderer
             return;
         }
 
-        if (estilo == ArrowStyle.Dot)
+        if (estilo == ArrowStyle.Ponto)
         {
             c.DrawCircle((float)ponta.X, (float)ponta.Y, (float)(tamanho * 0.28), fill);
             return;

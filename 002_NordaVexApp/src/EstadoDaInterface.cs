@@ -92,3 +92,6 @@ public sealed class EstadoDaInterface
         config.AlturaDoHistorico = AlturaDoHistorico;
     }
 }
+
+/// <summary>Como a faixa de opções fica na janela; gravado como número em AppSettings.EstadoDaFaixa (0, o padrão, é grudada).</summary>
+public enum EstadoDaFaixa { Grudada, Flutuante, Minimizada }

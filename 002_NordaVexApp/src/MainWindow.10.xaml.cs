@@ -385,7 +385,7 @@ public partial class MainWindow : Window
         Task.FromResult<double?>(_ultimaAlturaCota);
 
     /// <summary>ESCALA: troca o denominador e recalcula as alturas — textos e cotas seguem.</summary>
-    private void EscolherEscalaDoDesenho() => ExecutarComandoInterativo("ESCALA", PerguntarEscalaDoDesenho);
+    private void EscolherEscalaDoDesenho() => ExecutarComandoInterativo("ESCALA", DefinirEscalaCommand);
 
     /// <summary>UNIDADES: troca a unidade em que o desenho mede e recalcula as alturas.</summary>
     private void EscolherUnidadeDoDesenho() => ExecutarComandoInterativo("UNIDADES", async ctx =>

@@ -230,8 +230,8 @@ public partial class MainWindow
     /// </summary>
     private static string NomeDaUnidade(DrawingUnit unidade) => unidade switch
     {
-        DrawingUnit.Milimetros => "milímetros",
-        DrawingUnit.Metros => "metros",
+        DrawingUnit.Milimetro => "milímetros",
+        DrawingUnit.Metro => "metros",
         _ => "centímetros",
     };
 
@@ -668,7 +668,7 @@ public partial class MainWindow
     }
 
     /// <summary>Repõe a unidade padrão em centímetros.</summary>
-    internal void RestaurarUnidadePadraoDeTeste() => _unidadePadrao = DrawingUnit.Centimetros;
+    internal void RestaurarUnidadePadraoDeTeste() => _unidadePadrao = DrawingUnit.Centimetro;
 
     /// <summary>Se o realce do modelo está ativo.</summary>
     internal bool RealceDoModeloDeTeste => _ui.RealcarModelo;

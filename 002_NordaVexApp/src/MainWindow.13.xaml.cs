@@ -15,13 +15,11 @@ using System.Windows.Threading;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Editing;
 using NordaVex.App.Editing.Prompts;
-using NordaVex.App.Rendering;
 using NordaVex.Core.Compat;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
 using NordaVex.Core.Quantities;
-using NordaVex.Io.Dxf;
 using Microsoft.Win32;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
@@ -143,7 +141,7 @@ public partial class MainWindow
 
     private void Compatibilizar()
     {
-        ExecutarComandoInterativo("COMPATIBILIZAR", CompatibilizarNoContexto);
+        ExecutarComandoInterativo("COMPATIBILIZAR", Compatibilizar);
     }
 
     internal static bool LerComandoDeConflito(string texto, int total, out char acao, out int numero)

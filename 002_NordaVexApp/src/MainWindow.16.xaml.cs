@@ -7,7 +7,6 @@ using SkiaSharp;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Editing;
 using NordaVex.App.Editing.Prompts;
-using NordaVex.App.Rendering;
 using NordaVex.Core.Building;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
@@ -78,7 +77,7 @@ public partial class MainWindow : Window
                 }
                 // Any status other than Ok or Keyword ends the command and reports how many
                 // trusses were made so far.
-                if (ponto1.Status != PromptStatus.Ok)
+                if (ponto1.Status != PromptStatus.OK)
                     return TesourasCriadas(feitas);
 
                 var ponto2 = await ctx.GetPointAsync(new PointPromptOptions("TESOURA: segundo apoio")
@@ -86,7 +85,7 @@ public partial class MainWindow : Window
                     BasePoint = ponto1.Point,
                     Previa = (canvas, traco, cursor) => PreviaDaTesoura(canvas, traco, ponto1.Point, cursor)
                 });
-                if (ponto2.Status != PromptStatus.Ok)
+                if (ponto2.Status != PromptStatus.OK)
                     return TesourasCriadas(feitas);
 
                 // The span in metres comes from the last chosen unit. The builder and the
@@ -155,7 +154,7 @@ public partial class MainWindow : Window
                         { } c) _tercaCota = c;
                     continue;
                 }
-                if (ponto1.Status != PromptStatus.Ok)
+                if (ponto1.Status != PromptStatus.OK)
                     return feitas > 0
                         ? $"{feitas} terça(s) criada(s)."
                         : "Nenhuma terça criada.";
@@ -166,7 +165,7 @@ public partial class MainWindow : Window
                     Previa = (canvas, traco, cursor) => 
                         canvas.DrawLine((float)ponto1.Point.X, (float)ponto1.Point.Y, (float)cursor.X, (float)cursor.Y, traco)
                 });
-                if (ponto2.Status != PromptStatus.Ok)
+                if (ponto2.Status != PromptStatus.OK)
                     return feitas > 0
                         ? $"{feitas} terça(s) criada(s)." : "Nenhuma terça criada.";
                 // Two coincident points would make a zero-length purlin. The loop asks again
@@ -209,7 +208,7 @@ public partial class MainWindow : Window
                             (float)(tipo.EspessuraM / 2 * UnidadesPorMetro),
                             traco)
                 });
-                if (ponto.Status != PromptStatus.Ok)
+                if (ponto.Status != PromptStatus.OK)
                     return feitas > 0 ? $"{feitas} estaca(s) criada(s)." : "Nenhuma estaca criada.";
 
                 AlterarModelo("Estaca", () => Modelo.Acrescentar(new PileElement
@@ -514,7 +513,7 @@ public partial class MainWindow : Window
 
             var de = await ctx.GetPointAsync(new PointPromptOptions(
                 "CALIBRAR: primeiro ponto de medida conhecida sobre a imagem"));
-            if (de.Status != PromptStatus.Ok) return null;
+            if (de.Status != PromptStatus.OK) return null;
 
             var ate = await ctx.GetPointAsync(new PointPromptOptions("CALIBRAR: segundo ponto")
             {
@@ -523,7 +522,7 @@ public partial class MainWindow : Window
                     canvas.DrawLine((float)de.Point.X, (float)de.Point.Y,
                         (float)cursor.X, (float)cursor.Y, traco)
             });
-            if (ate.Status != PromptStatus.Ok) return null;
+            if (ate.Status != PromptStatus.OK) return null;
 
             double medidoAgora = de.Point.DistanceTo(ate.Point);
             // Coincident points would make the factor divide by zero.
@@ -538,7 +537,7 @@ public partial class MainWindow : Window
             });
             // A zero or negative real length is refused, so the image is never collapsed or
             // mirrored.
-            if (quanto.Status != PromptStatus.Ok || quanto.Value <= 1e-9) return null;
+            if (quanto.Status != PromptStatus.OK || quanto.Value <= 1e-9) return null;
 
             // The factor is the real length divided by the measured length. A line that measures
             // 50 but is really 12.5 gives 0.25.
@@ -562,6 +561,6 @@ public partial class MainWindow : Window
 
     private void LancarAparelho()
     {
-        LancarPonto("APARELHO", ElementKind.Aparelho, SimbolosHidro, comParada: false);
+        LancarPonto("APARELHO", ElementKind.Ponto, SimbolosHidro, comParada: false);
     }
 }

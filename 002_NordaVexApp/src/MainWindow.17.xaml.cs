@@ -272,7 +272,7 @@ namespace NordaVex.App
                 if (escolha == RespostaTripla.Cancelar) { return; }
                 // "Modelo inteiro" leaves the discipline null, and null means every discipline is
                 // exported.
-                if (escolha == RespostaTripla.Primeira) { soDaDisciplina = atual; }
+                if (escolha == RespostaTripla.Sim) { soDaDisciplina = atual; }
             }
             if (soDaDisciplina is { } d)
             {

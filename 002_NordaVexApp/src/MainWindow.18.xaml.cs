@@ -8,45 +8,15 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using DebounceTimer = System.Windows.Threading.DispatcherTimer;
-using NordaVex.App.Comparison;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Documents;
 using NordaVex.App.Editing;
-using NordaVex.App.Editing.Commands;
 using NordaVex.App.Editing.Prompts;
-using NordaVex.App.Editing.Trim;
-using NordaVex.App.Interaction;
-using NordaVex.App.Navigation;
-using NordaVex.Core.Color;
 using NordaVex.Core.Geometry;
-using NordaVex.Core.Entities;
-using NordaVex.Core.Hatching;
-using NordaVex.Core.Overlays;
-using NordaVex.Core.PatternSets;
-using NordaVex.Core.Patterns;
-using NordaVex.Core.Rendering;
-using NordaVex.Core.Rendering.Skia;
 using NordaVex.Core.Output;
-using NordaVex.Core.Text;
-using NordaVex.Core.Primitives;
-using NordaVex.Core.Shading;
-using NordaVex.Core.Styling;
-using NordaVex.Io.Dxf.Reader;
-using NordaVex.Io.Dxf.Writer;
-using NordaVex.Io.Dxf;
-using NordaVex.Io.Document;
-using NordaVex.Io.Pdf;
-using NordaVex.Io.Print;
 using NordaVex.Core.Building;
-using NordaVex.Core.Building.Drawings;
-using NordaVex.Io.Plan;
 using NordaVex.Structural;
-using NordaVex.Core.Dimensions;
 using NordaVex.Core.Hidro;
-using NordaVex.Core.Hidro.Pvc;
-using NordaVex.Core.Hidro.Rede;
-using NordaVex.Io.Hidro;
-using NordaVex.Ai.Gemini;
 using AcadReader = ACadSharp.IO.DwgReader;
 using AcadReadResult = ACadSharp.IO.NotificationEventArgs;
 using AcadWriter = ACadSharp.IO.DwgWriter;
@@ -178,19 +148,19 @@ public partial class MainWindow : Window
 
     // ── os pontos que o desenho pede: luz, interruptor, tomada ───────────────
 
-    void LancarPontoDeLuz() => LancarPonto("PONTO DE LUZ", ElementKind.DevicePoint, SimbolosDeLuz, comComando: true);
+    void LancarPontoDeLuz() => LancarPonto("PONTO DE LUZ", ElementKind.Ponto, SimbolosDeLuz, comComando: true);
 
-    void LancarInterruptor() => LancarPonto("INTERRUPTOR", ElementKind.DevicePoint, SimbolosDeComando, comComando: true);
+    void LancarInterruptor() => LancarPonto("INTERRUPTOR", ElementKind.Ponto, SimbolosDeComando, comComando: true);
 
-    void LancarTomada() => LancarPonto("TOMADA", ElementKind.DevicePoint, SimbolosDeTomada);
+    void LancarTomada() => LancarPonto("TOMADA", ElementKind.Ponto, SimbolosDeTomada);
 
-    void LancarPontoDeAr() => LancarPonto("PONTO DE AR", ElementKind.DevicePoint, SimbolosDeAr);
+    void LancarPontoDeAr() => LancarPonto("PONTO DE AR", ElementKind.Ponto, SimbolosDeAr);
 
-    void LancarPontoDeGas() => LancarPonto("PONTO DE GÁS", ElementKind.DevicePoint, SimbolosDeGas);
+    void LancarPontoDeGas() => LancarPonto("PONTO DE GÁS", ElementKind.Ponto, SimbolosDeGas);
 
-    void LancarPontoDeLogica() => LancarPonto("PONTO DE REDE", ElementKind.DevicePoint, SimbolosDeLogica);
-    void LancarPontoDeSeguranca() => LancarPonto("PONTO DE SEGURANÇA", ElementKind.DevicePoint, SimbolosDeSeguranca);
-    void LancarPontoDeAutomacao() => LancarPonto("PONTO DE AUTOMAÇÃO", ElementKind.DevicePoint, SimbolosDeAutomacao);
+    void LancarPontoDeLogica() => LancarPonto("PONTO DE REDE", ElementKind.Ponto, SimbolosDeLogica);
+    void LancarPontoDeSeguranca() => LancarPonto("PONTO DE SEGURANÇA", ElementKind.Ponto, SimbolosDeSeguranca);
+    void LancarPontoDeAutomacao() => LancarPonto("PONTO DE AUTOMAÇÃO", ElementKind.Ponto, SimbolosDeAutomacao);
 
     /// <summary>Logica, segurança e automação são como as tomadas: pertencem a um ambiente e nada mais (a norma de cabeamento não pede circuito próprio).</summary>
     static bool SemCircuitoEletrico(SymbolKind[] familia) => familia == SimbolosDeLogica || familia == SimbolosDeSeguranca || familia == SimbolosDeAutomacao;
@@ -314,12 +284,12 @@ public partial class MainWindow : Window
     {
         // The current point type is used only if its symbol belongs to this family, so a switch
         // chosen earlier never leaks into an outlet command.
-        if (_tipoAtual.TryGetValue(ElementKind.DevicePoint, out var tipo) && familia.Contains(tipo.Simbolo))
+        if (_tipoAtual.TryGetValue(ElementKind.Ponto, out var tipo) && familia.Contains(tipo.Simbolo))
             return tipo;
         // Falls back to the first library type of the family, then to the catalogue default for
         // device points, so a type is always returned.
         return BibliotecaDeTipos.Todos(Modelo).FirstOrDefault(t => familia.Contains(t.Simbolo))
-               ?? ElementTypeCatalog.PadraoDe(ElementKind.DevicePoint);
+               ?? ElementTypeCatalog.PadraoDe(ElementKind.Ponto);
     }
 
     void TracarEletroduto() => TracarRede("ELETRODUTO", "FLEX-ELETRICA");
@@ -371,7 +341,7 @@ public partial class MainWindow : Window
                     switch (ponto.Keyword)
                     {
                         case "Tipo":
-                            EscolherTipo(ElementKind.NetworkRun);
+                            EscolherTipo(ElementKind.Rede);
                             tipo = TipoDeRede(camada);
                             continue;
                         case "Circuito":
@@ -445,10 +415,10 @@ public partial class MainWindow : Window
             : camada == "FLEX-REDE" ? t.Rede != RedeLogica.Nenhuma
             : camada == "FLEX-GAS" ? t.Rede == RedeLogica.Gas
             : t.Caminho == TipoCaminho.Rota;
-        if (_tipoAtual.TryGetValue(ElementKind.NetworkRun, out var tipo) && edp(tipo))
+        if (_tipoAtual.TryGetValue(ElementKind.Rede, out var tipo) && edp(tipo))
             return tipo;
         return BibliotecaDeTipos.Todos(Modelo).FirstOrDefault(edp)
-               ?? ElementTypeCatalog.PadraoDe(ElementKind.NetworkRun);
+               ?? ElementTypeCatalog.PadraoDe(ElementKind.Rede);
     }
 
     string ResumoDaRede(string camada)

@@ -1,32 +1,13 @@
-using NordaVex.App.CadIo;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Text.Json;
 using NordaVex.App.Editing;
 using NordaVex.App.Dialogs;
-using NordaVex.Ai.Drawings;
-using NordaVex.Ai.Extraction;
-using NordaVex.Ai.Modeling;
-using NordaVex.Ai.Parametric;
-using NordaVex.Ai.Specifications;
-using NordaVex.Ai.Specifications.Dados;
-using NordaVex.Ai.Specifications.Interno;
-using NordaVex.Ai.Specifications.Mercado;
-using NordaVex.Ai.Tabelas;
-using NordaVex.Core.Blocks;
 using NordaVex.Core.Building;
-using NordaVex.Core.Drawing;
 using NordaVex.Core.Geometry;
-using NordaVex.Core.Groups;
-using NordaVex.Core.Laws;
 using NordaVex.Core.Output;
-using NordaVex.Core.Occupation;
 using NordaVex.Core.Quantities;
-using NordaVex.Core.Rendering;
-using NordaVex.Core.Style;
-using NordaVex.Core.Templates;
-using NordaVex.Core.Texts;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using BlocoCad = NordaVex.Core.Blocks.Block;
@@ -34,17 +15,7 @@ using Desenho = NordaVex.Core.Drawing.Drawing;
 using Elemento = NordaVex.Core.Drawing.Element;
 using FlxPoint = NordaVex.Core.Geometry.Point;
 using Point = System.Windows.Point;
-using NordaVex.App.Workspace;
 using EspecieDoElemento = NordaVex.Core.Building.ElementKind;
-using NordaVex.App.Diagnostics;
-using NordaVex.App.HtmlExport;
-using NordaVex.App.Importing;
-using NordaVex.App.Layout;
-using NordaVex.App.Memory;
-using NordaVex.App.Preferences;
-using NordaVex.App.Reports;
-using NordaVex.Core.Session;
-using NordaVex.Ai.Documents;
 namespace NordaVex.App;
 public partial class MainWindow : Window
 {
@@ -121,7 +92,7 @@ public partial class MainWindow : Window
         // An empty selection hides the whole section and shows no message.
         if (elementos.Count == 0)
         {
-            MostrarSecaoDoElemento(false, false, false, null);
+            MostrarSecoesDoPainel(false, false, false, null);
             return;
         }
 
@@ -129,13 +100,13 @@ public partial class MainWindow : Window
         // though the fields below are built only from elements[0].
         if (elementos.Select(e => e.GetType()).Distinct().Count() > 1)
         {
-            MostrarSecaoDoElemento(false, false, false, "A seleção mistura espécies diferentes do modelo.");
+            MostrarSecoesDoPainel(false, false, false, "A seleção mistura espécies diferentes do modelo.");
             return;
         }
 
         // The third flag is false before placing because the composition list only makes sense
         // once the element exists.
-        MostrarSecaoDoElemento(true, true, !antesDeColocar, null);
+        MostrarSecoesDoPainel(true, true, !antesDeColocar, null);
         BuildingElement unico = elementos[0];
         double mpd = MeasurementUnits.MetrosPorUnidade(_ultimaUnidade);
 

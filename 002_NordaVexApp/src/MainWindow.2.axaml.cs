@@ -8,26 +8,15 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using NordaVex.App.Editing;
-using NordaVex.App.Presentation;
 using NordaVex.App.Editing.Prompts;
-using NordaVex.App.Editing.Ribbon;
 using NordaVex.App;
-using NordaVex.App.Rendering;
-using NordaVex.Core.Dimensions;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
-using NordaVex.Core.Hatching;
-using NordaVex.Core.Linetypes;
 using NordaVex.Core.Model;
 using NordaVex.Core.Quantities;
 using SkiaSharp;
-using NordaVex.Core.Snapping;
 using NordaVex.Core.Building;
-using NordaVex.Core.Calculo;
-using NordaVex.Core.Calculo.Relatorios;
-using NordaVex.Core.PluginSystem;
 using NordaVex.Core.Output;          // DrawingUnit
-using NordaVex.Core.Styling;
 using SkiaSharp.Views.WPF;
 using SkiaSharp.Views.Desktop;
 using TextEntity = NordaVex.Core.Model.TextEntity;
@@ -61,7 +50,7 @@ public partial class MainWindow : Window
     {
         PromptStringResult procurado = await ctx.GetStringAsync(new StringPromptOptions("ACHAR: texto a procurar"));
         string? result;
-        if (procurado.Status != PromptStatus.Ok || procurado.Text.Length == 0)
+        if (procurado.Status != PromptStatus.OK || procurado.Text.Length == 0)
         {
             result = null;
         }
@@ -136,12 +125,12 @@ public partial class MainWindow : Window
         if (sel.Status == PromptStatus.Cancel)
             return null;
 
-        if (sel.Status != PromptStatus.Ok)
+        if (sel.Status != PromptStatus.OK)
             return "Nenhum objeto selecionado.";
 
         // 2) ponto-base
         PromptPointResult ptr = await ctx.GetPointAsync(new PointPromptOptions("COPIARBASE: clique no ponto-base (por onde vai segurar ao colar)"));
-        if (ptr.Status != PromptStatus.Ok)
+        if (ptr.Status != PromptStatus.OK)
             return null;
 
         // The clipboard is cleared only after both prompts succeed, so cancelling at the base
@@ -164,14 +153,14 @@ public partial class MainWindow : Window
         {
             result = null;
         }
-        else if (sel.Status != PromptStatus.Ok)
+        else if (sel.Status != PromptStatus.OK)
         {
             result = "Nenhum objeto selecionado.";
         }
         else
         {
             PromptPointResult baseR = await ctx.GetPointAsync(new PointPromptOptions("GRAVARBLOCO: clique no ponto-base (vira a origem do arquivo novo)"));
-            if (baseR.Status != PromptStatus.Ok)
+            if (baseR.Status != PromptStatus.OK)
             {
                 result = null;
             }
@@ -243,7 +232,7 @@ public partial class MainWindow : Window
             {
                 PermiteVazio = (atual != null)
             });
-            if (aVelocidade.Status != PromptStatus.Ok)
+            if (aVelocidade.Status != PromptStatus.OK)
             {
                 result = "";
             }
@@ -281,7 +270,7 @@ public partial class MainWindow : Window
                     {
                         PermiteVazio = true
                     });
-                    if (rugosidade.Status != PromptStatus.Ok)
+                    if (rugosidade.Status != PromptStatus.OK)
                     {
                         result = "";
                     }
@@ -301,7 +290,7 @@ public partial class MainWindow : Window
                             {
                                 PermiteVazio = true
                             });
-                            if (respostaVizinhanca.Status != PromptStatus.Ok)
+                            if (respostaVizinhanca.Status != PromptStatus.OK)
                             {
                                 result = "";
                             }
@@ -346,7 +335,7 @@ public partial class MainWindow : Window
             {
                 Filtro = ((Entity e) => e is PolylineEntity { IsClosed: true })
             });
-            if (sel.Status != PromptStatus.Ok)
+            if (sel.Status != PromptStatus.OK)
             {
                 // None gets a hint on how to obtain a lot outline. Cancel returns null silently.
                 result = ((sel.Status == PromptStatus.None) ? "Nenhum lote selecionado. O contorno do lote é uma polilinha fechada — o GOOGLEEARTH traz uma pronta a partir do desenho feito lá." : null);
@@ -380,10 +369,6 @@ public partial class MainWindow : Window
         }
         return result;
     }
-
-    internal sealed record ItemDoPacote(string Tipo, string ComoEstaNoDesenho, string ArquivoAchado);
-
-    internal sealed record AchadosDaAuditoria(List<Entity> NaoFinitas, List<Entity> SemCamada, int TextosVazios, int LinhasNulas, List<string> ReferenciasPerdidas);
 
     private sealed partial record ColocacaoDeVao(WallElement Parede, double Posicao, double Largura, double AteOInicio, double AteOFim);
 

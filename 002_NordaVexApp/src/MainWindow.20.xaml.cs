@@ -1,10 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
-using NordaVex.App.Commands;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Editing;
 using NordaVex.App.Palettes;
-using NordaVex.App.Rendering;
 using NordaVex.Core.Building;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Eletrica;

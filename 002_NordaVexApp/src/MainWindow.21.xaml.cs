@@ -11,18 +11,13 @@ using NordaVex.App;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Editing;
 using NordaVex.App.Editing.Prompts;
-using NordaVex.App.Editing.Snapping;
-using NordaVex.App.Diagnostics;
 using NordaVex.App.Palettes;
-using NordaVex.App.Tools;
-using NordaVex.App.Updates;
 using NordaVex.Core.Building;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
 using NordaVex.Core.Quantities;
-using NordaVex.Io.Dwg;
 using Velopack;
 using CoreEntity = NordaVex.Core.Model.Entity;
 using WpfClipboard = System.Windows.Clipboard;
@@ -238,7 +233,7 @@ public partial class MainWindow
     {
         // Preferência do usuário antes do genérico do código: o Flex abre a
         // caixa de tipos de peça com o que o usuário pré-selecionou nela.
-        var tipo = especie == ElementKind.Opening ? TipoDeVao(porta) : TipoDe(especie);
+        var tipo = especie == ElementKind.Esquadria ? TipoDeVao(porta) : TipoDe(especie);
         // One prototype is kept per kind and created on first use; its type is rewritten on every
         // call, so other fields set on it survive type changes.
         if (!_proto.TryGetValue(especie, out var e))
@@ -264,17 +259,17 @@ public partial class MainWindow
     // de porta/janela (BIBS.BAS).
     private static NordaVex.Core.Building.BuildingElement CriarProto(ElementKind especie, ElementType tipo) => especie switch
     {
-        ElementKind.Wall => new WallElement { Tipo = tipo },
-        ElementKind.Column => new ColumnElement { Tipo = tipo },
-        ElementKind.Beam => new BeamElement { Tipo = tipo },
-        ElementKind.Opening => new OpeningElement { Tipo = tipo, PeitorilM = 1.10 },
-        ElementKind.Stair or ElementKind.StairLanding => new StairElement { Tipo = tipo },
-        ElementKind.TrussElement => new TrussElement { Tipo = tipo },
-        ElementKind.PurlinElement => new PurlinElement { Tipo = tipo },
-        ElementKind.PileElement => new PileElement { Tipo = tipo },
-        ElementKind.DeviceElement => new DeviceElement { Tipo = tipo },
-        ElementKind.FurnitureElement => new FurnitureElement { Tipo = tipo },
-        ElementKind.NetworkElement => new NetworkElement { Tipo = tipo },
+        ElementKind.Parede => new WallElement { Tipo = tipo },
+        ElementKind.Pilar => new ColumnElement { Tipo = tipo },
+        ElementKind.Viga => new BeamElement { Tipo = tipo },
+        ElementKind.Esquadria => new OpeningElement { Tipo = tipo, PeitorilM = 1.10 },
+        ElementKind.Escada or ElementKind.Escada => new StairElement { Tipo = tipo },
+        ElementKind.Tesoura => new TrussElement { Tipo = tipo },
+        ElementKind.Terca => new PurlinElement { Tipo = tipo },
+        ElementKind.Estaca => new PileElement { Tipo = tipo },
+        ElementKind.Ponto => new DeviceElement { Tipo = tipo },
+        ElementKind.Mobiliario => new FurnitureElement { Tipo = tipo },
+        ElementKind.Rede => new NetworkElement { Tipo = tipo },
         _ => new AreaElement { Tipo = tipo }
     };
 
@@ -288,15 +283,15 @@ public partial class MainWindow
     /// <summary>
     /// The cast holds because the Opening kind always creates an OpeningElement.
     /// </summary>
-    private OpeningElement ProtoDoVao(bool porta) => (OpeningElement)Proto(ElementKind.Opening, porta);
+    private OpeningElement ProtoDoVao(bool porta) => (OpeningElement)Proto(ElementKind.Esquadria, porta);
 
-    private WallElement ProtoDaParede => (WallElement)Proto(ElementKind.Wall);
+    private WallElement ProtoDaParede => (WallElement)Proto(ElementKind.Parede);
 
     /// <summary>
     /// Slab has no case of its own in the switch, so it falls to the default branch and gets an
     /// AreaElement, which makes this cast hold.
     /// </summary>
-    private AreaElement ProtoDaLaje => (AreaElement)Proto(ElementKind.Slab);
+    private AreaElement ProtoDaLaje => (AreaElement)Proto(ElementKind.Laje);
     /// <summary>
     /// Os ambientes com nome que entram nos dois quadros de ARQUITETURA do pavimento —
     /// esquadrias e acabamentos (PLANTA.BAS).

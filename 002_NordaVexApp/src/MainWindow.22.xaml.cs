@@ -5,16 +5,12 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using NordaVex.Core.Building;
-using NordaVex.Core.Commanding;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
-using NordaVex.Core.Modeling;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Documents;
 using NordaVex.App.Editing;
-using NordaVex.App.Perspective;
-using NordaVex.App.Project;
 using NordaVex.Io;
 using NordaVex.Structural;
 

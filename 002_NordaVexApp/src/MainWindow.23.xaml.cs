@@ -172,7 +172,7 @@ namespace NordaVex.App
 
         private void CopiarComBase()
         {
-            ExecutarComandoInterativo("COPIARBASE", ComandoCopiarComBase);
+            ExecutarComandoInterativo("COPIARBASE", ComandoCopiarBase);
         }
 
         private Layer CamadaDesteDesenho(Layer origem)

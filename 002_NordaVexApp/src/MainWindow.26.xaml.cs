@@ -4,22 +4,14 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
-using NordaVex.App.Analysis;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Editing;
 using NordaVex.App.Editing.Prompts;
-using NordaVex.App.Plugins;
-using NordaVex.App.Rendering;
-using NordaVex.App.Services;
 using NordaVex.Core.Building;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
 using NordaVex.Core.Quantities;
-using NordaVex.Core.Quantities.CondominialSpec;
-using NordaVex.Core.Quantities.Materiais;
-using NordaVex.Structural.Mesa;
-using NordaVex.Core.Documents;
 using NordaVex.Structural;
 using NordaVex.Plugins;
 using Microsoft.Win32;
@@ -125,7 +117,7 @@ private sealed class Contexto : IFlexContexto {
         // Cancel or any other non-Ok answer leaves the drawing unchanged and returns null, so
         // nothing is reported.
         var resultado = await ctx.GetPointAsync(new("COLARBLOCO: clique onde encostar o bloco de " + Prancheta.Count + " objeto(s)"));
-        if (resultado.Status != PromptStatus.Ok) return null;
+        if (resultado.Status != PromptStatus.OK) return null;
         var document = _session!.Document;
         var numero = 1;
         while (document.Blocks.ContainsKey($"COLADO{numero}")) numero++;
@@ -160,7 +152,7 @@ private sealed class Contexto : IFlexContexto {
     private async Task<string?> CotarAutomaticoAsync(CommandContext ctx) {
         var selecao = await ctx.GetSelectionAsync(new("COTARAUTO: selecione o que cotar"));
         if (selecao.Status == PromptStatus.Cancel) return null;
-        if (selecao.Status != PromptStatus.Ok) return "Nenhum objeto selecionado.";
+        if (selecao.Status != PromptStatus.OK) return "Nenhum objeto selecionado.";
 
         var objetos = _session!.Selection.ToList();
         var pontos = AutoDimensionBuilder.PontosDe(objetos);
@@ -183,7 +175,7 @@ private sealed class Contexto : IFlexContexto {
             direcao = ponto.Keyword == "Horizontal" ? 0 : Math.PI / 2;
             ponto = await ctx.GetPointAsync(new PointPromptOptions($"COTARAUTO: clique onde passa a linha de cota ({(direcao == 0 ? "horizontal" : "vertical")})") { Palavras = palavras });
         }
-        if (ponto.Status != PromptStatus.Ok) return null;
+        if (ponto.Status != PromptStatus.OK) return null;
 
         var cotas = AutoDimensionBuilder.Encadear(pontos, direcao, ponto.Point, CamadaDeCotas(), _ultimaAlturaCota, _session.Document.DimensionStyles.Atual, true);
         // An empty result means all the ends coincide along the chosen direction, for example a
@@ -199,7 +191,7 @@ private sealed class Contexto : IFlexContexto {
     private async Task<string?> AutomaticoAsync(CommandContext ctx) {
         // Returns an empty message instead of null when modelling is not allowed.
         if (!PodeModelar()) return "";
-        MostrarBarraDoModelo("PAREDE", ElementKind.Wall);
+        MostrarBarraDoModelo("PAREDE", ElementKind.Parede);
         var palavras = new KeywordCollection(
             new Keyword("Tipo", "T"),
             new Keyword("Altura", "A"),
@@ -215,7 +207,7 @@ private sealed class Contexto : IFlexContexto {
         Point2? ancora = null;
         int paredesCriadas = 0;
         while (true) {
-            var resultado = await ctx.GetPointAsync(new PointPromptOptions(continuacao.HasValue ? "PAREDE: próximo ponto" : $"PAREDE ({TipoDe(ElementKind.Wall).Nome}, {NomeDaLocacaoAtual()}): ponto inicial") {
+            var resultado = await ctx.GetPointAsync(new PointPromptOptions(continuacao.HasValue ? "PAREDE: próximo ponto" : $"PAREDE ({TipoDe(ElementKind.Parede).Nome}, {NomeDaLocacaoAtual()}): ponto inicial") {
                 Palavras = continuacao.HasValue ? palavrasParaFechar : palavras,
                 BasePoint = continuacao,
                 Previa = continuacao is { } origem
@@ -226,12 +218,12 @@ private sealed class Contexto : IFlexContexto {
             if (resultado.Status == PromptStatus.Keyword) {
                 switch (resultado.Keyword) {
                     case "Tipo":
-                        EscolherTipo(ElementKind.Wall);
+                        EscolherTipo(ElementKind.Parede);
                         continue;
                     case "Altura":
                         // A cancelled height prompt ends the whole command but keeps the walls
                         // already drawn.
-                        if (!await PerguntarAlturaDaParede(ctx)) return Encerrar(paredesCriadas);
+                        if (!await PerguntarAlturaDaParede(ctx)) return ParedesCriadas(paredesCriadas);
                         continue;
                     case "Locação":
                         GirarLocacaoDaParede();
@@ -244,7 +236,7 @@ private sealed class Contexto : IFlexContexto {
                         if (CriarParede(ultimo, aFechar)) paredesCriadas++;
                         // The chain ends after Fechar even if the closing wall could not be
                         // created, for example when the last point already equals the first.
-                        return Encerrar(paredesCriadas);
+                        return ParedesCriadas(paredesCriadas);
                     case "Desfazer":
                         // Desfaz a última parede colocada e continua do fim da
                         // parede anterior (ou da âncora, se não sobrar nenhuma).
@@ -261,7 +253,7 @@ private sealed class Contexto : IFlexContexto {
                 }
                 continue;
             }
-            if (resultado.Status != PromptStatus.Ok) return Encerrar(paredesCriadas);
+            if (resultado.Status != PromptStatus.OK) return ParedesCriadas(paredesCriadas);
 
             if (continuacao.HasValue) {
                 if (CriarParede(continuacao.Value, resultado.Point)) paredesCriadas++;

@@ -6,46 +6,18 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using NordaVex.Ai;
-using NordaVex.Ai.Catalogs;
-using NordaVex.Ai.Cloud;
-using NordaVex.App.ArquivosRecentes;
-using NordaVex.App.Cloud;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Documents;
 using NordaVex.App.Editing;
 using NordaVex.App.Editing.Prompts;
-using NordaVex.App.Preprocessing;
-using NordaVex.App.Projeto;
-using NordaVex.App.Relatorios;
-using NordaVex.App.Rendering;
-using NordaVex.Core.Anotacao;
-using NordaVex.Io.Excel;
-using NordaVex.Io.FxcPacote;
-using NordaVex.Structural.Types;
-using NordaVex.Core.Blocks;
 using NordaVex.Core.Building;
-using NordaVex.Core.Building.Cortes;
-using NordaVex.Core.Tools.Dimensions;
-using NordaVex.Core.Tools.Quantities;
 using NordaVex.Core.Editing;
-using NordaVex.App.Dialogs.Camadas;
 using NordaVex.Core.Geometry;
-using NordaVex.App.GeometryCommands;
-using NordaVex.App.LayerCommands;
-using NordaVex.Core.Layers;
-using NordaVex.Core.Massiva;
-using NordaVex.Core.Massiva.Republica;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
 using NordaVex.Core.Quantities;
-using NordaVex.Core.Rendering;
-using NordaVex.Core.Selection;
-using NordaVex.Core.Undo;
 using NordaVex.Plugins;
-using NordaVex.Structural.Python;
-using NordaVex.Structural.Results;
 using SkiaSharp.Views.WPF;
-using NordaVex.Update;
 using System.Text.Json;
 using Microsoft.Win32;
 
@@ -61,7 +33,7 @@ public partial class MainWindow
         // " are accepted as the same configuration.
         PromptStringResult cfg = await ctx.GetStringAsync(new StringPromptOptions(
             "JANELAS: configuração (1, 2V = lado a lado, 2H = uma sobre a outra, 3, 4 = 2×2)"));
-        if (cfg.Status != PromptStatus.Ok) return null;
+        if (cfg.Status != PromptStatus.OK) return null;
 
         string configuracao = cfg.Text.Trim().ToUpperInvariant();
         // Validates the configuration against a unit square before asking for any point: an
@@ -71,10 +43,10 @@ public partial class MainWindow
             return $"JANELAS: \"{cfg.Text.Trim()}\" não é uma configuração (1, 2V, 2H, 3 ou 4).";
 
         PromptPointResult a = await ctx.GetPointAsync(new PointPromptOptions("Primeiro canto da área, no papel"));
-        if (a.Status != PromptStatus.Ok) return null;
+        if (a.Status != PromptStatus.OK) return null;
         PromptPointResult b = await ctx.GetPointAsync(new PointPromptOptions("Canto oposto")
             { BasePoint = a.Point });
-        if (b.Status != PromptStatus.Ok) return null;
+        if (b.Status != PromptStatus.OK) return null;
 
         // Corners may be picked in any order; min/max normalises them so widths and heights below
         // are never negative.

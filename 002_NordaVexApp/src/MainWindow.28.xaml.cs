@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         public StairElement lance2;
         internal void PreviaDoPrimeiroLance(SKCanvas canvas, SKPaint traco, Point2 cursor)
         {
-            janela.PreviaDoLance(canvas, traco, ElementKind.Stair, pe, cursor);
+            janela.PreviaDoLance(canvas, traco, ElementKind.Escada, pe, cursor);
         }
 
         internal void PreviaComPatamar(SKCanvas canvas, SKPaint traco, Point2 cursor)
@@ -139,9 +139,9 @@ public partial class MainWindow : Window
         {
             // Each flight takes height, foot level and fixed riser count from the computed flight,
             // and the current stair type.
-            return janela.DoProto<StairElement>(ElementKind.Stair, new StairElement
+            return janela.DoProto<StairElement>(ElementKind.Escada, new StairElement
             {
-                Tipo = janela.TipoDe(ElementKind.Stair), Inicio = l.Inicio, Fim = l.Fim, AlturaM = l.AlturaM, CotaDoPeM = l.CotaDoPeM, EspelhosFixos = l.Espelhos
+                Tipo = janela.TipoDe(ElementKind.Escada), Inicio = l.Inicio, Fim = l.Fim, AlturaM = l.AlturaM, CotaDoPeM = l.CotaDoPeM, EspelhosFixos = l.Espelhos
             }, false);
         }
 
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
 
 public partial class MainWindow : Window
 {
-    private sealed class PavimentoDoElemento
+    private sealed class PavimentoDoElementoNoModelo
     {
         public BuildingElement elemento;
         internal bool EhOPavimento(Level p)
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
         public string camada;
         internal bool EhDaCamada(ElementType t)
         {
-            return t.Especie == ElementKind.Area && t.Camada == camada;
+            return t.Especie == ElementKind.Laje && t.Camada == camada;
         }
     }
 }
@@ -309,7 +309,7 @@ public partial class MainWindow : Window
                     break;
                 }
 
-                if (canto.Status != PromptStatus.Ok)
+                if (canto.Status != PromptStatus.OK)
                 {
                     break;
                 }
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
             // Corners are added after the prototype is built, so the prototype's outline never
             // replaces the drawn one.
             area.Contorno.AddRange(contorno);
-            janela.AlterarModelo(especie == ElementKind.Ceiling ? "Forro" : "Laje", () =>
+            janela.AlterarModelo(especie == ElementKind.Forro ? "Forro" : "Laje", () =>
             {
                 janela.Modelo.Acrescentar(area);
             });
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
                 return "";
             }
 
-            janela.MostrarBarraDoModelo(porta ? "PORTA" : "JANELA", ElementKind.Opening, porta);
+            janela.MostrarBarraDoModelo(porta ? "PORTA" : "JANELA", ElementKind.Esquadria, porta);
             ElementType tipo = janela.TipoDeVao(porta);
             double? folga = null;
             of contagem = new of();
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
                     switch (clique.Keyword)
                     {
                         case "Tipo":
-                            janela.EscolherTipo(ElementKind.Opening, porta);
+                            janela.EscolherTipo(ElementKind.Esquadria, porta);
                             tipo = janela.TipoDeVao(porta);
                             break;
                         case "Centralizar":
@@ -423,7 +423,7 @@ public partial class MainWindow : Window
                             {
                                 Sugestao = janela.UltimoPeitoril, Padrao = NumeroPt.Texto(janela.UltimoPeitoril)
                             });
-                            if (peitoril.Status != PromptStatus.Ok)
+                            if (peitoril.Status != PromptStatus.OK)
                             {
                                 return MainWindow.aya(ref contagem);
                             }
@@ -439,7 +439,7 @@ public partial class MainWindow : Window
                     continue;
                 }
 
-                if (clique.Status != PromptStatus.Ok)
+                if (clique.Status != PromptStatus.OK)
                 {
                     return MainWindow.aya(ref contagem);
                 }
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
                 double posicao = (janela._centralizarVao && !folga.HasValue) ? (c.Parede.Comprimento / 2.0) : c.Posicao;
                 ElementType escolhido = tipo;
                 WallElement alvo = c.Parede;
-                OpeningElement vao = janela.DoProto<OpeningElement>(ElementKind.Opening, new OpeningElement
+                OpeningElement vao = janela.DoProto<OpeningElement>(ElementKind.Esquadria, new OpeningElement
                 {
                     Tipo = escolhido,
                     Pavimento = ((BuildingElement)alvo).Pavimento,

@@ -1,64 +1,23 @@
 using ACadSharp;
 using ACadSharp.Entities;
-using NordaVex.App.Catalogs;
-using NordaVex.App.DrawingTools;
 using NordaVex.App.Documents;
 using NordaVex.App.Editing;
-using NordaVex.Core.Annotation;
-using NordaVex.Core.Documents;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
-using NordaVex.App.Wpf;
-using NordaVex.Core.BlockEditing;
-using NordaVex.Core.Blocks;
 using NordaVex.Core.Building;
-using NordaVex.Core.Dimensioning;
-using NordaVex.Core.Entities;
-using NordaVex.Core.Layers;
 using NordaVex.Core.Licenca;
 using NordaVex.Core.Model;
-using NordaVex.Core.Modification;
 using NordaVex.Core.Output;
-using NordaVex.Core.Resources;
-using NordaVex.Core.Sheets;
-using NordaVex.Core.Symbols;
-using NordaVex.Core.Rendering;
-using NordaVex.Core.Selection;
-using NordaVex.Core.UCS;
 using NordaVex.Core.Quantities;
-using NordaVex.Core.Autoria;
 using NordaVex.Structural.Building;
 using NordaVex.Structural.Livre;
-using NordaVex.Structural.Nbr;
-using NordaVex.Structural.Nbr.Aco;
-using NordaVex.Structural.Nbr.Madeira;
 using NordaVex.Structural.Model;
-using NordaVex.Structural.NTC;
-using NordaVex.Structural.Section;
-using NordaVex.Structural.Solver;
-using NordaVex.Structural.Viga;
 using NordaVex.Structural.Loads;
 using NordaVex.Io;
-using NordaVex.App.Modelagem;
-using NordaVex.App.Ai;
 using NordaVex.App.Licenca;
 using NordaVex.App.Dialogs;
-using NordaVex.App.ActivityBar;
-using NordaVex.App.Paineis;
-using NordaVex.App.Grips;
-using NordaVex.App.Guias;
 using NordaVex.App.Palettes;
-using NordaVex.App.Timeline;
-using NordaVex.App.Projeto;
-using NordaVex.App.Datas;
-using NordaVex.App.Quantities;
-using NordaVex.App.Rascunho;
-using NordaVex.App.Rede;
-using NordaVex.App.Tabelas;
-using NordaVex.App.Atualizacoes;
 using NordaVex.App.Structural;
-using NordaVex.App.Tour;
-using NordaVex.App.Update;
 using Microsoft.Win32;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
@@ -653,11 +612,11 @@ public partial class MainWindow : Window
         // The open tab's state and name are read before the list is rebuilt, because the index
         // refers to the old list.
         bool estavaNaContextual = _abaDaFaixa >= 0 && _abaDaFaixa < AbasVisiveis.Count && AbasVisiveis[_abaDaFaixa].Contextual;
-        string nomeAberta = _abaDaFaixa >= 0 && _abaDaFaixa < AbasVisiveis.Count ? AbasVisiveis[_abaDaFaixa].Nome : "";
+        string nomeAberta = _abaDaFaixa >= 0 && _abaDaFaixa < AbasVisiveis.Count ? AbasVisiveis[_abaDaFaixa].Titulo : "";
         _abaContextual = nova;
         RecalcularAbasVisiveis();
 
-        int indice = AbasVisiveis.Select(a => a.Nome).ToList().IndexOf(nomeAberta);
+        int indice = AbasVisiveis.Select(a => a.Titulo).ToList().IndexOf(nomeAberta);
         // If the user was on the contextual tab and a new one replaced it, the new contextual tab
         // stays open; otherwise the tab with the same name is kept, or the initial tab when it is
         // gone.
@@ -667,7 +626,7 @@ public partial class MainWindow : Window
         MontarFaixa();
     }
 
-    internal string AbaContextualDeTeste => _abaContextual?.Nome;
+    internal string AbaContextualDeTeste => _abaContextual?.Titulo;
 
     internal void DefinirModoDaFaixaDeTeste(EstadoDaFaixa modo) => DefinirModoDaFaixa(modo);
 

@@ -4,20 +4,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using NordaVex.App.Ai;
-using NordaVex.App.Commands;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Documents;
-using NordaVex.App.Editing.Inputs;
-using NordaVex.App.Rendering;
-using NordaVex.App.Views;
-using NordaVex.Core.Analysis;
 using NordaVex.Core.Building;
-using NordaVex.Core.Constraints;
-using NordaVex.Core.Draw;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
-using NordaVex.Core.Io;
 using NordaVex.Core.Model;
 using NordaVex.Core.Quantities;
 using NordaVex.Core.Spatial;
@@ -33,7 +24,7 @@ public partial class MainWindow : Window
     {
         RoomElement e = new()
         {
-            Tipo = ElementTypeCatalog.PadraoDe(ElementKind.Room),
+            Tipo = ElementTypeCatalog.PadraoDe(ElementKind.Ambiente),
             Nome = r.Nome,
             Semente = semente,
             ContornoFixo = fixo
@@ -239,7 +230,7 @@ public partial class MainWindow : Window
             InfoText.Text = "Não há nada copiado para colar.";
             return;
         }
-        ExecutarComandoInterativo("COLAR", PerguntarPontoDeColagem);
+        ExecutarComandoInterativo("COLAR", ColarAsync);
     }
 
     private (Entity entity, int index, Point2 start, Entity original)? PegarAlca(Point2 ponto)
@@ -626,7 +617,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (resposta == RespostaTripla.Primeiro)
+            if (resposta == RespostaTripla.Sim)
             {
                 // The recovery copy opens in place of the file, and the original on disk is left
                 // unchanged.

@@ -96,13 +96,13 @@ public partial class MainWindow : Window
     // MOBILIÁRIO
     //──────────────────────────────────────────────────────────────────────
 
-    private FurnitureElement ProtoDoMovel => (FurnitureElement)Proto(ElementKind.Furniture, false);
+    private FurnitureElement ProtoDoMovel => (FurnitureElement)Proto(ElementKind.Mobiliario, false);
 
     private void DesenharMobiliario() => ExecutarComandoInterativo("MOBILIARIO", async ctx =>
     {
         if (!PodeModelar()) return "";
 
-        MostrarBarraDoModelo("MOBILIARIO", ElementKind.Furniture);
+        MostrarBarraDoModelo("MOBILIARIO", ElementKind.Mobiliario);
 
         var opcoes = new Editing.Prompts.KeywordCollection(
             new Editing.Prompts.Keyword("Tipo", "T"),
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
 
         while (true)
         {
-            ElementType tipo = TipoDe(ElementKind.Furniture);
+            ElementType tipo = TipoDe(ElementKind.Mobiliario);
             // The prototype stores rotation in radians; the prompt shows degrees, e.g. π/2 shows
             // as 90.
             double giro = ProtoDoMovel.Rotacao * 180 / Math.PI;
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
                 switch (p.Keyword)
                 {
                     case "Tipo":
-                        EscolherTipo(ElementKind.Furniture);
+                        EscolherTipo(ElementKind.Mobiliario);
                         break;
                     case "Girar":
                         var g = await ctx.GetDistanceAsync(new Editing.Prompts.DistancePromptOptions("Giro da peça, em graus (anti-horário)")
@@ -148,7 +148,7 @@ public partial class MainWindow : Window
                         // Leaving the rotation prompt ends the whole command and reports how many
                         // pieces were placed.
                         if (g.Status != Editing.Prompts.PromptStatus.OK)
-                            return ResumoDoMobiliario(feitos);
+                            return PecasLancadas(feitos);
                         // Degrees are converted back to radians, e.g. 45 becomes about 0.785.
                         ProtoDoMovel.Rotacao = g.Value * Math.PI / 180;
                         AtualizarSuperficiesDoModelo();
@@ -163,11 +163,11 @@ public partial class MainWindow : Window
                 continue;
             }
             if (p.Status != Editing.Prompts.PromptStatus.OK)
-                return ResumoDoMobiliario(feitos);
+                return PecasLancadas(feitos);
 
             // The piece is built from the prototype, so the current rotation and the other
             // defaults are copied onto it.
-            var movel = DoProto(ElementKind.Furniture, new FurnitureElement { Tipo = tipo, Posicao = p.Point });
+            var movel = DoProto(ElementKind.Mobiliario, new FurnitureElement { Tipo = tipo, Posicao = p.Point });
             // Installation points come only when the "Pontos" option is on; otherwise the list is
             // empty and only the piece is added.
             List<DeviceElement> pontos = _pontosJuntoComOMovel
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
     {
         // Preview uses the current type and the prototype rotation, so it matches the piece the
         // next click will place.
-        var movel = new FurnitureElement { Tipo = TipoDe(ElementKind.Furniture), Posicao = cursor, Rotacao = ProtoDoMovel.Rotacao };
+        var movel = new FurnitureElement { Tipo = TipoDe(ElementKind.Mobiliario), Posicao = cursor, Rotacao = ProtoDoMovel.Rotacao };
         double escala = MetrosPorUnidadeDoDesenho;
         Point2[] cantos = movel.Cantos(escala);
 
@@ -276,9 +276,9 @@ public partial class MainWindow : Window
     {
         var r = GeometryToModel.Reconhecer(selecao, new OpcoesDeReconhecimento
         {
-            TipoDeParede = TipoDe(ElementKind.Wall),
-            TipoDePilar = TipoDe(ElementKind.Column),
-            TipoDeArea = TipoDe(ElementKind.Slab),
+            TipoDeParede = TipoDe(ElementKind.Parede),
+            TipoDePilar = TipoDe(ElementKind.Pilar),
+            TipoDeArea = TipoDe(ElementKind.Laje),
             MetrosPorUnidade = MeasurementUnits.MetrosPorUnidade(_ultimaUnidade),
             Modo = _modoDeModelar,
             Locacao = ProtoDaParede.Justificacao
@@ -415,7 +415,7 @@ public partial class MainWindow : Window
             proto.Tipo.EspessuraM, MeasurementUnits.MetrosPorUnidade(_ultimaUnidade));
 
         AlterarModelo("Parede", () => Modelo!.Acrescentar(
-            DoProto(ElementKind.Wall, new WallElement { Tipo = TipoDe(ElementKind.Wall), Inicio = inicio, Fim = fim })));
+            DoProto(ElementKind.Parede, new WallElement { Tipo = TipoDe(ElementKind.Parede), Inicio = inicio, Fim = fim })));
         return true;
     }
 
@@ -434,7 +434,7 @@ public partial class MainWindow : Window
     {
         // The prototype height wins when positive; at zero or below, the height of the current
         // wall type is used.
-        double sugestao = ProtoDaParede.AlturaM > 0 ? ProtoDaParede.AlturaM : TipoDe(ElementKind.Wall).AlturaM;
+        double sugestao = ProtoDaParede.AlturaM > 0 ? ProtoDaParede.AlturaM : TipoDe(ElementKind.Parede).AlturaM;
         var r = await ctx.GetDistanceAsync(new Editing.Prompts.DistancePromptOptions("Altura da parede, em metros")
         {
             Sugestao = sugestao,
@@ -454,21 +454,21 @@ public partial class MainWindow : Window
     {
         if (!PodeModelar()) return "";
 
-        MostrarBarraDoModelo("PILAR", ElementKind.Column);
+        MostrarBarraDoModelo("PILAR", ElementKind.Pilar);
 
         var opcoes = new Editing.Prompts.KeywordCollection(new Editing.Prompts.Keyword("Tipo", "T"));
         int feitos = 0;
 
         while (true)
         {
-            var p = await ctx.GetPointAsync(new Editing.Prompts.PointPromptOptions($"PILAR ({TipoDe(ElementKind.Column).Nome}): centro")
+            var p = await ctx.GetPointAsync(new Editing.Prompts.PointPromptOptions($"PILAR ({TipoDe(ElementKind.Pilar).Nome}): centro")
             {
                 Palavras = opcoes,
                 Previa = PreviaDoPilar
             });
             if (p.Status == Editing.Prompts.PromptStatus.Keyword)
             {
-                EscolherTipo(ElementKind.Column);
+                EscolherTipo(ElementKind.Pilar);
                 continue;
             }
             if (p.Status != Editing.Prompts.PromptStatus.OK)
@@ -482,7 +482,7 @@ public partial class MainWindow : Window
             if (girar is not double giro)
                 return feitos > 0 ? $"{feitos} pilar(es) criado(s)." : "Nenhum pilar criado.";
 
-            var pilar = DoProto(ElementKind.Column, new ColumnElement { Tipo = TipoDe(ElementKind.Column), Centro = centro });
+            var pilar = DoProto(ElementKind.Pilar, new ColumnElement { Tipo = TipoDe(ElementKind.Pilar), Centro = centro });
             pilar.Rotacao = giro;
 
             AlterarModelo("Pilar", () => Modelo!.Acrescentar(pilar));
@@ -493,7 +493,7 @@ public partial class MainWindow : Window
     private async Task<double?> PerguntarRotacaoDoPilar(Editing.Prompts.CommandContext ctx, Point2 centro)
     {
         var opcoes = new Editing.Prompts.KeywordCollection(new Editing.Prompts.Keyword("Alinhar", "AL"));
-        double doProto = ((ColumnElement)Proto(ElementKind.Column, false)).Rotacao;
+        double doProto = ((ColumnElement)Proto(ElementKind.Pilar, false)).Rotacao;
         // Shows whether Enter keeps the prototype rotation, converted from radians to degrees, or
         // places the column without rotation.
         string comEnter = Math.Abs(doProto) < 1e-9 ? "Enter sem giro" : $"Enter mantém {doProto * 180 / Math.PI:0.#}°";
@@ -534,18 +534,18 @@ public partial class MainWindow : Window
     {
         if (!PodeModelar()) return "";
 
-        MostrarBarraDoModelo("VIGA", ElementKind.Beam);
+        MostrarBarraDoModelo("VIGA", ElementKind.Viga);
 
         int feitas = 0;
         while (true)
         {
-            var pi = await ctx.GetPointAsync(new Editing.Prompts.PointPromptOptions($"VIGA ({TipoDe(ElementKind.Beam).Nome}): ponto inicial")
+            var pi = await ctx.GetPointAsync(new Editing.Prompts.PointPromptOptions($"VIGA ({TipoDe(ElementKind.Viga).Nome}): ponto inicial")
             {
                 Palavras = new Editing.Prompts.KeywordCollection(new Editing.Prompts.Keyword("Tipo", "T"))
             });
             if (pi.Status == Editing.Prompts.PromptStatus.Keyword)
             {
-                EscolherTipo(ElementKind.Beam);
+                EscolherTipo(ElementKind.Viga);
                 continue;
             }
             if (pi.Status != Editing.Prompts.PromptStatus.OK)
@@ -554,14 +554,14 @@ public partial class MainWindow : Window
             var pf = await ctx.GetPointAsync(new Editing.Prompts.PointPromptOptions("VIGA: ponto final")
             {
                 BasePoint = pi.Point,
-                Previa = (canvas, traco, cursor) => PreviaDaParedeCom(canvas, traco, pi.Point, cursor, TipoDe(ElementKind.Beam))
+                Previa = (canvas, traco, cursor) => PreviaDaParedeCom(canvas, traco, pi.Point, cursor, TipoDe(ElementKind.Viga))
             });
             if (pf.Status != Editing.Prompts.PromptStatus.OK)
                 return feitas > 0 ? $"{feitas} viga(s) criada(s)." : "Nenhuma viga criada.";
 
             Point2 p1 = pi.Point, p2 = pf.Point;
             // No minimum length is checked here, unlike walls.
-            var viga = DoProto(ElementKind.Beam, new BeamElement { Tipo = TipoDe(ElementKind.Beam), Inicio = p1, Fim = p2 });
+            var viga = DoProto(ElementKind.Viga, new BeamElement { Tipo = TipoDe(ElementKind.Viga), Inicio = p1, Fim = p2 });
 
             AlterarModelo("Viga", () => Modelo!.Acrescentar(viga));
             feitas++;
@@ -572,19 +572,19 @@ public partial class MainWindow : Window
     // LAJE / FORRO / TETO — e o desnível
     //──────────────────────────────────────────────────────────────────────
 
-    private double DesnivelDe(ElementKind especie) => especie == ElementKind.Ceiling
-        ? ((AreaElement)Proto(ElementKind.Ceiling, false)).DesnivelM
+    private double DesnivelDe(ElementKind especie) => especie == ElementKind.Forro
+        ? ((AreaElement)Proto(ElementKind.Forro, false)).DesnivelM
         : UltimoDesnivel;
 
     private void DefinirDesnivelDe(ElementKind especie, double valor)
     {
-        if (especie == ElementKind.Ceiling)
-            ((AreaElement)Proto(ElementKind.Ceiling, false)).DesnivelM = valor;
+        if (especie == ElementKind.Forro)
+            ((AreaElement)Proto(ElementKind.Forro, false)).DesnivelM = valor;
         else
             UltimoDesnivel = valor;
     }
 
-    private void DesenharAreaConstruida() => DesenharAreaDe(ElementKind.Slab, "LAJE");
+    private void DesenharAreaConstruida() => DesenharAreaDe(ElementKind.Laje, "LAJE");
 
-    private void DesenharForro() => DesenharAreaDe(ElementKind.Ceiling, "FORRO");
+    private void DesenharForro() => DesenharAreaDe(ElementKind.Forro, "FORRO");
 }

@@ -62,9 +62,9 @@ public partial class MainWindow : Window
         }
         menu.Items.Add(new Separator());
         foreach (var (rotulo, unidade) in new[]
-                 { ("Desenho em milímetros", DrawingUnit.Millimeters),
-                   ("Desenho em centímetros", DrawingUnit.Centimeters),
-                   ("Desenho em metros", DrawingUnit.Meters), })
+                 { ("Desenho em milímetros", DrawingUnit.Milimetro),
+                   ("Desenho em centímetros", DrawingUnit.Centimetro),
+                   ("Desenho em metros", DrawingUnit.Metro), })
         {
             // A separate copy is made for the lambda. The foreach variable would already give a
             // fresh capture for each item.
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         ExecutarComandoInterativo("COMPARAR", async ctx =>
         {
             var caminho = await ctx.GetStringAsync(new StringPromptOptions("COMPARAR: caminho do desenho a comparar com este"));
-            if (caminho.Status != PromptStatus.Ok || string.IsNullOrWhiteSpace(caminho.Text)) { return null; }
+            if (caminho.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(caminho.Text)) { return null; }
             var outro = caminho.Text.Trim().Trim('"');
             if (!File.Exists(outro)) { return $"COMPARAR: não achei \"{outro}\"."; }
             Document doc2;

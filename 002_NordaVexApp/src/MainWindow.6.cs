@@ -386,7 +386,7 @@ public partial class MainWindow
     /// O nome do comando tal como o usuário vê na faixa, sem as reticências.
     /// </summary>
     private static string NomeDoComando(AppCommand comando) =>
-        FaixaDeOpcoes.Todos().FirstOrDefault(b => b.Comando == comando)?.Nome.TrimEnd('…')
+        FaixaDeOpcoes.Todos().FirstOrDefault(b => b.Comando == comando)?.Rotulo.TrimEnd('…')
         ?? comando.ToString();
 
     /// <summary>
@@ -401,7 +401,7 @@ public partial class MainWindow
             foreach (Keyword keyword in _contexto.OpcoesAtuais.Todas)
             {
                 string nome = keyword.Nome;
-                Adicionar(nome, () => KeyboardInput.Submeter(_session, keyword.Resposta));
+                Adicionar(nome, () => _contexto.OnText(keyword.Gatilho));
             }
             // The separator goes in only when the command offered keywords, so the menu never
             // starts with one.

@@ -190,7 +190,7 @@ public partial class MainWindow : Window
         {
             var p = await ctx.GetPointAsync(new PointPromptOptions(pergunta));
             // Any status other than Ok ends the loop, not only Cancel.
-            if (p.Status != PromptStatus.Ok) return null;
+            if (p.Status != PromptStatus.OK) return null;
             var e = TrimTool.ObjetoSobOCursor(_session, p.Point, serve);
             if (e != null) return (e, p.Point);
             InfoText.Text = "Não achei um objeto que sirva nesse ponto — clique em cima dele.";
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
             return null;
         var p = await ctx.GetPointAsync(new PointPromptOptions("Por onde passa a cota (clique do lado de fora, ou de dentro)")
         { BasePoint = arco.Center });
-        if (p.Status != PromptStatus.Ok) return null;
+        if (p.Status != PromptStatus.OK) return null;
         var d = arco.Center.DistanceTo(p.Point);   // raio da linha de cota
         // A radius of zero gives no usable side or position for the dimension arc.
         if (d < 1e-9) return "COTAARCO: o ponto da cota não pode ser o centro do arco.";
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
         if (r is not (_, var pto)) return null;
         var p = await ctx.GetPointAsync(new PointPromptOptions("Por onde passa a cota (ele diz se é X ou Y e qual a distância da origem)")
         { BasePoint = new Point2(0, 0) });
-        if (p.Status != PromptStatus.Ok) return null;
+        if (p.Status != PromptStatus.OK) return null;
         var trio = MontarCotaDeOrdenada(pto, p.Point, AlturaDeAnotacao(), _session.ActiveLayer, out bool ehX);
         _session.Run(new AddEntitiesCommand(trio.Select(x => _session.Estampar(x)).ToList(), ehX ? "Cota de ordenada X" : "Cota de ordenada Y"));
         return $"Cota de ordenada {(ehX ? "X" : "Y")}: {MeasurementUnits.Formatar(ehX ? pto.X : pto.Y)}.";

@@ -392,10 +392,10 @@ public partial class MainWindow : Window
             => $"{Nome(tipo.Especie)} · {tipo.EspessuraM * 100:0} × {(tipo.LarguraM > 0 ? tipo.LarguraM : tipo.EspessuraM) * 100:0} cm",
         ElementKind.Tesoura => $"tesoura · vão até {tipo.LarguraM:0.##} m",
         ElementKind.Estaca => $"estaca · Ø{tipo.EspessuraM * 100:0} cm × {tipo.AlturaM:0.00} m",
-        ElementKind.PontoEletrico => InstallationSymbols.Descrever(tipo.Simbolo).ToLowerInvariant()
+        ElementKind.Ponto => InstallationSymbols.Descrever(tipo.Simbolo).ToLowerInvariant()
             + (tipo.AlturaM > 0 ? $" · h {tipo.AlturaM:0.00} m" : " · no teto")
             + (tipo.PotenciaVA > 0 ? $" · {tipo.PotenciaVA:0} VA" : ""),
-        ElementKind.Malha => $"rede · Ø{tipo.EspessuraM * 1000:0} mm",
+        ElementKind.Rede => $"rede · Ø{tipo.EspessuraM * 1000:0} mm",
         _ => $"{Nome(tipo.Especie)} · {tipo.EspessuraM * 100:0} cm"
     };
 
@@ -414,14 +414,14 @@ public partial class MainWindow : Window
         ElementKind.Forro => "forro",
         ElementKind.Escada => "escada",
         ElementKind.Rampa => "rampa",
-        ElementKind.Mobilia => "mobiliário",
+        ElementKind.Mobiliario => "mobiliário",
         ElementKind.Terreno => "terreno",
         ElementKind.Ambiente => "ambiente",
         ElementKind.Tesoura => "tesoura",
         ElementKind.Terca => "terça",
         ElementKind.Estaca => "estaca",
-        ElementKind.PontoEletrico => "ponto de instalação",
-        ElementKind.Malha => "rede",
+        ElementKind.Ponto => "ponto de instalação",
+        ElementKind.Rede => "rede",
         _ => "fundação"
     };
 }

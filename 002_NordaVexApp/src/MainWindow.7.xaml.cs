@@ -357,7 +357,7 @@ public partial class MainWindow : Window
                 candidato => !ocupados.Contains(candidato));
             // The paper factor is the reciprocal of the denominator, so 1:50 gives 0.02.
             double fatorPapel = 1 / denominador;
-            await ctx.Command(new CommandGroup(
+            await ctx.Command(new CompositeCommand(
             [
                 new AddAnnotationScaleCommand(nome, fatorPapel),
                 new SetAnnotationScaleLabelCommand(

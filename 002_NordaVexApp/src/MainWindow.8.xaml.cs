@@ -83,11 +83,11 @@ public partial class MainWindow : Window
                 PedirSelecaoEntao("JUNTAR", JuntarEmPolilinha); break;
             case AppCommand.Area:
                 IniciarFerramenta(new AreaTool(_session)); break;
-            case AppCommand.Quebrar: IniciarQuebrar(); break;
-            case AppCommand.Alinhar: IniciarAlinhar(); break;
+            case AppCommand.Quebrar: ExecutarComandoInterativo("QUEBRAR", QuebrarCommand); break;
+            case AppCommand.Alinhar: ExecutarComandoInterativo("ALINHAR", AlinharCommand); break;
             case AppCommand.Dividir: IniciarDividirOuMedir(dividir: true); break;
             case AppCommand.MedirPontos: IniciarDividirOuMedir(dividir: false); break;
-            case AppCommand.Alongar: IniciarAlongar(); break;
+            case AppCommand.Alongar: ExecutarComandoInterativo("ALONGAR", AlongarCommand); break;
             case AppCommand.Esticar: IniciarFerramenta(new StretchTool(_session)); break;
             case AppCommand.NuvemDeRevisao: IniciarNuvemDeRevisao(); break;
             case AppCommand.Limpar: LimparNaoUsados(); break;
@@ -255,9 +255,9 @@ public partial class MainWindow : Window
             case AppCommand.VentoDaResidencia: VentoResidencial(); break;
             case AppCommand.SoloDaResidencia: SoloResidencial(); break;
             case AppCommand.Desagrupar: Desagrupar(); break;
-            case AppCommand.Agrupar: Agrupar(); break;
-            case AppCommand.EditarMatriz: EditarMatriz(); break;
-            case AppCommand.MatrizAssoc: MatrizAssociativaCmd(); break;
+            case AppCommand.Agrupar: ExecutarComandoInterativo("AGRUPAR", CriarGrupo); break;
+            case AppCommand.EditarMatriz: ExecutarComandoInterativo("EDITARMATRIZ", ExecutarEditarMatrizAsync); break;
+            case AppCommand.MatrizAssoc: ExecutarComandoInterativo("MATRIZASSOC", ExecutarMatrizAssociativaAsync); break;
             case AppCommand.AtualizarCampos: AtualizarCampos(); break;
             case AppCommand.Campo: Campo(); break;
             case AppCommand.Semirreta: SemiRetaDeConstrucao(); break;
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
             case AppCommand.Implantacao: GerarImplantacao(); break;
             case AppCommand.Isometrico: GerarIsometrico(); break;
             case AppCommand.PranchaDoProjeto: MontarPranchaDoProjeto(); break;
-            case AppCommand.PlantasDosPavimentos: GerarPlantasDosPavimentos(); break;
+            case AppCommand.PlantasDosPavimentos: ExecutarComandoInterativo("PLANTASDOSPAVIMENTOS", PlantasDosPavimentosCommand); break;
             case AppCommand.Alca: PuxarAlca(); break;
             case AppCommand.OQueFazer: AbrirOQueFazer(); break;
             case AppCommand.ZoomEstendido: ZoomEstendido(); break;
@@ -315,9 +315,9 @@ public partial class MainWindow : Window
             case AppCommand.DesisolarCamada: DesisolarCamadas(); break;
             case AppCommand.DesligarCamada: DesligarCamadaDoObjeto(); break;
             case AppCommand.LigarCamadas: LigarTodasAsCamadas(); break;
-            case AppCommand.TravarCamada: TravarCamadaDoObjeto(); break;
+            case AppCommand.TravarCamada: PedirSelecaoEntao("TRAVAR CAMADA", TravarCamadasDasSelecionadas); break;
             case AppCommand.DestravarCamada: DestravarCamadaPeloClique(); break;
-            case AppCommand.MudarParaCamada: MudarParaCamadaDe(); break;
+            case AppCommand.MudarParaCamada: ExecutarComandoInterativo("MUDARPARACAMADA", MudarObjetosDeCamada); break;
             case AppCommand.FundirCamadas: FundirCamadas(); break;
             case AppCommand.ApagarCamada: ApagarCamada(); break;
             case AppCommand.Contorno: Contorno(); break;

@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         var selecao = await ctx.GetSelectionAsync(new SelectionPromptOptions("GRUPO: selecione os objetos do grupo"));
         // A group needs at least two objects. Cancelling returns null so no message is shown,
         // while any other non-Ok status or a single object returns the hint.
-        if (selecao.Status != PromptStatus.Ok || selecao.Entities.Count < 2)
+        if (selecao.Status != PromptStatus.OK || selecao.Entities.Count < 2)
             return selecao.Status == PromptStatus.Cancel
                 ? null
                 : "GRUPO: escolha pelo menos dois objetos.";
@@ -97,14 +97,14 @@ public partial class MainWindow : Window
     {
         var selecao = await ctx.GetSelectionAsync(new SelectionPromptOptions("MUDARPARACAMADA: os objetos que mudam de camada"));
         if (selecao.Status == PromptStatus.Cancel) return null;
-        if (selecao.Status != PromptStatus.Ok) return "Nenhum objeto selecionado.";
+        if (selecao.Status != PromptStatus.OK) return "Nenhum objeto selecionado.";
 
         // The targets are read from the session selection after the prompt, before the destination
         // click is asked for.
         var alvos = _session.Selection.ToList();
 
         var destinoPrompt = await ctx.GetPointAsync(new PointPromptOptions("MUDARPARACAMADA: clique num objeto da camada de destino"));
-        if (destinoPrompt.Status != PromptStatus.Ok) return null;
+        if (destinoPrompt.Status != PromptStatus.OK) return null;
 
         var destino = MaisPerto(destinoPrompt.Point, false);
         if (destino == null) return "Não há objeto nesse ponto.";
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         var denominador = DenominadorDaEscala;
         if (resultado.Status == PromptStatus.Keyword)
             denominador = double.Parse(resultado.Keyword.AsSpan(2), CultureInfo.InvariantCulture);
-        else if (resultado.Status == PromptStatus.Ok && resultado.Text.Trim().Length > 0)
+        else if (resultado.Status == PromptStatus.OK && resultado.Text.Trim().Length > 0)
         {
             var texto = resultado.Text.Trim();
             // Typed text can be the full scale or just the denominator. Anything up to and
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
             // Cancel or an empty Enter leaves the loop and reports the open and accepted totals
             // from the latest detection.
             if (resposta.Status == PromptStatus.Cancel ||
-                (resposta.Status == PromptStatus.Ok && resposta.Text.Trim().Length == 0))
+                (resposta.Status == PromptStatus.OK && resposta.Text.Trim().Length == 0))
                 return $"{lista.Count(c => c.Estado == EstadoDoConflito.Aberto)} aberto(s), " +
                        $"{lista.Count(c => c.Estado == EstadoDoConflito.Aceito)} aceito(s).";
 
@@ -282,10 +282,10 @@ public partial class MainWindow : Window
         if (alvo == null) return null;
 
         var p1 = await ctx.GetPointAsync(new PointPromptOptions("Primeiro ponto do corte"));
-        if (p1.Status != PromptStatus.Ok) return null;
+        if (p1.Status != PromptStatus.OK) return null;
 
         var p2 = await ctx.GetPointAsync(new PointPromptOptions("Segundo ponto do corte") { BasePoint = p1.Point });
-        if (p2.Status != PromptStatus.Ok) return null;
+        if (p2.Status != PromptStatus.OK) return null;
 
         var pedacos = ModifyBuilders.Quebrar(alvo, p1.Point, p2.Point);
         // Null or an empty list both mean the cut points do not fall on the object, and in that
@@ -307,20 +307,20 @@ public partial class MainWindow : Window
     private async Task<string?> AlinharCommand(CommandContext ctx)
     {
         var escolha = await ctx.GetSelectionAsync(new SelectionPromptOptions("ALINHAR: selecione objetos"));
-        if (escolha.Status != PromptStatus.Ok)
+        if (escolha.Status != PromptStatus.OK)
             return escolha.Status == PromptStatus.Cancel ? null : "Nenhum objeto selecionado.";
 
         var o1 = await ctx.GetPointAsync(new PointPromptOptions("Primeiro ponto de origem"));
-        if (o1.Status != PromptStatus.Ok) return null;
+        if (o1.Status != PromptStatus.OK) return null;
 
         var d1 = await ctx.GetPointAsync(new PointPromptOptions("Para onde ele vai") { BasePoint = o1.Point });
-        if (d1.Status != PromptStatus.Ok) return null;
+        if (d1.Status != PromptStatus.OK) return null;
 
         var o2 = await ctx.GetPointAsync(new PointPromptOptions("Segundo ponto de origem"));
-        if (o2.Status != PromptStatus.Ok) return null;
+        if (o2.Status != PromptStatus.OK) return null;
 
         var d2 = await ctx.GetPointAsync(new PointPromptOptions("Para onde ele vai") { BasePoint = o2.Point });
-        if (d2.Status != PromptStatus.Ok) return null;
+        if (d2.Status != PromptStatus.OK) return null;
 
         var ajuste = await ctx.GetStringAsync(new StringPromptOptions("Ajustar o tamanho aos pontos?")
         {
@@ -383,7 +383,7 @@ public partial class MainWindow : Window
         {
             Sugestao = _ui.IncrementoPolar
         });
-        if (passo.Status != PromptStatus.Ok) return null;
+        if (passo.Status != PromptStatus.OK) return null;
 
         // The step is kept between 1 and 90 degrees. For example, 120 becomes 90 and 0.5 becomes
         // 1.

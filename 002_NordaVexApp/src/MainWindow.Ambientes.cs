@@ -104,7 +104,7 @@ partial class MainWindow
     /// </summary>
     private static Room ComoRoom(IReadOnlyList<Point2> contorno)
     {
-        var elemento = new RoomElement { Tipo = ElementTypeCatalog.PadraoDe(ElementKind.Room) };
+        var elemento = new RoomElement { Tipo = ElementTypeCatalog.PadraoDe(ElementKind.Ambiente) };
         elemento.Contorno.AddRange(contorno);
         return new Room
         {
@@ -373,7 +373,7 @@ partial class MainWindow
 
     private void CotarAutomatico()
     {
-        ExecutarComandoInterativo("COTARAUTO", CotarAutomaticoNoContexto);
+        ExecutarComandoInterativo("COTARAUTO", CotarAutomaticoAsync);
     }
 
     /// <summary>Camada das cotas — a FLEX-COTA quando existe.</summary>

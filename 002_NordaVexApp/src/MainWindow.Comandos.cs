@@ -28,7 +28,7 @@ public partial class MainWindow
         var tensao = await ctx.GetStringAsync(new StringPromptOptions(
             "SOLORESIDENCIAL: tensão admissível do solo em kN/m² " +
             $"(atual: {tensaoAtual.ToString("0.#", pt)}{(atual == null ? ", REFERÊNCIA" : "")}; 0 remove)") { PermiteVazio = true });
-        if (tensao.Status != PromptStatus.Ok) return "";
+        if (tensao.Status != PromptStatus.OK) return "";
         // Starting from the current value means that pressing Enter on an empty line keeps it; an
         // empty entry never reaches the zero-removal test below.
         double tensaoNova = tensaoAtual;
@@ -56,7 +56,7 @@ public partial class MainWindow
         var profAtual = atual?.ProfundidadeM ?? 1.0;
         var prof = await ctx.GetStringAsync(new StringPromptOptions(
             $"Profundidade da base da sapata em metros (atual: {profAtual.ToString("0.##", pt)})") { PermiteVazio = true });
-        if (prof.Status != PromptStatus.Ok) return "";
+        if (prof.Status != PromptStatus.OK) return "";
         double profundidade = profAtual;
         // When the answer is empty the current depth is kept. Otherwise the text must parse and
         // fall between 0.3 and 6 m, or the command stops without changing anything.
@@ -68,7 +68,7 @@ public partial class MainWindow
 
         var rigidez = await ctx.GetStringAsync(new StringPromptOptions(
             $"Apoiar o pórtico na rigidez do solo (molas sob as sapatas, em vez de pé de pilar engastado)? S ou N (atual: {((atual?.ComRigidezDoSolo ?? false) ? "S" : "N")})") { PermiteVazio = true });
-        if (rigidez.Status != PromptStatus.Ok) return "";
+        if (rigidez.Status != PromptStatus.OK) return "";
         bool comRigidez = atual?.ComRigidezDoSolo ?? false;
         var r = rigidez.Text.Trim().ToUpperInvariant();
         // Any answer that is not empty and not S, SIM, Y or YES turns the stiffness off. A typo
@@ -82,7 +82,7 @@ public partial class MainWindow
         {
             var kq = await ctx.GetStringAsync(new StringPromptOptions(
                 $"Coeficiente de reação vertical ks em kN/m³ (Enter = estimativa de referência de {(120 * tensaoNova).ToString("0", pt)}, 120·σadm; 0 = voltar à estimativa)") { PermiteVazio = true });
-            if (kq.Status != PromptStatus.Ok) return "";
+            if (kq.Status != PromptStatus.OK) return "";
             if (kq.Text.Trim().Length > 0)
             {
                 // Zero is accepted as a request to go back to the estimate. Any other value must

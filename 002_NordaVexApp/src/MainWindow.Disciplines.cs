@@ -28,10 +28,10 @@ public partial class MainWindow
         // The current tab's name is saved so it can be found again after the visible tabs are
         // recalculated.
         string abaAtual = _abaDaFaixa >= 0 && _abaDaFaixa < AbasVisiveis.Count
-            ? AbasVisiveis[_abaDaFaixa].Nome : "";
+            ? AbasVisiveis[_abaDaFaixa].Titulo : "";
         DisciplinaAtiva = d;
         RecalcularAbasVisiveis();
-        int idx = AbasVisiveis.Select(a => a.Nome).ToList().IndexOf(abaAtual);
+        int idx = AbasVisiveis.Select(a => a.Titulo).ToList().IndexOf(abaAtual);
         // Ao selecionar uma disciplina, ir direto à aba dela.
         // Disciplina sem aba fica na atual.
         if (d is { } doDesenho)
@@ -59,12 +59,12 @@ public partial class MainWindow
     /// <summary>Ponto de entrada do teste: abre a aba pelo nome.</summary>
     internal void AbrirAbaDaFaixaDeTeste(string nome)
     {
-        int i = AbasVisiveis.Select(a => a.Nome).ToList().IndexOf(nome);
+        int i = AbasVisiveis.Select(a => a.Titulo).ToList().IndexOf(nome);
         if (i >= 0) AbrirAbaDaFaixa(i);
     }
 
     /// <summary>Ponto de entrada do teste: as abas hoje, na ordem em que aparecem.</summary>
-    internal IReadOnlyList<string> AbasDaFaixaDeTeste() => AbasVisiveis.Select(a => a.Nome).ToList();
+    internal IReadOnlyList<string> AbasDaFaixaDeTeste() => AbasVisiveis.Select(a => a.Titulo).ToList();
 
     /// <summary>
     /// Se a entidade pode ser editada na disciplina ativa. O que é de outra
@@ -109,10 +109,10 @@ public partial class MainWindow
     private void AtualizarVisibilidadeDasDisciplinas() => AgendarReconstrucao();
 
     /// <summary>ESCADA: desenha um lance de escada.</summary>
-    private void DesenharEscada() => DesenharLance(ElementKind.Stair, "ESCADA");
+    private void DesenharEscada() => DesenharLance(ElementKind.Escada, "ESCADA");
 
     /// <summary>RAMPA: o mesmo desenho de lance, como rampa.</summary>
-    private void DesenharRampa() => DesenharLance(ElementKind.Ramp, "RAMPA");
+    private void DesenharRampa() => DesenharLance(ElementKind.Rampa, "RAMPA");
 
     /// <summary>
     /// The cast assumes Proto returns a StairElement for both Stair and Ramp.

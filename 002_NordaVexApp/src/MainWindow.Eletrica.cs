@@ -10,7 +10,6 @@ using NordaVex.Core.Quantities;
 using NordaVex.Core.Output;
 using NordaVex.App.Editing;
 using NordaVex.App.Editing.Prompts;
-using NordaVex.App.Editing.Tools;
 using SkiaSharp;
 
 namespace NordaVex.App;

@@ -6,15 +6,12 @@ using System.Windows;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Documents;
 using NordaVex.App.Editing.Prompts;
-using NordaVex.Core.Blocks;
 using NordaVex.Core.Building;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
-using NordaVex.Core.Layers;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
 using NordaVex.Core.Quantities;
-using NordaVex.Core.Tools.Dimensions;
 
 namespace NordaVex.App;
 

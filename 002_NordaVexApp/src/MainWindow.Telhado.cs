@@ -21,10 +21,10 @@ public partial class MainWindow
     {
         if (!PodeModelar() || Modelo == null) return "";
         var existente = ElementosDaSelecao().OfType<AreaElement>()
-            .FirstOrDefault(a => a.Tipo.Especie == ElementKind.Telhado);
+            .FirstOrDefault(a => a.Tipo.Especie == ElementKind.Cobertura);
         // If a roof is already selected, no outline is asked for; only its slopes are edited.
         if (existente != null) return await EscolherAguas(ctx, existente, jaExiste: true);
-        var tipo = TipoDe(ElementKind.Telhado);
+        var tipo = TipoDe(ElementKind.Cobertura);
 
         var contorno = new List<Point2>();
         var opcoes = new KeywordCollection(new Keyword("Tipo", "T"), new Keyword("Desfazer", "D"));
@@ -42,14 +42,14 @@ public partial class MainWindow
             });
             if (pt.Status == PromptStatus.Keyword)
             {
-                if (pt.Keyword == "Tipo") { EscolherTipo(ElementKind.Telhado); tipo = TipoDe(ElementKind.Telhado); }
+                if (pt.Keyword == "Tipo") { EscolherTipo(ElementKind.Cobertura); tipo = TipoDe(ElementKind.Cobertura); }
                 else if (contorno.Count > 0) contorno.RemoveAt(contorno.Count - 1);
                 continue;
             }
             // Enter closes the outline only once it has at least three corners. Earlier, the None
             // status falls through to the check below.
             if (pt.Status == PromptStatus.None && contorno.Count >= 3) break;
-            if (pt.Status != PromptStatus.Ok)
+            if (pt.Status != PromptStatus.OK)
             {
                 // Any other exit (cancel, or Enter with fewer than three corners) keeps an outline
                 // that already has three or more corners and otherwise gives up without creating
@@ -111,7 +111,7 @@ public partial class MainWindow
                             PreviaDoTelhado(canvas, traco, telhado.Contorno, inclinacoes);
                         },
                     });
-                    if (ponto.Status == PromptStatus.Ok)
+                    if (ponto.Status == PromptStatus.OK)
                     {
                         int qual = ArestaMaisProxima(telhado.Contorno, ponto.Point);
                         if (qual >= 0)
@@ -124,7 +124,7 @@ public partial class MainWindow
                     }
                 }
             }
-            else if (pt.Status == PromptStatus.None || pt.Status != PromptStatus.Ok)
+            else if (pt.Status == PromptStatus.None || pt.Status != PromptStatus.OK)
             {
                 break;
             }
@@ -169,7 +169,7 @@ public partial class MainWindow
         var inc = await ctx.GetDistanceAsync(new DistancePromptOptions("Inclinação em % (30 é o telhado cerâmico comum)")
         { Sugestao = sugestao, Padrao = NumeroPt.Texto(sugestao) });
         // A negative slope is clamped to 0, which makes the edge flat. Only a cancel returns null.
-        return inc.Status == PromptStatus.Ok ? Math.Max(0.0, inc.Value) : null;
+        return inc.Status == PromptStatus.OK ? Math.Max(0.0, inc.Value) : null;
     }
 
     /// <summary>Índice da aresta do contorno mais perto do ponto (distância ao segmento), ou -1 se

@@ -390,7 +390,7 @@ namespace NordaVex.App
             // reports that there is nothing to calculate, which differs from the calculation
             // failing below.
             var temEstrutura = modelo is not null
-                            && modelo.Elementos.Any(e => e is AreaElement { Tipo.Especie: ElementKind.Slab })
+                            && modelo.Elementos.Any(e => e is AreaElement { Tipo.Especie: ElementKind.Laje })
                             && modelo.Elementos.Any(e => e is ColumnElement);
             if (!temEstrutura)
             {
@@ -415,7 +415,7 @@ namespace NordaVex.App
                 return;
             // Returns only walls without a beam, so running it again adds none for walls already
             // covered.
-            var novas = VigasSobParedes.Lancar(Modelo!, MetrosPorUnidadeDoDesenho, TipoDe(ElementKind.Beam));
+            var novas = VigasSobParedes.Lancar(Modelo!, MetrosPorUnidadeDoDesenho, TipoDe(ElementKind.Viga));
             if (novas.Count == 0)
             {
                 // An empty result is explained by floor count: with one floor, that is the reason;
@@ -438,7 +438,7 @@ namespace NordaVex.App
         /// <summary>MEMORIALCASA: o memorial do cálculo da casa.</summary>
         private void GravarMemorialDaCasa()
         {
-            ExecutarComandoInterativo("MEMORIALCASA", GravarMemorialDaCasaAsync);
+            ExecutarComandoInterativo("MEMORIALCASA", MemorialDaCasaCommand);
         }
 
         /// <summary>

@@ -342,7 +342,7 @@ public partial class MainWindow
         {
             // For doors the current door/window choice is passed along; for other kinds null is
             // passed.
-            EscolherTipo(especie, especie == Core.Building.ElementKind.Door ? _barraPorta : null);
+            EscolherTipo(especie, especie == Core.Building.ElementKind.Esquadria ? _barraPorta : null);
             AtualizarSuperficiesDoModelo();
         };
         return Grupo("Tipo", combo, calibres);
@@ -354,7 +354,7 @@ public partial class MainWindow
     {
         var servem = BibliotecaDeTipos.Todos(Modelo).Where(t => t.Especie == especie);
         // Acima de 1,9 m é porta; abaixo, janela.
-        if (especie == Core.Building.ElementKind.Door)
+        if (especie == Core.Building.ElementKind.Esquadria)
             servem = servem.Where(t => t.AlturaM > 1.9 == _barraPorta);
         // Types with the same Id, compared without case, are reduced to the first one found, then
         // sorted by name.
@@ -499,12 +499,12 @@ public partial class MainWindow
     /// <summary>As marcações próprias da ferramenta: cadeia na parede, centralizar no vão.</summary>
     private IEnumerable<UIElement> ExtrasDaBarra(Core.Building.ElementKind especie)
     {
-        if (especie == Core.Building.ElementKind.Wall)
+        if (especie == Core.Building.ElementKind.Parede)
             yield return Marcavel("Cadeia", _paredeEmCadeia,
                 "Cada clique fecha um trecho e começa o seguinte. Desmarcado, cada parede sai de dois cliques.",
                 v => _paredeEmCadeia = v);
 
-        if (especie == Core.Building.ElementKind.Door)
+        if (especie == Core.Building.ElementKind.Esquadria)
             yield return Marcavel("Centralizar", _centralizarVao,
                 "O vão nasce no meio da parede clicada, em vez de sob o cursor.",
                 v => _centralizarVao = v);

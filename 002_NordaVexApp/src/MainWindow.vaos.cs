@@ -171,7 +171,7 @@ public partial class MainWindow
 
                         // The type manager runs first, so the new width lands on whichever type
                         // the user left selected there.
-                        EscolherTipo(ElementKind.Abertura, portaEmVezDeJanela: porta);
+                        EscolherTipo(ElementKind.Esquadria, portaEmVezDeJanela: porta);
                         // &#201; do tipo que o operador escolheu no gerenciador.
                         tipo = TipoDeVao(porta);
                         tipo.LarguraM = l.Value;
@@ -456,12 +456,12 @@ public partial class MainWindow
     private ElementType TipoDeVao(bool porta)
     {
         // Exactly 1.90 m counts as a window, because only heights strictly above it are doors.
-        if (_tipoAtual.TryGetValue(ElementKind.Abertura, out var usado) && (usado.AlturaM > 1.9) == porta)
+        if (_tipoAtual.TryGetValue(ElementKind.Esquadria, out var usado) && (usado.AlturaM > 1.9) == porta)
             return usado;
 
         return BibliotecaDeTipos.Todos(Modelo)
-                   .FirstOrDefault(t => t.Especie == ElementKind.Abertura && (t.AlturaM > 1.9) == porta)
-               ?? ElementTypeCatalog.Padrao.First(t => t.Especie == ElementKind.Abertura && (t.AlturaM > 1.9) == porta);
+                   .FirstOrDefault(t => t.Especie == ElementKind.Esquadria && (t.AlturaM > 1.9) == porta)
+               ?? ElementTypeCatalog.Padrao.First(t => t.Especie == ElementKind.Esquadria && (t.AlturaM > 1.9) == porta);
     }
 
     /// <summary>A parede mais pr&#243;xima do ponto, se ele estiver dentro dela ou perto o bastante.</summary>
@@ -660,8 +660,8 @@ public partial class MainWindow
             case "Pilar": EscolherTipo(ElementKind.Pilar); break;
             case "Viga": EscolherTipo(ElementKind.Viga); break;
             case "Laje": EscolherTipo(ElementKind.Laje); break;
-            case "Porta": EscolherTipo(ElementKind.Abertura, portaEmVezDeJanela: true); break;
-            case "Janela": EscolherTipo(ElementKind.Abertura, portaEmVezDeJanela: false); break;
+            case "Porta": EscolherTipo(ElementKind.Esquadria, portaEmVezDeJanela: true); break;
+            case "Janela": EscolherTipo(ElementKind.Esquadria, portaEmVezDeJanela: false); break;
             case "Piso": EscolherTipo(ElementKind.Piso); break;
             case "Cobertura": EscolherTipo(ElementKind.Cobertura); break;
             case "Forro": EscolherTipo(ElementKind.Forro); break;
@@ -671,7 +671,7 @@ public partial class MainWindow
             case "Tesoura": EscolherTipo(ElementKind.Tesoura); break;
             case "Terça": EscolherTipo(ElementKind.Terca); break;
             case "Estaca": EscolherTipo(ElementKind.Estaca); break;
-            case "Mobiliário e louças": EscolherTipo(ElementKind.Componente); break;
+            case "Mobiliário e louças": EscolherTipo(ElementKind.Mobiliario); break;
             case "Ponto de instalação": EscolherTipo(ElementKind.Ponto); break;
             case "Rede (eletroduto/gás)": EscolherTipo(ElementKind.Rede); break;
         }

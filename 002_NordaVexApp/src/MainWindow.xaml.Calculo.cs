@@ -9,7 +9,6 @@ using NordaVex.Core.Quantities;
 using NordaVex.App.Editing;
 using NordaVex.App.Editing.Prompts;
 using NordaVex.App.Dialogs;
-using NordaVex.App.Theming;
 using NordaVex.Structural.Building;
 using NordaVex.Structural.Design.Concrete;
 using NordaVex.Structural.Materials;
@@ -34,7 +33,7 @@ public partial class MainWindow
 
             var pedido = await ctx.GetPointAsync(
                 new PointPromptOptions("PRANCHAARMACAO: canto superior esquerdo do desenho"));
-            if (pedido.Status != PointPromptStatus.Ok) return "";
+            if (pedido.Status != PointPromptStatus.OK) return "";
 
             double altura = AlturaDeAnotacao();
             var metros = MetrosPorUnidadeDoDesenho;

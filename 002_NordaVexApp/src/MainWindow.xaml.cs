@@ -239,6 +239,368 @@ namespace NordaVex.App
         internal System.Windows.Controls.TextBlock IaRodape;
         internal System.Windows.Controls.ScrollViewer IaRolagem;
         internal System.Windows.Controls.ItemsControl IaConversa;
+        /// <summary>
+        /// A janela do CAD: <paramref name="ehProjeto"/> abre o NordaVex Projeto (disciplinas, casca do
+        /// projeto); falso, o NordaVex Desenho. Os elementos que uma página XAML criaria são montados
+        /// aqui, nos campos declarados acima, e os tratadores ligados a eles.
+        /// </summary>
+        public MainWindow(bool ehProjeto)
+        {
+            EhProjeto = ehProjeto;
+            _ui.Ler(_config);
+            Title = NomeDoPrograma;
+            Width = 1400; Height = 880;
+            WindowState = System.Windows.WindowState.Maximized;
+            SetResourceReference(BackgroundProperty, "FundoDoPainel");
+            SetResourceReference(ForegroundProperty, "TextoNormal");
+            Content = MontarJanela();
+            LigarTratadores();
+
+            _doca = new NordaVex.App.Palettes.DocaDePaletas(GradeDePaletas, this);
+            foreach (NordaVex.App.Palettes.Paleta paleta in new[] { PaletaNavegador, PaletaCamadas, PaletaPropriedades, PaletaComponentes, PaletaCopiloto })
+                _doca.Registrar(paleta);
+            _doca.AplicarEstado(_config.Paletas);
+            _doca.Remontar();
+
+            RecalcularAbasVisiveis();
+            _abaDaFaixa = AbaInicialDe(AbasVisiveis);
+            MontarFaixa();
+            MontarShellDoProjeto();
+            LigarAtualizacao();
+            CarregarPlugins();
+            // Cópia de recuperação a cada AutoSave.Intervalo.
+            var autoSave = new System.Windows.Threading.DispatcherTimer { Interval = AutoSave.Intervalo };
+            autoSave.Tick += (_, _) => GravarCopiaDeRecuperacao();
+            autoSave.Start();
+            Closed += (_, _) => autoSave.Stop();
+            Activated += (_, _) => NordaVex.App.Suporte.CentralDeSuporte.ProgramaAtivo = NomeDoPrograma;
+
+            Loaded += (_, _) =>
+            {
+                // What the structural windows left waiting on the bridge opens here; otherwise a blank sheet.
+                if (NordaVex.App.Structural.PonteComOCad.TomarDesenhoPendente() is { } pendente) AbrirDesenhoGerado(pendente);
+                else if (NordaVex.App.Structural.PonteComOCad.DesenharGalpaoAoAbrir)
+                {
+                    NordaVex.App.Structural.PonteComOCad.DesenharGalpaoAoAbrir = false;
+                    DesenharGalpaoCalculado();
+                }
+                else
+                {
+                    NovoDesenho();
+                    if (EhProjeto) MostrarInicioDoProjeto();
+                }
+                CommandBox.Focus();
+                NordaVex.App.Dialogs.PrimeirosPassos.NaPrimeiraVez(this,
+                    EhProjeto ? NordaVex.App.Dialogs.ProgramaDosPassos.Projeto : NordaVex.App.Dialogs.ProgramaDosPassos.Desenho,
+                    c => ExecutarComando(c));
+            };
+        }
+
+        private static T Pintar<T>(T elemento, System.Windows.DependencyProperty propriedade, string chave) where T : System.Windows.FrameworkElement
+        {
+            elemento.SetResourceReference(propriedade, chave);
+            return elemento;
+        }
+
+        private static System.Windows.Controls.Primitives.ToggleButton Interruptor(string texto, string dica) => new System.Windows.Controls.Primitives.ToggleButton
+        {
+            Content = texto, ToolTip = dica, Padding = new System.Windows.Thickness(6, 1, 6, 1), Margin = new System.Windows.Thickness(1, 0, 1, 0),
+        };
+
+        /// <summary>Faixa em cima, linha de comando e barra de estado embaixo, o desenho no meio e as paletas à direita.</summary>
+        private System.Windows.UIElement MontarJanela()
+        {
+            var raiz = new System.Windows.Controls.DockPanel();
+
+            // ---- casca do projeto (só no Projeto) ----
+            ProjetoNome = new System.Windows.Controls.TextBlock { FontSize = 15, FontWeight = System.Windows.FontWeights.SemiBold, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            ProjetoSubtitulo = Pintar(new System.Windows.Controls.TextBlock { Margin = new System.Windows.Thickness(10, 0, 16, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center }, System.Windows.Controls.TextBlock.ForegroundProperty, "TextoApagado");
+            PilulasDeDisciplina = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            RolagemDasPilulas = new System.Windows.Controls.ScrollViewer { Content = PilulasDeDisciplina, HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled };
+            ChipDoPavimento = new System.Windows.Controls.Button { Padding = new System.Windows.Thickness(8, 2, 8, 2), Margin = new System.Windows.Thickness(8, 0, 8, 0) };
+            BotoesDeVista = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            SeletorDeVista = new System.Windows.Controls.Border { Child = BotoesDeVista, CornerRadius = new System.Windows.CornerRadius(4) };
+            var cabecalho = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(10, 4, 10, 4) };
+            foreach (var (item, lado) in new (System.Windows.UIElement, System.Windows.Controls.Dock)[] { (ProjetoNome, System.Windows.Controls.Dock.Left), (ProjetoSubtitulo, System.Windows.Controls.Dock.Left), (SeletorDeVista, System.Windows.Controls.Dock.Right), (ChipDoPavimento, System.Windows.Controls.Dock.Right) })
+            {
+                System.Windows.Controls.DockPanel.SetDock(item, lado);
+                cabecalho.Children.Add(item);
+            }
+            cabecalho.Children.Add(RolagemDasPilulas);
+            CabecalhoDoProjeto = Pintar(new System.Windows.Controls.Border { Child = cabecalho, Visibility = System.Windows.Visibility.Collapsed }, System.Windows.Controls.Border.BackgroundProperty, "FundoDaBarra");
+
+            // ---- faixa de opções ----
+            AbasDaFaixa = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(6, 2, 6, 0) };
+            GruposDaFaixa = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            RolagemDaFaixa = Pintar(new System.Windows.Controls.ScrollViewer { Content = GruposDaFaixa, HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled }, System.Windows.Controls.Control.BackgroundProperty, "FundoDaBarra");
+            ItensDaBarra = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(8, 3, 8, 3) };
+            BarraDeOpcoes = Pintar(new System.Windows.Controls.Border { Child = ItensDaBarra, Visibility = System.Windows.Visibility.Collapsed }, System.Windows.Controls.Border.BackgroundProperty, "FundoDaBarra");
+            AbasDeDesenho = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            BarraDeAbas = new System.Windows.Controls.Border { Child = AbasDeDesenho, Padding = new System.Windows.Thickness(6, 2, 6, 0), Visibility = System.Windows.Visibility.Collapsed };
+
+            // ---- barra de estado ----
+            CoordsText = new System.Windows.Controls.TextBlock { MinWidth = 170, FontFamily = new System.Windows.Media.FontFamily("Consolas") };
+            CamadaAtualAmostra = new System.Windows.Shapes.Rectangle { Width = 10, Height = 10, Margin = new System.Windows.Thickness(0, 0, 5, 0) };
+            CamadaAtualNome = new System.Windows.Controls.TextBlock();
+            var camada = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            camada.Children.Add(CamadaAtualAmostra);
+            camada.Children.Add(CamadaAtualNome);
+            CamadaAtualBotao = new System.Windows.Controls.Button { Content = camada, ToolTip = "Camada atual", Padding = new System.Windows.Thickness(6, 0, 6, 0) };
+            EscalaTexto = new System.Windows.Controls.TextBlock();
+            EscalaBotao = new System.Windows.Controls.Button { Content = EscalaTexto, ToolTip = "Escala e unidade do desenho", Padding = new System.Windows.Thickness(6, 0, 6, 0) };
+            LicencaTexto = new System.Windows.Controls.TextBlock();
+            LicencaBotao = new System.Windows.Controls.Button { Content = LicencaTexto, Padding = new System.Windows.Thickness(6, 0, 6, 0) };
+            LicencaItem = new System.Windows.Controls.Primitives.StatusBarItem { Content = LicencaBotao };
+            AtualizacaoTexto = new System.Windows.Controls.TextBlock();
+            AtualizacaoBotao = new System.Windows.Controls.Button { Content = AtualizacaoTexto, Padding = new System.Windows.Thickness(6, 0, 6, 0) };
+            AtualizacaoItem = new System.Windows.Controls.Primitives.StatusBarItem { Content = AtualizacaoBotao, Visibility = System.Windows.Visibility.Collapsed };
+            OrtoBotao = Interruptor("ORTO", "Modo ortogonal (F8)");
+            PolarBotao = Interruptor("POLAR", "Rastreio polar (botão direito: o passo)");
+            EngateBotao = Interruptor("ENGATE", "Engates de objeto (F3; botão direito: quais)");
+            RastreioBotao = Interruptor("RASTREIO", "Rastreio de pontos (F11)");
+            DinamicaBotao = Interruptor("DIN", "Entrada dinâmica (F12)");
+            EspessuraBotao = Interruptor("ESP", "Mostrar espessura das linhas");
+            GradeBotao = Interruptor("GRADE", "Grade (F7)");
+            InfoText = new System.Windows.Controls.TextBlock { TextTrimming = System.Windows.TextTrimming.CharacterEllipsis };
+            var estado = Pintar(new System.Windows.Controls.Primitives.StatusBar(), System.Windows.Controls.Control.BackgroundProperty, "FundoDaBarra");
+            estado.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "TextoNormal");
+            foreach (System.Windows.UIElement item in new System.Windows.UIElement[] { CoordsText, CamadaAtualBotao, EscalaBotao, OrtoBotao, PolarBotao, EngateBotao, RastreioBotao, DinamicaBotao, EspessuraBotao, GradeBotao })
+                estado.Items.Add(item is System.Windows.Controls.Primitives.StatusBarItem ? item : new System.Windows.Controls.Primitives.StatusBarItem { Content = item });
+            estado.Items.Add(AtualizacaoItem);
+            estado.Items.Add(LicencaItem);
+            estado.Items.Add(new System.Windows.Controls.Primitives.StatusBarItem { Content = InfoText });
+
+            // ---- linha de comando e histórico ----
+            HistoricoBox = new System.Windows.Controls.TextBox { IsReadOnly = true, BorderThickness = new System.Windows.Thickness(0), Background = System.Windows.Media.Brushes.Transparent, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, TextWrapping = System.Windows.TextWrapping.Wrap, FontFamily = new System.Windows.Media.FontFamily("Consolas") };
+            HistoricoBox.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "TextoApagado");
+            MolduraDoHistorico = new System.Windows.Controls.Border { Child = HistoricoBox, Height = _ui.AlturaDoHistorico };
+            DivisorDoHistorico = new System.Windows.Controls.Primitives.Thumb { Height = 4, Cursor = System.Windows.Input.Cursors.SizeNS };
+            PromptText = new System.Windows.Controls.TextBlock { Margin = new System.Windows.Thickness(0, 0, 6, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center, FontFamily = new System.Windows.Media.FontFamily("Consolas") };
+            CommandBox = new System.Windows.Controls.TextBox { BorderThickness = new System.Windows.Thickness(0), Background = System.Windows.Media.Brushes.Transparent, FontFamily = new System.Windows.Media.FontFamily("Consolas") };
+            CommandBox.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "TextoNormal");
+            CommandBox.SetResourceReference(System.Windows.Controls.Primitives.TextBoxBase.CaretBrushProperty, "TextoNormal");
+            SugestoesLista = new System.Windows.Controls.ListBox { MaxHeight = 240, MinWidth = 220 };
+            SugestoesPopup = new System.Windows.Controls.Primitives.Popup { Child = SugestoesLista, PlacementTarget = CommandBox, Placement = System.Windows.Controls.Primitives.PlacementMode.Top, StaysOpen = false };
+            var linha = new System.Windows.Controls.DockPanel();
+            System.Windows.Controls.DockPanel.SetDock(PromptText, System.Windows.Controls.Dock.Left);
+            linha.Children.Add(PromptText);
+            linha.Children.Add(CommandBox);
+            var comando = new System.Windows.Controls.DockPanel();
+            System.Windows.Controls.DockPanel.SetDock(DivisorDoHistorico, System.Windows.Controls.Dock.Top);
+            System.Windows.Controls.DockPanel.SetDock(MolduraDoHistorico, System.Windows.Controls.Dock.Top);
+            comando.Children.Add(DivisorDoHistorico);
+            comando.Children.Add(MolduraDoHistorico);
+            comando.Children.Add(linha);
+            MolduraDaLinhaDeComando = Pintar(new System.Windows.Controls.Border { Child = comando, Padding = new System.Windows.Thickness(6, 2, 6, 4) }, System.Windows.Controls.Border.BackgroundProperty, "FundoDeEntrada");
+
+            AbasDeLayout = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            BarraDeLayouts = new System.Windows.Controls.Border { Child = AbasDeLayout, Padding = new System.Windows.Thickness(6, 1, 6, 1), Visibility = System.Windows.Visibility.Collapsed };
+
+            // ---- rail do projeto ----
+            FerramentasDoRail = new System.Windows.Controls.StackPanel();
+            AtalhosDoRail = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(0, 12, 0, 0) };
+            var rail = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(4) };
+            rail.Children.Add(FerramentasDoRail);
+            rail.Children.Add(AtalhosDoRail);
+            RailDoProjeto = Pintar(new System.Windows.Controls.Border { Child = new System.Windows.Controls.ScrollViewer { Content = rail, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto }, Visibility = System.Windows.Visibility.Collapsed }, System.Windows.Controls.Border.BackgroundProperty, "FundoDaBarra");
+
+            // ---- o desenho ----
+            CanvasView = new SkiaSharp.Views.WPF.SKElement { Focusable = true, ClipToBounds = true };
+            CamadaWpf = new System.Windows.Controls.Canvas { ClipToBounds = true };
+            PainelOQueFazer = Pintar(new System.Windows.Controls.Border { Visibility = System.Windows.Visibility.Collapsed, Width = 560, VerticalAlignment = System.Windows.VerticalAlignment.Top, Margin = new System.Windows.Thickness(0, 30, 0, 0), Padding = new System.Windows.Thickness(8), CornerRadius = new System.Windows.CornerRadius(6), BorderThickness = new System.Windows.Thickness(1) }, System.Windows.Controls.Border.BackgroundProperty, "FundoDoPainel");
+            PainelOQueFazer.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LinhaDivisoria");
+            ConteudoDoInicio = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(40), MaxWidth = 900 };
+            InicioDoProjeto = Pintar(new System.Windows.Controls.Border { Child = new System.Windows.Controls.ScrollViewer { Content = ConteudoDoInicio, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto }, Visibility = System.Windows.Visibility.Collapsed }, System.Windows.Controls.Border.BackgroundProperty, "FundoDoPainel");
+            var desenho = new System.Windows.Controls.Grid();
+            desenho.Children.Add(CanvasView);
+            desenho.Children.Add(CamadaWpf);
+            desenho.Children.Add(InicioDoProjeto);
+            desenho.Children.Add(PainelOQueFazer);
+
+            // ---- paletas ----
+            NavegadorArvore = new System.Windows.Controls.TreeView { BorderThickness = new System.Windows.Thickness(0), Background = System.Windows.Media.Brushes.Transparent };
+            PaletaNavegador = NovaPaleta("navegador", "Navegador", NavegadorArvore);
+            LayersGrid = new System.Windows.Controls.DataGrid
+            {
+                AutoGenerateColumns = false, CanUserAddRows = false, HeadersVisibility = System.Windows.Controls.DataGridHeadersVisibility.Column,
+                GridLinesVisibility = System.Windows.Controls.DataGridGridLinesVisibility.None, ItemsSource = _layers, MinHeight = 120,
+            };
+            LayersGrid.Columns.Add(new System.Windows.Controls.DataGridCheckBoxColumn { Header = "Lig.", Binding = new System.Windows.Data.Binding(nameof(NordaVex.App.Palettes.LayerVm.IsVisible)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged } });
+            LayersGrid.Columns.Add(new System.Windows.Controls.DataGridCheckBoxColumn { Header = "Trav.", Binding = new System.Windows.Data.Binding(nameof(NordaVex.App.Palettes.LayerVm.IsLocked)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged } });
+            LayersGrid.Columns.Add(new System.Windows.Controls.DataGridCheckBoxColumn { Header = "Plot.", Binding = new System.Windows.Data.Binding(nameof(NordaVex.App.Palettes.LayerVm.IsPlottable)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged } });
+            LayersGrid.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = "Nome", Binding = new System.Windows.Data.Binding(nameof(NordaVex.App.Palettes.LayerVm.Name)), IsReadOnly = true, Width = new System.Windows.Controls.DataGridLength(1, System.Windows.Controls.DataGridLengthUnitType.Star) });
+            LayersGrid.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = "Tipo de linha", Binding = new System.Windows.Data.Binding(nameof(NordaVex.App.Palettes.LayerVm.LineTypeName)), IsReadOnly = true });
+            var novaCamada = new System.Windows.Controls.Button { Content = "Nova camada", Padding = new System.Windows.Thickness(8, 2, 8, 2), Margin = new System.Windows.Thickness(4), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+            novaCamada.Click += NovaCamadaClick;
+            var camadas = new System.Windows.Controls.DockPanel();
+            System.Windows.Controls.DockPanel.SetDock(novaCamada, System.Windows.Controls.Dock.Top);
+            camadas.Children.Add(novaCamada);
+            camadas.Children.Add(LayersGrid);
+            PaletaCamadas = NovaPaleta("camadas", "Camadas", camadas);
+
+            PropResumo = new System.Windows.Controls.TextBlock { FontWeight = System.Windows.FontWeights.SemiBold, Margin = new System.Windows.Thickness(0, 0, 0, 6), TextWrapping = System.Windows.TextWrapping.Wrap };
+            PropSemSelecao = Pintar(new System.Windows.Controls.TextBlock { Text = "Nada selecionado.", TextWrapping = System.Windows.TextWrapping.Wrap }, System.Windows.Controls.TextBlock.ForegroundProperty, "TextoApagado");
+            ElemTitulo = new System.Windows.Controls.TextBlock { FontWeight = System.Windows.FontWeights.SemiBold };
+            ElemResumo = Pintar(new System.Windows.Controls.TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap }, System.Windows.Controls.TextBlock.ForegroundProperty, "TextoApagado");
+            ElemTipoCombo = new System.Windows.Controls.ComboBox { Margin = new System.Windows.Thickness(0, 4, 4, 4) };
+            ElemEditarTipoBotao = new System.Windows.Controls.Button { Content = "Editar tipo…", Padding = new System.Windows.Thickness(6, 1, 6, 1), Margin = new System.Windows.Thickness(0, 4, 0, 4) };
+            var tipo = new System.Windows.Controls.DockPanel();
+            System.Windows.Controls.DockPanel.SetDock(ElemEditarTipoBotao, System.Windows.Controls.Dock.Right);
+            tipo.Children.Add(ElemEditarTipoBotao);
+            tipo.Children.Add(ElemTipoCombo);
+            ElemSemSelecao = Pintar(new System.Windows.Controls.TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, Visibility = System.Windows.Visibility.Collapsed }, System.Windows.Controls.TextBlock.ForegroundProperty, "TextoApagado");
+            ElemCampos = new System.Windows.Controls.Grid();
+            ElemSecaoCampos = Secao("Campos", ElemCampos);
+            ElemComposicoes = new System.Windows.Controls.ItemsControl();
+            ElemSecaoOrcamento = Secao("Orçamento", ElemComposicoes);
+            ElemRodape = Pintar(new System.Windows.Controls.TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, FontSize = 11 }, System.Windows.Controls.TextBlock.ForegroundProperty, "TextoApagado");
+            ElemRolagem = new System.Windows.Controls.StackPanel { Visibility = System.Windows.Visibility.Collapsed };
+            foreach (System.Windows.UIElement item in new System.Windows.UIElement[] { ElemTitulo, ElemResumo, tipo, ElemSemSelecao, ElemSecaoCampos, ElemSecaoOrcamento, ElemRodape })
+                ElemRolagem.Children.Add(item);
+            PropCamada = new System.Windows.Controls.ComboBox();
+            PropCor = new System.Windows.Controls.ComboBox();
+            PropTipoDeLinha = new System.Windows.Controls.ComboBox();
+            PropEspessura = new System.Windows.Controls.ComboBox();
+            PropGrade = new System.Windows.Controls.Grid();
+            PropGrade.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
+            PropGrade.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
+            foreach (var (rotulo, caixa) in new[] { ("Camada", PropCamada), ("Cor", PropCor), ("Tipo de linha", PropTipoDeLinha), ("Espessura", PropEspessura) })
+            {
+                int linhaDaGrade = PropGrade.RowDefinitions.Count;
+                PropGrade.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
+                var texto = new System.Windows.Controls.TextBlock { Text = rotulo, Margin = new System.Windows.Thickness(0, 3, 8, 3), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+                System.Windows.Controls.Grid.SetRow(texto, linhaDaGrade);
+                System.Windows.Controls.Grid.SetRow(caixa, linhaDaGrade);
+                System.Windows.Controls.Grid.SetColumn(caixa, 1);
+                caixa.Margin = new System.Windows.Thickness(0, 2, 0, 2);
+                PropGrade.Children.Add(texto);
+                PropGrade.Children.Add(caixa);
+            }
+            PropSecaoGeral = Secao("Geral", PropGrade);
+            PropGeometria = new System.Windows.Controls.Grid();
+            PropMedidas = new System.Windows.Controls.TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap };
+            var geometria = new System.Windows.Controls.StackPanel();
+            geometria.Children.Add(PropGeometria);
+            geometria.Children.Add(PropMedidas);
+            PropSecaoGeometria = Secao("Geometria", geometria);
+            var propriedades = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(8) };
+            foreach (System.Windows.UIElement item in new System.Windows.UIElement[] { PropResumo, PropSemSelecao, ElemRolagem, PropSecaoGeral, PropSecaoGeometria })
+                propriedades.Children.Add(item);
+            PaletaPropriedades = NovaPaleta("propriedades", "Propriedades", new System.Windows.Controls.ScrollViewer { Content = propriedades, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto });
+
+            ListaDeComponentes = new System.Windows.Controls.ListBox { BorderThickness = new System.Windows.Thickness(0), Background = System.Windows.Media.Brushes.Transparent };
+            PaletaComponentes = NovaPaleta("componentes", "Componentes", ListaDeComponentes);
+
+            IaConfigurarBotao = new System.Windows.Controls.Button { Content = "Configurar a chave da IA…", Padding = new System.Windows.Thickness(8, 2, 8, 2), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+            IaSemChave = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(8) };
+            IaSemChave.Children.Add(new System.Windows.Controls.TextBlock { Text = "O copiloto precisa de uma chave de acesso ao modelo de linguagem.", TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 0, 0, 6) });
+            IaSemChave.Children.Add(IaConfigurarBotao);
+            IaPergunta = new System.Windows.Controls.TextBox { AcceptsReturn = true, TextWrapping = System.Windows.TextWrapping.Wrap, MinHeight = 44, MaxHeight = 140, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
+            IaEnviarBotao = new System.Windows.Controls.Button { Content = "Enviar", Padding = new System.Windows.Thickness(10, 2, 10, 2), Margin = new System.Windows.Thickness(6, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Bottom };
+            IaEntrada = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(8, 4, 8, 4) };
+            IaEntrada.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
+            IaEntrada.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
+            System.Windows.Controls.Grid.SetColumn(IaEnviarBotao, 1);
+            IaEntrada.Children.Add(IaPergunta);
+            IaEntrada.Children.Add(IaEnviarBotao);
+            IaRodape = Pintar(new System.Windows.Controls.TextBlock { FontSize = 11, Margin = new System.Windows.Thickness(8, 0, 8, 6), TextWrapping = System.Windows.TextWrapping.Wrap }, System.Windows.Controls.TextBlock.ForegroundProperty, "TextoApagado");
+            IaConversa = new System.Windows.Controls.ItemsControl { Margin = new System.Windows.Thickness(8) };
+            IaRolagem = new System.Windows.Controls.ScrollViewer { Content = IaConversa, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
+            var copiloto = new System.Windows.Controls.DockPanel();
+            foreach (var (item, lado) in new (System.Windows.UIElement, System.Windows.Controls.Dock)[] { (IaSemChave, System.Windows.Controls.Dock.Top), (IaRodape, System.Windows.Controls.Dock.Bottom), (IaEntrada, System.Windows.Controls.Dock.Bottom) })
+            {
+                System.Windows.Controls.DockPanel.SetDock(item, lado);
+                copiloto.Children.Add(item);
+            }
+            copiloto.Children.Add(IaRolagem);
+            PaletaCopiloto = NovaPaleta("copiloto", "Copiloto", copiloto);
+
+            GradeDePaletas = new System.Windows.Controls.Grid();
+            PainelDireito = Pintar(new System.Windows.Controls.Border { Child = GradeDePaletas, BorderThickness = new System.Windows.Thickness(1, 0, 0, 0) }, System.Windows.Controls.Border.BackgroundProperty, "FundoDoPainel");
+            PainelDireito.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LinhaDivisoria");
+            DivisorDireito = new System.Windows.Controls.GridSplitter { Width = 4, HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Background = System.Windows.Media.Brushes.Transparent };
+            ColunaDoDivisor = new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto };
+            ColunaDoPainel = new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(320), MinWidth = 200 };
+            var meio = new System.Windows.Controls.Grid();
+            meio.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
+            meio.ColumnDefinitions.Add(ColunaDoDivisor);
+            meio.ColumnDefinitions.Add(ColunaDoPainel);
+            System.Windows.Controls.Grid.SetColumn(DivisorDireito, 1);
+            System.Windows.Controls.Grid.SetColumn(PainelDireito, 2);
+            meio.Children.Add(desenho);
+            meio.Children.Add(DivisorDireito);
+            meio.Children.Add(PainelDireito);
+
+            foreach (var (item, lado) in new (System.Windows.UIElement, System.Windows.Controls.Dock)[]
+            {
+                (CabecalhoDoProjeto, System.Windows.Controls.Dock.Top), (AbasDaFaixa, System.Windows.Controls.Dock.Top), (RolagemDaFaixa, System.Windows.Controls.Dock.Top),
+                (BarraDeOpcoes, System.Windows.Controls.Dock.Top), (BarraDeAbas, System.Windows.Controls.Dock.Top),
+                (estado, System.Windows.Controls.Dock.Bottom), (MolduraDaLinhaDeComando, System.Windows.Controls.Dock.Bottom), (BarraDeLayouts, System.Windows.Controls.Dock.Bottom),
+                (RailDoProjeto, System.Windows.Controls.Dock.Left),
+            })
+            {
+                System.Windows.Controls.DockPanel.SetDock(item, lado);
+                raiz.Children.Add(item);
+            }
+            raiz.Children.Add(meio);
+            return raiz;
+        }
+
+        private static NordaVex.App.Palettes.Paleta NovaPaleta(string chave, string titulo, object conteudo)
+            => new NordaVex.App.Palettes.Paleta { Chave = chave, Header = titulo, Content = conteudo };
+
+        private static System.Windows.Controls.StackPanel Secao(string titulo, System.Windows.UIElement conteudo)
+        {
+            var secao = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(0, 8, 0, 0) };
+            secao.Children.Add(Pintar(new System.Windows.Controls.TextBlock { Text = titulo, FontWeight = System.Windows.FontWeights.SemiBold, Margin = new System.Windows.Thickness(0, 0, 0, 4) }, System.Windows.Controls.TextBlock.ForegroundProperty, "TextoDestaque"));
+            secao.Children.Add(conteudo);
+            return secao;
+        }
+
+        /// <summary>Os tratadores que a página XAML ligaria.</summary>
+        private void LigarTratadores()
+        {
+            Closing += OnClosing;
+            PreviewKeyDown += OnPreviewKeyDown;
+            PreviewTextInput += OnPreviewTextInput;
+            AllowDrop = true;
+            Drop += OnDrop;
+            CanvasView.PaintSurface += OnPaintSurface;
+            CanvasView.MouseDown += OnMouseDown;
+            CanvasView.MouseMove += OnMouseMove;
+            CanvasView.MouseUp += OnMouseUp;
+            CanvasView.MouseLeave += OnMouseLeave;
+            CanvasView.MouseRightButtonDown += OnMouseRightButtonDown;
+            CanvasView.MouseRightButtonUp += OnMouseRightButtonUp;
+            CommandBox.PreviewKeyDown += CommandBoxKeyDown;
+            CommandBox.TextChanged += CommandBoxTextChanged;
+            SugestoesLista.MouseLeftButtonUp += SugestaoEscolhida;
+            AtualizacaoBotao.Click += AtualizacaoClick;
+            LicencaBotao.Click += (_, _) => ExecutarComando(NordaVex.App.Editing.AppCommand.MinhaLicenca);
+            CamadaAtualBotao.Click += CamadaAtualClick;
+            EscalaBotao.Click += EscalaEUnidadeClick;
+            OrtoBotao.Click += (_, _) => ExecutarComando(NordaVex.App.Editing.AppCommand.Orto);
+            PolarBotao.Click += (_, _) => ExecutarComando(NordaVex.App.Editing.AppCommand.Polar);
+            PolarBotao.PreviewMouseRightButtonUp += PolarBotaoDireito;
+            EngateBotao.Click += EngatesClick;
+            EngateBotao.PreviewMouseRightButtonUp += EngateBotaoDireito;
+            RastreioBotao.Click += RastreioBotaoClick;
+            DinamicaBotao.Click += (_, _) => DefinirEntradaDinamica(DinamicaBotao.IsChecked == true);
+            GradeBotao.Click += (_, _) => DefinirGrade(GradeBotao.IsChecked == true);
+            EspessuraBotao.Click += (_, _) => { _ui.MostrarEspessura = EspessuraBotao.IsChecked == true; CanvasView.InvalidateVisual(); };
+            DivisorDoHistorico.DragDelta += (_, e) =>
+            {
+                _ui.AlturaDoHistorico = System.Math.Clamp(MolduraDoHistorico.ActualHeight - e.VerticalChange, AlturaMinimaDoHistorico, AlturaMaximaDoHistorico);
+                MolduraDoHistorico.Height = _ui.AlturaDoHistorico;
+            };
+            NavegadorArvore.SelectedItemChanged += NavegadorSelecionou;
+            ListaDeComponentes.MouseDoubleClick += ComponenteEscolhido;
+            ElemTipoCombo.SelectionChanged += ElemTipoMudou;
+            ElemEditarTipoBotao.Click += ElemEditarTipoClick;
+            IaConfigurarBotao.Click += ConfigurarIaClick;
+            IaEnviarBotao.Click += IaEnviarClick;
+            IaPergunta.PreviewKeyDown += IaPerguntaKeyDown;
+        }
         NordaVex.App.Documents.DrawingTab AcrescentarAba(NordaVex.App.Editing.DrawingSession sessao, NordaVex.App.Documents.CadSource origem)
         {
             NordaVex.App.Documents.DrawingTab aba = new NordaVex.App.Documents.DrawingTab(base.Dispatcher, sessao, origem) { Unidade = _unidadePadrao };

@@ -73,7 +73,7 @@ public sealed class SessaoDaEstruturaLivre
                     ? "O rascunho ainda não foi calculado desde a última mudança — use calcular."
                     : ResumoDaEstrutura.Resultado(Calculo),
                 "diagnosticar" => ResumoDaEstrutura.Diagnostico(
-                    NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(Rascunho, completo: true)),
+                    NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(Rascunho, conferirEstabilidade: true)),
                 _ => throw new InvalidOperationException($"Não existe a ferramenta \"{c.Nome}\".")
             };
             return new ResultadoDeFerramenta(c.Id, conteudo, Erro: false);
@@ -107,7 +107,7 @@ public sealed class SessaoDaEstruturaLivre
             // A failed analysis is returned as normal text, not thrown, so ExecutarAsync marks it
             // Erro: false and the diagnosis of that same draft travels with the message.
             return "O cálculo não chegou ao fim: " + e.Message + "\n" +
-                   ResumoDaEstrutura.Diagnostico(NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(hoje, completo: true));
+                   ResumoDaEstrutura.Diagnostico(NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(hoje, conferirEstabilidade: true));
         }
     }
 
@@ -130,7 +130,7 @@ public sealed class SessaoDaEstruturaLivre
                 foreach (var p in m.Parametros)
                 {
                     sb.AppendLine($"- {p.Chave}: {p.Rotulo} (padrão {ResumoDaEstrutura.N(p.Padrao)}, de {ResumoDaEstrutura.N(p.Minimo)} a {ResumoDaEstrutura.N(p.Maximo)})"
-                        + (p.Opcoes is null ? "" : " opções: " + string.Join(", ", p.Opcoes.Select(o => ResumoDaEstrutura.N(o.Valor) + "=" + o.Rotulo)))
+                        + (p.Opcoes is null ? "" : " opções: " + string.Join(", ", p.Opcoes.Select(o => ResumoDaEstrutura.N(o.Item1) + "=" + o.Item2)))
                         + (p.Dica.Length > 0 ? " — " + p.Dica : ""));
                 }
             }
@@ -217,7 +217,7 @@ public sealed class SessaoDaEstruturaLivre
         // model identical.
         Trocar(m);
         // Os avisos de uma montagem pela metade, já prontos para falar.
-        var aberto = NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(m, completo: false);
+        var aberto = NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(m, conferirEstabilidade: false);
         return $"Feito no rascunho ({string.Join(", ", feitas)}): {m.Nos.Count} nós, {m.Barras.Count} barras." +
                (aberto.Count > 0 ? "\n" + ResumoDaEstrutura.Diagnostico(aberto) : "");
     }
@@ -401,7 +401,7 @@ public sealed class SessaoDaEstruturaLivre
                 return NordaVex.Structural.Livre.EditorLivre.AplicarCargas(m,
                     NomeDoCaso(op), ix.Select(b => (NordaVex.Structural.Livre.CargaLivre)
                         new NordaVex.Structural.Livre.CargaNaBarra(b, q, q,
-                            NordaVex.Structural.Model.ReferenciaDaCarga3D.NoComprimento)), TipoDoCaso(op));
+                            NordaVex.Structural.Model.ReferenciaDaCarga3D.GlobalNoComprimento)), TipoDoCaso(op));
             }
             case "carga_nos_nos":
             {
@@ -427,7 +427,7 @@ public sealed class SessaoDaEstruturaLivre
                 {
                     Direcao = Texto(op, "direcao") == "normal"
                         ? NordaVex.Structural.Livre.DirecaoDoPano.Normal
-                        : NordaVex.Structural.Livre.DirecaoDoPano.VetorFixo,
+                        : NordaVex.Structural.Livre.DirecaoDoPano.Gravidade,
                     PorProjecao = Logico(op, "por_projecao") ?? false,
                     Unidirecional = Logico(op, "unidirecional") ?? false,
                     DirecaoDoVao = op.TryGetProperty("direcao_do_vao", out var dv) ? Ponto(dv) : NordaVex.Structural.Model.Vetor3.EixoX
@@ -537,11 +537,11 @@ public sealed class SessaoDaEstruturaLivre
         Texto(op, "tipo") switch
         {
             "peso_proprio" => NordaVex.Structural.Model.TipoDeCarga.PesoProprio,
-            "sobrecarga" => NordaVex.Structural.Model.TipoDeCarga.SobrecargaPermanente,
+            "sobrecarga" => NordaVex.Structural.Model.TipoDeCarga.Sobrecarga,
             "vento0" => NordaVex.Structural.Model.TipoDeCarga.Vento0,
             "vento90" => NordaVex.Structural.Model.TipoDeCarga.Vento90,
-            "especial" => NordaVex.Structural.Model.TipoDeCarga.Especial,
-            _ => NordaVex.Structural.Model.TipoDeCarga.Cargas
+            "especial" => NordaVex.Structural.Model.TipoDeCarga.VariavelEspecial,
+            _ => NordaVex.Structural.Model.TipoDeCarga.Permanente
         };
 
     private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;

@@ -62,7 +62,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr6120 { get; } = new Norma(
         Codigo: "NBR 6120", Titulo: "Ações para o cálculo de estruturas de edificações",
-        Edicao: "2019", EdicoesCitadas: new[] { "2019" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2019", EdicoesCitadas: new[] { "2019" }, Situacao: SituacaoDaNorma.EmDia,
         new[] { "Ponte rolante pelo anexo C (conferido no texto da versão corrigida de 12.11.2019 em 09/11/2026 — a NBR 8800:2024 tirou o anexo de ações que a de 2008 tinha): impacto vertical de 25% com cabine e na monoviga motorizada, 10% com controle pendente ou remoto e 0% na manual (C.1); longitudinal de 10% da soma das rodas máximas sem impacto, de cada lado (C.2-1); transversal pela tabela C.1 (10%, 5% e 15% nas edificações em geral, de cada lado)." },
         new[] { "Ponte rolante: o impacto é mantido no pilar e na fundação (a norma o dispensa ali — o lado seguro); a atuação conjunta de duas ou mais pontes (C.3) não é feita: o RaltaVik calcula uma ponte por galpão." });
 
@@ -72,7 +72,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr6123 { get; } = new Norma(
         Codigo: "NBR 6123", Titulo: "Forças devidas ao vento em edificações",
-        Edicao: "2023", EdicoesCitadas: new[] { "1988", "2023" }, Situacao: SituacaoDaNorma.Parcial,
+        EmVigor: "2023", EdicoesCitadas: new[] { "1988", "2023" }, Situacao: SituacaoDaNorma.Parcial,
         new[]
         {
             "Fator estatístico S₃ pela tabela de 2023: grupo 1 passou a 1,11; os grupos foram renumerados (comércio e indústria de alta ocupação = 1,00; depósitos e baixa ocupação = 0,95); o antigo grupo das vedações deixou de existir. O novo grupo de aglomeração de pessoas pede o S₃ digitado.",
@@ -91,7 +91,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr8681 { get; } = new Norma(
         Codigo: "NBR 8681", Titulo: "Ações e segurança nas estruturas",
-        Edicao: "2025", EdicoesCitadas: new[] { "2025" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2025", EdicoesCitadas: new[] { "2025" }, Situacao: SituacaoDaNorma.EmDia,
         new[]
         {
             "Conferida contra o texto da 2ª edição (24/09/2025) em 09/11/2026: os coeficientes de ponderação das tabelas 1 e 4 (aço e equipamentos 1,25; pré-moldado e industrializados 1,30; moldado no local 1,35; vento 1,4; demais variáveis 1,5; permanente favorável 1,0) são os do programa, iguais aos da tabela 1 da NBR 8800:2024.",
@@ -105,7 +105,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr8800 { get; } = new Norma(
         Codigo: "NBR 8800", Titulo: "Projeto de estruturas de aço e de estruturas mistas de aço e concreto de edificações",
-        Edicao: "2024", EdicoesCitadas: new[] { "2008", "2024" }, Situacao: SituacaoDaNorma.Parcial,
+        EmVigor: "2024", EdicoesCitadas: new[] { "2008", "2024" }, Situacao: SituacaoDaNorma.Parcial,
         new[]
         {
             "Cb calculado pelo diagrama de momentos do trecho destravado, aplicado só na faixa elástica da FLT com o λr ajustado (5.4.2.3 e Anexo D), sem o teto de 3,0 da edição de 2008, que a de 2024 retirou (o perfil formado a frio, pela NBR 14762, continua com ele).",
@@ -132,7 +132,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr14762 { get; } = new Norma(
         Codigo: "NBR 14762", Titulo: "Dimensionamento de estruturas de aço constituídas por perfis formados a frio",
-        Edicao: "2010", EdicoesCitadas: new[] { "2010" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2010", EdicoesCitadas: new[] { "2010" }, Situacao: SituacaoDaNorma.EmDia,
         new[]
         {
             "Método das Larguras Efetivas elemento a elemento, com o enrijecedor de borda (9.2).",
@@ -150,7 +150,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr16239 { get; } = new Norma(
         Codigo: "NBR 16239", Titulo: "Projeto de estruturas de aço e mistas com perfis tubulares",
-        Edicao: "2013", EdicoesCitadas: new[] { "2013" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2013", EdicoesCitadas: new[] { "2013" }, Situacao: SituacaoDaNorma.EmDia,
         Array.Empty<string>(), Array.Empty<string>());
 
     /// <summary>
@@ -159,7 +159,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr6118 { get; } = new Norma(
         Codigo: "NBR 6118", Titulo: "Projeto de estruturas de concreto",
-        Edicao: "2023", EdicoesCitadas: new[] { "2014", "2023" }, Situacao: SituacaoDaNorma.Parcial,
+        EmVigor: "2023", EdicoesCitadas: new[] { "2014", "2023" }, Situacao: SituacaoDaNorma.Parcial,
         new[]
         {
             "Fator de fragilidade ηc = (40/fck)^(1/3) acima de C40 na tensão de pico do diagrama parábola-retângulo (σcd = 0,85·ηc·fcd), que entra no diagrama de interação do pilar.",
@@ -184,7 +184,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr9062 { get; } = new Norma(
         Codigo: "NBR 9062", Titulo: "Projeto e execução de estruturas de concreto pré-moldado",
-        Edicao: "2017", EdicoesCitadas: new[] { "2017" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2017", EdicoesCitadas: new[] { "2017" }, Situacao: SituacaoDaNorma.EmDia,
         new[]
         {
             "Consolo do pilar pré-moldado classificado pela relação a/d (7.3), com o tirante e a biela pela NBR 6118.",
@@ -207,7 +207,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr6122 { get; } = new Norma(
         Codigo: "NBR 6122", Titulo: "Projeto e execução de fundações",
-        Edicao: "2019", EdicoesCitadas: new[] { "2019" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2019", EdicoesCitadas: new[] { "2019" }, Situacao: SituacaoDaNorma.EmDia,
         new[]
         {
             "Edição de 2019 com a Emenda 1 de 2022.",
@@ -224,7 +224,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr14432 { get; } = new Norma(
         Codigo: "NBR 14432", Titulo: "Exigências de resistência ao fogo de elementos construtivos de edificações",
-        Edicao: "2001", EdicoesCitadas: new[] { "2001" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2001", EdicoesCitadas: new[] { "2001" }, Situacao: SituacaoDaNorma.EmDia,
         new[] { "TRRF pela Tabela A para os grupos I e J (classes P1 a P5), com as isenções e reduções conferidas no texto da Instrução Técnica 08/2018 do Corpo de Bombeiros de São Paulo, que reproduz a tabela: A.2.3.1, A.2.3.2, A.2.3.4, A.2.3.9 (edificação térrea), A.2.4 (cobertura) e A.2.5 (−30 min na térrea)." },
         new[]
         {
@@ -237,7 +237,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr14323 { get; } = new Norma(
         Codigo: "NBR 14323", Titulo: "Projeto de estruturas de aço e de estruturas mistas de aço e concreto de edifícios em situação de incêndio",
-        Edicao: "2013", EdicoesCitadas: new[] { "2013" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2013", EdicoesCitadas: new[] { "2013" }, Situacao: SituacaoDaNorma.EmDia,
         new[] { "Método simplificado, conferido em duas fontes publicadas que reproduzem a norma (UFMG e UTFPR): curva ISO 834, fatores de redução da tabela 1, aquecimento sem proteção (αc = 25 W/m²°C, εres = 0,7, ksh) e com proteção (a equação de Silva, 2005), compressão com χfi e λ₀,fi = λ₀/0,85, flexão com λp e λr × 0,85, FLT com χfi, e a interação de 6.7.5; esforços = 70% dos das combinações últimas sem vento." },
         new[]
         {
@@ -251,7 +251,7 @@ public static class Normas
     /// </summary>
     public static Norma Nbr15200 { get; } = new Norma(
         Codigo: "NBR 15200", Titulo: "Projeto de estruturas de concreto em situação de incêndio",
-        Edicao: "2012", EdicoesCitadas: new[] { "2012" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2012", EdicoesCitadas: new[] { "2012" }, Situacao: SituacaoDaNorma.EmDia,
         new[] { "Pilar pelo método analítico (TRF = 120·[(Rμ + Ra + Rl + Rb + Rn)/120]^1,8), com os limites de aplicação, conferido numa dissertação que reproduz a norma (UFU); μfi = 0,7·η, com η o aproveitamento do pilar na temperatura ambiente." },
         new[] { "Fora dos limites do método (ℓef,fi > 6 m — o pilar de galpão em balanço quase sempre), o programa não verifica e diz. O método tabular e o avançado não são feitos; as tabelas de vigas e lajes (o mezanino) também não." });
 
@@ -261,7 +261,7 @@ public static class Normas
     /// </summary>
     public static Norma En1992_4 { get; } = new Norma(
         Codigo: "EN 1992-4", Titulo: "Eurocode 2 — Design of fastenings for use in concrete",
-        Edicao: "2018", EdicoesCitadas: new[] { "2018" }, Situacao: SituacaoDaNorma.EmDia,
+        EmVigor: "2018", EdicoesCitadas: new[] { "2018" }, Situacao: SituacaoDaNorma.EmDia,
         new[]
         {
             "Ligações de aço em concreto (chumbadores moldados, insertos com pinos e barras, pós-instalados mecânicos e químicos): cone, arrancamento, aderência, pryout, quebra da borda e interações, com γc = 1,5 — a escolha da Solvara (a das fichas dos fabricantes). As fórmulas foram conferidas em fontes que reproduzem a norma com números (relatórios do Hilti PROFIS, notas da VUT Brno e da TVZ, TR 055); a norma em si é paga e não foi lida.",

@@ -304,8 +304,8 @@ public partial class DwgExporter
         pdf.ZScale = 1;
         pdf.Contrast = img.Contrast;
         pdf.Fade = img.Fade;
-        if (img.ShowImage) pdf.Flags |= UnderlayDisplayFlags.UnderlayOn;
-        else pdf.Flags &= ~UnderlayDisplayFlags.UnderlayOn;
+        if (img.ShowImage) pdf.Flags |= UnderlayDisplayFlags.ShowUnderlay;
+        else pdf.Flags &= ~UnderlayDisplayFlags.ShowUnderlay;
     }
 
     /// <summary>
@@ -497,8 +497,7 @@ public partial class DwgExporter
         destino.PlotType = plot.Area switch
         {
             NordaVex.Core.Output.PlotAreaKind.Janela when plot.Janela is not null => PlotType.Window,
-            NordaVex.Core.Output.PlotAreaKind.Extensao => PlotType.DrawingExtents,
-            NordaVex.Core.Output.PlotAreaKind.Limites => PlotType.Layout,
+            NordaVex.Core.Output.PlotAreaKind.Extensao => PlotType.Extents,
             _ => PlotType.Layout,
         };
         if (plot.Area == NordaVex.Core.Output.PlotAreaKind.Janela && plot.Janela is { } window)
@@ -536,7 +535,7 @@ public partial class DwgExporter
         }
         // The monochrome style sheet is set only when none is present, so an existing style sheet
         // is never replaced.
-        if (plot.Cor == NordaVex.Core.Output.PlotColorMode.Preto && string.IsNullOrWhiteSpace(destino.StyleSheet))
+        if (plot.Cor == NordaVex.Core.Output.PlotColorMode.PretoEBranco && string.IsNullOrWhiteSpace(destino.StyleSheet))
             destino.StyleSheet = "monochrome.ctb";
     }
 
@@ -843,7 +842,7 @@ public partial class DwgExporter
             destino.DecimalPlaces = (short)estilo.DecimalPlaces;
             destino.LinearScaleFactor = estilo.LinearScaleFactor;
             destino.ScaleFactor = estilo.ScaleFactor;
-            destino.TickSize = estilo.Arrow == ArrowStyle.Flecha ? estilo.ArrowSize : 0;
+            destino.TickSize = estilo.Arrow == ArrowStyle.Obliquo ? estilo.ArrowSize : 0;
             if (estilo.PostFix is not null) destino.PostFix = estilo.PostFix;
         }
     }
@@ -874,7 +873,7 @@ public partial class DwgExporter
                 DecimalPlaces = (short)estilo.DecimalPlaces,
                 LinearScaleFactor = estilo.LinearScaleFactor,
                 ScaleFactor = estilo.ScaleFactor,
-                TickSize = estilo.Arrow == ArrowStyle.Flecha ? estilo.ArrowSize : 0,
+                TickSize = estilo.Arrow == ArrowStyle.Obliquo ? estilo.ArrowSize : 0,
             };
             if (estilo.PostFix is not null) dxf.PostFix = estilo.PostFix;
             origem.DimensionStyles.Add(dxf);

@@ -234,17 +234,17 @@ public class DwgImporter
             PlotConfiguration configuracao = prancha.PlotagemEfetiva;
             ACadSharp.Objects.PlotFlags flags = acadLayout.Flags;
 
-            // An extents plot maps to the limits area; every other plot type, including view and
+            // An extents plot maps to the extents area; every other plot type, including view and
             // display, is treated as the whole layout.
             PlotAreaKind area = acadLayout.PlotType switch
             {
-                ACadSharp.Objects.PlotType.Window => PlotAreaKind.Window,
-                ACadSharp.Objects.PlotType.Extents => PlotAreaKind.Limits,
-                _ => PlotAreaKind.Layout,
+                ACadSharp.Objects.PlotType.Window => PlotAreaKind.Janela,
+                ACadSharp.Objects.PlotType.Extents => PlotAreaKind.Extensao,
+                _ => PlotAreaKind.Prancha,
             };
 
             BoundingBox? janela = null;
-            if (area == PlotAreaKind.Window)
+            if (area == PlotAreaKind.Janela)
             {
                 // Uma janela sem área não dá para traçar: cai para o tamanho do papel.
                 var jan = BoundingBox.Vazia;
@@ -258,7 +258,7 @@ public class DwgImporter
                 }
                 else
                 {
-                    area = PlotAreaKind.Layout;
+                    area = PlotAreaKind.Prancha;
                 }
             }
 
@@ -285,9 +285,9 @@ public class DwgImporter
             string? estilo = string.IsNullOrWhiteSpace(acadLayout.StyleSheet) ? null : acadLayout.StyleSheet;
             // Colour mode is guessed from the style sheet name: "monochrome" wins over "gray", and
             // no name keeps the file's colours.
-            PlotColorMode cor = estilo is not null && estilo.Contains("monochrome", StringComparison.OrdinalIgnoreCase) ? PlotColorMode.Monocromatico
-                              : estilo is not null && estilo.Contains("gray", StringComparison.OrdinalIgnoreCase) ? PlotColorMode.EscalaDeCinza
-                              : PlotColorMode.CoresDoArquivo;
+            PlotColorMode cor = estilo is not null && estilo.Contains("monochrome", StringComparison.OrdinalIgnoreCase) ? PlotColorMode.PretoEBranco
+                              : estilo is not null && estilo.Contains("gray", StringComparison.OrdinalIgnoreCase) ? PlotColorMode.TonsDeCinza
+                              : PlotColorMode.Cores;
 
             return configuracao with
             {
@@ -522,7 +522,7 @@ public class DwgImporter
                     Position = P(atd.InsertPoint),
                     Height = atd.Height > 0 ? atd.Height : 2.5,
                     Rotation = atd.Rotation,
-                    IsInvisible = atd.Flags.HasFlag(ACadSharp.Entities.AttributeFlags.Invisible),
+                    IsInvisible = atd.Flags.HasFlag(ACadSharp.Entities.AttributeFlags.Hidden),
                 };
 
             case ACadSharp.Entities.TextEntity text:
@@ -1522,9 +1522,9 @@ public class DwgImporter
         // A tick size above zero takes precedence over any arrow block name.
         if (estilo.TickSize > 1e-9)
         {
-            return NordaVex.Core.Model.ArrowStyle.Tick;
+            return NordaVex.Core.Model.ArrowStyle.Obliquo;
         }
-        return PelaNomeDoBloco(estilo.ArrowBlock?.Name) ?? NordaVex.Core.Model.ArrowStyle.Arrow;
+        return PelaNomeDoBloco(estilo.ArrowBlock?.Name) ?? NordaVex.Core.Model.ArrowStyle.Fechada;
     }
 
     /// <summary>
@@ -1542,8 +1542,8 @@ public class DwgImporter
         string normalizado = nome.TrimStart('_').ToUpperInvariant();
         return normalizado switch
         {
-            "OBLIQUE" or "ARCHTICK" => NordaVex.Core.Model.ArrowStyle.Tick,
-            "DOT" or "DOTSMALL" or "DOTBLANK" => NordaVex.Core.Model.ArrowStyle.Dot,
+            "OBLIQUE" or "ARCHTICK" => NordaVex.Core.Model.ArrowStyle.Obliquo,
+            "DOT" or "DOTSMALL" or "DOTBLANK" => NordaVex.Core.Model.ArrowStyle.Ponto,
             "NONE" => NordaVex.Core.Model.ArrowStyle.Nenhuma,
             _ => null,
         };

@@ -113,7 +113,7 @@ public sealed class WallElement : BuildingElement
     {
         // The centre line, or a non-positive scale, returns the axis unchanged. This also avoids
         // dividing by zero.
-        if (Justificacao == WallLocationLine.LinhaCentral || metrosPorUnidade <= 0)
+        if (Justificacao == WallLocationLine.Eixo || metrosPorUnidade <= 0)
         {
             return (Inicio, Fim);
         }

@@ -1,4 +1,3 @@
-using NordaVex.Core.Electrical;
 using NordaVex.Core.Output;
 
 namespace NordaVex.Core.Building;

@@ -1,11 +1,5 @@
 namespace NordaVex.Core.Building;
 
-public enum BeamHandle
-{
-    Inicio,
-    Fim,
-    Meio,
-}
 
 public enum CategoriaDoVergalhao
 {
@@ -28,19 +22,6 @@ public enum ColumnHandle
     Centro,
 }
 
-public enum Disciplina
-{
-    Arquitetura,
-    Estrutura,
-    Eletrica,
-    Iluminacao,
-    Hidrossanitario,
-    Climatizacao,
-    Gas,
-    Rede,
-    Automacao,
-    Compatibilizacao,
-}
 
 public enum ElementKind
 {
@@ -63,6 +44,10 @@ public enum ElementKind
     Mobiliario,
     Terreno,
     Ambiente,
+    FuroTelha,
+    FuroBloco,
+    FuroPainel,
+    FuroLaje,
 }
 
 public enum EspecieDeBarra
@@ -203,12 +188,6 @@ public enum ViewKind
     Planta,
 }
 
-public enum WallHandle
-{
-    Inicio,
-    Fim,
-    Meio,
-}
 
 public enum WallLocationLine
 {

@@ -152,7 +152,7 @@ public static class GalpaoBuilder
 
         // Altura máxima de cada tesoura: a da geometria ou, sem ela, a calculada pelo vão.
         double altura(TrussGeometry g, int perfil)
-            => g.EhVazia ? TrussBuilder.AlturaMaxima(vaos[perfil], p.Aguas, p.InclinacaoPercentual) : g.MaxY;
+            => g.EhVazia ? TrussBuilder.AlturaMaxima(vaos[perfil], p.Aguas, p.InclinacaoPercentual, parametrosDe[perfil].AlturaNoApoioM) : g.MaxY;
 
         // Terças: nos pontos de terça de cada tesoura, uma vez só por posição e cota.
         var deltas = new HashSet<(long X, long Y)>();
@@ -372,7 +372,7 @@ public static class GalpaoBuilder
     internal static List<(Point2 De, Point2 Para)> TrechosDeTelha(TrussGeometry g)
     {
         var barras = g.Barras
-            .Where(b => b.Envoltoria && b.Especie is EspecieDeBarra.Corda or EspecieDeBarra.Viga)
+            .Where(b => b.Envoltoria && b.Especie is EspecieDeBarra.BanzoSuperior or EspecieDeBarra.Viga)
             .Select(b => { var pa = g.Nos[b.A]; var pb = g.Nos[b.B]; return pa.X <= pb.X ? (De: pa, Para: pb) : (De: pb, Para: pa); })
             .Where(t => t.Para.X - t.De.X > 1e-6)
             .OrderBy(t => t.De.X).ThenBy(t => t.De.Y).ToList();   // da esquerda para a direita
@@ -409,7 +409,7 @@ public static class GalpaoBuilder
         return trechos;
     }
 
-    static ElementType TipoDaTelha(TelhaDoGalpao telha) => telha switch
+    static ElementType TipoDaTelha(TelhaDoGalpao? telha) => telha switch
     {
         TelhaDoGalpao.Eps => ElementTypeCatalog.Buscar("COB-MET-EPS"),
         TelhaDoGalpao.Ceramica => ElementTypeCatalog.Buscar("COB-CER"),

@@ -9,6 +9,11 @@ namespace NordaVex.Core.Building;
 public sealed record TrechoDeParede(int De, int Ate, Guid Parede);
 
 /// <summary>
+/// Nó do grafo: ponta, junção em T ou cruzamento de eixos, com as paredes que passam por ele.
+/// </summary>
+public sealed record NoDeParede(int Indice, Point2 Posicao, IReadOnlyList<Guid> Paredes);
+
+/// <summary>
 /// Face fechada do grafo: ciclo de trechos que delimita uma região (cômodos, varandas...).
 /// `ParedesDoLado` guarda, para cada aresta do contorno, as paredes que a formam.
 /// </summary>

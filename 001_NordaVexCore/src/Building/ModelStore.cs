@@ -26,6 +26,13 @@ public static partial class ModelStore
         /// </summary>
         public int Versao { get; }
         public int Suportada { get; }
+
+        public ModeloDeVersaoFuturaException(int versao, int suportada)
+            : base($"O modelo foi gravado por um NordaVex mais novo (formato {versao}; esta versão lê até o {suportada}).")
+        {
+            Versao = versao;
+            Suportada = suportada;
+        }
     }
 
     /// <summary>
@@ -443,7 +450,7 @@ public static partial class ModelStore
                 // differ from the defaults (0, PeDireito, 0). Reading maps a missing field back to
                 // those same defaults.
                 dto.DeslocamentoDaBase = w.DeslocamentoDaBaseM != 0 ? w.DeslocamentoDaBaseM : null;
-                dto.TopoDaParede = w.Topo != TopoDaParede.PeDireito ? w.Topo.ToString() : null;
+                dto.TopoDaParede = w.Topo != TopoDaParede.Altura ? w.Topo.ToString() : null;
                 dto.DeslocamentoDoTopo = w.DeslocamentoDoTopoM != 0 ? w.DeslocamentoDoTopoM : null;
                 dto.Vaos = w.Vaos.Select(v => new VaoDto {
                     Id = v.Id, Tipo = v.Tipo.Id, Posicao = v.Posicao, Largura = v.LarguraM, Altura = v.AlturaM,
@@ -523,7 +530,7 @@ public static partial class ModelStore
                     Inicio = Ponto(d.A), Fim = Ponto(d.B),
                     Justificacao = Enum.TryParse(d.Justificacao, out WallLocationLine j) ? j : WallLocationLine.Eixo,
                     DeslocamentoM = d.Deslocamento, DeslocamentoDaBaseM = d.DeslocamentoDaBase ?? 0,
-                    Topo = Enum.TryParse(d.TopoDaParede, out TopoDaParede tp) ? tp : TopoDaParede.PeDireito,
+                    Topo = Enum.TryParse(d.TopoDaParede, out TopoDaParede tp) ? tp : TopoDaParede.Altura,
                     DeslocamentoDoTopoM = d.DeslocamentoDoTopo ?? 0 };
                 // Openings carry no storey name of their own in the file; each takes the storey
                 // name of its wall.

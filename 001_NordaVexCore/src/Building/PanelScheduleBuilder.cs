@@ -78,7 +78,7 @@ public static class PanelScheduleBuilder
         var dispositivos = (pavimento is null ? modelo.Elementos : modelo.Do(pavimento)).OfType<DeviceElement>();
         return dispositivos
             .Where(p => p.CircuitoId != Guid.Empty && p.PotenciaEfetivaVA <= 0)
-            .Where(p => p.Tipo.Simbolo is SymbolKind.Enclosed3P or SymbolKind.PowerPoint)
+            .Where(p => p.Tipo.Simbolo is SymbolKind.TomadaEspecifica or SymbolKind.PontoDeAr)
             .ToList();
     }
     public static TableSpec Quadro(IReadOnlyList<CircuitLoad> cargas, double alturaDoTexto)
@@ -186,10 +186,10 @@ public static class PanelScheduleBuilder
                      .GroupBy(p => p.Ambiente.Length > 0 ? p.Ambiente : "Sem ambiente")
                      .OrderBy(g => g.Key, StringComparer.CurrentCultureIgnoreCase))
         {
-            int luz = grupo.Count(p => p.Tipo.Simbolo is SymbolKind.Luminaire or SymbolKind.RecessedCeilingLight
-                or SymbolKind.WallLight or SymbolKind.CeilingLight);
-            int tug = grupo.Count(p => p.Tipo.Simbolo is SymbolKind.GfciOutlet or SymbolKind.Outlet or SymbolKind.GfciExtra);
-            int tue = grupo.Count(p => p.Tipo.Simbolo is SymbolKind.Enclosed3P or SymbolKind.PowerPoint);
+            int luz = grupo.Count(p => p.Tipo.Simbolo is SymbolKind.LuminariaFluorescente or SymbolKind.Spot
+                or SymbolKind.LuzParede or SymbolKind.LuzTeto);
+            int tug = grupo.Count(p => p.Tipo.Simbolo is SymbolKind.TomadaBaixa or SymbolKind.TomadaMedia or SymbolKind.TomadaAlta);
+            int tue = grupo.Count(p => p.Tipo.Simbolo is SymbolKind.TomadaEspecifica or SymbolKind.PontoDeAr);
 
             tabela.Linhas.Add(new List<string>
             {

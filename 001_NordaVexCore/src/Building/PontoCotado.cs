@@ -4,5 +4,5 @@ namespace NordaVex.Core.Building
 {
     /// <summary>Um ponto com a sua cota, em metros. Serve às produções que precisam tanto da
     /// POSIÇÃO (em unidades de trabalho) quanto do que ela vale em metros.</summary>
-    public readonly record struct PontoCotado(Point2 Posicao, double CotaM);
+    public record struct PontoCotado(Point2 Posicao, double CotaM);
 }

@@ -11,7 +11,7 @@ public static class PranchaPorDisciplina
     /// <summary>O que aparece em uma prancha de disciplina: o que é da própria disciplina e, se a prancha não é de
     /// construção, também a Base.</summary>
     public static bool Aparece(Disciplina doElemento, Disciplina daPrancha)
-        => doElemento == daPrancha || (doElemento == Disciplina.Base && !Disciplinas.EhConstrucao(daPrancha));
+        => doElemento == daPrancha || (Disciplinas.EhConstrucao(doElemento) && !Disciplinas.EhConstrucao(daPrancha));
 
     /// <summary>As camadas a congelar na prancha de disciplina: as em que nada aparece. Uma camada de mais de uma
     /// coisa fica se alguma aparece; entidade sem dono conhecido sempre aparece.</summary>

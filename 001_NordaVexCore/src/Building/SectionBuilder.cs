@@ -248,7 +248,7 @@ public static class SectionBuilder
                 tapa[i] = casa.Acrescentar(contorno[i]);
             }
 
-            casa.Acrescentar(new Face3(tapa, elemento, tipo, teto: true));
+            casa.Acrescentar(new Face3(tapa, elemento, tipo, DoisLados: true));
         }
 
         // Acima de 40 000 faces, a vista vai em arame.

@@ -250,7 +250,7 @@ public static class SolidBuilder
         }
 
         var poligono = new List<Point2> { No(t0, 1), No(t1, 1), No(t1, -1), No(t0, -1) };
-        malha.Prisma(poligono, z0, z1, vao.Id, vao.EhPorta ? FaceKind.Porta : FaceKind.Janela);
+        malha.Prisma(poligono, z0, z1, vao.Id, vao.EhPorta ? FaceKind.Esquadria : FaceKind.Vidro);
     }
 
     private static void Pilar(Mesh3 malha, ColumnElement pilar, Level pavimento, double m)
@@ -395,7 +395,7 @@ public static class SolidBuilder
             }
             // Terrain triangles are open on the underside, so no closing bottom is generated
             // beneath the ground surface.
-            malha.Acrescentar(new Face3(idxs, terreno.Id, FaceKind.Terreno, AbertaInferior: true));
+            malha.Acrescentar(new Face3(idxs, terreno.Id, FaceKind.Terreno, DoisLados: true));
         }
     }
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using NordaVex.Core.Geometry;
-using NordaVex.Core.Profiles;
 
 namespace NordaVex.Core.Building;
 

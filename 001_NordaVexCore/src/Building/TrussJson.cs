@@ -153,7 +153,7 @@ public static class TrussJson
             DiagonaisInvertidas = d.DiagonaisInvertidas?.Where(i => i >= 0).Distinct().Order().ToList() ?? new(),
             CochoLarguraM = Math.Max(0, d.CochoLargura),
             CochoAlturaM = d.CochoAltura > 0 ? d.CochoAltura : defaults.CochoAlturaM,
-            CochoLados = Enum.TryParse(d.CochoLados, true, out LadoDoCocho lado) && Enum.IsDefined(lado) ? lado : LadoDoCocho.Nenhum,
+            CochoLados = Enum.TryParse(d.CochoLados, true, out LadoDoCocho lado) && Enum.IsDefined(lado) ? lado : LadoDoCocho.Ambos,
             InclinacaoDoVidroGraus = d.InclinacaoDoVidro > 0 ? d.InclinacaoDoVidro : 90,
             LarguraDoLanternimM = Math.Max(0, d.LarguraDoLanternim),
             AlturaDoLanternimM = d.AlturaDoLanternim > 0 ? d.AlturaDoLanternim : defaults.AlturaDoLanternimM,

@@ -53,7 +53,7 @@ public static class CargaTermicaDoModelo
             // replace it.
             double equipamentoW = equipamentoPadraoW + grupo.Sum(p => p.EquipamentosExtraW);
             // A single point marked with afternoon sun puts the whole room under sunset exposure.
-            Insolacao insolacao = grupo.Any(p => p.SolDaTarde) ? Insolacao.Poente : Insolacao.Normal;
+            Insolacao insolacao = grupo.Any(p => p.SolDaTarde) ? Insolacao.Tarde : Insolacao.Manha;
 
             CargaTermicaDoAmbiente carga = CargaTermica.Estimar(areaM2, pessoas, equipamentoW, insolacao);
 

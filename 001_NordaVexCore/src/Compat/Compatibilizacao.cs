@@ -140,8 +140,8 @@ public static class Compatibilizacao
                         // end, passes 1.3 m and 4.3 m. With no column at an end the distance runs
                         // to the beam end. The 0.03 is passed through unchanged.
                         AvaliacaoDoFuro av = FuroEmViga.Avaliar(larguraViga, espessura,
-                            distanciaInicio: posicaoNaViga - distInicio,
-                            distanciaFim: comprimento - posicaoNaViga - distFim, 0.03);
+                            distanciaAoApoioEsquerdoM: posicaoNaViga - distInicio,
+                            distanciaAoApoioDireitoM: comprimento - posicaoNaViga - distFim, 0.03);
                         // Every crossing hole is collected per beam, whether exempt or not, so the
                         // spacing check sees them all.
                         if (!furos.TryGetValue(viga.Id, out List<(double, double, Guid, Point2)>? doFuro))

@@ -1,11 +1,5 @@
 namespace NordaVex.Core.Editing;
 
-public enum AngleMode
-{
-    Livre,
-    Orto,
-    Polar45,
-}
 
 public enum PointInputKind
 {

@@ -36,7 +36,7 @@ public static class StretchBuilder
             {
                 // Only endpoint grips are stretched; any other grip kind inside the window is left
                 // where it is.
-                if (alca.Kind != GripKind.Endpoint) continue;
+                if (alca.Kind != GripKind.Esticar) continue;
                 if (!janela.Contem(alca.Point)) continue;
                 alcas.Add((alca.Index, alca.Point));
             }

@@ -268,7 +268,7 @@ public static class DivisaoDeCircuitos
         // current, the kind's minimum section is used instead.
         var secao = Nbr5410.SecaoPelaCorrente(correnteDeProjeto, MetodoDeReferencia.B1, 2, Isolacao.Pvc70, 1, 1, iluminacao)
             ?? Nbr5410.SecaoMinimaMm2(iluminacao);
-        var admissivel = Nbr5410.CorrenteAdmissivel(secao, MetodoDeReferencia.B1, 2, Isolacao.Pvc70);
+        var admissivel = Nbr5410.CorrenteAdmissivel(secao, MetodoDeReferencia.B1, 2, Isolacao.Pvc70, 1, 1);
         // When the section has no admissible current, or no commercial breaker fits, the smallest
         // commercial breaker is used.
         var disjuntor = admissivel is null

@@ -1,13 +1,5 @@
 namespace NordaVex.Core.Eletrica;
 
-public enum AmbienteDeHabitacao
-{
-    Banheiro,
-    CozinhaCopaServicoLavanderia,
-    Varanda,
-    SalaOuDormitorio,
-    Outro,
-}
 
 public enum EsquemaDeAterramento
 {

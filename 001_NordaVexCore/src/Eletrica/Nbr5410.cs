@@ -125,11 +125,9 @@ public static class Nbr5410
     /// nos outros ambientes, 100 VA por ponto.</summary>
     public static double PotenciaDasTomadasVA(AmbienteDeHabitacao tipo, int pontos, bool conjuntoComMaisDeSeisPontos = false)
     {
-        // This relies on the enum order: every type declared after CozinhaCopaServicoLavanderia
-        // gets a flat 100 VA per point, so only Banheiro and the kitchen group (and anything
-        // declared before them) get the 600 VA tier. Reordering AmbienteDeHabitacao changes the
-        // result.
-        if (tipo > AmbienteDeHabitacao.CozinhaCopaServicoLavanderia) return 100.0 * pontos;
+        // Only Banheiro and the kitchen group get the 600 VA tier; every other type gets a flat
+        // 100 VA per point.
+        if (tipo is not (AmbienteDeHabitacao.Banheiro or AmbienteDeHabitacao.CozinhaCopaServicoLavanderia)) return 100.0 * pontos;
         // With more than six points in the set, only the first two points take 600 VA instead of
         // three.
         var base600 = conjuntoComMaisDeSeisPontos ? 2 : 3;
@@ -154,7 +152,7 @@ public static class Nbr5410
         // The section must equal a commercial value within 1e-9, because the doubles are compared
         // with a tolerance. A non-commercial section such as 3 mm² gives -1 and then null.
         var linha = Array.FindIndex(Secoes, s => Math.Abs(s - secaoMm2) < 1e-9);
-        var tabela = isolacao == Isolacao.Pvc ? Pvc : Epr;
+        var tabela = isolacao == Isolacao.Pvc70 ? Pvc : Epr;
         // The column is the method index times two, plus one for three loaded conductors. For
         // example, the method with index 2 and 3 conductors reads column 5. The EPR table has only
         // 16 rows, so sections above 150 mm² fall past its end and return null instead of
@@ -169,7 +167,7 @@ public static class Nbr5410
         // Only the exact tabulated temperatures match, with no interpolation. For example, 32 °C
         // returns null, so callers must round to a 5 °C step.
         foreach (var (t, pvc, epr) in TemperaturaAmbiente)
-            if (Math.Abs(t - temperaturaC) < 1e-9) return isolacao == Isolacao.Pvc ? pvc : epr;
+            if (Math.Abs(t - temperaturaC) < 1e-9) return isolacao == Isolacao.Pvc70 ? pvc : epr;
         return null;
     }
 

@@ -3,6 +3,9 @@ namespace NordaVex.Core.Geometry;
 /// <summary>Funções geométricas utilitárias.</summary>
 public static class GeometryUtils
 {
+    /// <summary>Tolerância geométrica: abaixo dela, duas medidas contam como iguais.</summary>
+    public const double Epsilon = 1e-9;
+
     /// <summary>Distância de um ponto a um segmento de reta.</summary>
     public static double DistanceToSegment(Point2 p, Point2 a, Point2 b)
     {

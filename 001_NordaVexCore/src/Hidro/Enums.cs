@@ -30,13 +30,6 @@ public enum DispositivoHidro
     CaixaDeAreia,
 }
 
-public enum MaterialDeCalha
-{
-    PlasticoFibrocimentoAcoMetaisNaoFerrosos,
-    FerroFundidoConcretoAlisadoAlvenariaRevestida,
-    CeramicaConcretoNaoAlisado,
-    AlvenariaDeTijolosNaoRevestida,
-}
 
 public enum SistemaDeRede
 {
@@ -45,9 +38,3 @@ public enum SistemaDeRede
     Pluvial,
 }
 
-public enum TipoDeArea
-{
-    PavimentadaEmpocamentoToleravel,
-    CoberturaOuTerraco,
-    CoberturaOndeNaoSeTolerarTransbordamento,
-}

@@ -46,7 +46,7 @@ public static class Hidrossanitario
             var lista = g.Select(x => x.Ap!.Value).ToList();
             double soma = lista.Sum(a => Esgoto.DoAparelho(a).Uhc);
             double peso = lista.Sum(a => AguaFria.PesoRelativoDeReferencia(a, false));
-            int caixa = lista.Max(a => Esgoto.DoAparelho(a).Desconector);
+            int caixa = lista.Max(a => Esgoto.DoAparelho(a).MaiorDesconector);
             // Com vaso no ambiente, o ramal de ventilação é dimensionado de outra forma.
             bool baciaNoAmbiente = lista.Contains(Aparelho.BaciaSanitaria);
             ambientes.Add(new AmbienteHidro(

@@ -68,9 +68,9 @@ public static class IsometricoHidro
         var aguaFria = caminhos.Where(t => AparelhosDoCatalogo.SistemaDaRede(t.Tipo) is SistemaDeRede.AguaFria).ToList();
         var esgoto = caminhos.Where(t => AparelhosDoCatalogo.SistemaDaRede(t.Tipo) is SistemaDeRede.Esgoto).ToList();
         var aparelhos = tudo.OfType<DeviceElement>()
-            .Where(a => AparelhosDoCatalogo.DispositivoDe(a.Tipo) is DispositivoHidro.Aparelho or DispositivoHidro.BarrilDeIncendio).ToList();
+            .Where(a => AparelhosDoCatalogo.De(a.Tipo) is not null).ToList();
         var pontosDeEsgoto = tudo.OfType<DeviceElement>()
-            .Where(a => AparelhosDoCatalogo.DispositivoDe(a.Tipo) is DispositivoHidro.Aparelho or DispositivoHidro.BarrilDeIncendio or DispositivoHidro.Ralo).ToList();
+            .Where(a => AparelhosDoCatalogo.De(a.Tipo) is not null).ToList();
         // Stops before the extents, since Min and Max would throw on an empty set.
         if (aguaFria.Count == 0 && esgoto.Count == 0) return saida;
 

@@ -112,7 +112,7 @@ public sealed class IfcStep
 
     public static string Inteiro(int valor) => valor.ToString(CultureInfo.InvariantCulture);
 
-    public static string Lista(IEnumerable<string> itens) =>
+    public static string Lista(params IEnumerable<string> itens) =>
         "(" + string.Join(",", itens) + ")";
 
     public static string Enumeracao(string valor) => "." + valor + ".";

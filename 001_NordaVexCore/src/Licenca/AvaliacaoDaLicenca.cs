@@ -118,7 +118,7 @@ public static class AvaliacaoDaLicenca
         // Reaching here means editing is allowed; the student flag overrides the internal flag.
         return new Direitos
         {
-            Situacao = c.Teste ? SituacaoDaLicenca.TesteDaFlex : SituacaoDaLicenca.Valida,
+            Situacao = c.Teste ? SituacaoDaLicenca.Teste : SituacaoDaLicenca.Ativa,
             Modulos = c.ModulosConhecidos(),
             Antecipado = c.AntecipadosConhecidos(),
             Interno = c.Interno && !c.Estudante,

@@ -55,7 +55,7 @@ public sealed record Direitos
             {
                 SituacaoDaLicenca.Desenvolvimento => "Desenvolvimento (tudo liberado)",
                 SituacaoDaLicenca.SemLicenca => "Visualizador grátis (somente leitura)",
-                SituacaoDaLicenca.Valida or SituacaoDaLicenca.TesteDaFlex or SituacaoDaLicenca.TesteAntigo =>
+                SituacaoDaLicenca.Ativa or SituacaoDaLicenca.Teste or SituacaoDaLicenca.TesteAntigo =>
                     (ValidaAte is { } fim ? $"{nome} — válida até {fim.ToString("dd/MM/yyyy", cultura)}" : nome) +
                     (Estudante ? " (uso educacional)" : ""),
                 _ => nome + " — somente leitura",

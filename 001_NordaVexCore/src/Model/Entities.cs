@@ -112,7 +112,7 @@ public sealed class XLineEntity : Entity
 
     public override IEnumerable<SnapPoint> GetSnapPoints()
     {
-        yield return new SnapPoint(Origin, IsRay ? SnapKind.Endpoint : SnapKind.Infinite);
+        yield return new SnapPoint(Origin, IsRay ? SnapKind.Endpoint : SnapKind.Midpoint);
     }
 
     public override Entity CloneEntity() => CopyBaseTo(new XLineEntity

@@ -169,7 +169,7 @@ public abstract class Entity
     /// This is used for edits that cannot be expressed as one matrix, so the exporter knows to
     /// rewrite the shape rather than replay PendingTransform.
     /// </summary>
-    protected void MarcarFormaAlterada()
+    protected internal void MarcarFormaAlterada()
     {
         GeometryChanged = true;
         IsModified = true;

@@ -6,7 +6,7 @@ namespace NordaVex.Core.Model;
 /// Bulge is stored on the vertex that starts a segment and describes the arc from that vertex to
 /// the next one. Zero means a straight segment.
 /// </summary>
-public readonly record struct PolylineVertex(Point2 Point, double Bulge);
+public readonly record struct PolylineVertex(Point2 Point, double Bulge = 0);
 
 public sealed class PolylineEntity : Entity
 {

@@ -23,9 +23,3 @@ public enum PlotColorMode
     TonsDeCinza,
 }
 
-public enum PlotOrientation
-{
-    Automatica,
-    Paisagem,
-    Retrato,
-}

@@ -295,3 +295,9 @@ public static class Dialogos
         public static Botao Ok => new("OK", true, Padrao: true, Cancela: true);
     }
 }
+
+/// <summary>O tom de um aviso: escolhe o sinal e a cor do ícone.</summary>
+public enum TomDoAviso { Informacao, Pergunta, Atencao, Erro }
+
+/// <summary>A resposta de <see cref="Dialogos.PerguntarTresSaidas"/>: o primeiro botão, o segundo ou cancelar.</summary>
+public enum RespostaTripla { Sim, Nao, Cancelar }

@@ -25,10 +25,10 @@ public static class EditorDeEstiloDeCota
     /// <summary>As marcas, com o desenho de cada uma ao lado do nome.</summary>
     private static readonly (ArrowStyle Estilo, string Nome, string Desenho)[] Marcas =
     {
-        (ArrowStyle.Oblique, "Traço oblíquo", "M 2,20 L 30,20 M 10,26 L 20,14"),
-        (ArrowStyle.FilledArrow, "Seta cheia", "M 2,20 L 30,20 M 15,20 L 25,16 L 25,24 Z"),
-        (ArrowStyle.Dot, "Ponto", "M 2,20 L 30,20 M 15,20 A 3,3 0 1 1 14.9,20 Z"),
-        (ArrowStyle.None, "Nenhuma", "M 2,20 L 30,20 M 15,13 L 15,27"),
+        (ArrowStyle.Obliquo, "Traço oblíquo", "M 2,20 L 30,20 M 10,26 L 20,14"),
+        (ArrowStyle.Fechada, "Seta cheia", "M 2,20 L 30,20 M 15,20 L 25,16 L 25,24 Z"),
+        (ArrowStyle.Ponto, "Ponto", "M 2,20 L 30,20 M 15,20 A 3,3 0 1 1 14.9,20 Z"),
+        (ArrowStyle.Nenhuma, "Nenhuma", "M 2,20 L 30,20 M 15,13 L 15,27"),
     };
 
     /// <param name="dono">A janela pai (modal por cima dela), ou null.</param>
@@ -105,11 +105,11 @@ public static class EditorDeEstiloDeCota
                 Data = Geometry.Parse(desenho),
                 Width = 32,
                 Height = 40,
-                StrokeThickness = estilo == ArrowStyle.Oblique ? 2.4 : 1.4,
+                StrokeThickness = estilo == ArrowStyle.Obliquo ? 2.4 : 1.4,
                 Stretch = Stretch.None
             };
             traco.SetResourceReference(Shape.StrokeProperty, "TintaIcone");
-            if (estilo is ArrowStyle.FilledArrow or ArrowStyle.Dot)
+            if (estilo is ArrowStyle.Fechada or ArrowStyle.Ponto)
                 traco.SetResourceReference(Shape.FillProperty, "TintaIcone");
             var conteudo = new StackPanel { Width = 74 };
             conteudo.Children.Add(traco);

@@ -3,9 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using NordaVex.App.Licenca;
-using NordaVex.App.Themes;
 using NordaVex.Core.Output;
-using NordaVex.Core.Quantities.PlanilhaDePrecos;
+using static NordaVex.Core.Quantities.PlanilhaDePrecos;
 
 namespace NordaVex.App.Dialogs;
 

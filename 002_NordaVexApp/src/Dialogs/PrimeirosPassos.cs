@@ -1,9 +1,7 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using NordaVex.App.Dialogs.Estrutural;
 using NordaVex.App.Editing;
-using NordaVex.ViewModel;
 
 namespace NordaVex.App.Dialogs;
 
@@ -315,3 +313,6 @@ public static class PrimeirosPassos
         return janela;
     }
 }
+
+/// <summary>Os programas que têm um roteiro de primeiros passos.</summary>
+public enum ProgramaDosPassos { Desenho, Projeto, RaltaVik }

@@ -14,7 +14,7 @@ public static class AbaContextual
         // Several distinct kinds in the selection make the tab label "Seleção" and turn off the
         // wall-only commands.
         var especies = selecionados.Select(e => e.Tipo.Especie).Distinct().ToList();
-        var soParedes = especies.Count == 1 && especies[0] == ElementKind.Wall;
+        var soParedes = especies.Count == 1 && especies[0] == ElementKind.Parede;
         // One wall or beam in a mixed selection is enough to add Esticar/Aparar/Estender.
         var temBarra = selecionados.Any(e => e is WallElement or BeamElement); // Aparar/Estender cortam nas cotas das paredes e dos vãos das vigas
 
@@ -39,20 +39,20 @@ public static class AbaContextual
 
     public static string Rotulo(IReadOnlyList<ElementKind> especies) => especies.Count != 1 ? "Seleção" : especies[0] switch
     {
-        ElementKind.Wall => "Paredes",
-        ElementKind.Pillar => "Pilares",
-        ElementKind.Beam => "Vigas",
-        ElementKind.Slab => "Lajes",
-        ElementKind.Opening => "Esquadrias",
-        ElementKind.Floor => "Pisos",
-        ElementKind.Roof => "Coberturas",
-        ElementKind.Foundation => "Fundações",
-        ElementKind.RoofTruss => "Tesouras",
-        ElementKind.Purlin => "Terças",
-        ElementKind.Pile => "Estacas",
-        ElementKind.Ceiling => "Forros",
-        ElementKind.Stair => "Escadas",
-        ElementKind.Ramp => "Rampas",
+        ElementKind.Parede => "Paredes",
+        ElementKind.Pilar => "Pilares",
+        ElementKind.Viga => "Vigas",
+        ElementKind.Laje => "Lajes",
+        ElementKind.Esquadria => "Esquadrias",
+        ElementKind.Piso => "Pisos",
+        ElementKind.Cobertura => "Coberturas",
+        ElementKind.Fundacao => "Fundações",
+        ElementKind.Tesoura => "Tesouras",
+        ElementKind.Terca => "Terças",
+        ElementKind.Estaca => "Estacas",
+        ElementKind.Forro => "Forros",
+        ElementKind.Escada => "Escadas",
+        ElementKind.Rampa => "Rampas",
         _ => "Elementos",
     };
 
@@ -63,7 +63,7 @@ public static class AbaContextual
         if (a is null || b is null) return a is null && b is null;
         // Group names and button properties are ignored: two tabs with the same name and the same
         // command sequence count as equal even if they are grouped differently.
-        return a.Nome == b.Nome && a.Grupos.SelectMany(g => g.Botoes).Select(x => x.Comando)
+        return a.Titulo == b.Titulo && a.Grupos.SelectMany(g => g.Botoes).Select(x => x.Comando)
             .SequenceEqual(b.Grupos.SelectMany(g => g.Botoes).Select(x => x.Comando));
     }
 

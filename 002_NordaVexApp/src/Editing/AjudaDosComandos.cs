@@ -22,9 +22,9 @@ public static class AjudaDosComandos
         Carregar();
 
         // The contextual test comes first, so a contextual tab is never described as a menu path.
-        string onde = a.Aba.Contextual ? $"aba contextual {a.Aba.Nome} → {a.Grupo.Nome} (aparece com a seleção)"
-            : a.Aba.SoNoMenu || a.Botao.SoNoMenu ? "menu ☰ → " + a.Aba.Nome + " → " + a.Grupo.Nome
-            : "faixa de opções → aba " + a.Aba.Nome + " → " + a.Grupo.Nome;
+        string onde = a.Aba.Contextual ? $"aba contextual {a.Aba.Titulo} → {a.Grupo.Titulo} (aparece com a seleção)"
+            : a.Aba.SoNoMenu || a.Botao.SoNoMenu ? "menu ☰ → " + a.Aba.Titulo + " → " + a.Grupo.Titulo
+            : "faixa de opções → aba " + a.Aba.Titulo + " → " + a.Grupo.Titulo;
 
         string atalho = CommandRegistry.AtalhoDe(comando) ?? "";
         // Os apelidos desta linha (chamam o mesmo comando), sem repetir o atalho.
@@ -33,7 +33,7 @@ public static class AjudaDosComandos
         // Aliases are shown only alongside a shortcut; with no shortcut the typing line is empty.
         string digitar = atalho.Length == 0 ? "" : apelidos.Length == 0 ? atalho : atalho + "  (ou " + string.Join(", ", apelidos) + ")";
 
-        return new PaginaDeAjuda(comando, a.Botao.Nome, onde, a.Botao.Dica, digitar,
+        return new PaginaDeAjuda(comando, a.Botao.Rotulo, onde, a.Botao.Dica, digitar,
             _perguntas is not null && _perguntas.TryGetValue(comando, out var p) ? p : "",
             _abremJanela!.Contains(comando), Plano(comando));
     }

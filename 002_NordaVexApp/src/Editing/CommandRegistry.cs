@@ -622,7 +622,7 @@ public static class CommandRegistry
     /// Todo comando que o programa conhece, com os apelidos a que ele responde,
     /// separados por vírgula, em ordem do nome do comando.
     /// </summary>
-    public static IEnumerable<(AppCommand, string)> Listar()
+    public static IEnumerable<(AppCommand Comando, string Apelidos)> Listar()
     {
         // Each command appears once, with all of its aliases joined by ", ". Groups are sorted by
         // the enum member's name as text, not by its numeric value, so the order follows the

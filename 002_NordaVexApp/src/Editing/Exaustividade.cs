@@ -41,7 +41,7 @@ public static class PlanosDosComandos
     /// </summary>
     private static readonly (ModuloDeVenda Modulo, AppCommand[] Comandos)[] DeEdicao =
     {
-        (ModuloDeVenda.Base, new[]
+        (ModuloDeVenda.Desenho, new[]
         {
             AppCommand.Linha, AppCommand.Polilinha, AppCommand.Spline, AppCommand.Retangulo,
             AppCommand.Circulo, AppCommand.Arco, AppCommand.Elipse, AppCommand.Poligono,
@@ -81,7 +81,7 @@ public static class PlanosDosComandos
             AppCommand.Degrade, AppCommand.Tolerancia, AppCommand.CotaDeOrdenada,
             AppCommand.CotaDeArco, AppCommand.Mesclar, AppCommand.BarrasParaCalculo
         }),
-        (ModuloDeVenda.Modelagem, new[]
+        (ModuloDeVenda.Projeto, new[]
         {
             AppCommand.Parede, AppCommand.Laje, AppCommand.Porta, AppCommand.Janela,
             AppCommand.Pavimento, AppCommand.NovoProjeto, AppCommand.Escada, AppCommand.Rampa,
@@ -93,14 +93,14 @@ public static class PlanosDosComandos
             AppCommand.Isometrico, AppCommand.PranchaDoProjeto, AppCommand.PlantasDosPavimentos,
             AppCommand.Compatibilizar, AppCommand.Alca
         }),
-        (ModuloDeVenda.Estrutural, new[]
+        (ModuloDeVenda.Estrutura, new[]
         {
             AppCommand.Pilar, AppCommand.Viga, AppCommand.EstruturaDeConcreto,
             AppCommand.VentoDaResidencia, AppCommand.SoloDaResidencia, AppCommand.MemorialDaCasa,
             AppCommand.VigasSobParedes, AppCommand.PranchaDaEstrutura, AppCommand.PranchaDaArmacao
         }),
         // Instalação elétrica projetada.
-        (ModuloDeVenda.InstalacoesEletricas, new[]
+        (ModuloDeVenda.Eletrica, new[]
         {
             AppCommand.PrevisaoEletrica, AppCommand.DividirCircuitos,
             AppCommand.FormaDeInstalarEletrica, AppCommand.Unifilar, AppCommand.Multifilar,
@@ -112,14 +112,14 @@ public static class PlanosDosComandos
             AppCommand.QuadroDeCargas, AppCommand.LegendaDeSimbolos
         }),
         // Instalação hidráulica projetada — a paralela da elétrica.
-        (ModuloDeVenda.InstalacoesHidraulicas, new[]
+        (ModuloDeVenda.Hidrossanitario, new[]
         {
             AppCommand.AguaFria, AppCommand.PontoDeGas, AppCommand.Aparelho,
             AppCommand.RedeHidraulica, AppCommand.Hidraulica, AppCommand.Pluvial,
             AppCommand.Esgoto, AppCommand.IsometricoHidro,
             AppCommand.CalculoDeGas, AppCommand.RedeDeGas
         }),
-        (ModuloDeVenda.EstruturaMetalica, new[]
+        (ModuloDeVenda.RaltaVik, new[]
         {
             AppCommand.Galpao, AppCommand.Tesoura, AppCommand.Terca, AppCommand.Estaca
         })
@@ -131,7 +131,7 @@ public static class PlanosDosComandos
     private static readonly (ModuloDeVenda? Modulo, AppCommand[] Comandos)[] DoErp =
     {
         (null, new[] { AppCommand.ConfigurarSistema }),
-        (ModuloDeVenda.InstalacoesEletricas, new[] { AppCommand.ExportarComposicoes })
+        (ModuloDeVenda.Eletrica, new[] { AppCommand.ExportarComposicoes })
     };
 
     /// <summary>
@@ -148,7 +148,7 @@ public static class PlanosDosComandos
         {
             // Free commands still get a module, Base, but their Leitura nature makes Recusa pass
             // them before any module check.
-            tabela.Add(comando, new PlanoDoComando(ModuloDeVenda.Base, NaturezaDoComando.Leitura));
+            tabela.Add(comando, new PlanoDoComando(ModuloDeVenda.Desenho, NaturezaDoComando.Leitura));
         }
 
         foreach (var (modulo, comandos) in DeEdicao)
@@ -169,7 +169,7 @@ public static class PlanosDosComandos
             {
                 // A null module means Base, so ConfigurarSistema also needs a license that is not
                 // read-only.
-                tabela.Add(comando, new PlanoDoComando(modulo ?? ModuloDeVenda.Base, NaturezaDoComando.Erp));
+                tabela.Add(comando, new PlanoDoComando(modulo ?? ModuloDeVenda.Desenho, NaturezaDoComando.Erp));
             }
         }
 
@@ -209,7 +209,7 @@ public static class PlanosDosComandos
     {
         // An unlisted command is treated as a Modelagem edit, so it refuses unless the license
         // includes Modelagem.
-        var plano = De(comando) ?? new PlanoDoComando(ModuloDeVenda.Modelagem, NaturezaDoComando.Edicao);
+        var plano = De(comando) ?? new PlanoDoComando(ModuloDeVenda.Projeto, NaturezaDoComando.Edicao);
         // Read-only commands pass every license, read-only and trial included, before any module
         // is checked.
         if (plano.Natureza == NaturezaDoComando.Leitura)
@@ -246,7 +246,7 @@ public static class PlanosDosComandos
     {
         // Paid modules depend only on the license listing them; SomenteLeitura is not checked on
         // this path.
-        if (modulo != ModuloDeVenda.Base)
+        if (modulo != ModuloDeVenda.Desenho)
         {
             return direitos.Inclui(modulo);
         }
@@ -257,5 +257,5 @@ public static class PlanosDosComandos
 
     /// <summary>Se a licença inclui algum módulo além do básico.</summary>
     public static bool EditaOModelo(Direitos direitos)
-        => direitos.Modulos.Any(m => m != ModuloDeVenda.Base);
+        => direitos.Modulos.Any(m => m != ModuloDeVenda.Desenho);
 }

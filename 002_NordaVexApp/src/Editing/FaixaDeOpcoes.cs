@@ -15,7 +15,21 @@ public sealed record AbaDaFaixa(
     IReadOnlyList<GrupoDaFaixa> Grupos,
     Disciplina? Disciplina = null,
     bool ApenasParaLayout = false,
-    bool ApenasParaTerreno = false);
+    bool ApenasParaTerreno = false,
+    bool SoNoProjeto = false,
+    bool Contextual = false)
+{
+    /// <summary>Esta aba aparece num modelo de disciplina?</summary>
+    public bool VisivelEm(bool projeto, Disciplina? disciplina) =>
+        projeto
+            ? Disciplina is not { } d || disciplina is not { } projetoDe || d == projetoDe
+            : !SoNoProjeto;
+
+    /// <summary>Esta aba não tem botão em aba ganha: ela existe inteira no menu.</summary>
+    public bool SoNoMenu =>
+        Grupos.All(g => g.Painel == PainelDaFaixa.Nenhum)
+        && Grupos.SelectMany(g => g.Botoes).All(b => b.SoNoMenu);
+}
 
 /// <summary>
 /// Um grupo de botões. <see cref="Painel"/> nomeia o bloco que ganha vida quando este
@@ -44,7 +58,11 @@ public sealed record BotaoDaFaixa(
     string Dica,
     bool Grande = false,
     bool QuebraAntesDeste = false,
-    string? RotuloCurto = null);
+    string? RotuloCurto = null,
+    bool SoNoMenu = false)
+{
+    public string RotuloNaFaixa => RotuloCurto ?? Rotulo;
+}
 
 /// <summary>O bloco de condução que cada grupo pode ativar.</summary>
 public enum PainelDaFaixa

@@ -1,6 +1,5 @@
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
-using NordaVex.Core.Indexing;
 using NordaVex.Core.Model;
 
 namespace NordaVex.App.Editing;

@@ -116,7 +116,7 @@ namespace NordaVex.App.Licenca
             var validade = ValidadeDeTeste.Verificar();
             // An old-style trial counts only when its check is not Absent and it has an expiry
             // date; otherwise null sends the caller to viewer rights.
-            var expira = validade.Situacao != SituacaoDaValidade.Ausente
+            var expira = validade.Situacao != SituacaoDaValidade.SemLimite
                 && validade.Expira is { } fim ? fim : (DateTime?)null;
             if (expira is null) return null;
             return AvaliacaoDaLicenca.DoTesteAntigo(agora, expira.Value,

@@ -2,7 +2,6 @@ using NordaVex.App.Licenca;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
-using NordaVex.Io.Output;
 using SkiaSharp;
 
 namespace NordaVex.App.Output;

@@ -1,6 +1,6 @@
 using NordaVex.Core.Geometry3;
 using NordaVex.Structural.Building;
-using NordaVex.Structural.Building.GalpaoEspacial;
+using static NordaVex.Structural.Building.GalpaoEspacial;
 using NordaVex.Structural.Model;
 using SkiaSharp;
 using System;

@@ -9,16 +9,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using NordaVex.App.ComandosExibicao;
-using NordaVex.App.Desenho;
 using NordaVex.App.Dialogs;
-using NordaVex.Core.Entities;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Quantities;
 using NordaVex.Structural.Building;
-using NordaVex.Structural.Civil;
 using NordaVex.Structural.Custos;
-using NordaVex.Structural.Models;
 using NordaVex.Structural;
 using SkiaSharp;
 

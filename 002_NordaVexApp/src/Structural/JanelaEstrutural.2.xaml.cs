@@ -15,10 +15,7 @@ using NordaVex.Core.Model;
 using NordaVex.Core.Output;
 using NordaVex.Structural;
 using NordaVex.Structural.Building;
-using NordaVex.Structural.Concreto;
 using NordaVex.Structural.Fabricacao;
-using NordaVex.Structural.Project;
-using NordaVex.Structural.Projeto;
 
 namespace NordaVex.App.Structural
 {
@@ -252,16 +249,16 @@ namespace NordaVex.App.Structural
             if (_projeto.Geminado)
                 Explicacao("Largura total: " + Fmt(_projeto.LarguraM) + " m — a soma dos vãos do geminado (abaixo).");
             else
-                Numero("Largura (vão livre), m", _projeto.LarguraM, v => _projeto.LarguraM = v, "é o vão que a tesoura vence");
+                Numero("Largura (vão livre), m", _projeto.LarguraM, MudarLargura, "é o vão que a tesoura vence");
             Campos.Texto("Galpão geminado — vãos, m (ex.: 12; 12)", _projeto.Geminado ? string.Join("; ", _projeto.Vaos.Select(Fmt)) : "",
-                v => _projeto.Vaos = ProjetoDeGalpao.ParseVaos(v, _projeto), null, 220);
+                MudarVaos, null, 220);
             Explicacao("Em branco: um vão só. Dois ou mais números: as tesouras ficam lado a lado e os apoios do meio sentam em pilares " +
                 "centrais. A ponte rolante ainda não vale no geminado (o mezanino vale, encostado numa parede de fora); o beiral e o cocho saem.");
             if (_projeto.Geminado) MontarCalha();
-            Numero("Comprimento, m", _projeto.ComprimentoM, v => _projeto.ComprimentoM = v, "na direção da cumeeira");
-            Numero("Pé-direito, m", _projeto.PeDireitoM, v => _projeto.PeDireitoM = v, "do piso ao apoio da tesoura");
+            Numero("Comprimento, m", _projeto.ComprimentoM, MudarComprimento, "na direção da cumeeira");
+            Numero("Pé-direito, m", _projeto.PeDireitoM, MudarPeDireito, "do piso ao apoio da tesoura");
             Numero($"Vão entre pórticos, m",
-                _projeto.VaoEntrePorticosM, v => _projeto.VaoEntrePorticosM = v,
+                _projeto.VaoEntrePorticosM, MudarVaoEntrePorticos,
                 $"cabem {_projeto.NumeroDeBaias} vãos de {_projeto.EspacamentoRealM:0.##} m " +
                 $"({_projeto.NumeroDePorticos} pórticos) — é também a largura de influência de cada pórtico");
 
@@ -271,16 +268,16 @@ namespace NordaVex.App.Structural
             // hint says so.
             bool derivada = _projeto.TesouraPersonalizada == null && (forma <= FormaDaTesoura.WarrenPlano || forma == FormaDaTesoura.SHN);
             Escolha("Águas", new[] { 1, 2 }, _projeto.Aguas, a => a == 1 ? "Uma água (mono)" : "Duas águas",
-                v => _projeto.Aguas = v,
+                MudarAguas,
                 derivada ? "" : "a tesoura " + TrussParameters.Nome(forma).ToLowerInvariant() + " decide as águas sozinha", 160);
             // Trapezoidal shapes and custom trusses take their rise from the shape, so the slope
             // field has no effect on them.
             bool inclinacaoVale = _projeto.TesouraPersonalizada == null
                 && !(forma == FormaDaTesoura.TrapezoidalSimetrica || forma == FormaDaTesoura.TrapezoidalInvertida);
-            Numero("Inclinação, %", _projeto.InclinacaoPercentual, v => _projeto.InclinacaoPercentual = v,
+            Numero("Inclinação, %", _projeto.InclinacaoPercentual, MudarInclinacao,
                 inclinacaoVale ? $"{_projeto.InclinacaoGraus:0.#}° — a NBR 6123 tabela os coeficientes de vento em graus"
                 : "não vale para esta tesoura: a forma é que dá a subida");
-            Numero("Espaçamento das terças, m", _projeto.EspacamentoDeTercasM, v => _projeto.EspacamentoDeTercasM = v,
+            Numero("Espaçamento das terças, m", _projeto.EspacamentoDeTercasM, MudarEspacamentoDeTercas,
                 "medido NA INCLINAÇÃO, que é onde a telha se apoia; no automático é ele que define os nós da tesoura " +
                 "(o número de painéis e a terça a cada N nós ficam na etapa Sistema e tesoura)");
             Explicacao($"Altura total até o ponto mais alto: {_projeto.AlturaTotalM:0.##} m. " +
@@ -295,35 +292,35 @@ namespace NordaVex.App.Structural
             var pl = _projeto.Platibanda;
             // Unticking drops the whole parapet object, so its values are lost; ticking again
             // starts from the defaults.
-            Marcar("Platibanda nas laterais", pl != null, v => _projeto.Platibanda = v ? new DadosDaPlatibanda() : null,
+            Marcar("Platibanda nas laterais", pl != null, LigarPlatibanda,
                 "o pilar continua acima do apoio da tesoura, em balanço, e segura a parede que esconde a cobertura");
             if (pl != null)
             {
-                Numero("Altura acima do pé-direito, m", pl.AlturaM, v => pl.AlturaM = v,
+                Numero("Altura acima do pé-direito, m", pl.AlturaM, MudarAlturaDaPlatibanda,
                     $"o pilar fica com {_projeto.AlturaDoPilarM:0.##} m do chão ao alto");
-                Numero("Peso do fechamento, kN/m²", pl.PesoKnM2, v => pl.PesoKnM2 = v,
+                Numero("Peso do fechamento, kN/m²", pl.PesoKnM2, MudarPesoDaPlatibanda,
                     "referência: telha ou placa leve — digite o do material");
-                Numero("Coeficiente de força do vento", pl.CoeficienteDeForca, v => pl.CoeficienteDeForca = v,
+                Numero("Coeficiente de força do vento", pl.CoeficienteDeForca, MudarCoeficienteDaPlatibanda,
                     "REFERÊNCIA a conferir na NBR 6123 (a ordem de um muro isolado); a platibanda das empenas não é modelada");
             }
 
             Subtitulo("Puxado (alpendre)");
             var pu = _projeto.Puxado;
             // Same as the parapet: unticking throws the lean-to data away.
-            Marcar("Puxado encostado num pilar lateral", pu != null, v => _projeto.Puxado = v ? new DadosDoPuxado() : null,
+            Marcar("Puxado encostado num pilar lateral", pu != null, LigarPuxado,
                 "uma água a mais, com viga rotulada no pilar do galpão e um pilar de fora engastado na base");
             // The lean-to fields are only built when a lean-to exists, since they all write into
             // pu.
             if (pu == null) return;
-            Escolha("Lado", new[] { 0, 1 }, pu.Lado, l => l == 0 ? "Esquerdo" : "Direito", v => pu.Lado = v, "", 160);
-            Numero("Largura (quanto sai do galpão), m", pu.LarguraM, v => pu.LarguraM = v, "");
-            Numero("Apoio no pilar do galpão, m", pu.CotaNoPilarM, v => pu.CotaNoPilarM = v,
+            Escolha("Lado", new[] { 0, 1 }, pu.Lado, l => l == 0 ? "Esquerdo" : "Direito", MudarLadoDoPuxado, "", 160);
+            Numero("Largura (quanto sai do galpão), m", pu.LarguraM, MudarLarguraDoPuxado, "");
+            Numero("Apoio no pilar do galpão, m", pu.CotaNoPilarM, MudarCotaDoPuxado,
                 $"zero = no pé-direito ({_projeto.PeDireitoM:0.##} m)");
-            Numero("Inclinação, %", pu.InclinacaoPercentual, v => pu.InclinacaoPercentual = v,
+            Numero("Inclinação, %", pu.InclinacaoPercentual, MudarInclinacaoDoPuxado,
                 $"caindo para fora: o pilar de fora fica com {pu.AlturaDoPilarDeForaM(_projeto):0.##} m");
-            Numero("Vento: coeficiente de sucção", pu.CpSuccao, v => pu.CpSuccao = v,
+            Numero("Vento: coeficiente de sucção", pu.CpSuccao, MudarSuccaoDoPuxado,
                 $"levanta a água; NBR 6123:2023, tabela 24: {pu.CoeficienteDaNorma:0.##} nesta inclinação (uniforme equivalente)");
-            Numero("Vento: coeficiente de pressão", pu.CpPressao, v => pu.CpPressao = v,
+            Numero("Vento: coeficiente de pressão", pu.CpPressao, MudarPressaoDoPuxado,
                 $"empurra para baixo, num caso de vento próprio; a mesma tabela: {pu.CoeficienteDaNorma:0.##}");
             Explicacao("A cobertura do puxado tem o mesmo peso e a mesma sobrecarga da do galpão. " +
                 "A base do pilar de fora não entra no quadro de cargas na fundação nem nas ligações detalhadas.");

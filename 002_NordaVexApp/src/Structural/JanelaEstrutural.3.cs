@@ -74,7 +74,7 @@ public partial class JanelaEstrutural : Window
             {
                 return;
             }
-            string? erro = editor.MoverNo(no, new Point2(novoX, g.Nos[no].Y));
+            string? erro = editor.MoverNoPara(no, new Point2(novoX, g.Nos[no].Y));
             if (erro is not null) StatusText.Text = erro;
         };
         cy.LostFocus += (_, _) =>
@@ -85,7 +85,7 @@ public partial class JanelaEstrutural : Window
             }
             // Like x: it keeps the current x and moves only y. Any error from the editor goes to
             // the status bar instead of being thrown.
-            string? erro = editor.MoverNo(no, new Point2(g.Nos[no].X, novoY));
+            string? erro = editor.MoverNoPara(no, new Point2(g.Nos[no].X, novoY));
             if (erro is not null) StatusText.Text = erro;
         };
         // Enter in x only moves focus to y, and that LostFocus is what commits x. Enter in y hands
@@ -103,7 +103,7 @@ public partial class JanelaEstrutural : Window
         };
         // A click passes only this node to the editor, which works on the set of purlin nodes. The
         // checkbox state is not read here.
-        terca.Click += (_, _) => RodarEdicao(() => editor.Tercas(new[] { no }));
+        terca.Click += (_, _) => RodarEdicao(() => editor.AlternarTerca(no));
         Formulario.Children.Add(terca);
         Explicacao($"{g.Barras.Count(b => b.A == no || b.B == no)} barra(s) chegam neste nó.");
 
@@ -111,7 +111,7 @@ public partial class JanelaEstrutural : Window
         if (g.Barras.Count(b => b.A == no || b.B == no) == 2 && !g.Apoios.Contains(no))
         {
             WrapPanel botoes = new();
-            Botao("Unir as duas barras (tirar o nó)", () => RodarEdicao(() => editor.Unir(new[] { no })),
+            Botao("Unir as duas barras (tirar o nó)", () => RodarEdicao(() => editor.Unir(no)),
                 "Só quando as duas estão em linha e no mesmo grupo", botoes);
             Formulario.Children.Add(botoes);
         }

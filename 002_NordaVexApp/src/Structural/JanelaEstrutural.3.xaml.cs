@@ -4,16 +4,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using NordaVex.App.Dialogs;
-using NordaVex.App.Ifc;
-using NordaVex.App.Modelador.Formularios;
 using NordaVex.App.Structural.Ancoragem;
-using NordaVex.App.Structural.Cait;
-using NordaVex.App.Structural.Cat;
 using NordaVex.App.Structural.Formularios;
 using NordaVex.Structural.Building;
 using NordaVex.Structural.Design.Connections;
 using NordaVex.Structural.Loads;
-using NordaVex.Structural.Production;
 using NordaVex.Structural.Reporting;
 using Microsoft.Win32;
 using SkiaSharp;
@@ -34,15 +29,15 @@ public partial class JanelaEstrutural : Window
             // checkbox's own handler.
             Adiar(() => MostrarEtapa(EtapaDoCalculo.PilarEFundacao));
         }, "sem longarinas: a placa vence o vão entre pilares e sai dimensionada no cálculo " +
-           "(vento, cortante, flecha e o saque da fôrma)", linha: true);
+           "(vento, cortante, flecha e o saque da fôrma)", invalidaResultado: true);
         // The panel fields appear only while panels are on.
         if (!_projeto.FechamentoEmPlacas) return;
         Numero("Altura de cada placa (m)", _projeto.AlturaDaPlacaM,
             v => { if (v >= 0.5) _projeto = _projeto with { AlturaDaPlacaM = v }; },
-            "trava o pilar de empena no plano da parede", liga: true);
+            "trava o pilar de empena no plano da parede", invalidaResultado: true);
         Numero("Espessura da placa (m; 0 = a menor que passa)", _projeto.EspessuraDaPlacaM,
             v => _projeto = _projeto with { EspessuraDaPlacaM = Math.Max(0, v) },
-            "o programa tenta 10, 12, 15 e 20 cm", liga: true);
+            "o programa tenta 10, 12, 15 e 20 cm", invalidaResultado: true);
         // A result is shown only when it exists and matches the current input. A stale result is
         // hidden rather than shown out of date.
         if (_calculado?.Placa is { } pl && !_desatualizado)
@@ -107,20 +102,20 @@ public partial class JanelaEstrutural : Window
     private void MontarAssistente()
     {
         Subtitulo("Galpão novo, em seis perguntas");
-        Numero("Largura (vão livre), m", _assistente.Largura, v => _assistente.Largura = v, liga: false);
-        Numero("Comprimento, m", _assistente.Comprimento, v => _assistente.Comprimento = v, liga: false);
-        Numero("Pé-direito, m", _assistente.PeDireito, v => _assistente.PeDireito = v, liga: false);
+        Numero("Largura (vão livre), m", _assistente.Largura, v => _assistente.Largura = v, invalidaResultado: false);
+        Numero("Comprimento, m", _assistente.Comprimento, v => _assistente.Comprimento = v, invalidaResultado: false);
+        Numero("Pé-direito, m", _assistente.PeDireito, v => _assistente.PeDireito = v, invalidaResultado: false);
         // The null first entry is the "other city" option.
         var cidades = new List<CidadeDoVento?> { null };
         cidades.AddRange(IsopletasDasCidades.Todas);
         Escolha("Cidade da obra", cidades, _assistente.Cidade,
             c => c is null ? "Outra (o vento padrão; digite o V₀ na etapa Vento)" : $"{c.Nome}/{c.Uf} — V₀ {c.V0:0} m/s",
-            c => _assistente.Cidade = c, "dá a velocidade básica do vento", alarga: 320, liga: false);
+            c => _assistente.Cidade = c, "dá a velocidade básica do vento", largura: 320, invalidaResultado: false);
         Escolha("Pilar", Enum.GetValues<TipoDePilar>(), _assistente.Pilar,
-            p => p == TipoDePilar.PreMoldado ? "Concreto pré-moldado" : "Perfil metálico",
-            p => _assistente.Pilar = p, alarga: 240, liga: false);
+            p => p == TipoDePilar.PreMoldadoDeConcreto ? "Concreto pré-moldado" : "Perfil metálico",
+            p => _assistente.Pilar = p, largura: 240, invalidaResultado: false);
         Escolha("Telha", Enumerable.Range(0, Coberturas.Length).ToList(), _assistente.Telha,
-            i => Coberturas[i].Nome, i => _assistente.Telha = i, alarga: 280, liga: false);
+            i => Coberturas[i].Nome, i => _assistente.Telha = i, largura: 280, invalidaResultado: false);
         var botoes = new WrapPanel();
         Botao("Criar o galpão e calcular", CriarPeloAssistente,
             "Começa um cálculo novo com estas respostas e calcula (o resto fica com os padrões do RaltaVik)",
@@ -363,12 +358,12 @@ public partial class JanelaEstrutural : Window
         Subtitulo("Escolhas");
         this.Escolha("Barras de alma na chapa de nó", Enum.GetValues<LigacaoDosNos>(),
             _projeto.LigacaoDosNos,
-            q => q == LigacaoDosNos.Soldadas ? "Soldadas (na fábrica)" : "Parafusadas (montagem no campo)",
+            q => q == LigacaoDosNos.Soldada ? "Soldadas (na fábrica)" : "Parafusadas (montagem no campo)",
             r =>
             {
                 _projeto = _projeto with { LigacaoDosNos = r };
                 ProjetoMudou();
-            }, alarga: 280, liga: true);
+            }, largura: 280, invalidaResultado: true);
         // The A36 anchor rod class is not offered for bolts. A stored name not found in the
         // catalogue falls back to A325.
         this.Escolha("Parafusos", ClasseDeParafuso.Catalogo.Where(c => c != ClasseDeParafuso.ChumbadorA36).ToList(),
@@ -377,7 +372,7 @@ public partial class JanelaEstrutural : Window
             {
                 _projeto = _projeto with { ClasseDoParafuso = c.Nome };
                 ProjetoMudou();
-            }, alarga: 200, liga: true);
+            }, largura: 200, invalidaResultado: true);
         this.Escolha("Diâmetro do parafuso", DiametrosDoParafuso,
             DiametrosDoParafuso.MinBy(d => Math.Abs(d - _projeto.DiametroDoParafusoMm)),
             d => d <= 0 ? "Automático (por ligação)" : "ø" + BitolaDeParafuso.DoDiametroMm(d).Nome,
@@ -385,14 +380,14 @@ public partial class JanelaEstrutural : Window
             {
                 _projeto = _projeto with { DiametroDoParafusoMm = d };
                 ProjetoMudou();
-            }, "o da aba da terça é sempre 1/2\"; os chumbadores são escolhidos à parte", alarga: 220, liga: true);
+            }, "o da aba da terça é sempre 1/2\"; os chumbadores são escolhidos à parte", largura: 220, invalidaResultado: true);
         this.Escolha("Eletrodo", Eletrodo.Catalogo,
             Eletrodo.Catalogo.FirstOrDefault(e => e.Nome == _projeto.Eletrodo) ?? Eletrodo.E70,
             e => e.Nome, e =>
             {
                 _projeto = _projeto with { Eletrodo = e.Nome };
                 ProjetoMudou();
-            }, alarga: 160, liga: true);
+            }, largura: 160, invalidaResultado: true);
         Subtitulo("Transporte da tesoura");
         var opcoesPecas = new List<int> { 0, 1, 2, 3, 4, 5, 6 };
         this.Escolha("Em quantas peças a tesoura vai para a obra", opcoesPecas,
@@ -401,12 +396,12 @@ public partial class JanelaEstrutural : Window
                 _ => $"{n} peças" },
             n => _projeto = _projeto with { PecasDaTesoura = n },
             "as emendas ficam nas divisões iguais, no nó mais perto, e são dimensionadas ali; o caminhão é a escolha da fábrica (etapa Fabricação)",
-            alarga: 320, liga: true);
+            largura: 320, invalidaResultado: true);
         this.Escolha("União das peças na obra", Enum.GetValues<UniaoDasPecas>(), _projeto.UniaoDasPecas,
             u => u == UniaoDasPecas.Parafusada ? "Parafusada (talas nos banzos)" : "Soldada (penetração total na obra)",
             u => _projeto = _projeto with { UniaoDasPecas = u },
             "soldada pede soldador qualificado e inspeção na obra; parafusada monta sem solda",
-            alarga: 320, liga: true);
+            largura: 320, invalidaResultado: true);
         // The choices above always show. The result only shows after a calculation, and a stale
         // result stays visible under a warning.
         if (_calculado?.Ligacoes is not { } ligacoes) return;
@@ -424,7 +419,7 @@ public partial class JanelaEstrutural : Window
         this.Escolha("Ver o detalhe de", Enumerable.Range(0, ligacoes.Itens.Count).ToList(),
             _ligacaoVista,
             i => $"{ligacoes.Itens[i].Nome} ({ligacoes.Itens[i].Aproveitamento:P0})",
-            i => { _ligacaoVista = i; Desenho.InvalidateVisual(); }, alarga: 420, liga: true);
+            i => { _ligacaoVista = i; Desenho.InvalidateVisual(); }, largura: 420, invalidaResultado: true);
         foreach (var ligacao in ligacoes.Itens)
         {
             Subtitulo(ligacao.Nome);
@@ -434,7 +429,7 @@ public partial class JanelaEstrutural : Window
                 Explicacao($"• {verificacao.Nome}: {verificacao.Aproveitamento:P0} — " +
                     $"{verificacao.Detalhe}");
             foreach (var aviso in ligacao.Verificacao.Avisos)
-                Alerta("• " + aviso, alarga: false);
+                Alerta("• " + aviso, grave: false);
             // Os chumbadores saem da ligação: a calculadora de ancoragem abre com ela.
             if (ligacao.Ancoragem is { } ancoragem)
                 Botao("Abrir na calculadora de ancoragem", () => JanelaDaAncoragem.AbrirComLigacao(
@@ -442,7 +437,7 @@ public partial class JanelaEstrutural : Window
                     "a planta, os cortes, a memória de cada modo da EN 1992-4 e a prancha do detalhe — " +
                     "para conferir ou ajustar à mão");
         }
-        foreach (var aviso in ligacoes.Avisos) Alerta(aviso, alarga: false);
+        foreach (var aviso in ligacoes.Avisos) Alerta(aviso, grave: false);
     }
 
     private void DesenharLigacao(SKCanvas canvas, SKRect area)

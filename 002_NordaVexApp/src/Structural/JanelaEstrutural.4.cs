@@ -11,8 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using NordaVex.App.Estilos;
-using NordaVex.App.Hints;
 using NordaVex.App.Interop;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
@@ -25,7 +23,6 @@ using NordaVex.Structural.Design;
 using NordaVex.Structural.Building;
 using NordaVex.Core.Model;
 using NordaVex.Structural.Fabricacao;
-using NordaVex.App.Document;
 using Microsoft.Win32;
 
 namespace NordaVex.App.Structural;

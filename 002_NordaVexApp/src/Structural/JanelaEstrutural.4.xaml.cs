@@ -6,12 +6,12 @@ using System.Windows.Data;
 using System.Windows.Media;
 using NordaVex.App.Dialogs;
 using NordaVex.Structural.Building;
-using NordaVex.Structural.Building.GalpaoEspacial;
+using static NordaVex.Structural.Building.GalpaoEspacial;
 using NordaVex.Structural.Custos;
 using NordaVex.Structural.Design;
 using NordaVex.Structural.Model;
 using Microsoft.Win32;
-using static NordaVex.App.Structural.FormularioHelpers;
+using static NordaVex.App.Structural.Formularios.CamposDoFormulario;
 
 namespace NordaVex.App.Structural;
 
@@ -179,7 +179,7 @@ public partial class JanelaEstrutural : Window
     bool No3D => _etapa == EtapaDoCalculo.Espaco ||
         (_vista3D && _calculado is not null &&
             _etapa is not (EtapaDoCalculo.EditarTesoura or EtapaDoCalculo.Ligacoes
-                or EtapaDoCalculo.Pecas or EtapaDoCalculo.Resultados));
+                or EtapaDoCalculo.Fabricacao or EtapaDoCalculo.Resultados));
 
     void AoTrocarVista3D(object sender, RoutedEventArgs e)
     {

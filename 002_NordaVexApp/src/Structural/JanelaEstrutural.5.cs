@@ -106,45 +106,45 @@ public partial class JanelaEstrutural : Window
         // Ticking creates fresh mezzanine data and unticking drops it entirely, so the earlier
         // inputs are not kept after unticking.
         Marcar("O galpão tem mezanino", m != null,
-            ligado => { _projeto.Mezanino = ligado ? new DadosDoMezanino(PastaMezanino()) : null; TemPredios(); Recalcular(); sujar(); },
+            LigarMezanino,
             "só com pilar pré-moldado: o mezanino apoia em consolo de concreto");
         // The rest of the form only exists while the shed has a mezzanine.
         if (m is null) return;
 
         Subtitulo("Onde fica");
         Escolha("Parede", Enum.GetValues<LadoDoMezanino>(), m.Lado, l => l.Nome(),
-            l => { m.Lado = l; Recalcular(); sujar(); }, "", 200);
+            MudarLadoDoMezanino, "", 200);
         Numero("Profundidade (m) — o vão da laje", m.ProfundidadeM,
-            v => { m.ProfundidadeM = v; Recalcular(); sujar(); },
+            MudarProfundidadeDoMezanino,
             "do eixo do pilar do galpão à linha de pilares do mezanino");
         Numero("Cota do piso (m)", m.CotaDoPisoM,
-            v => { m.CotaDoPisoM = v; Recalcular(); sujar(); },
+            MudarCotaDoMezanino,
             "o apoio das vigas no consolo, a partir do piso do galpão");
         Marcar("Consolo metálico no pilar do galpão (chapa embutida com pinos)", m.ConsoloMetalico,
-            ligado => { m.ConsoloMetalico = ligado; Recalcular(); sujar(); },
+            MudarConsoloDoMezanino,
             "no lugar do consolo de concreto; para reações grandes num pilar estreito o concreto não segura, e o programa diz");
 
         Subtitulo("Cargas");
         Escolha("Uso do piso", Enum.GetValues<UsoDoPiso>(), m.Uso, u => u.Nome(),
-            u => { m.Uso = u; Recalcular(); sujar(); }, "decide os ψ da sobrecarga (NBR 6118, tabela 11.2)", 320);
+            MudarUsoDoMezanino, "decide os ψ da sobrecarga (NBR 6118, tabela 11.2)", 320);
         Numero("Sobrecarga (kN/m²)", m.SobrecargaKnM2,
-            v => { m.SobrecargaKnM2 = v; Recalcular(); sujar(); },
+            MudarSobrecargaDoMezanino,
             "a do uso, pela NBR 6120 — depósito leve, arquivo, escritório…");
         Numero("Revestimento (kN/m²)", m.RevestimentoKnM2,
-            v => { m.RevestimentoKnM2 = v; Recalcular(); sujar(); });
+            MudarRevestimentoDoMezanino);
         Numero("Capa de concreto (m)", m.CapaM,
-            v => { m.CapaM = v; Recalcular(); sujar(); },
+            MudarCapaDoMezanino,
             "moldada no lugar; entra como carga, sem a seção composta");
 
         Subtitulo("As peças");
         Escolha("Laje", Enum.GetValues<LajeDoMezanino>(), m.Laje, l => l.Nome(),
-            l => { m.Laje = l; Recalcular(); sujar(); }, "", 260);
+            MudarLajeDoMezanino, "", 260);
         Marcar("Vigas protendidas (em pista)", m.VigaProtendida,
-            v => { m.VigaProtendida = v; Recalcular(); sujar(); }, "desmarcado: concreto armado");
+            MudarVigaProtendida, "desmarcado: concreto armado");
         Escolha("Classe de agressividade", Enum.GetValues<ClasseDeAgressividade>(), m.Classe, c => c.Nome(),
-            c => { m.Classe = c; Recalcular(); sujar(); }, "decide o nível de protensão (NBR 6118, tabela 13.4)", 320);
+            MudarClasseDoMezanino, "decide o nível de protensão (NBR 6118, tabela 13.4)", 320);
         Escolha("Concreto das peças", ConcreteGrade.Catalogo, m.Concreto, g => g.Nome,
-            g => { m.Concreto = g; Recalcular(); sujar(); }, "", 160);
+            MudarConcretoDoMezanino, "", 160);
         var problema = _projeto.Problema();
         // The project-level problem is shown only while a mezzanine is on, because this page is
         // about it.
@@ -155,9 +155,9 @@ public partial class JanelaEstrutural : Window
         // The results are still shown after an edit, but flagged as stale until the next
         // calculation.
         if (_desatualizado) Alerta("O resultado abaixo é de antes da última mudança. Calcule de novo (F5).");
-        Resultado("Laje", $"{c.Laje.Nome}, {c.Laje.Armadura}; {c.Paineis} painéis", c.VerificacaoDaLaje);
-        Resultado("Vigas", $"{c.Viga.Nome}, {c.Viga.Armadura}; {c.Vigas} peças de {c.Viga.VaoM:0.##} m", c.VerificacaoDaViga);
-        Resultado("Pilares do mezanino", $"{c.Pilar.B * 100:0}×{c.Pilar.H * 100:0} cm, {c.BarrasDoPilar} {c.BitolaDoPilar}; {c.Pilares} pilares",
+        MostrarVerificacao("Laje", $"{c.Laje.Nome}, {c.Laje.Armadura}; {c.Paineis} painéis", c.VerificacaoDaLaje);
+        MostrarVerificacao("Vigas", $"{c.Viga.Nome}, {c.Viga.Armadura}; {c.Vigas} peças de {c.Viga.VaoM:0.##} m", c.VerificacaoDaViga);
+        MostrarVerificacao("Pilares do mezanino", $"{c.Pilar.B * 100:0}×{c.Pilar.H * 100:0} cm, {c.BarrasDoPilar} {c.BitolaDoPilar}; {c.Pilares} pilares",
             c.VerificacaoDoPilar);
 
         // c came from _calculado, so _calculado cannot be null here.
@@ -165,11 +165,11 @@ public partial class JanelaEstrutural : Window
         // The concrete corbel result is used when its dimension data is present. Otherwise the
         // metal corbel over the embedded plate is reported, if it was calculated.
         if (consolo is not null && _calculado.DadosDoConsoloDoMezanino is { } dc)
-            Resultado("Consolo no pilar do galpão",
+            MostrarVerificacao("Consolo no pilar do galpão",
                 $"{dc.LarguraM * 100:0}×{dc.AlturaM * 100:0} cm, consolo {dc.Tipo}; tirante {dc.Barras} {dc.Bitola}; " +
                 $"{c.ReacaoG:0.#} kN (G) + {c.ReacaoQ:0.#} kN (Q) a {c.Excentricidade:0.##} m do eixo", consolo);
         else if (_calculado.ConsoloDoMezaninoNoConcreto is { } tab && _calculado.ConsoloDoMezanino is { } verMetal)
-            Resultado("Consolo metálico no pilar do galpão",
+            MostrarVerificacao("Consolo metálico no pilar do galpão",
                 $"{tab.Consolo.Perfil.Nome} com {tab.Consolo.ComprimentoM * 1000:0} mm na chapa embutida de " +
                 $"{tab.Chapa.Altura * 1000:0} × {tab.Chapa.Largura * 1000:0} × {tab.Chapa.Espessura * 1000:0.#} mm, " +
                 $"{tab.Pinos} pinos {tab.Pino.Nome}; {c.ReacaoG:0.#} kN (G) + {c.ReacaoQ:0.#} kN (Q)", verMetal);

@@ -91,7 +91,7 @@ public partial class JanelaEstrutural : Window
         if (formaAtual == FormaDaTesoura.Cumeeira && _projeto.TesouraPersonalizada is null)
         {
             Explicacao("No pórtico de alma cheia a ligação viga–pilar é sempre rígida: é ela que segura o pórtico contra o vento.");
-            if (_projeto.TipoDePilar == TipoDePilar.PreMoldado)
+            if (_projeto.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto)
             {
                 Alerta("O pórtico de alma cheia pede pilar metálico. Com pilar pré-moldado a ligação rígida viga–pilar de concreto precisa de detalhe próprio.",
                     true, null);
@@ -108,7 +108,7 @@ public partial class JanelaEstrutural : Window
         }
 
         // On precast columns the truss only rests on top, so the connection choice is not offered.
-        if (_projeto.TipoDePilar == TipoDePilar.PreMoldado)
+        if (_projeto.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto)
         {
             Explicacao("Sobre pilar pré-moldado a tesoura é apoiada: assenta no topo do pilar e não transmite " +
                        "momento. O pórtico fica em pé pela base engastada no cálice.");

@@ -10,7 +10,6 @@ using NordaVex.Structural.Building;
 using NordaVex.Structural.Model;
 using NordaVex.Structural.Reporting;
 using NordaVex.Structural.Sections;
-using NordaVex.Structural.Standards;
 
 namespace NordaVex.App.Structural;
 
@@ -109,63 +108,63 @@ public partial class JanelaEstrutural
         var ponte = _projeto.Ponte;
         // Unticking sets the crane to null and ticking creates new default data, so the previous
         // values are not kept across an untick.
-        Marcar("O galpão tem ponte rolante", ponte != null, v => _projeto.Ponte = v ? new DadosDaPonte() : null,
+        Marcar("O galpão tem ponte rolante", ponte != null, LigarPonte,
                "os dados vêm da placa ou do catálogo do fabricante da ponte");
         // Without a crane nothing below applies, including the runway beam and corbel results.
         if (ponte == null) return;
 
         Subtitulo("A ponte");
-        Numero("Capacidade (kN) — 10 kN ≈ 1 t", ponte.CapacidadeKn, v => ponte.CapacidadeKn = v);
-        Numero("Peso da ponte sem o trole (kN)", ponte.PesoDaPonteKn, v => ponte.PesoDaPonteKn = v);
-        Numero("Peso do trole com a talha (kN)", ponte.PesoDoTroleKn, v => ponte.PesoDoTroleKn = v);
+        Numero("Capacidade (kN) — 10 kN ≈ 1 t", ponte.CapacidadeKn, MudarCapacidadeDaPonte);
+        Numero("Peso da ponte sem o trole (kN)", ponte.PesoDaPonteKn, MudarPesoDaPonte);
+        Numero("Peso do trole com a talha (kN)", ponte.PesoDoTroleKn, MudarPesoDoTrole);
         Numero("Aproximação do gancho ao trilho (m)", ponte.AproximacaoDoGanchoM,
-               v => ponte.AproximacaoDoGanchoM = v, "a menor distância do gancho ao eixo do trilho — é onde a roda do lado fica máxima");
+               MudarAproximacaoDoGancho, "a menor distância do gancho ao eixo do trilho — é onde a roda do lado fica máxima");
         // The wheel count is rounded to a whole number and held to at least 1.
-        Numero("Rodas por cabeceira", ponte.RodasPorCabeceira, v => ponte.RodasPorCabeceira = Math.Max(1, (int)Math.Round(v)));
-        Numero("Distância entre rodas da cabeceira (m)", ponte.DistanciaEntreRodasM, v => ponte.DistanciaEntreRodasM = v);
+        Numero("Rodas por cabeceira", ponte.RodasPorCabeceira, v => MudarRodasPorCabeceira(Math.Max(1, v)));
+        Numero("Distância entre rodas da cabeceira (m)", ponte.DistanciaEntreRodasM, MudarDistanciaEntreRodas);
 
-        Escolha("Comando", Enum.GetValues<ComandoDaPonte>(), ponte.Comando, c => c.PorExtenso(), v => ponte.Comando = v,
+        Escolha("Comando", Enum.GetValues<ComandoDaPonte>(), ponte.Comando, c => c.PorExtenso(), MudarComandoDaPonte,
                 "decide o impacto vertical nas rodas (NBR 6120:2019, C.1)");
-        Marcar("Ponte monoviga (motorizada): impacto de 25% com qualquer comando", ponte.Monoviga, v => ponte.Monoviga = v,
+        Marcar("Ponte monoviga (motorizada): impacto de 25% com qualquer comando", ponte.Monoviga, MudarMonoviga,
                "NBR 6120:2019, C.1-a — a ponte de uma viga só tem o impacto da cabine mesmo com botoeira ou controle remoto");
 
         Subtitulo("O caminho de rolamento");
         Escolha("Viga de rolamento", Enum.GetValues<MaterialDaVigaDeRolamento>(), ponte.MaterialDaViga, m => m.PorExtenso(),
-               v => ponte.MaterialDaViga = v, "a de concreto usa o concreto e o aço do pilar");
-        if (_projeto.TipoDePilar == TipoDePilar.ConcretoPreMoldado)
+               MudarMaterialDaViga, "a de concreto usa o concreto e o aço do pilar");
+        if (_projeto.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto)
         {
             Marcar("Consolo metálico (perfil I soldado numa chapa embutida no pilar, com pinos)",
-                   ponte.ConsoloMetalico, v => ponte.ConsoloMetalico = v,
+                   ponte.ConsoloMetalico, MudarConsoloDaPonte,
                    "no lugar do consolo de concreto: a chapa vai na fôrma do pilar e o perfil é soldado " +
                    "nela depois — os pinos e os estribos de suspensão pela EN 1992-4 e pela NBR 6118");
         }
 
-        Numero("Cota do apoio da viga de rolamento (m)", ponte.CotaDoApoioM, v => ponte.CotaDoApoioM = v,
+        Numero("Cota do apoio da viga de rolamento (m)", ponte.CotaDoApoioM, MudarCotaDoApoio,
                "o topo do consolo, a partir do piso");
         Numero("Do eixo do pilar ao eixo do trilho (m)", ponte.AfastamentoDoTrilhoM,
-               v => ponte.AfastamentoDoTrilhoM = v, "a excentricidade da carga no pilar — e o braço do consolo");
-        Numero("Peso do trilho e da fixação (kN/m)", ponte.PesoDoTrilhoKnM, v => ponte.PesoDoTrilhoKnM = v);
+               AlterarAfastamentoDoTrilho, "a excentricidade da carga no pilar — e o braço do consolo");
+        Numero("Peso do trilho e da fixação (kN/m)", ponte.PesoDoTrilhoKnM, AlterarPesoDoTrilho);
 
         Subtitulo("Forças horizontais e fadiga");
 
         // A null fraction is shown as 0, and 0 means the value from the standard; the hint shows
         // that computed force so the user sees what 0 stands for.
         Numero("Força transversal de cada lado (fração da carga içada + trole; 0 = pela norma)",
-               ponte.FracaoTransversal ?? 0, v => ponte.FracaoTransversal = v,
+               ponte.FracaoTransversal ?? 0, v => MudarPonte(x => x with { FracaoTransversal = v }),
                $"pela NBR 6120:2019 (tabela C.1): {ponte.ForcaTransversalPorLadoKn:0.##} kN de cada lado — " +
                "informe só em siderurgia ou se o fabricante pedir mais");
 
         Numero("Frenagem (fração das rodas máximas, de cada lado)", ponte.FracaoLongitudinal,
-               v => ponte.FracaoLongitudinal = v, "10% pela NBR 6120:2019 (C.2) — vai ao contraventamento longitudinal, conferida na etapa Galpão em 3D");
+               AlterarFracaoLongitudinal, "10% pela NBR 6120:2019 (C.2) — vai ao contraventamento longitudinal, conferida na etapa Galpão em 3D");
 
         // The same cycle count sets the regime shown in the hint and the runway beam's deflection
         // limit divisor.
-        Numero("Ciclos de carga na vida útil", ponte.CiclosDeFadiga, v => ponte.CiclosDeFadiga = v,
+        Numero("Ciclos de carga na vida útil", ponte.CiclosDeFadiga, AlterarCiclosDeFadiga,
                "o regime da ponte (NBR 8681:2025, tabela 7): até 100 mil leve ou moderado, até 500 mil pesado, acima severo — " +
                $"agora: {ponte.RegimePorExtenso}; decide também a flecha da viga de rolamento " +
                $"(L/{ponte.DivisorDaFlechaVertical:0})");
         Escolha("Detalhe da mesa tracionada", Enum.GetValues<CategoriaDeFadiga>(), ponte.Detalhe, c => c.PorExtenso(),
-               v => ponte.Detalhe = v, "NBR 8800, anexo K");
+               AlterarDetalheDeFadiga, "NBR 8800, anexo K");
 
         // The whole project is passed because the check may depend on more than the crane data.
         var problema = _projeto.Ponte?.Problema(_projeto);
@@ -351,7 +350,7 @@ public partial class JanelaEstrutural
         // stays.
         foreach (var r in c.Resultados)
         {
-            if (r.Combinacao.Estado != EstadoLimite.UltimoNormal ||
+            if (r.Combinacao.Estado != EstadoLimite.Ultimo ||
                 !r.Esforcos.TryGetValue(barra.Id, out EsforcosDaBarra? e)) continue;
             if (e.TracaoMaxima > tracao.valor) tracao = (e.TracaoMaxima, r.Combinacao.Nome);
             if (e.CompressaoMaxima > compressao.valor) compressao = (e.CompressaoMaxima, r.Combinacao.Nome);
@@ -403,7 +402,7 @@ public partial class JanelaEstrutural
         // Distinct keeps one block per column even though the table has many rows for each one.
         foreach (var pilar in quadro.Select(l => l.Pilar).Distinct())
         {
-            foreach (var (origem, carga) in CargasNaFundacao.Envoltorias(quadro, pilar, OrigemDaCarga.Pilar))
+            foreach (var (origem, carga) in CargasNaFundacao.Envoltorias(quadro, pilar, OrigemDaCarga.CombinacaoUltima))
             {
                 relatorio.Add($"{pilar} — {origem}: N = {carga.N:N1} kN, H = {carga.H:N1} kN, " +
                               $"M = {carga.M:N1} kN·m ({carga.Nome})");

@@ -499,7 +499,7 @@ public partial class JanelaEstrutural : Window
         }
         // Ctrl+A selects the whole model of the free editor.
         if (ctrl && e.Key == Key.A) { _editor.Selecionar(NordaVex.Structural.Livre.EditorLivre.Tudo(_editor.Livre.Modelo)); e.Handled = true; return; }
-        if (e.Key == Key.Delete) { _editor.ApagarSelecao(); e.Handled = true; return; }
+        if (e.Key == Key.Delete) { _editor.Livre.ApagarSelecao(); e.Handled = true; return; }
         // O Esc cancela o gesto em curso, volta à ferramenta Mover ou limpa a seleção.
         if (e.Key == Key.Escape)
         {

@@ -6,15 +6,11 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using NordaVex.App.Documento;
-using NordaVex.App.IA;
-using NordaVex.Structural.Building.GalpaoEstrutural;
+using static NordaVex.Structural.Building.GalpaoEstrutural;
 using NordaVex.Structural.Custos;
-using NordaVex.Structural.Data;
 using NordaVex.Structural.Design;
 using NordaVex.Structural.Design.Concrete;
 using NordaVex.Structural.Design.Fire;
-using NordaVex.Structural.Design.Seismic;
 using NordaVex.Structural.Reporting;
 
 namespace NordaVex.App.Structural;
@@ -97,12 +93,12 @@ public partial class JanelaEstrutural : Window
 
     internal static string NomeDaParte(ParteDoGalpao p) => p switch
     {
-        ParteDoGalpao.Tesoura => "Tesoura e terças",
-        ParteDoGalpao.Pilar => "Pilar e fundação",
+        ParteDoGalpao.Estrutura => "Tesoura e terças",
+        ParteDoGalpao.PilarEFundacao => "Pilar e fundação",
         ParteDoGalpao.PonteRolante => "Ponte rolante",
         ParteDoGalpao.Mezanino => "Mezanino",
         ParteDoGalpao.Ligacoes => "Ligações",
-        ParteDoGalpao.IncendioEDurabilidade => "Incêndio e durabilidade",
+        ParteDoGalpao.Seguranca => "Incêndio e durabilidade",
         _ => p.ToString()
     };
 
@@ -199,37 +195,38 @@ public partial class JanelaEstrutural : Window
         Subtitulo("Durabilidade");
         Explicacao("A classe de agressividade do ambiente decide o concreto mínimo, a relação água/cimento e o cobrimento das peças (NBR 6118, tabelas 7.1 e 7.2). A fábrica com controle rigoroso reduz 5 mm (Δc = 5 mm), e com concreto fck ≥ 40 e a/c ≤ 0,45 mais 5 mm (NBR 9062, 9.2.1.1). O mezanino, que fica dentro, tem a classe dele.");
         var d = _projeto.Durabilidade;
+        var seg = new FormularioDeSeguranca { janela = this, mz = _projeto.Mezanino };
         Escolha("Classe de agressividade", Enum.GetValues<ClasseDeAgressividade>(), d.Classe,
             c => c switch { ClasseDeAgressividade.I => "I — fraca (rural)", ClasseDeAgressividade.II => "II — moderada (urbana)", ClasseDeAgressividade.III => "III — forte (marinha, industrial)", _ => "IV — muito forte (industrial química, respingos de maré)" },
-            c => EditarEDesenhar(() => _projeto.Durabilidade = _projeto.Durabilidade with { Classe = c }), "do ambiente do galpão (NBR 6118, tabela 6.1)", 340);
+            seg.EscolherClasse, "do ambiente do galpão (NBR 6118, tabela 6.1)", 340);
         Escolha("Quem garante o cobrimento", Enum.GetValues<ControleDoCobrimento>(), d.Controle,
-            c => c == ControleDoCobrimento.Rigoroso ? "A fábrica, com controle rigoroso (Δc = 5 mm)" : "Obra corrente (Δc = 10 mm)",
-            c => EditarEDesenhar(() => _projeto.Durabilidade = _projeto.Durabilidade with { Controle = c }), "Δc = 5 mm tem de estar escrito nos desenhos — as pranchas escrevem", 340);
+            c => c == ControleDoCobrimento.Fabrica ? "A fábrica, com controle rigoroso (Δc = 5 mm)" : "Obra corrente (Δc = 10 mm)",
+            seg.EscolherControle, "Δc = 5 mm tem de estar escrito nos desenhos — as pranchas escrevem", 340);
         Marcar("Concreto de fábrica com a/c ≤ 0,45 (reduz mais 5 mm nas peças com fck ≥ 40)", d.AguaCimentoAte045,
-            b => EditarEDesenhar(() => _projeto.Durabilidade = _projeto.Durabilidade with { AguaCimentoAte045 = b }), "NBR 9062:2017, 9.2.1.1.2 — vale só com o controle de fábrica");
-        var cobPilar = Durabilidade.Cobrimento(d, PecaDeConcreto.Pilar, _projeto.ConcretoDoPilar);
+            seg.DefinirAguaCimento, "NBR 9062:2017, 9.2.1.1.2 — vale só com o controle de fábrica");
+        var cobPilar = Durabilidade.Cobrimento(d, PecaDeConcreto.PilarOuViga, _projeto.ConcretoDoPilar);
         Explicacao($"Pilar ({_projeto.ConcretoDoPilar.Nome}): cobrimento {cobPilar.Milimetros:0} mm — {cobPilar.Conta}. " +
                    $"Concreto mínimo C{Durabilidade.FckMinimoMpa(d.Classe, false):0}, a/c ≤ {Durabilidade.AguaCimentoMaxima(d.Classe, false):0.00}.");
 
         Subtitulo("Segurança contra incêndio");
         Explicacao("O TRRF sai da ocupação, da área e da altura pela NBR 14432 (Tabela A), com as isenções e reduções da Instrução Técnica 08 do Corpo de Bombeiros de São Paulo. A edificação térrea de indústria ou depósito com carga de incêndio até 1.200 MJ/m² é isenta. Se o regulamento do seu estado pedir outro valor, informe o TRRF.");
         var inc = _projeto.Incendio;
-        Marcar("Verificar a segurança contra incêndio", inc is not null, b => EditarEDesenhar(() => _projeto.Incendio = b ? (_projeto.Incendio ?? new DadosDeIncendio()) : null), "desmarcado: o memorial diz que não foi verificada");
+        Marcar("Verificar a segurança contra incêndio", inc is not null, seg.LigarIncendio, "desmarcado: o memorial diz que não foi verificada");
         if (inc is not null)
         {
-            Escolha("Ocupação (divisão)", Enum.GetValues<DivisaoDeOcupacao>(), inc.Divisao, Trrf.Nome, c => EditarEDesenhar(() => _projeto.Incendio = _projeto.Incendio! with { Divisao = c }), "a do regulamento do estado (grupos I e J)", 320);
-            Numero("Carga de incêndio (MJ/m²) — 0: não informada", inc.CargaDeIncendioMJm2 ?? 0, v => EditarEDesenhar(() => _projeto.Incendio = _projeto.Incendio! with { CargaDeIncendioMJm2 = v }), "pela IT 14 (carga de incêndio específica)");
-            Marcar("Chuveiros automáticos", inc.Chuveiros, b => EditarEDesenhar(() => _projeto.Incendio = _projeto.Incendio! with { Chuveiros = b }));
-            Marcar("Duas fachadas de acesso de viaturas (≥ 50% do perímetro)", inc.FachadasDeAcesso, b => EditarEDesenhar(() => _projeto.Incendio = _projeto.Incendio! with { FachadasDeAcesso = b }), "com área até 5.000 m²: −30 min (A.2.5)");
-            Marcar("Lateralmente aberta", inc.LateralmenteAberto, b => EditarEDesenhar(() => _projeto.Incendio = _projeto.Incendio! with { LateralmenteAberto = b }));
-            Marcar("A cobertura é isenta (não é piso nem rota de fuga, e o colapso dela não derruba as paredes)", inc.CoberturaIsenta, b => EditarEDesenhar(() => _projeto.Incendio = _projeto.Incendio! with { CoberturaIsenta = b }), "IT 08, A.2.4");
-            Numero("TRRF do regulamento local (min) — 0: pela tabela", inc.TrrfDigitadoMin ?? 0, v => EditarEDesenhar(() => _projeto.Incendio = _projeto.Incendio! with { TrrfDigitadoMin = v }));
+            Escolha("Ocupação (divisão)", Enum.GetValues<DivisaoDeOcupacao>(), inc.Divisao, Trrf.Nome, seg.EscolherDivisao, "a do regulamento do estado (grupos I e J)", 320);
+            Numero("Carga de incêndio (MJ/m²) — 0: não informada", inc.CargaDeIncendioMJm2 ?? 0, seg.DefinirCargaDeIncendio, "pela IT 14 (carga de incêndio específica)");
+            Marcar("Chuveiros automáticos", inc.Chuveiros, seg.DefinirChuveiros);
+            Marcar("Duas fachadas de acesso de viaturas (≥ 50% do perímetro)", inc.FachadasDeAcesso, seg.DefinirFachadasDeAcesso, "com área até 5.000 m²: −30 min (A.2.5)");
+            Marcar("Lateralmente aberta", inc.LateralmenteAberto, seg.DefinirLateralmenteAberto);
+            Marcar("A cobertura é isenta (não é piso nem rota de fuga, e o colapso dela não derruba as paredes)", inc.CoberturaIsenta, seg.DefinirCoberturaIsenta, "IT 08, A.2.4");
+            Numero("TRRF do regulamento local (min) — 0: pela tabela", inc.TrrfDigitadoMin ?? 0, seg.DefinirTrrf);
             if (_projeto.TipoDePilar == TipoDePilar.Metalico)
             {
                 Escolha("Proteção do pilar metálico", Enum.GetValues<MaterialDeProtecao>(), inc.Protecao,
-                    m => m == MaterialDeProtecao.SemProtecao ? "Sem proteção" : Trrf.Propriedades(m).Nome,
-                    m => EditarEDesenhar(() => _projeto.Incendio = _projeto.Incendio! with { Protecao = m }), "propriedades de referência — confira com as do fabricante", 340);
-                Numero("Espessura da proteção (mm) — 0: a menor que passa", inc.EspessuraDaProtecaoMm ?? 0, v => EditarEDesenhar(() => _projeto.Incendio = _projeto.Incendio! with { EspessuraDaProtecaoMm = v }));
+                    m => m == MaterialDeProtecao.Nenhum ? "Sem proteção" : Trrf.Propriedades(m).Nome,
+                    seg.EscolherProtecao, "propriedades de referência — confira com as do fabricante", 340);
+                Numero("Espessura da proteção (mm) — 0: a menor que passa", inc.EspessuraDaProtecaoMm ?? 0, seg.DefinirEspessuraDaProtecao);
             }
             var (altura, area, duasHall) = SegurancaDoGalpao.Edificacao(_projeto);
             var t = Trrf.Determinar(inc, altura, area, duasHall);
@@ -241,19 +238,19 @@ public partial class JanelaEstrutural : Window
         {
             Subtitulo("Vibração do piso do mezanino");
             Explicacao("A frequência própria do piso tem de passar de 1,2 × a frequência crítica do uso (NBR 6118, 23.3): 4,0 Hz nos escritórios, 8,0 numa academia. O programa sobe a viga do mezanino até passar.");
-            Numero("Frequência crítica (Hz) — 0: a do uso", mz.FrequenciaCriticaHz ?? 0, v => EditarEDesenhar(() => _projeto.Mezanino = _projeto.Mezanino! with { FrequenciaCriticaHz = v }), "sem valor: " + (mz.Uso == UsoDoPiso.Deposito ? "depósito, f ≥ 3 Hz (NBR 8800, L.1.2)" : "4,0 Hz"));
+            Numero("Frequência crítica (Hz) — 0: a do uso", mz.FrequenciaCriticaHz ?? 0, seg.DefinirFrequenciaCritica, "sem valor: " + (mz.Uso == UsoDoPiso.Deposito ? "depósito, f ≥ 3 Hz (NBR 8800, L.1.2)" : "4,0 Hz"));
         }
 
         if (_calculado is null) return;
         if (_desatualizado) Alerta("O resultado abaixo é de antes da última mudança. Calcule de novo (F5).", true);
-        if (_calculado.Durabilidade is { Verificacoes: { Count: > 0 } } dur) MostrarVerificacao("", dur);
+        if (_calculado.Durabilidade is { Verificacoes: { Count: > 0 } } dur) MostrarVerificacao("", "Durabilidade", dur);
         if (_calculado.Incendio is { } inc2)
         {
-            if (inc2.Pilar is { } ip) MostrarVerificacao("", ip);
+            if (inc2.Pilar is { } ip) MostrarVerificacao("", "Incêndio, pilar", ip);
             else if (inc2.Trrf.Isento) Explicacao($"Incêndio: isento — {inc2.Trrf.Base}.");
             foreach (var p in inc2.Pendencias) Alerta("PENDENTE — " + p, true);
         }
-        if (_calculado.Mezanino?.VerificacaoDaVibracao is { } vib) MostrarVerificacao("", vib);
+        if (_calculado.Mezanino?.VerificacaoDaVibracao is { } vib) MostrarVerificacao("", "Vibração do piso do mezanino", vib);
     }
 
     /// O que a aba de segurança mostra, sem abrir o editor — para o teste.

@@ -1,21 +1,13 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using NordaVex.App.Programacao;
-using NordaVex.App.Projetos;
 using NordaVex.App.Structural.Formularios;
 using NordaVex.Structural.Building;
-using NordaVex.Structural.Construction;
 using NordaVex.Structural.Design;
 using NordaVex.Structural.Design.Concrete;
 using NordaVex.Structural.Loads;
 using NordaVex.Structural.Model;
-using NordaVex.Structural.Prices;
-using NordaVex.Structural.Quantities;
 using NordaVex.Structural.Reporting;
-using NordaVex.Structural.Scripting;
-using NordaVex.App.Mesa;
-using NordaVex.Structural.Cad;
 using Microsoft.Win32;
 
 namespace NordaVex.App.Structural;
@@ -70,7 +62,7 @@ public partial class JanelaEstrutural
         Numero("Velocidade básica V₀, m/s", v.V0, n => _projeto = _projeto with { Vento = _projeto.Vento with { V0 = n } },
             "do mapa de isopletas (figura 1 da norma). O programa não tem como adivinhar: é a cidade da obra que decide.");
         Escolha("Topografia", Enum.GetValues<Topografia>(), v.Topografia,
-            t => t switch { Topografia.PlanoOuFracamenteAcidentado => "Terreno plano ou fracamente acidentado (S₁ = 1,0)", Topografia.ValeProfundo => "Vale profundo protegido (S₁ = 0,9)", _ => "Talude ou morro (S₁ = 1,1)" },
+            t => t switch { Topografia.Plano => "Terreno plano ou fracamente acidentado (S₁ = 1,0)", Topografia.ValeProfundo => "Vale profundo protegido (S₁ = 0,9)", _ => "Talude ou morro (S₁ = 1,1)" },
             t => _projeto = _projeto with { Vento = _projeto.Vento with { Topografia = t } });
         Escolha("Categoria de rugosidade", Enum.GetValues<CategoriaDeTerreno>(), v.Categoria,
             c => c switch { CategoriaDeTerreno.I => "I — mar, lagos, pântanos", CategoriaDeTerreno.II => "II — campo aberto, poucos obstáculos", CategoriaDeTerreno.III => "III — granjas, subúrbios, casas de campo", CategoriaDeTerreno.IV => "IV — cidades pequenas, áreas industriais", _ => "V — florestas, centro de grandes cidades" },
@@ -79,18 +71,18 @@ public partial class JanelaEstrutural
             c => c switch { ClasseDaEdificacao.A => "A — maior dimensão até 20 m", ClasseDaEdificacao.B => "B — maior dimensão de 20 a 50 m", _ => "C — maior dimensão acima de 50 m" },
             c => _projeto = _projeto with { Vento = _projeto.Vento with { Classe = c } });
         Escolha("Grupo (fator S₃, NBR 6123:2023)", Enum.GetValues<GrupoDeSeguranca>(), v.Grupo,
-            g => g switch { GrupoDeSeguranca.G1 => "1 — essencial após tempestade, pontes, inflamáveis (1,11)", GrupoDeSeguranca.G2 => "2 — aglomeração de pessoas (digite o S₃)", GrupoDeSeguranca.G3 => "3 — residência, hotel, comércio, indústria (1,00)", GrupoDeSeguranca.G4 => "4 — depósito, silo, baixa ocupação (0,95)", _ => "5 — temporária, ou em construção (0,83)" },
+            g => g switch { GrupoDeSeguranca.Essencial => "1 — essencial após tempestade, pontes, inflamáveis (1,11)", GrupoDeSeguranca.AglomeracaoDePessoas => "2 — aglomeração de pessoas (digite o S₃)", GrupoDeSeguranca.AltaOcupacao => "3 — residência, hotel, comércio, indústria (1,00)", GrupoDeSeguranca.BaixaOcupacao => "4 — depósito, silo, baixa ocupação (0,95)", _ => "5 — temporária, ou em construção (0,83)" },
             g => { _projeto = _projeto with { Vento = _projeto.Vento with { Grupo = g } }; Adiar(() => MostrarEtapa(EtapaDoCalculo.Vento)); },
             "a edição de 2023 renumerou os grupos e subiu o grupo 1 para 1,11", 380);
         // A negative entry becomes 0, which means S₃ is taken from the table for the chosen group.
         Numero("S₃ digitado (0 = pela tabela)", v.S3Informado, n => _projeto = _projeto with { Vento = _projeto.Vento with { S3Informado = Math.Max(0, n) } },
-            v.Grupo == GrupoDeSeguranca.G2 && v.S3Informado <= 1e-9 ? "o grupo de aglomeração de pessoas pede o S₃ da norma — sem ele o programa usa 1,11" : "use quando a norma, o contratante ou o estudo de vento pedir outro valor");
+            v.Grupo == GrupoDeSeguranca.AglomeracaoDePessoas && v.S3Informado <= 1e-9 ? "o grupo de aglomeração de pessoas pede o S₃ da norma — sem ele o programa usa 1,11" : "use quando a norma, o contratante ou o estudo de vento pedir outro valor");
         Escolha("Permeabilidade", Enum.GetValues<PermeabilidadeDaEdificacao>(), v.Permeabilidade,
             p => p switch
             {
                 PermeabilidadeDaEdificacao.DuasFacesOpostasPermeaveis => "Duas faces opostas permeáveis (Cpi = +0,2 e −0,3)",
                 PermeabilidadeDaEdificacao.QuatroFacesPermeaveis => "Quatro faces permeáveis (Cpi = −0,3 e 0)",
-                PermeabilidadeDaEdificacao.EfetivamenteEstanque => "Efetivamente estanque (Cpi = −0,2 e 0)",
+                PermeabilidadeDaEdificacao.Estanque => "Efetivamente estanque (Cpi = −0,2 e 0)",
                 _ => "Abertura dominante a barlavento — portão (Cpi = +0,8 e −0,3)",
             },
             p => { _projeto = _projeto with { Vento = _projeto.Vento with { Permeabilidade = p } }; Adiar(() => MostrarEtapa(EtapaDoCalculo.Vento)); },
@@ -99,14 +91,14 @@ public partial class JanelaEstrutural
             f => f switch
             {
                 FaceDoPortao.Empena => "Na empena (frente ou fundo)",
-                FaceDoPortao.ParedeLateral => "Numa parede lateral",
+                FaceDoPortao.Lateral => "Numa parede lateral",
                 _ => "Nenhum (vale a permeabilidade)",
             },
             f => { _projeto = _projeto with { Vento = _projeto.Vento with { Portao = f } }; Adiar(() => MostrarEtapa(EtapaDoCalculo.Vento)); },
             "a abertura dominante da NBR 6123 (6.2.5): com ela, a pressão interna depende do sentido do vento", 380);
 
         // The ratio only matters when there is a door, so the field is shown only then.
-        if (v.Portao != FaceDoPortao.Nenhum)
+        if (v.Portao != FaceDoPortao.Nenhuma)
         {
             var cpiPortao = Nbr6123.CpiDaAberturaDominante(v.RazaoDoPortao);
             Numero("Área do portão ÷ área das demais aberturas", v.RazaoDoPortao,
@@ -148,7 +140,7 @@ public partial class JanelaEstrutural
         {
             var texto = new TextBlock
             {
-                Text = casos[i].Direcao switch { DirecaoDoVento.Zero => "Vento 0°", DirecaoDoVento.CentoEOitenta => "Vento 180°", _ => "Vento 90°" },
+                Text = casos[i].Direcao switch { DirecaoDoVento.DaEsquerda => "Vento 0°", DirecaoDoVento.DaDireita => "Vento 180°", _ => "Vento 90°" },
                 FontWeight = FontWeights.SemiBold,
                 Foreground = (System.Windows.Media.Brush)FindResource("TextoNormal"),
                 Margin = new Thickness(4, 0, 4, 4),

@@ -21,22 +21,22 @@ public partial class JanelaEstrutural : Window
     {
         // Each setter replaces the runway record through a with-expression, copying every other
         // field unchanged.
-        AlterarPonte(x => x with { AfastamentoDoTrilhoM = n });
+        MudarPonte(x => x with { AfastamentoDoTrilhoM = n });
     }
 
     private void AlterarPesoDoTrilho(double n)
     {
-        AlterarPonte(x => x with { PesoDoTrilhoKnM = n });
+        MudarPonte(x => x with { PesoDoTrilhoKnM = n });
     }
 
     private void AlterarFracaoLongitudinal(double n)
     {
-        AlterarPonte(x => x with { FracaoLongitudinal = n });
+        MudarPonte(x => x with { FracaoLongitudinal = n });
     }
 
     private void AlterarCiclosDeFadiga(double n)
     {
-        AlterarPonte(x => x with { CiclosDeFadiga = n });
+        MudarPonte(x => x with { CiclosDeFadiga = n });
     }
 
     /// <summary>
@@ -45,7 +45,7 @@ public partial class JanelaEstrutural : Window
     /// </summary>
     private void AlterarDetalheDeFadiga(CategoriaDeFadiga c)
     {
-        AlterarPonte(x => x with { Detalhe = c });
+        MudarPonte(x => x with { Detalhe = c });
         ProjetoMudou();
     }
 

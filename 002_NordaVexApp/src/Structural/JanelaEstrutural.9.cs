@@ -52,7 +52,7 @@ public partial class JanelaEstrutural : Window
         Activated += (_, _) => NordaVex.App.Suporte.CentralDeSuporte.ProgramaAtivo = "RaltaVik";
         // Two Loaded handlers are registered. This one runs first and marks the gated buttons
         // before the start page or the first step appears.
-        Loaded += (_, _) => NordaVex.App.PortaoDoRaltaVik.Marcar(BotaoCalcular, BotaoSalvar, BotaoMemorial, BotaoDesenhar);
+        Loaded += (_, _) => PortaoDoRaltaVik.Marcar(BotaoCalcular, BotaoSalvar, BotaoMemorial, BotaoDesenhar);
         MontarEtapas();
         MontarSeletoresDaVista();
         MontarBarraDoEditor();
@@ -101,11 +101,11 @@ public partial class JanelaEstrutural : Window
             case EtapaDoCalculo.Perfis:
                 return SinalDasEstruturas(ParteDoGalpao.Estrutura, calc);
             case EtapaDoCalculo.PilarEFundacao:
-                return SinalDasEstruturas(ParteDoGalpao.Pilar, calc);
+                return SinalDasEstruturas(ParteDoGalpao.PilarEFundacao, calc);
             case EtapaDoCalculo.PonteRolante:
                 if (_projeto.Ponte is null)
                     return (SinalDaEtapa.Desligada, "O galpão está sem ponte rolante — ligue aqui");
-                return SinalDasEstruturas(ParteDoGalpao.Ponte, calc);
+                return SinalDasEstruturas(ParteDoGalpao.PonteRolante, calc);
             case EtapaDoCalculo.Mezanino:
                 if (_projeto.Mezanino is null)
                     return (SinalDaEtapa.Desligada, "O galpão está sem mezanino — ligue aqui");
@@ -228,7 +228,7 @@ public partial class JanelaEstrutural : Window
         if (etapa == EtapaDoCalculo.Vento)
             EscolherModo(ModoDeVista.Vento);
         else if (etapa == EtapaDoCalculo.Resultados && _calculado is not null
-            && ModoAtual() is ModoDeVista.Sucessao or ModoDeVista.Vento)
+            && ModoAtual() is ModoDeVista.Vento)
             EscolherModo(ModoDeVista.Aproveitamento);
         switch (etapa)
         {
@@ -287,7 +287,7 @@ public partial class JanelaEstrutural : Window
     internal bool Calcular()
     {
         // o portão é a primeira coisa: manual ou automático
-        if (NordaVex.App.PortaoDoRaltaVik.Recusa("calcular") is { } porDentro) { StatusText.Text = porDentro; return false; }
+        if (PortaoDoRaltaVik.Recusa("calcular") is { } porDentro) { StatusText.Text = porDentro; return false; }
 
         // O problema sai do ProjetoDeGalpao: é o que vale.
         if (_projeto.Problema() is { } problema)

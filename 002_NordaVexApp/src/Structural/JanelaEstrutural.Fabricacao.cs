@@ -300,13 +300,13 @@ public partial class JanelaEstrutural : Window
         // built.
         OpcoesDeFabricacao o = _opcoesDeFabricacao;
 
-        Escolha("Encaixe da diagonal e do montante no banzo", [EncaixeDaAlma.ContraOEixo, EncaixeDaAlma.ContraAFace],
-            o.Encaixe, e => e == EncaixeDaAlma.ContraOEixo ? "até o eixo do banzo (sobreposta ou na chapa de nó)" : "até a face do banzo (de topo, soldada)",
+        Escolha("Encaixe da diagonal e do montante no banzo", [EncaixeDaAlma.EixoDoBanzo, EncaixeDaAlma.FaceDoBanzo],
+            o.Encaixe, e => e == EncaixeDaAlma.EixoDoBanzo ? "até o eixo do banzo (sobreposta ou na chapa de nó)" : "até a face do banzo (de topo, soldada)",
             e => AplicarOpcoesDeFabricacao(_opcoesDeFabricacao with { Encaixe = e }),
             "o padrão é a face, com folga para a solda (como a fábrica da Metalvale encaixa). Se a sua fábrica sobrepõe a barra ao banzo ou usa chapa de nó, escolha o eixo.");
 
         // The gap field appears only for the face fit, because the axis fit has no gap.
-        if (o.Encaixe == EncaixeDaAlma.ContraAFace)
+        if (o.Encaixe == EncaixeDaAlma.FaceDoBanzo)
         {
             // The gap is stored in metres but edited in millimetres. The same ×1000 and /1000
             // pairing applies to the saw loss below.

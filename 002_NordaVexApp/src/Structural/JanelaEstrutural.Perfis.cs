@@ -71,7 +71,7 @@ public partial class JanelaEstrutural
             .ToList();
         // Columns only become a group with tubular columns. Otherwise the list has only the truss
         // groups.
-        if (_projeto.TipoDePilar == TipoDePilar.TubularPerfilado)
+        if (_projeto.TipoDePilar == TipoDePilar.Metalico)
             grupos.Add("Pilares");
 
         foreach (string grupo in grupos)
@@ -246,8 +246,8 @@ public partial class JanelaEstrutural
     {
         if (grupo == "Pilares")
             return new List<TiposDePerfil> { TiposDePerfil.TuboRetangular,
-                           TiposDePerfil.TuboQuadrado,
-                           TiposDePerfil.Caixao };
+                           TiposDePerfil.TuboRedondo,
+                           TiposDePerfil.CaixaDeU };
         return TiposDePerfilExtensoes.Todos
             .Where(t => t != TiposDePerfil.Z).ToList();
     }

@@ -1,24 +1,11 @@
 using System;
 using System.Threading.Tasks;
-using NordaVex.Desenho;
-using NordaVex.Structural.ImportacaoIfc;
 using Microsoft.Win32;
 using NordaVex.Ai;
 using NordaVex.Core.Model;
-using NordaVex.Structural.Geometria;
-using NordaVex.Structural.Geometria.Barras;
-using NordaVex.Structural.ImportacaoCad;
 using NordaVex.Structural.Materials;
-using NordaVex.Structural.Catalog;
 using NordaVex.Structural.Building;
-using NordaVex.Structural.Cargas;
-using NordaVex.Structural.Code;
-using NordaVex.Structural.Code.Norms;
 using NordaVex.Structural.Reporting;
-using NordaVex.Structural.Calculation.LinearElastic;
-using NordaVex.Structural.Calculation.Loads;
-using NordaVex.Structural.Calculation.Strength;
-using NordaVex.Structural.Calculation.Materials;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using System.Collections.Generic;
@@ -33,12 +20,7 @@ using System.Runtime.InteropServices;
 using NordaVex.App.Licenca;
 using NordaVex.Structural.Custos;
 using NordaVex.Structural.Fabricacao;
-using NordaVex.Structural.Fabricacao.Nc1;
-using NordaVex.Structural.Fabricacao.Pdf;
-using NordaVex.Structural.Building.GalpaoEspacial;
-using NordaVex.Structural.Building.Contraventamentos;
-using NordaVex.Core.Elements.Structural;
-using NordaVex.Structural.ValoresCaracteristicos;
+using static NordaVex.Structural.Building.GalpaoEspacial;
 
 namespace NordaVex.App.Structural;
 
@@ -73,14 +55,17 @@ public partial class JanelaEstrutural : Window
     private (FabricacaoDoGalpao, NordaVex.Core.Model.Document, JogoDePranchas)? _pranchasDaPrevia;
     private int _folhaNaPrevia;
     private (int, int, int, FabricacaoDoGalpao, SKImage)? _imagemDaFolha;
-    private static readonly CultureInfo Pt;
+    private static readonly CultureInfo Pt = CultureInfo.GetCultureInfo("pt-BR");
     private NordaVex.App.Structural.Formularios.CamposDoFormulario? _campos;
-    private static readonly (string, double)[] Coberturas;
-    private static readonly IReadOnlyList<string> NomesDeSolo;
+    private static readonly (string Nome, double KnM2)[] Coberturas =
+        [("Telha de aço simples", 0.05), ("Telha termoacústica (sanduíche)", 0.12), ("Fibrocimento", 0.18)];
+    private static readonly IReadOnlyList<string> NomesDeSolo = Enum.GetValues<NordaVex.Structural.Design.Concrete.TipoDeSolo>()
+        .Select(NordaVex.Structural.Design.Concrete.EstacaPeloSpt.Nome).ToList();
     private const int TetoDosRecentes = 8;
     private bool _noInicio;
     private int _ligacaoVista;
-    private static readonly double[] DiametrosDoParafuso;
+    private static readonly double[] DiametrosDoParafuso =
+        [0, .. NordaVex.Structural.Design.Connections.BitolaDeParafuso.Catalogo.Select(b => b.Diametro * 1000)];
     private GalpaoCalculado? _calculoAnterior;
     private IReadOnlyList<NordaVex.Structural.Custos.SugestaoTestada>? _sugestoes;
     private GalpaoCalculado? _sugestoesDe;
@@ -95,7 +80,15 @@ public partial class JanelaEstrutural : Window
     private int? _barraEscolhida;
     private (ProjetoDeGalpao, NordaVex.Structural.Building.GalpaoEstrutural.ModeloDoGalpao)? _previa;
     private NordaVex.App.Structural.Formularios.ListaDeFases<EtapaDoCalculo> _lista;
-    internal static readonly IReadOnlyList<NordaVex.App.Structural.Formularios.FaseDaLista<EtapaDoCalculo>> Fases;
+    internal static readonly IReadOnlyList<NordaVex.App.Structural.Formularios.FaseDaLista<EtapaDoCalculo>> Fases =
+    [
+        new("Projeto", [EtapaDoCalculo.Projeto]),
+        new("Modelo", [EtapaDoCalculo.Geometria, EtapaDoCalculo.Tesoura, EtapaDoCalculo.EditarTesoura, EtapaDoCalculo.Perfis,
+            EtapaDoCalculo.Cargas, EtapaDoCalculo.Vento, EtapaDoCalculo.PilarEFundacao, EtapaDoCalculo.PonteRolante,
+            EtapaDoCalculo.Mezanino, EtapaDoCalculo.Ligacoes, EtapaDoCalculo.Seguranca]),
+        new("Resultado", [EtapaDoCalculo.Resultados, EtapaDoCalculo.Espaco]),
+        new("Obra", [EtapaDoCalculo.ListaDeMaterial, EtapaDoCalculo.Custo, EtapaDoCalculo.Fabricacao]),
+    ];
     private IReadOnlyDictionary<int, double>? _aproveitamentos;
     private IReadOnlyDictionary<int, (double, double)>? _envoltoria;
     private const string Envoltoria = "envoltoria";
@@ -213,7 +206,7 @@ public partial class JanelaEstrutural : Window
     /// um novo cálculo.</summary>
     private bool _recalculoAutomatico;
     private DispatcherTimer? _relogioDoRecalculo;
-    private static readonly TimeSpan PausaDoRecalculo;
+    private static readonly TimeSpan PausaDoRecalculo = TimeSpan.FromSeconds(1);
 
     private void CarregarRecalculoAutomatico(AppSettings config)
     {
@@ -331,6 +324,8 @@ public partial class JanelaEstrutural : Window
     /// não roda).</returns>
     private async Task<bool> CalcularEmSegundoPlano(bool pedido)
     {
+        // o portão vale também para o cálculo em segundo plano
+        if (PortaoDoRaltaVik.Recusa("calcular") is { } recusa) { StatusText.Text = recusa; return false; }
         ComecarCalculo(pedido);
         // Each call takes a new generation number; the result below is adopted only if no later
         // calculation or interruption has bumped the counter since, so a slow task finishing late
@@ -339,11 +334,9 @@ public partial class JanelaEstrutural : Window
         // The project is captured before the await, so the background task sizes the state as it
         // was when the calculation started, even if the user edits it meanwhile.
         var projeto = _projeto;
-        var precisao = CalculadoraDoGalpao.Precisao.Precisa;
         try
         {
-            var (modelo, calculado) = await Task.Run(() =>
-                CalculadoraDoGalpao.CalcularDireto(projeto, precisao));
+            var calculado = await Task.Run(new CalculoEmSegundoPlano { entrada = projeto }.Calcular);
 
             // A geração muda a cada novo cálculo E a cada cancelamento: se a
             // tarefa foi cancelada e o usuário já pediu outro cálculo, este
@@ -353,7 +346,7 @@ public partial class JanelaEstrutural : Window
             // The stale flag is cleared before the result is adopted, so anything triggered while
             // adopting sees the result as current.
             _desatualizado = false;
-            AdotarResultado(projeto, modelo, calculado);
+            AdotarCalculo(calculado, projeto);
             // O custo torna a calcular sempre que as contas de baixo o fazem:
             // uma ligação nova ou um preço que mudou não podem deixar o
             // orçamento da geração anterior para trás.
@@ -409,25 +402,25 @@ public partial class JanelaEstrutural : Window
         postos.AddRange(Core.Hidro.Pluvial.ChuvasIntensas.Keys);
         Escolha<string>("Posto de chuva (Tabela 5)", postos,
             calha.Posto.Length > 0 ? calha.Posto : SemPosto, p => p,
-            p => MudarCalha(_projeto.Calha with { Posto = p == SemPosto ? "" : p }),
+            p => TrocarCalha(_projeto.Calha with { Posto = p == SemPosto ? "" : p }),
             "chuva de 5 min e retorno de 5 anos; Naviraí e Campo Grande não constam: escolha o mais parecido", 300d);
 
         Numero("Intensidade digitada, mm/h (0 = usar o posto)", calha.IntensidadeMmH,
-               v => MudarCalha(_projeto.Calha with { IntensidadeMmH = v }),
+               v => TrocarCalha(_projeto.Calha with { IntensidadeMmH = v }),
                "vale mais que o posto");
         Numero("Largura da calha, m", calha.LarguraM,
-               v => MudarCalha(_projeto.Calha with { LarguraM = v }),
+               v => TrocarCalha(_projeto.Calha with { LarguraM = v }),
                "a largura do cocho");
         Numero("Altura útil da lâmina, m", calha.AlturaUtilM,
-               v => MudarCalha(_projeto.Calha with { AlturaUtilM = v }),
+               v => TrocarCalha(_projeto.Calha with { AlturaUtilM = v }),
                "até onde a água pode subir, já descontada a folga");
         // Slope is stored as a fraction and shown as a percent, e.g. 0.005 stored is shown as 0.5.
         Numero("Declividade da calha, %", calha.Declividade * 100d,
-               v => MudarCalha(_projeto.Calha with { Declividade = v / 100d }),
+               v => TrocarCalha(_projeto.Calha with { Declividade = v / 100d }),
                "no mínimo 0,5%");
         Escolha<int>("Saídas da calha", new[] { 1, 2 }, calha.Saidas,
                      n => n == 1 ? "Uma (numa ponta)" : "Duas (uma em cada ponta)",
-                     n => MudarCalha(_projeto.Calha with { Saidas = n }), "", 220d);
+                     n => TrocarCalha(_projeto.Calha with { Saidas = n }), "", 220d);
 
         // Gutter sizing needs a complete project, so the inputs stay editable but no result is
         // shown while a problem is pending.

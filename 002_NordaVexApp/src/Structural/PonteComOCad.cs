@@ -1,7 +1,6 @@
 using NordaVex.Core.Building;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Licenca;
-using NordaVex.Core.Math;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
 using NordaVex.Structural;

@@ -56,6 +56,10 @@ internal static class PortaoDoRaltaVik
         }
     }
 
+    /// <summary>Calcula a estrutura livre só com o módulo liberado; recusado, lança com o recado.</summary>
+    public static NordaVex.Structural.Livre.ModeloLivreCalculado Calcular(NordaVex.Structural.Livre.ModeloLivre modelo) =>
+        Recusa("calcular") is { } porQue ? throw new InvalidOperationException(porQue) : NordaVex.Structural.Livre.CalculoLivre.Calcular(modelo);
+
     /// <summary>O sufixo do título pro estado <b>somente leitura</b> — vazio quando o plano roda o RaltaVik.</summary>
     public static string SufixoDoTitulo => Liberado ? "" : " — somente leitura";
 }

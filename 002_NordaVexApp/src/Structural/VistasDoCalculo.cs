@@ -42,7 +42,7 @@ public static class VistasDoCalculo
         {
             // Only ultimate combinations feed the envelope; service combinations are skipped even
             // when they carry forces.
-            if (caso.Combinacao.Estado != EstadoLimite.ULS)
+            if (caso.Combinacao.Estado != EstadoLimite.Ultimo)
                 continue;
             foreach (var (barra, esforcos) in caso.Esforcos)
             {
@@ -58,7 +58,7 @@ public static class VistasDoCalculo
     /// <summary>Entre os estados limites, a combinação do maior momento do galpão.</summary>
     public static ResultadoDaAnalise MaisSeveraEmMomento(GalpaoCalculado c)
         => c.Resultados
-            .Where(r => r.Combinacao.Estado == EstadoLimite.ULS)
+            .Where(r => r.Combinacao.Estado == EstadoLimite.Ultimo)
             .MaxBy(r => r.Esforcos.Values.Select(e => e.MomentoMaximo).DefaultIfEmpty(0).Max());
 
     /// <summary>Entre os estados de serviço, a combinação do maior deslocamento do galpão.</summary>

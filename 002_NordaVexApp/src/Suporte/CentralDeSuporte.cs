@@ -218,7 +218,7 @@ internal static class CentralDeSuporte
             e.Handled = AoFalharNaJanela(e.Exception, DateTime.Now);
             if (!e.Handled) return;
             var relatorio = Montar(e.Exception);
-            app.Dispatcher.BeginInvoke(() => JanelaDeSuporte.MostrarFalha(app.MainWindow, relatorio), System.Windows.Threading.DispatcherPriority.Background);
+            app.Dispatcher.BeginInvoke(() => JanelaDeSuporte.MostrarFalha(app.MainWindow, relatorio, false), System.Windows.Threading.DispatcherPriority.Background);
         };
         TaskScheduler.UnobservedTaskException += (_, e) =>
         {

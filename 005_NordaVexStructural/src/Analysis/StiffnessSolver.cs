@@ -307,7 +307,7 @@ public static class StiffnessSolver
                 }
 
                 // Referência GLOBAL.
-                if (q.Referencia == ReferenciaDaCarga.GlobalHorizontal)
+                if (q.Referencia == ReferenciaDaCarga.GlobalProjetada)
                 {
                     // Carga por metro de projeção: convertida para metro de barra.
                     qi *= Math.Abs(cos); qf *= Math.Abs(cos);

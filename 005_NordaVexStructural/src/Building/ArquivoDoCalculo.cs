@@ -645,7 +645,7 @@ public static class ArquivoDoCalculo
 
         public DadosDaCalha Para()
         {
-            var p = new DadosDaCalha("", 0, 0.4, 0.15, 0.005, 2, MaterialDeCalha.Aco);
+            var p = new DadosDaCalha("", 0, 0.4, 0.15, 0.005, 2, MaterialDeCalha.PlasticoFibrocimentoAcoMetaisNaoFerrosos);
             return new DadosDaCalha(Posto ?? "", Intensidade,
                 Largura > 0 ? Largura : p.LarguraM, Altura > 0 ? Altura : p.AlturaUtilM,
                 Declividade > 0 ? Declividade : p.Declividade, Saidas > 0 ? Saidas : p.Saidas,

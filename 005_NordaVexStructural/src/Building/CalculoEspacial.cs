@@ -66,7 +66,7 @@ public static class CalculoEspacial
                 // The first catalogue diameter that passes as a tie. If none passes, the largest
                 // one is kept, and its own check later reports the failure.
                 var bitola = SteelProfile.BitolasDeBarraRedonda.Select(d => SteelProfile.BarraRedonda(d)).FirstOrDefault(pr =>
-                    SteelCheck.VerificarTirante(pr, new EsforcosDeCalculo(nMax), grupo).Passa)
+                    SteelCheck.VerificarTirante(pr, new EsforcosDeCalculo(nMax, 0, 0, 0, 0), grupo).Passa)
                     ?? SteelProfile.BarraRedonda(SteelProfile.BitolasDeBarraRedonda[^1]);
                 perfisDoEspaco[grupo] = bitola;
                 // Only the first bar is compared, because every bar of a group is always given the
@@ -449,7 +449,7 @@ public static class CalculoEspacial
             // dele nas combinações de ELU do espaço.
             double nMax = resultados.Where(r => r.Combinacao.Estado == EstadoLimite.Ultimo)
                 .Select(r => r.Esforcos[b.Id].TracaoMaxima).DefaultIfEmpty(0).Max();
-            return SteelCheck.VerificarTirante(b.Perfil, new EsforcosDeCalculo(nMax), nome);
+            return SteelCheck.VerificarTirante(b.Perfil, new EsforcosDeCalculo(nMax, 0, 0, 0, 0), nome);
         }
         // The proxy is built once and reused for every combination, because only the forces change
         // between them.

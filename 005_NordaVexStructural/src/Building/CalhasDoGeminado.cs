@@ -49,7 +49,7 @@ public sealed record CalhasDoGeminado(
     public static CalhasDoGeminado Dimensionar(ProjetoDeGalpao p)
     {
         var dados = p.Calha;
-        var anos = Pluvial.PeriodoDeRetornoAnos(TipoDeArea.CalhaDeFimDeBalanco);
+        var anos = Pluvial.PeriodoDeRetornoAnos(TipoDeArea.Outra);
         var avisos = new List<string>();
 
         double intensidade;
@@ -118,7 +118,7 @@ public sealed record CalhasDoGeminado(
         // Only these two truss forms, with no custom truss, get zero rise. Every other case adds
         // the inclined-rain increment.
         var inclinada = p.TesouraPersonalizada is not null
-            || p.Tesoura.Forma is not (FormaDaTesoura.FrancesaInclinada or FormaDaTesoura.KingPost);
+            || p.Tesoura.Forma is not FormaDaTesoura.Plana;
         var subida = inclinada ? p.InclinacaoPercentual / 100.0 : 0.0;
 
         var calhas = new List<CalhaDimensionada>();

@@ -47,7 +47,7 @@ public static class CargasNaFundacao
         foreach (ResultadoDaAnalise r in c.Resultados)
         {
             // Any state other than UltimoNormal is reported as service.
-            OrigemDaCarga origem = r.Combinacao.Estado == EstadoLimite.UltimoNormal ? OrigemDaCarga.CombinacaoUltima : OrigemDaCarga.CombinacaoServico;
+            OrigemDaCarga origem = r.Combinacao.Estado == EstadoLimite.Ultimo ? OrigemDaCarga.CombinacaoUltima : OrigemDaCarga.CombinacaoServico;
             Somar(r, r.Combinacao.Nome, origem, r.Combinacao.Expressao);
         }
         return linhas;

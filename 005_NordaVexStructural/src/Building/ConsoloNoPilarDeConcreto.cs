@@ -30,7 +30,7 @@ public static class ConsoloNoPilarDeConcreto
         // Only the first three lighter profiles whose bracket passes on a 16 mm plate go on to the
         // costly insert design.
         var verificados = opcoes.Where(perfil => ConsoloMetalico.Verificar(perfil, comprimento, braco, 0.016, fd, hd,
-            Eletrodo.E70, nome, "Solda do consolo na chapa do inserto").Resultado.Passa).Take(3).ToList();
+            Eletrodo.E70, nome, "Solda do consolo na chapa do inserto").resultado.Passa).Take(3).ToList();
         // If no bracket passes, the last option is used so the loop always has a profile to
         // report.
         if (verificados.Count == 0) verificados = [opcoes[^1]];

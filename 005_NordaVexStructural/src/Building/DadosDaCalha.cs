@@ -22,7 +22,7 @@ public sealed record DadosDaCalha(
     double AlturaUtilM = 0.15,
     double Declividade = 0.005,
     int Saidas = 2,
-    MaterialDeCalha Material = MaterialDeCalha.Concreto)
+    MaterialDeCalha Material = MaterialDeCalha.FerroFundidoConcretoAlisadoAlvenariaRevestida)
 {
     /// <summary>
     /// O que está errado no digitado, numa frase que a aba pode mostrar na hora — ou null.

@@ -10,10 +10,10 @@ namespace NordaVex.Structural.Building;
 public sealed record DadosDaFundacaoLivre
 {
     /// <summary>
-    /// Defaults to Livre, for which Problema always returns null, so a fresh record reports nothing
+    /// Defaults to Nenhuma, for which Problema always returns null, so a fresh record reports nothing
     /// missing until a type is chosen.
     /// </summary>
-    public TipoDeFundacaoLivre Tipo { get; init; } = TipoDeFundacaoLivre.Livre;
+    public TipoDeFundacaoLivre Tipo { get; init; } = TipoDeFundacaoLivre.Nenhuma;
     /// <summary>Tensão admissível do solo, kPa (sapata e embutido).</summary>
     public double TensaoAdmissivelKPa { get; init; } = 150;
     /// <summary>Profundidade da sapata, m (sapata e embutido).</summary>
@@ -28,7 +28,7 @@ public sealed record DadosDaFundacaoLivre
     /// Pile type, diameter and grades are read only for Estacas; the soil capacity and depth are
     /// not checked for piles.
     /// </summary>
-    public TipoDeEstaca TipoDeEstaca { get; init; } = TipoDeEstaca.Apiloada;
+    public TipoDeEstaca TipoDeEstaca { get; init; } = TipoDeEstaca.Escavada;
     public double DiametroDaEstacaM { get; init; } = 0.30;
     public ConcreteGrade Concreto { get; init; } = ConcreteGrade.C25;
     public RebarGrade Aco { get; init; } = RebarGrade.Ca50;

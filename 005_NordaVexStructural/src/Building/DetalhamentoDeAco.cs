@@ -66,7 +66,7 @@ public sealed record DetalhamentoDeAco(IReadOnlyList<PosicaoDeAco> Posicoes)
             g.Key.mm > 0 ? $"ø{g.Key.mm:0.#}" : g.Key.nome,
             g.Key.mm, g.Key.aco,
             g.Sum(p => p.ComprimentoTotalM), g.Sum(Massa),
-            Erp: g.Key.mm > 0 ? ComposicaoErp(g.Key.mm, g.Key.aco) : null))
+            ComposicaoErp: g.Key.mm > 0 ? ComposicaoErp(g.Key.mm, g.Key.aco) : null))
         .ToList();
 
     /// <summary>

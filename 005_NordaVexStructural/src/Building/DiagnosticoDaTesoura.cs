@@ -54,7 +54,7 @@ public static class DiagnosticoDaTesoura
         }
 
         // Só barras de diagonal de viga: não há painel a fechar.
-        if (g.Barras.All(b => b.Especie == EspecieDeBarra.DiagonalViga))
+        if (g.Barras.All(b => b.Especie == EspecieDeBarra.Viga))
             return new Resultado(true, true, null, "O pórtico fica em pé.");
 
         // 2) Triangulada: no modelo sem balanços, com as barras articuladas salvo onde a
@@ -67,8 +67,8 @@ public static class DiagnosticoDaTesoura
         {
             // Diagonal ou montante sem rótula na ponta segue rígida; nó de grau 2 com
             // as duas barras alinhadas é emenda de barra, também rígido.
-            bool ehDaAlma = b.Especie is EspecieDeBarra.DiagonalTesoura
-                                      or EspecieDeBarra.MontanteTesoura;
+            bool ehDaAlma = b.Especie is EspecieDeBarra.Diagonal
+                                      or EspecieDeBarra.Montante;
 
             // A degree-2 node with both bars in line is a splice of one continuous bar; hinging it
             // would make the bar fold at the splice and give a false mechanism.

@@ -14,8 +14,8 @@ public static class EncaixeNaTesoura
     /// <summary>Banzo que tem que encaixar na ALMA: U duplo enrijecido ou Z enrijecido.</summary>
     public static bool EhBanzoDeEncaixe(SteelProfile p) =>
         p.Familia == FamiliaDePerfil.FormadoAFrio &&
-        p.Frio is { Encaixe: false, Familia: FamiliaFormadaAFrio.UDuploEnrijecido
-                                      or FamiliaFormadaAFrio.ZEnrijecido };
+        p.Frio is { Encaixe: false, Familia: FamiliaFormadaAFrio.Ue
+                                      or FamiliaFormadaAFrio.Ze };
 
     /// <summary>Alma própria pra receber encaixe.</summary>
     public static bool EhAlmaDeEncaixe(SteelProfile p) => p.Frio is { Encaixe: true };
@@ -50,8 +50,8 @@ public static class EncaixeNaTesoura
         var barras = p.GeometriaDaTesoura.Barras.Where(b =>
             string.Equals(b.GrupoEfetivo, grupo, StringComparison.OrdinalIgnoreCase)).ToList();
         // A group with no bars is not a web group.
-        return barras.Count > 0 && barras.All(b => b.Especie is EspecieDeBarra.DiagonalTesoura
-                                                              or EspecieDeBarra.MontanteTesoura);
+        return barras.Count > 0 && barras.All(b => b.Especie is EspecieDeBarra.Diagonal
+                                                              or EspecieDeBarra.Montante);
     }
 
     /// <summary>Menor série (Bw) de alma de encaixe que não é menor que a maior alma nem que o maior

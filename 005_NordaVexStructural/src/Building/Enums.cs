@@ -8,12 +8,14 @@ public enum CategoriaDeFadiga { A, B, Blinha, C, D, E, Elinha }
 public enum CategoriaDoAco { Dobrado, DobradoEnrijecido, Laminado, Soldado, Tubular, BarraRedonda, Estimativa, ChapaDeLigacao, Parafuso, Chumbador }
 public enum ComandoDaPonte { Botoeira, ControleRemoto, Cabine, Manual }
 public enum DirecaoDoVento { DaEsquerda, DaDireita, Longitudinal }
-public enum LadoDoMezanino { Esquerdo, Direito }
+// Repeat: LadoDoMezanino is built from Mezanino.cs.
+// public enum LadoDoMezanino { Esquerdo, Direito }
 public enum LajeDoMezanino { Alveolar, DuploT }
 public enum LigacaoDosNos { Soldada, Parafusada }
 public enum LigacaoTesouraPilar { Rotulada, Rigida }
 public enum MaterialDaVigaDeRolamento { Aco, Concreto }
-public enum OrigemDaCarga { CasoCaracteristico, CombinacaoUltima, CombinacaoDeServico }
+// Repeat: OrigemDaCarga is built from CargasNaFundacao.cs.
+// public enum OrigemDaCarga { CasoCaracteristico, CombinacaoUltima, CombinacaoDeServico }
 public enum RegimeDaPonte { LeveOuModerado, Pesado, Severo }
 public enum TipoDeFace { ParedeEsquerda, ParedeDireita, Cobertura, Fechamento }
 /// <summary>
@@ -28,4 +30,5 @@ public enum TipoDeLigacao { NoDaTesoura, EmendaDoBanzo, ApoioNoPilarDeConcreto, 
 public enum TipoDePeca { Tesoura, VigaDeAlmaCheia, PilarMetalico, Terca, Corrente, Ligacoes, Barra }
 public enum TipoDePilar { Metalico, PreMoldadoDeConcreto }
 public enum UniaoDasPecas { Parafusada, Soldada }
-public enum UsoDoPiso { Escritorio, Deposito, Residencial }
+// Repeat: UsoDoPiso is built from Mezanino.cs.
+// public enum UsoDoPiso { Escritorio, Deposito, Residencial }

@@ -105,7 +105,7 @@ public static class GalpaoEspacial
             {
                 var nt = naLinha[indiceDoNo[m2.NoDaGeometria[t].Id]];
                 var ap = nt.Apoio;
-                ap.Uy = true;
+                ap = ap with { Uy = true };
                 nt.Apoio = ap;
             }
             nos.Add(naLinha);
@@ -180,7 +180,7 @@ public static class GalpaoEspacial
                 for (var k = 0; k + 1 < na.Count; k++)
                 {
                     var t = modelo.AcrescentarBarra(na[k], na[k + 1], c.PerfilDaTerca,
-                        PapelDaBarra.Terca, referenciaDaAlma: normalDoBanzo);
+                        PapelDaBarra.Terca, referencia: normalDoBanzo);
                     // Only the first piece of each bay has its start released. A simply supported
                     // purlin also drops both bending moments there, and its last piece ends in a
                     // hinge, so each bay spans frame to frame.
@@ -223,7 +223,7 @@ public static class GalpaoEspacial
                 {
                     var ponto = nos[py][bi];
                     var ap = nos[py][bi].Apoio;
-                    ap.Rz = true;
+                    ap = ap with { Rz = true };
                     ponto.Apoio = ap;
                 }
                 continue;
@@ -309,7 +309,7 @@ public static class GalpaoEspacial
                     // roof load does not reach it.
                     pe.Apoio = new Apoio3D(true, true, true, false, false, true);
                     var barra = modelo.AcrescentarBarra(pe, aTerca, perfilDaEmpena, PapelDaBarra.Pilar,
-                        referenciaDaAlma: Vetor3.EixoY);
+                        referencia: Vetor3.EixoY);
                     barra.LiberacoesNoInicio = Liberacao.T | Liberacao.My | Liberacao.Mz;
                     barra.LiberacoesNoFim = Liberacao.N | Liberacao.My | Liberacao.Mz;
                     Agrupar(GrupoDosPilaresDeEmpena, barra);
@@ -403,7 +403,7 @@ public static class GalpaoEspacial
         // O contraventamento das paredes: um X entre a base e o topo do pilar de cada lado,
         // nos vãos contraventados.
         var paredesContraventadas = opts.ContraventamentoDasParedes
-            ?? (p.TipoDePilar == TipoDePilar.PilarPerfil || !p.BaseEngastada || p.ContraventamentoNasParedes);
+            ?? (p.TipoDePilar == TipoDePilar.Metalico || !p.BaseEngastada || p.ContraventamentoNasParedes);
         if (paredesContraventadas)
         {
             foreach (var vao in vaos)
@@ -569,13 +569,13 @@ public static class GalpaoEspacial
                 var ct = Math.Cos(pl.Angulo);
                 var st = Math.Sin(pl.Angulo);
 
-                foreach (var cd in plano.Distribuidas.Where(x => x.Barra == pl))
+                foreach (var cd in caso.Distribuidas.Where(x => x.Barra == pl))
                 {
                     var vetorialDoNo = cd.Referencia == ReferenciaDaCarga.Local
                         ? (cd.Transversal ? new Vetor3(-st, 0, ct) : new Vetor3(ct, 0, st))
                         : (cd.Transversal ? Vetor3.EixoZ : Vetor3.EixoX);
                     var referencia = cd.Referencia == ReferenciaDaCarga.Local
-                        ? ReferenciaDaCarga3D.LocalDaBarra : ReferenciaDaCarga3D.GlobalNoComprimento;
+                        ? ReferenciaDaCarga3D.Local : ReferenciaDaCarga3D.GlobalNoComprimento;
                     for (var pi = 0; pi < n; pi++)
                     {
                         var fra = variavel ? 1.0 : Fracao(pi);
@@ -584,7 +584,7 @@ public static class GalpaoEspacial
                     }
                 }
 
-                foreach (var cd in plano.Concentradas.Where(x => x.Barra == pl))
+                foreach (var cd in caso.Concentradas.Where(x => x.Barra == pl))
                 {
                     var vetorialDoNo = cd.Referencia == ReferenciaDaCarga.Local
                         ? (cd.Transversal ? new Vetor3(-st, 0, ct) : new Vetor3(ct, 0, st))
@@ -795,7 +795,7 @@ public static class GalpaoEspacial
     /// <summary>Nós do banzo superior das duas pontas do pano (uma para telhado de uma água só).</summary>
     private static List<int> PontasDoBanzoSuperior(TrussGeometry g)
     {
-        bool DeCima(int i) => g.Barras.Any(b => b.Toca(i) && b.Especie is EspecieDeBarra.BanzoSuperior or EspecieDeBarra.Cumieira);
+        bool DeCima(int i) => g.Barras.Any(b => b.Toca(i) && b.Especie is EspecieDeBarra.BanzoSuperior);
         var topos = Enumerable.Range(0, g.Nos.Count).Where(DeCima).ToList();
         if (topos.Count == 0) return [];
         // Ties in X are broken toward the upper node on the left (−Y) and toward the upper node on

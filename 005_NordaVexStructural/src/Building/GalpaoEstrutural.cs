@@ -104,7 +104,7 @@ public static class GalpaoEstrutural
             barrasDosPilares.Add(pilar);
             // With a simply supported connection the hinge is placed at the top of the uppermost
             // column segment. Platibandas may later move it onto the truss bars.
-            if (ligacao == LigacaoTesouraPilar.SimplesApoiada)
+            if (ligacao == LigacaoTesouraPilar.Rotulada)
                 pilar.RotulaNoFim = true;
 
             // Rígida, sem alma cheia: o pilar segue até o nó acima do apoio, e a barra da tesoura
@@ -785,7 +785,7 @@ public static class GalpaoEstrutural
             var trecho = m.AcrescentarBarra(noNoPilar, extra, perfilDoPilar, PapelDaBarra.Pilar);
             // When the parapet rises from a hinged support node, the column is made continuous
             // into the parapet and the hinges move to the truss bars at that node.
-            if (ligacao == LigacaoTesouraPilar.SimplesApoiada && ReferenceEquals(noNoPilar, topo))
+            if (ligacao == LigacaoTesouraPilar.Rotulada && ReferenceEquals(noNoPilar, topo))
             {
                 var pilarAbaixo = pilares.FirstOrDefault(b => ReferenceEquals(b.Fim, topo));
                 if (pilarAbaixo is not null) pilarAbaixo.RotulaNoFim = false;

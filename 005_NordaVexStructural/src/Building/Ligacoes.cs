@@ -165,7 +165,7 @@ public sealed class LigacoesProjetadas
 
     /// <summary>A ligação que ancora no concreto pede chumbador e contraporca.</summary>
     public static bool EntraNoConcreto(TipoDeLigacao t) => t is TipoDeLigacao.ApoioNoPilarDeConcreto or TipoDeLigacao.BaseDoPilar
-        or TipoDeLigacao.EmendaDeTirante or TipoDeLigacao.ApoioNaParedeDeConcreto;
+        or TipoDeLigacao.FixacaoEmConcreto;
 
     /// <summary>Área de pintura (as duas faces de cada chapa) de todas as ligações.</summary>
     public double AreaDePinturaM2 => Itens.Sum(i => i.Chapas.Sum(c => 2 * c.Area * c.PorLigacao) * i.Quantidade);

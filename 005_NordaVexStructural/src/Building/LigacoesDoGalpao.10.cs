@@ -50,7 +50,7 @@ public static partial class LigacoesDoGalpao
         // comparable.
         var candidatas = ConcretoNaLigacao.Candidatas(esforcos);
         var ligacao = modelo;
-        var verificada = VerificarNasCandidatas(ligacao, candidatas);
+        var verificada = ConcretoNaLigacao.Pior(ligacao, candidatas);
         // Up to four redesigns are tried. The loop stops early when the design returns the same
         // anchor and plate, since verifying again would change nothing.
         for (var tentativa = 0; tentativa < 4 && !verificada.Passa; tentativa++)
@@ -60,7 +60,7 @@ public static partial class LigacoesDoGalpao
             if (escolhido.Chumbador == ligacao.Chumbador && escolhido.Chapa == ligacao.Chapa)
                 break;
             ligacao = escolhido;
-            verificada = VerificarNasCandidatas(ligacao, candidatas);
+            verificada = ConcretoNaLigacao.Pior(ligacao, candidatas);
             // When the design found no passing option, its choice is still verified once and then
             // kept.
             if (!d.Achou) break;

@@ -2,11 +2,9 @@ using System.Collections.Immutable;
 using NordaVex.Core;
 using NordaVex.Core.Building;
 using NordaVex.Structural.Analysis;
-using NordaVex.Structural.Analysis.Loads;
 using NordaVex.Structural.Design;
 using NordaVex.Structural.Design.Ancoragem;
 using NordaVex.Structural.Design.Concrete;
-using NordaVex.Structural.Design.Steel;
 using NordaVex.Structural.Livre;
 using NordaVex.Structural.Materials;
 using NordaVex.Structural.Model;
@@ -42,7 +40,7 @@ public static partial class LigacoesDoGalpao
         foreach (double fi in new[] { 8e-3, 10e-3, 12.5e-3, 16e-3 })
         {
             double area = Math.PI * fi * fi / 4;
-            double fbd = RebarDetailing.Fbd(fck / 1000.0, CategoriaDoVergalhao.Primeira, fi * 1000.0,
+            double fbd = RebarDetailing.Fbd(fck / 1000.0, CategoriaDoVergalhao.CA50, fi * 1000.0,
                 true, 1.4) * 1000.0;
             // Legs needed both for steel yield and for bond over ℓ1; when ℓ1 is not positive, bond
             // is impossible, the count becomes infinite and this bar size is skipped. The 1e-9
@@ -59,7 +57,7 @@ public static partial class LigacoesDoGalpao
                 // 1.0.
                 double sigma = Math.Clamp(nEd / (n * area * fyd), 0.3, 1.0);
                 double lb = RebarDetailing.AncoragemNecessaria(fi * 1000.0, fck / 1000.0,
-                    CategoriaDoVergalhao.Primeira, true, sigma, true, 1.4) / 1000.0;
+                    CategoriaDoVergalhao.CA50, true, sigma, true, 1.4) / 1000.0;
                 bool cabeAgora = lb <= l2 + 1e-9;
                 double area2 = n * area;
                 // A choice that anchors within l2 always beats one that does not; between equals,
@@ -76,7 +74,7 @@ public static partial class LigacoesDoGalpao
         // When no size fits within nMax, the report falls back to ø16 with nMax legs and an
         // infinite ℓb, so the "além do cone" check fails visibly.
         var (fiE, nE, fbdE, lbE) = escolhido
-            ?? (16e-3, nMax, RebarDetailing.Fbd(fck / 1000.0, CategoriaDoVergalhao.Primeira, 16.0,
+            ?? (16e-3, nMax, RebarDetailing.Fbd(fck / 1000.0, CategoriaDoVergalhao.CA50, 16.0,
                 true, 1.4) * 1000.0, double.PositiveInfinity);
         double area1 = Math.PI * fiE * fiE / 4;
         registrar?.Invoke(new SuspensaoDaAncoragem(fiE, nE, 0.10, 0.05));
@@ -168,11 +166,28 @@ public static partial class LigacoesDoGalpao
         double phi = Math.Sqrt(4.0 * areaDaBarra / Math.PI);
         double d = secao.DLinha;
         double fbd = RebarDetailing.Fbd(
-            secao.Concreto.Fck / 1000.0, CategoriaDoVergalhao.Primeira, phi * 1000.0, false, 1.4) * 1000.0;
+            secao.Concreto.Fck / 1000.0, CategoriaDoVergalhao.CA50, phi * 1000.0, false, 1.4) * 1000.0;
         double tracap = ConcretoNaLigacao.MaiorTracaoDoGrupo(modelo, lista);
         // Never shallower than the current hef, even when a third of the column is less than it.
         double hefMax = Math.Max(prof, Math.Min(1.2, alturaDoPilar / 3.0)); // até 1,20 m ou um terço do pilar
         double desce = prof;
+        // As barras do pilar a até 0,75·hef de algum chumbador (BarrasPorFace em cada uma das duas faces, a d' das
+        // bordas): a tração que o aço delas leva (As·fyd) e a que a aderência acima do cone leva (π·ϕ·ℓ1·fbd).
+        (double Ft, double Fg, int Barras) MovidosPelaArmadura(double hef)
+        {
+            int n = 0;
+            double fgTotal = 0;
+            for (int face = -1; face <= 1; face += 2)
+                for (int i = 0; i < porFace; i++)
+                {
+                    double x = -secao.B / 2 + d + i * (secao.B - 2 * d) / Math.Max(1, porFace - 1), y = face * (secao.H / 2 - d);
+                    double dist = modelo.Posicoes.Min(q => Math.Sqrt(Math.Pow(q.X + centroX - x, 2) + Math.Pow(q.Y - y, 2)));
+                    if (dist > 0.75 * hef) continue;
+                    n++;
+                    fgTotal += Math.PI * phi * Math.Max(0, hef - dist / 1.5 - secao.Cobrimento) * fbd;
+                }
+            return (n * areaDaBarra * aco.Fyd, fgTotal, n);
+        }
         // Evaluated once at the current depth so that ft, fg and barras hold values even if the
         // loop does not run.
         var (ft, fg, barras) = MovidosPelaArmadura(desce);

@@ -29,11 +29,11 @@ public static partial class LigacoesDoGalpao
 
         for (int no = 0; no < m.Nos.Count; no++)
         {
-            bool Toca(int b) => m.Barras[b].NoInicial == no || m.Barras[b].NoFinal == no;
+            bool Toca(int b) => m.Barras[b].A == no || m.Barras[b].B == no;
 
             Vetor3 Direcao(int b)
             {
-                int outro = m.Barras[b].NoInicial == no ? m.Barras[b].NoFinal : m.Barras[b].NoInicial;
+                int outro = m.Barras[b].A == no ? m.Barras[b].B : m.Barras[b].A;
                 return (m.Nos[outro].Posicao - m.Nos[no].Posicao).Normalizado();
             }
 

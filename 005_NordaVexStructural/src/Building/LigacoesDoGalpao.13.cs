@@ -8,7 +8,7 @@ using NordaVex.Structural.Model;
 using NordaVex.Structural.Sections;
 using System.Collections.Generic;
 using static NordaVex.Structural.Design.MemoriaDeCalculo;
-using static NordaVex.Structural.Design.NBR8681;
+using static NordaVex.Structural.Model.Nbr8681;
 
 namespace NordaVex.Structural.Building;
 

@@ -44,7 +44,7 @@ public static partial class LigacoesDoGalpao
 		(double x, double y) v = (-u.y, u.x);
 		// Flips v to the side the web members leave on, so the plate always sits on +v in local
 		// coordinates.
-		if (travas.Sum((Barra t) => Saida(t, n).x) < 0.0)
+		if (travas.Sum((Barra t) => Saida(t, n).Ux) < 0.0)
 		{
 			v = (-v.x, -v.y);
 		}
@@ -62,7 +62,7 @@ public static partial class LigacoesDoGalpao
 		// the far edge. Otherwise it is the near face.
 		double baseDaChapa = duplaCantoneira ? (0.0 - faceOposta) : (girada ? (0.0 - (faceOposta - EspessuraDaPeca(perfilDoBanzo))) : face);
 		double linhaDaSolda = girada ? baseDaChapa : face;
-		List<BarraNoNo> barras = travas.Select((Barra t) => new BarraNoNo(t, n, ult)).ToList();
+		List<BarraNoNo> barras = travas.Select((Barra t) => new BarraNoNo { Barra = t, Ux = Saida(t, n).Ux, Vy = Saida(t, n).Uy, N = ult.Select(r => NaPonta(r, t, n).N).ToArray() }).ToList();
 		foreach (BarraNoNo b in barras)
 		{
 			// The sine is floored at 0.2 so a web member almost parallel to the chord cannot push
@@ -118,7 +118,7 @@ public static partial class LigacoesDoGalpao
 				Peca = text,
 				Perfil = ""
 			};
-			if (o.Nos == TipoDaLigacaoDaTesoura.Soldada)
+			if (o.Nos == LigacaoDosNos.Soldada)
 			{
 				VerificarBarrasSoldadas(barras, espessura, acoDasChapas, o, tentativa, out pernaDasBarras);
 			}
@@ -141,7 +141,7 @@ public static partial class LigacoesDoGalpao
 		{
 			// Welded members need only their half-face plus 10 mm of plate. Bolted members need at
 			// least the standard edge distance, which relies on the bolt chosen in the loop above.
-			double meiaLargura = (o.Nos == TipoDaLigacaoDaTesoura.Soldada) ? (b.Face / 2.0 + 0.01) : Math.Max(b.Face / 2.0, ElementosDeLigacao.DistanciaABordaPadrao(parafuso!.Diametro));
+			double meiaLargura = (o.Nos == LigacaoDosNos.Soldada) ? (b.Face / 2.0 + 0.01) : Math.Max(b.Face / 2.0, ElementosDeLigacao.DistanciaABordaPadrao(parafuso!.Diametro));
 			foreach (double distancia in new[] { b.Inicio, b.Fim })
 			{
 				foreach (int lado in new[] { -1, 1 })
@@ -255,7 +255,7 @@ public static partial class LigacoesDoGalpao
 			});
 			desenho.Eixos.Add((new Point2(0.0, 0.0), new Point2(ponta * b.Ux, ponta * b.Vy)));
 			desenho.Textos.Add((new Point2((ponta + Folga) * b.Ux, (ponta + Folga) * b.Vy), b.Rotulo + " " + b.Barra.Perfil.Nome));
-			if (o.Nos == TipoDaLigacaoDaTesoura.Soldada)
+			if (o.Nos == LigacaoDosNos.Soldada)
 			{
 				double fimDaSolda = b.Inicio + b.Ligacao;
 				foreach (int lado in new[] { -1, 1 })
@@ -290,7 +290,7 @@ public static partial class LigacoesDoGalpao
 			desenho.Soldas.Add((new Point2(xDoPilar, girada ? linhaDaSolda : face), new Point2(xDoPilar, yMax)));
 		}
 		string resumo;
-		if (o.Nos != TipoDaLigacaoDaTesoura.Soldada)
+		if (o.Nos != LigacaoDosNos.Soldada)
 		{
 			int quantidadeDeParafusos = resultado.Parafusos.Sum((ParafusosDaLigacao x) => x.PorLigacao);
 			resumo = $"chapa {espessuraDaChapa * 1000.0:0.##} mm; {quantidadeDeParafusos} parafusos ø{parafuso!.Nome} {o.Classe.Nome}";

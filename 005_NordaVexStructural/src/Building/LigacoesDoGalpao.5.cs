@@ -1,8 +1,4 @@
-using NordaVex.Core.Construction;
-using NordaVex.Core.DrawingNotes;
 using NordaVex.Core.Geometry;
-using NordaVex.Core.Projects;
-using NordaVex.Core.Design;
 using NordaVex.Structural.Sections;
 using NordaVex.Structural.Materials;
 using NordaVex.Structural.Design;

@@ -117,7 +117,7 @@ public static partial class LigacoesDoGalpao
                 $"M = V·(graute + (h − graute)/2), braço {Mm(braco)}");
             // Solda da chave na chapa: dois cordões ao longo da chave.
             var pernaC = ElementosDeLigacao.PernaAdotada(Math.Min(eChave, chapa.Espessura), eChave);
-            var filC = Nbr8800Connections.FiletePorMetro(pernaC, o.Eletrodo, aco).Resistencia;
+            var filC = Nbr8800Connections.FiletePorMetro(pernaC, o.Eletrodo, aco).PorMetro;
             ver.Acrescentar("Chave de cisalhamento — solda", "NBR 8800:2008, 6.2.5",
                 ElementosDeLigacao.ForcaNoCordao(vMax, 0, mChave, bC, eChave + pernaC, 2), filC, "kN/m",
                 $"dois cordões de {Mm(pernaC)} × {Mm(bC)}");
@@ -145,7 +145,7 @@ public static partial class LigacoesDoGalpao
         // na proporção da tração solicitante sobre a resistente do chumbador.
         var hef = RebarDetailing.AncoragemNecessaria(
             chapa.DiametroDoChumbador * 1000, concreto.Fck / 1000,
-            CategoriaDoVergalhao.BarraLisa, true, raz, true, 1.4) / 1000;
+            CategoriaDoVergalhao.CA25, true, raz, true, 1.4) / 1000;
         // Embedment is rounded up to 50 mm steps.
         var hefC = Acima(hef, 0.050);
         var t18 = Tabela18DaNbr8800.Para(chapa.DiametroDoChumbador * 1000, out var t18Exata);
@@ -212,10 +212,9 @@ public static partial class LigacoesDoGalpao
         // não passa pelos chumbadores.
         var esforcos = ult.SelectMany(x => x.Reacoes)
             .Where(re => bases.Contains(re.No.Id))
-            .Select(re => new EsforcosNaAncoragem(Tracao: -re.Fy,
-                                                  Cortante: precisaChave ? 0 : -re.Fx,
-                                                  Momento: 0, TracaoParaAnalise: 0,
-                                                  MomentoGrande: re.Mz, MomentoPequeno: 0));
+            .Select(re => new EsforcosNaAncoragem(N: -re.Fy,
+                                                  Vx: precisaChave ? 0 : -re.Fx,
+                                                  Vy: 0, Mx: 0, My: re.Mz));
         var phiFund = VerificarNaFundacao(lig, new LigacaoAcoConcreto
         {
             Concreto = bloco,
@@ -316,7 +315,7 @@ public static partial class LigacoesDoGalpao
             var cum = Cumeeira(e, o, ult);
             if (cum is not null) itens.Add(cum);
         }
-        if (projeto.TipoDePilar == TipoDePilar.Engastado)
+        if (projeto.TipoDePilar == TipoDePilar.Metalico)
         {
             var bas = Base(e, o, ult, avisos);
             if (bas is not null) itens.Add(bas);

@@ -47,7 +47,7 @@ public static partial class LigacoesDoGalpao
         var top = FabricacaoLivre.Topologia(c, fab);
         // Only load cases whose name starts with "ELU" count. The comparison is ordinal, so case
         // matters.
-        var ult = c.Resultados.Where(r => r.Caso.Nome.StartsWith("ELU", StringComparison.Ordinal)).ToList();
+        var ult = c.Resultados.Where(r => r.Combinacao.Nome.StartsWith("ELU", StringComparison.Ordinal)).ToList();
         var itens = new List<LigacaoProjetada>();
         var semLigacao = new List<string>();
         var feitasContra = new HashSet<int>();
@@ -73,9 +73,9 @@ public static partial class LigacoesDoGalpao
             var pecas = top.PecasNoNo(no).ToList();
             // A node touched by any closed bar is not designed here. It is reported only when no
             // open bar also touches it.
-            if (Enumerable.Range(0, m.Barras.Count).Any(i => m.Barras[i].Fechada && m.Barras[i].Toca(no)))
+            if (Enumerable.Range(0, m.Barras.Count).Any(i => c.Barras[i].ForaDoAco && m.Barras[i].Toca(no)))
             {
-                if (!Enumerable.Range(0, m.Barras.Count).Any(i => m.Barras[i].Aberta && m.Barras[i].Toca(no)))
+                if (!Enumerable.Range(0, m.Barras.Count).Any(i => !c.Barras[i].ForaDoAco && m.Barras[i].Toca(no)))
                     semLigacao.Add($"({n.X:0.##}; {n.Y:0.##}; {n.Z:0.##}) — peça de catálogo ou pilar de concreto");
             }
             else if (pecas.Count >= 2)
@@ -132,7 +132,7 @@ public static partial class LigacoesDoGalpao
                         // Candidates are unhandled pieces of equal or higher rank whose bar is not
                         // open. With none, k gets no connection of its own. With more than one,
                         // the node is reported as left to fabrication instead of picking a pair.
-                        var emparelhadas = pecas.Where(q => q != k && !feitas.Contains(q) && top.Hierarquia(q) >= top.Hierarquia(k) && !m.Barras[top.BarraNoNo(q, no)].Aberta).ToList();
+                        var emparelhadas = pecas.Where(q => q != k && !feitas.Contains(q) && top.Hierarquia(q) >= top.Hierarquia(k) && c.Barras[top.BarraNoNo(q, no)].ForaDoAco).ToList();
                         feitas.Add(k);
                         if (emparelhadas.Count == 0) continue;
                         if (emparelhadas.Count > 1)
@@ -187,7 +187,7 @@ public static partial class LigacoesDoGalpao
         if (semLigacao.Count > 0)
             avisos.Add($"{semLigacao.Count} nó(s) sem ligação reconhecida ficam como detalhe da fábrica: " +
                        string.Join("; ", semLigacao.Take(8)) + (semLigacao.Count > 8 ? "; …" : "") + ".");
-        if (itens.Any(i => i.Layout is LayoutDeLigacao.SoldaDoTubo or LayoutDeLigacao.SoldaDireta))
+        if (itens.Any(i => i.Tipo == TipoDeLigacao.SoldaDireta))
             avisos.Add("Na solda direta, a parede da peça que recebe (a face do tubo, a alma do perfil) não é " +
                        "verificada à força localizada (NBR 8800:2008, 5.7 e anexo de ligações de tubos, não conferidos): confira no detalhe da fábrica quando ela for fina.");
         // Equal items are merged before returning.
@@ -257,7 +257,7 @@ public static partial class LigacoesDoGalpao
         var receptor = top.Perfil[top.BarraNoNo(q, no)];
         var papel = Singular(top.Papel(pc));
         var recebidaDe = Singular(top.Papel(q));
-        if (o.Nos == TipoDoNo.SoldaDireta) return SoldaDireta(perf, receptor, papel, recebidaDe, esf, o, true);
+        if (o.Nos == LigacaoDosNos.Soldada) return SoldaDireta(perf, receptor, papel, recebidaDe, esf, o, true);
         // The transverse force is the design shear. The Max with 0 keeps an empty combination list
         // at zero instead of throwing.
         var v = Math.Max(esf.Select(x => x.Item2).DefaultIfEmpty(0.0).Max(), 0.0);
@@ -323,7 +323,7 @@ public static partial class LigacoesDoGalpao
         // Otherwise the end is treated as fixed.
         var rotulada = ((b.A == no ? b.LiberacoesNoInicio : b.LiberacoesNoFim) & Liberacao.Rotula) == Liberacao.Rotula;
         var esf = Esforcos(c, ult, ik, no);
-        if (o.Nos == TipoDoNo.SoldaDireta) return SoldaDireta(pk, pr, papel, recebidaDe, EsforcosPorEixo(c, ult, ik, no), o, false);
+        if (o.Nos == LigacaoDosNos.Soldada) return SoldaDireta(pk, pr, papel, recebidaDe, EsforcosPorEixo(c, ult, ik, no), o, false);
         if (rotulada)
         {
             var v = Math.Max(esf.Select(x => x.Item2).DefaultIfEmpty(0.0).Max(), 0.0);

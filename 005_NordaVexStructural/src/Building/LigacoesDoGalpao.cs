@@ -120,7 +120,7 @@ public static partial class LigacoesDoGalpao
             // length the plate sizing already asked for.
             double chumbComp = System.Math.Max(
                 Acima(NordaVex.Core.Building.RebarDetailing.AncoragemNecessaria(chapa.DiametroDoChumbador * 1000,
-                    ConcretoDaFundacaoLivre.Fck / 1000d, NordaVex.Core.Building.CategoriaDoVergalhao.Media, true /* com gancho */, usoChumb,
+                    ConcretoDaFundacaoLivre.Fck / 1000d, NordaVex.Core.Building.CategoriaDoVergalhao.CA50, true /* com gancho */, usoChumb,
                     true, 1.4) / 1000d, 0.05),
                 chapa.ComprimentoDeAncoragem);
 
@@ -256,7 +256,7 @@ public static partial class LigacoesDoGalpao
             // Slotted welded joints need welded nodes, a non-rigid joint, at least one web member,
             // and chord and web profiles that fit together two by two; every other node takes the
             // general detail.
-            bool encaixe = o.Encaixe && o.Nos == TipoDeLigacaoDaTesoura.Solda && !rigida && ts.Count > 0
+            bool encaixe = o.Encaixe && o.Nos == LigacaoDosNos.Soldada && !rigida && ts.Count > 0
                            && nosBanzos.All(b => EncaixeNaTesoura.EhBanzoDeEncaixe(b.Perfil))
                            && ts.All(t => EncaixeNaTesoura.EhAlmaDeEncaixe(t.Perfil) && nosBanzos.All(b => EncaixeNaTesoura.Encaixa(b.Perfil, t.Perfil)));
             itens.Add(encaixe ? NoEncaixado(n, nosBanzos, ts, o, ult) : No(n, nosBanzos, ts, rigida, p, o, ult, avisos));

@@ -37,7 +37,7 @@ public static class Longarinas
         // Spacing is clamped to at least 0.5 m; a zero or negative spacing would otherwise make
         // the line count below divide by zero or go negative.
         var sp = Math.Max(0.5, espacamentoM);
-        var (caA, caC, caB) = Nbr6123.CoeficientesDasParedes(vento.AlturaDasParedesM, p.LarguraM, p.ComprimentoM);
+        var (caA, caC, caB) = Nbr6123.CoeficientesDasParedes(vento.AlturaDasParedesM, p.LarguraM, p.ComprimentoM, true);
         // Starts at zero and keeps the largest absolute net coefficient, so suction and pressure
         // are treated alike and the rail is sized for the worst sign.
         double cpOmin = 0;
@@ -45,7 +45,7 @@ public static class Longarinas
         {
             // Only windward and side faces are scanned here, then the three wall coefficients from
             // Nbr6123 are added against every internal pressure case.
-            foreach (var f in vento.Faces.Where(f => f.Tipo is TipoDeFace.VentoContra or TipoDeFace.Laterais))
+            foreach (var f in vento.Faces.Where(f => f.Tipo is TipoDeFace.ParedeEsquerda or TipoDeFace.ParedeDireita or TipoDeFace.Fechamento))
                 cpOmin = Math.Max(cpOmin, Math.Abs(vento.Cpe(f, caso) - caso.Cpi));
             foreach (var cp in new[] { caA, caC, caB }) cpOmin = Math.Max(cpOmin, Math.Abs(cp - caso.Cpi));
         }
@@ -80,9 +80,9 @@ public static class Longarinas
         // empty list.
         ResultadoDaVerificacao? stats = null; SteelProfile? perfil = null;
         // A primeira candidata que passa é a longarina desenhada; se nenhuma passa, fica a última.
-        var candidatos = ProfileCatalog.Candidatos(FamiliaDePerfil.Dobrado)
-            .Where(x => x.PecaDobrada?.Familia is FamiliaFormadaAFrio.UEnrijecida or FamiliaFormadaAFrio.Z
-                     && x.Composto == null && ProfileCatalog.AtendeEspessuraMinima(x, ehLongarina: true)).ToList();
+        var candidatos = ProfileCatalog.Candidatos(FamiliaDePerfil.FormadoAFrio)
+            .Where(x => x.PecaDobrada?.Familia is FamiliaFormadaAFrio.Ue or FamiliaFormadaAFrio.Z
+                     && x.Composto == null && ProfileCatalog.AtendeEspessuraMinima(x, principal: false)).ToList();
         // Candidates are assumed ordered so the first that passes is the preferred one; the order
         // comes from the catalogue.
         foreach (var cand in candidatos)

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using NordaVex.Structural.Analysis;
-using NordaVex.Structural.Core;
 using NordaVex.Structural.Design;
 using NordaVex.Structural.Design.Concrete;
 using NordaVex.Structural.Loads;

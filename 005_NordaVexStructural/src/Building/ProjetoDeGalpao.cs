@@ -671,7 +671,7 @@ public sealed record ProjetoDeGalpao
         }
 
         // Nestas formas a inclinação não conta.
-        if (Tesoura.Forma is not (FormaDaTesoura.TelhadoPlanoEAlmaCheia or FormaDaTesoura.TesouraBeiral)
+        if (Tesoura.Forma is not (FormaDaTesoura.Plana or FormaDaTesoura.AlmaCheia)
             && InclinacaoPercentual is < 2 or > 100)
         {
             return "A inclinação tem de ficar entre 2 e 100%.";
@@ -708,7 +708,7 @@ public sealed record ProjetoDeGalpao
                 return "A ponte rolante ainda não vale no galpão geminado (o mezanino vale, encostado numa parede de fora).";
             }
 
-            if (Tesoura.Forma == FormaDaTesoura.ShedInvertido)
+            if (Tesoura.Forma == FormaDaTesoura.Shed)
             {
                 return "O shed já é uma cobertura de vários dentes: use um vão só.";
             }

@@ -1,10 +1,6 @@
 namespace NordaVex.Structural.Building;
 
-using NordaVex.Structural.Foundation;
 using NordaVex.Structural.Materials;
-using NordaVex.Structural.Reinforcement;
-using NordaVex.Structural.RC;
-using NordaVex.Structural.Structure;
 
 /// <summary>O resultado do cálculo de uma residência: cada elemento com seus resultados, já dimensionado, o aço detalhado, as quantidades e os avisos.</summary>
 public sealed record ResultadoDaResidencia(

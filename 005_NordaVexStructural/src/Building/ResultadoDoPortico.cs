@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using NordaVex.Core.Units;
 
 namespace NordaVex.Structural.Building;
 

@@ -34,7 +34,7 @@ public static class SegurancaDoGalpao
             // The required cover is read before the check so that its value and working can be
             // shown in the warning.
             CobrimentoExigido ocal = NordaVex.Structural.Design.Concrete.Durabilidade.Cobrimento(d, PecaDeConcreto.ContatoComOSolo, p.ConcretoDoPilar);
-            NordaVex.Structural.Design.Concrete.Durabilidade.Verificar(v, "Cálice e bloco", PecaDeConcreto.ContatoComOSolo, d, p.ConcretoDoPilar);
+            NordaVex.Structural.Design.Concrete.Durabilidade.Verificar(v, "Cálice e bloco", PecaDeConcreto.ContatoComOSolo, d, p.ConcretoDoPilar, null);
             v.Avisos.Add($"Cálice e bloco (em contato com o solo): cobrimento nominal {ocal.Milimetros:0} mm — {ocal.Conta}.");
         }
         if (placa is not null)
@@ -53,7 +53,7 @@ public static class SegurancaDoGalpao
             // The mezzanine has its own durability data, separate from that of the shed.
             DadosDeDurabilidade dm = MezaninoDoGalpao.Durabilidade(p, mezanino.Dados);
             ConcreteGrade cm = mezanino.Dados.Concreto;
-            PecaDeConcreto c = mezanino.Dados.Laje == LajeDoMezanino.Alveolar ? PecaDeConcreto.ExcetoAlveolar : PecaDeConcreto.Laje;
+            PecaDeConcreto c = mezanino.Dados.Laje == LajeDoMezanino.Alveolar ? PecaDeConcreto.LajeAlveolar : PecaDeConcreto.Laje;
             NordaVex.Structural.Design.Concrete.Durabilidade.Verificar(v, "Laje do mezanino", c, dm, cm, NordaVex.Structural.Design.Concrete.Durabilidade.Cobrimento(dm, c, cm).Milimetros);
             PecaFletidaDimensionada pm = mezanino.Viga;
             // A prestressed beam is checked at its required nominal cover. A reinforced beam uses
@@ -91,7 +91,7 @@ public static class SegurancaDoGalpao
             if (resultado.Combinacao.Estado != EstadoLimite.Ultimo) continue;
             // Only combinations where live or use load has a positive factor are kept.
             // Combinations without that load are not listed.
-            if (!resultado.Combinacao.Fatores.Any(kv => kv.Value > 0 && kv.Key.Tipo is TipoDeCarga.Sobrecarga or TipoDeCarga.Uso)) continue;
+            if (!resultado.Combinacao.Fatores.Any(kv => kv.Value > 0 && kv.Key.Tipo is TipoDeCarga.Sobrecarga or TipoDeCarga.SobrecargaDePiso)) continue;
             double nEncurto = 0, nAlto = 0;
             foreach (Barra b in m.Pilares)
             {
@@ -147,7 +147,7 @@ public static class SegurancaDoGalpao
             }
 
             (double umportA, double umportAcaixa) = Nbr14323.Massividade(perfil);
-            if (d.Protecao == MaterialDeProtecao.Nenhuma)
+            if (d.Protecao == MaterialDeProtecao.Nenhum)
             {
                 // sem proteção
                 double ts = AquecimentoDoAco.SemProtecao(trrf.Minutos, umportA, Nbr14323.Ksh(perfil));

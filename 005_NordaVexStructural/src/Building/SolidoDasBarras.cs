@@ -12,7 +12,7 @@ public static class SolidoDasBarras
 {
     /// <summary>Prisma de uma barra: cada contorno da seção extrudado do início ao fim.</summary>
     public static void Acrescentar(Mesh3 malha, Barra3D b, Guid elemento,
-        FaceKind especie = FaceKind.Solid)
+        FaceKind especie = FaceKind.Estrutura)
     {
         // The first axis from Eixos is not used here. The section lies in the plane of the local y
         // and z axes, and the sweep runs from Inicio to Fim.
@@ -103,7 +103,7 @@ public static class SolidoDasBarras
             {
                 // Both U families share one contour, and whether it gets a lip depends only on
                 // fr.D.
-                if (fr.Familia is FamiliaFormadaAFrio.UEnrijecido or FamiliaFormadaAFrio.USimples)
+                if (fr.Familia is FamiliaFormadaAFrio.Ue or FamiliaFormadaAFrio.U)
                     return new() { U(fr.Bw, fr.Bf, fr.T, fr.D, 0, false) };
                 if (fr.Familia == FamiliaFormadaAFrio.Cantoneira)
                     return new() { L(fr.Bw, fr.Bf, fr.T, -(fr.Bf/2), false) };

@@ -142,9 +142,8 @@ public sealed class VentoDoGalpao
         // Single-slope is recognised only for these standard truss forms; any hand-drawn truss is
         // treated as two-slope.
         var unaAgua = p.TesouraPersonalizada is null && p.Aguas == 1
-            && p.Tesoura.Forma is FormaDaTesoura.Padrao or FormaDaTesoura.Howe
-                or FormaDaTesoura.Pratt or FormaDaTesoura.Fink;
-        var duasMetades = p.TesouraPersonalizada is null && p.Tesoura.Forma == FormaDaTesoura.Reta;
+            && p.Tesoura.Forma is FormaDaTesoura.Triangular or FormaDaTesoura.Trapezoidal;
+        var duasMetades = p.TesouraPersonalizada is null && p.Tesoura.Forma == FormaDaTesoura.Plana;
         var aguas = new List<(double XInicio, double XFim, bool SobeParadireita, double Inclinacao,
                 List<int> Barras)>();
         foreach (var cadeia in cadeias)
@@ -195,7 +194,7 @@ public sealed class VentoDoGalpao
         // bars renames them.
         foreach (var (b, i) in g.Barras.Select((b, i) => (b, i)))
         {
-            if (!b.Envoltoria || b.Especie is EspecieDeBarra.Superior
+            if (!b.Envoltoria || b.Especie is EspecieDeBarra.BanzoSuperior
                 or EspecieDeBarra.Montante) continue;
             var a = g.Nos[b.A];
             var c = g.Nos[b.B];
@@ -374,7 +373,7 @@ public sealed class VentoDoGalpao
 
     /// <summary>Barra de telha: barra de envoltória da cobertura que não é vertical.</summary>
     public static bool BarraDeTelha(TrussGeometry g, TrussBar b)
-        => b.Envoltoria && b.Especie is EspecieDeBarra.Superior or EspecieDeBarra.Montante
+        => b.Envoltoria && b.Especie is EspecieDeBarra.BanzoSuperior or EspecieDeBarra.Montante
             && Math.Abs(g.Nos[b.A].X - g.Nos[b.B].X) > 1e-6;
 
     /// <summary>

@@ -24,7 +24,7 @@ public static class VentoNoTelhadoDaResidencia
     {
         aviso = null;
         var coberturas = modelo.Elementos.OfType<AreaElement>()
-            .Where(a => a.Tipo.Especie == ElementKind.Coberta && a.TemAgua).ToList();
+            .Where(a => a.Tipo.Especie == ElementKind.Cobertura && a.TemAgua).ToList();
         // A model with no sloped roof returns null with no warning, since there is simply no roof
         // wind to add.
         if (coberturas.Count == 0) return null;

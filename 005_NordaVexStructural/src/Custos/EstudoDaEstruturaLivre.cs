@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using NordaVex.Structural.Building;
 using NordaVex.Structural.Design.Concrete;
-using NordaVex.Structural.Design.Steel;
 using NordaVex.Structural.Livre;
 using NordaVex.Structural.Livre.Modelos;
 
@@ -37,7 +36,7 @@ public static class EstudoDaEstruturaLivre
         {
             // A key is skipped when it has no values or when no parameter of the model uses it, so
             // stray keys never enter the combinations.
-            if (valores.Count == 0 || !mp.Parametros.All(p => p.Chave != chave)) continue;
+            if (valores.Count == 0 || mp.Parametros.All(p => p.Chave != chave)) continue;
             // This builds the cartesian product, one key at a time. For example, two keys with 3
             // and 2 distinct values give 3 × 2 = 6 dictionaries, each a copy of the starting
             // values with those keys overwritten.

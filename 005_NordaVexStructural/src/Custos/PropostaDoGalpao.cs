@@ -43,7 +43,7 @@ public static class PropostaDoGalpao
         // and the dimensioned section repeats it below.
         if (!c.Passa)
         {
-            proj.Alertar("O CÁLCULO TEM VERIFICAÇÕES NÃO ATENDIDAS. Este resumo não deve ir ao cliente antes de a estrutura ser revista.", aviso: true);
+            proj.Alertar("O CÁLCULO TEM VERIFICAÇÕES NÃO ATENDIDAS. Este resumo não deve ir ao cliente antes de a estrutura ser revista.", grave: true);
         }
 
         // Only the roofing name from the tuple is used; it is lower-cased to sit inside the roof
@@ -68,7 +68,7 @@ public static class PropostaDoGalpao
         dim.Texto(c.Passa
             ? "Todas as verificações do cálculo foram atendidas. O memorial de cálculo, com a conta de cada peça, é um documento à parte."
             : "Há verificações não atendidas — veja o memorial de cálculo.",
-            aviso: !c.Passa);
+            destaque: !c.Passa);
 
         var pecas = new List<IReadOnlyList<string>>();
         foreach (KeyValuePair<string, Sections.SteelProfile> par in c.PerfisPorGrupo.OrderBy(x => x.Key, StringComparer.Ordinal))

@@ -150,7 +150,7 @@ public static class SugestoesDeCorrecao
                 "o outro tipo de pilar pode fechar onde este não fecha",
                 p with {
                     TipoDePilar = p.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto
-                        ? TipoDePilar.PerfilMetalico : TipoDePilar.PreMoldadoDeConcreto
+                        ? TipoDePilar.Metalico : TipoDePilar.PreMoldadoDeConcreto
                 });
         }
 

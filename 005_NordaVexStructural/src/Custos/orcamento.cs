@@ -1,8 +1,8 @@
 using NordaVex.Core.Building;
 using NordaVex.Structural.Building;
-using NordaVex.Structural.Building.GalpaoEstrutural;
+using static NordaVex.Structural.Building.GalpaoEstrutural;
 using NordaVex.Structural.Design.Concrete;
-using NordaVex.Structural.Design.Concrete.Nbr9062Precast;
+using static NordaVex.Structural.Design.Concrete.Nbr9062Precast;
 using NordaVex.Structural.Fabricacao;
 
 namespace NordaVex.Structural.Custos;
@@ -49,7 +49,7 @@ public static class Orcamento
             // other categories list their distinct piece names in lowercase, so the detail line
             // shows which pieces make up that steel.
             var detalhe = g.Key is CategoriaDoAco.BarraRedonda or CategoriaDoAco.ChapaDeLigacao
-                or CategoriaDoAco.Parafuso or CategoriaDoAco.Ligacao ? item
+                or CategoriaDoAco.Parafuso or CategoriaDoAco.Estimativa ? item
                 : item + " — " + string.Join(", ", g.Select(i => i.Peca).Distinct()).ToLowerInvariant();
             itens.Add(new(Estrutura, detalhe, massa, preco));
         }
@@ -95,7 +95,7 @@ public static class Orcamento
         // Purlin erection, bracing and roofing all use the same sloped roof area. The building's
         // plan area is not used for these.
         itens.Add(new(Estrutura, "Montagem das terças e linhas de corrente (terçamento)", areaCobertura, t.MontagemDeTerca));
-        if (p.TipoDePilar == TipoDePilar.MetalicoEspelho)
+        if (p.TipoDePilar == TipoDePilar.Metalico)
             itens.Add(new(Estrutura, "Montagem dos pilares metálicos", pilares, t.InstalacaoDePilar, "pit2"));
         // A positive anchor count from the connection design always wins. Otherwise each precast
         // column gets 2 anchors and each other column gets 4, so 10 metal columns come to 40
@@ -204,7 +204,7 @@ public static class Orcamento
 
     /// <summary>Cumeeira só nas duas águas, de alma cheia ou com uma das formas de tesoura que a levam.</summary>
     private static bool TemCumeeira(ProjetoDeGalpao p) =>
-        p.Aguas == 2 && (p.AlmaCheia || p.Tesoura.Forma is FormaDaTesoura.Trelica or FormaDaTesoura.TrapezoidalDeBanzos);
+        p.Aguas == 2 && (p.AlmaCheia || p.Tesoura.Forma is FormaDaTesoura.Triangular or FormaDaTesoura.Trapezoidal);
 
     /// <summary>
     /// A telha do projeto, a partir do seu peso (kN/m²): cerâmica a partir de 0,85, fibrocimento

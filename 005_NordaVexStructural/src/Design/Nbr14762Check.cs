@@ -337,7 +337,7 @@ public static class Nbr14762Check
             var modoGlobal = modo;
             passosDoNe = () => Nbr8800Check.MemoriaDaFlambagemGlobal(s, lex, ley, lz, nex, ney, nez, neGlobal, modoGlobal);
 
-            if (p.Composto is { Tipo: TipoDeComposto.T }) Nbr8800Check.ChapasEspacadoras(r, barra, Math.Max(lambdaX, lambdaY));
+            if (p.Composto is { Tipo: TipoDeComposto.DuplaCantoneira }) Nbr8800Check.ChapasEspacadoras(r, barra, Math.Max(lambdaX, lambdaY));
         }
 
         // Ne near zero gives infinite λ₀, and the 0.877/λ₀² branch then drives χ and the
@@ -408,7 +408,7 @@ public static class Nbr14762Check
                 + Math.Pow(Math.PI, 2) * e * e * s.Iy * s.Cw / (lb * lb));
 
             // Z e W: metade do momento crítico.
-            var pontoSimetrico = p.PecaDobrada?.Familia is FamiliaFormadaAFrio.Z or FamiliaFormadaAFrio.W;
+            var pontoSimetrico = p.PecaDobrada?.Familia is FamiliaFormadaAFrio.Z or FamiliaFormadaAFrio.Ze;
             // Cb scales the elastic moment directly, and Z and W families take half of it, e.g. Cb
             // = 1.0 and 20 kN·m gives Me = 10 kN·m for a Z.
             var me = cb * piParaFlt * (pontoSimetrico ? 0.5 : 1d);
@@ -451,7 +451,7 @@ public static class Nbr14762Check
                 + $"λ₀ = √(Wc·fy/Me) = {lambda0:0.###}; χFLT = {chiFlt:0.###}; "
                 + $"Wc,ef = {Unidades.ParaCm3(wcef):0.##} cm³; MRd,FLT = {mrdFlt:0.##} kN·m";
         }
-        else if (p.Composto is { Tipo: TipoDeComposto.T } && lb > 1e-9)
+        else if (p.Composto is { Tipo: TipoDeComposto.DuplaCantoneira } && lb > 1e-9)
         {
             // FLT de seção T: momento crítico pela NBR 8800.
             var mcr = Nbr8800Check.MomentoCriticoDeT(s, lb, s.Wx * fy);

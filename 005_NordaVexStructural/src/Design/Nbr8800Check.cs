@@ -89,7 +89,7 @@ public static class Nbr8800Check
     /// </summary>
     internal static bool CantoneiraDeTrelica(Barra barra) =>
         barra.Perfil.Tipo == TiposDePerfil.Cantoneira &&
-        barra.Papel is PapelDaBarra.DiagonalTracionada or PapelDaBarra.DiagonalComprimida;
+        barra.Papel is PapelDaBarra.Diagonal;
 
     internal static (double Efetiva, double Geometrica) EsbeltezDeCantoneiraLigadaPorUmaAba(Barra barra)
     {

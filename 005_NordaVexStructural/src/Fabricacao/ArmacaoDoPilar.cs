@@ -75,8 +75,8 @@ public sealed class ArmacaoDoPilar
 
         // o estribo de até 5 mm é CA-60; o mais grosso, CA-50
         var categoria = diametroEstribo <= 5 + 1e-9
-            ? CategoriaDoVergalhao.Ca60
-            : CategoriaDoVergalhao.Ca50;
+            ? CategoriaDoVergalhao.CA60
+            : CategoriaDoVergalhao.CA50;
         double hUsado = comprimento * 1000;
         // Straight bar length is the piece length less cover at each end, rounded by the shared
         // detailing rule.

@@ -1,5 +1,4 @@
 using NordaVex.Core.Geometry;
-using NordaVex.Core.Math;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
 using NordaVex.Structural.Building;
@@ -126,10 +125,10 @@ public static partial class DesenhosDeFabricacao
                     // is vertical. The mark then lands on the same side of every member whatever
                     // order its two nodes are stored in.
                     if (ny < -1e-9 || (System.Math.Abs(ny) < 1e-9 && nx > 0)) { nx = -nx; ny = -ny; }
-                    // Chords, braces and beams get their mark at a quarter of their length, other
+                    // Chords and beams get their mark at a quarter of their length, other
                     // members at mid-length. This keeps marks of long members away from the web
                     // marks clustered at the middle.
-                    double fracao = m.Papel is PapelDaBarra.Banzo or PapelDaBarra.Mao or PapelDaBarra.Viga ? 0.25 : 0.5;
+                    double fracao = m.Papel is PapelDaBarra.BanzoSuperior or PapelDaBarra.BanzoInferior or PapelDaBarra.Viga ? 0.25 : 0.5;
                     var meio = NoDesenho(new Point2(m.Inicio.X + (m.Fim.X - m.Inicio.X) * fracao,
                                                     m.Inicio.Y + (m.Fim.Y - m.Inicio.Y) * fracao));
                     TextoCentrado(f, m.Marca, new Point2(meio.X + nx * f.U(3.5), meio.Y + ny * f.U(3.5)), 3);
@@ -174,7 +173,7 @@ public static partial class DesenhosDeFabricacao
             int numTesouras = fab.Calculo.Projeto.NumeroDePorticos;
 
             // Lista de peças: barras iguais reunidas, com os dois ângulos de cada extremo.
-            var pecas = fab.Pecas.Where(p => p.Tipo is TipoDePeca.Barra or TipoDePeca.Banzo).ToList();
+            var pecas = fab.Pecas.Where(p => p.Tipo is TipoDePeca.Barra or TipoDePeca.VigaDeAlmaCheia).ToList();
             var lista = pecas
                 .Select(LinhaDaPeca)
                 .ToList();
@@ -197,7 +196,7 @@ public static partial class DesenhosDeFabricacao
             var nota = new List<string>
             {
                 "1. Medidas em milímetros, pelo eixo das barras (de nó a nó).",
-                $"2. Barras de alma cortadas {(opcoes.Encaixe == EncaixeDoBanzo.Sobreposto ? "até o eixo do banzo (encaixe sobreposto)" : "até a face do banzo (solda de topo)")}, " +
+                $"2. Barras de alma cortadas {(opcoes.Encaixe == EncaixeDaAlma.EixoDoBanzo ? "até o eixo do banzo (encaixe sobreposto)" : "até a face do banzo (solda de topo)")}, " +
                 $"com folga de {N(opcoes.FolgaNoEncaixeM * 1000, "0")} mm; o ângulo é entre o eixo da peça e o corte (90° = esquadro).",
                 "3. Aço dos perfis: " + string.Join(", ", pecas.Select(p => p.Aco).Where(a => a.Length > 0).Distinct()) +
                     ". Ligações, chapas de nó, espaçadores e parafusos: não detalhados aqui (entram como estimativa no orçamento)."
@@ -220,6 +219,17 @@ public static partial class DesenhosDeFabricacao
                             a.Contains("detalhe próprio"))
                 .Select(a => "• " + a));
             Notas(f, f.P(530, yLista + 8), nota, 290);
+
+            // Model metres to the sheet: full-size millimetres from the lower-left node.
+            Point2 NoDesenho(Point2 p) => new(origem.X + (p.X - minX) * 1000, origem.Y + (p.Y - minY) * 1000);
+            // The nodes on the line of the first support (the wall or column the truss sits on).
+            bool NaParede(Point2 p) => System.Math.Abs(p.X - minX) < 1e-3;
+            IReadOnlyList<string> LinhaDaPeca(PecaDeFabricacao p) =>
+            [
+                p.Marca, N(p.Quantidade / (double)System.Math.Max(1, numTesouras), "0.#"), N(p.Quantidade, "0"), p.PerfilNome,
+                N(p.ComprimentoTeoricoM * 1000, "0"), N(p.ComprimentoDeCorteM * 1000, "0"),
+                N(p.AnguloInicioGraus, "0.#") + "°", N(p.AnguloFimGraus, "0.#") + "°", N(p.MassaUnitariaKg, "0.0"), N(p.MassaTotalKg, "0.0")
+            ];
         }
     }
 }

@@ -20,7 +20,7 @@ public static partial class DesenhosDeFabricacao
     {
         public void Pilar(FabricacaoDoGalpao fab)
         {
-            PilarPreMoldado a = fab.Pilar;
+            ArmacaoDoPilar a = fab.Pilar;
             // Model quantities are in metres. The drawing works in millimetres at full size, and
             // only sheet offsets are divided by the scale.
             double comprimento = a.Comprimento * 1000.0;
@@ -29,7 +29,7 @@ public static partial class DesenhosDeFabricacao
             Folha f = Abrir("Pilar — fôrma e armação", PaperSize.A1, escala);
             Texto(f, $"PILAR PRÉ-MOLDADO P1 — {a.Quantidade} PEÇAS — " +
                 $"{N(B / 10)}×{N(H / 10)} cm, {a.Concreto} — " +
-                $"ESC 1:{N(escala)}", f.P(40, 564), h: 5);
+                $"ESC 1:{N(escala)}", f.P(40, 564), alturaMm: 5);
 
             // This places the column top at sheet height 534. For example, a length of 8000 mm at
             // 1:25 takes up 320 units, so y0 = 214.
@@ -60,7 +60,7 @@ public static partial class DesenhosDeFabricacao
                     new Point2(t.X + H + projecao, t.Y + cotaApoio),
                     new Point2(t.X + H, t.Y + cotaApoio),
                 ]);
-                Texto(f, "CONSOLO h=" + N(hConsolo / 10), new Point2(t.X + H + projecao + f.U(3), t.Y + cotaApoio - f.U(1)), h: 2.2);
+                Texto(f, "CONSOLO h=" + N(hConsolo / 10), new Point2(t.X + H + projecao + f.U(3), t.Y + cotaApoio - f.U(1)), alturaMm: 2.2);
                 Cota(f, new Point2(t.X + H + projecao, t.Y), new Point2(t.X + H + projecao, t.Y + cotaApoio),
                     new Point2(t.X + H + projecao + f.U(8), 0), Math.PI / 2, $"{N(cotaApoio)}");
             }
@@ -82,7 +82,7 @@ public static partial class DesenhosDeFabricacao
                 // measured from the column base.
                 double cotaInserto = emb + ch.CotaDoTopoM * 1000 - dC / 2;
                 Retangulo(_estrutura, x0.X + H - f.U(1.2), x0.Y + cotaInserto - larguraChapa / 2, x0.X + H, x0.Y + cotaInserto + larguraChapa / 2);
-                Texto(f, $"{descricao} — {ch.Pinos} PINOS {ch.Pino.Nome}", new Point2(x0.X + H + f.U(3), x0.Y + cotaInserto), h: 2.2);
+                Texto(f, $"{descricao} — {ch.Pinos} PINOS {ch.Pino.Nome}", new Point2(x0.X + H + f.U(3), x0.Y + cotaInserto), alturaMm: 2.2);
                 Cota(f, new Point2(x0.X + H, x0.Y), new Point2(x0.X + H, x0.Y + cotaInserto),
                     new Point2(x0.X + H + f.U(20), 0), Math.PI / 2, $"{N(cotaInserto)}");
             }
@@ -95,20 +95,20 @@ public static partial class DesenhosDeFabricacao
             if (emb > 0)
             {
                 Cota(f, pe, new Point2(pe.X, pe.Y + emb), new Point2(pe.X - f.U(7), 0), Math.PI / 2, null);
-                Texto(f, "TOPO DO CÁLICE", new Point2(pe.X + B + f.U(8), pe.Y + emb + f.U(1)), h: 2.5);
+                Texto(f, "TOPO DO CÁLICE", new Point2(pe.X + B + f.U(8), pe.Y + emb + f.U(1)), alturaMm: 2.5);
             }
             // Only the upper lifting distance is dimensioned. The lower point is symmetric and is
             // marked by text only.
             Cota(f, new Point2(pe.X + B, pe.Y + comprimento - a.Icamento * 1000), new Point2(pe.X + B, pe.Y + comprimento),
                 new Point2(pe.X + B + f.U(10), 0), Math.PI / 2, null);
             foreach (double yIcamento in new[] { a.Icamento * 1000, comprimento - a.Icamento * 1000 })
-                Texto(f, "IÇAMENTO", new Point2(pe.X + B + f.U(3), pe.Y + yIcamento + f.U(2)), h: 2.2);
+                Texto(f, "IÇAMENTO", new Point2(pe.X + B + f.U(3), pe.Y + yIcamento + f.U(2)), alturaMm: 2.2);
 
             // Armação em elevação: barras longitudinais N1 e estribos N2.
             double xArmacao = 40 + B / escala + 40 + H / escala + 60;
             var pa = f.P(xArmacao, y0);
             Retangulo(_forma, pa.X, pa.Y, pa.X + B, pa.Y + comprimento);
-            TextoCentrado(f, "ARMAÇÃO", new Point2(pa.X + B / 2, pa.Y + comprimento + f.U(6)), h: 3);
+            TextoCentrado(f, "ARMAÇÃO", new Point2(pa.X + B / 2, pa.Y + comprimento + f.U(6)), alturaMm: 3);
             double cob = a.Cobrimento * 1000;
             // Several N1 bars share the same x in the section. Distinct draws each elevation line
             // once.
@@ -133,7 +133,7 @@ public static partial class DesenhosDeFabricacao
             {
                 string espacamento = p.EspacamentoMm > 0 ? " c/" + N(p.EspacamentoMm / 10) : "";
                 Texto(f, $"{p.Posicao} — {p.Quantidade} ø{N(p.DiametroMm, "0.#")}{espacamento} C={N(p.ComprimentoMm / 10)}",
-                    new Point2(pa.X + B + f.U(8), yTexto), h: 2.5);
+                    new Point2(pa.X + B + f.U(8), yTexto), alturaMm: 2.5);
                 yTexto -= f.U(5);
             }
 
@@ -155,10 +155,10 @@ public static partial class DesenhosDeFabricacao
                 Linha(_armacao, NaSecao(xGrampo, cob + dEstribo), NaSecao(xGrampo, H - cob - dEstribo));
             foreach (double yGrampo in a.BarrasComGrampo.Where(g => !g.Item2).Select(g => g.Item1 * 1000))
                 Linha(_armacao, NaSecao(cob + dEstribo, yGrampo), NaSecao(B - cob - dEstribo, yGrampo));
-            Texto(f, "SEÇÃO A-A — ESC 1:10", new Point2(origem.X, NaSecao(0, H).Y + f.U(6)), h: 3);
+            Texto(f, "SEÇÃO A-A — ESC 1:10", new Point2(origem.X, NaSecao(0, H).Y + f.U(6)), alturaMm: 3);
             Cota(f, origem, NaSecao(B, 0), new Point2(0, origem.Y - f.U(8)), 0, $"{N(B)}");
             Cota(f, origem, NaSecao(0, H), new Point2(origem.X - f.U(8), 0), Math.PI / 2, $"{N(H)}");
-            Texto(f, "cobrimento " + N(cob) + " mm", new Point2(origem.X, origem.Y - f.U(16)), h: 2.5);
+            Texto(f, "cobrimento " + N(cob) + " mm", new Point2(origem.X, origem.Y - f.U(16)), alturaMm: 2.5);
 
             // Planta do cálice de fundação.
             if (a.Calice is { } calice)
@@ -173,7 +173,7 @@ public static partial class DesenhosDeFabricacao
                 double xi = pc.X + (bExterno - bInterno) / 2;
                 double yi = pc.Y + (hExterno - hInterno) / 2;
                 Retangulo(_forma, xi, yi, xi + bInterno, yi + hInterno);
-                Texto(f, "CÁLICE — PLANTA", new Point2(pc.X, pc.Y + hExterno + f.U(6)), h: 3);
+                Texto(f, "CÁLICE — PLANTA", new Point2(pc.X, pc.Y + hExterno + f.U(6)), alturaMm: 3);
                 Cota(f, pc, new Point2(pc.X + bExterno, pc.Y), new Point2(0, pc.Y - f.U(8)), 0, null);
                 Cota(f, new Point2(xi, yi), new Point2(xi + bInterno, yi), new Point2(0, yi + f.U(4)), 0, null);
                 Cota(f, pc, new Point2(pc.X, pc.Y + hExterno), new Point2(pc.X - f.U(8), 0), Math.PI / 2, null);
@@ -188,14 +188,14 @@ public static partial class DesenhosDeFabricacao
 
             // Lista de armadura de um pilar.
             var pt = f.P(560, 544);
-            Texto(f, "ARMAÇÃO (1 PILAR)", new Point2(pt.X, pt.Y + f.U(4)), h: 3.5);
+            Texto(f, "ARMAÇÃO (1 PILAR)", new Point2(pt.X, pt.Y + f.U(4)), alturaMm: 3.5);
             Tabela(f, pt, ["Posição", "ø (mm)", "Qtd", "Compr. (cm)", "Total (m)", "Forma"],
                 a.Posicoes.Select(IReadOnlyList<string> (p) =>
                     [p.Posicao, N(p.DiametroMm, "0.#"), N(p.Quantidade), N(p.ComprimentoMm / 10), N(p.ComprimentoTotalM, "0.00"), p.Forma]));
 
             // Resumo por bitola, com o total de aço (o que vai para o pedido de compra).
             var pr = f.P(560, 534 - 6 * (a.Posicoes.Count + 1) - 20);
-            Texto(f, "RESUMO POR BITOLA", new Point2(pr.X, pr.Y + f.U(4)), h: 3.5);
+            Texto(f, "RESUMO POR BITOLA", new Point2(pr.X, pr.Y + f.U(4)), alturaMm: 3.5);
             var resumo = a.PorBitola.Select(LinhaDaBitola).ToList();
             // The length column is left empty because lengths of different diameters are not
             // summed. The last column multiplies one column's steel mass by the piece count.
@@ -217,6 +217,19 @@ public static partial class DesenhosDeFabricacao
                     : $"Cobrimento nominal {N(a.Cobrimento * 1000)} mm (Δc = 10 mm), classe de agressividade {fab.Calculo.Projeto.Durabilidade.Classe}.",
                 .. a.Avisos.Select(x => "• " + x),
             ], 260);
+
+            // One face of the column in elevation, its base at y0: outline, socket top and title.
+            void Forma(double xMm, double largura, string titulo)
+            {
+                var o = f.P(xMm, y0);
+                Retangulo(_forma, o.X, o.Y, o.X + largura, o.Y + comprimento);
+                if (emb > 0) Linha(_eixo, new Point2(o.X - f.U(3), o.Y + emb), new Point2(o.X + largura + f.U(3), o.Y + emb));
+                TextoCentrado(f, titulo, new Point2(o.X + largura / 2, o.Y + comprimento + f.U(6)), 3);
+            }
+            // Section millimetres to the sheet at 1:10, from the section's lower-left corner.
+            Point2 NaSecao(double x, double y) => new(origem.X + x * ampliacao, origem.Y + y * ampliacao);
+            IReadOnlyList<string> LinhaDaBitola((double Bitola, double ComprimentoTotalM, double MassaKg) b) =>
+                [N(b.Bitola, "0.#"), N(b.ComprimentoTotalM, "0.00"), N(b.MassaKg, "0.0"), N(b.MassaKg * a.Quantidade, "0.0")];
         }
 
         // Braço do consolo mais meia largura da viga de rolamento e 5 cm de folga.

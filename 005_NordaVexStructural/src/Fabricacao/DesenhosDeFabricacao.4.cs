@@ -59,9 +59,9 @@ public static partial class DesenhosDeFabricacao
 
             double dp = p.PilarBM * 1000;
             double hp = p.PilarHM * 1000;
-            // For the Vigote column type the drawn size comes from the profile calculated for the
+            // For the steel column type the drawn size comes from the profile calculated for the
             // "Pilares" group, when there is one; otherwise the project's own B and H are used.
-            if (p.TipoDePilar == TipoDePilar.Vigote && g.PerfisPorGrupo.TryGetValue("Pilares", out SteelProfile? perfilPilar))
+            if (p.TipoDePilar == TipoDePilar.Metalico && g.PerfisPorGrupo.TryGetValue("Pilares", out SteelProfile? perfilPilar))
             {
                 dp = perfilPilar.P.Largura * 1000;
                 hp = perfilPilar.P.Altura * 1000;

@@ -57,7 +57,7 @@ public static partial class DesenhosDeFabricacao
             var linhas = plano.Perfis.Select(p => (IReadOnlyList<string>)new[]
             {
                 p.Perfil,
-                string.Join(" + ", p.Compra.Select(x => $"{x.Qtd} × {N(x.BarraM, "0")} m")) +
+                string.Join(" + ", p.Compra.Select(x => $"{x.Quantidade} × {N(x.ComprimentoM, "0")} m")) +
                     (p.Barras.Any(b => b.SobMedida) ? " (sob medida)" : ""),
                 N(p.PecasM, "0.00"), N(p.CompradoKg, "0.0"), N(p.EstoqueKg, "0.0"), N(p.Retalho * 100, "0.0") + "%"
             }).ToList();
@@ -150,7 +150,7 @@ public static partial class DesenhosDeFabricacao
             Texto(f, "RESUMO PARA COMPRA (obra inteira)", f.P(25, y + 4), 3.2);
             var linhas = ferragem.PorBitola.Select(b => (IReadOnlyList<string>)new[]
             {
-                N(b.DiametroMm, "0.#"), b.Aco, N(b.ComprimentoM, "0.0"), N(b.MassaKg, "0.0")
+                N(b.Bitola, "0.#"), b.Aco, N(b.ComprimentoM, "0.0"), N(b.MassaKg, "0.0")
             }).ToList();
             linhas.Add(new[] { "TOTAL", "", N(ferragem.PorBitola.Sum(b => b.ComprimentoM), "0.0"),
                                N(ferragem.MassaTotalKg, "0.0") });

@@ -334,7 +334,7 @@ public static partial class DesenhosDeFabricacao
             {
                 "1. Medidas em milímetros, pelo eixo das barras (de nó a nó). As barras são desenhadas pelo eixo."
             };
-            notas.Add($"2. Encaixe {(fab.Opcoes.Encaixe == EncaixeDosNos.AteOEixo ? "até o eixo da peça que recebe" : "até a face da peça que recebe")}, " +
+            notas.Add($"2. Encaixe {(fab.Opcoes.Encaixe == EncaixeDaAlma.EixoDoBanzo ? "até o eixo da peça que recebe" : "até a face da peça que recebe")}, " +
                       $"com folga de {N(fab.Opcoes.FolgaNoEncaixeM * 1000, "0")} mm; cantos de peças iguais em meia-esquadria. " +
                       "Comprimentos de corte e ângulos na lista de peças.");
             notas.Add("3. Bases dos pilares: na folha de ligações. Os nós entre barras seguem o detalhe padrão da fábrica.");

@@ -65,7 +65,7 @@ public static partial class DesenhosDeFabricacao
             double bw = p.PilarBM * 1000.0, ba = p.PilarHM * 1000.0;
             // A designed column profile overrides the nominal column width and depth only when the
             // column type is a plain column; otherwise the nominal project sizes stay.
-            if (p.TipoDePilar == TipoDeEstrutura.Pilar && c.PerfisPorGrupo.TryGetValue("Pilares", out P? pr)) { (bw, ba) = (pr.P.Largura * 1000.0, pr.P.Altura * 1000.0); }
+            if (p.TipoDePilar == TipoDePilar.Metalico && c.PerfisPorGrupo.TryGetValue("Pilares", out P? pr)) { (bw, ba) = (pr.P.Largura * 1000.0, pr.P.Altura * 1000.0); }
             for (int i = 0; i < porticos; i++)
             {
                 double x = i * espacamento;
@@ -99,7 +99,7 @@ public static partial class DesenhosDeFabricacao
                 double x = i * espacamento;
                 // On the side elevation the column is seen across its width; the front elevation
                 // below uses the depth instead.
-                double larguraDoPilar = (p.TipoDePilar == TipoDeEstrutura.Pilar && c.PerfisPorGrupo.TryGetValue("Pilares", out P? perfilLateral) ? perfilLateral.P.Largura : p.PilarBM) * 1000.0;
+                double larguraDoPilar = (p.TipoDePilar == TipoDePilar.Metalico && c.PerfisPorGrupo.TryGetValue("Pilares", out P? perfilLateral) ? perfilLateral.P.Largura : p.PilarBM) * 1000.0;
                 Retangulo(_estrutura, oL.X + x - larguraDoPilar / 2, oL.Y, oL.X + x + larguraDoPilar / 2, oL.Y + alturaPilar);
                 Linha(_eixo, El(x, -f.U(6)), El(x, alturaTotal + f.U(6)));
                 Circulo(_eixo, El(x, -f.U(11)), f.U(4));
@@ -152,7 +152,7 @@ public static partial class DesenhosDeFabricacao
 
             // Front view shows the column's depth dimension, chosen by the same override rule as
             // on the plan.
-            double hP = (p.TipoDePilar == TipoDeEstrutura.Pilar && c.PerfisPorGrupo.TryGetValue("Pilares", out P? pf) ? pf.P.Altura : p.PilarHM) * 1000.0;
+            double hP = (p.TipoDePilar == TipoDePilar.Metalico && c.PerfisPorGrupo.TryGetValue("Pilares", out P? pf) ? pf.P.Altura : p.PilarHM) * 1000.0;
             foreach (No a in c.Modelo.Apoios) { var pt = Fr(a.X, baseY); Retangulo(_estrutura, pt.X - hP / 2, pt.Y, pt.X + hP / 2, pt.Y + alturaPilar); }
             // Only chords and beams are drawn here, since diagonals and verticals would overlap in
             // a front view.

@@ -180,8 +180,8 @@ public static partial class DesenhosDeFabricacao
     {
         new VistaDeFabricacao("FRENTE (plano XZ)", v => new(v.X, v.Z)),
         new VistaDeFabricacao("LATERAL (plano YZ)", v => new(v.Y, v.Z)),
-        new VistaDeFabricacao("PLANTA (plano XY)", v => new(v.X, v.Y), horizontal: false),
-        new VistaDeFabricacao("ISOMÉTRICA", v => new((v.X - v.Y) * Math.Cos(Math.PI / 6), (v.X + v.Y) * Math.Sin(Math.PI / 6) + v.Z), maiorDimensao: false, horizontal: false),
+        new VistaDeFabricacao("PLANTA (plano XY)", v => new(v.X, v.Y), Elevacao: false),
+        new VistaDeFabricacao("ISOMÉTRICA", v => new((v.X - v.Y) * Math.Cos(Math.PI / 6), (v.X + v.Y) * Math.Sin(Math.PI / 6) + v.Z), Cotada: false, Elevacao: false),
     };
 
     /// <summary>As vistas que ACRESCENTAM informação sobre a estrutura: as que têm extensão nos dois sentidos do papel.</summary>

@@ -129,7 +129,7 @@ public static class Fabricacao
 				Descricao = mb.Grupo,
 				Tipo = mb.Papel == PapelDaBarra.Viga
 					|| mb.Grupo.StartsWith("Mísula", StringComparison.OrdinalIgnoreCase)
-					? TipoDePeca.VigaDeAlmaCheia : TipoDePeca.BarraDeTrelica,
+					? TipoDePeca.VigaDeAlmaCheia : TipoDePeca.Barra,
 				PerfilNome = mb.Perfil.Nome,
 				Perfil = mb.Perfil,
 				MassaPorMetro = mb.Perfil.MassaPorMetro,

@@ -82,7 +82,7 @@ public sealed class FerragemDoGalpao
         diametroMm <= 5.0 + 1e-9 ? "CA-60" : "CA-50";
 
     private static CategoriaDoVergalhao Categoria(double diametroMm) =>
-        diametroMm <= 5.0 + 1e-9 ? CategoriaDoVergalhao.Fio : CategoriaDoVergalhao.Barra;
+        diametroMm <= 5.0 + 1e-9 ? CategoriaDoVergalhao.CA60 : CategoriaDoVergalhao.CA50;
 
     private static void DoPilar(ArmacaoDoPilar a, List<BarraDeCorteEDobra> barras)
     {
@@ -128,10 +128,10 @@ public sealed class FerragemDoGalpao
 
         // This radius runs to the bar's centreline: half the bend diameter plus φ/2. The cut
         // length and the leg B both use it.
-        double raio = RebarDetailing.DiametroDeDobra(phi, CategoriaDoVergalhao.Barra) / 2 + phi / 2;
+        double raio = RebarDetailing.DiametroDeDobra(phi, CategoriaDoVergalhao.CA50, false) / 2 + phi / 2;
         // ancoragem necessária do tirante, com gancho
         double ancNecessaria = RebarDetailing.AncoragemNecessaria(phi,
-            c.Projeto.ConcretoDoPilar.Fck / 1000.0, CategoriaDoVergalhao.Barra, true, 1.0, true, 1.4);
+            c.Projeto.ConcretoDoPilar.Fck / 1000.0, CategoriaDoVergalhao.CA50, true, 1.0, true, 1.4);
         // A ponta reta do gancho a 90° do tirante fica dentro da altura do bloco (menos os cobrimentos,
         // o raio da dobra e meio diâmetro): 15Ø, no mínimo a ponta reta do gancho a 90°, limitada por
         // essa margem (mas nunca abaixo de 8Ø); a margem curta é avisada.
@@ -139,12 +139,12 @@ public sealed class FerragemDoGalpao
         // Math.Clamp keeps the tie's hook tip at 15φ, but never below the minimum 90° tip and
         // never above the space left in the cap height, with 8φ as the lowest upper bound. For
         // φ16, 15φ = 240 mm is kept when the margin allows it.
-        double ponta = Math.Clamp(15 * phi, RebarDetailing.PontaRetaDoGancho(phi, GanchoDaBarra.Noventa),
+        double ponta = Math.Clamp(15 * phi, RebarDetailing.PontaRetaDoGancho(phi, GanchoDaBarra.Reto90),
             Math.Max(margemTopo, 8 * phi));
         // The warning uses the same minimum tip as the clamp, so a cap too shallow for the hook is
         // always reported.
-        if (margemTopo < RebarDetailing.PontaRetaDoGancho(phi, GanchoDaBarra.Noventa))
-            avisos.Add($"O bloco de {altMm:0} mm de altura é baixo para o gancho a 90° do tirante ø{phi:0.#} (ponta reta mínima de {RebarDetailing.PontaRetaDoGancho(phi, GanchoDaBarra.Noventa):0} mm): aumente a altura do bloco.");
+        if (margemTopo < RebarDetailing.PontaRetaDoGancho(phi, GanchoDaBarra.Reto90))
+            avisos.Add($"O bloco de {altMm:0} mm de altura é baixo para o gancho a 90° do tirante ø{phi:0.#} (ponta reta mínima de {RebarDetailing.PontaRetaDoGancho(phi, GanchoDaBarra.Reto90):0} mm): aumente a altura do bloco.");
 
         BarraDeCorteEDobra Fre(string posicao, string descricao, int quantidade, double A) =>
             new("Bloco", posicao, descricao, phi, "CA-50", quantidade, pilares,
@@ -195,7 +195,7 @@ public sealed class FerragemDoGalpao
         // gives ceil(900/200) + 1 = 6.
         int estribosBloco = (int)Math.Ceiling((largMm - 2 * cobrimentoMm) / 200.0) + 1; // de 20 em 20 cm ao longo da largura do bloco
         barras.Add(new BarraDeCorteEDobra("Bloco", $"B{barras.Count + 1}", "Estribo de cinta (ø6,3 c/20)", 6.3, "CA-50",
-            estribosBloco, pilares, RebarDetailing.ComprimentoDoEstribo(compMm, altMm, cobrimentoMm, 6.3, CategoriaDoVergalhao.Barra), FormaDaBarra.Estribo,
+            estribosBloco, pilares, RebarDetailing.ComprimentoDoEstribo(compMm, altMm, cobrimentoMm, 6.3, CategoriaDoVergalhao.CA50), FormaDaBarra.Estribo,
             AMm: AestreboMm, BMm: BestreboMm,
             GanchoMm: RebarDetailing.PontaRetaDoGanchoDoEstribo(6.3), EspacamentoMm: 200.0) { Referencia = true });
 
@@ -209,10 +209,10 @@ public sealed class FerragemDoGalpao
         // larger. It is capped so it stays inside the cap height, less the cover and the bend
         // radius.
         double ancMm = Math.Min(altMm - cobrimentoMm - raio, Math.Max(RebarDetailing.AncoragemNecessaria(12.5,
-            c.Projeto.ConcretoDoPilar.Fck / 1000.0, CategoriaDoVergalhao.Barra, true, 1.0, true, 1.4), 500.0));
-        double pontaEst = RebarDetailing.PontaRetaDoGancho(12.5, GanchoDaBarra.Noventa);
+            c.Projeto.ConcretoDoPilar.Fck / 1000.0, CategoriaDoVergalhao.CA50, true, 1.0, true, 1.4), 500.0));
+        double pontaEst = RebarDetailing.PontaRetaDoGancho(12.5, GanchoDaBarra.Reto90);
         double compEst = armadoMm + ancMm;
-        double raioEst = RebarDetailing.DiametroDeDobra(12.5, CategoriaDoVergalhao.Barra) / 2 + 12.5 / 2;
+        double raioEst = RebarDetailing.DiametroDeDobra(12.5, CategoriaDoVergalhao.CA50, false) / 2 + 12.5 / 2;
         barras.Add(new BarraDeCorteEDobra("Estaca", "E1", soTopo ? "Longitudinal em toda a estaca (há tração)" :
             "Longitudinal do topo + arranque no bloco", 12.5, "CA-50", 4, estacasTotais,
             RebarDetailing.ArredondarCm(compEst - raioEst - 12.5 / 2 + Math.PI / 2 * raioEst + pontaEst),

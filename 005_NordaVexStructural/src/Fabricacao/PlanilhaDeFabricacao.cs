@@ -180,7 +180,7 @@ public sealed class PlanoDeCorte
     /// </summary>
     internal static bool EhLaminado(SteelProfile? perfil)
         => perfil is not null
-           && (perfil.Familia is FamiliaDePerfil.Cantoneira or FamiliaDePerfil.U
+           && (perfil.Familia is FamiliaDePerfil.Cantoneira or FamiliaDePerfil.PerfilI
                || perfil.Familia == FamiliaDePerfil.Composto && !perfil.FormadoAFrio);
 
     /// <summary>Nome do perfil de COMPRA: o composto compra pelo componente (a cantoneira ou a

@@ -136,7 +136,7 @@ public static class SaidasDeFabricacao
             foreach (var barra in perfil.Barras)
             {
                 k++;
-                var pecas = string.Join(" · ", barra.Pecas.Select(x => Celula(x.Marca) + ": " + Mm(x.Comprimento)));
+                var pecas = string.Join(" · ", barra.Pecas.Select(x => Celula(x.Identificador) + ": " + Mm(x.ComprimentoM)));
                 // A custom-made bar is labelled as such even if it is also marked special, because
                 // SobMedida is tested first.
                 var obs = barra.SobMedida ? "sob medida (perfiladeira)" : barra.Especial ? "barra especial ou emenda" : "";

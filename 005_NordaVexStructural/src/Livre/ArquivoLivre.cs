@@ -79,7 +79,7 @@ public static class ArquivoLivre
             LigacaoDosNos = m.Opcoes.LigacaoDosNos == LigacaoDosNos.Soldada ? null : "parafusada",
 
             // fundação no padrão não vai para o arquivo, mantendo-o pequeno e legível
-            Fundacao = m.Opcoes.Fundacao.Tipo == TipoDeFundacaoLivre.NaoCalcular
+            Fundacao = m.Opcoes.Fundacao.Tipo == TipoDeFundacaoLivre.Nenhuma
                        && m.Opcoes.Fundacao == new DadosDaFundacaoLivre()
                 ? null : FundacaoDto.De(m.Opcoes.Fundacao),
 
@@ -209,19 +209,18 @@ public static class ArquivoLivre
 
         var casos = (d.Casos ?? []).Where(c => !string.IsNullOrWhiteSpace(c.Nome)).Select(c =>
         {
-            // An unknown or missing load type becomes PermanenteDe1a. A case without a name was
+            // An unknown or missing load type becomes Permanente. A case without a name was
             // already dropped by the Where above.
-            var caso = new CasoLivre(c.Nome, Enum.TryParse<TipoDeCarga>(c.Tipo, out var t) ? t : TipoDeCarga.PermanenteDe1a)
+            var caso = new CasoLivre(c.Nome, Enum.TryParse<TipoDeCarga>(c.Tipo, out var t) ? t : TipoDeCarga.Permanente)
             {
                 Coeficientes = c.Psi is [_, _, _] psi ? new FatoresPsi(psi[0], psi[1], psi[2]) : null,
                 GrupoExcludente = c.Excludente ?? ""
             };
 
             // cargas que apontam para nó ou barra inexistente ficam de fora
-            caso.Cargas = (c.Cargas ?? [])
+            return caso with { Cargas = (c.Cargas ?? [])
                 .Select(x => x.Para(nos.Count, barras.Count))
-                .Where(x => x is not null).Select(x => x!).ToList();
-            return caso;
+                .Where(x => x is not null).Select(x => x!).ToList() };
         }).ToList();
 
         // The steel is looked up by its exact name. A name that is unknown or missing falls back
@@ -312,7 +311,7 @@ public static class ArquivoLivre
     /// example, a pin that fixes only translations is written as "111000".
     /// </summary>
     private static string Apoio(Apoio3D a)
-        => new([a.Ux, a.Uy, a.Uz, a.Rx, a.Ry, a.Rz].Select(x => x ? '1' : '0').ToArray());
+        => new(new[] { a.Ux, a.Uy, a.Uz, a.Rx, a.Ry, a.Rz }.Select(x => x ? '1' : '0').ToArray());
 
     /// <summary>
     /// Any character other than '1' counts as free. A string that is not exactly six long gives a
@@ -365,7 +364,7 @@ public static class ArquivoLivre
             var padrao = new DadosDaFundacaoLivre();
             return new DadosDaFundacaoLivre
             {
-                Tipo = Enum.TryParse<TipoDeFundacaoLivre>(Tipo, out var t) ? t : TipoDeFundacaoLivre.NaoCalcular,
+                Tipo = Enum.TryParse<TipoDeFundacaoLivre>(Tipo, out var t) ? t : TipoDeFundacaoLivre.Nenhuma,
                 TensaoAdmissivelKPa = Positivo(Tensao, padrao.TensaoAdmissivelKPa),
                 ProfundidadeM = Profundidade is >= 0 ? Profundidade.Value : padrao.ProfundidadeM,
                 PesoEspecificoMedio = Positivo(Peso, padrao.PesoEspecificoMedio),
@@ -462,7 +461,7 @@ public static class ArquivoLivre
             BordaAbaixo = f.BordaAbaixoM,
             BordaLateral = f.BordaLateralM,
             NaoFissurado = f.Fissurado ? null : true,
-            Face = f.Face == FaceDoConcreto.Superior ? null : f.Face.ToString(),
+            Face = f.Face == FaceDoConcreto.ZPositivo ? null : f.Face.ToString(),
             ChumbadoresX = f.ChumbadoresEmX == 2 ? null : f.ChumbadoresEmX,
             ChumbadoresY = f.ChumbadoresEmY == 2 ? null : f.ChumbadoresEmY,
             Produto = f.Produto is { } a
@@ -489,7 +488,7 @@ public static class ArquivoLivre
                 BordaAbaixoM = BordaAbaixo,
                 BordaLateralM = BordaLateral,
                 Fissurado = !(NaoFissurado ?? false),
-                Face = Enum.TryParse<FaceDoConcreto>(Face, out var fc) ? fc : FaceDoConcreto.Superior,
+                Face = Enum.TryParse<FaceDoConcreto>(Face, out var fc) ? fc : FaceDoConcreto.ZPositivo,
                 ChumbadoresEmX = ChumbadoresX is >= 2 and <= 4 ? ChumbadoresX.Value : 2,
                 ChumbadoresEmY = ChumbadoresY is >= 2 and <= 4 ? ChumbadoresY.Value : 2,
                 Produto = produto
@@ -611,7 +610,7 @@ public static class ArquivoLivre
         {
             // ausente = referência própria da barra
             var referencia = Enum.TryParse<ReferenciaDaCarga3D>(Referencia, out var r)
-                ? r : ReferenciaDaCarga3D.Propria;
+                ? r : ReferenciaDaCarga3D.Local;
 
             switch (Especie)
             {
@@ -631,7 +630,7 @@ public static class ArquivoLivre
             PanoDeCarga p = new(ns, Valor ?? 0)
             {
                 Direcao = Enum.TryParse<DirecaoDoPano>(Direcao, out var d)
-                    ? d : DirecaoDoPano.Vertical,
+                    ? d : DirecaoDoPano.Gravidade,
 
                 Vetor = Vetor is null ? new Vetor3(0, 0, -1) : V(Vetor),
 

@@ -97,9 +97,9 @@ public static class CalculoLivre
         var cand = PilarDeConcretoLivre.SecaoDe(candidato, c);
         var direcao = new DirecaoFraca(ly);
         var arm = Nbr6118Column.ArmarParaTodas(cand, esf.Select(x => x.Esforcos).ToList(),
-            lx, transv, direcao: direcao);
+            lx, transv, fraca: direcao);
         if (arm is null) return false;
-        return CortanteDoPilarLivre.Dimensionar(arm.Value.Secao, arm.Value.Barra,
+        return CortanteDoPilarLivre.Dimensionar(arm.Value.Secao, arm.Value.Bitola,
             esf.Select(x => x.Cortante).ToList()).Passa;
     }
 
@@ -118,7 +118,7 @@ public static class CalculoLivre
         // A armadura usada é a menor que faz o pilar passar em todas as combinações —
         // o estribo depois sai do cortante dessa armadura já escolhida, não do maior.
         var arm = Nbr6118Column.ArmarParaTodas(cand, esf.Select(x => x.Esforcos).ToList(),
-            lx, transv, direcao: direcao);
+            lx, transv, fraca: direcao);
         // When no reinforcement up to 4% works, the 4% symmetric section is still checked, so the
         // report shows the failure.
         var secao = arm?.Secao ?? cand.ComArmaduraSimetrica(0.04 * cand.Ac);
@@ -127,12 +127,12 @@ public static class CalculoLivre
         string critica = "";
         foreach (var (combinacao, esforcos, _) in esf)
         {
-            var r = Nbr6118Column.VerificarTodas(secao, [esforcos], lx, transv, nome, direcao: direcao);
+            var r = Nbr6118Column.VerificarTodas(secao, [esforcos], lx, transv, nome, fraca: direcao);
             if (pior is null || r.Aproveitamento > pior.Aproveitamento) { pior = r; critica = combinacao; }
         }
         // With no ULS combination the column is still checked under zero forces, so that pior is
         // never null below.
-        pior ??= Nbr6118Column.Verificar(secao, new EsforcosDoPilar(0, 0, 0), lx, transv, nome, direcao: direcao);
+        pior ??= Nbr6118Column.Verificar(secao, new EsforcosDoPilar(0, 0, 0), lx, transv, nome, fraca: direcao);
         if (critica.Length > 0) pior.Avisos.Insert(0, $"Combinação crítica: {critica}.");
         if (arm is null)
             pior.Avisos.Insert(0, "Nenhuma armadura até 4% da seção faz este pilar passar: aumente a seção, encurte o comprimento de flambagem (trave o pilar) ou use concreto mais forte.");
@@ -142,7 +142,7 @@ public static class CalculoLivre
 
         // With no reinforcement chosen, the stirrup is sized from the first commercial bar of at
         // least 12.5 mm.
-        var barraDe = arm?.Barra ?? RebarSize.Comerciais.First(b => b.Diametro >= 12.5e-3 - 1e-9);
+        var barraDe = arm?.Bitola ?? RebarSize.Comerciais.First(b => b.Diametro >= 12.5e-3 - 1e-9);
         var cortante = CortanteDoPilarLivre.Dimensionar(secao,
             barraDe, esf.Select(x => x.Cortante).ToList());
         double estriboMm = cortante.EstriboM, passoCm = cortante.EspacamentoM;
@@ -158,7 +158,7 @@ public static class CalculoLivre
         {
             Barra = barra, Grupo = grupo, Perfil = perfil, Resistencia = pior, Flambagem = f,
             CombinacaoCritica = critica,
-            Armadura = new ArmaduraDoPilarLivre(secao, arm?.Barra, arm?.Armadura ?? 0,
+            Armadura = new ArmaduraDoPilarLivre(secao, arm?.Bitola, arm?.N ?? 0,
                 estriboMm, passoCm, arm is not null, lx, ly)
         };
     }
@@ -166,7 +166,7 @@ public static class CalculoLivre
     /// <summary>Monta o modelo com o perfil fixo ou o menor perfil de cada grupo e devolve a mensagem e o ponto do mecanismo, se o modelo é instável.</summary>
     internal static (string Mensagem, Vetor3? Ponto)? ConferirMecanismo(ModeloLivre modelo)
     {
-        var m = modelo.Normalizado().Modelo;
+        var m = modelo.Normalizado().Normalizado;
         if (m.Problema() is not null) return null;
         var perfis = new Dictionary<string, SteelProfile>(StringComparer.OrdinalIgnoreCase);
         foreach (var g in m.GruposEmUso())
@@ -919,10 +919,7 @@ public static class CalculoLivre
     {
         // Uma barra plana do comprimento real, com os comprimentos de flambagem e os K da barra.
         double comp = m.Comprimento(barra);
-        var proxy = new Barra { Id = barra + 1 };
-        proxy.Inicio = new No { Id = -1, X = 0, Y = 0 };
-        proxy.Fim = new No { Id = -2, X = comp, Y = 0 };
-        proxy.Perfil = perfil;
+        var proxy = new Barra { Id = barra + 1, Inicio = new No { Id = -1, X = 0, Y = 0 }, Fim = new No { Id = -2, X = comp, Y = 0 }, Perfil = perfil };
         proxy.Papel = PapelDaAnalise(m.Barras[barra].Papel);
         proxy.LxLivre = f.LForte;
         proxy.LyLivre = f.LFraco;

@@ -87,9 +87,9 @@ public static class DiagnosticoLivre
                 "nó no cruzamento (ferramenta Nó sobre o cruzamento).", barras: envolvidas);
         }
 
-        if (!m.Casos.Any(c => c.Tipo is not (TipoDeCarga.Permanente or TipoDeCarga.Operacional))) add(GravidadeDoProblema.Aviso,
+        if (!m.Casos.Any(c => c.Tipo is TipoDeCarga.Permanente or TipoDeCarga.Sobrecarga)) add(GravidadeDoProblema.Aviso,
             "Não há nenhum caso de carga Permanente ou Operacional.");
-        else if (!m.Casos.Any(c => c.Tipo is TipoDeCarga.Vento or TipoDeCarga.Sismica))
+        else if (!m.Casos.Any(c => c.Tipo is TipoDeCarga.Vento0 or TipoDeCarga.Vento90))
             add(GravidadeDoProblema.Aviso, "Sem caso de vento nem sísmico: as colunas saem do tamanho da carga vertical.");
 
         foreach (CasoLivre c in m.Casos.Where(c => c.Cargas.Count == 0 && !c.IncluiPesoProprio))

@@ -15,8 +15,8 @@ public sealed record Selecao(IReadOnlySet<int> Nos, IReadOnlySet<int> Barras)
     public static Selecao Vazia { get; } = new(new HashSet<int>(), new HashSet<int>());
     public bool EhVazia => Nos.Count == 0 && Barras.Count == 0;
 
-    public static Selecao DeBarras(IEnumerable<int> barras) => new(new HashSet<int>(), barras.ToHashSet());
-    public static Selecao DeNos(IEnumerable<int> nos) => new(nos.ToHashSet(), new HashSet<int>());
+    public static Selecao DeBarras(params IEnumerable<int> barras) => new(new HashSet<int>(), barras.ToHashSet());
+    public static Selecao DeNos(params IEnumerable<int> nos) => new(nos.ToHashSet(), new HashSet<int>());
 
     /// <summary>Nós de fato envolvidos (próprios + os das barras selecionadas).</summary>
     public HashSet<int> NosEnvolvidos(ModeloLivre m)

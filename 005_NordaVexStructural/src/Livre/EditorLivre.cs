@@ -171,7 +171,7 @@ public static class EditorLivre
         var nos = m.Nos.ToList();
         nos.Add(NoLivre.Em(p));
         // Normalizado can reorder nodes, so the new node's index is looked up again by position.
-        var m2 = (m with { Nos = nos }).Normalizado().modelo;
+        var m2 = (m with { Nos = nos }).Normalizado().Normalizado;
         return (m2, NoEm(m2, p));
     }
 
@@ -185,7 +185,7 @@ public static class EditorLivre
             return EdicaoLivre.Recusada(m, Selecao.Vazia, "Nenhuma coordenada válida.");
         var nos = m.Nos.ToList();
         nos.AddRange(validos.Select(p => NoLivre.Em(p)));
-        var r = (m with { Nos = nos }).Normalizado().modelo;
+        var r = (m with { Nos = nos }).Normalizado().Normalizado;
         return new EdicaoLivre(r, Selecao.DeNos(validos.Select(p => NoEm(r, p)).Where(i => i >= 0)));
     }
 
@@ -208,7 +208,7 @@ public static class EditorLivre
             return EdicaoLivre.Recusada(m, Selecao.Vazia, "Essa barra já existe.");
 
         var barras = new List<BarraLivre>(m.Barras) { molde with { A = a, B = b } };
-        var m2 = (m with { Nos = nos, Barras = barras }).Normalizado().modelo;
+        var m2 = (m with { Nos = nos, Barras = barras }).Normalizado().Normalizado;
         return new EdicaoLivre(m2, Selecao.DeBarras(BarrasSobre(m2, p1, p2)));
     }
 
@@ -285,7 +285,7 @@ public static class EditorLivre
         for (int k = 1; k < partes; k++)
             nos.Add(NoLivre.Em(a + k / (double)partes * (d - a)));
 
-        var m2 = (m with { Nos = nos }).Normalizado().modelo;        // troca a ordem dos nós: reencontra a barra
+        var m2 = (m with { Nos = nos }).Normalizado().Normalizado;        // troca a ordem dos nós: reencontra a barra
         return new EdicaoLivre(m2, Selecao.DeBarras(BarrasSobre(m2, a, d)));
     }
 
@@ -384,7 +384,7 @@ public static class EditorLivre
             if (NoEm(m, a + (k / (double)partes) * (b - a)) < 0)
                 nos.Add(NoLivre.Em(a + (k / (double)partes) * (b - a)));
 
-        var m2 = (m with { Nos = nos, Barras = barras }).Normalizado().modelo;
+        var m2 = (m with { Nos = nos, Barras = barras }).Normalizado().Normalizado;
         return new EdicaoLivre(m2, Selecao.DeBarras(BarrasSobre(m2, a, b)));
     }
 
@@ -403,7 +403,7 @@ public static class EditorLivre
 
         Vetor3 novo = a + t * (d - a);
         var nos = new List<NoLivre>(m.Nos) { NoLivre.Em(novo) };
-        var m2 = (m with { Nos = nos }).Normalizado().modelo;
+        var m2 = (m with { Nos = nos }).Normalizado().Normalizado;
         // Only a node is added; the selection is that node, found again after normalizing.
         return new EdicaoLivre(m2, Selecao.DeNos(NoEm(m2, novo)));
     }
@@ -641,7 +641,7 @@ public static class EditorLivre
             {
                 Cargas = c.Cargas.Select(x => GirarCarga(x, m, sel, envolvidos, t)).ToList(),
             }).ToList();
-            var movido = (m with { Nos = nos, Casos = casos }).Normalizado().modelo;
+            var movido = (m with { Nos = nos, Casos = casos }).Normalizado().Normalizado;
             return new EdicaoLivre(movido, Reencontrar(m, sel, movido, t));
         }
 
@@ -714,7 +714,7 @@ public static class EditorLivre
         }
 
         var casosCopia = origem.Casos.Select(ComCopias).ToList();
-        var resultado = (origem with { Nos = nosCopia, Barras = barrasCopia, Casos = casosCopia }).Normalizado().modelo;
+        var resultado = (origem with { Nos = nosCopia, Barras = barrasCopia, Casos = casosCopia }).Normalizado().Normalizado;
         return new EdicaoLivre(resultado, Reencontrar(m, sel, resultado, t));
     }
 
@@ -989,7 +989,7 @@ public static class EditorLivre
             && !m.Casos.Any(c => c.Cargas.Any(x => x is CargaNoNo n && n.No == velha)))
             m2 = Retirar(m2, new HashSet<int> { velha }, new HashSet<int>()).Modelo;
 
-        var resultado = m2.Normalizado().modelo;
+        var resultado = m2.Normalizado().Normalizado;
         Vetor3 fixa = moveA ? p1 : p0;
         // Normalizado may renumber, so the result is found by geometry, from the fixed end to the
         // meeting point.
@@ -1023,7 +1023,7 @@ public static class EditorLivre
         if (feitas.Count == 0)
             return EdicaoLivre.Recusada(m, Selecao.DeNos(validos), "Esses nós já estão ligados.");
 
-        var r = (m with { Barras = barras }).Normalizado().modelo;
+        var r = (m with { Barras = barras }).Normalizado().Normalizado;
         return new EdicaoLivre(r, DeBarras(feitas.SelectMany(f => BarrasSobre(r, f.Item1, f.Item2))));
     }
 
@@ -1108,7 +1108,7 @@ public static class EditorLivre
             barras.Add(barra with { LiberacoesNoInicio = rotula, LiberacoesNoFim = rotula });
         }
 
-        var r = (m with { Nos = nos, Barras = barras }).Normalizado().modelo;
+        var r = (m with { Nos = nos, Barras = barras }).Normalizado().Normalizado;
         return new EdicaoLivre(r, DeBarras(novas.SelectMany(n => BarrasSobre(r, n.Item1, n.Item2))));
     }
 
@@ -1172,7 +1172,7 @@ public static class EditorLivre
         var t = Transformacao3.Rotacao(Vetor3.Zero, Vetor3.EixoZ, giroZGraus * Math.PI / 180);
         // The translation is set after building the rotation, so points are rotated about the
         // origin and then moved to origem.
-        t.T = origem;
+        t = t with { T = origem };
         int n0 = m.Nos.Count, b0 = m.Barras.Count;
 
         var nos = m.Nos.ToList();
@@ -1239,7 +1239,7 @@ public static class EditorLivre
         foreach (var plano in outro.Planos.Where(p => planos.All(q => q.Nome != p.Nome)))
             planos.Add(plano with { Origem = t.Aplicar(plano.Origem), U = t.Linear(plano.U), V = t.Linear(plano.V) });
 
-        var r = (m with { Nos = nos, Barras = barras, Grupos = grupos, Casos = casos, Planos = planos }).Normalizado().modelo;
+        var r = (m with { Nos = nos, Barras = barras, Grupos = grupos, Casos = casos, Planos = planos }).Normalizado().Normalizado;
         var selNos = outro.Nos.Select(n => NoEm(r, t.Aplicar(n.Posicao))).Where(k => k >= 0).ToHashSet();
         var selBarras = outro.Barras.SelectMany(b =>
             BarrasSobre(r, t.Aplicar(outro.Nos[b.A].Posicao), t.Aplicar(outro.Nos[b.B].Posicao))).ToHashSet();

@@ -10,5 +10,5 @@ public enum FaceDoConcreto { PelaBarra, XPositivo, XNegativo, YPositivo, YNegati
 /// </summary>
 public enum GravidadeDoProblema { Erro, Aviso }
 public enum PadraoDaTrelica { Pratt, Howe, Warren, WarrenComMontantes }
-public enum PapelLivre { Outro, Pilar, Viga, Banzo, Diagonal, Montante, Terca, Caibro, Ripa, Travessa, Tirante, Contraventamento }
+public enum PapelLivre { Outro, Pilar, Viga, Banzo, Diagonal, Montante, Terca, Caibro, Ripa, Travessa, Tirante, Contraventamento, Cortante, Arco }
 public enum PlanoDoDesenho { Espaco, Planta, Frente, Lateral }

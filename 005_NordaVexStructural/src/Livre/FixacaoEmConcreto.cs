@@ -27,7 +27,7 @@ public sealed record FixacaoEmConcreto
     public bool Fissurado { get; init; } = true;
 
     /// <summary>De que lado está o concreto.</summary>
-    public FaceDoConcreto Face { get; init; } = FaceDoConcreto.EmCima;
+    public FaceDoConcreto Face { get; init; } = FaceDoConcreto.ZPositivo;
 
     /// <summary>O escolhido; nulo = o produto de partida do catálogo.</summary>
     public ProdutoDeAncoragem? Produto { get; init; }

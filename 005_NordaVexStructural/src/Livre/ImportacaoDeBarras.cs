@@ -199,7 +199,7 @@ public static class ImportacaoDeBarras
         var listaDeNos = nos.Select(NoLivre.Em).ToList();
 
         // 6. nós de apoio: os do nível mais baixo, se o usuário tiver pedido
-        if (o.Apoio != ApoioDaImportacao.NenhumNoDesenho && barras.Count > 0)
+        if (o.Apoio != ApoioDaImportacao.Nenhum && barras.Count > 0)
         {
             var usados = new HashSet<int>(barras.SelectMany(b => new[] { b.A, b.B }));
             var apoio = o.Apoio == ApoioDaImportacao.Engaste ? Apoio3D.Engaste : Apoio3D.Fixo;

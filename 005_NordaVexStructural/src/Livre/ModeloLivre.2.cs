@@ -1,6 +1,4 @@
-using NordaVex.Structural.FramesTrusses;
 using NordaVex.Structural.Model;
-using NordaVex.Structural.Choice;
 using NordaVex.Structural.Sections;
 
 namespace NordaVex.Structural.Livre;

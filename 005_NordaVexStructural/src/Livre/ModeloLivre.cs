@@ -155,7 +155,7 @@ public sealed record GrupoLivre(string Nome)
 
     /// <summary>O grupo padrão de um papel — os tipos dele, e a barra redonda no cabo e na corrente.</summary>
     public static GrupoLivre PadraoDo(PapelLivre papel, string nome) =>
-        new(nome) { Tipos = TiposPadrao(papel), BarraRedonda = papel is PapelLivre.Cabo or PapelLivre.Corrente };
+        new(nome) { Tipos = TiposPadrao(papel), BarraRedonda = papel is PapelLivre.Tirante };
 }
 
 /// <summary>Uma carga aplicada ao esboço.</summary>

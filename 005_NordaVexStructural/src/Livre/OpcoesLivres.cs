@@ -20,7 +20,7 @@ public sealed record OpcoesLivres
     public bool FatorCritico { get; init; } = true;
 
     /// <summary>A ligação dos nós da estrutura.</summary>
-    public LigacaoDosNos LigacaoDosNos { get; init; } = LigacaoDosNos.Rigida;
+    public LigacaoDosNos LigacaoDosNos { get; init; } = LigacaoDosNos.Soldada;
 
     /// <summary>Os dados da fundação da estrutura.</summary>
     public DadosDaFundacaoLivre Fundacao { get; init; } = new();

@@ -1,6 +1,5 @@
 using NordaVex.Structural.Analysis;
 using NordaVex.Structural.Model;
-using NordaVex.Structural.Results;
 
 namespace NordaVex.Structural.Livre;
 

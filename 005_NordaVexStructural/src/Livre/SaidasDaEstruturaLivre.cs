@@ -35,7 +35,7 @@ public static class SaidasDaEstruturaLivre
             // node or reordering bars changes them.
             var paiBarra = IfcExporter.Estavel(FormattableString.Invariant($"barra:{i}:{p.X:R};{p.Y:R};{p.Z:R}:{q.X:R};{q.Y:R};{q.Z:R}"));
             var malha = new Mesh3();
-            foreach (var t in c.Trechos[i]) SolidoDasBarras.Acrescentar(malha, t, paiBarra, FaceKind.Wood);
+            foreach (var t in c.Trechos[i]) SolidoDasBarras.Acrescentar(malha, t, paiBarra, FaceKind.Estrutura);
             string colocacao = ifc.Escrever("IFCLOCALPLACEMENT", new[] { a.ColocacaoDoMundo, a.EixoDoMundo });
             string forma = IfcExporter.Forma(ifc, malha, malha.Faces.ToList(), a.Contexto);
             string perfil = analise?.Perfil.Nome ?? c.Trechos[i][0].Perfil.Nome;

@@ -67,20 +67,20 @@ public static class TesouraComoModeloLivre
 
     public static PapelLivre PapelDe(EspecieDeBarra e) => e switch
     {
-        EspecieDeBarra.TracaoBase or EspecieDeBarra.CompressaoBase => PapelLivre.Banzo,
+        EspecieDeBarra.BanzoSuperior or EspecieDeBarra.BanzoInferior => PapelLivre.Banzo,
         EspecieDeBarra.Montante => PapelLivre.Montante,
         EspecieDeBarra.Viga => PapelLivre.Viga,
         _ => PapelLivre.Diagonal
     };
 
     /// <summary>
-    /// Only a chord bar in the group "Banzo inferior" (any case) returns as CompressaoBase. Every
-    /// other chord bar returns as TracaoBase.
+    /// Only a chord bar in the group "Banzo inferior" (any case) returns as BanzoInferior. Every
+    /// other chord bar returns as BanzoSuperior.
     /// </summary>
     public static EspecieDeBarra EspecieDe(BarraLivre b) => b.Papel switch
     {
         PapelLivre.Banzo => string.Equals(b.Grupo, "Banzo inferior", StringComparison.OrdinalIgnoreCase)
-            ? EspecieDeBarra.CompressaoBase : EspecieDeBarra.TracaoBase,
+            ? EspecieDeBarra.BanzoInferior : EspecieDeBarra.BanzoSuperior,
         PapelLivre.Montante => EspecieDeBarra.Montante,
         PapelLivre.Viga => EspecieDeBarra.Viga,
         _ => EspecieDeBarra.Diagonal
@@ -100,8 +100,8 @@ public static class TesouraComoModeloLivre
             var a = nos[b.A]; var c = nos[b.B];
             var antiga = Contem(anterior, a, c);
             var especie = antiga?.Especie ?? EspecieDe(b);
-            // Without a matching earlier bar, only TracaoBase and Viga bars become envelope bars.
-            bool envelope = antiga?.Envoltoria ?? especie is EspecieDeBarra.TracaoBase or EspecieDeBarra.Viga;
+            // Without a matching earlier bar, only BanzoSuperior and Viga bars become envelope bars.
+            bool envelope = antiga?.Envoltoria ?? especie is EspecieDeBarra.BanzoSuperior or EspecieDeBarra.Viga;
             // O grupo igual ao padrão da espécie volta vazio.
             string grupo = b.Grupo.Length == 0 || string.Equals(b.Grupo, GruposDaTesoura.DaEspecie(especie), StringComparison.OrdinalIgnoreCase)
                 ? "" : b.Grupo;
@@ -128,7 +128,7 @@ public static class TesouraComoModeloLivre
             // envelope bar.
             if (anterior.Nos.Any(q => q.DistanceTo(p) < 1e-4)) continue;
             if (anterior.Barras.Any(x => x.Envoltoria
-                    && x.Especie is EspecieDeBarra.TracaoBase or EspecieDeBarra.Viga
+                    && x.Especie is EspecieDeBarra.BanzoSuperior or EspecieDeBarra.Viga
                     && NoSegmento(p, anterior.Nos[x.A], anterior.Nos[x.B]))) terças.Add(i);
         }
         // Every other field of the earlier truss is kept unchanged.

@@ -3,15 +3,15 @@ namespace NordaVex.Structural.Loads;
 public sealed record DadosDeVento
 {
     public double V0 { get; init; } = 45;
-    public Topografia Topografia { get; init; } = Topografia.PlanaOuPoucoOnulada;
+    public Topografia Topografia { get; init; } = Topografia.Plano;
     public CategoriaDeTerreno Categoria { get; init; } = CategoriaDeTerreno.IV;
     public ClasseDaEdificacao Classe { get; init; } = ClasseDaEdificacao.B;
     public GrupoDeSeguranca Grupo { get; init; } = GrupoDeSeguranca.BaixaOcupacao;
     /// <summary>0 = usa a tabela da NBR; acima de 0, valor digitado (até 1,5).</summary>
     public double S3Informado { get; init; } = 0;
-    public PermeabilidadeDaEdificacao Permeabilidade { get; init; } = PermeabilidadeDaEdificacao.NaoConsiderar;
+    public PermeabilidadeDaEdificacao Permeabilidade { get; init; } = PermeabilidadeDaEdificacao.DuasFacesOpostasPermeaveis;
     public double AlturaDeReferencia { get; init; } = 6;
-    public FaceDoPortao Portao { get; init; } = FaceDoPortao.Direita;
+    public FaceDoPortao Portao { get; init; } = FaceDoPortao.Lateral;
     public string Cidade { get; init; } = "";
     /// <summary>Cidade da lista de isopletas (NBR 6123 figura 1) quando o V0 bate com o valor dela. Null quando não bate.</summary>
     public CidadeDoVento CidadeDoV0

@@ -336,7 +336,7 @@ public static class Nbr6123
     public static (double[] Principal, double[] Oposto)? CpiComPortao(
         DadosDeVento v, double alturaM, double larguraM, double comprimentoM)
     {
-        if (v.Portao == FaceDoPortao.Nenhum) return null;
+        if (v.Portao == FaceDoPortao.Nenhuma) return null;
         // A gate ratio below 1,0 yields no Cpi, so the whole result is null.
         double? modulo = CpiDaAberturaDominante(v.RazaoDoPortao);
         if (modulo is null) return null;

@@ -1,5 +1,4 @@
 using NordaVex.Structural.Loads;
-using NordaVex.Structural.Phases;
 using NordaVex.Structural.Sections;
 
 namespace NordaVex.Structural.Model;

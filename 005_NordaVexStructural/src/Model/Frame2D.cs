@@ -44,12 +44,12 @@ public sealed class No
 public static class GiroDaSecao
 {
     /// <summary>
-    /// Only the Mao and Corda roles accept any single U section. Tesoura and Pendural also need
+    /// Only the chord roles accept any single U section. Diagonals and verticals also need
     /// Frio.Encaixe to be true, and every other role never allows the rotation.
     /// </summary>
     public static bool Vale(PapelDaBarra papel, Sections.SteelProfile perfil)
-        => perfil != null && ((papel == PapelDaBarra.Mao || papel == PapelDaBarra.Corda) ? perfil.EhUSimples
-            : (papel == PapelDaBarra.Tesoura || papel == PapelDaBarra.Pendural) ? perfil.EhUSimples && perfil.Frio?.Encaixe == true
+        => perfil != null && ((papel == PapelDaBarra.BanzoSuperior || papel == PapelDaBarra.BanzoInferior) ? perfil.EhUSimples
+            : (papel == PapelDaBarra.Diagonal || papel == PapelDaBarra.Montante) ? perfil.EhUSimples && perfil.Frio?.Encaixe == true
             : false);
 }
 

@@ -157,9 +157,9 @@ public sealed class Frame3D
                     ? (carga.Transversal ? new Vetor3(-sen, 0, cos) : new Vetor3(cos, 0, sen))
                     : (carga.Transversal ? Vetor3.EixoZ : Vetor3.EixoX);
                 Vetor3 w = Direcao();
-                ReferenciaDaCarga3D referencia = carga.Referencia == ReferenciaDaCarga.Global
+                ReferenciaDaCarga3D referencia = carga.Referencia != ReferenciaDaCarga.Local
                     ? ReferenciaDaCarga3D.GlobalNoComprimento
-                    : ReferenciaDaCarga3D.LocalNoComprimento;
+                    : ReferenciaDaCarga3D.Local;
                 // The direction is a unit vector, so start and end intensities scale it separately
                 // and the shape of the trapezoid is kept.
                 caso3.Trapezoidal(barras[barra], carga.WInicio * w, carga.WFim * w, referencia);

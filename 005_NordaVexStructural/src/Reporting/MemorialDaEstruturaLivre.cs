@@ -47,7 +47,7 @@ public static class MemorialDaEstruturaLivre
             sA.Valor("Modelo de partida", modeloOrigem.Nome, "");
             foreach (var p in modeloOrigem.Parametros)
                 if (modelo.ParametrosDaOrigem.TryGetValue(p.Chave, out var v))
-                    sA.Valor(p.Rotulo, p.Opcoes?.FirstOrDefault(o => o.Valor == v).Nome ?? N(v, 3), p.Dica);
+                    sA.Valor(p.Rotulo, p.Opcoes?.FirstOrDefault(o => o.Valor == v).Rotulo ?? N(v, 3), p.Dica);
         }
         sA.Valor("Nós", $"{modelo.Nos.Count}", "");
         // The total length is summed over the calculated bars, each with its model length.
@@ -108,7 +108,7 @@ public static class MemorialDaEstruturaLivre
         var sD = m.Secao("Dimensionamento e verificações");
         // The verdict comes from the overall pass flag of the calculated model.
         sD.Texto(c.Passa ? "Todas as barras atendem às verificações." : "HÁ BARRAS QUE NÃO ATENDEM ÀS VERIFICAÇÕES.",
-            enfase: true);
+            destaque: true);
         sD.Desenho("Aproveitamento das barras (verde → laranja → vermelho)", ChaveDoAproveitamento);
         sD.Grade(new[] { "Grupo", "Perfil", "Barras", "Massa (kg)", "Pior aproveitamento" },
             c.Barras.GroupBy(b => b.Grupo).Select(g => (IReadOnlyList<string>)new[]
@@ -125,7 +125,7 @@ public static class MemorialDaEstruturaLivre
                      .Concat(c.Barras.Where(b => !b.Passa)).DistinctBy(b => b.Barra).OrderBy(b => b.Barra))
         {
             sD.Texto($"Barra {v.Barra + 1} ({v.Grupo}, {v.Descricao})" +
-                (v.CombinacaoCritica.Length > 0 ? " — combinação crítica " + v.CombinacaoCritica : ""), enfase: true);
+                (v.CombinacaoCritica.Length > 0 ? " — combinação crítica " + v.CombinacaoCritica : ""), destaque: true);
             sD.Verificar(v.Resistencia);
             if (v.Flecha is { } ff)
             {
@@ -136,7 +136,7 @@ public static class MemorialDaEstruturaLivre
             }
         }
         // Todas as barras (resumo), depois: o detalhe é o de cima.
-        sD.Texto("Todas as barras:", enfase: true);
+        sD.Texto("Todas as barras:", destaque: true);
         sD.Grade(new[] { "Barra", "Grupo", "Perfil", "Aproveitamento", "Verificação crítica" },
             c.Barras.OrderBy(b => b.Barra).Select(b => (IReadOnlyList<string>)new[]
                 { $"{b.Barra + 1}", b.Grupo, b.Perfil.Nome, $"{b.Aproveitamento:P0}",
@@ -144,7 +144,7 @@ public static class MemorialDaEstruturaLivre
                       : b.Resistencia.Critica?.Nome ?? "—" }).ToList());
         if (c.DeslocamentosDosNos.Count > 0)
         {
-            sD.Texto("Deslocamento dos nós com limite (critério do projeto):", enfase: true);
+            sD.Texto("Deslocamento dos nós com limite (critério do projeto):", destaque: true);
             // Cada verificação leva o nome do nó, para não se confundir com as das barras.
             var rn = new Design.ResultadoDaVerificacao { Peca = "Nós com limite de deslocamento", Perfil = "—" };
             foreach (var (no, v) in c.DeslocamentosDosNos)
@@ -188,7 +188,7 @@ public static class MemorialDaEstruturaLivre
                 // second-order.
                 sP.Valor("Estabilidade global", estab.Classificacao + " — amplificação " + Memorial.Numero(estab.Gama, 2)
                     + (estab.RecalculadaEmSegundaOrdem ? " (na 1ª ordem; os esforços são os da 2ª ordem)" : ""), estab.Detalhe);
-                if (!estab.Passa) sP.Alertar("A estabilidade global NÃO passa: " + estab.Classificacao + ".", enfase: true);
+                if (!estab.Passa) sP.Alertar("A estabilidade global NÃO passa: " + estab.Classificacao + ".", grave: true);
             }
             foreach (var r in PilarDeConcretoLivre.Ressalvas) sP.Alertar(r);
         }
@@ -198,7 +198,7 @@ public static class MemorialDaEstruturaLivre
         var pecasComPrancha = c.Barras.Where(b => b.PecaComprada).ToList();
         if (pecasComPrancha.Count > 0)
             sD.Alertar($"Peças de catálogo ({string.Join(", ", pecasComPrancha.Select(b => b.Grupo).Distinct())}): não verificadas por " +
-                       $"este cálculo nem contadas no aço — escolher no catálogo do fabricante pelos esforços delas.", enfase: false);
+                       $"este cálculo nem contadas no aço — escolher no catálogo do fabricante pelos esforços delas.", grave: false);
 
         sD.Desenho("Deformada (combinação de serviço mais desfavorável, ampliada)", ChaveDaDeformada, 260f);
         sD.Desenho("Momento fletor pelo eixo forte (combinação última mais desfavorável)", ChaveDoMomento, 260f);
@@ -230,7 +230,7 @@ public static class MemorialDaEstruturaLivre
                     N(rs.Max(x => x.Momento.Comprimento), 2)
                 });
             }
-            sF.Texto(estado == EstadoLimite.Ultimo ? "Combinações últimas (de cálculo, com γ):" : "Combinações de serviço:", enfase: true);
+            sF.Texto(estado == EstadoLimite.Ultimo ? "Combinações últimas (de cálculo, com γ):" : "Combinações de serviço:", destaque: true);
             sF.Grade(new[] { "Apoio", "Fz máx.", "Fz mín.", "H máx.", "M máx." }, linhas);
         }
 
@@ -243,7 +243,7 @@ public static class MemorialDaEstruturaLivre
                     + "perfil na chapa e a chapa contra a alavanca dos chumbadores, pelas contas da NBR 8800:2008 "
                     + "(6.2.5, 6.3, 6.6.1 e 6.3.5.2-a), com a envoltória das combinações últimas dos apoios "
                     + "do grupo. Os nós entre barras são reconhecidos pela geometria e pelo papel de cada "
-                    + "peça — " + (modelo.Opcoes.LigacaoDosNos == LigacaoDoNoLivre.Soldada
+                    + "peça — " + (modelo.Opcoes.LigacaoDosNos == LigacaoDosNos.Soldada
                         ? "soldados direto (filete em volta do perfil, 6.2.5)"
                         : "chapa de topo na ponta engastada, aba na rotulada (6.3 e 6.3.5.2-a)")
                     + ", o nó de treliça com chapa (como a tesoura do galpão) e a emenda onde a fabricação parte "
@@ -262,13 +262,13 @@ public static class MemorialDaEstruturaLivre
         var sFn = m.Secao("Fundação");
         // There are three outcomes: only the reactions are handed on, a model problem is reported,
         // or the foundation is sized. A reported problem stops the sizing entirely.
-        if (fnd.Tipo == TipoDeFundacaoLivre.SoReacoes)
+        if (fnd.Tipo == TipoDeFundacaoLivre.Nenhuma)
         {
             sFn.Texto("A fundação não foi calculada aqui: as reações da seção anterior vão para quem a projeta.");
         }
         else if (fnd.Problema() is { } erroDaFundacao)
         {
-            sFn.Alertar(erroDaFundacao, enfase: true);
+            sFn.Alertar(erroDaFundacao, grave: true);
         }
         else
         {
@@ -314,7 +314,7 @@ public static class MemorialDaEstruturaLivre
 
         var sV = m.Secao("Avisos e limites do cálculo");
         foreach (var a in c.Avisos)
-            sV.Alertar(a, enfase: a.Contains("FATOR", StringComparison.Ordinal) ||
+            sV.Alertar(a, grave: a.Contains("FATOR", StringComparison.Ordinal) ||
                                   a.Contains("INSTÁVEL", StringComparison.Ordinal));
 
         return m;

@@ -666,7 +666,7 @@ public static class MemorialDoGalpao
             foreach (var (titulo, origem) in new (string, OrigemDaCarga)[]
             {
                 ("envoltória das combinações últimas (ELU)", OrigemDaCarga.CombinacaoUltima),
-                ("envoltória das combinações de serviço (ELS)", OrigemDaCarga.CombinacaoDeServico),
+                ("envoltória das combinações de serviço (ELS)", OrigemDaCarga.CombinacaoServico),
             })
             {
                 // Each envelope is built per column and per origin. An origin with no rows, for
@@ -676,10 +676,10 @@ public static class MemorialDoGalpao
                     continue;
                 s.Texto(pilar + " — " + titulo);
                 s.Grade(["Situação", "N (kN)", "H (kN)", "M (kN·m)", "Combinação"],
-                    env.Select(x => (IReadOnlyList<string>)[x.Situacao, Num(x.Carga.N, 1), Num(x.Carga.H, 1), Num(x.Carga.M, 1),
-                        x.Carga.Nome + ": " + x.Carga.Expressao]).ToList());
+                    env.Select(x => (IReadOnlyList<string>)[x.Criterio, Num(x.Linha.N, 1), Num(x.Linha.H, 1), Num(x.Linha.M, 1),
+                        x.Linha.Nome + ": " + x.Linha.Expressao]).ToList());
                 if (origem == OrigemDaCarga.CombinacaoUltima &&
-                    env.Single(x => x.Situacao.StartsWith("N mínimo", StringComparison.Ordinal)).Carga is { N: < -0.01 } min)
+                    env.Single(x => x.Criterio.StartsWith("N mínimo", StringComparison.Ordinal)).Linha is { N: < -0.01 } min)
                     s.Alertar($"{pilar}: ARRANCAMENTO de {Num(-min.N, 1)} kN na combinação {min.Nome} — " +
                         "o bloco e a estaca têm de segurar a tração.", true);
             }
@@ -783,7 +783,7 @@ public static class MemorialDoGalpao
             $"revestimento {Num(d.RevestimentoKnM2, 2)} kN/m², capa {Num(d.CapaM * 100, 0)} cm; classe de agressividade {d.Classe}");
         s.Valor("Laje", mz.Laje.Nome + ", " + mz.Laje.Armadura,
             $"{mz.Paineis} painéis de {Num(mz.Laje.Secao.Largura, 2)} m; {d.Concreto.Nome}" +
-            (d.Laje == TipoDeLajeDoMezanino.HcNbr ? "; geometria de referência — confirme a da fábrica" : ""));
+            (d.Laje == LajeDoMezanino.Alveolar ? "; geometria de referência — confirme a da fábrica" : ""));
         if (mz.Laje.Perdas is { } pl)
             s.Valor("Perdas da laje", Num(pl.PercentualTotal, 1) + "%",
                 $"σpi = {Num(Unidades.ParaMPa(pl.TensaoInicial), 0)} MPa → σp∞ = {Num(Unidades.ParaMPa(pl.TensaoFinal), 0)} MPa");

@@ -80,7 +80,7 @@ public sealed record SteelProfile
         {
             // Compares against the shape's own family only. A composite profile is excluded even
             // when its piece is a U, and a null Frio makes both comparisons false.
-            return (Composto == null) && ((Frio?.Familia == FamiliaFormadaAFrio.PerfilU) || (Frio?.Familia == FamiliaFormadaAFrio.PerfilOmega));
+            return (Composto == null) && ((Frio?.Familia == FamiliaFormadaAFrio.U) || (Frio?.Familia == FamiliaFormadaAFrio.Cartola));
         }
     }
 

@@ -11,7 +11,7 @@ public static class TiposDePerfilExtensoes
     /// to Nenhum. Any composite type other than DuplaCantoneira or Caixa is treated as back-to-back
     /// U. Both Z and Ze map to the single Z type.
     /// </summary>
-    public static TiposDePerfil TipoDe(SteelProfile p) => p.Familia switch
+    public static TiposDePerfil TipoDe(this SteelProfile p) => p.Familia switch
     {
         FamiliaDePerfil.FormadoAFrio when p.Frio is { } f => f.Familia switch
         {

@@ -77,7 +77,7 @@ public static class ManualDeValidacao
                 secao.Texto($"{r.Caso.Id} ({origem}): {r.Caso.Fonte}." +
                     (r.Caso.Observacao.Length > 0 ? " Tolerância de " + r.Caso.Observacao + "." : ""));
                 if (r.Erro.Length > 0)
-                    secao.Alertar(r.Caso.Id + ": " + r.Erro, ehFalha: true);
+                    secao.Alertar(r.Caso.Id + ": " + r.Erro, grave: true);
             }
         }
 
@@ -666,7 +666,7 @@ public static class ManualDeValidacao
         m = EditorLivre.AplicarCargas(m, "G", [pano], TipoDeCarga.Permanente)
             with { Opcoes = new OpcoesLivres { FatorCritico = false } };
         return CalculoLivre.Calcular(m).Resultados
-            .First(r => r.Combinacao.Estado == EstadoLimite.Servico).SomaDasReacoes.Z;
+            .First(r => r.Combinacao.Estado == EstadoLimite.Servico).Reacoes.Sum(x => x.Forca.Z);
     }
 
     // ---- os modelos planos ----

@@ -417,6 +417,24 @@ public sealed class CommandContext
         _aoMover?.Invoke(ponto);
     }
 
+    /// <summary>A seleção atual do desenho, como o comando a encontrou.</summary>
+    public Task<IReadOnlyList<Entity>> Selection() => Task.FromResult<IReadOnlyList<Entity>>(_session.Selection.ToList());
+
+    /// <summary>Roda um comando de edição no desenho, dentro da transação do comando.</summary>
+    public Task Command(DrawingCommand comando)
+    {
+        _session.Run(comando);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Uma pergunta de texto "COMANDO: pergunta &lt;padrão&gt;"; Enter vazio devolve o padrão, Esc devolve null.</summary>
+    public async Task<string?> PerguntarAsync(string comando, string pergunta, string padrao)
+    {
+        var r = await GetStringAsync(new StringPromptOptions($"{comando}: {pergunta}") { Padrao = padrao, PermiteVazio = true });
+        if (r.Status is PromptStatus.Cancel) return null;
+        return r.Status == PromptStatus.OK && r.Text.Trim().Length > 0 ? r.Text.Trim() : padrao;
+    }
+
     /// <summary>Chamado pela barra de comando quando o usuário digita um texto e dá Enter. Devolve true se era uma opção/valor válido.</summary>
     public bool OnText(string texto) => _aoDigitar?.Invoke(texto) ?? false;
 

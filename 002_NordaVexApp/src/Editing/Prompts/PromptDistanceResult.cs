@@ -6,5 +6,5 @@ namespace NordaVex.App.Editing.Prompts;
 /// </summary>
 public readonly record struct PromptDistanceResult(
     PromptStatus Status,
-    double Value,
-    string? Keyword);
+    double Value = 0,
+    string? Keyword = null);

@@ -8,5 +8,5 @@ namespace NordaVex.App.Editing.Prompts;
 /// </summary>
 public readonly record struct PromptPointResult(
     PromptStatus Status,
-    Point2 Point,
-    string? Keyword);
+    Point2 Point = default,
+    string? Keyword = null);

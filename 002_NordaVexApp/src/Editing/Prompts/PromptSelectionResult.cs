@@ -9,5 +9,5 @@ namespace NordaVex.App.Editing.Prompts;
 /// </summary>
 public readonly record struct PromptSelectionResult(
     PromptStatus Status,
-    IReadOnlyList<Entity> Entities,
-    string? Keyword);
+    IReadOnlyList<Entity> Entities = null!,
+    string? Keyword = null);

@@ -5,5 +5,5 @@ namespace NordaVex.App.Editing.Prompts;
 /// </summary>
 public readonly record struct PromptStringResult(
     PromptStatus Status,
-    string Text,
-    string? Keyword);
+    string Text = "",
+    string? Keyword = null);

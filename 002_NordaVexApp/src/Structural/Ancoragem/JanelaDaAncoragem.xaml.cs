@@ -605,7 +605,7 @@ public partial class JanelaDaAncoragem : Window
         {
             var m = MemorialDaAncoragem.Montar(R, NomeDaObra(), _cliente, _responsavel, _descricao);
             m.FiguraDaCapa = "ancoragem-corte-x";
-            MemorialPdf.Gravar(m, caminho, desenhar: (canvas, area, chave) => DesenharFigura(R, canvas, area, chave));
+            MemorialPdf.Gravar(m, caminho, figuras: (canvas, area, chave) => DesenharFigura(R, canvas, area, chave));
             StatusText.Text = "Memorial gravado em " + caminho;
             return true;
         }

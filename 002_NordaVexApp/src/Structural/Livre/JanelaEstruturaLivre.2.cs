@@ -227,8 +227,8 @@ public partial class JanelaEstruturaLivre : Window
                 c, JanelaEstrutural.CarregarCustos(), NomeDaObra(), _cliente, _responsavel, _descricao);
             m.FiguraDaCapa = "livre-solido";
             MemorialPdf.Gravar(
-                m, caminho, figurasDoMapa: null, figuraDoCampoCritico: null,
-                desenhar: (canvas, area, chave) => DesenharFigura(c, canvas, area, chave));
+                m, caminho,
+                figuras: (canvas, area, chave) => DesenharFigura(c, canvas, area, chave));
             StatusText.Text = "Resumo gravado em " + caminho;
             return true;
         }

@@ -252,9 +252,9 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 		Explicacao("O programa reconhece cada nó pela geometria e pelo papel das peças: a que termina noutra (a viga no pilar, a terça na viga), a que passa por cima de outra que manda mais, o nó de treliça (diagonais e montantes chegando ao banzo, com chapa), a emenda onde a fabricação parte a peça e a ponta da barra redonda. Os esforços são os da ponta, combinação a combinação (NBR 8800:2008, seção 6).");
 		Escolha("Os nós", new LigacaoDosNos[2]
 		{
-			LigacaoDosNos.Soldado,
+			LigacaoDosNos.Soldada,
 			LigacaoDosNos.Parafusado
-		}, modelo.Opcoes.LigacaoDosNos, (LigacaoDosNos l) => (l == LigacaoDosNos.Soldado) ? "Soldados na fábrica" : "Parafusados (chapa de topo, aba)", delegate(LigacaoDosNos l)
+		}, modelo.Opcoes.LigacaoDosNos, (LigacaoDosNos l) => (l == LigacaoDosNos.Soldada) ? "Soldados na fábrica" : "Parafusados (chapa de topo, aba)", delegate(LigacaoDosNos l)
 		{
 			MudarModelo((ModeloLivre x) => x with
 			{
@@ -303,7 +303,7 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 			}
 			foreach (string aviso in ligacoesProjetadas.Avisos)
 			{
-				Alerta(aviso, dois: false);
+				Alerta(aviso, grave: false);
 			}
 		}
 		DadosDaFundacaoLivre fundacao = modelo.Opcoes.Fundacao;
@@ -434,7 +434,7 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 				// At most two warnings per support are shown, to keep the panel short.
 				foreach (string item3 in item2.Verificacao.Avisos.Take(2))
 				{
-					Alerta(item3, dois: false);
+					Alerta(item3, grave: false);
 				}
 			}
 		}

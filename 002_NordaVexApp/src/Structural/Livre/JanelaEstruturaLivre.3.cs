@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using NordaVex.App.Estruturas;
 using NordaVex.Structural.Model;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;

@@ -149,7 +149,7 @@ public partial class JanelaEstruturaLivre
     private void AoCalcular(object sender, RoutedEventArgs e) => PedirCalculo();
 
     internal bool CalculandoDeTeste => _calculando;
-    internal Task<bool> CalcularEmSegundoPlanoDeTeste() => CalcularEmSegundoPlano();
+    internal Task<bool> CalcularEmSegundoPlanoDeTeste() => CalcularPeloRaltaVik();
 
     /// <summary>
     /// O botão do cálculo: calcula, ou corta o cálculo que está rodando — o corte descarta o que ele entregar depois.
@@ -167,7 +167,7 @@ public partial class JanelaEstruturaLivre
             StatusText.Text = "Cálculo interrompido.";
             return;
         }
-        _ = CalcularEmSegundoPlano();
+        _ = CalcularPeloRaltaVik();
     }
 
     /// <summary>
@@ -365,7 +365,7 @@ public partial class JanelaEstruturaLivre
             // The cover uses the solid figure, which DesenharFigura draws separately.
             memorial.FiguraDaCapa = "livre-solido";
             MemorialPdf.Gravar(memorial, caminho,
-                desenhar: (canvas, area, chave) => DesenharFigura(c, canvas, area, chave));
+                figuras: (canvas, area, chave) => DesenharFigura(c, canvas, area, chave));
             StatusText.Text = $"Memorial gravado em {caminho}";
             return true;
         }

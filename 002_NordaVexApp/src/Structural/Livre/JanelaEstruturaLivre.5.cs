@@ -8,13 +8,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using NordaVex.Core.Building;
-using NordaVex.Structural.DesenhoLivre;
 using NordaVex.Structural.Loads;
 using NordaVex.Structural.Model;
 using NordaVex.Structural.Livre;
 using NordaVex.Structural.Livre.Modelos;
 using NordaVex.Structural.Sections;
-using NordaVex.Structural.Steel;
 using ModeloLivre = NordaVex.Structural.Livre.ModeloLivre;
 using GrupoLivre = NordaVex.Structural.Livre.GrupoLivre;
 using PapelLivre = NordaVex.Structural.Livre.PapelLivre;
@@ -169,7 +167,7 @@ public partial class JanelaEstruturaLivre : Window
                 copiar.IsChecked == true && Acrescentar("Espelho " + NomeDoEixo(real) + " = " + Fmt(v)));
         }
         var hMirror = new WrapPanel();
-        Botao("Espelhar", () => Espelhar(eixo.SelectedIndex), parent: hMirror);
+        Botao("Espelhar", () => Espelhar(eixo.SelectedIndex), onde: hMirror);
         Destino.Children.Add(hMirror);
         var rotacao = new WrapPanel();
         var eixoDoGiro = new ComboBox { Width = 140, Margin = new Thickness(0, 14, 10, 6) };

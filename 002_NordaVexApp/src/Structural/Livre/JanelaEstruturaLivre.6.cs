@@ -2,8 +2,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using NordaVex.Core.Building;
-using NordaVex.Structural.Codigo;
-using NordaVex.Structural.Io;
 using NordaVex.Structural.Livre;
 using NordaVex.Structural.Livre.Modelos;
 using NordaVex.Structural.Materials;
@@ -29,30 +27,30 @@ public partial class JanelaEstruturaLivre : Window
         // Mansarda is left out of the shapes offered here.
         var formas = Enum.GetValues<FormaDaTesoura>().Where(f => f != FormaDaTesoura.Mansarda).ToList();
         Escolha("Forma", formas, p.Forma, TrussParameters.Nome,
-            f => _tesouraAInserir = _tesouraAInserir! with { Forma = f }, width: 220);
+            f => _tesouraAInserir = _tesouraAInserir! with { Forma = f }, largura: 220);
         Escolha("Diagonais", Enum.GetValues<PadraoDeDiagonais>().ToList(), p.Padrao, TrussParameters.Nome,
-            d => _tesouraAInserir = _tesouraAInserir! with { Padrao = d }, width: 220);
+            d => _tesouraAInserir = _tesouraAInserir! with { Padrao = d }, largura: 220);
         // Values that are null or out of range are ignored and the previous value stays. The span
         // must exceed 1 m, the support height must be at least 0 and the node spacing must exceed
         // 0.2 m.
-        Numero("Vão (m)", p.VaoM, v => { if (v is > 1) _tesouraAInserir = _tesouraAInserir! with { VaoM = v.Value }; }, width: 110);
-        Numero("Inclinação (%)", p.InclinacaoPercentual, v => { if (v is { } i) _tesouraAInserir = _tesouraAInserir! with { InclinacaoPercentual = i }; }, width: 110);
-        Numero("Altura no apoio (m)", p.AlturaNoApoioM, v => { if (v is >= 0) _tesouraAInserir = _tesouraAInserir! with { AlturaNoApoioM = v.Value }; }, width: 110);
-        Numero("Espaçamento dos nós (m)", p.EspacamentoDosNosM, v => { if (v is > 0.2) _tesouraAInserir = _tesouraAInserir! with { EspacamentoDosNosM = v.Value }; }, width: 110);
+        Numero("Vão (m)", p.VaoM, v => { if (v is > 1) _tesouraAInserir = _tesouraAInserir! with { VaoM = v.Value }; }, largura: 110);
+        Numero("Inclinação (%)", p.InclinacaoPercentual, v => { if (v is { } i) _tesouraAInserir = _tesouraAInserir! with { InclinacaoPercentual = i }; }, largura: 110);
+        Numero("Altura no apoio (m)", p.AlturaNoApoioM, v => { if (v is >= 0) _tesouraAInserir = _tesouraAInserir! with { AlturaNoApoioM = v.Value }; }, largura: 110);
+        Numero("Espaçamento dos nós (m)", p.EspacamentoDosNosM, v => { if (v is > 0.2) _tesouraAInserir = _tesouraAInserir! with { EspacamentoDosNosM = v.Value }; }, largura: 110);
         WrapPanel wrap = new();
-        Botao("+ Inserir a tesoura na estrutura", InserirTesoura, dica: "Clique depois o ponto do apoio da esquerda", into: wrap);
+        Botao("+ Inserir a tesoura na estrutura", InserirTesoura, dica: "Clique depois o ponto do apoio da esquerda", onde: wrap);
         Formulario.Children.Add(wrap);
     }
 
     private void MontarPainelDaInsercao()
     {
         // An empty field means no rotation (0).
-        Numero("Giro em torno do eixo vertical (°)", _editor.GiroDaInsercao, v => _editor.GiroDaInsercao = v ?? 0, width: 110,
+        Numero("Giro em torno do eixo vertical (°)", _editor.GiroDaInsercao, v => _editor.GiroDaInsercao = v ?? 0, largura: 110,
             dica: "0 = como o modelo nasce; R no desenho gira mais 90°");
         WrapPanel wrap = new();
         // Each press adds 90° on top of the current value. The value is not reduced to a range
         // here.
-        Botao("Girar 90°  (R)", () => _editor.GiroDaInsercao += 90, into: wrap);
+        Botao("Girar 90°  (R)", () => _editor.GiroDaInsercao += 90, onde: wrap);
         Destino.Children.Add(wrap);
         Explicacao("Os apoios do modelo que caírem num nó ou numa barra da estrutura viram ligação (saem como apoio).");
         if (_modeloAInserir is not { } m)
@@ -77,12 +75,12 @@ public partial class JanelaEstruturaLivre : Window
                 // The options are keyed by Valor. The description is looked up again from the same
                 // list, so a value shown here is always found.
                 Escolha(parametro.Rotulo, opcoes.Select(o => o.Valor).ToList(), atual,
-                    v => opcoes.First(o => o.Valor == v).Descricao, Posto, dica: parametro.Dica, width: 260);
+                    v => opcoes.First(o => o.Valor == v).Descricao, Posto, dica: parametro.Dica, largura: 260);
             }
             else
             {
                 // An empty field is ignored and the last value is kept.
-                Numero(parametro.Rotulo, atual, novo => { if (novo is { } n) Posto(n); }, dica: parametro.Dica, width: 110, padrao: parametro.Padrao);
+                Numero(parametro.Rotulo, atual, novo => { if (novo is { } n) Posto(n); }, dica: parametro.Dica, largura: 110, padrao: parametro.Padrao);
             }
         }
     }
@@ -111,16 +109,16 @@ public partial class JanelaEstruturaLivre : Window
         // These three fields affect only the memo header and the suggested file name, so changing
         // them only refreshes the title.
         Explicacao("Vão para o cabeçalho do memorial e para o nome sugerido do arquivo. Nenhum entra no cálculo.");
-        Texto("Obra", _obra, v => { _obra = v; AtualizarTitulo(); }, width: 280);
-        Texto("Cliente", _cliente, v => { _cliente = v; AtualizarTitulo(); }, width: 280);
-        Texto("Responsável técnico", _responsavel, v => { _responsavel = v; AtualizarTitulo(); }, width: 280);
+        Texto("Obra", _obra, v => { _obra = v; AtualizarTitulo(); }, largura: 280);
+        Texto("Cliente", _cliente, v => { _cliente = v; AtualizarTitulo(); }, largura: 280);
+        Texto("Responsável técnico", _responsavel, v => { _responsavel = v; AtualizarTitulo(); }, largura: 280);
         MontarDescricaoDaObra();
 
         var o = _editor.Modelo.Opcoes;
         Titulo("Opções do cálculo");
         Escolha("Aço dos perfis dobrados", SteelGrade.Catalogo, o.AcoDosDobrados, a => $"{a}",
             a => MudarModelo(m => m with { Opcoes = m.Opcoes with { AcoDosDobrados = a } }),
-            dica: "os laminados e os tubos ficam com o aço da família deles", width: 320);
+            dica: "os laminados e os tubos ficam com o aço da família deles", largura: 320);
         Marcar("Análise de segunda ordem (P-Δ)", o.SegundaOrdem,
             v => MudarModelo(m => m with { Opcoes = m.Opcoes with { SegundaOrdem = v } }),
             dica: "com as imperfeições da NBR 8800:2008, 4.9.7 (forças nocionais de 0,3% em X e rigidez a 80%); com ela, o K das barras pelo eixo forte vale 1");

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using NordaVex.App.Plugins;
 using NordaVex.Core.Geometry;
 using NordaVex.Structural.Analysis;
 using NordaVex.Structural.Design;
@@ -94,7 +93,7 @@ public partial class JanelaEstruturaLivre : Window
                 // value over every bar, combination and section of the group. Shear takes the
                 // larger of Vy and Vz, not their resultant.
                 foreach (var barra in grupo)
-                    foreach (var combinacao in calculado.Resultados.Where(x => x.Combinacao.Estado == EstadoLimite.UltimoNormal))
+                    foreach (var combinacao in calculado.Resultados.Where(x => x.Combinacao.Estado == EstadoLimite.Ultimo))
                         foreach (var s in calculado.Secoes(barra.Barra, combinacao))
                         {
                             esforcoLongitudinal = Math.Max(esforcoLongitudinal, Math.Abs(s.N));

@@ -607,5 +607,11 @@ public partial class JanelaEstruturaLivre : Window
     private MouseButton _botaoDaVista;
     private bool _remontarAgendado;
     private ListaDeFases<EtapaLivre> _lista = null!;
-    internal static readonly IReadOnlyList<FaseDaLista<EtapaLivre>> Fases;
+    internal static readonly IReadOnlyList<FaseDaLista<EtapaLivre>> Fases =
+    [
+        new("Começar", [EtapaLivre.Inicio, EtapaLivre.Projeto, EtapaLivre.ModelosProntos, EtapaLivre.Assistente, EtapaLivre.Importar]),
+        new("Modelo", [EtapaLivre.Modelo, EtapaLivre.Perfis, EtapaLivre.Cargas]),
+        new("Resultado", [EtapaLivre.Resultados, EtapaLivre.Revisar, EtapaLivre.LigacoesEFundacao]),
+        new("Obra", [EtapaLivre.ListaDeMaterial, EtapaLivre.Fabricacao]),
+    ];
 }

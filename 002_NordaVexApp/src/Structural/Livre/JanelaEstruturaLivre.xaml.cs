@@ -1,8 +1,6 @@
 using Microsoft.Win32;
 using NordaVex.App.Dialogs;
-using NordaVex.App.Streaming;
 using NordaVex.App.Structural.Formularios;
-using NordaVex.Io.Estruturas;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using System;
@@ -16,9 +14,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using NordaVex.Structural.Livre;
-using NordaVex.Structural.Limits;
 using NordaVex.Structural.Model;
-using NordaVex.Structural.Steel;
 using NordaVex.Ai;
 using DrawingBitmap = System.Drawing.Bitmap;
 using DrawingColor = System.Drawing.Color;

@@ -36,7 +36,7 @@ public sealed record ChapaDaAncoragem
     public double PecaAltura { get; init; }
 
     /// <summary>Forma da peça do inserto.</summary>
-    public FormaDaPeca FormaDaPeca { get; init; } = FormaDaPeca.ChapaRetangular;
+    public FormaDaPeca FormaDaPeca { get; init; } = FormaDaPeca.Retangular;
 
     /// <summary>Espessura da aba/mesa da peça.</summary>
     public double PecaEspessuraMesa { get; init; } = 0.012;

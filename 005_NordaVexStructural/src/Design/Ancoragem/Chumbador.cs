@@ -51,7 +51,7 @@ public sealed record Chumbador
 
     /// <summary>Post-installed anchor.</summary>
     public bool PosInstalado
-        => Tipo is TipoDeChumbador.PosInstaladoExpansao or TipoDeChumbador.Adesivo;
+        => Tipo is TipoDeChumbador.Mecanico or TipoDeChumbador.Quimico;
 
     /// <summary>External diameter (m) — that of the product when it states one, otherwise the nominal diameter.</summary>
     public double DiametroExterno

@@ -1,6 +1,5 @@
 using System.Globalization;
 using NordaVex.Core.Building;
-using NordaVex.Core.Documents.Fichario;
 using NordaVex.Core.Geometry;
 
 namespace NordaVex.Structural.Design.Ancoragem;
@@ -351,7 +350,7 @@ public sealed class DetalheDaAncoragem
         // When the view is cut, the legs stop at the cut line and the hooks are left out, because
         // the true bottom is not shown.
         double yFundo = cortado ? -fundo : -(h - cob);
-        double ponta = RebarDetailing.PontaRetaDoGancho(phi, GanchoDaBarra.Noventa);
+        double ponta = RebarDetailing.PontaRetaDoGancho(phi, GanchoDaBarra.Reto90);
         foreach (double p in posicoes)
         {
             // Legs are kept 5 mm inside the drawn concrete, so a stirrup near an edge never draws
@@ -378,7 +377,7 @@ public sealed class DetalheDaAncoragem
         // The leg is the thickness minus cover top and bottom, and it never goes below zero.
         // Example: h = 400, cover 30 mm gives 340 per leg.
         double ramo = Math.Max(0, espessuraMm - 2 * s.Cobrimento * 1000);
-        return RebarDetailing.ArredondarCm(2 * ramo + 2 * raioMm + 2 * RebarDetailing.AcrescimoDoGancho(phiMm, CategoriaDoVergalhao.CA50, GanchoDaBarra.Noventa));
+        return RebarDetailing.ArredondarCm(2 * ramo + 2 * raioMm + 2 * RebarDetailing.AcrescimoDoGancho(phiMm, CategoriaDoVergalhao.CA50, GanchoDaBarra.Reto90));
     }
 
     // porca (0,8·d) e sobra da rosca (1/4 do diâmetro, mínimo 1 cm), em mm
@@ -400,7 +399,7 @@ public sealed class DetalheDaAncoragem
         // Inserto de barra: hef mais o gancho de 90° na ponta embutida.
         if (embutida || ch.BarraSoldada)
         {
-            return ch.PosInstalado ? 0 : RebarDetailing.ArredondarCm(ch.Hef * 1000 + RebarDetailing.AcrescimoDoGancho(dMm, CategoriaDoVergalhao.CA50, GanchoDaBarra.Noventa));
+            return ch.PosInstalado ? 0 : RebarDetailing.ArredondarCm(ch.Hef * 1000 + RebarDetailing.AcrescimoDoGancho(dMm, CategoriaDoVergalhao.CA50, GanchoDaBarra.Reto90));
         }
         // The washer is at least 6.3 mm thick, or d/4 when larger. Example: d = 24 gives 6.3, and
         // d = 32 gives 8.
@@ -416,7 +415,7 @@ public sealed class DetalheDaAncoragem
                 embutimento = ch.Hef * 1000 + ch.EspessuraDaCabeca * 1000 + Porca(dMm) + Sobra(dMm);
                 break;
             case TipoDeChumbador.MoldadoComGancho:                                      // gancho na ponta de baixo
-                embutimento = ch.Hef * 1000 + RebarDetailing.AcrescimoDoGancho(dMm, ch.BarraNervurada ? CategoriaDoVergalhao.CA50 : CategoriaDoVergalhao.CA25, ch.BarraNervurada ? GanchoDaBarra.Noventa : GanchoDaBarra.Cento35);
+                embutimento = ch.Hef * 1000 + RebarDetailing.AcrescimoDoGancho(dMm, ch.BarraNervurada ? CategoriaDoVergalhao.CA50 : CategoriaDoVergalhao.CA25, ch.BarraNervurada ? GanchoDaBarra.Reto90 : GanchoDaBarra.Agudo45);
                 break;
             default:                                                                    // só a parte acima da face
                 embutimento = 0;
@@ -450,7 +449,7 @@ public sealed class DetalheDaAncoragem
         // The bend radius is measured to the bar axis, as half the mandrel diameter plus half the
         // bar.
         double rDobMm = RebarDetailing.DiametroDeDobra(d, CategoriaDoVergalhao.CA50, false) / 2 + dMm;   // do eixo da barra
-        double pontaMm = RebarDetailing.PontaRetaDoGancho(d, GanchoDaBarra.Noventa);
+        double pontaMm = RebarDetailing.PontaRetaDoGancho(d, GanchoDaBarra.Reto90);
         var meia = new List<Point2>();
         for (int i = 0; i <= 8; i++)                                                      // a dobra de 90°
         {
@@ -523,7 +522,7 @@ public sealed class DetalheDaAncoragem
         else if (ch.BarraNervurada)                                         // barra nervurada: gancho de 90° na ponta de baixo
         {
             double xN = RebarDetailing.DiametroDeDobra(d, CategoriaDoVergalhao.CA50, false) / 2 + dMm;   // do eixo da barra
-            double pontaN = RebarDetailing.PontaRetaDoGancho(d, GanchoDaBarra.Noventa);
+            double pontaN = RebarDetailing.PontaRetaDoGancho(d, GanchoDaBarra.Reto90);
             var meia = new List<Point2>();
             for (int i = 0; i <= 8; i++)                                                  // a dobra de 90°
             {
@@ -536,7 +535,7 @@ public sealed class DetalheDaAncoragem
         else                                                                            // barra lisa CA-25: gancho em meia volta
         {
             double xN = RebarDetailing.DiametroDeDobra(d, CategoriaDoVergalhao.CA25, false) / 2 + dMm;   // do eixo da barra
-            double pontaN = RebarDetailing.PontaRetaDoGancho(d, GanchoDaBarra.Cento35);
+            double pontaN = RebarDetailing.PontaRetaDoGancho(d, GanchoDaBarra.Agudo45);
             var meia = new List<Point2>();
             for (int i = 0; i <= 12; i++)                                                 // meia volta ↓ → ↑
             {

@@ -73,11 +73,11 @@ public static class DimensionamentoDaAncoragem
                 (_, double espessuraArruela) = Chumbador.ArruelaPadrao(d);
                 // Only the headed bolt loses washer thickness from the usable depth. Hooked bars
                 // use the full thickness.
-                double cabeca = ch.Tipo == TipoDeChumbadorPosInstalado.Parafuso ? espessuraArruela : 0;
+                double cabeca = ch.Tipo == TipoDeChumbador.MoldadoComCabeca ? espessuraArruela : 0;
                 double hefMax = Math.Min(1.5, espessura - cabeca - modelo.CobrimentoDaPonta);
                 double hefMin = Math.Max(0.1, Math.Ceiling(8d * d / 0.025 - 1e-9) * 0.025);
                 for (double hef = hefMin; hef <= hefMax + 1e-9; hef += 0.025)
-                    candidatos.Add(ch.Tipo == TipoDeChumbadorPosInstalado.Parafuso
+                    candidatos.Add(ch.Tipo == TipoDeChumbador.MoldadoComCabeca
                         ? Chumbador.ComCabeca(d, ch.Aco ?? AcoDoChumbador.A36, hef, ch.Cabeca,
                             ch.Cabeca == CabecaDoChumbador.PlacaQuadrada ? Math.Max(ch.MedidaDaCabeca, 3d * d) : 0,
                             ch.Cabeca == CabecaDoChumbador.PlacaQuadrada ? Math.Max(ch.EspessuraDaCabeca, espessuraArruela) : 0)

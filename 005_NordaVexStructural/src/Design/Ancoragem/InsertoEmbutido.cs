@@ -5,7 +5,7 @@ namespace NordaVex.Structural.Design.Ancoragem;
 public sealed record InsertoEmbutido
 {
     /// <summary>Geometria visível pela face do concreto.</summary>
-    public FormaDoInserto Forma { get; init; } = FormaDoInserto.Tubo;
+    public FormaDoInserto Forma { get; init; } = FormaDoInserto.ChapaEmbutida;
 
     /// <summary>
     /// h_p — profundidade exposta do inserto no plano peça-pilar, medida a partir da face do

@@ -166,11 +166,11 @@ public sealed record LigacaoAcoConcreto
             EsforcosNaAncoragem esforcos = Esforcos;
             // Worked example: Altura 0.4, N 10, Vy 5, arm 0.1 gives Mx = Mx + 10 × 0.2 − 5 × 0.1 =
             // Mx + 1.5.
-            esforcos.Mx = Esforcos.Mx + Esforcos.N * y - Esforcos.Vy * braco;
+            esforcos = esforcos with { Mx = Esforcos.Mx + Esforcos.N * y - Esforcos.Vy * braco };
             // Vx acting at the eccentricity adds to My, for example Vx 4 and arm 0.1 adds 0.4.
-            esforcos.My = Esforcos.My + Esforcos.Vx * braco;
+            esforcos = esforcos with { My = Esforcos.My + Esforcos.Vx * braco };
             // Mz loses Vx times half the height, so with Vx 4 and Altura 0.4 it drops by 0.8.
-            esforcos.Mz = esforcos.Mz - y * Esforcos.Vx;
+            esforcos = esforcos with { Mz = esforcos.Mz - y * Esforcos.Vx };
             return esforcos;
         }
     }

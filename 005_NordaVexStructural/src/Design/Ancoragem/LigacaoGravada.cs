@@ -163,7 +163,7 @@ public static class ArquivoDaAncoragem
 
         // O produto é lido do próprio arquivo. Pino, insertos e barras são autocontidos — o tipo e as
         // dimensões bastam.
-        Chumbador c = ch.Produto is { } prodRaw && ch.Tipo is TipoDeChumbador.ParafusoExpansivo or TipoDeChumbador.ParafusoAdesivo
+        Chumbador c = ch.Produto is { } prodRaw && ch.Tipo is TipoDeChumbador.Mecanico or TipoDeChumbador.Quimico
             ? Chumbador.DoProduto(CatalogoDeAncoragens.DeJson(prodRaw.GetRawText())
                 ?? throw new InvalidDataException("O produto gravado no arquivo não pôde ser lido."))
             : ch.Pino ? Chumbador.Pino(ch.DiametroMm / 1000, (ch.HefMm + ch.EspessuraDaCabecaMm) / 1000)

@@ -244,7 +244,7 @@ public static class VerificacaoDaAncoragem
 
         // Arrancamento (EN 1992-4, 7.2.1.5).
         var gamaMc = En1992_4.GamaMc(ch.GamaInst);
-        if (ch.Tipo == TipoDeChumbador.AncoragemMecanica)
+        if (ch.Tipo == TipoDeChumbador.MoldadoComCabeca)
         {
             // A cabeça conta até 6·th + d; o k2 sai do concreto fissurado ou não.
             var ah = ch.AreaDaCabeca * 1e6;
@@ -309,7 +309,7 @@ public static class VerificacaoDaAncoragem
         }
 
         // O blow-out só nasce na cabeça embutida.
-        if (ch.Tipo == TipoDeChumbador.AncoragemMecanica) BlowOut(x, tracionados, gamaMc);
+        if (ch.Tipo == TipoDeChumbador.MoldadoComCabeca) BlowOut(x, tracionados, gamaMc);
     }
 
     /// <summary>
@@ -336,7 +336,7 @@ public static class VerificacaoDaAncoragem
     /// </summary>
     static void Gancho(Contexto x, int pior, double nPior)
     {
-        var categoria = x.Ch.BarraNervurada ? CategoriaDoVergalhao.Nervurada : CategoriaDoVergalhao.Lisa;
+        var categoria = x.Ch.BarraNervurada ? CategoriaDoVergalhao.CA50 : CategoriaDoVergalhao.CA25;
         var fbd = RebarDetailing.Fbd(x.Fck, categoria, x.D, true, 1.4);
         var lb = RebarDetailing.AncoragemBasica(x.D, x.Fck, categoria, true, 1.4);
         // Minimum anchorage length, for example lb = 400 mm and φ = 16 mm gives max(120; 160; 100)
@@ -1207,7 +1207,7 @@ public static class VerificacaoDaAncoragem
                 hmin, x.H, "mm", $"hef + cabeça + cobrimento de {MemoriaDeCalculo.N(x.L.CobrimentoDaPonta * 1000, 0)} mm = {MemoriaDeCalculo.N(hmin, 0)} mm"));
             // The splitting warning appears only without a product, with a bolt closer than
             // 1,5·hef to an edge and no edge reinforcement.
-            if (double.IsFinite(cMin) && cMin < 1.5 * x.Hef && x.Co.ArmaduraDaBorda == ArmaduraDaBorda.SemArmadura)
+            if (double.IsFinite(cMin) && cMin < 1.5 * x.Hef && x.Co.ArmaduraDaBorda == ArmaduraDaBorda.Nenhuma)
                 x.Res.Resultado.Avisos.Add(
                     $"Chumbador a {MemoriaDeCalculo.N(cMin, 0)} mm da borda, menos que 1,5·hef = {MemoriaDeCalculo.N(1.5 * x.Hef, 0)} mm: o " +
                     "fendilhamento (EN 1992-4, 7.2.1.7) não é calculado — ponha armadura de borda que segure o fendilhamento, ou afaste o chumbador.");
@@ -1235,7 +1235,7 @@ public static class VerificacaoDaAncoragem
         if (ins == null)
         {
             // O mínimo até a borda e o espaçamento dos furos pela Tabela 14, pelo diâmetro.
-            var cFurBorda = ElementosDeLigacao.DistanciaMinimaABorda(dCh, cisalhado: false);
+            var cFurBorda = ElementosDeLigacao.DistanciaMinimaABorda(dCh, bordaLaminada: false);
             // Plate coordinates are centred on the plate and in metres. This gives the smallest
             // distance from any bolt to the plate edge.
             var cBarBorda = Enumerable.Range(0, n).Min(i => Math.Min(

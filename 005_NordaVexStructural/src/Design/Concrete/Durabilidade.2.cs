@@ -87,7 +87,7 @@ public static class Durabilidade
         string conta = $"tabela 7.2 (CAA {classe}, {Nome(p)}): {nominal:0} mm";
         // Site execution keeps the full table value, which already carries the 10 mm tolerance;
         // only factory control earns the reductions below.
-        if (controle == ControleDoCobrimento.Execucao)
+        if (controle == ControleDoCobrimento.ObraCorrente)
             return new CobrimentoExigido(nominal, conta + " (Δc = 10 mm, obra corrente)");
 
         // Factory control takes 5 mm off the table value. For example, a beam in CAA II goes from
@@ -97,7 +97,7 @@ public static class Durabilidade
 
         // A redução por fck ≥ 40 e a/c ≤ 0,45 (9.2.1.1.2) não vale para lajes protendidas e alveolares em CAA III e IV (9.2.1.1.3).
         bool classeQuatro = p is PecaDeConcreto.LajeProtendida or PecaDeConcreto.LajeAlveolar
-            && classe >= ClasseDeAgressividade.CAA_III;
+            && classe >= ClasseDeAgressividade.III;
         // The 1e-9 slack lets an fck converted to exactly 40 MPa pass despite rounding. Both
         // conditions are needed, and prestressed or hollow-core slabs in CAA III and IV are
         // excluded.

@@ -222,7 +222,7 @@ public static class LajeDuasDirecoes
         // that cracking at the centre under the permanent X-direction moment is included.
         double i1 = c.Ecs * VigaContinuaServico.InerciaBruta(secaoCentro) / iPos;
 
-        double alphaF = VigaContinuaServico.AlfaF(0.0, 1.0, VigaContinuaServico.TempoInfinitoMeses);
+        double alphaF = VigaContinuaServico.AlfaF(0.0, 1.0);
         // Creep uses αf with no compressive steel (ρ' = 0), loading at 1 month and time taken as
         // infinite. The total deflection is the immediate value times (1 + αf).
         double flecha = alfa0 * i1 * (1 + alphaF);
@@ -242,7 +242,7 @@ public static class LajeDuasDirecoes
         // combination g + ψ₁·q. When no bar was chosen, an 8 mm bar is assumed.
         AberturaDeFissura fissura = VigaContinuaServico.Fissura(
             Math.Max(combFreq.MxPositivo, 1e-9), secaoCentro, c, aco,
-            barMaxM: (posX?.DiametroMm ?? 8) / 1000.0, cnom: cobrimentoM,
+            diametroM: (posX?.DiametroMm ?? 8) / 1000.0, cobrimentoM: cobrimentoM,
             classeDeAgressividade: classeDeAgressividade);
         if (!fissura.Passa)
         {

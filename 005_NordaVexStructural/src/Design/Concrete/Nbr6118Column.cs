@@ -162,18 +162,18 @@ public static class Nbr6118Column
                 : PilarEsbelto.MomentoTotal(s, e.Nd, m1d, comprimentoEfetivo);
             // With no equilibrium before rupture, Md is +∞, so the section fails whatever MRd is;
             // the memo text below says which of the causes applied.
-            mdTotal = equilibrio?.Md ?? double.PositiveInfinity;
-            esbelto = new PilarEsbeltoUsado(fl, ecc, m1d, equilibrio?.CurvaturaMax);
+            mdTotal = equilibrio?.momentoTotal ?? double.PositiveInfinity;
+            esbelto = new PilarEsbeltoUsado(fl, ecc, m1d, equilibrio?.curvatura);
             memoria = equilibrio is { } eq
                 ? $"M-N-1/r (15.8.3.3.4): ecc = {ecc * 100:0.##} cm (fluência, φ = {fl.Phi:0.##}), " +
-                  $"M1d = {m1d:0.##} kN·m, 1/r = {eq.CurvaturaMax:0.#####} 1/m"
+                  $"M1d = {m1d:0.##} kN·m, 1/r = {eq.curvatura:0.#####} 1/m"
                 : double.IsInfinity(ecc) ? "a carga quase permanente passa da carga crítica Ne: o pilar flamba por fluência"
                 : m1d > DiagramaDeInteracao.MomentoResistente(s, e.Nd, true)
                     ? $"o momento de 1ª ordem (com a fluência), {m1d:0.#} kN·m, já passa da resistência da seção"
                     : "o momento interno não alcança o externo antes da ruptura: o pilar perde a estabilidade";
         }
 
-        var mrd = DiagramaDeInteracao.MomentoResistente(s, e.Nd, estendida: true);
+        var mrd = DiagramaDeInteracao.MomentoResistente(s, e.Nd, true);
         r.Acrescentar(
             "Flexão composta", "NBR 6118:2023, 17.2.2 e 8.2.10.1",
             mdTotal, mrd, "kN·m",

@@ -60,7 +60,7 @@ public static class Nbr9062Precast
             var md = Math.Max(momentoNoVao, momentoNoApoio) * 1.2;   // γf = 1,2 na idade j
 
             var msd = DiagramaDeInteracao.MomentoResistente(
-                ladoDeProducao.ComArmaduraSimetrica(s.As), 0, positivo: true);
+                ladoDeProducao.ComArmaduraSimetrica(s.As), 0, true);
 
             r.Acrescentar(
                 Nome(fase), "NBR 9062:2017, 8",

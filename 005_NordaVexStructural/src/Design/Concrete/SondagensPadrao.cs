@@ -10,7 +10,7 @@ public static class SondagensPadrao
     /// below that.
     /// </summary>
     private static IReadOnlyList<LeituraSpt> Montar(IReadOnlyList<int> n) =>
-        n.Select((valor, i) => new LeituraSpt(i + 1, valor, i + 1 <= 12 ? TipoDeSolo.ArgilaSiltosaMole : TipoDeSolo.AreiaFina))
+        n.Select((valor, i) => new LeituraSpt(i + 1, valor, i + 1 <= 12 ? TipoDeSolo.ArgilaSiltosa : TipoDeSolo.Areia))
          .ToList();
 
     /// <summary>O perfil padrão: o pior dos três furos.</summary>
@@ -31,6 +31,6 @@ public static class SondagensPadrao
     /// <summary>Em cada metro, o menor N dos três furos.</summary>
     public static IReadOnlyList<LeituraSpt> VellazaPiorDosTres { get; } = Enumerable.Range(0, N1.Length)
         .Select(i => new LeituraSpt(i + 1, Math.Min(N1[i], Math.Min(N2[i], N3[i])),
-            i + 1 <= 12 ? TipoDeSolo.ArgilaSiltosaMole : TipoDeSolo.AreiaFina))
+            i + 1 <= 12 ? TipoDeSolo.ArgilaSiltosa : TipoDeSolo.Areia))
         .ToList();
 }

@@ -88,15 +88,15 @@ public sealed class CoberturaResidencial : ModeloPronto
                 {
                     Papel = TesouraComoModeloLivre.PapelDe(barra.Especie),
                     Grupo = barra.GrupoEfetivo,
-                    LiberacoesNoInicio = barra.RotulaNoInicio ? Liberacao.MomentoZ : Liberacao.Nenhuma,
-                    LiberacoesNoFim = barra.RotulaNoFim ? Liberacao.MomentoZ : Liberacao.Nenhuma,
+                    LiberacoesNoInicio = barra.RotulaNoInicio ? Liberacao.Mz : Liberacao.Nenhuma,
+                    LiberacoesNoFim = barra.RotulaNoFim ? Liberacao.Mz : Liberacao.Nenhuma,
                 };
                 // The bar index is kept so the ceiling load can be applied to it later.
                 int no = b.Barra(fet(barra.A, y), fet(barra.B, y), bl);
 
                 // O forro vai pendurado na corda de baixo, entre as paredes; a carga entra depois,
                 // pela largura de influência de cada tesoura.
-                if (barra.Especie == EspecieDeBarra.CordaInferior
+                if (barra.Especie == EspecieDeBarra.BanzoInferior
                     && t.Nos[barra.A].X >= t.Nos[apoios[0]].X - 1e-9 && t.Nos[barra.B].X <= t.Nos[apoios[^1]].X + 1e-9
                     && t.Nos[barra.B].X >= t.Nos[apoios[0]].X - 1e-9 && t.Nos[barra.A].X <= t.Nos[apoios[^1]].X + 1e-9)
                     forro.Add((no, vi));
@@ -142,8 +142,8 @@ public sealed class CoberturaResidencial : ModeloPronto
         // dropped.
         linhaDeTerca.RemoveAll(a => a.Count < 2);
 
-        // As pontas dos banzos de cima e do beiral fecham cada água na beirada.
-        var contas = t.Barras.Where(bq => bq.Especie is EspecieDeBarra.CordaSuperior or EspecieDeBarra.Beiral)
+        // As pontas dos banzos de cima (com o beiral) fecham cada água na beirada.
+        var contas = t.Barras.Where(bq => bq.Especie is EspecieDeBarra.BanzoSuperior)
             .SelectMany(bq => new[] { bq.A, bq.B }).Distinct().OrderBy(k => t.Nos[k].X).ToList();
         if (contas.Count > 0 && linhaDeTerca.Count > 0)
         {

@@ -95,8 +95,8 @@ public sealed class EscadaComPatamar : ModeloPronto
             _ => (new Vetor3(pata.x0, L + vao, 0), -Vetor3.EixoX, Vetor3.EixoY, L2, N2, hp, H - hp),
         });
 
-        var longarina = new BarraLivre { Papel = PapelLivre.Viga, Grupo = "Longarinas" };
-        var degrau = new BarraLivre { Papel = PapelLivre.Viga, Grupo = "Degraus" };
+        var longarina = new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Longarinas" };
+        var degrau = new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Degraus" };
         // os nós em que os lances chegam ao patamar, para as vigas de borda dele
         var nosNaBorda = new List<Vetor3>();
         for (int ah = 0; ah < lances.Count; ah++)
@@ -134,8 +134,8 @@ public sealed class EscadaComPatamar : ModeloPronto
                 // o topo do segundo lance: apoio vertical, travado de lado só em um canto
                 bool ePatamarEmY = Math.Abs(u.X) > 0.5;
                 bool amarradaPorY = ePatamarEmY;
-                m.Apoio(em(l, 0), amarradaPorY ? new Apoio3D(false, true, true, false) : new Apoio3D(true, false, true, false));
-                m.Apoio(em(l, L), new Apoio3D(false, false, true));
+                m.Apoio(em(l, 0), amarradaPorY ? new Apoio3D(false, true, true, false, false, false) : new Apoio3D(true, false, true, false, false, false));
+                m.Apoio(em(l, L), new Apoio3D(false, false, true, false, false, false));
             }
             // a direção do vão do lance, inclinada
             var uh = new Vetor3(u.X * l, u.Y * l, subida).Normalizado();
@@ -147,9 +147,9 @@ public sealed class EscadaComPatamar : ModeloPronto
         }
 
         // ---- o patamar: vigas de borda, travessas no sentido mais longo e quatro pilares
-        var viga = new BarraLivre { Papel = PapelLivre.Viga, Grupo = "Vigas do patamar" };
-        var travessa = new BarraLivre { Papel = PapelLivre.Travessa, Grupo = "Travessas do patamar" };
-        var pilar = new BarraLivre { Papel = PapelLivre.Pilar, Grupo = "Pilares do patamar" };
+        var viga = new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Vigas do patamar" };
+        var travessa = new BarraLivre(0, 0) { Papel = PapelLivre.Travessa, Grupo = "Travessas do patamar" };
+        var pilar = new BarraLivre(0, 0) { Papel = PapelLivre.Pilar, Grupo = "Pilares do patamar" };
 
         IEnumerable<Vetor3> NosNaBorda(Func<Vetor3, bool> naBorda) => nosNaBorda.Where(naBorda);
 

@@ -36,8 +36,8 @@ public sealed class EscadaMetalica : ModeloPronto
             TiposDePerfil.PerfilI);
         m.Grupo("Degraus", TiposDePerfil.USimples | TiposDePerfil.Ue | TiposDePerfil.Cantoneira |
             TiposDePerfil.TuboRetangular);
-        var longarina = new BarraLivre { Papel = PapelLivre.Viga, Grupo = "Longarinas" };
-        var degrau = new BarraLivre { Papel = PapelLivre.Viga, Grupo = "Degraus" };
+        var longarina = new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Longarinas" };
+        var degrau = new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Degraus" };
 
         // Steps only at the n − 2 inner nodes; the ends are support points, not steps.
         var degraus = Enumerable.Range(1, n - 2).Select(k => k * piso).ToList();

@@ -11,7 +11,7 @@ public sealed record ParametroDoModelo(
     double Minimo,
     double Maximo,
     string Dica = "",
-    IReadOnlyList<(double, string)>? Opcoes = null);
+    IReadOnlyList<(double Valor, string Rotulo)>? Opcoes = null);
 
 /// <summary>Como ler os parâmetros do usuário: o padrão quando não há
 /// escolha válida; e a seleção do catálogo, que vem da caixa de opções, é

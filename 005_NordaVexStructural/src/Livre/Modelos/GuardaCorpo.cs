@@ -33,10 +33,10 @@ public sealed class GuardaCorpo : ModeloPronto
         if (v["espacamentoDasBarras"] > 1e-9)
             m.Grupo("Barras", TiposDePerfil.TuboRedondo | TiposDePerfil.TuboRetangular);
 
-        var montante = new BarraLivre { Papel = PapelLivre.Pilar, Grupo = "Montantes" };
-        var corrimao = new BarraLivre { Papel = PapelLivre.Travessa, Grupo = "Corrimão" };
-        var travBaixo = new BarraLivre { Papel = PapelLivre.Travessa, Grupo = "Travessa de baixo" };
-        var barra = new BarraLivre { Papel = PapelLivre.Montante, Grupo = "Barras" };
+        var montante = new BarraLivre(0, 0) { Papel = PapelLivre.Pilar, Grupo = "Montantes" };
+        var corrimao = new BarraLivre(0, 0) { Papel = PapelLivre.Travessa, Grupo = "Corrimão" };
+        var travBaixo = new BarraLivre(0, 0) { Papel = PapelLivre.Travessa, Grupo = "Travessa de baixo" };
+        var barra = new BarraLivre(0, 0) { Papel = PapelLivre.Montante, Grupo = "Barras" };
 
         var xsMontantes = Montador.Dividir(0, L, v["modulo"]);
         var barras = v["espacamentoDasBarras"] > 1e-9
@@ -121,8 +121,8 @@ public sealed class GuardaCorpo : ModeloPronto
             "0 = sem barras"),
         new ParametroDoModelo("travessaDeBaixo", "Altura da travessa de baixo (m)", 0.1, 0, 1),
         new ParametroDoModelo("fixacao", "Fixação", 0, 0, 1,
-            opcoes: new[] { (0.0, "montantes no piso"), (1.0, "travessas nos lados (grade de janela)") },
-            ajuda: "no piso: os montantes chumbados embaixo (grade, guarda-corpo); " +
+            Opcoes: new[] { (0.0, "montantes no piso"), (1.0, "travessas nos lados (grade de janela)") },
+            Dica: "no piso: os montantes chumbados embaixo (grade, guarda-corpo); " +
                    "nos lados: as travessas chumbadas na parede dos dois lados (grade de janela) — " +
                    "os montantes do meio ficam soltos embaixo"),
         new ParametroDoModelo("cargaNoCorrimao", "Carga horizontal no corrimão (kN/m)", 1, 0, 5,

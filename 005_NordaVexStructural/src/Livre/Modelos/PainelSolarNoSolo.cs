@@ -63,9 +63,9 @@ public sealed class PainelSolarNoSolo : ModeloPronto
         m.Grupo("Vigas", TiposDePerfil.USimples | TiposDePerfil.Ue | TiposDePerfil.TuboRetangular);
         m.Grupo("Terças", TiposDePerfil.USimples | TiposDePerfil.Ue | TiposDePerfil.TuboRetangular);
 
-        var pilar = new BarraLivre { Papel = PapelLivre.Pilar, Grupo = "Pilares" };
-        var viga = new BarraLivre { Papel = PapelLivre.Viga, Grupo = "Vigas" };
-        var terca = new BarraLivre { Papel = PapelLivre.Terca, Grupo = "Terças" };
+        var pilar = new BarraLivre(0, 0) { Papel = PapelLivre.Pilar, Grupo = "Pilares" };
+        var viga = new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Vigas" };
+        var terca = new BarraLivre(0, 0) { Papel = PapelLivre.Terca, Grupo = "Terças" };
 
         // The frame positions along Y come from Dividir over the full width with the given maximum
         // span; every beam, post and purlin crossing uses these same values.

@@ -9,11 +9,11 @@ namespace NordaVex.Structural.Livre.Modelos {
         new("vao", "Vão (m)", 8, 3, 25),
         new("largura", "Largura (m)", 1.5, 0.8, 4),
         new("altura", "Altura do piso (m)", 3, 1, 8),
-        new("pilaresIntermediarios", "Pilares no meio do vão", 0, 0, 3, Detalhe: "cada um divide o vão em partes iguais"),
+        new("pilaresIntermediarios", "Pilares no meio do vão", 0, 0, 3, Dica: "cada um divide o vão em partes iguais"),
         new("espacamentoDasTransversinas", "Espaçamento das transversinas (m)", 1, 0.4, 2),
-        new("pesoDoPiso", "Peso do piso (kN/m²)", 0.5, 0, 5, Detalhe: "chapa, grade, madeira: digite o do material"),
-        new("sobrecarga", "Sobrecarga de pedestres (kN/m²)", 5, 0, 10, Detalhe: "referência a conferir (NBR 6120 / NBR 7188 para passarela de pedestres) — por m²"),
-        new("guardaCorpo", "Peso do guarda-corpo (kN/m, em cada lado)", 0.3, 0, 2, Detalhe: "o guarda-corpo pesa nas vigas de borda")];
+        new("pesoDoPiso", "Peso do piso (kN/m²)", 0.5, 0, 5, Dica: "chapa, grade, madeira: digite o do material"),
+        new("sobrecarga", "Sobrecarga de pedestres (kN/m²)", 5, 0, 10, Dica: "referência a conferir (NBR 6120 / NBR 7188 para passarela de pedestres) — por m²"),
+        new("guardaCorpo", "Peso do guarda-corpo (kN/m, em cada lado)", 0.3, 0, 2, Dica: "o guarda-corpo pesa nas vigas de borda")];
 
     protected override ModeloLivre Montar(System.Collections.Generic.IReadOnlyDictionary<string, double> v) {
       double vao = v["vao"], largura = v["largura"], altura = v["altura"];
@@ -59,7 +59,7 @@ namespace NordaVex.Structural.Livre.Modelos {
             double depois = i + 1 < xsDasTransversinas.Count ? (xsDasTransversinas[i + 1] - xsDasTransversinas[i]) / 2 : 0;
             double peso = v["guardaCorpo"] * (entre + depois);   // o que cai na metade antes e na de depois dessa transversina
             m.Carga("Guarda-corpo", NordaVex.Structural.Model.TipoDeCarga.Permanente,
-              new CargaNoNo(m.No(new(xsDasTransversinas[i], y, altura)), new(0, 0, -peso)));
+              new CargaNoNo(m.No(new(xsDasTransversinas[i], y, altura)), new(0, 0, -peso), NordaVex.Structural.Model.Vetor3.Zero));
           }
         }
       }

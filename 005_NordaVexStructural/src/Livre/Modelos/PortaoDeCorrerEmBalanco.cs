@@ -40,11 +40,11 @@ public sealed class PortaoDeCorrerEmBalanco : ModeloPronto
         if (v["espacamentoDaGrade"] > 1e-9)
             m.Grupo("Grade", TiposDePerfil.TuboRedondo | TiposDePerfil.TuboRetangular);
 
-        var quadro = new BarraLivre { Papel = PapelLivre.Viga, Grupo = "Quadro da folha",
+        var quadro = new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Quadro da folha",
             DivisorDaFlecha = 250 };
-        var travessa = new BarraLivre { Papel = PapelLivre.Travessa, Grupo = "Travessas",
+        var travessa = new BarraLivre(0, 0) { Papel = PapelLivre.Travessa, Grupo = "Travessas",
             DivisorDaFlecha = 0 };
-        var grade = new BarraLivre { Papel = PapelLivre.Montante, Grupo = "Grade" };
+        var grade = new BarraLivre(0, 0) { Papel = PapelLivre.Montante, Grupo = "Grade" };
         // The step h / (travessas + 1) yields the edge heights plus one level per intermediate
         // rail. Example: h = 2 with 1 rail gives z = 0.08, 1.08, 2.08.
         var zsMontantes = Montador.Dividir(z0, topo, h / (v["travessas"] + 1));

@@ -11,8 +11,8 @@ namespace NordaVex.Structural.Livre.Modelos {
         new("alturaLivre", "Altura livre embaixo do painel (m)", 2.5, 0, 10),
         new("vaoMaximoDosPostes", "Vão máximo entre postes (m)", 4, 1.5, 8),
         new("espacamentoDasTravessas", "Espaçamento das travessas (m)", 1, 0.3, 2),
-        new("pesoDoPainel", "Peso do painel (kN/m²)", 0.3, 0, 2, Detalhe: "ACM, chapa, lona com quadro: digite o do material"),
-        new("vento", "Vento no painel, q·Cf (kN/m²)", 1, 0, 4, Detalhe: "referência a conferir: q pela NBR 6123 na altura do painel vezes o coeficiente de força da placa")];
+        new("pesoDoPainel", "Peso do painel (kN/m²)", 0.3, 0, 2, Dica: "ACM, chapa, lona com quadro: digite o do material"),
+        new("vento", "Vento no painel, q·Cf (kN/m²)", 1, 0, 4, Dica: "referência a conferir: q pela NBR 6123 na altura do painel vezes o coeficiente de força da placa")];
 
     protected override ModeloLivre Montar(System.Collections.Generic.IReadOnlyDictionary<string, double> v) {
       double larguraPainel = v["larguraDoPainel"], alturaPainel = v["alturaDoPainel"];

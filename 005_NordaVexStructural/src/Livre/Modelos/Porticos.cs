@@ -21,26 +21,26 @@ public sealed class Porticos : ModeloPronto
             "os pórticos ficam igualmente espaçados ao longo do comprimento"),
         new("peDireito", "Pé-direito (m)", 3.5, 2.2, 10),
         new("cobertura", "Cobertura", 0, 0, 2,
-            opcoes:
+            Opcoes:
             [
                 (0, "viga em duas águas (alma cheia)"),
                 (1, "tesoura (treliça)"),
                 (2, "viga em uma água"),
             ],
-            ajuda: "a tesoura é a trapezoidal Pratt da galeria do galpão"),
+            Dica: "a tesoura é a trapezoidal Pratt da galeria do galpão"),
         new("inclinacao", "Inclinação do telhado (%)", 10, 0, 40),
         new("alturaDaTesoura", "Altura da tesoura no apoio (m)", 0.5, 0.2, 2, "só vale para a tesoura"),
         new("espacamentoDasTercas", "Espaçamento das terças (m)", 1.5, 0.6, 3),
         new("base", "Base dos pilares", 0, 0, 1,
-            opcoes: [(0, "engastada"), (1, "rotulada (com X nas paredes)")],
-            ajuda: "rotulada só com cobertura em viga (o pórtico de alma cheia), e ganha um X de barra redonda " +
+            Opcoes: [(0, "engastada"), (1, "rotulada (com X nas paredes)")],
+            Dica: "rotulada só com cobertura em viga (o pórtico de alma cheia), e ganha um X de barra redonda " +
                    "nas paredes do primeiro vão"),
         new("pesoDaCobertura", "Peso da telha (kN/m²)", 0.06, 0, 2,
-            ajuda: "telha de aço 0,50 mm: 0,06; fibrocimento: ~0,18"),
+            Dica: "telha de aço 0,50 mm: 0,06; fibrocimento: ~0,18"),
         new("sobrecarga", "Sobrecarga de cobertura (kN/m²)", 0.25, 0, 3,
-            ajuda: "NBR 6120 — cobertura sem acesso de público, por m² de projeção"),
+            Dica: "NBR 6120 — cobertura sem acesso de público, por m² de projeção"),
         new("ventoParaCima", "Vento de sucção na cobertura, q·Cp (kN/m²)", 0, 0, 3,
-            ajuda: "0 = sem; o coeficiente é digitado (para o vento completo do galpão pela NBR 6123, use o " +
+            Dica: "0 = sem; o coeficiente é digitado (para o vento completo do galpão pela NBR 6123, use o " +
                    "cálculo de galpão)"),
     ];
 

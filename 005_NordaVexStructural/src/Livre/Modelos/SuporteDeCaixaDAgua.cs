@@ -9,11 +9,11 @@ namespace NordaVex.Structural.Livre.Modelos {
         new("volume", "Volume da caixa (m³)", 5, 0.5, 30),
         new("altura", "Altura até a base da caixa (m)", 4, 1, 15),
         new("lado", "Lado da base (m)", 2, 1, 5),
-        new("alturaDaCaixa", "Altura da caixa (m)", 1.6, 0.5, 4, Detalhe: "é a área que recebe o vento"),
+        new("alturaDaCaixa", "Altura da caixa (m)", 1.6, 0.5, 4, Dica: "é a área que recebe o vento"),
         new("pesoDaCaixa", "Peso da caixa vazia (kN)", 2, 0, 30),
         new("andar", "Altura máxima de cada andar de travessas (m)", 2, 1, 4),
-        new("base", "Base dos pilares", 1, 0, 1, Opcoes: [(0, "engastada"), (1, "rotulada")], Detalhe: "com o X nas faces a rótula basta"),
-        new("ventoNaCaixa", "Vento na caixa, q·Cf (kN/m²)", 1, 0, 3, Detalhe: "referência a conferir: q pela NBR 6123 na altura da caixa vezes o coeficiente de força do reservatório")];
+        new("base", "Base dos pilares", 1, 0, 1, Opcoes: [(0, "engastada"), (1, "rotulada")], Dica: "com o X nas faces a rótula basta"),
+        new("ventoNaCaixa", "Vento na caixa, q·Cf (kN/m²)", 1, 0, 3, Dica: "referência a conferir: q pela NBR 6123 na altura da caixa vezes o coeficiente de força do reservatório")];
 
     protected override ModeloLivre Montar(System.Collections.Generic.IReadOnlyDictionary<string, double> v) {
       double lado = v["lado"], altura = v["altura"];
@@ -78,7 +78,7 @@ namespace NordaVex.Structural.Livre.Modelos {
           // forces sum to zero.
           double barlaCima = cx < lado / 2 ? empuxoNoNo : -empuxoNoNo;   // o lado de barlavento sobe, o de sotavento desce
           m.Carga("Vento na caixa", NordaVex.Structural.Model.TipoDeCarga.Vento0,
-            new CargaNoNo(m.No(new(cx, cy, altura)), new(portal / 4, 0, barlaCima)));
+            new CargaNoNo(m.No(new(cx, cy, altura)), new(portal / 4, 0, barlaCima), NordaVex.Structural.Model.Vetor3.Zero));
         }
       }
       return m.Modelo();

@@ -18,7 +18,7 @@ public sealed class TorreTrelicada : ModeloPronto
     [
         new ParametroDoModelo("altura", "Altura (m)", 12, 3, 40),
         new ParametroDoModelo("secao", "Seção", 0, 0, 1,
-            desenho: [(0, "quadrada (4 pernas)"), (1, "triangular (3 pernas)")]),
+            Opcoes: [(0, "quadrada (4 pernas)"), (1, "triangular (3 pernas)")]),
         new ParametroDoModelo("larguraDaBase", "Largura na base (m)", 1.5, 0.4, 5),
         new ParametroDoModelo("larguraDoTopo", "Largura no topo (m)", 0.8, 0.3, 5,
             "igual à base = torre reta"),
@@ -66,9 +66,9 @@ public sealed class TorreTrelicada : ModeloPronto
         mt.Grupo("Pernas", TiposDePerfil.Cantoneira | TiposDePerfil.TuboRedondo | TiposDePerfil.TuboRetangular);
         mt.Grupo("Travessas", TiposDePerfil.Cantoneira | TiposDePerfil.TuboRedondo | TiposDePerfil.TuboRetangular);
         mt.Grupo("Diagonais", TiposDePerfil.Cantoneira | TiposDePerfil.TuboRedondo | TiposDePerfil.TuboRetangular);
-        var perna = new BarraLivre { Papel = PapelLivre.Pilar, Grupo = "Pernas" };
-        var travessa = new BarraLivre { Papel = PapelLivre.Travessa, Grupo = "Travessas" };
-        var diagonal = new BarraLivre { Papel = PapelLivre.Diagonal, Grupo = "Diagonais" };
+        var perna = new BarraLivre(0, 0) { Papel = PapelLivre.Pilar, Grupo = "Pernas" };
+        var travessa = new BarraLivre(0, 0) { Papel = PapelLivre.Travessa, Grupo = "Travessas" };
+        var diagonal = new BarraLivre(0, 0) { Papel = PapelLivre.Diagonal, Grupo = "Diagonais" };
 
         // Pernas e apoios.
         for (int pn = 0; pn < pernas; pn++)

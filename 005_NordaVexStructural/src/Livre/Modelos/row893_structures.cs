@@ -13,16 +13,16 @@ public sealed class ArcoTrelicado : ModeloPronto
     public override IReadOnlyList<ParametroDoModelo> Parametros { get; } =
     [
         new("vao", "Vão do arco (m)", 20, 8, 40),
-        new("flecha", "Flecha — quanto o arco sobe (m)", 4, 1, 12, Ajuda: "no máximo a metade do vão (o semicírculo)"),
-        new("alturaDaTrelica", "Altura da treliça (m)", 0.60, 0.30, 1.50, Ajuda: "a distância entre os dois banzos"),
+        new("flecha", "Flecha — quanto o arco sobe (m)", 4, 1, 12, Dica: "no máximo a metade do vão (o semicírculo)"),
+        new("alturaDaTrelica", "Altura da treliça (m)", 0.60, 0.30, 1.50, Dica: "a distância entre os dois banzos"),
         new("comprimento", "Comprimento (m)", 20, 4, 60),
         new("espacamento", "Vão máximo entre arcos (m)", 5, 2, 8),
-        new("paineis", "Painéis por arco", 16, 6, 40, Ajuda: "quantos trechos entre montantes"),
-        new("peDireito", "Altura dos pilares (m)", 4, 0, 10, Ajuda: "0 = o arco nasce no chão (engastado)"),
+        new("paineis", "Painéis por arco", 16, 6, 40, Dica: "quantos trechos entre montantes"),
+        new("peDireito", "Altura dos pilares (m)", 4, 0, 10, Dica: "0 = o arco nasce no chão (engastado)"),
         new("tercasACada", "Terça a cada quantos nós", 2, 1, 4),
-        new("pesoDaCobertura", "Peso da telha (kN/m²)", 0.06, 0, 2, Ajuda: "telha de aço curva 0,50 mm: 0,06; policarbonato: ~0,05"),
-        new("sobrecarga", "Sobrecarga de cobertura (kN/m²)", 0.25, 0, 3, Ajuda: "NBR 6120 — cobertura sem acesso de público, por m² de projeção"),
-        new("ventoParaCima", "Vento de sucção, q·Cp (kN/m²)", 0, 0, 3, Ajuda: "0 = sem; o coeficiente de cobertura em arco é digitado (a NBR 6123 não foi conferida no texto)"),
+        new("pesoDaCobertura", "Peso da telha (kN/m²)", 0.06, 0, 2, Dica: "telha de aço curva 0,50 mm: 0,06; policarbonato: ~0,05"),
+        new("sobrecarga", "Sobrecarga de cobertura (kN/m²)", 0.25, 0, 3, Dica: "NBR 6120 — cobertura sem acesso de público, por m² de projeção"),
+        new("ventoParaCima", "Vento de sucção, q·Cp (kN/m²)", 0, 0, 3, Dica: "0 = sem; o coeficiente de cobertura em arco é digitado (a NBR 6123 não foi conferida no texto)"),
     ];
 
     /// <inheritdoc/>
@@ -62,8 +62,8 @@ public sealed class ArcoTrelicado : ModeloPronto
 
         var superior = new BarraLivre(0, 0) { Papel = PapelLivre.Banzo, Grupo = "Banzo superior" };
         var inferior = new BarraLivre(0, 0) { Papel = PapelLivre.Banzo, Grupo = "Banzo inferior" };
-        var montante = Montador.RotuladaNoPlano(new BarraLivre(0, 0) { Papel = PapelLivre.Montante, Grupo = "Montantes" });
-        var diagonal = Montador.RotuladaNoPlano(new BarraLivre(0, 0) { Papel = PapelLivre.Diagonal, Grupo = "Diagonais" });
+        var montante = AuxiliaresDeBarra.RotuladaNoPlano(new BarraLivre(0, 0) { Papel = PapelLivre.Montante, Grupo = "Montantes" });
+        var diagonal = AuxiliaresDeBarra.RotuladaNoPlano(new BarraLivre(0, 0) { Papel = PapelLivre.Diagonal, Grupo = "Diagonais" });
         var terça = new BarraLivre(0, 0) { Papel = PapelLivre.Terca, Grupo = "Terças" };
 
         var eixos = Montador.Dividir(0, comprimento, v["espacamento"]);
@@ -132,12 +132,12 @@ public sealed class EscadaCaracol : ModeloPronto
     [
         new("altura", "Altura a vencer (m)", 2.80, 2, 6),
         new("diametro", "Diâmetro (m)", 1.60, 1, 3),
-        new("giro", "Giro total (graus)", 360, 180, 540, Ajuda: "270 a 360 é o usual por pavimento"),
+        new("giro", "Giro total (graus)", 360, 180, 540, Dica: "270 a 360 é o usual por pavimento"),
         new("espelho", "Espelho máximo — a altura do degrau (m)", 0.19, 0.15, 0.24),
-        new("longarina", "Longarina de fora", 1.0, 0, 1, Opcoes:               [(0, "sem (degraus só em balanço)"), (1, "com longarina de fora")], Ajuda: "a barra helicoidal que liga as pontas dos degraus"),
-        new("topoPreso", "Topo da coluna", 1.0, 0, 1, Opcoes: [(0, "solto"), (1, "preso na laje")], Ajuda: "preso na laje (só de lado) ou solto"),
-        new("sobrecarga", "Sobrecarga de uso (kN/m²)", 3.0, 0, 10, Ajuda: "referência a conferir na NBR 6120 para escadas (o programa não leu o valor no texto da norma) — por m² de planta"),
-        new("revestimento", "Peso do piso do degrau (kN/m²)", 0.3, 0, 2, Ajuda: "chapa xadrez, grelha, madeira — o peso do material"),
+        new("longarina", "Longarina de fora", 1.0, 0, 1, Opcoes:               [(0, "sem (degraus só em balanço)"), (1, "com longarina de fora")], Dica: "a barra helicoidal que liga as pontas dos degraus"),
+        new("topoPreso", "Topo da coluna", 1.0, 0, 1, Opcoes: [(0, "solto"), (1, "preso na laje")], Dica: "preso na laje (só de lado) ou solto"),
+        new("sobrecarga", "Sobrecarga de uso (kN/m²)", 3.0, 0, 10, Dica: "referência a conferir na NBR 6120 para escadas (o programa não leu o valor no texto da norma) — por m² de planta"),
+        new("revestimento", "Peso do piso do degrau (kN/m²)", 0.3, 0, 2, Dica: "chapa xadrez, grelha, madeira — o peso do material"),
     ];
 
     /// <inheritdoc/>
@@ -174,7 +174,7 @@ public sealed class EscadaCaracol : ModeloPronto
         m.Apoio(Vetor3.Zero, Apoio3D.Engaste);
         // Only Ux and Uy are restrained at the top. The slab holds the column sideways but takes
         // no vertical load or moment.
-        if (v["topoPreso"] > 0.5) m.Apoio(new Vetor3(0, 0, altura), new Apoio3D(Ux: true, Uy: true, Uz: false, Rx: false, Ry: false, Rz: false), laterais: true);
+        if (v["topoPreso"] > 0.5) m.Apoio(new Vetor3(0, 0, altura), new Apoio3D(Ux: true, Uy: true, Uz: false, Rx: false, Ry: false, Rz: false), semBase: true);
 
         double permanente = v["sobrecarga"], piso = v["revestimento"];
         for (int i = 0; i < n; i++)
@@ -210,12 +210,12 @@ public sealed class Rampa : ModeloPronto
     [
         new("comprimento", "Comprimento na horizontal (m)", 6.00, 2, 30),
         new("largura", "Largura (m)", 1.50, 0.9, 3),
-        new("inclinacao", "Inclinação (%)", 8.33, 1, 12.5, Ajuda: "referência: a NBR 9050 limita a rampa acessível em 8,33% (o programa não leu a norma no texto — confira)"),
-        new("alturaInicial", "Altura do começo (m)", 0, 0, 6, Ajuda: "0 = a rampa começa no chão"),
+        new("inclinacao", "Inclinação (%)", 8.33, 1, 12.5, Dica: "referência: a NBR 9050 limita a rampa acessível em 8,33% (o programa não leu a norma no texto — confira)"),
+        new("alturaInicial", "Altura do começo (m)", 0, 0, 6, Dica: "0 = a rampa começa no chão"),
         new("vaoEntrePilares", "Vão máximo entre pilares (m)", 3, 1.5, 8),
         new("espacamentoDasTransversinas", "Espaçamento das transversinas (m)", 1, 0.4, 2),
-        new("pesoDoPiso", "Peso do piso (kN/m²)", 0.50, 0, 5, Ajuda: "chapa xadrez, grade, madeira: o do material"),
-        new("sobrecarga", "Sobrecarga de uso (kN/m²)", 3.0, 0, 10, Ajuda: "referência a conferir na NBR 6120 — por m² de planta"),
+        new("pesoDoPiso", "Peso do piso (kN/m²)", 0.50, 0, 5, Dica: "chapa xadrez, grade, madeira: o do material"),
+        new("sobrecarga", "Sobrecarga de uso (kN/m²)", 3.0, 0, 10, Dica: "referência a conferir na NBR 6120 — por m² de planta"),
         new("guardaCorpo", "Peso do guarda-corpo (kN/m, em cada lado)", 0.30, 0, 2),
     ];
 
@@ -263,8 +263,8 @@ public sealed class Rampa : ModeloPronto
         }
 
         // o fim da rampa é apoiado, e as transversinas ligam as duas longarinas em cada travessa
-        m.Apoio(new Vetor3(comprimento, 0, Cota(comprimento)), new Apoio3D(Ux: false, Uy: true, Uz: true, Rx: false, Ry: false, Rz: false), laterais: true);
-        m.Apoio(new Vetor3(comprimento, largura, Cota(comprimento)), new Apoio3D(Ux: false, Uy: false, Uz: true, Rx: false, Ry: false, Rz: false), laterais: true);
+        m.Apoio(new Vetor3(comprimento, 0, Cota(comprimento)), new Apoio3D(Ux: false, Uy: true, Uz: true, Rx: false, Ry: false, Rz: false), semBase: true);
+        m.Apoio(new Vetor3(comprimento, largura, Cota(comprimento)), new Apoio3D(Ux: false, Uy: false, Uz: true, Rx: false, Ry: false, Rz: false), semBase: true);
         foreach (double x in travessas) m.Barra(new Vetor3(x, 0, Cota(x)), new Vetor3(x, largura, Cota(x)), transversina);
 
         // o contorno do piso, pelos quatro cantos

@@ -1,0 +1,80 @@
+using System.Collections.ObjectModel;
+using System.Windows;
+using NordaVex.App.Documents;
+using NordaVex.App.Editing;
+using NordaVex.App.Editing.Direto;
+using NordaVex.App.Palettes;
+using NordaVex.Core.Building;
+using NordaVex.Core.Editing;
+using NordaVex.Core.Eletrica;
+using NordaVex.Core.Geometry3;
+using NordaVex.Core.Model;
+using NordaVex.Core.Output;
+
+namespace NordaVex.App;
+
+// The state the main window's files read and write and that none of them declared: the settings,
+// the interface state, the open tabs, the layer list, and what each command remembers from its last
+// run (the next prompt offers it as the default).
+public partial class MainWindow : Window
+{
+    private AppSettings _config = AppSettings.Carregar();
+    private readonly EstadoDaInterface _ui = new();
+    private readonly List<DrawingTab> _abas = new();
+    private readonly ObservableCollection<LayerVm> _layers = new();
+    private double _pixelsPorDip = 1;
+    private DrawingUnit _unidadePadrao = DrawingUnit.Centimetro;
+    private GalpaoParametros _galpao = new();
+    private bool _galpaoComLocacao;
+    private TitleBlockData _carimbo = new();
+    private VellazaTitleBlockData _carimboVellaza = new();
+    private string _ultimoModeloDeCarimbo = "FLEX";
+    private InstalacaoDoCircuito _instalacaoEletrica = new();
+    private DadosDaEntrada _entradaDeEnergia = new();
+    private readonly TrackingEngine _rastreio = new();
+    private readonly CamadaDeSobreposicao _sobreposicao = new();
+    private CliqueNoCubo _cuboSobOCursor = new(AcaoDoCubo.Nenhuma);
+    private readonly List<BuildingElement> _realce3D = new();
+    private readonly Dictionary<ElementKind, ElementType> _tipoAtual = new();
+    private readonly Dictionary<ElementKind, BuildingElement> _proto = new();
+    private readonly List<Conductor> _condutoresPadrao = new();
+    private readonly Dictionary<DrawingSession, VinculosDaSessao> _vinculos = new();
+    private readonly ObservableCollection<FalaVm> _falasDaIa = new();
+    private readonly HashSet<DrawingTab> _abasQueJaMostraramONavegador = new();
+    private readonly Dictionary<string, ComandoDePlugin> _comandosDePlugin = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<string> _pluginsCarregados = new();
+    private readonly List<string> _pluginsComProblema = new();
+    private readonly List<string> _digitados = new();
+    private int _posicaoNoHistorico = -1;
+    private readonly List<AppCommand> _recentesOQueFazer = new();
+    private List<ResultadoDaBusca> _resultadosOQueFazer = new();
+    private List<AbaDaFaixa> AbasVisiveis { get; set; } = new();
+    private readonly List<double> _larguraDasAbas = new();
+    private string _barraComando = "";
+    private string _comandoAtualDoPonto = "";
+    private SistemaDeCoordenadas? _sistemaDeCoordenadas;
+    private DateTime _ultimaVistaGuardada;
+    private DateTime _botaoDireitoDescido;
+
+    // What each command remembers from its last run.
+    private double _ultimaAlturaCota = 2.5;
+    private double _ultimaAlturaTexto = 2.5;
+    private string _ultimoPadraoDeHachura = "ANSI31";
+    private double _ultimaEscalaDeHachura = 1;
+    private double _ultimosLados = 6;
+    private double _ultimaInclinacao = 30;
+    private string _ultimoPapel = "A3";
+    private string _ultimaEscala = "1:50";
+    private double _ultimaDistanciaOffset = 15;
+    private double _ultimoRaioFillet;
+    private double _ultimoDenominador = 50;
+    private double _ultimoChanfro = 10;
+    private double _ultimoArcoDaNuvem = 10;
+    private double _ultimaLarguraDeImagem = 100;
+    private int _tesouraAguas = 2;
+    private double _tesouraInclinacao = 30;
+    private double _tercaCota = 3;
+    private bool _paredeEmCadeia = true;
+    private bool _pontosJuntoComOMovel = true;
+    private double? FolgaFixa { get; set; }
+}

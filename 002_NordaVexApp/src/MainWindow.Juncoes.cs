@@ -1,0 +1,448 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using NordaVex.App.Dialogs;
+using NordaVex.App.Editing;
+using NordaVex.App.Editing.Prompts;
+using NordaVex.App.Licenca;
+using NordaVex.App.Palettes;
+using NordaVex.Core.Building;
+using NordaVex.Core.Editing;
+using NordaVex.Core.Geometry;
+using NordaVex.Core.Licenca;
+using NordaVex.Core.Model;
+
+namespace NordaVex.App;
+
+// The pieces of the main window that its other files call and none of them held: the log line, the
+// licence gate, the ribbon, the layer commands and the undoable edit of the building model.
+public partial class MainWindow : Window
+{
+    // ── Histórico ──────────────────────────────────────────────────────────
+
+    /// <summary>Mostra o recado na barra de status e o acrescenta ao histórico da linha de comando.</summary>
+    internal void Registrar(string texto)
+    {
+        InfoText.Text = texto;
+        HistoricoBox.AppendText((HistoricoBox.Text.Length > 0 ? Environment.NewLine : "") + texto);
+        HistoricoBox.ScrollToEnd();
+    }
+
+    // ── Licença ────────────────────────────────────────────────────────────
+
+    /// <summary>Os direitos da licença em vigor (ou do teste), como o Licenciamento os avaliou.</summary>
+    private static Direitos DireitosAtuais => Licenciamento.Atual;
+
+    /// <summary>
+    /// O portão de cada comando: o plano do comando (PlanosDosComandos) contra os direitos da licença.
+    /// Um comando recusado não roda e diz por quê.
+    /// </summary>
+    private bool PassaPeloPortao(AppCommand comando)
+    {
+        string? recusa = PlanosDosComandos.Recusa(DireitosAtuais, comando);
+        if (recusa is null) return true;
+        RecusarPelaLicenca(NomeDoComando(comando).ToUpperInvariant(), recusa);
+        return false;
+    }
+
+    private void RecusarPelaLicenca(string comando, string? recusa)
+        => Registrar(comando + ": " + (recusa ?? "a licença não deixa este comando rodar."));
+
+    // ── Modelo ─────────────────────────────────────────────────────────────
+
+    /// <summary>Se há modelo a editar e a licença deixa editá-lo; senão diz o que falta.</summary>
+    private bool PodeModelar()
+    {
+        if (_session is null || Modelo is null)
+        {
+            Registrar(_aba?.AvisoDoModelo ?? "Abra um desenho primeiro (ou crie um com NOVO).");
+            return false;
+        }
+        if (PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) is { } recusa)
+        {
+            Registrar(recusa);
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Uma alteração do modelo, desfazível: o ModelEditCommand guarda os dois lados, e a planta
+    /// refeita entra na mesma transação, então um Ctrl+Z volta o modelo e o desenho juntos.
+    /// </summary>
+    private void AlterarModelo(string descricao, Action alteracao)
+    {
+        if (_session is null || Modelo is null) return;
+        using (_session.BeginTransaction(descricao))
+        {
+            _session.Run(new ModelEditCommand(Modelo, descricao, alteracao));
+            RegerarPlanta();
+        }
+        AtualizarTitulo();
+        AtualizarNavegador();
+    }
+
+    /// <summary>Refaz a planta do pavimento atual a partir do modelo (PlanGenerator).</summary>
+    private void RegerarPlanta(bool cenaInteira = false)
+    {
+        if (_session is null || Modelo is null) return;
+        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
+        var antigas = _session.Document.ModelEntities.Where(e => e.OwnerElement is not null).ToList();
+        var novas = PlanGenerator.Gerar(Modelo, Modelo.PavimentoAtual, _session.Document, opcoes);
+        if (antigas.Count > 0 || novas.Count > 0)
+            _session.Run(new ReplaceEntitiesCommand(antigas, novas, "Regerar a planta"));
+        if (cenaInteira) _session.MarcarCenaInteira();
+        InvalidarMalha3D();
+        AtualizarSuperficiesDoModelo();
+    }
+
+    private void RegerarModeloAgora()
+    {
+        if (!PodeModelar()) return;
+        using (_session.BeginTransaction("Regerar a planta"))
+            RegerarPlanta(true);
+        Registrar("Planta refeita a partir do modelo.");
+    }
+
+    // ── Faixa de opções ────────────────────────────────────────────────────
+
+    private bool AbaPermitida(AbaDaFaixa aba) => AbaAparece(aba) || aba.Contextual;
+
+    // No projeto as abas se agrupam: as sem disciplina antes (o início), as de disciplina no meio,
+    // as de saída (pranchas) no fim; a contextual entra logo depois do início.
+    private static bool AbaDoFim(AbaDaFaixa aba) => aba.ApenasParaLayout;
+    private static bool AbaDoInicio(AbaDaFaixa aba) => aba.Disciplina is null && !AbaDoFim(aba);
+    private static bool AbaDoMeio(AbaDaFaixa aba) => aba.Disciplina is not null && !AbaDoFim(aba);
+    private static bool AbaAntesDaContextual(AbaDaFaixa aba) => AbaDoInicio(aba) && !aba.Contextual;
+
+    private static int AbaInicialDe(IReadOnlyList<AbaDaFaixa> abas)
+    {
+        int inicio = abas.ToList().FindIndex(a => a.Titulo == "Início");
+        return inicio >= 0 ? inicio : abas.Count > 0 ? 0 : -1;
+    }
+
+    /// <summary>Monta a linha das abas e os grupos da aba aberta.</summary>
+    private void MontarFaixa()
+    {
+        if (AbasVisiveis.Count == 0) RecalcularAbasVisiveis();
+        AbasDaFaixa.Children.Clear();
+        for (int i = 0; i < AbasVisiveis.Count; i++)
+        {
+            int indice = i;
+            var aba = new Button
+            {
+                Content = AbasVisiveis[i].Titulo,
+                Style = TryFindResource("BotaoDeIcone") as Style,
+                Background = (Brush)FindResource(i == _abaDaFaixa ? "FundoDaAbaAtiva" : "FundoDaAba"),
+                Padding = new Thickness(10d, 3d, 10d, 3d),
+            };
+            aba.Click += (_, _) => AbrirAbaDaFaixa(indice);
+            AbasDaFaixa.Children.Add(aba);
+        }
+
+        GruposDaFaixa.Children.Clear();
+        bool recolhida = _ui.Faixa == EstadoDaFaixa.Minimizada && !_faixaEspiada;
+        RolagemDaFaixa.Visibility = recolhida ? Visibility.Collapsed : Visibility.Visible;
+        if (recolhida || _abaDaFaixa < 0 || _abaDaFaixa >= AbasVisiveis.Count) return;
+        foreach (GrupoDaFaixa grupo in AbasVisiveis[_abaDaFaixa].Grupos)
+        {
+            var colunas = new StackPanel { Orientation = Orientation.Horizontal };
+            StackPanel? coluna = null;
+            foreach (BotaoDaFaixa botao in grupo.Botoes.Where(b => !b.SoNoMenu))
+            {
+                if (botao.Grande)
+                {
+                    colunas.Children.Add(BotaoDaFaixaNaTela(botao, 32d));
+                    coluna = null;
+                    continue;
+                }
+                if (coluna is null || botao.QuebraAntesDeste || coluna.Children.Count == 3)
+                {
+                    coluna = new StackPanel();
+                    colunas.Children.Add(coluna);
+                }
+                coluna.Children.Add(BotaoDaFaixaNaTela(botao, 16d));
+            }
+            var corpo = new StackPanel { Margin = new Thickness(4d, 2d, 4d, 2d) };
+            corpo.Children.Add(colunas);
+            corpo.Children.Add(new TextBlock
+            {
+                Text = grupo.Titulo,
+                FontSize = 10d,
+                Foreground = (Brush)FindResource("TextoApagado"),
+                HorizontalAlignment = HorizontalAlignment.Center,
+            });
+            GruposDaFaixa.Children.Add(new Border
+            {
+                Child = corpo,
+                BorderBrush = (Brush)FindResource("LinhaDivisoria"),
+                BorderThickness = new Thickness(0d, 0d, 1d, 0d),
+            });
+        }
+    }
+
+    /// <summary>O ícone (a geometria Ic* dos recursos) no tamanho pedido.</summary>
+    private System.Windows.Shapes.Path Icone(string chave, double lado) => new()
+    {
+        Data = TryFindResource(chave) as Geometry,
+        Stroke = (Brush)FindResource("TintaIcone"),
+        StrokeThickness = 1.4,
+        Width = lado,
+        Height = lado,
+        Stretch = Stretch.Uniform,
+    };
+
+    private Button BotaoDaFaixaNaTela(BotaoDaFaixa botao, double lado)
+    {
+        var conteudo = new StackPanel { Orientation = botao.Grande ? Orientation.Vertical : Orientation.Horizontal };
+        conteudo.Children.Add(Icone(botao.Icone, lado));
+        conteudo.Children.Add(new TextBlock
+        {
+            Text = botao.Grande ? botao.RotuloNaFaixa : botao.Rotulo,
+            FontSize = 11d,
+            Foreground = (Brush)FindResource("TextoNormal"),
+            Margin = botao.Grande ? new Thickness(0d, 2d, 0d, 0d) : new Thickness(4d, 0d, 0d, 0d),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+        });
+        return NovoBotao(botao, "BotaoDeIcone", conteudo, double.NaN, double.NaN);
+    }
+
+    /// <summary>O botão de um comando da faixa: roda o comando, mostra a dica e o cadeado da licença.</summary>
+    private Button NovoBotao(BotaoDaFaixa ferramenta, string estilo, object conteudo, double largura, double altura)
+    {
+        var botao = new Button
+        {
+            Style = (Style)FindResource(estilo),
+            Content = conteudo,
+            Width = largura,
+            Height = altura,
+            ToolTip = ferramenta.Rotulo + " — " + ferramenta.Dica,
+            Tag = ferramenta.Comando,
+        };
+        botao.Click += (_, _) => ExecutarComando(ferramenta.Comando);
+        AplicarCadeado(botao, ferramenta.Comando);
+        return botao;
+    }
+
+    /// <summary>O botão de um comando que a licença recusa fica apagado e a dica diz por quê.</summary>
+    private static void AplicarCadeado(Button botao, AppCommand comando)
+    {
+        if (PlanosDosComandos.Recusa(DireitosAtuais, comando) is not { } recusa) return;
+        botao.Opacity = 0.45;
+        botao.ToolTip = recusa;
+    }
+
+    private void AbrirAbaDaFaixa(int indice)
+    {
+        // Com a faixa minimizada, clicar numa aba a mostra por cima do desenho até o próximo comando.
+        _faixaEspiada = _ui.Faixa == EstadoDaFaixa.Minimizada && (indice != _abaDaFaixa || !_faixaEspiada);
+        _abaDaFaixa = indice;
+        MontarFaixa();
+    }
+
+    private void RecolherFaixaEspiada()
+    {
+        if (!_faixaEspiada) return;
+        _faixaEspiada = false;
+        MontarFaixa();
+    }
+
+    private void DefinirModoDaFaixa(EstadoDaFaixa modo)
+    {
+        _ui.Faixa = modo;
+        _faixaEspiada = false;
+        MontarFaixa();
+    }
+
+    private bool AbaDaDisciplinaAtiva(AbaDaFaixa aba) => aba.Disciplina is { } d && d == DisciplinaAtiva;
+    private static bool GrupoEntraNoRail(GrupoDaFaixa grupo) => grupo.Painel == PainelDaFaixa.Nenhum;
+    private bool BotaoDaDisciplinaAtiva(BotaoDaFaixa botao) => BotaoAparece(botao);
+    private static AppCommand ComandoDoBotao(BotaoDaFaixa botao) => botao.Comando;
+    private static BotaoDaFaixa PrimeiroDoComando(IGrouping<AppCommand, BotaoDaFaixa> grupo) => grupo.First();
+
+    // ── Camadas ────────────────────────────────────────────────────────────
+
+    /// <summary>Refaz a lista de camadas da paleta a partir do desenho.</summary>
+    private void AtualizarPainelDeCamadas()
+    {
+        _layers.Clear();
+        if (_session is not null)
+        {
+            foreach (Layer camada in _session.Document.Layers)
+            {
+                _layers.Add(new LayerVm(camada, _ui.FundoClaro, camada == _session.ActiveLayer)
+                {
+                    Executar = c => _session.Run(c),
+                    Alterou = (_, _) => CanvasView.InvalidateVisual(),
+                });
+            }
+        }
+        AtualizarControlesDePropriedades();
+    }
+
+    private void DepoisDeMudarCamadas()
+    {
+        AtualizarPainelDeCamadas();
+        AtualizarPaletaDePropriedades();
+        CanvasView.InvalidateVisual();
+    }
+
+    private Layer CamadaAtual() => _session.ActiveLayer;
+
+    /// <summary>O objeto mais perto do ponto (dentro da tolerância do clique).</summary>
+    private Entity? MaisPerto(Point2 ponto, bool soDesbloqueados)
+        => TrimTool.ObjetoSobOCursor(_session, ponto, e => !soDesbloqueados || !e.Layer.IsLocked);
+
+    private void DefinirCamadaAtualPorNome() => ExecutarComandoInterativo("CAMADA", async ctx =>
+    {
+        var r = await ctx.GetStringAsync(new StringPromptOptions("CAMADA atual (nome)") { Padrao = _session.ActiveLayer.Name });
+        if (r.Status == PromptStatus.Cancel) return null;
+        string nome = r.Status == PromptStatus.OK && r.Text.Trim().Length > 0 ? r.Text.Trim() : _session.ActiveLayer.Name;
+        var camada = _session.Document.Layers.FirstOrDefault(l => l.Name.Equals(nome, StringComparison.OrdinalIgnoreCase));
+        if (camada is null) return $"Não há camada \"{nome}\".";
+        DefinirCamadaAtual(camada);
+        return "";
+    });
+
+    private void CamadaDoObjetoViraAtual() => ExecutarComandoInterativo("CAMADADOOBJETO", async ctx =>
+    {
+        var p = await ctx.GetPointAsync(new PointPromptOptions("CAMADADOOBJETO: clique no objeto cuja camada vira a atual"));
+        if (p.Status != PromptStatus.OK) return null;
+        if (MaisPerto(p.Point, false) is not { } alvo) return "Não há objeto nesse ponto.";
+        DefinirCamadaAtual(alvo.Layer);
+        return "";
+    });
+
+    /// <summary>Deixa ligadas só as camadas dos objetos escolhidos; DESISOLARCAMADA religa as mesmas.</summary>
+    private void IsolarCamadas() => PedirSelecaoEntao("ISOLAR CAMADA", () =>
+    {
+        var ficam = _session.Selection.Select(e => e.Layer).ToHashSet();
+        var desligar = _session.Document.Layers.Where(l => l.IsVisible && !ficam.Contains(l)).ToList();
+        using (_session.BeginTransaction("Isolar camada"))
+            foreach (var camada in desligar)
+                _session.Run(new ChangeLayerPropertiesCommand(camada, visivel: false));
+        _aba.CamadasDesligadasPeloIsolar = desligar;
+        _session.Selection.Clear();
+        DepoisDeMudarCamadas();
+        Registrar($"{desligar.Count} camada(s) desligada(s); ficam só " + string.Join(", ", ficam.Select(l => l.Name)) + ".");
+    });
+
+    private void DesisolarCamadas()
+    {
+        var desligadas = _aba?.CamadasDesligadasPeloIsolar;
+        if (desligadas is null || desligadas.Count == 0) { Registrar("Nada foi isolado neste desenho."); return; }
+        using (_session.BeginTransaction("Desisolar"))
+            foreach (var camada in desligadas.Where(_session.Document.Layers.Contains))
+                _session.Run(new ChangeLayerPropertiesCommand(camada, visivel: true));
+        _aba.CamadasDesligadasPeloIsolar = null;
+        DepoisDeMudarCamadas();
+        Registrar($"{desligadas.Count} camada(s) religada(s).");
+    }
+
+    private void DesligarCamadaDoObjeto() => ExecutarComandoInterativo("DESLIGARCAMADA", async ctx =>
+    {
+        int feitas = 0;
+        while (true)
+        {
+            var p = await ctx.GetPointAsync(new PointPromptOptions("DESLIGARCAMADA: clique num objeto da camada a desligar (Enter termina)"));
+            if (p.Status != PromptStatus.OK) return feitas > 0 ? $"{feitas} camada(s) desligada(s)." : null;
+            if (MaisPerto(p.Point, false) is not { } alvo) { Registrar("Não há objeto nesse ponto."); continue; }
+            if (alvo.Layer == _session.ActiveLayer) { Registrar("A camada atual não se desliga: troque de camada antes."); continue; }
+            _session.Run(new ChangeLayerPropertiesCommand(alvo.Layer, visivel: false));
+            feitas++;
+            DepoisDeMudarCamadas();
+        }
+    });
+
+    private void LigarTodasAsCamadas()
+    {
+        var desligadas = _session.Document.Layers.Where(l => !l.IsVisible).ToList();
+        using (_session.BeginTransaction("Ligar camadas"))
+            foreach (var camada in desligadas)
+                _session.Run(new ChangeLayerPropertiesCommand(camada, visivel: true));
+        DepoisDeMudarCamadas();
+        Registrar($"{desligadas.Count} camada(s) ligada(s).");
+    }
+
+    private void DestravarCamadaPeloClique() => ExecutarComandoInterativo("DESTRAVARCAMADA", async ctx =>
+    {
+        var p = await ctx.GetPointAsync(new PointPromptOptions("DESTRAVARCAMADA: clique num objeto da camada travada"));
+        if (p.Status != PromptStatus.OK) return null;
+        if (MaisPerto(p.Point, false) is not { } alvo) return "Não há objeto nesse ponto.";
+        if (!alvo.Layer.IsLocked) return $"A camada {alvo.Layer.Name} não está travada.";
+        _session.Run(new ChangeLayerPropertiesCommand(alvo.Layer, travada: false));
+        DepoisDeMudarCamadas();
+        return $"Camada {alvo.Layer.Name} destravada.";
+    });
+
+    /// <summary>LAYMRG: tudo o que está nas camadas escolhidas vai para a de destino, e elas saem do desenho.</summary>
+    private void FundirCamadas() => ExecutarComandoInterativo("FUNDIRCAMADAS", async ctx =>
+    {
+        var sel = await ctx.GetSelectionAsync(new SelectionPromptOptions("FUNDIRCAMADAS: objetos das camadas que serão fundidas"));
+        if (sel.Status == PromptStatus.Cancel) return null;
+        if (sel.Status != PromptStatus.OK) return "Nenhum objeto selecionado.";
+        var origens = _session.Selection.Select(e => e.Layer).Distinct().ToList();
+        var p = await ctx.GetPointAsync(new PointPromptOptions("FUNDIRCAMADAS: clique num objeto da camada de destino"));
+        if (p.Status != PromptStatus.OK) return null;
+        if (MaisPerto(p.Point, false) is not { } alvo) return "Não há objeto nesse ponto.";
+        origens.Remove(alvo.Layer);
+        if (origens.Count == 0) return "As camadas escolhidas já são a de destino.";
+        LevarCamadasPara(origens, alvo.Layer, "Fundir camadas");
+        return $"{origens.Count} camada(s) fundida(s) em {alvo.Layer.Name}.";
+    });
+
+    /// <summary>LAYDEL: a camada de um objeto some do desenho com tudo o que está nela.</summary>
+    private void ApagarCamada() => ExecutarComandoInterativo("APAGARCAMADA", async ctx =>
+    {
+        var p = await ctx.GetPointAsync(new PointPromptOptions("APAGARCAMADA: clique num objeto da camada a apagar"));
+        if (p.Status != PromptStatus.OK) return null;
+        if (MaisPerto(p.Point, false) is not { } alvo) return "Não há objeto nesse ponto.";
+        var camada = alvo.Layer;
+        if (camada == _session.ActiveLayer || camada.Name == "0") return "A camada atual e a camada 0 não se apagam.";
+        var objetos = TodasAsEntidades().Where(e => e.Layer == camada).ToList();
+        if (!Dialogos.Confirmar(this, $"Apagar a camada {camada.Name} e os {objetos.Count} objeto(s) dela?", "Apagar camada", perigoso: true))
+            return null;
+        var documento = _session.Document;
+        int posicao = documento.Layers.IndexOf(camada);
+        using (_session.BeginTransaction("Apagar camada"))
+        {
+            _session.Run(new DeleteEntitiesCommand(objetos));
+            _session.Run(new UndoableStateCommand("Apagar camada " + camada.Name,
+                () => documento.Layers.Remove(camada), () => documento.Layers.Insert(posicao, camada)));
+        }
+        DepoisDeMudarCamadas();
+        return $"Camada {camada.Name} apagada com {objetos.Count} objeto(s).";
+    });
+
+    private void LevarCamadasPara(IReadOnlyList<Layer> origens, Layer destino, string descricao)
+    {
+        var documento = _session.Document;
+        var objetos = TodasAsEntidades().Where(e => origens.Contains(e.Layer)).ToList();
+        var posicoes = origens.Select(l => (Camada: l, Posicao: documento.Layers.IndexOf(l))).OrderBy(c => c.Posicao).ToList();
+        using (_session.BeginTransaction(descricao))
+        {
+            if (objetos.Count > 0) _session.Run(new ChangeLayerCommand(objetos, destino));
+            _session.Run(new UndoableStateCommand(descricao,
+                () => documento.Layers.RemoveAll(origens.Contains),
+                () => { foreach (var (camada, posicao) in posicoes) documento.Layers.Insert(posicao, camada); }));
+        }
+        DepoisDeMudarCamadas();
+    }
+
+    /// <summary>O modelo e as pranchas: todas as entidades do desenho.</summary>
+    private IEnumerable<Entity> TodasAsEntidades()
+        => _session.Document.ModelEntities.Concat(_session.Document.Layouts.SelectMany(l => l.Entities));
+
+    private void AbrirGerenciadorDeCamadas() => _doca?.Mostrar("camadas");
+
+    private void AlternarPaleta(string chave) => _doca?.Alternar(chave);
+
+    private bool PaletaAberta(string chave) => _doca?.Buscar(chave)?.Visibility == Visibility.Visible;
+
+    private void MostrarPaletaDePropriedades()
+    {
+        _doca?.Mostrar("propriedades");
+        AtualizarPaletaDePropriedades();
+    }
+}

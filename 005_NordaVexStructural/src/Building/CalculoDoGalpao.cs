@@ -1,0 +1,254 @@
+using NordaVex.Structural.Analysis;
+using NordaVex.Structural.Design;
+using NordaVex.Structural.Design.Concrete;
+using NordaVex.Structural.Design.Connections;
+using NordaVex.Structural.Materials;
+using NordaVex.Structural.Model;
+using NordaVex.Structural.Sections;
+
+namespace NordaVex.Structural.Building;
+
+/// <summary>
+/// O cálculo do galpão de pórtico plano: a terça, o pórtico (montado por <see cref="GalpaoEstrutural.Montar"/>,
+/// resolvido em todas as combinações da NBR 8681 e com cada grupo de perfis dimensionado pelas verificações de aço,
+/// até os perfis pararem de mudar), o pilar de concreto e o cálice ou a chapa de base do pilar de aço, a fundação,
+/// as ligações, o mezanino, a durabilidade, o incêndio e a lista de material.
+/// </summary>
+public static class CalculoDoGalpao
+{
+    /// <summary>Voltas de análise e dimensionamento dos grupos, no máximo.</summary>
+    private const int Voltas = 6;
+
+    public static GalpaoCalculado Calcular(ProjetoDeGalpao p)
+    {
+        var avisos = new List<string>();
+        bool pilarDeConcreto = p.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto;
+
+        // — Terça: o primeiro candidato, do mais leve, que passa no ELU e na flecha —
+        var vento = GalpaoEstrutural.Montar(p).Vento;
+        var (terca, verTerca, flechaTerca, modeloDaTerca, resTerca) = DimensionarTerca(p, vento, avisos);
+
+        // — Pórtico: analisa, redimensiona os grupos e volta até os perfis pararem de mudar —
+        var escolhidos = new Dictionary<string, SteelProfile>();
+        var modelo = GalpaoEstrutural.Montar(p, escolhidos, terca);
+        var resultados = StiffnessSolver.ResolverTodas(modelo.Portico, modelo.Combinacoes);
+        for (int volta = 0; volta < Voltas; volta++)
+        {
+            bool mudou = false;
+            foreach (var (grupo, barras) in modelo.Grupos)
+            {
+                if (barras.Count == 0 || p.PerfilFixoDo(grupo) is not null || (pilarDeConcreto && grupo == "Pilares")) continue;
+                var candidatos = GalpaoEstrutural.Candidatos(p, grupo);
+                var atual = barras[0].Perfil;
+                var novo = SteelCheck.DimensionarGrupo(barras, resultados, candidatos);
+                if (novo is null)
+                {
+                    avisos.Add($"{grupo}: nenhum perfil da lista passa; fica o mais pesado ({(candidatos.Count > 0 ? candidatos[^1].Nome : atual.Nome)}).");
+                    novo = candidatos.Count > 0 ? candidatos[^1] : atual;
+                }
+                if (novo.Nome != atual.Nome) mudou = true;
+                escolhidos[grupo] = novo;
+            }
+            if (!mudou) break;
+            modelo = GalpaoEstrutural.Montar(p, escolhidos, terca);
+            resultados = StiffnessSolver.ResolverTodas(modelo.Portico, modelo.Combinacoes);
+        }
+        var perfisPorGrupo = modelo.Grupos.Where(g => g.Value.Count > 0).ToDictionary(g => g.Key, g => g.Value[0].Perfil);
+        var pilares = new HashSet<int>(modelo.Pilares.Select(b => b.Id));
+        var verificacoes = SteelCheck.VerificarTudo(modelo.Portico, resultados)
+            .Where(kv => !(pilarDeConcreto && pilares.Contains(kv.Key)))
+            .ToDictionary(kv => kv.Key, kv => kv.Value);
+
+        // — Serviço: deslocamento do topo e flecha da tesoura —
+        var topo = SteelCheck.VerificarDeslocamentoHorizontal(resultados, p.PeDireitoM, p.DivisorDoDeslocamentoEfetivo);
+        double flecha = 0;
+        var nosDaTesoura = new HashSet<int>(modelo.Tesoura.SelectMany(b => new[] { b.Inicio.Id, b.Fim.Id }));
+        foreach (var r in resultados.Where(r => r.Combinacao.Estado == EstadoLimite.Servico))
+            foreach (var (id, d) in r.Deslocamentos)
+                if (nosDaTesoura.Contains(id)) flecha = Math.Max(flecha, Math.Abs(d.Uy));
+        double limite = p.MaiorVaoM / 250;
+        var flechaDaTesoura = new Verificacao("Flecha da tesoura", "NBR 8800:2024, tabela C.1", flecha, limite, "m",
+            $"L/250 = {limite * 1000:0.#} mm; flecha = {flecha * 1000:0.#} mm");
+
+        var ultimos = resultados.Where(r => r.Combinacao.Estado == EstadoLimite.Ultimo).ToList();
+        var servicos = resultados.Where(r => r.Combinacao.Estado == EstadoLimite.Servico).ToList();
+        var bases = new HashSet<int>(modelo.Bases.Select(b => b.Id));
+        IEnumerable<Reacao> NasBases(ResultadoDaAnalise r) => r.Reacoes.Where(x => bases.Contains(x.No.Id));
+
+        // — Pilar de concreto (NBR 6118 e 9062): armadura, fases transitórias e cálice —
+        SecaoRetangular? secao = null;
+        RebarSize? bitola = null;
+        int barrasDoPilar = 0;
+        ResultadoDaVerificacao? verPilar = null, fases = null, verCalice = null;
+        Nbr9062Precast.Calice? calice = null;
+        if (pilarDeConcreto)
+        {
+            var pilar = modelo.PilarEsquerdo;
+            var combinacoes = ultimos.Select(r =>
+            {
+                var s = r.Esforcos[pilar.Id].Secoes;
+                return new EsforcosDoPilar(Math.Max(0, -s[0].N), s[^1].M, s[0].M);
+            }).ToList();
+            double le = (p.LigacaoEfetiva == LigacaoTesouraPilar.Rotulada ? 2.0 : 1.0) * p.AlturaDoPilarM;
+            var bruta = new SecaoRetangular { B = p.PilarBM, H = p.PilarHM, Concreto = p.ConcretoDoPilar, Aco = p.AcoDaArmadura };
+            if (Nbr6118Column.ArmarParaTodas(bruta, combinacoes, le) is { } armada)
+                (secao, bitola, barrasDoPilar) = armada;
+            else
+            {
+                avisos.Add("O pilar de concreto não passa nem com 4% de armadura: aumente a seção.");
+                secao = bruta.ComArmaduraSimetrica(0.04 * bruta.Ac);
+            }
+            verPilar = Nbr6118Column.VerificarTodas(secao, combinacoes, le, nome: "Pilar pré-moldado");
+            fases = Nbr9062Precast.VerificarFasesTransitorias(secao, p.AlturaDoPilarM, p.ConcretoNaIdadeDeIcamento);
+            if (p.BaseEngastada)
+            {
+                double vd = ultimos.SelectMany(NasBases).Select(x => Math.Abs(x.Fx)).DefaultIfEmpty(0).Max();
+                (calice, verCalice) = Nbr9062Precast.DimensionarCalice(secao, combinacoes, vd, p.ConcretoDoPilar, p.AcoDaArmadura,
+                    p.InterfaceDoCalice, p.LigacaoEfetiva == LigacaoTesouraPilar.Rotulada);
+            }
+        }
+
+        // — Chapa de base do pilar de aço (NBR 8800) —
+        Nbr8800Connections.ChapaDeBase? chapa = null;
+        ResultadoDaVerificacao? verChapa = null;
+        if (!pilarDeConcreto)
+        {
+            var perfil = modelo.PilarEsquerdo.Perfil;
+            var reacoes = ultimos.SelectMany(NasBases).ToList();
+            (chapa, verChapa) = Nbr8800Connections.DimensionarChapaDeBase(perfil.P.Altura, perfil.P.Largura,
+                reacoes.Select(x => Math.Max(0, x.Fy)).DefaultIfEmpty(0).Max(), reacoes.Select(x => Math.Max(0, -x.Fy)).DefaultIfEmpty(0).Max(),
+                reacoes.Select(x => Math.Abs(x.Fx)).DefaultIfEmpty(0).Max(), reacoes.Select(x => Math.Abs(x.Mz)).DefaultIfEmpty(0).Max(),
+                p.ConcretoDoPilar, OpcoesDasLigacoes.Do(p).AcoDasChapas, ClasseDeParafuso.ChumbadorA36, "Chapa de base");
+        }
+
+        // — Fundação em estacas, pelas reações de serviço e últimas de cada base —
+        FundacaoProjetada? fundacao = null;
+        if (p.ComEstacas)
+        {
+            List<(double N, double Vento)> Cargas(List<ResultadoDaAnalise> rs) =>
+                rs.SelectMany(r => NasBases(r).Select(x => (x.Fy, Math.Abs(x.Mz)))).ToList();
+            double ap = secao?.H ?? chapa?.Comprimento ?? p.PilarHM, bp = secao?.B ?? chapa?.Largura ?? p.PilarBM;
+            fundacao = FundacaoDoGalpao.Dimensionar(p, Cargas(servicos), Cargas(ultimos), ap, bp);
+        }
+
+        // — Ligações —
+        var reacoesDaTerca = resTerca.Where(r => r.Combinacao.Estado == EstadoLimite.Ultimo).ToList();
+        double tangencial = reacoesDaTerca.Select(r => modeloDaTerca.Tangencial.Sum(kv => r.Combinacao.Fator(kv.Key) * kv.Value))
+            .Select(Math.Abs).DefaultIfEmpty(0).Max() * p.EspacamentoRealM;
+        var ligacoes = LigacoesDoGalpao.Dimensionar(new LigacoesDoGalpao.Entrada
+        {
+            Projeto = p, Modelo = modelo, Resultados = resultados, ChapaDeBase = chapa, SecaoDoPilar = secao,
+            PerfilDaTerca = terca, Fundacao = fundacao,
+            ReacaoDaTerca = (reacoesDaTerca.SelectMany(r => r.Reacoes).Select(x => Math.Abs(x.Fy)).DefaultIfEmpty(0).Max(), tangencial / 2),
+            TangencialDaTerca = tangencial,
+        });
+
+        // — Mezanino, durabilidade e incêndio —
+        var mezanino = p.Mezanino is { } dm ? MezaninoDoGalpao.Dimensionar(p, dm) : null;
+        ResultadoDaVerificacao? durabilidade = pilarDeConcreto || mezanino is not null || modelo.VigaDeRolamento is not null
+            ? SegurancaDoGalpao.Durabilidade(p, secao, bitola, null, modelo.VigaDeRolamento, mezanino, calice is not null)
+            : null;
+        var incendio = p.Incendio is not null
+            ? SegurancaDoGalpao.Incendio(p, modelo, resultados, secao, bitola, barrasDoPilar,
+                pilarDeConcreto ? verPilar?.Aproveitamento : modelo.Pilares.Select(b => verificacoes.GetValueOrDefault(b.Id)?.Aproveitamento ?? 0).DefaultIfEmpty(0).Max())
+            : null;
+
+        return new GalpaoCalculado
+        {
+            Projeto = p, Modelo = modelo, Resultados = resultados,
+            VerificacoesDoPortico = verificacoes, PerfisPorGrupo = perfisPorGrupo,
+            PerfilDaTerca = terca, Terca = verTerca, FlechaDaTerca = flechaTerca,
+            DeslocamentoDoTopo = topo, FlechaDaTesoura = flechaDaTesoura,
+            Pilar = verPilar, FasesTransitorias = fases, Calice = verCalice, DadosDoCalice = calice,
+            ChapaDeBase = verChapa, Fundacao = fundacao, Ligacoes = ligacoes, Mezanino = mezanino,
+            Durabilidade = durabilidade, Incendio = incendio,
+            SecaoDoPilar = secao, BitolaDoPilar = bitola, BarrasDoPilar = barrasDoPilar,
+            ListaDeMaterial = ListaDeMaterial(p, modelo, terca, ligacoes, pilarDeConcreto),
+            AvisosDoCalculo = modelo.Avisos.Concat(avisos).ToList(),
+        };
+    }
+
+    private static (SteelProfile, ResultadoDaVerificacao, Verificacao, GalpaoEstrutural.ModeloDaTerca, IReadOnlyList<ResultadoDaAnalise>)
+        DimensionarTerca(ProjetoDeGalpao p, VentoDoGalpao vento, List<string> avisos)
+    {
+        var candidatos = p.PerfilDaTerca is { } fixo ? [fixo] : GalpaoEstrutural.Candidatos(p, GalpaoEspacial.GrupoDasTercas);
+        (SteelProfile, ResultadoDaVerificacao, Verificacao, GalpaoEstrutural.ModeloDaTerca, IReadOnlyList<ResultadoDaAnalise>)? ultima = null;
+        foreach (var perfil in candidatos)
+        {
+            var m = GalpaoEstrutural.MontarTerca(p, perfil, vento);
+            var res = StiffnessSolver.ResolverTodas(m.Modelo, m.Combinacoes);
+            var pior = m.Barras.Select(b => SteelCheck.VerificarBarra(b, res, "Terça")).MaxBy(v => v.Aproveitamento)!;
+            var flecha = m.Barras.Select(b => SteelCheck.VerificarFlecha(b, res, p.DivisorDaFlechaDaTerca)).MaxBy(v => v.Solicitante)!;
+            // A flecha de cada trecho de 1/8 do vão é lida contra o vão inteiro entre pórticos.
+            double limite = p.EspacamentoRealM / p.DivisorDaFlechaDaTerca;
+            flecha = flecha with { Resistente = limite, Detalhe = $"L/{p.DivisorDaFlechaDaTerca:0} = {limite * 1000:0.#} mm; flecha = {flecha.Solicitante * 1000:0.#} mm" };
+            ultima = (perfil, pior, flecha, m, res);
+            if (pior.Passa && flecha.Passa) return ultima.Value;
+        }
+        if (ultima is null) throw new InvalidOperationException("Não há perfil candidato para as terças.");
+        avisos.Add($"Terças: nenhum perfil da lista passa; fica o mais pesado ({ultima.Value.Item1.Nome}).");
+        return ultima.Value;
+    }
+
+    /// <summary>A lista de material: os perfis de cada grupo em todos os pórticos, as terças ao longo do galpão e
+    /// as chapas, os parafusos e os chumbadores das ligações.</summary>
+    private static List<ItemDeMaterial> ListaDeMaterial(ProjetoDeGalpao p, GalpaoEstrutural.ModeloDoGalpao modelo,
+        SteelProfile terca, LigacoesProjetadas ligacoes, bool pilarDeConcreto)
+    {
+        var itens = new List<ItemDeMaterial>();
+        int porticos = p.NumeroDePorticos;
+        foreach (var (grupo, barras) in modelo.Grupos)
+        {
+            if (barras.Count == 0 || (pilarDeConcreto && grupo == "Pilares")) continue;
+            foreach (var g in barras.GroupBy(b => b.Perfil.Nome))
+            {
+                var perfil = g.First().Perfil;
+                double comprimento = g.Sum(b => b.Comprimento) * porticos;
+                itens.Add(new ItemDeMaterial(grupo, perfil.Nome, g.Count() * porticos, comprimento, comprimento * perfil.MassaPorMetro)
+                {
+                    AreaDePinturaM2 = comprimento * PinturaPorMetro(perfil),
+                    Categoria = CategoriaDe(perfil),
+                    TipoDePeca = grupo == "Pilares" ? TipoDePeca.PilarMetalico : p.AlmaCheia ? TipoDePeca.VigaDeAlmaCheia : TipoDePeca.Tesoura,
+                });
+            }
+        }
+        int linhas = modelo.NosDeTerca.Count;
+        double lTerca = linhas * p.ComprimentoM;
+        itens.Add(new ItemDeMaterial(GalpaoEspacial.GrupoDasTercas, terca.Nome, linhas, lTerca, lTerca * terca.MassaPorMetro)
+        { AreaDePinturaM2 = lTerca * PinturaPorMetro(terca), Categoria = CategoriaDe(terca), TipoDePeca = TipoDePeca.Terca });
+        if (ligacoes.MassaDeChapasKg > 0)
+            itens.Add(new ItemDeMaterial("Chapas das ligações", "chapa", 0, 0, ligacoes.MassaDeChapasKg)
+            { AreaDePinturaM2 = ligacoes.AreaDePinturaM2, Categoria = CategoriaDoAco.ChapaDeLigacao, TipoDePeca = TipoDePeca.Ligacoes });
+        if (ligacoes.MassaDeParafusosKg > 0)
+            itens.Add(new ItemDeMaterial("Parafusos", "", ligacoes.Parafusos, 0, ligacoes.MassaDeParafusosKg)
+            { Categoria = CategoriaDoAco.Parafuso, TipoDePeca = TipoDePeca.Ligacoes });
+        if (ligacoes.MassaDeChumbadoresKg > 0)
+            itens.Add(new ItemDeMaterial("Chumbador", "", ligacoes.Chumbadores, 0, ligacoes.MassaDeChumbadoresKg)
+            { Categoria = CategoriaDoAco.Chumbador, TipoDePeca = TipoDePeca.Ligacoes });
+        return itens;
+    }
+
+    /// <summary>A categoria de preço do aço do perfil: dobrado (com ou sem enrijecedor), laminado, soldado, tubo ou
+    /// barra redonda.</summary>
+    public static CategoriaDoAco CategoriaDe(SteelProfile perfil) => perfil.Familia switch
+    {
+        FamiliaDePerfil.FormadoAFrio => perfil.Frio?.Familia is FamiliaFormadaAFrio.Ue or FamiliaFormadaAFrio.Ze or FamiliaFormadaAFrio.Cartola
+            ? CategoriaDoAco.DobradoEnrijecido : CategoriaDoAco.Dobrado,
+        FamiliaDePerfil.PerfilI => perfil.I?.Soldado == true ? CategoriaDoAco.Soldado : CategoriaDoAco.Laminado,
+        FamiliaDePerfil.Tubular => CategoriaDoAco.Tubular,
+        FamiliaDePerfil.BarraRedonda => CategoriaDoAco.BarraRedonda,
+        FamiliaDePerfil.Composto => perfil.Composto?.Tipo == TipoDeComposto.DuplaCantoneira ? CategoriaDoAco.Laminado : CategoriaDoAco.Dobrado,
+        _ => CategoriaDoAco.Laminado,
+    };
+
+    /// <summary>A área a pintar por metro de barra, m²/m: o contorno do perfil I, o lado de fora do tubo e da barra
+    /// redonda e as duas faces das chapas dos perfis de parede fina (2·A/t).</summary>
+    public static double PinturaPorMetro(SteelProfile perfil) => perfil.Familia switch
+    {
+        FamiliaDePerfil.PerfilI when perfil.I is { } i => 2 * perfil.P.Altura + 4 * perfil.P.Largura - 2 * i.Tw,
+        FamiliaDePerfil.Tubular => perfil.Tubo is { Circular: true } ? Math.PI * perfil.P.Altura : 2 * (perfil.P.Altura + perfil.P.Largura),
+        FamiliaDePerfil.BarraRedonda => Math.PI * perfil.P.Altura,
+        FamiliaDePerfil.ConcretoEquivalente => 0,
+        _ => perfil.P.Espessura > 1e-9 ? 2 * perfil.P.A / perfil.P.Espessura : 2 * (perfil.P.Altura + perfil.P.Largura),
+    };
+}

@@ -1,0 +1,155 @@
+using NordaVex.Core.Model;
+using NordaVex.Core.Output;
+using NordaVex.Structural.Building;
+using NordaVex.Structural.Custos;
+using NordaVex.Structural.Fabricacao;
+using NordaVex.Structural.Livre;
+using NordaVex.Structural.Livre.Modelos;
+using NordaVex.Structural.Model;
+using NordaVex.Structural.Validacao;
+using Xunit;
+
+namespace NordaVex.Tests.StructuralLivre;
+
+/// <summary>A estrutura livre como a janela e o copiloto a usam: editar, diagnosticar, calcular,
+/// gravar, fabricar e orçar.</summary>
+public class EstruturaLivreTests
+{
+    // Pórtico de 6 m × 3 m, pilares engastados, viga com 5 kN/m de sobrecarga e um caso permanente.
+    internal static ModeloLivre Portico(double carga = 5, DadosDaFundacaoLivre? fundacao = null)
+    {
+        var pilar = new BarraLivre(0, 0) { Papel = PapelLivre.Pilar, Grupo = "Pilares" };
+        var m = EditorLivre.Sequencia(new ModeloLivre(),
+            [new Vetor3(0, 0, 0), new Vetor3(0, 0, 3), new Vetor3(6, 0, 3), new Vetor3(6, 0, 0)], pilar).Modelo;
+        m = EditorLivre.AlterarBarras(m, [1], b => b with { Papel = PapelLivre.Viga, Grupo = "Viga" }).Modelo;
+        m = EditorLivre.AlterarNos(m, [EditorLivre.NoEm(m, Vetor3.Zero), EditorLivre.NoEm(m, new Vetor3(6, 0, 0))],
+            n => n with { Apoio = Apoio3D.Engaste }).Modelo;
+        m = EditorLivre.AplicarCargas(m, "Telha", [new CargaNaBarra(1, new Vetor3(0, 0, -0.5), new Vetor3(0, 0, -0.5))]);
+        m = EditorLivre.AplicarCargas(m, "Sobrecarga",
+            [new CargaNaBarra(1, new Vetor3(0, 0, -carga), new Vetor3(0, 0, -carga))], TipoDeCarga.Sobrecarga);
+        return fundacao is null ? m : m with { Opcoes = m.Opcoes with { Fundacao = fundacao } };
+    }
+
+    private static readonly Lazy<ModeloLivreCalculado> Calculado = new(() => CalculoLivre.Calcular(Portico()));
+
+    [Fact]
+    public void Editor_monta_o_portico_e_o_calculo_equilibra_a_carga()
+    {
+        var m = Portico();
+        Assert.Equal(4, m.Nos.Count);
+        Assert.Equal(3, m.Barras.Count);
+        Assert.DoesNotContain(DiagnosticoLivre.Diagnosticar(m), p => p.Gravidade == GravidadeDoProblema.Erro);
+
+        var c = Calculado.Value;
+        Assert.True(c.Passa);
+        Assert.All(c.Barras, b => Assert.NotNull(b.Perfil));
+        // Em serviço, as reações verticais somam as cargas da viga (0,5 + 5 kN/m × 6 m) e o peso das barras.
+        var servico = c.Resultados.Where(r => r.Combinacao.Estado == EstadoLimite.Servico)
+            .Max(r => r.Reacoes.Sum(x => x.Forca.Z));
+        Assert.InRange(servico, 33, 33 + c.MassaKg * 9.81e-3 + 0.5);
+    }
+
+    [Fact]
+    public void Calculo_reprova_o_perfil_fixo_pequeno_demais_e_o_diagnostico_acusa_o_no_solto()
+    {
+        var m = Portico(carga: 60);
+        m = m with { Grupos = [new GrupoLivre("Viga") { PerfilFixo = CalculoLivre.Candidatos(m.GrupoDa(m.Barras[1]), m.Opcoes)[0].Nome }] };
+        Assert.False(CalculoLivre.Calcular(m).Passa);
+
+        var solto = EditorLivre.NovaBarra(Portico(), new Vetor3(10, 0, 0), new Vetor3(10, 0, 3), new BarraLivre(0, 0)).Modelo;
+        Assert.Contains(DiagnosticoLivre.Diagnosticar(solto), p => p.Gravidade == GravidadeDoProblema.Erro);
+    }
+
+    [Fact]
+    public void Arquivo_grava_e_le_a_mesma_estrutura()
+    {
+        var m = Portico(fundacao: new DadosDaFundacaoLivre { Tipo = TipoDeFundacaoLivre.Sapata });
+        var lida = ArquivoLivre.DeJson(ArquivoLivre.ParaJson(new EstruturaGravada(m, "Obra", "Cliente", "Eng.")));
+        Assert.Equal("Obra", lida.Obra);
+        Assert.Equal(m.Nos.Select(n => n.Posicao), lida.Modelo.Nos.Select(n => n.Posicao));
+        Assert.Equal(m.Nos.Select(n => n.Apoio), lida.Modelo.Nos.Select(n => n.Apoio));
+        Assert.Equal(m.Barras.Select(b => (b.A, b.B, b.Grupo)), lida.Modelo.Barras.Select(b => (b.A, b.B, b.Grupo)));
+        Assert.Equal(m.Casos.Select(c => (c.Nome, c.Tipo, c.Cargas.Count)), lida.Modelo.Casos.Select(c => (c.Nome, c.Tipo, c.Cargas.Count)));
+        Assert.Equal(TipoDeFundacaoLivre.Sapata, lida.Modelo.Opcoes.Fundacao.Tipo);
+        Assert.Equal(CalculoLivre.Calcular(m).MassaKg, CalculoLivre.Calcular(lida.Modelo).MassaKg, 6);
+    }
+
+    [Fact]
+    public void Catalogo_gera_cada_modelo_pronto_sem_erro_e_o_pergolado_calcula()
+    {
+        foreach (var pronto in CatalogoDeModelos.Todos)
+        {
+            var m = pronto.Gerar();
+            Assert.Equal(pronto.Chave, m.Origem);
+            Assert.NotEmpty(m.Barras);
+            Assert.DoesNotContain(DiagnosticoLivre.Diagnosticar(m, conferirEstabilidade: false), p => p.Gravidade == GravidadeDoProblema.Erro);
+        }
+        var pergolado = CatalogoDeModelos.Buscar("pergolado")!;
+        Assert.True(CalculoLivre.Calcular(pergolado.Gerar(pergolado.Padroes)).Passa);
+    }
+
+    [Fact]
+    public void Fundacao_da_estrutura_livre_dimensiona_a_sapata_e_embute_o_pilar_engastado()
+    {
+        var sapata = FundacaoDaEstruturaLivre.Dimensionar(CalculoLivre.Calcular(
+            Portico(fundacao: new DadosDaFundacaoLivre { Tipo = TipoDeFundacaoLivre.Sapata })));
+        var f = Assert.Single(sapata);
+        Assert.Equal(2, f.Quantidade);
+        Assert.True(f.Passa);
+        Assert.NotNull(f.Sapata);
+
+        var embutido = Assert.Single(FundacaoDaEstruturaLivre.Dimensionar(CalculoLivre.Calcular(
+            Portico(fundacao: new DadosDaFundacaoLivre { Tipo = TipoDeFundacaoLivre.PilarEmbutido }))));
+        Assert.NotNull(embutido.Embutimento);
+        Assert.True(embutido.Sapata!.Altura >= embutido.Embutimento!.Adotado);
+        Assert.Empty(FundacaoDaEstruturaLivre.Dimensionar(Calculado.Value));
+    }
+
+    [Fact]
+    public void Fabricacao_sai_em_pecas_plano_de_corte_nc1_e_pranchas()
+    {
+        var fab = FabricacaoLivre.Montar(Calculado.Value);
+        Assert.NotEmpty(fab.Pecas);
+        var corte = SaidasDeFabricacao.PlanoDeCorteCsv(fab.PlanoDeCorte, fab.Opcoes);
+        Assert.StartsWith("O QUE COMPRAR", corte);
+        Assert.All(fab.Pecas, p => Assert.Contains(p.Marca, corte));
+        Assert.Equal(fab.Pecas.Count + 3, SaidasDeFabricacao.PecasCsv(fab.Pecas).Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
+
+        var nc1 = Dstv.Nc1(fab.Pecas[0], "Obra");
+        Assert.StartsWith("ST\n", nc1);
+        Assert.EndsWith("EN\n", nc1);
+        Assert.EndsWith(".nc1", Dstv.NomeDoArquivo(fab.Pecas[0]));
+
+        var jogo = DesenhosDeFabricacao.DesenharLivre(fab, new Document(), new TitleBlockData());
+        Assert.True(jogo.Pranchas.Count >= 2);
+        Assert.NotEmpty(jogo.Entidades);
+    }
+
+    [Fact]
+    public void Custo_proposta_e_alternativas_da_estrutura_livre()
+    {
+        var c = Calculado.Value;
+        var itens = OrcamentoDaEstruturaLivre.Calcular(c, TabelaDeCustos.Padrao);
+        Assert.True(itens.Sum(i => i.Total) > 0);
+        var proposta = PropostaDaEstruturaLivre.Montar(c, TabelaDeCustos.Padrao, "Obra", "Cliente", "Eng.");
+        Assert.NotEmpty(proposta.Secoes);
+
+        var pronto = CatalogoDeModelos.Buscar("pergolado")!;
+        var partida = pronto.Gerar();
+        var chave = pronto.Parametros.First(p => p.Opcoes is null).Chave;
+        var alternativas = EstudoDaEstruturaLivre.Comparar(pronto, partida,
+            new Dictionary<string, IReadOnlyList<double>> { [chave] = [partida.ParametrosDaOrigem[chave], pronto.Parametros.First(p => p.Chave == chave).Minimo] },
+            TabelaDeCustos.Padrao);
+        Assert.Equal(2, alternativas.Count);
+        Assert.Single(alternativas, a => a.EhOProjeto);
+        Assert.All(alternativas, a => Assert.Null(a.Erro));
+    }
+
+    [Fact]
+    public void Manual_de_validacao_roda_todos_os_casos_sem_erro()
+    {
+        var resultados = ManualDeValidacao.RodarTodos();
+        Assert.NotEmpty(resultados);
+        Assert.All(resultados, r => Assert.True(r.Erro.Length == 0 && r.Passa, r.Caso.Id + ": " + r.Erro + " obtido " + r.Obtido));
+    }
+}
