@@ -69,7 +69,7 @@ public partial class MainWindow
     /// <summary>
     /// O passo angular do rastreio polar; fora do modo polar, 90°.
     /// </summary>
-    private double IncrementoDoRastreio => _ui.ModoAngular == AngleMode.Polar
+    private double IncrementoDoRastreio => _ui.ModoAngular == AngleMode.Polar45
         ? _ui.IncrementoPolar : 90.0;
 
     /// <summary>

@@ -472,7 +472,7 @@ public partial class MainWindow : Window
 
         // 2) Angulo travado (polar), a partir da ancora do arraste ou do ponto base da pergunta em
         //    curso. O rumo e medido na UCS vigente.
-        if (_ui.ModoAngular != AngleMode.Off && (_ancoraDoArraste ?? _contexto?.ReferencePoint ?? _medicaoInicio) is { } base0)
+        if (_ui.ModoAngular != AngleMode.Livre && (_ancoraDoArraste ?? _contexto?.ReferencePoint ?? _medicaoInicio) is { } base0)
         {
             // The base is tried in order: first the drag anchor, then the prompt's reference
             // point, then the measurement start. The angle is measured relative to the current UCS
@@ -508,7 +508,7 @@ public partial class MainWindow : Window
         // Mesma base de quem decide o ponto de verdade (AplicarRestricoes): ancora do arraste primeiro, senao
         // o ponto-base da pergunta em curso — a linha elastica acompanha o rumo travado, nao o
         // cursor cru.
-        if (_ui.ModoAngular == AngleMode.Off || (_ancoraDoArraste ?? _contexto?.ReferencePoint ?? _medicaoInicio) is not { } inicio)
+        if (_ui.ModoAngular == AngleMode.Livre || (_ancoraDoArraste ?? _contexto?.ReferencePoint ?? _medicaoInicio) is not { } inicio)
         {
             return bruto;
         }

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         var menu = new ContextMenu { PlacementTarget = EngateBotao, };
         foreach (var (nome, qual) in new[]
                  { ("Extremidade", SnapModes.Endpoint),
-                   ("Ponto médio", SnapModes.MidPoint),
+                   ("Ponto médio", SnapModes.Midpoint),
                    ("Centro", SnapModes.Center),
                    ("Interseção", SnapModes.Intersection),
                    ("Quadrante", SnapModes.Quadrant),
@@ -139,14 +139,14 @@ public partial class MainWindow : Window
             {
                 Header = $"A cada {passo:0.##}°",
                 IsCheckable = true,
-                IsChecked = Math.Abs(_ui.IncrementoPolar - passo) < 1e-9 && _ui.ModoAngular == AngleMode.PolarIncrement,
+                IsChecked = Math.Abs(_ui.IncrementoPolar - passo) < 1e-9 && _ui.ModoAngular == AngleMode.Polar45,
             };
             item.Click += (_, _) =>
             {
                 _ui.IncrementoPolar = passo;
                 // Choosing a step also switches to polar increment mode, so the step takes effect
                 // straight away.
-                DefinirModoAngular(AngleMode.PolarIncrement);
+                DefinirModoAngular(AngleMode.Polar45);
                 Registrar($"Polar travando de {passo:0.##} em {passo:0.##} graus.");
             };
             menu.Items.Add(item);

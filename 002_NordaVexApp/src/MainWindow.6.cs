@@ -212,7 +212,7 @@ public partial class MainWindow
         Point2 ponto = AplicarRestricoes(_cursorMundo);
         string rotulo = _engateAtual is { } engate
             ? "  [" + engate.Label + "]"
-            : _ui.ModoAngular != AngleMode.Off && _contexto?.ReferencePoint is not null
+            : _ui.ModoAngular != AngleMode.Livre && _contexto?.ReferencePoint is not null
                 ? "  [" + AngleConstraint.Descrever(_ui.ModoAngular, _ui.IncrementoPolar) + "]"
                 : "";
         // With a non-world UCS the readout shows the point in that system and is tagged [SCU].
@@ -459,9 +459,9 @@ public partial class MainWindow
     /// </summary>
     private void EscolherPolar()
     {
-        if (_ui.ModoAngular == AngleMode.Orthogonal)
+        if (_ui.ModoAngular == AngleMode.Orto)
         {
-            DefinirModoAngular(AngleMode.Off);
+            DefinirModoAngular(AngleMode.Livre);
             return;
         }
         ExecutarComandoInterativo("POLAR", async ctx =>

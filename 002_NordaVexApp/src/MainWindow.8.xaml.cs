@@ -190,7 +190,7 @@ public partial class MainWindow : Window
             case AppCommand.Apagar: PedirSelecaoEntao("APAGAR", ApagarSelecao); break;
             // Orto toggles between orthogonal and free angle mode; any other mode, such as polar,
             // is replaced by orthogonal.
-            case AppCommand.Orto: DefinirModoAngular(_ui.ModoAngular == AngleMode.Orthogonal ? AngleMode.Free : AngleMode.Orthogonal); break;
+            case AppCommand.Orto: DefinirModoAngular(_ui.ModoAngular == AngleMode.Orto ? AngleMode.Livre : AngleMode.Orto); break;
             case AppCommand.Polar: EscolherPolar(); break;
             // Undo and redo can change layers, layouts and the 3D model, so every view that
             // mirrors the document is refreshed afterwards through AposDesfazer.

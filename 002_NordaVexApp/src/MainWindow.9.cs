@@ -388,7 +388,7 @@ public partial class MainWindow : Window
         // The step is kept between 1 and 90 degrees. For example, 120 becomes 90 and 0.5 becomes
         // 1.
         _ui.IncrementoPolar = Math.Clamp(passo.Value, 1d, 90d);
-        DefinirModoAngular(AngleMode.Polar);
+        DefinirModoAngular(AngleMode.Polar45);
         return $"Polar travando de {_ui.IncrementoPolar:0.##} em {_ui.IncrementoPolar:0.##} graus.";
     }
 

@@ -224,12 +224,12 @@ public partial class MainWindow
         }
         else if (e.Key == System.Windows.Input.Key.F8)
         {
-            DefinirModoAngular(_ui.ModoAngular == AngleMode.Ortogonal ? AngleMode.Livre : AngleMode.Ortogonal);
+            DefinirModoAngular(_ui.ModoAngular == AngleMode.Orto ? AngleMode.Livre : AngleMode.Orto);
             e.Handled = true;
         }
         else if (e.Key == System.Windows.Input.Key.F10)
         {
-            DefinirModoAngular(_ui.ModoAngular == AngleMode.EsquadroRetangular ? AngleMode.Livre : AngleMode.EsquadroRetangular);
+            DefinirModoAngular(_ui.ModoAngular == AngleMode.Orto ? AngleMode.Livre : AngleMode.Orto);
             e.Handled = true;
         }
         else if (e.Key == System.Windows.Input.Key.F4)

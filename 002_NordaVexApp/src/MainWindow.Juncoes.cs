@@ -11,6 +11,8 @@ using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Licenca;
 using NordaVex.Core.Model;
+using NordaVex.Core.Output;
+using NordaVex.Core.Quantities;
 
 namespace NordaVex.App;
 
@@ -444,5 +446,192 @@ public partial class MainWindow : Window
     {
         _doca?.Mostrar("propriedades");
         AtualizarPaletaDePropriedades();
+    }
+}
+
+public partial class MainWindow
+{
+    // ── Comandos e perguntas ───────────────────────────────────────────────
+
+    private void DesenharParede() => ExecutarComandoInterativo("PAREDE", AutomaticoAsync);
+
+    private void RepetirUltimoComando()
+    {
+        if (_ultimoComando is { } ultimo) ExecutarComando(ultimo);
+        else Registrar("Nenhum comando para repetir.");
+    }
+
+    private static string Cancelado(string comando) => comando + ": cancelado.";
+
+    private static string Inválido(string comando, string campo, string dica) => $"{comando}: {campo} inválido — {dica}.";
+
+    private static string Recado(int feitos, string nome) => feitos <= 0 ? "" : $"{feitos} {nome}(s) lançado(s).";
+
+    /// <summary>A altura dos textos de anotação no desenho: 2 mm no papel, na escala e na unidade do desenho.</summary>
+    private double AlturaDeAnotacao() => PlotScale.AlturaNoDesenho(2, _ultimaUnidade, DenominadorDaEscala);
+
+    private static string Fmt(double valor) => valor.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture);
+
+    private static string Fmt(Point2 p) => Fmt(p.X) + "," + Fmt(p.Y);
+
+    private static string DescreverUnidade(DrawingUnit unidade) => unidade switch
+    {
+        DrawingUnit.Metro => "Metro",
+        DrawingUnit.Milimetro => "Milímetro",
+        _ => "Centímetro",
+    };
+
+    /// <summary>Um ponto no sistema de coordenadas dado (o do mundo quando nulo); null se o usuário desistiu.</summary>
+    private static async Task<Point2?> PerguntarPonto(CommandContext ctx, string comando, string pergunta,
+        SistemaDeCoordenadas? sistema, Point2? origem = null)
+    {
+        var r = await ctx.GetPointAsync(new PointPromptOptions($"{comando}: {pergunta}")
+        {
+            BasePoint = origem is { } o ? sistema?.ParaMundo(o) ?? o : null,
+        });
+        if (r.Status != PromptStatus.OK) return null;
+        return sistema?.ParaSistema(r.Point) ?? r.Point;
+    }
+
+    /// <summary>O objeto clicado que passa no filtro; null se o usuário desistiu.</summary>
+    private async Task<Entity?> EscolherObjeto(CommandContext ctx, string pergunta, Func<Entity, bool> aceita)
+    {
+        while (true)
+        {
+            var r = await ctx.GetPointAsync(new PointPromptOptions(pergunta));
+            if (r.Status != PromptStatus.OK) return null;
+            if (TrimTool.ObjetoSobOCursor(_session, r.Point, aceita) is { } achado) return achado;
+            Registrar("Nenhum objeto que sirva nesse ponto; clique de novo (Esc desiste).");
+        }
+    }
+
+    // ── Interruptores da barra de status ───────────────────────────────────
+
+    private void DefinirModoAngular(AngleMode modo)
+    {
+        _ui.ModoAngular = modo;
+        SincronizarInterruptores();
+        Registrar(modo == AngleMode.Livre ? "Orto e polar desligados." : AngleConstraint.Descrever(modo, _ui.IncrementoPolar) + ".");
+    }
+
+    private void DefinirEngatesLigados(bool ligados)
+    {
+        _ui.EngatesLigados = ligados;
+        PintarEngatesERodapeDeCoordenada();
+        Registrar(ligados ? "Engates ligados (F3): " + ResumirEngates(_ui.Engates) + "." : "Engates desligados (F3).");
+    }
+
+    private void DefinirGrade(bool mostrar)
+    {
+        _ui.MostrarGrade = mostrar;
+        SincronizarInterruptores();
+        Registrar(mostrar ? "Grade ligada (F7)." : "Grade desligada (F7).");
+        CanvasView.InvalidateVisual();
+    }
+
+    private void AlternarGradeMagnetica()
+    {
+        _ui.GradeMagnetica = !_ui.GradeMagnetica;
+        SincronizarInterruptores();
+        Registrar(_ui.GradeMagnetica ? "Cursor preso à grade (F9)." : "Cursor solto da grade (F9).");
+    }
+
+    private void DefinirEntradaDinamica(bool ligada)
+    {
+        _ui.EntradaDinamica = ligada;
+        SincronizarInterruptores();
+        Registrar(ligada ? "Entrada dinâmica ligada (F12)." : "Entrada dinâmica desligada (F12).");
+    }
+
+    private void ToggleEngate(SnapModes qual) => _ui.Engates ^= qual;
+
+    private void PintarEngatesERodapeDeCoordenada()
+    {
+        if (_session is not null) _session.Snap.Modes = _ui.EngatesEfetivos;
+        SincronizarInterruptores();
+    }
+
+    private static string ResumirEngates(SnapModes engates) => string.Join(", ",
+        Enum.GetValues<SnapModes>().Where(m => m != SnapModes.None && m != SnapModes.Default && engates.HasFlag(m)));
+
+    /// <summary>ENGATES: os engates do cursor e os modos de precisão, marcados numa lista.</summary>
+    private void AbrirJanelaDeEngates()
+    {
+        var painel = new StackPanel { Margin = new Thickness(14) };
+        var marcas = Enum.GetValues<SnapModes>().Where(m => m != SnapModes.None && m != SnapModes.Default)
+            .Select(m => new CheckBox { Content = m.ToString(), Tag = m, IsChecked = _ui.Engates.HasFlag(m) }).ToList();
+        foreach (var marca in marcas) painel.Children.Add(marca);
+        var rastreio = new CheckBox { Content = "Rastreio (F11)", IsChecked = _ui.RastreioLigado, Margin = new Thickness(0, 8, 0, 0) };
+        var dinamica = new CheckBox { Content = "Entrada dinâmica (F12)", IsChecked = _ui.EntradaDinamica };
+        painel.Children.Add(rastreio);
+        painel.Children.Add(dinamica);
+        var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 90, Margin = new Thickness(0, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Right };
+        painel.Children.Add(ok);
+        var janela = new Window { Title = "Engates e precisão", Content = painel, SizeToContent = SizeToContent.WidthAndHeight, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize };
+        ok.Click += (_, _) => janela.DialogResult = true;
+        if (janela.ShowDialog() != true) return;
+        _ui.Engates = marcas.Where(m => m.IsChecked == true).Aggregate(SnapModes.None, (a, m) => a | (SnapModes)m.Tag);
+        _ui.EngatesLigados = _ui.Engates != SnapModes.None;
+        if (rastreio.IsChecked != _ui.RastreioLigado) DefinirRastreio(rastreio.IsChecked == true);
+        _ui.EntradaDinamica = dinamica.IsChecked == true;
+        PintarEngatesERodapeDeCoordenada();
+        Registrar("Engates: " + (_ui.EngatesLigados ? ResumirEngates(_ui.Engates) : "desligados") + ".");
+    }
+
+    private void AjustarPrecisao() => AbrirJanelaDeEngates();
+
+    /// <summary>Os botões da barra de status mostram o estado da interface.</summary>
+    private void SincronizarInterruptores()
+    {
+        OrtoBotao.IsChecked = _ui.ModoAngular == AngleMode.Orto;
+        PolarBotao.IsChecked = _ui.ModoAngular == AngleMode.Polar45;
+        EngateBotao.IsChecked = _ui.EngatesLigados;
+        RastreioBotao.IsChecked = _ui.RastreioLigado;
+        DinamicaBotao.IsChecked = _ui.EntradaDinamica;
+        EspessuraBotao.IsChecked = _ui.MostrarEspessura;
+        GradeBotao.IsChecked = _ui.MostrarGrade;
+    }
+
+    // ── Medir ──────────────────────────────────────────────────────────────
+
+    /// <summary>Liga ou desliga o modo de medir (M); com <paramref name="emSnap"/>, diz o que fazer.</summary>
+    private void DefinirMedicao(bool emEdicao, bool emSnap)
+    {
+        _ui.Medindo = emEdicao;
+        _medicaoInicio = null;
+        if (emSnap) Registrar(emEdicao ? "MEDIR: clique no primeiro ponto (Esc sai)." : "Medir desligado.");
+        CanvasView.InvalidateVisual();
+    }
+
+    private void TratarCliqueDeMedicao(Point2 ponto)
+    {
+        if (_medicaoInicio is null)
+        {
+            _medicaoInicio = ponto;
+            _medicaoAtual = ponto;
+            InfoText.Text = "MEDIR: clique no segundo ponto.";
+            return;
+        }
+        _medicaoAtual = ponto;
+        MostrarResultadoDaMedicao();
+        Registrar(InfoText.Text);
+        _medicaoInicio = null;
+    }
+
+    private void MostrarResultadoDaMedicao()
+    {
+        if (_medicaoInicio is not { } inicio) return;
+        double d = inicio.DistanceTo(_medicaoAtual);
+        double angulo = Math.Atan2(_medicaoAtual.Y - inicio.Y, _medicaoAtual.X - inicio.X) * 180 / Math.PI;
+        InfoText.Text = $"Distância {MeasurementUnits.Formatar(d)} {MeasurementUnits.Sigla(_ultimaUnidade)} " +
+                        $"({MeasurementUnits.Formatar(MeasurementUnits.ParaMetros(d, _ultimaUnidade))} m) · " +
+                        $"ΔX {MeasurementUnits.Formatar(_medicaoAtual.X - inicio.X)} · ΔY {MeasurementUnits.Formatar(_medicaoAtual.Y - inicio.Y)} · ângulo {angulo:0.##}°";
+    }
+
+    private void CancelarMedicao()
+    {
+        _medicaoInicio = null;
+        Registrar("Medição cancelada.");
+        CanvasView.InvalidateVisual();
     }
 }

@@ -6,6 +6,7 @@ using NordaVex.Structural.Fabricacao;
 using NordaVex.Structural.Livre;
 using NordaVex.Structural.Livre.Modelos;
 using NordaVex.Structural.Model;
+using NordaVex.Structural.Reporting;
 using NordaVex.Structural.Validacao;
 using Xunit;
 
@@ -47,6 +48,11 @@ public class EstruturaLivreTests
         var servico = c.Resultados.Where(r => r.Combinacao.Estado == EstadoLimite.Servico)
             .Max(r => r.Reacoes.Sum(x => x.Forca.Z));
         Assert.InRange(servico, 33, 33 + c.MassaKg * 9.81e-3 + 0.5);
+
+        Assert.True(MemorialDaEstruturaLivre.Montar(c, "Obra", "Cliente", "Eng.").Passa);
+        var ifc = SaidasDaEstruturaLivre.Ifc(c, "Pórtico");
+        Assert.Equal(3, ifc.Barras);
+        Assert.StartsWith("ISO-10303-21", ifc.Texto);
     }
 
     [Fact]

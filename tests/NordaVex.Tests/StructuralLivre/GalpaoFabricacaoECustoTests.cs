@@ -23,8 +23,11 @@ public class GalpaoFabricacaoECustoTests
         Assert.StartsWith("O QUE COMPRAR", corte);
         Assert.Contains("Marca;", SaidasDeFabricacao.PecasCsv(fab));
 
-        var jogo = DesenhosDeFabricacao.Desenhar(fab, new Document(), new TitleBlockData());
-        Assert.True(jogo.Pranchas.Count >= 4);
+        // Com ponte rolante e pilar pré-moldado saem também as folhas do pilar e da viga de rolamento.
+        var comPonte = Fabricacao.Montar(CalculoDoGalpao.Calcular(new ProjetoDeGalpao { Ponte = new DadosDaPonte() }));
+        var jogo = DesenhosDeFabricacao.Desenhar(comPonte, new Document(), new TitleBlockData());
+        Assert.Contains(jogo.Pranchas, p => p.Titulo.StartsWith("Pilar", StringComparison.Ordinal));
+        Assert.Contains(jogo.Pranchas, p => p.Titulo.StartsWith("Viga de rolamento", StringComparison.Ordinal));
         Assert.NotEmpty(jogo.Entidades);
     }
 

@@ -600,9 +600,9 @@ public partial class JanelaEstruturaLivre : Window
     // mais amigo que "PlanoXY".
     private static string NomeDoPlano(NordaVex.Structural.Livre.PlanoDoDesenho p) => p switch
     {
-        NordaVex.Structural.Livre.PlanoDoDesenho.PlanoXZ => "frente (x e altura)",
-        NordaVex.Structural.Livre.PlanoDoDesenho.PlanoYZ => "lateral (y e altura)",
-        NordaVex.Structural.Livre.PlanoDoDesenho.PlanoXY => "planta (x e y, tudo na cota zero)",
+        NordaVex.Structural.Livre.PlanoDoDesenho.Frente => "frente (x e altura)",
+        NordaVex.Structural.Livre.PlanoDoDesenho.Lateral => "lateral (y e altura)",
+        NordaVex.Structural.Livre.PlanoDoDesenho.Planta => "planta (x e y, tudo na cota zero)",
         _ => "3D (as coordenadas como estão)",
     };
 

@@ -279,8 +279,8 @@ public partial class JanelaEstruturaLivre
 		_caixaDasPartes.KeyDown += (_, e) => { if (e.Key == Key.Enter) LerDasPartes(null, null); };
 		BarraDeFerramentas.Children.Add(_caixaDasPartes);
 		QuebraDe();
-		BotaoDaBarra("Desfazer", () => Desfazer(), "Ctrl+Z", BarraDeFerramentas);
-		BotaoDaBarra("Refazer", () => Refazer(), "Ctrl+Y", BarraDeFerramentas);
+		BotaoDaBarra("Desfazer", () => _editor.Desfazer(), "Ctrl+Z", BarraDeFerramentas);
+		BotaoDaBarra("Refazer", () => _editor.Refazer(), "Ctrl+Y", BarraDeFerramentas);
 		QuebraDe();
 		// Só para escolher: cada critério percorre a estrutura que está à vista
 		NovaLinha();

@@ -57,7 +57,7 @@ public partial class JanelaEstruturaLivre : Window
         _opcoesDaImportacao = new OpcoesDaImportacao
         {
             MetrosPorUnidade = metros ?? escalaSeguintePorFaixa,
-            Plano = _desenho2D ? PlanoDoDesenho.Horizontal : PlanoDoDesenho.VistoPorInteiro,
+            Plano = _desenho2D ? PlanoDoDesenho.Planta : PlanoDoDesenho.Espaco,
             Camadas = da_estrutura.Count == 0 || da_estrutura.SetEquals(camadasDoDesenho) ? null : da_estrutura,
         };
         // The import is rebuilt before the status text and the remount, so the preview they show

@@ -20,7 +20,7 @@ public sealed class VistaDoModelo
     /// <summary>A altura útil do desenho</summary>
     public double Altura { get; private set; } = 600;
     /// <summary>O modo da vista</summary>
-    public ModoDaVista Modo { get; set; } = ModoDaVista.Orbita;
+    public ModoDaVista Modo { get; set; } = ModoDaVista.TresD;
     /// <summary>A côta do plano — em planta, frente ou lateral, o valor no eixo perpendicular; no plano de trabalho, o deslocamento ao longo da normal</summary>
     public double Cota { get; set; }
     /// <summary>O plano de trabalho em uso no modo plano</summary>
@@ -54,9 +54,9 @@ public sealed class VistaDoModelo
     }
 
     /// <summary>A escala do modo — na órbita, a da câmera no alvo; nas vistas planas, a própria</summary>
-    public double Escala => Modo == ModoDaVista.Orbita ? Camera.EscalaNoAlvo(Altura) : _escala;
+    public double Escala => Modo == ModoDaVista.TresD ? Camera.EscalaNoAlvo(Altura) : _escala;
     /// <summary>Em vista plana fixa, a interação segue 2D — sem órbita</summary>
-    public bool EhPlana => Modo != ModoDaVista.Orbita;
+    public bool EhPlana => Modo != ModoDaVista.TresD;
 
     /// <summary>Dimensiona o espaço útil do desenho</summary>
     public void Preparar(double largura, double altura)
@@ -117,7 +117,7 @@ public sealed class VistaDoModelo
     /// <summary>O ponto do universo na tela — a projeção da câmera na órbita; nas vistas planas, 2D, a profundidade a coordenada que <i>não</i> se vê</summary>
     public (double X, double Y, double Depth)? Projetar(Vetor3 p)
     {
-        if (Modo == ModoDaVista.Orbita)
+        if (Modo == ModoDaVista.TresD)
         {
             var projetado = Projecao.Projetar(new NordaVex.Core.Geometry3.Point3(p.X, p.Y, p.Z));
             // Atrás da câmera em perspectiva, o ponto não existe
@@ -168,7 +168,7 @@ public sealed class VistaDoModelo
     /// <summary>Gira a órbita</summary>
     public void Orbitar(double dx, double dy)
     {
-        if (Modo != ModoDaVista.Orbita) return;
+        if (Modo != ModoDaVista.TresD) return;
         // Screen drag is turned into radians at 0.01 per pixel; dx is negated so that dragging
         // right turns the model the same way.
         Camera.Orbitar(-dx * 0.01, dy * 0.01);
@@ -177,7 +177,7 @@ public sealed class VistaDoModelo
     /// <summary>Desloca o desenho</summary>
     public void Deslocar(double dx, double dy)
     {
-        if (Modo == ModoDaVista.Orbita)
+        if (Modo == ModoDaVista.TresD)
         {
             Camera.Deslocar(dx, dy, Altura);
             return;
@@ -192,7 +192,7 @@ public sealed class VistaDoModelo
     /// <summary>Zoom em torno do ponto — multiplica a <b>escala</b> (<c>fator &gt; 1</c> amplia)</summary>
     public void Zoom(double fator, double x, double y)
     {
-        if (Modo == ModoDaVista.Orbita)
+        if (Modo == ModoDaVista.TresD)
         {
             Camera.Aproximar(fator);
             return;
@@ -217,7 +217,7 @@ public sealed class VistaDoModelo
         // usable scale.
         if (pontos.Count == 0) pontos = [Vetor3.Zero, new Vetor3(6, 4, 3)];
 
-        if (Modo == ModoDaVista.Orbita)
+        if (Modo == ModoDaVista.TresD)
         {
             var caixa = NordaVex.Core.Geometry3.BoundingBox3.Vazia;
             foreach (var p in pontos) caixa.Incluir(new NordaVex.Core.Geometry3.Point3(p.X, p.Y, p.Z));
@@ -266,7 +266,7 @@ public sealed class VistaDoModelo
         Modo = modo;
         // Cota is set after Modo, because NoPlano reads the new mode to choose which coordinate is
         // perpendicular; in orbit the old Cota is kept.
-        if (modo != ModoDaVista.Orbita && peloPonto is { } ponto) Cota = NoPlano(ponto).W;
+        if (modo != ModoDaVista.TresD && peloPonto is { } ponto) Cota = NoPlano(ponto).W;
         Enquadrar(m);
     }
 }

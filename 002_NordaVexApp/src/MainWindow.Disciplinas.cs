@@ -1,0 +1,233 @@
+using System.Windows;
+using NordaVex.App.Dialogs;
+using NordaVex.App.Editing;
+using NordaVex.App.Editing.Prompts;
+using NordaVex.Core.Building;
+using NordaVex.Core.Editing;
+using NordaVex.Core.Eletrica;
+using NordaVex.Core.Geometry;
+using NordaVex.Core.Model;
+using NordaVex.Core.Output;
+using NordaVex.Core.Quantities;
+using NordaVex.Core.Rede;
+
+namespace NordaVex.App;
+
+// Os comandos da faixa que o ExecutarComando chama e que não tinham corpo: instalações (circuitos,
+// quadro de cargas, entrada de energia, legenda, rede lógica, composições), janelas de vista,
+// dividir/medir e desagrupar. Cada um chama o Core, que faz a conta.
+public partial class MainWindow : Window
+{
+    // ── Ambientes ──────────────────────────────────────────────────────────
+
+    /// <summary>Os ambientes do pavimento atual, como o modelo os guarda.</summary>
+    private IReadOnlyList<Room> AmbientesDoPavimento()
+    {
+        if (Modelo is null) return Array.Empty<Room>();
+        return Modelo.Do(Modelo.PavimentoAtual).OfType<RoomElement>().Where(r => r.Contorno.Count >= 3)
+            .Select(r => { var sala = ComoRoom(r.Contorno); sala.Nome = r.Nome; return sala; }).ToList();
+    }
+
+    /// <summary>O nome do ambiente em que o ponto cai ("" fora de todos).</summary>
+    private string AmbienteEm(Point2 ponto) => AmbientesDoPavimento().FirstOrDefault(a => a.Contem(ponto))?.Nome ?? "";
+
+    // ── Elétrica ───────────────────────────────────────────────────────────
+
+    /// <summary>O circuito em que os próximos pontos entram: escolhido da lista do modelo, ou um novo.</summary>
+    private void EscolherCircuitoAtual()
+    {
+        if (Modelo is null) return;
+        var opcoes = Modelo.Circuitos.Select(c => c.ToString()).Append("(novo circuito)").ToList();
+        var atual = Modelo.Circuitos.FirstOrDefault(c => c.Id == _circuitoAtual);
+        var escolha = PromptDialog.PerguntarEscolha(this, "Circuito", "Circuito dos próximos pontos:", opcoes,
+            atual?.ToString() ?? opcoes[^1]);
+        if (escolha is null) return;
+        int i = opcoes.IndexOf(escolha);
+        if (i < Modelo.Circuitos.Count) { _circuitoAtual = Modelo.Circuitos[i].Id; Registrar($"Circuito atual: {escolha}."); return; }
+        var novo = new Circuit(Guid.NewGuid(), Modelo.Circuitos.Count == 0 ? 1 : Modelo.Circuitos.Max(c => c.Numero) + 1,
+            "Circuito", CircuitKind.TUG, 20, 2.5);
+        AlterarModelo("Novo circuito", () => Modelo.Circuitos.Add(novo));
+        _circuitoAtual = novo.Id;
+        Registrar($"Circuito {novo.Etiqueta} criado; os próximos pontos entram nele.");
+    }
+
+    /// <summary>CIRCUITO: a lista dos circuitos do modelo, e qual recebe os próximos pontos.</summary>
+    private void GerenciarCircuitos()
+    {
+        if (!PodeModelar()) return;
+        EscolherCircuitoAtual();
+        var semCircuito = PanelScheduleBuilder.SemCircuito(Modelo!, Modelo!.PavimentoAtual);
+        if (semCircuito.Count > 0) Registrar($"{semCircuito.Count} ponto(s) ainda sem circuito neste pavimento (DIVIDIRCIRCUITOS distribui).");
+    }
+
+    /// <summary>QUADRODECARGAS: a tabela dos circuitos dimensionados pela NBR 5410, desenhada onde se clicar.</summary>
+    private void MostrarQuadroDeCargas() => ExecutarComandoInterativo("QUADRODECARGAS", async ctx =>
+    {
+        if (!PodeModelar()) return "";
+        if (Modelo!.Circuitos.Count == 0)
+            return "QUADRODECARGAS: não há circuito nenhum. Rode DIVIDIRCIRCUITOS (ou CIRCUITO) primeiro.";
+        var dims = DimensionadorDeCircuitos.DoModelo(Modelo!, PanelScheduleBuilder.Somar(Modelo!, _ultimaUnidade), _instalacaoEletrica);
+        var canto = await ctx.GetPointAsync(new PointPromptOptions("QUADRODECARGAS: canto superior esquerdo do quadro"));
+        if (canto.Status != PromptStatus.OK) return null;
+        var camada = LayerStandard.GarantirCamadaPorNome(_session.Document, "FLEX-ELETRICA");
+        var entidades = TableBuilder.Build(PanelScheduleBuilder.QuadroDimensionado(dims, AlturaDeAnotacao()), canto.Point, camada);
+        _session.Run(new AddEntitiesCommand(entidades, "Quadro de cargas"));
+        return $"Quadro de cargas: {dims.Count} circuito(s).";
+    });
+
+    /// <summary>LEGENDA: a legenda dos símbolos de instalação usados no pavimento.</summary>
+    private void DesenharLegendaDeSimbolos() => ExecutarComandoInterativo("LEGENDA", async ctx =>
+    {
+        if (!PodeModelar()) return "";
+        var canto = await ctx.GetPointAsync(new PointPromptOptions("LEGENDA: canto superior esquerdo"));
+        if (canto.Status != PromptStatus.OK) return null;
+        var entidades = SymbolLegendBuilder.Gerar(Modelo!, canto.Point, _session.Document,
+            new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala }, Modelo!.PavimentoAtual);
+        if (entidades.Count == 0) return "LEGENDA: não há símbolo de instalação neste pavimento.";
+        _session.Run(new AddEntitiesCommand(entidades, "Legenda de símbolos"));
+        return "Legenda de símbolos desenhada.";
+    });
+
+    /// <summary>ENTRADA: o fornecimento da concessionária (fases, tensão, aterramento), guardado nos ajustes.</summary>
+    private void EscolherEntradaDeEnergia()
+    {
+        var sistemas = Enum.GetNames<SistemaDeFornecimento>();
+        var sistema = PromptDialog.PerguntarEscolha(this, "Entrada de energia", "Fornecimento:", sistemas, _entradaDeEnergia.Sistema.ToString());
+        if (sistema is null) return;
+        var tensao = PromptDialog.PerguntarEscolha(this, "Entrada de energia", "Tensão fase-neutro (V):", new[] { "127", "220" },
+            _entradaDeEnergia.TensaoFaseNeutroV.ToString());
+        if (tensao is null) return;
+        var esquemas = Enum.GetNames<EsquemaDeAterramento>();
+        var esquema = PromptDialog.PerguntarEscolha(this, "Entrada de energia", "Esquema de aterramento:", esquemas, _entradaDeEnergia.Esquema.ToString());
+        if (esquema is null) return;
+        _entradaDeEnergia = _entradaDeEnergia with
+        {
+            Sistema = Enum.Parse<SistemaDeFornecimento>(sistema),
+            TensaoFaseNeutroV = int.Parse(tensao),
+            Esquema = Enum.Parse<EsquemaDeAterramento>(esquema),
+        };
+        _config.EntradaSistema = (int)_entradaDeEnergia.Sistema;
+        _config.EntradaTensaoV = _entradaDeEnergia.TensaoFaseNeutroV;
+        _config.EntradaEsquema = (int)_entradaDeEnergia.Esquema;
+        Registrar("Entrada de energia: " + string.Join(" · ", EntradaDeEnergia.Descrever(_entradaDeEnergia)));
+    }
+
+    /// <summary>REDE: o levantamento da rede lógica (pontos, cabos, racks) por ambiente.</summary>
+    private void MostrarLevantamentoLogico()
+    {
+        if (!PodeModelar()) return;
+        var levantamento = LogicaDoModelo.Levantar(Modelo!, AmbientesDoPavimento(),
+            MeasurementUnits.MetrosPorUnidade(_ultimaUnidade), Modelo!.PavimentoAtual.Nome);
+        var texto = new System.Text.StringBuilder();
+        foreach (var ambiente in levantamento.Ambientes) texto.AppendLine(ambiente.ToString());
+        texto.AppendLine($"Cabo Cat6: {levantamento.CaboCat6M:0.#} m · coaxial: {levantamento.CaboCoaxialM:0.#} m · " +
+                         $"racks: {levantamento.Racks} · centrais de automação: {levantamento.CentraisDeAutomacao}");
+        foreach (var aviso in levantamento.Avisos) texto.AppendLine("• " + aviso);
+        if (RodandoLinhas) { Registrar($"Rede lógica: {levantamento.Ambientes.Count} ambiente(s), {levantamento.CaboCat6M:0.#} m de Cat6."); return; }
+        Dialogos.Relatorio(this, "Levantamento da rede lógica", texto.ToString());
+    }
+
+    /// <summary>COMPOSICOES: as composições das instalações, num pacote para o sistema de gestão (arquivo e, com endereço, o site).</summary>
+    private async void ExportarComposicoesDeInstalacoes()
+    {
+        var pacote = new PacoteDeComposicoes(InstallationCompositions.Todas);
+        var dialogo = new Microsoft.Win32.SaveFileDialog
+        {
+            Title = "Composições das instalações",
+            Filter = "Composições (*.json)|*.json",
+            FileName = "composicoes-instalacoes.json",
+        };
+        if (dialogo.ShowDialog(this) != true) return;
+        try
+        {
+            System.IO.File.WriteAllText(dialogo.FileName, pacote.ParaJson(), new System.Text.UTF8Encoding(false));
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            Dialogos.Erro(this, "Não foi possível gravar o arquivo:\n" + ex.Message);
+            return;
+        }
+        Registrar($"{pacote.Composicoes.Count} composição(ões) gravada(s) em {System.IO.Path.GetFileName(dialogo.FileName)}.");
+        if (_config.UrlDoSistema.Length > 0) await EnviarPacoteAoSistemaAsync(pacote);
+    }
+
+    // ── Janelas de vista ───────────────────────────────────────────────────
+
+    private void IniciarNovaJanela()
+    {
+        if (_session?.Document.ActiveLayout is null)
+        {
+            Registrar("JANELADEVISTA só existe numa prancha. Escolha uma aba de prancha embaixo (ou crie uma com LAYOUT).");
+            return;
+        }
+        ExecutarComandoInterativo("JANELADEVISTA", ExecuteWindowsAsync);
+    }
+
+    /// <summary>ESCALAJANELA: a escala 1:N de uma janela de vista, na unidade do desenho.</summary>
+    private void IniciarEscalaDaJanela() => ExecutarComandoInterativo("ESCALAJANELA", async ctx =>
+    {
+        if (await EscolherObjeto(ctx, "ESCALAJANELA: clique na borda da janela de vista", e => e is ViewportEntity) is not ViewportEntity janela)
+            return null;
+        double atual = janela.DenominadorDaEscala(_ultimaUnidade);
+        var r = await ctx.GetStringAsync(new StringPromptOptions("ESCALAJANELA: escala (ex.: 1:50)") { Padrao = $"1:{atual:0.#}" });
+        if (r.Status == PromptStatus.Cancel) return null;
+        if (!LerDenominador(r.Status == PromptStatus.OK && r.Text.Trim().Length > 0 ? r.Text : $"1:{atual:0.#}", out double denominador))
+            return "ESCALAJANELA: diga a escala como 1:50 ou 50.";
+        var prova = (ViewportEntity)janela.CloneEntity();
+        prova.DefinirEscala(_ultimaUnidade, denominador);
+        _session.Run(new ChangeViewportViewCommand(janela, janela.ViewCenter, prova.ViewHeight));
+        return $"Janela de vista em 1:{denominador:0.#}.";
+    });
+
+    /// <summary>CAMADAJANELA: congela (ou descongela) camadas só dentro de uma janela de vista.</summary>
+    private void IniciarCamadaDaJanela() => ExecutarComandoInterativo("CAMADAJANELA", async ctx =>
+    {
+        if (await EscolherObjeto(ctx, "CAMADAJANELA: clique na borda da janela de vista", e => e is ViewportEntity) is not ViewportEntity janela)
+            return null;
+        var r = await ctx.GetStringAsync(new StringPromptOptions("CAMADAJANELA: nomes das camadas a congelar nesta janela, separados por vírgula (vazio descongela todas)")
+        {
+            Padrao = string.Join(",", janela.CamadasCongeladas),
+            PermiteVazio = true,
+        });
+        if (r.Status == PromptStatus.Cancel) return null;
+        var nomes = r.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var desconhecidas = nomes.Where(n => !_session.Document.Layers.Any(l => l.Name.Equals(n, StringComparison.OrdinalIgnoreCase))).ToList();
+        if (desconhecidas.Count > 0) return "CAMADAJANELA: não há camada " + string.Join(", ", desconhecidas) + ".";
+        _session.Run(new ChangeViewportFrozenLayersCommand(janela, nomes));
+        return nomes.Length == 0 ? "Todas as camadas descongeladas nesta janela." : $"{nomes.Length} camada(s) congelada(s) nesta janela.";
+    });
+
+    // ── Dividir, medir, desagrupar ─────────────────────────────────────────
+
+    /// <summary>DIVIDIR (em N partes iguais) ou MEDIR (a cada intervalo): marca pontos ao longo do objeto.</summary>
+    private void IniciarDividirOuMedir(bool dividir) => ExecutarComandoInterativo(dividir ? "DIVIDIR" : "MEDIRPONTOS", async ctx =>
+    {
+        string nome = dividir ? "DIVIDIR" : "MEDIRPONTOS";
+        if (await EscolherObjeto(ctx, $"{nome}: clique no objeto", e => e is LineEntity or ArcEntity or CircleEntity or PolylineEntity) is not { } alvo)
+            return null;
+        var valor = await PerguntarMedida(ctx, dividir ? "Em quantas partes" : "Distância entre os pontos", dividir ? 4 : 100, true);
+        if (valor is not { } v) return null;
+        var pontos = dividir ? ModifyBuilders.Dividir(alvo, (int)Math.Round(v)) : ModifyBuilders.Medir(alvo, v);
+        if (pontos.Count == 0) return $"{nome}: nada a marcar com esse valor.";
+        var marcas = pontos.Select(p => (Entity)new PointEntity { Position = p, Layer = _session.ActiveLayer }).ToList();
+        _session.Run(new AddEntitiesCommand(marcas, nome));
+        return $"{nome}: {marcas.Count} ponto(s) marcado(s).";
+    });
+
+    /// <summary>DESAGRUPAR: desfaz os grupos dos objetos escolhidos (os objetos ficam).</summary>
+    private void Desagrupar() => PedirSelecaoEntao("DESAGRUPAR", () =>
+    {
+        var escolhidos = _session.Selection.ToHashSet();
+        int antes = Vinculos.Grupos.Count;
+        Vinculos.Grupos.RemoveAll(g => g.Membros.Any(escolhidos.Contains));
+        Registrar($"{antes - Vinculos.Grupos.Count} grupo(s) desfeito(s).");
+    });
+
+    /// <summary>Clicar num membro de grupo seleciona o grupo todo.</summary>
+    private void ExpandirSelecaoPorGrupos()
+    {
+        foreach (var grupo in Vinculos.Grupos.Where(g => g.Membros.Any(_session.Selection.Contains)).ToList())
+            foreach (var membro in grupo.Membros.Where(m => !_session.Selection.Contains(m)))
+                _session.Selection.Add(membro);
+    }
+}
