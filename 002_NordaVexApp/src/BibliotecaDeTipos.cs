@@ -1,3 +1,4 @@
+using System.IO;
 using NordaVex.Core.Building;
 
 namespace NordaVex.App;

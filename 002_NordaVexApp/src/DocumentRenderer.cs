@@ -925,7 +925,7 @@ public static class DocumentRenderer
                 for (int i = 1; i < contorno.Count; i++) recorte.LineTo((float)contorno[i].X, (float)contorno[i].Y);
                 recorte.Close();
                 using var path = recorte.Detach();
-                c.ClipPath(path, SKClipOperation.Intersect, antiAlias: true);
+                c.ClipPath(path, SKClipOperation.Intersect, true);
             }
 
             var altura = (float)img.PixelHeight;

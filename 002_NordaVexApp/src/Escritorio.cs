@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using NordaVex.Core.Output;
 using NordaVex.Core.Quantities;
@@ -207,7 +208,7 @@ internal static class Escritorio
             // Import always rewrites this file, so reading it back needs no other encoding; the
             // warnings from Ler are discarded.
             return File.Exists(CaminhoDaPlanilha)
-                ? PlanilhaDePrecos.Ler(File.ReadAllText(CaminhoDaPlanilha, Encoding.UTF8)).linhas
+                ? PlanilhaDePrecos.Ler(File.ReadAllText(CaminhoDaPlanilha, Encoding.UTF8)).Linhas
                 : [];
         }
         catch (Exception) { return []; }

@@ -37,7 +37,7 @@ public sealed class EstadoDaInterface
     /// <summary>
     /// Kept even while EngatesLigados is false, so turning snapping back on restores the same set.
     /// </summary>
-    public SnapModes Engates       { get; set; } = SnapModes.Padrao;
+    public SnapModes Engates       { get; set; } = SnapModes.Default;
     public bool   EngatesLigados   { get; set; } = true;
     public bool   RastreioLigado   { get; set; } = true;
     public bool   EntradaDinamica  { get; set; } = true;

@@ -359,7 +359,7 @@ public partial class MainWindow
             $"com {origem.Entities.Count:N0} objetos.\n\n" +
             "Importante: é uma CÓPIA do arquivo, não um vínculo. Se o outro desenho for " +
             "alterado depois, será preciso anexá-lo de novo.",
-            "Anexar desenho de fundo", "Anexar", "Cancelar", padraoSim: false);
+            "Anexar desenho de fundo", "Anexar", "Cancelar", perigoso: true);
         if (!confirmado)
             return;
 

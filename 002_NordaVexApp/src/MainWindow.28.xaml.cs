@@ -358,8 +358,7 @@ public partial class MainWindow : Window
             janela.MostrarBarraDoModelo(porta ? "PORTA" : "JANELA", ElementKind.Esquadria, porta);
             ElementType tipo = janela.TipoDeVao(porta);
             double? folga = null;
-            of contagem = new of();
-            contagem.feitos = 0;
+            int feitos = 0;
             KeywordCollection palavras = porta
                 ? new KeywordCollection(new Keyword("Tipo", "T"), new Keyword("Centralizar", "C"), new Keyword("Distância", "D"), new Keyword("Lado", "L"))
                 : new KeywordCollection(new Keyword("Tipo", "T"), new Keyword("Centralizar", "C"), new Keyword("Distância", "D"), new Keyword("Peitoril", "P"), new Keyword("Lado", "L"));
@@ -402,7 +401,7 @@ public partial class MainWindow : Window
                             {
                                 // Backing out of the distance prompt ends the command, reporting
                                 // the count of openings placed so far.
-                                return MainWindow.aya(ref contagem);
+                                return VaosInseridos(feitos);
                             }
 
                             folga = novaFolga;
@@ -425,7 +424,7 @@ public partial class MainWindow : Window
                             });
                             if (peitoril.Status != PromptStatus.OK)
                             {
-                                return MainWindow.aya(ref contagem);
+                                return VaosInseridos(feitos);
                             }
 
                             // Negative sill input is clamped to zero, so a window never starts
@@ -441,7 +440,7 @@ public partial class MainWindow : Window
 
                 if (clique.Status != PromptStatus.OK)
                 {
-                    return MainWindow.aya(ref contagem);
+                    return VaosInseridos(feitos);
                 }
 
                 MainWindow.ColocacaoDeVao c = janela.Colocar(clique.Point, tipo, folga);
@@ -481,7 +480,7 @@ public partial class MainWindow : Window
                 });
                 // Counted only after the model change, so cancelled or failed clicks never add to
                 // the total.
-                contagem.feitos++;
+                feitos++;
                 janela.InfoText.Text = $"{(porta ? "Porta" : "Janela")} a {MeasurementUnits.Formatar(c.AteOInicio)} " + $"de uma ponta e {MeasurementUnits.Formatar(c.AteOFim)} da outra " + $"(medidas no eixo da parede).";
             }
         }

@@ -112,8 +112,8 @@ public partial class MainWindow : Window
             case AppCommand.Forro: DesenharForro(); break;
             case AppCommand.QuadroDeEsquadrias: DesenharQuadroDeEsquadrias(); break;
             case AppCommand.QuadroDeAcabamentos: DesenharQuadroDeAcabamentos(); break;
-            case AppCommand.Porta: InserirVao(todoVazado: true); break;
-            case AppCommand.Janela: InserirVao(todoVazado: false); break;
+            case AppCommand.Porta: ExecutarComandoInterativo("PORTA", new ComandoDeVao { janela = this, porta = true }.ExecutarAsync); break;
+            case AppCommand.Janela: ExecutarComandoInterativo("JANELA", new ComandoDeVao { janela = this, porta = false }.ExecutarAsync); break;
             case AppCommand.PontoDeLuz: LancarPontoDeLuz(); break;
             case AppCommand.Interruptor: LancarInterruptor(); break;
             case AppCommand.Tomada: LancarTomada(); break;
@@ -165,8 +165,8 @@ public partial class MainWindow : Window
             case AppCommand.EstiloDeTexto: EscolherEstiloDeTexto(); break;
             case AppCommand.Hachurar: PedirSelecaoEntao("HACHURAR", Hachurar); break;
             case AppCommand.HachurarArea: HachurarArea(); break;
-            case AppCommand.TrazerParaFrente: PedirSelecaoEntao("FRENTE", () => MudarOrdem(frente: true)); break;
-            case AppCommand.EnviarParaTras: PedirSelecaoEntao("TRÁS", () => MudarOrdem(frente: false)); break;
+            case AppCommand.TrazerParaFrente: PedirSelecaoEntao("FRENTE", () => MudarOrdem(paraFrente: true)); break;
+            case AppCommand.EnviarParaTras: PedirSelecaoEntao("TRÁS", () => MudarOrdem(paraFrente: false)); break;
             case AppCommand.Prancha: InserirPrancha(); break;
             case AppCommand.CriarBloco: PedirSelecaoEntao("BLOCO", CriarBloco); break;
             case AppCommand.InserirBloco: InserirBloco(); break;

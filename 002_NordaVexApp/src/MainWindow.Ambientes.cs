@@ -81,7 +81,7 @@ partial class MainWindow
         string? nome = nomeFixo ?? PromptDialog.PerguntarTexto(
             this, "Ambiente",
             $"Área: {MeasurementUnits.Formatar(EmMetrosQuadrados(achado.Area))} m²   ·   Perímetro: {MeasurementUnits.Formatar(EmMetros(achado.Perimetro))} m\n\n"
-            + "Nome do ambiente:", defaultValue: sugestao);
+            + "Nome do ambiente:", valorInicial: sugestao);
         // A null result means the dialog was cancelled, and nothing is created. A blank answer
         // falls back to the suggestion. Any other answer is trimmed and upper-cased.
         if (nome is null) return false;
@@ -363,7 +363,7 @@ partial class MainWindow
         if (!Dialogos.Confirmar(this,
                 $"O arquivo foi gravado com {pacote.Itens.Count} item(ns).\n\n" +
                 "Mandar também ao sistema de gestão, como modelo de orçamento? Primeiro vem a prévia.",
-                "Quantitativo", confirmText: "Sim", cancelText: "Não", padraoSeguro: false))
+                "Quantitativo", sim: "Sim", nao: "Não", perigoso: false))
             return;
 
         // A null status means there is nothing to log.
@@ -522,7 +522,7 @@ partial class MainWindow
         var url = PromptDialog.PerguntarTexto(this, "Sistema de gestão",
             "Endereço do sistema da Norvale (ex.: app.norvale.example).\n" +
             "Deixe em branco para trabalhar com uma pasta de arquivos.\n\n" + estado,
-            defaultValue: _config.UrlDoSistema);
+            valorInicial: _config.UrlDoSistema);
         if (url is null) return;
         // The address is stored as soon as it is answered, even if a later prompt is cancelled.
         _config.UrlDoSistema = url.Trim();
@@ -532,7 +532,7 @@ partial class MainWindow
             var token = PromptDialog.PerguntarTexto(this, "Sistema de gestão",
                 "Token da API do NordaVex (o FLEX_API_TOKEN do servidor).\n" +
                 "Fica cifrado nesta conta do Windows; em branco mantém o que já está guardado.",
-                defaultValue: "");
+                valorInicial: "");
             if (token is null) return;
             // A blank token keeps the one already stored. Only a non-blank answer overwrites it.
             if (token.Trim().Length > 0) ChaveDoSite.Gravar(token);
@@ -568,7 +568,7 @@ partial class MainWindow
         var pasta = PromptDialog.PerguntarTexto(this, "Sistema de gestão",
             "Pasta com os arquivos composicoes*.json do sistema de gestão.\n" +
             "Deixe em branco para trabalhar só com a cópia local.",
-            defaultValue: _config.PastaDeComposicoes);
+            valorInicial: _config.PastaDeComposicoes);
         if (pasta is null) return;
         _config.PastaDeComposicoes = pasta.Trim();
 

@@ -6,6 +6,8 @@ using NordaVex.Core.Building;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Eletrica;
 using NordaVex.Core.Geometry;
+using NordaVex.Core.Geometry3;
+using NordaVex.App.Documents;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
 using NordaVex.Core.Quantities;
@@ -230,4 +232,123 @@ public partial class MainWindow : Window
             foreach (var membro in grupo.Membros.Where(m => !_session.Selection.Contains(m)))
                 _session.Selection.Add(membro);
     }
+}
+
+public partial class MainWindow
+{
+    // ── Plantas dos pavimentos, em faixa ao lado do prédio ─────────────────
+
+    private List<VistaColocada> PlantasNaFaixa()
+        => _aba?.VistasGeradas.Where(v => v.Receita.Especie == ViewKind.Planta).ToList() ?? new List<VistaColocada>();
+
+    /// <summary>Tira uma planta da faixa: a geometria sai do desenho e a vista da galeria, num passo só do desfazer.</summary>
+    private void TirarDaFaixa(VistaColocada planta)
+    {
+        var galeria = _aba.VistasGeradas;
+        _session.Run(new DeleteEntitiesCommand(planta.Geometria));
+        _session.Run(new UndoableStateCommand(planta.Titulo, () => galeria.Remove(planta), () => galeria.Add(planta)));
+    }
+
+    /// <summary>Uma planta por pavimento, à direita do que o desenho já ocupa; devolve quantas.</summary>
+    private int MontarAFaixa()
+    {
+        if (Modelo is null) return 0;
+        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
+        var faixa = PlantasDosPavimentos.Montar(Modelo, Modelo.Pavimentos, _session.Document, opcoes,
+            TirarAsVistas(_session.Document.CalculateBounds()));
+        double alturaDoTitulo = PlotScale.AlturaNoDesenho(5, opcoes.Unidade, opcoes.DenominadorDaEscala);
+        var galeria = _aba.VistasGeradas;
+        int feitas = 0;
+        foreach (var lugar in faixa.Lugares)
+        {
+            if (Modelo.Pavimentos.FirstOrDefault(p => p.Id == lugar.PavimentoId) is not { } pavimento) continue;
+            var receita = PlantasDosPavimentos.Receita(pavimento, new Point2(faixa.Comum.MinX, faixa.Comum.MinY),
+                new Point2(faixa.Comum.MaxX, faixa.Comum.MaxY), lugar.Deslocamento);
+            var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, opcoes, receita);
+            if (geometria.Count == 0) continue;
+            var colocada = new VistaColocada { Receita = receita, Trecho = PlantasDosPavimentos.Enquadramento(receita, alturaDoTitulo) };
+            colocada.Geometria.AddRange(geometria);
+            _session.Run(new AddEntitiesCommand(geometria, receita.Titulo));
+            _session.Run(new UndoableStateCommand(receita.Titulo, () => galeria.Add(colocada), () => galeria.Remove(colocada)));
+            feitas++;
+        }
+        return feitas;
+    }
+
+    // ── Elevação ───────────────────────────────────────────────────────────
+
+    /// <summary>ELEVACAO: a fachada vista de um dos quatro lados, colocada onde se clicar.</summary>
+    private void GerarElevacao() => ExecutarComandoInterativo("ELEVACAO", async ctx =>
+    {
+        if (!ModeloDisponivel()) return "";
+        var lado = await ctx.GetStringAsync(new StringPromptOptions("ELEVACAO: de que lado se olha")
+        {
+            Palavras = new KeywordCollection(new Keyword("Frente", "F"), new Keyword("Fundos", "U"), new Keyword("Esquerda", "E"), new Keyword("Direita", "D")),
+            Padrao = "Frente",
+            PermiteVazio = true,
+        });
+        if (lado.Status == PromptStatus.Cancel) return null;
+        string nome = lado.Keyword ?? "Frente";
+        // A direção é para onde se olha: de frente (do sul) olha-se para +Y.
+        var direcao = nome switch
+        {
+            "Fundos" => new Point3(0, -1, 0),
+            "Esquerda" => new Point3(1, 0, 0),
+            "Direita" => new Point3(-1, 0, 0),
+            _ => new Point3(0, 1, 0),
+        };
+        var receita = new ViewRecipe { Especie = ViewKind.Elevacao, Titulo = "ELEVAÇÃO " + nome.ToUpperInvariant(), Direcao = direcao };
+        var vista = SectionBuilder.Refazer(Modelo, receita, OpcoesDeVista);
+        if (vista.Vazia) return "O modelo não tem volume para projetar.";
+        var onde = await PerguntarOndeColocar(ctx, vista);
+        if (onde is null) return null;
+        return ColocarVista(vista, receita, onde.Value);
+    });
+
+    // ── Painel da direita ──────────────────────────────────────────────────
+
+    private void AjustarPainelDireito(bool visivel)
+    {
+        PainelDireito.Visibility = visivel ? Visibility.Visible : Visibility.Collapsed;
+        DivisorDireito.Visibility = PainelDireito.Visibility;
+        ColunaDoPainel.Width = visivel ? new GridLength(_config.LarguraDoPainel) : new GridLength(0);
+        ColunaDoDivisor.Width = visivel ? GridLength.Auto : new GridLength(0);
+    }
+
+    private void AlternarPainelDireito()
+    {
+        if (PainelDireito.Visibility == Visibility.Visible && ColunaDoPainel.ActualWidth > 0)
+            _config.LarguraDoPainel = ColunaDoPainel.ActualWidth;
+        AjustarPainelDireito(PainelDireito.Visibility != Visibility.Visible);
+    }
+
+    // ── O modelo ao lado do desenho, e os ajustes ──────────────────────────
+
+    /// <summary>O modelo de construção (.flexmodel.json) ao lado do DWG: lido na abertura.</summary>
+    private void CarregarModelo(Documents.DrawingTab aba, string caminho)
+    {
+        aba.Modelo = ModelStore.Ler(caminho, out string? aviso);
+        aba.AvisoDoModelo = aviso;
+        if (aviso is not null) Registrar(aviso);
+    }
+
+    /// <summary>O modelo gravado ao lado do DWG, na unidade do desenho.</summary>
+    private void GravarModelo(Documents.DrawingTab aba, string caminho)
+    {
+        if (aba.Modelo.Vazio) return;
+        if (!ModelStore.Gravar(aba.Modelo, caminho, aba.Unidade, out string? erro))
+            Dialogos.Erro(this, "O desenho foi salvo, mas o modelo não:\n" + erro);
+    }
+
+    /// <summary>O estado da interface volta aos ajustes e eles vão para o disco (ao fechar).</summary>
+    private void GuardarConfiguracao()
+    {
+        _ui.Gravar(_config);
+        if (_doca is not null) _config.Paletas = _doca.LerEstado();
+        _config.Maximizada = WindowState == WindowState.Maximized;
+        _config.Salvar();
+    }
+
+    private static bool IgualNomeDePapel(string nome, string pedido)
+        => string.Equals(TextNormalizer.Normalizar(nome), TextNormalizer.Normalizar(pedido), StringComparison.Ordinal);
 }

@@ -212,7 +212,7 @@ public static class GuiaDeUso
                 var botoes = grupo.Botoes.Where(b => Casa(b, chave)).ToList();
                 // Groups with no matching button are left out entirely, including their subtitle.
                 if (botoes.Count == 0) continue;
-                bloco.Add(Subtitulo(grupo.Nome));
+                bloco.Add(Subtitulo(grupo.Titulo));
                 foreach (var botao in botoes) bloco.Add(LinhaDeComando(botao, abrirPagina));
             }
             // A tab with no matching group gets no title, so a search shows only the tabs that
@@ -221,7 +221,7 @@ public static class GuiaDeUso
 
             // `SoNoMenu` tabs are labelled as living in the ☰ menu. The rest are labelled with
             // their tab name on the ribbon.
-            destino.Children.Add(Titulo(aba.Nome, aba.SoNoMenu ? "menu ☰" : $"faixa de opções → aba {aba.Nome}"));
+            destino.Children.Add(Titulo(aba.Titulo, aba.SoNoMenu ? "menu ☰" : $"faixa de opções → aba {aba.Titulo}"));
             foreach (var linha in bloco) destino.Children.Add(linha);
         }
 
@@ -246,7 +246,7 @@ public static class GuiaDeUso
     /// </summary>
     private static bool Casa(BotaoDaFaixa b, string chave) =>
         chave.Length == 0
-        || TextNormalizer.Normalizar(b.Nome).Contains(chave, StringComparison.Ordinal)
+        || TextNormalizer.Normalizar(b.Rotulo).Contains(chave, StringComparison.Ordinal)
         || TextNormalizer.Normalizar(b.Dica).Contains(chave, StringComparison.Ordinal)
         || Apelidos(b.Comando).Contains(chave, StringComparison.Ordinal);
 
@@ -313,7 +313,7 @@ public static class GuiaDeUso
         grade.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
         grade.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-        var nome = new TextBlock { Text = b.Nome, TextWrapping = TextWrapping.Wrap };
+        var nome = new TextBlock { Text = b.Rotulo, TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(nome, 0);
         grade.Children.Add(nome);
 

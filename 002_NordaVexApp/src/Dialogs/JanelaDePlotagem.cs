@@ -10,6 +10,7 @@ using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
 using NordaVex.Io;
+using SkiaSharp.Views.WPF;
 
 namespace NordaVex.App.Dialogs;
 
@@ -105,22 +106,22 @@ public static partial class JanelaDePlotagem {
         // que está selecionado (os que estiverem vazios não se oferecem)
         var area = new ComboBox { MinWidth = 200 };
         if (emEspacDeLayout) {
-            area.Items.Add(new ItemDeArea(PlotAreaKind.Sheet, "A prancha (folha inteira)"));
+            area.Items.Add(new ItemDeArea(PlotAreaKind.Prancha, "A prancha (folha inteira)"));
         }
-        area.Items.Add(new ItemDeArea(PlotAreaKind.Extents, "Tudo o que está desenhado"));
+        area.Items.Add(new ItemDeArea(PlotAreaKind.Extensao, "Tudo o que está desenhado"));
         if (ctx.Vista is { TemConteudo: true }) {
-            area.Items.Add(new ItemDeArea(PlotAreaKind.View, "O que está na tela"));
+            area.Items.Add(new ItemDeArea(PlotAreaKind.Vista, "O que está na tela"));
         }
         if (ctx.Selecao is { TemConteudo: true }) {
-            area.Items.Add(new ItemDeArea(PlotAreaKind.Selection, "Os objetos selecionados"));
+            area.Items.Add(new ItemDeArea(PlotAreaKind.Selecao, "Os objetos selecionados"));
         }
-        area.Items.Add(new ItemDeArea(PlotAreaKind.Window, "Janela (dois cliques)"));
+        area.Items.Add(new ItemDeArea(PlotAreaKind.Janela, "Janela (dois cliques)"));
 
         var areaInicial = inicial.Area;
         // A window area with no rectangle cannot be plotted as it stands. It falls back to the
         // sheet in a layout, or to the drawing's extents in the model.
-        if (areaInicial == PlotAreaKind.Window && inicial.Janela == null) {
-            areaInicial = emEspacDeLayout ? PlotAreaKind.Sheet : PlotAreaKind.Extents;
+        if (areaInicial == PlotAreaKind.Janela && inicial.Janela == null) {
+            areaInicial = emEspacDeLayout ? PlotAreaKind.Prancha : PlotAreaKind.Extensao;
         }
         // If the wanted kind is not offered, Items[0] is used. This happens for the view or
         // selection when they are empty, or for the sheet in the model. Items[0] always exists,
@@ -292,28 +293,27 @@ public static partial class JanelaDePlotagem {
 
         PlotConfiguration Ler() {
             // With nothing selected in the area menu, extents are plotted.
-            var escolhida = (area.SelectedItem as ItemDeArea)?.Area ?? PlotAreaKind.Extents;
-            // The with expression copies the record, so the settings below change the copy and
-            // leave inicial as it was.
-            var config = inicial with {
-                Saida = saida.SelectedIndex <= 0 ? "PDF" : ctx.Impressoras[saida.SelectedIndex - 1]
+            var escolhida = (area.SelectedItem as ItemDeArea)?.Area ?? PlotAreaKind.Extensao;
+            // The with expression copies the record, so inicial is left as it was.
+            return inicial with {
+                Saida = saida.SelectedIndex <= 0 ? "PDF" : ctx.Impressoras[saida.SelectedIndex - 1],
+                Papel = papel.SelectedItem is PaperSize tamanho ? tamanho : inicial.Papel,
+                Orientacao = (PlotOrientation)Math.Max(0, orientacao.SelectedIndex),
+                Area = escolhida,
+                Escala = LerEscala(escala.Text),
+                Centralizar = centralizar.IsChecked == true,
+                // A blank or unreadable offset counts as 0 mm.
+                DeslocamentoXMm = LerNumero(dx.Text) ?? 0,
+                DeslocamentoYMm = LerNumero(dy.Text) ?? 0,
+                Cor = (PlotColorMode)Math.Max(0, cor.SelectedIndex),
+                ImprimirEspessuras = espessuras.IsChecked == true,
+                // Copies are kept between 1 and 99: "0", "-3" or "abc" give 1, and "150" gives 99.
+                Copias = int.TryParse(copias.Text, out int quantas) && quantas > 0 ? Math.Min(quantas, 99) : 1,
             };
-            config.Papel = papel.SelectedItem is PaperSize tamanho ? tamanho : inicial.Papel;
-            config.Orientacao = (PlotOrientation)Math.Max(0, orientacao.SelectedIndex);
-            config.Area = escolhida;
-            config.Escala = LerEscala(escala.Text);
-            config.Centralizar = centralizar.IsChecked == true;
-            // A blank or unreadable offset counts as 0 mm.
-            config.DeslocamentoXMm = LerNumero(dx.Text) ?? 0;
-            config.DeslocamentoYMm = LerNumero(dy.Text) ?? 0;
-            config.Cor = (PlotColorMode)Math.Max(0, cor.SelectedIndex);
-            config.ImprimirEspessuras = espessuras.IsChecked == true;
-            // Copies are kept between 1 and 99: "0", "-3" or "abc" give 1, and "150" gives 99.
-            config.Copias = int.TryParse(copias.Text, out int quantas) && quantas > 0 ? Math.Min(quantas, 99) : 1;
-            return config;
         }
 
-        var f = new Formulario {
+        Formulario f = null!;
+        f = new Formulario {
             Janela = janela,
             Saida = saida,
             Papel = papel,
@@ -481,6 +481,28 @@ public static partial class JanelaDePlotagem {
         Plotar,
         /// <summary>Fechar para pedir a janela no desenho (dois cliques) e reabrir depois.</summary>
         EscolherJanela
+    }
+
+    /// <summary>
+    /// Repinta a pré-visualização da folha com a plotagem lida da tela e escreve as medidas; marca
+    /// <see cref="Formulario.NaoCabe"/> quando a área passa da folha nessa escala.
+    /// </summary>
+    private static void Atualizar(Formulario f, Contexto ctx) {
+        var config = f.Ler();
+        var area = DrawingOutput.ResolverArea(ctx.Doc, ctx.Espaco, config, ctx.Vista, ctx.Selecao);
+        var pagina = new DrawingOutput.Pagina(ctx.Doc, ctx.Espaco, config, area, ctx.MmPorUnidade);
+        var pos = pagina.Posicao;
+        f.NaoCabe = !pos.Cabe;
+        // About 300 px on the longer side of the sheet.
+        double pixelsPorMm = 300 / Math.Max(Math.Max(pos.LarguraFolhaMm, pos.AlturaFolhaMm), 1);
+        using (var imagem = DrawingOutput.RenderPage(pagina, pixelsPorMm)) {
+            f.Previa.Source = imagem.ToWriteableBitmap();
+        }
+        double denominador = DenominadorEquivalente(pos, ctx.MmPorUnidade);
+        f.Medida.Text = $"Folha {Num(pos.LarguraFolhaMm)} × {Num(pos.AlturaFolhaMm)} mm · "
+            + (area.TemConteudo ? $"desenho {Num(pos.LarguraNoPapelMm)} × {Num(pos.AlturaNoPapelMm)} mm no papel" : "área vazia")
+            + (denominador > 0 ? $" · escala {DescreverDenominador(denominador)} ({ctx.DescricaoDaUnidade})" : "")
+            + (f.NaoCabe ? " · não cabe na folha" : "");
     }
 
     /// <summary>O que a tela devolve ao fechar.</summary>

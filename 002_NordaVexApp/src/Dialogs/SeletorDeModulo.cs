@@ -177,7 +177,7 @@ public static class SeletorDeModulo
             var direitos = Licenca.Licenciamento.Atual;
             situacaoDoDesenho.Text = Situacao(direitos, ModuloDeVenda.Desenho);
             situacaoDoProjeto.Text = Situacao(direitos, ModuloDeVenda.Projeto);
-            situacaoDoCalculo.Text = Situacao(direitos, ModuloDeVenda.Calculo);
+            situacaoDoCalculo.Text = Situacao(direitos, ModuloDeVenda.RaltaVik);
             resumo.Text = direitos.Resumo;
         }
 
@@ -235,7 +235,7 @@ public static class SeletorDeModulo
     internal static string Situacao(Direitos direitos, ModuloDeVenda modulo)
     {
         // With an exception status, every card gets an empty status line.
-        if (direitos.Situacao == SituacaoDaLicenca.Excecao)
+        if (direitos.Situacao == SituacaoDaLicenca.Desenvolvimento)
         {
             return "";
         }
@@ -244,7 +244,7 @@ public static class SeletorDeModulo
         // free viewer.
         if (!PlanosDosComandos.Libera(direitos, modulo))
         {
-            return direitos.Situacao == SituacaoDaLicenca.Trial
+            return direitos.Situacao == SituacaoDaLicenca.Teste
                 ? "Visualizador grátis · somente leitura"
                 : "Somente leitura";
         }

@@ -1,3 +1,4 @@
+using System.IO;
 using ACadSharp;
 using NordaVex.App.Editing;
 using NordaVex.App.Editing.Prompts;
@@ -57,7 +58,7 @@ public sealed class DrawingTab : IDisposable
     /// A unidade em que o projetista trabalha neste arquivo. Nasce em milimetros;
     /// abrir um arquivo que ja a tem a substitui.
     /// </summary>
-    public DrawingUnit Unidade { get; set; } = DrawingUnit.Millimeters;
+    public DrawingUnit Unidade { get; set; } = DrawingUnit.Milimetro;
 
     /// <summary>
     /// The dispatcher passed in is the one that later runs the scheduled rebuilds, so gravar and

@@ -223,7 +223,7 @@ namespace NordaVex.App.Editing
             // Selection is pruned before tracking so it never holds entities the restored state no
             // longer has.
             LimparSelecaoOrfa();
-            AcompanharMudancas(c.Mudancas(aoDesfazer: true));
+            AcompanharMudancas(c.Mudancas(desfazendo: true));
             SceneChanged?.Invoke();
         }
 
@@ -232,7 +232,7 @@ namespace NordaVex.App.Editing
             var c = Undo.Redo(Document);
             if (c == null) return;
             LimparSelecaoOrfa();
-            AcompanharMudancas(c.Mudancas(aoDesfazer: false));
+            AcompanharMudancas(c.Mudancas(desfazendo: false));
             SceneChanged?.Invoke();
         }
 

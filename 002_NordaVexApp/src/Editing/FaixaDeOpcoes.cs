@@ -424,7 +424,7 @@ public static class FaixaDeOpcoes
                 new(AppCommand.PontoDeAr, "Ponto de ar", "IcArCondicionado", "Ponto de ar-condicionado: tomada, dreno e infraestrutura"),
                 new(AppCommand.CargaTermica, "BTU", "IcCargaTermica", "Carga térmica de cada ambiente e o aparelho sugerido (referência de mercado)"),
             }),
-        }, Disciplina.Ar),
+        }, Disciplina.Climatizacao),
         new("Gás", new List<GrupoDaFaixa>
         {
             new("Rede de gás", new List<BotaoDaFaixa>
@@ -446,7 +446,7 @@ public static class FaixaDeOpcoes
             {
                 new(AppCommand.LevantamentoLogico, "Levantamento", "IcLevantamentoLogico", "Pontos de rede, segurança e automação por ambiente, metros de cabo, o que parece faltar e a cobertura de Wi-Fi (indicativa)"),
             }),
-        }, Disciplina.Logica),
+        }, Disciplina.Rede),
         new("Automação", new List<GrupoDaFaixa>
         {
             new("Dispositivos", new List<BotaoDaFaixa>

@@ -61,14 +61,14 @@ public class MoveTool : Tool
         {
             // In COPY the base stays fixed, so every destination is measured from the same base,
             // not from the last copy.
-            AplicarTransformacao(_alvos, transform, clonar: true, nome: "Copiar");
+            AplicarTransformacao(_alvos, transform, copiar: true, acao: "Copiar");
             _copiasFeitas++;
             Mensagem = $"COPIAR: {_copiasFeitas} cópia(s) criada(s) — clique outro ponto " +
                 "de destino ou Enter/Esc para terminar.";
         }
         else
         {
-            AplicarTransformacao(_alvos, transform, clonar: false, nome: "Mover");
+            AplicarTransformacao(_alvos, transform, copiar: false, acao: "Mover");
             Finished = true;
         }
     }

@@ -122,7 +122,7 @@ public class RotateTool : Tool
         // A turn of effectively zero records no change, yet the tool still finishes.
         if (Math.Abs(giro) > 1e-12)
         {
-            var criados = AplicarTransformacao(_alvos, Transform2.Rotation(centro, giro), copiar: _copiar, nome: "Girar");
+            var criados = AplicarTransformacao(_alvos, Transform2.Rotation(centro, giro), copiar: _copiar, acao: "Girar");
             // After a copy, the new objects become the selection, so a following command acts on
             // the copies.
             if (_copiar && criados.Count > 0)

@@ -95,7 +95,7 @@ public class ScaleTool : Tool
         // A factor of 1 changes nothing, so no undo step is recorded.
         if (fator > 1e-9 && Math.Abs(fator - 1.0) > 1e-12)
         {
-            AplicarTransformacao(_alvos, Transform2.Scaling(fixo, fator, fator), copiar: false, nome: "Escalar");
+            AplicarTransformacao(_alvos, Transform2.Scaling(fixo, fator, fator), copiar: false, acao: "Escalar");
         }
 
         Finished = true;

@@ -766,7 +766,7 @@ public class HatchPickTool : Tool
         };
         hachura.Loops.Add(contorno);
 
-        Session.Run(new AddEntitiesCommand(new[] { Session.Estampar(hachura) }, "Hachurar área", select: true));
+        Session.Run(new AddEntitiesCommand(new[] { Session.Estampar(hachura) }, "Hachurar área"));
         _areas++;
         Mensagem = $"HACHURAR: {_areas} área(s) preenchida(s) — clique em outra ou tecle Enter.";
     }

@@ -12,9 +12,9 @@ internal static class AberturaDaLicenca
         var direitos = Licenciamento.Carregar();
         // The welcome message is shown once, only for a valid licence; other states show their
         // message only when it is non-empty.
-        if (direitos.Situacao == SituacaoDaLicenca.Valida && !Licenciamento.BoasVindasJaMostradas)
+        if (direitos.Situacao == SituacaoDaLicenca.Ativa && !Licenciamento.BoasVindasJaMostradas)
             JanelaDaLicenca.MostrarBoasVindas();
-        else if (direitos.Mensagem.Length > 0 && direitos.Situacao != SituacaoDaLicenca.Valida)
+        else if (direitos.Mensagem.Length > 0 && direitos.Situacao != SituacaoDaLicenca.Ativa)
             System.Windows.MessageBox.Show(direitos.Mensagem, "NordaVex — licença",
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
         IniciarConferencia();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -238,9 +239,9 @@ static class JanelaDaLicenca
             conferir.Visibility = temArquivo ? Visibility.Visible : Visibility.Collapsed;
             liberar.Visibility = temArquivo ? Visibility.Visible : Visibility.Collapsed;
 
-            // The trial block appears only in the CarenciaExpirada situation. In every other
+            // The trial block appears only in the SemLicenca situation. In every other
             // situation, including read-only ones, it stays hidden.
-            blocoTeste.Visibility = d.Situacao == SituacaoDaLicenca.CarenciaExpirada
+            blocoTeste.Visibility = d.Situacao == SituacaoDaLicenca.SemLicenca
                 ? Visibility.Visible
                 : Visibility.Collapsed;
 

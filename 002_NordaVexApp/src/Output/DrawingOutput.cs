@@ -23,7 +23,7 @@ public static class DrawingOutput
     {
         switch (config.Area)
         {
-            case PlotAreaKind.LimitesDoPapel:
+            case PlotAreaKind.Prancha:
                 if (espaco != null)
                     return espaco.Papel;
                 break;
@@ -31,7 +31,7 @@ public static class DrawingOutput
                 if (config.Janela is { TemConteudo: true } janela)
                     return janela;
                 break;
-            case PlotAreaKind.VistaAtual:
+            case PlotAreaKind.Vista:
                 if (vistaAtual is { TemConteudo: true } vista)
                     return vista;
                 break;
@@ -150,8 +150,8 @@ public static class DrawingOutput
         double milimetrosPorUnidade = posicao.MmPorUnidade > 1e-12 ? 1.0 / posicao.MmPorUnidade : 0;
         double espessura = pagina.Config.ImprimirEspessuras ? milimetrosPorUnidade : 0.0;
         using var figura = ComEspaco(pagina.Doc, pagina.Espaco, () => DocumentRenderer.Record(
-            pagina.Doc, showGrid: true, unidadesDeDesenhoPorMm: espessura, usarPlotStyle: true, corDaFolha: false,
-            pagina.Config.Cor, controle: null));
+            pagina.Doc, fundoClaro: true, unidadesPorMilimetro: espessura, paraImpressao: true, realcarModelo: false,
+            pagina.Config.Cor, apagada: null));
         canvas.Save();
         canvas.SetMatrix(canvas.TotalMatrix.PreConcat(para));
         var area = posicao.Area;

@@ -52,19 +52,19 @@ public class LayerVm : INotifyPropertyChanged
     public bool IsVisible
     {
         get => Camada.IsVisible;
-        set => Definir(Camada.IsVisible, value, v => new ChangeLayerPropertiesCommand(Camada, isVisible: v), nameof(IsVisible));
+        set => Definir(Camada.IsVisible, value, v => new ChangeLayerPropertiesCommand(Camada, visivel: v), nameof(IsVisible));
     }
 
     public bool IsLocked
     {
         get => Camada.IsLocked;
-        set => Definir(Camada.IsLocked, value, v => new ChangeLayerPropertiesCommand(Camada, isLocked: v), nameof(IsLocked));
+        set => Definir(Camada.IsLocked, value, v => new ChangeLayerPropertiesCommand(Camada, travada: v), nameof(IsLocked));
     }
 
     public bool IsPlottable
     {
         get => Camada.IsPlottable;
-        set => Definir(Camada.IsPlottable, value, v => new ChangeLayerPropertiesCommand(Camada, isPlottable: v), nameof(IsPlottable));
+        set => Definir(Camada.IsPlottable, value, v => new ChangeLayerPropertiesCommand(Camada, imprime: v), nameof(IsPlottable));
     }
 
     public double LineWeightMm
@@ -72,14 +72,14 @@ public class LayerVm : INotifyPropertyChanged
         get => Camada.LineWeightMm;
         // The weight is clamped to 0 through 2.11 mm before the comparison, so an out-of-range
         // value equal to the current one after clamping makes no command.
-        set => Definir(Camada.LineWeightMm, Math.Clamp(value, 0, 2.11), v => new ChangeLayerPropertiesCommand(Camada, lineWeightMm: v), nameof(LineWeightMm));
+        set => Definir(Camada.LineWeightMm, Math.Clamp(value, 0, 2.11), v => new ChangeLayerPropertiesCommand(Camada, espessura: v), nameof(LineWeightMm));
     }
 
     public string LineTypeName
     {
         get => Camada.LineTypeName;
         // A null line type becomes "Continuous".
-        set => Definir(Camada.LineTypeName, value ?? "Continuous", v => new ChangeLayerPropertiesCommand(Camada, lineTypeName: v), nameof(LineTypeName));
+        set => Definir(Camada.LineTypeName, value ?? "Continuous", v => new ChangeLayerPropertiesCommand(Camada, tipoDeLinha: v), nameof(LineTypeName));
     }
 
     public bool EhAtual
@@ -96,7 +96,7 @@ public class LayerVm : INotifyPropertyChanged
     /// <summary>
     /// Colour changes notify Brush, since the swatch is what the view binds to.
     /// </summary>
-    public void DefinirCor(ColorRgb cor) => Definir(Camada.Color, cor, c => new ChangeLayerPropertiesCommand(Camada, color: c), nameof(Brush));
+    public void DefinirCor(ColorRgb cor) => Definir(Camada.Color, cor, c => new ChangeLayerPropertiesCommand(Camada, cor: c), nameof(Brush));
 
     private void Definir<T>(T atual, T novo, Func<T, ChangeLayerPropertiesCommand> comando, string nome)
     {

@@ -1,3 +1,4 @@
+using System.IO;
 using NordaVex.Core.Building;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
@@ -57,7 +58,7 @@ public static class MiniaturaDeTipo
 			Level pav = modelo.PavimentoAtual;
 			Amostrar(modelo, tipo, pav);
 			List<Entity> ents = PlanGenerator.Gerar(modelo, pav, doc,
-				new PlanOptions { Unidade = DrawingUnit.Milimetros, DesenharFolhaDaPorta = true });
+				new PlanOptions { Unidade = DrawingUnit.Milimetro, DesenharFolhaDaPorta = true });
 			if (ents.Count == 0)
 				return null;
 			doc.ModelEntities.AddRange(ents);
@@ -105,7 +106,7 @@ public static class MiniaturaDeTipo
 					Fim = new Point2(AmostraM, 0),
 				});
 				break;
-			case ElementKind.Abertura:
+			case ElementKind.Esquadria:
 				// Hospedeira: a própria peça do tipo como vão de uma parede-padrão.
 				// Peça alta (> 1,90 m) é porta: peitoril zero; janela recebe o peitoril 1,10 m.
 				ElementType hospedeira = ElementTypeCatalog.PadraoDe(ElementKind.Parede);
@@ -141,7 +142,7 @@ public static class MiniaturaDeTipo
 					Centro = Point2.Origin,
 				});
 				break;
-			case ElementKind.Estrutura:
+			case ElementKind.Tesoura:
 				modelo.Acrescentar(new TrussElement
 				{
 					Tipo = tipo,
@@ -164,14 +165,14 @@ public static class MiniaturaDeTipo
 					Centro = Point2.Origin,
 				});
 				break;
-			case ElementKind.Mobilia:
+			case ElementKind.Mobiliario:
 				modelo.Acrescentar(new FurnitureElement
 				{
 					Tipo = tipo,
 					Posicao = Point2.Origin,
 				});
 				break;
-			case ElementKind.Dispositivo:
+			case ElementKind.Ponto:
 				modelo.Acrescentar(new DeviceElement
 				{
 					Tipo = tipo,
@@ -179,7 +180,7 @@ public static class MiniaturaDeTipo
 					AlturaDeMontagemM = tipo.AlturaM,
 				});
 				break;
-			case ElementKind.Instalacao:
+			case ElementKind.Rede:
 				var rede = new NetworkElement { Tipo = tipo };
 				rede.Caminho.Add(new Point2(0, 0));
 				rede.Caminho.Add(new Point2(AmostraM, 0));

@@ -234,13 +234,13 @@ public static class SceneRenderer3
         ? new SKColor(242, 138, 76)
         : especie switch
         {
-            FaceKind.Base => new SKColor(228, 221, 208),
+            FaceKind.Parede => new SKColor(228, 221, 208),
             FaceKind.Cobertura => new SKColor(168, 168, 164),
-            FaceKind.Pilar => new SKColor(139, 94, 60),
+            FaceKind.Estrutura => new SKColor(139, 94, 60),
             FaceKind.Vidro => new SKColor(156, 196, 216),
-            FaceKind.Geminada => new SKColor(201, 190, 172),
-            FaceKind.LouçaDePiscina => new SKColor(176, 90, 58),
-            FaceKind.ProjecaoDoPlano => new SKColor(200, 169, 126),
+            FaceKind.Piso => new SKColor(201, 190, 172),
+            FaceKind.Esquadria => new SKColor(176, 90, 58),
+            FaceKind.Mobiliario => new SKColor(200, 169, 126),
             _ => new SKColor(154, 168, 134),
         };
 

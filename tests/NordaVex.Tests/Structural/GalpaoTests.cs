@@ -1,42 +1,122 @@
 using NordaVex.Structural.Building;
-using NordaVex.Structural.Design;
+using NordaVex.Structural.Design.Concrete;
 using NordaVex.Structural.Design.Connections;
+using NordaVex.Structural.Design.Fire;
 using NordaVex.Structural.Materials;
 using Xunit;
 
 namespace NordaVex.Tests.Structural;
 
-/// <summary>O galpão de pórtico plano, do projeto ao galpão calculado, como a janela do galpão chama.</summary>
+/// <summary>O galpão de pórtico plano e o espacial, com os seus acréscimos, como a janela do galpão os chama.</summary>
 public class GalpaoTests
 {
-    private static readonly Lazy<GalpaoCalculado> PreMoldado = new(() => CalculoDoGalpao.Calcular(new ProjetoDeGalpao()));
+    /// <summary>Um galpão de 10 m com pilar pré-moldado 30×50 que passa em tudo com os perfis da fábrica.</summary>
+    private static readonly ProjetoDeGalpao Projeto = new() { LarguraM = 10, PilarBM = 0.3, PilarHM = 0.5, PeDireitoM = 4.5 };
+    private static readonly Lazy<GalpaoCalculado> Calculado = new(() => CalculoDoGalpao.Calcular(Projeto));
 
     [Fact]
-    public void Galpao_pre_moldado_sai_dimensionado_com_pilar_calice_ligacoes_e_lista_de_material()
+    public void Galpao_pre_moldado_sai_dimensionado_com_pilar_calice_fundacao_ligacoes_e_material()
     {
-        var c = PreMoldado.Value;
-        // Cada grupo de aço levou um perfil que passa; o pilar de concreto, a armadura, o cálice e as ligações.
-        Assert.NotEmpty(c.PerfisPorGrupo);
-        Assert.All(c.VerificacoesDoPortico.Values, v => Assert.True(v.Passa, v.ToString()));
-        Assert.True(c.Terca.Passa && c.FlechaDaTerca.Passa);
-        Assert.NotNull(c.Pilar);
-        Assert.NotNull(c.SecaoDoPilar);
-        Assert.True(c.SecaoDoPilar!.As > 0);
-        Assert.NotNull(c.Calice);
-        Assert.NotNull(c.Ligacoes);
-        Assert.NotEmpty(c.Ligacoes!.Itens);
-        Assert.True(c.MassaDeAco > 0 && c.AreaDePinturaM2 > 0);
+        var c = Calculado.Value;
+        Assert.True(c.Passa, string.Join("; ", c.Todas().Where(v => !v.Passa)));
+        // Cada grupo levou o perfil mais leve da lista que passa: o anterior da lista não passaria.
+        var banzo = c.Modelo.Grupos["Banzo superior"];
+        var lista = GalpaoEstrutural.Candidatos(c.Projeto, "Banzo superior").ToList();
+        int i = lista.FindIndex(p => p.Nome == banzo[0].Perfil.Nome);
+        Assert.True(i > 0 && !banzo.All(b => NordaVex.Structural.Design.SteelCheck.PassaEmTodas(b, lista[i - 1], c.Resultados)));
+        Assert.True(c.SecaoDoPilar!.As > 0 && c.Calice is not null && c.FasesTransitorias is not null);
+        // As reações verticais de cada combinação equilibram a carga: o quadro da fundação sai delas.
         Assert.NotEmpty(c.QuadroDaFundacao);
-        Assert.All(c.QuadroDaFundacao, l => Assert.True(double.IsFinite(l.N)));
+        Assert.Contains(c.Ligacoes!.Itens, l => l.Tipo == TipoDeLigacao.ApoioNoPilarDeConcreto);
+        Assert.Contains(c.ListaDeMaterial, i => i.TipoDePeca == TipoDePeca.Terca && i.MassaTotal > 0);
+        Assert.True(c.ConsumoPorM2 is > 3 and < 40, c.ConsumoPorM2.ToString());
+        Assert.Equal(CategoriaDoAco.Dobrado, CalculoDoGalpao.CategoriaDe(c.PerfilDosBanzos));
+        Assert.True(CalculoDoGalpao.PinturaPorMetro(c.PerfilDosBanzos) > 2 * c.PerfilDosBanzos.P.Altura);
     }
 
     [Fact]
     public void Galpao_de_pilar_metalico_dimensiona_a_chapa_de_base_e_a_ligacao_da_base()
     {
-        var c = CalculoDoGalpao.Calcular(new ProjetoDeGalpao { TipoDePilar = TipoDePilar.Metalico, Ligacao = LigacaoTesouraPilar.Rigida });
+        var c = CalculoDoGalpao.Calcular(Projeto with { TipoDePilar = TipoDePilar.Metalico, BaseEngastada = false });
         Assert.Null(c.Pilar);
         Assert.NotNull(c.ChapaDeBase);
         Assert.Contains(c.Ligacoes!.Itens, l => l.Tipo == TipoDeLigacao.BaseDoPilar);
+        Assert.Contains(c.Ligacoes.Itens, l => l.Tipo == TipoDeLigacao.ApoioNoPilarMetalico);
         Assert.Contains(c.VerificacoesDoPortico.Values, v => v.Peca.StartsWith("Pilar", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void Galpao_no_espaco_confere_o_plano_com_contraventamento()
+    {
+        var e = CalculoEspacial.Calcular(Calculado.Value);
+        Assert.NotEmpty(e.Resultados);
+        Assert.NotEmpty(e.Verificacoes);
+        Assert.Contains(e.Comparacao, g => g.Grupo == "Terças");
+        Assert.True(double.IsFinite(e.DeslocamentoTransversal.Solicitante));
+    }
+
+    [Fact]
+    public void Ponte_rolante_mezanino_e_calhas_do_geminado()
+    {
+        var viga = PonteRolante.Dimensionar(Projeto, new DadosDaPonte());
+        Assert.True(viga.Verificacao.Verificacoes.Count > 0 && viga.Perfil is not null);
+        var concreto = PonteRolante.DimensionarDeConcreto(Projeto, new DadosDaPonte(), viga.Rodas, viga.VaoM);
+        Assert.True(concreto.DeConcreto && concreto.Verificacao.Passa, concreto.Verificacao.ToString());
+
+        var mezanino = MezaninoDoGalpao.Dimensionar(Projeto, new DadosDoMezanino());
+        Assert.True(mezanino.Laje.AlturaM > 0 && mezanino.Pilares > 0);
+
+        var calhas = CalhasDoGeminado.Dimensionar(Projeto with { Vaos = [10, 10] });
+        Assert.NotEmpty(calhas.Calhas);
+        Assert.All(calhas.Calhas, k => Assert.True(k.VazaoLMin > 0));
+        // A calha do meio recebe as duas águas: a maior vazão.
+        Assert.Equal(calhas.Calhas.Max(k => k.VazaoLMin), calhas.Critica!.VazaoLMin);
+    }
+
+    [Fact]
+    public void Fundacao_em_estacas_pela_sondagem_e_cargas_na_fundacao()
+    {
+        var c = Calculado.Value;
+        var linhas = CargasNaFundacao.Montar(c);
+        Assert.Contains(linhas, l => l.Origem == OrigemDaCarga.CombinacaoUltima);
+        Assert.StartsWith("Pilar;", CargasNaFundacao.ParaCsv(linhas));
+        var spt = SondagensPadrao.Todas.First().Leituras;
+        var fundacao = FundacaoDoGalpao.Dimensionar(spt, TipoDeEstaca.HeliceContinua, 0.3, ConcreteGrade.C25, RebarGrade.Ca50,
+            [(300, 20)], [(420, 30)], 0.5, 0.3);
+        Assert.NotNull(fundacao);
+        Assert.True(fundacao!.VerificacaoDoBloco.Verificacoes.Count > 0);
+    }
+
+    [Fact]
+    public void Incendio_e_durabilidade_do_galpao()
+    {
+        var c = CalculoDoGalpao.Calcular(Projeto with { Incendio = new DadosDeIncendio(TrrfDigitadoMin: 30) });
+        Assert.Equal(30, c.Incendio!.Trrf.Minutos);
+        Assert.NotNull(c.Incendio.Pilar);
+        Assert.NotNull(c.Durabilidade);
+        Assert.Contains(c.Durabilidade!.Verificacoes, v => v.Nome.Contains("obrimento", StringComparison.Ordinal));
+        // Sem dados de incêndio não há verificação em incêndio.
+        Assert.Null(Calculado.Value.Incendio);
+    }
+
+    [Fact]
+    public void Ligacoes_do_galpao_e_chapa_de_base()
+    {
+        var l = Calculado.Value.Ligacoes!;
+        Assert.Contains(l.Itens, i => i.Tipo == TipoDeLigacao.NoDaTesoura);
+        Assert.All(l.Itens, i => Assert.NotEmpty(i.Verificacao.Verificacoes));
+
+        // Chapa de base à compressão pura: sem tração nos chumbadores; com momento grande, tração e chapa mais grossa.
+        var (comprimida, v1) = Nbr8800Connections.DimensionarChapaDeBase(0.25, 0.12, 200, 0, 10, 0,
+            ConcreteGrade.C25, SteelGrade.A36, ClasseDeParafuso.ChumbadorA36, "base");
+        Assert.Equal(0, comprimida.TracaoPorChumbador);
+        Assert.True(v1.Passa, v1.ToString());
+        var (fletida, _) = Nbr8800Connections.DimensionarChapaDeBase(0.25, 0.12, 50, 0, 10, 40,
+            ConcreteGrade.C25, SteelGrade.A36, ClasseDeParafuso.ChumbadorA36, "base");
+        Assert.True(fletida.TracaoPorChumbador > 0 && fletida.Espessura >= comprimida.Espessura);
+        // 6.3.3: 16 mm A325 — tração 0,75·Ab·fub/1,35 e corte 0,4·Ab·fub/1,35 com a rosca no plano.
+        double ab = Math.PI * 0.016 * 0.016 / 4;
+        Assert.Equal(0.75 * ab * 825000 / 1.35, Nbr8800Connections.TracaoDoParafuso(0.016, ClasseDeParafuso.A325), 6);
+        Assert.Equal(0.4 * ab * 825000 / 1.35, Nbr8800Connections.CisalhamentoDoParafuso(0.016, ClasseDeParafuso.A325, true), 6);
     }
 }

@@ -56,11 +56,14 @@ public class EstruturaLivreTests
     }
 
     [Fact]
-    public void Calculo_reprova_o_perfil_fixo_pequeno_demais_e_o_diagnostico_acusa_o_no_solto()
+    public void Calculo_reprova_o_perfil_fixo_pequeno_demais_a_sugestao_corrige_e_o_diagnostico_acusa_o_no_solto()
     {
-        var m = Portico(carga: 60);
-        m = m with { Grupos = [new GrupoLivre("Viga") { PerfilFixo = CalculoLivre.Candidatos(m.GrupoDa(m.Barras[1]), m.Opcoes)[0].Nome }] };
-        Assert.False(CalculoLivre.Calcular(m).Passa);
+        var m = Portico();
+        m = m with { Grupos = [GrupoLivre.PadraoDo(PapelLivre.Viga, "Viga") with { PerfilFixo = CalculoLivre.Candidatos(m.GrupoDa(m.Barras[1]), m.Opcoes)[0].Nome }] };
+        var reprovado = CalculoLivre.Calcular(m);
+        Assert.False(reprovado.Passa);
+        // A correção sugerida (o perfil automático, a base, ...) é testada e alguma passa.
+        Assert.Contains(SugestoesDaEstruturaLivre.Testar(m, reprovado, TabelaDeCustos.Padrao), s => s.Passa);
 
         var solto = EditorLivre.NovaBarra(Portico(), new Vetor3(10, 0, 0), new Vetor3(10, 0, 3), new BarraLivre(0, 0)).Modelo;
         Assert.Contains(DiagnosticoLivre.Diagnosticar(solto), p => p.Gravidade == GravidadeDoProblema.Erro);
@@ -156,6 +159,7 @@ public class EstruturaLivreTests
     {
         var resultados = ManualDeValidacao.RodarTodos();
         Assert.NotEmpty(resultados);
+        Assert.NotEmpty(ManualDeValidacao.ComoDocumento().Secoes);
         Assert.All(resultados, r => Assert.True(r.Erro.Length == 0 && r.Passa, r.Caso.Id + ": " + r.Erro + " obtido " + r.Obtido));
     }
 }

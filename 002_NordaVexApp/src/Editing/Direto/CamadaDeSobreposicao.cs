@@ -158,10 +158,10 @@ public sealed class CamadaDeSobreposicao
 
         // O DESLOCAMENTO da coisa, aplicado por cima de onde ela ancora — em DIPs, e
         // por cima de AMBAS as ancoragens, do mundo e da tela.
-        xPonta += item.Deslocamento.dx * pixelsPorDip;
+        xPonta += item.Deslocamento.X * pixelsPorDip;
         // The offset is in DIPs for both anchors; with an offset of (0, -20) at 1.5 pixels per DIP
         // the box centre moves 30 pixels up.
-        yPonta += item.Deslocamento.dy * pixelsPorDip;
+        yPonta += item.Deslocamento.Y * pixelsPorDip;
 
         // A LETRA TEM SEMPRE O TAMANHO DA TELA, e a folga tambem e medida em DIPs e
         // multiplicada pelo mesmo fator de tela: a forma sai a mesma em qualquer DPI.

@@ -18,10 +18,10 @@ internal static class DesenhoDaAncoragemSkia
         // Escala única em todas as vistas = 1 unidade do modelo = k px no desenho. Assim a geometria
         // sai na mesma escala em cada quadro (sem auto-letterbox vista-a-vista).
         var caixaPlanta = det.Planta.Caixa; var caixaCX = det.CorteX.Caixa; var caixaCY = det.CorteY.Caixa;
-        var wPlanta = (float)(caixaPlanta.MaxX - caixaPlanta.MinX);
-        var hPlanta = (float)(caixaPlanta.MaxY - caixaPlanta.MinY);
-        var wCortes = (float)System.Math.Max(caixaCX.MaxX - caixaCX.MinX, caixaCY.MaxX - caixaCY.MinX);
-        var hCortes = (float)((caixaCX.MaxY - caixaCX.MinY) + (caixaCY.MaxY - caixaCY.MinY));
+        var wPlanta = (float)(caixaPlanta.XMax - caixaPlanta.XMin);
+        var hPlanta = (float)(caixaPlanta.YMax - caixaPlanta.YMin);
+        var wCortes = (float)System.Math.Max(caixaCX.XMax - caixaCX.XMin, caixaCY.XMax - caixaCY.XMin);
+        var hCortes = (float)((caixaCX.YMax - caixaCX.YMin) + (caixaCY.YMax - caixaCY.YMin));
         const float margem = 26, labelTop = 18, gapX = 20, gapY = 30;
         // The plan sits beside the wider of the two sections, so the width budget is shared by
         // their sum.
@@ -44,7 +44,7 @@ internal static class DesenhoDaAncoragemSkia
         var dirX = esq + wPlanta * k + margem + gapX;
         var topoCorte = area.Top + margem + labelTop;
         DesenharVista(c, det.CorteX, new SKPoint(dirX, topoCorte), k, fundoClaro);
-        var alturaCorteX = (float)(caixaCX.MaxY - caixaCX.MinY) * k;
+        var alturaCorteX = (float)(caixaCX.YMax - caixaCX.YMin) * k;
         // Section Y is placed below section X's scaled height plus room for its own title, which
         // is drawn 10 px above each view's corner.
         var topoCorteY = topoCorte + alturaCorteX + labelTop + gapY;
@@ -178,21 +178,21 @@ internal static class DesenhoDaAncoragemSkia
         var p = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 1.2f };
         (SKColor cor, float espessura) via = t switch
         {
-            TracoDoDetalhe.Vidro => (fundoClaro ? new SKColor(120, 125, 135) : new SKColor(150, 156, 168), 1.2f),
-            TracoDoDetalhe.Perfil => (fundoClaro ? new SKColor(40, 40, 40) : new SKColor(235, 235, 235), 2.6f),
-            TracoDoDetalhe.Barra => (new SKColor(232, 80, 10), 1.8f),
-            TracoDoDetalhe.Tampa => (fundoClaro ? new SKColor(190, 30, 30) : new SKColor(255, 110, 90), 1.6f),
-            TracoDoDetalhe.CaboEco => (new SKColor(232, 80, 10, 170), 1f),       // tracejado
-            TracoDoDetalhe.CaboProto => (new SKColor(0, 160, 210), 1f),
-            TracoDoDetalhe.Cota => (fundoClaro ? new SKColor(20, 130, 60) : new SKColor(90, 220, 130), 1.6f),              // verde pra leader line / cota
-            TracoDoDetalhe.CentroBarra => (fundoClaro ? new SKColor(130, 130, 130) : new SKColor(120, 120, 130), 0.8f),     // linha cinza de eixo
+            TracoDoDetalhe.Concreto => (fundoClaro ? new SKColor(120, 125, 135) : new SKColor(150, 156, 168), 1.2f),
+            TracoDoDetalhe.Aco => (fundoClaro ? new SKColor(40, 40, 40) : new SKColor(235, 235, 235), 2.6f),
+            TracoDoDetalhe.Chumbador => (new SKColor(232, 80, 10), 1.8f),
+            TracoDoDetalhe.Borda => (fundoClaro ? new SKColor(190, 30, 30) : new SKColor(255, 110, 90), 1.6f),
+            TracoDoDetalhe.Oculto => (new SKColor(232, 80, 10, 170), 1f),       // tracejado
+            TracoDoDetalhe.Cone => (new SKColor(0, 160, 210), 1f),
+            TracoDoDetalhe.Armadura => (fundoClaro ? new SKColor(20, 130, 60) : new SKColor(90, 220, 130), 1.6f),              // verde pra leader line / cota
+            TracoDoDetalhe.Eixo => (fundoClaro ? new SKColor(130, 130, 130) : new SKColor(120, 120, 130), 0.8f),     // linha cinza de eixo
             _ => (fundoClaro ? new SKColor(150, 150, 150) : new SKColor(110, 110, 118), 1f),
         };
         p.Color = via.cor; p.StrokeWidth = via.espessura;
         // The dash effects belong to the caller and are shared across paints, so they must outlive
         // every paint returned here.
-        if (t is TracoDoDetalhe.CaboEco or TracoDoDetalhe.CaboProto) p.PathEffect = tracejado;
-        if (t is TracoDoDetalhe.CentroBarra) p.PathEffect = tracoPonto;
+        if (t is TracoDoDetalhe.Oculto or TracoDoDetalhe.Cone) p.PathEffect = tracejado;
+        if (t is TracoDoDetalhe.Eixo) p.PathEffect = tracoPonto;
         return p;
     }
 }

@@ -211,9 +211,9 @@ public partial class JanelaDaAncoragem : Window
     /// <summary>O nome do tipo de chumbador.</summary>
     internal static string NomeDoTipo(TipoDeChumbador t) => t switch
     {
-        TipoDeChumbador.EmbutidoComPorca => "Moldado no local, com porca/arruela ou placa na ponta",
-        TipoDeChumbador.EmbutidoComGancho => "Moldado no local, com gancho",
-        TipoDeChumbador.PosInstaladoMecanico => "Pós-instalado mecânico (Parabolt, Hardbolt…)",
+        TipoDeChumbador.MoldadoComCabeca => "Moldado no local, com porca/arruela ou placa na ponta",
+        TipoDeChumbador.MoldadoComGancho => "Moldado no local, com gancho",
+        TipoDeChumbador.Mecanico => "Pós-instalado mecânico (Parabolt, Hardbolt…)",
         _ => "Pós-instalado químico (adesivo)",
     };
 
@@ -227,14 +227,14 @@ public partial class JanelaDaAncoragem : Window
         if (atual.Tipo == t) return;
 
         Chumbador novo;
-        if (t is TipoDeChumbador.PosInstaladoMecanico or TipoDeChumbador.PosInstaladoQuimico)
+        if (t is TipoDeChumbador.Mecanico or TipoDeChumbador.Quimico)
         {
             // Only products whose Problema() returns null are offered, so a catalogue entry with
             // missing data is never selected as the default.
             var prod = _cadastro.FirstOrDefault(x => x.Tipo == t && x.Problema() is null);
             if (prod is null)
             {
-                StatusText.Text = t == TipoDeChumbador.PosInstaladoQuimico
+                StatusText.Text = t == TipoDeChumbador.Quimico
                     ? "Não há químico cadastrado: cadastre o da ficha em Produtos… (produto sem dado não é calculado)."
                     : "Não há chumbador mecânico cadastrado.";
                 // The form is rebuilt even on refusal, so the type picker returns to the type
@@ -253,7 +253,7 @@ public partial class JanelaDaAncoragem : Window
             // Embedment has a 200 mm floor, and the hooked bar a 400 mm floor on its straight
             // length.
             double hef = Math.Max(atual.Hef, .2);
-            novo = t == TipoDeChumbador.EmbutidoComGancho
+            novo = t == TipoDeChumbador.MoldadoComGancho
                 ? Chumbador.ComGancho(diametro, aco, Math.Max(hef, .4), false)
                 : Chumbador.ComCabeca(diametro, aco, hef, CabecaDoChumbador.PorcaEArruela, 0, 0);
         }
@@ -268,21 +268,21 @@ public partial class JanelaDaAncoragem : Window
         _campos.Escolha<double>("Diâmetro", diametros, diametros.FirstOrDefault(d => Math.Abs(d - cb.Diametro) < 1e-6),
             d => Barras.First(b => b.Diametro == d).Rotulo,
             d => Mudar(_ligacao with { Chumbador = Refazer(cb, diametro: d, cabecaPadrao: true) }, remontar: true));
-        _campos.Numero(cb.Tipo == TipoDeChumbador.EmbutidoComGancho ? "Trecho reto embutido até o gancho (mm)" : "Profundidade efetiva hef (mm)", cb.Hef * 1000,
+        _campos.Numero(cb.Tipo == TipoDeChumbador.MoldadoComGancho ? "Trecho reto embutido até o gancho (mm)" : "Profundidade efetiva hef (mm)", cb.Hef * 1000,
             v =>
             {
                 string? erro = Positivo(v, "A profundidade");
                 if (erro is not null) return erro;
                 Mudar(_ligacao with { Chumbador = Refazer(_ligacao.Chumbador, hef: v!.Value / 1000) });
                 return null;
-            }, cb.Tipo == TipoDeChumbador.EmbutidoComPorca ? "Da superfície do concreto à face de apoio da cabeça." : "");
-        if (cb.Tipo == TipoDeChumbador.EmbutidoComPorca)
+            }, cb.Tipo == TipoDeChumbador.MoldadoComCabeca ? "Da superfície do concreto à face de apoio da cabeça." : "");
+        if (cb.Tipo == TipoDeChumbador.MoldadoComCabeca)
         {
-            CabecaDoChumbador[] opcoes = { CabecaDoChumbador.PorcaEArruela, CabecaDoChumbador.PlacaQuadrada, CabecaDoChumbador.SoPorca };
+            CabecaDoChumbador[] opcoes = { CabecaDoChumbador.PorcaEArruela, CabecaDoChumbador.PlacaQuadrada, CabecaDoChumbador.PorcaSextavada };
             _campos.Escolha<CabecaDoChumbador>("Cabeça na ponta embutida", opcoes, cb.Cabeca,
                 c => c switch { CabecaDoChumbador.PorcaEArruela => "Porca e arruela", CabecaDoChumbador.PlacaQuadrada => "Placa quadrada", _ => "Só a porca" },
                 c => Mudar(_ligacao with { Chumbador = Refazer(_ligacao.Chumbador, cabeca: c) }, remontar: true));
-            if (cb.Cabeca != CabecaDoChumbador.SoPorca)
+            if (cb.Cabeca != CabecaDoChumbador.PorcaSextavada)
             {
                 _campos.Numero(cb.Cabeca == CabecaDoChumbador.PlacaQuadrada ? "Lado da placa (mm)" : "Diâmetro da arruela (mm)", cb.MedidaDaCabeca * 1000,
                     v =>
@@ -316,7 +316,7 @@ public partial class JanelaDaAncoragem : Window
         double h = hef ?? cb.Hef;
         // A hooked bar has no head, so head fields are dropped and only diameter, steel, length
         // and ribbing carry over.
-        if (cb.Tipo == TipoDeChumbador.EmbutidoComGancho) return Chumbador.ComGancho(d, a, h, cb.BarraNervurada);
+        if (cb.Tipo == TipoDeChumbador.MoldadoComGancho) return Chumbador.ComGancho(d, a, h, cb.BarraNervurada);
         var cab = cabeca ?? cb.Cabeca;
         // Passing a head explicitly also counts as a reset, so switching head type never keeps the
         // old head's dimensions.
@@ -385,9 +385,9 @@ public partial class JanelaDaAncoragem : Window
         {
             // The stud table is in millimetres, hence the division to metres; a diameter not in
             // the table shows no selection.
-            var diametros = Chumbador.PinosIso13918.Select(p => p.dPino / 1000).ToList();
+            var diametros = Chumbador.PinosIso13918.Select(p => p.D / 1000).ToList();
             _campos.Escolha<double>("Diâmetro do pino", diametros, diametros.FirstOrDefault(d => Math.Abs(d - cb.Diametro) < 1e-6),
-                d => $"ø{d * 1000:0} mm (cabeça ø{Chumbador.PinosIso13918.First(p => Math.Abs(p.dPino - d * 1000) < 1e-6).dHead:0})",
+                d => $"ø{d * 1000:0} mm (cabeça ø{Chumbador.PinosIso13918.First(p => Math.Abs(p.D - d * 1000) < 1e-6).B:0})",
                 d => Mudar(_ligacao with { Chumbador = Chumbador.Pino(d, _ligacao.Chumbador.ComprimentoDoPino) }, remontar: true));
             _campos.Numero("Comprimento do pino soldado (mm)", cb.ComprimentoDoPino * 1000,
                 v =>
@@ -557,7 +557,7 @@ public partial class JanelaDaAncoragem : Window
         // ratio keeping proportions; the view is shifted 10 px down to leave room for the caption.
         float escala = (float)Math.Min((area.Width - 70) / (x2 - x1), (area.Height - 50) / (y2 - y1));
         float largura = (float)(x2 - x1) * escala, altura = (float)(y2 - y1) * escala;
-        DesenhoDaAncoragemSkia.DesenharVista(canvas, vista, new SKPoint(area.Left + (area.Width - largura) / 2, area.Top + (area.Height - altura) / 2 + 10), escala, legenda: true);
+        DesenhoDaAncoragemSkia.DesenharVista(canvas, vista, new SKPoint(area.Left + (area.Width - largura) / 2, area.Top + (area.Height - altura) / 2 + 10), escala, fundoClaro: true);
     }
 
     // ─── Dimensionar ───────────────────────────────────────────────────────────────────────────────────────────

@@ -319,12 +319,9 @@ public sealed partial class EditorLivreNaTela
         if (escolhido is int i && i >= 0 && i < c.Resultados.Count) return c.Resultados[i];
         // The deformed shape is drawn from the stiffness limit state; every other result uses the
         // resistance one.
-        EstadoLimite estado = Resultado == ResultadoNoDesenho.Deformada ? EstadoLimite.ELU_Rigidez : EstadoLimite.ELU_Resist;
-        // Alternated and disjoint scenarios are left out; among the rest, combinations sort before
-        // plain cases, and null comes back when none match.
-        return c.Resultados.Where(r => r.Cenario.Estado == estado
-                && !Loads.PresetsDeCenarios.EhAlternado(r.Cenario.Nome) && !Loads.PresetsDeCenarios.EhDisjunto(r.Cenario.Nome))
-            .OrderByDescending(r => Loads.PresetsDeCenarios.EhCombinacao(r.Cenario.Nome)).FirstOrDefault();
+        EstadoLimite estado = Resultado == ResultadoNoDesenho.Deformada ? EstadoLimite.Servico : EstadoLimite.Ultimo;
+        // null comes back when no result is of that limit state.
+        return c.Resultados.FirstOrDefault(r => r.Combinacao.Estado == estado);
     }
 
     /// <summary>O esforco interno da secao que o desenho mostra, em kN ou kN·m.</summary>

@@ -95,7 +95,7 @@ public partial class JanelaEstruturaLivre
         _caixaDaCombinacao.Items.Add(new ComboBoxItem { Content = "(a do resultado escolhido)", Tag = null });
         if (calculado is not null)
             for (int i = 0; i < calculado.Resultados.Count; i++)
-                _caixaDaCombinacao.Items.Add(new ComboBoxItem { Content = calculado.Resultados[i].Cenario.Nome, Tag = i });
+                _caixaDaCombinacao.Items.Add(new ComboBoxItem { Content = calculado.Resultados[i].Combinacao.Nome, Tag = i });
         var escolhido = _caixaDaCombinacao.Items.Cast<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, _editor.CombinacaoDoResultado));
         _caixaDaCombinacao.SelectedItem = escolhido ?? _caixaDaCombinacao.Items[0];
         _caixaDaCombinacao.IsEnabled = calculado is not null;

@@ -27,7 +27,7 @@ public partial class JanelaEstruturaLivre : Window
 
     // ── Caixa de diálogo e a IA auxiliar ────────────────────────────────────
     private readonly List<(string papel, string texto)> _falasIa = [];
-    private readonly List<(string papel, ImagemAnexada imagem)> _anexos = [];
+    private readonly List<(string nome, ImagemAnexada imagem)> _anexos = [];
     private string _rascunhoDaPergunta = "";
     private readonly Dictionary<string, string> _valoresDoEstudo = [];
     private readonly Dictionary<string, bool> _trechosAbertos = [];

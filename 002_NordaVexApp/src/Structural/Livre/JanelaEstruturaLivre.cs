@@ -111,7 +111,7 @@ public partial class JanelaEstruturaLivre : Window
             // AcceptsReturn is on.
             if (ke.Key == Key.Enter && (ke.KeyboardDevice.Modifiers & ModifierKeys.Control) != 0)
             {
-                EnviarDoAssistente();
+                EnviarPergunta();
                 ke.Handled = true;
             }
         };
@@ -126,7 +126,7 @@ public partial class JanelaEstruturaLivre : Window
             }
         var botoesDoAssistente = new WrapPanel { Margin = new System.Windows.Thickness(0, 6, 0, 0) };
         Destino.Children.Add(botoesDoAssistente);
-        Botao("Enviar  (Ctrl+Enter)", EnviarDoAssistente, "", botoesDoAssistente);
+        Botao("Enviar  (Ctrl+Enter)", EnviarPergunta, "", botoesDoAssistente);
         Botao("Anexar foto ou croqui…", EscolherImagem, "PNG ou JPEG", botoesDoAssistente);
         if (_iaPensando)
             Botao("Interromper", () => _cancelarIaLivre?.Cancel(), "", botoesDoAssistente);
