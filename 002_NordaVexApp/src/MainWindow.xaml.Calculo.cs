@@ -33,7 +33,7 @@ public partial class MainWindow
 
             var pedido = await ctx.GetPointAsync(
                 new PointPromptOptions("PRANCHAARMACAO: canto superior esquerdo do desenho"));
-            if (pedido.Status != PointPromptStatus.OK) return "";
+            if (pedido.Status != PromptStatus.OK) return "";
 
             double altura = AlturaDeAnotacao();
             var metros = MetrosPorUnidadeDoDesenho;

@@ -1,5 +1,14 @@
 namespace NordaVex.Core.Building;
 
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+public enum BeamHandle
+{
+    Inicio,
+    Fim,
+    Meio,
+}
+#endif
 
 public enum CategoriaDoVergalhao
 {
@@ -22,6 +31,22 @@ public enum ColumnHandle
     Centro,
 }
 
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+public enum Disciplina
+{
+    Arquitetura,
+    Estrutura,
+    Eletrica,
+    Iluminacao,
+    Hidrossanitario,
+    Climatizacao,
+    Gas,
+    Rede,
+    Automacao,
+    Compatibilizacao,
+}
+#endif
 
 public enum ElementKind
 {
@@ -188,6 +213,15 @@ public enum ViewKind
     Planta,
 }
 
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+public enum WallHandle
+{
+    Inicio,
+    Fim,
+    Meio,
+}
+#endif
 
 public enum WallLocationLine
 {

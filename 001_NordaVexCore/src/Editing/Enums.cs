@@ -1,5 +1,14 @@
 namespace NordaVex.Core.Editing;
 
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+public enum AngleMode
+{
+    Livre,
+    Orto,
+    Polar45,
+}
+#endif
 
 public enum PointInputKind
 {

@@ -1,5 +1,16 @@
 namespace NordaVex.Core.Eletrica;
 
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+public enum AmbienteDeHabitacao
+{
+    Banheiro,
+    CozinhaCopaServicoLavanderia,
+    Varanda,
+    SalaOuDormitorio,
+    Outro,
+}
+#endif
 
 public enum EsquemaDeAterramento
 {

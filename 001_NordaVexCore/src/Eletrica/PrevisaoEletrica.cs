@@ -18,6 +18,30 @@ public enum AmbienteDeHabitacao
     /// <summary>Qualquer outro ambiente que não se enquadre nas regras acima.</summary>
     Outro
 }
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+
+/// <summary>Resultado de <see cref="PrevisaoEletrica.Prever"/> para um ambiente.</summary>
+public sealed record PrevisaoDoAmbiente(
+    string Nome,
+    AmbienteDeHabitacao Categoria,
+    /// <summary>Área do ambiente (m²).</summary>
+    double AreaM2,
+    /// <summary>Perímetro do ambiente (m).</summary>
+    double PerimetroM,
+    /// <summary>Carga de iluminação prevista pela NBR 5410:2004 para a área do ambiente.</summary>
+    int PontosDeIluminacaoPrevistos,
+    /// <summary>Quantidade de tomada de uso geral prevista pela regra da NBR 5410:2004 para esta categoria.</summary>
+    int TomadasUsoGeraisPrevistas,
+    /// <summary>Potência atribuída aos pontos de tomada deste ambiente (VA).</summary>
+    double PotenciaTomadasVA,
+    /// <summary>Quantidade de tomada de uso geral que o projetista já desenhou neste ambiente.</summary>
+    int TomadasUsoGeraisLancadas,
+    /// <summary>Quantidade de tomada de uso específico (TUE) que o projetista já desenhou neste ambiente.</summary>
+    int TomadasUsoEspecificasLancadas,
+    /// <summary>Tomadas de uso geral previstas − lançadas (≥ 0): o quanto <i>ainda falta</i> lançar.</summary>
+    int FaltamLancar);
+#endif
 
 /// <summary>
 /// Calcula, para cada <i>ambiente</i> do projeto, os pontos elétricos <b>previstos</b> pela NBR 5410:2004 (item 4.2.1.2.2) — e os

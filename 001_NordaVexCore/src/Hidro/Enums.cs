@@ -30,6 +30,16 @@ public enum DispositivoHidro
     CaixaDeAreia,
 }
 
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+public enum MaterialDeCalha
+{
+    PlasticoFibrocimentoAcoMetaisNaoFerrosos,
+    FerroFundidoConcretoAlisadoAlvenariaRevestida,
+    CeramicaConcretoNaoAlisado,
+    AlvenariaDeTijolosNaoRevestida,
+}
+#endif
 
 public enum SistemaDeRede
 {
@@ -38,3 +48,12 @@ public enum SistemaDeRede
     Pluvial,
 }
 
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+public enum TipoDeArea
+{
+    PavimentadaEmpocamentoToleravel,
+    CoberturaOuTerraco,
+    CoberturaOndeNaoSeTolerarTransbordamento,
+}
+#endif

@@ -4,6 +4,22 @@ using NordaVex.Core.Output;
 using NordaVex.Core.Quantities;
 
 namespace NordaVex.Core.Hidro;
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+
+/// <summary>Tipo de peça com a quantidade a comprar de cada uma.</summary>
+/// <param name="PecasDeBarra">Barras a comprar (em <see cref="PecasDaRede.BarraM"/>), contadas trecho a trecho.</param>
+/// <param name="ComprarCurva90">Curvas de 90° (giro de 67,5° ou mais).</param>
+/// <param name="ComprarCurva45">Curvas de 45° (giro de 22,5° a 67,5°).</param>
+/// <param name="ComprarSelim">Pontas de trecho que encostam no meio de outro trecho do mesmo tipo.</param>
+public sealed record PecasDoTipo(
+    string Tipo,
+    double ComprimentoTotal,
+    int PecasDeBarra,
+    int ComprarCurva90,
+    int ComprarCurva45,
+    int ComprarSelim);
+#endif
 
 /// <summary>
 /// Levanta as peças do que o projetista desenhou, a partir da rede: pelos giros de cada caminho sabe

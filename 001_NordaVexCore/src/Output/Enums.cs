@@ -23,3 +23,12 @@ public enum PlotColorMode
     TonsDeCinza,
 }
 
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+public enum PlotOrientation
+{
+    Automatica,
+    Paisagem,
+    Retrato,
+}
+#endif

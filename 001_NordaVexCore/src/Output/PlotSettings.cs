@@ -66,3 +66,39 @@ public enum PlotArea
     Limites
 }
 
+// Repeat copy of a type declared again elsewhere in Core, where the fuller copy is built: it stays here, out of the build.
+#if NORDAVEX_REPEAT_COPIES
+/// <summary>
+/// Configuração de impressão para PDF.
+/// </summary>
+public record PlotConfiguration
+{
+    /// <summary>Folha do PDF.</summary>
+    public PaperSize Papel { get; init; } = PaperSize.A3;
+
+    /// <summary>Retrato ou paisagem. <see cref="PlotOrientation.Automatico" /> escolhe pela forma da área.</summary>
+    public PlotOrientation Orientacao { get; init; } = PlotOrientation.Automatico;
+
+    /// <summary>Área do desenho que vai para o papel.</summary>
+    public PlotArea Area { get; init; } = PlotArea.TudoNoDesenho;
+
+    /// <summary>
+    /// Escala em que o desenho é impresso, 1:n. Sem escala, o desenho é encaixado na folha.
+    /// </summary>
+    public double? Escala { get; init; }
+
+    /// <summary>Unidades por polegada em que a escala é lida.</summary>
+    public double? UnidadesPorPolegada { get; init; }
+
+    /// <summary>
+    /// Only takes effect when a fixed scale is set; fit-to-sheet always centres.
+    /// </summary>
+    public bool Centralizar { get; init; } = true;
+
+    /// <summary>Deslocamento horizontal em milímetros quando o desenho é posicionado na folha.</summary>
+    public double DeslocamentoXMm { get; init; }
+
+    /// <summary>Deslocamento vertical em milímetros quando o desenho é posicionado na folha.</summary>
+    public double DeslocamentoYMm { get; init; }
+}
+#endif

@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
+using NordaVex.App.Output;
 using NordaVex.Io;
 using SkiaSharp.Views.WPF;
 

@@ -64,7 +64,7 @@ public class GalpaoTests
         Assert.True(concreto.DeConcreto && concreto.Verificacao.Passa, concreto.Verificacao.ToString());
 
         var mezanino = MezaninoDoGalpao.Dimensionar(Projeto, new DadosDoMezanino());
-        Assert.True(mezanino.Laje.AlturaM > 0 && mezanino.Pilares > 0);
+        Assert.True(mezanino.Laje.VaoM > 0 && mezanino.Pilares > 0 && mezanino.VerificacaoDaViga.Verificacoes.Count > 0);
 
         var calhas = CalhasDoGeminado.Dimensionar(Projeto with { Vaos = [10, 10] });
         Assert.NotEmpty(calhas.Calhas);
@@ -80,7 +80,7 @@ public class GalpaoTests
         var linhas = CargasNaFundacao.Montar(c);
         Assert.Contains(linhas, l => l.Origem == OrigemDaCarga.CombinacaoUltima);
         Assert.StartsWith("Pilar;", CargasNaFundacao.ParaCsv(linhas));
-        var spt = SondagensPadrao.Todas.First().Leituras;
+        var spt = SondagensPadrao.Padrao;
         var fundacao = FundacaoDoGalpao.Dimensionar(spt, TipoDeEstaca.HeliceContinua, 0.3, ConcreteGrade.C25, RebarGrade.Ca50,
             [(300, 20)], [(420, 30)], 0.5, 0.3);
         Assert.NotNull(fundacao);
