@@ -181,8 +181,8 @@ public partial class MainWindow
             return;
         }
 
-        int abertos = lista.Count(c => c.Estado == EstadoDoConflito.Pendente);
-        Registrar($"Compatibilização: {lista.Count} conflito(s), {abertos} aberto(s) — {lista.Count(c => c.Grave && c.Estado == EstadoDoConflito.Pendente)} grave(s).");
+        int abertos = lista.Count(c => c.Estado == EstadoDoConflito.Aberto);
+        Registrar($"Compatibilização: {lista.Count} conflito(s), {abertos} aberto(s) — {lista.Count(c => c.Grave && c.Estado == EstadoDoConflito.Aberto)} grave(s).");
 
         // Only the first 40 conflicts get their own line, and their C numbers match the marks
         // drawn on the drawing.
@@ -221,7 +221,7 @@ public partial class MainWindow
         for (int i = 0; i < lista.Count; i++)
         {
             Conflito c = lista[i];
-            if (c.Estado == EstadoDoConflito.Pendente)
+            if (c.Estado == EstadoDoConflito.Aberto)
             {
                 // Only pending conflicts get a circle; accepted ones keep just the numbered text.
                 novas.Add(_session.Estampar(new CircleEntity
@@ -579,17 +579,17 @@ public partial class MainWindow
         try
         {
             string resposta = await _copiloto!.PerguntarAsync(mensagem, _cancelarIa.Token);
-            Falar("Copiloto", resposta);
+            Falar("Copiloto", resposta, false);
         }
         catch (OperationCanceledException)
         {
-            Falar("Copiloto", "Interrompido.");
+            Falar("Copiloto", "Interrompido.", false);
         }
         catch (Exception ex)
         {
             // Any error shows up as the copilot's reply, so the conversation never breaks off on
             // an exception.
-            Falar("Copiloto", ex.Message);
+            Falar("Copiloto", ex.Message, false);
         }
         finally
         {
@@ -640,7 +640,7 @@ public partial class MainWindow
             // Cada chamada de ferramenta vira uma linha discreta na conversa — o aluno
             // vê o que a IA fez, mas a resposta em texto continua como a voz dela.
             AoChamarFerramenta = c => Falar("Ferramenta", DescreverChamada(c), false, true),
-            Instrucao = Ai.FerramentasDoCopiloto.Instrucao(ListaDeComandosParaIa())
+            Instrucao = Ai.FerramentasDoCopiloto.Instrucao(ListaDeComandosParaIa(), ResumoParaIa())
         };
         return true;
     }

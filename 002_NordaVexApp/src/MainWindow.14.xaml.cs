@@ -67,7 +67,7 @@ namespace NordaVex.App
                 default:
                     // Unknown tool names come back as an error result instead of throwing, so the
                     // conversation can continue.
-                    return new ResultadoDeFerramenta(chamada.Id, $"Esta ferramenta não existe.", houveErro: true);
+                    return new ResultadoDeFerramenta(chamada.Id, $"Esta ferramenta não existe.", Erro: true);
             }
         }
         internal string ResumoParaIa()
@@ -90,8 +90,8 @@ namespace NordaVex.App
             sb.AppendLine();
             // Ordinal ordering gives the same sequence on any machine culture, so the prompt
             // prefix stays byte-identical between runs.
-            foreach (var c in CommandRegistry.Listar().OrderBy(c => c.Apelido, StringComparer.Ordinal))
-                sb.Append("- ").AppendLine(c.Apelido);
+            foreach (var c in CommandRegistry.Listar().OrderBy(c => c.Apelidos, StringComparer.Ordinal))
+                sb.Append("- ").AppendLine(c.Apelidos);
 
             sb.AppendLine();
             sb.AppendLine("## Manual dos comandos (a ordem das perguntas de cada um)");
@@ -134,11 +134,11 @@ namespace NordaVex.App
         private ResultadoDeFerramenta DesenharPlantaParaIa(ChamadaDeFerramenta chamada)
         {
             if (_aba == null || _session == null)
-                return new ResultadoDeFerramenta(chamada.Id, "Nenhum desenho aberto.", houveErro: true);
+                return new ResultadoDeFerramenta(chamada.Id, "Nenhum desenho aberto.", Erro: true);
             // While in paper space the plan is refused instead of being drawn there.
             if (_session.Document.NoEspacoPapel)
                 return new ResultadoDeFerramenta(chamada.Id,
-                    "O modelo mora no espaço do modelo — peça à pessoa para voltar com MODELO.", houveErro: true);
+                    "O modelo mora no espaço do modelo — peça à pessoa para voltar com MODELO.", Erro: true);
 
             var pedido = new PlanBrief
             {
@@ -166,12 +166,12 @@ namespace NordaVex.App
                         "intimo" => RoomRole.Intimo,
                         "molhado" => RoomRole.Molhado,
                         "circulacao" => RoomRole.Circulacao,
-                        _ => RoomRole.Servico,
+                        _ => RoomRole.Social,
                     }));
             }
             // This also covers a list where every room was skipped above, not only an empty list.
             if (pedido.Comodos.Count == 0)
-                return new ResultadoDeFerramenta(chamada.Id, "Nenhum cômodo veio com nome e área — nada a desenhar.", houveErro: true);
+                return new ResultadoDeFerramenta(chamada.Id, "Nenhum cômodo veio com nome e área — nada a desenhar.", Erro: true);
 
             PlanComposer.PlanResult? saida = null;
             // The transaction wraps only the AlterarModelo call that follows, so the whole plan
@@ -184,7 +184,7 @@ namespace NordaVex.App
             if (saida == null)
                 return new ResultadoDeFerramenta(chamada.Id,
                     PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) ?? "A licença não deixou desenhar a planta.",
-                    houveErro: true);
+                    Erro: true);
 
             var relato = new System.Text.StringBuilder();
             relato.AppendLine($"Pronto: {saida.Paredes} parede(s), {saida.Portas} porta(s) e {saida.Janelas} janela(s) " +
@@ -207,11 +207,11 @@ namespace NordaVex.App
         //conferência; o resultado (inclusive recusas) volta para a IA tentar de novo.
         private async Task<ResultadoDeFerramenta> ExecutarComandosParaIa(ChamadaDeFerramenta chamada)
         {
-            if (_session == null) return new ResultadoDeFerramenta(chamada.Id, "Nenhum desenho aberto.", houveErro: true);
+            if (_session == null) return new ResultadoDeFerramenta(chamada.Id, "Nenhum desenho aberto.", Erro: true);
             // Items that are not strings become empty lines instead of being dropped, so the count
             // and positions the validator reports match the list the AI sent.
             var linhas = chamada.Lista("linhas").Select(l => l.ValueKind == System.Text.Json.JsonValueKind.String ? l.GetString() ?? "" : "").ToArray();
-            if (linhas.Length == 0) return new ResultadoDeFerramenta(chamada.Id, "A lista de linhas veio vazia.", houveErro: true);
+            if (linhas.Length == 0) return new ResultadoDeFerramenta(chamada.Id, "A lista de linhas veio vazia.", Erro: true);
 
             // Conferir sees every line before RodarLinhas runs any of them. If one line has a
             // problem, nothing is executed.
@@ -219,7 +219,7 @@ namespace NordaVex.App
             if (problemas.Count > 0)
                 return new ResultadoDeFerramenta(chamada.Id,
                     "O roteiro não passou na conferência e NÃO foi executado. Corrija e mande de novo:\n\n" +
-                    ScriptValidator.Relatorio(problemas, linhas.Length), houveErro: true);
+                    ScriptValidator.Relatorio(problemas, linhas.Length), Erro: true);
 
             var descricao = chamada.Texto("descricao", "Copiloto");
             Registrar($"Copiloto: {descricao} ({linhas.Length} linha(s)).");
@@ -329,8 +329,8 @@ namespace NordaVex.App
                 var anel = CuboDeVistas.Anel(camera, cubo, centro, margem);
                 for (int i = 0; i < anel.Count; i++)
                 {
-                    if (i == 0) aro.MoveTo((float)anel[i].X, (float)anel[i].Y);
-                    else aro.LineTo((float)anel[i].X, (float)anel[i].Y);
+                    if (i == 0) aro.MoveTo((float)anel[i].x, (float)anel[i].y);
+                    else aro.LineTo((float)anel[i].x, (float)anel[i].y);
                 }
                 aro.Close();
                 using (var aroPath = aro.Detach()) canvas.DrawPath(aroPath, traco);
@@ -372,7 +372,7 @@ namespace NordaVex.App
                 Letra(l);
 
             // 2) Os botões: arco girar para a esquerda, casa, arco girar para a direita.
-            foreach (var (acao, rotulo) in new[] { (AcaoDoCubo.ArcoEsquerda, "◄"), (AcaoDoCubo.Casa, "⌂"), (AcaoDoCubo.ArcoDireita, "►") })
+            foreach (var (acao, rotulo) in new[] { (AcaoDoCubo.GirarEsquerda, "◄"), (AcaoDoCubo.Casa, "⌂"), (AcaoDoCubo.GirarDireita, "►") })
             {
                 var (x, y, raio) = CuboDeVistas.Botao(acao, cubo, centro, margem);
                 bool sobCursor = _cuboSobOCursor.Acao == acao;

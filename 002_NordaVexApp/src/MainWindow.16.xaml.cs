@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         Aguas = _tesouraAguas, InclinacaoPercentual = _tesouraInclinacao,
         AlturaNoApoioM = 0.2, EspacamentoDosNosM = 2
     } is var p && !TrussParameters.PadraoServe(p.Forma, p.Padrao, p.AguasEfetivas) && p.Forma != FormaDaTesoura.AlmaCheia
-        ? p with { Padrao = p.Forma == FormaDaTesoura.ParaledaInferior ? PadraoDeDiagonais.Howe : PadraoDeDiagonais.Pratt }
+        ? p with { Padrao = p.Forma == FormaDaTesoura.BanzosParalelos ? PadraoDeDiagonais.Howe : PadraoDeDiagonais.Pratt }
         : p;
 
     /// <summary>
@@ -334,7 +334,7 @@ public partial class MainWindow : Window
             return;
         }
         // All the imported entities go in as one command and are not selected.
-        _session.Run(new AddEntitiesCommand(criados, "Importar do Google Earth", selecionar: false));
+        _session.Run(new AddEntitiesCommand(criados, "Importar do Google Earth"));
         AtualizarPainelDeCamadas();
         ZoomEstendido();
         Registrar($"{criados.Count} objeto(s) do Google Earth desenhados em FLEX-TERRENO. " +
@@ -406,8 +406,8 @@ public partial class MainWindow : Window
 
     private static string NomeDaEspecie(NordaVex.Core.Geo.GeoFeatureKind especie) => especie switch
     {
-        NordaVex.Core.Geo.GeoFeatureKind.Caminho => "caminho(s) — a régua e as linhas do Google Earth",
-        NordaVex.Core.Geo.GeoFeatureKind.Contorno => "contorno(s) fechado(s) — lote, quadra, área construída",
+        NordaVex.Core.Geo.GeoFeatureKind.Linha => "caminho(s) — a régua e as linhas do Google Earth",
+        NordaVex.Core.Geo.GeoFeatureKind.Poligono => "contorno(s) fechado(s) — lote, quadra, área construída",
         _ => "marcador(es)",
     };
 
@@ -419,10 +419,10 @@ public partial class MainWindow : Window
         var m = f.Pontos.Select(projecao.EmMetros).ToList();
         switch (f.Especie)
         {
-            case NordaVex.Core.Geo.GeoFeatureKind.Contorno:
+            case NordaVex.Core.Geo.GeoFeatureKind.Poligono:
                 return $"  —  {NordaVex.Core.Geometry.GeometryUtils.PolygonArea(m):N2} m², " +
                        $"perímetro {NordaVex.Core.Geometry.GeometryUtils.PolygonPerimeter(m):N2} m";
-            case NordaVex.Core.Geo.GeoFeatureKind.Caminho:
+            case NordaVex.Core.Geo.GeoFeatureKind.Linha:
                 return $"  —  {Comprimento(m):N2} m";
             default:
                 return "";
@@ -443,7 +443,7 @@ public partial class MainWindow : Window
     {
         switch (f.Especie)
         {
-            case NordaVex.Core.Geo.GeoFeatureKind.Contorno:
+            case NordaVex.Core.Geo.GeoFeatureKind.Poligono:
             {
                 var contorno = pontos(f.Pontos);
                 saida.Add(Polilinha(terreno, contorno, fechada: true));
@@ -456,10 +456,10 @@ public partial class MainWindow : Window
                         NordaVex.Core.Geometry.GeometryUtils.PolygonCentroid(contorno), f.Nome));
                 break;
             }
-            case NordaVex.Core.Geo.GeoFeatureKind.Caminho:
+            case NordaVex.Core.Geo.GeoFeatureKind.Linha:
                 saida.Add(Polilinha(terreno, pontos(f.Pontos), fechada: false));
                 break;
-            case NordaVex.Core.Geo.GeoFeatureKind.Marcador:
+            case NordaVex.Core.Geo.GeoFeatureKind.Ponto:
             {
                 var p = pontos(f.Pontos);
                 // A marker with no points is skipped. Only its first point is used.
@@ -561,6 +561,6 @@ public partial class MainWindow : Window
 
     private void LancarAparelho()
     {
-        LancarPonto("APARELHO", ElementKind.Ponto, SimbolosHidro, comParada: false);
+        LancarPonto("APARELHO", ElementKind.Ponto, SimbolosHidro, comComando: false);
     }
 }

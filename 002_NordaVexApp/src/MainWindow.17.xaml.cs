@@ -44,7 +44,7 @@ namespace NordaVex.App
                 var passos = resultado.Dimensionamentos.Count == 0
                     ? "sem dimensionamento (faltam tubos ou potência)"
                     : string.Join("; ", resultado.Dimensionamentos.Select(d =>
-                        (d.Gas == TipoDeGas.GasNatural ? "GN" : "GLP") + " " + (d.DiametroMinimoMm is int dn ? "Ø" + dn : "não atende")));
+                        (d.Gas == TipoDeGas.Natural ? "GN" : "GLP") + " " + (d.DiametroMinimoMm is int dn ? "Ø" + dn : "não atende")));
                 Registrar($"Gás: {resultado.Aparelhos} aparelho(s), {resultado.PotenciaKcalH:N0} kcal/h — {passos}.");
                 return;
             }
@@ -60,7 +60,7 @@ namespace NordaVex.App
             foreach (var d in resultado.Dimensionamentos)
             {
                 sb.AppendLine(
-                    $"{(d.Gas == TipoDeGas.GasNatural ? "Gás natural (PCI 8.600 kcal/m³)" : "GLP (PCI 24.000 kcal/m³)")} a {d.PressaoKPa:0.0} kPa: " +
+                    $"{(d.Gas == TipoDeGas.Natural ? "Gás natural (PCI 8.600 kcal/m³)" : "GLP (PCI 24.000 kcal/m³)")} a {d.PressaoKPa:0.0} kPa: " +
                     $"vazão {d.VazaoNm3H:0.00} Nm³/h, " +
                     (d.DiametroMinimoMm is int dn
                         ? $"tubo de cobre Ø{dn} mm, perda {d.PerdaKPa:0.000} kPa ({d.PerdaKPa / d.PressaoKPa:P1} " +
@@ -84,7 +84,7 @@ namespace NordaVex.App
                 "texto original. A potência padrão é fogão de 4 bocas com forno (9.288 kcal/h) e aquecedor de 10–12 L/min (15.000 kcal/h); " +
                 "ajuste no ponto. Responsabilidade técnica de quem assina.");
             Dialogos.Relatorio(this, "Rede de gás", sb.ToString(), TomDoAviso.Informacao,
-                margensPadrao: false, "Continuar", "Cancelar");
+                confirmar: false, "Continuar", "Cancelar");
         }
 
         // --- BTU sugerido a partir do modelo ---
@@ -102,7 +102,7 @@ namespace NordaVex.App
             {
                 // Areas are converted to m² here, so the load calculation never sees drawing
                 // units.
-                areas[room.Nome] = room.Area.ParaMetrosQuadrados(_ultimaUnidade);
+                areas[room.Nome] = MeasurementUnits.ParaMetrosQuadrados(room.Area, _ultimaUnidade);
             }
             var levantamento = CargaTermicaDoModelo.Levantar(Modelo, areas);
             if (levantamento.Ambientes.Count == 0)
@@ -125,7 +125,7 @@ namespace NordaVex.App
                 var carga = ambiente.Carga;
                 sb.AppendLine(ambiente.Nome);
                 sb.AppendLine($"   {carga.AreaM2:0.0} m², {carga.Pessoas} pessoa(s), equipamentos {carga.EquipamentosW:0} W, " +
-                              $"sol da {(carga.Sol == Insolacao.PoenteForte ? "tarde" : "manhã")}");
+                              $"sol da {(carga.Sol == Insolacao.Tarde ? "tarde" : "manhã")}");
                 // A room with no catalogue capacity prints "?" instead of a number, so the report
                 // still renders.
                 sb.AppendLine($"   carga {carga.BtuH:0} BTU/h — {ambiente.Aparelhos} aparelho(s) de " +
@@ -140,7 +140,7 @@ namespace NordaVex.App
                           "Pessoas, equipamentos e sol se ajustam selecionando o ponto de ar; sem ajuste vale o padrão pelo nome do ambiente. " +
                           "Pé-direito alto, muito vidro ou teto sem forro pedem cálculo detalhado.");
             Dialogos.Relatorio(this, "Carga térmica", sb.ToString(), TomDoAviso.Informacao,
-                margensPadrao: false, "Continuar", "Cancelar");
+                confirmar: false, "Continuar", "Cancelar");
         }
 
         // --- Água fria e reservatório a partir do modelo ---
@@ -212,7 +212,7 @@ namespace NordaVex.App
             sb.AppendLine();
             foreach (var aviso in resultado.Avisos) { sb.AppendLine("ATENÇÃO: " + aviso); }
             Dialogos.Relatorio(this, "Água fria e reservatório", sb.ToString(), TomDoAviso.Informacao,
-                margensPadrao: false, "Continuar", "Cancelar");
+                confirmar: false, "Continuar", "Cancelar");
         }
 
         /// <summary>
@@ -221,14 +221,14 @@ namespace NordaVex.App
         /// </summary>
         private static string NomeDoAparelho(Aparelho aparelho) => aparelho switch
         {
-            Aparelho.Bacia => "bacia",
-            Aparelho.Lavatorio => "lavatório",
-            Aparelho.Chuveiro => "chuveiro",
-            Aparelho.Banheira => "banheira",
+            Aparelho.BaciaSanitaria => "bacia",
+            Aparelho.LavatorioResidencial => "lavatório",
+            Aparelho.ChuveiroResidencial => "chuveiro",
+            Aparelho.BanheiraResidencial => "banheira",
             Aparelho.Bide => "bidê",
-            Aparelho.Pia => "pia",
-            Aparelho.Tanque => "tanque",
-            Aparelho.MaquinaDeLavar => "máquina de lavar",
+            Aparelho.PiaDeCozinhaResidencial => "pia",
+            Aparelho.TanqueDeLavarRoupas => "tanque",
+            Aparelho.MaquinaDeLavarRoupas => "máquina de lavar",
             _ => aparelho.ToString(),
         };
 

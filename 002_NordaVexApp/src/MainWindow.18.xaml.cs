@@ -125,7 +125,7 @@ public partial class MainWindow : Window
         if (emBranco is not null)
             FecharAba(emBranco);
         EsconderInicioDoProjeto();
-        EscolherDisciplina(modelo.DisciplinaInicial, salvar: false);
+        EscolherDisciplina(modelo.DisciplinaInicial, lembrar: false);
         AtualizarNavegador();
         ZoomEstendido();
         Registrar($"Projeto novo: {modelo.Nome} — {string.Join(", ", modelo.Pavimentos.Select(p => p.Nome))}, escala 1:{modelo.EscalaDenominador}. Desenhando no {aba.Modelo.PavimentoAtual.Nome}.");
@@ -178,7 +178,7 @@ public partial class MainWindow : Window
             double altura = tipo.AlturaM;
             double giro = 0;
             int feitos = 0;
-            var hidro = familia.Contains(SymbolKind.PointHydro); // ponto de água: sem circuito
+            var hidro = familia.Contains(SymbolKind.PontoHidraulico); // ponto de água: sem circuito
             // Water points and logic, security and automation points share one rule: no circuit
             // keyword, and the element is stored with Guid.Empty as its circuit.
             var semCircuito = hidro || SemCircuitoEletrico(familia); // a norma de cabeamento não pede circuito: cada ponto pertence a um ambiente
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
                             EscolherCircuitoAtual();
                             continue;
                         case "Altura":
-                            var m = await Medida(ctx, nome, "Altura de montagem sobre o piso, em metros", altura);
+                            var m = await Medida(ctx, nome + ": altura de montagem sobre o piso, em metros", altura);
                             if (m is double alturaNova) altura = alturaNova;
                             continue;
                         case "comanDo":
@@ -411,10 +411,7 @@ public partial class MainWindow : Window
     {
         // Matching rule per layer: water by path kind, cabling by any logic network, gas by the
         // gas network, and everything else (the conduit layer) by route path kind.
-        bool edp(ElementType t) => camada == "FLEX-HIDRAULICA" ? t.Caminho == TipoCaminho.Hidraulica
-            : camada == "FLEX-REDE" ? t.Rede != RedeLogica.Nenhuma
-            : camada == "FLEX-GAS" ? t.Rede == RedeLogica.Gas
-            : t.Caminho == TipoCaminho.Rota;
+        bool edp(ElementType t) => t.Especie == ElementKind.Rede && t.Camada == camada;
         if (_tipoAtual.TryGetValue(ElementKind.Rede, out var tipo) && edp(tipo))
             return tipo;
         return BibliotecaDeTipos.Todos(Modelo).FirstOrDefault(edp)

@@ -10,10 +10,6 @@ using NordaVex.Core.Output;
 using NordaVex.Core.Quantities;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
-using BlocoCad = NordaVex.Core.Blocks.Block;
-using Desenho = NordaVex.Core.Drawing.Drawing;
-using Elemento = NordaVex.Core.Drawing.Element;
-using FlxPoint = NordaVex.Core.Geometry.Point;
 using Point = System.Windows.Point;
 using EspecieDoElemento = NordaVex.Core.Building.ElementKind;
 namespace NordaVex.App;
@@ -38,7 +34,7 @@ public partial class MainWindow : Window
             EspecieDoElemento.Parede => AppCommand.Parede,
             EspecieDoElemento.Pilar => AppCommand.Pilar,
             EspecieDoElemento.Viga => AppCommand.Viga,
-            EspecieDoElemento.Porta
+            EspecieDoElemento.Esquadria
                 => sel.Tipo.AlturaM > 1.90 ? AppCommand.Porta : AppCommand.Janela,
             EspecieDoElemento.Tesoura => AppCommand.Tesoura,
             EspecieDoElemento.Terca => AppCommand.Terca,
@@ -46,10 +42,10 @@ public partial class MainWindow : Window
             // Bloco carrega o próprio SymbolKind em Tipo.Simbolo, então a
             // ferramenta certa sai dele sem adivinhar pelo nome.
             // Interruptor é as cinco variações juntas, nunca uma ferramenta por gangue.
-            EspecieDoElemento.Bloco => ComandoDoSimbolo(sel.Tipo.Simbolo),
+            EspecieDoElemento.Ponto => ComandoDoSimbolo(sel.Tipo.Simbolo),
             // Cada ferramenta de trecho carrega a própria camada, então o clique
             // cai em FLEX-GAS, FLEX-REDE ou FLEX-HIDRAULICA já pela ferramenta.
-            EspecieDoElemento.Eletroduto
+            EspecieDoElemento.Rede
                 => sel.Tipo.Camada == "FLEX-GAS"
                     ? AppCommand.RedeDeGas
                     : sel.Tipo.Camada == "FLEX-REDE"
@@ -66,20 +62,20 @@ public partial class MainWindow : Window
     // Cada família de símbolo tem a própria ferramenta.
     static AppCommand ComandoDoSimbolo(SymbolKind simbolo) => simbolo switch
     {
-        SymbolKind.PontoDeLuz or SymbolKind.Arandela
-            or SymbolKind.Trilho or SymbolKind.Pendentif => AppCommand.PontoDeLuz,
-        SymbolKind.Interruptor8A or SymbolKind.Interruptor10A
-            or SymbolKind.Interruptor2Gangues or SymbolKind.Interruptor3Gangues
-            or SymbolKind.InterruptorFimDeCurso => AppCommand.Interruptor,
-        SymbolKind.Ar or SymbolKind.ArHabitacional => AppCommand.PontoDeAr,
-        SymbolKind.Gas or SymbolKind.GasIndustrial => AppCommand.PontoDeGas,
-        SymbolKind.Aparelho => AppCommand.Aparelho,
-        SymbolKind.TomadaRede or SymbolKind.TomadaTelefonica
-            or SymbolKind.RackRede or SymbolKind.Wifi => AppCommand.PontoDeLogica,
-        SymbolKind.Alarme or SymbolKind.Camera
-            or SymbolKind.Central => AppCommand.PontoDeSeguranca,
-        SymbolKind.Rele or SymbolKind.Clp or SymbolKind.Sensor
-            or SymbolKind.Painel => AppCommand.PontoDeAutomacao,
+        SymbolKind.LuzTeto or SymbolKind.LuzParede
+            or SymbolKind.Spot or SymbolKind.LuminariaFluorescente => AppCommand.PontoDeLuz,
+        SymbolKind.InterruptorSimples or SymbolKind.InterruptorParalelo
+            or SymbolKind.InterruptorDuplo or SymbolKind.InterruptorTriplo
+            or SymbolKind.InterruptorIntermediario => AppCommand.Interruptor,
+        SymbolKind.PontoDeAr or SymbolKind.CondensadoraDeAr => AppCommand.PontoDeAr,
+        SymbolKind.PontoDeGas or SymbolKind.MedidorDeGas => AppCommand.PontoDeGas,
+        SymbolKind.PontoHidraulico => AppCommand.Aparelho,
+        SymbolKind.PontoDeDados or SymbolKind.PontoDeTv
+            or SymbolKind.RackDeRede or SymbolKind.PontoWifi => AppCommand.PontoDeLogica,
+        SymbolKind.SensorDeAlarme or SymbolKind.CameraCftv
+            or SymbolKind.Interfone => AppCommand.PontoDeSeguranca,
+        SymbolKind.ModuloDeAutomacao or SymbolKind.CentralDeAutomacao or SymbolKind.SensorDePresenca
+            or SymbolKind.MotorDeCortina => AppCommand.PontoDeAutomacao,
         _ => AppCommand.Tomada,
     };
 
@@ -326,7 +322,7 @@ public partial class MainWindow : Window
                                 return;
                             }
                             aplicar("Alterar " + num.Rotulo.ToLower(),
-                                () => num.Definir(elementos, valor));
+                                () => { foreach (var el in elementos) num.Aplicar(el, valor); });
                         };
                         RotularCampo(ElemCampos, linha++, num.Rotulo, caixa);
                         break;
@@ -357,7 +353,7 @@ public partial class MainWindow : Window
                                 return;
                             }
                             aplicar("Alterar " + txt.Rotulo.ToLower(),
-                                () => txt.Definir(elementos, digitado));
+                                () => { foreach (var el in elementos) txt.Aplicar(el, digitado); });
                         };
                         RotularCampo(ElemCampos, linha++, txt.Rotulo, caixa);
                         break;
@@ -386,7 +382,7 @@ public partial class MainWindow : Window
                                 return;
                             }
                             aplicar("Alterar " + esc.Rotulo.ToLower(),
-                                () => esc.Definir(elementos, novaEscolha));
+                                () => { foreach (var el in elementos) esc.Aplicar(el, novaEscolha); });
                         };
                         RotularCampo(ElemCampos, linha++, esc.Rotulo, combo);
                         break;
@@ -412,7 +408,7 @@ public partial class MainWindow : Window
                             // Whoever relies on these labels should follow this mapping, not the
                             // checkbox text.
                             aplicar(!novoValor ? "Pôr 1ª demão" : "Tirar 1ª demão",
-                                () => liga.Definir(elementos, novoValor));
+                                () => { foreach (var el in elementos) liga.Aplicar(el, novoValor); });
                         };
                         System.Windows.Controls.Grid.SetRow(caixa, linha);
                         System.Windows.Controls.Grid.SetColumn(caixa, 1);

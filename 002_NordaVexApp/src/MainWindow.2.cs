@@ -443,38 +443,38 @@ public partial class MainWindow
 
         switch (engate.Kind)
         {
-            case NordaVex.Core.Geometry.SnapKind.Quadrado:
+            case NordaVex.Core.Geometry.SnapKind.Endpoint:
                 canvas.DrawRect(new SKRect(px - 7, py - 7, px + 7, py + 7), traco);
                 break;
-            case NordaVex.Core.Geometry.SnapKind.Triangulo:
+            case NordaVex.Core.Geometry.SnapKind.Midpoint:
                 DesenharTriangulo(canvas, px, py, 7, traco);
                 break;
-            case NordaVex.Core.Geometry.SnapKind.Circulo:
+            case NordaVex.Core.Geometry.SnapKind.Center:
                 canvas.DrawCircle(px, py, 7, traco);
                 break;
-            case NordaVex.Core.Geometry.SnapKind.Losango:
+            case NordaVex.Core.Geometry.SnapKind.Quadrant:
                 DesenharLosango(canvas, px, py, 7, traco);
                 break;
-            case NordaVex.Core.Geometry.SnapKind.Cruz:
+            case NordaVex.Core.Geometry.SnapKind.Intersection:
                 canvas.DrawLine(px - 7, py - 7, px + 7, py + 7, traco);
                 canvas.DrawLine(px - 7, py + 7, px + 7, py - 7, traco);
                 break;
-            case NordaVex.Core.Geometry.SnapKind.Recua:
+            case NordaVex.Core.Geometry.SnapKind.Perpendicular:
                 canvas.DrawLine(px - 7, py - 7, px - 7, py + 7, traco);
                 canvas.DrawLine(px - 7, py + 7, px + 7, py + 7, traco);
                 canvas.DrawLine(px - 7, py, px, py, traco);
                 canvas.DrawLine(px, py, px, py + 7, traco);
                 break;
-            case NordaVex.Core.Geometry.SnapKind.Pai:
+            case NordaVex.Core.Geometry.SnapKind.Tangent:
                 canvas.DrawCircle(px, py, 7, traco);
                 canvas.DrawLine(px - 7, py - 7, px + 7, py - 7, traco);
                 break;
-            case NordaVex.Core.Geometry.SnapKind.Filho:
+            case NordaVex.Core.Geometry.SnapKind.Node:
                 canvas.DrawCircle(px, py, 7, traco);
                 canvas.DrawLine(px - 7, py, px + 7, py, traco);
                 canvas.DrawLine(px, py - 7, px, py + 7, traco);
                 break;
-            case NordaVex.Core.Geometry.SnapKind.Atras:
+            case NordaVex.Core.Geometry.SnapKind.Insertion:
                 canvas.DrawRect(new SKRect(px - 7, py - 7, px, py), traco);
                 canvas.DrawRect(new SKRect(px, py, px + 7, py + 7), traco);
                 break;

@@ -240,23 +240,23 @@ public partial class MainWindow : Window
                 // stay correct when the unit changes.
                 double metros = MeasurementUnits.MetrosPorUnidade(_ultimaUnidade);
                 AlterarModelo(alcaParede == WallHandle.Meio ? "Mover parede" : "Esticar parede",
-                    () => deu = WallEditor.Aplicar(parede, alcaParede, destino, metros));
+                    () => deu = WallEditor.Mover(parede, alcaParede, destino, metros));
                 // The editor reports false when the result would have zero length; the message
                 // states the model was left as it was.
                 if (!deu) return "A parede ficaria sem comprimento — nada mudou.";
                 return $"Parede com {MeasurementUnits.Formatar(parede.Comprimento)} {MeasurementUnits.Sigla(_ultimaUnidade)}.";
             }
             case ColumnElement pilar when alca is ColumnHandle alcaPilar:
-                AlterarModelo("Mover pilar", () => deu = ColumnEditor.Aplicar(pilar, alcaPilar, destino));
+                AlterarModelo("Mover pilar", () => deu = ColumnEditor.Mover(pilar, alcaPilar, destino));
                 if (!deu) return "Nada mudou.";
                 return "Pilar movido.";
             case BeamElement viga when alca is BeamHandle alcaViga:
                 AlterarModelo(EhAlcaDeMoverInteiro(alcaViga) ? "Mover viga" : "Esticar viga",
-                    () => deu = BeamEditor.Aplicar(viga, alcaViga, destino));
+                    () => deu = BeamEditor.Mover(viga, alcaViga, destino));
                 if (!deu) return "A viga ficaria sem comprimento — nada mudou.";
                 return $"Viga com {MeasurementUnits.Formatar(viga.Comprimento)} {MeasurementUnits.Sigla(_ultimaUnidade)}.";
             case AreaElement laje when alca is int vertice:
-                AlterarModelo("Esticar contorno", () => deu = AreaEditor.Aplicar(laje, vertice, destino));
+                AlterarModelo("Esticar contorno", () => deu = AreaEditor.Mover(laje, vertice, destino));
                 if (!deu) return "O contorno ficaria degenerado ali — nada mudou.";
                 return "Contorno atualizado.";
         }

@@ -10,7 +10,6 @@ using NordaVex.Core.Model;
 using NordaVex.Core.Output;
 using NordaVex.Core.Quantities;
 using NordaVex.Plugins;
-using static NordaVex.App.Texto;
 
 namespace NordaVex.App;
 
@@ -53,10 +52,10 @@ public partial class MainWindow : Window
         relatorio.AppendLine();
         relatorio.AppendLine("Seção e disjuntor saem das Tabelas 36 e 47 (método B1, PVC 70 °C, 30 °C, circuito sozinho no eletroduto) e a queda de tensão só se confere depois do traçado do eletroduto (QUADRODECARGAS). Responsabilidade técnica de quem assina.");
         Dialogos.Relatorio(this, "Divisão em circuitos", relatorio.ToString(), TomDoAviso.Informacao,
-            botaoConfirmar: "Continuar", botaoCancelar: "Cancelar");
+            confirmar: true, sim: "Continuar", nao: "Cancelar");
         // Cancelling here keeps the report already shown but leaves the model untouched.
         if (!Dialogos.Confirmar(this, $"Criar os {divisao.Circuitos.Count} circuito(s) e ligar os pontos a eles?\n\nUm Ctrl+Z desfaz tudo.", "Divisão em circuitos",
-                confirmar: "Criar", cancelar: "Só o relatório"))
+                sim: "Criar", nao: "Só o relatório"))
             return;
         int criados = 0;
         // The whole split goes through one AlterarModelo call, so a single undo reverts every
@@ -100,7 +99,7 @@ public partial class MainWindow : Window
         // With a selection the change goes through the undo stack; without one only the session
         // default changes, which undo does not revert.
         if (_session.Selection.Count > 0)
-            AplicarPropriedades(new ChangePropertiesCommand(_session.Selection, layer: camada));
+            AplicarPropriedades(new ChangePropertiesCommand(_session.Selection, camada: camada));
         else
             DefinirCamadaAtual(camada);
     }
@@ -135,7 +134,7 @@ public partial class MainWindow : Window
     {
         if (_session == null) return;
         if (_session.Selection.Count > 0)
-            AplicarPropriedades(new ChangePropertiesCommand(_session.Selection, color: new ChangePropertiesCommand.Campo<ColorRgb?>(cor)));
+            AplicarPropriedades(new ChangePropertiesCommand(_session.Selection, cor: new ChangePropertiesCommand.Campo<ColorRgb?>(cor)));
         else
         {
             _session.CorAtual = cor;
@@ -149,7 +148,7 @@ public partial class MainWindow : Window
     {
         if (_session == null) return;
         if (_session.Selection.Count > 0)
-            AplicarPropriedades(new ChangePropertiesCommand(_session.Selection, lineWeight: new ChangePropertiesCommand.Campo<double?>(mm)));
+            AplicarPropriedades(new ChangePropertiesCommand(_session.Selection, espessura: new ChangePropertiesCommand.Campo<double?>(mm)));
         else
         {
             _session.EspessuraAtual = mm;
@@ -163,7 +162,7 @@ public partial class MainWindow : Window
     {
         if (_session == null) return;
         if (_session.Selection.Count > 0)
-            AplicarPropriedades(new ChangePropertiesCommand(_session.Selection, lineTypeName: new ChangePropertiesCommand.Campo<string>(nome)));
+            AplicarPropriedades(new ChangePropertiesCommand(_session.Selection, tipoDeLinha: new ChangePropertiesCommand.Campo<string>(nome)));
         else
         {
             _session.TipoDeLinhaAtual = nome;
@@ -415,7 +414,7 @@ public partial class MainWindow : Window
         var selecao = _session.Selection;
         // All() on an empty selection is true, so with the prototype element (obraSeca) or only
         // construction/plugin objects the general sections are hidden.
-        bool obraOuPlugin = elementos.Count > 0 && (obraSeca || selecao.All(e => OperacoesDaObra.EhObra(e) || IntegracoesDoAmbiente.EhDeIntegracao(e)));
+        bool obraOuPlugin = elementos.Count > 0 && (obraSeca || selecao.All(e => e.OwnerElement is not null || e.Derivada));
         if (obraOuPlugin) // um elemento da obra não tem tipo de linha/camada/cor: a paleta tira essas seções
         {
             PropResumo.Visibility = Visibility.Collapsed;

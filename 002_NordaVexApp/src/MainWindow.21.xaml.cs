@@ -363,7 +363,7 @@ public partial class MainWindow
             }
             // Marks and table go in one command so a single undo removes them all; overlapping
             // entities are kept on purpose, since marks sit on top of the drawing.
-            _session.Run(new AddEntitiesCommand(texto, "Quadro de esquadrias", evitarSobrepostos: false));
+            _session.Run(new AddEntitiesCommand(texto, "Quadro de esquadrias"));
             return resultado + ".";
         });
 
@@ -400,7 +400,7 @@ public partial class MainWindow
             var layer = LayerStandard.GarantirCamadaPorNome(_session.Document, "FLEX-TEXTO");
             var entidades = TableBuilder.Build(QuadrosDeArquitetura.TabelaDeAcabamentos(quadro, AlturaDeAnotacao()),
                 pt.Point, layer);
-            _session.Run(new AddEntitiesCommand(entidades, "Quadro de acabamentos", evitarSobrepostos: false));
+            _session.Run(new AddEntitiesCommand(entidades, "Quadro de acabamentos"));
             return "Quadro de acabamentos desenhado.";
         });
 
@@ -436,7 +436,7 @@ public partial class MainWindow
                     {
                         // Scanning all rooms ends the command at once, with any earlier adopted or
                         // single picks counted in the total.
-                        escritos += VarrerAmbientes(marcarQuadro: true);
+                        escritos += VarrerAmbientes(true);
                         return escritos > 0 ? $"{escritos} ambiente(s) marcado(s)." : "Nenhum cômodo fechado foi encontrado.";
                     }
                     // Modelo feito antes da marcação: o rótulo do lake virava o ambiente.

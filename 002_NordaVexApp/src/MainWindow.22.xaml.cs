@@ -278,14 +278,14 @@ public partial class MainWindow
         // A match needs the same type, layer and inserted block together, so a line on layer A
         // does not pull in circles on layer A.
         var modelos = _session.Selection
-            .Select(e => (tipo: e.GetType(), camada: e.Layer, bloco: e.InsertedBlock))
+            .Select(e => (tipo: e.GetType(), camada: e.Layer, bloco: (e as InsertEntity)?.Block))
             .ToHashSet();
         var camadas = modelos.Select(m => m.camada).ToHashSet();
         var jaTem = _session.Selection.ToHashSet();
         _session.Selection.AddRange(_session.Document.Entities
             .Where(e => !jaTem.Contains(e)
                         && e.Layer.IsVisible && !e.Layer.IsLocked
-                        && modelos.Contains((e.GetType(), e.Layer, e.InsertedBlock))));
+                        && modelos.Contains((e.GetType(), e.Layer, (e as InsertEntity)?.Block))));
         AtualizarPaletaDePropriedades();
         InfoText.Text = camadas.Count == 1
             ? $"{_session.Selection.Count} objeto(s) selecionado(s) na camada "
@@ -299,14 +299,14 @@ public partial class MainWindow
     /// <summary>Cor de cada disciplina nas pílulas e no acento do ofício em foco.</summary>
     internal static Color CorDaDisciplina(Disciplina? d) => d switch
     {
-        Disciplina.Estrutural     => Color.FromRgb(0xE8, 0x50, 0x0A),
+        Disciplina.Estrutura      => Color.FromRgb(0xE8, 0x50, 0x0A),
         Disciplina.Arquitetura    => Color.FromRgb(0x4C, 0x8D, 0xFF),
         Disciplina.Eletrica       => Color.FromRgb(0xF5, 0xB3, 0x01),
-        Disciplina.Hidrossanitaria=> Color.FromRgb(0x19, 0xB5, 0xE8),
-        Disciplina.InfraUrbana    => Color.FromRgb(0x2D, 0xD4, 0xBF),
-        Disciplina.Solo           => Color.FromRgb(0xE5, 0x48, 0x4D),
-        Disciplina.ArquiteturaNaval => Color.FromRgb(0x96, 0x78, 0xFF),
-        Disciplina.NavalEstrutural  => Color.FromRgb(0x78, 0xDC, 0x50),
+        Disciplina.Hidrossanitario=> Color.FromRgb(0x19, 0xB5, 0xE8),
+        Disciplina.Iluminacao     => Color.FromRgb(0x2D, 0xD4, 0xBF),
+        Disciplina.Gas            => Color.FromRgb(0xE5, 0x48, 0x4D),
+        Disciplina.Rede => Color.FromRgb(0x96, 0x78, 0xFF),
+        Disciplina.Automacao  => Color.FromRgb(0x78, 0xDC, 0x50),
         _                         => Color.FromRgb(0x8B, 0x99, 0xAE),
     };
 

@@ -190,7 +190,7 @@ namespace NordaVex.App
                 InfoText.Text = "Não há nada copiado para colar.";
                 return;
             }
-            ExecutarComandoInterativo("COLARBLOCO", ComandoColarComoBloco);
+            ExecutarComandoInterativo("COLARBLOCO", FixarBlocoComoPranchetaAsync);
         }
 
         private void GravarBlocoEmArquivo()

@@ -263,7 +263,7 @@ public partial class MainWindow : Window
             return "DEGRADE: a área é pequena demais para o degradê.";
         }
 
-        _session.Run(new AddEntitiesCommand(faixas.Select(f => _session.Estampar(f)).ToList(), "Degradê", reselect: true));
+        _session.Run(new AddEntitiesCommand(faixas.Select(f => _session.Estampar(f)).ToList(), "Degradê"));
         return $"Degradê: {faixas.Count} faixa(s) sólida(s) de {daBorda.R},{daBorda.G},{daBorda.B} a {praDentro.R},{praDentro.G},{praDentro.B}.";
     }
 
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
             StyleName = _session.Document.TextStyles.Current,
         });
 
-        _session.Run(new AddEntitiesCommand(new Entity[] { campo }, "Campo", reselect: false));
+        _session.Run(new AddEntitiesCommand(new Entity[] { campo }, "Campo"));
         // The link is registered after the command has run and points at the stamped text that was
         // actually added. ATUALIZARCAMPOS uses this link to recalculate.
         Vinculos.Campos.Add(new CampoDeTexto { Texto = campo, Tipo = escolhido, Alvo = alvo });
@@ -474,7 +474,7 @@ public partial class MainWindow : Window
 
         List<Entity> copias = CopiasDaMatriz(
             fonte, propor.Value.Linhas, propor.Value.Colunas, propor.Value.DeltaX, propor.Value.DeltaY);
-        _session.Run(new AddEntitiesCommand(copias, "Matriz associativa", reselect: false));
+        _session.Run(new AddEntitiesCommand(copias, "Matriz associativa"));
 
         // The link keeps the selected source entities and the created copies by reference;
         // EDITARMATRIZ finds the array through them.

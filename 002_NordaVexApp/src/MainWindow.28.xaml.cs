@@ -114,7 +114,7 @@ public partial class MainWindow : Window
 
 public partial class MainWindow : Window
 {
-    private sealed class EscadaComPatamar
+    private sealed class EscadaComPatamarNaTela
     {
         public MainWindow janela;
         public Point2 pe;

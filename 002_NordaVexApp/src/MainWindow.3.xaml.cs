@@ -474,18 +474,18 @@ public partial class MainWindow : Window
                 // Each edit runs inside AlterarModelo with its own name. The editor's result goes
                 // to deu, which chooses the message. A false result means the edit was rejected
                 // and the message says nothing changed.
-                AlterarModelo("Mover pilar", () => deu = ColumnEditor.Editar(coluna, (ColumnHandle)alca, destino));
+                AlterarModelo("Mover pilar", () => deu = ColumnEditor.Mover(coluna, (ColumnHandle)alca, destino));
                 mensagem = deu ? "Pilar movido." : "Nada mudou.";
                 break;
             case BeamElement viga:
                 AlterarModelo(EhAlcaDeMoverInteiro(alca) ? "Mover viga" : "Esticar viga",
-                    () => deu = BeamEditor.Editar(viga, (BeamHandle)alca, destino));
+                    () => deu = BeamEditor.Mover(viga, (BeamHandle)alca, destino));
                 mensagem = deu
                     ? $"Viga com {MeasurementUnits.Formatar(viga.Comprimento)} {MeasurementUnits.Sigla(_ultimaUnidade)}."
                     : "A viga ficaria sem comprimento — nada mudou.";
                 break;
             case AreaElement area:
-                AlterarModelo("Esticar contorno", () => deu = AreaEditor.Editar(area, (int)alca, destino));
+                AlterarModelo("Esticar contorno", () => deu = AreaEditor.Mover(area, (int)alca, destino));
                 mensagem = deu ? "Contorno atualizado." : "O contorno ficaria degenerado ali — nada mudou.";
                 break;
             default:

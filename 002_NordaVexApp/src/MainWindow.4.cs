@@ -84,7 +84,7 @@ public partial class MainWindow : Window {
                       $" (DN {levantamento.DnDoColetor?.ToString() ?? "—"}), vazão {levantamento.VazaoProvavelLs:0.00} L/s.");
         else
             Dialogos.Relatorio(this, "Levantamento hidrossanitário", relatorio.ToString(), TomDoAviso.Informacao,
-                               somenteLeitura: false, "Continuar", "Cancelar");
+                               confirmar: false, "Continuar", "Cancelar");
     }
 
     /// <summary>Leva o pré-dimensionamento pluvial da NBR 10844:1989 para a janela dos relatórios.</summary>
@@ -93,7 +93,7 @@ public partial class MainWindow : Window {
         if (!PodeModelar()) return;
         // The return period is the one the code uses for roofs, passed together with the 150 mm/h
         // intensity so both lines of the report stay consistent with the same rain.
-        var periodo = Pluvial.PeriodoDeRetornoAnos(TipoDeArea.Coberturas);
+        var periodo = Pluvial.PeriodoDeRetornoAnos(TipoDeArea.CoberturaOuTerraco);
         var levantamento = PluvialDoModelo.Levantar(Modelo, _ultimaUnidade, IntensidadePluvialMmH, periodo);
 
         // A model without a roof slab or roof has no area to drain, so every later section would
@@ -150,7 +150,7 @@ public partial class MainWindow : Window {
         relatorio.AppendLine();
         relatorio.AppendLine("A intensidade é a de 150 mm/h; a do posto mais próximo está na Tabela 5 da norma e deve ser conferida pelo projetista.");
 
-        Dialogos.Relatorio(this, "Águas pluviais", relatorio.ToString(), TomDoAviso.Informacao, somenteLeitura: false, "Continuar", "Cancelar");
+        Dialogos.Relatorio(this, "Águas pluviais", relatorio.ToString(), TomDoAviso.Informacao, confirmar: false, "Continuar", "Cancelar");
     }
 
     /// <summary>O pré-dimensionamento sanitário da NBR 8160:1999 sobre o que está traçado no modelo.</summary>
@@ -198,7 +198,7 @@ public partial class MainWindow : Window {
                 var dn = d.DnExigido is { } n ? $", DN {n} ou mais" : "";
                 // The grease separator box shows no bottom depth; every other device shows its
                 // deepest bottom.
-                var prof = d.Tipo == DispositivoHidro.CaixaSeparadoraDeGordura ? "" : $", fundo a {d.ProfundidadeMaximaM:0.00} m";
+                var prof = d.Tipo == DispositivoHidro.CaixaDeGordura ? "" : $", fundo a {d.ProfundidadeMaximaM:0.00} m";
                 relatorio.AppendLine($"   {d.Nome} ({d.Pavimentos}): {d.Uhc:0.#} UHC de {d.Aparelhos} aparelho(s){dn}{prof}" +
                                      $"{(d.Observacao.Length > 0 ? " — " + d.Observacao : "")}");
             }
@@ -230,7 +230,7 @@ public partial class MainWindow : Window {
         relatorio.AppendLine();
         relatorio.AppendLine("O programa confere o que foi traçado; quem assina decide. A responsabilidade do projeto é de quem assina.");
 
-        Dialogos.Relatorio(this, "Esgoto sanitário", relatorio.ToString(), TomDoAviso.Informacao, somenteLeitura: false, "Continuar", "Cancelar");
+        Dialogos.Relatorio(this, "Esgoto sanitário", relatorio.ToString(), TomDoAviso.Informacao, confirmar: false, "Continuar", "Cancelar");
     }
 
     #region Isométrico do hidrossanitário

@@ -339,7 +339,7 @@ public partial class MainWindow : Window
     {
         ModoDeReconhecimento.Parede => "tudo vira parede",
         ModoDeReconhecimento.Pilar => "tudo vira pilar",
-        ModoDeReconhecimento.Laje => "tudo vira laje",
+        ModoDeReconhecimento.Area => "tudo vira laje",
         _ => "automático"
     };
 
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
         {
             ModoDeReconhecimento.Automatico => ModoDeReconhecimento.Parede,
             ModoDeReconhecimento.Parede => ModoDeReconhecimento.Pilar,
-            ModoDeReconhecimento.Pilar => ModoDeReconhecimento.Laje,
+            ModoDeReconhecimento.Pilar => ModoDeReconhecimento.Area,
             _ => ModoDeReconhecimento.Automatico
         };
         Registrar("MODELAR: " + NomeDoModo() + ".");

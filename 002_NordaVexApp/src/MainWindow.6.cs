@@ -413,22 +413,22 @@ public partial class MainWindow
         {
             if (_ultimoComando is { } repetir)
                 Adicionar("Repetir " + NomeDoComando(repetir), RepetirUltimoComando);
-            Adicionar($"Mover ({_session.Selection.Count} objeto(s))", MoverSelecao);
+            Adicionar($"Mover ({_session.Selection.Count} objeto(s))", () => ExecutarComando(AppCommand.Mover));
             Adicionar("Copiar", () => ExecutarComando(AppCommand.Copiar));
-            Adicionar("Girar", () => ExecutarComando(AppCommand.Rotacionar));
+            Adicionar("Girar", () => ExecutarComando(AppCommand.Girar));
             Adicionar("Espelhar", () => ExecutarComando(AppCommand.Espelhar));
             Adicionar("Escalar", () => ExecutarComando(AppCommand.Escalar));
             menu.Items.Add(new Separator());
-            Adicionar("Selecionar similar", () => ExecutarComando(AppCommand.SelecionarSimilar));
+            Adicionar("Selecionar similar", () => ExecutarComando(AppCommand.SelecionarSemelhantes));
             // The list is taken when the menu opens. The action later un-moves exactly these
             // dimensions, even if the selection has changed since.
-            var cotasMovidas = _session.Selection.OfType<DimensionEntity>().Where(d => d.TextoMovido).ToList();
+            var cotasMovidas = _session.Selection.OfType<DimensionEntity>().Where(d => d.TextoManual.HasValue).ToList();
             if (cotasMovidas.Count > 0)
                 Adicionar("Número da cota de volta ao lugar",
-                    () => DesmexerCotas(cotasMovidas, "descarregar o número da cota do contexto"));
-            Adicionar("Isolar a camada", () => ExecutarComando(AppCommand.LayerIso));
+                    () => _session.Run(new ResetDimensionTextCommand(cotasMovidas)));
+            Adicionar("Isolar a camada", () => ExecutarComando(AppCommand.IsolarCamada));
             Adicionar("Propriedades (Ctrl+1)", () => ExecutarComando(AppCommand.Propriedades));
-            Adicionar("Apagar (Del)", () => ExecutarComando(AppCommand.Del));
+            Adicionar("Apagar (Del)", () => ExecutarComando(AppCommand.Apagar));
             menu.Items.Add(new Separator());
             Adicionar("Limpar seleção (Esc)", CancelarTudo);
         }
@@ -440,8 +440,8 @@ public partial class MainWindow
             Adicionar("Zoom anterior (ZA)", ZoomAnterior);
             Adicionar("Selecionar tudo (Ctrl+T)", SelecionarTudo);
             menu.Items.Add(new Separator());
-            Adicionar("Desfazer (Ctrl+Z)", Desfazer);
-            Adicionar("Refazer (Ctrl+Y)", Refazer);
+            Adicionar("Desfazer (Ctrl+Z)", () => ExecutarComando(AppCommand.Desfazer));
+            Adicionar("Refazer (Ctrl+Y)", () => ExecutarComando(AppCommand.Refazer));
         }
         menu.PlacementTarget = CanvasView;
         menu.IsOpen = true;
@@ -464,20 +464,7 @@ public partial class MainWindow
             DefinirModoAngular(AngleMode.Livre);
             return;
         }
-        ExecutarComandoInterativo("POLAR", async ctx =>
-        {
-            const string Ortogonal = "Ortogonal";
-            string grau = $"Polar ({_ui.IncrementoPolar}°)";
-            string escolha = await ctx.Keywords(new[] { grau, Ortogonal });
-            // An empty answer means the angle prompt was cancelled. A valid angle is rounded to
-            // whole degrees before it is sent.
-            return escolha == Ortogonal
-                ? "ORTHO:ON"
-                : PromptDialog.PerguntarNumero(
-                      Window.GetWindow(this), "POLAR", "Cada quantos graus:", _ui.IncrementoPolar) is { } g
-                  ? $"ANGLE:{Math.Round(g)}"
-                  : "";
-        });
+        ExecutarComandoInterativo("POLAR", PolarCommand);
     }
 
     /// <summary>As vistas geradas da aba, na forma que o Navegador as lista.</summary>
@@ -522,10 +509,10 @@ public partial class MainWindow
         {
             Header = MontarCabecalho(no),
             Tag = no,
-            IsExpanded = no.Especie == ProjectNodeKind.Projeto
+            IsExpanded = no.Especie == ProjectNodeKind.Grupo
         };
         // A raiz do projeto e o grupo das pranchas não recebem foco de teclado.
-        item.Focusable = no.Especie is not (ProjectNodeKind.Projeto or ProjectNodeKind.SheetsGroup);
+        item.Focusable = no.Especie is not ProjectNodeKind.Grupo;
         if (no.Especie == ProjectNodeKind.Prancha)
             item.ContextMenu = MenuDaPrancha(no.Chave);
         foreach (ProjectNode filho in no.Filhos)

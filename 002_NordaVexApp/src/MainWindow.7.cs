@@ -26,13 +26,13 @@ public partial class MainWindow : Window
         var rotulo = new TextBlock
         {
             Text = no.Rotulo,
-            FontWeight = no.Especie == NordaVex.Core.Navigation.ProjectNodeKind.Cabecalho || no.Atual
+            FontWeight = no.Especie == NordaVex.Core.Navigation.ProjectNodeKind.Grupo || no.Atual
                 ? FontWeights.SemiBold : FontWeights.Normal,
         };
         // Record rows are always muted, even when current. Otherwise the current item takes the
         // highlight colour.
         rotulo.SetResourceReference(TextBlock.ForegroundProperty,
-            no.Especie == NordaVex.Core.Navigation.ProjectNodeKind.Registro ? "TextoApagado"
+            no.Especie == NordaVex.Core.Navigation.ProjectNodeKind.Aviso ? "TextoApagado"
             : no.Atual ? "TextoDestaque" : "TextoNormal");
         painel.Children.Add(rotulo);
         // The detail line is added only when there is detail text, so plain items keep a single
@@ -60,10 +60,10 @@ public partial class MainWindow : Window
         if (_aba is null || _session is null) return;
         switch (no.Especie)
         {
-            case NordaVex.Core.Navigation.ProjectNodeKind.Pavimento:
+            case NordaVex.Core.Navigation.ProjectNodeKind.Planta:
                 AbrirPlanta(no.Chave);
                 break;
-            case NordaVex.Core.Navigation.ProjectNodeKind.Tresd:
+            case NordaVex.Core.Navigation.ProjectNodeKind.TresDimensoes:
                 VoltarAoEspacoDoModelo();
                 EntrarNaVista3D();
                 break;
@@ -73,7 +73,7 @@ public partial class MainWindow : Window
             case NordaVex.Core.Navigation.ProjectNodeKind.Prancha:
                 AbrirPrancha(no.Chave);
                 break;
-            case NordaVex.Core.Navigation.ProjectNodeKind.Grade:
+            case NordaVex.Core.Navigation.ProjectNodeKind.EspacoDoModelo:
                 VoltarAoEspacoDoModelo();
                 break;
             case NordaVex.Core.Navigation.ProjectNodeKind.NovaPrancha:

@@ -299,7 +299,7 @@ public partial class MainWindow : Window {
             case "Arame": _aba.Modo3D = Modo3D.Arame; break;
             case "Projeção": _aba.Camera.Perspectiva = !_aba.Camera.Perspectiva; break;
             case "Isométrica": _aba.Camera.PorEm(Camera3.Vista.Isometrica); break;
-            case "Topo": _aba.Camera.PorEm(Camera3.Vista.Planta); break;
+            case "Topo": _aba.Camera.PorEm(Camera3.Vista.Topo); break;
             case "Frente": _aba.Camera.PorEm(Camera3.Vista.Frente); break;
             case "Lado": _aba.Camera.PorEm(Camera3.Vista.Esquerda); break;
             case "Federada":

@@ -449,7 +449,7 @@ public partial class MainWindow : Window
             if (re.Status == PromptStatus.Cancel) return null;
             // Any answer other than Sim, including the default Não, keeps the original objects.
             bool apagarOriginal = re.Keyword == "Sim";
-            return await EntregarAoMotor(ctx, new MirrorTool(_session!, keepOriginal: !apagarOriginal));
+            return await EntregarAoMotor(ctx, new MirrorTool(_session!, manterOriginal: !apagarOriginal));
         });
     }
 

@@ -413,7 +413,7 @@ partial class MainWindow
         // Groups with the most errors come first. Ties are broken by total size.
         foreach (var grupo in achados
                      .GroupBy(a => a.Categoria)
-                     .OrderByDescending(g => g.Count(a => a.Gravidade == AuditSeverity.Error))
+                     .OrderByDescending(g => g.Count(a => a.Gravidade == AuditSeverity.Erro))
                      .ThenByDescending(g => g.Count()))
         {
             sb.AppendLine();
@@ -421,7 +421,7 @@ partial class MainWindow
             // Each group lists at most 30 findings, and the rest are summarised as a count.
             foreach (var a in grupo.Take(30))
             {
-                string mark = a.Gravidade == AuditSeverity.Error ? "!" : "·";
+                string mark = a.Gravidade == AuditSeverity.Erro ? "!" : "·";
                 // A location equal to the origin is treated as "no location" and is not printed.
                 string onde = a.Onde == Point2.Origin ? ""
                     : $"   [{a.Onde.X:0.#}, {a.Onde.Y:0.#}]";
@@ -436,7 +436,7 @@ partial class MainWindow
 
         // The report's tone escalates to a warning when any finding is an error.
         Dialogos.Relatorio(this, "Auditoria do desenho", sb.ToString(),
-            achados.Any(a => a.Gravidade == AuditSeverity.Error)
+            achados.Any(a => a.Gravidade == AuditSeverity.Erro)
                 ? TomDoAviso.Atencao : TomDoAviso.Informacao);
     }
 
@@ -476,7 +476,7 @@ partial class MainWindow
         sb.AppendLine("Um Ctrl+Z desfaz tudo de uma vez.");
 
         if (!Dialogos.Relatorio(this, "Padronizar camadas", sb.ToString(),
-                TomDoAviso.Atencao, showCancel: true, confirmText: "Padronizar"))
+                TomDoAviso.Atencao, confirmar: true, sim: "Padronizar"))
             return;
 
         var entidades = new List<Entity>();

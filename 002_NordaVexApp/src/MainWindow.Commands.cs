@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NordaVex.App.Editing;
 using NordaVex.App.Editing.Prompts;
+using NordaVex.Core.Building;
 using NordaVex.Core.Editing;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
@@ -248,7 +249,7 @@ public partial class MainWindow
     /// <summary>As disciplinas que têm aba própria na faixa.</summary>
     internal static IReadOnlyList<Disciplina> DisciplinasComAba { get; } =
         new Disciplina[] { Disciplina.Arquitetura, Disciplina.Estrutura,
-                           Disciplina.Mepe, Disciplina.Sanitaria, Disciplina.Ar };
+                           Disciplina.Eletrica, Disciplina.Hidrossanitario, Disciplina.Climatizacao };
 
     /// <summary>O nome do programa desta janela: do projeto ou do desenho.</summary>
     internal string NomeDoPrograma => EhProjeto ? "NordaVex Projeto" : "NordaVex Desenho";

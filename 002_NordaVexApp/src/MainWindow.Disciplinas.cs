@@ -352,3 +352,52 @@ public partial class MainWindow
     private static bool IgualNomeDePapel(string nome, string pedido)
         => string.Equals(TextNormalizer.Normalizar(nome), TextNormalizer.Normalizar(pedido), StringComparison.Ordinal);
 }
+
+public partial class MainWindow
+{
+    // ── Matriz associativa ─────────────────────────────────────────────────
+
+    /// <summary>Linhas, colunas e as distâncias entre elas; null se o usuário desistiu.</summary>
+    private async Task<(int Linhas, int Colunas, double DeltaX, double DeltaY)?> PerguntarMatriz(CommandContext ctx,
+        int linhas, int colunas, double dx, double dy)
+    {
+        var l = await PerguntarMedida(ctx, "Quantas linhas", linhas, true);
+        if (l is null) return null;
+        var c = await PerguntarMedida(ctx, "Quantas colunas", colunas, true);
+        if (c is null) return null;
+        var x = await PerguntarMedida(ctx, "Distância entre colunas", dx, false);
+        if (x is null) return null;
+        var y = await PerguntarMedida(ctx, "Distância entre linhas", dy, false);
+        if (y is null) return null;
+        return (Math.Max(1, (int)Math.Round(l.Value)), Math.Max(1, (int)Math.Round(c.Value)), x.Value, y.Value);
+    }
+
+    private static double MaiorLargura(IEnumerable<Entity> entidades) => Caixa(entidades).Largura;
+
+    private static double MaiorAltura(IEnumerable<Entity> entidades) => Caixa(entidades).Altura;
+
+    private static BoundingBox Caixa(IEnumerable<Entity> entidades)
+    {
+        var caixa = BoundingBox.Vazia;
+        foreach (var e in entidades) e.ExpandBounds(ref caixa);
+        return caixa.TemConteudo ? caixa : BoundingBox.Vazia;
+    }
+
+    /// <summary>As cópias da fonte em cada célula da grade, menos a célula (0,0), que é a própria fonte.</summary>
+    private List<Entity> CopiasDaMatriz(IReadOnlyList<Entity> fonte, int linhas, int colunas, double dx, double dy)
+    {
+        var copias = new List<Entity>();
+        for (int i = 0; i < linhas; i++)
+            for (int j = 0; j < colunas; j++)
+            {
+                if (i == 0 && j == 0) continue;
+                foreach (var original in fonte)
+                {
+                    var copia = _session.Estampar(original.CloneEntity());
+                    copia.Translate(j * dx, i * dy);
+                    copias.Add(copia);
+                }
+            }
+        return copias;
+    }
+}

@@ -94,7 +94,7 @@ public partial class MainWindow
             // degenerate contour from dividing by zero.
             var perimetro = prev.AreaM2 / Math.Max(largura, 1e-9);
             var projeto = Luminotecnico.Projetar(requisito, largura, perimetro, alturaUtil, fluxo, potencia, u, d);
-            linhas.Add((prev.Nome, requisito, projeto, sala, LancadosNoAmbiente(prev.Nome).total));
+            linhas.Add((prev.Nome, requisito, projeto, sala, LancadosNoAmbiente(prev.Nome).Luzes));
         }
         // A command-line run stops after one summary line. It shows no report and places nothing,
         // and the prompt above is skipped with fixed values.
@@ -121,7 +121,7 @@ public partial class MainWindow
         foreach (var a in linhas.SelectMany(l => l.proj.Avisos).Distinct().Take(6)) sb.AppendLine("• " + a);
 
         Dialogos.Relatorio(this, "Luminotécnico", sb.ToString(),
-            icone: TomDoAviso.Informacao, destrutiva: false, confirmar: "Continuar");
+            TomDoAviso.Informacao);
         // This stops when no room is short of fixtures. The sum counts the full design quantity of
         // the short rooms, so one room missing a single fixture is enough to go on.
         if (linhas.Where(l => l.jaLancadas < l.proj.Luminarias).Sum(l => l.proj.Luminarias) == 0) return;
@@ -130,7 +130,7 @@ public partial class MainWindow
                 "Lançar as luminárias em grade nos ambientes que ainda não têm o suficiente?\n\n"
                 + "As posições são a grade do método dos lúmens; em cômodo que não é retangular, "
                 + "as que caem fora são descartadas. Um Ctrl+Z desfaz tudo.",
-                titulo: "Luminotécnico", rotuloSim: "Lançar", rotuloNao: "Só o relatório")) return;
+                titulo: "Luminotécnico", sim: "Lançar", nao: "Só o relatório")) return;
 
         var luz = TipoPorId("ELE-LUZ-TETO");
         if (luz is null) return;
@@ -205,12 +205,12 @@ public partial class MainWindow
             foreach (var a in sugestao.Avisos) sb.AppendLine("• " + a);
 
             Dialogos.Relatorio(this, "Eletrodutos sugeridos", sb.ToString(),
-                icone: TomDoAviso.Informacao, destrutiva: false, confirmar: "Continuar");
+                TomDoAviso.Informacao);
             if (!Dialogos.Confirmar(this,
                     $"Lançar os {sugestao.Trechos.Count} eletroduto(s) sugerido(s)?\n\n"
                     + "Eles entram no modelo como qualquer eletroduto "
                     + "(dá para mover, apagar e refazer). Um Ctrl+Z desfaz tudo.",
-                    titulo: "Eletrodutos sugeridos", rotuloSim: "Lançar", rotuloNao: "Só o relatório")) return;
+                    titulo: "Eletrodutos sugeridos", sim: "Lançar", nao: "Só o relatório")) return;
         }
 
         var tipo = TipoDeRede("FLEX-ELETRICA");
@@ -328,14 +328,14 @@ public partial class MainWindow
     {
         // First throws if the current method is missing from MetodosDeInstalacao, so that list
         // must contain every method the installation can hold.
-        var atualDescricao = MetodosDeInstalacao.First(m => m.metodo == _instalacaoEletrica.Metodo).descricao;
+        var atualDescricao = MetodosDeInstalacao.First(m => m.Item1 == _instalacaoEletrica.Metodo).Item2;
         var metodo = PromptDialog.PerguntarEscolha(this, "Forma de instalar", "Método de referência (NBR 5410, Tabela 33):",
-            MetodosDeInstalacao.Select(m => m.descricao), atualDescricao);
+            MetodosDeInstalacao.Select(m => m.Item2), atualDescricao);
         if (metodo is null) return;
 
         string[] opcoesIsolacao = { "PVC 70 °C (o comum)", "EPR ou XLPE 90 °C" };
         var isolacao = PromptDialog.PerguntarEscolha(this, "Forma de instalar", "Isolação dos condutores:",
-            opcoesIsolacao, _instalacaoEletrica.Isolacao == Isolacao.EprXlpe ? opcoesIsolacao[1] : opcoesIsolacao[0]);
+            opcoesIsolacao, _instalacaoEletrica.Isolacao == Isolacao.EprXlpe90 ? opcoesIsolacao[1] : opcoesIsolacao[0]);
         if (isolacao is null) return;
 
         var respostas = PromptDialog.PerguntarNumeros(this, "Forma de instalar",
@@ -349,11 +349,11 @@ public partial class MainWindow
         // Cancelling any of the three prompts keeps the previous installation untouched. The new
         // one is built only after all answers are given.
         _instalacaoEletrica = new InstalacaoDoCircuito(
-            MetodosDeInstalacao.First(m => m.descricao == metodo).metodo,
-            isolacao == opcoesIsolacao[1] ? Isolacao.EprXlpe : Isolacao.Pvc,
+            MetodosDeInstalacao.First(m => m.Item2 == metodo).Item1,
+            isolacao == opcoesIsolacao[1] ? Isolacao.EprXlpe90 : Isolacao.Pvc70,
             temperatura, 1);
         Registrar($"Forma de instalar: método {_instalacaoEletrica.Metodo}, "
-                  + $"{(_instalacaoEletrica.Isolacao == Isolacao.EprXlpe ? "EPR/XLPE" : "PVC")}, "
+                  + $"{(_instalacaoEletrica.Isolacao == Isolacao.EprXlpe90 ? "EPR/XLPE" : "PVC")}, "
                   + $"{_instalacaoEletrica.TemperaturaAmbienteC:0} °C. Rode QUADRODECARGAS para ver o dimensionamento.");
     }
 }

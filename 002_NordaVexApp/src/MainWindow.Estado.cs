@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     private readonly TrackingEngine _rastreio = new();
     private readonly CamadaDeSobreposicao _sobreposicao = new();
     private CliqueNoCubo _cuboSobOCursor = new(AcaoDoCubo.Nenhuma);
-    private readonly List<BuildingElement> _realce3D = new();
+    private readonly HashSet<Guid> _realce3D = new();
     private readonly Dictionary<ElementKind, ElementType> _tipoAtual = new();
     private readonly Dictionary<ElementKind, BuildingElement> _proto = new();
     private readonly List<Conductor> _condutoresPadrao = new();

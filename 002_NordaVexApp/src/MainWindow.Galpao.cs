@@ -265,14 +265,14 @@ public partial class MainWindow
     {
         var t = _galpao.ParametrosDaTesoura;
         // Form X skips the compatibility check, so its pattern is always kept as it is.
-        if (t.Forma == FormaDaTesoura.X ||
+        if (t.Forma == FormaDaTesoura.AlmaCheia ||
             TrussParameters.PadraoServe(t.Forma, t.Padrao, t.AguasEfetivas))
         {
             return;
         }
         // The fallback depends only on the form: Diagonal gets UmBanzo, and every other form gets
         // Pendurada.
-        var padrao = t.Forma == FormaDaTesoura.Diagonal ? PadraoDeDiagonais.UmBanzo : PadraoDeDiagonais.Pendurada;
+        var padrao = t.Forma == FormaDaTesoura.Shed ? PadraoDeDiagonais.Pratt : PadraoDeDiagonais.Automatico;
         Registrar($"O padrão {TrussParameters.Nome(t.Padrao)} não se aplica à forma " +
                   $"{TrussParameters.Nome(t.Forma).ToLowerInvariant()}; ficou {TrussParameters.Nome(padrao)}.");
         _galpao.Tesoura = t with { Padrao = padrao };
@@ -293,13 +293,13 @@ public partial class MainWindow
     {
         var r = await ctx.GetStringAsync(new StringPromptOptions("Forma da tesoura")
         {
-            Palavras = new KeywordCollection(PalavrasDaForma.Select(p => new Keyword(p.palavra, p.sigla)).ToArray()),
-            Padrao = PalavrasDaForma.First(p => p.forma == atual).palavra,
+            Palavras = new KeywordCollection(PalavrasDaForma.Select(p => new Keyword(p.Item1, p.Item2)).ToArray()),
+            Padrao = PalavrasDaForma.First(p => p.Item3 == atual).Item1,
             PermiteVazio = true,
         });
         // The keyword always comes from the same list, so this lookup finds a match. Enter or
         // cancel returns null and leaves the form unchanged.
-        return r.Status == PromptStatus.Keyword ? PalavrasDaForma.First(p => p.palavra == r.Keyword).forma : null;
+        return r.Status == PromptStatus.Keyword ? PalavrasDaForma.First(p => p.Item1 == r.Keyword).Item3 : null;
     }
 
     /// <summary>As diagonais da tesoura: pelo nome, ou Enter ficando como está.</summary>
@@ -307,11 +307,11 @@ public partial class MainWindow
     {
         var r = await ctx.GetStringAsync(new StringPromptOptions("Diagonais da tesoura")
         {
-            Palavras = new KeywordCollection(PalavrasDasDiagonais.Select(p => new Keyword(p.palavra, p.sigla)).ToArray()),
-            Padrao = PalavrasDasDiagonais.First(p => p.padrao == atual).palavra,
+            Palavras = new KeywordCollection(PalavrasDasDiagonais.Select(p => new Keyword(p.Item1, p.Item2)).ToArray()),
+            Padrao = PalavrasDasDiagonais.First(p => p.Item3 == atual).Item1,
             PermiteVazio = true,
         });
-        return r.Status == PromptStatus.Keyword ? PalavrasDasDiagonais.First(p => p.palavra == r.Keyword).padrao : null;
+        return r.Status == PromptStatus.Keyword ? PalavrasDasDiagonais.First(p => p.Item1 == r.Keyword).Item3 : null;
     }
 
     /// <summary>O resumo das medidas e sub-opções atuais, para a caixa de comando.</summary>

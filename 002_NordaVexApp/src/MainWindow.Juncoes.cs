@@ -72,13 +72,15 @@ public partial class MainWindow : Window
     /// Uma alteração do modelo, desfazível: o ModelEditCommand guarda os dois lados, e a planta
     /// refeita entra na mesma transação, então um Ctrl+Z volta o modelo e o desenho juntos.
     /// </summary>
-    private void AlterarModelo(string descricao, Action alteracao)
+    private void AlterarModelo(string descricao, Action alteracao) => AlterarModelo(descricao, alteracao, false);
+
+    private void AlterarModelo(string descricao, Action alteracao, bool cenaInteira)
     {
         if (_session is null || Modelo is null) return;
         using (_session.BeginTransaction(descricao))
         {
             _session.Run(new ModelEditCommand(Modelo, descricao, alteracao));
-            RegerarPlanta();
+            RegerarPlanta(cenaInteira);
         }
         AtualizarTitulo();
         AtualizarNavegador();

@@ -42,7 +42,7 @@ public partial class MainWindow
         if (_session.Document.CalculateBounds().TemConteudo && plantas.Count == 0)
         {
             // O título das plantas de princípio.
-            string topicoDaPlanta = daPrancha is Disciplina disciplinaDaPlanta && disciplinaDaPlanta != Disciplina.Nenhuma
+            string topicoDaPlanta = daPrancha is Disciplina disciplinaDaPlanta
                 ? "PLANTA — " + Disciplinas.Nome(disciplinaDaPlanta).ToUpperInvariant() : "PLANTA BAIXA";
             // The views are taken out of the drawing bounds so the overall plan frames only the
             // drawing itself.

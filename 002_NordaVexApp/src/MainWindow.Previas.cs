@@ -1,6 +1,8 @@
 using System.Windows;
 using NordaVex.Core.Building;
+using NordaVex.App.Editing.Prompts;
 using NordaVex.Core.Geometry;
+using NordaVex.Core.Model;
 using NordaVex.Core.Quantities;
 using SkiaSharp;
 
@@ -113,4 +115,161 @@ public partial class MainWindow : Window
 
     private void DesenharAreaDe(ElementKind especie, string nome)
         => ExecutarComandoInterativo(nome, new ComandoDeContorno { janela = this, nome = nome, especie = especie }.ExecutarAsync);
+}
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// "3x2.5 1x1.5": quantidade × seção (mm²) de cada bitola, separadas por espaço; vírgula ou ponto
+    /// decimal; × ou x. Null quando algum pedaço não se lê ou não há nenhum.
+    /// </summary>
+    internal static List<Conductor>? LerCondutores(string texto)
+    {
+        var fios = new List<Conductor>();
+        foreach (var parte in texto.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var lados = parte.ToLowerInvariant().Replace('×', 'x').Split('x');
+            if (lados.Length != 2 || !int.TryParse(lados[0], out int quantidade) || quantidade <= 0
+                || !double.TryParse(lados[1].Replace(',', '.'), System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out double secao) || secao <= 0)
+                return null;
+            fios.Add(new Conductor(secao, quantidade));
+        }
+        return fios.Count == 0 ? null : fios;
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>O rastreio, em tela: os pontos fixados (cruz pequena) e a guia tracejada até o cursor, com a cota.</summary>
+    private void DesenharRastreio(SKCanvas canvas)
+    {
+        if (!_ui.RastreioLigado || _rastreio.Vazio) return;
+        using var traco = new SKPaint
+        {
+            Style = SKPaintStyle.Stroke, Color = CorAuxiliar, IsAntialias = true, StrokeWidth = 1f,
+            PathEffect = SKPathEffect.CreateDash(new[] { 6f, 4f }, 0),
+        };
+        using var marca = new SKPaint { Style = SKPaintStyle.Stroke, Color = CorAuxiliar, IsAntialias = true, StrokeWidth = 1.5f };
+        float m = (float)(4 * _pixelsPorDip);
+        foreach (var fixo in _rastreio.Fixados)
+        {
+            var (x, y) = MundoParaTela(fixo);
+            canvas.DrawLine((float)x - m, (float)y, (float)x + m, (float)y, marca);
+            canvas.DrawLine((float)x, (float)y - m, (float)x, (float)y + m, marca);
+        }
+        if (_rastreioAtual is not { } atual) return;
+        var (x0, y0) = MundoParaTela(atual.Origem);
+        var (x1, y1) = MundoParaTela(atual.Ponto);
+        canvas.DrawLine((float)x0, (float)y0, (float)x1, (float)y1, traco);
+        DesenharCotaDaGuia(canvas, atual);
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>As pílulas do cabeçalho do projeto: "Todas" e uma por disciplina com aba.</summary>
+    private void MontarPilulasDeDisciplina()
+    {
+        PilulasDeDisciplina.Children.Clear();
+        PilulasDeDisciplina.Children.Add(NovaPilula(null, "Todas"));
+        foreach (var disciplina in DisciplinasComAba)
+            PilulasDeDisciplina.Children.Add(NovaPilula(disciplina, Disciplinas.Nome(disciplina)));
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// TERRENO: cada clique é um ponto cotado (a cota, em metros, é perguntada); Plataforma leva à
+    /// plataforma e ao movimento de terra; Remover tira o terreno do modelo.
+    /// </summary>
+    private async Task<string?> ComandoTerreno(CommandContext ctx)
+    {
+        if (!PodeModelar()) return "";
+        var palavras = new KeywordCollection(new Keyword("Plataforma", "P"), new Keyword("Remover", "R"));
+        double cota = TerrenoDoModelo?.Pontos.LastOrDefault().CotaM ?? 0;
+        int feitos = 0;
+        while (true)
+        {
+            var p = await ctx.GetPointAsync(new PointPromptOptions("TERRENO: clique num ponto cotado") { Palavras = palavras });
+            if (p.Status == PromptStatus.Keyword)
+            {
+                if (p.Keyword == "Remover")
+                {
+                    if (TerrenoDoModelo is null) return "Não há terreno no modelo.";
+                    AlterarModelo("Remover terreno", RemoverTerreno);
+                    return "Terreno removido do modelo.";
+                }
+                if (!await DefinirPlataformaDoTerreno(ctx, cota)) return null;
+                continue;
+            }
+            if (p.Status != PromptStatus.OK) return MensagemDePontosCotados(feitos);
+            var r = await ctx.GetDistanceAsync(new DistancePromptOptions("Cota do ponto, em metros")
+            {
+                Sugestao = cota, Padrao = NumeroPt.Texto(cota), SomentePositivo = false,
+            });
+            if (r.Status != PromptStatus.OK) return MensagemDePontosCotados(feitos);
+            cota = r.Value;
+            var ponto = new NordaVex.Core.Building.PontoCotado(p.Point, cota);
+            AlterarModelo("Ponto cotado", () =>
+            {
+                var terreno = TerrenoDoModelo ?? Modelo!.Acrescentar(new TerrainElement { Tipo = TipoDe(ElementKind.Terreno) });
+                terreno.Pontos.Add(ponto);
+            });
+            feitos++;
+        }
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// VISTAS: Guardar o enquadramento da tela com um nome, Restaurar um guardado, Apagar um,
+    /// ou Listar os que há. Elas vão no DWG como as vistas com nome.
+    /// </summary>
+    private async Task<string?> VistasComNomeAsync(CommandContext ctx)
+    {
+        var documento = _session.Document;
+        var r = await ctx.GetStringAsync(new StringPromptOptions("VISTAS")
+        {
+            Palavras = new KeywordCollection(new Keyword("Guardar", "G"), new Keyword("Restaurar", "R"), new Keyword("Apagar", "A"), new Keyword("Listar", "L")),
+            Padrao = "Restaurar",
+            PermiteVazio = true,
+        });
+        if (r.Status == PromptStatus.Cancel) return null;
+        string acao = r.Keyword ?? "Restaurar";
+        if (acao == "Listar")
+            return documento.NamedViews.Count == 0 ? "Não há vistas com nome." : "Vistas: " + string.Join(", ", documento.NamedViews.Select(v => v.Name)) + ".";
+        var n = await ctx.GetStringAsync(new StringPromptOptions($"VISTAS ({acao}): nome"));
+        if (n.Status != PromptStatus.OK || n.Text.Trim().Length == 0) return null;
+        var procura = new ProcurarVista { nome = n.Text.Trim() };
+        var achada = documento.NamedViews.FirstOrDefault(procura.MesmoNome) ?? documento.NamedViews.FirstOrDefault(procura.ComecaComONome);
+        switch (acao)
+        {
+            case "Guardar":
+                if (VistaNaTela() is not { } tela) return null;
+                documento.NamedViews.RemoveAll(procura.MesmoNomeOutraVez);
+                documento.NamedViewsRemovidas.Remove(procura.nome);
+                documento.NamedViews.Add(new NamedView
+                {
+                    Name = procura.nome, CenterX = tela.Centro.X, CenterY = tela.Centro.Y,
+                    Width = tela.Largura, Height = tela.Altura, AlteradaAqui = true,
+                });
+                return $"Vista \"{procura.nome}\" guardada.";
+            case "Apagar":
+                if (achada is null) return $"Não há vista \"{procura.nome}\".";
+                documento.NamedViews.Remove(achada);
+                documento.NamedViewsRemovidas.Add(achada.Name);
+                return $"Vista \"{achada.Name}\" apagada.";
+            default:
+                if (achada is null) return $"Não há vista \"{procura.nome}\".";
+                var caixa = BoundingBox.Vazia;
+                caixa.Incluir(new Point2(achada.CenterX - achada.Width / 2, achada.CenterY - achada.Height / 2));
+                caixa.Incluir(new Point2(achada.CenterX + achada.Width / 2, achada.CenterY + achada.Height / 2));
+                _viewport.ZoomExtents(caixa, CanvasView.ActualWidth * _pixelsPorDip, CanvasView.ActualHeight * _pixelsPorDip);
+                CanvasView.InvalidateVisual();
+                return $"Vista \"{achada.Name}\".";
+        }
+    }
 }

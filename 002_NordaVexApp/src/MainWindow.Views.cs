@@ -267,7 +267,7 @@ public partial class MainWindow
                 return "";
             }
 
-            var receita = new ViewRecipe { Especie = ViewKind.Isometrico, Titulo = "PERSPECTIVA" };
+            var receita = new ViewRecipe { Especie = ViewKind.Isometrica, Titulo = "PERSPECTIVA" };
             var vista = SectionBuilder.Refazer(Modelo, receita, OpcoesDeVista);
             if (vista.Vazia)
             {
@@ -664,6 +664,9 @@ public partial class MainWindow
     // ---------------- a aba ativa ----------------
 
     private Viewport _viewport => _aba?.Viewport ?? _vistaVazia;
+
+    /// <summary>The view used while no drawing is open.</summary>
+    private readonly Viewport _vistaVazia = new();
 
     private DrawingSession _session => _aba?.Session;
 

@@ -147,7 +147,7 @@ namespace NordaVex.App
             {
                 // The model page always plots its extents, whatever area the initial configuration
                 // held. Its own resolved area is worked out from that.
-                var config = ConfiguracaoInicial(null) with { Area = PlotAreaKind.Extents };
+                var config = ConfiguracaoInicial(null) with { Area = PlotAreaKind.Extensao };
                 var areaDoModelo = DrawingOutput.ResolverArea(doc, null, config);
                 paginas.Add(new DrawingOutput.Pagina(doc, null, config, areaDoModelo, MmPorUnidadeDoEspaco(null)));
             }

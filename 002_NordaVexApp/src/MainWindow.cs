@@ -426,8 +426,8 @@ public partial class MainWindow
                     // Aberturas.Tolerancia of the current one, so tabbing through an unchanged box
                     // adds no undo step. With pt-BR display, "2,4" shown and read back as 2.4
                     // counts as no change.
-                    if (_montandoBarra || Math.Abs(valor - n.Ler(proto)) < Aberturas.Tolerancia) return;
-                    AlterarModelo(n.Nome + " " + valor + " m", () => n.Definir(proto, valor));
+                    if (_montandoBarra || Math.Abs(valor - n.Ler(proto)) < 1e-6) return;
+                    AlterarModelo(n.Rotulo + " " + valor + " m", () => n.Aplicar(proto, valor));
                     AtualizarSuperficiesDoModelo();
                 };
                 return Grupo(RotuloCurto(n.Rotulo), caixa);
@@ -444,7 +444,7 @@ public partial class MainWindow
                 {
                     if (_montandoBarra || combo.SelectedItem is not string escolha) return;
                     if (string.Equals(escolha, e.Ler(proto), StringComparison.Ordinal)) return;
-                    AlterarModelo(e.Rotulo + ": " + escolha, () => e.Definir(proto, escolha));
+                    AlterarModelo(e.Rotulo + ": " + escolha, () => e.Aplicar(proto, escolha));
                     AtualizarSuperficiesDoModelo();
                 };
                 return Grupo(RotuloCurto(e.Rotulo), combo);
@@ -461,7 +461,7 @@ public partial class MainWindow
                     // Text fields only record a change when the text differs exactly (ordinal),
                     // and do not refresh the surfaces afterwards.
                     if (_montandoBarra || string.Equals(caixa.Text, t.Ler(proto), StringComparison.Ordinal)) return;
-                    AlterarModelo(t.Rotulo, () => t.Definir(proto, caixa.Text));
+                    AlterarModelo(t.Rotulo, () => t.Aplicar(proto, caixa.Text));
                 };
                 return Grupo(RotuloCurto(t.Rotulo), caixa);
             }
@@ -479,7 +479,7 @@ public partial class MainWindow
                     if (_montandoBarra) return;
                     // Unlike the other fields, the checkbox writes straight to the prototype
                     // without going through AlterarModelo.
-                    marcavel.Definir(proto, caixa.IsChecked == true);
+                    marcavel.Aplicar(proto, caixa.IsChecked == true);
                     AtualizarSuperficiesDoModelo();
                 };
                 return caixa;

@@ -59,7 +59,7 @@ public partial class MainWindow
                     viga.ComprimentoTotalM, viga.Vaos, viga.Bw, viga.H,
                     viga.AsPositivaCm2, viga.AsNegativaCm2, viga.AswCm2PorM,
                     concreto, new Point2(x, y - 1.2 / metros), camada, metros, altura, fonte);
-                Acrescentar(bloco, ref novas);
+                EstamparBloco(bloco, novas);
                 // Each beam block is anchored 1.2 m below the cursor, so the next one moves down
                 // by the block height plus that 1.2 m plus the 2 m gap.
                 y -= bloco.Altura + 1.2 / metros + folgaEmMetros;
@@ -74,7 +74,7 @@ public partial class MainWindow
                     balda.ComprimentoM, Math.Max(balda.Apoios - 1, 1), balda.Bw, balda.H,
                     balda.AsPositivaCm2, balda.AsNegativaCm2, balda.AswCm2PorM,
                     concreto, new Point2(x, y - 1.2 / metros), camada, metros, altura, fonte);
-                Acrescentar(bloco, ref novas);
+                EstamparBloco(bloco, novas);
                 y -= bloco.Altura + 1.2 / metros + folgaEmMetros;
                 baldrames++;
             }
@@ -91,7 +91,7 @@ public partial class MainWindow
                     pilar.Barras, diametro,
                     DetalhamentoDeAco.EspacamentoDosEstribosDoPilar(pilar.B, pilar.H, diametro),
                     new Point2(xPilares, y - 1 / metros), camada, metros, altura, fonte);
-                Acrescentar(bloco, ref novas);
+                EstamparBloco(bloco, novas);
                 // Pillars go side by side, each taking at least 3 m across, so a narrow block
                 // doesn't crowd the next.
                 xPilares += Math.Max(bloco.Largura, 3.0 / metros);
@@ -114,7 +114,7 @@ public partial class MainWindow
                 var bloco = ArmacaoDesenhada.Sapata(pilar is null ? sapata.Pilar : MarcaDoPilar(r, pilar),
                     s, pilar?.B ?? 0.20, pilar?.H ?? 0.20,
                     new Point2(xSapatas, y - 1 / metros), camada, metros, altura, fonte);
-                Acrescentar(bloco, ref novas);
+                EstamparBloco(bloco, novas);
                 // Footings get an extra 1 m between them, on top of the 3 m minimum width.
                 xSapatas += Math.Max(bloco.Largura, 3.0 / metros) + 1 / metros;
                 maior = Math.Max(maior, bloco.Altura);
@@ -418,7 +418,7 @@ public partial class MainWindow
                 {
                     // General rooms (Comum) get the mid-height outlet; the other room types get
                     // the low one.
-                    var tipo = p.Tipo == AmbienteDeHabitacao.Comum ? tomadaMedia : tomadaBaixa;
+                    var tipo = p.Tipo == AmbienteDeHabitacao.Outro ? tomadaMedia : tomadaBaixa;
                     foreach (var (posicao, rotacao) in PrevisaoEletrica.PontosDeTomada(
                                  sala.Contorno, p.TomadasFaltam, 0.08 * metro, 0.30 * metro))
                     {

@@ -259,7 +259,6 @@ namespace NordaVex.App
             _doca = new NordaVex.App.Palettes.DocaDePaletas(GradeDePaletas, this);
             foreach (NordaVex.App.Palettes.Paleta paleta in new[] { PaletaNavegador, PaletaCamadas, PaletaPropriedades, PaletaComponentes, PaletaCopiloto })
                 _doca.Registrar(paleta);
-            _doca.AplicarEstado(_config.Paletas);
             _doca.Remontar();
 
             RecalcularAbasVisiveis();
@@ -277,6 +276,8 @@ namespace NordaVex.App
 
             Loaded += (_, _) =>
             {
+                // After Loaded: a palette saved floating gets a window owned by this one.
+                _doca.AplicarEstado(_config.Paletas);
                 // What the structural windows left waiting on the bridge opens here; otherwise a blank sheet.
                 if (NordaVex.App.Structural.PonteComOCad.TomarDesenhoPendente() is { } pendente) AbrirDesenhoGerado(pendente);
                 else if (NordaVex.App.Structural.PonteComOCad.DesenharGalpaoAoAbrir)

@@ -73,7 +73,7 @@ public sealed class EditorDeTesoura
     /// <summary>Em quantas partes a ferramenta de dividir do livre quebra a barra.</summary>
     public int Partes { get => _livre.Partes; set => _livre.Partes = value; }
 
-    private EspecieDeBarra _especieNova = EspecieDeBarra.Compressao;
+    private EspecieDeBarra _especieNova = EspecieDeBarra.Diagonal;
 
     /// <summary>
     /// A espécie e o grupo das barras que a ferramenta de barra põe. Mudar aqui troca o
@@ -86,7 +86,7 @@ public sealed class EditorDeTesoura
         {
             _especieNova = value;
             // As barras do corpo da treliça nascem rotuladas; as da borda, soldadas.
-            bool corpo = value is EspecieDeBarra.Tracao or EspecieDeBarra.Compressao;
+            bool corpo = value is EspecieDeBarra.Montante or EspecieDeBarra.Diagonal;
             BarraLivre molde = new(0, 0)
             {
                 Papel = TesouraComoModeloLivre.PapelDe(value),
@@ -158,7 +158,7 @@ public sealed class EditorDeTesoura
             ArrastaNoSemEscolher = true,
             MostrarCargas = false,
             MostrarPerfis = true,
-            Molde = new BarraLivre(0, 0) { Papel = PapelLivre.Corpo, Grupo = "Diagonais" }.Rotulada(),
+            Molde = new BarraLivre(0, 0) { Papel = PapelLivre.Diagonal, Grupo = "Diagonais" }.Rotulada(),
             RecusaDeArrasto = n =>
                 Geometria.Apoios.Contains(n)
                     ? "O apoio fica no topo do pilar e não se move. Para mudar o vão, mude a largura do galpão na etapa Geometria."

@@ -45,9 +45,9 @@ internal sealed class Galpao3DRenderer
 
     private static float Espessura(Barra3D b) => b.Papel switch
     {
-        PapelDaBarra.Travessa      => 3.2f,
+        PapelDaBarra.Viga          => 3.2f,
         PapelDaBarra.Diagonal      => 1.2f,
-        PapelDaBarra.Longarina     => 1.6f,
+        PapelDaBarra.Terca         => 1.6f,
         _                          => 2.2f,
     };
 
@@ -102,7 +102,7 @@ internal sealed class Galpao3DRenderer
                 : (double?)null;
             tinta.Color = aco.HasValue
                 ? PorticoRenderer.CorDoAproveitamento(aco.Value)
-                : b.Perfil.Familia == NordaVex.Structural.Sections.FamiliaDePerfil.CaboDeCorrente ? Apagado : Tinta;
+                : b.Perfil.Familia == NordaVex.Structural.Sections.FamiliaDePerfil.BarraRedonda ? Apagado : Tinta;
             // The chosen member is drawn 2.4× wider in this pass and is then drawn again below.
             tinta.StrokeWidth = Espessura(b) * escalaDoTraco * (realce == b.Id ? 2.4f : 1f);
             // Tension-only members are dashed, with the dash size scaled along with the stroke.

@@ -68,7 +68,7 @@ internal static class Galpao3DSolido
 
             var contorno = Secao(barra.Perfil);
             var (_, ey, ez) = barra.Eixos();
-            var material = barra.Perfil.Familia == FamiliaDePerfil.ConcretoAcabado ? Concreto : Estrutura;
+            var material = barra.Perfil.Familia == FamiliaDePerfil.ConcretoEquivalente ? Concreto : Estrutura;
             double? ap = aproveitamento?.Invoke(barra);
             // When a utilisation is given, the band colour replaces the material colour.
             Guid pintura = ap.HasValue ? FaixaDe(ap.Value) : material;
@@ -101,7 +101,7 @@ internal static class Galpao3DSolido
 
             foreach (var extensao in contorno)
             {
-                Extrudar(malha, inicio, fim, ey2, ez2, vira ? SolidoDasBarras.Espelhada(extensao) : extensao, pintura, FaceKind.Solida);
+                Extrudar(malha, inicio, fim, ey2, ez2, vira ? SolidoDasBarras.Espelhada(extensao) : extensao, pintura, FaceKind.Estrutura);
             }
         }
 
@@ -147,7 +147,7 @@ internal static class Galpao3DSolido
             Vetor3 pista = Math.Abs(d.Z) > 0.9 ? Vetor3.EixoX : Vetor3.EixoZ;
             var ey = (pista - pista.Ponto(d) * d).Normalizado();
             var ez = d.Vetorial(ey);
-            Extrudar(malha, a, b, ey, ez, contorno, Estrutura, FaceKind.Solida);
+            Extrudar(malha, a, b, ey, ez, contorno, Estrutura, FaceKind.Estrutura);
         }
     }
 
@@ -161,7 +161,7 @@ internal static class Galpao3DSolido
     /// </summary>
     internal static (Vetor3 ey, Vetor3 ez)? EixosDoBanzoAberto(Barra3D b)
     {
-        if (b.Papel is not (PapelDaBarra.Banzo or PapelDaBarra.BanzoComum) || !b.SecaoGirada) return null;
+        if (b.Papel is not (PapelDaBarra.BanzoSuperior or PapelDaBarra.BanzoInferior) || !b.SecaoGirada) return null;
 
         var d = Menos(b.Fim.Posicao, b.Inicio.Posicao);
         double ln = Math.Sqrt(d.X * d.X + d.Y * d.Y + d.Z * d.Z);
@@ -176,7 +176,7 @@ internal static class Galpao3DSolido
         if (Math.Abs(ey.Z) < 1e-9 && Math.Abs(ey.X) < 1e-9) return null;
 
         ey = ey.Normalizado();
-        bool ladoDaFrente = b.Papel == PapelDaBarra.Banzo;
+        bool ladoDaFrente = b.Papel == PapelDaBarra.BanzoSuperior;
         // Flip ey so the open side faces +Z for the front chord (Banzo) and -Z for the common
         // chord (BanzoComum); the section's depth axis ey×d then follows from it.
         if ((ey.Z < 0) != ladoDaFrente) ey = Vezes(ey, -1);
@@ -189,8 +189,8 @@ internal static class Galpao3DSolido
     /// <summary>O banzo de cima: o primeiro banzo, ou a barra sem
     /// referência quando não há banzo.</summary>
     private static Barra3D? BanzoDeCima(ModeloEspacial m) =>
-        m.Modelo.Barras.FirstOrDefault(b => b.Papel == PapelDaBarra.Banzo)
-        ?? m.Modelo.Barras.FirstOrDefault(b => b.Papel == PapelDaBarra.MontantePrincipal && b.Referencia is null);
+        m.Modelo.Barras.FirstOrDefault(b => b.Papel == PapelDaBarra.BanzoSuperior)
+        ?? m.Modelo.Barras.FirstOrDefault(b => b.Papel == PapelDaBarra.Montante && b.Referencia is null);
 
     /// <summary>
     /// Quanto cada terça sobe, por nó, para correr sobre o banzo: meia
@@ -242,9 +242,9 @@ internal static class Galpao3DSolido
         {
             var (_, ey, ez) = b.Eixos();
             var contorno = Secao(b.Perfil);
-            var material = b.Perfil.Familia == FamiliaDePerfil.ConcretoAcabado ? Concreto : Estrutura;
+            var material = b.Perfil.Familia == FamiliaDePerfil.ConcretoEquivalente ? Concreto : Estrutura;
             foreach (var extensao in contorno)
-                Extrudar(malha, b.Inicio.Posicao, b.Fim.Posicao, ey, ez, extensao, material, FaceKind.Solida);
+                Extrudar(malha, b.Inicio.Posicao, b.Fim.Posicao, ey, ez, extensao, material, FaceKind.Estrutura);
         }
         return malha;
     }
@@ -354,7 +354,7 @@ internal static class Galpao3DSolido
                         malha.Acrescentar(P(Entre(fim, fimB, t1))),
                         malha.Acrescentar(P(Entre(inicio, inicioB, t1))),
                     ];
-                    malha.Acrescentar(new Face3(faixa, Telha, FaceKind.ObraFina, true));
+                    malha.Acrescentar(new Face3(faixa, Telha, FaceKind.Cobertura, true));
                 }
             }
         }

@@ -32,7 +32,7 @@ public partial class JanelaEstrutural : Window
         // alternative has the same JSON, the project changed after the study. In that case the
         // difference column is measured against the alternative flagged as the project, which may
         // itself be null.
-        var emUso = alternativas.FirstOrDefault(a => a.Json == atual);
+        var emUso = alternativas.FirstOrDefault(a => JsonDe(a) == atual);
         var referencia = emUso ?? alternativas.FirstOrDefault(a => a.EhOProjeto);
         if (emUso is null)
             Alerta("O projeto mudou depois do estudo: os números abaixo partem do projeto de antes. Compare de novo para incluir a mudança.", false, null);
@@ -45,20 +45,23 @@ public partial class JanelaEstrutural : Window
             SelectionMode = DataGridSelectionMode.Single,
             MaxHeight = 380,
         };
-        grade.Columns.Add(Coluna("#", nameof(LinhaDoEstudo.Posicao), 34));
-        grade.Columns.Add(Coluna("Alternativa", nameof(LinhaDoEstudo.Descricao), 330));
-        grade.Columns.Add(Coluna("Custo direto", nameof(LinhaDoEstudo.Custo), 105));
-        grade.Columns.Add(Coluna("Diferença", nameof(LinhaDoEstudo.Diferenca), 95));
-        grade.Columns.Add(Coluna("R$/m²", nameof(LinhaDoEstudo.PorM2), 75));
-        grade.Columns.Add(Coluna("Aço", nameof(LinhaDoEstudo.Aco), 80));
-        grade.Columns.Add(Coluna("Aproveit.", nameof(LinhaDoEstudo.Aproveitamento), 70));
+        Coluna(grade, "#", nameof(LinhaDoEstudo.Posicao), 34);
+        Coluna(grade, "Alternativa", nameof(LinhaDoEstudo.Descricao), 330);
+        Coluna(grade, "Custo direto", nameof(LinhaDoEstudo.Custo), 105);
+        Coluna(grade, "Diferença", nameof(LinhaDoEstudo.Diferenca), 95);
+        Coluna(grade, "R$/m²", nameof(LinhaDoEstudo.PorM2), 75);
+        Coluna(grade, "Aço", nameof(LinhaDoEstudo.Aco), 80);
+        Coluna(grade, "Aproveit.", nameof(LinhaDoEstudo.Aproveitamento), 70);
 
         // The plan area in m² is the divisor of the R$/m² column. For example, 20 m by 50 m gives
         // 1000 m².
         var area = _projeto.LarguraM * _projeto.ComprimentoM;
-        var linhas = alternativas.Select((a, i) => new LinhaDoEstudo(
-            i + 1, a, a.Calculado, JsonDe(a), EstudoDeAlternativas.LinhasDiferentes(a),
-            referencia, area, Pt)).ToList();
+        var linhas = alternativas.Select((a, i) => new LinhaDoEstudo(a, (i + 1).ToString(Pt), a.Descricao,
+            a.Orcamento is { } o ? o.Total.ToString("C0", Pt) : a.Erro ?? "—",
+            a.Orcamento is { } od && referencia?.Orcamento is { } or ? (od.Total - or.Total).ToString("+#,##0;-#,##0;0", Pt) : "—",
+            a.Orcamento is { } om && area > 0 ? (om.Total / area).ToString("N0", Pt) : "—",
+            a.Calculado is { } ca ? ca.MassaDeAco.ToString("N0", Pt) + " kg" : "—",
+            a.Calculado is { } cp ? cp.Aproveitamento.ToString("P0", Pt) : "—")).ToList();
         grade.ItemsSource = linhas;
 
         var usar = new Button
@@ -441,6 +444,14 @@ public partial class JanelaEstrutural : Window
     {
         _custos = _custos.Com(nome, valor);
         CustosMudaram();
+    }
+
+    /// <summary>Os preços das composições do sistema de gestão entram na tabela de custos.</summary>
+    private void AplicarErp(CompositionLibrary erp)
+    {
+        _custos = _custos.ComPrecosDoErp(erp);
+        CustosMudaram();
+        StatusText.Text = "Preços atualizados pelo sistema de gestão.";
     }
 
     private void CustosMudaram()

@@ -263,17 +263,17 @@ namespace NordaVex.App.Structural
                 $"({_projeto.NumeroDePorticos} pórticos) — é também a largura de influência de cada pórtico");
 
             var forma = _projeto.Tesoura.Forma;
-            // Only derived forms up to WarrenPlano in enum order, or SHN, take the number of roof
+            // Only derived forms up to BanzosParalelos in enum order take the number of roof
             // slopes from the field; any custom truss or other form decides it itself, and the
             // hint says so.
-            bool derivada = _projeto.TesouraPersonalizada == null && (forma <= FormaDaTesoura.WarrenPlano || forma == FormaDaTesoura.SHN);
+            bool derivada = _projeto.TesouraPersonalizada == null && forma <= FormaDaTesoura.BanzosParalelos;
             Escolha("Águas", new[] { 1, 2 }, _projeto.Aguas, a => a == 1 ? "Uma água (mono)" : "Duas águas",
                 MudarAguas,
                 derivada ? "" : "a tesoura " + TrussParameters.Nome(forma).ToLowerInvariant() + " decide as águas sozinha", 160);
             // Trapezoidal shapes and custom trusses take their rise from the shape, so the slope
             // field has no effect on them.
             bool inclinacaoVale = _projeto.TesouraPersonalizada == null
-                && !(forma == FormaDaTesoura.TrapezoidalSimetrica || forma == FormaDaTesoura.TrapezoidalInvertida);
+                && !(forma == FormaDaTesoura.Plana || forma == FormaDaTesoura.Arco);
             Numero("Inclinação, %", _projeto.InclinacaoPercentual, MudarInclinacao,
                 inclinacaoVale ? $"{_projeto.InclinacaoGraus:0.#}° — a NBR 6123 tabela os coeficientes de vento em graus"
                 : "não vale para esta tesoura: a forma é que dá a subida");

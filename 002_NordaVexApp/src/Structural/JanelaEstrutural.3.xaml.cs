@@ -84,7 +84,7 @@ public partial class JanelaEstrutural : Window
             "abrir um cálculo recente. Depois, as etapas à esquerda têm todo o resto.");
         var passos = new WrapPanel();
         Botao("Primeiros passos…",
-            () => PrimeirosPassos.Mostrar(this, ProgramaDosPassos.RaltaVik),
+            () => PrimeirosPassos.Mostrar(this, ProgramaDosPassos.RaltaVik, null),
             "o caminho do primeiro cálculo, do início ao memorial, numa janela ao lado", passos);
         Botao("Manual de validação (PDF)…", GerarManualDeValidacao,
             "o RaltaVik contra soluções exatas, contas à mão pela norma e exemplos publicados", passos);
@@ -92,7 +92,7 @@ public partial class JanelaEstrutural : Window
         // The first-time guide waits for ApplicationIdle, so it opens after the start page has
         // been built and laid out.
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle,
-            () => PrimeirosPassos.NaPrimeiraVez(this, ProgramaDosPassos.RaltaVik));
+            () => PrimeirosPassos.NaPrimeiraVez(this, ProgramaDosPassos.RaltaVik, null));
         MontarAssistente();
         MontarModelos();
         MontarRecentes();

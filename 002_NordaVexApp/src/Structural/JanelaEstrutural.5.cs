@@ -112,7 +112,7 @@ public partial class JanelaEstrutural : Window
         if (m is null) return;
 
         Subtitulo("Onde fica");
-        Escolha("Parede", Enum.GetValues<LadoDoMezanino>(), m.Lado, l => l.Nome(),
+        Escolha("Parede", Enum.GetValues<LadoDoMezanino>(), m.Lado, l => l == LadoDoMezanino.Empena ? "Encostado na empena" : "Encostado na parede lateral",
             MudarLadoDoMezanino, "", 200);
         Numero("Profundidade (m) — o vão da laje", m.ProfundidadeM,
             MudarProfundidadeDoMezanino,
@@ -125,7 +125,7 @@ public partial class JanelaEstrutural : Window
             "no lugar do consolo de concreto; para reações grandes num pilar estreito o concreto não segura, e o programa diz");
 
         Subtitulo("Cargas");
-        Escolha("Uso do piso", Enum.GetValues<UsoDoPiso>(), m.Uso, u => u.Nome(),
+        Escolha("Uso do piso", Enum.GetValues<UsoDoPiso>(), m.Uso, DadosDoMezanino.Nome,
             MudarUsoDoMezanino, "decide os ψ da sobrecarga (NBR 6118, tabela 11.2)", 320);
         Numero("Sobrecarga (kN/m²)", m.SobrecargaKnM2,
             MudarSobrecargaDoMezanino,
@@ -137,11 +137,11 @@ public partial class JanelaEstrutural : Window
             "moldada no lugar; entra como carga, sem a seção composta");
 
         Subtitulo("As peças");
-        Escolha("Laje", Enum.GetValues<LajeDoMezanino>(), m.Laje, l => l.Nome(),
+        Escolha("Laje", Enum.GetValues<LajeDoMezanino>(), m.Laje, l => l == LajeDoMezanino.Alveolar ? "Alveolar protendida" : "Duplo T",
             MudarLajeDoMezanino, "", 260);
         Marcar("Vigas protendidas (em pista)", m.VigaProtendida,
             MudarVigaProtendida, "desmarcado: concreto armado");
-        Escolha("Classe de agressividade", Enum.GetValues<ClasseDeAgressividade>(), m.Classe, c => c.Nome(),
+        Escolha("Classe de agressividade", Enum.GetValues<ClasseDeAgressividade>(), m.Classe, c => "Classe " + c,
             MudarClasseDoMezanino, "decide o nível de protensão (NBR 6118, tabela 13.4)", 320);
         Escolha("Concreto das peças", ConcreteGrade.Catalogo, m.Concreto, g => g.Nome,
             MudarConcretoDoMezanino, "", 160);
@@ -272,57 +272,14 @@ public partial class JanelaEstrutural : Window
         var espacial = EspacialAtual();
 
         // Each step runs through Tentar, so one failing step is recorded and the others still run.
-        Tentar("memorial", () =>
-        {
-            var (mem, _) = GravarMemorial(Path.Combine(pasta, "Memorial de cálculo.pdf"), semImagens: false, ignorarExtras: true);
-            feitos.Add(mem);
-        });
-        Tentar("resumo para a proposta", () =>
-        {
-            var (resumo, _, _, _) = GravarPropostaRapida(Path.Combine(pasta, "Resumo do galpão.pdf"), ehPacote: true);
-            feitos.Add(resumo);
-        });
-        Tentar("imagem 3D", () =>
-        {
-            var desenhoGeral = PropostaEm3D.DesenhoGeralDaFabrica(_projeto, espacial, (int)Math.Min(palPropostaFig.ActualWidth, 900));
-            Anexar(pasta, "Desenho geral.png", PropostaEm3D.ImagemDaFigura(desenhoGeral, EstiloDoDesenhoGeral()), feitos, falhas);
-            Anexar(pasta, "Galpão por dentro.png", PropostaEm3D.ImagemDoGalpao(calculado.Construcao), feitos, falhas);
-            var detalhes = PropostaEm3D.ImagemDosDetalhes(calculado.Construcao);
-            if (detalhes is not null) Anexar(pasta, "Galpão por dentro (detalhes).png", detalhes, feitos, falhas);
-        });
-        Tentar("pranchas (DWG)", () => Anexar(pasta, "Pranchas.dwg", PranchasEmArquivo.GerarDwg(calculado, DataDoCarimbo()), feitos));
-        Tentar("pranchas (PDF)", () => Anexar(pasta, "Pranchas.pdf", PranchasEmArquivo.GerarPdf(calculado, DataDoCarimbo()), feitos));
-
-        Tentar("arquivos da fábrica", () =>
-        {
-            var n = 0;
-            // n counts files across all factories. It is passed on when a factory's subfolder is
-            // first needed.
-            foreach (var (d, relatorio, _) in FabricasDoCalculo.Casadas(calculado))
-            {
-                string? subpasta = null;
-                for (int i = 0; i < d.ArquivosBinarios.Count; i++)
-                {
-                    var ext = Path.GetExtension(d.NomesBinarios[i]).ToLowerInvariant();
-                    // Only drawing and solid-model files are copied; other attachments are
-                    // skipped.
-                    if (ext is not (".dwg" or ".dxf" or ".sat")) continue;
-                    // The subfolder is created lazily, so a factory with no matching file leaves
-                    // no empty folder.
-                    subpasta ??= SubpastaDaFabrica(pasta, n, relatorio.Entendido.Fabrica);
-                    File.WriteAllBytes(Path.Combine(subpasta, d.NomesBinarios[i]), d.ArquivosBinarios[i]);
-                    n++;
-                }
-            }
-            feitos.Add(n + " arquivo(s)");
-        });
-        Tentar("cargas na fundação", () =>
-        {
-            var n = CalcularEGravarCargasDaFundacao(pasta, out var erro, exigirPronto: false);
-            // A reported error is turned into an exception so Tentar lists it among the failures.
-            if (erro != null) throw new InvalidOperationException(erro);
-            feitos.Add(n + " arquivo(s) de cargas na fundação");
-        });
+        var pacote = new ExportacaoDoPacote { feitos = feitos, falhas = falhas, janela = this, c = calculado, espacial = espacial, pasta = pasta };
+        pacote.Tentar("memorial", pacote.GravarMemorial);
+        pacote.Tentar("resumo para a proposta", pacote.GravarProposta);
+        pacote.Tentar("imagem 3D", pacote.GravarImagem3D);
+        pacote.Tentar("pranchas (DWG)", pacote.GravarDwg);
+        pacote.Tentar("pranchas (PDF)", pacote.GravarPranchasPdf);
+        pacote.Tentar("arquivos da fábrica", pacote.GravarFabrica);
+        pacote.Tentar("cargas na fundação", pacote.GravarCargasNaFundacao);
 
         StatusText.Text = falhas.Count == 0
             ? $"Pacote do projeto gravado em {pasta}: {string.Join(", ", feitos)}."
@@ -331,12 +288,6 @@ public partial class JanelaEstrutural : Window
         if (falhas.Count > 0 && !RodandoEmTeste) Dialogos.Alertar(this, "Parte do pacote não saiu:\n" + string.Join("\n", falhas), "RaltaVik");
         // The folder is returned even when some parts failed.
         return pasta;
-
-        void Tentar(string nome, Action fazer)
-        {
-            try { fazer(); }
-            catch (Exception e) { falhas.Add($"{nome} ({e.Message})"); }
-        }
     }
 
     /// <summary>Escolhe a pasta-mãe e grava o pacote nela; oferece abrir o que foi criado.</summary>

@@ -41,7 +41,7 @@ public partial class JanelaEstrutural : Window
         Formulario.Children.Add(linha);
 
         var formaAtual = _projeto.Tesoura.Forma;
-        if (formaAtual != FormaDaTesoura.Cumeeira)   // a cumeeira não tem diagonais
+        if (formaAtual != FormaDaTesoura.AlmaCheia)   // a cumeeira não tem diagonais
         {
             Subtitulo("Diagonais");
 
@@ -67,7 +67,7 @@ public partial class JanelaEstrutural : Window
         Subtitulo("Medidas da tesoura");
         MontarMedidasDaForma(formaAtual);
 
-        if (formaAtual != FormaDaTesoura.Cumeeira)
+        if (formaAtual != FormaDaTesoura.AlmaCheia)
         {
             MontarPaineisETercas();
         }
@@ -88,7 +88,7 @@ public partial class JanelaEstrutural : Window
         Subtitulo("Ligação da tesoura com o pilar");
         // A solid-web frame without a hand-drawn truss always uses a rigid beam-column joint, so
         // the connection choice is not offered and the method ends here.
-        if (formaAtual == FormaDaTesoura.Cumeeira && _projeto.TesouraPersonalizada is null)
+        if (formaAtual == FormaDaTesoura.AlmaCheia && _projeto.TesouraPersonalizada is null)
         {
             Explicacao("No pórtico de alma cheia a ligação viga–pilar é sempre rígida: é ela que segura o pórtico contra o vento.");
             if (_projeto.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto)
@@ -128,12 +128,12 @@ public partial class JanelaEstrutural : Window
     private void MontarMedidasDaForma(FormaDaTesoura forma)
     {
         var t = _projeto.Tesoura;
+        var ft = new FormularioDaTesoura { janela = this, t = t };
 
         switch (forma)
         {
-            case FormaDaTesoura.Tradicional:
-                Numero("Altura, m", t.AlturaDeMeioM, v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { AlturaDeMeioM = v } },
-                    "a altura da tesoura sobre o pilar — o \"calcanhar\". Mais alta, a tesoura fica mais rígida e os banzos mais leves.", null, true);
+            case FormaDaTesoura.Trapezoidal:
+                ft.NumeroAlturaNoApoio("a altura da tesoura sobre o pilar — o \"calcanhar\". Mais alta, a tesoura fica mais rígida e os banzos mais leves.");
                 MontarCocho();
                 break;
 
@@ -143,16 +143,17 @@ public partial class JanelaEstrutural : Window
                 MontarCocho();
                 break;
 
-            case FormaDaTesoura.Meia:
-            case FormaDaTesoura.Asna:
+            case FormaDaTesoura.BanzosParalelos:
+            case FormaDaTesoura.Plana:
+                ft.NumeroAlturaDaTrelica();
                 MontarCocho();
                 break;
 
-            case FormaDaTesoura.MeiaLua:
-                Numero("Flecha do arco, m", t.FlechaDoArcoM, v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { FlechaDoArcoM = v } },
+            case FormaDaTesoura.Arco:
+                Numero("Flecha do arco, m", t.FlechaDoArcoM, ft.DefinirFlechaDoArco,
                     $"quanto o meio sobe acima das pontas. Zero pede um oitavo do vão ({t.FlechaEfetivaM:0.##} m agora)", null, true);
                 Marcar("Banzo inferior acompanhando o arco (arco treliçado)", t.BanzoInferiorCurvo,
-                    v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { BanzoInferiorCurvo = v } },
+                    ft.DefinirBanzoInferiorCurvo,
                     "desmarcado, o banzo inferior corre reto de apoio a apoio (tesoura em arco, \"meia-lua\")", null, true);
                 // A curved bottom chord follows the arch and can take a gutter trough; a straight
                 // one asks for the arch height over it instead.
@@ -160,25 +161,25 @@ public partial class JanelaEstrutural : Window
                 break;
 
             case FormaDaTesoura.Shed:
-                Numero("Dentes", t.DentesDoShed, v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { DentesDoShed = v } },
+                Numero("Dentes", t.DentesDoShed, ft.DefinirDentesDoShed,
                     "quantos dentes cabem no vão", null, true);
-                Numero("Inclinação do vidro, graus", t.InclinacaoDoVidroGraus, v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { InclinacaoDoVidroGraus = v } },
+                Numero("Inclinação do vidro, graus", t.InclinacaoDoVidroGraus, ft.DefinirInclinacaoDoVidro,
                     "90 é vidro vertical; de 45 a 90", null, true);
                 Altura("a altura do pé de cada dente sobre o apoio");
                 break;
 
             case FormaDaTesoura.Lanternim:
-                Numero("Largura do lanternim, m", t.LarguraDoLanternimM, v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { LarguraDoLanternimM = v } },
+                Numero("Largura do lanternim, m", t.LarguraDoLanternimM, ft.DefinirLarguraDoLanternim,
                     $"a abertura, em planta. Zero pede um sexto do vão ({t.LarguraEfetivaDoLanternimM:0.##} m agora)", null, true);
-                Numero("Altura do lanternim, m", t.AlturaDoLanternimM, v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { AlturaDoLanternimM = v } },
+                Numero("Altura do lanternim, m", t.AlturaDoLanternimM, ft.DefinirAlturaDoLanternim,
                     "a altura livre da ventilação", null, true);
                 Altura("a altura da tesoura sobre o pilar");
                 break;
 
-            case FormaDaTesoura.Cumeeira:
-                Numero("Mísula no pilar, m", t.ComprimentoDaMisulaM, v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { ComprimentoDaMisulaM = v } },
+            case FormaDaTesoura.AlmaCheia:
+                Numero("Mísula no pilar, m", t.ComprimentoDaMisulaM, ft.DefinirComprimentoDaMisula,
                     $"o trecho reforçado da viga junto ao pilar, em planta. Zero pede um décimo do vão ({t.MisulaEfetivaM:0.##} m agora)", null, true);
-                Numero("Mísula na cumeeira, m", t.ComprimentoDaMisulaDaCumeeiraM, v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { ComprimentoDaMisulaDaCumeeiraM = v } },
+                Numero("Mísula na cumeeira, m", t.ComprimentoDaMisulaDaCumeeiraM, ft.DefinirComprimentoDaMisulaDaCumeeira,
                     "para cada lado. Zero é sem mísula na cumeeira", null, true);
                 Explicacao("O perfil da viga (e da mísula, que é a viga com uma chapa por baixo) sai da etapa " +
                            "Perfis por grupo.");
@@ -186,9 +187,7 @@ public partial class JanelaEstrutural : Window
         }
 
         // Shapes that show only a height field share this helper, and each passes its own hint.
-        void Altura(string dica) =>
-            Numero("Altura, m", t.AlturaDeMeioM, v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { AlturaDeMeioM = v } },
-                dica, null, true);
+        void Altura(string dica) => ft.NumeroAlturaNoApoio(dica);
     }
 
     private void MontarCocho()
@@ -215,7 +214,7 @@ public partial class JanelaEstrutural : Window
             v => _projeto = _projeto with { Tesoura = _projeto.Tesoura with { CochoAlturaM = v } },
             "quanto o fundo da calha fica abaixo do começo da telha", null, true);
         Escolha("Cocho em que ponta", Enum.GetValues<LadoDoCocho>(), t.CochoLados,
-            l => l switch { LadoDoCocho.Dos2 => "Nas duas pontas", LadoDoCocho.Esquerda => "Só na esquerda", _ => "Só na direita" },
+            l => l switch { LadoDoCocho.Ambos => "Nas duas pontas", LadoDoCocho.Esquerda => "Só na esquerda", _ => "Só na direita" },
             l => { _projeto = _projeto with { Tesoura = _projeto.Tesoura with { CochoLados = l } }; Adiar(() => MostrarEtapa(EtapaDoCalculo.Tesoura)); },
             "", 220, null, true);
     }
@@ -302,11 +301,11 @@ public partial class JanelaEstrutural : Window
         // A pattern that does not fit the sampled shape falls back to verticals, so every shape
         // card can still show a preview.
         if (!TrussParameters.PadraoServe(forma, p.Padrao, p.AguasEfetivas))
-            p = p with { Padrao = PadraoDeDiagonais.Montantes };
+            p = p with { Padrao = PadraoDeDiagonais.WarrenComMontantes };
         // If the building's own parameters are invalid for this shape, a fixed 15 m span at 20%
         // slope is drawn instead, so the card still has a picture.
         if (p.Problema() is not null)
-            p = new TrussParameters { Forma = forma, Padrao = PadraoDeDiagonais.Montantes, VaoM = 15, InclinacaoPercentual = 20 };
+            p = new TrussParameters { Forma = forma, Padrao = PadraoDeDiagonais.WarrenComMontantes, VaoM = 15, InclinacaoPercentual = 20 };
         return TrussBuilder.Gerar(p);
     }
 
@@ -316,7 +315,7 @@ public partial class JanelaEstrutural : Window
         // The number of slopes is taken with the new shape applied, because the shape can change
         // the effective number of slopes.
         if (!TrussParameters.PadraoServe(forma, t.Padrao, (_projeto.ParametrosDaTesoura with { Forma = forma }).AguasEfetivas))
-            t = t with { Padrao = forma == FormaDaTesoura.Lanternim ? PadraoDeDiagonais.Pratica : PadraoDeDiagonais.Montantes };
+            t = t with { Padrao = forma == FormaDaTesoura.Lanternim ? PadraoDeDiagonais.Pratt : PadraoDeDiagonais.WarrenComMontantes };
         // Choosing a shape discards any hand-drawn truss and its editor, so the generated truss
         // applies again.
         _projeto = _projeto with { Tesoura = t, TesouraPersonalizada = null };

@@ -123,13 +123,13 @@ public partial class JanelaEstrutural
         Numero("Rodas por cabeceira", ponte.RodasPorCabeceira, v => MudarRodasPorCabeceira(Math.Max(1, v)));
         Numero("Distância entre rodas da cabeceira (m)", ponte.DistanciaEntreRodasM, MudarDistanciaEntreRodas);
 
-        Escolha("Comando", Enum.GetValues<ComandoDaPonte>(), ponte.Comando, c => c.PorExtenso(), MudarComandoDaPonte,
+        Escolha("Comando", Enum.GetValues<ComandoDaPonte>(), ponte.Comando, PonteRolante.Nome, MudarComandoDaPonte,
                 "decide o impacto vertical nas rodas (NBR 6120:2019, C.1)");
         Marcar("Ponte monoviga (motorizada): impacto de 25% com qualquer comando", ponte.Monoviga, MudarMonoviga,
                "NBR 6120:2019, C.1-a — a ponte de uma viga só tem o impacto da cabine mesmo com botoeira ou controle remoto");
 
         Subtitulo("O caminho de rolamento");
-        Escolha("Viga de rolamento", Enum.GetValues<MaterialDaVigaDeRolamento>(), ponte.MaterialDaViga, m => m.PorExtenso(),
+        Escolha("Viga de rolamento", Enum.GetValues<MaterialDaVigaDeRolamento>(), ponte.MaterialDaViga, m => m == MaterialDaVigaDeRolamento.Aco ? "Aço (perfil soldado)" : "Concreto",
                MudarMaterialDaViga, "a de concreto usa o concreto e o aço do pilar");
         if (_projeto.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto)
         {
@@ -163,7 +163,7 @@ public partial class JanelaEstrutural
                "o regime da ponte (NBR 8681:2025, tabela 7): até 100 mil leve ou moderado, até 500 mil pesado, acima severo — " +
                $"agora: {ponte.RegimePorExtenso}; decide também a flecha da viga de rolamento " +
                $"(L/{ponte.DivisorDaFlechaVertical:0})");
-        Escolha("Detalhe da mesa tracionada", Enum.GetValues<CategoriaDeFadiga>(), ponte.Detalhe, c => c.PorExtenso(),
+        Escolha("Detalhe da mesa tracionada", Enum.GetValues<CategoriaDeFadiga>(), ponte.Detalhe, new Rotulos().RotuloDaCategoria,
                AlterarDetalheDeFadiga, "NBR 8800, anexo K");
 
         // The whole project is passed because the check may depend on more than the crane data.

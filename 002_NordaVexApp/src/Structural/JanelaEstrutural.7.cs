@@ -262,26 +262,26 @@ public partial class JanelaEstrutural : Window
 
     private static string DicaDaForma(NordaVex.Core.Building.FormaDaTesoura f) => f switch
     {
-        NordaVex.Core.Building.FormaDaTesoura.TrelicaComum => "Banzo superior inclinado, inferior reto e uma altura no apoio. É a tesoura que a Treliter monta.",
-        NordaVex.Core.Building.FormaDaTesoura.PontaPe => "Os banzos se encontram no apoio; a altura vem só da inclinação. Telhado mais inclinado: cerâmica, fibrocimento.",
-        NordaVex.Core.Building.FormaDaTesoura.BanzoSeguindo => "O banzo inferior acompanha o superior: o vão livre fica mais alto no meio.",
-        NordaVex.Core.Building.FormaDaTesoura.TreliceDePiso => "Viga treliçada de banzos horizontais: cobertura plana atrás de platibanda, ou mezanino.",
+        NordaVex.Core.Building.FormaDaTesoura.Trapezoidal => "Banzo superior inclinado, inferior reto e uma altura no apoio. É a tesoura que a Treliter monta.",
+        NordaVex.Core.Building.FormaDaTesoura.Triangular => "Os banzos se encontram no apoio; a altura vem só da inclinação. Telhado mais inclinado: cerâmica, fibrocimento.",
+        NordaVex.Core.Building.FormaDaTesoura.BanzosParalelos => "O banzo inferior acompanha o superior: o vão livre fica mais alto no meio.",
+        NordaVex.Core.Building.FormaDaTesoura.Plana => "Viga treliçada de banzos horizontais: cobertura plana atrás de platibanda, ou mezanino.",
         NordaVex.Core.Building.FormaDaTesoura.Arco => "Banzo superior em arco, com o inferior reto ou acompanhando o arco.",
-        NordaVex.Core.Building.FormaDaTesoura.DenteDeSerra => "Dente de serra: uma água de telha e uma face envidraçada por dente — luz sem sol direto.",
-        NordaVex.Core.Building.FormaDaTesoura.ShedPonte => "Duas águas com a abertura elevada na cumeeira, que ventila o galpão pelo alto.",
-        NordaVex.Core.Building.FormaDaTesoura.RigidaComJoelho => "Não é treliça: viga I inclinada, ligada rígida ao pilar, com mísula no joelho. Pede pilar metálico.",
+        NordaVex.Core.Building.FormaDaTesoura.Shed => "Dente de serra: uma água de telha e uma face envidraçada por dente — luz sem sol direto.",
+        NordaVex.Core.Building.FormaDaTesoura.Lanternim => "Duas águas com a abertura elevada na cumeeira, que ventila o galpão pelo alto.",
+        NordaVex.Core.Building.FormaDaTesoura.AlmaCheia => "Não é treliça: viga I inclinada, ligada rígida ao pilar, com mísula no joelho. Pede pilar metálico.",
         _ => ""
     };
 
     private static string DicaDoPadrao(NordaVex.Core.Building.PadraoDeDiagonais p) => p switch
     {
         NordaVex.Core.Building.PadraoDeDiagonais.Pratt => "Diagonais subindo para a cumeeira: sob o peso elas comprimem e os montantes tracionam.",
-        NordaVex.Core.Building.PadraoDeDiagonais.WarrenInvertido => "Diagonais descendo para o meio do vão: sob o peso elas tracionam, e os montantes (curtos) comprimem. Costuma sair mais leve.",
+        NordaVex.Core.Building.PadraoDeDiagonais.Belga => "Diagonais descendo para o meio do vão: sob o peso elas tracionam, e os montantes (curtos) comprimem. Costuma sair mais leve.",
         NordaVex.Core.Building.PadraoDeDiagonais.Warren => "Só diagonais, alternadas, sem montantes.",
         NordaVex.Core.Building.PadraoDeDiagonais.WarrenComMontantes => "Diagonais alternadas e um montante em cada nó.",
         NordaVex.Core.Building.PadraoDeDiagonais.Fink => "Diagonais perpendiculares ao banzo superior, com tirantes até o nó seguinte.",
         NordaVex.Core.Building.PadraoDeDiagonais.Howe => "Em \"W\": cada água apoiada no meio por uma escora. Só em duas águas de banzo reto.",
-        NordaVex.Core.Building.PadraoDeDiagonais.Misto => "O cálculo decide o sentido de cada diagonal: começa como Pratt e inverte, painel a painel, onde a outra diagonal ficaria menos comprimida — a tesoura que começa num sentido e muda no meio.",
+        NordaVex.Core.Building.PadraoDeDiagonais.Automatico => "O cálculo decide o sentido de cada diagonal: começa como Pratt e inverte, painel a painel, onde a outra diagonal ficaria menos comprimida — a tesoura que começa num sentido e muda no meio.",
         _ => ""
     };
 }

@@ -224,11 +224,11 @@ public partial class JanelaEstrutural
             // The rendered text is compared, trimmed, with what was shown. Just entering and
             // leaving the cell marks nothing as changed and triggers no recalculation.
             if (celula.Text.Trim() == textoAntes.Trim()) return;     // nada mudou: nada invalida
-            var novo = CamposDoFormulario.Le(celula.Text);
+            var novo = LerNumero(celula.Text, out var lido) ? lido : (double?)null;
             // This is a copy, so the dictionary held by the current project is never mutated in
             // place.
             var editados = new Dictionary<string, double>(_projeto.CpeEditados);
-            var chave = VentoDoGalpao.ChaveDoCoeficiente(face, caso);
+            var chave = VentoDoGalpao.ChaveDe(caso, face);
             // A cleared or unreadable field (null), or a value equal to the standard's within
             // 1e-6, removes the key. The dictionary then holds only real overrides, and its Count
             // is what the alert reports.

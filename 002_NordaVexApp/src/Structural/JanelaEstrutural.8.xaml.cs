@@ -113,6 +113,6 @@ public partial class JanelaEstrutural : Window
         public string Tracao { get; init; } = "";
         public string Compressao { get; init; } = "";
         public string Aproveitamento { get; init; } = "";
-        public string Critica { get; init; } = "";
+        public string Critica { get; set; } = "";
     }
 }

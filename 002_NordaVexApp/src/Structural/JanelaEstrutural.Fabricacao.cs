@@ -287,7 +287,7 @@ public partial class JanelaEstrutural : Window
 
         Formulario.Children.Add(grade);
         Explicacao("Por pilar. " + string.Join("  ·  ",
-            armacao.PorBitola.Select(b => $"ø{b.Diametro.ToString("0.#", Pt)}: {b.Comprimento:0.00} m, {b.MassaKg:N1} kg")));
+            armacao.PorBitola.Select(b => $"ø{b.Bitola.ToString("0.#", Pt)}: {b.ComprimentoTotalM:0.00} m, {b.MassaKg:N1} kg")));
     }
 
     private void MontarEscolhasDaFabrica()
@@ -382,7 +382,7 @@ public partial class JanelaEstrutural : Window
 
         return new DesenhoGerado(
             "Fabricação — " + NomeDaObra() + ".dwg",
-            NordaVex.Core.Output.DrawingUnit.Millimeter,
+            NordaVex.Core.Output.DrawingUnit.Milimetro,
             documento =>
             {
                 // The sheets are drawn inside the callback, against the target document.

@@ -270,7 +270,7 @@ public partial class JanelaEstrutural : Window
             VaosEntrePorticos = vaos,
             Padroes = _projeto.AlmaCheia
                 ? Array.Empty<PadraoDeDiagonais>()
-                : new[] { PadraoDeDiagonais.Simples, PadraoDeDiagonais.KOpcional, PadraoDeDiagonais.KEmCruz },
+                : new[] { PadraoDeDiagonais.Pratt, PadraoDeDiagonais.Howe, PadraoDeDiagonais.Warren },
         };
     }
 

@@ -54,7 +54,7 @@ public partial class JanelaEstrutural : Window
     private FabricacaoDoGalpao? _fabricacao;
     private (FabricacaoDoGalpao, NordaVex.Core.Model.Document, JogoDePranchas)? _pranchasDaPrevia;
     private int _folhaNaPrevia;
-    private (int, int, int, FabricacaoDoGalpao, SKImage)? _imagemDaFolha;
+    private (int folha, int largura, int altura, FabricacaoDoGalpao fabricacao, SKImage imagem)? _imagemDaFolha;
     private static readonly CultureInfo Pt = CultureInfo.GetCultureInfo("pt-BR");
     private NordaVex.App.Structural.Formularios.CamposDoFormulario? _campos;
     private static readonly (string Nome, double KnM2)[] Coberturas =
@@ -78,7 +78,7 @@ public partial class JanelaEstrutural : Window
     private string? _caminho;
     private string? _salvo;
     private int? _barraEscolhida;
-    private (ProjetoDeGalpao, NordaVex.Structural.Building.GalpaoEstrutural.ModeloDoGalpao)? _previa;
+    private (ProjetoDeGalpao Projeto, NordaVex.Structural.Building.GalpaoEstrutural.ModeloDoGalpao Modelo)? _previa;
     private NordaVex.App.Structural.Formularios.ListaDeFases<EtapaDoCalculo> _lista;
     internal static readonly IReadOnlyList<NordaVex.App.Structural.Formularios.FaseDaLista<EtapaDoCalculo>> Fases =
     [

@@ -94,7 +94,7 @@ public static class PonteComOCad
         // Fallback picks the catalogue section whose B·H is closest to the project's area, e.g.
         // 0.2 × 0.45 = 0.09 m²; on a tie the earlier catalogue entry wins. An empty catalogue
         // would make First throw.
-        return ErpGalpao.SecoesDePilar.OrderBy(s => Math.Abs(s.Value.B * s.Value.H - area)).First().Key;
+        return ErpGalpao.SecoesDePilar.OrderBy(s => Math.Abs(s.Value.W * s.Value.D - area)).First().Key;
     }
 
     /// <summary>

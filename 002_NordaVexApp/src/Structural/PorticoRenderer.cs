@@ -247,8 +247,8 @@ public sealed class PorticoRenderer
         {
             traco.StrokeWidth = espessura * (b.Especie switch
             {
-                EspecieDeBarra.Tirante or EspecieDeBarra.Diagonal => 1.8f,
-                EspecieDeBarra.Achatamento => 3.2f,
+                EspecieDeBarra.Diagonal => 1.8f,
+                EspecieDeBarra.Viga => 3.2f,
                 _ => 1f
             });
             // A mísula se destaca mais espessa.
@@ -286,7 +286,7 @@ public sealed class PorticoRenderer
             // beams two pixels thicker.
             traco.StrokeWidth = b.Papel switch
             {
-                PapelDaBarra.Pilar or PapelDaBarra.SemiArco or PapelDaBarra.Travessa => espessura + 1,
+                PapelDaBarra.Pilar or PapelDaBarra.Viga => espessura + 1,
                 PapelDaBarra.Viga => espessura + 2,
                 _ => espessura
             };
@@ -459,7 +459,7 @@ public sealed class PorticoRenderer
             traco.Color = CorDoAproveitamento(taxa);
             traco.StrokeWidth = b.Papel switch
             {
-                PapelDaBarra.Pilar or PapelDaBarra.SemiArco or PapelDaBarra.Travessa => 4f,
+                PapelDaBarra.Pilar or PapelDaBarra.Viga => 4f,
                 PapelDaBarra.Viga => 5f,
                 _ => 3f
             };
@@ -510,7 +510,7 @@ public sealed class PorticoRenderer
         }
         // Uses the resultant displacement of each node. With no nodes in the result the maximum is
         // 0, and nothing is drawn.
-        var maxDesloc = r.Deslocamentos.Values.Select(d => Math.Sqrt(d.X * d.X + d.Y * d.Y)).DefaultIfEmpty(0).Max();
+        var maxDesloc = r.Deslocamentos.Values.Select(d => Math.Sqrt(d.Ux * d.Ux + d.Uy * d.Uy)).DefaultIfEmpty(0).Max();
         if (maxDesloc < 1e-12)
         {
             return;
@@ -527,8 +527,8 @@ public sealed class PorticoRenderer
         {
             var di = r.Deslocamentos[b.Inicio.Id];
             var df = r.Deslocamentos[b.Fim.Id];
-            canvas.DrawLine(tela(b.Inicio.X + di.X * escala, b.Inicio.Y + di.Y * escala),
-                tela(b.Fim.X + df.X * escala, b.Fim.Y + df.Y * escala), traco);
+            canvas.DrawLine(tela(b.Inicio.X + di.Ux * escala, b.Inicio.Y + di.Uy * escala),
+                tela(b.Fim.X + df.Ux * escala, b.Fim.Y + df.Uy * escala), traco);
         }
         cheio.Color = Tinta;
         // Displacements are in metres, so ×1000 shows them in millimetres. The scale is shown
@@ -802,11 +802,11 @@ public sealed class PorticoRenderer
             List<Barra> barras;
             // Side walls are found from the columns standing at the first and last base, not from
             // the face's own bar list.
-            if (face.Tipo == TipoDeFace.Esquerda)
+            if (face.Tipo == TipoDeFace.ParedeEsquerda)
             {
                 barras = PilaresDoLado(Galpao, true);
             }
-            else if (face.Tipo == TipoDeFace.Direita)
+            else if (face.Tipo == TipoDeFace.ParedeDireita)
             {
                 barras = PilaresDoLado(Galpao, false);
             }
@@ -882,9 +882,9 @@ public sealed class PorticoRenderer
     {
         switch (face.Tipo)
         {
-            case TipoDeFace.Esquerda:
+            case TipoDeFace.ParedeEsquerda:
                 return (-1, 0);
-            case TipoDeFace.Direita:
+            case TipoDeFace.ParedeDireita:
                 return (1, 0);
             default:
                 {

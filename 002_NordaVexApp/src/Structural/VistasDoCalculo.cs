@@ -64,12 +64,12 @@ public static class VistasDoCalculo
     /// <summary>Entre os estados de serviço, a combinação do maior deslocamento do galpão.</summary>
     public static ResultadoDaAnalise MaisDeslocada(GalpaoCalculado c)
         => c.Resultados
-            .Where(r => r.Combinacao.Estado == EstadoLimite.SLS)
+            .Where(r => r.Combinacao.Estado == EstadoLimite.Servico)
             .MaxBy(r => r.Deslocamentos.Values.Select(d => Math.Sqrt(d.dx * d.dx + d.dy * d.dy)).DefaultIfEmpty(0).Max());
 
     /// <summary>O caso de vento da figura: o do vento frontal; sem ele, o primeiro.</summary>
     public static CasoDeVento? CasoDaFigura(GalpaoCalculado c)
-        => c.Modelo.Vento.Casos.FirstOrDefault(x => x.Direcao == DirecaoDoVento.Frontal)
+        => c.Modelo.Vento.Casos.FirstOrDefault(x => x.Direcao == DirecaoDoVento.Longitudinal)
            ?? c.Modelo.Vento.Casos.FirstOrDefault();
 
     /// <summary>
@@ -161,7 +161,7 @@ internal static class PranchasEmArquivo
             .OrderBy(l => l.TabOrder)
             .Select(l => new DrawingOutput.Pagina(doc, l, l.PlotagemEfetiva with
             {
-                Cor = PlotColorMode.Black,
+                Cor = PlotColorMode.PretoEBranco,
                 ImprimirEspessuras = true
             }, l.Papel, l.MilimetrosPorUnidade))
             .ToList();

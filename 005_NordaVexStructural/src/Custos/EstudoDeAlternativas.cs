@@ -56,6 +56,18 @@ public sealed record VariacaoDoEstudo
         Telhas = Array.Empty<TelhaDoEstudo>();
         Fundacoes = Array.Empty<FundacaoDoEstudo>();
     }
+
+    // Marcar ou desmarcar um valor de uma das listas (as caixas do estudo); a ordem das marcadas fica.
+    public VariacaoDoEstudo ComForma(FormaDaTesoura f, bool marcado) => this with { Formas = Com(Formas, f, marcado) };
+    public VariacaoDoEstudo ComPadrao(PadraoDeDiagonais p, bool marcado) => this with { Padroes = Com(Padroes, p, marcado) };
+    public VariacaoDoEstudo ComTipoDePilar(TipoDePilar t, bool marcado) => this with { TiposDePilar = Com(TiposDePilar, t, marcado) };
+    public VariacaoDoEstudo ComTercaContinua(bool continua, bool marcado) => this with { TercaContinua = Com(TercaContinua, continua, marcado) };
+    public VariacaoDoEstudo ComAco(SteelGrade a, bool marcado) => this with { Acos = Com(Acos, a, marcado) };
+    public VariacaoDoEstudo ComTelha(TelhaDoEstudo t, bool marcado) => this with { Telhas = Com(Telhas, t, marcado) };
+    public VariacaoDoEstudo ComFundacao(FundacaoDoEstudo f, bool marcado) => this with { Fundacoes = Com(Fundacoes, f, marcado) };
+
+    private static IReadOnlyList<T> Com<T>(IReadOnlyList<T> lista, T valor, bool marcado) =>
+        marcado ? (lista.Contains(valor) ? lista : [.. lista, valor]) : lista.Where(x => !EqualityComparer<T>.Default.Equals(x, valor)).ToList();
 }
 
 /// <summary>Monta o conjunto de alternativas de um projeto (o projeto, modificado por cada combinação) e as ordena por custo. É o que

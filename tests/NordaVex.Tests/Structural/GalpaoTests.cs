@@ -37,7 +37,7 @@ public class GalpaoTests
     [Fact]
     public void Galpao_de_pilar_metalico_dimensiona_a_chapa_de_base_e_a_ligacao_da_base()
     {
-        var c = CalculoDoGalpao.Calcular(Projeto with { TipoDePilar = TipoDePilar.Metalico, BaseEngastada = false });
+        var c = CalculoDoGalpao.Calcular(Projeto with { TipoDePilar = TipoDePilar.Metalico });
         Assert.Null(c.Pilar);
         Assert.NotNull(c.ChapaDeBase);
         Assert.Contains(c.Ligacoes!.Itens, l => l.Tipo == TipoDeLigacao.BaseDoPilar);
@@ -90,12 +90,15 @@ public class GalpaoTests
     [Fact]
     public void Incendio_e_durabilidade_do_galpao()
     {
-        var c = CalculoDoGalpao.Calcular(Projeto with { Incendio = new DadosDeIncendio(TrrfDigitadoMin: 30) });
+        // Pilar metálico com TRRF de 30 min: a verificação do pilar pela NBR 14323; sem concreto, sem durabilidade.
+        var c = CalculoDoGalpao.Calcular(Projeto with { TipoDePilar = TipoDePilar.Metalico, Incendio = new DadosDeIncendio(TrrfDigitadoMin: 30) });
         Assert.Equal(30, c.Incendio!.Trrf.Minutos);
         Assert.NotNull(c.Incendio.Pilar);
-        Assert.NotNull(c.Durabilidade);
-        Assert.Contains(c.Durabilidade!.Verificacoes, v => v.Nome.Contains("obrimento", StringComparison.Ordinal));
-        // Sem dados de incêndio não há verificação em incêndio.
+        Assert.Null(c.Durabilidade);
+        // O pré-moldado tem a durabilidade (cobrimentos da NBR 6118) e, sem dados de incêndio, não é verificado em incêndio.
+        var d = Calculado.Value.Durabilidade;
+        Assert.NotNull(d);
+        Assert.Contains(d!.Verificacoes, v => v.Nome.Contains("obrimento", StringComparison.Ordinal));
         Assert.Null(Calculado.Value.Incendio);
     }
 

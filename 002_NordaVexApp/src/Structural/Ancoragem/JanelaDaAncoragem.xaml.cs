@@ -633,7 +633,7 @@ public partial class JanelaDaAncoragem : Window
             Obra = NomeDaObra(), Cliente = _cliente.Trim(), Responsavel = _responsavel.Trim(),
             Data = DateTime.Now.ToString("dd/MM/yyyy"),
         });
-        return new DesenhoGerado("Ligação — " + _ligacao.Nome + ".dwg", Core.Output.DrawingUnit.Millimeter,
+        return new DesenhoGerado("Ligação — " + _ligacao.Nome + ".dwg", Core.Output.DrawingUnit.Milimetro,
             documento =>
             {
                 var jogo = DesenhosDeFabricacao.DesenharAncoragem(R, documento, carimbo);

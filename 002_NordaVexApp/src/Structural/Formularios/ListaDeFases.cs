@@ -272,7 +272,7 @@ internal sealed class ListaDeFases<TEtapa> where TEtapa : struct, Enum
 
         // Desligada e não pedida aparecem apagadas: sem apagar, a lista leria como se as
         // tarefas estivessem em outra ordem, e não é — elas só não contam.
-        if (sinal is SinalDaEtapa.Desligada or SinalDaEtapa.Nada)
+        if (sinal is SinalDaEtapa.Desligada or SinalDaEtapa.Nenhum)
             marca.SetResourceReference(TextBlock.ForegroundProperty, "TextoApagado");
 
         var nome = new TextBlock

@@ -194,7 +194,7 @@ public sealed partial class EditorLivreNaTela
     public IReadOnlyList<double>? Aproveitamentos { get; set; }
     public IReadOnlyDictionary<string, string>? PerfisDosGrupos { get; set; }
     public EngatesLivres Engates { get; set; } = EngatesLivres.Todos;
-    public BarraLivre Molde { get; set; } = new(0, 0) { Papel = PapelLivre.Comprimida };
+    public BarraLivre Molde { get; set; } = new(0, 0) { Papel = PapelLivre.Outro };
 
     public Apoio3D ApoioAtual { get; set; } = Apoio3D.Engaste;
 

@@ -264,7 +264,7 @@ public partial class JanelaEstruturaLivre : Window
         int folhas = 2 + (fabricacao.Ligacoes.Count + 16 - 1) / 16;
         return new DesenhoGerado(
             $"Fabricação — {NomeDaObra()}.dwg",
-            NordaVex.Core.Output.DrawingUnit.Millimeters,
+            NordaVex.Core.Output.DrawingUnit.Milimetro,
             documento =>
             {
                 NordaVex.Structural.Fabricacao.JogoDePranchas pranchas =

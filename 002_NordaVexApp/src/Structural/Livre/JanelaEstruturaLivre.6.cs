@@ -25,7 +25,7 @@ public partial class JanelaEstruturaLivre : Window
                    "um pórtico especial). Ela entra no plano vertical, com o apoio da esquerda no ponto clicado; R gira 90°.");
         var p = _tesouraAInserir!;
         // Mansarda is left out of the shapes offered here.
-        var formas = Enum.GetValues<FormaDaTesoura>().Where(f => f != FormaDaTesoura.Mansarda).ToList();
+        var formas = Enum.GetValues<FormaDaTesoura>().Where(f => f != FormaDaTesoura.AlmaCheia).ToList();
         Escolha("Forma", formas, p.Forma, TrussParameters.Nome,
             f => _tesouraAInserir = _tesouraAInserir! with { Forma = f }, largura: 220);
         Escolha("Diagonais", Enum.GetValues<PadraoDeDiagonais>().ToList(), p.Padrao, TrussParameters.Nome,

@@ -44,7 +44,7 @@ public partial class JanelaEstruturaLivre : Window
 
     private TrussParameters _tesouraAInserir = new()
     {
-        Forma = FormaDaTesoura.Polygonal, Padrao = PadraoDeDiagonais.Howe,
+        Forma = FormaDaTesoura.Trapezoidal, Padrao = PadraoDeDiagonais.Howe,
         VaoM = 10, InclinacaoPercentual = 10, AlturaNoApoioM = 0.5,
         EspacamentoDosNosM = 1.5, TercasACadaNos = 1,
     };

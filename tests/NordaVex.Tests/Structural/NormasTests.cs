@@ -1,0 +1,53 @@
+using NordaVex.Structural.Design;
+using NordaVex.Structural.Loads;
+using NordaVex.Structural.Model;
+using NordaVex.Structural.Sections;
+using Xunit;
+
+namespace NordaVex.Tests.Structural;
+
+/// <summary>As regras em que os cálculos se apoiam: vento, combinações e a verificação de barra de aço.</summary>
+public class NormasTests
+{
+    [Fact]
+    public void Vento_da_NBR_6123_cresce_com_a_altura_e_vale_0613_Vk2()
+    {
+        var v = new DadosDeVento { V0 = 40 };
+        double vk = Nbr6123.Vk(v, 10);
+        Assert.Equal(0.613 * vk * vk / 1000, Nbr6123.PressaoDinamica(v, 10), 9);
+        Assert.True(Nbr6123.PressaoDinamica(v, 20) > Nbr6123.PressaoDinamica(v, 5));
+        Assert.Equal((0.2, -0.3), Nbr6123.CoeficientesInternos(PermeabilidadeDaEdificacao.DuasFacesOpostasPermeaveis));
+    }
+
+    [Fact]
+    public void Combinacoes_da_NBR_8681_levam_cada_vento_como_principal_e_o_permanente_favoravel()
+    {
+        var m = new Frame2D();
+        var g = m.Caso(TipoDeCarga.Permanente, "G");
+        var q = m.Caso(TipoDeCarga.Sobrecarga, "Q");
+        var v0 = m.Caso(TipoDeCarga.Vento0, "V0");
+        var v90 = m.Caso(TipoDeCarga.Vento90, "V90");
+        var cs = Nbr8681.Gerar(m.Casos);
+        var ultimas = cs.Where(c => c.Estado == EstadoLimite.Ultimo).ToList();
+        Assert.All(cs, c => Assert.False(c.Fator(v0) != 0 && c.Fator(v90) != 0));
+        Assert.Contains(ultimas, c => c.Fator(v0) == 1.4 && c.Fator(g) > 1);
+        // Com o vento de sucção, o permanente favorável entra com 1,0.
+        Assert.Contains(ultimas, c => c.Fator(g) == 1.0 && c.Fator(v0) > 0);
+        Assert.Contains(cs, c => c.Estado == EstadoLimite.Servico);
+    }
+
+    [Fact]
+    public void Barra_de_aco_passa_na_carga_de_projeto_e_reprova_quando_sobrecarregada()
+    {
+        var m = new Frame2D();
+        var a = m.AcrescentarNo(0, 0, Apoio.Fixo);
+        var b = m.AcrescentarNo(3, 0, Apoio.Movel);
+        var perfil = ProfileCatalog.Candidatos(FamiliaDePerfil.PerfilI).First(p => p.P.Altura >= 0.2);
+        var barra = m.AcrescentarBarra(a, b, perfil, PapelDaBarra.Viga);
+        double nRd = perfil.P.A * perfil.Aco.Fy / 1.1;
+        Assert.True(SteelCheck.Verificar(barra, new EsforcosDeCalculo(0.5 * nRd, 0, 0, 0, 0)).Passa);
+        var excesso = SteelCheck.Verificar(barra, new EsforcosDeCalculo(1.2 * nRd, 0, 0, 0, 0));
+        Assert.False(excesso.Passa);
+        Assert.Equal("Tração", excesso.Critica!.Nome.Split(' ')[0]);
+    }
+}
