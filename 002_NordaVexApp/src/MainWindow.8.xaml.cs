@@ -112,8 +112,8 @@ public partial class MainWindow : Window
             case AppCommand.Forro: DesenharForro(); break;
             case AppCommand.QuadroDeEsquadrias: DesenharQuadroDeEsquadrias(); break;
             case AppCommand.QuadroDeAcabamentos: DesenharQuadroDeAcabamentos(); break;
-            case AppCommand.Porta: ExecutarComandoInterativo("PORTA", new ComandoDeVao { janela = this, porta = true }.ExecutarAsync); break;
-            case AppCommand.Janela: ExecutarComandoInterativo("JANELA", new ComandoDeVao { janela = this, porta = false }.ExecutarAsync); break;
+            case AppCommand.Porta: InserirVao(porta: true); break;
+            case AppCommand.Janela: InserirVao(porta: false); break;
             case AppCommand.PontoDeLuz: LancarPontoDeLuz(); break;
             case AppCommand.Interruptor: LancarInterruptor(); break;
             case AppCommand.Tomada: LancarTomada(); break;

@@ -228,3 +228,14 @@ public partial class MainWindow : Window
         canvas.DrawLine((float)a.X, (float)a.Y, (float)b.X, (float)b.Y, traco);
     }
 }
+
+public partial class MainWindow
+{
+    /// <summary>Onde um ponto do 3D cai na tela, em DIPs (null atrás da câmera), para o teste clicar ali.</summary>
+    private Point? ProjetarParaTelaDeTeste(Point3 ponto)
+    {
+        if (_aba is null) return null;
+        var tela = _aba.Camera.Projetar(ponto, CanvasView.ActualWidth * _pixelsPorDip, CanvasView.ActualHeight * _pixelsPorDip);
+        return tela.Profundidade < 1e-6 ? null : new Point(tela.X / _pixelsPorDip, tela.Y / _pixelsPorDip);
+    }
+}

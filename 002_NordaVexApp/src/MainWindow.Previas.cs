@@ -1,5 +1,6 @@
 using System.Windows;
 using NordaVex.Core.Building;
+using NordaVex.Core.Editing;
 using NordaVex.App.Editing.Prompts;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Model;
@@ -271,5 +272,43 @@ public partial class MainWindow
                 CanvasView.InvalidateVisual();
                 return $"Vista \"{achada.Name}\".";
         }
+    }
+}
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// SCU: o sistema de coordenadas do usuário pela origem e a direção do X, alinhado com um
+    /// objeto (Objeto) ou de volta ao do mundo (Mundo).
+    /// </summary>
+    private async Task<string?> DefinirSistemaDeCoordenadasAsync(CommandContext ctx)
+    {
+        var origem = await ctx.GetPointAsync(new PointPromptOptions("SCU: origem")
+        {
+            Palavras = new KeywordCollection(new Keyword("Mundo", "M"), new Keyword("Objeto", "O")),
+        });
+        if (origem.Status == PromptStatus.Keyword && origem.Keyword == "Mundo")
+        {
+            _sistemaDeCoordenadas = null;
+            _session.Ucs = SistemaDeCoordenadas.Mundo;
+            CanvasView.InvalidateVisual();
+            return "SCU: de volta ao sistema do mundo.";
+        }
+        if (origem.Status == PromptStatus.Keyword)
+        {
+            if (await EscolherObjeto(ctx, "SCU: clique no objeto", e => SistemaAlinhadoComObjeto(e) is not null) is not { } objeto) return null;
+            _sistemaDeCoordenadas = SistemaAlinhadoComObjeto(objeto);
+        }
+        else
+        {
+            if (origem.Status != PromptStatus.OK) return null;
+            var eixo = await ctx.GetPointAsync(new PointPromptOptions("SCU: um ponto no sentido do X") { BasePoint = origem.Point });
+            if (eixo.Status != PromptStatus.OK) return null;
+            _sistemaDeCoordenadas = new SistemaDeCoordenadas(origem.Point,
+                Math.Atan2(eixo.Point.Y - origem.Point.Y, eixo.Point.X - origem.Point.X));
+        }
+        _session.Ucs = _sistemaDeCoordenadas!.Value;
+        CanvasView.InvalidateVisual();
+        return $"SCU: origem em {Fmt(_session.Ucs.Origem)}, X a {_session.Ucs.AnguloRad * 180 / Math.PI:0.##}°.";
     }
 }

@@ -62,7 +62,7 @@ public partial class MainWindow
                     continue;
                 }
 
-                if (ponto.Status != PromptStatus.Ok)
+                if (ponto.Status != PromptStatus.OK)
                 {
                     return null;
                 }
@@ -82,7 +82,7 @@ public partial class MainWindow
                     Previa = (canvas, traco, cursor) => PreviaDoOlhar(canvas, traco, de, ate, cursor),
                 });
 
-                if (olho.Status != PromptStatus.Ok)
+                if (olho.Status != PromptStatus.OK)
                 {
                     return null;
                 }
@@ -128,7 +128,7 @@ public partial class MainWindow
             Sugestao = _profundidadeDoCorte,
             Padrao = NumeroPt.Texto(_profundidadeDoCorte),
         });
-        if (resultado.Status == PromptStatus.Ok)
+        if (resultado.Status == PromptStatus.OK)
         {
             // A negative answer is clamped to 0, which the prompt describes as seeing everything
             // beyond the plane.
@@ -288,7 +288,7 @@ public partial class MainWindow
 
     private void GerarImplantacao()
     {
-        ExecutarComandoInterativo("IMPLANTACAO", GerarImplantacaoAsync);
+        ExecutarComandoInterativo("IMPLANTACAO", ComandoImplantacao);
     }
 
     /// <summary>O quadro de áreas e recuos da implantação, na tela, onde dá para conferir antes de entregar.</summary>
@@ -372,7 +372,7 @@ public partial class MainWindow
             },
         });
 
-        return resultado.Status == PromptStatus.Ok ? resultado.Point : null;
+        return resultado.Status == PromptStatus.OK ? resultado.Point : null;
     }
 
     /// <summary>
@@ -475,7 +475,7 @@ public partial class MainWindow
         // gallery.
         foreach (var colocada in _aba.VistasGeradas.ToList())
         {
-            if (colocada.Receita.Especie == ViewKind.PlantaDaFaixa)
+            if (colocada.Receita.Especie == ViewKind.Planta)
             {
                 // A planta da faixa é refeita pelo seu próprio caminho.
                 if (RegerarPlantaDaFaixa(colocada))
@@ -511,6 +511,42 @@ public partial class MainWindow
     /// <summary>
     /// Troca a geometria de uma vista registrando a troca no desfazer, com o trecho junto.
     /// </summary>
+    /// <summary>Refaz a planta de um pavimento na faixa, no lugar que a receita guarda; falso se o pavimento sumiu.</summary>
+    private bool RegerarPlantaDaFaixa(VistaColocada colocada)
+    {
+        if (Modelo.Pavimentos.FirstOrDefault(p => p.Id == colocada.Receita.PavimentoId) is not { } pavimento) return false;
+        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
+        var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, opcoes, colocada.Receita);
+        if (geometria.Count == 0) return false;
+        TrocarGeometriaDaVista(colocada, geometria);
+        return true;
+    }
+
+    /// <summary>Põe na faixa, à direita da última, a planta de cada pavimento novo; devolve quantas entraram.</summary>
+    private int CompletarAFaixa()
+    {
+        var plantas = PlantasNaFaixa();
+        // Without a strip there is nothing to complete: PLANTAS builds it.
+        if (plantas.Count == 0) return 0;
+        var receitas = plantas.Select(v => v.Receita).ToList();
+        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
+        var galeria = _aba.VistasGeradas;
+        int feitas = 0;
+        foreach (var pavimento in Modelo.Pavimentos.Where(p => receitas.All(r => r.PavimentoId != p.Id)))
+        {
+            var receita = PlantasDosPavimentos.ProximaReceita(receitas, pavimento, MeasurementUnits.MetrosPorUnidade(_ultimaUnidade));
+            var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, opcoes, receita);
+            if (geometria.Count == 0) continue;
+            var colocada = new VistaColocada { Receita = receita, Trecho = PlantasDosPavimentos.Enquadramento(receita, PlotScale.AlturaNoDesenho(5, opcoes.Unidade, opcoes.DenominadorDaEscala)) };
+            colocada.Geometria.AddRange(geometria);
+            _session.Run(new AddEntitiesCommand(geometria, receita.Titulo));
+            _session.Run(new UndoableStateCommand(receita.Titulo, () => galeria.Add(colocada), () => galeria.Remove(colocada)));
+            receitas.Add(receita);
+            feitas++;
+        }
+        return feitas;
+    }
+
     private void TrocarGeometriaDaVista(VistaColocada colocada, List<Entity> novas)
     {
         // The old list is copied before the replace, so undo can still put back exactly these
@@ -562,7 +598,7 @@ public partial class MainWindow
 
     private void MontarPranchaDoProjeto()
     {
-        ExecutarComandoInterativo("PRANCHADOPROJETO", MontarPranchaDoProjetoAsync);
+        ExecutarComandoInterativo("PRANCHADOPROJETO", ExecutePranchaDoProjetoAsync);
     }
 
     /// <summary>

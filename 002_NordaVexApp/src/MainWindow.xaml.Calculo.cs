@@ -200,9 +200,9 @@ public partial class MainWindow
             r.Pilares.Select(p => new[]
             {
                 MarcaDoPilar(r, p), p.Pavimento, $"{p.B * 100:0.#}×{p.H * 100:0.#}",
-                $"{p.Barras}×Ø{DetalhamentoDeAco.BitolaEmMilimetros(p.Bitola):0.#}",
+                $"{p.Barras}×Ø{DetalhamentoDeAco.DiametroDaBitola(p.Bitola):0.#}",
                 p.NdKn.ToString("0.#", br), p.Posicao.X.ToString("0.0"), p.Posicao.Y.ToString("0.0"),
-                p.SapataCm > 0 ? $"{p.SapataCm:0}" : "-",
+                r.Sapatas.FirstOrDefault(s => s.Pilar == p.Nome) is { } sapata ? $"{sapata.Sapata.A * 100:0}×{sapata.Sapata.B * 100:0}" : "-",
             }).ToList()));
 
         var linhasV = r.Vigas.Select(v => new[]
@@ -210,7 +210,7 @@ public partial class MainWindow
             MarcaDaViga(r, v), v.Pavimento, $"{v.Bw * 100:0.#}×{v.H * 100:0.#}",
             v.ComprimentoTotalM.ToString("0.0", br), v.Vaos.ToString(),
             $"{v.AsPositivaCm2:0.0} / {v.AsNegativaCm2:0.0}",
-            v.AswCm2PorM > 0 ? v.AswCm2PorM.ToString("0.0", br) : "-", v.MotivoCurto ?? "ok",
+            v.AswCm2PorM > 0 ? v.AswCm2PorM.ToString("0.0", br) : "-", v.Passa ? "ok" : v.Avisos.FirstOrDefault() ?? "não passa",
         }).ToList();
         quadros.Add(Tabela("QUADRO DE VIGAS", altura,
             new[] { "Marca", "Pav.", "Seção (cm)", "Compr. (m)", "Vãos", "As+ / As− (cm²)", "Asw (cm²/m)", "Resultado" },
@@ -220,8 +220,9 @@ public partial class MainWindow
             new[] { "Marca", "Vãos (m)", "Tipo", "Armadura", "Flecha (mm)" },
             r.Lajes.Where(l => l.Calculada).Select(l => new[]
             {
-                MarcaDaLaje(r, l), l.Resultado.Vaos, l.Elemento.Tipo, l.Elemento.Armadura,
-                (l.Elemento.FlechaMm > 0 ? l.Elemento.FlechaMm : l.Resultado.FlechaMm).ToString("0.0", br),
+                MarcaDaLaje(r, l), $"{l.Lx.ToString("0.00", br)} × {l.Ly.ToString("0.00", br)}", l.Elemento.Tipo.Nome,
+                l.Resultado is { } maciça ? $"{maciça.PositivaX} / {maciça.PositivaY}" : "treliçada",
+                ((l.Resultado?.FlechaTotalM ?? 0) * 1000).ToString("0.0", br),
             }).ToList()));
 
         if (r.Baldrames.Count > 0)
@@ -241,8 +242,8 @@ public partial class MainWindow
                 new[] { "Bitola", "Aço", "Comprimento (m)", "Massa (kg)", "Composição ERP" },
                 aco.PorBitola().Select(b => new[]
                 {
-                    $"Ø{b.DiametroMm:0.#}", b.Categoria, b.ComprimentoM.ToString("0.0", br),
-                    b.MassaKg.ToString("0.0", br), $"{b.BarrasDe12mc} barras de 12 m",
+                    $"Ø{b.DiametroMm:0.#}", b.Aco, b.ComprimentoM.ToString("0.0", br),
+                    b.MassaKg.ToString("0.0", br), $"{Math.Ceiling(b.ComprimentoM / 12):0} barras de 12 m",
                 })
                 .Append(new[] { "TOTAL", "", "", aco.MassaTotalKg.ToString("0.0", br), "" })
                 .ToList()));

@@ -250,11 +250,12 @@ namespace NordaVex.App
             _ui.Ler(_config);
             Title = NomeDoPrograma;
             Width = 1400; Height = 880;
-            WindowState = System.Windows.WindowState.Maximized;
+            WindowState = _config.Maximizada ? System.Windows.WindowState.Maximized : System.Windows.WindowState.Normal;
             SetResourceReference(BackgroundProperty, "FundoDoPainel");
             SetResourceReference(ForegroundProperty, "TextoNormal");
             Content = MontarJanela();
             LigarTratadores();
+            SincronizarInterruptores();
 
             _doca = new NordaVex.App.Palettes.DocaDePaletas(GradeDePaletas, this);
             foreach (NordaVex.App.Palettes.Paleta paleta in new[] { PaletaNavegador, PaletaCamadas, PaletaPropriedades, PaletaComponentes, PaletaCopiloto })
@@ -295,6 +296,26 @@ namespace NordaVex.App
                     EhProjeto ? NordaVex.App.Dialogs.ProgramaDosPassos.Projeto : NordaVex.App.Dialogs.ProgramaDosPassos.Desenho,
                     c => ExecutarComando(c));
             };
+        }
+
+        /// <summary>
+        /// O portão da sessão: com a licença só de leitura nada muda no desenho; num projeto com
+        /// disciplina escolhida, não se mexe no que é de outra disciplina.
+        /// </summary>
+        private bool PodeExecutarNaSessao(NordaVex.Core.Editing.DrawingCommand comando)
+            => !DireitosAtuais.SomenteLeitura
+               && (comando.Mudancas(false) ?? []).All(m => m.Sairam.Concat(m.Mudaram).All(EditavelNaDisciplina));
+
+        private void AoRecusarNaSessao(NordaVex.Core.Editing.DrawingCommand comando)
+        {
+            if (DireitosAtuais.SomenteLeitura) RecusarPelaLicenca(comando.Description, null);
+            else Registrar(comando.Description + ": isso é de outra disciplina — escolha a disciplina dele para editar.");
+        }
+
+        /// <summary>Os engates da interface valem na sessão da aba ativa.</summary>
+        private void AplicarEngates()
+        {
+            if (_session is not null) _session.Snap.Modes = _ui.EngatesEfetivos;
         }
 
         private static T Pintar<T>(T elemento, System.Windows.DependencyProperty propriedade, string chave) where T : System.Windows.FrameworkElement

@@ -280,7 +280,7 @@ internal static class Galpao3DSolido
 
         if (comTelha)
             SceneRenderer3.Desenhar(canvas, vista.Telha, camera, largura, altura, Modo3D.Sombreado, fundoClaro,
-                mostrarVertices: false, mostrarNumeros: null, colorir: Cor);
+                false, null, Cor);
     }
 
     public static Vista MontarVista(ModeloEspacial m, bool comTelha, Func<Barra3D, double?>? aproveitamento = null)

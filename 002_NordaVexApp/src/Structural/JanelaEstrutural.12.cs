@@ -352,6 +352,29 @@ public partial class JanelaEstrutural
 
     // ---------- a lista de perfis permitidos de um grupo ----------
 
+    /// <summary>Os tipos de perfil de um grupo, trocados no dicionário do projeto.</summary>
+    private IReadOnlyDictionary<string, TiposDePerfil> TiposPor(string grupo, TiposDePerfil tipos) =>
+        new Dictionary<string, TiposDePerfil>(_projeto.TiposPorGrupo, StringComparer.OrdinalIgnoreCase) { [grupo] = tipos };
+
+    /// <summary>Grava no projeto a lista de perfis marcados do grupo; vazia, fica a última lista salva.</summary>
+    private void SalvarListasDoGrupo(string grupo, IReadOnlyCollection<string> marcados)
+    {
+        if (marcados.Count == 0)
+        {
+            StatusText.Text = "Nenhum perfil marcado para o grupo: marque ao menos um — até lá vale a última lista salva.";
+            return;
+        }
+        var permitidos = new Dictionary<string, IReadOnlyList<string>>(_projeto.PerfisPermitidos, StringComparer.OrdinalIgnoreCase)
+        {
+            [grupo] = ProfileCatalog.Todos.Where(p => marcados.Contains(p.Nome)).Select(p => p.Nome).ToList(),
+        };
+        _projeto = _projeto with { PerfisPermitidos = permitidos };
+        ProjetoMudou();
+    }
+
+    /// <summary>Remonta a etapa, para a mensagem de verificação do perfil escolhido aparecer.</summary>
+    private void AtualizarMensagemDeVerificacao() => MostrarEtapa(_etapa);
+
     private sealed partial class xc
     {
         public JanelaEstrutural fsa;

@@ -252,7 +252,7 @@ public partial class JanelaEstrutural : Window
             canvas.Save();
             canvas.Translate(area.Left, area.Top);
             Galpao3DSolido.Desenhar(canvas, modelo, molde ? VistaColorida(modelo) : VistaSolida(modelo), _renderer3D.Camera,
-                area.Width, area.Height, corFundoEClara: _renderer.Fundo.Red + _renderer.Fundo.Green + _renderer.Fundo.Blue > 384);
+                area.Width, area.Height, fundoClaro: _renderer.Fundo.Red + _renderer.Fundo.Green + _renderer.Fundo.Blue > 384);
             canvas.Restore();
         }
         else

@@ -223,7 +223,7 @@ public partial class JanelaEstrutural
                 foreach (CheckBox c in caixas.Children.OfType<CheckBox>())
                     if (c.IsChecked == true && c.Tag is TiposDePerfil tt)
                         marcados |= tt;
-                _projeto = _projeto with { TiposDoGrupo = TiposPor(grupo, marcados) };
+                _projeto = _projeto with { TiposPorGrupo = TiposPor(grupo, marcados) };
             };
             caixas.Children.Add(caixa);
         }
@@ -413,11 +413,13 @@ public partial class JanelaEstrutural
             externo.Header = TextoDoResumo();
         }
 
+        string TextoDoResumo() => $"Lista da fábrica — {marcados.Count} perfil(is) marcado(s)";
+
         if (padrao is not null)
         {
             Botao("Voltar à lista padrão", () =>
             {
-                _projeto = _projeto with { ListaDaFabricaPorGrupo = null };
+                _projeto = _projeto with { PerfisPermitidos = new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase) };
                 // Setting the list to null drops the lists saved for every group, not only this
                 // one. The page is redrawn so the checkboxes show the defaults again.
                 Adiar(() => MostrarEtapa(EtapaDoCalculo.Perfis));

@@ -61,7 +61,7 @@ public static class MemorialPdf
     internal static (string Nome, bool SimboloFlex, string? CaminhoLogo) ConteudoDaFaixa(DadosDoEscritorio e)
         => (e.Nome.Trim(),
             e.SimboloDaFlex && e.Logo.Trim().Length == 0,
-            e.Logo.Trim().Length > 0 && File.Exists(e.Logo) ? e.Logo : null);
+            e.Logo.Trim().Length > 0 && System.IO.File.Exists(e.Logo) ? e.Logo : null);
 
     /// <summary>Escreve o memorial no documento e devolve a página em que cai cada seção, na mesma ordem de
     /// <see cref="Memorial.Secoes"/>.</summary>
@@ -619,7 +619,7 @@ public static class MemorialPdf
             if (_espacial is null) return;
             var render = new Galpao3DRenderer { Fundo = SKColors.White, Tinta = new SKColor(0x22, 0x26, 0x33), Apagado = new SKColor(0x99, 0x9f, 0xb0) };
             render.Enquadrar(_espacial.Modelo);
-            render.Desenhar(_canvas!, area, _espacial.Modelo, _espacial.Verificacoes.ToDictionary(kv => kv.Key, kv => kv.Value.Aproveitamento));
+            render.Desenhar(_canvas!, area, _espacial.Modelo, _espacial.Verificacoes.ToDictionary(kv => kv.Key, kv => kv.Value.Aproveitamento), null, "");
         }
 
         /// <summary>Aviso ou nota prévia de escopo.</summary>

@@ -286,7 +286,7 @@ public sealed class PorticoRenderer
             // beams two pixels thicker.
             traco.StrokeWidth = b.Papel switch
             {
-                PapelDaBarra.Pilar or PapelDaBarra.Viga => espessura + 1,
+                PapelDaBarra.Pilar => espessura + 1,
                 PapelDaBarra.Viga => espessura + 2,
                 _ => espessura
             };
@@ -459,7 +459,7 @@ public sealed class PorticoRenderer
             traco.Color = CorDoAproveitamento(taxa);
             traco.StrokeWidth = b.Papel switch
             {
-                PapelDaBarra.Pilar or PapelDaBarra.Viga => 4f,
+                PapelDaBarra.Pilar => 4f,
                 PapelDaBarra.Viga => 5f,
                 _ => 3f
             };

@@ -65,7 +65,7 @@ public static class VistasDoCalculo
     public static ResultadoDaAnalise MaisDeslocada(GalpaoCalculado c)
         => c.Resultados
             .Where(r => r.Combinacao.Estado == EstadoLimite.Servico)
-            .MaxBy(r => r.Deslocamentos.Values.Select(d => Math.Sqrt(d.dx * d.dx + d.dy * d.dy)).DefaultIfEmpty(0).Max());
+            .MaxBy(r => r.Deslocamentos.Values.Select(d => Math.Sqrt(d.Ux * d.Ux + d.Uy * d.Uy)).DefaultIfEmpty(0).Max());
 
     /// <summary>O caso de vento da figura: o do vento frontal; sem ele, o primeiro.</summary>
     public static CasoDeVento? CasoDaFigura(GalpaoCalculado c)
@@ -91,15 +91,15 @@ public static class VistasDoCalculo
         {
             case "aproveitamento":
                 r.Aproveitamentos = Aproveitamentos(c);
-                r.Desenhar(canvas, area, c.Modelo.Portico, modo: ModoDeVista.Aproveitamento);
+                r.Desenhar(canvas, area, c.Modelo.Portico, null, ModoDeVista.Aproveitamento);
                 break;
             case "vento":
                 r.CasoDoVento = CasoDaFigura(c);
-                r.Desenhar(canvas, area, c.Modelo.Portico, modo: ModoDeVista.Vento);
+                r.Desenhar(canvas, area, c.Modelo.Portico, null, ModoDeVista.Vento);
                 break;
             case "normal":
                 r.EnvoltoriaNormal = EnvoltoriaNormal(c);
-                r.Desenhar(canvas, area, c.Modelo.Portico, modo: ModoDeVista.Normal);
+                r.Desenhar(canvas, area, c.Modelo.Portico, null, ModoDeVista.Normal);
                 break;
             case "momento":
                 r.Desenhar(canvas, area, c.Modelo.Portico, MaisSeveraEmMomento(c), ModoDeVista.Momento);
@@ -108,7 +108,7 @@ public static class VistasDoCalculo
                 r.Desenhar(canvas, area, c.Modelo.Portico, MaisDeslocada(c), ModoDeVista.Deformacao);
                 break;
             default:
-                r.Desenhar(canvas, area, c.Modelo.Portico, modo: ModoDeVista.Geometria);
+                r.Desenhar(canvas, area, c.Modelo.Portico, null, ModoDeVista.Geometria);
                 break;
         }
     }

@@ -124,7 +124,7 @@ public static partial class LigacoesDoGalpao
         var pb = top.Perfil[top.BarraNoNo(banzo, no)];
         if (pb is null || pb.Familia == FamiliaDePerfil.BarraRedonda) return null;
         var n = c.Modelo.Nos[no];
-        string nome = $"Nó de treliça no {Singular(top.Papel(banzo))} {pb.Nome} ({n.X:0.##}; {n.Y:0.##}; {n.Z:0.##})";
+        string nome = $"Nó de treliça {Artigo(Singular(top.Papel(banzo)))} {Singular(top.Papel(banzo))} {pb.Nome} ({n.X:0.##}; {n.Y:0.##}; {n.Z:0.##})";
         var r = new ResultadoDaVerificacao { Peca = nome, Perfil = pb.Nome };
         var lig = new LigacaoProjetada { Nome = nome, Tipo = TipoDeLigacao.NoDaTesoura, Quantidade = 1, Verificacao = r };
         foreach (var k in armada)

@@ -117,9 +117,9 @@ public class GalpaoTests
         var (fletida, _) = Nbr8800Connections.DimensionarChapaDeBase(0.25, 0.12, 50, 0, 10, 40,
             ConcreteGrade.C25, SteelGrade.A36, ClasseDeParafuso.ChumbadorA36, "base");
         Assert.True(fletida.TracaoPorChumbador > 0 && fletida.Espessura >= comprimida.Espessura);
-        // 6.3.3: 16 mm A325 — tração 0,75·Ab·fub/1,35 e corte 0,4·Ab·fub/1,35 com a rosca no plano.
+        // 6.3.3: 16 mm A325 — tração 0,75·Ab·fub/1,35 e corte 0,45·Ab·fub/1,35 com a rosca no plano (NBR 8800:2024).
         double ab = Math.PI * 0.016 * 0.016 / 4;
         Assert.Equal(0.75 * ab * 825000 / 1.35, Nbr8800Connections.TracaoDoParafuso(0.016, ClasseDeParafuso.A325), 6);
-        Assert.Equal(0.4 * ab * 825000 / 1.35, Nbr8800Connections.CisalhamentoDoParafuso(0.016, ClasseDeParafuso.A325, true), 6);
+        Assert.Equal(0.45 * ab * 825000 / 1.35, Nbr8800Connections.CisalhamentoDoParafuso(0.016, ClasseDeParafuso.A325, true), 6);
     }
 }

@@ -72,7 +72,7 @@ public sealed partial class EditorLivreNaTela
             case FerramentaLivre.Barra:
             case FerramentaLivre.No:
             case FerramentaLivre.Medir:
-                if (PontoSob(x, y).Ponto is not { } ponto)
+                if (PontoSob(x, y).ponto is not { } ponto)
                 {
                     Recado = "Aqui não há ponto: clique num nó, numa barra, num eixo pontilhado ou no plano.";
                     break;
@@ -107,7 +107,7 @@ public sealed partial class EditorLivreNaTela
                 break;
 
             case FerramentaLivre.Dividir:
-                int barraClicada = BarraSob(x, y).Barra;
+                int barraClicada = BarraSob(x, y).barra;
                 if (barraClicada < 0) { Recado = "Clique numa barra."; break; }
                 Aplicar(EditorLivre.Dividir(Modelo, barraClicada, Partes));
                 break;
@@ -154,7 +154,7 @@ public sealed partial class EditorLivreNaTela
                 }
                 else
                 {
-                    int sobBarra = BarraSob(x, y).Barra;
+                    int sobBarra = BarraSob(x, y).barra;
                     if (sobBarra >= 0)
                     {
                         Aplicar(EditorLivre.Apagar(Modelo, Selecao.DeBarras([sobBarra])));
@@ -200,7 +200,7 @@ public sealed partial class EditorLivreNaTela
 
         // O alinhamento só vale enquanto o engate for de alinhado.
         _alinhamento = _engate?.Contains("alinhado") == true ? Alinhamento(x, y) : null;
-        _barraSob = _noSob >= 0 ? -1 : BarraSob(x, y).Barra;
+        _barraSob = _noSob >= 0 ? -1 : BarraSob(x, y).barra;
 
         // The drag starts only after more than 5 pixels of Manhattan distance, so a small jitter
         // still counts as a click; for example, a move of 3 and 3 pixels gives 6 and starts it.
@@ -264,7 +264,7 @@ public sealed partial class EditorLivreNaTela
                 // selection, while the add key keeps it.
                 Selecao clique = noSob >= 0
                     ? Selecao.DeNos([noSob])
-                    : BarraSob(x, y).Barra is var barra && barra >= 0
+                    : BarraSob(x, y).barra is var barra && barra >= 0
                         ? Selecao.DeBarras([barra])
                         : Selecao.Vazia;
                 Combinar(clique);

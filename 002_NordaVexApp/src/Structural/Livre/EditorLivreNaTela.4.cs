@@ -453,7 +453,7 @@ public sealed partial class EditorLivreNaTela
         if (_pontoDoCursor is { } pc && Vista.ProjetarXY(pc) is { } cursorTela)
         {
             // Cursor coordinates are shown only while a tool is active.
-            if (Ferramenta != FerramentaLivre.Nenhuma)
+            if (Ferramenta != FerramentaLivre.Escolher)
             {
                 traco.Color = cores.Destaque;
                 traco.StrokeWidth = 1.2f;

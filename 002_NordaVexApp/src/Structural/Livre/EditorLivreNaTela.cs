@@ -34,8 +34,8 @@ public sealed partial class EditorLivreNaTela
     private const double RaioDoCruzamento = 12;
 
     private FerramentaLivre _ferramenta;
-    private (double, double)? _pressionado;
-    private (double, double)? _cursor;
+    private (double x, double y)? _pressionado;
+    private (double x, double y)? _cursor;
     private bool _somar;
     private bool _tirar;
     private bool _arrastando;

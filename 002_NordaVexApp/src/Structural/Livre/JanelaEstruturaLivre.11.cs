@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using NordaVex.Structural.Livre;
+using NordaVex.Structural.Model;
 
 namespace NordaVex.App.Structural.Livre;
 
@@ -100,6 +101,32 @@ public partial class JanelaEstruturaLivre
         _caixaDaCombinacao.SelectedItem = escolhido ?? _caixaDaCombinacao.Items[0];
         _caixaDaCombinacao.IsEnabled = calculado is not null;
         _preenchendoCombinacoes = false;
+    }
+
+    // ---------- os casos de carga ----------
+
+    /// <summary>Troca um caso de carga do modelo pelo mesmo caso mudado.</summary>
+    private void MudarCaso(string nome, Func<CasoLivre, CasoLivre> mudanca) =>
+        MudarModelo(x => x with { Casos = x.Casos.Select(c => c.Nome == nome ? mudanca(c) : c).ToList() });
+
+    /// <summary>Nome de caso ou de grupo: letras, algarismos, espaço, hífen e sublinhado.</summary>
+    private static bool EhAlfanumerico(string texto) =>
+        texto.Trim().Length > 0 && texto.Trim().All(c => char.IsLetterOrDigit(c) || c is ' ' or '-' or '_');
+
+    /// <summary>Os números das caixas, na ordem; se um não for número (ou, com <paramref name="positivos"/>,
+    /// não for maior que zero), o recado vai para <paramref name="onde"/> e nada volta.</summary>
+    private double[]? TryValores(bool positivos, Panel onde, System.Globalization.CultureInfo cultura, params TextBox[] caixas)
+    {
+        var valores = new double[caixas.Length];
+        for (int i = 0; i < caixas.Length; i++)
+        {
+            if (!LerNumero(caixas[i].Text, out valores[i]) || (positivos && valores[i] <= 0))
+            {
+                Explicacao($"\"{caixas[i].Text}\" não é um número{(positivos ? " positivo" : "")} (use vírgula: {(-1.5).ToString(cultura)}).", onde);
+                return null;
+            }
+        }
+        return valores;
     }
 
     // ---------- trazer do desenho ----------

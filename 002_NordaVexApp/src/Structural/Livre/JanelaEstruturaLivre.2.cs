@@ -403,33 +403,28 @@ public partial class JanelaEstruturaLivre : Window
     {
         // Entries equal to -1 count as fixed, so they do not keep the section from opening by
         // default.
-        bool? fixado = Comum(nos.Select(v => v == -1 || m.NosEmConcreto.Contains(v)));
+        bool? fixado = Comum(nos.Select(v => m.Nos[v].Fixacao is not null));
         Recolhivel("Fixação em concreto existente", fixado == true, () =>
         {
-            Explicacao("Pelo Canal Químico (CB600 para restituição de tração em concreto existente) ou por "
-                + "embutimento cimentício desde que haja pelo menos 90 mm do nó à extremidade do concreto. "
-                + "No nó de topo da terceira barra pode ser diferente porque, quando um pilar de concreto "
-                + "segura uma estrutura alta de vento de dentro, a manutenção é feita por dentro e a barra fica "
-                + "a distância de giro do palito da cadeira, não os 90 mm da Tabela 08 (EMMBRACE). Marque — ou "
-                + "desmarque — barra a barra; o desenho mostra o que ficou marcado.");
-
-            // Union avoids listing the same node twice when it is marked again. Except removes
-            // every occurrence.
-            m.NosEmConcreto = m.HaPular(nos)
-                ? m.NosEmConcreto.Union(nos).ToList()
-                : m.NosEmConcreto.Except(nos).ToList();
+            Explicacao("Por chumbador químico ou mecânico, num concreto que já existe (viga, laje, parede ou bloco): "
+                + "a fixação segura a tração que volta do pilar. Marque — ou desmarque — nó a nó; o desenho mostra o que ficou marcado.");
+            Marcar("Fixado em concreto existente", fixado, v =>
+                _editor.Aplicar(EditorLivre.AlterarNos(_editor.Modelo, nos, n => n with { Fixacao = v ? n.Fixacao ?? new FixacaoEmConcreto() : null })));
+            if (fixado == true && m.Nos[nos[0]].Fixacao is { } f)
+                Escolha("Face do concreto", Enum.GetValues<FaceDoConcreto>(), f.Face, NomeDaFace,
+                    face => _editor.Aplicar(EditorLivre.AlterarNos(_editor.Modelo, nos, n => n with { Fixacao = (n.Fixacao ?? new FixacaoEmConcreto()) with { Face = face } })));
         });
     }
 
     // Texto curto de cada face do concreto.
     private static string NomeDaFace(FaceDoConcreto f) => f switch
     {
-        FaceDoConcreto.Topo => "Pela barra que chega",
-        FaceDoConcreto.ParedeMaisX => "Parede voltada para +X",
-        FaceDoConcreto.ParedeMenosX => "Parede voltada para −X",
-        FaceDoConcreto.ParedeMaisY => "Parede voltada para +Y",
-        FaceDoConcreto.ParedeMenosY => "Parede voltada para −Y",
-        FaceDoConcreto.LajeOuBlocoDeBaixo => "Em cima de laje ou bloco",
+        FaceDoConcreto.PelaBarra => "Pela barra que chega",
+        FaceDoConcreto.XPositivo => "Parede voltada para +X",
+        FaceDoConcreto.XNegativo => "Parede voltada para −X",
+        FaceDoConcreto.YPositivo => "Parede voltada para +Y",
+        FaceDoConcreto.YNegativo => "Parede voltada para −Y",
+        FaceDoConcreto.ZPositivo => "Em cima de laje ou bloco",
         _ => "Embaixo de laje",
     };
 

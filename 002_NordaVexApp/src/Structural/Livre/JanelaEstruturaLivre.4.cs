@@ -74,8 +74,17 @@ public partial class JanelaEstruturaLivre : Window
         var janela = new Window { Title = "Escolher por…", Owner = this, Width = 420, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false, ResizeMode = ResizeMode.NoResize, Style = (Style)FindResource(typeof(Window)) };
         var painel = new StackPanel { Margin = new Thickness(16) };
 
+        // Uma lista editável por critério; em branco, o critério não restringe.
+        ComboBox Linha(string rotulo, IEnumerable<string> opcoes)
+        {
+            painel.Children.Add(new TextBlock { Text = rotulo, Margin = new Thickness(0, 6, 0, 2) });
+            var caixa = new ComboBox { IsEditable = true, ItemsSource = opcoes.ToList() };
+            painel.Children.Add(caixa);
+            return caixa;
+        }
+
         var grupo = Linha("Grupo", modelo.GruposEmUso().Select(g => g.Nome));
-        var papel = Linha("Papel", Enum.GetValues<PapelLivre>().Select(NomeDoPapel));
+        var papel = Linha("Papel", Enum.GetValues<PapelLivre>().Select(ModeloLivre.NomeDoPapel));
         // A fixed profile that starts with a digit is not offered as a name here; that group falls
         // back to what PerfilDoGrupo shows. Groups with neither value drop out through
         // OfType<string>.
@@ -105,32 +114,24 @@ public partial class JanelaEstruturaLivre : Window
 
         ok.Click += (_, _) =>
         {
-            // An empty or blank box leaves that criterion null, which means no restriction on it;
-            // matching is case-insensitive.
-            var grupos = grupo.Text.Trim().Length == 0 ? null : new HashSet<string>([grupo.Text.Trim()], StringComparer.OrdinalIgnoreCase);
-            // The Papel list is filled from Enum.GetValues in declaration order, so SelectedIndex
-            // maps straight to the enum value; a typed text that is not in the list gives index
-            // -1.
-            var papeis = papel.Text.Trim().Length == 0 ? null : new HashSet<PapelLivre>([(PapelLivre)papel.SelectedIndex]);
-            var perfis = perfil.Text.Trim().Length == 0 ? null : new HashSet<string>([perfil.Text.Trim()], StringComparer.OrdinalIgnoreCase);
-            // Index 0 of the Direção list is "vertical" and still counts as a choice, so the value
-            // passed is the index minus one; for example "horizontal" (index 1) becomes 0 and
-            // "inclinada" (index 2) becomes 1. Any index below 1 gives null, which leaves
-            // direction unrestricted.
-            var dirs = direcao.SelectedIndex < 1 ? null : new HashSet<int>([direcao.SelectedIndex - 1]);
             // The comma is changed to a dot and the text is parsed with the invariant culture, so
             // "2,5" and "2.5" both give 2.5 on any system. An empty or unreadable box gives null,
             // which leaves that end of the length range open.
             double? lo = double.TryParse(minimo.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var a) ? a : null;
             double? hi = double.TryParse(maximo.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var b) ? b : null;
-
-            // The plane option counts only while the box is enabled, and it is enabled only in a
-            // flat 2D view, so a tick left over from an earlier dialog does nothing in 3D.
-            var por = EditorLivre.BarrasQue(modelo, i => modelo.Barras[i], grupos, papeis, perfis, dirs, lo, hi, soPlano.IsEnabled && soPlano.IsChecked == true);
-            _editor.Selecionar(somar.IsChecked == true ? _editor.Selecao.Mais(por) : por);
-            // The count comes from the selection after the change, so when adding it includes the
-            // bars that were already chosen.
-            StatusText.Text = $"{_editor.Selecao.Barras.Count} barra(s) escolhida(s) pelo filtro.";
+            // An empty box leaves that criterion open. The Papel and Direção lists follow the
+            // order of their enums (Direção after Qualquer), so the index maps to the value.
+            // The plane option counts only while the box is enabled, that is, in a flat 2D view.
+            AplicarFiltro(new FiltroDeBarras
+            {
+                Grupo = grupo.Text.Trim().Length == 0 ? null : grupo.Text.Trim(),
+                Papel = papel.SelectedIndex < 0 ? null : (PapelLivre)papel.SelectedIndex,
+                Perfil = perfil.Text.Trim().Length == 0 ? null : perfil.Text.Trim(),
+                Direcao = direcao.SelectedIndex < 0 ? DirecaoDaBarra.Qualquer : (DirecaoDaBarra)(direcao.SelectedIndex + 1),
+                ComprimentoMinimoM = lo,
+                ComprimentoMaximoM = hi,
+                NoPlano = soPlano.IsEnabled && soPlano.IsChecked == true ? _editor.Vista.NoPlanoDaVista : null,
+            }, somar.IsChecked == true);
             janela.Close();
         };
         janela.ShowDialog();
@@ -150,7 +151,7 @@ public partial class JanelaEstruturaLivre : Window
         if (_etapa == EtapaLivre.Modelo) AgendarRemontar();
         // Any tool except Nenhuma brings the list back to the Modelo step, so the panel for that
         // tool is shown. Choosing Nenhuma keeps the current step.
-        if (_etapa != EtapaLivre.Modelo && f != FerramentaLivre.Nenhuma) { _lista.Selecionar(EtapaLivre.Modelo); MostrarEtapa(EtapaLivre.Modelo); }
+        if (_etapa != EtapaLivre.Modelo && f != FerramentaLivre.Escolher) { _lista.Selecionar(EtapaLivre.Modelo); MostrarEtapa(EtapaLivre.Modelo); }
         Desenho.Focus();
     }
 
@@ -215,7 +216,7 @@ public partial class JanelaEstruturaLivre : Window
     {
         var f = _editor.Ferramenta;
         // With no tool active the section is left out entirely.
-        if (f == FerramentaLivre.Nenhuma) return;
+        if (f == FerramentaLivre.Escolher) return;
         var nome = f switch { FerramentaLivre.Barra => "Barra", FerramentaLivre.No => "Nó", FerramentaLivre.GerarNos => "Gerar nós", FerramentaLivre.Apoio => "Apoio",
             FerramentaLivre.Dividir => "Dividir", FerramentaLivre.Apagar => "Apagar", FerramentaLivre.Mover => "Mover", FerramentaLivre.Copiar => "Copiar",
             FerramentaLivre.Inserir => "Inserir " + _editor.NomeDoInserido,
@@ -236,7 +237,7 @@ public partial class JanelaEstruturaLivre : Window
             Explicacao(grupo.Concreto is { } c ? $"Grupo de pilar de concreto {c.Fck}."
                 : grupo.PerfilFixo is { } pf ? $"Perfil do grupo: {pf}."
                 : "Perfil do grupo: automático (o cálculo escolhe).");
-            Escolha("Papel", Enum.GetValues<PapelLivre>(), _editor.Molde.Papel, NomeDoPapel,
+            Escolha("Papel", Enum.GetValues<PapelLivre>(), _editor.Molde.Papel, ModeloLivre.NomeDoPapel,
                 v => _editor.Molde = _editor.Molde with { Papel = v },
                 "o papel dá a cor, a flecha que se confere e os perfis que o automático procura; diagonal e montante nascem rotulados");
         }
@@ -249,7 +250,7 @@ public partial class JanelaEstruturaLivre : Window
         if (f == FerramentaLivre.LigarNos) Explicacao("As barras novas saem com o grupo e o papel da ferramenta Barra.");
         if (f == FerramentaLivre.Trelica)
         {
-            Escolha("Diagonais", [.. Enum.GetValues<PadraoDaTrelica>()], _editor.PadraoDaTrelica, Texto.NomeDoPadrao, p => _editor.PadraoDaTrelica = p,
+            Escolha("Diagonais", [.. Enum.GetValues<PadraoDaTrelica>()], _editor.PadraoDaTrelica, EditorLivreNaTela.NomeDoPadrao, p => _editor.PadraoDaTrelica = p,
                 "Pratt: as diagonais descem para o meio; Howe: sobem; Warren: em zigue-zague (sem montantes no meio)");
             Explicacao($"O número de painéis é o N da barra de ferramentas ({_editor.Partes}). Montantes e diagonais nascem rotulados só no plano da treliça — fora dele o nó é soldado, como a Serralheria Horizonte fabrica.");
         }
@@ -336,8 +337,8 @@ public partial class JanelaEstruturaLivre : Window
                 {
                     // All three fields are read again, not just the one edited, so the node moves
                     // to the full point typed. If any field is not a number, nothing is applied.
-                    if (!TextoNumero(tx.Text, out var nx) || !TextoNumero(ty.Text, out var ny) || !TextoNumero(tz.Text, out var nz)) { StatusText.Text = "Números, por favor."; return; }
-                    _editor.Aplicar(ModeloLivre.ComONoNoPonto(_editor.Modelo, indice, nx, ny, nz), "Nó movido ao ponto.");
+                    if (!LerNumero(tx.Text, out var nx) || !LerNumero(ty.Text, out var ny) || !LerNumero(tz.Text, out var nz)) { StatusText.Text = "Números, por favor."; return; }
+                    if (_editor.Aplicar(EditorLivre.MoverNoPara(_editor.Modelo, indice, new Vetor3(nx, ny, nz)))) StatusText.Text = "Nó movido ao ponto.";
                 };
             }
 
@@ -347,19 +348,20 @@ public partial class JanelaEstruturaLivre : Window
         // o apoio comum a todos os nós escolhidos
         var comum = Comum(nos.Select(i => m.Nos[i].Apoio));
         Escolha("Apoio", [.. ApoiosProntos.Select(a => a.Item1)], comum == null ? null : NomeDoApoio(comum.Value), x => x,
-            nome => _editor.Aplicar(ModeloLivre.ComOApoio(_editor.Modelo,
+            nome => _editor.Aplicar(EditorLivre.AlterarNos(_editor.Modelo,
                 _editor.Selecao.Nos.Where(i => i < _editor.Modelo.Nos.Count).ToArray(),
-                ApoiosProntos.First(a => a.Item1 == nome).Item2)), "", 240);
+                n => n with { Apoio = ApoiosProntos.First(a => a.Item1 == nome).Item2 })), "", 240);
 
-        // The checkbox appears only if some chosen node has an ignoring support type. Its state is
-        // the common value, so a mixed choice shows no single state.
-        if (nos.Any(i => Apoios.Ignoradores.Contains(m.Nos[i].Apoio)))
-            Marcar("Apoio sem base (roldana, trava, chumbado na parede)", Comum(nos.Select(i => Apoios.Ignoradores.Contains(m.Nos[i].Apoio))), v => _editor.Aplicar(
-                m.ComGravacao(Gravacoes.ComSemBase(nos.Where(i => Apoios.Ignoradores.Contains(m.Nos[i].Apoio)), v)), v ? "Apoio marcado sem base." : "Apoio voltou a ter base."),
+        // The checkbox appears only if some chosen node has a support. Its state is the common
+        // value, so a mixed choice shows no single state.
+        var apoiados = nos.Where(i => m.Nos[i].Apoio != Apoio3D.Livre).ToList();
+        if (apoiados.Count > 0)
+        {
+            Marcar("Apoio sem base (roldana, trava, chumbado na parede)", Comum(apoiados.Select(i => m.Nos[i].SemBase)), v =>
+                { if (_editor.Aplicar(EditorLivre.AlterarNos(m, apoiados, n => n with { SemBase = v }))) StatusText.Text = v ? "Apoio marcado sem base." : "Apoio voltou a ter base."; },
                 "Marcado, o apoio não recebe chapa de base nas ligações: não é a fundação de um pilar.");
-
-        if (nos.Any(i => Apoios.Das3D.Contains(m.Nos[i].Apoio)))
-            MontarFixacaoEmConcreto(m, nos);
+            MontarFixacaoEmConcreto(m, apoiados);
+        }
 
         Recolhivel("Apoio grau a grau (avançado)", false, () =>
         {
@@ -367,8 +369,11 @@ public partial class JanelaEstruturaLivre : Window
             var box = CampoPequeno("fixação (1/0/*)", 59, s, 70);
             Botao("Aplicar", () =>
             {
-                if (!CodigoF3d.TryParse(box.Text, out var cod)) { StatusText.Text = "Fixação: seis códigos 1 (fixa), 0 (livre) ou * (a desenhar depois)."; return; }
-                _editor.Aplicar(ModeloLivre.ComOApoio(_editor.Modelo, _editor.Selecao.Nos.Where(i => i < _editor.Modelo.Nos.Count).ToArray(), new Apoio3D(cod, CodigoF3d.TudoALivre)));
+                // Seis códigos, um por grau (x y z rx ry rz): 1 fixa; 0 ou * deixa livre.
+                var cod = box.Text.Where(c => c is '0' or '1' or '*').ToArray();
+                if (cod.Length != 6) { StatusText.Text = "Fixação: seis códigos 1 (fixa), 0 (livre) ou * (a desenhar depois)."; return; }
+                var apoio = new Apoio3D(cod[0] == '1', cod[1] == '1', cod[2] == '1', cod[3] == '1', cod[4] == '1', cod[5] == '1');
+                _editor.Aplicar(EditorLivre.AlterarNos(_editor.Modelo, _editor.Selecao.Nos.Where(i => i < _editor.Modelo.Nos.Count).ToArray(), n => n with { Apoio = apoio }));
             }, "Seis códigos, um por grau (x y z ux uy uz): fixa ao Interpretar os desenhos", s);
         });
     }

@@ -77,7 +77,7 @@ public partial class JanelaEstruturaLivre : Window
             () => MontarFormularioDeGrupo(m, barras, grupoComum, calculado));
         Subtitulo("Papel e posição do perfil");
         Escolha("Papel", Enum.GetValues<PapelLivre>(), Comum(barras.Select(i => m.Barras[i].Papel)),
-            NomeDoPapel, v => AplicarSobBarras(m, barras, L => L with { Papel = v }),
+            ModeloLivre.NomeDoPapel, v => AplicarSobBarras(m, barras, L => L with { Papel = v }),
             dica: "dá a cor, a flecha que se confere e os perfis que o automático procura", largura: 220);
         Numero("Giro do perfil (graus)", Comum(barras.Select(i => m.Barras[i].GiroGraus)),
             v => AplicarSobBarras(m, barras, L => L with { GiroGraus = v }),

@@ -174,7 +174,7 @@ public partial class JanelaEstruturaLivre : Window
                     if (grupo.Concreto is { } concreto)
                         m = m.ComGrupo(grupo with { Concreto = concreto with { BM = perfil.P.Largura, HM = perfil.P.Altura } });
                     else
-                        m = m.ComGrupo(grupo with { PerfilFixo = perfil.Nome, BarraRedonda = perfil.Familia == FamiliaDePerfil.HssRedondo });
+                        m = m.ComGrupo(grupo with { PerfilFixo = perfil.Nome, BarraRedonda = perfil.Familia == FamiliaDePerfil.BarraRedonda });
                     fixoS.Add(grupo.Nome);
                 }
             return m;

@@ -239,10 +239,10 @@ public partial class JanelaEstruturaLivre : Window
                     // at 45° in XZ leave (0.5, 0, −0.5), so q = 0.8, Ca = 1.2, width 0.1 give
                     // (0.048, 0, −0.048) kN/m.
                     Vetor3 carga = q * coef * faixa * (d - d.Ponto(eixo) * eixo);
-                    return new CargaNaBarra(i, carga, carga, ReferenciaDaCarga3D.Global);
+                    return new CargaNaBarra(i, carga, carga, ReferenciaDaCarga3D.GlobalNoComprimento);
                 }),
             ];
-            MudarModelo(x => EditorLivre.AplicarCargas(x, caso, cargas, TipoDeCarga.Vento));
+            MudarModelo(x => EditorLivre.AplicarCargas(x, caso, cargas, TipoDeCarga.Vento0));
             // The reported value is the ceiling for a bar perpendicular to the wind; inclined bars
             // receive less because their axial part was removed.
             StatusText.Text = $"Vento aplicado em {barras.Count} barra(s): até {q * coef * faixa:0.###} kN/m.";
@@ -284,7 +284,7 @@ public partial class JanelaEstruturaLivre : Window
                 StatusText.Text = erro;
                 return;
             }
-            MudarModelo(x => EditorLivre.AplicarCargas(x, caso, [pano], TipoDeCarga.Vento));
+            MudarModelo(x => EditorLivre.AplicarCargas(x, caso, [pano], TipoDeCarga.Vento0));
             StatusText.Text = $"Pano de vento criado: {q * coefCp:0.###} kN/m² na direção {dir.SelectedItem}.";
         }, "q × Cp por m² do pano, na direção escolhida acima (para a cobertura, +Z é a sucção)", botoesDoPano);
         Formulario.Children.Add(botoesDoPano);

@@ -25,7 +25,7 @@ namespace NordaVex.App.Structural.Livre
             {
                 if (erros.Count == 0) Explicacao("Nada a apontar.");
                 foreach (var problema in erros)
-                    Alerta(problema.Texto, problema.Gravidade == NordaVex.Structural.Livre.GravidadeDoProblema.Grave);
+                    Alerta(problema.Texto, problema.Gravidade == NordaVex.Structural.Livre.GravidadeDoProblema.Erro);
                 if (erros.Count > 0)
                     Botao("Tirar as marcas do desenho", () =>
                     {
@@ -198,10 +198,11 @@ namespace NordaVex.App.Structural.Livre
                     // case; otherwise the rebuild puts the old name back in the box.
                     if (EhAlfanumerico(tNome.Text) && !m.Casos.Any(c => c.Nome == tNome.Text.Trim() && c != caso))
                     {
-                        caso.Nome = tNome.Text.Trim();
+                        var novoNome = tNome.Text.Trim();
+                        MudarCaso(nome, c => c with { Nome = novoNome });
                         // The active case is tracked by name, so it has to follow the rename or
                         // the active selection would be lost.
-                        if (_editor.CasoAtivo == nome) _editor.CasoAtivo = caso.Nome;
+                        if (_editor.CasoAtivo == nome) _editor.CasoAtivo = novoNome;
                     }
                     AgendarRemontar();          // repõe o nome (corrigido ou não)
                 };
@@ -213,7 +214,7 @@ namespace NordaVex.App.Structural.Livre
                 tipo.SelectedItem = tipo.Items.OfType<System.Windows.Controls.ComboBoxItem>().FirstOrDefault(i => (TipoDeCarga)i.Tag == caso.Tipo);
                 tipo.SelectionChanged += (_, _) =>
                 {
-                    if (tipo.SelectedItem is System.Windows.Controls.ComboBoxItem item) caso.Tipo = (TipoDeCarga)item.Tag;
+                    if (tipo.SelectedItem is System.Windows.Controls.ComboBoxItem item) MudarCaso(nome, c => c with { Tipo = (TipoDeCarga)item.Tag });
                     AgendarRemontar();
                 };
                 linha.Children.Add(tipo);
@@ -223,7 +224,8 @@ namespace NordaVex.App.Structural.Livre
                 {
                     // Empty or invalid text turns into "", meaning the case combines with all
                     // others.
-                    caso.GrupoExcludente = string.IsNullOrWhiteSpace(excl.Text) || !EhAlfanumerico(excl.Text) ? "" : excl.Text.Trim();
+                    var grupo = string.IsNullOrWhiteSpace(excl.Text) || !EhAlfanumerico(excl.Text) ? "" : excl.Text.Trim();
+                    MudarCaso(nome, c => c with { GrupoExcludente = grupo });
                     AgendarRemontar();
                 };
                 linha.Children.Add(excl);
@@ -231,7 +233,7 @@ namespace NordaVex.App.Structural.Livre
                 var apagar = new System.Windows.Controls.Button { Content = "✕", Padding = new System.Windows.Thickness(6, 0, 6, 0), ToolTip = "apagar o caso e as cargas dele" };
                 apagar.Click += (_, _) =>
                 {
-                    _editor.RemoverCaso(nome);
+                    MudarModelo(x => x with { Casos = x.Casos.Where(c => c.Nome != nome).ToList() });
                     // Clears the active case if it was the removed one, so loads cannot be sent to
                     // a case that no longer exists.
                     if (_editor.CasoAtivo == nome) _editor.CasoAtivo = null;
@@ -248,16 +250,12 @@ namespace NordaVex.App.Structural.Livre
             var novo = new System.Windows.Controls.WrapPanel();
             Botao("Novo caso", () =>
             {
-                var cores = new[] { "verde", "vermelho", "rosa", "azul", "magenta", "creme", "turquesa", "marrom", "cinza", "amarelo", "laranja" };
                 string[] p = ["P", "Q", "R"];
                 // Candidate names run P4, Q4, R4, P5, Q5, R5… (the counter starts at the number of
                 // prefixes plus one) and the first not already taken is used, so a new case never
                 // repeats an existing name.
                 var nome = Enumerable.Range(p.Length + 1, int.MaxValue - p.Length).SelectMany(n => p.Select(c => c + n)).First(c => m.Casos.All(k => k.Nome != c));
-                // The colour index subtracts the prefix count; with 3 cases the first new one
-                // takes cores[0] ("verde"). With fewer than 3 cases the index goes negative and
-                // the modulo stays negative.
-                m.Casos.Add(new CasoLivre { Nome = nome, Cor = cores[(m.Casos.Count - p.Length) % cores.Length] });
+                MudarModelo(x => x with { Casos = [.. x.Casos, new CasoLivre(nome, TipoDeCarga.Permanente)] });
                 _editor.CasoAtivo = nome;                // cargas aplicadas vão para o caso novo
                 AgendarRemontar();
             }, "", novo);
@@ -285,7 +283,7 @@ namespace NordaVex.App.Structural.Livre
             var linhaB = Fila();
             var wx = CampoPequeno("wx", 0, linhaB, 70); var wy = CampoPequeno("wy", 0, linhaB, 70); var wz = CampoPequeno("wz", -1, linhaB, 70);
             var refe = new System.Windows.Controls.ComboBox { Width = 200, Margin = new System.Windows.Thickness(0, 14, 0, 6) };
-            foreach (var (r, t) in new (ReferenciaDaCarga3D, string)[] { (ReferenciaDaCarga3D.GlobalPorComprimento, "global, por metro de barra"), (ReferenciaDaCarga3D.GlobalPorProjecao, "global, por metro de projeção"), (ReferenciaDaCarga3D.LocalDaBarra, "local da barra (x', y', z')") })
+            foreach (var (r, t) in new (ReferenciaDaCarga3D, string)[] { (ReferenciaDaCarga3D.GlobalNoComprimento, "global, por metro de barra"), (ReferenciaDaCarga3D.GlobalProjetada, "global, por metro de projeção"), (ReferenciaDaCarga3D.Local, "local da barra (x', y', z')") })
                 refe.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = t, Tag = r });
             refe.SelectedIndex = 0;
             linhaB.Children.Add(refe);
@@ -294,16 +292,13 @@ namespace NordaVex.App.Structural.Livre
             {
                 if (barras.Count == 0)
                     Explicacao("Escolha ao menos uma barra.", bPanel);
-                else if (TryValores(false, bPanel, ptBr, wx, wy, wz) is { } v)
+                else if (TryValores(false, bPanel, Pt, wx, wy, wz) is { } v)
                 {
-                    foreach (var numero in barras)
-                    {
-                        var barra = m.Barras[numero];
-                        // The reference is cast from SelectedIndex, so the combo items must stay
-                        // in the same order as the ReferenciaDaCarga3D values.
-                        m.Carga(ativoNome, new CargaNaBarra { No1 = barra.No1.Numero, No2 = barra.No2.Numero, Referencia = (ReferenciaDaCarga3D)refe.SelectedIndex, Wx = v[0], Wy = v[1], Wz = v[2] });
-                    }
-                    _editor.Notifica();
+                    // The reference is cast from SelectedIndex, so the combo items must stay
+                    // in the same order as the ReferenciaDaCarga3D values.
+                    var w = new Vetor3(v[0], v[1], v[2]);
+                    MudarModelo(x => EditorLivre.AplicarCargas(x, ativoNome,
+                        barras.Select(numero => new CargaNaBarra(numero, w, w, (ReferenciaDaCarga3D)refe.SelectedIndex)).ToList()));
                 }
             }, "", bPanel);
             Formulario.Children.Add(bPanel);
@@ -316,10 +311,10 @@ namespace NordaVex.App.Structural.Livre
             {
                 if (nos.Count == 0)
                     Explicacao("Escolha ao menos um nó.", nPanel);
-                else if (TryValores(false, nPanel, ptBr, fx, fy, fz) is { } v)
+                else if (TryValores(false, nPanel, Pt, fx, fy, fz) is { } v)
                 {
-                    foreach (var numero in nos) m.Carga(ativoNome, new CargaNoNo { No = m.Nos[numero].Numero, Fx = v[0], Fy = v[1], Fz = v[2] });
-                    _editor.Notifica();
+                    MudarModelo(x => EditorLivre.AplicarCargas(x, ativoNome,
+                        nos.Select(numero => new CargaNoNo(numero, new Vetor3(v[0], v[1], v[2]), Vetor3.Zero)).ToList()));
                 }
             }, "", nPanel);
             Formulario.Children.Add(nPanel);
@@ -346,18 +341,24 @@ namespace NordaVex.App.Structural.Livre
                     Explicacao("Escolha três ou mais nós do contorno (Ctrl+clique no desenho).", pPanel);
                     return;
                 }
-                if (TryValores(false, pPanel, ptBr, q) is not { } v)
+                if (TryValores(false, pPanel, Pt, q) is not { } v)
                     return;
                 // Maps the combo position to the span axis; index 0 and any unexpected value fall
                 // back to bidirectional.
-                var referencia = vao.SelectedIndex switch { 1 => EixoDoVao.UnidirecionalAlongoX, 2 => EixoDoVao.UnidirecionalAlongoY, 3 => EixoDoVao.UnidirecionalAlongoZ, _ => EixoDoVao.Bidirecional };
+                var eixoDoVao = vao.SelectedIndex switch { 1 => Vetor3.EixoX, 2 => Vetor3.EixoY, 3 => Vetor3.EixoZ, _ => (Vetor3?)null };
                 // The nodes must be in order around the outline, not in the order they were
                 // picked, before the area is stored.
                 var contorno = OrdenarContorno(m, nos);
-                // Direcao stores the raw combo index, so the order of the direction items is part
-                // of the stored data.
-                m.Carga(ativoNome, new PanoDeCarga { Nos = [.. contorno.Select(i => m.Nos[i].Numero)], Pressao = v[0], Referencia = referencia, Direcao = direcao.SelectedIndex, PorProjecao = projecao.IsChecked == true });
-                _editor.Notifica();
+                // The direction items are gravity, normal, and three fixed vectors (+z, +x, +y).
+                var pano = new PanoDeCarga(contorno, v[0])
+                {
+                    Direcao = direcao.SelectedIndex switch { 0 => DirecaoDoPano.Gravidade, 1 => DirecaoDoPano.Normal, _ => DirecaoDoPano.Vetor },
+                    Vetor = direcao.SelectedIndex switch { 3 => Vetor3.EixoX, 4 => Vetor3.EixoY, _ => Vetor3.EixoZ },
+                    PorProjecao = projecao.IsChecked == true,
+                    Unidirecional = eixoDoVao is not null,
+                    DirecaoDoVao = eixoDoVao ?? Vetor3.EixoX,
+                };
+                MudarModelo(x => EditorLivre.AplicarCargas(x, ativoNome, [pano]));
             }, "", pPanel);
             Formulario.Children.Add(pPanel);
 
@@ -367,13 +368,7 @@ namespace NordaVex.App.Structural.Livre
             var limpar = new System.Windows.Controls.WrapPanel();
             Botao("Tirar as cargas dos escolhidos (neste caso)", () =>
             {
-                var apagar = new HashSet<CargaLivre>();
-                foreach (var numero in nos) apagar.UnionWith(ModeloLivre.CargasSobreNo(m.Nos[numero], m.Carregamentos[ativoNome]));
-                foreach (var numero in barras) apagar.UnionWith(ModeloLivre.CargasSobreBarra(m.Barras[numero], m.Carregamentos[ativoNome]));
-                // Collected into a set first so a load found through both a node and a bar is
-                // removed once, and removal happens in one pass.
-                m.Caso(ativoNome).Cargas.RemoveAll(apagar.Contains);
-                _editor.Notifica();
+                MudarModelo(x => EditorLivre.TirarCargas(x, ativoNome, selecao));
             }, "", limpar);
             Formulario.Children.Add(limpar);
         }

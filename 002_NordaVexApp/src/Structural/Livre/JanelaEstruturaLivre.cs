@@ -400,19 +400,25 @@ public partial class JanelaEstruturaLivre : Window
 
     internal static readonly (FerramentaLivre ferramenta, System.Windows.Input.Key tecla)[] AtalhosDasFerramentas =
     [
-        (FerramentaLivre.Selecionar, Key.S), (FerramentaLivre.MoverOsNos, Key.G), (FerramentaLivre.Apoio, Key.A),
-        (FerramentaLivre.Verticais, Key.V), (FerramentaLivre.CarregarNo, Key.L), (FerramentaLivre.Trecho, Key.B)
+        (FerramentaLivre.Escolher, Key.S), (FerramentaLivre.Mover, Key.G), (FerramentaLivre.Apoio, Key.A),
+        (FerramentaLivre.GerarNos, Key.V), (FerramentaLivre.Barra, Key.B)
     ];
 
     private static readonly (FerramentaLivre ferramenta, string nome, string dica)[] NomesDasFerramentas =
     [
-        (FerramentaLivre.Selecionar, "Selecionar", "caixa para pegar vários de uma vez; Esc solta"),
-        (FerramentaLivre.MoverOsNos, "Mover os nós", "arrasta um nó ou cola a ponta num nó ou trecho (as barras seguem); as grudadas seguem juntas"),
-        (FerramentaLivre.Barras, "Desenhar barras", "clique-arrasta cria barra por barra, no plano do olho; Barras (tubo) traz a diagonal junto; com a vista em 3D um clique nasce na face sob o cursor; na face, o clique-arrasta desce a barra ATĒ O CHĀO, ORTHO OU GRUDE DECIDIDOS;  ajusta os locais pelos campos"),
-        (FerramentaLivre.Apoio, "Apoio no nó", "clica nos nós; Roda troca o tipo; o mais rico do menu aplica na hora, num clique só"),
-        (FerramentaLivre.Verticais, "Verticais no trecho", "clica num trecho: nós de 500 cm (ou o comprimento do campo) com a capitel (ou o comprimento do campo) e unir_cabeca_pilaretes ligando os topos dos irmãos"),
-        (FerramentaLivre.CarregarNo, "Carga no nó", "clica num nó; o painel vira os campos de carga e aplica de uma vez"),
-        (FerramentaLivre.Trecho, "Carregar trecho", "clica primeiro num nó (1 cai no mais próximo): do ponto da barra até o nó do outro lado, que entra junto na carga")
+        (FerramentaLivre.Escolher, "Escolher", "escolhe nó e barra; Ctrl soma, Shift tira; arraste no vazio para a janela"),
+        (FerramentaLivre.Mover, "Mover", "escolha os elementos, clique o ponto de base e o de destino — as barras vizinhas esticam"),
+        (FerramentaLivre.Copiar, "Copiar", "escolha os elementos, clique a base e um destino por cópia"),
+        (FerramentaLivre.Apagar, "Apagar", "apaga o nó ou a barra clicada"),
+        (FerramentaLivre.No, "Nó", "parte a barra clicada, ou põe um nó solto"),
+        (FerramentaLivre.GerarNos, "Gerar nós", "clique em dois nós: o trecho entre eles sai em N barras iguais"),
+        (FerramentaLivre.Apoio, "Apoio", "dá ao nó clicado o apoio escolhido no formulário"),
+        (FerramentaLivre.Barra, "Barra", "barras em sequência: cada clique liga ao anterior"),
+        (FerramentaLivre.Dividir, "Dividir", "divide a barra clicada em N partes iguais"),
+        (FerramentaLivre.Estender, "Estender", "estende ou apara as barras até a barra limite"),
+        (FerramentaLivre.LigarNos, "Ligar nós", "clique nos nós e Enter: barras em sequência ou em leque"),
+        (FerramentaLivre.Trelica, "Treliça", "clique no banzo de cima e no de baixo: montantes e diagonais em N painéis"),
+        (FerramentaLivre.Medir, "Medir", "clique em dois pontos: a distância, as componentes e o ângulo"),
     ];
 
     internal NordaVex.Ai.IModeloDeLinguagem? ModeloDeLinguagemDeTeste { get; set; }
@@ -510,13 +516,14 @@ public partial class JanelaEstruturaLivre : Window
 
     internal static readonly IReadOnlyList<(TipoDeCarga Tipo, string Nome)> TiposDeCaso =
     [
-        (TipoDeCarga.Peso, "Peso próprio"),
-        (TipoDeCarga.Vento, "Vento"),
+        (TipoDeCarga.PesoProprio, "Peso próprio"),
+        (TipoDeCarga.Permanente, "Permanente"),
         (TipoDeCarga.Sobrecarga, "Sobrecarga"),
-        (TipoDeCarga.Neve, "Neve"),
-        (TipoDeCarga.Termica, "Variação térmica"),
-        (TipoDeCarga.Aco, "Carga de aço"),
-        (TipoDeCarga.Concreto, "Carga de concreto"),
+        (TipoDeCarga.Vento0, "Vento a 0°"),
+        (TipoDeCarga.Vento90, "Vento a 90°"),
+        (TipoDeCarga.VariavelEspecial, "Variável especial"),
+        (TipoDeCarga.PonteRolante, "Ponte rolante"),
+        (TipoDeCarga.SobrecargaDePiso, "Sobrecarga de piso"),
     ];
 
     internal const string MaterialAco = "Aço (perfil)";
@@ -586,17 +593,20 @@ public partial class JanelaEstruturaLivre : Window
 
     internal static readonly IReadOnlyList<(string Nome, Apoio3D Apoio)> ApoiosProntos = new[]
     {
-        ("Fundo de pilar maciço", Apoio3D.FundoDePilar),
-        ("Fundo de pilar maciço com parafuso no concreto", Apoio3D.AncoradoNoConcreto),
-        ("Fundo de pilar maciço com chumbamento no concreto", Apoio3D.EnterradoNoConcreto)
+        ("Engaste (base do pilar engastada)", Apoio3D.Engaste),
+        ("Articulado (as três translações presas)", Apoio3D.Fixo),
+        ("Sem apoio", Apoio3D.Livre)
     };
+
+    /// <summary>O nome do apoio pronto igual a este; um apoio grau a grau sai como personalizado.</summary>
+    private static string NomeDoApoio(Apoio3D apoio) => ApoiosProntos.FirstOrDefault(a => a.Apoio == apoio).Nome ?? "Personalizado (grau a grau)";
 
     private System.Windows.Controls.TextBox? _caixaDasPartes;
 
     private TabelaDaEstrutura _tabela = null!;
 
     private ModeloPronto? _modeloAInserir;
-    private const TiposDePerfil BarraRedondaTag = TiposDePerfil.BarraRedonda;
+    private const TiposDePerfil BarraRedondaTag = (TiposDePerfil)2048; // fora das marcas de TiposDePerfil: a barra redonda não é um tipo de perfil
     private System.Nullable<System.Double> _alturaDoVento;
 
     private readonly EditorLivreNaTela _editor;

@@ -38,14 +38,14 @@ public static class Nbr8800Connections
     public static double TracaoDoParafuso(double d, ClasseDeParafuso classe)
         => 0.75 * Area(d) * classe.Fub / GamaA2;
 
-    /// <summary>6.3.3.2: F_v,Rd = 0,4·A_b·f_ub/γa2 por plano com a rosca no plano de corte (e sempre nos
-    /// parafusos comuns e barras rosqueadas); 0,5·A_b·f_ub/γa2 fora da rosca nos de alta resistência.</summary>
+    /// <summary>6.3.3.2 (NBR 8800:2024): F_v,Rd = 0,45·A_b·f_ub/γa2 por plano com a rosca no plano de corte (e sempre
+    /// nos parafusos comuns e barras rosqueadas); 0,563·A_b·f_ub/γa2 fora da rosca nos de alta resistência.</summary>
     public static double CisalhamentoDoParafuso(double d, ClasseDeParafuso classe, bool comRoscaNoPlano, int planos = 1)
-        => planos * (comRoscaNoPlano || !classe.AltaResistencia ? 0.4 : 0.5) * Area(d) * classe.Fub / GamaA2;
+        => planos * (comRoscaNoPlano || !classe.AltaResistencia ? 0.45 : 0.563) * Area(d) * classe.Fub / GamaA2;
 
     /// <summary>O item da norma do cisalhamento do parafuso.</summary>
     public static string ItemDoCisalhamento(ClasseDeParafuso classe)
-        => classe.AltaResistencia ? "NBR 8800:2008, 6.3.3.2-a" : "NBR 8800:2008, 6.3.3.2-b";
+        => classe.AltaResistencia ? "NBR 8800:2024, 6.3.3.2-a" : "NBR 8800:2024, 6.3.3.2-b";
 
     /// <summary>6.3.3.3, com a deformação do furo limitada: F_c,Rd = 1,2·l_f·t·f_u/γa2 ≤ 2,4·d_b·t·f_u/γa2.</summary>
     public static double PressaoDeContato(double db, double t, double lf, SteelGrade aco)
