@@ -186,7 +186,7 @@ public partial class MainWindow : Window
             case AppCommand.CopiarFormatacao: PedirSelecaoEntao("COPIAR FORMATAÇÃO", CopiarFormatacao); break;
             case AppCommand.RepetirGrade: PedirSelecaoEntao("REPETIR", RepetirEmGrade); break;
             case AppCommand.RepetirCircular: PedirSelecaoEntao("REPETIR EM CÍRCULO", RepetirEmCirculo); break;
-            case AppCommand.Propriedades: PedirSelecaoEntao("PROPRIEDADES", MostrarPaletaDePropriedades); break;
+            case AppCommand.Propriedades: PedirSelecaoEntao("PROPRIEDADES", MostrarPropriedades); break;
             case AppCommand.Apagar: PedirSelecaoEntao("APAGAR", ApagarSelecao); break;
             // Orto toggles between orthogonal and free angle mode; any other mode, such as polar,
             // is replaced by orthogonal.

@@ -1,3 +1,4 @@
+using NordaVex.App.Interop;
 using System.Windows;
 using NordaVex.App.Dialogs;
 using NordaVex.App.Editing;
@@ -329,6 +330,9 @@ public partial class MainWindow
     {
         aba.Modelo = ModelStore.Ler(caminho, out string? aviso);
         aba.AvisoDoModelo = aviso;
+        // A geometria que o modelo gerou volta a ter dono pelos handles gravados, e o RegerarPlanta a troca.
+        foreach (var e in aba.Session.Document.ModelEntities)
+            if (aba.Modelo.DonoDaGeometria.TryGetValue(e.SourceHandle, out var dono)) e.OwnerElement = dono;
         if (aviso is not null) Registrar(aviso);
     }
 
@@ -336,6 +340,14 @@ public partial class MainWindow
     private void GravarModelo(Documents.DrawingTab aba, string caminho)
     {
         if (aba.Modelo.Vazio) return;
+        // Os handles da geometria gerada vão junto, para a reabertura saber o que é do modelo.
+        aba.Modelo.HandlesGerados.Clear();
+        aba.Modelo.DonoDaGeometria.Clear();
+        foreach (var e in aba.Session.Document.ModelEntities.Where(e => e.OwnerElement is not null && e.SourceHandle != 0))
+        {
+            aba.Modelo.HandlesGerados.Add(e.SourceHandle);
+            aba.Modelo.DonoDaGeometria[e.SourceHandle] = e.OwnerElement!.Value;
+        }
         if (!ModelStore.Gravar(aba.Modelo, caminho, aba.Unidade, out string? erro))
             Dialogos.Erro(this, "O desenho foi salvo, mas o modelo não:\n" + erro);
     }

@@ -29,8 +29,31 @@ public partial class MainWindow : Window
     private TitleBlockData _carimbo = new();
     private VellazaTitleBlockData _carimboVellaza = new();
     private string _ultimoModeloDeCarimbo = "FLEX";
-    private InstalacaoDoCircuito _instalacaoEletrica = new();
-    private DadosDaEntrada _entradaDeEnergia = new();
+    private InstalacaoDoCircuito? _instalacao;
+    private DadosDaEntrada? _entrada;
+
+    /// <summary>A forma de instalar dos circuitos, lida dos ajustes na primeira vez e guardada neles a cada troca.</summary>
+    private InstalacaoDoCircuito _instalacaoEletrica
+    {
+        get => _instalacao ??= new InstalacaoDoCircuito((MetodoDeReferencia)_config.InstalacaoEletricaMetodo,
+            (Isolacao)_config.InstalacaoEletricaIsolacao, _config.InstalacaoEletricaTemperaturaC);
+        set
+        {
+            _instalacao = value;
+            _config.InstalacaoEletricaMetodo = (int)value.Metodo;
+            _config.InstalacaoEletricaIsolacao = (int)value.Isolacao;
+            _config.InstalacaoEletricaTemperaturaC = value.TemperaturaAmbienteC;
+        }
+    }
+
+    /// <summary>A entrada de energia da concessionária, lida dos ajustes (ENTRADA a troca e os grava).</summary>
+    private DadosDaEntrada _entradaDeEnergia
+    {
+        get => _entrada ??= new DadosDaEntrada((SistemaDeFornecimento)_config.EntradaSistema, _config.EntradaTensaoV,
+            (EsquemaDeAterramento)_config.EntradaEsquema, _config.EntradaLinhaAerea, _config.EntradaMaisDe25DiasDeTrovoada,
+            _config.EntradaExposicaoDireta);
+        set => _entrada = value;
+    }
     private readonly TrackingEngine _rastreio = new();
     private readonly CamadaDeSobreposicao _sobreposicao = new();
     private CliqueNoCubo _cuboSobOCursor = new(AcaoDoCubo.Nenhuma);

@@ -81,6 +81,7 @@ public partial class MainWindow : Window
         {
             _session.Run(new ModelEditCommand(Modelo, descricao, alteracao));
             RegerarPlanta(cenaInteira);
+            RegerarVistas();
         }
         AtualizarTitulo();
         AtualizarNavegador();
@@ -91,7 +92,9 @@ public partial class MainWindow : Window
     {
         if (_session is null || Modelo is null) return;
         var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
-        var antigas = _session.Document.ModelEntities.Where(e => e.OwnerElement is not null).ToList();
+        // Só a planta: a geometria das vistas geradas (cortes, elevações) tem dono também, e se refaz pelo RegerarVistas.
+        var dasVistas = _aba.VistasGeradas.SelectMany(v => v.Geometria).ToHashSet();
+        var antigas = _session.Document.ModelEntities.Where(e => e.OwnerElement is not null && !dasVistas.Contains(e)).ToList();
         var novas = PlanGenerator.Gerar(Modelo, Modelo.PavimentoAtual, _session.Document, opcoes);
         if (antigas.Count > 0 || novas.Count > 0)
             _session.Run(new ReplaceEntitiesCommand(antigas, novas, "Regerar a planta"));
@@ -443,12 +446,6 @@ public partial class MainWindow : Window
     private void AlternarPaleta(string chave) => _doca?.Alternar(chave);
 
     private bool PaletaAberta(string chave) => _doca?.Buscar(chave)?.Visibility == Visibility.Visible;
-
-    private void MostrarPaletaDePropriedades()
-    {
-        _doca?.Mostrar("propriedades");
-        AtualizarPaletaDePropriedades();
-    }
 }
 
 public partial class MainWindow
@@ -464,8 +461,6 @@ public partial class MainWindow
     }
 
     private static string Cancelado(string comando) => comando + ": cancelado.";
-
-    private static string Inválido(string comando, string campo, string dica) => $"{comando}: {campo} inválido — {dica}.";
 
     private static string Recado(int feitos, string nome) => feitos <= 0 ? "" : $"{feitos} {nome}(s) lançado(s).";
 

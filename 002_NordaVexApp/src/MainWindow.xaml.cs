@@ -16,25 +16,31 @@ namespace NordaVex.App
         private System.Nullable<(NordaVex.Core.Building.BuildingElement, NordaVex.Core.Building.WallHandle, NordaVex.Core.Geometry.Point2)> _alcaDoModelo;
         private System.Nullable<(System.Guid, NordaVex.Core.Building.WallHandle)> _alcaDoModeloSobOCursor;
         private NordaVex.Core.Geometry.Point2 _destinoDaAlcaDoModelo;
-        private static readonly SkiaSharp.SKColor CorAlcaDoModelo;
+        private static readonly SkiaSharp.SKColor CorAlcaDoModelo = new(242, 138, 76);
         private System.Nullable<(NordaVex.Core.Building.WallElement, NordaVex.Core.Building.WallHandle)> _alca3D;
         private NordaVex.Core.Geometry.Point2 _destino3D;
         private System.Windows.Point _pressaoAlca3D;
         private bool _arraste3DPassouDoLimiar;
         private System.Nullable<(System.Guid, NordaVex.Core.Building.WallHandle)> _alcaDeParede3DSobOCursor;
-        private static readonly System.Text.RegularExpressions.Regex RotuloDeArea;
-        private static readonly System.Collections.Generic.List<NordaVex.Core.Model.Entity> Prancheta;
+        private static readonly System.Text.RegularExpressions.Regex RotuloDeArea = new(@"^\s*(A\s*=\s*)?\d+([.,]\d+)?\s*m(²|2)\s*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        private static readonly System.Collections.Generic.List<NordaVex.Core.Model.Entity> Prancheta = new();
         private static NordaVex.Core.Geometry.Point2 _baseDaPrancheta;
         private System.Nullable<NordaVex.Core.Building.ElementKind> _barraEspecie;
         private bool _barraPorta;
         private bool _montandoBarra;
         private bool _centralizarVao;
-        private static readonly (string, string, string)[] SimbolosDeTolerancia;
+        private static readonly (string, string, string)[] SimbolosDeTolerancia = new[]
+        {
+            ("POS", "posição", "⌖"), ("RET", "retitude", "⏤"), ("PLA", "planeza", "⏥"), ("CIR", "circularidade", "○"),
+            ("CIL", "cilindricidade", "⌭"), ("PLI", "perfil de linha", "⌒"), ("PSU", "perfil de superfície", "⌓"),
+            ("ANG", "angularidade", "∠"), ("PER", "perpendicularidade", "⟂"), ("PAR", "paralelismo", "∥"),
+            ("CON", "concentricidade", "◎"), ("SIM", "simetria", "⌯"), ("BAT", "batimento", "↗"), ("BTT", "batimento total", "⌰"),
+        };
         private bool _expandindoGrupos;
         private bool _scriptCancelado;
         private const string CriarNovoEstilo = "(criar um novo…)";
         private const string CamadaDasMarcas = "FLEX-COMPAT";
-        private static readonly System.Globalization.CultureInfo Pt;
+        private static readonly System.Globalization.CultureInfo Pt = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
         private NordaVex.Ai.Copiloto _copiloto;
         private NordaVex.Ai.ClienteClaude _clienteIa;
         private System.Threading.CancellationTokenSource _cancelarIa;
@@ -53,23 +59,23 @@ namespace NordaVex.App
         private System.Windows.Shapes.Path _setaDoModoDaFaixa;
         private const double AlturaMinimaDoHistorico = 22d;
         private const double AlturaMaximaDoHistorico = 400d;
-        private static readonly (string, string, NordaVex.Core.Building.FormaDaTesoura)[] PalavrasDaForma;
-        private static readonly (string, string, NordaVex.Core.Building.PadraoDeDiagonais)[] PalavrasDasDiagonais;
+        private static readonly (string, string, NordaVex.Core.Building.FormaDaTesoura)[] PalavrasDaForma = new[] { ("Trapezoidal", "T", NordaVex.Core.Building.FormaDaTesoura.Trapezoidal), ("Triangular", "G", NordaVex.Core.Building.FormaDaTesoura.Triangular), ("Paralelos", "P", NordaVex.Core.Building.FormaDaTesoura.BanzosParalelos), ("Plana", "L", NordaVex.Core.Building.FormaDaTesoura.Plana), ("Arco", "A", NordaVex.Core.Building.FormaDaTesoura.Arco), ("Shed", "S", NordaVex.Core.Building.FormaDaTesoura.Shed), ("Lanternim", "N", NordaVex.Core.Building.FormaDaTesoura.Lanternim), ("AlmaCheia", "C", NordaVex.Core.Building.FormaDaTesoura.AlmaCheia) };
+        private static readonly (string, string, NordaVex.Core.Building.PadraoDeDiagonais)[] PalavrasDasDiagonais = new[] { ("Howe", "H", NordaVex.Core.Building.PadraoDeDiagonais.Howe), ("Pratt", "P", NordaVex.Core.Building.PadraoDeDiagonais.Pratt), ("Warren", "W", NordaVex.Core.Building.PadraoDeDiagonais.Warren), ("WarrenComMontantes", "M", NordaVex.Core.Building.PadraoDeDiagonais.WarrenComMontantes), ("Belga", "B", NordaVex.Core.Building.PadraoDeDiagonais.Belga), ("Fink", "F", NordaVex.Core.Building.PadraoDeDiagonais.Fink), ("Automatico", "A", NordaVex.Core.Building.PadraoDeDiagonais.Automatico) };
         private NordaVex.Core.Building.FormaDaTesoura _tesouraForma;
         private NordaVex.Core.Building.PadraoDeDiagonais _tesouraPadrao;
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosHidro;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosHidro = new[] { NordaVex.Core.Building.SymbolKind.PontoHidraulico };
         private const double IntensidadePluvialMmH = 150d;
         private int _projetosNovos;
         private NordaVex.Core.Eletrica.UsoDaUnidade _usoDaUnidade;
         private System.Guid _circuitoAtual;
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeLogica;
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeSeguranca;
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeAutomacao;
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeLuz;
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeComando;
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeTomada;
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeAr;
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeGas;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeLogica = new[] { NordaVex.Core.Building.SymbolKind.PontoDeDados, NordaVex.Core.Building.SymbolKind.PontoDeTv, NordaVex.Core.Building.SymbolKind.PontoWifi, NordaVex.Core.Building.SymbolKind.RackDeRede };
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeSeguranca = new[] { NordaVex.Core.Building.SymbolKind.CameraCftv, NordaVex.Core.Building.SymbolKind.Interfone, NordaVex.Core.Building.SymbolKind.SensorDeAlarme };
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeAutomacao = new[] { NordaVex.Core.Building.SymbolKind.ModuloDeAutomacao, NordaVex.Core.Building.SymbolKind.SensorDePresenca, NordaVex.Core.Building.SymbolKind.MotorDeCortina, NordaVex.Core.Building.SymbolKind.CentralDeAutomacao };
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeLuz = new[] { NordaVex.Core.Building.SymbolKind.LuzTeto, NordaVex.Core.Building.SymbolKind.LuzParede, NordaVex.Core.Building.SymbolKind.Spot, NordaVex.Core.Building.SymbolKind.LuminariaFluorescente };
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeComando = new[] { NordaVex.Core.Building.SymbolKind.InterruptorSimples, NordaVex.Core.Building.SymbolKind.InterruptorDuplo, NordaVex.Core.Building.SymbolKind.InterruptorTriplo, NordaVex.Core.Building.SymbolKind.InterruptorParalelo, NordaVex.Core.Building.SymbolKind.InterruptorIntermediario };
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeTomada = new[] { NordaVex.Core.Building.SymbolKind.TomadaBaixa, NordaVex.Core.Building.SymbolKind.TomadaMedia, NordaVex.Core.Building.SymbolKind.TomadaAlta, NordaVex.Core.Building.SymbolKind.TomadaEspecifica };
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeAr = new[] { NordaVex.Core.Building.SymbolKind.PontoDeAr, NordaVex.Core.Building.SymbolKind.CondensadoraDeAr };
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeGas = new[] { NordaVex.Core.Building.SymbolKind.PontoDeGas, NordaVex.Core.Building.SymbolKind.MedidorDeGas };
         private NordaVex.Core.Licenca.Direitos _direitosDeTeste;
         private const string AbaDeAjuda = "Ajuda";
         private static readonly (string, string)[] Paletas;
@@ -84,8 +90,16 @@ namespace NordaVex.App
         private bool _preenchendoElemento;
         private const string CamadaDaForma = "FLEX-FORMA";
         private const string CamadaDaArmacao = "FLEX-ARMACAO";
-        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeTomadaDeUsoGeral;
-        private static readonly (NordaVex.Core.Eletrica.MetodoDeReferencia, string)[] MetodosDeInstalacao;
+        private static readonly NordaVex.Core.Building.SymbolKind[] SimbolosDeTomadaDeUsoGeral = new[] { NordaVex.Core.Building.SymbolKind.TomadaBaixa, NordaVex.Core.Building.SymbolKind.TomadaMedia, NordaVex.Core.Building.SymbolKind.TomadaAlta };
+        private static readonly (NordaVex.Core.Eletrica.MetodoDeReferencia, string)[] MetodosDeInstalacao = new[]
+        {
+            (NordaVex.Core.Eletrica.MetodoDeReferencia.A1, "A1 — condutores isolados em eletroduto embutido em parede isolante"),
+            (NordaVex.Core.Eletrica.MetodoDeReferencia.A2, "A2 — cabo multipolar em eletroduto embutido em parede isolante"),
+            (NordaVex.Core.Eletrica.MetodoDeReferencia.B1, "B1 — condutores isolados em eletroduto aparente ou embutido em alvenaria"),
+            (NordaVex.Core.Eletrica.MetodoDeReferencia.B2, "B2 — cabo multipolar em eletroduto aparente ou embutido em alvenaria"),
+            (NordaVex.Core.Eletrica.MetodoDeReferencia.C, "C — cabos unipolares ou multipolar sobre parede"),
+            (NordaVex.Core.Eletrica.MetodoDeReferencia.D, "D — cabo em eletroduto enterrado"),
+        };
         private bool _preenchendoPropriedades;
         private MainWindow.JogoDeSeletores _seletoresDaPaleta;
         private MainWindow.JogoDeSeletores _seletoresDaFaixa;
@@ -110,12 +124,12 @@ namespace NordaVex.App
         private NordaVex.Core.Geometry3.Mesh3 _malhaDoMapaFederado;
         private double _profundidadeDoCorte;
         private int _cortesFeitos;
-        private static readonly System.Globalization.CultureInfo Ptbr;
-        private static readonly SkiaSharp.SKColor FundoEscuro;
-        private static readonly SkiaSharp.SKColor CorSelecao;
-        private static readonly SkiaSharp.SKColor CorAuxiliar;
-        private static readonly SkiaSharp.SKColor CorRealce;
-        private static readonly SkiaSharp.SKColor CorAlca;
+        private static readonly System.Globalization.CultureInfo Ptbr = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
+        private static readonly SkiaSharp.SKColor FundoEscuro = Tema.FundoDoDesenho;
+        private static readonly SkiaSharp.SKColor CorSelecao = Tema.Selecao;
+        private static readonly SkiaSharp.SKColor CorAuxiliar = Tema.Auxiliar;
+        private static readonly SkiaSharp.SKColor CorRealce = Tema.Realce;
+        private static readonly SkiaSharp.SKColor CorAlca = Tema.Alca;
         private const double TolerânciaPixels = 10d;
         private const double LimiarDeArrastePixels = 5d;
         private NordaVex.App.Documents.DrawingTab _aba;
@@ -261,6 +275,8 @@ namespace NordaVex.App
             foreach (NordaVex.App.Palettes.Paleta paleta in new[] { PaletaNavegador, PaletaCamadas, PaletaPropriedades, PaletaComponentes, PaletaCopiloto })
                 _doca.Registrar(paleta);
             _doca.Remontar();
+            _seletoresDaPaleta = new JogoDeSeletores { Camada = PropCamada, Cor = PropCor, TipoDeLinha = PropTipoDeLinha, Espessura = PropEspessura };
+            LigarSeletores(_seletoresDaPaleta);
 
             RecalcularAbasVisiveis();
             _abaDaFaixa = AbaInicialDe(AbasVisiveis);
@@ -274,9 +290,12 @@ namespace NordaVex.App
             autoSave.Start();
             Closed += (_, _) => autoSave.Stop();
             Activated += (_, _) => NordaVex.App.Suporte.CentralDeSuporte.ProgramaAtivo = NomeDoPrograma;
+            // The canvas paints in device pixels; clicks arrive in DIPs.
+            DpiChanged += (_, e) => _pixelsPorDip = e.NewDpi.DpiScaleX;
 
             Loaded += (_, _) =>
             {
+                _pixelsPorDip = System.Windows.Media.VisualTreeHelper.GetDpi(this).DpiScaleX;
                 // After Loaded: a palette saved floating gets a window owned by this one.
                 _doca.AplicarEstado(_config.Paletas);
                 // What the structural windows left waiting on the bridge opens here; otherwise a blank sheet.
@@ -310,6 +329,17 @@ namespace NordaVex.App
         {
             if (DireitosAtuais.SomenteLeitura) RecusarPelaLicenca(comando.Description, null);
             else Registrar(comando.Description + ": isso é de outra disciplina — escolha a disciplina dele para editar.");
+        }
+
+        /// <summary>A roda do mouse aproxima ou afasta em torno do cursor; na vista 3D, a câmera.</summary>
+        private void OnMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
+        {
+            e.Handled = true;
+            if (Mouse3DRoda(e.Delta) || _aba is null) return;
+            System.Windows.Point tela = e.GetPosition(CanvasView);
+            // The viewport works in device pixels; one notch is 1.15, the same step as the 3D camera.
+            _viewport.ZoomAt(tela.X * _pixelsPorDip, tela.Y * _pixelsPorDip, e.Delta > 0 ? 1.15 : 1 / 1.15);
+            CanvasView.InvalidateVisual();
         }
 
         /// <summary>Os engates da interface valem na sessão da aba ativa.</summary>
@@ -474,6 +504,7 @@ namespace NordaVex.App
             ElemCampos = new System.Windows.Controls.Grid();
             ElemSecaoCampos = Secao("Campos", ElemCampos);
             ElemComposicoes = new System.Windows.Controls.ItemsControl();
+            ElemComposicoes.SetResourceReference(System.Windows.Controls.ItemsControl.ItemTemplateProperty, "ItemDeComposicao");
             ElemSecaoOrcamento = Secao("Orçamento", ElemComposicoes);
             ElemRodape = Pintar(new System.Windows.Controls.TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, FontSize = 11 }, System.Windows.Controls.TextBlock.ForegroundProperty, "TextoApagado");
             ElemRolagem = new System.Windows.Controls.StackPanel { Visibility = System.Windows.Visibility.Collapsed };
@@ -511,6 +542,7 @@ namespace NordaVex.App
             PaletaPropriedades = NovaPaleta("propriedades", "Propriedades", new System.Windows.Controls.ScrollViewer { Content = propriedades, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto });
 
             ListaDeComponentes = new System.Windows.Controls.ListBox { BorderThickness = new System.Windows.Thickness(0), Background = System.Windows.Media.Brushes.Transparent };
+            ListaDeComponentes.SetResourceReference(System.Windows.Controls.ItemsControl.ItemTemplateProperty, "ItemDeComponente");
             PaletaComponentes = NovaPaleta("componentes", "Componentes", ListaDeComponentes);
 
             IaConfigurarBotao = new System.Windows.Controls.Button { Content = "Configurar a chave da IA…", Padding = new System.Windows.Thickness(8, 2, 8, 2), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
@@ -527,6 +559,7 @@ namespace NordaVex.App
             IaEntrada.Children.Add(IaEnviarBotao);
             IaRodape = Pintar(new System.Windows.Controls.TextBlock { FontSize = 11, Margin = new System.Windows.Thickness(8, 0, 8, 6), TextWrapping = System.Windows.TextWrapping.Wrap }, System.Windows.Controls.TextBlock.ForegroundProperty, "TextoApagado");
             IaConversa = new System.Windows.Controls.ItemsControl { Margin = new System.Windows.Thickness(8) };
+            IaConversa.SetResourceReference(System.Windows.Controls.ItemsControl.ItemTemplateProperty, "ItemDaConversa");
             IaRolagem = new System.Windows.Controls.ScrollViewer { Content = IaConversa, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
             var copiloto = new System.Windows.Controls.DockPanel();
             foreach (var (item, lado) in new (System.Windows.UIElement, System.Windows.Controls.Dock)[] { (IaSemChave, System.Windows.Controls.Dock.Top), (IaRodape, System.Windows.Controls.Dock.Bottom), (IaEntrada, System.Windows.Controls.Dock.Bottom) })
@@ -591,6 +624,7 @@ namespace NordaVex.App
             CanvasView.MouseDown += OnMouseDown;
             CanvasView.MouseMove += OnMouseMove;
             CanvasView.MouseUp += OnMouseUp;
+            CanvasView.MouseWheel += OnMouseWheel;
             CanvasView.MouseLeave += OnMouseLeave;
             CanvasView.MouseRightButtonDown += OnMouseRightButtonDown;
             CanvasView.MouseRightButtonUp += OnMouseRightButtonUp;

@@ -2,10 +2,9 @@ using System.IO;
 using System.Text.Json;
 using System.Windows;
 using NordaVex.App.Dialogs;
-using NordaVex.App.Interop;
 using NordaVex.Core.Quantities;
 
-namespace NordaVex.App;
+namespace NordaVex.App.Interop;
 
 /// <summary>Uma linha do quantitativo como o sistema de gestão a lê.</summary>
 public sealed class ErpQuantityLine

@@ -349,7 +349,8 @@ namespace NordaVex.App.Licenca
     internal static class ServidorDeLicencas
     {
         public const string EnderecoPadrao = "https://licencas.example/licenca.php";
-        public static string Endereco { get; set; } = EnderecoPadrao;
+        public static string Endereco { get; set; } =
+            Environment.GetEnvironmentVariable("NORDAVEX_LICENCAS") is { Length: > 0 } outro ? outro : EnderecoPadrao;
 
         internal static HttpMessageHandler? ManipuladorDeTeste { get; set; }
 

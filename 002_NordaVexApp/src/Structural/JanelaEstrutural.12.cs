@@ -201,6 +201,7 @@ public partial class JanelaEstrutural
         _espacoEmCurso = cancelar;
         StatusText.Text = "Conferindo no espaço…";
         _lista.Atualizar();
+        if (_etapa == EtapaDoCalculo.Espaco) MostrarEtapa(_etapa);   // o botão vira Interromper
         try
         {
             var e = await Task.Run(new CalculoEspacialEmSegundoPlano { c = c, o = _opcoesDoEspaco, cancelar = cancelar }.Calcular);
@@ -208,11 +209,14 @@ public partial class JanelaEstrutural
             _espacoEmCurso = null;
             AdotarEspacial(c, e);
         }
-        catch (OperationCanceledException) { }
         catch (Exception ex)
         {
-            if (ReferenceEquals(_espacoEmCurso, cancelar)) _espacoEmCurso = null;
-            StatusText.Text = "A conferência no espaço falhou: " + ex.Message;
+            // A check that was superseded or forgotten leaves the screen to the newer state.
+            if (!ReferenceEquals(_espacoEmCurso, cancelar)) return;
+            _espacoEmCurso = null;
+            StatusText.Text = ex is OperationCanceledException ? "Conferência no espaço interrompida." : "A conferência no espaço falhou: " + ex.Message;
+            _lista.Atualizar();
+            if (_etapa == EtapaDoCalculo.Espaco) MostrarEtapa(_etapa);
         }
     }
 

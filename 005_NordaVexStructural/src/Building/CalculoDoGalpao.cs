@@ -143,10 +143,87 @@ public static class CalculoDoGalpao
             TangencialDaTerca = tangencial,
         });
 
+        // Estaca sem sondagem: a resistência estrutural do fuste contra a maior reação (NBR 6122, 7.5).
+        ResultadoDaVerificacao? estaca = p.ComEstacas && fundacao is null
+            ? Nbr9062Precast.VerificarEstaca(p.DiametroDaEstacaM, p.ProfundidadeDaEstacaM, p.ConcretoDoPilar,
+                ultimos.SelectMany(NasBases).Select(x => x.Fy).DefaultIfEmpty(0).Max(), p.CargaAdmissivelDaEstacaKn)
+            : null;
+
+        // — Consolos: o da viga de rolamento e o do mezanino, pelas cargas de cálculo que o pórtico põe no nó —
+        (double Fd, double Hd) NoNo(No? no) => no is null ? (0, 0) : (
+            ultimos.Select(r => -Nodais(modelo, no, r.Combinacao).Fy).DefaultIfEmpty(0).Max(),
+            ultimos.Select(r => Math.Abs(Nodais(modelo, no, r.Combinacao).Fx)).DefaultIfEmpty(0).Max());
+        ResultadoDaVerificacao? verConsolo = null, verConsoloDoMezanino = null;
+        ConsoloDimensionado? consolo = null, consoloDoMezanino = null;
+        ConsoloMetalicoDimensionado? consoloMetalico = null;
+        ConsoloMetalicoNoConcreto? consoloNoConcreto = null;
+        if (p.Ponte is { } ponte && modelo.VigaDeRolamento is { } rolamento && modelo.Consolos.Count > 0)
+        {
+            var (fd, hd) = modelo.Consolos.Select(n => NoNo(n)).MaxBy(x => x.Fd);
+            double larguraDaViga = rolamento.Perfil?.P.Largura ?? rolamento.Concreto!.LarguraM;
+            if (!pilarDeConcreto)
+            {
+                var perfil = modelo.PilarEsquerdo.Perfil;
+                (consoloMetalico, verConsolo) = ConsoloMetalico.Dimensionar(perfil.P.Altura, perfil.I?.Tf ?? perfil.P.Espessura,
+                    ponte.AfastamentoDoTrilhoM, larguraDaViga, fd, hd, OpcoesDasLigacoes.Do(p).Eletrodo);
+            }
+            else if (ponte.ConsoloMetalico)
+            {
+                double hl = ponte.FracaoLongitudinal * rolamento.Rodas.RodaMaxima * Math.Max(1, ponte.RodasPorCabeceira);
+                (consoloNoConcreto, verConsolo) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico da viga de rolamento", secao!,
+                    p.AlturaDoPilarM, ponte.CotaDoApoioM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2), larguraDaViga,
+                    fd, hd, hl, OpcoesDasLigacoes.Do(p).AcoDasChapas);
+            }
+            else
+                (consolo, verConsolo) = Consolo.Dimensionar(p.PilarBM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2),
+                    fd, hd, p.ConcretoDoPilar, p.AcoDaArmadura);
+        }
+        if (consoloNoConcreto is not null)
+        {
+            // O consolo metálico chumbado no pilar entra na lista das ligações, um por pilar da ponte.
+            var comConsolo = new LigacoesProjetadas { Itens = [.. ligacoes.Itens,
+                ConsoloNoPilarDeConcreto.Ligacao(consoloNoConcreto, "Consolo metálico da viga de rolamento", 2 * p.NumeroDePorticos)] };
+            comConsolo.Avisos.AddRange(ligacoes.Avisos);
+            ligacoes = comConsolo;
+        }
+        if (p.Mezanino is not null && modelo.ConsoloDoMezanino is { } noDoMezanino && pilarDeConcreto)
+        {
+            var (fd, hd) = NoNo(noDoMezanino);
+            (consoloDoMezanino, verConsoloDoMezanino) = Consolo.Dimensionar(p.PilarBM, MezaninoDoGalpao.ApoioAlemDaFace, fd, hd,
+                p.ConcretoDoPilar, p.AcoDaArmadura, nome: "Consolo do mezanino");
+        }
+
+        // — Placas de fechamento entre os pilares: o vento da pior face de parede (Cpe − Cpi) —
+        PlacaDimensionada? placa = null;
+        ResultadoDaVerificacao? verPlaca = null;
+        if (p.FechamentoEmPlacas)
+        {
+            var v = modelo.Vento;
+            double cp = v.Casos.SelectMany(k => v.Faces.Where(f => f.Tipo != TipoDeFace.Cobertura).Select(f => Math.Abs(v.Cpe(f, k) - k.Cpi)))
+                .DefaultIfEmpty(1).Max();
+            (placa, verPlaca) = PlacaDeFechamento.Dimensionar(p.EspacamentoRealM, p.AlturaDaPlacaM, cp * v.Pressao, p.ConcretoDoPilar,
+                p.ConcretoNaIdadeDeIcamento, p.AcoDaArmadura, p.EspessuraDaPlacaM);
+        }
+
+        // — Linhas de corrente: a componente das cargas no plano do telhado, somada das terças de uma água, em cada linha —
+        ResultadoDaVerificacao? corrente = null;
+        double diametroDaCorrente = 0;
+        if (p.LinhasDeCorrenteEfetivas > 0)
+        {
+            int tercasPorAgua = Math.Max(1, modelo.NosDeTerca.Count / Math.Max(1, p.Aguas));
+            double trecho = p.EspacamentoRealM / (p.LinhasDeCorrenteEfetivas + 1);
+            double nt = reacoesDaTerca.Select(r => Math.Abs(modeloDaTerca.Tangencial.Sum(kv => r.Combinacao.Fator(kv.Key) * kv.Value)))
+                .DefaultIfEmpty(0).Max() * trecho * tercasPorAgua;
+            var esforco = new NordaVex.Structural.Design.EsforcosDeCalculo(nt, 0, 0, 0, 0);
+            diametroDaCorrente = SteelProfile.BitolasDeBarraRedonda.FirstOrDefault(d =>
+                SteelCheck.VerificarTirante(SteelProfile.BarraRedonda(d), esforco, "Corrente").Passa, SteelProfile.BitolasDeBarraRedonda[^1]);
+            corrente = SteelCheck.VerificarTirante(SteelProfile.BarraRedonda(diametroDaCorrente), esforco, "Linha de corrente");
+        }
+
         // — Mezanino, durabilidade e incêndio —
         var mezanino = p.Mezanino is { } dm ? MezaninoDoGalpao.Dimensionar(p, dm) : null;
-        ResultadoDaVerificacao? durabilidade = pilarDeConcreto || mezanino is not null || modelo.VigaDeRolamento is not null
-            ? SegurancaDoGalpao.Durabilidade(p, secao, bitola, null, modelo.VigaDeRolamento, mezanino, calice is not null)
+        ResultadoDaVerificacao? durabilidade = pilarDeConcreto || mezanino is not null || modelo.VigaDeRolamento is not null || placa is not null
+            ? SegurancaDoGalpao.Durabilidade(p, secao, bitola, placa, modelo.VigaDeRolamento, mezanino, calice is not null)
             : null;
         var incendio = p.Incendio is not null
             ? SegurancaDoGalpao.Incendio(p, modelo, resultados, secao, bitola, barrasDoPilar,
@@ -160,12 +237,25 @@ public static class CalculoDoGalpao
             PerfilDaTerca = terca, Terca = verTerca, FlechaDaTerca = flechaTerca,
             DeslocamentoDoTopo = topo, FlechaDaTesoura = flechaDaTesoura,
             Pilar = verPilar, FasesTransitorias = fases, Calice = verCalice, DadosDoCalice = calice,
-            ChapaDeBase = verChapa, Fundacao = fundacao, Ligacoes = ligacoes, Mezanino = mezanino,
+            ChapaDeBase = verChapa, Estaca = estaca, Fundacao = fundacao, Ligacoes = ligacoes, Mezanino = mezanino,
+            Consolo = verConsolo, DadosDoConsolo = consolo, DadosDoConsoloMetalico = consoloMetalico, ConsoloNoConcreto = consoloNoConcreto,
+            ConsoloDoMezanino = verConsoloDoMezanino, DadosDoConsoloDoMezanino = consoloDoMezanino,
+            Placa = placa, VerificacaoDaPlaca = verPlaca, Corrente = corrente, DiametroDaCorrenteMm = diametroDaCorrente,
             Durabilidade = durabilidade, Incendio = incendio,
             SecaoDoPilar = secao, BitolaDoPilar = bitola, BarrasDoPilar = barrasDoPilar,
             ListaDeMaterial = ListaDeMaterial(p, modelo, terca, ligacoes, pilarDeConcreto),
             AvisosDoCalculo = modelo.Avisos.Concat(avisos).ToList(),
         };
+    }
+
+    /// <summary>A força das cargas nodais da combinação num nó do pórtico (Fx, Fy).</summary>
+    private static (double Fx, double Fy) Nodais(GalpaoEstrutural.ModeloDoGalpao m, No no, Combinacao c)
+    {
+        double fx = 0, fy = 0;
+        foreach (var caso in m.Portico.Casos)
+            foreach (var n in caso.Nodais.Where(n => ReferenceEquals(n.No, no)))
+            { fx += c.Fator(caso) * n.Fx; fy += c.Fator(caso) * n.Fy; }
+        return (fx, fy);
     }
 
     private static (SteelProfile, ResultadoDaVerificacao, Verificacao, GalpaoEstrutural.ModeloDaTerca, IReadOnlyList<ResultadoDaAnalise>)
@@ -178,10 +268,13 @@ public static class CalculoDoGalpao
             var m = GalpaoEstrutural.MontarTerca(p, perfil, vento);
             var res = StiffnessSolver.ResolverTodas(m.Modelo, m.Combinacoes);
             var pior = m.Barras.Select(b => SteelCheck.VerificarBarra(b, res, "Terça")).MaxBy(v => v.Aproveitamento)!;
-            var flecha = m.Barras.Select(b => SteelCheck.VerificarFlecha(b, res, p.DivisorDaFlechaDaTerca)).MaxBy(v => v.Solicitante)!;
-            // A flecha de cada trecho de 1/8 do vão é lida contra o vão inteiro entre pórticos.
+            // A flecha da terça é o maior deslocamento vertical dos nós dela nas combinações de serviço, contra o vão
+            // entre pórticos (a barra é partida em oito trechos por vão).
             double limite = p.EspacamentoRealM / p.DivisorDaFlechaDaTerca;
-            flecha = flecha with { Resistente = limite, Detalhe = $"L/{p.DivisorDaFlechaDaTerca:0} = {limite * 1000:0.#} mm; flecha = {flecha.Solicitante * 1000:0.#} mm" };
+            var (d, caso) = res.Where(r => r.Combinacao.Estado == EstadoLimite.Servico)
+                .Select(r => (r.DeslocamentoVerticalMaximo, r.Combinacao.Nome)).DefaultIfEmpty((0, "")).MaxBy(x => x.Item1);
+            var flecha = new Verificacao("Flecha", "NBR 8800:2024, tabela C.1", d, limite, "m",
+                $"L/{p.DivisorDaFlechaDaTerca:0} = {limite * 1000:0.#} mm; flecha = {d * 1000:0.#} mm" + (caso.Length > 0 ? $" ({caso})" : ""));
             ultima = (perfil, pior, flecha, m, res);
             if (pior.Passa && flecha.Passa) return ultima.Value;
         }

@@ -63,8 +63,12 @@ public class GalpaoTests
         var concreto = PonteRolante.DimensionarDeConcreto(Projeto, new DadosDaPonte(), viga.Rodas, viga.VaoM);
         Assert.True(concreto.DeConcreto && concreto.Verificacao.Passa, concreto.Verificacao.ToString());
 
-        var mezanino = MezaninoDoGalpao.Dimensionar(Projeto, new DadosDoMezanino());
-        Assert.True(mezanino.Laje.VaoM > 0 && mezanino.Pilares > 0 && mezanino.VerificacaoDaViga.Verificacoes.Count > 0);
+        // No galpão, a ponte apoia em consolos do pilar e o mezanino no consolo dele, dimensionados pelas cargas do pórtico.
+        var c = CalculoDoGalpao.Calcular(Projeto with { PeDireitoM = 6, Ponte = new DadosDaPonte(), Mezanino = new DadosDoMezanino() });
+        Assert.NotNull(c.VigaDeRolamento);
+        Assert.Contains(c.Todas(), v => ReferenceEquals(v, c.VigaDeRolamento!.Verificacao));
+        Assert.True(c.DadosDoConsolo is not null && c.Consolo!.Passa, c.Consolo?.ToString());
+        Assert.True(c.Mezanino!.Laje.VaoM > 0 && c.Mezanino.Pilares > 0 && c.ConsoloDoMezanino is not null);
 
         var calhas = CalhasDoGeminado.Dimensionar(Projeto with { Vaos = [10, 10] });
         Assert.NotEmpty(calhas.Calhas);

@@ -58,7 +58,7 @@ public sealed partial class EditorLivreNaTela
         }
         DesenharEixos(canvas, traco, fonteFina, pincel);
 
-        var gerado = modelo.Casos.FirstOrDefault(c => c.Nome == ModeloLivre.CasoGerado);
+        var gerado = modelo.Casos.FirstOrDefault(c => c.Nome == CasoAtivo);
 
         // Cargas: a sombra de cada pano, com o contorno tracejado
         if (MostrarCargas && gerado is not null)
@@ -89,7 +89,7 @@ public sealed partial class EditorLivreNaTela
 
         // Barras
         foreach (var i in Enumerable.Range(0, modelo.Barras.Count)
-            .Select(i => (i, Matematica.Dist2(modelo.Nos[modelo.Barras[i].A].Posicao, modelo.Nos[modelo.Barras[i].B].Posicao)))
+            .Select(i => (i, (modelo.Nos[modelo.Barras[i].A].Posicao - modelo.Nos[modelo.Barras[i].B].Posicao).Comprimento))
             .OrderByDescending(t => t.Item2).Select(t => t.i))
         {
             if (!BarraVisivel(i)) continue;
@@ -147,7 +147,7 @@ public sealed partial class EditorLivreNaTela
                 traco.StrokeWidth = 1.2f;
                 traco.Color = cores.Tinta;
                 pincel.Color = cores.Fundo;
-                if ((barra.LiberacoesNoInicio & (Liberacoes.Ry | Liberacoes.Rz)) != 0)
+                if ((barra.LiberacoesNoInicio & Liberacao.Rotula) != 0)
                 {
                     var rotula = new SKPoint(ini.X + ux * 10, ini.Y + uy * 10);
                     // The circle is filled with the background first, so the member line under it
@@ -155,7 +155,7 @@ public sealed partial class EditorLivreNaTela
                     canvas.DrawCircle(rotula, 3.2f, pincel);
                     canvas.DrawCircle(rotula, 3.2f, traco);
                 }
-                if ((barra.LiberacoesNoFim & (Liberacoes.Ry | Liberacoes.Rz)) != 0)
+                if ((barra.LiberacoesNoFim & Liberacao.Rotula) != 0)
                 {
                     var rotula = new SKPoint(fim.X - ux * 10, fim.Y - uy * 10);
                     canvas.DrawCircle(rotula, 3.2f, pincel);

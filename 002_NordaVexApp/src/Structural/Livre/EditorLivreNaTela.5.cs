@@ -150,8 +150,8 @@ public sealed partial class EditorLivreNaTela
 
 				var normal = pano.Direcao switch
 				{
-					DirecaoDoPano.Vertical => new Vetor3(0, 0, -1),
-					DirecaoDoPano.PeloNo => pano.Vetor,
+					DirecaoDoPano.Gravidade => new Vetor3(0, 0, -1),
+					DirecaoDoPano.Vetor => pano.Vetor,
 					_ => Vetor3.EixoZ
 				};
 
@@ -322,7 +322,7 @@ public sealed partial class EditorLivreNaTela
 			yield break;
 		}
 
-		var vistos = Vista.EixosDasGuias.Select(e => e.direcao).ToList();
+		var vistos = Vista.EixosDasGuias.Select(e => e.Eixo).ToList();
 
 		for (var i = 0; i < Modelo.Barras.Count; i++)
 		{
@@ -494,7 +494,7 @@ public sealed partial class EditorLivreNaTela
 	{
 		PadraoDaTrelica.Howe => "Howe",
 		PadraoDaTrelica.Warren => "Warren",
-		PadraoDaTrelica.WarrenPlus => "Warren com montantes",
+		PadraoDaTrelica.WarrenComMontantes => "Warren com montantes",
 		_ => "Pratt"
 	};
 }

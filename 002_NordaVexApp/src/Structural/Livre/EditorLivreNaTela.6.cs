@@ -228,7 +228,7 @@ public sealed partial class EditorLivreNaTela
             }
             // Bars with no profile, or with ends closer than 1e-9, are left out of the mesh.
             if (perfil is null || (nos[barra.A].Posicao - nos[barra.B].Posicao).Comprimento < 1e-9) continue;
-            quadro.AcrescentarBarra(nos[barra.A], nos[barra.B], perfil, PapelDaBarra.Livre, CalculoLivre.Referencia(modelo, barra));
+            quadro.AcrescentarBarra(nos[barra.A], nos[barra.B], perfil, PapelDaBarra.Outro, CalculoLivre.Referencia(modelo, barra));
         }
         _malhaSolida = Galpao3DSolido.MontarBarras(quadro.Barras);
         _chaveDaMalha = (modelo, PerfisDosGrupos);
@@ -288,8 +288,7 @@ public sealed partial class EditorLivreNaTela
         // Rotation is about the origin first and the translation is set afterwards, so the piece
         // turns about its own origin and then lands on the clicked point.
         Transformacao3 t = Transformacao3.Rotacao(Vetor3.Zero, Vetor3.EixoZ, GiroDaInsercao * Math.PI / 180d);
-        t.T = onde;
-        return t;
+        return t with { T = onde };
     }
 
     private void UsarPontoDaInsercao(Vetor3 ponto)

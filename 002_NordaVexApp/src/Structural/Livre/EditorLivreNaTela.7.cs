@@ -14,7 +14,7 @@ public sealed partial class EditorLivreNaTela
     {
         // Nothing is drawn when the computed segments no longer match the model's members one to
         // one, so that index i below always refers to the same member in both lists.
-        if (Calculado is null || Resultado is ResultadoNoDesenho.Nenhum or ResultadoNoDesenho.Eixos3 ||
+        if (Calculado is null || Resultado is ResultadoNoDesenho.Nenhum ||
             Calculado.Trechos.Count != Modelo.Barras.Count)
             return null;
 

@@ -3,6 +3,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using NordaVex.Structural.Livre;
 using NordaVex.Structural.Model;
+using NordaVex.Structural.Building;
+using NordaVex.Structural.Design.Concrete;
+using NordaVex.Structural.Materials;
 
 namespace NordaVex.App.Structural.Livre;
 
@@ -101,6 +104,102 @@ public partial class JanelaEstruturaLivre
         _caixaDaCombinacao.SelectedItem = escolhido ?? _caixaDaCombinacao.Items[0];
         _caixaDaCombinacao.IsEnabled = calculado is not null;
         _preenchendoCombinacoes = false;
+    }
+
+    // ---------- as barras escolhidas ----------
+
+    /// <summary>A mesma mudança em cada barra escolhida (desfazível).</summary>
+    private void AplicarSobBarras(ModeloLivre m, List<int> barras, Func<BarraLivre, BarraLivre> mudanca) =>
+        _editor.Aplicar(EditorLivre.AlterarBarras(m, barras, mudanca));
+
+    /// <summary>O perfil escolhido para as barras: com o grupo inteiro escolhido, o grupo muda; senão as barras
+    /// saem num grupo próprio, com o perfil novo.</summary>
+    private void NovoPerfil(ModeloLivre m, List<int> barras, string? grupoComum, string? perfil, bool redonda)
+    {
+        if (grupoComum != null && m.Barras.Count(b => b.Grupo == grupoComum) == barras.Count)
+        {
+            MudarModelo(x => x.ComGrupo(x.GrupoDa(x.Barras[barras[0]]) with { PerfilFixo = perfil, BarraRedonda = redonda }));
+            return;
+        }
+        var nome = Enumerable.Range(1, int.MaxValue - 1).Select(n => $"Grupo {n}").First(n => m.Grupos.All(g => g.Nome != n) && m.Barras.All(b => b.Grupo != n));
+        MudarModelo(x => EditorLivre.AlterarBarras(x, barras, b => b with { Grupo = nome }).Modelo
+            .ComGrupo(new GrupoLivre(nome) { PerfilFixo = perfil, BarraRedonda = redonda }));
+    }
+
+    /// <summary>O concreto do grupo de pilares: a classe, a seção (em branco, a automática) e a agressividade.</summary>
+    private void CamposDoConcreto(GrupoLivre g, string nome)
+    {
+        var c = g.Concreto ?? new ConcretoDoGrupo();
+        void Mudar(Func<ConcretoDoGrupo, ConcretoDoGrupo> f) =>
+            MudarModelo(m => m.ComGrupo(g with { Nome = nome, Concreto = f(g.Concreto ?? new ConcretoDoGrupo()) }));
+        Escolha("Concreto", ConcreteGrade.Catalogo.Select(x => x.Nome).ToList(), c.Fck, x => x, v => Mudar(x => x with { Fck = v }), "", 120);
+        Numero("Seção b (m) — vazio: automática", c.BM, v => Mudar(x => x with { BM = v }), "", null, 110, true);
+        Numero("Seção h (m) — vazio: automática", c.HM, v => Mudar(x => x with { HM = v }), "", null, 110, true);
+        Escolha("Classe de agressividade", Enum.GetValues<ClasseDeAgressividade>(), c.Classe, NomeDaClasse, v => Mudar(x => x with { Classe = v }), "", 240);
+    }
+
+    /// <summary>A sondagem (SPT) da fundação por estacas: uma linha por metro; cada edição vai ao modelo.</summary>
+    private void MontarSondagemLivre(DadosDaFundacaoLivre fundacao, Action<Func<DadosDaFundacaoLivre, DadosDaFundacaoLivre>> mudar)
+    {
+        Subtitulo("Sondagem (SPT)");
+        var linhas = new System.Collections.ObjectModel.ObservableCollection<JanelaEstrutural.LinhaDeSondagem>(
+            (fundacao.Sondagem ?? []).Select(l => new JanelaEstrutural.LinhaDeSondagem { Profundidade = l.ProfundidadeM, N = l.N, Solo = EstacaPeloSpt.Nome(l.Solo) }));
+        SondagemLivreDeTeste = linhas;
+        void Aplicar()
+        {
+            var leituras = linhas.Where(l => l.Profundidade > 0 && l.N >= 0)
+                .Select(l => new LeituraSpt(l.Profundidade, l.N, SoloPeloNomeLivre(l.Solo))).OrderBy(l => l.ProfundidadeM).ToList();
+            mudar(x => x with { Sondagem = leituras.Count > 0 ? leituras : null });
+        }
+        var grade = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, ItemsSource = linhas, MaxHeight = 240, Margin = new Thickness(0, 4, 0, 4) };
+        grade.Columns.Add(new DataGridTextColumn { Header = "Profundidade (m)", Binding = new System.Windows.Data.Binding(nameof(JanelaEstrutural.LinhaDeSondagem.Profundidade)) });
+        grade.Columns.Add(new DataGridTextColumn { Header = "N (SPT)", Binding = new System.Windows.Data.Binding(nameof(JanelaEstrutural.LinhaDeSondagem.N)) });
+        grade.Columns.Add(new DataGridComboBoxColumn
+        {
+            Header = "Solo", ItemsSource = Enum.GetValues<TipoDeSolo>().Select(EstacaPeloSpt.Nome).ToList(),
+            SelectedItemBinding = new System.Windows.Data.Binding(nameof(JanelaEstrutural.LinhaDeSondagem.Solo)),
+        });
+        // Applying waits until the grid has finished the edit.
+        grade.CellEditEnding += (_, _) => Dispatcher.BeginInvoke(Aplicar);
+        Destino.Children.Add(grade);
+        var fila = new WrapPanel();
+        Botao("+ Linha", () =>
+        {
+            var ultima = linhas.LastOrDefault();
+            linhas.Add(new JanelaEstrutural.LinhaDeSondagem { Profundidade = (ultima?.Profundidade ?? 0) + 1, N = ultima?.N ?? 5, Solo = ultima?.Solo ?? EstacaPeloSpt.Nome(TipoDeSolo.Argila) });
+            Aplicar();
+        }, "", fila);
+        Botao("Limpar", () => { linhas.Clear(); Aplicar(); }, "", fila);
+        Destino.Children.Add(fila);
+    }
+
+    /// <summary>O menu do botão direito no desenho: as ferramentas, confirmar ou cancelar o gesto, desfazer e refazer.</summary>
+    private ContextMenu MontarMenuDoDesenho()
+    {
+        var menu = new ContextMenu { PlacementTarget = Desenho };
+        void Item(string rotulo, Action acao)
+        {
+            var item = new MenuItem { Header = rotulo };
+            item.Click += (_, _) => acao();
+            menu.Items.Add(item);
+        }
+        Item("Confirmar  (Enter)", ConfirmarPeloMenu);
+        Item("Cancelar  (Esc)", () => _editor.Cancelar());
+        menu.Items.Add(new Separator());
+        foreach (var (ferramenta, nome, _) in NomesDasFerramentas)
+            Item(nome, () => EscolherFerramenta(ferramenta));
+        menu.Items.Add(new Separator());
+        Item("Desfazer  (Ctrl+Z)", () => _editor.Desfazer());
+        Item("Refazer  (Ctrl+Y)", () => _editor.Refazer());
+        Item("Enquadrar", () => { _editor.Vista.Enquadrar(_editor.Modelo); Desenho.InvalidateVisual(); });
+        return menu;
+    }
+
+    /// <summary>Refaz a prévia da inserção com os parâmetros de agora (os perfis saem dela).</summary>
+    private void RecalcularEBuscarPerfis()
+    {
+        if (_modeloAInserir is { } mp)
+            _editor.PrepararInsercao(mp.Gerar(_parametrosAInserir), mp.Nome.ToLowerInvariant());
     }
 
     // ---------- os casos de carga ----------

@@ -234,8 +234,8 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 		return t switch
 		{
 			TipoDeFundacaoLivre.Sapata => "Sapata isolada", 
-			TipoDeFundacaoLivre.Estaca => "Estacas pela sondagem, com bloco", 
-			TipoDeFundacaoLivre.PilarEnterrado => "Pilar metálico enterrado no bloco (engastados)", 
+			TipoDeFundacaoLivre.Estacas => "Estacas pela sondagem, com bloco", 
+			TipoDeFundacaoLivre.PilarEmbutido => "Pilar metálico enterrado no bloco (engastados)", 
 			_ => "Não calcular (só as reações)", 
 		};
 	}
@@ -253,7 +253,7 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 		Escolha("Os nós", new LigacaoDosNos[2]
 		{
 			LigacaoDosNos.Soldada,
-			LigacaoDosNos.Parafusado
+			LigacaoDosNos.Parafusada
 		}, modelo.Opcoes.LigacaoDosNos, (LigacaoDosNos l) => (l == LigacaoDosNos.Soldada) ? "Soldados na fábrica" : "Parafusados (chapa de topo, aba)", delegate(LigacaoDosNos l)
 		{
 			MudarModelo((ModeloLivre x) => x with
@@ -322,7 +322,7 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 		switch (fundacao.Tipo)
 		{
 		case TipoDeFundacaoLivre.Sapata:
-		case TipoDeFundacaoLivre.PilarEnterrado:
+		case TipoDeFundacaoLivre.PilarEmbutido:
 			Numero("Tensão admissível do solo, kN/m²", fundacao.TensaoAdmissivelKPa, delegate(double? v)
 			{
 				// Lifted comparisons on a nullable are false for null, so an empty or non-positive
@@ -366,7 +366,7 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 				}
 			}, "", null, 110.0, false, 20.0);
 			break;
-		case TipoDeFundacaoLivre.Estaca:
+		case TipoDeFundacaoLivre.Estacas:
 			// The pile type name comes from EstacaPeloSpt with only its first letter raised to
 			// upper case; an empty name would throw here.
 			Escolha("Tipo de estaca", Enum.GetValues<TipoDeEstaca>(), fundacao.TipoDeEstaca, (TipoDeEstaca t) => char.ToUpper(EstacaPeloSpt.Nome(t)[0]) + EstacaPeloSpt.Nome(t).Substring(1), delegate(TipoDeEstaca t)

@@ -292,12 +292,10 @@ public partial class JanelaEstruturaLivre
 			"Escolhe as barras por grupo, papel, perfil, direção ou comprimento", BarraDeFerramentas);
 		BotaoDaBarra("Inverter", () =>
 		{
-			// This is a snapshot of the selection before the loop, so bars added during the loop
-			// are not rechecked against it.
-			List<int> antes = _editor.Selecao.Barras.ToList();
-			// The keys are copied so the loop does not walk the live dictionary.
-			foreach (int codigo in _editor.Modelo.Barras.Keys.ToList())
-				if (_editor.EstaVisivelBarra(codigo) && !antes.Contains(codigo)) _editor.Selecao.Barras.Add(codigo);
+			// The visible bars that are not chosen become the choice.
+			var antes = _editor.Selecao.Barras;
+			_editor.Selecionar(NordaVex.Structural.Livre.Selecao.DeBarras(Enumerable.Range(0, _editor.Modelo.Barras.Count)
+				.Where(codigo => _editor.BarraVisivel(codigo) && !antes.Contains(codigo))));
 			Desenho.InvalidateVisual();
 		}, "Escolhe tudo o que NÃO está escolhido (entre o que está à vista)", BarraDeFerramentas);
 	}

@@ -122,7 +122,7 @@ public partial class JanelaEstruturaLivre : Window
             var dy = (agora.Y - antes.Y) * _pixelsPorDip;
             // Orbiting is only possible in free-entry mode, through the right button or Shift;
             // every other drag pans.
-            if (_editor.Vista.Modo == ModoVera.EntradaLivre
+            if (_editor.Vista.Modo == ModoDaVista.TresD
                 && (_botaoDaVista == MouseButton.Right || (Keyboard.Modifiers & ModifierKeys.Shift) != 0))
                 _editor.Vista.Orbitar(dx, dy);
             else

@@ -32,7 +32,7 @@ public partial class JanelaEstruturaLivre : Window
 {
     private void MontarBarrasEscolhidas(ModeloLivre m, List<int> barras)
     {
-        var comprimento = barras.Sum(i => m.Barras[i].Comprimento(m));
+        var comprimento = barras.Sum(i => m.Comprimento(i));
         Titulo(barras.Count == 1
             ? $"Barra {barras[0] + 1} — {comprimento:0.###} m"
             : $"{barras.Count} barras escolhidas — {comprimento:0.##} m");
@@ -50,11 +50,11 @@ public partial class JanelaEstruturaLivre : Window
         var calculado = CalculoEmDia is { } cd && grupoComum != null ? cd.Perfis.GetValueOrDefault(grupoComum) : null;
         var rotuloAuto = "Automático" + (calculado != null ? " — calculado: " + calculado.Nome : "");
         MontarMaterialDasBarras(m, barras);
-        var todasRedondas = barras.All(i => m.Barras[i].BarraRedonda);
+        var todasRedondas = barras.All(i => m.GrupoDa(m.Barras[i]).BarraRedonda);
         if (!todasRedondas)
         {
             Subtitulo("Perfil");
-            EscolherPerfil(grupo?.PerfilFixo, grupo?.BarraRedonda ?? false, rotuloAuto, NovoPerfil, grupo == null, "Tipo e peça");
+            EscolherPerfil(grupo?.PerfilFixo, grupo?.BarraRedonda ?? false, rotuloAuto, (nome, redonda) => NovoPerfil(m, barras, grupoComum, nome, redonda), grupo == null, "Tipo e peça");
         }
         if (grupoComum != null && !todasRedondas)
             Explicacao(noGrupo == barras.Count
@@ -72,25 +72,26 @@ public partial class JanelaEstruturaLivre : Window
         // The button to select the whole group appears only when the group has bars outside the
         // selection.
         if (grupoComum != null && noGrupo > barras.Count)
-            Botao("Escolher o grupo inteiro", EscolherGrupoDeBarras, parent: linha);
+            Botao("Escolher o grupo inteiro", () => _editor.Selecionar(Selecao.DeBarras(Enumerable.Range(0, m.Barras.Count).Where(i => m.Barras[i].Grupo == grupoComum))), onde: linha);
         Recolhivel("Grupo de perfil (juntar com outras barras)", false,
-            () => MontarFormularioDeGrupo(m, barras, grupoComum, calculado));
+            () => GrupoEditavel("Grupo das barras escolhidas", m, grupoComum, g => AplicarSobBarras(m, barras, L => L with { Grupo = g ?? "" }),
+                "o mesmo nome junta as barras num grupo, com o mesmo perfil; um nome novo faz um grupo novo"));
         Subtitulo("Papel e posição do perfil");
         Escolha("Papel", Enum.GetValues<PapelLivre>(), Comum(barras.Select(i => m.Barras[i].Papel)),
             ModeloLivre.NomeDoPapel, v => AplicarSobBarras(m, barras, L => L with { Papel = v }),
             dica: "dá a cor, a flecha que se confere e os perfis que o automático procura", largura: 220);
         Numero("Giro do perfil (graus)", Comum(barras.Select(i => m.Barras[i].GiroGraus)),
-            v => AplicarSobBarras(m, barras, L => L with { GiroGraus = v }),
+            v => AplicarSobBarras(m, barras, L => L with { GiroGraus = v ?? 0 }),
             "0 = a alma na vertical (barra deitada) ou no plano XZ (barra em pé); 90 deita o perfil");
         Subtitulo("Ligação nas pontas");
         var pontas = new WrapPanel();
-        Marcar("Rótula no início", Comum(barras.Select(i => m.Barras[i].RotulaI)), v => AplicarSobBarras(m, barras, L => L with { RotulaI = v }), parent: pontas);
-        Marcar("Rótula no fim", Comum(barras.Select(i => m.Barras[i].RotulaJ)), v => AplicarSobBarras(m, barras, L => L with { RotulaJ = v }), parent: pontas);
+        Marcar("Rótula no início", Comum(barras.Select(i => (m.Barras[i].LiberacoesNoInicio & Liberacao.Rotula) == Liberacao.Rotula)), v => AplicarSobBarras(m, barras, L => ComRotulaNoInicio(L, v)), onde: pontas);
+        Marcar("Rótula no fim", Comum(barras.Select(i => (m.Barras[i].LiberacoesNoFim & Liberacao.Rotula) == Liberacao.Rotula)), v => AplicarSobBarras(m, barras, L => ComRotulaNoFim(L, v)), onde: pontas);
         foreach (var w in pontas.Children.OfType<CheckBox>())
             w.Margin = new Thickness(0, 4, 16, 4);
         Destino.Children.Add(pontas);
         Marcar("Só trabalha à tração (tirante, barra redonda)", Comum(barras.Select(i => m.Barras[i].SoTracao)), v => AplicarSobBarras(m, barras, L => L with { SoTracao = v }));
-        Recolhivel("Flambagem e flecha", false, () => MontarFlambagemDaSelecao(m, barras));
+        Recolhivel("Flambagem e flecha", false, () => MostrarCamposDeFlambagem(m, barras, f => AplicarSobBarras(m, barras, f)));
     }
 
     /// <summary>Um campo de comprimento que aceita o automático (vazio) — a flambagem e a flecha.</summary>
@@ -107,7 +108,7 @@ public partial class JanelaEstruturaLivre : Window
             aceito = caixa.Text;
             // An empty field means automatic and is passed on as null.
             if (string.IsNullOrWhiteSpace(caixa.Text)) { aplicar(null); return; }
-            if (!Leitura.NumeroPositivo(caixa.Text, out var v))
+            if (!LerNumero(caixa.Text, out var v) || v <= 0)
             { MessageBox.Show("Número positivo, em metros (ou vazio para o automático).", "RaltaVik"); return; }
             aplicar(v);
         };

@@ -75,7 +75,7 @@ public partial class JanelaEstruturaLivre : Window
                 // The options are keyed by Valor. The description is looked up again from the same
                 // list, so a value shown here is always found.
                 Escolha(parametro.Rotulo, opcoes.Select(o => o.Valor).ToList(), atual,
-                    v => opcoes.First(o => o.Valor == v).Descricao, Posto, dica: parametro.Dica, largura: 260);
+                    v => opcoes.First(o => o.Valor == v).Rotulo, Posto, dica: parametro.Dica, largura: 260);
             }
             else
             {
@@ -98,7 +98,7 @@ public partial class JanelaEstruturaLivre : Window
 
     /// <summary>Muda um parâmetro do modelo de origem e regera a estrutura.</summary>
     internal void MudarParametroDeTeste(string chave, double valor) =>
-        Regerar(ModeloDeOrigem!, new Dictionary<string, double>(_editor.Modelo.ParametrosDaOrigem) { [chave] = valor }, desenhar: true);
+        Regerar(ModeloDeOrigem!, new Dictionary<string, double>(_editor.Modelo.ParametrosDaOrigem) { [chave] = valor }, perguntar: false);
 
     /// <summary>Se o modelo já não volta inteiro ao modelo que veio da galeria.</summary>
     internal bool EditadaAMaoDeTeste => EditadaAMao;
@@ -235,6 +235,7 @@ public partial class JanelaEstruturaLivre : Window
         // setup do not fire aplicar and rewrite the model. It is cleared just before the handlers
         // are attached.
         bool montando = true;
+        var escolha = new EscolhaDePerfil(this, caixaDoTipo, caixaDoPerfil, textoDoAutomatico, fixo, redondaAtual, tipoAtual, aplicar);
         if (emBranco)
         {
             /* O grupo ainda não tem material escolhido: seleção vazia nas duas caixas, e o perfil fica desativado
@@ -246,7 +247,7 @@ public partial class JanelaEstruturaLivre : Window
         else
         {
             caixaDoTipo.SelectedItem = caixaDoTipo.Items.OfType<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, tipoAtual)) ?? caixaDoTipo.Items[0];
-            PreencherPerfis(tipoAtual);
+            escolha.PreencherPerfis(tipoAtual);
         }
         montando = false;
         caixaDoTipo.SelectionChanged += (_, _) =>
@@ -270,7 +271,7 @@ public partial class JanelaEstruturaLivre : Window
             }
 
             tipoAtual = (TiposDePerfil)item.Tag;
-            PreencherPerfis(tipoAtual);
+            escolha.PreencherPerfis(tipoAtual);
             if (caixaDoPerfil.Items.Count > 0)
             {
                 caixaDoPerfil.SelectedIndex = 0;

@@ -57,15 +57,15 @@ public partial class JanelaEstruturaLivre
     private static BarraLivre ComRotulaNoInicio(BarraLivre b, bool v) => b with
     {
         LiberacoesNoInicio = v
-            ? b.LiberacoesNoInicio | Liberacao.MomentoY | Liberacao.MomentoZ
-            : b.LiberacoesNoInicio & ~(Liberacao.MomentoX | Liberacao.MomentoY | Liberacao.MomentoZ)
+            ? b.LiberacoesNoInicio | Liberacao.My | Liberacao.Mz
+            : b.LiberacoesNoInicio & ~(Liberacao.T | Liberacao.My | Liberacao.Mz)
     };
 
     /// <summary>Rótula no fim da barra: os dois momentos.</summary>
     private static BarraLivre ComRotulaNoFim(BarraLivre b, bool v) => b with
     {
         LiberacoesNoFim = v
-            ? b.LiberacoesNoFim | Liberacao.MomentoY | Liberacao.MomentoZ
-            : b.LiberacoesNoFim & ~(Liberacao.MomentoY | Liberacao.MomentoZ)
+            ? b.LiberacoesNoFim | Liberacao.My | Liberacao.Mz
+            : b.LiberacoesNoFim & ~(Liberacao.My | Liberacao.Mz)
     };
 }
