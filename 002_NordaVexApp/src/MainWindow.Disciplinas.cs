@@ -333,6 +333,15 @@ public partial class MainWindow
         // A geometria que o modelo gerou volta a ter dono pelos handles gravados, e o RegerarPlanta a troca.
         foreach (var e in aba.Session.Document.ModelEntities)
             if (aba.Modelo.DonoDaGeometria.TryGetValue(e.SourceHandle, out var dono)) e.OwnerElement = dono;
+        // As vistas gravadas voltam à galeria com a geometria que os seus handles acham no desenho.
+        foreach (var gravada in ModelStore.LerVistas(caminho))
+        {
+            var handles = gravada.Geometria.ToHashSet();
+            var colocada = new VistaColocada { Receita = gravada.Receita };
+            colocada.Geometria.AddRange(aba.Session.Document.ModelEntities.Where(e => handles.Contains(e.SourceHandle)));
+            colocada.Trecho = Caixa(colocada.Geometria);
+            aba.VistasGeradas.Add(colocada);
+        }
         if (aviso is not null) Registrar(aviso);
     }
 
@@ -348,7 +357,9 @@ public partial class MainWindow
             aba.Modelo.HandlesGerados.Add(e.SourceHandle);
             aba.Modelo.DonoDaGeometria[e.SourceHandle] = e.OwnerElement!.Value;
         }
-        if (!ModelStore.Gravar(aba.Modelo, caminho, aba.Unidade, out string? erro))
+        var vistas = aba.VistasGeradas.Select(v => new ModelStore.VistaGravada(v.Receita,
+            v.Geometria.Where(e => e.SourceHandle != 0).Select(e => e.SourceHandle).ToList())).ToList();
+        if (!ModelStore.Gravar(aba.Modelo, caminho, aba.Unidade, vistas, out string? erro))
             Dialogos.Erro(this, "O desenho foi salvo, mas o modelo não:\n" + erro);
     }
 

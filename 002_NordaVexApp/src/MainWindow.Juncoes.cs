@@ -55,14 +55,15 @@ public partial class MainWindow : Window
     /// <summary>Se há modelo a editar e a licença deixa editá-lo; senão diz o que falta.</summary>
     private bool PodeModelar()
     {
-        if (_session is null || Modelo is null)
+        if (_session is null || Modelo is null || _aba.AvisoDoModelo is not null)
         {
             Registrar(_aba?.AvisoDoModelo ?? "Abra um desenho primeiro (ou crie um com NOVO).");
             return false;
         }
-        if (PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) is { } recusa)
+        // Modelar pede um módulo além do básico (PlanosDosComandos.EditaOModelo).
+        if (!PlanosDosComandos.EditaOModelo(DireitosAtuais))
         {
-            Registrar(recusa);
+            Registrar(PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) ?? "A licença não deixa editar o modelo.");
             return false;
         }
         return true;

@@ -43,9 +43,14 @@ public static partial class LigacoesDoGalpao
     private static LigacaoProjetada? Cumeeira(Entrada e, OpcoesDasLigacoes o, List<ResultadoDaAnalise> ult)
     {
         var vigas = e.Modelo.Tesoura.ToList();
+        // A cumeeira é o nó onde duas vigas descem, cada uma para um lado; a de uma água não tem.
+        No Outra(Barra b, No n) => ReferenceEquals(b.Inicio, n) ? b.Fim : b.Inicio;
         var topo = vigas.SelectMany(b => new[] { b.Inicio, b.Fim }).Distinct()
-            .Where(n => vigas.Count(b => b.Inicio == n || b.Fim == n) == 2).OrderByDescending(n => n.Y).FirstOrDefault();
-        if (topo is null) return null;
+            .Where(n => vigas.Where(b => b.Inicio == n || b.Fim == n).ToList() is { Count: 2 } par
+                && par.All(b => Outra(b, n).Y < n.Y - 1e-6) && (Outra(par[0], n).X - n.X) * (Outra(par[1], n).X - n.X) < 0)
+            .OrderByDescending(n => n.Y).FirstOrDefault();
+        // Quando a emenda de transporte cai na cumeeira, a chapa de topo dela já é a ligação do nó.
+        if (topo is null || Fabricacao.Fabricacao.PontosDeEmenda(e.Modelo, null).Any(pe => ReferenceEquals(pe.No, topo))) return null;
         var par = vigas.Where(b => b.Inicio == topo || b.Fim == topo).ToList();
         var esforcos = ult.Select(r =>
         {

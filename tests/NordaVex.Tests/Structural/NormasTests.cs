@@ -1,4 +1,5 @@
 using NordaVex.Structural.Design;
+using NordaVex.Structural.Design.Connections;
 using NordaVex.Structural.Loads;
 using NordaVex.Structural.Model;
 using NordaVex.Structural.Sections;
@@ -49,5 +50,24 @@ public class NormasTests
         var excesso = SteelCheck.Verificar(barra, new EsforcosDeCalculo(1.2 * nRd, 0, 0, 0, 0));
         Assert.False(excesso.Passa);
         Assert.Equal("Tração", excesso.Critica!.Nome.Split(' ')[0]);
+    }
+
+    [Fact]
+    public void Forcas_localizadas_da_NBR_8800_caem_perto_da_extremidade_e_o_painel_com_a_normal()
+    {
+        // 5.7.2: 6,25·tf²·fy/γa1, pela metade a menos de 10·tf da ponta.
+        Assert.Equal(6.25 * 0.01 * 0.01 * 250000 / 1.1, Nbr8800ForcasLocalizadas.FlexaoLocalDaMesa(0.01, 250000, 1), 6);
+        Assert.Equal(0.5 * 6.25 * 0.01 * 0.01 * 250000 / 1.1, Nbr8800ForcasLocalizadas.FlexaoLocalDaMesa(0.01, 250000, 0.05), 6);
+        // 5.7.3: (5k + ln) longe da ponta, (2,5k + ln) perto.
+        Assert.Equal(1.10 * (5 * 0.02 + 0.1) * 250000 * 0.008 / 1.1, Nbr8800ForcasLocalizadas.EscoamentoLocalDaAlma(0.02, 0.1, 0.008, 250000, 0.3, 1), 6);
+        Assert.True(Nbr8800ForcasLocalizadas.EscoamentoLocalDaAlma(0.02, 0.1, 0.008, 250000, 0.3, 0.01)
+            < Nbr8800ForcasLocalizadas.EscoamentoLocalDaAlma(0.02, 0.1, 0.008, 250000, 0.3, 1));
+        Assert.True(Nbr8800ForcasLocalizadas.EnrugamentoDaAlma(0.3, 0.008, 0.01, 0.1, 250000, 0.01)
+            < Nbr8800ForcasLocalizadas.EnrugamentoDaAlma(0.3, 0.008, 0.01, 0.1, 250000, 1));
+        // 5.7.7: acima de 0,4·Ny o painel perde (1,4 − N/Ny).
+        double livre = Nbr8800ForcasLocalizadas.CisalhamentoDoPainel(0.3, 0.28, 0.008, 250000, 0, 1000);
+        Assert.Equal(0.8 * livre, Nbr8800ForcasLocalizadas.CisalhamentoDoPainel(0.3, 0.28, 0.008, 250000, 600, 1000), 6);
+        Assert.Null(Nbr8800ForcasLocalizadas.ProblemaDoEnrijecedor(0.08, 0.008, 0.008, 0.15, 0.012));
+        Assert.NotNull(Nbr8800ForcasLocalizadas.ProblemaDoEnrijecedor(0.08, 0.004, 0.008, 0.15, 0.012));
     }
 }
