@@ -464,7 +464,24 @@ public partial class MainWindow
             DefinirModoAngular(AngleMode.Livre);
             return;
         }
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, left out of the build: the working copy is called instead
+        ExecutarComandoInterativo("POLAR", async ctx =>
+        {
+            const string Ortogonal = "Ortogonal";
+            string grau = $"Polar ({_ui.IncrementoPolar}°)";
+            string escolha = await ctx.Keywords(new[] { grau, Ortogonal });
+            // An empty answer means the angle prompt was cancelled. A valid angle is rounded to
+            // whole degrees before it is sent.
+            return escolha == Ortogonal
+                ? "ORTHO:ON"
+                : PromptDialog.PerguntarNumero(
+                      Window.GetWindow(this), "POLAR", "Cada quantos graus:", _ui.IncrementoPolar) is { } g
+                  ? $"ANGLE:{Math.Round(g)}"
+                  : "";
+        });
+#else
         ExecutarComandoInterativo("POLAR", PolarCommand);
+#endif
     }
 
     /// <summary>As vistas geradas da aba, na forma que o Navegador as lista.</summary>

@@ -145,7 +145,18 @@ public partial class MainWindow : Window
         return spec;
     }
 
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, left out of the build: the working copy is called instead
+    void ListaDePranchasNoDesenho() => ExecutarComandoInterativo("LISTADEPRANCHAS", async ctx =>
+    {
+        var spec = ListaDePranchas(_session.Document, _session.State.Grid.Unit, AlturaDeAnotacao());
+        var pt = await ctx.GetPointAsync(new PointPromptOptions("Canto da tabela — ESC para não inserir"));
+        if (pt.Status == PromptStatus.Cancel) return "LISTADEPRANCHAS: cancelado";
+        foreach (var item in spec.Montar(pt.Point, _session.ActiveLayer)) _session.AddEntity(item);
+        return $"LISTADEPRANCHAS: {spec.Linhas.Count} prancha(s).";
+    });
+#else
     void ListaDePranchasNoDesenho() => ExecutarComandoInterativo("LISTADEPRANCHAS", ExecutarListaDePranchasAsync);
+#endif
 
     void PropriedadesRapidas()
     {
@@ -158,7 +169,27 @@ public partial class MainWindow : Window
         AtualizarPaletaDePropriedades();
     }
 
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, left out of the build: the working copy is called instead
+    void Mesclar() => ExecutarComandoInterativo("MESCLAR", async ctx =>
+    {
+        var alvoPick = await ctx.GetPointAsync(new PointPromptOptions("MESCLAR — objeto destino (mantém a camada/cor dele)"));
+        if (alvoPick.Status == PromptStatus.Cancel) return "MESCLAR: cancelado";
+        var alvo = TrimTool.ObjetoSobOCursor(_session, alvoPick.Point, MergeTool.PodeMesclar);
+        if (alvo == null) return "MESCLAR: nada compatível sob o cursor (linha/arco no destino, linha/arco/polilinha na origem, mesmo plano).";
+        var origemPick = await ctx.GetPointAsync(new PointPromptOptions("MESCLAR — objeto a absorver (será apagado)"));
+        if (origemPick.Status == PromptStatus.Cancel) return "MESCLAR: cancelado";
+        // The second pick leaves out the target, so a curve is never merged with itself.
+        var origem = TrimTool.ObjetoSobOCursor(_session, origemPick.Point, e => !ReferenceEquals(e, alvo) && MergeTool.PodeMesclar(e));
+        if (origem == null) return "MESCLAR: nada compatível sob o cursor no segundo clique.";
+        var (resultado, relatorio) = MergeTool.Mesclar(alvo, origem);
+        if (resultado == null) return "MESCLAR: " + (relatorio ?? "não foi possível.");
+        // The source is removed and the merged result put in place as one undoable command.
+        _session.Run(new TrimObjectsCommand(origem, resultado, "Mesclar"));
+        return "MESCLAR: " + resultado.GetType().Name + (relatorio != null ? " — " + relatorio : "") + ".";
+    });
+#else
     void Mesclar() => ExecutarComandoInterativo("MESCLAR", ExecutarMesclarCurvasAssistidoAsync);
+#endif
 
     // Repete o pedido de clique até achar um objeto que sirva; cancelar devolve null.
     async Task<(Entity objeto, Point2 clique)?> EscolherObjetoComPonto(CommandContext ctx, string pergunta, Func<Entity, bool> serve)
@@ -360,5 +391,21 @@ public partial class MainWindow : Window
         return trio;
     }
 
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, left out of the build: the working copy is called instead
+    void Tolerancia() => ExecutarComandoInterativo("TOLERANCIA", async ctx =>
+    {
+        var lin = await ctx.GetStringAsync(new StringPromptOptions("Desvio linear (m; padrão 0,0100)") { PermiteVazio = true });
+        if (lin.Status == PromptStatus.Cancel) return null;
+        var ang = await ctx.GetStringAsync(new StringPromptOptions("Desvio angular (graus; padrão 0,50)") { PermiteVazio = true });
+        if (ang.Status == PromptStatus.Cancel) return null;
+        ModelEdit.ToleranciaLinear = lin.Text.Trim().Length == 0 ? 0.01 : MeasurementUnits.Converter(lin.Text, _session.State.Grid.Unit);
+        ModelEdit.ToleranciaAngularRad = (ang.Text.Trim().Length == 0 ? 0.5 : MeasurementUnits.DoCanon(ang.Text, AngleUnit.Decimal)) * System.Math.PI / 180;
+        // Collects everything that SaoUnidos accepts when paired with a blank line, so the group
+        // count shown uses the new tolerances.
+        var planta = _session.Document.ModelEntities.Where(e => ModelEdit.SaoUnidos(e, new LineEntity())).ToList();
+        return $"TOLERANCIA: {MeasurementUnits.Formatar(ModelEdit.ToleranciaLinear)} · {ModelEdit.ToleranciaAngularRad * 180 / System.Math.PI:0.##}° (a planta atual liga {ModelEdit.MembrosConectados(planta).Count(c => c.Count > 1)} grupo(s)).";
+    });
+#else
     void Tolerancia() => ExecutarComandoInterativo("TOLERANCIA", ExecutarToleranciaAsync);
+#endif
 }

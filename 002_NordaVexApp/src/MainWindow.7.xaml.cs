@@ -74,7 +74,39 @@ public partial class MainWindow : Window
     private static LineEntity Linha(Layer camada, Point2 a, Point2 b) =>
         new() { Layer = camada, Color = camada.Color, Start = a, End = b };
 
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, left out of the build: the working copy is called instead
+    private void Degrade() =>
+        ExecutarComandoInterativo("DEGRADE", async ctx =>
+        {
+            // Only the first selected object is used, and it must be a closed polyline.
+            if ((await ctx.Selection()).FirstOrDefault() is not PolylineEntity contorno || !contorno.IsClosed)
+                return "DEGRADE: escolha ANTES um contorno fechado (retângulo, circunferência ou polilinha fechada) — esse contorno é usado.";
+            string texto1 = await ctx.PerguntarAsync("DEGRADE", "cor inicial", "verde");
+            if (!System.Linq.Enumerable.Any(texto1, c => !char.IsWhiteSpace(c)) ||
+                !LerCor(texto1, out ColorRgb c1))
+                return "DEGRADE: cor inválida (use um nome, #RRGGBB ou r,g,b).";
+            string texto2 = await ctx.PerguntarAsync("DEGRADE", "cor final (deixe em branco para transparente)", "preto");
+            ColorRgb c2 = System.Linq.Enumerable.Any(texto2, c => !char.IsWhiteSpace(c)) && LerCor(texto2, out ColorRgb lida)
+                ? lida : new ColorRgb(255, 255, 255);
+            string ang = await ctx.PerguntarAsync("DEGRADE", "ângulo do degradê (em graus)", "0");
+            string faixasTexto = await ctx.PerguntarAsync("DEGRADE", "quantas faixas", "1");
+            // The angle is read with invariant culture, so the decimal separator is '.'.
+            // Unreadable text gives 0 rad.
+            double angulo = double.TryParse(ang, System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out double a) ? NordaVex.Core.MathUtil.DegToRad(a) : 0;
+            // The band count is clamped to 2..80. A typed "1" gives 2, "200" gives 80, and
+            // unreadable text gives 40.
+            int faixas = int.TryParse(faixasTexto, out int fx) ? System.Math.Max(2, System.Math.Min(fx, 80)) : 40;
+            var partes = MontarDegrade(contorno.Vertices.ConvertAll(v => v.Point), c1, c2, angulo, faixas,
+                CamadaAtual());
+            if (partes.Count == 0)
+                return "DEGRADE: o contorno não tem área.";
+            await ctx.Command(new AddEntitiesCommand(partes, "Degradê"));
+            return $"DEGRADE: feito (2 hachuras, {partes.Count} faixas em cada).";
+        });
+#else
     private void Degrade() => ExecutarComandoInterativo("DEGRADE", ExecutarDegradeAsync);
+#endif
 
     internal static bool LerCor(string texto, out ColorRgb cor)
     {
@@ -268,11 +300,84 @@ public partial class MainWindow : Window
             Registrar("JANELAS só existe numa prancha. Escolha uma aba de prancha embaixo (ou crie uma com LAYOUT).");
             return;
         }
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, left out of the build: the working copy is called instead
+        ExecutarComandoInterativo("JANELAS", async ctx =>
+        {
+            string texto = await ctx.PerguntarAsync("JANELAS", "quantas janelas — 1, 2 (abertura/altura) ou 3", "4");
+            // The long forms "2VERTICAL" and "2HORIZONTAL" map to the short codes. Anything else
+            // becomes "", which is rejected below.
+            string configuracao = texto.Trim().ToUpperInvariant() switch
+            {
+                "1" or "2V" or "2H" or "3" or "4" => texto.Trim().ToUpperInvariant(),
+                "2VERTICAL" => "2V", "2HORIZONTAL" => "2H",
+                _ => "",
+            };
+            if (configuracao == "")
+                return "JANELAS: diga 1, 2V, 2H, 3 ou 4.";
+            double fator = _session.View.ViewportSize.Width / (70 * MetrosPorUnidadeDoDesenho);
+            double margem = 5 * Preferencias.DistanciaEntreVistas * MetrosPorUnidadeDoDesenho * fator;
+            // Screen corners map to sheet coordinates as (screen - pan) / zoom. The rectangles
+            // therefore cover what is visible now, shrunk by the margin.
+            double x0 = (-_session.View.Pan.X) / _session.View.Zoom, y0 = (-_session.View.Pan.Y) / _session.View.Zoom;
+            double x1 = (_session.View.ViewportSize.Width - _session.View.Pan.X) / _session.View.Zoom;
+            double y1 = (_session.View.ViewportSize.Height - _session.View.Pan.Y) / _session.View.Zoom;
+            var retangulos = RetangulosDeJanelas(configuracao, x0 + margem, y0 + margem, x1 - margem, y1 - margem);
+            var entidades = new System.Collections.Generic.List<Entity>();
+            foreach (var (ax0, ay0, ax1, ay1) in retangulos)
+                entidades.Add(new PolylineEntity
+                {
+                    Layer = _session.Document.PlotLayer,
+                    Vertices = [new PolylineVertex(ax0, ay0), new PolylineVertex(ax1, ay0),
+                        new PolylineVertex(ax1, ay1), new PolylineVertex(ax0, ay1)],
+                    IsClosed = true,
+                    LineweightMm = Preferencias.LarguraDePlotagem,
+                });
+            await ctx.Command(new AddEntitiesCommand(entidades,
+                retangulos.Count == 1 ? "Janela" : $"Janelas: {retangulos.Count}"));
+            return retangulos.Count == 1
+                ? "JANELAS: janela feita (pelo zoom de agora; clique nela e dê SPECIAL para desenhar por ela)."
+                : $"JANELAS: {retangulos.Count} janelas feitas (a janela atual de cada uma é a primeira).";
+        });
+#else
         ExecutarComandoInterativo("JANELAS", ExecuteWindowsAsync);
+#endif
     }
 
     /// <summary>A escala anotativa: acompanha o zoom do desenho, dá um texto que acompanha as janelas.</summary>
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, left out of the build: the working copy is called instead
+    private void EscalaAnotativa() =>
+        ExecutarComandoInterativo("ESCALAANOTATIVA", async ctx =>
+        {
+            string denomTexto = await ctx.PerguntarAsync("ESCALAANOTATIVA", "escala (ex.: 1:50)", "1:50");
+            if (!LerDenominador(denomTexto, out double denominador))
+                return Inválido("ESCALAANOTATIVA", "escala", "diga um nº como 1:50 ou 100");
+            string nomeBase = await ctx.PerguntarAsync("ESCALAANOTATIVA", "nome", $"Escala 1:{denominador:0.#}");
+            // Um nome já usado anda para o lado, como cota e estilo.
+            string nomeBaseSemEscala = $"Escala {NordaVex.Core.Model.LayoutViewport.EscalaEmTexto(1 / denominador)}";
+            // An existing scale whose name equals the default formatted name is counted as
+            // occupying nomeBase. A new scale with the same ratio then moves on to a numbered
+            // name.
+            HashSet<string> ocupados = new(System.Linq.Enumerable.Select(_session.Document.AnnotationScales, s =>
+                string.Equals(s, nomeBaseSemEscala, System.StringComparison.CurrentCultureIgnoreCase) ? nomeBase : s));
+            // Candidates are nomeBase, then "nomeBase (2)", "(3)", and so on. The sequence is
+            // lazy, so only names up to the first free one are built.
+            string nome = System.Linq.Enumerable.First(
+                System.Linq.Enumerable.Prepend(System.Linq.Enumerable.Select(
+                    System.Linq.Enumerable.Range(2, int.MaxValue - 2), n => $"{nomeBase} ({n})"), nomeBase),
+                candidato => !ocupados.Contains(candidato));
+            // The paper factor is the reciprocal of the denominator, so 1:50 gives 0.02.
+            double fatorPapel = 1 / denominador;
+            await ctx.Command(new CommandGroup(
+            [
+                new AddAnnotationScaleCommand(nome, fatorPapel),
+                new SetAnnotationScaleLabelCommand(
+                    nome, $"1:{NordaVex.Core.Model.LayoutViewport.EscalaEmTexto(denominador)}"),
+            ], $"Escala {nome}"));
+            return $"ESCALAANOTATIVA: '{nome}' criada (para trocar de escala, aumentar o texto e recortar, dê AnoZoom).";
+        });
+#else
     private void EscalaAnotativa() => ExecutarComandoInterativo("ESCALAANOTATIVA", ExecutarEscalaNoDocumentoAsync);
+#endif
 
     /// <summary>"1:50", "50" e "1/50" aceitam; a base nunca é 0 nem negativa.</summary>
     internal static bool LerDenominador(string texto, out double denominador)
@@ -391,7 +496,58 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Um campo de texto ligado a um objeto (ou ao instante, se Alvo é null): a atualização é a CÓPIA viva, na mão de parte alguma.</summary>
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, left out of the build: the working copy is called instead
+    private void Campo() =>
+        ExecutarComandoInterativo("CAMPO", async ctx =>
+        {
+            string texto1 = await ctx.PerguntarAsync("CAMPO", "tipo —COMPRIMENTO, AREA, DATA ou ARQUIVO", "COMPRIMENTO");
+            TipoDeCampo tipo;
+            switch (texto1.Trim().ToUpperInvariant())
+            {
+                case "COMPRIMENTO" or "LENGTH": tipo = TipoDeCampo.Comprimento; break;
+                case "AREA": tipo = TipoDeCampo.Area; break;
+                case "DATA" or "DATE": tipo = TipoDeCampo.Data; break;
+                case "ARQUIVO" or "FILE": tipo = TipoDeCampo.Arquivo; break;
+                default: return $"{texto1.Trim().ToUpperInvariant()}: isso é o tipo do campo — COMPRIMENTO, AREA, DATA ou ARQUIVO.";
+            }
+            Entity? alvo = null;
+            if (tipo is TipoDeCampo.Comprimento or TipoDeCampo.Area)
+            {
+                // The first selected object that can be measured becomes the target. If none can
+                // be measured, the user is asked to pick one from the model that can.
+                if ((await ctx.Selection()).Select(e => tipo == TipoDeCampo.Area ? AreaDoObjeto(e) : (double?)ComprimentoDoObjeto(e))
+                    .FirstOrDefault(t => t.HasValue) is not { } selecionado)
+                {
+                    ObjectIdPick escolhido = await ctx.ObterObjeto(
+                        $"{(tipo == TipoDeCampo.Area ? "AREA" : "COMPRIMENTO")}: escolha o objeto",
+                    e => _session.Document.ModelEntities.Contains(e) &&
+                         (tipo == TipoDeCampo.Area ? AreaDoObjeto(e) : ComprimentoDoObjeto(e)) is not null);
+                    if (!escolhido.Cancelled) alvo = escolhido.Entity;
+                }
+                else alvo = selecionado is { } _ ? ctx.Selection().Result.First(e => (tipo == TipoDeCampo.Area ? AreaDoObjeto(e) : ComprimentoDoObjeto(e)) != null) : null;
+                if (alvo is null)
+                    return "CAMPO: esse tipo precisa de um objeto (círculo/polilinha fechada para a área, ou uma linha/arco/polilinha para o comprimento).";
+            }
+            Point2? ponto = await PerguntarPonto(ctx, "CAMPO", "onde o texto vai ficar", _sistemaDeCoordenadas);
+            if (ponto is not { } p)
+                return Cancelado("CAMPO");
+            string texto2 = await ctx.PerguntarAsync("CAMPO", "altura (m)", "1");
+            // A missing, unreadable or non-positive height falls back to 1.
+            double altura = double.TryParse(texto2, System.Globalization.CultureInfo.InvariantCulture, out double a) && a > 0
+                ? a : 1;
+            var campo = new TextEntity { Layer = CamadaAtual() };
+            campo.DefinirCor(_corAtiva);
+            campo.Position = p; campo.Height = altura; campo.Value = ValorDoCampo(tipo, alvo);
+            await ctx.Command(new AddEntitiesCommand([campo], $"Campo (texto) — {tipo}"));
+            // The link is recorded only after the text was added, and it points at that exact text
+            // object.
+            Vinculos.Campos.Add(new CampoDeTexto {Tipo = tipo, Texto = campo, Alvo = alvo});
+            return $"CAMPO: {campo.Value} (cole num texto com {{, }} para o valor; ATUALIZARCAMPOS o mantém certo" +
+                " mesmo apagando a origem; o vínculo não sobrevive a fechar e abrir o arquivo).";
+        });
+#else
     private void Campo() => ExecutarComandoInterativo("CAMPO", ExecutarCampoAsync);
+#endif
 
     /// <summary>Recalcula os campos vinculados: os selecionados, ou todos se nada foi selecionado.</summary>
     private void AtualizarCampos()

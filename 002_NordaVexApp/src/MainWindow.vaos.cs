@@ -126,8 +126,159 @@ public partial class MainWindow
     /// <summary>
     /// Comando PORTA ou JANELA: coloca um vão na parede apontada.
     /// </summary>
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, left out of the build: the working copy is called instead
+    private void InserirVao(bool porta)
+    {
+        ExecutarComandoInterativo(porta ? "PORTA" : "JANELA", async ctx =>
+        {
+            var tipo = TipoDeVao(porta);
+            // Every option changes a setting and then asks again. Only a placed point, a cancel or
+            // an error ends the command.
+            while (true)
+            {
+                // The ENTER hint is shown only when some wall on the current level already has an
+                // opening.
+                var tem = Modelo?.Do(Modelo.PavimentoAtual).OfType<WallElement>()
+                    .Any(ParedeTemVao) == true;
+                var extra = tem ? " (ENTER centraliza no vão)" : "";
+
+                var r = await ctx.GetPickOrKeywordAsync(new PromptPickOptions(
+                    $"Posição do vão na parede [Largura/Virar/Pavimento/Girar/Núcleo(desmarca)/GirarVão(aba)/Folga] <{TipoDeVao(porta).Nome}>{extra}",
+                    default!)
+                {
+                    Keywords = new[] { "Largura", "Virar", "Pavimento", "Girar", "Nucleo", "GirarVao", "Folga" },
+                    AllowEnter = true
+                });
+
+                // ENTER re-centres on an existing opening and goes back to the same prompt; it
+                // does not place anything.
+                if (r.Status == Cancelado.ENTER)
+                {
+                    AdotarVaoCentral();
+                    continue;
+                }
+                // This check comes after the prompt because the drawing can close while the prompt
+                // is waiting.
+                if (_aba == null) return "INSERIR VÃO: não há desenho aberto.";
+
+                switch (r.Keyword)
+                {
+                    case "Largura":
+                    {
+                        var l = await ctx.GetDistanceAsync(new DistancePromptOptions(
+                            (porta ? "Largura da porta" : "Largura da janela") + " em metros")
+                        { Sugestao = TipoDeVao(porta).LarguraM });
+                        if (l.Status != Cancelado.OK) continue;
+
+                        // The type manager runs first, so the new width lands on whichever type
+                        // the user left selected there.
+                        EscolherTipo(ElementKind.Abertura, portaEmVezDeJanela: porta);
+                        // &#201; do tipo que o operador escolheu no gerenciador.
+                        tipo = TipoDeVao(porta);
+                        tipo.LarguraM = l.Value;
+                        // The edited type is written back into the model's type table under its
+                        // id, so every opening of that type sees the new width.
+                        Modelo!.Tipos[tipo.Id] = tipo;
+                        continue;
+                    }
+                    case "Virar":
+                        VaoAbreParaEsquerda = !VaoAbreParaEsquerda;
+                        Registrar($"Próximos vãos abrem para a {(VaoAbreParaEsquerda ? "esquerda" : "direita")}.");
+                        continue;
+                    case "Pavimento":
+                        GerenciarPavimentos();
+                        continue;
+                    case "Girar":
+                        GirarPosicaoDoVao();
+                        continue;
+                    case "GirarVao":
+                        GirarVaoDePapel(await EscolherVao(ctx, "O vão de que a posição deve ser a gêmea"));
+                        continue;
+                    case "Folga":
+                    {
+                        var f = await PerguntarFolgaDoVao(ctx, FolgaFixa);
+                        if (f.cancelado) continue;
+                        FolgaFixa = f.folga;
+                        Registrar(FolgaFixa == null
+                            ? "O vão volta a ser centralizado na parede."
+                            : $"O vão fica com {FolgaFixa.Value.Metros():0.00} m de folga da ponta da parede.");
+                        continue;
+                    }
+                    default:
+                        break;
+                }
+
+                // Any other result that is not a keyword or a pick ends the command without
+                // inserting.
+                if (r.Status != Cancelado.OK) return null;
+
+                // A fixed clearance is reset before asking for the point, so each point phase
+                // starts centred unless Folga is chosen again.
+                FolgaFixa = null;
+                while (true)
+                {
+                    var clique = await ctx.GetPointAsync(new PromptPointOptions(
+                        $"{TipoDeVao(porta).Nome}: clique em onde o vão {(VaoDobradicaNoInicio ? "começa" : "termina")} "
+                        + $"[Largura/Folga] — {NomeDaPosicaoDoVao()}")
+                    {
+                        Cursor = p => _aba.PreviewDeVao(p, TipoDeVao(porta)),
+                        Keywords = new[] { "Largura", "Virar", "Pavimento", "Girar", "GirarVao", "Folga" }
+                    });
+
+                    switch (clique.Status)
+                    {
+                        case Applications.PointStatus.Keyword when clique.Keyword == "Largura":
+                        {
+                            var l = await ctx.GetDistanceAsync(new DistancePromptOptions(
+                                $"{TipoDeVao(porta).Nome}: largura em metros",
+                                NumeroPadrao: TipoDeVao(porta).LarguraM)
+                            { Sugestao = TipoDeVao(porta).LarguraM });
+                            // A cancelled width prompt only leaves the switch, and the point is
+                            // asked for again.
+                            if (l.Status != Cancelado.OK) break;
+
+                            TipoDeVao(porta).LarguraM = l.Value;
+                            Registrar($"Tipo {TipoDeVao(porta).Nome}: largura {l.Value:0.00} m.");
+                            break;
+                        }
+                        case Applications.PointStatus.Keyword when clique.Keyword == "Virar":
+                            VaoAbreParaEsquerda = !VaoAbreParaEsquerda;
+                            Registrar($"Abre para a {(VaoAbreParaEsquerda ? "esquerda" : "direita")}.");
+                            break;
+                        case Applications.PointStatus.Keyword when clique.Keyword == "Pavimento":
+                            GerenciarPavimentos();
+                            break;
+                        case Applications.PointStatus.Keyword when clique.Keyword == "Girar":
+                            GirarPosicaoDoVao();
+                            break;
+                        case Applications.PointStatus.Keyword when clique.Keyword == "GirarVao":
+                            GirarVaoDePapel(await EscolherVao(ctx, "O vão de que a posição deve ser a gêmea"));
+                            break;
+                        case Applications.PointStatus.Keyword when clique.Keyword == "Folga":
+                        {
+                            var f = await PerguntarFolgaDoVao(ctx, FolgaFixa);
+                            if (!f.cancelado)
+                            {
+                                FolgaFixa = f.folga;
+                                Registrar(FolgaFixa == null
+                                    ? "O vão volta a ser centralizado na parede."
+                                    : $"O vão fica com {FolgaFixa.Value.Metros():0.00} m de folga da ponta da parede.");
+                            }
+                            break;
+                        }
+                        case Applications.PointStatus.OK:
+                            return InserirUmVao(clique.Point, tipo, porta);
+                        default:
+                            return null;
+                    }
+                }
+            }
+        });
+    }
+#else
     private void InserirVao(bool porta) =>
         ExecutarComandoInterativo(porta ? "PORTA" : "JANELA", new ComandoDeVao { janela = this, porta = porta }.ExecutarAsync);
+#endif
 
     /// <summary>Passa o próximo vão para a posição seguinte de abertura e dobradiça, pela mesma
     /// regra que o elemento usa para girar.</summary>

@@ -272,6 +272,59 @@ public partial class JanelaEstrutural : Window
         var espacial = EspacialAtual();
 
         // Each step runs through Tentar, so one failing step is recorded and the others still run.
+#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+        Tentar("memorial", () =>
+        {
+            var (mem, _) = GravarMemorial(Path.Combine(pasta, "Memorial de cálculo.pdf"), semImagens: false, ignorarExtras: true);
+            feitos.Add(mem);
+        });
+        Tentar("resumo para a proposta", () =>
+        {
+            var (resumo, _, _, _) = GravarPropostaRapida(Path.Combine(pasta, "Resumo do galpão.pdf"), ehPacote: true);
+            feitos.Add(resumo);
+        });
+        Tentar("imagem 3D", () =>
+        {
+            var desenhoGeral = PropostaEm3D.DesenhoGeralDaFabrica(_projeto, espacial, (int)Math.Min(palPropostaFig.ActualWidth, 900));
+            Anexar(pasta, "Desenho geral.png", PropostaEm3D.ImagemDaFigura(desenhoGeral, EstiloDoDesenhoGeral()), feitos, falhas);
+            Anexar(pasta, "Galpão por dentro.png", PropostaEm3D.ImagemDoGalpao(calculado.Construcao), feitos, falhas);
+            var detalhes = PropostaEm3D.ImagemDosDetalhes(calculado.Construcao);
+            if (detalhes is not null) Anexar(pasta, "Galpão por dentro (detalhes).png", detalhes, feitos, falhas);
+        });
+        Tentar("pranchas (DWG)", () => Anexar(pasta, "Pranchas.dwg", PranchasEmArquivo.GerarDwg(calculado, DataDoCarimbo()), feitos));
+        Tentar("pranchas (PDF)", () => Anexar(pasta, "Pranchas.pdf", PranchasEmArquivo.GerarPdf(calculado, DataDoCarimbo()), feitos));
+
+        Tentar("arquivos da fábrica", () =>
+        {
+            var n = 0;
+            // n counts files across all factories. It is passed on when a factory's subfolder is
+            // first needed.
+            foreach (var (d, relatorio, _) in FabricasDoCalculo.Casadas(calculado))
+            {
+                string? subpasta = null;
+                for (int i = 0; i < d.ArquivosBinarios.Count; i++)
+                {
+                    var ext = Path.GetExtension(d.NomesBinarios[i]).ToLowerInvariant();
+                    // Only drawing and solid-model files are copied; other attachments are
+                    // skipped.
+                    if (ext is not (".dwg" or ".dxf" or ".sat")) continue;
+                    // The subfolder is created lazily, so a factory with no matching file leaves
+                    // no empty folder.
+                    subpasta ??= SubpastaDaFabrica(pasta, n, relatorio.Entendido.Fabrica);
+                    File.WriteAllBytes(Path.Combine(subpasta, d.NomesBinarios[i]), d.ArquivosBinarios[i]);
+                    n++;
+                }
+            }
+            feitos.Add(n + " arquivo(s)");
+        });
+        Tentar("cargas na fundação", () =>
+        {
+            var n = CalcularEGravarCargasDaFundacao(pasta, out var erro, exigirPronto: false);
+            // A reported error is turned into an exception so Tentar lists it among the failures.
+            if (erro != null) throw new InvalidOperationException(erro);
+            feitos.Add(n + " arquivo(s) de cargas na fundação");
+        });
+#else
         var pacote = new ExportacaoDoPacote { feitos = feitos, falhas = falhas, janela = this, c = calculado, espacial = espacial, pasta = pasta };
         pacote.Tentar("memorial", pacote.GravarMemorial);
         pacote.Tentar("resumo para a proposta", pacote.GravarProposta);
@@ -280,6 +333,7 @@ public partial class JanelaEstrutural : Window
         pacote.Tentar("pranchas (PDF)", pacote.GravarPranchasPdf);
         pacote.Tentar("arquivos da fábrica", pacote.GravarFabrica);
         pacote.Tentar("cargas na fundação", pacote.GravarCargasNaFundacao);
+#endif
 
         StatusText.Text = falhas.Count == 0
             ? $"Pacote do projeto gravado em {pasta}: {string.Join(", ", feitos)}."

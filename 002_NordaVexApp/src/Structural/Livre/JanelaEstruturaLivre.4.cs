@@ -114,6 +114,21 @@ public partial class JanelaEstruturaLivre : Window
 
         ok.Click += (_, _) =>
         {
+#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+            // An empty or blank box leaves that criterion null, which means no restriction on it;
+            // matching is case-insensitive.
+            var grupos = grupo.Text.Trim().Length == 0 ? null : new HashSet<string>([grupo.Text.Trim()], StringComparer.OrdinalIgnoreCase);
+            // The Papel list is filled from Enum.GetValues in declaration order, so SelectedIndex
+            // maps straight to the enum value; a typed text that is not in the list gives index
+            // -1.
+            var papeis = papel.Text.Trim().Length == 0 ? null : new HashSet<PapelLivre>([(PapelLivre)papel.SelectedIndex]);
+            var perfis = perfil.Text.Trim().Length == 0 ? null : new HashSet<string>([perfil.Text.Trim()], StringComparer.OrdinalIgnoreCase);
+            // Index 0 of the Direção list is "vertical" and still counts as a choice, so the value
+            // passed is the index minus one; for example "horizontal" (index 1) becomes 0 and
+            // "inclinada" (index 2) becomes 1. Any index below 1 gives null, which leaves
+            // direction unrestricted.
+            var dirs = direcao.SelectedIndex < 1 ? null : new HashSet<int>([direcao.SelectedIndex - 1]);
+#endif
             // The comma is changed to a dot and the text is parsed with the invariant culture, so
             // "2,5" and "2.5" both give 2.5 on any system. An empty or unreadable box gives null,
             // which leaves that end of the length range open.

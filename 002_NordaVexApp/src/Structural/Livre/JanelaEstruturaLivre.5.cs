@@ -144,10 +144,32 @@ public partial class JanelaEstruturaLivre : Window
         eixo.SelectedIndex = 0;
         eixoDoEspelho.Children.Add(eixo);
         var valor = CampoPequeno("valor (m)", centro.X, eixoDoEspelho);
+#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+        // The combo order is x, y, z but Tela.MapearEixo is fed 0, 2, 1, so the mapping from
+        // screen axis to model axis decides which centre coordinate fills the value box; keep this
+        // index swap in step with the one Espelhar passes through MapearEixo.
+        eixo.SelectionChanged += (_, _) => valor.Text = Fmt(Tela.MapearEixo(eixo.SelectedIndex == 0 ? 0 : eixo.SelectedIndex == 1 ? 2 : 1) switch
+        {
+            0 => centro.X,
+            1 => centro.Y,
+            _ => centro.Z
+        });
+#else
         eixo.SelectionChanged += (_, _) => MostrarPlanoPeloCentro(eixo, valor, centro);
+#endif
         Destino.Children.Add(eixoDoEspelho);
         var copiar = new CheckBox { Content = "Com cópia (o original fica)", IsChecked = true, Margin = new Thickness(0, 0, 0, 6) };
         Destino.Children.Add(copiar);
+#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+        void Espelhar(int eixoTransformado)
+        {
+            if (!Leitura.NumeroTal(valor.Text, Leitura.Qualquer, out var v)) { MessageBox.Show("Número do valor do espelho.", "RaltaVik"); return; }
+            var real = Tela.MapearEixo(eixoTransformado);
+            Transformar(m,
+                posicao => posicao.Coordenada(real) > v ? posicao + 2 * (v - posicao.Coordenada(real)) * UnitVector(real) : (Vetor3?)null,
+                copiar.IsChecked == true && Acrescentar("Espelho " + NomeDoEixo(real) + " = " + Fmt(v)));
+        }
+#endif
         var hMirror = new WrapPanel();
         Botao("Espelhar", () => EspelharSelecao(eixo, valor, copiar), onde: hMirror);
         Destino.Children.Add(hMirror);
@@ -163,7 +185,37 @@ public partial class JanelaEstruturaLivre : Window
         var cz = CampoPequeno("z", centro.Z, rotacao);
         Destino.Children.Add(rotacao);
         var linhaGiro = new WrapPanel();
+#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+        Botao("Girar", () =>
+        {
+            if (!Leitura.NumeroTal(angulo.Text, Leitura.Qualquer, out var graus)) { MessageBox.Show("Número do ângulo.", "RaltaVik"); return; }
+            if (!Leitura.NumeroTal(cx.Text, Leitura.Qualquer, out var px) || !Leitura.NumeroTal(cy.Text, Leitura.Qualquer, out var py) || !Leitura.NumeroTal(cz.Text, Leitura.Qualquer, out var pz))
+            { MessageBox.Show("Números do ponto pelo qual se gira.", "RaltaVik"); return; }
+            // The combo lists Z, X, Y, so index 0 maps screen axis 2, index 1 maps axis 0 and the
+            // rest map axis 1; the rotation formulas below are chosen by the mapped model axis,
+            // not by the combo index.
+            var eixoGiro = eixoDoGiro.SelectedIndex switch { 0 => Tela.MapearEixo(2), 1 => Tela.MapearEixo(0), _ => Tela.MapearEixo(1) };
+            // The factor converts degrees to radians (π/180), so 90° gives cos ≈ 0 and sen = 1.
+            var (cos, sen) = (System.Math.Cos(graus * 0.017453292519943295), System.Math.Sin(graus * 0.017453292519943295));
+            var pivô = new Vetor3(px, py, pz);
+            Transformar(m, posicao =>
+            {
+                var r = posicao - pivô;
+                // Each case is a right-handed rotation about the model axis through the pivot:
+                // about Z, (1, 0, 0) at 90° becomes (0, 1, 0); about Y the sign of the sine flips
+                // to keep the same handedness.
+                var novo = eixoGiro switch
+                {
+                    0 => new Vetor3(r.X * cos - r.Y * sen, r.X * sen + r.Y * cos, r.Z),
+                    1 => new Vetor3(r.X, r.Y * cos - r.Z * sen, r.Y * sen + r.Z * cos),
+                    _ => new Vetor3(r.X * cos + r.Z * sen, r.Y, r.Z * cos - r.X * sen)
+                };
+                return pivô + novo;
+            }, copiar.IsChecked == true && Acrescentar("Giro de " + Fmt(graus) + "°"));
+        }, "Usa a mesma escolha de cópia do espelhar", linhaGiro);
+#else
         Botao("Girar", () => GirarSelecao(eixoDoGiro, cx, cy, cz, angulo, copiar), "Usa a mesma escolha de cópia do espelhar", linhaGiro);
+#endif
         Destino.Children.Add(linhaGiro);
         Subtitulo("Matriz (repetir)");
         Explicacao("Repete o escolhido em linhas e colunas — o pórtico do pergolado ao longo da planta.");
@@ -178,7 +230,25 @@ public partial class JanelaEstruturaLivre : Window
         var bz = CampoPequeno("dz", 0, fila2);
         var bn = CampoPequeno("vezes", 1, fila2, 50);
         var linhaMatriz = new WrapPanel();
+#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+        Botao("Repetir", () =>
+        {
+            // Both repeat counts must read as integers of at least 1; any field that fails aborts
+            // the whole repetition before the model is touched.
+            if (!Leitura.NumeroTal(ax.Text, Leitura.Qualquer, out var ux) || !Leitura.NumeroTal(ay.Text, Leitura.Qualquer, out var uy) || !Leitura.NumeroTal(az.Text, Leitura.Qualquer, out var uz)
+                || !Leitura.Inteiro(an.Text, out var nx) || nx < 1 || !Leitura.NumeroTal(bx.Text, Leitura.Qualquer, out var vx)
+                || !Leitura.NumeroTal(by.Text, Leitura.Qualquer, out var vy) || !Leitura.NumeroTal(bz.Text, Leitura.Qualquer, out var vz)
+                || !Leitura.Inteiro(bn.Text, out var ny) || ny < 1)
+            { MessageBox.Show("Números da matriz (vezes ≥ 1).", "RaltaVik"); return; }
+            // The identity transform leaves positions alone and the repetition is done by Matriz;
+            // the label shows nx + 1 by ny + 1 because the original counts as one of the
+            // repetitions.
+            Transformar(m, posicao => posicao, xs => Matriz(m, xs, new Vetor3(ux, uy, uz), nx, new Vetor3(vx, vy, vz), ny),
+                Acrescentar($"Matriz {nx + 1}×{ny + 1}"));
+        }, "As vezes contam o original", linhaMatriz);
+#else
         Botao("Repetir", () => MatrizDaSelecao(ax, ay, az, an, bx, by, bz, bn), "As vezes contam o original", linhaMatriz);
+#endif
         Destino.Children.Add(linhaMatriz);
     }
     private static string Json(ModeloLivre m) => ArquivoLivre.ParaJson(new EstruturaGravada(m, "", "", ""));

@@ -368,7 +368,17 @@ namespace NordaVex.App.Structural.Livre
             var limpar = new System.Windows.Controls.WrapPanel();
             Botao("Tirar as cargas dos escolhidos (neste caso)", () =>
             {
+#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+                var apagar = new HashSet<CargaLivre>();
+                foreach (var numero in nos) apagar.UnionWith(ModeloLivre.CargasSobreNo(m.Nos[numero], m.Carregamentos[ativoNome]));
+                foreach (var numero in barras) apagar.UnionWith(ModeloLivre.CargasSobreBarra(m.Barras[numero], m.Carregamentos[ativoNome]));
+                // Collected into a set first so a load found through both a node and a bar is
+                // removed once, and removal happens in one pass.
+                m.Caso(ativoNome).Cargas.RemoveAll(apagar.Contains);
+                _editor.Notifica();
+#else
                 MudarModelo(x => EditorLivre.TirarCargas(x, ativoNome, selecao));
+#endif
             }, "", limpar);
             Formulario.Children.Add(limpar);
         }
