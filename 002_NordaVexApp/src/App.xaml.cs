@@ -25,6 +25,8 @@ public partial class App : Application
         CentralDeSuporte.Instalar(this);
         var config = AppSettings.Carregar();
         Tema.Aplicar(config.TemaClaro);
+        // PDF underlays in opened drawings take the real page size (an invalid one falls back to A4 in the importer).
+        NordaVex.Io.DwgImporter.MedirPaginaDePdf = (caminho, pagina) => PdfRaster.Medir(caminho, pagina) is var m ? (m.LarguraEmPontos, m.AlturaEmPontos) : default;
         AberturaDaLicenca.Apresentar();
 
         // The last module used opens straight away when the settings say not to ask.

@@ -158,8 +158,8 @@ namespace NordaVex.App
                     ? a.GetDouble() : 0;
                 var papel = c.TryGetProperty("papel", out var p) ? p.GetString() ?? "" : "";
                 // Rooms without a name or with area ≤ 0 are skipped silently. Names are
-                // upper-cased with the invariant culture, and any papel outside the three known
-                // values becomes Servico.
+                // upper-cased with the invariant culture, and any papel outside the three named
+                // below becomes Social.
                 if (nome.Length > 0 && area > 0)
                     pedido.Comodos.Add(new ComodoPedido(nome.ToUpperInvariant(), area, papel switch
                     {

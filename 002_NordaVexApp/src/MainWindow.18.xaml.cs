@@ -409,8 +409,8 @@ public partial class MainWindow : Window
     /// <summary>O tipo atual da rede, se servir para esta camada; senão, o primeiro que serve ou o padrão do catálogo.</summary>
     ElementType TipoDeRede(string camada)
     {
-        // Matching rule per layer: water by path kind, cabling by any logic network, gas by the
-        // gas network, and everything else (the conduit layer) by route path kind.
+        // Matching rule: a network type drawn on this command's layer (water, cabling, gas or the
+        // conduit layer).
         bool edp(ElementType t) => t.Especie == ElementKind.Rede && t.Camada == camada;
         if (_tipoAtual.TryGetValue(ElementKind.Rede, out var tipo) && edp(tipo))
             return tipo;

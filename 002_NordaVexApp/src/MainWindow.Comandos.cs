@@ -229,7 +229,7 @@ public partial class MainWindow
         }
         else if (e.Key == System.Windows.Input.Key.F10)
         {
-            DefinirModoAngular(_ui.ModoAngular == AngleMode.Orto ? AngleMode.Livre : AngleMode.Orto);
+            DefinirModoAngular(_ui.ModoAngular == AngleMode.Polar45 ? AngleMode.Livre : AngleMode.Polar45);
             e.Handled = true;
         }
         else if (e.Key == System.Windows.Input.Key.F4)

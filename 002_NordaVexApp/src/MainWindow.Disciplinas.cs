@@ -141,15 +141,7 @@ public partial class MainWindow : Window
             FileName = "composicoes-instalacoes.json",
         };
         if (dialogo.ShowDialog(this) != true) return;
-        try
-        {
-            System.IO.File.WriteAllText(dialogo.FileName, pacote.ParaJson(), new System.Text.UTF8Encoding(false));
-        }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
-        {
-            Dialogos.Erro(this, "Não foi possível gravar o arquivo:\n" + ex.Message);
-            return;
-        }
+        System.IO.File.WriteAllText(dialogo.FileName, pacote.ParaJson(), new System.Text.UTF8Encoding(false));
         Registrar($"{pacote.Composicoes.Count} composição(ões) gravada(s) em {System.IO.Path.GetFileName(dialogo.FileName)}.");
         if (_config.UrlDoSistema.Length > 0) await EnviarPacoteAoSistemaAsync(pacote);
     }

@@ -264,14 +264,14 @@ public partial class MainWindow
     private void AjustarDiagonais()
     {
         var t = _galpao.ParametrosDaTesoura;
-        // Form X skips the compatibility check, so its pattern is always kept as it is.
+        // AlmaCheia skips the compatibility check, so its pattern is always kept as it is.
         if (t.Forma == FormaDaTesoura.AlmaCheia ||
             TrussParameters.PadraoServe(t.Forma, t.Padrao, t.AguasEfetivas))
         {
             return;
         }
-        // The fallback depends only on the form: Diagonal gets UmBanzo, and every other form gets
-        // Pendurada.
+        // The fallback depends only on the form: Shed gets Pratt (Automatico doesn't serve it), and
+        // every other form gets Automatico.
         var padrao = t.Forma == FormaDaTesoura.Shed ? PadraoDeDiagonais.Pratt : PadraoDeDiagonais.Automatico;
         Registrar($"O padrão {TrussParameters.Nome(t.Padrao)} não se aplica à forma " +
                   $"{TrussParameters.Nome(t.Forma).ToLowerInvariant()}; ficou {TrussParameters.Nome(padrao)}.");

@@ -134,6 +134,12 @@ public partial class MainWindow : Window
     {
         if (AbasVisiveis.Count == 0) RecalcularAbasVisiveis();
         AbasDaFaixa.Children.Clear();
+        // No canto esquerdo: o botão ☰ (o catálogo inteiro e os interruptores) e o acesso rápido.
+        var catalogo = new Button { Content = "☰", Style = TryFindResource("BotaoDeIcone") as Style, Padding = new Thickness(8d, 3d, 8d, 3d) };
+        catalogo.Click += (_, _) => AbrirMenuDoCatalogo(catalogo);
+        AbasDaFaixa.Children.Add(catalogo);
+        foreach (BotaoDaFaixa rapido in FaixaDeOpcoes.AcessoRapido)
+            AbasDaFaixa.Children.Add(NovoBotao(rapido, "BotaoDeIcone", Icone(rapido.Icone, 16d), double.NaN, double.NaN));
         for (int i = 0; i < AbasVisiveis.Count; i++)
         {
             int indice = i;
@@ -187,6 +193,46 @@ public partial class MainWindow : Window
                 BorderThickness = new Thickness(0d, 0d, 1d, 0d),
             });
         }
+    }
+
+    /// <summary>O menu ☰: a faixa inteira em texto, aba por aba (também o que só vive no menu), com os interruptores em Exibir e Precisão.</summary>
+    private void AbrirMenuDoCatalogo(Button botao)
+    {
+        var menu = new ContextMenu { PlacementTarget = botao };
+        foreach (AbaDaFaixa aba in FaixaDeOpcoes.Abas.Where(AbaPermitida))
+        {
+            var itemDaAba = new MenuItem { Header = aba.Titulo };
+            foreach (BotaoDaFaixa b in aba.Grupos.SelectMany(g => g.Botoes))
+            {
+                var item = new MenuItem { Header = b.Rotulo, ToolTip = b.Dica };
+                item.Click += (_, _) => ExecutarComando(b.Comando);
+                itemDaAba.Items.Add(item);
+            }
+            if (aba.Titulo == "Exibir")
+            {
+                itemDaAba.Items.Add(Marcavel("Tema claro", _ui.TemaClaro, c => { DefinirTemaClaro(c); MontarFaixa(); }));   // a faixa pega as cores ao ser montada
+                itemDaAba.Items.Add(Marcavel("Fundo claro no desenho", _ui.FundoClaro, DefinirFundoClaro));
+            }
+            if (aba.Titulo == "Precisão")
+            {
+                itemDaAba.Items.Add(Marcavel("ORTO (F8)", _ui.ModoAngular == AngleMode.Orto, c => DefinirModoAngular(c ? AngleMode.Orto : AngleMode.Livre)));
+                itemDaAba.Items.Add(Marcavel("POLAR (F10)", _ui.ModoAngular == AngleMode.Polar45, c => DefinirModoAngular(c ? AngleMode.Polar45 : AngleMode.Livre)));
+                itemDaAba.Items.Add(Marcavel("ENGATE (F3)", _ui.EngatesLigados, DefinirEngatesLigados));
+                itemDaAba.Items.Add(Marcavel("RASTREIO (F11)", _ui.RastreioLigado, DefinirRastreio));
+                itemDaAba.Items.Add(Marcavel("Entrada dinâmica (F12)", _ui.EntradaDinamica, DefinirEntradaDinamica));
+                itemDaAba.Items.Add(Marcavel("ESPESSURA", _ui.MostrarEspessura, c => { _ui.MostrarEspessura = c; SincronizarInterruptores(); CanvasView.InvalidateVisual(); }));
+                itemDaAba.Items.Add(Marcavel("GRADE (F7)", _ui.MostrarGrade, DefinirGrade));
+            }
+            menu.Items.Add(itemDaAba);
+        }
+        menu.IsOpen = true;
+    }
+
+    private static MenuItem Marcavel(string titulo, bool marcado, Action<bool> definir)
+    {
+        var item = new MenuItem { Header = titulo, IsCheckable = true, IsChecked = marcado };
+        item.Click += (_, _) => definir(item.IsChecked);
+        return item;
     }
 
     /// <summary>O ícone (a geometria Ic* dos recursos) no tamanho pedido.</summary>

@@ -38,15 +38,11 @@ public partial class MainWindow : Window
     private double MmPorUnidadeDoEspaco(Layout? espaco)
         => espaco is not null ? 1 : MeasurementUnits.MetrosPorUnidade(_ultimaUnidade) * 1000;
 
-    /// <summary>As impressoras instaladas; sem serviço de impressão, nenhuma (o PDF continua valendo).</summary>
+    /// <summary>As impressoras instaladas.</summary>
     private static IReadOnlyList<string> Impressoras()
     {
-        try
-        {
-            using var servidor = new LocalPrintServer();
-            return servidor.GetPrintQueues().Select(f => f.FullName).ToList();
-        }
-        catch (Exception) { return Array.Empty<string>(); }
+        using var servidor = new LocalPrintServer();
+        return servidor.GetPrintQueues().Select(f => f.FullName).ToList();
     }
 
     private void AbrirPlotagem(bool pdf, BoundingBox? janela = null)
@@ -118,25 +114,14 @@ public partial class MainWindow : Window
                 FileName = Path.GetFileNameWithoutExtension(_aba?.Titulo ?? "desenho") + ".pdf",
             };
             if (dialogo.ShowDialog(this) != true) return;
-            try
-            {
-                DrawingOutput.ExportPdf(dialogo.FileName, paginas);
-                Registrar($"{paginas.Count} página(s) gravada(s) em {Path.GetFileName(dialogo.FileName)}.");
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                Dialogos.Erro(this, "Não foi possível gravar o PDF:\n" + ex.Message);
-            }
+            DrawingOutput.ExportPdf(dialogo.FileName, paginas);
+            Registrar($"{paginas.Count} página(s) gravada(s) em {Path.GetFileName(dialogo.FileName)}.");
             return;
         }
 
         var impressao = new PrintDialog();
-        try
-        {
-            using var servidor = new LocalPrintServer();
+        using (var servidor = new LocalPrintServer())
             impressao.PrintQueue = servidor.GetPrintQueues().FirstOrDefault(f => f.FullName == saida) ?? impressao.PrintQueue;
-        }
-        catch (Exception) { }
         const double DipsPorMm = 96 / 25.4;
         for (int copia = 0; copia < copias; copia++)
         {

@@ -283,6 +283,11 @@ namespace NordaVex.App
             MontarFaixa();
             MontarShellDoProjeto();
             LigarAtualizacao();
+            // A etiqueta da licença na barra de estado acompanha o Licenciamento; a faixa refaz os cadeados.
+            LicencaTexto.Text = DireitosAtuais.Resumo;
+            System.Action licencaMudou = () => Dispatcher.BeginInvoke(() => { LicencaTexto.Text = DireitosAtuais.Resumo; MontarFaixa(); });
+            NordaVex.App.Licenca.Licenciamento.Mudou += licencaMudou;
+            Closed += (_, _) => NordaVex.App.Licenca.Licenciamento.Mudou -= licencaMudou;
             CarregarPlugins();
             // Cópia de recuperação a cada AutoSave.Intervalo.
             var autoSave = new System.Windows.Threading.DispatcherTimer { Interval = AutoSave.Intervalo };

@@ -19,13 +19,7 @@ public static class ManualDeValidacaoPdf
         var reprovados = ManualDeValidacao.RodarTodos().Count(r => !r.Passa);
         MemorialPdf.Gravar(ManualDeValidacao.ComoDocumento(), caminho);
         if (abrir)
-        {
-            try { Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true }); }
-            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
-            {
-                // Sem leitor de PDF registrado: o arquivo fica gravado.
-            }
-        }
+            Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true });
         return reprovados;
     }
 }

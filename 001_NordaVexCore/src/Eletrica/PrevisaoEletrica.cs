@@ -112,11 +112,11 @@ public static class PrevisaoEletrica
     /// Calcula a previsão de pontos para cada ambiente.
     /// </summary>
     /// <param name="ambientes">ambientes desenhados na planta; os de área nula são ignorados.</param>
-    /// <param name="lancados">dado o nome DESTE ambiente, devolve (tomadas de uso geral, tomadas de uso específico) que o
+    /// <param name="lancados">dado o nome DESTE ambiente, devolve (pontos de luz, tomadas de uso geral) que o
     ///   projetista já lançou nele — o saldo «falta lançar» considera as de uso geral.</param>
     public static IReadOnlyList<PrevisaoDoAmbiente> Prever(
         IEnumerable<AmbienteParaPrevisao> ambientes,
-        Func<string, (int TomadasUsoGerais, int TomadasUsoEspecificasTUE)> lancados)
+        Func<string, (int Luzes, int TomadasUsoGerais)> lancados)
     {
         // Rooms with zero or negative area are dropped before both the project-wide sum and the
         // per-room rows, so they neither produce a row nor add to the count.
@@ -132,7 +132,7 @@ public static class PrevisaoEletrica
             var nTom = Nbr5410.NumeroDeTomadas(cat, a.AreaM2, a.PerimetroM);
             // The callback is invoked once per room with the room name. Two rooms with the same
             // name receive the same drawn counts.
-            var (tomLanc, tueLanc) = lancados(a.Nome);
+            var (luzLanc, tomLanc) = lancados(a.Nome);
             linhas.Add(new PrevisaoDoAmbiente(
                 a.Nome,
                 cat,
@@ -141,8 +141,8 @@ public static class PrevisaoEletrica
                 Nbr5410.CargaDeIluminacaoVA(a.AreaM2), // pontos de luz NÃO entram na conta de tomadas
                 nTom,
                 Nbr5410.PotenciaDasTomadasVA(cat, nTom, muitasTomadasEmSalaOuBanheiro),
+                luzLanc,
                 tomLanc,
-                tueLanc,
                 Math.Max(0, nTom - tomLanc)));
         }
         return linhas;

@@ -69,13 +69,6 @@ public class Document
     public HatchPatternTable HatchPatterns { get; } = new();
     public DimensionStyleTable DimensionStyles { get; } = new();
 
-    /// <summary>Escalas de anotação pelo nome: o fator de papel (1:50 é 0,02) e o rótulo mostrado.</summary>
-    public System.Collections.Generic.Dictionary<string, (double FatorDePapel, string Rotulo)> EscalasDeAnotacao { get; } =
-        new(System.StringComparer.CurrentCultureIgnoreCase);
-
-    /// <summary>Os nomes das escalas de anotação.</summary>
-    public System.Collections.Generic.IEnumerable<string> AnnotationScales => EscalasDeAnotacao.Keys;
-
     /// <summary>Definições de bloco do arquivo. Lookup case-insensitivo, como o AutoCAD.</summary>
     public System.Collections.Generic.Dictionary<string, Block> Blocks { get; } =
         new(System.StringComparer.OrdinalIgnoreCase);

@@ -63,10 +63,6 @@ public sealed class ViewportEntity : Entity
     /// <summary>Escala da visão em relação ao papel (>1 = ampliado).</summary>
     public double Escala => ViewHeight > 1e-12 ? Height / ViewHeight : 1.0;
 
-    /// <summary>Uma escala em texto: abaixo de 1 é redução ("1:50" para 0,02); de 1 para cima, só o número.</summary>
-    public static string EscalaEmTexto(double fator)
-        => fator > 0 && fator < 1 ? $"1:{1 / fator:0.#}" : $"{fator:0.#}";
-
     public double MinX => Center.X - Width / 2;
     public double MaxX => Center.X + Width / 2;
     public double MinY => Center.Y - Height / 2;

@@ -146,7 +146,7 @@ public static class PlanosDosComandos
         var tabela = new Dictionary<AppCommand, PlanoDoComando>();
         foreach (var comando in Livres)
         {
-            // Free commands still get a module, Base, but their Leitura nature makes Recusa pass
+            // Free commands still get a module, Desenho, but their Leitura nature makes Recusa pass
             // them before any module check.
             tabela.Add(comando, new PlanoDoComando(ModuloDeVenda.Desenho, NaturezaDoComando.Leitura));
         }
@@ -162,12 +162,12 @@ public static class PlanosDosComandos
         }
 
         // ERP commands carry two checks: the internal license first, then the module, which falls
-        // back to Base when the entry has none.
+        // back to Desenho when the entry has none.
         foreach (var (modulo, comandos) in DoErp)
         {
             foreach (var comando in comandos)
             {
-                // A null module means Base, so ConfigurarSistema also needs a license that is not
+                // A null module means Desenho, so ConfigurarSistema also needs a license that is not
                 // read-only.
                 tabela.Add(comando, new PlanoDoComando(modulo ?? ModuloDeVenda.Desenho, NaturezaDoComando.Erp));
             }
@@ -207,8 +207,8 @@ public static class PlanosDosComandos
     /// </remarks>
     public static string? Recusa(Direitos direitos, AppCommand comando)
     {
-        // An unlisted command is treated as a Modelagem edit, so it refuses unless the license
-        // includes Modelagem.
+        // An unlisted command is treated as a Projeto edit, so it refuses unless the license
+        // includes Projeto.
         var plano = De(comando) ?? new PlanoDoComando(ModuloDeVenda.Projeto, NaturezaDoComando.Edicao);
         // Read-only commands pass every license, read-only and trial included, before any module
         // is checked.
@@ -223,7 +223,7 @@ public static class PlanosDosComandos
             return "Este comando fala com o sistema de gestão da Orvalia e só existe na licença interna da Orvalia.";
         }
         // For an ERP command an internal license still needs the module; ExportarComposicoes also
-        // needs InstalacoesEletricas.
+        // needs Eletrica.
         if (Libera(direitos, plano.Modulo))
         {
             return null;
@@ -250,7 +250,7 @@ public static class PlanosDosComandos
         {
             return direitos.Inclui(modulo);
         }
-        // Base is never looked up in the module list, so any license that is not read-only unlocks
+        // Desenho is never looked up in the module list, so any license that is not read-only unlocks
         // it.
         return !direitos.SomenteLeitura;
     }

@@ -61,31 +61,20 @@ public static class ErpBridge
 
     /// <summary>
     /// As composições dos .json da pasta (cada um, uma lista de composições), guardadas também na cópia local;
-    /// sem pasta, ou se ela não se deixa ler, a cópia local.
+    /// sem pasta (ou sem composição nela), a cópia local.
     /// </summary>
     public static CompositionLibrary CarregarBiblioteca(string pasta)
     {
         var biblioteca = new CompositionLibrary();
-        try
-        {
-            if (pasta.Trim().Length > 0 && Directory.Exists(pasta))
-                foreach (var arquivo in Directory.GetFiles(pasta, "*.json"))
-                    biblioteca.Absorver(File.ReadAllText(arquivo));
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
-        {
-            biblioteca = new CompositionLibrary();
-        }
+        if (pasta.Trim().Length > 0 && Directory.Exists(pasta))
+            foreach (var arquivo in Directory.GetFiles(pasta, "*.json"))
+                biblioteca.Absorver(File.ReadAllText(arquivo));
         if (biblioteca.Count > 0)
         {
             GuardarNoCache(biblioteca);
             return biblioteca;
         }
-        try
-        {
-            if (File.Exists(CaminhoDoCache)) biblioteca.Absorver(File.ReadAllText(CaminhoDoCache));
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        if (File.Exists(CaminhoDoCache)) biblioteca.Absorver(File.ReadAllText(CaminhoDoCache));
         return biblioteca;
     }
 

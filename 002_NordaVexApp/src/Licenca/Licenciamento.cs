@@ -114,7 +114,7 @@ namespace NordaVex.App.Licenca
         private static Direitos? DaVersaoDeTesteAntiga(DateTime agora)
         {
             var validade = ValidadeDeTeste.Verificar();
-            // An old-style trial counts only when its check is not Absent and it has an expiry
+            // An old-style trial counts only when its check is not SemLimite and it has an expiry
             // date; otherwise null sends the caller to viewer rights.
             var expira = validade.Situacao != SituacaoDaValidade.SemLimite
                 && validade.Expira is { } fim ? fim : (DateTime?)null;

@@ -41,7 +41,7 @@ public partial class JanelaEstrutural : Window
         Formulario.Children.Add(linha);
 
         var formaAtual = _projeto.Tesoura.Forma;
-        if (formaAtual != FormaDaTesoura.AlmaCheia)   // a cumeeira não tem diagonais
+        if (formaAtual != FormaDaTesoura.AlmaCheia)   // o pórtico de alma cheia não tem diagonais
         {
             Subtitulo("Diagonais");
 

@@ -115,7 +115,7 @@ public sealed record CalhasDoGeminado(
             }
         }
 
-        // Only these two truss forms, with no custom truss, get zero rise. Every other case adds
+        // Only the flat truss form, with no custom truss, gets zero rise. Every other case adds
         // the inclined-rain increment.
         var inclinada = p.TesouraPersonalizada is not null
             || p.Tesoura.Forma is not FormaDaTesoura.Plana;

@@ -193,7 +193,7 @@ public static partial class LigacoesDoGalpao
         // The detailing routine works in mm and MPa, hence the ×1000 and /1000; the result is
         // rounded up to 50 mm.
         double ancoragem = Acima(RebarDetailing.AncoragemNecessaria(DiametroAdotado * 1000, fck.Fck / 1000,
-            CategoriaDoVergalhao.CA50, true, Math.Max(fracaoDaTracao, 0.3), true, 1.4) / 1000, 0.050);
+            CategoriaDoVergalhao.CA25, true, Math.Max(fracaoDaTracao, 0.3), true, 1.4) / 1000, 0.050);
         // Total bolt length adds the grout, the plate, 1.2ø above it and 30 mm to the anchorage
         // length.
         double comprimentodaRaiz = ancoragem + Graute + cap + 1.2 * DiametroAdotado + 0.03;

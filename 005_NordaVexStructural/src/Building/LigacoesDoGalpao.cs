@@ -120,7 +120,7 @@ public static partial class LigacoesDoGalpao
             // length the plate sizing already asked for.
             double chumbComp = System.Math.Max(
                 Acima(NordaVex.Core.Building.RebarDetailing.AncoragemNecessaria(chapa.DiametroDoChumbador * 1000,
-                    ConcretoDaFundacaoLivre.Fck / 1000d, NordaVex.Core.Building.CategoriaDoVergalhao.CA50, true /* com gancho */, usoChumb,
+                    ConcretoDaFundacaoLivre.Fck / 1000d, NordaVex.Core.Building.CategoriaDoVergalhao.CA25, true /* com gancho */, usoChumb,
                     true, 1.4) / 1000d, 0.05),
                 chapa.ComprimentoDeAncoragem);
 

@@ -131,20 +131,4 @@ public class EdicaoTests
         Assert.Equal(new Point2(50, 50), achados.Single(a => a.Categoria == "Comprimento zero").Onde);
         Assert.Equal(5, doc.Entities.Count); // só olha: nada sai do desenho
     }
-
-    [Fact]
-    public void Escala_de_anotacao_nasce_com_rotulo_num_passo_so_de_desfazer()
-    {
-        var doc = new Document();
-        var pilha = new UndoStack();
-        pilha.Do(new CompositeCommand(
-            [new AddAnnotationScaleCommand("Escala 1:50", 1 / 50.0),
-             new SetAnnotationScaleLabelCommand("Escala 1:50", "1:" + ViewportEntity.EscalaEmTexto(50))], "Escala"), doc);
-        Assert.Equal(["Escala 1:50"], doc.AnnotationScales);
-        Assert.Equal((0.02, "1:50"), doc.EscalasDeAnotacao["escala 1:50"]);
-        Assert.Equal("Escala " + ViewportEntity.EscalaEmTexto(1 / 50.0), doc.AnnotationScales.Single());
-
-        pilha.Undo(doc);
-        Assert.Empty(doc.AnnotationScales);
-    }
 }

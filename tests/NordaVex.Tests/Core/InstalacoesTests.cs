@@ -20,7 +20,7 @@ public class InstalacoesTests
     {
         var previsao = PrevisaoEletrica.Prever(
             [new AmbienteParaPrevisao("Sala", 20, 18), new AmbienteParaPrevisao("Cozinha", 9, 12), new AmbienteParaPrevisao("Vazio", 0, 0)],
-            nome => nome == "Sala" ? (1, 0) : (0, 0));
+            nome => nome == "Sala" ? (2, 1) : (0, 0)); // (luzes, tomadas de uso geral) lançadas, como a janela conta
 
         Assert.Equal(2, previsao.Count); // ambiente sem área fica de fora
         var sala = previsao[0];
@@ -28,10 +28,12 @@ public class InstalacoesTests
         Assert.Equal(280, sala.IluminacaoVA);   // 100 VA + 3 × 60 VA
         Assert.Equal(4, sala.TomadasMinimas);   // uma a cada 5 m de perímetro
         Assert.Equal(400, sala.TomadasVA);      // 100 VA por ponto fora de cozinha e banheiro
-        Assert.Equal(3, sala.TomadasFaltam);
+        Assert.Equal((2, 1, 3), (sala.LuzesLancadas, sala.TomadasLancadas, sala.TomadasFaltam));
+        Assert.False(sala.FaltaLuz);
         var cozinha = previsao[1];
         Assert.Equal(4, cozinha.TomadasMinimas); // uma a cada 3,5 m
         Assert.Equal(1900, cozinha.TomadasVA);   // 3 × 600 + 1 × 100
+        Assert.True(cozinha.FaltaLuz);
     }
 
     [Theory]

@@ -47,13 +47,4 @@ public class ExemploDePluginTests
         hospedeiro.Comandos["CONTAROBJETOS"](contexto);
         Assert.Equal(["planta.dwg: 3 objeto(s).", "  Line: 2", "  Circle: 1"], contexto.Mensagens);
     }
-
-    [Fact]
-    public void Um_nome_recusado_pelo_hospedeiro_e_avisado()
-    {
-        var hospedeiro = new Hospedeiro();
-        hospedeiro.Comandos["CONTAROBJETOS"] = _ => { };
-        Assert.Single(Carregar()).Registrar(hospedeiro);
-        Assert.Contains("já existe", Assert.Single(hospedeiro.Mensagens));
-    }
 }

@@ -3,6 +3,7 @@ using NordaVex.Structural.Design.Concrete;
 using NordaVex.Structural.Design.Connections;
 using NordaVex.Structural.Design.Fire;
 using NordaVex.Structural.Materials;
+using NordaVex.Structural.Reporting;
 using Xunit;
 
 namespace NordaVex.Tests.Structural;
@@ -53,6 +54,11 @@ public class GalpaoTests
         Assert.NotEmpty(e.Verificacoes);
         Assert.Contains(e.Comparacao, g => g.Grupo == "Terças");
         Assert.True(double.IsFinite(e.DeslocamentoTransversal.Solicitante));
+
+        // O memorial do galpão calculado, com a conferência espacial, como a janela o monta.
+        var memorial = MemorialDoGalpao.Montar(Calculado.Value, "Obra", "Cliente", "Eng.", e);
+        Assert.True(memorial.Passa);
+        Assert.Contains(memorial.Secoes, s => s.Titulo.Contains("Análise espacial", StringComparison.Ordinal));
     }
 
     [Fact]

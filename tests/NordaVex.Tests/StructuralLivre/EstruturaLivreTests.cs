@@ -65,6 +65,11 @@ public class EstruturaLivreTests
         // A correção sugerida (o perfil automático, a base, ...) é testada e alguma passa.
         Assert.Contains(SugestoesDaEstruturaLivre.Testar(m, reprovado, TabelaDeCustos.Padrao), s => s.Passa);
 
+        // Com permanente e sobrecarga mas sem vento, o aviso é o do vento; só com o peso próprio, o da falta de carga.
+        Assert.Contains(DiagnosticoLivre.Diagnosticar(m), p => p.Texto.StartsWith("Sem caso de vento", StringComparison.Ordinal));
+        Assert.Contains(DiagnosticoLivre.Diagnosticar(m with { Casos = [new CasoLivre("Peso próprio", TipoDeCarga.PesoProprio)] }),
+            p => p.Texto.Contains("Permanente ou Operacional", StringComparison.Ordinal));
+
         var solto = EditorLivre.NovaBarra(Portico(), new Vetor3(10, 0, 0), new Vetor3(10, 0, 3), new BarraLivre(0, 0)).Modelo;
         Assert.Contains(DiagnosticoLivre.Diagnosticar(solto), p => p.Gravidade == GravidadeDoProblema.Erro);
     }

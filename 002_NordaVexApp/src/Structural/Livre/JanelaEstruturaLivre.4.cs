@@ -164,8 +164,8 @@ public partial class JanelaEstruturaLivre : Window
         // The panel is rebuilt only while the Modelo step is shown; the branch below calls
         // MostrarEtapa when the step changes.
         if (_etapa == EtapaLivre.Modelo) AgendarRemontar();
-        // Any tool except Nenhuma brings the list back to the Modelo step, so the panel for that
-        // tool is shown. Choosing Nenhuma keeps the current step.
+        // Any tool except Escolher brings the list back to the Modelo step, so the panel for that
+        // tool is shown. Choosing Escolher keeps the current step.
         if (_etapa != EtapaLivre.Modelo && f != FerramentaLivre.Escolher) { _lista.Selecionar(EtapaLivre.Modelo); MostrarEtapa(EtapaLivre.Modelo); }
         Desenho.Focus();
     }

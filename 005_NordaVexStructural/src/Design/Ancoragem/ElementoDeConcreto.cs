@@ -22,7 +22,7 @@ public sealed record ElementoDeConcreto
     public double BordaYPositiva { get; init; } = double.PositiveInfinity;
     public bool Fissurado { get; init; } = true;
     public bool ArmaduraDensa { get; init; }
-    public ArmaduraDaBorda ArmaduraDaBorda { get; init; } = ArmaduraDaBorda.Nenhuma;
+    public ArmaduraDaBorda ArmaduraDaBorda { get; init; } = ArmaduraDaBorda.Moderada;
 
     /// <summary>fck em MPa (N/mm²), como as equações do Anexo M pedem.</summary>
     public double FckMPa => Fck / 1000.0;

@@ -1,7 +1,7 @@
 using NordaVex.Structural.Design.Ancoragem;
 
 namespace NordaVex.Structural.Design.Ancoragem;
-public enum ArmaduraDaBorda { Nenhuma, BarraComEstribos }
+public enum ArmaduraDaBorda { Nenhuma, BarraComEstribos, Moderada }
 public enum CabecaDoChumbador { PorcaEArruela, PlacaQuadrada, PorcaSextavada }
 /// <summary>
 /// Outro covers failure modes that fit none of tension, shear or their interaction.
