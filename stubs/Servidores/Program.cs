@@ -15,7 +15,7 @@ using var licencas = new ServidorDeLicencas(int.Parse(Opcao("licencas", "8702"))
 using var suporte = new ReceptorDeSuporte(int.Parse(Opcao("suporte", "8703")), Path.GetFullPath(Opcao("pasta", "suporte-recebido")));
 
 Console.WriteLine($"Modelo de linguagem:  {modelo.Endereco}  (NORDAVEX_IA)");
-Console.WriteLine($"Servidor de licenças: {licencas.Endereco}  (recusa todo pedido)");
+Console.WriteLine($"Servidor de licenças: {licencas.Endereco}  (NORDAVEX_LICENCAS; recusa todo pedido)");
 Console.WriteLine($"Receptor de suporte:  {suporte.Endereco}  (NORDAVEX_SUPORTE)");
 Console.WriteLine("Ctrl+C para parar.");
 
