@@ -17,4 +17,4 @@ public enum TipoDeComposto { DuplaCantoneira, Caixa, CostasComCostas }
 /// member needs the next free bit (2048).
 /// </summary>
 [Flags]
-public enum TiposDePerfil { Nenhum = 0, USimples = 1, Ue = 2, Z = 4, CaixaDeU = 8, DuplaCantoneira = 16, Cantoneira = 32, TuboRedondo = 64, TuboRetangular = 128, PerfilI = 256, UCostas = 512, UEncaixe = 1024 }
+public enum TiposDePerfil { Nenhum = 0, USimples = 1, Ue = 2, Z = 4, CaixaDeU = 8, DuplaCantoneira = 16, Cantoneira = 32, TuboRedondo = 64, TuboRetangular = 128, PerfilI = 256, UCostas = 512, UEncaixe = 1024, BarraRedonda = 2048 }

@@ -606,7 +606,7 @@ public partial class JanelaEstruturaLivre : Window
     private TabelaDaEstrutura _tabela = null!;
 
     private ModeloPronto? _modeloAInserir;
-    private const TiposDePerfil BarraRedondaTag = (TiposDePerfil)2048; // fora das marcas de TiposDePerfil: a barra redonda não é um tipo de perfil
+    private const TiposDePerfil BarraRedondaTag = TiposDePerfil.BarraRedonda;
     private System.Nullable<System.Double> _alturaDoVento;
 
     private readonly EditorLivreNaTela _editor;
