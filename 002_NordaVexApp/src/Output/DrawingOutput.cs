@@ -67,7 +67,7 @@ public static class DrawingOutput
     {
         // Disposal order closes the PDF document before the stream it writes into.
         using var fluxo = new SKFileWStream(caminho);
-        using var pdf = SKDocument.CreatePdf(fluxo);
+        using var pdf = (fluxo.IsValid ? SKDocument.CreatePdf(fluxo) : null) ?? throw new InvalidOperationException("Não deu para criar o documento PDF.");
         foreach (var pagina in paginas)
         {
             var posicao = pagina.Posicao;

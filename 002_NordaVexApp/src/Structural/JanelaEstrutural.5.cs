@@ -272,7 +272,7 @@ public partial class JanelaEstrutural : Window
         var espacial = EspacialAtual();
 
         // Each step runs through Tentar, so one failing step is recorded and the others still run.
-#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+#if NORDAVEX_REPEAT_COPIES // an older form of the package, written against types that exist nowhere (PropostaEm3D, FabricasDoCalculo) and left out of the build; the #else writes the package through ExportacaoDoPacote
         Tentar("memorial", () =>
         {
             var (mem, _) = GravarMemorial(Path.Combine(pasta, "Memorial de cálculo.pdf"), semImagens: false, ignorarExtras: true);

@@ -420,7 +420,7 @@ public partial class JanelaEstrutural
             Botao("Voltar à lista padrão", () =>
             {
                 _projeto = _projeto with { PerfisPermitidos = new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase) };
-                // Setting the list to null drops the lists saved for every group, not only this
+                // An empty PerfisPermitidos drops the lists saved for every group, not only this
                 // one. The page is redrawn so the checkboxes show the defaults again.
                 Adiar(() => MostrarEtapa(EtapaDoCalculo.Perfis));
             }, "banzos em U 100×40, 127×50 e 150×50 (2,25 a 3,00); montantes e diagonais "

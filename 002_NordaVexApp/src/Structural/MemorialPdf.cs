@@ -48,7 +48,7 @@ public static class MemorialPdf
             tmp.Close();
         }
         using var fonte = new SKFileWStream(caminho);
-        using var pdf = SKDocument.CreatePdf(fonte) ?? throw new InvalidOperationException("Não deu para criar o documento PDF.");
+        using var pdf = (fonte.IsValid ? SKDocument.CreatePdf(fonte) : null) ?? throw new InvalidOperationException("Não deu para criar o documento PDF.");
         // The final pass passes in the page numbers measured above. The contents page then prints
         // them, and everything else draws exactly as in the measuring pass.
         Escrever(pdf, memorial, galpao, espacial, figuras, paginas, dados);

@@ -61,8 +61,7 @@ public partial class JanelaEstruturaLivre : Window
         var por = _editor.SoOVisivel(EditorLivre.Filtrar(_editor.Modelo, filtro, PerfilDoGrupo));
         // This selection keeps only what is visible in the view.
         _editor.Selecionar(somar ? _editor.Selecao.Mais(por) : por);
-        // Unlike the dialog, this count covers only the bars the filter found, not the total after
-        // adding.
+        // The count covers only the bars the filter found, not the total after adding.
         StatusText.Text = $"{por.Barras.Count} barra(s) escolhida(s) pelo filtro.";
     }
 
@@ -114,7 +113,7 @@ public partial class JanelaEstruturaLivre : Window
 
         ok.Click += (_, _) =>
         {
-#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+#if NORDAVEX_REPEAT_COPIES // an older copy of these criteria, written as sets for another filter API and left out of the build; the FiltroDeBarras below is the copy that is built
             // An empty or blank box leaves that criterion null, which means no restriction on it;
             // matching is case-insensitive.
             var grupos = grupo.Text.Trim().Length == 0 ? null : new HashSet<string>([grupo.Text.Trim()], StringComparer.OrdinalIgnoreCase);

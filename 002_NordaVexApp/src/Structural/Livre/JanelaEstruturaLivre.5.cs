@@ -144,7 +144,7 @@ public partial class JanelaEstruturaLivre : Window
         eixo.SelectedIndex = 0;
         eixoDoEspelho.Children.Add(eixo);
         var valor = CampoPequeno("valor (m)", centro.X, eixoDoEspelho);
-#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, written against another API and left out of the build; the #else calls the copy that is built
         // The combo order is x, y, z but Tela.MapearEixo is fed 0, 2, 1, so the mapping from
         // screen axis to model axis decides which centre coordinate fills the value box; keep this
         // index swap in step with the one Espelhar passes through MapearEixo.
@@ -160,7 +160,7 @@ public partial class JanelaEstruturaLivre : Window
         Destino.Children.Add(eixoDoEspelho);
         var copiar = new CheckBox { Content = "Com cópia (o original fica)", IsChecked = true, Margin = new Thickness(0, 0, 0, 6) };
         Destino.Children.Add(copiar);
-#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+#if NORDAVEX_REPEAT_COPIES // an older copy of the mirror, written against another API and left out of the build; the Espelhar button calls EspelharSelecao, the copy that is built
         void Espelhar(int eixoTransformado)
         {
             if (!Leitura.NumeroTal(valor.Text, Leitura.Qualquer, out var v)) { MessageBox.Show("Número do valor do espelho.", "RaltaVik"); return; }
@@ -185,7 +185,7 @@ public partial class JanelaEstruturaLivre : Window
         var cz = CampoPequeno("z", centro.Z, rotacao);
         Destino.Children.Add(rotacao);
         var linhaGiro = new WrapPanel();
-#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, written against another API and left out of the build; the #else calls the copy that is built
         Botao("Girar", () =>
         {
             if (!Leitura.NumeroTal(angulo.Text, Leitura.Qualquer, out var graus)) { MessageBox.Show("Número do ângulo.", "RaltaVik"); return; }
@@ -230,7 +230,7 @@ public partial class JanelaEstruturaLivre : Window
         var bz = CampoPequeno("dz", 0, fila2);
         var bn = CampoPequeno("vezes", 1, fila2, 50);
         var linhaMatriz = new WrapPanel();
-#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, written against another API and left out of the build; the #else calls the copy that is built
         Botao("Repetir", () =>
         {
             // Both repeat counts must read as integers of at least 1; any field that fails aborts

@@ -368,7 +368,7 @@ namespace NordaVex.App.Structural.Livre
             var limpar = new System.Windows.Controls.WrapPanel();
             Botao("Tirar as cargas dos escolhidos (neste caso)", () =>
             {
-#if NORDAVEX_REPEAT_COPIES // the first commit's form of this code, kept out of the build: what follows #else does its work
+#if NORDAVEX_REPEAT_COPIES // an older copy of this code, written against another API and left out of the build; the #else calls the copy that is built
                 var apagar = new HashSet<CargaLivre>();
                 foreach (var numero in nos) apagar.UnionWith(ModeloLivre.CargasSobreNo(m.Nos[numero], m.Carregamentos[ativoNome]));
                 foreach (var numero in barras) apagar.UnionWith(ModeloLivre.CargasSobreBarra(m.Barras[numero], m.Carregamentos[ativoNome]));
