@@ -60,8 +60,8 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Desenho e Projeto trazem à frente a janela do CAD desse tipo, ou abrem uma; Cálculo abre o
-    /// RaltaVik (galpão).
+    /// Desenho e Projeto trazem à frente a janela do CAD já aberta (a primeira, a mesma a que as
+    /// janelas estruturais entregam o desenho), ou abrem uma desse tipo; Cálculo abre o RaltaVik (galpão).
     /// </summary>
     public static void AbrirModulo(ModuloDoPrograma modulo)
     {
@@ -71,7 +71,7 @@ public partial class App : Application
             return;
         }
         bool projeto = modulo == ModuloDoPrograma.Projeto;
-        var aberta = Current.Windows.OfType<MainWindow>().FirstOrDefault(w => w.IsLoaded && w.EhProjeto == projeto);
+        var aberta = Current.Windows.OfType<MainWindow>().FirstOrDefault(w => w.IsLoaded);
         if (aberta is null) Mostrar(new MainWindow(projeto));
         else aberta.Activate();
     }

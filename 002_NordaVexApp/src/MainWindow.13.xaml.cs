@@ -130,6 +130,11 @@ public partial class MainWindow
         {
             CancelarMedicao();
         }
+        else if (_ui.Medindo)
+        {
+            // No primeiro ponto do MEDIR, Esc sai do modo.
+            DefinirMedicao(emEdicao: false, emSnap: true);
+        }
         else if (_session?.Selection.Count > 0)
         {
             _session.Selection.Clear();

@@ -16,9 +16,10 @@ using NordaVex.Core.Rede;
 
 namespace NordaVex.App;
 
-// Os comandos da faixa que o ExecutarComando chama e que não tinham corpo: instalações (circuitos,
-// quadro de cargas, entrada de energia, legenda, rede lógica, composições), janelas de vista,
-// dividir/medir e desagrupar. Cada um chama o Core, que faz a conta.
+// Comandos da faixa que o ExecutarComando chama: instalações (circuitos, quadro de cargas, entrada
+// de energia, legenda, rede lógica, composições), janelas de vista, dividir/medir e desagrupar. Cada
+// um chama o Core, que faz a conta. Aqui também ficam o painel da direita, o modelo gravado ao lado
+// do DWG e os ajustes que vão para o disco ao fechar.
 public partial class MainWindow : Window
 {
     // ── Ambientes ──────────────────────────────────────────────────────────

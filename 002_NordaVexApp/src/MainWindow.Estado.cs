@@ -13,9 +13,9 @@ using NordaVex.Core.Output;
 
 namespace NordaVex.App;
 
-// The state the main window's files read and write and that none of them declared: the settings,
-// the interface state, the open tabs, the layer list, and what each command remembers from its last
-// run (the next prompt offers it as the default).
+// The state the main window's files read and write: the settings, the interface state, the open
+// tabs, the layer list, and what each command remembers from its last run (the next prompt offers it
+// as the default). What AppSettings has a place for lives there, so it lasts between sessions.
 public partial class MainWindow : Window
 {
     private AppSettings _config = AppSettings.Carregar();
@@ -23,14 +23,27 @@ public partial class MainWindow : Window
     private readonly List<DrawingTab> _abas = new();
     private readonly ObservableCollection<LayerVm> _layers = new();
     private double _pixelsPorDip = 1;
-    private DrawingUnit _unidadePadrao = DrawingUnit.Centimetro;
+    private DrawingUnit _unidadePadrao { get => (DrawingUnit)_config.UnidadeDoDesenho; set => _config.UnidadeDoDesenho = (int)value; }
     private GalpaoParametros _galpao = new();
     private bool _galpaoComLocacao;
-    private TitleBlockData _carimbo = new();
-    private VellazaTitleBlockData _carimboVellaza = new();
-    private string _ultimoModeloDeCarimbo = "FLEX";
+    private TitleBlockData? _carimboLido;
+    private VellazaTitleBlockData _carimboVellaza { get => _config.CarimboVellaza; set => _config.CarimboVellaza = value; }
+    private string _ultimoModeloDeCarimbo { get => _config.ModeloDeCarimbo; set => _config.ModeloDeCarimbo = value; }
     private InstalacaoDoCircuito? _instalacao;
     private DadosDaEntrada? _entrada;
+
+    /// <summary>O carimbo da prancha: obra, cliente e responsável lidos dos ajustes e guardados neles a cada troca.</summary>
+    private TitleBlockData _carimbo
+    {
+        get => _carimboLido ??= new TitleBlockData { Obra = _config.CarimboObra, Cliente = _config.CarimboCliente, Responsavel = _config.CarimboResponsavel };
+        set
+        {
+            _carimboLido = value;
+            _config.CarimboObra = value.Obra;
+            _config.CarimboCliente = value.Cliente;
+            _config.CarimboResponsavel = value.Responsavel;
+        }
+    }
 
     /// <summary>A forma de instalar dos circuitos, lida dos ajustes na primeira vez e guardada neles a cada troca.</summary>
     private InstalacaoDoCircuito _instalacaoEletrica
@@ -80,20 +93,20 @@ public partial class MainWindow : Window
     private DateTime _botaoDireitoDescido;
 
     // What each command remembers from its last run.
-    private double _ultimaAlturaCota = 2.5;
-    private double _ultimaAlturaTexto = 2.5;
+    private double _ultimaAlturaCota { get => _config.AlturaCota; set => _config.AlturaCota = value; }
+    private double _ultimaAlturaTexto { get => _config.AlturaTexto; set => _config.AlturaTexto = value; }
     private string _ultimoPadraoDeHachura = "ANSI31";
     private double _ultimaEscalaDeHachura = 1;
-    private double _ultimosLados = 6;
+    private double _ultimosLados { get => _config.LadosDoPoligono; set => _config.LadosDoPoligono = value; }
     private double _ultimaInclinacao = 30;
-    private string _ultimoPapel = "A3";
+    private string _ultimoPapel { get => _config.Papel; set => _config.Papel = value; }
     private string _ultimaEscala = "1:50";
-    private double _ultimaDistanciaOffset = 15;
-    private double _ultimoRaioFillet;
-    private double _ultimoDenominador = 50;
-    private double _ultimoChanfro = 10;
-    private double _ultimoArcoDaNuvem = 10;
-    private double _ultimaLarguraDeImagem = 100;
+    private double _ultimaDistanciaOffset { get => _config.DistanciaOffset; set => _config.DistanciaOffset = value; }
+    private double _ultimoRaioFillet { get => _config.RaioConcordancia; set => _config.RaioConcordancia = value; }
+    private double _ultimoDenominador { get => _config.DenominadorDaEscala; set => _config.DenominadorDaEscala = value; }
+    private double _ultimoChanfro { get => _config.Chanfro; set => _config.Chanfro = value; }
+    private double _ultimoArcoDaNuvem { get => _config.ArcoDaNuvem; set => _config.ArcoDaNuvem = value; }
+    private double _ultimaLarguraDeImagem { get => _config.LarguraDeImagem; set => _config.LarguraDeImagem = value; }
     private int _tesouraAguas = 2;
     private double _tesouraInclinacao = 30;
     private double _tercaCota = 3;

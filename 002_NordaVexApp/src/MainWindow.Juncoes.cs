@@ -16,8 +16,8 @@ using NordaVex.Core.Quantities;
 
 namespace NordaVex.App;
 
-// The pieces of the main window that its other files call and none of them held: the log line, the
-// licence gate, the ribbon, the layer commands and the undoable edit of the building model.
+// The main window's log line, licence gate, undoable edit of the building model, ribbon and layer
+// commands; then the shared prompts, the status-bar switches and the MEDIR ruler.
 public partial class MainWindow : Window
 {
     // ── Histórico ──────────────────────────────────────────────────────────
@@ -32,7 +32,7 @@ public partial class MainWindow : Window
 
     // ── Licença ────────────────────────────────────────────────────────────
 
-    /// <summary>Os direitos da licença em vigor (ou do teste), como o Licenciamento os avaliou.</summary>
+    /// <summary>Os direitos da licença em vigor, como o Licenciamento os avaliou.</summary>
     private static Direitos DireitosAtuais => Licenciamento.Atual;
 
     /// <summary>
@@ -78,6 +78,12 @@ public partial class MainWindow : Window
     private void AlterarModelo(string descricao, Action alteracao, bool cenaInteira)
     {
         if (_session is null || Modelo is null) return;
+        // A licença que não deixa modelar (a regra do PodeModelar) recusa antes de a alteração rodar.
+        if (!PlanosDosComandos.EditaOModelo(DireitosAtuais))
+        {
+            Registrar(PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) ?? "A licença não deixa editar o modelo.");
+            return;
+        }
         using (_session.BeginTransaction(descricao))
         {
             _session.Run(new ModelEditCommand(Modelo, descricao, alteracao));
@@ -177,6 +183,7 @@ public partial class MainWindow : Window
                 }
                 coluna.Children.Add(BotaoDaFaixaNaTela(botao, 16d));
             }
+            if (grupo.Painel != PainelDaFaixa.Nenhum) colunas.Children.Add(SeletoresDoPainel(grupo.Painel));
             var corpo = new StackPanel { Margin = new Thickness(4d, 2d, 4d, 2d) };
             corpo.Children.Add(colunas);
             corpo.Children.Add(new TextBlock
@@ -193,6 +200,32 @@ public partial class MainWindow : Window
                 BorderThickness = new Thickness(0d, 0d, 1d, 0d),
             });
         }
+    }
+
+    /// <summary>
+    /// As caixas do painel do grupo: a camada atual (Camadas); cor, tipo de linha e espessura (Propriedades).
+    /// São montadas uma vez e ligadas como as da paleta (o AtualizarControlesDePropriedades as preenche);
+    /// cada montagem da faixa as tira da coluna anterior.
+    /// </summary>
+    private StackPanel SeletoresDoPainel(PainelDaFaixa painel)
+    {
+        if (_seletoresDaFaixa is null)
+        {
+            _seletoresDaFaixa = new JogoDeSeletores { Camada = new ComboBox(), Cor = new ComboBox(), TipoDeLinha = new ComboBox(), Espessura = new ComboBox() };
+            LigarSeletores(_seletoresDaFaixa);
+        }
+        var caixas = painel == PainelDaFaixa.Camadas
+            ? new[] { _seletoresDaFaixa.Camada! }
+            : new[] { _seletoresDaFaixa.Cor!, _seletoresDaFaixa.TipoDeLinha!, _seletoresDaFaixa.Espessura! };
+        var coluna = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        foreach (ComboBox caixa in caixas)
+        {
+            (caixa.Parent as Panel)?.Children.Remove(caixa);
+            caixa.Width = 160d;
+            caixa.Margin = new Thickness(4d, 1d, 4d, 1d);
+            coluna.Children.Add(caixa);
+        }
+        return coluna;
     }
 
     /// <summary>O menu ☰: a faixa inteira em texto, aba por aba (também o que só vive no menu), com os interruptores em Exibir e Precisão.</summary>
@@ -672,8 +705,10 @@ public partial class MainWindow
                         $"ΔX {MeasurementUnits.Formatar(_medicaoAtual.X - inicio.X)} · ΔY {MeasurementUnits.Formatar(_medicaoAtual.Y - inicio.Y)} · ângulo {angulo:0.##}°";
     }
 
+    /// <summary>A medição em curso (o primeiro ponto já clicado) cai; sem ela, nada muda nem se diz.</summary>
     private void CancelarMedicao()
     {
+        if (_medicaoInicio is null) return;
         _medicaoInicio = null;
         Registrar("Medição cancelada.");
         CanvasView.InvalidateVisual();

@@ -262,6 +262,9 @@ namespace NordaVex.App
         {
             EhProjeto = ehProjeto;
             _ui.Ler(_config);
+            // O projeto abre na disciplina da última sessão (AppSettings.DisciplinaAtiva; -1 é todas).
+            if (EhProjeto && System.Enum.IsDefined((NordaVex.Core.Building.Disciplina)_config.DisciplinaAtiva))
+                DisciplinaAtiva = (NordaVex.Core.Building.Disciplina)_config.DisciplinaAtiva;
             Title = NomeDoPrograma;
             Width = 1400; Height = 880;
             WindowState = _config.Maximizada ? System.Windows.WindowState.Maximized : System.Windows.WindowState.Normal;
