@@ -36,29 +36,38 @@ public partial class MainWindow : Window
 
     // ── Elétrica ───────────────────────────────────────────────────────────
 
-    /// <summary>O circuito em que os próximos pontos entram: escolhido da lista do modelo, ou um novo.</summary>
-    private void EscolherCircuitoAtual()
+    /// <summary>O circuito em que os próximos pontos entram: escolhido da lista do modelo, ou um novo; false se desistiu.</summary>
+    private bool EscolherCircuitoAtual()
     {
-        if (Modelo is null) return;
+        if (Modelo is null) return false;
         var opcoes = Modelo.Circuitos.Select(c => c.ToString()).Append("(novo circuito)").ToList();
         var atual = Modelo.Circuitos.FirstOrDefault(c => c.Id == _circuitoAtual);
         var escolha = PromptDialog.PerguntarEscolha(this, "Circuito", "Circuito dos próximos pontos:", opcoes,
             atual?.ToString() ?? opcoes[^1]);
-        if (escolha is null) return;
+        if (escolha is null) return false;
         int i = opcoes.IndexOf(escolha);
-        if (i < Modelo.Circuitos.Count) { _circuitoAtual = Modelo.Circuitos[i].Id; Registrar($"Circuito atual: {escolha}."); return; }
+        if (i < Modelo.Circuitos.Count) { _circuitoAtual = Modelo.Circuitos[i].Id; Registrar($"Circuito atual: {escolha}."); return true; }
         var novo = new Circuit(Guid.NewGuid(), Modelo.Circuitos.Count == 0 ? 1 : Modelo.Circuitos.Max(c => c.Numero) + 1,
             "Circuito", CircuitKind.TUG, 20, 2.5);
         AlterarModelo("Novo circuito", () => Modelo.Circuitos.Add(novo));
         _circuitoAtual = novo.Id;
         Registrar($"Circuito {novo.Etiqueta} criado; os próximos pontos entram nele.");
+        return true;
     }
 
-    /// <summary>CIRCUITO: a lista dos circuitos do modelo, e qual recebe os próximos pontos.</summary>
+    /// <summary>CIRCUITO: a lista dos circuitos do modelo, qual recebe os próximos pontos, e o número, o disjuntor e a bitola dele.</summary>
     private void GerenciarCircuitos()
     {
-        if (!PodeModelar()) return;
-        EscolherCircuitoAtual();
+        if (!PodeModelar() || !EscolherCircuitoAtual()) return;
+        int i = Modelo!.Circuitos.FindIndex(c => c.Id == _circuitoAtual);
+        var circuito = Modelo.Circuitos[i];
+        if (PromptDialog.PerguntarNumeros(this, "Circuito " + circuito.Etiqueta, ("Número:", circuito.Numero, 1),
+                ("Disjuntor (A):", circuito.DisjuntorA, 1), ("Bitola (mm²):", circuito.SecaoMm2, 0.5)) is { } v)
+        {
+            var editado = circuito with { Numero = (int)v[0], DisjuntorA = (int)v[1], SecaoMm2 = v[2] };
+            AlterarModelo("Editar circuito", () => Modelo.Circuitos[i] = editado);
+            Registrar($"Circuito: {editado}.");
+        }
         var semCircuito = PanelScheduleBuilder.SemCircuito(Modelo!, Modelo!.PavimentoAtual);
         if (semCircuito.Count > 0) Registrar($"{semCircuito.Count} ponto(s) ainda sem circuito neste pavimento (DIVIDIRCIRCUITOS distribui).");
     }
@@ -91,7 +100,8 @@ public partial class MainWindow : Window
         return "Legenda de símbolos desenhada.";
     });
 
-    /// <summary>ENTRADA: o fornecimento da concessionária (fases, tensão, aterramento), guardado nos ajustes.</summary>
+    /// <summary>ENTRADA: o fornecimento da concessionária (fases, tensão, aterramento, exposição a raios), guardado nos
+    /// ajustes, e o uso da unidade; o relatório diz se o DPS é exigido e dá a demanda do modelo com a categoria de atendimento.</summary>
     private void EscolherEntradaDeEnergia()
     {
         var sistemas = Enum.GetNames<SistemaDeFornecimento>();
@@ -103,16 +113,52 @@ public partial class MainWindow : Window
         var esquemas = Enum.GetNames<EsquemaDeAterramento>();
         var esquema = PromptDialog.PerguntarEscolha(this, "Entrada de energia", "Esquema de aterramento:", esquemas, _entradaDeEnergia.Esquema.ToString());
         if (esquema is null) return;
+        string[] simNao = { "Sim", "Não" };
+        var aerea = PromptDialog.PerguntarEscolha(this, "Entrada de energia", "A linha que chega ao lote é aérea (postes)?", simNao,
+            _entradaDeEnergia.LinhaAerea ? "Sim" : "Não");
+        if (aerea is null) return;
+        var trovoada = PromptDialog.PerguntarEscolha(this, "Entrada de energia", "A região tem mais de 25 dias de trovoada por ano (AQ2)?", simNao,
+            _entradaDeEnergia.MaisDe25DiasDeTrovoada ? "Sim" : "Não");
+        if (trovoada is null) return;
+        var direta = PromptDialog.PerguntarEscolha(this, "Entrada de energia", "A edificação está exposta a descargas diretas (AQ3)?", simNao,
+            _entradaDeEnergia.ExposicaoDireta ? "Sim" : "Não");
+        if (direta is null) return;
+        var usos = Enum.GetValues<UsoDaUnidade>();
+        var uso = PromptDialog.PerguntarEscolha(this, "Entrada de energia", "Uso da unidade (para a demanda da concessionária):",
+            usos.Select(DemandaDaConcessionaria.NomeDoUso), DemandaDaConcessionaria.NomeDoUso(_usoDaUnidade));
+        if (uso is null) return;
+        _usoDaUnidade = usos.First(u => DemandaDaConcessionaria.NomeDoUso(u) == uso);
         _entradaDeEnergia = _entradaDeEnergia with
         {
             Sistema = Enum.Parse<SistemaDeFornecimento>(sistema),
             TensaoFaseNeutroV = int.Parse(tensao),
             Esquema = Enum.Parse<EsquemaDeAterramento>(esquema),
+            LinhaAerea = aerea == "Sim",
+            MaisDe25DiasDeTrovoada = trovoada == "Sim",
+            ExposicaoDireta = direta == "Sim",
         };
         _config.EntradaSistema = (int)_entradaDeEnergia.Sistema;
         _config.EntradaTensaoV = _entradaDeEnergia.TensaoFaseNeutroV;
         _config.EntradaEsquema = (int)_entradaDeEnergia.Esquema;
-        Registrar("Entrada de energia: " + string.Join(" · ", EntradaDeEnergia.Descrever(_entradaDeEnergia)));
+        _config.EntradaLinhaAerea = _entradaDeEnergia.LinhaAerea;
+        _config.EntradaMaisDe25DiasDeTrovoada = _entradaDeEnergia.MaisDe25DiasDeTrovoada;
+        _config.EntradaExposicaoDireta = _entradaDeEnergia.ExposicaoDireta;
+        var demanda = DemandaDoModelo(out var semGrupo);
+        if (RodandoLinhas)
+        {
+            Registrar($"Entrada de energia: DPS {(EntradaDeEnergia.Dps(_entradaDeEnergia).Exigido ? "exigido" : "não exigido")}; demanda " +
+                      (demanda is null ? "sem carga no modelo." : $"{demanda.DemandaKVA:0.00} kVA, categoria {demanda.Categoria?.Codigo ?? "—"}."));
+            return;
+        }
+        var texto = new System.Text.StringBuilder();
+        texto.AppendLine($"ENTRADA DE ENERGIA — {_entradaDeEnergia.Sistema}, {_entradaDeEnergia.TensaoFaseNeutroV}/{_entradaDeEnergia.TensaoEntreFasesV} V, esquema {_entradaDeEnergia.Esquema}");
+        foreach (var linha in EntradaDeEnergia.Descrever(_entradaDeEnergia)) texto.AppendLine("• " + linha);
+        texto.AppendLine();
+        texto.AppendLine($"DEMANDA DA UNIDADE — {DemandaDaConcessionaria.NomeDoUso(_usoDaUnidade)}, {DemandaDaConcessionaria.Fonte}");
+        if (demanda is null) texto.AppendLine("Não há carga no modelo: lance os pontos (TOMADA, PONTO DE LUZ…) para ter a demanda.");
+        else foreach (var linha in DemandaDaConcessionaria.Descrever(demanda)) texto.AppendLine("• " + linha);
+        if (semGrupo.Count > 0) texto.AppendLine("• Contados como iluminação e tomadas (tipo fora da tabela): " + string.Join(", ", semGrupo.Distinct()) + ".");
+        Dialogos.Relatorio(this, "Entrada de energia", texto.ToString());
     }
 
     /// <summary>REDE: o levantamento da rede lógica (pontos, cabos, racks) por ambiente.</summary>
@@ -122,7 +168,10 @@ public partial class MainWindow : Window
         var levantamento = LogicaDoModelo.Levantar(Modelo!, AmbientesDoPavimento(),
             MeasurementUnits.MetrosPorUnidade(_ultimaUnidade), Modelo!.PavimentoAtual.Nome);
         var texto = new System.Text.StringBuilder();
-        foreach (var ambiente in levantamento.Ambientes) texto.AppendLine(ambiente.ToString());
+        foreach (var a in levantamento.Ambientes)
+            texto.AppendLine($"{a.Nome} — {a.AreaM2:0.0} m², {a.Total} ponto(s): dados {a.Dados}, TV {a.Tv}, Wi-Fi {a.Wifi}, CFTV {a.Cftv}, " +
+                             $"interfone {a.Interfone}, alarme {a.Alarme}, módulos {a.Modulos}, presença {a.Presenca}, cortinas {a.Cortinas}" +
+                             (a.DistanciaAoWifiM is { } d ? $"; AP Wi-Fi a {d:0.0} m do centro" : ""));
         texto.AppendLine($"Cabo Cat6: {levantamento.CaboCat6M:0.#} m · coaxial: {levantamento.CaboCoaxialM:0.#} m · " +
                          $"racks: {levantamento.Racks} · centrais de automação: {levantamento.CentraisDeAutomacao}");
         foreach (var aviso in levantamento.Avisos) texto.AppendLine("• " + aviso);

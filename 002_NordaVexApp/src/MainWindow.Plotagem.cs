@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         else if (espaco is null && _aba is not null) _aba.PlotagemDoModelo = config;
         var pagina = new DrawingOutput.Pagina(doc, espaco, config,
             DrawingOutput.ResolverArea(doc, espaco, config, vista, selecao), MmPorUnidadeDoEspaco(espaco));
-        Plotar(new[] { pagina }, config.Saida, 1);
+        Plotar(new[] { pagina }, config.Saida, config.Copias);
     }
 
     private BoundingBox? VistaNaTela()
@@ -127,6 +127,11 @@ public partial class MainWindow : Window
         {
             foreach (var pagina in paginas)
             {
+                // A folha da plotagem vai para a impressora: o papel (lado menor como largura) e a orientação.
+                var folha = pagina.Posicao;
+                impressao.PrintTicket.PageMediaSize = new PageMediaSize(Math.Min(folha.LarguraFolhaMm, folha.AlturaFolhaMm) * DipsPorMm,
+                    Math.Max(folha.LarguraFolhaMm, folha.AlturaFolhaMm) * DipsPorMm);
+                impressao.PrintTicket.PageOrientation = folha.LarguraFolhaMm > folha.AlturaFolhaMm ? PageOrientation.Landscape : PageOrientation.Portrait;
                 using var bitmap = DrawingOutput.RenderPage(pagina, 300 / 25.4);
                 var visual = new DrawingVisual();
                 using (var desenho = visual.RenderOpen())

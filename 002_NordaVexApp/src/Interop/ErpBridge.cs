@@ -61,7 +61,8 @@ public static class ErpBridge
 
     /// <summary>
     /// As composições dos .json da pasta (cada um, uma lista de composições), guardadas também na cópia local;
-    /// sem pasta (ou sem composição nela), a cópia local.
+    /// sem pasta (ou sem composição nela), a cópia local. Por cima, as da planilha de preços do escritório:
+    /// o preço dela vale sobre o da pasta.
     /// </summary>
     public static CompositionLibrary CarregarBiblioteca(string pasta)
     {
@@ -70,11 +71,9 @@ public static class ErpBridge
             foreach (var arquivo in Directory.GetFiles(pasta, "*.json"))
                 biblioteca.Absorver(File.ReadAllText(arquivo));
         if (biblioteca.Count > 0)
-        {
             GuardarNoCache(biblioteca);
-            return biblioteca;
-        }
-        if (File.Exists(CaminhoDoCache)) biblioteca.Absorver(File.ReadAllText(CaminhoDoCache));
+        else if (File.Exists(CaminhoDoCache)) biblioteca.Absorver(File.ReadAllText(CaminhoDoCache));
+        foreach (var composicao in Escritorio.BibliotecaDaPlanilha().Todas) biblioteca.Acrescentar(composicao);
         return biblioteca;
     }
 

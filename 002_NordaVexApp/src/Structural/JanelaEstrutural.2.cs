@@ -239,7 +239,7 @@ public partial class JanelaEstrutural : Window
             // The accepted code is refreshed on every focus. A change is applied only when the
             // trimmed text differs from what the box held when it was entered.
             var codigoAceito = codigo.Text;
-            codigo.GotFocus += (_, _) => codigoAceito = codigo.Text;
+            codigo.GotFocus += (_, _) => { codigoAceito = codigo.Text; _itemDaCaixaSinapi = nome; };
             codigo.LostFocus += (_, _) =>
             {
                 if (codigo.Text.Trim() == codigoAceito) return;
@@ -270,6 +270,9 @@ public partial class JanelaEstrutural : Window
         }
         Formulario.Children.Add(grade);
     }
+
+    /// <summary>O item cuja caixa SINAPI teve o foco por último: é ele que recebe o código clicado na procura.</summary>
+    private string? _itemDaCaixaSinapi;
 
     private static string CaminhoDaSinapi => Path.Combine(AppSettings.Pasta, "sinapi.json");
 
@@ -333,8 +336,11 @@ public partial class JanelaEstrutural : Window
                     Padding = new Thickness(4, 2, 4, 2),
                     Foreground = (Brush)FindResource("TextoNormal"),
                 };
-                // No item name is passed here; only the code is handed over.
-                botao.Click += (_, _) => DefinirCodigoSinapi(null, item.Codigo);
+                botao.Click += (_, _) =>
+                {
+                    if (_itemDaCaixaSinapi is { } alvo) DefinirCodigoSinapi(alvo, item.Codigo);
+                    else StatusText.Text = "Clique antes na caixa SINAPI do item que recebe o código " + item.Codigo + ".";
+                };
                 resultados.Children.Add(botao);
             }
             if (resultados.Children.Count == 0)
