@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using ACadSharp;
 using ACadSharp.Blocks;
 using ACadSharp.Entities;
@@ -22,6 +23,12 @@ namespace NordaVex.Io;
 
 public partial class DwgExporter
 {
+    /// <summary>
+    /// Handles of the objects this exporter wrote into each library document. They count as the
+    /// file's own, as the imported ones do, so erasing their entity removes them on the next save.
+    /// </summary>
+    private static readonly ConditionalWeakTable<CadDocument, HashSet<ulong>> Escritos = new();
+
     /// <summary>
     /// Writes the edited document back into the loaded CAD document and saves it. Order matters:
     /// images are copied and their paths rewritten first, then layers, dimension styles and named
@@ -149,22 +156,23 @@ public partial class DwgExporter
         // Removals run first, then edits, then additions. Additions set SourceHandle on the new
         // entities, so running them earlier would make removal and edit treat fresh objects as
         // imported ones.
-        AplicarRemocoes(entidades, destino, handlesImportados, resultado);
+        AplicarRemocoes(entidades, destino, handlesImportados, Escritos.GetOrCreateValue(origem), resultado);
         AplicarAlteracoes(entidades, doc, origem, resultado);
         AplicarInclusoes(entidades, doc, destino, prancha, origem, resultado);
     }
 
     private static void AplicarRemocoes(List<Entity> entidades, CadObjectCollection<ACadSharp.Entities.Entity> destino,
-        IReadOnlySet<ulong> handlesImportados, ExportResult resultado)
+        IReadOnlySet<ulong> handlesImportados, HashSet<ulong> escritos, ExportResult resultado)
     {
         // An entity of this space that was deleted in the editor is missing from this set. Its
-        // handle is still among the imported ones, and that is what marks it for removal.
+        // handle is still among the imported or written ones, and that is what marks it for removal.
         var sobreviventes = entidades.Where(e => e.SourceHandle != 0UL).Select(e => e.SourceHandle).ToHashSet();
         foreach (var original in destino.ToList())
         {
-            // Only objects that were imported are ever removed. Objects in the file that were
-            // never loaded stay untouched.
-            if (!handlesImportados.Contains(original.Handle) || sobreviventes.Contains(original.Handle)) continue;
+            // Only objects that were imported or written here are ever removed. Objects in the
+            // file that were never loaded stay untouched.
+            if (!handlesImportados.Contains(original.Handle) && !escritos.Contains(original.Handle)
+                || sobreviventes.Contains(original.Handle)) continue;
             destino.Remove(original);
             resultado.Removidas++;
         }
@@ -597,6 +605,7 @@ public partial class DwgExporter
             Acrescentar(nova);
             e.SourceEntity = nova;
             e.SourceHandle = nova.Handle;
+            Escritos.GetOrCreateValue(origem).Add(nova.Handle);
             resultado.Adicionadas++;
 
             // A leader is written as a plain leader plus a separate text object. The text is not

@@ -20,7 +20,6 @@ public abstract class Entity : CadObject
 
 public class Line : Entity
 {
-    public Line() { }
     public Line(XYZ start, XYZ end) { StartPoint = start; EndPoint = end; }
     public XYZ StartPoint { get; set; }
     public XYZ EndPoint { get; set; }

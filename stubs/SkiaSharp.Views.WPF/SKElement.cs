@@ -14,15 +14,12 @@ public class SKElement : FrameworkElement
 
     public event EventHandler<SKPaintSurfaceEventArgs>? PaintSurface;
 
-    /// <summary>When true the surface is sized in DIPs instead of device pixels.</summary>
-    public bool IgnorePixelScaling { get; set; }
-
     protected override void OnRender(DrawingContext drawingContext)
     {
         base.OnRender(drawingContext);
         if (ActualWidth <= 0 || ActualHeight <= 0) return;
-        var escala = IgnorePixelScaling ? 1.0 : VisualTreeHelper.GetDpi(this).DpiScaleX;
-        var escalaY = IgnorePixelScaling ? 1.0 : VisualTreeHelper.GetDpi(this).DpiScaleY;
+        var escala = VisualTreeHelper.GetDpi(this).DpiScaleX;
+        var escalaY = VisualTreeHelper.GetDpi(this).DpiScaleY;
         int largura = (int)Math.Ceiling(ActualWidth * escala), altura = (int)Math.Ceiling(ActualHeight * escalaY);
         if (largura <= 0 || altura <= 0) return;
         if (_bitmap is null || _bitmap.PixelWidth != largura || _bitmap.PixelHeight != altura)

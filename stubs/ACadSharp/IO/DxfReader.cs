@@ -41,7 +41,7 @@ public class DxfReader
 
     private CadDocument Ler(string[] linhas)
     {
-        if (linhas.Length < 2 || linhas[0].Trim() != "0")
+        if (linhas.Length < 2 || linhas[0].Trim() is not ("0" or "999"))
             throw new InvalidDataException("The file is not ASCII DXF text.");
         var secoes = new Dictionary<string, List<Reg>>();
         List<Reg>? atual = null;
@@ -49,6 +49,7 @@ public class DxfReader
         {
             int codigo = int.Parse(linhas[i].Trim(), CultureInfo.InvariantCulture);
             string valor = linhas[i + 1];
+            if (codigo == 999) continue; // a comment pair, wherever it stands
             if (codigo == 0 && valor == "SECTION") { atual = null; continue; }
             if (codigo == 2 && atual is null) { secoes[valor] = atual = new(); continue; }
             if (codigo == 0 && (valor == "ENDSEC" || valor == "EOF")) { atual = null; continue; }

@@ -59,17 +59,25 @@ public class ModeloTests
         var modelo = Sala();
         var doc = new Document();
         var planta = PlanGenerator.Gerar(modelo, modelo.Pavimentos[0], doc, new PlanOptions());
-        Assert.NotEmpty(planta);
-        Assert.Contains(doc.Layers, l => l.Name == "FLEX-PAREDE");
+        // Quatro paredes de 14 cm: duas faces cada, a 7 cm dos eixos; por fora, 500 + 14.
+        Assert.Equal(8, planta.OfType<LineEntity>().Count(l => l.Layer.Name == "FLEX-PAREDE"));
         var caixa = BoundingBox.Vazia;
         foreach (var e in planta) e.ExpandBounds(ref caixa);
-        Assert.InRange(caixa.Largura, 500, 540);
+        Assert.Equal(514, caixa.Largura, 6);
 
         var opcoes = new ViewOptions();
         var corte = SectionBuilder.Corte(modelo, new Point2(250, -100), new Point2(250, 500), new Point2(600, 200), "CORTE A", opcoes);
-        Assert.NotEmpty(corte.Cortes);
+        // A linha x = 250 corta as paredes de y = 0 e y = 400: duas peças de 14 × 280 cm.
+        Assert.Equal(2, corte.Cortes.Count);
         var desenho = ViewDrafter.Desenhar(corte, doc, new Point2(0, 2000), opcoes);
-        Assert.NotEmpty(desenho);
+        var pecas = desenho.OfType<PolylineEntity>().Select(p =>
+        {
+            var c = BoundingBox.Vazia;
+            p.ExpandBounds(ref c);
+            return (Math.Round(c.Largura, 6), Math.Round(c.Altura, 6));
+        });
+        Assert.Equal([(14.0, 280.0), (14.0, 280.0)], pecas);
+        Assert.Equal(["±0,00", "+2,80", "CORTE A"], desenho.OfType<TextEntity>().Select(t => t.Value));
     }
 
     [Fact]

@@ -130,16 +130,19 @@ public sealed class TrocaDeArquivosTests : IDisposable
         d.ModelEntities.OfType<LineEntity>().First().ApplyTransform(Transform2.Translation(0, 100));
         d.ModelEntities.OfType<LineEntity>().Last().MoveGrip(2, new Point2(20, 10));
         d.ModelEntities.Remove(d.ModelEntities.OfType<CircleEntity>().Single());
-        d.ModelEntities.Add(new PointEntity { Layer = d.Layers[0], Position = new Point2(7, 7) });
+        var ponto = new PointEntity { Layer = d.Layers[0], Position = new Point2(7, 7) };
+        d.ModelEntities.Add(ponto);
 
         var primeira = new DwgExporter().Save(d, lido.Source!, lido.ImportedHandles, caminho);
+        // O ponto gravado pelo salvar anterior é do arquivo: apagado, sai dele.
+        d.ModelEntities.Remove(ponto);
         var segunda = new DwgExporter().Save(d, lido.Source!, lido.ImportedHandles, caminho);
 
         Assert.Equal((1, 2, 1), (primeira.Adicionadas, primeira.Alteradas, primeira.Removidas));
-        Assert.Equal((0, 0, 0), (segunda.Adicionadas, segunda.Alteradas, segunda.Removidas));
+        Assert.Equal((0, 0, 1), (segunda.Adicionadas, segunda.Alteradas, segunda.Removidas));
         var relido = new DwgImporter().Import(caminho).Document.ModelEntities;
-        Assert.Equal(3, relido.Count);
-        Assert.Single(relido.OfType<PointEntity>());
+        Assert.Equal(2, relido.Count);
+        Assert.Empty(relido.OfType<PointEntity>());
         Assert.Empty(relido.OfType<CircleEntity>());
         Assert.Equal(new[] { (10.0, 20.0), (100.0, 10.0) }, relido.OfType<LineEntity>().Select(l => (l.Start.Y, l.End.X)).Order());
         Assert.Equal(relido.Count, relido.Select(e => e.SourceHandle).Distinct().Count());
@@ -181,12 +184,16 @@ public sealed class TrocaDeArquivosTests : IDisposable
             Vertices = { new(new Point2(0, 0), 0), new(new Point2(1000, 0), 0.2), new(new Point2(1000, 1000), 0), new(new Point2(0, 1000), 0) } });
         doc.ModelEntities.Add(new CircleEntity { Layer = banzo, Center = new Point2(0, 0), Radius = 50 });
         Gravar(doc, cad, caminho);
+        // Outros programas de CAD abrem o arquivo, e às vezes o meio dele, com pares de comentário 999.
+        var linhas = File.ReadAllLines(caminho).ToList();
+        linhas.InsertRange(linhas.IndexOf("ENTITIES") + 1, ["999", "barras do banzo"]);
+        File.WriteAllLines(caminho, ["999", "outro programa de CAD", .. linhas]);
 
         var leitura = LeitorDeBarras.Ler(caminho);
 
         Assert.Equal(5, leitura.Tracos.Count);
         Assert.Equal(new TracoDoDesenho("BANZO", 0, 0, 0, 6000, 0, 0), leitura.Tracos.Single(t => t.Camada == "BANZO"));
-        Assert.Equal((1, 0.001, 1), (leitura.TrechosCurvos, leitura.MetrosPorUnidade, leitura.Ignorados["círculo"]));
+        Assert.Equal((1, 0.001, KeyValuePair.Create("círculo", 1)), (leitura.TrechosCurvos, leitura.MetrosPorUnidade, leitura.Ignorados.Single()));
     }
 
     [Fact]
