@@ -19,9 +19,33 @@ public static class CalculoDoGalpao
     /// <summary>Voltas de análise e dimensionamento dos grupos, no máximo.</summary>
     private const int Voltas = 6;
 
+    /// <summary>
+    /// Com a terça a cada quantos nós e os painéis por água no automático, a tesoura de perfil é calculada com a terça
+    /// a cada 1, 2 e 3 nós (os painéis que o espaçamento das terças pede, vezes esse número) e fica a mais leve que
+    /// passa; a escolha abre <see cref="GalpaoCalculado.EscolhasDaTesoura"/> e o projeto calculado leva esse número.
+    /// </summary>
     public static GalpaoCalculado Calcular(ProjetoDeGalpao p)
     {
+        if (p.AlmaCheia || p.TesouraPersonalizada is not null || p.Tesoura.TercasACadaNos != 0 || p.Tesoura.PaineisPorAgua != 0)
+            return CalcularUm(p);
+        double Massa(GalpaoCalculado c) =>
+            c.ListaDeMaterial.Where(i => i.TipoDePeca == TipoDePeca.Tesoura).Sum(i => i.MassaTotal) / p.NumeroDePorticos;
+        var tentativas = new[] { 1, 2, 3 }.Select(n => CalcularUm(p with { Tesoura = p.Tesoura with { TercasACadaNos = n } })).ToList();
+        var melhor = tentativas.OrderBy(c => !c.Passa).ThenBy(Massa).First();
+        melhor.EscolhasDaTesoura =
+        [
+            $"Terça a cada {melhor.Projeto.Tesoura.TercasACadaNos} {(melhor.Projeto.Tesoura.TercasACadaNos == 1 ? "nó" : "nós")}: a tesoura mais leve {(melhor.Passa ? "que passa" : "(nenhuma passa)")}, " +
+            $"{Massa(melhor):0} kg por pórtico (a cada 1, 2 e 3 nós: " +
+            string.Join("; ", tentativas.Select(c => $"{Massa(c):0} kg{(c.Passa ? "" : ", não passa")}")) + ")",
+            .. melhor.EscolhasDaTesoura,
+        ];
+        return melhor;
+    }
+
+    private static GalpaoCalculado CalcularUm(ProjetoDeGalpao p)
+    {
         var avisos = new List<string>();
+        string? encaixe = null;
         bool pilarDeConcreto = p.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto;
 
         // — Terça: o primeiro candidato, do mais leve, que passa no ELU e na flecha —
@@ -34,7 +58,6 @@ public static class CalculoDoGalpao
         var resultados = StiffnessSolver.ResolverTodas(modelo.Portico, modelo.Combinacoes);
         for (int volta = 0; volta < Voltas; volta++)
         {
-            bool mudou = false;
             foreach (var (grupo, barras) in modelo.Grupos)
             {
                 if (barras.Count == 0 || p.PerfilFixoDo(grupo) is not null || (pilarDeConcreto && grupo == "Pilares")) continue;
@@ -46,10 +69,10 @@ public static class CalculoDoGalpao
                     avisos.Add($"{grupo}: nenhum perfil da lista passa; fica o mais pesado ({(candidatos.Count > 0 ? candidatos[^1].Nome : atual.Nome)}).");
                     novo = candidatos.Count > 0 ? candidatos[^1] : atual;
                 }
-                if (novo.Nome != atual.Nome) mudou = true;
                 escolhidos[grupo] = novo;
             }
-            if (!mudou) break;
+            if (p.EncaixeNoBanzo) encaixe = Encaixar(p, modelo, resultados, escolhidos);
+            if (escolhidos.All(kv => kv.Value.Nome == modelo.Grupos[kv.Key][0].Perfil.Nome)) break;
             modelo = GalpaoEstrutural.Montar(p, escolhidos, terca);
             resultados = StiffnessSolver.ResolverTodas(modelo.Portico, modelo.Combinacoes);
         }
@@ -178,19 +201,30 @@ public static class CalculoDoGalpao
                 (consolo, verConsolo) = Consolo.Dimensionar(p.PilarBM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2),
                     fd, hd, p.ConcretoDoPilar, p.AcoDaArmadura);
         }
-        if (consoloNoConcreto is not null)
+        var mezanino = p.Mezanino is { } dm ? MezaninoDoGalpao.Dimensionar(p, dm) : null;
+        ConsoloMetalicoNoConcreto? consoloDoMezaninoNoConcreto = null;
+        if (mezanino is not null && modelo.ConsoloDoMezanino is { } noDoMezanino && pilarDeConcreto)
         {
-            // O consolo metálico chumbado no pilar entra na lista das ligações, um por pilar da ponte.
+            // O apoio das vigas do mezanino, na cota do piso, a ApoioAlemDaFace da face do pilar.
+            var (fd, hd) = NoNo(noDoMezanino);
+            if (mezanino.Dados.ConsoloMetalico)
+                (consoloDoMezaninoNoConcreto, verConsoloDoMezanino) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico do mezanino", secao!,
+                    p.AlturaDoPilarM, mezanino.Dados.CotaDoPisoM, MezaninoDoGalpao.ApoioAlemDaFace, mezanino.Viga.Secao.Largura,
+                    fd, hd, 0, OpcoesDasLigacoes.Do(p).AcoDasChapas);
+            else
+                (consoloDoMezanino, verConsoloDoMezanino) = Consolo.Dimensionar(p.PilarBM, MezaninoDoGalpao.ApoioAlemDaFace, fd, hd,
+                    p.ConcretoDoPilar, p.AcoDaArmadura, nome: "Consolo do mezanino");
+        }
+        // O consolo metálico chumbado no pilar entra na lista das ligações, um por pilar que o recebe.
+        foreach (var (consoloMetalicoNoPilar, nome, quantidade) in new[] {
+            (consoloNoConcreto, "Consolo metálico da viga de rolamento", 2 * p.NumeroDePorticos),
+            (consoloDoMezaninoNoConcreto, "Consolo metálico do mezanino", p.NumeroDePorticos) })
+        {
+            if (consoloMetalicoNoPilar is null) continue;
             var comConsolo = new LigacoesProjetadas { Itens = [.. ligacoes.Itens,
-                ConsoloNoPilarDeConcreto.Ligacao(consoloNoConcreto, "Consolo metálico da viga de rolamento", 2 * p.NumeroDePorticos)] };
+                ConsoloNoPilarDeConcreto.Ligacao(consoloMetalicoNoPilar, nome, quantidade)] };
             comConsolo.Avisos.AddRange(ligacoes.Avisos);
             ligacoes = comConsolo;
-        }
-        if (p.Mezanino is not null && modelo.ConsoloDoMezanino is { } noDoMezanino && pilarDeConcreto)
-        {
-            var (fd, hd) = NoNo(noDoMezanino);
-            (consoloDoMezanino, verConsoloDoMezanino) = Consolo.Dimensionar(p.PilarBM, MezaninoDoGalpao.ApoioAlemDaFace, fd, hd,
-                p.ConcretoDoPilar, p.AcoDaArmadura, nome: "Consolo do mezanino");
         }
 
         // — Placas de fechamento entre os pilares: o vento da pior face de parede (Cpe − Cpi) —
@@ -220,8 +254,7 @@ public static class CalculoDoGalpao
             corrente = SteelCheck.VerificarTirante(SteelProfile.BarraRedonda(diametroDaCorrente), esforco, "Linha de corrente");
         }
 
-        // — Mezanino, durabilidade e incêndio —
-        var mezanino = p.Mezanino is { } dm ? MezaninoDoGalpao.Dimensionar(p, dm) : null;
+        // — Durabilidade e incêndio —
         ResultadoDaVerificacao? durabilidade = pilarDeConcreto || mezanino is not null || modelo.VigaDeRolamento is not null || placa is not null
             ? SegurancaDoGalpao.Durabilidade(p, secao, bitola, placa, modelo.VigaDeRolamento, mezanino, calice is not null)
             : null;
@@ -240,12 +273,47 @@ public static class CalculoDoGalpao
             ChapaDeBase = verChapa, Estaca = estaca, Fundacao = fundacao, Ligacoes = ligacoes, Mezanino = mezanino,
             Consolo = verConsolo, DadosDoConsolo = consolo, DadosDoConsoloMetalico = consoloMetalico, ConsoloNoConcreto = consoloNoConcreto,
             ConsoloDoMezanino = verConsoloDoMezanino, DadosDoConsoloDoMezanino = consoloDoMezanino,
+            ConsoloDoMezaninoNoConcreto = consoloDoMezaninoNoConcreto,
             Placa = placa, VerificacaoDaPlaca = verPlaca, Corrente = corrente, DiametroDaCorrenteMm = diametroDaCorrente,
             Durabilidade = durabilidade, Incendio = incendio,
             SecaoDoPilar = secao, BitolaDoPilar = bitola, BarrasDoPilar = barrasDoPilar,
             ListaDeMaterial = ListaDeMaterial(p, modelo, terca, ligacoes, pilarDeConcreto),
             AvisosDoCalculo = modelo.Avisos.Concat(avisos).ToList(),
+            EscolhasDaTesoura = encaixe is null ? [] : [encaixe],
         };
+    }
+
+    /// <summary>
+    /// O encaixe das almas no banzo: as almas em U de encaixe vão todas para a série que
+    /// <see cref="EncaixeNaTesoura.SerieExigida"/> pede e o banzo em U que não a recebe sobe para o que a recebe com até
+    /// <see cref="EncaixeNaTesoura.FolgaMaximaM"/> de folga; cada grupo automático fica com o mais leve desses que passa.
+    /// Devolve a escolha, ou null sem alma de encaixe ou com banzo que não é U.
+    /// </summary>
+    private static string? Encaixar(ProjetoDeGalpao p, GalpaoEstrutural.ModeloDoGalpao modelo,
+        IReadOnlyList<ResultadoDaAnalise> resultados, Dictionary<string, SteelProfile> escolhidos)
+    {
+        SteelProfile Perfil(string g) => escolhidos.GetValueOrDefault(g) ?? modelo.Grupos[g][0].Perfil;
+        bool EhU(SteelProfile b) => b.Frio is { Encaixe: false, Familia: FamiliaFormadaAFrio.U or FamiliaFormadaAFrio.Ue };
+        var grupos = modelo.Grupos.Where(g => g.Value.Count > 0).Select(g => g.Key).ToList();
+        var almas = grupos.Where(g => EncaixeNaTesoura.GrupoDeAlma(p, g) && EncaixeNaTesoura.EhAlmaDeEncaixe(Perfil(g))).ToList();
+        var banzos = grupos.Where(EncaixeNaTesoura.GrupoDeBanzo).ToList();
+        if (almas.Count == 0 || banzos.Count == 0 || !banzos.All(b => EhU(Perfil(b)))) return null;
+        if (EncaixeNaTesoura.SerieExigida(banzos.Select(Perfil), almas.Select(Perfil)) is not { } serie)
+            return $"Encaixe: nenhuma série de alma de encaixe cabe no banzo {string.Join(", ", banzos.Select(b => Perfil(b).Nome))}.";
+        void Trocar(string g, Func<SteelProfile, bool> serve)
+        {
+            if (p.PerfilFixoDo(g) is not null || serve(Perfil(g))) return;
+            var lista = GalpaoEstrutural.Candidatos(p, g).Where(serve).ToList();
+            if (lista.Count > 0) escolhidos[g] = SteelCheck.DimensionarGrupo(modelo.Grupos[g], resultados, lista) ?? lista[^1];
+        }
+        foreach (var a in almas) Trocar(a, c => EncaixeNaTesoura.EhAlmaDeEncaixe(c) && Math.Abs(c.Frio!.Bw - serie) < 1e-6);
+        var alma = almas.Select(Perfil).MaxBy(a => a.Frio!.Bw)!;
+        foreach (var b in banzos) Trocar(b, c => EhU(c) && EncaixeNaTesoura.Encaixa(c, alma));
+        bool encaixa = almas.All(a => banzos.All(b => EncaixeNaTesoura.Encaixa(Perfil(b), Perfil(a))));
+        string vaos = string.Join(" e ", banzos.Select(b => $"{Perfil(b).Frio!.VaoInterno * 1000:0.#}").Distinct());
+        return $"Encaixe: {string.Join(", ", almas)} na série {serie * 1000:0} mm, " + (encaixa
+            ? $"dentro do vão interno de {vaos} mm do banzo"
+            : $"que não entra no vão interno de {vaos} mm do banzo: confira os perfis fixos e as listas");
     }
 
     /// <summary>A força das cargas nodais da combinação num nó do pórtico (Fx, Fy).</summary>

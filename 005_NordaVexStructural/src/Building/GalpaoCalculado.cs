@@ -157,8 +157,8 @@ namespace NordaVex.Structural.Building
         public IReadOnlyList<string> AvisosDoCalculo { get; init; } = [];
 
         /// <summary>
-        /// O que o desenho marca: a categoria e o perfil do pré-dimensionamento para a tesoura de perfil.
-        /// O <c>Dimensionador</c> reescreve a lista com o perfil que passou.
+        /// O que o automático escolheu na tesoura: a terça a cada quantos nós, quando o cálculo a escolheu, e o
+        /// encaixe das almas no banzo (a linha que começa por "Encaixe"). <see cref="CalculoDoGalpao.Calcular"/> a preenche.
         /// </summary>
         public IReadOnlyList<string> EscolhasDaTesoura { get; internal set; } = [];
 

@@ -71,8 +71,9 @@ public static partial class LigacoesDoGalpao
             // made here.
             if (n.Apoio.Uz && !n.SemBase) continue;          // apoio com base: a própria base responde
             var pecas = top.PecasNoNo(no).ToList();
-            // A node touched by any closed bar is not designed here. It is reported only when no
-            // open bar also touches it.
+            // A node touched by any bar outside the steel design (a bought catalogue piece or a
+            // concrete column) is not designed here. It is reported only when no steel-designed bar
+            // also touches it.
             if (Enumerable.Range(0, m.Barras.Count).Any(i => c.Barras[i].ForaDoAco && m.Barras[i].Toca(no)))
             {
                 if (!Enumerable.Range(0, m.Barras.Count).Any(i => !c.Barras[i].ForaDoAco && m.Barras[i].Toca(no)))

@@ -4,6 +4,7 @@ using NordaVex.Structural.Design.Connections;
 using NordaVex.Structural.Design.Fire;
 using NordaVex.Structural.Materials;
 using NordaVex.Structural.Reporting;
+using NordaVex.Structural.Sections;
 using Xunit;
 
 namespace NordaVex.Tests.Structural;
@@ -50,10 +51,11 @@ public class GalpaoTests
     public void Galpao_no_espaco_confere_o_plano_com_contraventamento()
     {
         var e = CalculoEspacial.Calcular(Calculado.Value);
-        Assert.NotEmpty(e.Resultados);
-        Assert.NotEmpty(e.Verificacoes);
-        Assert.Contains(e.Comparacao, g => g.Grupo == "Terças");
-        Assert.True(double.IsFinite(e.DeslocamentoTransversal.Solicitante));
+        // 30 m / 5 m = 6 baias: 7 pórticos no espaço; o topo desloca até H/300 = 4,5 m / 300 = 15 mm.
+        Assert.Equal(7, e.Modelo.Nos.Count);
+        Assert.Equal(0.015, e.DeslocamentoTransversal.Resistente, 9);
+        Assert.True(e.DeslocamentoTransversal.Passa && e.DeslocamentoLongitudinal.Passa);
+        Assert.Equal(Calculado.Value.Terca.Aproveitamento, e.Comparacao.Single(g => g.Grupo == "Terças").Plano);
 
         // O memorial do galpão calculado, com a conferência espacial, como a janela o monta.
         var memorial = MemorialDoGalpao.Montar(Calculado.Value, "Obra", "Cliente", "Eng.", e);
@@ -84,6 +86,43 @@ public class GalpaoTests
     }
 
     [Fact]
+    public void Encaixe_leva_as_almas_para_a_serie_que_entra_no_banzo_e_a_escolha_fica_anotada()
+    {
+        // Banzos em U 127x50x3: vão interno 127 − 2·3 = 121 mm. A série de alma é a menor de 68, 92, 120, 142, 193 mm
+        // que não fica mais de 10 mm abaixo dele (≥ 111 mm): a de 120 mm, com 1 mm de folga.
+        var banzo = ProfileCatalog.Buscar("U 127x50x3")!;
+        var c = CalculoDoGalpao.Calcular(Projeto with
+        {
+            PerfisFixos = new Dictionary<string, SteelProfile> { ["Banzo superior"] = banzo, ["Banzo inferior"] = banzo },
+        });
+        Assert.All(new[] { "Diagonais", "Montantes" }, g => Assert.Equal(0.120, c.PerfisPorGrupo[g].Frio!.Bw, 9));
+        Assert.Contains("Encaixe: Montantes, Diagonais na série 120 mm, dentro do vão interno de 121 mm do banzo", c.EscolhasDaTesoura);
+        // Terça e painéis no automático: o cálculo tentou a terça a cada 1, 2 e 3 nós e o projeto calculado leva a escolhida.
+        Assert.StartsWith($"Terça a cada {c.Projeto.Tesoura.TercasACadaNos} ", c.EscolhasDaTesoura[0]);
+        Assert.Contains(c.Projeto.Tesoura.TercasACadaNos, new[] { 1, 2, 3 });
+    }
+
+    [Fact]
+    public void Mezanino_com_consolo_metalico_dimensiona_o_consolo_chumbado_no_pilar()
+    {
+        var c = CalculoDoGalpao.Calcular(Projeto with
+        {
+            Mezanino = new DadosDoMezanino { ConsoloMetalico = true }, Tesoura = Projeto.Tesoura with { TercasACadaNos = 1 },
+        });
+        Assert.Null(c.DadosDoConsoloDoMezanino);
+        var consolo = c.ConsoloDoMezaninoNoConcreto!;
+        // A viga do mezanino apoia na cota do piso (3 m), a 0,15 m da face; o consolo vai 5 cm além da meia largura dela.
+        Assert.Equal(3.0, consolo.CotaDoTopoM);
+        Assert.Equal(0.15, consolo.Consolo.BracoM);
+        Assert.Equal(0.15 + c.Mezanino!.Viga.Secao.Largura / 2 + 0.05, consolo.Consolo.ComprimentoM, 9);
+        // Fd = 1,35·G + 1,5·Q das reações da viga no consolo (NBR 8681).
+        Assert.Equal(1.35 * c.Mezanino.ReacaoG + 1.5 * c.Mezanino.ReacaoQ,
+            c.ConsoloDoMezanino!.Verificacoes.Single(v => v.Nome == "Cortante").Solicitante, 6);
+        // Um inserto por pórtico, 30 m / 5 m + 1 = 7, na lista das ligações.
+        Assert.Equal(7, c.Ligacoes!.Itens.Single(l => l.Nome == "Consolo metálico do mezanino").Quantidade);
+    }
+
+    [Fact]
     public void Fundacao_em_estacas_pela_sondagem_e_cargas_na_fundacao()
     {
         var c = Calculado.Value;
@@ -93,8 +132,11 @@ public class GalpaoTests
         var spt = SondagensPadrao.Padrao;
         var fundacao = FundacaoDoGalpao.Dimensionar(spt, TipoDeEstaca.HeliceContinua, 0.3, ConcreteGrade.C25, RebarGrade.Ca50,
             [(300, 20)], [(420, 30)], 0.5, 0.3);
-        Assert.NotNull(fundacao);
-        Assert.True(fundacao!.VerificacaoDoBloco.Verificacoes.Count > 0);
+        // Duas estacas a 3·d = 0,9 m; o bloco, 25 kN/m³ × (0,9 + 0,3 + 0,3) × (0,3 + 0,3) × 0,8 m = 18 kN. A maior reação
+        // de serviço: (300 + 18)/2 + 20·0,45/(2·0,45²) = 159 + 22,2 kN; a admissível, a menor das duas capacidades ÷ 2.
+        Assert.Equal(2, fundacao!.Estacas);
+        Assert.Equal(159 + 20 / 0.9, fundacao.ReacaoMaxima, 6);
+        Assert.Equal(Math.Min(fundacao.Aoki.Total, fundacao.Decourt.Total) / 2, fundacao.AdmissivelCompressao, 6);
     }
 
     [Fact]

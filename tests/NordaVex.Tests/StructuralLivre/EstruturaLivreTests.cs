@@ -144,19 +144,22 @@ public class EstruturaLivreTests
     {
         var c = Calculado.Value;
         var itens = OrcamentoDaEstruturaLivre.Calcular(c, TabelaDeCustos.Padrao);
-        Assert.True(itens.Sum(i => i.Total) > 0);
+        // O aço pelo kg: os dois pilares de 3 m e a viga de 6 m; o transporte leva esse aço e as chapas das ligações.
+        double aco = 2 * 3 * c.Barras[0].Perfil.MassaPorMetro + 6 * c.Barras[1].Perfil.MassaPorMetro;
+        Assert.Equal(aco, itens.Where(i => i.Descricao.StartsWith("Aço", StringComparison.Ordinal)).Sum(i => i.Quantidade), 6);
+        Assert.Equal(aco + itens.Single(i => i.Descricao == "Chapas das ligações").Quantidade,
+            itens.Single(i => i.Descricao == "Transporte").Quantidade, 6);
         var proposta = PropostaDaEstruturaLivre.Montar(c, TabelaDeCustos.Padrao, "Obra", "Cliente", "Eng.");
         Assert.NotEmpty(proposta.Secoes);
 
+        // O pergolado de 4 m de largura contra o de 1 m: os dois passam, e o estreito, com menos aço, sai mais barato e vem antes.
         var pronto = CatalogoDeModelos.Buscar("pergolado")!;
         var partida = pronto.Gerar();
-        var chave = pronto.Parametros.First(p => p.Opcoes is null).Chave;
         var alternativas = EstudoDaEstruturaLivre.Comparar(pronto, partida,
-            new Dictionary<string, IReadOnlyList<double>> { [chave] = [partida.ParametrosDaOrigem[chave], pronto.Parametros.First(p => p.Chave == chave).Minimo] },
-            TabelaDeCustos.Padrao);
-        Assert.Equal(2, alternativas.Count);
-        Assert.Single(alternativas, a => a.EhOProjeto);
-        Assert.All(alternativas, a => Assert.Null(a.Erro));
+            new Dictionary<string, IReadOnlyList<double>> { ["largura"] = [4, 1] }, TabelaDeCustos.Padrao);
+        Assert.Equal([1.0, 4.0], alternativas.Select(a => a.Parametros["largura"]));
+        Assert.True(alternativas[1].EhOProjeto && alternativas.All(a => a.Passa));
+        Assert.True(alternativas[0].Custo < alternativas[1].Custo);
     }
 
     [Fact]

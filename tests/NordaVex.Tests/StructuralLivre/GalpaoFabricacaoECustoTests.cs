@@ -11,16 +11,16 @@ namespace NordaVex.Tests.StructuralLivre;
 /// <summary>Do galpão calculado à fábrica e ao orçamento, como a janela do galpão faz.</summary>
 public class GalpaoFabricacaoECustoTests
 {
-    private static readonly Lazy<GalpaoCalculado> Calculado = new(() => CalculoDoGalpao.Calcular(new ProjetoDeGalpao()));
+    /// <summary>Um galpão de 10 × 30 m, pórticos a 5 m, telhado a 10%, que passa em tudo.</summary>
+    private static readonly Lazy<GalpaoCalculado> Calculado = new(() =>
+        CalculoDoGalpao.Calcular(new ProjetoDeGalpao { LarguraM = 10, PilarBM = 0.3, PilarHM = 0.5, PeDireitoM = 4.5 }));
 
     [Fact]
-    public void Fabricacao_do_galpao_da_pecas_plano_de_corte_e_pranchas()
+    public void Fabricacao_do_galpao_da_pecas_e_pranchas()
     {
         var fab = Fabricacao.Montar(Calculado.Value);
         Assert.NotEmpty(fab.Pecas);
         Assert.Contains(fab.Pecas, p => p.Tipo == TipoDePeca.Terca);
-        var corte = SaidasDeFabricacao.PlanoDeCorteCsv(fab);
-        Assert.StartsWith("O QUE COMPRAR", corte);
         Assert.Contains("Marca;", SaidasDeFabricacao.PecasCsv(fab));
 
         // Com ponte rolante e pilar pré-moldado saem também as folhas do pilar e da viga de rolamento.
@@ -36,15 +36,21 @@ public class GalpaoFabricacaoECustoTests
     {
         var c = Calculado.Value;
         var orcamento = Orcamento.Calcular(c, TabelaDeCustos.Padrao);
-        Assert.True(orcamento.Total > 0);
+        // Uma tesoura por pórtico, 30 m / 5 m + 1 = 7, a R$ 426,69; o terçamento pela área inclinada, 10 × √(1 + 0,1²) × 30 m².
+        Assert.Equal(7 * 426.69, orcamento.Itens.Single(i => i.Descricao == "Montagem das tesouras").Total, 6);
+        Assert.Equal(10 * Math.Sqrt(1.01) * 30, orcamento.Itens.Single(i => i.Descricao.StartsWith("Montagem das terças", StringComparison.Ordinal)).Quantidade, 6);
         Assert.NotEmpty(PropostaDoGalpao.Montar(c, orcamento, TabelaDeCustos.Padrao, "Obra", "Cliente", "Eng.").Secoes);
 
         var alternativas = EstudoDeAlternativas.Comparar(c.Projeto,
-            new VariacaoDoEstudo { Inclinacoes = [c.Projeto.InclinacaoPercentual, c.Projeto.InclinacaoPercentual + 5] }, TabelaDeCustos.Padrao);
-        Assert.Equal(2, alternativas.Count);
+            new VariacaoDoEstudo { Inclinacoes = [10, 15] }, TabelaDeCustos.Padrao);
         Assert.All(alternativas, a => Assert.Null(a.Erro));
-        // As que passam vêm primeiro, e entre elas a mais barata.
-        var passam = alternativas.TakeWhile(a => a.Calculado!.Passa).ToList();
-        Assert.Equal(passam.OrderBy(a => a.Orcamento!.Total).Select(a => a.Descricao), passam.Select(a => a.Descricao));
+        // Cada alternativa com a sua inclinação: 10 × √(1 + i²) × 30 m² de telhado, a 10% e a 15%.
+        var areas = alternativas.OrderBy(a => a.Projeto.InclinacaoPercentual).Select(a => Orcamento.AreaDeCobertura(a.Calculado!)).ToList();
+        Assert.Equal(2, areas.Count);
+        Assert.Equal(10 * Math.Sqrt(1.01) * 30, areas[0], 6);
+        Assert.Equal(10 * Math.Sqrt(1.0225) * 30, areas[1], 6);
+        // A que passa vem antes da que não passa; as duas do mesmo lado, a mais barata antes.
+        var (primeira, segunda) = (alternativas[0], alternativas[1]);
+        Assert.True(primeira.Passa && !segunda.Passa || primeira.Passa == segunda.Passa && primeira.Custo <= segunda.Custo);
     }
 }

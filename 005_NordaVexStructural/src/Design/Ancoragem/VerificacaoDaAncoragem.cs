@@ -1206,8 +1206,8 @@ public static class VerificacaoDaAncoragem
             x.Modo(FamiliaDoModo.Geometria, EsforcoDoModo.Outro, "", new Verificacao("Espessura do concreto", "EN 1992-4:2018 (espessura mínima) — hipótese do programa",
                 hmin, x.H, "mm", $"hef + cabeça + cobrimento de {MemoriaDeCalculo.N(x.L.CobrimentoDaPonta * 1000, 0)} mm = {MemoriaDeCalculo.N(hmin, 0)} mm"));
             // The splitting warning appears only without a product, with a bolt closer than
-            // 1,5·hef to an edge and no edge reinforcement.
-            if (double.IsFinite(cMin) && cMin < 1.5 * x.Hef && x.Co.ArmaduraDaBorda == ArmaduraDaBorda.Nenhuma)
+            // 1,5·hef to an edge and no edge bar with stirrups (the same test as ψre,V above).
+            if (double.IsFinite(cMin) && cMin < 1.5 * x.Hef && x.Co.ArmaduraDaBorda != ArmaduraDaBorda.BarraComEstribos)
                 x.Res.Resultado.Avisos.Add(
                     $"Chumbador a {MemoriaDeCalculo.N(cMin, 0)} mm da borda, menos que 1,5·hef = {MemoriaDeCalculo.N(1.5 * x.Hef, 0)} mm: o " +
                     "fendilhamento (EN 1992-4, 7.2.1.7) não é calculado — ponha armadura de borda que segure o fendilhamento, ou afaste o chumbador.");
