@@ -30,24 +30,7 @@ public static class JanelaDePublicar
         saida.SelectedIndex = 0;
         painel.Children.Add(saida);
 
-        var janela = new Window
-        {
-            Title = "Publicar pranchas",
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = dono.IsLoaded ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-            Owner = dono.IsLoaded ? dono : null,
-            Content = painel,
-        };
-        var botoes = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
-        var publicar = new Button { Content = "Publicar", IsDefault = true, MinWidth = 90, Margin = new Thickness(0, 0, 8, 0) };
-        var cancelar = new Button { Content = "Cancelar", IsCancel = true, MinWidth = 90 };
-        publicar.Click += (_, _) => janela.DialogResult = true;
-        botoes.Children.Add(publicar);
-        botoes.Children.Add(cancelar);
-        painel.Children.Add(botoes);
-
-        if (janela.ShowDialog() != true) return null;
+        if (!Dialogo.Mostrar(dono, "Publicar pranchas", painel, "Publicar")) return null;
         return new Escolha(modelo.IsChecked == true,
             marcas.Where(m => m.IsChecked == true).Select(m => (string)m.Tag).ToList(),
             saida.SelectedItem as string ?? PlotConfiguration.SaidaPdf);
