@@ -266,7 +266,6 @@ public partial class JanelaEstrutural
         Marcar("Estacas (com bloco)", _projeto.ComEstacas, MudarComEstacas, "desmarcado: sapata");
         if (!_projeto.ComEstacas) return;
         var fundacao = new EdicaoDaFundacao { janela = this, linhas = new(), };
-        fundacao.acaoGuardada = fundacao.AplicarSondagem;
         Escolha("Estaca", Enum.GetValues<TipoDeEstaca>(), _projeto.TipoDeEstaca, EstacaPeloSpt.Nome, fundacao.DefinirTipoDeEstaca, "", 200);
         Numero("Diâmetro (m)", _projeto.DiametroDaEstacaM, fundacao.DefinirDiametro);
         Numero("Profundidade (m)", _projeto.ProfundidadeDaEstacaM, fundacao.DefinirProfundidade);
@@ -275,10 +274,7 @@ public partial class JanelaEstrutural
         Subtitulo("Sondagem (SPT)");
         foreach (var l in _projeto.Sondagem ?? [])
             fundacao.linhas.Add(new LinhaDeSondagem { Profundidade = l.ProfundidadeM, N = l.N, Solo = EstacaPeloSpt.Nome(l.Solo) });
-        var grade = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, ItemsSource = fundacao.linhas, MaxHeight = 260, Margin = new(0, 4, 0, 4) };
-        grade.Columns.Add(new DataGridTextColumn { Header = "Profundidade (m)", Binding = new System.Windows.Data.Binding(nameof(LinhaDeSondagem.Profundidade)) });
-        grade.Columns.Add(new DataGridTextColumn { Header = "N (SPT)", Binding = new System.Windows.Data.Binding(nameof(LinhaDeSondagem.N)) });
-        grade.Columns.Add(new DataGridComboBoxColumn { Header = "Solo", ItemsSource = NomesDeSolo, SelectedItemBinding = new System.Windows.Data.Binding(nameof(LinhaDeSondagem.Solo)) });
+        var grade = GradeDaSondagem(fundacao.linhas, 260);
         grade.CellEditEnding += fundacao.AoTerminarEdicao;
         fundacao.linhas.CollectionChanged += fundacao.AoMudarLinhas;
         Formulario.Children.Add(grade);
@@ -290,6 +286,16 @@ public partial class JanelaEstrutural
         fila.Children.Add(mais);
         fila.Children.Add(limpar);
         Formulario.Children.Add(fila);
+    }
+
+    /// <summary>A grade editável da sondagem (profundidade, N e solo), do galpão e da estrutura livre.</summary>
+    internal static DataGrid GradeDaSondagem(IEnumerable<LinhaDeSondagem> linhas, double alturaMaxima)
+    {
+        var grade = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, ItemsSource = linhas, MaxHeight = alturaMaxima, Margin = new(0, 4, 0, 4) };
+        grade.Columns.Add(new DataGridTextColumn { Header = "Profundidade (m)", Binding = new System.Windows.Data.Binding(nameof(LinhaDeSondagem.Profundidade)) });
+        grade.Columns.Add(new DataGridTextColumn { Header = "N (SPT)", Binding = new System.Windows.Data.Binding(nameof(LinhaDeSondagem.N)) });
+        grade.Columns.Add(new DataGridComboBoxColumn { Header = "Solo", ItemsSource = NomesDeSolo, SelectedItemBinding = new System.Windows.Data.Binding(nameof(LinhaDeSondagem.Solo)) });
+        return grade;
     }
 
     /// <summary>O nome de solo da grade da sondagem de volta ao tipo; um nome desconhecido vale argila.</summary>

@@ -151,14 +151,7 @@ public partial class JanelaEstruturaLivre
                 .Select(l => new LeituraSpt(l.Profundidade, l.N, SoloPeloNomeLivre(l.Solo))).OrderBy(l => l.ProfundidadeM).ToList();
             mudar(x => x with { Sondagem = leituras.Count > 0 ? leituras : null });
         }
-        var grade = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, ItemsSource = linhas, MaxHeight = 240, Margin = new Thickness(0, 4, 0, 4) };
-        grade.Columns.Add(new DataGridTextColumn { Header = "Profundidade (m)", Binding = new System.Windows.Data.Binding(nameof(JanelaEstrutural.LinhaDeSondagem.Profundidade)) });
-        grade.Columns.Add(new DataGridTextColumn { Header = "N (SPT)", Binding = new System.Windows.Data.Binding(nameof(JanelaEstrutural.LinhaDeSondagem.N)) });
-        grade.Columns.Add(new DataGridComboBoxColumn
-        {
-            Header = "Solo", ItemsSource = Enum.GetValues<TipoDeSolo>().Select(EstacaPeloSpt.Nome).ToList(),
-            SelectedItemBinding = new System.Windows.Data.Binding(nameof(JanelaEstrutural.LinhaDeSondagem.Solo)),
-        });
+        var grade = JanelaEstrutural.GradeDaSondagem(linhas, 240);
         // Applying waits until the grid has finished the edit.
         grade.CellEditEnding += (_, _) => Dispatcher.BeginInvoke(Aplicar);
         Destino.Children.Add(grade);
