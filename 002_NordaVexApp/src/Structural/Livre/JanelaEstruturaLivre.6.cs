@@ -219,7 +219,7 @@ public partial class JanelaEstruturaLivre : Window
         {
             caixaDoTipo.Items.Add(new ComboBoxItem { Content = tipo.Nome(), Tag = tipo });
         }
-        caixaDoTipo.Items.Add(new ComboBoxItem { Content = "Barra redonda (tirante)", Tag = BarraRedondaTag });
+        caixaDoTipo.Items.Add(new ComboBoxItem { Content = "Barra redonda (tirante)", Tag = TiposDePerfil.BarraRedonda });
 
         var caixaDoPerfil = new ComboBox { Width = 300 };
         SteelProfile? fixo = perfilFixo is { } nomeDoFixo
@@ -229,8 +229,8 @@ public partial class JanelaEstruturaLivre : Window
         // Tipo. Without a fixed profile, only the redondaAtual flag decides between round bar and
         // automatic.
         TiposDePerfil tipoAtual = fixo is null
-            ? (redondaAtual ? BarraRedondaTag : TiposDePerfil.Nenhum)
-            : (fixo.Familia == FamiliaDePerfil.BarraRedonda ? BarraRedondaTag : fixo.Tipo);
+            ? (redondaAtual ? TiposDePerfil.BarraRedonda : TiposDePerfil.Nenhum)
+            : (fixo.Familia == FamiliaDePerfil.BarraRedonda ? TiposDePerfil.BarraRedonda : fixo.Tipo);
         // The flag stays true while the boxes are being filled, so the selections made during
         // setup do not fire aplicar and rewrite the model. It is cleared just before the handlers
         // are attached.
@@ -293,7 +293,7 @@ public partial class JanelaEstruturaLivre : Window
 
             // An empty-string Tag stands for the automatic entry and is applied as null. The
             // round-bar flag comes from the type box, not from the profile.
-            aplicar(Equals(item.Tag, "") ? null : (string)item.Tag, caixaDoTipo.SelectedItem is ComboBoxItem i && Equals(i.Tag, BarraRedondaTag));
+            aplicar(Equals(item.Tag, "") ? null : (string)item.Tag, caixaDoTipo.SelectedItem is ComboBoxItem i && Equals(i.Tag, TiposDePerfil.BarraRedonda));
         };
         perfilSpaced.Children.Add(caixaDoTipo);
         perfilSpaced.Children.Add(caixaDoPerfil);

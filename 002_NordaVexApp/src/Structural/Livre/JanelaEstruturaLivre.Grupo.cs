@@ -59,7 +59,7 @@ public partial class JanelaEstruturaLivre
             caixaDoPerfil.IsEnabled = true;
             // Round bars are listed by diameter and start with an automatic item whose tag is an
             // empty string.
-            var redonda = tipo == BarraRedondaTag;
+            var redonda = tipo == TiposDePerfil.BarraRedonda;
             IEnumerable<SteelProfile> perfis = redonda
                 ? SteelProfile.BitolasDeBarraRedonda.Select(d => SteelProfile.BarraRedonda(d))
                 : JanelaEstrutural.PerfisDoTipo(tipo);
@@ -110,7 +110,7 @@ public partial class JanelaEstruturaLivre
         {
             if (_montando || caixaDoPerfil.SelectedItem is not ComboBoxItem { Tag: string nome }) return;
             var redonda = caixaDoTipo.SelectedItem is ComboBoxItem { Tag: TiposDePerfil tipo }
-                && tipo == BarraRedondaTag;
+                && tipo == TiposDePerfil.BarraRedonda;
             // An empty tag is the automatic gauge and is applied as null, together with the
             // round-bar flag.
             aplicar(nome.Length == 0 ? null : nome, redonda);
