@@ -179,28 +179,25 @@ public class DxfReader
         foreach (var r in registros.Where(r => r.Tipo == "DICTIONARY"))
             for (int i = 0; i + 1 < r.G.Count; i++)
                 if (r.G[i].C == 3 && r.G[i + 1].C is 350 or 360) nomes[Hex(r.G[i + 1].V)] = r.G[i].V;
-        string Nome(Reg r, string reserva) => nomes.TryGetValue(r.H(5), out var n) ? n : reserva;
+        // A definition is named by the dictionary, else by its file (group 1); a repeated name takes the handle.
+        void Definicao<T>(ObjectDictionary<T> lista, T d, Reg r) where T : NonGraphicalObject
+        {
+            Guardar(d, r);
+            d.Name = nomes.TryGetValue(d.Handle, out var n) ? n : Path.GetFileNameWithoutExtension(r.S(1) ?? "");
+            if (lista.TryGet(d.Name, out _)) d.Name += "_" + r.S(5);
+            lista.Add(d); Registrar(d);
+        }
 
         foreach (var r in registros)
         {
             switch (r.Tipo)
             {
                 case "IMAGEDEF":
-                {
-                    var d = Guardar(new ImageDefinition { FileName = r.S(1) ?? "", Size = new XY(r.D(10), r.D(20)), IsLoaded = r.I(280) != 0 }, r);
-                    d.Name = Nome(r, Path.GetFileNameWithoutExtension(d.FileName));
-                    if (_doc.ImageDefinitions.TryGet(d.Name, out _)) d.Name += "_" + r.S(5);
-                    _doc.ImageDefinitions.Add(d); Registrar(d);
+                    Definicao(_doc.ImageDefinitions, new ImageDefinition { FileName = r.S(1) ?? "", Size = new XY(r.D(10), r.D(20)), IsLoaded = r.I(280) != 0 }, r);
                     break;
-                }
                 case "PDFDEFINITION":
-                {
-                    var d = Guardar(new PdfUnderlayDefinition { File = r.S(1) ?? "", Page = r.S(2) ?? "1" }, r);
-                    d.Name = Nome(r, Path.GetFileNameWithoutExtension(d.File));
-                    if (_doc.PdfDefinitions.TryGet(d.Name, out _)) d.Name += "_" + r.S(5);
-                    _doc.PdfDefinitions.Add(d); Registrar(d);
+                    Definicao(_doc.PdfDefinitions, new PdfUnderlayDefinition { File = r.S(1) ?? "", Page = r.S(2) ?? "1" }, r);
                     break;
-                }
                 case "LAYOUT" when !_doc.Layouts.TryGet(NomeDoLayout(r), out _):
                 {
                     var l = Guardar(new Layout(NomeDoLayout(r))
@@ -285,13 +282,9 @@ public class DxfReader
                     double x = double.TryParse(v.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0;
                     if (c == 40) sp.Knots.Add(x);
                     else if (c == 41) sp.Weights.Add(x);
-                    else if (c is 10 or 11) (c == 10 ? sp.ControlPoints : sp.FitPoints).Add(new XYZ(x, 0, 0));
-                    else if (c is 20 or 21 or 30 or 31)
-                    {
-                        var lista = c % 10 == 0 ? sp.ControlPoints : sp.FitPoints;
-                        if (lista.Count > 0) lista[^1] = c < 30 ? lista[^1] with { Y = x } : lista[^1] with { Z = x };
-                    }
                 }
+                sp.ControlPoints.AddRange(Pontos(r.G, 10));
+                sp.FitPoints.AddRange(Pontos(r.G, 11));
                 e = sp;
                 break;
             }
