@@ -169,8 +169,8 @@ public class DxfWriter : IDisposable
                 Cabecalho("LWPOLYLINE", e, papel); G(90, lw.Vertices.Count); G(70, lw.IsClosed ? 1 : 0); G(38, lw.Elevation);
                 foreach (var v in lw.Vertices) { G(10, v.Location.X); G(20, v.Location.Y); if (v.Bulge != 0) G(42, v.Bulge); }
                 P(210, lw.Normal); break;
-            case Polyline2D p2: Polilinha(p2, p2.Vertices, false, papel); break;
-            case Polyline3D p3: Polilinha(p3, p3.Vertices, true, papel); break;
+            case Polyline2D p2: Polilinha(p2, false, papel); break;
+            case Polyline3D p3: Polilinha(p3, true, papel); break;
             case Spline sp:
                 Cabecalho("SPLINE", e, papel); G(70, sp.IsClosed ? 1 : 0); G(71, sp.Degree);
                 G(72, sp.Knots.Count); G(73, sp.ControlPoints.Count); G(74, sp.FitPoints.Count);
@@ -237,11 +237,11 @@ public class DxfWriter : IDisposable
         }
     }
 
-    private void Polilinha<T>(Polyline<T> p, IEnumerable<Vertex> vertices, bool em3D, bool papel) where T : Vertex, new()
+    private void Polilinha<T>(Polyline<T> p, bool em3D, bool papel) where T : Vertex, new()
     {
         Cabecalho("POLYLINE", p, papel); G(66, 1); P(10, new XYZ(0, 0, p.Elevation));
         G(70, (p.IsClosed ? 1 : 0) | (em3D ? 8 : 0)); P(210, p.Normal);
-        foreach (var v in vertices)
+        foreach (var v in p.Vertices)
         {
             Cabecalho("VERTEX", v, papel); P(10, v.Location);
             if (v.Bulge != 0) G(42, v.Bulge);
