@@ -18,8 +18,8 @@ public class SKElement : FrameworkElement
     {
         base.OnRender(drawingContext);
         if (ActualWidth <= 0 || ActualHeight <= 0) return;
-        var escala = VisualTreeHelper.GetDpi(this).DpiScaleX;
-        var escalaY = VisualTreeHelper.GetDpi(this).DpiScaleY;
+        var dpi = VisualTreeHelper.GetDpi(this);
+        var (escala, escalaY) = (dpi.DpiScaleX, dpi.DpiScaleY);
         int largura = (int)Math.Ceiling(ActualWidth * escala), altura = (int)Math.Ceiling(ActualHeight * escalaY);
         if (largura <= 0 || altura <= 0) return;
         if (_bitmap is null || _bitmap.PixelWidth != largura || _bitmap.PixelHeight != altura)
