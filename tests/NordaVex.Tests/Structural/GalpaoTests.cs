@@ -14,7 +14,10 @@ public class GalpaoTests
 {
     /// <summary>Um galpão de 10 m com pilar pré-moldado 30×50 que passa em tudo com os perfis da fábrica.</summary>
     private static readonly ProjetoDeGalpao Projeto = new() { LarguraM = 10, PilarBM = 0.3, PilarHM = 0.5, PeDireitoM = 4.5 };
-    private static readonly Lazy<GalpaoCalculado> Calculado = new(() => CalculoDoGalpao.Calcular(Projeto));
+    internal static readonly Lazy<GalpaoCalculado> Calculado = new(() => CalculoDoGalpao.Calcular(Projeto));
+    /// <summary>O mesmo galpão, com 6 m de pé-direito, ponte rolante e mezanino.</summary>
+    internal static readonly Lazy<GalpaoCalculado> ComPonte = new(() =>
+        CalculoDoGalpao.Calcular(Projeto with { PeDireitoM = 6, Ponte = new DadosDaPonte(), Mezanino = new DadosDoMezanino() }));
 
     [Fact]
     public void Galpao_pre_moldado_sai_dimensionado_com_pilar_calice_fundacao_ligacoes_e_material()
@@ -72,7 +75,7 @@ public class GalpaoTests
         Assert.True(concreto.DeConcreto && concreto.Verificacao.Passa, concreto.Verificacao.ToString());
 
         // No galpão, a ponte apoia em consolos do pilar e o mezanino no consolo dele, dimensionados pelas cargas do pórtico.
-        var c = CalculoDoGalpao.Calcular(Projeto with { PeDireitoM = 6, Ponte = new DadosDaPonte(), Mezanino = new DadosDoMezanino() });
+        var c = ComPonte.Value;
         Assert.NotNull(c.VigaDeRolamento);
         Assert.Contains(c.Todas(), v => ReferenceEquals(v, c.VigaDeRolamento!.Verificacao));
         Assert.True(c.DadosDoConsolo is not null && c.Consolo!.Passa, c.Consolo?.ToString());

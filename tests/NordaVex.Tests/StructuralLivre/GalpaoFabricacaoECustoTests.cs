@@ -4,6 +4,7 @@ using NordaVex.Core.Output;
 using NordaVex.Structural.Building;
 using NordaVex.Structural.Custos;
 using NordaVex.Structural.Fabricacao;
+using NordaVex.Tests.Structural;
 using Xunit;
 
 namespace NordaVex.Tests.StructuralLivre;
@@ -11,20 +12,16 @@ namespace NordaVex.Tests.StructuralLivre;
 /// <summary>Do galpão calculado à fábrica e ao orçamento, como a janela do galpão faz.</summary>
 public class GalpaoFabricacaoECustoTests
 {
-    /// <summary>Um galpão de 10 × 30 m, pórticos a 5 m, telhado a 10%, que passa em tudo.</summary>
-    private static readonly Lazy<GalpaoCalculado> Calculado = new(() =>
-        CalculoDoGalpao.Calcular(new ProjetoDeGalpao { LarguraM = 10, PilarBM = 0.3, PilarHM = 0.5, PeDireitoM = 4.5 }));
-
     [Fact]
     public void Fabricacao_do_galpao_da_pecas_e_pranchas()
     {
-        var fab = Fabricacao.Montar(Calculado.Value);
+        var fab = Fabricacao.Montar(GalpaoTests.Calculado.Value);
         Assert.NotEmpty(fab.Pecas);
         Assert.Contains(fab.Pecas, p => p.Tipo == TipoDePeca.Terca);
         Assert.Contains("Marca;", SaidasDeFabricacao.PecasCsv(fab));
 
         // Com ponte rolante e pilar pré-moldado saem também as folhas do pilar e da viga de rolamento.
-        var comPonte = Fabricacao.Montar(CalculoDoGalpao.Calcular(new ProjetoDeGalpao { Ponte = new DadosDaPonte() }));
+        var comPonte = Fabricacao.Montar(GalpaoTests.ComPonte.Value);
         var jogo = DesenhosDeFabricacao.Desenhar(comPonte, new Document(), new TitleBlockData());
         Assert.Contains(jogo.Pranchas, p => p.Titulo.StartsWith("Pilar", StringComparison.Ordinal));
         Assert.Contains(jogo.Pranchas, p => p.Titulo.StartsWith("Viga de rolamento", StringComparison.Ordinal));
@@ -34,7 +31,7 @@ public class GalpaoFabricacaoECustoTests
     [Fact]
     public void Orcamento_proposta_e_alternativas_do_galpao()
     {
-        var c = Calculado.Value;
+        var c = GalpaoTests.Calculado.Value;
         var orcamento = Orcamento.Calcular(c, TabelaDeCustos.Padrao);
         // Uma tesoura por pórtico, 30 m / 5 m + 1 = 7, a R$ 426,69; o terçamento pela área inclinada, 10 × √(1 + 0,1²) × 30 m².
         Assert.Equal(7 * 426.69, orcamento.Itens.Single(i => i.Descricao == "Montagem das tesouras").Total, 6);
