@@ -40,17 +40,6 @@ public class GalpaoTests
     }
 
     [Fact]
-    public void Galpao_de_pilar_metalico_dimensiona_a_chapa_de_base_e_a_ligacao_da_base()
-    {
-        var c = CalculoDoGalpao.Calcular(Projeto with { TipoDePilar = TipoDePilar.Metalico });
-        Assert.Null(c.Pilar);
-        Assert.NotNull(c.ChapaDeBase);
-        Assert.Contains(c.Ligacoes!.Itens, l => l.Tipo == TipoDeLigacao.BaseDoPilar);
-        Assert.Contains(c.Ligacoes.Itens, l => l.Tipo == TipoDeLigacao.ApoioNoPilarMetalico);
-        Assert.Contains(c.VerificacoesDoPortico.Values, v => v.Peca.StartsWith("Pilar", StringComparison.Ordinal));
-    }
-
-    [Fact]
     public void Galpao_no_espaco_confere_o_plano_com_contraventamento()
     {
         var e = CalculoEspacial.Calcular(Calculado.Value);
@@ -143,10 +132,16 @@ public class GalpaoTests
     }
 
     [Fact]
-    public void Incendio_e_durabilidade_do_galpao()
+    public void Galpao_de_pilar_metalico_com_chapa_de_base_e_incendio_e_durabilidade_do_pre_moldado()
     {
-        // Pilar metálico com TRRF de 30 min: a verificação do pilar pela NBR 14323; sem concreto, sem durabilidade.
+        // Pilar metálico: chapa de base e ligação da base no lugar do pilar de concreto.
         var c = CalculoDoGalpao.Calcular(Projeto with { TipoDePilar = TipoDePilar.Metalico, Incendio = new DadosDeIncendio(TrrfDigitadoMin: 30) });
+        Assert.Null(c.Pilar);
+        Assert.NotNull(c.ChapaDeBase);
+        Assert.Contains(c.Ligacoes!.Itens, l => l.Tipo == TipoDeLigacao.BaseDoPilar);
+        Assert.Contains(c.Ligacoes.Itens, l => l.Tipo == TipoDeLigacao.ApoioNoPilarMetalico);
+        Assert.Contains(c.VerificacoesDoPortico.Values, v => v.Peca.StartsWith("Pilar", StringComparison.Ordinal));
+        // Com TRRF de 30 min: a verificação do pilar pela NBR 14323; sem concreto, sem durabilidade.
         Assert.Equal(30, c.Incendio!.Trrf.Minutos);
         Assert.NotNull(c.Incendio.Pilar);
         Assert.Null(c.Durabilidade);
