@@ -37,11 +37,9 @@ public sealed class TrocaDeArquivosTests : IDisposable
         return camada;
     }
 
-    private static Document Gravar(Document doc, CadDocument cad, string caminho)
-    {
+    /// <summary>A primeira gravação de um desenho novo: nada no arquivo é de antes.</summary>
+    private static ExportResult Gravar(Document doc, CadDocument cad, string caminho) =>
         new DwgExporter().Save(doc, cad, new HashSet<ulong>(), caminho);
-        return doc;
-    }
 
     [Theory]
     [InlineData("planta.dxf")]
@@ -77,7 +75,7 @@ public sealed class TrocaDeArquivosTests : IDisposable
         prancha.Entities.Add(new TextEntity { Layer = cotas, Value = "CARIMBO", Position = new Point2(300, 20), Height = 5 });
         doc.Layouts.Add(prancha);
 
-        var gravado = new DwgExporter().Save(doc, cad, new HashSet<ulong>(), caminho);
+        var gravado = Gravar(doc, cad, caminho);
         var lido = new DwgImporter().Import(caminho);
 
         Assert.Equal(10, gravado.Adicionadas);
