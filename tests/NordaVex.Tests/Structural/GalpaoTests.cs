@@ -14,7 +14,10 @@ public class GalpaoTests
 {
     /// <summary>Um galpão de 10 m com pilar pré-moldado 30×50 que passa em tudo com os perfis da fábrica.</summary>
     private static readonly ProjetoDeGalpao Projeto = new() { LarguraM = 10, PilarBM = 0.3, PilarHM = 0.5, PeDireitoM = 4.5 };
-    private static readonly Lazy<GalpaoCalculado> Calculado = new(() => CalculoDoGalpao.Calcular(Projeto));
+    internal static readonly Lazy<GalpaoCalculado> Calculado = new(() => CalculoDoGalpao.Calcular(Projeto));
+    /// <summary>O mesmo galpão, com 6 m de pé-direito, ponte rolante e mezanino.</summary>
+    internal static readonly Lazy<GalpaoCalculado> ComPonte = new(() =>
+        CalculoDoGalpao.Calcular(Projeto with { PeDireitoM = 6, Ponte = new DadosDaPonte(), Mezanino = new DadosDoMezanino() }));
 
     [Fact]
     public void Galpao_pre_moldado_sai_dimensionado_com_pilar_calice_fundacao_ligacoes_e_material()
@@ -34,17 +37,6 @@ public class GalpaoTests
         Assert.True(c.ConsumoPorM2 is > 3 and < 40, c.ConsumoPorM2.ToString());
         Assert.Equal(CategoriaDoAco.Dobrado, CalculoDoGalpao.CategoriaDe(c.PerfilDosBanzos));
         Assert.True(CalculoDoGalpao.PinturaPorMetro(c.PerfilDosBanzos) > 2 * c.PerfilDosBanzos.P.Altura);
-    }
-
-    [Fact]
-    public void Galpao_de_pilar_metalico_dimensiona_a_chapa_de_base_e_a_ligacao_da_base()
-    {
-        var c = CalculoDoGalpao.Calcular(Projeto with { TipoDePilar = TipoDePilar.Metalico });
-        Assert.Null(c.Pilar);
-        Assert.NotNull(c.ChapaDeBase);
-        Assert.Contains(c.Ligacoes!.Itens, l => l.Tipo == TipoDeLigacao.BaseDoPilar);
-        Assert.Contains(c.Ligacoes.Itens, l => l.Tipo == TipoDeLigacao.ApoioNoPilarMetalico);
-        Assert.Contains(c.VerificacoesDoPortico.Values, v => v.Peca.StartsWith("Pilar", StringComparison.Ordinal));
     }
 
     [Fact]
@@ -72,7 +64,7 @@ public class GalpaoTests
         Assert.True(concreto.DeConcreto && concreto.Verificacao.Passa, concreto.Verificacao.ToString());
 
         // No galpão, a ponte apoia em consolos do pilar e o mezanino no consolo dele, dimensionados pelas cargas do pórtico.
-        var c = CalculoDoGalpao.Calcular(Projeto with { PeDireitoM = 6, Ponte = new DadosDaPonte(), Mezanino = new DadosDoMezanino() });
+        var c = ComPonte.Value;
         Assert.NotNull(c.VigaDeRolamento);
         Assert.Contains(c.Todas(), v => ReferenceEquals(v, c.VigaDeRolamento!.Verificacao));
         Assert.True(c.DadosDoConsolo is not null && c.Consolo!.Passa, c.Consolo?.ToString());
@@ -140,10 +132,16 @@ public class GalpaoTests
     }
 
     [Fact]
-    public void Incendio_e_durabilidade_do_galpao()
+    public void Galpao_de_pilar_metalico_com_chapa_de_base_e_incendio_e_durabilidade_do_pre_moldado()
     {
-        // Pilar metálico com TRRF de 30 min: a verificação do pilar pela NBR 14323; sem concreto, sem durabilidade.
+        // Pilar metálico: chapa de base e ligação da base no lugar do pilar de concreto.
         var c = CalculoDoGalpao.Calcular(Projeto with { TipoDePilar = TipoDePilar.Metalico, Incendio = new DadosDeIncendio(TrrfDigitadoMin: 30) });
+        Assert.Null(c.Pilar);
+        Assert.NotNull(c.ChapaDeBase);
+        Assert.Contains(c.Ligacoes!.Itens, l => l.Tipo == TipoDeLigacao.BaseDoPilar);
+        Assert.Contains(c.Ligacoes.Itens, l => l.Tipo == TipoDeLigacao.ApoioNoPilarMetalico);
+        Assert.Contains(c.VerificacoesDoPortico.Values, v => v.Peca.StartsWith("Pilar", StringComparison.Ordinal));
+        // Com TRRF de 30 min: a verificação do pilar pela NBR 14323; sem concreto, sem durabilidade.
         Assert.Equal(30, c.Incendio!.Trrf.Minutos);
         Assert.NotNull(c.Incendio.Pilar);
         Assert.Null(c.Durabilidade);
