@@ -263,7 +263,7 @@ public partial class MainWindow
         ElementKind.Pilar => new ColumnElement { Tipo = tipo },
         ElementKind.Viga => new BeamElement { Tipo = tipo },
         ElementKind.Esquadria => new OpeningElement { Tipo = tipo, PeitorilM = 1.10 },
-        ElementKind.Escada or ElementKind.Escada => new StairElement { Tipo = tipo },
+        ElementKind.Escada or ElementKind.Rampa => new StairElement { Tipo = tipo },
         ElementKind.Tesoura => new TrussElement { Tipo = tipo },
         ElementKind.Terca => new PurlinElement { Tipo = tipo },
         ElementKind.Estaca => new PileElement { Tipo = tipo },
