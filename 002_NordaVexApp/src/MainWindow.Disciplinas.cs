@@ -381,7 +381,7 @@ public partial class MainWindow
             var handles = gravada.Geometria.ToHashSet();
             var colocada = new VistaColocada { Receita = gravada.Receita };
             colocada.Geometria.AddRange(aba.Session.Document.ModelEntities.Where(e => handles.Contains(e.SourceHandle)));
-            colocada.Trecho = Caixa(colocada.Geometria);
+            colocada.Trecho = TrechoDe(colocada.Geometria);
             aba.VistasGeradas.Add(colocada);
         }
         if (aviso is not null) Registrar(aviso);
@@ -437,16 +437,9 @@ public partial class MainWindow
         return (Math.Max(1, (int)Math.Round(l.Value)), Math.Max(1, (int)Math.Round(c.Value)), x.Value, y.Value);
     }
 
-    private static double MaiorLargura(IEnumerable<Entity> entidades) => Caixa(entidades).Largura;
+    private static double MaiorLargura(IEnumerable<Entity> entidades) => TrechoDe(entidades).Largura;
 
-    private static double MaiorAltura(IEnumerable<Entity> entidades) => Caixa(entidades).Altura;
-
-    private static BoundingBox Caixa(IEnumerable<Entity> entidades)
-    {
-        var caixa = BoundingBox.Vazia;
-        foreach (var e in entidades) e.ExpandBounds(ref caixa);
-        return caixa.TemConteudo ? caixa : BoundingBox.Vazia;
-    }
+    private static double MaiorAltura(IEnumerable<Entity> entidades) => TrechoDe(entidades).Altura;
 
     /// <summary>As cópias da fonte em cada célula da grade, menos a célula (0,0), que é a própria fonte.</summary>
     private List<Entity> CopiasDaMatriz(IReadOnlyList<Entity> fonte, int linhas, int colunas, double dx, double dy)

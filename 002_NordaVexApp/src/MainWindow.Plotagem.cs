@@ -95,12 +95,7 @@ public partial class MainWindow : Window
     }
 
     private BoundingBox? CaixaDaSelecao()
-    {
-        if (_session is null || _session.Selection.Count == 0) return null;
-        var caixa = BoundingBox.Vazia;
-        foreach (var entidade in _session.Selection) entidade.ExpandBounds(ref caixa);
-        return caixa;
-    }
+        => _session is null || _session.Selection.Count == 0 ? null : TrechoDe(_session.Selection);
 
     /// <summary>As páginas em PDF (pergunta onde gravar) ou na impressora de nome <paramref name="saida"/>.</summary>
     private void Plotar(IReadOnlyList<DrawingOutput.Pagina> paginas, string saida, int copias)
