@@ -2,7 +2,6 @@ using System.Windows;
 using NordaVex.Core.Building;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Geometry3;
-using NordaVex.Core.Quantities;
 using SkiaSharp;
 
 namespace NordaVex.App;
@@ -12,13 +11,11 @@ namespace NordaVex.App;
 // AlterarModelo) ou cancelar. Seguem o mesmo caminho das alças de elemento.
 public partial class MainWindow : Window
 {
-    private double MetrosPorUnidadeDasAlcas => MeasurementUnits.MetrosPorUnidade(_ultimaUnidade);
-
     private IEnumerable<(WallElement Parede, WallHandle Alca, Point2 Posicao)> AlcasDasParedesDaSelecao()
     {
         if (_tool != null || _comandoRodando) yield break;
         foreach (var parede in ParedesDaSelecao().Take(100))
-            foreach (var (alca, posicao) in WallEditor.Alcas(parede, MetrosPorUnidadeDasAlcas))
+            foreach (var (alca, posicao) in WallEditor.Alcas(parede, MetrosPorUnidadeDoDesenho))
                 yield return (parede, alca, posicao);
     }
 
@@ -79,7 +76,7 @@ public partial class MainWindow : Window
     private void AplicarAlcaDeParede(WallElement parede, WallHandle alca, Point2 destino)
     {
         bool moveu = false;
-        AlterarModelo("Mover parede", () => moveu = WallEditor.Mover(parede, alca, destino, MetrosPorUnidadeDasAlcas));
+        AlterarModelo("Mover parede", () => moveu = WallEditor.Mover(parede, alca, destino, MetrosPorUnidadeDoDesenho));
         InfoText.Text = moveu ? "Parede movida." : "A parede ficaria sem comprimento: nada mudou.";
         AtualizarPaletaDePropriedades();
     }
@@ -121,11 +118,11 @@ public partial class MainWindow : Window
     private void DesenharFantasmaDaAlcaDoModelo(SKCanvas canvas)
     {
         if (_alcaDoModelo is not { } pega || !_arrastePassouDoLimiar || pega.Item1 is not WallElement parede) return;
-        var (inicio, fim) = WallEditor.Prever(parede, pega.Item2, _destinoDaAlcaDoModelo, MetrosPorUnidadeDasAlcas);
+        var (inicio, fim) = WallEditor.Prever(parede, pega.Item2, _destinoDaAlcaDoModelo, MetrosPorUnidadeDoDesenho);
         using var traco = new SKPaint
         {
             Style = SKPaintStyle.Stroke, Color = CorAlcaDoModelo, IsAntialias = true,
-            StrokeWidth = (float)(parede.Tipo.EspessuraM / MetrosPorUnidadeDasAlcas),
+            StrokeWidth = (float)(parede.Tipo.EspessuraM / MetrosPorUnidadeDoDesenho),
         };
         canvas.DrawLine((float)inicio.X, (float)inicio.Y, (float)fim.X, (float)fim.Y, traco);
     }
@@ -136,7 +133,7 @@ public partial class MainWindow : Window
     {
         foreach (var (parede, alca, posicao) in AlcasDasParedesDaSelecao())
             if (PavimentoDoElemento(parede) is { } pavimento && AlcasNoEspaco.CotaM(parede, pavimento) is { } cota)
-                yield return (parede, alca, new Point3(posicao.X * MetrosPorUnidadeDasAlcas, posicao.Y * MetrosPorUnidadeDasAlcas, cota));
+                yield return (parede, alca, new Point3(posicao.X * MetrosPorUnidadeDoDesenho, posicao.Y * MetrosPorUnidadeDoDesenho, cota));
     }
 
     private (WallElement, WallHandle)? AlcaDeParede3DSobOCursor(Point pos)
@@ -157,7 +154,7 @@ public partial class MainWindow : Window
     {
         if (AlcaDeParede3DSobOCursor(pos) is not { } achada) return false;
         _alca3D = achada;
-        _destino3D = WallEditor.Alcas(achada.Item1, MetrosPorUnidadeDasAlcas).First(a => a.Alca == achada.Item2).Posicao;
+        _destino3D = WallEditor.Alcas(achada.Item1, MetrosPorUnidadeDoDesenho).First(a => a.Alca == achada.Item2).Posicao;
         _pressaoAlca3D = pos;
         _arraste3DPassouDoLimiar = false;
         InfoText.Text = "Arraste a alça da parede e solte no lugar (Esc cancela).";
@@ -172,7 +169,7 @@ public partial class MainWindow : Window
         double largura = CanvasView.ActualWidth * _pixelsPorDip, altura = CanvasView.ActualHeight * _pixelsPorDip;
         var raio = _aba.Camera.RaioDoPixel(pos.X * _pixelsPorDip, pos.Y * _pixelsPorDip, largura, altura);
         if (raio.InterseccaoComZ(cota) is not { } noPlano) return;
-        _destino3D = new Point2(noPlano.X / MetrosPorUnidadeDasAlcas, noPlano.Y / MetrosPorUnidadeDasAlcas);
+        _destino3D = new Point2(noPlano.X / MetrosPorUnidadeDoDesenho, noPlano.Y / MetrosPorUnidadeDoDesenho);
         if (Math.Abs(pos.X - _pressaoAlca3D.X) + Math.Abs(pos.Y - _pressaoAlca3D.Y) >= 5) _arraste3DPassouDoLimiar = true;
         CanvasView.InvalidateVisual();
     }
@@ -219,10 +216,10 @@ public partial class MainWindow : Window
     {
         if (_alca3D is not { } pega || !_arraste3DPassouDoLimiar || _aba is null
             || PavimentoDoElemento(pega.Item1) is not { } pavimento || AlcasNoEspaco.CotaM(pega.Item1, pavimento) is not { } cota) return;
-        var (inicio, fim) = WallEditor.Prever(pega.Item1, pega.Item2, _destino3D, MetrosPorUnidadeDasAlcas);
+        var (inicio, fim) = WallEditor.Prever(pega.Item1, pega.Item2, _destino3D, MetrosPorUnidadeDoDesenho);
         double largura = CanvasView.ActualWidth * _pixelsPorDip, altura = CanvasView.ActualHeight * _pixelsPorDip;
-        var a = _aba.Camera.Projetar(new Point3(inicio.X * MetrosPorUnidadeDasAlcas, inicio.Y * MetrosPorUnidadeDasAlcas, cota), largura, altura);
-        var b = _aba.Camera.Projetar(new Point3(fim.X * MetrosPorUnidadeDasAlcas, fim.Y * MetrosPorUnidadeDasAlcas, cota), largura, altura);
+        var a = _aba.Camera.Projetar(new Point3(inicio.X * MetrosPorUnidadeDoDesenho, inicio.Y * MetrosPorUnidadeDoDesenho, cota), largura, altura);
+        var b = _aba.Camera.Projetar(new Point3(fim.X * MetrosPorUnidadeDoDesenho, fim.Y * MetrosPorUnidadeDoDesenho, cota), largura, altura);
         if (a.Profundidade < 1e-6 || b.Profundidade < 1e-6) return;
         using var traco = new SKPaint { Style = SKPaintStyle.Stroke, Color = CorAlcaDoModelo, StrokeWidth = (float)(3 * _pixelsPorDip), IsAntialias = true };
         canvas.DrawLine((float)a.X, (float)a.Y, (float)b.X, (float)b.Y, traco);
