@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         var canto = await ctx.GetPointAsync(new PointPromptOptions("LEGENDA: canto superior esquerdo"));
         if (canto.Status != PromptStatus.OK) return null;
         var entidades = SymbolLegendBuilder.Gerar(Modelo!, canto.Point, _session.Document,
-            new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala }, Modelo!.PavimentoAtual);
+            OpcoesDaPlanta, Modelo!.PavimentoAtual);
         if (entidades.Count == 0) return "LEGENDA: não há símbolo de instalação neste pavimento.";
         _session.Run(new AddEntitiesCommand(entidades, "Legenda de símbolos"));
         return "Legenda de símbolos desenhada.";
@@ -296,26 +296,31 @@ public partial class MainWindow
     private int MontarAFaixa()
     {
         if (Modelo is null) return 0;
-        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
-        var faixa = PlantasDosPavimentos.Montar(Modelo, Modelo.Pavimentos, _session.Document, opcoes,
+        var faixa = PlantasDosPavimentos.Montar(Modelo, Modelo.Pavimentos, _session.Document, OpcoesDaPlanta,
             TirarAsVistas(_session.Document.CalculateBounds()));
-        double alturaDoTitulo = PlotScale.AlturaNoDesenho(5, opcoes.Unidade, opcoes.DenominadorDaEscala);
-        var galeria = _aba.VistasGeradas;
         int feitas = 0;
         foreach (var lugar in faixa.Lugares)
         {
             if (Modelo.Pavimentos.FirstOrDefault(p => p.Id == lugar.PavimentoId) is not { } pavimento) continue;
             var receita = PlantasDosPavimentos.Receita(pavimento, new Point2(faixa.Comum.MinX, faixa.Comum.MinY),
                 new Point2(faixa.Comum.MaxX, faixa.Comum.MaxY), lugar.Deslocamento);
-            var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, opcoes, receita);
-            if (geometria.Count == 0) continue;
-            var colocada = new VistaColocada { Receita = receita, Trecho = PlantasDosPavimentos.Enquadramento(receita, alturaDoTitulo) };
-            colocada.Geometria.AddRange(geometria);
-            _session.Run(new AddEntitiesCommand(geometria, receita.Titulo));
-            _session.Run(new UndoableStateCommand(receita.Titulo, () => galeria.Add(colocada), () => galeria.Remove(colocada)));
-            feitas++;
+            if (PorNaFaixa(pavimento, receita)) feitas++;
         }
         return feitas;
+    }
+
+    /// <summary>A planta do pavimento pela receita: a geometria entra no desenho e a vista na galeria; falso se não há o que desenhar.</summary>
+    private bool PorNaFaixa(Level pavimento, ViewRecipe receita)
+    {
+        var opcoes = OpcoesDaPlanta;
+        var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, opcoes, receita);
+        if (geometria.Count == 0) return false;
+        var colocada = new VistaColocada { Receita = receita, Trecho = PlantasDosPavimentos.Enquadramento(receita, PlotScale.AlturaNoDesenho(5, opcoes.Unidade, opcoes.DenominadorDaEscala)) };
+        colocada.Geometria.AddRange(geometria);
+        var galeria = _aba.VistasGeradas;
+        _session.Run(new AddEntitiesCommand(geometria, receita.Titulo));
+        _session.Run(new UndoableStateCommand(receita.Titulo, () => galeria.Add(colocada), () => galeria.Remove(colocada)));
+        return true;
     }
 
     // ── Elevação ───────────────────────────────────────────────────────────

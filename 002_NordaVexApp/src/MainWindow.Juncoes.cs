@@ -94,15 +94,17 @@ public partial class MainWindow : Window
         AtualizarNavegador();
     }
 
+    /// <summary>A planta na unidade e na escala do desenho.</summary>
+    private PlanOptions OpcoesDaPlanta => new() { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
+
     /// <summary>Refaz a planta do pavimento atual a partir do modelo (PlanGenerator).</summary>
     private void RegerarPlanta(bool cenaInteira = false)
     {
         if (_session is null || Modelo is null) return;
-        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
         // Só a planta: a geometria das vistas geradas (cortes, elevações) tem dono também, e se refaz pelo RegerarVistas.
         var dasVistas = _aba.VistasGeradas.SelectMany(v => v.Geometria).ToHashSet();
         var antigas = _session.Document.ModelEntities.Where(e => e.OwnerElement is not null && !dasVistas.Contains(e)).ToList();
-        var novas = PlanGenerator.Gerar(Modelo, Modelo.PavimentoAtual, _session.Document, opcoes);
+        var novas = PlanGenerator.Gerar(Modelo, Modelo.PavimentoAtual, _session.Document, OpcoesDaPlanta);
         if (antigas.Count > 0 || novas.Count > 0)
             _session.Run(new ReplaceEntitiesCommand(antigas, novas, "Regerar a planta"));
         if (cenaInteira) _session.MarcarCenaInteira();

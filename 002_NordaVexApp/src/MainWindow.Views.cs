@@ -515,8 +515,7 @@ public partial class MainWindow
     private bool RegerarPlantaDaFaixa(VistaColocada colocada)
     {
         if (Modelo.Pavimentos.FirstOrDefault(p => p.Id == colocada.Receita.PavimentoId) is not { } pavimento) return false;
-        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
-        var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, opcoes, colocada.Receita);
+        var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, OpcoesDaPlanta, colocada.Receita);
         if (geometria.Count == 0) return false;
         TrocarGeometriaDaVista(colocada, geometria);
         return true;
@@ -529,18 +528,11 @@ public partial class MainWindow
         // Without a strip there is nothing to complete: PLANTAS builds it.
         if (plantas.Count == 0) return 0;
         var receitas = plantas.Select(v => v.Receita).ToList();
-        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
-        var galeria = _aba.VistasGeradas;
         int feitas = 0;
         foreach (var pavimento in Modelo.Pavimentos.Where(p => receitas.All(r => r.PavimentoId != p.Id)))
         {
             var receita = PlantasDosPavimentos.ProximaReceita(receitas, pavimento, MeasurementUnits.MetrosPorUnidade(_ultimaUnidade));
-            var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, opcoes, receita);
-            if (geometria.Count == 0) continue;
-            var colocada = new VistaColocada { Receita = receita, Trecho = PlantasDosPavimentos.Enquadramento(receita, PlotScale.AlturaNoDesenho(5, opcoes.Unidade, opcoes.DenominadorDaEscala)) };
-            colocada.Geometria.AddRange(geometria);
-            _session.Run(new AddEntitiesCommand(geometria, receita.Titulo));
-            _session.Run(new UndoableStateCommand(receita.Titulo, () => galeria.Add(colocada), () => galeria.Remove(colocada)));
+            if (!PorNaFaixa(pavimento, receita)) continue;
             receitas.Add(receita);
             feitas++;
         }
