@@ -60,13 +60,15 @@ public partial class MainWindow : Window
             Registrar(_aba?.AvisoDoModelo ?? "Abra um desenho primeiro (ou crie um com NOVO).");
             return false;
         }
-        // Modelar pede um módulo além do básico (PlanosDosComandos.EditaOModelo).
-        if (!PlanosDosComandos.EditaOModelo(DireitosAtuais))
-        {
-            Registrar(PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) ?? "A licença não deixa editar o modelo.");
-            return false;
-        }
-        return true;
+        return LicencaDeixaModelar();
+    }
+
+    /// <summary>Modelar pede um módulo além do básico (PlanosDosComandos.EditaOModelo); sem ele, diz por quê.</summary>
+    private bool LicencaDeixaModelar()
+    {
+        if (PlanosDosComandos.EditaOModelo(DireitosAtuais)) return true;
+        Registrar(PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) ?? "A licença não deixa editar o modelo.");
+        return false;
     }
 
     /// <summary>
@@ -79,11 +81,7 @@ public partial class MainWindow : Window
     {
         if (_session is null || Modelo is null) return;
         // A licença que não deixa modelar (a regra do PodeModelar) recusa antes de a alteração rodar.
-        if (!PlanosDosComandos.EditaOModelo(DireitosAtuais))
-        {
-            Registrar(PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) ?? "A licença não deixa editar o modelo.");
-            return;
-        }
+        if (!LicencaDeixaModelar()) return;
         using (_session.BeginTransaction(descricao))
         {
             _session.Run(new ModelEditCommand(Modelo, descricao, alteracao));
