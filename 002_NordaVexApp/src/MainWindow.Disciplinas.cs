@@ -138,12 +138,6 @@ public partial class MainWindow : Window
             MaisDe25DiasDeTrovoada = trovoada == "Sim",
             ExposicaoDireta = direta == "Sim",
         };
-        _config.EntradaSistema = (int)_entradaDeEnergia.Sistema;
-        _config.EntradaTensaoV = _entradaDeEnergia.TensaoFaseNeutroV;
-        _config.EntradaEsquema = (int)_entradaDeEnergia.Esquema;
-        _config.EntradaLinhaAerea = _entradaDeEnergia.LinhaAerea;
-        _config.EntradaMaisDe25DiasDeTrovoada = _entradaDeEnergia.MaisDe25DiasDeTrovoada;
-        _config.EntradaExposicaoDireta = _entradaDeEnergia.ExposicaoDireta;
         var demanda = DemandaDoModelo(out var semGrupo);
         if (RodandoLinhas)
         {

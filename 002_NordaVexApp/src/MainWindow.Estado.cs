@@ -59,13 +59,22 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>A entrada de energia da concessionária, lida dos ajustes (ENTRADA a troca e os grava).</summary>
+    /// <summary>A entrada de energia da concessionária, lida dos ajustes na primeira vez e guardada neles a cada troca (ENTRADA).</summary>
     private DadosDaEntrada _entradaDeEnergia
     {
         get => _entrada ??= new DadosDaEntrada((SistemaDeFornecimento)_config.EntradaSistema, _config.EntradaTensaoV,
             (EsquemaDeAterramento)_config.EntradaEsquema, _config.EntradaLinhaAerea, _config.EntradaMaisDe25DiasDeTrovoada,
             _config.EntradaExposicaoDireta);
-        set => _entrada = value;
+        set
+        {
+            _entrada = value;
+            _config.EntradaSistema = (int)value.Sistema;
+            _config.EntradaTensaoV = value.TensaoFaseNeutroV;
+            _config.EntradaEsquema = (int)value.Esquema;
+            _config.EntradaLinhaAerea = value.LinhaAerea;
+            _config.EntradaMaisDe25DiasDeTrovoada = value.MaisDe25DiasDeTrovoada;
+            _config.EntradaExposicaoDireta = value.ExposicaoDireta;
+        }
     }
     private readonly TrackingEngine _rastreio = new();
     private readonly CamadaDeSobreposicao _sobreposicao = new();
