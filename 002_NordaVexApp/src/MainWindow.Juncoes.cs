@@ -624,7 +624,7 @@ public partial class MainWindow
 
     private void PintarEngatesERodapeDeCoordenada()
     {
-        if (_session is not null) _session.Snap.Modes = _ui.EngatesEfetivos;
+        AplicarEngates();
         SincronizarInterruptores();
     }
 
