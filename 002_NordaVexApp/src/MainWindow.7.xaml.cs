@@ -241,11 +241,10 @@ public partial class MainWindow : Window
                 return Cancelado("LINHAINFINITA");
             // Both points are given in that system and are converted before being stored as the
             // line's ends.
+            Point2 a = sistema?.ParaMundo(p1) ?? p1, b = sistema?.ParaMundo(p2) ?? p2;
             await ctx.Command(new AddEntitiesCommand(
                 [new XLineEntity { Layer = CamadaAtual(), Color = CamadaAtual().Color, IsRay = semirreta,
-                    Origin = sistema?.ParaMundo(p1) ?? p1,
-                    Direction = XLineEntity.Unitaria(new Point2((sistema?.ParaMundo(p2) ?? p2).X - (sistema?.ParaMundo(p1) ?? p1).X,
-                        (sistema?.ParaMundo(p2) ?? p2).Y - (sistema?.ParaMundo(p1) ?? p1).Y)) }],
+                    Origin = a, Direction = XLineEntity.Unitaria(new Point2(b.X - a.X, b.Y - a.Y)) }],
                 semirreta ? "Semirreta" : "Linha infinita"));
             return semirreta ? "SEMIRETA: feita." : "LINHAINFINITA: feita.";
         });
