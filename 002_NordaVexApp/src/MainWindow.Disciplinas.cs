@@ -208,9 +208,8 @@ public partial class MainWindow : Window
         if (await EscolherObjeto(ctx, "ESCALAJANELA: clique na borda da janela de vista", e => e is ViewportEntity) is not ViewportEntity janela)
             return null;
         double atual = janela.DenominadorDaEscala(_ultimaUnidade);
-        var r = await ctx.GetStringAsync(new StringPromptOptions("ESCALAJANELA: escala (ex.: 1:50)") { Padrao = $"1:{atual:0.#}" });
-        if (r.Status == PromptStatus.Cancel) return null;
-        if (!LerDenominador(r.Status == PromptStatus.OK && r.Text.Trim().Length > 0 ? r.Text : $"1:{atual:0.#}", out double denominador))
+        if (await ctx.PerguntarAsync("ESCALAJANELA", "escala (ex.: 1:50)", $"1:{atual:0.#}") is not { } escala) return null;
+        if (!LerDenominador(escala, out double denominador))
             return "ESCALAJANELA: diga a escala como 1:50 ou 50.";
         var prova = (ViewportEntity)janela.CloneEntity();
         prova.DefinirEscala(_ultimaUnidade, denominador);
