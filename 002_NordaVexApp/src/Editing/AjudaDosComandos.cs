@@ -39,7 +39,7 @@ public static class AjudaDosComandos
     }
 
     // A primeira aba, grupo e botão da faixa que tem o comando — algum comando pode aparecer em mais de uma aba (contextuais).
-    private static (AbaDaFaixa Aba, GrupoDaFaixa Grupo, BotaoDaFaixa Botao)? Achar(AppCommand comando)
+    internal static (AbaDaFaixa Aba, GrupoDaFaixa Grupo, BotaoDaFaixa Botao)? Achar(AppCommand comando)
     {
         foreach (var aba in FaixaDeOpcoes.Abas)
             foreach (var grupo in aba.Grupos)

@@ -13,15 +13,9 @@ public static class BuscaDeComandos
     public static ResultadoDaBusca? Descrever(AppCommand comando) => Descrever(comando, _ => true);
 
     private static ResultadoDaBusca? Descrever(AppCommand comando, Func<AbaDaFaixa, bool> visivel)
-    {
-        foreach (var aba in FaixaDeOpcoes.Abas)
-            foreach (var grupo in aba.Grupos)
-                foreach (var botao in grupo.Botoes)
-                    if (botao.Comando == comando)
-                        return new ResultadoDaBusca(comando, botao.Rotulo.TrimEnd('…'), CommandRegistry.AtalhoDe(comando),
-                            aba.Titulo + " → " + grupo.Titulo, botao.Dica, botao.Icone, !visivel(aba));
-        return null;
-    }
+        => AjudaDosComandos.Achar(comando) is not { } a ? null
+            : new ResultadoDaBusca(comando, a.Botao.Rotulo.TrimEnd('…'), CommandRegistry.AtalhoDe(comando),
+                a.Aba.Titulo + " → " + a.Grupo.Titulo, a.Botao.Dica, a.Botao.Icone, !visivel(a.Aba));
 
     /// <summary>
     /// Até <paramref name="quantos"/> comandos para o texto: primeiro os que o texto chama pelo nome
