@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         var canto = await ctx.GetPointAsync(new PointPromptOptions("LEGENDA: canto superior esquerdo"));
         if (canto.Status != PromptStatus.OK) return null;
         var entidades = SymbolLegendBuilder.Gerar(Modelo!, canto.Point, _session.Document,
-            new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala }, Modelo!.PavimentoAtual);
+            OpcoesDaPlanta, Modelo!.PavimentoAtual);
         if (entidades.Count == 0) return "LEGENDA: não há símbolo de instalação neste pavimento.";
         _session.Run(new AddEntitiesCommand(entidades, "Legenda de símbolos"));
         return "Legenda de símbolos desenhada.";
@@ -138,12 +138,6 @@ public partial class MainWindow : Window
             MaisDe25DiasDeTrovoada = trovoada == "Sim",
             ExposicaoDireta = direta == "Sim",
         };
-        _config.EntradaSistema = (int)_entradaDeEnergia.Sistema;
-        _config.EntradaTensaoV = _entradaDeEnergia.TensaoFaseNeutroV;
-        _config.EntradaEsquema = (int)_entradaDeEnergia.Esquema;
-        _config.EntradaLinhaAerea = _entradaDeEnergia.LinhaAerea;
-        _config.EntradaMaisDe25DiasDeTrovoada = _entradaDeEnergia.MaisDe25DiasDeTrovoada;
-        _config.EntradaExposicaoDireta = _entradaDeEnergia.ExposicaoDireta;
         var demanda = DemandaDoModelo(out var semGrupo);
         if (RodandoLinhas)
         {
@@ -214,9 +208,8 @@ public partial class MainWindow : Window
         if (await EscolherObjeto(ctx, "ESCALAJANELA: clique na borda da janela de vista", e => e is ViewportEntity) is not ViewportEntity janela)
             return null;
         double atual = janela.DenominadorDaEscala(_ultimaUnidade);
-        var r = await ctx.GetStringAsync(new StringPromptOptions("ESCALAJANELA: escala (ex.: 1:50)") { Padrao = $"1:{atual:0.#}" });
-        if (r.Status == PromptStatus.Cancel) return null;
-        if (!LerDenominador(r.Status == PromptStatus.OK && r.Text.Trim().Length > 0 ? r.Text : $"1:{atual:0.#}", out double denominador))
+        if (await ctx.PerguntarAsync("ESCALAJANELA", "escala (ex.: 1:50)", $"1:{atual:0.#}") is not { } escala) return null;
+        if (!LerDenominador(escala, out double denominador))
             return "ESCALAJANELA: diga a escala como 1:50 ou 50.";
         var prova = (ViewportEntity)janela.CloneEntity();
         prova.DefinirEscala(_ultimaUnidade, denominador);
@@ -296,26 +289,31 @@ public partial class MainWindow
     private int MontarAFaixa()
     {
         if (Modelo is null) return 0;
-        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
-        var faixa = PlantasDosPavimentos.Montar(Modelo, Modelo.Pavimentos, _session.Document, opcoes,
+        var faixa = PlantasDosPavimentos.Montar(Modelo, Modelo.Pavimentos, _session.Document, OpcoesDaPlanta,
             TirarAsVistas(_session.Document.CalculateBounds()));
-        double alturaDoTitulo = PlotScale.AlturaNoDesenho(5, opcoes.Unidade, opcoes.DenominadorDaEscala);
-        var galeria = _aba.VistasGeradas;
         int feitas = 0;
         foreach (var lugar in faixa.Lugares)
         {
             if (Modelo.Pavimentos.FirstOrDefault(p => p.Id == lugar.PavimentoId) is not { } pavimento) continue;
             var receita = PlantasDosPavimentos.Receita(pavimento, new Point2(faixa.Comum.MinX, faixa.Comum.MinY),
                 new Point2(faixa.Comum.MaxX, faixa.Comum.MaxY), lugar.Deslocamento);
-            var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, opcoes, receita);
-            if (geometria.Count == 0) continue;
-            var colocada = new VistaColocada { Receita = receita, Trecho = PlantasDosPavimentos.Enquadramento(receita, alturaDoTitulo) };
-            colocada.Geometria.AddRange(geometria);
-            _session.Run(new AddEntitiesCommand(geometria, receita.Titulo));
-            _session.Run(new UndoableStateCommand(receita.Titulo, () => galeria.Add(colocada), () => galeria.Remove(colocada)));
-            feitas++;
+            if (PorNaFaixa(pavimento, receita)) feitas++;
         }
         return feitas;
+    }
+
+    /// <summary>A planta do pavimento pela receita: a geometria entra no desenho e a vista na galeria; falso se não há o que desenhar.</summary>
+    private bool PorNaFaixa(Level pavimento, ViewRecipe receita)
+    {
+        var opcoes = OpcoesDaPlanta;
+        var geometria = PlantasDosPavimentos.Gerar(Modelo, pavimento, _session.Document, opcoes, receita);
+        if (geometria.Count == 0) return false;
+        var colocada = new VistaColocada { Receita = receita, Trecho = PlantasDosPavimentos.Enquadramento(receita, PlotScale.AlturaNoDesenho(5, opcoes.Unidade, opcoes.DenominadorDaEscala)) };
+        colocada.Geometria.AddRange(geometria);
+        var galeria = _aba.VistasGeradas;
+        _session.Run(new AddEntitiesCommand(geometria, receita.Titulo));
+        _session.Run(new UndoableStateCommand(receita.Titulo, () => galeria.Add(colocada), () => galeria.Remove(colocada)));
+        return true;
     }
 
     // ── Elevação ───────────────────────────────────────────────────────────
@@ -381,7 +379,7 @@ public partial class MainWindow
             var handles = gravada.Geometria.ToHashSet();
             var colocada = new VistaColocada { Receita = gravada.Receita };
             colocada.Geometria.AddRange(aba.Session.Document.ModelEntities.Where(e => handles.Contains(e.SourceHandle)));
-            colocada.Trecho = Caixa(colocada.Geometria);
+            colocada.Trecho = TrechoDe(colocada.Geometria);
             aba.VistasGeradas.Add(colocada);
         }
         if (aviso is not null) Registrar(aviso);
@@ -437,16 +435,9 @@ public partial class MainWindow
         return (Math.Max(1, (int)Math.Round(l.Value)), Math.Max(1, (int)Math.Round(c.Value)), x.Value, y.Value);
     }
 
-    private static double MaiorLargura(IEnumerable<Entity> entidades) => Caixa(entidades).Largura;
+    private static double MaiorLargura(IEnumerable<Entity> entidades) => TrechoDe(entidades).Largura;
 
-    private static double MaiorAltura(IEnumerable<Entity> entidades) => Caixa(entidades).Altura;
-
-    private static BoundingBox Caixa(IEnumerable<Entity> entidades)
-    {
-        var caixa = BoundingBox.Vazia;
-        foreach (var e in entidades) e.ExpandBounds(ref caixa);
-        return caixa.TemConteudo ? caixa : BoundingBox.Vazia;
-    }
+    private static double MaiorAltura(IEnumerable<Entity> entidades) => TrechoDe(entidades).Altura;
 
     /// <summary>As cópias da fonte em cada célula da grade, menos a célula (0,0), que é a própria fonte.</summary>
     private List<Entity> CopiasDaMatriz(IReadOnlyList<Entity> fonte, int linhas, int colunas, double dx, double dy)

@@ -60,13 +60,15 @@ public partial class MainWindow : Window
             Registrar(_aba?.AvisoDoModelo ?? "Abra um desenho primeiro (ou crie um com NOVO).");
             return false;
         }
-        // Modelar pede um módulo além do básico (PlanosDosComandos.EditaOModelo).
-        if (!PlanosDosComandos.EditaOModelo(DireitosAtuais))
-        {
-            Registrar(PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) ?? "A licença não deixa editar o modelo.");
-            return false;
-        }
-        return true;
+        return LicencaDeixaModelar();
+    }
+
+    /// <summary>Modelar pede um módulo além do básico (PlanosDosComandos.EditaOModelo); sem ele, diz por quê.</summary>
+    private bool LicencaDeixaModelar()
+    {
+        if (PlanosDosComandos.EditaOModelo(DireitosAtuais)) return true;
+        Registrar(PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) ?? "A licença não deixa editar o modelo.");
+        return false;
     }
 
     /// <summary>
@@ -79,11 +81,7 @@ public partial class MainWindow : Window
     {
         if (_session is null || Modelo is null) return;
         // A licença que não deixa modelar (a regra do PodeModelar) recusa antes de a alteração rodar.
-        if (!PlanosDosComandos.EditaOModelo(DireitosAtuais))
-        {
-            Registrar(PlanosDosComandos.Recusa(DireitosAtuais, AppCommand.Parede) ?? "A licença não deixa editar o modelo.");
-            return;
-        }
+        if (!LicencaDeixaModelar()) return;
         using (_session.BeginTransaction(descricao))
         {
             _session.Run(new ModelEditCommand(Modelo, descricao, alteracao));
@@ -94,15 +92,17 @@ public partial class MainWindow : Window
         AtualizarNavegador();
     }
 
+    /// <summary>A planta na unidade e na escala do desenho.</summary>
+    private PlanOptions OpcoesDaPlanta => new() { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
+
     /// <summary>Refaz a planta do pavimento atual a partir do modelo (PlanGenerator).</summary>
     private void RegerarPlanta(bool cenaInteira = false)
     {
         if (_session is null || Modelo is null) return;
-        var opcoes = new PlanOptions { Unidade = _ultimaUnidade, DenominadorDaEscala = DenominadorDaEscala };
         // Só a planta: a geometria das vistas geradas (cortes, elevações) tem dono também, e se refaz pelo RegerarVistas.
         var dasVistas = _aba.VistasGeradas.SelectMany(v => v.Geometria).ToHashSet();
         var antigas = _session.Document.ModelEntities.Where(e => e.OwnerElement is not null && !dasVistas.Contains(e)).ToList();
-        var novas = PlanGenerator.Gerar(Modelo, Modelo.PavimentoAtual, _session.Document, opcoes);
+        var novas = PlanGenerator.Gerar(Modelo, Modelo.PavimentoAtual, _session.Document, OpcoesDaPlanta);
         if (antigas.Count > 0 || novas.Count > 0)
             _session.Run(new ReplaceEntitiesCommand(antigas, novas, "Regerar a planta"));
         if (cenaInteira) _session.MarcarCenaInteira();
@@ -383,9 +383,7 @@ public partial class MainWindow : Window
 
     private void DefinirCamadaAtualPorNome() => ExecutarComandoInterativo("CAMADA", async ctx =>
     {
-        var r = await ctx.GetStringAsync(new StringPromptOptions("CAMADA atual (nome)") { Padrao = _session.ActiveLayer.Name });
-        if (r.Status == PromptStatus.Cancel) return null;
-        string nome = r.Status == PromptStatus.OK && r.Text.Trim().Length > 0 ? r.Text.Trim() : _session.ActiveLayer.Name;
+        if (await ctx.PerguntarAsync("CAMADA", "camada atual (nome)", _session.ActiveLayer.Name) is not { } nome) return null;
         var camada = _session.Document.Layers.FirstOrDefault(l => l.Name.Equals(nome, StringComparison.OrdinalIgnoreCase));
         if (camada is null) return $"Não há camada \"{nome}\".";
         DefinirCamadaAtual(camada);
@@ -624,7 +622,7 @@ public partial class MainWindow
 
     private void PintarEngatesERodapeDeCoordenada()
     {
-        if (_session is not null) _session.Snap.Modes = _ui.EngatesEfetivos;
+        AplicarEngates();
         SincronizarInterruptores();
     }
 
