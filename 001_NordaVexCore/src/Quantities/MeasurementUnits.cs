@@ -9,12 +9,7 @@ public static class MeasurementUnits
     private static readonly CultureInfo Brasil = CultureInfo.GetCultureInfo("pt-BR");
 
     /// <summary>Quantos metros cobre uma unidade do desenho.</summary>
-    public static double MetrosPorUnidade(DrawingUnit unidade) => unidade switch
-    {
-        DrawingUnit.Milimetro => 0.001,
-        DrawingUnit.Centimetro => 0.01,
-        _ => 1.0,
-    };
+    public static double MetrosPorUnidade(DrawingUnit unidade) => PlotScale.MilimetrosPorUnidade(unidade) / 1000;
 
     /// <summary>Um comprimento em unidades do desenho, em metros.</summary>
     public static double ParaMetros(double unidades, DrawingUnit unidade) => unidades * MetrosPorUnidade(unidade);
