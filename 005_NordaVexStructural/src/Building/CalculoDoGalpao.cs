@@ -156,8 +156,10 @@ public static class CalculoDoGalpao
 
         // — Ligações —
         var reacoesDaTerca = resTerca.Where(r => r.Combinacao.Estado == EstadoLimite.Ultimo).ToList();
-        double tangencial = reacoesDaTerca.Select(r => modeloDaTerca.Tangencial.Sum(kv => r.Combinacao.Fator(kv.Key) * kv.Value))
-            .Select(Math.Abs).DefaultIfEmpty(0).Max() * p.EspacamentoRealM;
+        // A maior componente das cargas no plano do telhado, por metro de terça, nas combinações últimas.
+        double tangencialPorMetro = reacoesDaTerca.Select(r => modeloDaTerca.Tangencial.Sum(kv => r.Combinacao.Fator(kv.Key) * kv.Value))
+            .Select(Math.Abs).DefaultIfEmpty(0).Max();
+        double tangencial = tangencialPorMetro * p.EspacamentoRealM;
         var ligacoes = LigacoesDoGalpao.Dimensionar(new LigacoesDoGalpao.Entrada
         {
             Projeto = p, Modelo = modelo, Resultados = resultados, ChapaDeBase = chapa, SecaoDoPilar = secao,
@@ -246,8 +248,7 @@ public static class CalculoDoGalpao
         {
             int tercasPorAgua = Math.Max(1, modelo.NosDeTerca.Count / Math.Max(1, p.Aguas));
             double trecho = p.EspacamentoRealM / (p.LinhasDeCorrenteEfetivas + 1);
-            double nt = reacoesDaTerca.Select(r => Math.Abs(modeloDaTerca.Tangencial.Sum(kv => r.Combinacao.Fator(kv.Key) * kv.Value)))
-                .DefaultIfEmpty(0).Max() * trecho * tercasPorAgua;
+            double nt = tangencialPorMetro * trecho * tercasPorAgua;
             var esforco = new NordaVex.Structural.Design.EsforcosDeCalculo(nt, 0, 0, 0, 0);
             diametroDaCorrente = SteelProfile.BitolasDeBarraRedonda.FirstOrDefault(d =>
                 SteelCheck.VerificarTirante(SteelProfile.BarraRedonda(d), esforco, "Corrente").Passa, SteelProfile.BitolasDeBarraRedonda[^1]);
