@@ -47,7 +47,7 @@ public static class VigaDeRolamentoDeConcreto
     {
         var r = new ResultadoDaVerificacao { Peca = "Viga de rolamento", Perfil = $"VR {b * 100:0}×{h * 100:0} cm" };
         var estribo = new RebarSize(8);
-        double L = c.VaoM, g = 25 * b * h + c.PesoDoTrilhoKnM, fcd = concreto.Fcd, fyd = aco.Fyd, fck = Unidades.ParaMPa(concreto.Fck);
+        double L = c.VaoM, g = 25 * b * h + c.PesoDoTrilhoKnM, fcd = concreto.Fcd, fyd = aco.Fyd;
         double dinamico = 1 + c.Impacto;
         double md = 1.4 * g * L * L / 8 + c.GamaDaPonte * dinamico * c.MomentoDasRodas;
         double vd = 1.4 * g * L / 2 + c.GamaDaPonte * dinamico * c.ReacaoDasRodas;
@@ -74,10 +74,9 @@ public static class VigaDeRolamentoDeConcreto
         int barrasDeCima = Math.Max(2, (int)Math.Ceiling(2 * asH / deCima.Area));
 
         // Cortante, modelo I (17.4.2.2): biela e estribos, com a taxa mínima.
-        double vrd2 = 0.27 * (1 - fck / 250) * fcd * b * d;
+        var cortante = VigaContinua.Cortante(vd, b, d, concreto, aco);
+        double vrd2 = cortante.VRd2, aswPorS = cortante.AswPorMetro;
         r.Acrescentar("Cortante — biela", "NBR 6118:2014, 17.4.2.2", vd, vrd2, "kN", $"Vd = {vd:0.#} kN");
-        double fctd = 0.7 * concreto.Fctm / 1.4, vc = 0.6 * fctd * b * d, fywd = Math.Min(fyd, 435000);
-        double aswPorS = Math.Max((vd - vc) / (0.9 * d * fywd), 0.2 * concreto.Fctm / aco.Fyk * b);
         double sMax = vd <= 0.67 * vrd2 ? Math.Min(0.6 * d, 0.30) : Math.Min(0.3 * d, 0.20);
         double s = Math.Max(0.05, Math.Min(sMax, Math.Floor(2 * estribo.Area / aswPorS / 0.025) * 0.025));
         r.Acrescentar("Estribos", "NBR 6118:2014, 17.4.2.2", aswPorS * 1e4, 2 * estribo.Area / s * 1e4, "cm²/m",
