@@ -45,7 +45,8 @@ public static class LancamentoDeLajes
         modelo.Do(nivel).OfType<AreaElement>().Where(a => a.Tipo.Especie == ElementKind.Laje).ToList();
 
     /// <summary>Cobrimento nominal das lajes pela classe de agressividade (NBR 6118, tabela 7.2).</summary>
-    private static double Cobrimento(int classe) => classe switch { <= 1 => 0.020, 2 => 0.025, 3 => 0.035, _ => 0.045 };
+    private static double Cobrimento(int classe) =>
+        Durabilidade.Tabela72((ClasseDeAgressividade)Math.Clamp(classe, 1, 4), PecaDeConcreto.Laje) / 1000;
 
     /// <summary>As lajes apoiadas do pavimento, dimensionadas.</summary>
     public static List<LajeLancada> Lancar(BuildingModel modelo, DrawingUnit unidade, DadosDasLajes dados, Level nivel)
