@@ -34,6 +34,15 @@ public static class LancamentoDeLajes
     private static bool Perto(double a, double b) => Math.Abs(a - b) <= Tolerancia;
     private static bool Sobrepoe(double a0, double a1, double b0, double b1) => Math.Min(a1, b1) - Math.Max(a0, b0) > Tolerancia;
 
+    /// <summary>Se alguma das outras lajes encosta em cada borda do retângulo, na ordem x = X0, x = X1, y = Y0 e y = Y1.</summary>
+    private static bool[] Encostadas(Retangulo r, IReadOnlyList<Retangulo> outras) =>
+    [
+        outras.Any(o => Perto(o.X1, r.X0) && Sobrepoe(o.Y0, o.Y1, r.Y0, r.Y1)),
+        outras.Any(o => Perto(o.X0, r.X1) && Sobrepoe(o.Y0, o.Y1, r.Y0, r.Y1)),
+        outras.Any(o => Perto(o.Y1, r.Y0) && Sobrepoe(o.X0, o.X1, r.X0, r.X1)),
+        outras.Any(o => Perto(o.Y0, r.Y1) && Sobrepoe(o.X0, o.X1, r.X0, r.X1)),
+    ];
+
     private static bool EhBalanco(AreaElement a) =>
         a.Tipo.Id.StartsWith("LAJ-BAL", StringComparison.OrdinalIgnoreCase) || a.Tipo.Nome.Contains("balanço", StringComparison.OrdinalIgnoreCase);
 
@@ -66,11 +75,9 @@ public static class LancamentoDeLajes
                 continue;
             }
             var outras = rets.Where((o, j) => j != i && o is not null).Select(o => o!).ToList();
-            BordaDaPlaca Borda(Func<Retangulo, bool> vizinha) => outras.Any(vizinha) ? BordaDaPlaca.Engastada : BordaDaPlaca.Apoiada;
-            var x0 = Borda(o => Perto(o.X1, r.X0) && Sobrepoe(o.Y0, o.Y1, r.Y0, r.Y1));
-            var xL = Borda(o => Perto(o.X0, r.X1) && Sobrepoe(o.Y0, o.Y1, r.Y0, r.Y1));
-            var y0 = Borda(o => Perto(o.Y1, r.Y0) && Sobrepoe(o.X0, o.X1, r.X0, r.X1));
-            var yL = Borda(o => Perto(o.Y0, r.Y1) && Sobrepoe(o.X0, o.X1, r.X0, r.X1));
+            var encosta = Encostadas(r, outras);
+            BordaDaPlaca Borda(int lado) => encosta[lado] ? BordaDaPlaca.Engastada : BordaDaPlaca.Apoiada;
+            var (x0, xL, y0, yL) = (Borda(0), Borda(1), Borda(2), Borda(3));
             double lx = r.X1 - r.X0, ly = r.Y1 - r.Y0;
             var avisos = new List<string>();
             if (EhTrelicada(a))
@@ -113,16 +120,13 @@ public static class LancamentoDeLajes
                 continue;
             }
             // As quatro bordas: os extremos, a normal para fora do apoio e o balanço.
+            var encosta = Encostadas(r, apoiadas);
             var bordas = new[]
             {
-                (A: new Point2(r.X0, r.Y0), B: new Point2(r.X0, r.Y1), N: new Point2(1, 0), L: r.X1 - r.X0,
-                    Encosta: apoiadas.Any(o => Perto(o.X1, r.X0) && Sobrepoe(o.Y0, o.Y1, r.Y0, r.Y1))),
-                (A: new Point2(r.X1, r.Y0), B: new Point2(r.X1, r.Y1), N: new Point2(-1, 0), L: r.X1 - r.X0,
-                    Encosta: apoiadas.Any(o => Perto(o.X0, r.X1) && Sobrepoe(o.Y0, o.Y1, r.Y0, r.Y1))),
-                (A: new Point2(r.X0, r.Y0), B: new Point2(r.X1, r.Y0), N: new Point2(0, 1), L: r.Y1 - r.Y0,
-                    Encosta: apoiadas.Any(o => Perto(o.Y1, r.Y0) && Sobrepoe(o.X0, o.X1, r.X0, r.X1))),
-                (A: new Point2(r.X0, r.Y1), B: new Point2(r.X1, r.Y1), N: new Point2(0, -1), L: r.Y1 - r.Y0,
-                    Encosta: apoiadas.Any(o => Perto(o.Y0, r.Y1) && Sobrepoe(o.X0, o.X1, r.X0, r.X1))),
+                (A: new Point2(r.X0, r.Y0), B: new Point2(r.X0, r.Y1), N: new Point2(1, 0), L: r.X1 - r.X0, Encosta: encosta[0]),
+                (A: new Point2(r.X1, r.Y0), B: new Point2(r.X1, r.Y1), N: new Point2(-1, 0), L: r.X1 - r.X0, Encosta: encosta[1]),
+                (A: new Point2(r.X0, r.Y0), B: new Point2(r.X1, r.Y0), N: new Point2(0, 1), L: r.Y1 - r.Y0, Encosta: encosta[2]),
+                (A: new Point2(r.X0, r.Y1), B: new Point2(r.X1, r.Y1), N: new Point2(0, -1), L: r.Y1 - r.Y0, Encosta: encosta[3]),
             };
             var avisos = new List<string>();
             var apoio = bordas.Where(b => b.Encosta).OrderByDescending(b => b.A.DistanceTo(b.B)).FirstOrDefault();
