@@ -383,7 +383,9 @@ public partial class MainWindow : Window
 
     private void DefinirCamadaAtualPorNome() => ExecutarComandoInterativo("CAMADA", async ctx =>
     {
-        if (await ctx.PerguntarAsync("CAMADA", "camada atual (nome)", _session.ActiveLayer.Name) is not { } nome) return null;
+        var r = await ctx.GetStringAsync(new StringPromptOptions("CAMADA atual (nome)") { Padrao = _session.ActiveLayer.Name });
+        if (r.Status == PromptStatus.Cancel) return null;
+        string nome = r.Status == PromptStatus.OK && r.Text.Trim().Length > 0 ? r.Text.Trim() : _session.ActiveLayer.Name;
         var camada = _session.Document.Layers.FirstOrDefault(l => l.Name.Equals(nome, StringComparison.OrdinalIgnoreCase));
         if (camada is null) return $"Não há camada \"{nome}\".";
         DefinirCamadaAtual(camada);

@@ -282,9 +282,13 @@ public class DxfReader
                     double x = double.TryParse(v.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0;
                     if (c == 40) sp.Knots.Add(x);
                     else if (c == 41) sp.Weights.Add(x);
+                    else if (c is 10 or 11) (c == 10 ? sp.ControlPoints : sp.FitPoints).Add(new XYZ(x, 0, 0));
+                    else if (c is 20 or 21 or 30 or 31)
+                    {
+                        var lista = c % 10 == 0 ? sp.ControlPoints : sp.FitPoints;
+                        if (lista.Count > 0) lista[^1] = c < 30 ? lista[^1] with { Y = x } : lista[^1] with { Z = x };
+                    }
                 }
-                sp.ControlPoints.AddRange(Pontos(r.G, 10));
-                sp.FitPoints.AddRange(Pontos(r.G, 11));
                 e = sp;
                 break;
             }
