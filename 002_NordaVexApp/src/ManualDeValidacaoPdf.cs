@@ -16,10 +16,10 @@ public static class ManualDeValidacaoPdf
     /// </summary>
     public static int Gravar(string caminho, bool abrir = true)
     {
-        var reprovados = ManualDeValidacao.RodarTodos().Count(r => !r.Passa);
-        MemorialPdf.Gravar(ManualDeValidacao.ComoDocumento(), caminho);
+        var resultados = ManualDeValidacao.RodarTodos();
+        MemorialPdf.Gravar(ManualDeValidacao.ComoDocumento(resultados: resultados), caminho);
         if (abrir)
             Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true });
-        return reprovados;
+        return resultados.Count(r => !r.Passa);
     }
 }

@@ -31,10 +31,11 @@ public static class ManualDeValidacao
         Casos.Select(static c => c.Rodar()).ToList();
 
     /// <summary>O mesmo que <see cref="RodarTodos"/>, em documento, com os gabaritos (que moram fora
-    /// do programa) contados junto quando são passados.</summary>
-    public static Memorial ComoDocumento(IReadOnlyList<GalpaoGabarito>? gabaritos = null)
+    /// do programa) contados junto quando são passados; com <paramref name="resultados"/>, a bateria já rodada.</summary>
+    public static Memorial ComoDocumento(IReadOnlyList<GalpaoGabarito>? gabaritos = null,
+        IReadOnlyList<ResultadoDoCaso>? resultados = null)
     {
-        var resultados = RodarTodos();
+        resultados ??= RodarTodos();
         var doc = new Memorial { Titulo = "Manual de validação do RaltaVik" };
 
         var resumo = doc.Secao("Sobre este manual");
