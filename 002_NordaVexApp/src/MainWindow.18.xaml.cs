@@ -286,9 +286,10 @@ public partial class MainWindow : Window
         // chosen earlier never leaks into an outlet command.
         if (_tipoAtual.TryGetValue(ElementKind.Ponto, out var tipo) && familia.Contains(tipo.Simbolo))
             return tipo;
-        // Falls back to the first library type of the family, then to the catalogue default for
-        // device points, so a type is always returned.
-        return BibliotecaDeTipos.Todos(Modelo).FirstOrDefault(t => familia.Contains(t.Simbolo))
+        // Falls back to the first library type of the family other than the distribution board,
+        // which is placed only when its type is chosen, then to the catalogue default for device
+        // points, so a type is always returned.
+        return BibliotecaDeTipos.Todos(Modelo).FirstOrDefault(t => familia.Contains(t.Simbolo) && t.Simbolo != SymbolKind.QuadroDeDistribuicao)
                ?? ElementTypeCatalog.PadraoDe(ElementKind.Ponto);
     }
 
