@@ -69,8 +69,9 @@ public partial class MainWindow : Window
             AlterarModelo("Editar circuito", () => Modelo.Circuitos[i] = editado);
             Registrar($"Circuito: {editado}.");
         }
-        var semCircuito = PanelScheduleBuilder.SemCircuito(Modelo!, Modelo!.PavimentoAtual);
-        if (semCircuito.Count > 0) Registrar($"{semCircuito.Count} ponto(s) ainda sem circuito neste pavimento (DIVIDIRCIRCUITOS distribui).");
+        int semCircuito = DivisaoDeCircuitos.Propor(Modelo).Circuitos.SelectMany(c => c.Pontos).Select(p => p.Ponto)
+            .Intersect(Modelo.Do(Modelo.PavimentoAtual)).Count();
+        if (semCircuito > 0) Registrar($"{semCircuito} ponto(s) ainda sem circuito neste pavimento (DIVIDIRCIRCUITOS distribui).");
     }
 
     /// <summary>QUADRODECARGAS: a tabela dos circuitos dimensionados pela NBR 5410, desenhada onde se clicar.</summary>
