@@ -514,7 +514,7 @@ partial class MainWindow
     private async void ConfigurarSistemaDeGestao()
     {
         // The library is loaded here only to report its size in the prompt.
-        var biblioteca = ErpBridge.CarregarBiblioteca(_config.PastaDeComposicoes);
+        var biblioteca = ErpBridge.CarregarBiblioteca(_config.PastaDeComposicoes, comAPlanilha: false);
         string estado = biblioteca.Count > 0
             ? $"{biblioteca.Count} composição(ões) na máquina."
             : "Nenhuma composição na máquina — o quantitativo sai sem preço.";
@@ -574,7 +574,7 @@ partial class MainWindow
 
         // The library is reloaded from the new folder so the message reflects what that folder
         // actually holds.
-        var carregada = ErpBridge.CarregarBiblioteca(_config.PastaDeComposicoes);
+        var carregada = ErpBridge.CarregarBiblioteca(_config.PastaDeComposicoes, comAPlanilha: false);
         Dialogos.Avisar(this,
             carregada.Count > 0
                 ? $"{carregada.Count} composição(ões) carregadas e copiadas para a máquina.\n\n" +

@@ -61,10 +61,10 @@ public static class ErpBridge
 
     /// <summary>
     /// As composições dos .json da pasta (cada um, uma lista de composições), guardadas também na cópia local;
-    /// sem pasta (ou sem composição nela), a cópia local. Por cima, as da planilha de preços do escritório:
-    /// o preço dela vale sobre o da pasta.
+    /// sem pasta (ou sem composição nela), a cópia local. Com a planilha, por cima, as da planilha de preços
+    /// do escritório: o preço dela vale sobre o da pasta.
     /// </summary>
-    public static CompositionLibrary CarregarBiblioteca(string pasta)
+    public static CompositionLibrary CarregarBiblioteca(string pasta, bool comAPlanilha = true)
     {
         var biblioteca = new CompositionLibrary();
         if (pasta.Trim().Length > 0 && Directory.Exists(pasta))
@@ -73,7 +73,8 @@ public static class ErpBridge
         if (biblioteca.Count > 0)
             GuardarNoCache(biblioteca);
         else if (File.Exists(CaminhoDoCache)) biblioteca.Absorver(File.ReadAllText(CaminhoDoCache));
-        foreach (var composicao in Escritorio.BibliotecaDaPlanilha().Todas) biblioteca.Acrescentar(composicao);
+        if (comAPlanilha)
+            foreach (var composicao in Escritorio.BibliotecaDaPlanilha().Todas) biblioteca.Acrescentar(composicao);
         return biblioteca;
     }
 
