@@ -52,6 +52,7 @@ public class InstalacoesTests
         for (int i = 0; i < 2; i++) Ponto(modelo, "ELE-TOM-B", "Sala", i * 100, 300);
         for (int i = 0; i < 4; i++) Ponto(modelo, "ELE-TOM-B", "Cozinha", i * 100, 600);
         var chuveiro = Ponto(modelo, "ELE-TUE-CHUV", "Banheiro", 0, 900);
+        var quadro = Ponto(modelo, "ELE-QDC-12", "Sala", 500); // o quadro não entra em circuito
 
         var divisao = DivisaoDeCircuitos.Propor(modelo);
         Assert.Equal(4, divisao.Circuitos.Count);
@@ -62,7 +63,7 @@ public class InstalacoesTests
 
         Assert.Equal(4, DivisaoDeCircuitos.Aplicar(modelo, divisao));
         Assert.Equal(4, modelo.Circuitos.Count);
-        Assert.All(modelo.Elementos.OfType<DeviceElement>(), d => Assert.NotEqual(Guid.Empty, d.CircuitoId));
+        Assert.All(modelo.Elementos.OfType<DeviceElement>(), d => Assert.Equal(d == quadro, d.CircuitoId == Guid.Empty));
         Assert.Equal(CircuitKind.TUE, modelo.BuscarCircuito(chuveiro.CircuitoId)!.Especie);
         Assert.Contains("Não há ponto", DivisaoDeCircuitos.Propor(modelo).Avisos[0]);
     }
