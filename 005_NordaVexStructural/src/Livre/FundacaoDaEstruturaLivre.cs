@@ -47,13 +47,15 @@ public static class FundacaoDaEstruturaLivre
             }
 
             // O pilar de aço engastado, embutido: o bloco é a sapata, com altura para o embutimento.
-            EmbutimentoDoPilar? emb = d.Tipo == TipoDeFundacaoLivre.PilarEmbutido && g.Engaste && deAco
-                ? Embutimento(ultimo, g.Perfil.P.Largura, ap, d.Concreto.Fcd) : null;
+            var (emb, relatorio) = d.Tipo == TipoDeFundacaoLivre.PilarEmbutido && g.Engaste && deAco
+                ? PilarMetalicoEmbutido.Dimensionar(nome, g.Perfil.Nome, ap, bp, ultimo, d.Concreto, d.Aco) : default;
             var (sapata, verificacao) = SapataIsolada.Dimensionar(ap, bp, servico, ultimo, solo, d.Concreto, d.Aco,
-                alturaMinima: emb is null ? 0 : emb.Adotado + 0.15);
-            if (emb is not null)
-                verificacao.Acrescentar("Embutimento do pilar no bloco", "Marcakis e Mitchell (1980); AISC Design Guide 1",
-                    emb.Calculado, emb.Adotado, "m", $"Vc = 0,85·fcd·b·le / (1 + 3,6·e/le) ≥ Vd; binário no concreto {emb.ForcaNoTopoKn:0} kN (topo) e {emb.ForcaNoFundoKn:0} kN (fundo)");
+                alturaMinima: emb is null ? 0 : emb.Adotado + PilarMetalicoEmbutido.CobrimentoMinimoM);
+            if (relatorio is not null)
+            {
+                foreach (var x in relatorio.Verificacoes) verificacao.Acrescentar(x);
+                verificacao.Avisos.AddRange(relatorio.Avisos);
+            }
             lista.Add(new FundacaoDoApoioLivre
             {
                 Nome = nome, Base = g.Nome, Quantidade = g.Nos.Count, Sapata = sapata, Verificacao = verificacao,
@@ -61,30 +63,5 @@ public static class FundacaoDaEstruturaLivre
             });
         }
         return lista;
-    }
-
-    /// <summary>
-    /// O embutimento que o concreto segura pelo binário de reações nas faces do perfil: o menor le
-    /// (de 5 em 5 cm) com 0,85·fcd·b·le / (1 + 3,6·e/le) ≥ V, e = M/V, na pior combinação última.
-    /// O mínimo é uma vez e meia a altura do perfil, e nunca menos de 50 cm.
-    /// </summary>
-    private static EmbutimentoDoPilar Embutimento(IReadOnlyList<CargaNaSapata> ultimo, double b, double h, double fcd)
-    {
-        double minimo = Math.Max(1.5 * h, 0.5), calculado = 0, topo = 0, fundo = 0;
-        foreach (var x in ultimo)
-        {
-            double v = Math.Sqrt(x.Hx * x.Hx + x.Hy * x.Hy), m = Math.Sqrt(x.Mx * x.Mx + x.My * x.My);
-            if (v < 1e-9 && m < 1e-9) continue;
-            // V·(1 + 3,6·e/le) = V + 3,6·M/le, sem dividir por V.
-            double le = 0.05;
-            while (le < 10 && 0.85 * fcd * b * le < v + 3.6 * m / le) le += 0.05;
-            if (le <= calculado) continue;
-            // As duas forças a le/6 do topo e do fundo (braço 2/3 de le).
-            calculado = le;
-            topo = (m + v * 5 * le / 6) / (2 * le / 3);
-            fundo = topo - v;
-        }
-        double adotado = Math.Ceiling(Math.Max(calculado, minimo) / 0.05 - 1e-9) * 0.05;
-        return new EmbutimentoDoPilar(calculado, minimo, adotado, topo, fundo);
     }
 }

@@ -116,6 +116,7 @@ public class EstruturaLivreTests
             Portico(fundacao: new DadosDaFundacaoLivre { Tipo = TipoDeFundacaoLivre.PilarEmbutido }))));
         Assert.NotNull(embutido.Embutimento);
         Assert.True(embutido.Sapata!.Altura >= embutido.Embutimento!.Adotado);
+        Assert.Contains(embutido.Verificacao.Verificacoes, v => v.Nome == "Contato do pé do pilar com o concreto");
         Assert.Empty(FundacaoDaEstruturaLivre.Dimensionar(Calculado.Value));
     }
 
