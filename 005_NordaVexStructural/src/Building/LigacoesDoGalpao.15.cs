@@ -114,6 +114,15 @@ public static partial class LigacoesDoGalpao
         var (porMetro, criterio) = Nbr8800Connections.FiletePorMetro(perna, o.Eletrodo, aco);
         while (porMetro < forca && perna + 0.001 <= maxima + 1e-9)
             (porMetro, criterio) = Nbr8800Connections.FiletePorMetro(perna += 0.001, o.Eletrodo, aco);
+        if (porMetro < forca)
+        {
+            // O filete não basta: a solda do perfil em volta da peça que recebe, que passa à penetração total
+            // nas mesas; os dois momentos entram como o da altura que dá ao cordão a mesma tensão.
+            SoldaDoPerfil(nome, perfil, esforcos.Select(x => (x.N, x.V, Math.Abs(x.Mz) + Math.Abs(x.My) * wz / wy)).ToList(),
+                EspessuraDaPeca(recebe), recebe.Aco, o, r, lig);
+            lig.Resumo = $"solda direta do {perfil.Nome}, " + (lig.Soldas.Count > 1 ? "penetração total nas mesas" : $"filete {Mm(lig.Soldas[0].Perna)} em volta");
+            return lig;
+        }
         r.Acrescentar("Filete em volta do perfil", "NBR 8800:2008, 6.2.5", forca, porMetro, "kN/m",
             $"perna {Mm(perna)} em {comprimento * 1000:0} mm; {criterio}");
         lig.Soldas.Add(new SoldaDaLigacao(passa ? "Peça na que passa" : "Ponta na peça", perna, comprimento));
