@@ -158,8 +158,8 @@ public static partial class LigacoesDoGalpao
 
     /// <summary>Chapas chumbadas nos nós fixados em concreto existente (<see cref="NoLivre.Fixacao"/>): uma chapa
     /// quadrada do maior perfil que chega mais 8 cm de cada lado, a grade de chumbadores da fixação e os esforços
-    /// do aço levados ao centro da chapa.</summary>
-    private static IReadOnlyList<LigacaoProjetada> FixacoesEmConcreto(ModeloLivreCalculado c, OpcoesDasLigacoes op)
+    /// do aço levados ao centro da chapa. A fixação com dado que impede a conta fica sem chapa, com o problema nos avisos.</summary>
+    private static IReadOnlyList<LigacaoProjetada> FixacoesEmConcreto(ModeloLivreCalculado c, OpcoesDasLigacoes op, List<string> avisos)
     {
         var m = c.Modelo;
         var ultimos = c.Resultados.Where(r => r.Combinacao.Estado == EstadoLimite.Ultimo).ToList();
@@ -167,6 +167,8 @@ public static partial class LigacoesDoGalpao
         for (int no = 0; no < m.Nos.Count; no++)
         {
             if (m.Nos[no].Fixacao is not { } f) continue;
+            string nome = "Fixação em concreto — " + (m.Nos[no].Rotulo.Length > 0 ? m.Nos[no].Rotulo : $"nó {no + 1}");
+            if (f.Problema() is { } problema) { avisos.Add($"{nome}: {problema}"); continue; }
             var barras = Enumerable.Range(0, m.Barras.Count).Where(b => m.Barras[b].Toca(no) && !c.Barras[b].ForaDoAco).ToList();
             if (barras.Count == 0) continue;
             var direcoes = barras.Select(b =>
@@ -192,7 +194,6 @@ public static partial class LigacoesDoGalpao
             for (int i = 0; i < f.ChumbadoresEmX; i++)
                 for (int j = 0; j < f.ChumbadoresEmY; j++)
                     posicoes.Add(new PosicaoDoChumbador(-meio + 2 * meio * i / (f.ChumbadoresEmX - 1), -meio + 2 * meio * j / (f.ChumbadoresEmY - 1)));
-            string nome = "Fixação em concreto — " + (m.Nos[no].Rotulo.Length > 0 ? m.Nos[no].Rotulo : $"nó {no + 1}");
             ligacoes.Add(LigacaoDaFixacao(DimensionarParaTodas(new LigacaoAcoConcreto
             {
                 Nome = nome,

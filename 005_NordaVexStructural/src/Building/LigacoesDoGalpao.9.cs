@@ -31,7 +31,7 @@ public static partial class LigacoesDoGalpao
         var avisos = new List<string>();
         var itens = new List<LigacaoProjetada>();
         itens.AddRange(DaEstruturaLivre(c, op, FundacaoDaEstruturaLivre.Dimensionar(c)));
-        itens.AddRange(FixacoesEmConcreto(c, op));
+        itens.AddRange(FixacoesEmConcreto(c, op, avisos));
         itens.AddRange(NoPilarDeConcreto(c, op));
         itens.AddRange(EntreBarrasDaEstruturaLivre(c, op, fabricacao ?? new OpcoesDeFabricacao(), avisos));
         var ligacoes = new LigacoesProjetadas { Itens = itens };
