@@ -130,10 +130,11 @@ public static partial class LigacoesDoGalpao
                     }
                     else
                     {
-                        // Candidates are unhandled pieces of equal or higher rank whose bar is not
-                        // open. With none, k gets no connection of its own. With more than one,
-                        // the node is reported as left to fabrication instead of picking a pair.
-                        var emparelhadas = pecas.Where(q => q != k && !feitas.Contains(q) && top.Hierarquia(q) >= top.Hierarquia(k) && c.Barras[top.BarraNoNo(q, no)].ForaDoAco).ToList();
+                        // Candidates are unhandled pieces of equal or higher rank whose bar is in
+                        // the steel design, as every bar at a node that reaches here is. With none, k
+                        // gets no connection of its own. With more than one, the node is reported as
+                        // left to fabrication instead of picking a pair.
+                        var emparelhadas = pecas.Where(q => q != k && !feitas.Contains(q) && top.Hierarquia(q) >= top.Hierarquia(k) && !c.Barras[top.BarraNoNo(q, no)].ForaDoAco).ToList();
                         feitas.Add(k);
                         if (emparelhadas.Count == 0) continue;
                         if (emparelhadas.Count > 1)

@@ -121,6 +121,28 @@ public class EstruturaLivreTests
     }
 
     [Fact]
+    public void Ligacoes_da_estrutura_livre_passam_a_penetracao_total_recusam_a_fixacao_sem_grade_e_emendam_os_cantos()
+    {
+        // A viga fixa no menor perfil não cabe no filete: a solda direta passa à penetração total nas mesas.
+        var m = Portico();
+        m = m with { Grupos = [GrupoLivre.PadraoDo(PapelLivre.Viga, "Viga") with { PerfilFixo = CalculoLivre.Candidatos(m.GrupoDa(m.Barras[1]), m.Opcoes)[0].Nome }] };
+        Assert.Contains(LigacoesDoGalpao.TodasDaEstruturaLivre(CalculoLivre.Calcular(m)).Itens.SelectMany(l => l.Verificacao.Verificacoes),
+            v => v.Nome.EndsWith("(penetração total nas mesas)", StringComparison.Ordinal));
+
+        // Com 1 chumbador numa direção a chapa não é dimensionada, e o problema da fixação vai aos avisos.
+        var fixacao = new FixacaoEmConcreto { ChumbadoresEmX = 1 };
+        var fixada = LigacoesDoGalpao.TodasDaEstruturaLivre(CalculoLivre.Calcular(
+            EditorLivre.AlterarNos(Portico(), [0], n => n with { Fixacao = fixacao }).Modelo));
+        Assert.DoesNotContain(fixada.Itens, l => l.Nome.StartsWith("Fixação", StringComparison.Ordinal));
+        Assert.Contains(fixada.Avisos, a => a.EndsWith(fixacao.Problema()!, StringComparison.Ordinal));
+
+        // As vigas do modelo pronto "porticos" que terminam juntas no mesmo nó viram emenda de canto.
+        var porticos = CatalogoDeModelos.Buscar("porticos")!;
+        Assert.Contains(LigacoesDoGalpao.TodasDaEstruturaLivre(CalculoLivre.Calcular(porticos.Gerar(porticos.Padroes))).Itens,
+            l => l.Nome.StartsWith("Emenda de canto", StringComparison.Ordinal));
+    }
+
+    [Fact]
     public void Fabricacao_sai_em_pecas_plano_de_corte_nc1_e_pranchas()
     {
         var fab = FabricacaoLivre.Montar(Calculado.Value);
