@@ -481,7 +481,7 @@ namespace NordaVex.App.Structural
                 // depth, so typing order does not matter.
                 System.Collections.Generic.List<NordaVex.Structural.Design.Concrete.LeituraSpt> leituras = linhas
                     .Where(l => l.Profundidade > 0d && !(l.N < 0))
-                    .Select(l => new NordaVex.Structural.Design.Concrete.LeituraSpt(l.Profundidade, l.N, JanelaEstrutural.SoloPeloNome(l.Solo)))
+                    .Select(l => new NordaVex.Structural.Design.Concrete.LeituraSpt(l.Profundidade, l.N, Livre.JanelaEstruturaLivre.SoloPeloNomeLivre(l.Solo)))
                     .OrderBy(l => l.ProfundidadeM)
                     .ToList();
                 janela._projeto = janela._projeto with

@@ -298,10 +298,6 @@ public partial class JanelaEstrutural
         return grade;
     }
 
-    /// <summary>O nome de solo da grade da sondagem de volta ao tipo; um nome desconhecido vale argila.</summary>
-    internal static TipoDeSolo SoloPeloNome(string nome) =>
-        Enum.GetValues<TipoDeSolo>().FirstOrDefault(s => EstacaPeloSpt.Nome(s) == nome, TipoDeSolo.Argila);
-
     private void MontarListaDeMaterial()
     {
         Titulo("Lista de material");

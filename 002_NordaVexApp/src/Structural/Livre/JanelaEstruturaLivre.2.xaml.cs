@@ -221,7 +221,7 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 		TrocarSolido(ligado);
 	}
 
-	private static TipoDeSolo SoloPeloNomeLivre(string nome)
+	internal static TipoDeSolo SoloPeloNomeLivre(string nome)
 	{
 		// An unknown or empty soil name falls back to clay rather than failing.
 		return Enum.GetValues<TipoDeSolo>().FirstOrDefault((TipoDeSolo s) => EstacaPeloSpt.Nome(s) == nome, TipoDeSolo.Argila);
