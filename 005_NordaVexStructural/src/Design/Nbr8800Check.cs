@@ -793,7 +793,7 @@ public static class Nbr8800Check
 
     // --- 5.4.3 - Cortante -----------------------------------------------
 
-    private static void Cortante(ResultadoDaVerificacao r, SteelProfile p, double vSd)
+    internal static void Cortante(ResultadoDaVerificacao r, SteelProfile p, double vSd)
     {
         double fy = p.Aco.Fy;
         SectionProperties s = p.P;

@@ -1,5 +1,6 @@
 using NordaVex.Core.Building;
 using NordaVex.Structural.Materials;
+using NordaVex.Structural.Sections;
 
 namespace NordaVex.Structural.Design.Connections;
 
@@ -180,15 +181,18 @@ public static class Nbr8800ForcasLocalizadas
         return null;
     }
 
-    /// <summary>5.4.3.1: V_Rd da alma de área A_w, altura h e espessura t_w (k_v = 5): V_pl/γa1 até λp,
-    /// (λp/λ)·V_pl/γa1 até λr e 1,24·(λp/λ)²·V_pl/γa1 acima.</summary>
+    /// <summary>5.4.3.1: V_Rd da alma de área A_w, altura h e espessura t_w (k_v = 5), pela verificação do cortante
+    /// de <see cref="Nbr8800Check"/> numa seção que é só essa alma.</summary>
     public static double CortanteDaAlma(double aw, double h, double tw, double fy)
     {
-        double vpl = 0.6 * aw * fy, lambda = h / tw;
-        double lp = 1.10 * Math.Sqrt(5 * E / fy), lr = 1.37 * Math.Sqrt(5 * E / fy);
-        if (lambda <= lp) return vpl / GamaA1;
-        if (lambda <= lr) return lp / lambda * vpl / GamaA1;
-        return 1.24 * Math.Pow(lp / lambda, 2) * vpl / GamaA1;
+        var r = new ResultadoDaVerificacao { Peca = "Alma", Perfil = "" };
+        Nbr8800Check.Cortante(r, new SteelProfile
+        {
+            Nome = "Alma", Familia = FamiliaDePerfil.PerfilI, Aco = new SteelGrade("", fy, fy),
+            P = new SectionProperties { A = aw, Aw = aw, Altura = h, Largura = tw, Espessura = tw, Ix = 0, Iy = 0, WxSup = 0, WxInf = 0,
+                WyDir = 0, WyEsq = 0, J = 0, Cw = 0, Ysup = 0, Yinf = 0, Xdir = 0, Xesq = 0 },
+        }, 0);
+        return r.Verificacoes[0].Resistente;
     }
 
     /// <summary>5.7.7: cisalhamento do painel de alma do pilar (A_w = d_c·t_w), reduzido por (1,4 − N/N_y)
