@@ -127,7 +127,7 @@ public static class PorticoEspacialDeConcreto
         foreach (var (emX, sentido) in new[] { (true, 1), (true, -1), (false, 1), (false, -1) })
         {
             var vd = VentoNaResidencia.Direcao(vento, emX, sentido, lx, ly, niveisDoVento);
-            double mVento = vd.Forcas.Sum(x => x.ForcaKn * x.CotaDoTopoM);
+            double mVento = vd.MomentoNaBaseKnM;
             var desaprumo = niveis.Select(l => thetaA * cargaPorNivel[l.Nome]).ToArray();
             double mDesaprumo = niveis.Select((l, i) => desaprumo[i] * (Topo(l) - niveis[0].CotaM)).Sum();
             bool usaVento = mVento >= mDesaprumo;
