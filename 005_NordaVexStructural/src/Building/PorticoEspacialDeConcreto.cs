@@ -9,7 +9,7 @@ namespace NordaVex.Structural.Building;
 
 /// <summary>
 /// O pórtico espacial da residência (NBR 6118:2014): os pilares e as vigas com a rigidez secante de 15.7.3
-/// (0,8·Eci·Ic nos pilares, 0,4·Eci·Ic nas vigas), as cargas das vigas, o vento da NBR 6123 por pavimento nas
+/// (0,8·Eci·Ic nos pilares, 0,4·Eci·Ic nas vigas), as lajes como chapa no plano, as cargas das vigas, o vento da NBR 6123 por pavimento nas
 /// quatro direções (com a excentricidade de torção) ou o desaprumo de 11.3.3.4.1 quando ele é o maior, o
 /// parâmetro α (15.5.2), o γz (15.5.3) com a majoração de 0,95·γz dos esforços horizontais (15.7.2), os
 /// deslocamentos de serviço (13.3, H/1700 e h/850) e, das combinações, os esforços dos pilares, as reações de
@@ -114,6 +114,25 @@ public static class PorticoEspacialDeConcreto
         if (geo.Vigas.Any(v => v.Vaos.Any(x => Math.Abs(x.TGKnMPorM) + Math.Abs(x.TQKnMPorM) > 1e-9)))
             avisos.Add("A torção das lajes em balanço nas vigas fica com a viga contínua; o pórtico leva só as cargas verticais delas.");
 
+        // — Lajes como chapa no plano: cada painel, duas diagonais biarticuladas entre os nós dos cantos com o EA que dá ao X a
+        //   rigidez do painel ao cisalhamento, Gc·t·a/b = 2·EA·a²/L³ (Gc = Ecs/2,4, NBR 6118, 8.2.9). As cargas da laje já descem
+        //   pelas vigas; da sobrecarga, o painel dá a parte variável da carga do nível —
+        var sobrecargaPorNivel = niveis.ToDictionary(l => l.Nome, _ => 0.0);
+        foreach (var p in geo.Paineis)
+        {
+            if (Nivel(p.Pavimento) is not { } l) continue;
+            double z = Topo(l), a = p.X1 - p.X0, b = p.Y1 - p.Y0, d = Math.Sqrt(a * a + b * b);
+            sobrecargaPorNivel[l.Nome] += sobrecargaKnM2 * a * b;
+            No3D? Canto(double x, double y) => nos.Values.Where(n => Math.Abs(n.Z - z) < 1e-3 && Math.Abs(n.X - x) <= 0.15 && Math.Abs(n.Y - y) <= 0.15)
+                .MinBy(n => Math.Abs(n.X - x) + Math.Abs(n.Y - y));
+            var cantos = new[] { Canto(p.X0, p.Y0), Canto(p.X1, p.Y1), Canto(p.X1, p.Y0), Canto(p.X0, p.Y1) };
+            if (cantos.Any(c => c is null) || cantos.Distinct().Count() < 4) continue;
+            double ea = concreto.Ecs / 2.4 * p.EspessuraM * d * d * d / (2 * a * b);
+            var chapa = new RigidezDaBarra($"L {p.EspessuraM * 100:0}", ea, 1e-6 * ea, 1e-6 * ea, 1e-6 * ea);
+            f.AcrescentarBarra(cantos[0]!, cantos[1]!, chapa, PapelDaBarra.Contraventamento).Rotular();
+            f.AcrescentarBarra(cantos[2]!, cantos[3]!, chapa, PapelDaBarra.Contraventamento).Rotular();
+        }
+
         // — Ações horizontais: vento da NBR 6123 por nível, ou o desaprumo quando ele dá mais momento na base —
         double xMin = lista.Min(p => p.Posicao.X), xMax = lista.Max(p => p.Posicao.X);
         double yMin = lista.Min(p => p.Posicao.Y), yMax = lista.Max(p => p.Posicao.Y);
@@ -172,7 +191,8 @@ public static class PorticoEspacialDeConcreto
         var deslocamentoFrequente = new List<ResultadoDaAnalise3D>();
         try
         {
-            // γz de cada direção: ΔM das cargas verticais de cálculo nos deslocamentos da 1ª ordem sobre M1.
+            // γz de cada direção: ΔM das cargas verticais de cálculo da combinação (1,4·G + 1,4·0,5·Q) nos deslocamentos da 1ª
+            // ordem sobre M1.
             for (int k = 0; k < horizontais.Count; k++)
             {
                 var h = horizontais[k];
@@ -183,7 +203,7 @@ public static class PorticoEspacialDeConcreto
                 {
                     double z = Topo(niveis[i]);
                     var ds = nos.Values.Where(n => Math.Abs(n.Z - z) < 1e-3).Select(n => r.Deslocamentos[n.Id]).ToList();
-                    if (ds.Count > 0) dm += 1.4 * cargaPorNivel[niveis[i].Nome] * Math.Abs(ds.Average(d => emX ? d.Ux : d.Uy));
+                    if (ds.Count > 0) dm += 1.4 * (cargaPorNivel[niveis[i].Nome] - 0.5 * sobrecargaPorNivel[niveis[i].Nome]) * Math.Abs(ds.Average(d => emX ? d.Ux : d.Uy));
                 }
                 gamaZ[k] = m1 > 1e-9 && dm < m1 ? 1 / (1 - dm / m1) : 1;
                 deslocamentoFrequente.Add(StiffnessSolver3D.Resolver(f, Comb("frequente " + h.Caso.Nome, EstadoLimite.Servico, 0, 0, h.Caso, 0.3)));

@@ -98,5 +98,13 @@ public class ConcretoTests
         // As reações verticais de serviço somam a carga que desce (G + Q) em cada combinação.
         var porCombinacao = portico.ReacoesDeBase.GroupBy(x => x.Combinacao).ToList();
         Assert.All(porCombinacao, g => Assert.True(g.Sum(x => x.NKn) > 0));
+
+        // As lajes entram no pórtico como chapa no plano: sem os painéis, o mesmo pórtico se desloca mais sob o vento.
+        Point2[] p = [new(0, 0), new(4, 0), new(8, 0), new(0, 5), new(4, 5), new(8, 5)];
+        var vigas = new[] { (0, 1), (1, 2), (3, 4), (4, 5), (0, 3), (1, 4), (2, 5) }.Select(v => new VigaParaPortico("Térreo", p[v.Item1], p[v.Item2],
+            0.15, 0.4, [new VaoParaPortico(0, p[v.Item1].DistanceTo(p[v.Item2]), 8, 3)])).ToList();
+        ResultadoDoPortico? Portico(params PainelParaPortico[] paineis) => PorticoEspacialDeConcreto.Analisar(Casa(), 0.01,
+            DadosDoVentoDaResidencia.Padrao(40), ConcreteGrade.De(25, AgregadoGraudo.Granito), new GeometriaParaPortico(vigas, paineis), comVento.Pilares, 1.5, null);
+        Assert.True(Portico(new("Térreo", 0, 0, 4, 5, 0.1), new("Térreo", 4, 0, 8, 5, 0.1))!.DeslocamentoNoTopoMm < Portico()!.DeslocamentoNoTopoMm);
     }
 }
