@@ -114,6 +114,15 @@ public static partial class LigacoesDoGalpao
         var (porMetro, criterio) = Nbr8800Connections.FiletePorMetro(perna, o.Eletrodo, aco);
         while (porMetro < forca && perna + 0.001 <= maxima + 1e-9)
             (porMetro, criterio) = Nbr8800Connections.FiletePorMetro(perna += 0.001, o.Eletrodo, aco);
+        if (porMetro < forca)
+        {
+            // O filete não basta: a solda do perfil em volta da peça que recebe, que passa à penetração total
+            // nas mesas; os dois momentos entram como o da altura que dá ao cordão a mesma tensão.
+            SoldaDoPerfil(nome, perfil, esforcos.Select(x => (x.N, x.V, Math.Abs(x.Mz) + Math.Abs(x.My) * wz / wy)).ToList(),
+                EspessuraDaPeca(recebe), recebe.Aco, o, r, lig);
+            lig.Resumo = $"solda direta do {perfil.Nome}, " + (lig.Soldas.Count > 1 ? "penetração total nas mesas" : $"filete {Mm(lig.Soldas[0].Perna)} em volta");
+            return lig;
+        }
         r.Acrescentar("Filete em volta do perfil", "NBR 8800:2008, 6.2.5", forca, porMetro, "kN/m",
             $"perna {Mm(perna)} em {comprimento * 1000:0} mm; {criterio}");
         lig.Soldas.Add(new SoldaDaLigacao(passa ? "Peça na que passa" : "Ponta na peça", perna, comprimento));
@@ -149,8 +158,8 @@ public static partial class LigacoesDoGalpao
 
     /// <summary>Chapas chumbadas nos nós fixados em concreto existente (<see cref="NoLivre.Fixacao"/>): uma chapa
     /// quadrada do maior perfil que chega mais 8 cm de cada lado, a grade de chumbadores da fixação e os esforços
-    /// do aço levados ao centro da chapa.</summary>
-    private static IReadOnlyList<LigacaoProjetada> FixacoesEmConcreto(ModeloLivreCalculado c, OpcoesDasLigacoes op)
+    /// do aço levados ao centro da chapa. A fixação com dado que impede a conta fica sem chapa, com o problema nos avisos.</summary>
+    private static IReadOnlyList<LigacaoProjetada> FixacoesEmConcreto(ModeloLivreCalculado c, OpcoesDasLigacoes op, List<string> avisos)
     {
         var m = c.Modelo;
         var ultimos = c.Resultados.Where(r => r.Combinacao.Estado == EstadoLimite.Ultimo).ToList();
@@ -158,6 +167,8 @@ public static partial class LigacoesDoGalpao
         for (int no = 0; no < m.Nos.Count; no++)
         {
             if (m.Nos[no].Fixacao is not { } f) continue;
+            string nome = "Fixação em concreto — " + (m.Nos[no].Rotulo.Length > 0 ? m.Nos[no].Rotulo : $"nó {no + 1}");
+            if (f.Problema() is { } problema) { avisos.Add($"{nome}: {problema}"); continue; }
             var barras = Enumerable.Range(0, m.Barras.Count).Where(b => m.Barras[b].Toca(no) && !c.Barras[b].ForaDoAco).ToList();
             if (barras.Count == 0) continue;
             var direcoes = barras.Select(b =>
@@ -183,7 +194,6 @@ public static partial class LigacoesDoGalpao
             for (int i = 0; i < f.ChumbadoresEmX; i++)
                 for (int j = 0; j < f.ChumbadoresEmY; j++)
                     posicoes.Add(new PosicaoDoChumbador(-meio + 2 * meio * i / (f.ChumbadoresEmX - 1), -meio + 2 * meio * j / (f.ChumbadoresEmY - 1)));
-            string nome = "Fixação em concreto — " + (m.Nos[no].Rotulo.Length > 0 ? m.Nos[no].Rotulo : $"nó {no + 1}");
             ligacoes.Add(LigacaoDaFixacao(DimensionarParaTodas(new LigacaoAcoConcreto
             {
                 Nome = nome,

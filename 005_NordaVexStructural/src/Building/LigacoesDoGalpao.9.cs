@@ -31,7 +31,7 @@ public static partial class LigacoesDoGalpao
         var avisos = new List<string>();
         var itens = new List<LigacaoProjetada>();
         itens.AddRange(DaEstruturaLivre(c, op, FundacaoDaEstruturaLivre.Dimensionar(c)));
-        itens.AddRange(FixacoesEmConcreto(c, op));
+        itens.AddRange(FixacoesEmConcreto(c, op, avisos));
         itens.AddRange(NoPilarDeConcreto(c, op));
         itens.AddRange(EntreBarrasDaEstruturaLivre(c, op, fabricacao ?? new OpcoesDeFabricacao(), avisos));
         var ligacoes = new LigacoesProjetadas { Itens = itens };
@@ -130,10 +130,11 @@ public static partial class LigacoesDoGalpao
                     }
                     else
                     {
-                        // Candidates are unhandled pieces of equal or higher rank whose bar is not
-                        // open. With none, k gets no connection of its own. With more than one,
-                        // the node is reported as left to fabrication instead of picking a pair.
-                        var emparelhadas = pecas.Where(q => q != k && !feitas.Contains(q) && top.Hierarquia(q) >= top.Hierarquia(k) && c.Barras[top.BarraNoNo(q, no)].ForaDoAco).ToList();
+                        // Candidates are unhandled pieces of equal or higher rank whose bar is in
+                        // the steel design, as every bar at a node that reaches here is. With none, k
+                        // gets no connection of its own. With more than one, the node is reported as
+                        // left to fabrication instead of picking a pair.
+                        var emparelhadas = pecas.Where(q => q != k && !feitas.Contains(q) && top.Hierarquia(q) >= top.Hierarquia(k) && !c.Barras[top.BarraNoNo(q, no)].ForaDoAco).ToList();
                         feitas.Add(k);
                         if (emparelhadas.Count == 0) continue;
                         if (emparelhadas.Count > 1)
