@@ -241,7 +241,7 @@ public static class ConsoloNoPilarDeConcreto
             DesenhoDaLigacao.Retangulo(-ch.Largura / 2, -ch.Altura / 2, ch.Largura / 2, ch.Altura / 2)));
         var chumbador = d.Pino;
         ligacao.Parafusos.Add(new ParafusosDaLigacao(new ClasseDeParafuso("pino com cabeça ISO 13918", chumbador.Fuk),
-            chumbador.Diametro, DetalheDaAncoragem.ComprimentoTotal(chumbador, ch, true), d.Pinos, ""));
+            chumbador.Diametro, DetalheDaAncoragem.ComprimentoTotal(chumbador, ch, true) / 1000, d.Pinos, ""));
         ligacao.Resumo = $"chapa {ch.Espessura * 1000:0.#} × {ch.Altura * 1000:0} × {ch.Largura * 1000:0} embutida; {d.Pinos} × {chumbador.Nome}";
 
         var desenho = ligacao.Desenho;

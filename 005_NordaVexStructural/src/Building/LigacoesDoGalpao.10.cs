@@ -90,7 +90,7 @@ public static partial class LigacoesDoGalpao
         var e = l.Chapa.Espessura;
         lig.Chapas.Add(new ChapaDaLigacao("Chapa de fixação", e, DesenhoDaLigacao.Retangulo(-lado / 2, -lado / 2, lado / 2, lado / 2), 1));
         var ch = l.Chumbador;
-        var comp = DetalheDaAncoragem.ComprimentoTotal(ch, l.Chapa, false);
+        var comp = DetalheDaAncoragem.ComprimentoTotal(ch, l.Chapa, false) / 1000;
         lig.Parafusos.Add(new ParafusosDaLigacao(new ClasseDeParafuso(ch.Produto?.Nome ?? ch.Nome, ch.Fuk, false), ch.Diametro, comp, l.Posicoes.Count, ""));
         lig.Resumo = $"chapa {e * 1000:0.##} × {lado * 1000:0} × {lado * 1000:0}; {l.Posicoes.Count} × {ch.Produto?.Nome ?? ch.Nome}";
 

@@ -111,7 +111,10 @@ public class GalpaoTests
         Assert.Equal(1.35 * c.Mezanino.ReacaoG + 1.5 * c.Mezanino.ReacaoQ,
             c.ConsoloDoMezanino!.Verificacoes.Single(v => v.Nome == "Cortante").Solicitante, 6);
         // Um inserto por pórtico, 30 m / 5 m + 1 = 7, na lista das ligações.
-        Assert.Equal(7, c.Ligacoes!.Itens.Single(l => l.Nome == "Consolo metálico do mezanino").Quantidade);
+        var inserto = c.Ligacoes!.Itens.Single(l => l.Nome == "Consolo metálico do mezanino");
+        Assert.Equal(7, inserto.Quantidade);
+        // Os pinos entram no material pelo comprimento em metros: um pino de alguns centímetros, não de centenas de metros.
+        Assert.InRange(inserto.Parafusos.Single().Comprimento, 0.05, 0.5);
     }
 
     [Fact]
