@@ -11,10 +11,10 @@ public static class EncaixeNaTesoura
     // Folga máxima aceita entre o vão interno do banzo e a alma que encaixa nele.
     public const double FolgaMaximaM = 0.010;
 
-    /// <summary>Banzo que tem que encaixar na ALMA: U duplo enrijecido ou Z enrijecido.</summary>
+    /// <summary>Banzo que tem que encaixar na ALMA: U simples, U enrijecido ou Z enrijecido.</summary>
     public static bool EhBanzoDeEncaixe(SteelProfile p) =>
         p.Familia == FamiliaDePerfil.FormadoAFrio &&
-        p.Frio is { Encaixe: false, Familia: FamiliaFormadaAFrio.Ue
+        p.Frio is { Encaixe: false, Familia: FamiliaFormadaAFrio.U or FamiliaFormadaAFrio.Ue
                                       or FamiliaFormadaAFrio.Ze };
 
     /// <summary>Alma própria pra receber encaixe.</summary>

@@ -89,6 +89,8 @@ public class GalpaoTests
         });
         Assert.All(new[] { "Diagonais", "Montantes" }, g => Assert.Equal(0.120, c.PerfisPorGrupo[g].Frio!.Bw, 9));
         Assert.Contains("Encaixe: Montantes, Diagonais na série 120 mm, dentro do vão interno de 121 mm do banzo", c.EscolhasDaTesoura);
+        // Os nós da tesoura com as almas encaixadas no U do banzo saem soldados sem chapa.
+        Assert.Contains(c.Ligacoes!.Itens, l => l.Nome.StartsWith("Nó encaixado", StringComparison.Ordinal));
         // Terça e painéis no automático: o cálculo tentou a terça a cada 1, 2 e 3 nós e o projeto calculado leva a escolhida.
         Assert.StartsWith($"Terça a cada {c.Projeto.Tesoura.TercasACadaNos} ", c.EscolhasDaTesoura[0]);
         Assert.Contains(c.Projeto.Tesoura.TercasACadaNos, new[] { 1, 2, 3 });
