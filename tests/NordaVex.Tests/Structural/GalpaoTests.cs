@@ -176,5 +176,8 @@ public class GalpaoTests
         double ab = Math.PI * 0.016 * 0.016 / 4;
         Assert.Equal(0.75 * ab * 825000 / 1.35, Nbr8800Connections.TracaoDoParafuso(0.016, ClasseDeParafuso.A325), 6);
         Assert.Equal(0.45 * ab * 825000 / 1.35, Nbr8800Connections.CisalhamentoDoParafuso(0.016, ClasseDeParafuso.A325, true), 6);
+        // 6.2.5.1: o filete de 5 mm resiste pelo menor de 0,60·(0,707·dw)·fw/γw2 e 0,60·dw·fu/γa2.
+        Assert.Equal(Math.Min(0.6 * 0.707 * 0.005 * 485000 / 1.35, 0.6 * 0.005 * SteelGrade.A36.Fu / 1.35),
+            Nbr8800Connections.FiletePorMetro(0.005, Eletrodo.E70, SteelGrade.A36).PorMetro, 6);
     }
 }

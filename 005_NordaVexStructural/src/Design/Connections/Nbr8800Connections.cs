@@ -52,14 +52,14 @@ public static class Nbr8800Connections
         => Math.Min(1.2 * lf * t * aco.Fu, 2.4 * db * t * aco.Fu) / GamaA2;
 
     /// <summary>6.2.5.1, tabela 8: resistência do filete de perna <paramref name="perna"/> por metro, o menor
-    /// entre o metal da solda (0,6·f_w na garganta 0,707·perna, γw2) e o metal-base (0,6·f_y na perna, γa1).</summary>
+    /// entre o metal da solda (0,6·f_w na garganta 0,707·perna, γw2) e o metal-base (0,6·f_u na perna, γa2).</summary>
     public static (double PorMetro, string Criterio) FiletePorMetro(double perna, Eletrodo eletrodo, SteelGrade aco)
     {
         double solda = 0.6 * eletrodo.Fw * 0.707 * perna / GamaW2;
-        double baseMetal = 0.6 * aco.Fy * perna / GamaA1;
+        double baseMetal = 0.6 * aco.Fu * perna / GamaA2;
         return solda <= baseMetal
             ? (solda, $"metal da solda: 0,6·{eletrodo.Fw / 1000:0} MPa·0,707·{perna * 1000:0.#} mm/1,35")
-            : (baseMetal, $"metal-base: 0,6·{aco.Fy / 1000:0} MPa·{perna * 1000:0.#} mm/1,10");
+            : (baseMetal, $"metal-base: 0,6·{aco.Fu / 1000:0} MPa·{perna * 1000:0.#} mm/1,35");
     }
 
     private static readonly double[] Bitolas = [0.016, 0.019, 0.022, 0.025, 0.032, 0.038, 0.044, 0.050];
