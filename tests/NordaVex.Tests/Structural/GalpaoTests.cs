@@ -62,6 +62,11 @@ public class GalpaoTests
         Assert.True(viga.Verificacao.Verificacoes.Count > 0 && viga.Perfil is not null);
         var concreto = PonteRolante.DimensionarDeConcreto(Projeto, new DadosDaPonte(), viga.Rodas, viga.VaoM);
         Assert.True(concreto.DeConcreto && concreto.Verificacao.Passa, concreto.Verificacao.ToString());
+        // A de concreto confere a torção da transversal no topo do trilho, a flecha por Branson e a fadiga (23.5) dos estribos a 85 MPa.
+        var v = concreto.Verificacao.Verificacoes;
+        Assert.True(v.Single(x => x.Nome == "Torção").Solicitante > 0);
+        Assert.Contains("Branson", v.Single(x => x.Nome == "Flecha das rodas").Detalhe);
+        Assert.Equal(85, v.Single(x => x.Nome == "Fadiga dos estribos").Resistente);
 
         // No galpão, a ponte apoia em consolos do pilar e o mezanino no consolo dele, dimensionados pelas cargas do pórtico.
         var c = ComPonte.Value;
