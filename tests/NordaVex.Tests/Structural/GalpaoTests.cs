@@ -62,6 +62,11 @@ public class GalpaoTests
         Assert.True(viga.Verificacao.Verificacoes.Count > 0 && viga.Perfil is not null);
         var concreto = PonteRolante.DimensionarDeConcreto(Projeto, new DadosDaPonte(), viga.Rodas, viga.VaoM);
         Assert.True(concreto.DeConcreto && concreto.Verificacao.Passa, concreto.Verificacao.ToString());
+        // A de concreto confere a torção da transversal no topo do trilho, a flecha por Branson e a fadiga (23.5) dos estribos a 85 MPa.
+        var v = concreto.Verificacao.Verificacoes;
+        Assert.True(v.Single(x => x.Nome == "Torção").Solicitante > 0);
+        Assert.Contains("Branson", v.Single(x => x.Nome == "Flecha das rodas").Detalhe);
+        Assert.Equal(85, v.Single(x => x.Nome == "Fadiga dos estribos").Resistente);
 
         // No galpão, a ponte apoia em consolos do pilar e o mezanino no consolo dele, dimensionados pelas cargas do pórtico.
         var c = ComPonte.Value;
@@ -89,6 +94,8 @@ public class GalpaoTests
         });
         Assert.All(new[] { "Diagonais", "Montantes" }, g => Assert.Equal(0.120, c.PerfisPorGrupo[g].Frio!.Bw, 9));
         Assert.Contains("Encaixe: Montantes, Diagonais na série 120 mm, dentro do vão interno de 121 mm do banzo", c.EscolhasDaTesoura);
+        // Os nós da tesoura com as almas encaixadas no U do banzo saem soldados sem chapa.
+        Assert.Contains(c.Ligacoes!.Itens, l => l.Nome.StartsWith("Nó encaixado", StringComparison.Ordinal));
         // Terça e painéis no automático: o cálculo tentou a terça a cada 1, 2 e 3 nós e o projeto calculado leva a escolhida.
         Assert.StartsWith($"Terça a cada {c.Projeto.Tesoura.TercasACadaNos} ", c.EscolhasDaTesoura[0]);
         Assert.Contains(c.Projeto.Tesoura.TercasACadaNos, new[] { 1, 2, 3 });
@@ -111,7 +118,10 @@ public class GalpaoTests
         Assert.Equal(1.35 * c.Mezanino.ReacaoG + 1.5 * c.Mezanino.ReacaoQ,
             c.ConsoloDoMezanino!.Verificacoes.Single(v => v.Nome == "Cortante").Solicitante, 6);
         // Um inserto por pórtico, 30 m / 5 m + 1 = 7, na lista das ligações.
-        Assert.Equal(7, c.Ligacoes!.Itens.Single(l => l.Nome == "Consolo metálico do mezanino").Quantidade);
+        var inserto = c.Ligacoes!.Itens.Single(l => l.Nome == "Consolo metálico do mezanino");
+        Assert.Equal(7, inserto.Quantidade);
+        // Os pinos entram no material pelo comprimento em metros: um pino de alguns centímetros, não de centenas de metros.
+        Assert.InRange(inserto.Parafusos.Single().Comprimento, 0.05, 0.5);
     }
 
     [Fact]
@@ -171,5 +181,8 @@ public class GalpaoTests
         double ab = Math.PI * 0.016 * 0.016 / 4;
         Assert.Equal(0.75 * ab * 825000 / 1.35, Nbr8800Connections.TracaoDoParafuso(0.016, ClasseDeParafuso.A325), 6);
         Assert.Equal(0.45 * ab * 825000 / 1.35, Nbr8800Connections.CisalhamentoDoParafuso(0.016, ClasseDeParafuso.A325, true), 6);
+        // 6.2.5.1: o filete de 5 mm resiste pelo menor de 0,60·(0,707·dw)·fw/γw2 e 0,60·dw·fu/γa2.
+        Assert.Equal(Math.Min(0.6 * 0.707 * 0.005 * 485000 / 1.35, 0.6 * 0.005 * SteelGrade.A36.Fu / 1.35),
+            Nbr8800Connections.FiletePorMetro(0.005, Eletrodo.E70, SteelGrade.A36).PorMetro, 6);
     }
 }
