@@ -1087,14 +1087,20 @@ public partial class DwgExporter
     }
 
     /// <summary>
-    /// Only layers already in the file are updated. A layer is visible when it is on and not
-    /// frozen. Hiding it only switches it off, while showing it also thaws it.
+    /// Layers already in the file are updated; a layer made in the editor is added, while an
+    /// external reference's layers ("vizinho|LOTE") stay in the reference's own file. A layer is
+    /// visible when it is on and not frozen. Hiding it only switches it off, while showing it also
+    /// thaws it.
     /// </summary>
     private static void SincronizarCamadas(Document doc, CadDocument origem, ExportResult resultado)
     {
         foreach (var camada in doc.Layers)
         {
-            if (!origem.Layers.TryGetValue(camada.Name, out var original)) continue;
+            if (!origem.Layers.TryGetValue(camada.Name, out var original))
+            {
+                if (!camada.Name.Contains('|')) GarantirCamada(origem, doc, camada);
+                continue;
+            }
             var cor = new ACadSharp.Color(camada.Color.R, camada.Color.G, camada.Color.B);
             if (!MesmaCor(original.Color, cor)) original.Color = cor;
             var espessura = EspessuraDwg(camada.LineWeightMm);

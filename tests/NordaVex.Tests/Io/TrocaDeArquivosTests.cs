@@ -130,6 +130,7 @@ public sealed class TrocaDeArquivosTests : IDisposable
         d.ModelEntities.Remove(d.ModelEntities.OfType<CircleEntity>().Single());
         var ponto = new PointEntity { Layer = d.Layers[0], Position = new Point2(7, 7) };
         d.ModelEntities.Add(ponto);
+        d.Layers.Add(new Layer { Name = "ESTRUTURA" });
 
         var primeira = new DwgExporter().Save(d, lido.Source!, lido.ImportedHandles, caminho);
         // O ponto gravado pelo salvar anterior é do arquivo: apagado, sai dele.
@@ -138,7 +139,9 @@ public sealed class TrocaDeArquivosTests : IDisposable
 
         Assert.Equal((1, 2, 1), (primeira.Adicionadas, primeira.Alteradas, primeira.Removidas));
         Assert.Equal((0, 0, 1), (segunda.Adicionadas, segunda.Alteradas, segunda.Removidas));
-        var relido = new DwgImporter().Import(caminho).Document.ModelEntities;
+        var relidoDoc = new DwgImporter().Import(caminho).Document;
+        var relido = relidoDoc.ModelEntities;
+        Assert.Contains(relidoDoc.Layers, c => c.Name == "ESTRUTURA");
         Assert.Equal(2, relido.Count);
         Assert.Empty(relido.OfType<PointEntity>());
         Assert.Empty(relido.OfType<CircleEntity>());
