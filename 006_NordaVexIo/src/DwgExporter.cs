@@ -29,6 +29,9 @@ public partial class DwgExporter
     /// </summary>
     private static readonly ConditionalWeakTable<CadDocument, HashSet<ulong>> Escritos = new();
 
+    /// <summary>The text written beside each leader, by the leader's handle, in each library document.</summary>
+    private static readonly ConditionalWeakTable<CadDocument, Dictionary<ulong, ACadSharp.Entities.Entity>> TextosDasChamadas = new();
+
     /// <summary>
     /// Writes the edited document back into the loaded CAD document and saves it. Order matters:
     /// images are copied and their paths rewritten first, then layers, dimension styles and named
@@ -156,13 +159,15 @@ public partial class DwgExporter
         // Removals run first, then edits, then additions. Additions set SourceHandle on the new
         // entities, so running them earlier would make removal and edit treat fresh objects as
         // imported ones.
-        AplicarRemocoes(entidades, destino, handlesImportados, Escritos.GetOrCreateValue(origem), resultado);
+        AplicarRemocoes(entidades, destino, handlesImportados, Escritos.GetOrCreateValue(origem),
+            TextosDasChamadas.GetOrCreateValue(origem), resultado);
         AplicarAlteracoes(entidades, doc, origem, resultado);
         AplicarInclusoes(entidades, doc, destino, prancha, origem, resultado);
     }
 
     private static void AplicarRemocoes(List<Entity> entidades, CadObjectCollection<ACadSharp.Entities.Entity> destino,
-        IReadOnlySet<ulong> handlesImportados, HashSet<ulong> escritos, ExportResult resultado)
+        IReadOnlySet<ulong> handlesImportados, HashSet<ulong> escritos,
+        Dictionary<ulong, ACadSharp.Entities.Entity> textosDasChamadas, ExportResult resultado)
     {
         // An entity of this space that was deleted in the editor is missing from this set. Its
         // handle is still among the imported or written ones, and that is what marks it for removal.
@@ -175,6 +180,8 @@ public partial class DwgExporter
                 || sobreviventes.Contains(original.Handle)) continue;
             destino.Remove(original);
             resultado.Removidas++;
+            // A leader's text goes with it.
+            if (textosDasChamadas.Remove(original.Handle, out var texto) && destino.Remove(texto)) resultado.Removidas++;
         }
     }
 
@@ -608,9 +615,9 @@ public partial class DwgExporter
             Escritos.GetOrCreateValue(origem).Add(nova.Handle);
             resultado.Adicionadas++;
 
-            // A leader is written as a plain leader plus a separate text object. The text is not
-            // linked back to the editor's entity, so editing it later in the editor does not reach
-            // this text.
+            // A leader is written as a plain leader plus a separate text object. The text is kept
+            // by the leader's handle, so erasing the leader removes it too; editing the leader later
+            // in the editor does not reach this text.
             if (e is LeaderEntity chamadaComTexto && !string.IsNullOrWhiteSpace(chamadaComTexto.Text))
             {
                 var ponto = chamadaComTexto.PontoDoTexto;
@@ -623,6 +630,7 @@ public partial class DwgExporter
                     Color = ACadSharp.Color.ByLayer,
                 };
                 Acrescentar(texto);
+                TextosDasChamadas.GetOrCreateValue(origem)[nova.Handle] = texto;
                 resultado.Adicionadas++;
             }
         }

@@ -129,16 +129,17 @@ public sealed class TrocaDeArquivosTests : IDisposable
         d.ModelEntities.OfType<LineEntity>().Last().MoveGrip(2, new Point2(20, 10));
         d.ModelEntities.Remove(d.ModelEntities.OfType<CircleEntity>().Single());
         var ponto = new PointEntity { Layer = d.Layers[0], Position = new Point2(7, 7) };
-        d.ModelEntities.Add(ponto);
+        var chamada = new LeaderEntity { Layer = d.Layers[0], Points = { new(0, 0), new(50, 50) }, Text = "PILAR P1" };
+        d.ModelEntities.AddRange([ponto, chamada]);
         d.Layers.Add(new Layer { Name = "ESTRUTURA" });
 
         var primeira = new DwgExporter().Save(d, lido.Source!, lido.ImportedHandles, caminho);
-        // O ponto gravado pelo salvar anterior é do arquivo: apagado, sai dele.
-        d.ModelEntities.Remove(ponto);
+        // O ponto e a chamada gravados pelo salvar anterior são do arquivo: apagados, saem dele, a chamada com o seu texto.
+        d.ModelEntities.RemoveAll(e => e == ponto || e == chamada);
         var segunda = new DwgExporter().Save(d, lido.Source!, lido.ImportedHandles, caminho);
 
-        Assert.Equal((1, 2, 1), (primeira.Adicionadas, primeira.Alteradas, primeira.Removidas));
-        Assert.Equal((0, 0, 1), (segunda.Adicionadas, segunda.Alteradas, segunda.Removidas));
+        Assert.Equal((3, 2, 1), (primeira.Adicionadas, primeira.Alteradas, primeira.Removidas));
+        Assert.Equal((0, 0, 3), (segunda.Adicionadas, segunda.Alteradas, segunda.Removidas));
         var relidoDoc = new DwgImporter().Import(caminho).Document;
         var relido = relidoDoc.ModelEntities;
         Assert.Contains(relidoDoc.Layers, c => c.Name == "ESTRUTURA");
