@@ -36,8 +36,8 @@ public partial class DwgExporter
     /// Writes the edited document back into the loaded CAD document and saves it. Order matters:
     /// images are copied and their paths rewritten first, then layers, dimension styles and named
     /// views are synced, so that entities created later find those tables already filled. Pending
-    /// changes are cleared only after the file is written; if writing throws, they stay pending and
-    /// a later save repeats them.
+    /// changes are cleared once they are in the loaded document, before the file is written: if
+    /// writing throws, the loaded document still holds them and a later save writes them once.
     /// </summary>
     public ExportResult Save(Document doc, CadDocument origem,
         IReadOnlySet<ulong> handlesImportados, string caminho, ACadVersion? versao = null)
@@ -63,13 +63,11 @@ public partial class DwgExporter
                 origem, handlesImportados, resultado);
         }
 
-        Gravar(origem, caminho, resultado, versao);
-
-        // Runs only after a successful write, because Gravar throws when every version fails.
         foreach (var e in doc.ModelEntities) e.ClearPendingChanges();
         foreach (var prancha in doc.Layouts)
             foreach (var e in prancha.Entities) e.ClearPendingChanges();
 
+        Gravar(origem, caminho, resultado, versao);
         return resultado;
     }
 

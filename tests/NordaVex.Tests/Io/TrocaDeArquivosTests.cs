@@ -151,6 +151,22 @@ public sealed class TrocaDeArquivosTests : IDisposable
     }
 
     [Fact]
+    public void Salvar_que_falha_deixa_a_alteracao_para_o_salvar_seguinte_uma_vez_so()
+    {
+        string caminho = Caminho("obra.dxf");
+        var (doc, cad) = DesenhoNovo(caminho);
+        doc.ModelEntities.Add(new LineEntity { Layer = doc.Layers[0], Start = new Point2(0, 0), End = new Point2(10, 0) });
+        Gravar(doc, cad, caminho);
+        var lido = new DwgImporter().Import(caminho);
+        lido.Document.ModelEntities[0].ApplyTransform(Transform2.Translation(0, 1000));
+
+        Assert.ThrowsAny<IOException>(() => new DwgExporter().Save(lido.Document, lido.Source!, lido.ImportedHandles, Caminho("falta/obra.dxf")));
+        new DwgExporter().Save(lido.Document, lido.Source!, lido.ImportedHandles, caminho);
+
+        Assert.Equal(1000, Assert.Single(new DwgImporter().Import(caminho).Document.ModelEntities.OfType<LineEntity>()).Start.Y);
+    }
+
+    [Fact]
     public void Limpar_tira_camada_e_bloco_sem_uso_e_guarda_os_usados()
     {
         var cad = new CadDocument();
