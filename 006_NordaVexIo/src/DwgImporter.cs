@@ -117,6 +117,15 @@ public class DwgImporter
         }
 
         ImportarLayouts(acadDoc, doc);
+
+        // Named blocks that nothing places belong to the file too: a block library holds only those.
+        foreach (ACadSharp.Tables.BlockRecord registro in acadDoc.BlockRecords)
+        {
+            if (!registro.Name.StartsWith('*') && !EhReferenciaExterna(registro))
+            {
+                ConverterBloco(registro);
+            }
+        }
         return _result;
     }
 

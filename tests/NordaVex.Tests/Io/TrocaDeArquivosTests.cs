@@ -167,6 +167,23 @@ public sealed class TrocaDeArquivosTests : IDisposable
     }
 
     [Fact]
+    public void Abrir_traz_os_blocos_nomeados_que_nada_insere_e_nao_as_referencias()
+    {
+        string caminho = Caminho("biblioteca.dxf");
+        var (doc, cad) = DesenhoNovo(caminho);
+        var porta = new ACadSharp.Tables.BlockRecord("PORTA");
+        porta.Entities.Add(new ACadSharp.Entities.Line(new(0, 0, 0), new(0, 80, 0)));
+        cad.BlockRecords.Add(porta);
+        cad.BlockRecords.Add(new ACadSharp.Tables.BlockRecord("VIZINHO") { Flags = ACadSharp.Blocks.BlockTypeFlags.XRef });
+        Gravar(doc, cad, caminho);
+
+        var blocos = new DwgImporter().Import(caminho).Document.Blocks;
+
+        Assert.Equal(["PORTA"], blocos.Keys);
+        Assert.Single(blocos["PORTA"].Entities);
+    }
+
+    [Fact]
     public void Limpar_tira_camada_e_bloco_sem_uso_e_guarda_os_usados()
     {
         var cad = new CadDocument();
