@@ -102,6 +102,12 @@ public partial class MainWindow : Window
                     + "Ele foi salvo em " + DwgVersions.Nome(resultado.VersaoGravada) + ".",
                     "Versão do arquivo");
             }
+            // What the exporter could not write is told, so the user knows what the file lacks.
+            if (resultado.Avisos.Count > 0)
+                Dialogos.Avisar(this,
+                    "O desenho foi salvo, mas:" + Environment.NewLine + Environment.NewLine
+                    + string.Join(Environment.NewLine, resultado.Avisos.Distinct().Select(a => "  • " + a)),
+                    "Avisos ao salvar");
             // Recovery copies for both the old and the new path are dropped because the saved file
             // now holds the current state.
             AutoSave.Descartar(_source.Caminho);
