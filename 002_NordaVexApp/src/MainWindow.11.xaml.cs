@@ -422,6 +422,11 @@ public partial class MainWindow : Window
         try
         {
             relatorio = DwgPurge.Analisar(_source.Document);
+            // The file as last opened or saved lacks what the tab drew since: a layer the tab draws
+            // on or one of its objects uses is not offered.
+            var usadas = TodasAsEntidades().Concat(_session.Document.Blocks.Values.SelectMany(b => b.Entities))
+                .Select(e => e.Layer.Name).Append(_session.ActiveLayer.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            relatorio.Camadas.RemoveAll(usadas.Contains);
         }
         finally
         {
