@@ -29,12 +29,15 @@ public partial class DwgExporter
     /// </summary>
     private static readonly ConditionalWeakTable<CadDocument, HashSet<ulong>> Escritos = new();
 
+    /// <summary>The text written beside each leader, by the leader's handle, in each library document.</summary>
+    private static readonly ConditionalWeakTable<CadDocument, Dictionary<ulong, ACadSharp.Entities.Entity>> TextosDasChamadas = new();
+
     /// <summary>
     /// Writes the edited document back into the loaded CAD document and saves it. Order matters:
     /// images are copied and their paths rewritten first, then layers, dimension styles and named
     /// views are synced, so that entities created later find those tables already filled. Pending
-    /// changes are cleared only after the file is written; if writing throws, they stay pending and
-    /// a later save repeats them.
+    /// changes are cleared once they are in the loaded document, before the file is written: if
+    /// writing throws, the loaded document still holds them and a later save writes them once.
     /// </summary>
     public ExportResult Save(Document doc, CadDocument origem,
         IReadOnlySet<ulong> handlesImportados, string caminho, ACadVersion? versao = null)
@@ -60,13 +63,11 @@ public partial class DwgExporter
                 origem, handlesImportados, resultado);
         }
 
-        Gravar(origem, caminho, resultado, versao);
-
-        // Runs only after a successful write, because Gravar throws when every version fails.
         foreach (var e in doc.ModelEntities) e.ClearPendingChanges();
         foreach (var prancha in doc.Layouts)
             foreach (var e in prancha.Entities) e.ClearPendingChanges();
 
+        Gravar(origem, caminho, resultado, versao);
         return resultado;
     }
 
@@ -156,13 +157,15 @@ public partial class DwgExporter
         // Removals run first, then edits, then additions. Additions set SourceHandle on the new
         // entities, so running them earlier would make removal and edit treat fresh objects as
         // imported ones.
-        AplicarRemocoes(entidades, destino, handlesImportados, Escritos.GetOrCreateValue(origem), resultado);
+        AplicarRemocoes(entidades, destino, handlesImportados, Escritos.GetOrCreateValue(origem),
+            TextosDasChamadas.GetOrCreateValue(origem), resultado);
         AplicarAlteracoes(entidades, doc, origem, resultado);
         AplicarInclusoes(entidades, doc, destino, prancha, origem, resultado);
     }
 
     private static void AplicarRemocoes(List<Entity> entidades, CadObjectCollection<ACadSharp.Entities.Entity> destino,
-        IReadOnlySet<ulong> handlesImportados, HashSet<ulong> escritos, ExportResult resultado)
+        IReadOnlySet<ulong> handlesImportados, HashSet<ulong> escritos,
+        Dictionary<ulong, ACadSharp.Entities.Entity> textosDasChamadas, ExportResult resultado)
     {
         // An entity of this space that was deleted in the editor is missing from this set. Its
         // handle is still among the imported or written ones, and that is what marks it for removal.
@@ -175,6 +178,8 @@ public partial class DwgExporter
                 || sobreviventes.Contains(original.Handle)) continue;
             destino.Remove(original);
             resultado.Removidas++;
+            // A leader's text goes with it.
+            if (textosDasChamadas.Remove(original.Handle, out var texto) && destino.Remove(texto)) resultado.Removidas++;
         }
     }
 
@@ -608,9 +613,9 @@ public partial class DwgExporter
             Escritos.GetOrCreateValue(origem).Add(nova.Handle);
             resultado.Adicionadas++;
 
-            // A leader is written as a plain leader plus a separate text object. The text is not
-            // linked back to the editor's entity, so editing it later in the editor does not reach
-            // this text.
+            // A leader is written as a plain leader plus a separate text object. The text is kept
+            // by the leader's handle, so erasing the leader removes it too; editing the leader later
+            // in the editor does not reach this text.
             if (e is LeaderEntity chamadaComTexto && !string.IsNullOrWhiteSpace(chamadaComTexto.Text))
             {
                 var ponto = chamadaComTexto.PontoDoTexto;
@@ -623,6 +628,7 @@ public partial class DwgExporter
                     Color = ACadSharp.Color.ByLayer,
                 };
                 Acrescentar(texto);
+                TextosDasChamadas.GetOrCreateValue(origem)[nova.Handle] = texto;
                 resultado.Adicionadas++;
             }
         }
@@ -1087,14 +1093,20 @@ public partial class DwgExporter
     }
 
     /// <summary>
-    /// Only layers already in the file are updated. A layer is visible when it is on and not
-    /// frozen. Hiding it only switches it off, while showing it also thaws it.
+    /// Layers already in the file are updated; a layer made in the editor is added, while an
+    /// external reference's layers ("vizinho|LOTE") stay in the reference's own file. A layer is
+    /// visible when it is on and not frozen. Hiding it only switches it off, while showing it also
+    /// thaws it.
     /// </summary>
     private static void SincronizarCamadas(Document doc, CadDocument origem, ExportResult resultado)
     {
         foreach (var camada in doc.Layers)
         {
-            if (!origem.Layers.TryGetValue(camada.Name, out var original)) continue;
+            if (!origem.Layers.TryGetValue(camada.Name, out var original))
+            {
+                if (!camada.Name.Contains('|')) GarantirCamada(origem, doc, camada);
+                continue;
+            }
             var cor = new ACadSharp.Color(camada.Color.R, camada.Color.G, camada.Color.B);
             if (!MesmaCor(original.Color, cor)) original.Color = cor;
             var espessura = EspessuraDwg(camada.LineWeightMm);

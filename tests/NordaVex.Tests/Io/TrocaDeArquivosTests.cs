@@ -129,21 +129,58 @@ public sealed class TrocaDeArquivosTests : IDisposable
         d.ModelEntities.OfType<LineEntity>().Last().MoveGrip(2, new Point2(20, 10));
         d.ModelEntities.Remove(d.ModelEntities.OfType<CircleEntity>().Single());
         var ponto = new PointEntity { Layer = d.Layers[0], Position = new Point2(7, 7) };
-        d.ModelEntities.Add(ponto);
+        var chamada = new LeaderEntity { Layer = d.Layers[0], Points = { new(0, 0), new(50, 50) }, Text = "PILAR P1" };
+        d.ModelEntities.AddRange([ponto, chamada]);
+        d.Layers.Add(new Layer { Name = "ESTRUTURA" });
 
         var primeira = new DwgExporter().Save(d, lido.Source!, lido.ImportedHandles, caminho);
-        // O ponto gravado pelo salvar anterior é do arquivo: apagado, sai dele.
-        d.ModelEntities.Remove(ponto);
+        // O ponto e a chamada gravados pelo salvar anterior são do arquivo: apagados, saem dele, a chamada com o seu texto.
+        d.ModelEntities.RemoveAll(e => e == ponto || e == chamada);
         var segunda = new DwgExporter().Save(d, lido.Source!, lido.ImportedHandles, caminho);
 
-        Assert.Equal((1, 2, 1), (primeira.Adicionadas, primeira.Alteradas, primeira.Removidas));
-        Assert.Equal((0, 0, 1), (segunda.Adicionadas, segunda.Alteradas, segunda.Removidas));
-        var relido = new DwgImporter().Import(caminho).Document.ModelEntities;
+        Assert.Equal((3, 2, 1), (primeira.Adicionadas, primeira.Alteradas, primeira.Removidas));
+        Assert.Equal((0, 0, 3), (segunda.Adicionadas, segunda.Alteradas, segunda.Removidas));
+        var relidoDoc = new DwgImporter().Import(caminho).Document;
+        var relido = relidoDoc.ModelEntities;
+        Assert.Contains(relidoDoc.Layers, c => c.Name == "ESTRUTURA");
         Assert.Equal(2, relido.Count);
         Assert.Empty(relido.OfType<PointEntity>());
         Assert.Empty(relido.OfType<CircleEntity>());
         Assert.Equal(new[] { (10.0, 20.0), (100.0, 10.0) }, relido.OfType<LineEntity>().Select(l => (l.Start.Y, l.End.X)).Order());
         Assert.Equal(relido.Count, relido.Select(e => e.SourceHandle).Distinct().Count());
+    }
+
+    [Fact]
+    public void Salvar_que_falha_deixa_a_alteracao_para_o_salvar_seguinte_uma_vez_so()
+    {
+        string caminho = Caminho("obra.dxf");
+        var (doc, cad) = DesenhoNovo(caminho);
+        doc.ModelEntities.Add(new LineEntity { Layer = doc.Layers[0], Start = new Point2(0, 0), End = new Point2(10, 0) });
+        Gravar(doc, cad, caminho);
+        var lido = new DwgImporter().Import(caminho);
+        lido.Document.ModelEntities[0].ApplyTransform(Transform2.Translation(0, 1000));
+
+        Assert.ThrowsAny<IOException>(() => new DwgExporter().Save(lido.Document, lido.Source!, lido.ImportedHandles, Caminho("falta/obra.dxf")));
+        new DwgExporter().Save(lido.Document, lido.Source!, lido.ImportedHandles, caminho);
+
+        Assert.Equal(1000, Assert.Single(new DwgImporter().Import(caminho).Document.ModelEntities.OfType<LineEntity>()).Start.Y);
+    }
+
+    [Fact]
+    public void Abrir_traz_os_blocos_nomeados_que_nada_insere_e_nao_as_referencias()
+    {
+        string caminho = Caminho("biblioteca.dxf");
+        var (doc, cad) = DesenhoNovo(caminho);
+        var porta = new ACadSharp.Tables.BlockRecord("PORTA");
+        porta.Entities.Add(new ACadSharp.Entities.Line(new(0, 0, 0), new(0, 80, 0)));
+        cad.BlockRecords.Add(porta);
+        cad.BlockRecords.Add(new ACadSharp.Tables.BlockRecord("VIZINHO") { Flags = ACadSharp.Blocks.BlockTypeFlags.XRef });
+        Gravar(doc, cad, caminho);
+
+        var blocos = new DwgImporter().Import(caminho).Document.Blocks;
+
+        Assert.Equal(["PORTA"], blocos.Keys);
+        Assert.Single(blocos["PORTA"].Entities);
     }
 
     [Fact]
