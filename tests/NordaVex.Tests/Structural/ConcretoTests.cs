@@ -74,6 +74,15 @@ public class ConcretoTests
     }
 
     [Fact]
+    public void Viga_fissurada_tem_rigidez_de_Branson_abaixo_da_bruta()
+    {
+        var secao = new SecaoDeServico(0.2, 0.5, 0.45, 0.04, 4e-4);
+        double mr = VigaContinuaServico.MomentoDeFissuracao(secao, ConcreteGrade.C25);
+        double bruta = ConcreteGrade.C25.Ecs * VigaContinuaServico.InerciaBruta(secao);
+        Assert.True(VigaContinuaServico.RigidezEquivalente(3 * mr, secao, ConcreteGrade.C25) < 0.6 * bruta);
+    }
+
+    [Fact]
     public void Estrutura_de_concreto_da_residencia_com_o_portico_espacial()
     {
         var r = EstruturaDeConcreto.Calcular(Casa(), DrawingUnit.Centimetro, new DadosDaResidencia());

@@ -66,7 +66,7 @@ public static class VigaContinuaServico
     /// <summary>Inércia II e linha neutra do estádio II fissurado, com α = 210 GPa / Ecs.</summary>
     public static (double X, double I) EstadioII(SecaoDeServico s, ConcreteGrade c)
     {
-        double alfa = 210e9 / c.Ecs;
+        double alfa = RebarGrade.Es / c.Ecs;
         double half = s.Bw / 2.0;
         // Compression steel enters with α − 1 because the concrete it displaces is already counted
         // in the compressed block.
