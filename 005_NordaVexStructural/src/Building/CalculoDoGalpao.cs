@@ -30,7 +30,9 @@ public static class CalculoDoGalpao
             return CalcularUm(p);
         double Massa(GalpaoCalculado c) =>
             c.ListaDeMaterial.Where(i => i.TipoDePeca == TipoDePeca.Tesoura).Sum(i => i.MassaTotal) / p.NumeroDePorticos;
-        var tentativas = new[] { 1, 2, 3 }.Select(n => CalcularUm(p with { Tesoura = p.Tesoura with { TercasACadaNos = n } })).ToList();
+        var projetos = new[] { 1, 2, 3 }.Select(n => p with { Tesoura = p.Tesoura with { TercasACadaNos = n } }).ToList();
+        var independentes = DimensionarIndependentes(projetos[0], GalpaoEstrutural.Montar(projetos[0]));
+        var tentativas = projetos.Select(q => CalcularUm(q, independentes)).ToList();
         var melhor = tentativas.OrderBy(c => !c.Passa).ThenBy(Massa).First();
         melhor.EscolhasDaTesoura =
         [
@@ -42,7 +44,7 @@ public static class CalculoDoGalpao
         return melhor;
     }
 
-    private static GalpaoCalculado CalcularUm(ProjetoDeGalpao p)
+    private static GalpaoCalculado CalcularUm(ProjetoDeGalpao p, IndependenteDaTesoura? independentes = null)
     {
         var avisos = new List<string>();
         string? encaixe = null;
@@ -174,48 +176,20 @@ public static class CalculoDoGalpao
                 ultimos.SelectMany(NasBases).Select(x => x.Fy).DefaultIfEmpty(0).Max(), p.CargaAdmissivelDaEstacaKn)
             : null;
 
-        // — Consolos: o da viga de rolamento e o do mezanino, pelas cargas de cálculo que o pórtico põe no nó —
-        (double Fd, double Hd) NoNo(No? no) => no is null ? (0, 0) : (
-            ultimos.Select(r => -Nodais(modelo, no, r.Combinacao).Fy).DefaultIfEmpty(0).Max(),
-            ultimos.Select(r => Math.Abs(Nodais(modelo, no, r.Combinacao).Fx)).DefaultIfEmpty(0).Max());
-        ResultadoDaVerificacao? verConsolo = null, verConsoloDoMezanino = null;
-        ConsoloDimensionado? consolo = null, consoloDoMezanino = null;
+        // — Consolos: o da viga de rolamento no pilar de aço aqui, pelo perfil do pilar; os do pilar de concreto e o
+        // mezanino, que não dependem da tesoura, vêm de DimensionarIndependentes —
+        var fixos = independentes ?? DimensionarIndependentes(p, modelo);
+        ResultadoDaVerificacao? verConsolo = fixos.Consolo, verConsoloDoMezanino = fixos.ConsoloDoMezanino;
+        ConsoloDimensionado? consolo = fixos.DadosDoConsolo, consoloDoMezanino = fixos.DadosDoConsoloDoMezanino;
         ConsoloMetalicoDimensionado? consoloMetalico = null;
-        ConsoloMetalicoNoConcreto? consoloNoConcreto = null;
-        if (p.Ponte is { } ponte && modelo.VigaDeRolamento is { } rolamento && modelo.Consolos.Count > 0)
+        ConsoloMetalicoNoConcreto? consoloNoConcreto = fixos.ConsoloNoConcreto, consoloDoMezaninoNoConcreto = fixos.ConsoloDoMezaninoNoConcreto;
+        var mezanino = fixos.Mezanino;
+        if (!pilarDeConcreto && p.Ponte is { } ponte && modelo.VigaDeRolamento is { } rolamento && modelo.Consolos.Count > 0)
         {
-            var (fd, hd) = modelo.Consolos.Select(n => NoNo(n)).MaxBy(x => x.Fd);
-            double larguraDaViga = rolamento.Perfil?.P.Largura ?? rolamento.Concreto!.LarguraM;
-            if (!pilarDeConcreto)
-            {
-                var perfil = modelo.PilarEsquerdo.Perfil;
-                (consoloMetalico, verConsolo) = ConsoloMetalico.Dimensionar(perfil.P.Altura, perfil.I?.Tf ?? perfil.P.Espessura,
-                    ponte.AfastamentoDoTrilhoM, larguraDaViga, fd, hd, OpcoesDasLigacoes.Do(p).Eletrodo);
-            }
-            else if (ponte.ConsoloMetalico)
-            {
-                double hl = ponte.FracaoLongitudinal * rolamento.Rodas.RodaMaxima * Math.Max(1, ponte.RodasPorCabeceira);
-                (consoloNoConcreto, verConsolo) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico da viga de rolamento", secao!,
-                    p.AlturaDoPilarM, ponte.CotaDoApoioM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2), larguraDaViga,
-                    fd, hd, hl, OpcoesDasLigacoes.Do(p).AcoDasChapas);
-            }
-            else
-                (consolo, verConsolo) = Consolo.Dimensionar(p.PilarBM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2),
-                    fd, hd, p.ConcretoDoPilar, p.AcoDaArmadura);
-        }
-        var mezanino = p.Mezanino is { } dm ? MezaninoDoGalpao.Dimensionar(p, dm) : null;
-        ConsoloMetalicoNoConcreto? consoloDoMezaninoNoConcreto = null;
-        if (mezanino is not null && modelo.ConsoloDoMezanino is { } noDoMezanino && pilarDeConcreto)
-        {
-            // O apoio das vigas do mezanino, na cota do piso, a ApoioAlemDaFace da face do pilar.
-            var (fd, hd) = NoNo(noDoMezanino);
-            if (mezanino.Dados.ConsoloMetalico)
-                (consoloDoMezaninoNoConcreto, verConsoloDoMezanino) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico do mezanino", secao!,
-                    p.AlturaDoPilarM, mezanino.Dados.CotaDoPisoM, MezaninoDoGalpao.ApoioAlemDaFace, mezanino.Viga.Secao.Largura,
-                    fd, hd, 0, OpcoesDasLigacoes.Do(p).AcoDasChapas);
-            else
-                (consoloDoMezanino, verConsoloDoMezanino) = Consolo.Dimensionar(p.PilarBM, MezaninoDoGalpao.ApoioAlemDaFace, fd, hd,
-                    p.ConcretoDoPilar, p.AcoDaArmadura, nome: "Consolo do mezanino");
+            var (fd, hd) = modelo.Consolos.Select(n => CargasNoNo(modelo, n)).MaxBy(x => x.Fd);
+            var perfil = modelo.PilarEsquerdo.Perfil;
+            (consoloMetalico, verConsolo) = ConsoloMetalico.Dimensionar(perfil.P.Altura, perfil.I?.Tf ?? perfil.P.Espessura,
+                ponte.AfastamentoDoTrilhoM, rolamento.Perfil?.P.Largura ?? rolamento.Concreto!.LarguraM, fd, hd, OpcoesDasLigacoes.Do(p).Eletrodo);
         }
         // O consolo metálico chumbado no pilar entra na lista das ligações, um por pilar que o recebe.
         foreach (var (consoloMetalicoNoPilar, nome, quantidade) in new[] {
@@ -315,6 +289,61 @@ public static class CalculoDoGalpao
         return $"Encaixe: {string.Join(", ", almas)} na série {serie * 1000:0} mm, " + (encaixa
             ? $"dentro do vão interno de {vaos} mm do banzo"
             : $"que não entra no vão interno de {vaos} mm do banzo: confira os perfis fixos e as listas");
+    }
+
+    /// <summary>
+    /// O que o cálculo do galpão faz igual com qualquer tesoura: o mezanino e, no pilar de concreto, os consolos da viga de
+    /// rolamento e do mezanino, pelas cargas que a ponte e o mezanino põem nos nós do pilar e pela seção bruta dele.
+    /// </summary>
+    private sealed record IndependenteDaTesoura(MezaninoCalculado? Mezanino,
+        ResultadoDaVerificacao? Consolo, ConsoloDimensionado? DadosDoConsolo, ConsoloMetalicoNoConcreto? ConsoloNoConcreto,
+        ResultadoDaVerificacao? ConsoloDoMezanino, ConsoloDimensionado? DadosDoConsoloDoMezanino, ConsoloMetalicoNoConcreto? ConsoloDoMezaninoNoConcreto);
+
+    private static IndependenteDaTesoura DimensionarIndependentes(ProjetoDeGalpao p, GalpaoEstrutural.ModeloDoGalpao modelo)
+    {
+        var mezanino = p.Mezanino is { } dm ? MezaninoDoGalpao.Dimensionar(p, dm) : null;
+        if (p.TipoDePilar != TipoDePilar.PreMoldadoDeConcreto) return new(mezanino, null, null, null, null, null, null);
+        var secao = new SecaoRetangular { B = p.PilarBM, H = p.PilarHM, Concreto = p.ConcretoDoPilar, Aco = p.AcoDaArmadura };
+        ResultadoDaVerificacao? verConsolo = null, verConsoloDoMezanino = null;
+        ConsoloDimensionado? consolo = null, consoloDoMezanino = null;
+        ConsoloMetalicoNoConcreto? consoloNoConcreto = null, consoloDoMezaninoNoConcreto = null;
+        if (p.Ponte is { } ponte && modelo.VigaDeRolamento is { } rolamento && modelo.Consolos.Count > 0)
+        {
+            var (fd, hd) = modelo.Consolos.Select(n => CargasNoNo(modelo, n)).MaxBy(x => x.Fd);
+            double larguraDaViga = rolamento.Perfil?.P.Largura ?? rolamento.Concreto!.LarguraM;
+            if (ponte.ConsoloMetalico)
+            {
+                double hl = ponte.FracaoLongitudinal * rolamento.Rodas.RodaMaxima * Math.Max(1, ponte.RodasPorCabeceira);
+                (consoloNoConcreto, verConsolo) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico da viga de rolamento", secao,
+                    p.AlturaDoPilarM, ponte.CotaDoApoioM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2), larguraDaViga,
+                    fd, hd, hl, OpcoesDasLigacoes.Do(p).AcoDasChapas);
+            }
+            else
+                (consolo, verConsolo) = Consolo.Dimensionar(p.PilarBM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2),
+                    fd, hd, p.ConcretoDoPilar, p.AcoDaArmadura);
+        }
+        if (mezanino is not null && modelo.ConsoloDoMezanino is { } noDoMezanino)
+        {
+            // O apoio das vigas do mezanino, na cota do piso, a ApoioAlemDaFace da face do pilar.
+            var (fd, hd) = CargasNoNo(modelo, noDoMezanino);
+            if (mezanino.Dados.ConsoloMetalico)
+                (consoloDoMezaninoNoConcreto, verConsoloDoMezanino) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico do mezanino", secao,
+                    p.AlturaDoPilarM, mezanino.Dados.CotaDoPisoM, MezaninoDoGalpao.ApoioAlemDaFace, mezanino.Viga.Secao.Largura,
+                    fd, hd, 0, OpcoesDasLigacoes.Do(p).AcoDasChapas);
+            else
+                (consoloDoMezanino, verConsoloDoMezanino) = Consolo.Dimensionar(p.PilarBM, MezaninoDoGalpao.ApoioAlemDaFace, fd, hd,
+                    p.ConcretoDoPilar, p.AcoDaArmadura, nome: "Consolo do mezanino");
+        }
+        return new(mezanino, verConsolo, consolo, consoloNoConcreto, verConsoloDoMezanino, consoloDoMezanino, consoloDoMezaninoNoConcreto);
+    }
+
+    /// <summary>As cargas de cálculo que o pórtico põe num nó, nas combinações últimas: a maior vertical para baixo e a
+    /// maior horizontal (Fd, Hd).</summary>
+    private static (double Fd, double Hd) CargasNoNo(GalpaoEstrutural.ModeloDoGalpao m, No no)
+    {
+        var ultimas = m.Combinacoes.Where(c => c.Estado == EstadoLimite.Ultimo).ToList();
+        return (ultimas.Select(c => -Nodais(m, no, c).Fy).DefaultIfEmpty(0).Max(),
+            ultimas.Select(c => Math.Abs(Nodais(m, no, c).Fx)).DefaultIfEmpty(0).Max());
     }
 
     /// <summary>A força das cargas nodais da combinação num nó do pórtico (Fx, Fy).</summary>

@@ -97,9 +97,10 @@ public class GalpaoTests
     [Fact]
     public void Mezanino_com_consolo_metalico_dimensiona_o_consolo_chumbado_no_pilar()
     {
+        // Terça no automático: o consolo, que não depende da tesoura, é dimensionado uma vez para as três tentativas.
         var c = CalculoDoGalpao.Calcular(Projeto with
         {
-            Mezanino = new DadosDoMezanino { ConsoloMetalico = true }, Tesoura = Projeto.Tesoura with { TercasACadaNos = 1 },
+            Mezanino = new DadosDoMezanino { ConsoloMetalico = true },
         });
         Assert.Null(c.DadosDoConsoloDoMezanino);
         var consolo = c.ConsoloDoMezaninoNoConcreto!;
