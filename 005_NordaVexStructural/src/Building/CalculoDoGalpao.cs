@@ -114,16 +114,28 @@ public static class CalculoDoGalpao
                 var s = r.Esforcos[pilar.Id].Secoes;
                 return new EsforcosDoPilar(Math.Max(0, -s[0].N), s[^1].M, s[0].M);
             }).ToList();
-            double le = (p.LigacaoEfetiva == LigacaoTesouraPilar.Rotulada ? 2.0 : 1.0) * p.AlturaDoPilarM;
+            // Engastado no cálice e livre no topo: ℓe = 2·H no plano do pórtico; na direção do comprimento, pelo lado b, H com
+            // as paredes contraventadas e 2·H sem elas. A fluência (15.8.4) vem da combinação quase permanente, com o φ
+            // do projeto ou o da tabela 8.2 pela espessura fictícia 2·Ac/u.
+            double le = 2 * p.AlturaDoPilarM;
+            var fraca = new DirecaoFraca((p.ContraventamentoNasParedes ? 1 : 2) * p.AlturaDoPilarM);
+            double phi = p.CoeficienteDeFluencia ?? PilarEsbelto.Coeficiente(p.ConcretoDoPilar, p.UmidadeRelativaPercentual,
+                2 * p.PilarBM * p.PilarHM / (2 * (p.PilarBM + p.PilarHM)) * 100, p.IdadeNoCarregamentoDias).phi;
+            var qp = servicos.FirstOrDefault(r => r.Combinacao.Nome == "ELS QP")?.Esforcos[pilar.Id].Secoes;
+            var fluencia = qp is null ? null : new DadosDeFluencia(Math.Max(0, -qp[0].N), Math.Max(Math.Abs(qp[0].M), Math.Abs(qp[^1].M)), phi);
             var bruta = new SecaoRetangular { B = p.PilarBM, H = p.PilarHM, Concreto = p.ConcretoDoPilar, Aco = p.AcoDaArmadura };
-            if (Nbr6118Column.ArmarParaTodas(bruta, combinacoes, le) is { } armada)
+            if (Nbr6118Column.ArmarParaTodas(bruta, combinacoes, le, false, fluencia, fraca) is { } armada)
                 (secao, bitola, barrasDoPilar) = armada;
             else
             {
                 avisos.Add("O pilar de concreto não passa nem com 4% de armadura: aumente a seção.");
                 secao = bruta.ComArmaduraSimetrica(0.04 * bruta.Ac);
             }
-            verPilar = Nbr6118Column.VerificarTodas(secao, combinacoes, le, nome: "Pilar pré-moldado");
+            verPilar = Nbr6118Column.VerificarTodas(secao, combinacoes, le, false, "Pilar pré-moldado", fluencia, fraca);
+            verPilar.Avisos.Add($"ℓe = 2·H = {le:0.##} m no plano do pórtico e {fraca.ComprimentoEfetivo:0.##} m na direção do comprimento " +
+                $"({(p.ContraventamentoNasParedes ? "paredes contraventadas" : "pilar em balanço")}); fluência (15.8.4) pela combinação quase " +
+                (fluencia is null ? "permanente: não há" : $"permanente, Nsg = {fluencia.Nsg:0.#} kN, Msg = {fluencia.Msg:0.#} kN·m e " +
+                $"φ = {phi:0.##} ({(p.CoeficienteDeFluencia is null ? "tabela 8.2" : "do projeto")})") + ".");
             fases = Nbr9062Precast.VerificarFasesTransitorias(secao, p.AlturaDoPilarM, p.ConcretoNaIdadeDeIcamento);
             if (p.BaseEngastada)
             {

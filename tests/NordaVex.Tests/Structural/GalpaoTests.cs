@@ -116,6 +116,18 @@ public class GalpaoTests
     }
 
     [Fact]
+    public void Pilar_pre_moldado_com_le_de_2H_fluencia_do_projeto_e_direcao_do_comprimento()
+    {
+        // 7 m de pilar 30×50, paredes contraventadas: λ = 2·7·√12/0,5 = 97 no pórtico (M-N-1/r com a fluência de 15.8.4,
+        // com o φ dado no projeto) e λ = 7·√12/0,3 = 81 na direção do comprimento.
+        var c = CalculoDoGalpao.Calcular(Projeto with { PeDireitoM = 7, CoeficienteDeFluencia = 1.7 });
+        var v = c.Pilar!.Verificacoes;
+        Assert.Equal(14 * Math.Sqrt(12) / 0.5, v.Single(x => x.Nome == "Esbeltez").Solicitante, 6);
+        Assert.Equal(7 * Math.Sqrt(12) / 0.3, v.Single(x => x.Nome == "Esbeltez (eixo fraco)").Solicitante, 6);
+        Assert.Contains($"(fluência, φ = {1.7:0.##})", v.Single(x => x.Nome == "Flexão composta").Detalhe);
+    }
+
+    [Fact]
     public void Fundacao_em_estacas_pela_sondagem_e_cargas_na_fundacao()
     {
         var c = Calculado.Value;
