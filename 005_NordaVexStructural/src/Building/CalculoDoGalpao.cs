@@ -377,7 +377,20 @@ public static class CalculoDoGalpao
         {
             var m = GalpaoEstrutural.MontarTerca(p, perfil, vento);
             var res = StiffnessSolver.ResolverTodas(m.Modelo, m.Combinacoes);
-            var pior = m.Barras.Select(b => SteelCheck.VerificarBarra(b, res, "Terça")).MaxBy(v => v.Aproveitamento)!;
+            // Flexão oblíqua: a componente das cargas ao longo da água flete o eixo fraco entre as linhas de corrente,
+            // como viga biapoiada no vão entre elas (MySd = q·a²/8); ela também dá a flecha no plano do telhado.
+            double AoLongoDaAgua(Combinacao c) => Math.Abs(m.Tangencial.Sum(kv => c.Fator(kv.Key) * kv.Value));
+            var pior = m.Barras.SelectMany(b => res.Where(r => r.Combinacao.Estado == EstadoLimite.Ultimo).Select(r =>
+            {
+                var v = SteelCheck.Verificar(b, SteelCheck.EsforcosDe(b, r) with { MySd = AoLongoDaAgua(r.Combinacao) * m.VaoFraco * m.VaoFraco / 8 }, "Terça");
+                v.Avisos.Insert(0, $"Combinação crítica: {r.Combinacao.Nome} ({r.Combinacao.Expressao}).");
+                return v;
+            })).MaxBy(v => v.Aproveitamento)!;
+            double qs = res.Where(r => r.Combinacao.Estado == EstadoLimite.Servico).Select(r => AoLongoDaAgua(r.Combinacao)).DefaultIfEmpty(0).Max();
+            double noPlano = 5 * qs * Math.Pow(m.VaoFraco, 4) / (384 * SteelGrade.E * perfil.P.Iy), limiteNoPlano = m.VaoFraco / p.DivisorDaFlechaDaTerca;
+            pior.Acrescentar("Flecha no plano do telhado", "NBR 8800:2024, tabela C.1", noPlano, limiteNoPlano, "m",
+                $"L/{p.DivisorDaFlechaDaTerca:0} = {limiteNoPlano * 1000:0.#} mm entre as linhas de corrente; {qs:0.###} kN/m ao longo da água: " +
+                $"5·q·L⁴/(384·E·Iy) = {noPlano * 1000:0.#} mm");
             // A flecha da terça é o maior deslocamento vertical dos nós dela nas combinações de serviço, contra o vão
             // entre pórticos (a barra é partida em oito trechos por vão).
             double limite = p.EspacamentoRealM / p.DivisorDaFlechaDaTerca;

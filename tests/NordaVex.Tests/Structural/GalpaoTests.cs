@@ -40,6 +40,18 @@ public class GalpaoTests
     }
 
     [Fact]
+    public void Terca_em_flexao_obliqua_com_a_flecha_no_plano_do_telhado()
+    {
+        // A componente ao longo da água flete o eixo fraco entre as linhas de corrente: 5 m / (1 + 1) = 2,5 m, L/250 = 10 mm.
+        var c = Calculado.Value;
+        var v = c.Terca.Verificacoes;
+        Assert.True(v.Single(x => x.Nome == "Flexão em y").Solicitante > 0);
+        var noPlano = v.Single(x => x.Nome == "Flecha no plano do telhado");
+        Assert.Equal(c.Projeto.EspacamentoRealM / (c.Projeto.LinhasDeCorrenteEfetivas + 1) / 250, noPlano.Resistente, 9);
+        Assert.True(noPlano.Solicitante > 0 && c.FlechaDaTerca.Passa);
+    }
+
+    [Fact]
     public void Galpao_no_espaco_confere_o_plano_com_contraventamento()
     {
         var e = CalculoEspacial.Calcular(Calculado.Value);
