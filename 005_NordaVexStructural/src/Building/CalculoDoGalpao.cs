@@ -2,6 +2,7 @@ using NordaVex.Structural.Analysis;
 using NordaVex.Structural.Design;
 using NordaVex.Structural.Design.Concrete;
 using NordaVex.Structural.Design.Connections;
+using NordaVex.Structural.Design.Fire;
 using NordaVex.Structural.Materials;
 using NordaVex.Structural.Model;
 using NordaVex.Structural.Sections;
@@ -457,14 +458,13 @@ public static class CalculoDoGalpao
         _ => CategoriaDoAco.Laminado,
     };
 
-    /// <summary>A área a pintar por metro de barra, m²/m: o contorno do perfil I, o lado de fora do tubo e da barra
-    /// redonda e as duas faces das chapas dos perfis de parede fina (2·A/t).</summary>
+    /// <summary>A área a pintar por metro de barra, m²/m: o perímetro exposto da massividade Am/V da NBR 14323 (o contorno
+    /// do perfil I, o lado de fora do tubo e da caixa, as duas faces das chapas dos perfis de parede fina e das cantoneiras)
+    /// vezes a área, e o contorno da barra redonda.</summary>
     public static double PinturaPorMetro(SteelProfile perfil) => perfil.Familia switch
     {
-        FamiliaDePerfil.PerfilI when perfil.I is { } i => 2 * perfil.P.Altura + 4 * perfil.P.Largura - 2 * i.Tw,
-        FamiliaDePerfil.Tubular => perfil.Tubo is { Circular: true } ? Math.PI * perfil.P.Altura : 2 * (perfil.P.Altura + perfil.P.Largura),
         FamiliaDePerfil.BarraRedonda => Math.PI * perfil.P.Altura,
         FamiliaDePerfil.ConcretoEquivalente => 0,
-        _ => perfil.P.Espessura > 1e-9 ? 2 * perfil.P.A / perfil.P.Espessura : 2 * (perfil.P.Altura + perfil.P.Largura),
+        _ => Nbr14323.Massividade(perfil).AmV * perfil.P.A,
     };
 }

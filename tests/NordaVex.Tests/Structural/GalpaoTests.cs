@@ -37,6 +37,8 @@ public class GalpaoTests
         Assert.True(c.ConsumoPorM2 is > 3 and < 40, c.ConsumoPorM2.ToString());
         Assert.Equal(CategoriaDoAco.Dobrado, CalculoDoGalpao.CategoriaDe(c.PerfilDosBanzos));
         Assert.True(CalculoDoGalpao.PinturaPorMetro(c.PerfilDosBanzos) > 2 * c.PerfilDosBanzos.P.Altura);
+        // A caixa de dois U pinta só por fora, como na massividade da NBR 14323: 2·(127 + 100) mm por metro.
+        Assert.Equal(2 * (0.127 + 0.100), CalculoDoGalpao.PinturaPorMetro(ProfileCatalog.Buscar("2U 127x50x3 caixa")!), 9);
     }
 
     [Fact]
