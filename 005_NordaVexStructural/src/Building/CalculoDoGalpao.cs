@@ -2,6 +2,7 @@ using NordaVex.Structural.Analysis;
 using NordaVex.Structural.Design;
 using NordaVex.Structural.Design.Concrete;
 using NordaVex.Structural.Design.Connections;
+using NordaVex.Structural.Design.Fire;
 using NordaVex.Structural.Materials;
 using NordaVex.Structural.Model;
 using NordaVex.Structural.Sections;
@@ -30,7 +31,9 @@ public static class CalculoDoGalpao
             return CalcularUm(p);
         double Massa(GalpaoCalculado c) =>
             c.ListaDeMaterial.Where(i => i.TipoDePeca == TipoDePeca.Tesoura).Sum(i => i.MassaTotal) / p.NumeroDePorticos;
-        var tentativas = new[] { 1, 2, 3 }.Select(n => CalcularUm(p with { Tesoura = p.Tesoura with { TercasACadaNos = n } })).ToList();
+        var projetos = new[] { 1, 2, 3 }.Select(n => p with { Tesoura = p.Tesoura with { TercasACadaNos = n } }).ToList();
+        var independentes = DimensionarIndependentes(projetos[0], GalpaoEstrutural.Montar(projetos[0]));
+        var tentativas = projetos.Select(q => CalcularUm(q, independentes)).ToList();
         var melhor = tentativas.OrderBy(c => !c.Passa).ThenBy(Massa).First();
         melhor.EscolhasDaTesoura =
         [
@@ -42,7 +45,7 @@ public static class CalculoDoGalpao
         return melhor;
     }
 
-    private static GalpaoCalculado CalcularUm(ProjetoDeGalpao p)
+    private static GalpaoCalculado CalcularUm(ProjetoDeGalpao p, IndependenteDaTesoura? independentes = null)
     {
         var avisos = new List<string>();
         string? encaixe = null;
@@ -112,16 +115,28 @@ public static class CalculoDoGalpao
                 var s = r.Esforcos[pilar.Id].Secoes;
                 return new EsforcosDoPilar(Math.Max(0, -s[0].N), s[^1].M, s[0].M);
             }).ToList();
-            double le = (p.LigacaoEfetiva == LigacaoTesouraPilar.Rotulada ? 2.0 : 1.0) * p.AlturaDoPilarM;
+            // Engastado no cálice e livre no topo: ℓe = 2·H no plano do pórtico; na direção do comprimento, pelo lado b, H com
+            // as paredes contraventadas e 2·H sem elas. A fluência (15.8.4) vem da combinação quase permanente, com o φ
+            // do projeto ou o da tabela 8.2 pela espessura fictícia 2·Ac/u.
+            double le = 2 * p.AlturaDoPilarM;
+            var fraca = new DirecaoFraca((p.ContraventamentoNasParedes ? 1 : 2) * p.AlturaDoPilarM);
+            double phi = p.CoeficienteDeFluencia ?? PilarEsbelto.Coeficiente(p.ConcretoDoPilar, p.UmidadeRelativaPercentual,
+                2 * p.PilarBM * p.PilarHM / (2 * (p.PilarBM + p.PilarHM)) * 100, p.IdadeNoCarregamentoDias).phi;
+            var qp = servicos.FirstOrDefault(r => r.Combinacao.Nome == "ELS QP")?.Esforcos[pilar.Id].Secoes;
+            var fluencia = qp is null ? null : new DadosDeFluencia(Math.Max(0, -qp[0].N), Math.Max(Math.Abs(qp[0].M), Math.Abs(qp[^1].M)), phi);
             var bruta = new SecaoRetangular { B = p.PilarBM, H = p.PilarHM, Concreto = p.ConcretoDoPilar, Aco = p.AcoDaArmadura };
-            if (Nbr6118Column.ArmarParaTodas(bruta, combinacoes, le) is { } armada)
+            if (Nbr6118Column.ArmarParaTodas(bruta, combinacoes, le, false, fluencia, fraca) is { } armada)
                 (secao, bitola, barrasDoPilar) = armada;
             else
             {
                 avisos.Add("O pilar de concreto não passa nem com 4% de armadura: aumente a seção.");
                 secao = bruta.ComArmaduraSimetrica(0.04 * bruta.Ac);
             }
-            verPilar = Nbr6118Column.VerificarTodas(secao, combinacoes, le, nome: "Pilar pré-moldado");
+            verPilar = Nbr6118Column.VerificarTodas(secao, combinacoes, le, false, "Pilar pré-moldado", fluencia, fraca);
+            verPilar.Avisos.Add($"ℓe = 2·H = {le:0.##} m no plano do pórtico e {fraca.ComprimentoEfetivo:0.##} m na direção do comprimento " +
+                $"({(p.ContraventamentoNasParedes ? "paredes contraventadas" : "pilar em balanço")}); fluência (15.8.4) pela combinação quase " +
+                (fluencia is null ? "permanente: não há" : $"permanente, Nsg = {fluencia.Nsg:0.#} kN, Msg = {fluencia.Msg:0.#} kN·m e " +
+                $"φ = {phi:0.##} ({(p.CoeficienteDeFluencia is null ? "tabela 8.2" : "do projeto")})") + ".");
             fases = Nbr9062Precast.VerificarFasesTransitorias(secao, p.AlturaDoPilarM, p.ConcretoNaIdadeDeIcamento);
             if (p.BaseEngastada)
             {
@@ -174,48 +189,20 @@ public static class CalculoDoGalpao
                 ultimos.SelectMany(NasBases).Select(x => x.Fy).DefaultIfEmpty(0).Max(), p.CargaAdmissivelDaEstacaKn)
             : null;
 
-        // — Consolos: o da viga de rolamento e o do mezanino, pelas cargas de cálculo que o pórtico põe no nó —
-        (double Fd, double Hd) NoNo(No? no) => no is null ? (0, 0) : (
-            ultimos.Select(r => -Nodais(modelo, no, r.Combinacao).Fy).DefaultIfEmpty(0).Max(),
-            ultimos.Select(r => Math.Abs(Nodais(modelo, no, r.Combinacao).Fx)).DefaultIfEmpty(0).Max());
-        ResultadoDaVerificacao? verConsolo = null, verConsoloDoMezanino = null;
-        ConsoloDimensionado? consolo = null, consoloDoMezanino = null;
+        // — Consolos: o da viga de rolamento no pilar de aço aqui, pelo perfil do pilar; os do pilar de concreto e o
+        // mezanino, que não dependem da tesoura, vêm de DimensionarIndependentes —
+        var fixos = independentes ?? DimensionarIndependentes(p, modelo);
+        ResultadoDaVerificacao? verConsolo = fixos.Consolo, verConsoloDoMezanino = fixos.ConsoloDoMezanino;
+        ConsoloDimensionado? consolo = fixos.DadosDoConsolo, consoloDoMezanino = fixos.DadosDoConsoloDoMezanino;
         ConsoloMetalicoDimensionado? consoloMetalico = null;
-        ConsoloMetalicoNoConcreto? consoloNoConcreto = null;
-        if (p.Ponte is { } ponte && modelo.VigaDeRolamento is { } rolamento && modelo.Consolos.Count > 0)
+        ConsoloMetalicoNoConcreto? consoloNoConcreto = fixos.ConsoloNoConcreto, consoloDoMezaninoNoConcreto = fixos.ConsoloDoMezaninoNoConcreto;
+        var mezanino = fixos.Mezanino;
+        if (!pilarDeConcreto && p.Ponte is { } ponte && modelo.VigaDeRolamento is { } rolamento && modelo.Consolos.Count > 0)
         {
-            var (fd, hd) = modelo.Consolos.Select(n => NoNo(n)).MaxBy(x => x.Fd);
-            double larguraDaViga = rolamento.Perfil?.P.Largura ?? rolamento.Concreto!.LarguraM;
-            if (!pilarDeConcreto)
-            {
-                var perfil = modelo.PilarEsquerdo.Perfil;
-                (consoloMetalico, verConsolo) = ConsoloMetalico.Dimensionar(perfil.P.Altura, perfil.I?.Tf ?? perfil.P.Espessura,
-                    ponte.AfastamentoDoTrilhoM, larguraDaViga, fd, hd, OpcoesDasLigacoes.Do(p).Eletrodo);
-            }
-            else if (ponte.ConsoloMetalico)
-            {
-                double hl = ponte.FracaoLongitudinal * rolamento.Rodas.RodaMaxima * Math.Max(1, ponte.RodasPorCabeceira);
-                (consoloNoConcreto, verConsolo) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico da viga de rolamento", secao!,
-                    p.AlturaDoPilarM, ponte.CotaDoApoioM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2), larguraDaViga,
-                    fd, hd, hl, OpcoesDasLigacoes.Do(p).AcoDasChapas);
-            }
-            else
-                (consolo, verConsolo) = Consolo.Dimensionar(p.PilarBM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2),
-                    fd, hd, p.ConcretoDoPilar, p.AcoDaArmadura);
-        }
-        var mezanino = p.Mezanino is { } dm ? MezaninoDoGalpao.Dimensionar(p, dm) : null;
-        ConsoloMetalicoNoConcreto? consoloDoMezaninoNoConcreto = null;
-        if (mezanino is not null && modelo.ConsoloDoMezanino is { } noDoMezanino && pilarDeConcreto)
-        {
-            // O apoio das vigas do mezanino, na cota do piso, a ApoioAlemDaFace da face do pilar.
-            var (fd, hd) = NoNo(noDoMezanino);
-            if (mezanino.Dados.ConsoloMetalico)
-                (consoloDoMezaninoNoConcreto, verConsoloDoMezanino) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico do mezanino", secao!,
-                    p.AlturaDoPilarM, mezanino.Dados.CotaDoPisoM, MezaninoDoGalpao.ApoioAlemDaFace, mezanino.Viga.Secao.Largura,
-                    fd, hd, 0, OpcoesDasLigacoes.Do(p).AcoDasChapas);
-            else
-                (consoloDoMezanino, verConsoloDoMezanino) = Consolo.Dimensionar(p.PilarBM, MezaninoDoGalpao.ApoioAlemDaFace, fd, hd,
-                    p.ConcretoDoPilar, p.AcoDaArmadura, nome: "Consolo do mezanino");
+            var (fd, hd) = modelo.Consolos.Select(n => CargasNoNo(modelo, n)).MaxBy(x => x.Fd);
+            var perfil = modelo.PilarEsquerdo.Perfil;
+            (consoloMetalico, verConsolo) = ConsoloMetalico.Dimensionar(perfil.P.Altura, perfil.I?.Tf ?? perfil.P.Espessura,
+                ponte.AfastamentoDoTrilhoM, rolamento.Perfil?.P.Largura ?? rolamento.Concreto!.LarguraM, fd, hd, OpcoesDasLigacoes.Do(p).Eletrodo);
         }
         // O consolo metálico chumbado no pilar entra na lista das ligações, um por pilar que o recebe.
         foreach (var (consoloMetalicoNoPilar, nome, quantidade) in new[] {
@@ -317,6 +304,61 @@ public static class CalculoDoGalpao
             : $"que não entra no vão interno de {vaos} mm do banzo: confira os perfis fixos e as listas");
     }
 
+    /// <summary>
+    /// O que o cálculo do galpão faz igual com qualquer tesoura: o mezanino e, no pilar de concreto, os consolos da viga de
+    /// rolamento e do mezanino, pelas cargas que a ponte e o mezanino põem nos nós do pilar e pela seção bruta dele.
+    /// </summary>
+    private sealed record IndependenteDaTesoura(MezaninoCalculado? Mezanino,
+        ResultadoDaVerificacao? Consolo, ConsoloDimensionado? DadosDoConsolo, ConsoloMetalicoNoConcreto? ConsoloNoConcreto,
+        ResultadoDaVerificacao? ConsoloDoMezanino, ConsoloDimensionado? DadosDoConsoloDoMezanino, ConsoloMetalicoNoConcreto? ConsoloDoMezaninoNoConcreto);
+
+    private static IndependenteDaTesoura DimensionarIndependentes(ProjetoDeGalpao p, GalpaoEstrutural.ModeloDoGalpao modelo)
+    {
+        var mezanino = p.Mezanino is { } dm ? MezaninoDoGalpao.Dimensionar(p, dm) : null;
+        if (p.TipoDePilar != TipoDePilar.PreMoldadoDeConcreto) return new(mezanino, null, null, null, null, null, null);
+        var secao = new SecaoRetangular { B = p.PilarBM, H = p.PilarHM, Concreto = p.ConcretoDoPilar, Aco = p.AcoDaArmadura };
+        ResultadoDaVerificacao? verConsolo = null, verConsoloDoMezanino = null;
+        ConsoloDimensionado? consolo = null, consoloDoMezanino = null;
+        ConsoloMetalicoNoConcreto? consoloNoConcreto = null, consoloDoMezaninoNoConcreto = null;
+        if (p.Ponte is { } ponte && modelo.VigaDeRolamento is { } rolamento && modelo.Consolos.Count > 0)
+        {
+            var (fd, hd) = modelo.Consolos.Select(n => CargasNoNo(modelo, n)).MaxBy(x => x.Fd);
+            double larguraDaViga = rolamento.Perfil?.P.Largura ?? rolamento.Concreto!.LarguraM;
+            if (ponte.ConsoloMetalico)
+            {
+                double hl = ponte.FracaoLongitudinal * rolamento.Rodas.RodaMaxima * Math.Max(1, ponte.RodasPorCabeceira);
+                (consoloNoConcreto, verConsolo) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico da viga de rolamento", secao,
+                    p.AlturaDoPilarM, ponte.CotaDoApoioM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2), larguraDaViga,
+                    fd, hd, hl, OpcoesDasLigacoes.Do(p).AcoDasChapas);
+            }
+            else
+                (consolo, verConsolo) = Consolo.Dimensionar(p.PilarBM, Math.Max(0.05, ponte.AfastamentoDoTrilhoM - p.PilarHM / 2),
+                    fd, hd, p.ConcretoDoPilar, p.AcoDaArmadura);
+        }
+        if (mezanino is not null && modelo.ConsoloDoMezanino is { } noDoMezanino)
+        {
+            // O apoio das vigas do mezanino, na cota do piso, a ApoioAlemDaFace da face do pilar.
+            var (fd, hd) = CargasNoNo(modelo, noDoMezanino);
+            if (mezanino.Dados.ConsoloMetalico)
+                (consoloDoMezaninoNoConcreto, verConsoloDoMezanino) = ConsoloNoPilarDeConcreto.Dimensionar("Consolo metálico do mezanino", secao,
+                    p.AlturaDoPilarM, mezanino.Dados.CotaDoPisoM, MezaninoDoGalpao.ApoioAlemDaFace, mezanino.Viga.Secao.Largura,
+                    fd, hd, 0, OpcoesDasLigacoes.Do(p).AcoDasChapas);
+            else
+                (consoloDoMezanino, verConsoloDoMezanino) = Consolo.Dimensionar(p.PilarBM, MezaninoDoGalpao.ApoioAlemDaFace, fd, hd,
+                    p.ConcretoDoPilar, p.AcoDaArmadura, nome: "Consolo do mezanino");
+        }
+        return new(mezanino, verConsolo, consolo, consoloNoConcreto, verConsoloDoMezanino, consoloDoMezanino, consoloDoMezaninoNoConcreto);
+    }
+
+    /// <summary>As cargas de cálculo que o pórtico põe num nó, nas combinações últimas: a maior vertical para baixo e a
+    /// maior horizontal (Fd, Hd).</summary>
+    private static (double Fd, double Hd) CargasNoNo(GalpaoEstrutural.ModeloDoGalpao m, No no)
+    {
+        var ultimas = m.Combinacoes.Where(c => c.Estado == EstadoLimite.Ultimo).ToList();
+        return (ultimas.Select(c => -Nodais(m, no, c).Fy).DefaultIfEmpty(0).Max(),
+            ultimas.Select(c => Math.Abs(Nodais(m, no, c).Fx)).DefaultIfEmpty(0).Max());
+    }
+
     /// <summary>A força das cargas nodais da combinação num nó do pórtico (Fx, Fy).</summary>
     private static (double Fx, double Fy) Nodais(GalpaoEstrutural.ModeloDoGalpao m, No no, Combinacao c)
     {
@@ -336,7 +378,20 @@ public static class CalculoDoGalpao
         {
             var m = GalpaoEstrutural.MontarTerca(p, perfil, vento);
             var res = StiffnessSolver.ResolverTodas(m.Modelo, m.Combinacoes);
-            var pior = m.Barras.Select(b => SteelCheck.VerificarBarra(b, res, "Terça")).MaxBy(v => v.Aproveitamento)!;
+            // Flexão oblíqua: a componente das cargas ao longo da água flete o eixo fraco entre as linhas de corrente,
+            // como viga biapoiada no vão entre elas (MySd = q·a²/8); ela também dá a flecha no plano do telhado.
+            double AoLongoDaAgua(Combinacao c) => Math.Abs(m.Tangencial.Sum(kv => c.Fator(kv.Key) * kv.Value));
+            var pior = m.Barras.SelectMany(b => res.Where(r => r.Combinacao.Estado == EstadoLimite.Ultimo).Select(r =>
+            {
+                var v = SteelCheck.Verificar(b, SteelCheck.EsforcosDe(b, r) with { MySd = AoLongoDaAgua(r.Combinacao) * m.VaoFraco * m.VaoFraco / 8 }, "Terça");
+                v.Avisos.Insert(0, $"Combinação crítica: {r.Combinacao.Nome} ({r.Combinacao.Expressao}).");
+                return v;
+            })).MaxBy(v => v.Aproveitamento)!;
+            double qs = res.Where(r => r.Combinacao.Estado == EstadoLimite.Servico).Select(r => AoLongoDaAgua(r.Combinacao)).DefaultIfEmpty(0).Max();
+            double noPlano = 5 * qs * Math.Pow(m.VaoFraco, 4) / (384 * SteelGrade.E * perfil.P.Iy), limiteNoPlano = m.VaoFraco / p.DivisorDaFlechaDaTerca;
+            pior.Acrescentar("Flecha no plano do telhado", "NBR 8800:2024, tabela C.1", noPlano, limiteNoPlano, "m",
+                $"L/{p.DivisorDaFlechaDaTerca:0} = {limiteNoPlano * 1000:0.#} mm entre as linhas de corrente; {qs:0.###} kN/m ao longo da água: " +
+                $"5·q·L⁴/(384·E·Iy) = {noPlano * 1000:0.#} mm");
             // A flecha da terça é o maior deslocamento vertical dos nós dela nas combinações de serviço, contra o vão
             // entre pórticos (a barra é partida em oito trechos por vão).
             double limite = p.EspacamentoRealM / p.DivisorDaFlechaDaTerca;
@@ -403,14 +458,13 @@ public static class CalculoDoGalpao
         _ => CategoriaDoAco.Laminado,
     };
 
-    /// <summary>A área a pintar por metro de barra, m²/m: o contorno do perfil I, o lado de fora do tubo e da barra
-    /// redonda e as duas faces das chapas dos perfis de parede fina (2·A/t).</summary>
+    /// <summary>A área a pintar por metro de barra, m²/m: o perímetro exposto da massividade Am/V da NBR 14323 (o contorno
+    /// do perfil I, o lado de fora do tubo e da caixa, as duas faces das chapas dos perfis de parede fina e das cantoneiras)
+    /// vezes a área, e o contorno da barra redonda.</summary>
     public static double PinturaPorMetro(SteelProfile perfil) => perfil.Familia switch
     {
-        FamiliaDePerfil.PerfilI when perfil.I is { } i => 2 * perfil.P.Altura + 4 * perfil.P.Largura - 2 * i.Tw,
-        FamiliaDePerfil.Tubular => perfil.Tubo is { Circular: true } ? Math.PI * perfil.P.Altura : 2 * (perfil.P.Altura + perfil.P.Largura),
         FamiliaDePerfil.BarraRedonda => Math.PI * perfil.P.Altura,
         FamiliaDePerfil.ConcretoEquivalente => 0,
-        _ => perfil.P.Espessura > 1e-9 ? 2 * perfil.P.A / perfil.P.Espessura : 2 * (perfil.P.Altura + perfil.P.Largura),
+        _ => Nbr14323.Massividade(perfil).AmV * perfil.P.A,
     };
 }

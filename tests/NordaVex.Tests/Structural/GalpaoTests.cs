@@ -37,6 +37,20 @@ public class GalpaoTests
         Assert.True(c.ConsumoPorM2 is > 3 and < 40, c.ConsumoPorM2.ToString());
         Assert.Equal(CategoriaDoAco.Dobrado, CalculoDoGalpao.CategoriaDe(c.PerfilDosBanzos));
         Assert.True(CalculoDoGalpao.PinturaPorMetro(c.PerfilDosBanzos) > 2 * c.PerfilDosBanzos.P.Altura);
+        // A caixa de dois U pinta só por fora, como na massividade da NBR 14323: 2·(127 + 100) mm por metro.
+        Assert.Equal(2 * (0.127 + 0.100), CalculoDoGalpao.PinturaPorMetro(ProfileCatalog.Buscar("2U 127x50x3 caixa")!), 9);
+    }
+
+    [Fact]
+    public void Terca_em_flexao_obliqua_com_a_flecha_no_plano_do_telhado()
+    {
+        // A componente ao longo da água flete o eixo fraco entre as linhas de corrente: 5 m / (1 + 1) = 2,5 m, L/250 = 10 mm.
+        var c = Calculado.Value;
+        var v = c.Terca.Verificacoes;
+        Assert.True(v.Single(x => x.Nome == "Flexão em y").Solicitante > 0);
+        var noPlano = v.Single(x => x.Nome == "Flecha no plano do telhado");
+        Assert.Equal(c.Projeto.EspacamentoRealM / (c.Projeto.LinhasDeCorrenteEfetivas + 1) / 250, noPlano.Resistente, 9);
+        Assert.True(noPlano.Solicitante > 0 && c.FlechaDaTerca.Passa);
     }
 
     [Fact]
@@ -104,9 +118,10 @@ public class GalpaoTests
     [Fact]
     public void Mezanino_com_consolo_metalico_dimensiona_o_consolo_chumbado_no_pilar()
     {
+        // Terça no automático: o consolo, que não depende da tesoura, é dimensionado uma vez para as três tentativas.
         var c = CalculoDoGalpao.Calcular(Projeto with
         {
-            Mezanino = new DadosDoMezanino { ConsoloMetalico = true }, Tesoura = Projeto.Tesoura with { TercasACadaNos = 1 },
+            Mezanino = new DadosDoMezanino { ConsoloMetalico = true },
         });
         Assert.Null(c.DadosDoConsoloDoMezanino);
         var consolo = c.ConsoloDoMezaninoNoConcreto!;
@@ -122,6 +137,18 @@ public class GalpaoTests
         Assert.Equal(7, inserto.Quantidade);
         // Os pinos entram no material pelo comprimento em metros: um pino de alguns centímetros, não de centenas de metros.
         Assert.InRange(inserto.Parafusos.Single().Comprimento, 0.05, 0.5);
+    }
+
+    [Fact]
+    public void Pilar_pre_moldado_com_le_de_2H_fluencia_do_projeto_e_direcao_do_comprimento()
+    {
+        // 7 m de pilar 30×50, paredes contraventadas: λ = 2·7·√12/0,5 = 97 no pórtico (M-N-1/r com a fluência de 15.8.4,
+        // com o φ dado no projeto) e λ = 7·√12/0,3 = 81 na direção do comprimento.
+        var c = CalculoDoGalpao.Calcular(Projeto with { PeDireitoM = 7, CoeficienteDeFluencia = 1.7 });
+        var v = c.Pilar!.Verificacoes;
+        Assert.Equal(14 * Math.Sqrt(12) / 0.5, v.Single(x => x.Nome == "Esbeltez").Solicitante, 6);
+        Assert.Equal(7 * Math.Sqrt(12) / 0.3, v.Single(x => x.Nome == "Esbeltez (eixo fraco)").Solicitante, 6);
+        Assert.Contains($"(fluência, φ = {1.7:0.##})", v.Single(x => x.Nome == "Flexão composta").Detalhe);
     }
 
     [Fact]
