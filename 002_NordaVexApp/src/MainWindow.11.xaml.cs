@@ -423,10 +423,12 @@ public partial class MainWindow : Window
         {
             relatorio = DwgPurge.Analisar(_source.Document);
             // The file as last opened or saved lacks what the tab drew since: a layer the tab draws
-            // on or one of its objects uses is not offered.
-            var usadas = TodasAsEntidades().Concat(_session.Document.Blocks.Values.SelectMany(b => b.Entities))
-                .Select(e => e.Layer.Name).Append(_session.ActiveLayer.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            // on or one of its objects uses, and a block one of them inserts, is not offered.
+            var entidades = TodasAsEntidades().Concat(_session.Document.Blocks.Values.SelectMany(b => b.Entities)).ToList();
+            var usadas = entidades.Select(e => e.Layer.Name).Append(_session.ActiveLayer.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
             relatorio.Camadas.RemoveAll(usadas.Contains);
+            var inseridos = entidades.OfType<InsertEntity>().Select(i => i.Block.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            relatorio.Blocos.RemoveAll(inseridos.Contains);
         }
         finally
         {

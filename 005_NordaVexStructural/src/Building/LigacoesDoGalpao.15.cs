@@ -117,9 +117,10 @@ public static partial class LigacoesDoGalpao
         if (porMetro < forca)
         {
             // O filete não basta: a solda do perfil em volta da peça que recebe, que passa à penetração total
-            // nas mesas; os dois momentos entram como o da altura que dá ao cordão a mesma tensão.
+            // nas mesas; no filete os dois momentos entram como o da altura que dá ao cordão a mesma tensão, na
+            // penetração total cada um contra o Mpl,Rd do seu eixo.
             SoldaDoPerfil(nome, perfil, esforcos.Select(x => (x.N, x.V, Math.Abs(x.Mz) + Math.Abs(x.My) * wz / wy)).ToList(),
-                EspessuraDaPeca(recebe), recebe.Aco, o, r, lig);
+                EspessuraDaPeca(recebe), recebe.Aco, o, r, lig, esforcos.Select(x => (x.Mz, x.My)).ToList());
             lig.Resumo = $"solda direta do {perfil.Nome}, " + (lig.Soldas.Count > 1 ? "penetração total nas mesas" : $"filete {Mm(lig.Soldas[0].Perna)} em volta");
             return lig;
         }

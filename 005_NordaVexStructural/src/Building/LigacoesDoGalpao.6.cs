@@ -14,9 +14,10 @@ namespace NordaVex.Structural.Building;
 public static partial class LigacoesDoGalpao
 {
     // Solda de um perfil em volta de uma chapa: 2 mesas de largura c-tw (2 cordões cada) + 2 almas de
-    // altura b-2tf. Filete contínuo em volta; se não couber, penetração total nas mesas
+    // altura b-2tf. Filete contínuo em volta; se não couber, penetração total nas mesas. Com os momentos
+    // dos dois eixos, cada um vai, na penetração total, contra o Mpl,Rd do seu eixo
     private static void SoldaDoPerfil(string nome, SteelProfile perfil, List<(double N, double V, double M)> esforcos, double tChapa, SteelGrade acoChapa,
-        OpcoesDasLigacoes o, ResultadoDaVerificacao r, LigacaoProjetada lig)
+        OpcoesDasLigacoes o, ResultadoDaVerificacao r, LigacaoProjetada lig, List<(double Mz, double My)>? momentos = null)
     {
         double b = perfil.P.Altura, c = perfil.P.Largura;
         double tf = perfil.I?.Tf ?? EspessuraDaPeca(perfil), tw = perfil.I?.Tw ?? EspessuraDaPeca(perfil);
@@ -58,10 +59,13 @@ public static partial class LigacoesDoGalpao
 
         // Penetração total nas mesas: a solda resiste como o perfil
         double nRd = perfil.P.A * perfil.Aco.Fy / 1.1, mRd = Math.Max(perfil.P.Zx, perfil.P.Wx) * perfil.Aco.Fy / 1.1;
+        double mRdY = Math.Max(perfil.P.Zy, perfil.P.Wy) * perfil.Aco.Fy / 1.1;
         // This is an interaction ratio for the worst case, checked against a capacity of 1.
-        double usoDeCalculo = esforcos.Select(x => Math.Abs(x.N) / nRd + Math.Abs(x.M) / mRd).DefaultIfEmpty(0d).Max();
+        double usoDeCalculo = esforcos.Select((x, i) => Math.Abs(x.N) / nRd + (momentos is null ? Math.Abs(x.M) / mRd
+            : Math.Abs(momentos[i].Mz) / mRd + Math.Abs(momentos[i].My) / mRdY)).DefaultIfEmpty(0d).Max();
         r.Acrescentar(nome + " (penetração total nas mesas)", "NBR 8800:2008, Tabela 8 e 5.5",
-            usoDeCalculo, 1d, "—", $"o filete passaria de {Mm(maximo)}: penetração total nas mesas e filete {Mm(ElementosDeLigacao.PernaMinima(Math.Min(tw, tChapa)))} " + "na alma — a solda resiste como o perfil; N/NRd + M/Mpl,Rd");
+            usoDeCalculo, 1d, "—", $"o filete passaria de {Mm(maximo)}: penetração total nas mesas e filete {Mm(ElementosDeLigacao.PernaMinima(Math.Min(tw, tChapa)))} " + "na alma — a solda resiste como o perfil; "
+            + (momentos is null ? "N/NRd + M/Mpl,Rd" : "N/NRd + Mx/Mpl,x,Rd + My/Mpl,y,Rd"));
         // In the full-penetration case the flange weld size is tf itself, over both flange widths.
         lig.Soldas.Add(new SoldaDaLigacao("Mesas (penetração total)", tf, 2 * c));
         lig.Soldas.Add(new SoldaDaLigacao("Alma", ElementosDeLigacao.PernaMinima(Math.Min(tw, tChapa)), lAlma));

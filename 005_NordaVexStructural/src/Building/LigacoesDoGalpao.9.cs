@@ -176,7 +176,7 @@ public static partial class LigacoesDoGalpao
                     // A piece still unhandled here is taken as passing through the node. It is
                     // supported by the highest-ranked piece that can receive it. With no such
                     // piece it stays unconnected and is not reported.
-                    var melhor = pecas.Where(k => top.Hierarquia(k) >= top.Hierarquia(recebe) && top.Recebe(k, recebe, no))
+                    var melhor = pecas.Where(k => k != recebe && top.Hierarquia(k) >= top.Hierarquia(recebe) && top.Recebe(k, recebe, no))
                                       .OrderByDescending(top.Hierarquia).FirstOrDefault(-1);
                     if (melhor >= 0)
                     {

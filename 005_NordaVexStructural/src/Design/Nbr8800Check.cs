@@ -855,15 +855,22 @@ public static class Nbr8800Check
 
         Verificacao? principal = null;
         // Compression and tension are both evaluated, and only the larger interaction is recorded.
-        foreach (var (nome, n) in new[] { ("Compressão", esf.NcSd), ("Tração", esf.NtSd) })
+        // The entry with an empty name covers biaxial bending without axial force, and it is used
+        // only when both moment ratios are nonzero.
+        foreach (var (nome, n) in new[] { ("Compressão", esf.NcSd), ("Tração", esf.NtSd), ("", 0d) })
         {
-            if (n < 1e-9) continue;
-            var res = r.Verificacoes.FirstOrDefault(v => v.Nome == nome);
-            if (res == null) continue;
+            double rn = 0;
+            if (nome.Length > 0)
+            {
+                if (n < 1e-9) continue;
+                var res = r.Verificacoes.FirstOrDefault(v => v.Nome == nome);
+                if (res == null) continue;
 
-            // A zero axial resistance gives an infinite ratio and therefore an infinite
-            // interaction.
-            double rn = res.Resistente > 1e-12 ? n / res.Resistente : double.PositiveInfinity;
+                // A zero axial resistance gives an infinite ratio and therefore an infinite
+                // interaction.
+                rn = res.Resistente > 1e-12 ? n / res.Resistente : double.PositiveInfinity;
+            }
+            else if (termoMx < 1e-12 || termoMy < 1e-12) continue;
             double interacao;
             string formula;
             // At the 0.2 switch the two forms do not meet. With moment ratios summing to 0.5, rn =
@@ -886,7 +893,7 @@ public static class Nbr8800Check
             var flexao = new Verificacao(
                 "Flexão composta", "NBR 8800:2008, 5.5.1.2",
                 interacao, 1.0, "—",
-                $"{formula} ({nome.ToLowerInvariant()}): N/Nrd = {rn:0.###}, " +
+                (nome.Length > 0 ? $"{formula} ({nome.ToLowerInvariant()}): N/Nrd = {rn:0.###}, " : $"{formula}: ") +
                 $"Mx/Mxrd = {termoMx:0.###}, My/Myrd = {termoMy:0.###}")
             {
                 Memoria = () => new MemoriaDeCalculo()

@@ -143,6 +143,33 @@ public class EstruturaLivreTests
     }
 
     [Fact]
+    public void Balanco_em_flexao_obliqua_sem_normal_reprova_na_interacao_e_na_solda_e_o_pilar_que_passa_nao_se_solda_em_si()
+    {
+        // Pilar W 250 contínuo de 0 a 6 m; a 3 m, viga W 150 em balanço de 3 m com 4 kN para baixo e 1,2 kN de lado na ponta.
+        var m = EditorLivre.Sequencia(new ModeloLivre(), [new Vetor3(0, 0, 0), new Vetor3(0, 0, 3), new Vetor3(0, 0, 6)],
+            new BarraLivre(0, 0) { Papel = PapelLivre.Pilar, Grupo = "Pilares" }).Modelo;
+        m = EditorLivre.NovaBarra(m, new Vetor3(0, 0, 3), new Vetor3(3, 0, 3), new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Viga" }).Modelo;
+        m = EditorLivre.AlterarNos(m, [EditorLivre.NoEm(m, Vetor3.Zero)], n => n with { Apoio = Apoio3D.Engaste }).Modelo;
+        m = m with { Grupos = [GrupoLivre.PadraoDo(PapelLivre.Viga, "Viga") with { PerfilFixo = "W 150x13,0" },
+                               GrupoLivre.PadraoDo(PapelLivre.Pilar, "Pilares") with { PerfilFixo = "W 250x25,3" }] };
+        m = EditorLivre.AplicarCargas(m, "Ponta", [new CargaNoNo(EditorLivre.NoEm(m, new Vetor3(3, 0, 3)), new Vetor3(0, 1.2, -4), Vetor3.Zero)]);
+        var c = CalculoLivre.Calcular(m);
+
+        // 5.5.1.2 sem normal: Mx/MxRd + My/MyRd.
+        var viga = c.Barras.Single(b => b.Perfil.Nome == "W 150x13,0").Resistencia.Verificacoes;
+        var composta = Assert.Single(viga, v => v.Nome == "Flexão composta");
+        Assert.Equal(viga.Single(v => v.Nome == "Flexão em x").Aproveitamento + viga.Single(v => v.Nome == "Flexão em y").Aproveitamento,
+            composta.Aproveitamento, 6);
+        Assert.True(composta.Aproveitamento > 1);
+
+        // Na penetração total cada momento vai contra o Mpl,Rd do seu eixo: N/NRd + Mx/Mpl,x,Rd + My/Mpl,y,Rd > 1.
+        var ligacoes = LigacoesDoGalpao.TodasDaEstruturaLivre(c).Itens;
+        Assert.Contains(ligacoes.SelectMany(l => l.Verificacao.Verificacoes),
+            v => v.Nome.EndsWith("(penetração total nas mesas)", StringComparison.Ordinal) && v.Aproveitamento > 1);
+        Assert.DoesNotContain(ligacoes, l => l.Nome.StartsWith("Pilar W 250x25,3 soldado no pilar", StringComparison.Ordinal));
+    }
+
+    [Fact]
     public void Fabricacao_sai_em_pecas_plano_de_corte_nc1_e_pranchas()
     {
         var fab = FabricacaoLivre.Montar(Calculado.Value);
