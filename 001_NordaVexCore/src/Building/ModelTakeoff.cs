@@ -126,7 +126,7 @@ public static class ModelTakeoff
             {
                 MeasureRule.AreaLiquida or MeasureRule.AreaDeFace => areaM2 * camada.Coef,
                 // Verga e peitoril: o vão somado à folga de apoio de cada lado.
-                MeasureRule.Comprimento => (larguraM + vao.Tipo.FolgaDeApoioM) * camada.Coef,
+                MeasureRule.Comprimento => (larguraM + 2 * vao.Tipo.FolgaDeApoioM) * camada.Coef,
                 MeasureRule.Contagem => camada.Coef,
                 _ => 0
             };
