@@ -302,9 +302,9 @@ public static class PlanComposer
         var origem = comodos.Where(c => c.Papel == RoomRole.Circulacao).OrderByDescending(c => c.AreaM2).FirstOrDefault()
             ?? comodos.Where(c => c.Papel == RoomRole.Social).OrderByDescending(c => c.AreaM2).FirstOrDefault()
             ?? comodos.OrderByDescending(c => c.AreaM2).First();
-        // Rooms are identified by name. Two rooms with the same name count as one for
+        // Rooms are identified by instance. Two rooms with the same name still count as two for
         // connectivity.
-        var alcancados = new HashSet<string> { origem.Nome };
+        var alcancados = new HashSet<ComodoColocado>(ReferenceEqualityComparer.Instance) { origem };
         var fila = new Queue<ComodoColocado>();
         fila.Enqueue(origem);
         while (fila.Count > 0)
@@ -312,15 +312,15 @@ public static class PlanComposer
             var atual = fila.Dequeue();
             // ToList takes a snapshot of the neighbours before anything in this round is marked as
             // reached. Neighbours are tried from the longest border down.
-            foreach (var (comodo, fronteira) in comodos.Where(c => !alcancados.Contains(c.Nome))
+            foreach (var (comodo, fronteira) in comodos.Where(c => !alcancados.Contains(c))
                 .Select(c => (c, Fronteira(atual, c)))
                 .Where(x => x.Item2 is not null)
                 .OrderByDescending(x => x.Item2!.Value.Comprimento)
                 .ToList())
             {
-                // This guards against a name that was already marked earlier in this same
+                // This guards against a room that was already marked earlier in this same
                 // snapshot.
-                if (alcancados.Contains(comodo.Nome)) continue;
+                if (alcancados.Contains(comodo)) continue;
                 var (meio, comprimento) = fronteira!.Value;
                 // A border too short for an opening is skipped here. The room can still be reached
                 // later through another neighbour.
@@ -328,7 +328,7 @@ public static class PlanComposer
                 // The room counts as reached even if no wall accepts the door, so the door count
                 // can be lower than the number of connections.
                 if (Hospedar(paredes, meio, tipo, metrosPorUnidade, 0)) resultado.Portas++;
-                alcancados.Add(comodo.Nome);
+                alcancados.Add(comodo);
                 fila.Enqueue(comodo);
             }
         }
@@ -459,6 +459,9 @@ public static class PlanComposer
         // The opening is pulled back inside the margins instead of being rejected when the point
         // falls near the ends.
         var ponto = Math.Clamp(posicao, margem, comprimento - margem);
+        // Um vão que invadiria outro já hospedado nessa parede não cabe.
+        if (melhor.Vaos.Any(v => Math.Abs(v.Posicao - ponto) < metade + (v.Tipo.LarguraM > 0 ? v.Tipo.LarguraM : 0.8) / 2 / metrosPorUnidade))
+            return false;
         melhor.Vaos.Add(new OpeningElement { Tipo = tipo, Pavimento = melhor.Pavimento, Posicao = ponto, PeitorilM = peitoril });
         return true;
     }
