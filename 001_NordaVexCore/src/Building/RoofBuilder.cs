@@ -79,7 +79,10 @@ public static class RoofBuilder
             {
                 // The slope is stored as a fraction and is turned back into a percentage, so 0.5
                 // becomes 50.
-                resultado.Add(new AguaDoTelhado(plano.Aresta, area, plano.Declive * 100.0));
+                var aresta = GeometryUtils.SignedPolygonArea(contorno.ToList()) < 0.0
+                    ? (poligono.Count - 2 - plano.Aresta + poligono.Count) % poligono.Count
+                    : plano.Aresta;
+                resultado.Add(new AguaDoTelhado(aresta, area, plano.Declive * 100.0));
             }
         }
 
