@@ -48,11 +48,11 @@ public static class Compatibilizacao
         List<Conflito> conflitos = new();
 
         void Reportar(TipoDeConflito tipo, BuildingElement a, BuildingElement b, Point2 onde,
-                      string descricao, string? norma, bool grave)
+                      string descricao, string? norma, bool grave, string? variante = null)
         {
             // Acceptance is matched only through the key, so anything that changes Chave's inputs
             // or format turns every stored accepted clash back to open.
-            string chave = Chave(tipo, a.Id, b.Id, onde, m);
+            string chave = Chave(tipo, a.Id, b.Id, onde, m) + variante;
             conflitos.Add(new Conflito(chave, tipo, a.Id, b.Id, onde, descricao, norma, grave,
                                        modelo.ConflitosAceitos.Contains(chave) ? EstadoDoConflito.Aceito
                                                                                : EstadoDoConflito.Aberto));
@@ -183,11 +183,11 @@ public static class Compatibilizacao
                 if (modelo.Buscar(r1) is not BuildingElement de)
                     continue;
                 // The clash is reported on the later hole's network and location, so its key stays
-                // tied to that hole.
+                // tied to that hole, with a suffix that keeps it apart from the hole's own clash.
                 Reportar(TipoDeConflito.RedeNaViga, de, viga, onde1,
                     $"furos próximos na mesma viga ({viga.Tipo.Nome}): {N1(sobra * 100)} cm entre faces; o mínimo é 2h = {N1(2 * largura * 100)} cm " +
                     "para dispensar a verificação — um conjunto de furos muito próximos deve ser tratado como abertura.",
-                    "NBR 6118:2026, 13.2.5.1 (c) e 13.2.5", grave: true);
+                    "NBR 6118:2026, 13.2.5.1 (c) e 13.2.5", grave: true, variante: "|espacamento");
             }
         }
 
