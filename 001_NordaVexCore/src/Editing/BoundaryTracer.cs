@@ -62,15 +62,12 @@ public static class BoundaryTracer
         if (!AchouPrimeiroTrecho(partidos, pontoInterno, out var de, out var para))
             return null;
 
-        // Ambas as orientações para o primeiro trecho — uma para cada lado
-        // do trecho atingido pelo raio.
-        var orientacoes = new[]
-        {
-            (de, para),
-            (para, de),
-        };
-        // The first orientation whose polygon contains the point wins, so the order of the array
-        // decides ties.
+        // Só a orientação do primeiro trecho que deixa o ponto à esquerda
+        // do trecho atingido pelo raio (o percurso vira sempre à esquerda).
+        var orientacoes = de.Y < para.Y
+            ? new[] { (de, para) }
+            : new[] { (para, de) };
+        // The polygon is accepted only if it contains the point.
         foreach (var (partida, segundo) in orientacoes)
         {
             var poligono = Caminhar(malha, partida, segundo);
