@@ -184,9 +184,10 @@ public static class ModifyBuilders
 
         double total = Comprimento(alvo);
 
-        // Only interior points are produced, partes − 1 of them: with 4 parts of a 100-unit line
-        // they fall at 25, 50 and 75.
-        for (int i = 1; i < partes; i++)
+        // An open figure gets only interior points, partes − 1 of them: with 4 parts of a 100-unit
+        // line they fall at 25, 50 and 75. A closed figure also gets its start point, partes in all.
+        int inicio = alvo is CircleEntity || alvo is PolylineEntity { IsClosed: true } ? 0 : 1;
+        for (int i = inicio; i < partes; i++)
             if (PontoNaDistancia(alvo, total * i / partes) is { } p)
                 pontos.Add(p);
 
