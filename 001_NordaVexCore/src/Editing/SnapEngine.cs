@@ -411,6 +411,13 @@ public class SnapEngine {
     /// </summary>
     private static SnapPoint? ProcurarInterseccao(Point2 cursor, double tolerancia, List<Entity> candidatas) {
         List<(Point2 a, Point2 b)> segs = [];
+        // Curve of each segment (-1 for straight pieces): chords of one curve only meet at their joints.
+        List<int> curvaDe = [];
+        int curvas = 0;
+        void marcar(bool curva) {
+            int id = curva ? curvas++ : -1;
+            while (curvaDe.Count < segs.Count) { curvaDe.Add(id); }
+        }
         foreach (var e in candidatas) {
             switch (e) {
                 case LineEntity l: segs.Add((l.Start, l.End)); break;
@@ -418,7 +425,7 @@ public class SnapEngine {
                     // arcos RESOLVIDOS com bulge: cordas retas são aproximação do arco,
                     // e a interseccção caía a até 1 % do raio para fora do desenho.
                     foreach (var tr in Trechos(p)) {
-                        if (!tr.EhArco) { segs.Add((tr.A, tr.B)); continue; }
+                        if (!tr.EhArco) { segs.Add((tr.A, tr.B)); marcar(false); continue; }
                         // Same ordering rule as NaVarredura: clockwise arcs are discretised from
                         // their far end.
                         if (tr.Arco.SweepAngle >= 0) {
@@ -428,14 +435,16 @@ public class SnapEngine {
                             AcrescentarCurva(segs, tr.Arco.Center, tr.Arco.Radius,
                                 tr.Arco.StartAngle + tr.Arco.SweepAngle, tr.Arco.StartAngle);
                         }
+                        marcar(true);
                     }
                     break;
-                case ArcEntity a: AcrescentarCurva(segs, a.Center, a.Radius, a.StartAngle, a.EndAngle); break;
-                case CircleEntity c: AcrescentarCurva(segs, c.Center, c.Radius, 0, Math.PI * 2); break;
+                case ArcEntity a: AcrescentarCurva(segs, a.Center, a.Radius, a.StartAngle, a.EndAngle); marcar(true); break;
+                case CircleEntity c: AcrescentarCurva(segs, c.Center, c.Radius, 0, Math.PI * 2); marcar(true); break;
             }
             // Checked only after an entity is fully added, so the list can pass 600 by one
             // entity's segments. The pair loop below is quadratic: 600 segments already means
             // about 180,000 pairs.
+            marcar(false);
             if (segs.Count > 600) { break; } // otimização
         }
 
@@ -443,6 +452,7 @@ public class SnapEngine {
         double melhorD = tolerancia;
         for (int i = 0; i < segs.Count; i++) {
             for (int j = i + 1; j < segs.Count; j++) {
+                if (curvaDe[i] >= 0 && curvaDe[i] == curvaDe[j]) { continue; }
                 var pt = GeometryUtils.SegmentIntersection(segs[i].a, segs[i].b, segs[j].a, segs[j].b);
                 if (pt == null) { continue; }
                 double d = cursor.DistanceTo(pt.Value);
