@@ -204,9 +204,13 @@ public static class TrimBuilder
         foreach (var p in cruzamentos)
         {
             double t = ParametroNaPolilinha(polilinha, p, trechos);
+            // On a closed polyline the first vertex is no end, so a crossing there is a cut at 0.
+            if (polilinha.IsClosed && t > trechos - 1e-9) t = 0;
             // The parameter runs 0..trechos. For example, 3 open spans give 0..3, and 1.5 is the
-            // middle of the second span.
-            if (t > 1e-9 && t < trechos - 1e-9) cortes.Add(t);
+            // middle of the second span. A crossing on a vertex, reported by both its spans, counts
+            // once.
+            if ((t > 1e-9 || polilinha.IsClosed) && t < trechos - 1e-9 && !cortes.Any(c => Math.Abs(c - t) < 1e-9))
+                cortes.Add(t);
         }
         if (cortes.Count == 0) return null;
         cortes.Sort();
@@ -215,10 +219,18 @@ public static class TrimBuilder
         // is off the polyline.
         double tClique = ParametroNaPolilinha(polilinha, clique, trechos);
         var (inicio, fim) = TrechoAoRedor(cortes, tClique, 0.0, trechos);
+        if (polilinha.IsClosed)
+        {
+            // On a closed polyline the first vertex is no cut: the clicked span wraps around to
+            // the crossing on the other side, and one crossing alone cannot bound a span.
+            if (cortes.Count < 2) return null;
+            if (tClique < cortes[0]) inicio = cortes[^1] - trechos;
+            if (tClique > cortes[^1]) fim = cortes[0] + trechos;
+        }
 
         // Only straight spans can be split by linear interpolation here, so a cut inside a bulged
         // span refuses the whole trim.
-        if (TemCurvaturaEm(polilinha, inicio) || TemCurvaturaEm(polilinha, fim))
+        if (TemCurvaturaEm(polilinha, (inicio + trechos) % trechos) || TemCurvaturaEm(polilinha, fim % trechos))
         {
             motivo = "o corte cairia num trecho curvo da polilinha, que ainda não é suportado";
             return null;
