@@ -101,7 +101,7 @@ public static class MultifilarBuilder
             x0, yLegenda, h * 0.8, false);
 
         // Feeder from the main breaker down to the busbars.
-        Linha(xFase, yPrincipal - h * 1.3 - (alturaEntrada.Exigido ? h * 3 : 0), xFase, yBarramentos);
+        Linha(xFase, yPrincipal - (alturaEntrada.Exigido ? h * 3 : h * 1.3), xFase, yBarramentos);
 
         // One column per circuit, in rows of CircuitosPorFileira.
         for (var fileira = 0; fileira < fileiras; fileira++)
