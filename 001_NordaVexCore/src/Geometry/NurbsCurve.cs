@@ -53,7 +53,7 @@ public static class NurbsCurve
 
             // Evita o extremo exato do parâmetro, onde as funções base de grau zero (intervalo
             // semiaberto) se anulam.
-            if (i == segmentos) t = t1 - 1e-12;
+            if (i == segmentos) t = Math.BitDecrement(t1);
 
             pontos.Add(Avaliar(controle, pesos, p, nosUsados, t));
         }
