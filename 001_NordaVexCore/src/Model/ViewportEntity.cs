@@ -278,7 +278,8 @@ public sealed class ViewportEntity : Entity
         ViewHeight = escalaAtual > 1e-12 ? (Height / escalaAtual) : ViewHeight;
 
         // O canto fixo continua mostrando o mesmo ponto do modelo.
-        ViewCenter = new Point2(ancoraModelo.X - (ancora.X - Center.X) / Escala, ancoraModelo.Y - (ancora.Y - Center.Y) / Escala);
+        var (dx, dy) = Girar((ancora.X - Center.X) / Escala, (ancora.Y - Center.Y) / Escala, Giro);
+        ViewCenter = new Point2(ancoraModelo.X - dx, ancoraModelo.Y - dy);
 
         MarcarFormaAlterada();
     }
