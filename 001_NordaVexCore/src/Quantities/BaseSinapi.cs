@@ -146,6 +146,12 @@ public sealed record BaseSinapi
                 continue;
             }
             var (l0, cod, desc, uni, col) = cab.Value;
+            if (temPorEstado && !linhas.Skip(Math.Max(0, l0 - 3)).Take(l0 - Math.Max(0, l0 - 3) + 1)
+                    .Any(l => Normalizar(l.GetValueOrDefault(col, "")) == estado))
+            {
+                semColuna = $"A planilha não tem a coluna do estado {estado}.";
+                continue;
+            }
 
             for (int r = l0 + 1; r < linhas.Count; r++)
             {
