@@ -30,6 +30,18 @@ public static class BibliotecaDeTipos
         { return new List<ElementType>(); }  // mesma coisa; a sessão segue com os de fábrica
     }
 
+    private static List<ElementType>? LerParaRegravar()
+    {
+        try
+        {
+            return File.Exists(Caminho)
+                ? ModelStore.TiposDeJson(File.ReadAllText(Caminho))
+                : new List<ElementType>();
+        }
+        catch (Exception)
+        { return null; }
+    }
+
     /// <summary>False quando o disco não aceitou — diálogo dizendo que os tipos valem só hoje.</summary>
     public static bool Gravar(IEnumerable<ElementType> tipos)
     {
@@ -46,24 +58,27 @@ public static class BibliotecaDeTipos
     /// <summary>Guarda um tipo, trocando o de mesmo Id. Devolve a lista inteira para o painel reusá-la.</summary>
     public static List<ElementType> Guardar(ElementType tipo)
     {
-        // Ler swallows its errors, so a corrupt file reads as empty. Saving then overwrites it
-        // with just this one type.
-        var lista = Ler();
+        // An unreadable file is left untouched; the type then lives only in this session's list.
+        var lista = LerParaRegravar();
+        bool gravavel = lista != null;
+        lista ??= new List<ElementType>();
         // Ids are compared ignoring case, so "Muro" replaces "MURO" and the two can never sit side
         // by side.
         int i = lista.FindIndex(t => string.Equals(t.Id, tipo.Id, StringComparison.OrdinalIgnoreCase));
         if (i >= 0) lista[i] = tipo; else lista.Add(tipo);
         // The result of Gravar is ignored. Even when the disk refuses the write, the caller gets
         // the updated list as if it had been stored.
-        Gravar(lista);
+        if (gravavel) Gravar(lista);
         return lista;
     }
 
     public static List<ElementType> Remover(string id)
     {
-        var lista = Ler();
+        var lista = LerParaRegravar();
+        bool gravavel = lista != null;
+        lista ??= new List<ElementType>();
         lista.RemoveAll(t => string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase));
-        Gravar(lista);
+        if (gravavel) Gravar(lista);
         return lista;
     }
 
