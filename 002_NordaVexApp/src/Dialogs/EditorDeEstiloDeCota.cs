@@ -69,8 +69,8 @@ public static class EditorDeEstiloDeCota
         var janela = new Window
         {
             Title = "Estilo de cota",
-            Width = 780,
-            SizeToContent = SizeToContent.Height,
+            MinWidth = 780,
+            SizeToContent = SizeToContent.WidthAndHeight,
             ResizeMode = ResizeMode.NoResize,
             ShowInTaskbar = false,
             WindowStartupLocation = WindowStartupLocation.CenterScreen
