@@ -35,17 +35,17 @@ public static class DocumentRenderer
 
     /// <summary>padrões de hachura do desenho que está sendo feito. Como <see cref="_estilosDeTexto"/>,
     /// um membro estático por ser lido por toda a cadeia encadeada de <c>DrawEntity</c>.</summary>
-    private static HatchPatternTable _padroes = new();
+    [ThreadStatic] private static HatchPatternTable _padroes = new();
 
     /// <summary>desenho de impressão: nada de molduras da tela.</summary>
     [ThreadStatic] private static bool _paraImpressao;
 
     /// <summary>os objetos do modelo que pertencem a um elemento são pintados na cor de realce.</summary>
-    private static bool _realcarModelo;
+    [ThreadStatic] private static bool _realcarModelo;
 
     /// <summary>o que o chamador mandou escurecer (por exemplo, objetos que não podem ser usados):
     /// sai em cinza em vez da cor própria.</summary>
-    private static Func<NordaVex.Core.Model.Entity, bool>? _apagada;
+    [ThreadStatic] private static Func<NordaVex.Core.Model.Entity, bool>? _apagada;
 
     /// <summary>o modo de cor da saída atual — <c>Atual</c> quando quem grava não pede outro.</summary>
     [ThreadStatic] private static NordaVex.Core.Output.PlotColorMode _modoDeCor;
@@ -822,7 +822,7 @@ public static class DocumentRenderer
             }
             else
             {
-                linhas = HatchLineBuilder.Gerar(_padroes.Get(h.PatternName), h.Loops, h.PatternScale, h.PatternAngle);
+                linhas = HatchLineBuilder.Gerar((_padroes ??= new()).Get(h.PatternName), h.Loops, h.PatternScale, h.PatternAngle);
             }
         }
         if (linhas is { Count: > 0 })
@@ -963,9 +963,9 @@ public static class DocumentRenderer
         var escala = img.Contrast / 50f;
         var desvio = (img.Brightness - 50) / 50f;
         // Contrast scales each channel around mid-grey, and brightness shifts it. For a contrast
-        // of 75 and a brightness of 50, the scale is 1.5 and the bias is −63.75, so 128 maps to
-        // about 128 while the extremes spread apart.
-        var bias = (0.5f - 0.5f * escala + desvio) * 255f;
+        // of 75 and a brightness of 50, the scale is 1.5 and the bias is −0.25 (offsets are in the
+        // 0..1 range), so 128 maps to about 128 while the extremes spread apart.
+        var bias = 0.5f - 0.5f * escala + desvio;
         pincel.ColorFilter = SKColorFilter.CreateColorMatrix(
         [
             escala, 0, 0, 0, bias,
