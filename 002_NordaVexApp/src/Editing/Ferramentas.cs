@@ -155,7 +155,7 @@ public class RectangleTool : Tool
     public override string Prompt =>
         _primeiro.HasValue ? "RETÂNGULO: clique no canto oposto" : "RETÂNGULO: clique no primeiro canto (Esc cancela)";
 
-    public override Point2? ReferencePoint => null;
+    public override Point2? ReferencePoint => _primeiro;
 
     public override void Click(Point2 ponto)
     {
