@@ -55,6 +55,10 @@ public sealed class KeywordCollection
         foreach (var k in _palavras)
             if (TextNormalizer.Normalizar(k.Gatilho) == t) { nome = k.Nome; return true; }
 
+        // A whole name typed exactly wins over prefixes, even when it is a prefix of another name.
+        foreach (var k in _palavras)
+            if (TextNormalizer.Normalizar(k.Nome) == t) { nome = k.Nome; return true; }
+
         // Name prefixes count only when exactly one name matches. With Linha and Lado, "LA" gives
         // Lado, while "L" falls through to the triggers above.
         var noPrefixo = _palavras.Where(k => TextNormalizer.Normalizar(k.Nome).StartsWith(t, System.StringComparison.Ordinal)).ToList();
