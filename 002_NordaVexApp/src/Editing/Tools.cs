@@ -404,6 +404,7 @@ public class ContinuousDimensionTool : Tool
     // Herdado da cota que iniciou a fiada: o ângulo, o afastamento e o estilo.
     private readonly double _angulo;
     private readonly double _afastamento;
+    private readonly Point2 _origemDaFiada;
     private readonly DimensionStyle _estilo;
     private int _quantas;
     private readonly bool _daMesmaBase;
@@ -420,6 +421,7 @@ public class ContinuousDimensionTool : Tool
         // stack always measures from the anchor's first point, because Click never moves the start
         // point in that mode.
         _partida = daMesmaBase ? baseDaFiada.First : baseDaFiada.Second;
+        _origemDaFiada = baseDaFiada.First;
         _angulo = baseDaFiada.MeasurementAngle;
         // An anchor with no style falls back to the document's current dimension style, so Montar
         // always has a style to size the arrows.
@@ -473,6 +475,9 @@ public class ContinuousDimensionTool : Tool
         // para os números não se amontoarem.
         var afastamento = _daMesmaBase
             ? _afastamento + (_afastamento < 0 ? -1 : 1) * _degrau * (_quantas + 1) : _afastamento;
+        // The offset is measured from the anchor's first point, so the line stays on the run's line.
+        afastamento -= (_partida.X - _origemDaFiada.X) * sentido.Item1 +
+                       (_partida.Y - _origemDaFiada.Y) * sentido.Item2;
         return new DimensionEntity
         {
             Layer = Session.ActiveLayer,
