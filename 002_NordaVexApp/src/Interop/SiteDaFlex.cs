@@ -38,7 +38,7 @@ public static class SiteDaFlex
     // Pede ao sistema a lista de composições (ação `composicoes`) e a devolve num CompositionLibrary. O erro volta para mostrar ao usuário.
     public static async Task<(CompositionLibrary? Biblioteca, string? Erro)> BaixarComposicoesAsync(string site, string? token = null)
     {
-        var resposta = await PedirAsync(HttpMethod.Get, Endereco(site) + "?acao=composicoes", null, token);
+        var resposta = await PedirAsync(HttpMethod.Get, Endereco(site) is { Length: > 0 } endereco ? endereco + "?acao=composicoes" : "", null, token);
         if (!resposta.Ok) return (null, resposta.Erro);
         // A successful answer always carries its JsonDocument, and this method owns it and
         // disposes it here.
