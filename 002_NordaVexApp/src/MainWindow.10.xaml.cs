@@ -82,9 +82,9 @@ public partial class MainWindow : Window
         // The hatch colour is always taken from the active layer, whatever the selection's colours
         // are.
         hachura.Color = _session.ActiveLayer.Color; // herda a cor da camada
-        if (!cheio)
+        if (!cheio && !_ultimoPadraoDeHachura.Equals("SOLID", StringComparison.OrdinalIgnoreCase))
         {
-            // No modo leve, usa o último padrão e a última escala de hachura.
+            // No modo leve, usa o último padrão (se não for o cheio) e a última escala de hachura.
             hachura.PatternName = _ultimoPadraoDeHachura;
             hachura.PatternScale = _ultimaEscalaDeHachura;
         }
