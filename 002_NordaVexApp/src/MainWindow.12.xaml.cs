@@ -363,18 +363,23 @@ public partial class MainWindow
         if (!confirmado)
             return;
 
-        var camada = new Layer
+        Layer? camada = _session.Document.Layers.FirstOrDefault(l =>
+            string.Equals(l.Name, nomeCamada, StringComparison.OrdinalIgnoreCase));
+        if (camada is null)
         {
-            Name = nomeCamada,
-            Color = new ColorRgb(128, 128, 128),
-            LineWeightMm = 0.09,
-            IsLocked = true,
-        };
-        // The layer is added outside the undoable command. Ctrl+Z removes the copies but not the
-        // layer.
-        _session.Document.Layers.Add(camada);
-        // The layer list is kept sorted by name, ignoring case, so the new layer lands in order.
-        _session.Document.Layers.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+            camada = new Layer
+            {
+                Name = nomeCamada,
+                Color = new ColorRgb(128, 128, 128),
+                LineWeightMm = 0.09,
+                IsLocked = true,
+            };
+            // The layer is added outside the undoable command. Ctrl+Z removes the copies but not the
+            // layer.
+            _session.Document.Layers.Add(camada);
+            // The layer list is kept sorted by name, ignoring case, so the new layer lands in order.
+            _session.Document.Layers.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+        }
 
         var copias = new List<Entity>(origem.Entities.Count);
         foreach (Entity orig in origem.Entities)
