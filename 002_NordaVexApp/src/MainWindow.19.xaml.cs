@@ -582,9 +582,15 @@ public partial class MainWindow : Window
         }
         // The element's floor name is rewritten to the resolved floor before takeoff, so a name
         // that no longer matches any floor, or differs only in case, is measured on the fallback
-        // floor; note that this writes to the live element, not to a copy.
+        // floor; the live element's original name and floor id are restored once the takeoff is
+        // done.
+        (string pavimentoOriginal, Guid idOriginal) = (elemento.Pavimento, elemento.PavimentoId);
         elemento.Pavimento = pavimento.Nome;
-        folha.Acrescentar(elemento);
-        return ModelTakeoff.Levantar(folha, _ultimaUnidade);
+        try
+        {
+            folha.Acrescentar(elemento);
+            return ModelTakeoff.Levantar(folha, _ultimaUnidade);
+        }
+        finally { (elemento.Pavimento, elemento.PavimentoId) = (pavimentoOriginal, idOriginal); }
     }
 }
