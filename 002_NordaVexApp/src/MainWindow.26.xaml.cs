@@ -243,11 +243,9 @@ private sealed class Contexto : IFlexContexto {
                         if (paredesCriadas <= 0) continue;
                         DesfazerUltimaParede();
                         paredesCriadas--;
-                        var anterior = Modelo.Elementos.OfType<WallElement>().LastOrDefault();
-                        // Takes the last wall in the whole model, not only this chain, so after
-                        // undoing back to a chain's first wall the next point continues from that
-                        // wall's end even if it was drawn earlier; with no walls left it falls
-                        // back to the anchor.
+                        var anterior = paredesCriadas > 0 ? Modelo.Elementos.OfType<WallElement>().LastOrDefault() : null;
+                        // Takes the last wall in the model only while this command still has
+                        // walls of its own; once they are all undone it falls back to the anchor.
                         continuacao = anterior?.Fim ?? ancora;
                         continue;
                 }
