@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         // With no drawing open, only commands that do not touch _session may run; every other case
         // below dereferences _session, so a command added to the switch that needs no drawing must
         // also be listed here or it will be refused.
-        if (_session == null && comando is not (AppCommand.Abrir or AppCommand.NovoDesenho or AppCommand.Ajuda or AppCommand.Painel
+        if (_session == null && comando is not (AppCommand.Abrir or AppCommand.NovoDesenho or AppCommand.NovoProjeto or AppCommand.Ajuda or AppCommand.Painel
             or AppCommand.Engates or AppCommand.ConfigurarSistema or AppCommand.Guia or AppCommand.Sair
             or AppCommand.MinhaLicenca or AppCommand.Atualizacoes or AppCommand.DadosDoEscritorio
             or AppCommand.PrimeirosPassos or AppCommand.Suporte))
