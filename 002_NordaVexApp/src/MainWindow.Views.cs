@@ -193,10 +193,10 @@ public partial class MainWindow
             // sentido is 1 at the start and -1 at the end, so both triangles step inward along the
             // line by one arm length.
             var base_ = new Point2(ponta.X + ux * braco * sentido, ponta.Y + uy * braco * sentido);
-            // The triangle's two base corners sit 0.35 arm on either side of the line. Together
-            // with the tip at the line's end, they make a marker that straddles the cut line.
+            // The triangle's base runs from the line out 0.35 arm toward the viewing side. Together
+            // with the tip at the line's end, it makes a marker on the side the section looks at.
             var seta = new Point2(base_.X + nx * braco * 0.35, base_.Y + ny * braco * 0.35);
-            var ponta_ = new Point2(base_.X - nx * braco * 0.35, base_.Y - ny * braco * 0.35);
+            var ponta_ = base_;
 
             pecas.Add(new PolylineEntity
             {
