@@ -132,6 +132,9 @@ public partial class MainWindow
         ExecutarComandoInterativo(porta ? "PORTA" : "JANELA", async ctx =>
         {
             var tipo = TipoDeVao(porta);
+            // A fixed clearance is reset when the command starts, so each command starts centred
+            // unless Folga is chosen.
+            FolgaFixa = null;
             // Every option changes a setting and then asks again. Only a placed point, a cancel or
             // an error ends the command.
             while (true)
@@ -212,9 +215,6 @@ public partial class MainWindow
                 // inserting.
                 if (r.Status != Cancelado.OK) return null;
 
-                // A fixed clearance is reset before asking for the point, so each point phase
-                // starts centred unless Folga is chosen again.
-                FolgaFixa = null;
                 while (true)
                 {
                     var clique = await ctx.GetPointAsync(new PromptPointOptions(
@@ -389,8 +389,8 @@ public partial class MainWindow
         var afastamento = meia * 3;
         // The dimensions cover 0 to t0 and t1 to the wall length. An opening touching an end gives
         // a zero span, which is skipped.
-        CotaDeApoio(canvas, traco, parede, 0, t0, afastamento, onde.AteOInicio);
-        CotaDeApoio(canvas, traco, parede, t1, parede.Comprimento, afastamento, onde.AteOFim);
+        CotaDeApoio(canvas, traco, parede, 0, t0, afastamento, t0);
+        CotaDeApoio(canvas, traco, parede, t1, parede.Comprimento, afastamento, parede.Comprimento - t1);
     }
 
     /// <summary>Uma cota de apoio: a linha com dois tra&#231;os de ponta e a medida em cima. S&#243; se
