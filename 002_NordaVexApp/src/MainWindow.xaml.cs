@@ -775,10 +775,10 @@ namespace NordaVex.App
             // The tab is removed from the list before Dispose, so no refresh triggered later can
             // reach a disposed tab through _abas.
             aba.Dispose();
-            // _aba is cleared first so AtivarAba sees a change of tab and the teardown of the old
-            // one is skipped: Abandonar is not called on a disposed tab. The null passed when no
-            // tabs remain hides the tab bar and the sheet bar.
-            if ((object)_aba == (object)aba) { _aba = null; AtivarAba(_abas.Count == 0 ? null : _abas[System.Math.Clamp(posicao, 0, _abas.Count - 1)]); }
+            // _aba is cleared first so Abandonar is not called on a disposed tab. When no tabs
+            // remain, AtivarAba(null) sees no change of tab, so the rest of the teardown is done
+            // here. The null passed when no tabs remain hides the tab bar and the sheet bar.
+            if ((object)_aba == (object)aba) { _aba = null; if (_abas.Count == 0) { LimparSobreposicao(); EncerrarTransacao(); _tool = null; _comandoRodando = false; _comandoAtual++; CanvasView.Cursor = System.Windows.Input.Cursors.Arrow; } AtivarAba(_abas.Count == 0 ? null : _abas[System.Math.Clamp(posicao, 0, _abas.Count - 1)]); }
             else { AtualizarBarraDeAbas(); }
             return true;
         }
