@@ -231,8 +231,11 @@ public sealed class DocaDePaletas
                 return;
             }
             e.Cancel = true;
-            Prender(paleta);
-            Remontar();
+            janela.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                Prender(paleta);
+                Remontar();
+            }));
         };
 
         _soltas[paleta] = janela;
