@@ -160,6 +160,7 @@ internal sealed class Galpao3DRenderer
         var melhorProf = double.MaxValue;
         foreach (var b in m.Modelo.Barras)
         {
+            if (b.Grupo == "Telha (diafragma)") continue;
             var a = tela[b.Inicio.Id]; var c = tela[b.Fim.Id];
             // Ends at or behind the camera plane do not project usefully, so such members can
             // never be picked. The drawing skips them the same way.
