@@ -56,10 +56,14 @@ namespace NordaVex.App.Structural
             }
 
             /// <summary>
-            /// If padrao is null this passes null to AplicarMarcados, whose HashSet constructor
-            /// throws on a null collection.
+            /// If padrao is null there is no default list to restore, so the selection is left
+            /// as it is.
             /// </summary>
-            internal void RestaurarPadrao() => AplicarMarcados(padrao);
+            internal void RestaurarPadrao()
+            {
+                if (padrao != null)
+                    AplicarMarcados(padrao);
+            }
 
             /// <summary>
             /// Checks every profile of every type offered for the group, not every profile in the
