@@ -381,9 +381,9 @@ public partial class JanelaEstrutural : Window
     private void ListaDeNumeros(string rotulo, IReadOnlyList<double> valores, Action<IReadOnlyList<double>> aplicar)
     {
         var caixa = new TextBox { Text = string.Join("; ", valores.Select(Fmt)), Width = 240, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-        // Both ';' and ',' split entries. Anything that does not parse is dropped without notice,
+        // Only ';' splits entries. Anything that does not parse is dropped without notice,
         // so an empty box yields an empty list.
-        void Aplicar() => aplicar(caixa.Text.Split(';', ',')
+        void Aplicar() => aplicar(caixa.Text.Split(';')
                                       .Select(t => double.TryParse(t, NumberStyles.Float, Pt, out var d) ? d : (double?)null)
                                       .OfType<double>().ToList());
         // The list is applied both on Enter and when focus leaves. Either way the count updates
