@@ -371,6 +371,14 @@ public partial class JanelaEstrutural : Window
             MostrarResultadosPossiveis();   // o que já existia continua valendo
             return false;
         }
+        catch (Exception erro)
+        {
+            if (geracao != _geracaoDoCalculo) return false;
+            TerminarCalculo();
+            StatusText.Text = "Não deu para calcular: " + erro.Message;
+            MostrarResultadosPossiveis();   // o que já existia continua valendo
+            return false;
+        }
     }
 
     private void ComecarCalculo(bool pedido)
