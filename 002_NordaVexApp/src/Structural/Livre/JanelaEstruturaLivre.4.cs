@@ -123,10 +123,9 @@ public partial class JanelaEstruturaLivre : Window
             var papeis = papel.Text.Trim().Length == 0 ? null : new HashSet<PapelLivre>([(PapelLivre)papel.SelectedIndex]);
             var perfis = perfil.Text.Trim().Length == 0 ? null : new HashSet<string>([perfil.Text.Trim()], StringComparer.OrdinalIgnoreCase);
             // Index 0 of the Direção list is "vertical" and still counts as a choice, so the value
-            // passed is the index minus one; for example "horizontal" (index 1) becomes 0 and
-            // "inclinada" (index 2) becomes 1. Any index below 1 gives null, which leaves
-            // direction unrestricted.
-            var dirs = direcao.SelectedIndex < 1 ? null : new HashSet<int>([direcao.SelectedIndex - 1]);
+            // passed is the index itself. An index below 0 (nothing picked) gives null, which
+            // leaves direction unrestricted.
+            var dirs = direcao.SelectedIndex < 0 ? null : new HashSet<int>([direcao.SelectedIndex]);
 #endif
             // The comma is changed to a dot and the text is parsed with the invariant culture, so
             // "2,5" and "2.5" both give 2.5 on any system. An empty or unreadable box gives null,
