@@ -286,7 +286,7 @@ public partial class JanelaEstruturaLivre : Window
         };
         caixaDoPerfil.SelectionChanged += (_, _) =>
         {
-            if (emBranco || montando || caixaDoPerfil.SelectedItem is not ComboBoxItem item)
+            if (montando || caixaDoPerfil.SelectedItem is not ComboBoxItem item)
             {
                 return;
             }
