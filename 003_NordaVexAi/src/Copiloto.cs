@@ -35,7 +35,7 @@ namespace NordaVex.Ai
             return v.ValueKind switch
             {
                 JsonValueKind.Number => v.GetDouble(),
-                JsonValueKind.String when double.TryParse(v.GetString(), System.Globalization.NumberStyles.Any,
+                JsonValueKind.String when double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var d) => d,
                 _ => padrao,
             };
