@@ -863,7 +863,7 @@ public static class StiffnessSolver3D
     {
       var fl = new double[12];
       ForcasLocais(d, fl);
-      var kl = d.KLocal;
+      var kl = d.KCheiaDaVolta;
       var f = new double[12];
       for (int i = 0; i < 12; i++)
       {
