@@ -208,12 +208,13 @@ public static class ConsoloNoPilarDeConcreto
 
             // Chapa mais fina que bastar, de 8 mm para cima.
             var l = melhorDoDia.Ligacao;
+            var original = melhorDoDia;
             // Thicknesses start at 8 mm and run in catalogue order. The first one that also passes
             // the plate modes is returned.
             foreach (double espessura in ElementosDeLigacao.EspessurasComerciais.Where(t => t >= 0.008 - 1e-9))
             {
                 // The thickness already checked reuses its result instead of recomputing.
-                var a = espessura == l.Chapa.Espessura ? melhorDoDia : Com(l with { Chapa = l.Chapa with { Espessura = espessura } });
+                var a = espessura == l.Chapa.Espessura ? original : Com(l with { Chapa = l.Chapa with { Espessura = espessura } });
                 if (Passa(a, esforcos)) return a;
                 // A thinner plate that makes the non-plate modes fail stops the search. The last
                 // thickness that kept them passing is returned.
