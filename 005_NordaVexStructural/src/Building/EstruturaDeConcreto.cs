@@ -733,21 +733,31 @@ public static class EstruturaDeConcreto
             var pil = c.Apoios[k].Pilar;
             if (pil is null) continue;
 
+            // Os vãos que tocam o apoio k, pela mesma regra de faixas curtas de DefinirApoiosECargas.
+            int esq = -1, dir = -1, j = 0;
+            for (int i = 0; i + 1 < c.Apoios.Count; i++)
+            {
+                if (c.Apoios[i + 1].T - c.Apoios[i].T < 0.2) continue;
+                if (i == k) dir = j;
+                if (i + 1 == k) esq = j;
+                j++;
+            }
+
             // Reação no apoio k: a dos vãos à esquerda e à direita, com o efeito dos momentos nas pontas.
             double Reacao(double[] w, double[] ma, double[] mb)
             {
                 double acum = 0;
-                if (k > 0) // vão à esquerda
+                if (esq >= 0) // vão à esquerda
                 {
-                    int idx = k - 1; double comp = vf[idx].Comprimento;
+                    int idx = esq; double comp = vf[idx].Comprimento;
                     // The reaction from the left span is the opposite of the shear at that span's
                     // right end, −wL/2 + (mb − ma)/L. The shear at the right end has the opposite
                     // sign. The end moments move load between the two supports.
                     acum += -(-w[idx] * comp / 2 + (mb[idx] - ma[idx]) / comp);
                 }
-                if (k < vf.Count) // vão à direita
+                if (dir >= 0) // vão à direita
                 {
-                    int idx = k; double comp = vf[idx].Comprimento;
+                    int idx = dir; double comp = vf[idx].Comprimento;
                     // The reaction from the right span equals the shear at that span's left end,
                     // wL/2 + (mb − ma)/L.
                     acum += w[idx] * comp / 2 + (mb[idx] - ma[idx]) / comp;
