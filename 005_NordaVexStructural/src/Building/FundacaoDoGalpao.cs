@@ -89,12 +89,13 @@ public static class FundacaoDoGalpao
             ensaio.Acrescentar("Capacidade geotécnica", "NBR 6122:2019 (Aoki-Velloso e Décourt-Quaresma)",
                 servico.Select(c => c.N).DefaultIfEmpty(0.0).Max() / 4.0,
                 caG, "kN", $"nem 4 estacas de {maxProf:0} m (o fim da sondagem) dão conta: aumente o diâmetro ou aprofunde a sondagem");
+            var (blocoG, verificacaoDoBlocoG) = BlocoSobreEstacas.Dimensionar(4, d, ap, bp, [.. ultimo.Select(c => (c.N, c.Vento))], concreto, aco, null);
             var projeto = new FundacaoProjetada
             {
                 Tipo = tipo, Diametro = d, Estacas = 4, Comprimento = Math.Max(3.0, maxProf),
                 AdmissivelCompressao = caG, AdmissivelTracao = otG, Aoki = aokiG, Decourt = decourtG, ReacaoMaxima = 0, ReacaoMinima = 0,
-                Bloco = BlocoSobreEstacas.Dimensionar(4, d, ap, bp, [.. ultimo.Select(c => (c.N, c.Vento))], concreto, aco, null).Item1,
-                Verificacao = ensaio, VerificacaoDoBloco = new ResultadoDaVerificacao { Peca = "Bloco", Perfil = "" },
+                Bloco = blocoG,
+                Verificacao = ensaio, VerificacaoDoBloco = verificacaoDoBlocoG,
             };
             return projeto;
         }
