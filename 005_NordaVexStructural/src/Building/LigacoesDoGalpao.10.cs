@@ -364,7 +364,7 @@ public static partial class LigacoesDoGalpao
         lig.Ancoragem = verificada;
         // Concrete failures are left out of the checks here. The suspension reinforcement carries
         // that tension instead, and the warning below lists those failures.
-        ConcretoNaLigacao.Acrescentar(r, verificada, onde, m => !Reprovado(m));
+        ConcretoNaLigacao.Acrescentar(r, verificada, onde, m => !(Reprovado(m) && m.Familia == FamiliaDoModo.Concreto));
 
         var tracao = ConcretoNaLigacao.MaiorTracaoDoGrupo(modelo, lista);
         var alvo = verificada;
