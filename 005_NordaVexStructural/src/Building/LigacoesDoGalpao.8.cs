@@ -172,9 +172,9 @@ public static partial class LigacoesDoGalpao
         var dt = lig.Desenho;
         dt.Chapas.Add(DesenhoDaLigacao.Retangulo(-chapa.Comprimento / 2, -chapa.Largura / 2,
             chapa.Comprimento / 2, chapa.Largura / 2));
-        dt.Pecas.Add(DesenhoDaLigacao.Retangulo(-h1 / 2, -h2 / 2, h1 / 2, -h2 / 2 + tf));
-        dt.Pecas.Add(DesenhoDaLigacao.Retangulo(-h1 / 2, h2 / 2 - tf, h1 / 2, h2 / 2));
-        dt.Pecas.Add(DesenhoDaLigacao.Retangulo(-tw / 2, -h2 / 2 + tf, tw / 2, h2 / 2 - tf));
+        dt.Pecas.Add(DesenhoDaLigacao.Retangulo(-h1 / 2, -h2 / 2, -h1 / 2 + tf, h2 / 2));
+        dt.Pecas.Add(DesenhoDaLigacao.Retangulo(h1 / 2 - tf, -h2 / 2, h1 / 2, h2 / 2));
+        dt.Pecas.Add(DesenhoDaLigacao.Retangulo(-h1 / 2 + tf, -tw / 2, h1 / 2 - tf, tw / 2));
         var px = chapa.PosicaoX;
         var py = chapa.PosicaoY;
         // With fewer than two anchors, this count is zero and no holes are drawn. The hole
