@@ -104,7 +104,7 @@ public static class PonteRolante
         if (rodas <= 1 || d >= vao) return simples;
         double a = (vao - d) / 2;
         // This is the midspan deflection of two loads P placed a from each support.
-        double conjugadas = p * a * (3 * vao * vao - 4 * a * a) / (12 * ei);
+        double conjugadas = p * a * (3 * vao * vao - 4 * a * a) / (24 * ei);
         return Math.Max(simples, conjugadas);
     }
 
