@@ -34,7 +34,7 @@ public sealed record ResultadoDaResidencia(
     /// </summary>
     public ConcreteGrade Concreto { get; init; } = null!;
 
-    /// <summary>Vale quando tudo passou: cada laje, cada viga, cada baldrame, cada pilar e cada sapata.</summary>
-    public bool Passa => Lajes.All(l => l.Passa) && Vigas.All(v => v.Passa)
+    /// <summary>Vale quando tudo passou: cada laje, cada balanço, cada viga, cada baldrame, cada pilar e cada sapata.</summary>
+    public bool Passa => Lajes.All(l => l.Passa) && Balancos.All(b => b.Passa) && Vigas.All(v => v.Passa)
         && Baldrames.All(b => b.Passa) && Pilares.All(p => p.Passa) && Sapatas.All(s => s.Passa);
 }
