@@ -190,7 +190,7 @@ public static class SegurancaDoGalpao
             return Metalico(new IncendioDoGalpao { Trrf = trrf, Pilar = escolhido, TemperaturaDoAco = tempEsc, Protecao = prot, EspessuraDaProtecaoMm = espEsc }, p);
         }
         // pilar de concreto pré-moldado (NBR 15200, método analítico)
-        double altura = Math.Max(2 * p.AlturaDoPilarM, p.ContraventamentoNasParedes ? p.PeDireitoM : 2 * p.AlturaDoPilarM);
+        double altura = Math.Min(2 * p.AlturaDoPilarM, p.ContraventamentoNasParedes ? p.PeDireitoM : 2 * p.AlturaDoPilarM);
         // Eccentricity is the largest M/N across the combinations. Rows with almost no compression
         // are skipped to avoid dividing by zero. For example, M = 30 with N = 600 gives 0.05. With
         // no usable row the value is 0.
