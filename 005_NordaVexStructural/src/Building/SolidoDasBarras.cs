@@ -156,7 +156,7 @@ public static class SolidoDasBarras
                     };
             }
         }
-        return new() { Retangulo(Math.Max(p.P.Altura, 0.02), Math.Max(p.P.Largura, 0.02)) };
+        return new() { Retangulo(Math.Max(p?.P.Altura ?? 0, 0.02), Math.Max(p?.P.Largura ?? 0, 0.02)) };
     }
 
     /// <summary>
