@@ -246,8 +246,8 @@ public sealed class DetalheDaAncoragem
             // A side is drawn as a real edge only when it is finite and sits inside the slack
             // limit. When the clip came from the slack, it is a cut.
             v.Linha(c0, 0, c0, -yAlc,
-                double.IsFinite(c0) && c0 > -B / 2 - folga + 1 ? TracoDoDetalhe.Borda : TracoDoDetalhe.Concreto);   // borda do elemento ou recorte
-            v.Linha(c1, 0, c1, -yAlc, double.IsFinite(c1) && c1 < B / 2 + folga - 1 ? TracoDoDetalhe.Borda : TracoDoDetalhe.Concreto);
+                double.IsFinite(c0) && c0 > -meio - folga + 1 ? TracoDoDetalhe.Borda : TracoDoDetalhe.Concreto);   // borda do elemento ou recorte
+            v.Linha(c1, 0, c1, -yAlc, double.IsFinite(c1) && c1 < meio + folga - 1 ? TracoDoDetalhe.Borda : TracoDoDetalhe.Concreto);
             if (cortado)
             {
                 double xm = (c0 + c1) / 2, w = 12;   // onda do recorte, com a altura real do concreto
@@ -327,13 +327,13 @@ public sealed class DetalheDaAncoragem
             v.Textos.Add(new TextoDoDetalhe(new Point2(c0 + 10, -yAlc + (cortado ? 40 : 15)), rotChapa, 2));
             v.Cotas.Add(new CotaDaVista(new Point2(-meio, topoDaChapa), new Point2(meio, topoDaChapa), 45, ""));
             // distância dos chumbadores às bordas do elemento, quando a borda está na vista
-            if (double.IsFinite(c0) && c0 > -B / 2 - folga + 1 && posicoes.Count > 0)
+            if (double.IsFinite(c0) && c0 > -meio - folga + 1 && posicoes.Count > 0)
             {
                 // The dimension offset lifts past the plate top, so it clears the plate and the
                 // nuts.
                 v.Cotas.Add(new CotaDaVista(new Point2(c0, 0), new Point2(posicoes.Min(), 0), 30 + Math.Max(0, topoDaChapa), ""));
             }
-            if (double.IsFinite(c1) && c1 < B / 2 + folga - 1 && posicoes.Count > 0)
+            if (double.IsFinite(c1) && c1 < meio + folga - 1 && posicoes.Count > 0)
             {
                 v.Cotas.Add(new CotaDaVista(new Point2(posicoes.Max(), 0), new Point2(c1, 0), 30 + Math.Max(0, topoDaChapa), ""));
             }
