@@ -29,7 +29,7 @@ public sealed record DistribuicaoDasForcas(
     /// Returns 0 when no strip is in compression, instead of dividing by zero.
     /// </summary>
     public double TensaoMedia => AreaComprimida > 1e-12 ? Compressao / AreaComprimida : 0;
-    public double TracaoTotal => Forcas.Sum(f => f.N);
+    public double TracaoTotal => Forcas.Sum(f => Math.Max(0, f.N));
 }
 
 public static class DistribuicaoNaChapa
