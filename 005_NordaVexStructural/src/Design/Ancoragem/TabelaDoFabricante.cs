@@ -100,7 +100,8 @@ public sealed record TabelaDoFabricante
 
     /// <summary>fck acima do maior fck publicado na tabela.</summary>
     public bool AcimaDaTabela(double fckMPa) =>
-        Faixas.Count > 0 && fckMPa > Faixas.Max(f => f.Pontos.Max(p => p.FckMPa)) + 1e-9;
+        Faixas.Count > 0 && Faixas.SelectMany(f => f.Pontos).Any()
+        && fckMPa > Faixas.SelectMany(f => f.Pontos).Max(p => p.FckMPa) + 1e-9;
 
     /// <summary>
     /// Fator da ficha: interpola a tabela medida; para distâncias iguais ou maiores que a crítica, usa 1,0.
