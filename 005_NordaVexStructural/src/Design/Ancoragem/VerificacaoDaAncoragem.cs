@@ -300,7 +300,8 @@ public static class VerificacaoDaAncoragem
         var c = En1992_4.K1(ch.PosInstalado, x.Fiss);
 
         // Cone e aderência por grupo de chumbadores tracionados.
-        foreach (var grupo in En1992_4.Grupos(x.P, tracionados, 3 * x.Hef))
+        var scrGrupo = ch.Produto is { } pg ? pg.ScrNEfetivo * 1000 : 3 * x.Hef;
+        foreach (var grupo in En1992_4.Grupos(x.P, tracionados, scrGrupo))
         {
             Cone(x, grupo, c, gamaMc, pior);
             // Bond is checked only for chemical anchors. Its groups are formed again inside, using
