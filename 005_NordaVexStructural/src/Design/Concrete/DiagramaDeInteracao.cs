@@ -21,8 +21,8 @@ public static class DiagramaDeInteracao
         double ec, et;
         if (x <= 0)
         {
-            ec = -0.01;       // descompressão: o concreto não resiste à tração.
-            et = 0;
+            et = 0.01 / (s.D - x);   // domínio 1: giro em torno do ferro mais tracionado a 10 ‰
+            ec = et * x;             // descompressão: o concreto não resiste à tração.
         }
         else if (x < s.D * eu / (eu + 0.01))
         {
