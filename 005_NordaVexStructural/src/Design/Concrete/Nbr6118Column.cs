@@ -70,9 +70,9 @@ public static class Nbr6118Column
 
         var m1a = Math.Max(alfaB * e.M1dMaior, MomentoMinimo(nd, h));
         var m2 = nd * comprimentoEfetivo * comprimentoEfetivo / 10 * curvatura;
-        // The total is again floored by the minimum moment, since m2 may be zero, for instance
-        // when Nd = 0.
-        var total = Math.Max(m1a + m2, MomentoMinimo(nd, h));
+        // The total is floored by M1d,A and by the minimum moment, since m2 may be zero, for
+        // instance when Nd = 0.
+        var total = Math.Max(m1a + m2, Math.Max(e.M1dMaior, MomentoMinimo(nd, h)));
 
         return (total, curvatura,
             $"ν = {nu:0.###}; 1/r = {curvatura:0.#####} 1/m; M1d = {m1a:0.##} kN·m; " +
@@ -352,7 +352,7 @@ public static class Nbr6118Column
                 .Passo("M2d", "Nd·Le²/10·(1/r)",
                     $"{MemoriaDeCalculo.G(e.Nd)}·{MemoriaDeCalculo.G(le)}²/10·{MemoriaDeCalculo.G(curvatura)}",
                     $"{MemoriaDeCalculo.G(m2)} kN·m")
-                .Passo("Md,tot", "αb·M1d + M2d ≥ M1d,mín",
+                .Passo("Md,tot", "αb·M1d + M2d ≥ máx(M1d,A; M1d,mín)",
                     $"{MemoriaDeCalculo.G(alfaBM1a)} + {MemoriaDeCalculo.G(m2)}",
                     $"{MemoriaDeCalculo.G(mdTotal)} kN·m");
         }
