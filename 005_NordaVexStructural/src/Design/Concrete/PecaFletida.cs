@@ -113,7 +113,7 @@ public static class PecaFletida
         var ecs = concreto.Ecs;
         var ii = s.Inercia;
         var maQP = (g + c.Psi2 * q) * l * l / 8;                                      // quase permanente: g + ψ₂·q
-        var mt = s.AlfaDeFissuracao * concreto.Fctm * ii / (altura - s.Yc);
+        var mt = s.AlfaDeFissuracao * concreto.Fctm * ii / s.Yc;
         // Branson factor (Mr/Ma)³, capped at 1. When the quasi-permanent moment is zero the
         // section counts as uncracked.
         var fatorIeq = maQP > 1e-12 ? Math.Min(1.0, Math.Pow(mt / maQP, 3)) : 1.0;
