@@ -65,7 +65,7 @@ public static class PlacaRetangular
 
     /// <summary>
     /// Maps a node outside the plate back to its mirror inside. A fixed edge mirrors the deflection
-    /// with sign -1 and a supported edge with +1. Nodes that land on the boundary return null
+    /// with sign +1 and a supported edge with -1. Nodes that land on the boundary return null
     /// because their deflection is zero.
     /// </summary>
     private static (int i, int j, double s)? Refletir(int i, int j, ref Malha a)
@@ -73,23 +73,23 @@ public static class PlacaRetangular
         double s = 1.0;
         if (i < 0)
         {
-            s *= (BordaX(i, ref a) == BordaDaPlaca.Engastada) ? -1 : 1;
+            s *= (BordaX(i, ref a) == BordaDaPlaca.Engastada) ? 1 : -1;
             i = -i;
         }
         else if (i > a.nx)
         {
-            s *= (BordaX(i, ref a) == BordaDaPlaca.Engastada) ? -1 : 1;
+            s *= (BordaX(i, ref a) == BordaDaPlaca.Engastada) ? 1 : -1;
             // Mirror about the far edge: with nx = 24, node 25 maps to 23 and node 26 to 22.
             i = 2 * a.nx - i;
         }
         if (j < 0)
         {
-            s *= (BordaY(j, ref a) == BordaDaPlaca.Engastada) ? -1 : 1;
+            s *= (BordaY(j, ref a) == BordaDaPlaca.Engastada) ? 1 : -1;
             j = -j;
         }
         else if (j > a.ny)
         {
-            s *= (BordaY(j, ref a) == BordaDaPlaca.Engastada) ? -1 : 1;
+            s *= (BordaY(j, ref a) == BordaDaPlaca.Engastada) ? 1 : -1;
             j = 2 * a.ny - j;
         }
         // Boundary nodes are not unknowns of the system, so their coefficients are dropped and
