@@ -49,10 +49,10 @@ public static class FatorCb
             // segments.
             if (xAlvo < xi - 1e-12 || xAlvo > xj + 1e-12) continue;
             double t = xj - xi > 1e-12 ? (xAlvo - xi) / (xj - xi) : 0;
-            // Interpolation uses the magnitudes, not the signed values, so a sign change between
-            // two points never passes through zero. Clamping keeps the factor within the segment
+            // Interpolation uses the signed values and takes the magnitude afterwards, so a sign
+            // change between two points passes through zero. Clamping keeps the factor within the segment
             // when the tolerance lets xAlvo fall just outside it.
-            double modulo = Math.Abs(mi) + (Math.Abs(mj) - Math.Abs(mi)) * Math.Clamp(t, 0, 1);
+            double modulo = Math.Abs(mi + (mj - mi) * Math.Clamp(t, 0, 1));
             // Where a position falls on a jump between two segments at the same x, the larger
             // magnitude is kept.
             melhor = achou ? Math.Max(melhor, modulo) : modulo;
