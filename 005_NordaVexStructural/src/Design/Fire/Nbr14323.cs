@@ -197,7 +197,7 @@ public static class Nbr14323
                 // reduction.
                 if (flt && double.IsFinite(mcr))
                 {
-                    double lambda0Fi = Math.Sqrt(mrpl / (0.85 * mcr));
+                    double lambda0Fi = Math.Sqrt(mrpl / mcr) / 0.85;
                     double chiTeta = Math.Min(1, Chi(lambda0Fi, fyAco));
                     double mn = kappa * chiTeta * ky * mrpl;
                     memoria += $"; FLT: Mcr = {mcr:0.#} kN·m (Cb = 1, Lb = {lb:0.##} m), "
