@@ -94,7 +94,7 @@ public static class Nbr8800Check
     internal static (double Efetiva, double Geometrica) EsbeltezDeCantoneiraLigadaPorUmaAba(Barra barra)
     {
         SectionProperties s = barra.Perfil.P;
-        double rMenor = Math.Max(s.Rx, s.Ry);
+        double rMenor = Math.Min(s.Rx, s.Ry);
         double lComp = Math.Max(barra.Lex, barra.Ley);
         // A zero radius of gyration gives infinite slenderness. The efective slenderness is then
         // infinite too, so Ne and the compression resistance fall to zero.
