@@ -94,10 +94,10 @@ public static partial class DesenhosDeFabricacao
             Retangulo(_forma, NoCorte(0, hMontar).X, NoCorte(0, hMontar).Y, NoCorte(comp, hMontar + alt).X,
                 NoCorte(comp, hMontar + alt).Y);
             var h1 = 550.0;
-            // Pile positions are paper coordinates, so piles on one column line project to the
+            // Pile X positions are taken relative to the block, so piles on one column line project to the
             // same X; Distinct removes repeats before rounding, so values that differ only after
             // the first decimal each get drawn.
-            foreach (var x in posicoes.Select(p => p.X).Distinct().Select(x => Math.Round(x, 1)))
+            foreach (var x in posicoes.Select(p => p.X - o.X).Distinct().Select(x => Math.Round(x, 1)))
             {
                 var a = x - dEstaca / 2;
                 var b = x + dEstaca / 2;
@@ -119,7 +119,7 @@ public static partial class DesenhosDeFabricacao
             // Tirante logo acima da cabeça das estacas (a armação do bloco).
             var h0 = hMontar + 50 + e.Fundacao!.Bloco.Bitola.DiametroMm / 2.0;
             Linha(_armacao, NoCorte(50, h0), NoCorte(comp - 50, h0));
-            foreach (var x in posicoes.Select(p => p.X).Distinct())
+            foreach (var x in posicoes.Select(p => p.X - o.X).Distinct())
             {
                 // Each slanted axis starts a quarter of the column width off the centre, on the
                 // pile's side; the 1e-9 sends a pile exactly on the centre line to the positive
@@ -139,7 +139,7 @@ public static partial class DesenhosDeFabricacao
             Cota(folha, NoCorte(0, hMontar), NoCorte(comp, hMontar), new Point2(0, oc.Y + folha.U(4) - folha.U(0)), 0);
 
             // Quadro de dados
-            var tabX = o.X + comp / escala + 95;
+            var tabX = x0 + comp / escala + 95;
             // Two columns per frame are assumed, so the pile total in the table is 2 × frames ×
             // piles per cap.
             var pilares = 2.0 * g.NumeroDePorticos;
@@ -169,7 +169,7 @@ public static partial class DesenhosDeFabricacao
             // entry for entry; any edited or empty survey gets the generic note.
             var transcrito = sondagem is not null
                 && sondagem.SequenceEqual(SondagensPadrao.Padrao);
-            Notas(folha, folha.P(o.X, 40), new[]
+            Notas(folha, folha.P(x0, 40), new[]
             {
                 "1. Medidas em milímetros; escala nas folhas de papel. Bloco rígido pelo modelo de bielas e tirantes (NBR 6118:2014, 22.7).",
                 $"2. Estaca {estaca}: comprimento pela sondagem (Aoki-Velloso e Décourt-Quaresma, NBR 6122:2019); o programa verifica a resistência estrutural do fuste, mas NÃO detalha a armadura do fuste nem o arranque na ligação com o bloco — são do projeto de fundações.",
