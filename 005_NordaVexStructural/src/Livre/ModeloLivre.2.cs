@@ -220,7 +220,10 @@ public sealed record ModeloLivre
                     // map onto it.
                     int existente = barras.FindIndex(x => x.Liga(ia, ib));
                     if (existente < 0) { barras.Add(novo); existente = barras.Count - 1; }
-                    segs.Add((existente, ordem[i].F, ordem[i + 1].F));
+                    // A shared bar running the other way gets the piece's fractions swapped.
+                    segs.Add(barras[existente].A == ia
+                        ? (existente, ordem[i].F, ordem[i + 1].F)
+                        : (existente, ordem[i + 1].F, ordem[i].F));
                 }
             }
 
@@ -275,10 +278,10 @@ public sealed record ModeloLivre
                 foreach (var (barra, t0, t1) in mapa.Barras[p.Barra])
                 {
                     // The small slack lets a load sitting exactly on a split point match a piece.
-                    if (p.Fracao < t0 - 1e-12 || p.Fracao > t1 + 1e-12) continue;
+                    if (p.Fracao < Math.Min(t0, t1) - 1e-12 || p.Fracao > Math.Max(t0, t1) + 1e-12) continue;
                     // A piece of zero span would divide by zero, so the load is placed at its
                     // start.
-                    double t = (t1 - t0) < 1e-12 ? 0 : (p.Fracao - t0) / (t1 - t0);
+                    double t = Math.Abs(t1 - t0) < 1e-12 ? 0 : (p.Fracao - t0) / (t1 - t0);
                     yield return p with { Barra = barra, Fracao = Math.Clamp(t, 0, 1) };
                     // Only the first matching piece gets the load. A load on a split point goes to
                     // the earlier piece at fraction 1, so it is never counted twice.
