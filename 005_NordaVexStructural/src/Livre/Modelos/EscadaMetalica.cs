@@ -23,11 +23,11 @@ public sealed class EscadaMetalica : ModeloPronto
         double h = v["altura"], b = v["largura"];
         double piso = v["piso"];
         // The number of nodes along the stair is set so no riser exceeds the maximum; there are at
-        // least 2 (the ends). Example: 2.8 / 0.18 = 15.6 → n = 16. The 1e-9 keeps an exact
+        // least 2 (the ends). Example: 2.8 / 0.18 = 15.6 → 16 risers, n = 17. The 1e-9 keeps an exact
         // quotient from rounding up.
-        int n = Math.Max(2, (int)Math.Ceiling(h / v["espelho"] - 1e-9));
-        // There are n − 1 treads between the ends. Example: 15 · 0.28 = 4.2 m horizontal, slope
-        // 2.8/4.2 ≈ 0.667.
+        int n = Math.Max(2, (int)Math.Ceiling(h / v["espelho"] - 1e-9) + 1);
+        // There are n − 1 treads between the ends. Example: 16 · 0.28 = 4.48 m horizontal, slope
+        // 2.8/4.48 = 0.625.
         double dx = (n - 1) * piso;
         double inclinacao = h / dx;
 
