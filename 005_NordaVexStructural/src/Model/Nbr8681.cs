@@ -300,14 +300,14 @@ namespace NordaVex.Structural.Model
                 }
                 if (ventoAcompanhante is not null && !ReferenceEquals(ventoAcompanhante, principal))
                 {
-                    // The wind companion factor is 1.40 × 0.6 = 0.84 from the constants. The
-                    // case's own Coeficientes are not consulted here.
-                    c.Fatores[ventoAcompanhante] = (GamaVento * Psi0Vento) / 1.0;
+                    // The wind companion factor is 1.40 × ψ₀, which is 0.84 with default factors.
+                    // The case's own Coeficientes are used when present.
+                    c.Fatores[ventoAcompanhante] = (GamaVento * Psi0De(ventoAcompanhante)) / 1.0;
                 }
                 if (ponteAcompanhante is not null && !ReferenceEquals(ponteAcompanhante, principal))
                 {
-                    // The crane companion factor is 1.50 × 0.7 = 1.05.
-                    c.Fatores[ponteAcompanhante] = GamaPonte * 0.7;
+                    // The crane companion factor with default factors is 1.50 × 0.7 = 1.05.
+                    c.Fatores[ponteAcompanhante] = GamaPonte * Psi0De(ponteAcompanhante);
                 }
                 combinacoes.Add(c);
                 n++;
@@ -339,14 +339,14 @@ namespace NordaVex.Structural.Model
                 }
                 if (ventoAcompanhante is not null && !ReferenceEquals(ventoAcompanhante, principal))
                 {
-                    // The wind companion always takes the constant ψ₁ = 0.3, whatever Coeficientes
-                    // the case holds.
-                    c.Fatores[ventoAcompanhante] = Psi1Vento;
+                    // The wind companion takes the case's ψ₁, which is 0.3 with default
+                    // factors.
+                    c.Fatores[ventoAcompanhante] = Psi1De(ventoAcompanhante);
                 }
                 if (ponteAcompanhante is not null && !ReferenceEquals(ponteAcompanhante, principal))
                 {
-                    // The crane companion always takes the constant ψ₁ = 0.6.
-                    c.Fatores[ponteAcompanhante] = Psi1Ponte;
+                    // The crane companion takes the case's ψ₁, which is 0.6 with default factors.
+                    c.Fatores[ponteAcompanhante] = Psi1De(ponteAcompanhante);
                 }
                 combinacoes.Add(c);
                 m++;
