@@ -196,12 +196,12 @@ public static class ProfileCatalog
         // Tubos da ABNT NBR 14147 saem com o aço de tubo industrial. Nome que já existe no
         // catálogo sai uma vez (prevalece o que veio na frente): o QuickDim lista por nome.
         var vistos = new HashSet<string>(todos.Select(x => x.Nome), StringComparer.OrdinalIgnoreCase);
-        // These rows are stored as (a, b, e), but the shape receives them as (b, a, e). The
+        // These rows are stored as (a, b, e), and the shape receives them in that order. The
         // generated name follows that argument order, and the duplicate check compares against
         // that name.
         foreach (var s in TubosIndustriaisRetangulares)
         {
-            var p = SteelProfile.De(TubularShape.RetangularMm(s[1], s[0], s[2]), SteelGrade.TuboIndustrial);
+            var p = SteelProfile.De(TubularShape.RetangularMm(s[0], s[1], s[2]), SteelGrade.TuboIndustrial);
             // Add returns false when the name is already in the set, compared without case. A tube
             // whose name matches a structural tube is then skipped, and the A500B entry stays.
             if (vistos.Add(p.Nome)) todos.Add(p);
