@@ -1679,7 +1679,7 @@ public class DwgImporter
                             .Replace("\\{", "\u0001").Replace("\\}", "\u0002");
         // Codes that take an argument, up to their semicolon, must go before bare codes are
         // removed, or only the letter would go and its argument would stay in the text.
-        limpo = System.Text.RegularExpressions.Regex.Replace(limpo, @"\\[ACcFfHhTtQqWw][^;]*;", "");
+        limpo = System.Text.RegularExpressions.Regex.Replace(limpo, @"\\[ACcFfHhTtQqWwp][^;]*;", "");
         // Any other backslash and letter pair is dropped.
         limpo = System.Text.RegularExpressions.Regex.Replace(limpo, @"\\[A-Za-z]", "");
         limpo = limpo.Replace("{", "").Replace("}", "");
