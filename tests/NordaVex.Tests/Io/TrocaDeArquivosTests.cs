@@ -184,6 +184,27 @@ public sealed class TrocaDeArquivosTests : IDisposable
     }
 
     [Fact]
+    public void Abrir_le_spline_e_texto_formatado_de_outro_programa()
+    {
+        string caminho = Caminho("outro.dxf");
+        var (doc, cad) = DesenhoNovo(caminho);
+        // Nós em unidades do desenho, como outros programas de CAD gravam.
+        var spline = new ACadSharp.Entities.Spline { Degree = 3 };
+        spline.Knots.AddRange([0, 0, 0, 0, 20000, 20000, 20000, 20000]);
+        spline.ControlPoints.AddRange([new(0, 0, 0), new(5000, 8000, 0), new(15000, 8000, 0), new(20000, 0, 0)]);
+        cad.Entities.Add(spline);
+        cad.Entities.Add(new ACadSharp.Entities.MText { Value = "{\\pxqc;PLANTA BAIXA}\\P\\pi-3,l3;1:50", Height = 250 });
+        Gravar(doc, cad, caminho);
+
+        var lidos = new DwgImporter().Import(caminho).Document.ModelEntities;
+
+        var curva = Assert.Single(lidos.OfType<PolylineEntity>());
+        Assert.Equal(new Point2(0, 0), curva.Vertices[0].Point);
+        Assert.True(curva.Vertices[^1].Point.DistanceTo(new Point2(20000, 0)) < 1e-6);
+        Assert.Equal("PLANTA BAIXA\n1:50", Assert.Single(lidos.OfType<TextEntity>()).Value);
+    }
+
+    [Fact]
     public void Limpar_tira_camada_e_bloco_sem_uso_e_guarda_os_usados()
     {
         var cad = new CadDocument();
