@@ -97,6 +97,19 @@ public class EdicaoTests
     }
 
     [Fact]
+    public void Esticar_a_janela_girada_mantem_o_canto_oposto_no_mesmo_ponto_do_modelo()
+    {
+        var janela = new ViewportEntity { Layer = Camada, Center = new Point2(100, 100), Width = 200, Height = 100,
+            ViewCenter = new Point2(5000, 3000), ViewHeight = 1000, Giro = Math.PI / 2 };
+        var fixo = janela.PapelParaModelo(janela.Cantos[2]);
+
+        janela.MoveGrip(0, new Point2(-50, 20));
+
+        Assert.Equal(new Point2(200, 150), janela.Cantos[2]);
+        Assert.True(janela.PapelParaModelo(janela.Cantos[2]).DistanceTo(fixo) < 1e-6);
+    }
+
+    [Fact]
     public void Engate_acha_a_ponta_antes_do_ponto_proximo()
     {
         var doc = new Document();
