@@ -5,6 +5,7 @@ using NordaVex.Core.Gas;
 using NordaVex.Core.Geometry;
 using NordaVex.Core.Hidro;
 using NordaVex.Core.Output;
+using NordaVex.Core.Rede;
 using Xunit;
 
 namespace NordaVex.Tests.Core;
@@ -129,6 +130,20 @@ public class InstalacoesTests
         var semTubo = new BuildingModel();
         Ponto(semTubo, "GAS-PT-FOGAO", "Cozinha", 0);
         Assert.Empty(GasDoModelo.Levantar(semTubo, DrawingUnit.Centimetro).Dimensionamentos);
+    }
+
+    [Fact]
+    public void Rede_logica_levanta_so_os_ambientes_do_pavimento()
+    {
+        var modelo = new BuildingModel();
+        Ponto(modelo, "RED-PT-DADOS", "Sala", 0);
+        modelo.PavimentoAtual = modelo.GarantirPavimento("Superior", 3);
+        Ponto(modelo, "RED-PT-DADOS", "Quarto", 0);
+        Ponto(modelo, "RED-PT-DADOS", "Sala", 100);
+
+        var terreo = LogicaDoModelo.Levantar(modelo, [], 1, "Térreo");
+
+        Assert.Equal([("Sala", 1)], terreo.Ambientes.Select(a => (a.Nome, a.Dados)));
     }
 
     [Fact]
