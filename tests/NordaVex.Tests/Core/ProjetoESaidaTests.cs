@@ -120,6 +120,39 @@ public class ProjetoESaidaTests
     }
 
     [Fact]
+    public void Sinapi_usa_a_coluna_do_estado_e_sem_ela_avisa()
+    {
+        // Aba CSD com os preços de AC e AL; a linha do código traz "CUSTO" em cima de cada estado.
+        var caminho = Path.Combine(Path.GetTempPath(), $"nordavex-{Guid.NewGuid():N}.xlsx");
+        string Celula(string r, string v) => $"<c r=\"{r}\" t=\"inlineStr\"><is><t>{v}</t></is></c>";
+        try
+        {
+            using (var zip = System.IO.Compression.ZipFile.Open(caminho, System.IO.Compression.ZipArchiveMode.Create))
+            {
+                void Gravar(string nome, string xml)
+                {
+                    using var w = new StreamWriter(zip.CreateEntry(nome).Open());
+                    w.Write(xml);
+                }
+                Gravar("xl/workbook.xml", "<workbook><sheets><sheet name=\"CSD\"/></sheets></workbook>");
+                Gravar("xl/worksheets/sheet1.xml", "<worksheet><sheetData>"
+                    + "<row r=\"1\">" + Celula("D1", "AC") + Celula("E1", "AL") + "</row>"
+                    + "<row r=\"2\">" + Celula("A2", "CODIGO") + Celula("B2", "DESCRICAO") + Celula("C2", "UNIDADE")
+                    + Celula("D2", "CUSTO (R$)") + Celula("E2", "CUSTO (R$)") + "</row>"
+                    + "<row r=\"3\">" + Celula("A3", "87292") + Celula("B3", "Argamassa") + Celula("C3", "M3")
+                    + "<c r=\"D3\"><v>500</v></c><c r=\"E3\"><v>450</v></c></row>"
+                    + "</sheetData></worksheet>");
+            }
+
+            Assert.Equal(450, BaseSinapi.Ler(caminho, "AL").Base!.Buscar("87292")!.Preco);
+            var (semEstado, erro) = BaseSinapi.Ler(caminho, "MS");
+            Assert.Null(semEstado);
+            Assert.Equal("A planilha não tem a coluna do estado MS.", erro);
+        }
+        finally { File.Delete(caminho); }
+    }
+
+    [Fact]
     public void Ifc_grava_um_arquivo_step_com_as_paredes_e_o_pavimento()
     {
         var caminho = Path.Combine(Path.GetTempPath(), $"nordavex-{Guid.NewGuid():N}.ifc");
