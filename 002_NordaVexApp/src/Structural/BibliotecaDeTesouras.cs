@@ -34,7 +34,10 @@ public static class BibliotecaDeTesouras
     public sealed record TesouraGuardada(string Nome, TrussGeometry Geometria);
 
     /// <summary>Lista o acervo. Arquivo ausente, ilegível ou sem tesouras válidas → vazio.</summary>
-    public static List<TesouraGuardada> Ler()
+    public static List<TesouraGuardada> Ler() => LerOuNulo() ?? new List<TesouraGuardada>();
+
+    /// <summary>O acervo, ou <c>null</c> quando o arquivo existe mas não pôde ser lido.</summary>
+    private static List<TesouraGuardada>? LerOuNulo()
     {
         try
         {
@@ -59,7 +62,7 @@ public static class BibliotecaDeTesouras
         {
             // Acervo corrompido não pode travar outro desenho: começa limpo (o arquivo
             // ruim fica lá, sem ser apagado — pode ser recuperado à mão).
-            return new List<TesouraGuardada>();
+            return null;
         }
     }
 
@@ -73,8 +76,9 @@ public static class BibliotecaDeTesouras
         if (nome.Length == 0 || g.EhVazia) return false;
 
         // Guardar rereads the file before changing it, so the whole list is rewritten each time;
-        // the last writer wins if two windows save at once.
-        var lista = Ler();
+        // the last writer wins if two windows save at once. An unreadable file is not rewritten.
+        var lista = LerOuNulo();
+        if (lista == null) return false;
         // Names match ignoring case in the current culture, so "Tesoura A" replaces "tesoura a"
         // rather than sitting next to it.
         lista.RemoveAll(t => string.Equals(t.Nome, nome, StringComparison.CurrentCultureIgnoreCase));
