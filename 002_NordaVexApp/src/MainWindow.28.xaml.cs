@@ -481,7 +481,7 @@ public partial class MainWindow : Window
                 // Counted only after the model change, so cancelled or failed clicks never add to
                 // the total.
                 feitos++;
-                janela.InfoText.Text = $"{(porta ? "Porta" : "Janela")} a {MeasurementUnits.Formatar(c.AteOInicio)} " + $"de uma ponta e {MeasurementUnits.Formatar(c.AteOFim)} da outra " + $"(medidas no eixo da parede).";
+                janela.InfoText.Text = $"{(porta ? "Porta" : "Janela")} a {MeasurementUnits.Formatar(posicao - c.Largura / 2)} " + $"de uma ponta e {MeasurementUnits.Formatar(c.Parede.Comprimento - posicao - c.Largura / 2)} da outra " + $"(medidas no eixo da parede).";
             }
         }
 
