@@ -175,7 +175,7 @@ public static class MezaninoDoGalpao
       double inerciaFissurada = bw * linhaNeutra * linhaNeutra * linhaNeutra / 3
                                 + alfaE * areaDeAco * (alturaUtil - linhaNeutra) * (alturaUtil - linhaNeutra);
       double momentoAtuante = cargaDaViga * vaoDaViga * vaoDaViga / 8;
-      double momentoDeFissuracao = secao.AlfaDeFissuracao * d.Concreto.Fctm * secao.Inercia / (secao.Altura - secao.Yc);
+      double momentoDeFissuracao = secao.AlfaDeFissuracao * d.Concreto.Fctm * secao.Inercia / secao.Yc;
       // Zero moment means no cracking, so the gross inertia is used in full.
       double razao = momentoAtuante > 1e-12 ? Math.Min(1, Math.Pow(momentoDeFissuracao / momentoAtuante, 3)) : 1;
       // Capped at the gross inertia so cracking never stiffens the beam.
