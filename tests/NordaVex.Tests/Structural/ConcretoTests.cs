@@ -52,6 +52,19 @@ public class ConcretoTests
         Assert.True(400 / (sapata.A * sapata.B) <= 200);
     }
 
+    [Fact]
+    public void Pilar_esbelto_em_curvatura_dupla_e_pilar_tracionado_pelo_vento()
+    {
+        var s = new SecaoRetangular { B = 0.2, H = 0.4, Concreto = ConcreteGrade.C25, Aco = RebarGrade.Ca50 };
+        // Com αb = 0,4, o momento total do pilar-padrão não fica abaixo de M1d,A (15.8.3.3.2).
+        var esbelto = Nbr6118Column.Verificar(s.ComArmaduraSimetrica(0.004 * s.Ac), new EsforcosDoPilar(250, 60, -59), 10);
+        Assert.True(esbelto.Verificacoes.Single(v => v.Nome == "Flexão composta").Solicitante >= 60 - 1e-9);
+        // Quase na tração pura, as duas faces escoam e a seção mal resiste a momento (domínio 1).
+        var armada = s.ComArmaduraSimetrica(8.04e-4);
+        var tracao = -0.95 * armada.As * armada.Aco.Fyd;
+        Assert.False(Nbr6118Column.VerificarTodas(armada, [new EsforcosDoPilar(tracao, 6, 0)], 2.8).Passa);
+    }
+
     /// <summary>Uma casa térrea de dois painéis de 4 × 5 m (em cm): seis pilares, vigas nas bordas e lajes maciças.</summary>
     private static BuildingModel Casa()
     {
