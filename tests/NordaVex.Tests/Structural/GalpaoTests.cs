@@ -70,6 +70,13 @@ public class GalpaoTests
     }
 
     [Fact]
+    public void Duas_rodas_no_meio_do_vao_fletem_como_uma_de_carga_dobrada()
+    {
+        // Duas rodas de P no meio do vão fletem como uma de 2·P: 2·P·L³/48EI.
+        Assert.Equal(2 * PonteRolante.FlechaMaxima(100, 6, 6, 1, 1e4), PonteRolante.FlechaMaxima(100, 6, 0, 2, 1e4), 9);
+    }
+
+    [Fact]
     public void Ponte_rolante_mezanino_e_calhas_do_geminado()
     {
         var viga = PonteRolante.Dimensionar(Projeto, new DadosDaPonte());
