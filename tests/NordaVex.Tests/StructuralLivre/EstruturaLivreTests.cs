@@ -1,5 +1,6 @@
 using NordaVex.Core.Model;
 using NordaVex.Core.Output;
+using NordaVex.Structural.Analysis;
 using NordaVex.Structural.Building;
 using NordaVex.Structural.Custos;
 using NordaVex.Structural.Fabricacao;
@@ -32,6 +33,24 @@ public class EstruturaLivreTests
     }
 
     private static readonly Lazy<ModeloLivreCalculado> Calculado = new(() => CalculoLivre.Calcular(Portico()));
+
+    [Fact]
+    public void Segunda_ordem_deixa_sem_momento_a_ponta_rotulada()
+    {
+        // Barra de 4 m rotulada no engaste, apoiada na outra ponta, comprimida e com carga lateral.
+        var m = new Frame3D();
+        var a = m.AcrescentarNo(0, 0, 0, Apoio3D.Engaste);
+        var b = m.AcrescentarNo(4, 0, 0, new Apoio3D(false, true, true, true, false, false));
+        var barra = m.AcrescentarBarra(a, b, RigidezDaBarra.Retangular("20×30", 2e8, 0.2, 0.3));
+        barra.LiberacoesNoInicio = Liberacao.Rotula;
+        var caso = m.Caso(TipoDeCarga.Permanente, "G");
+        caso.Nodal(b, new Vetor3(-2000, 0, 0));
+        caso.Uniforme(barra, new Vetor3(0, 10, 10));
+        var combinacao = new Combinacao { Nome = "G", Estado = EstadoLimite.Ultimo };
+        combinacao.Fatores[caso.Caso] = 1.0;
+        var inicio = StiffnessSolver3D.Resolver(m, combinacao, new OpcoesDaAnalise3D { SegundaOrdem = true, GeometricaConsistente = true }).Esforcos[barra.Id].Secoes[0];
+        Assert.True(Math.Abs(inicio.My) < 1e-6 && Math.Abs(inicio.Mz) < 1e-6, $"My {inicio.My}, Mz {inicio.Mz}");
+    }
 
     [Fact]
     public void Editor_monta_o_portico_e_o_calculo_equilibra_a_carga()
