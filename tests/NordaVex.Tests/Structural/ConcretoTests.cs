@@ -87,6 +87,17 @@ public class ConcretoTests
     }
 
     [Fact]
+    public void Dois_pilares_colados_sob_a_mesma_viga_recebem_as_reacoes_dos_vaos()
+    {
+        // Um pilar a 5 cm do pilar do meio: a faixa curta entre eles sai, e os vãos ficam com os apoios certos.
+        var m = Casa();
+        m.Acrescentar(new ColumnElement { Tipo = ElementTypeCatalog.PadraoDe(ElementKind.Pilar), Centro = new Point2(405, 0) });
+        var r = EstruturaDeConcreto.Calcular(m, DrawingUnit.Centimetro, new DadosDaResidencia());
+        Assert.Equal(7, r.Pilares.Count);
+        Assert.All(r.Pilares, p => Assert.True(p.NdKn > 0, p.Nome));
+    }
+
+    [Fact]
     public void Viga_fissurada_tem_rigidez_de_Branson_abaixo_da_bruta()
     {
         var secao = new SecaoDeServico(0.2, 0.5, 0.45, 0.04, 4e-4);
