@@ -137,9 +137,9 @@ public static class Nbr14323
                 double wef = SecaoEfetiva.Flexao(cf, fyAco, EixoDeFlexao.X, true).WEf * p.Pecas;       // 6.7.3.2.3
                 double mRdTeta = wef * fyAco;
                 double mpl = kappa * kss * mRdTeta;
-                // The slenderness for lateral-torsional buckling uses 0.85·Mcr, the same reduced
-                // stiffness as in compression.
-                double lambda0Fi = Math.Sqrt(mRdTeta / (0.85 * mcr));
+                // The slenderness for lateral-torsional buckling is divided by 0.85, as in
+                // compression.
+                double lambda0Fi = Math.Sqrt(mRdTeta / mcr) / 0.85;
                 double chiTeta = Math.Min(1, Chi(lambda0Fi, fyAco));
                 // Box built-up sections skip lateral-torsional buckling and keep the
                 // local-buckling limit.
