@@ -107,6 +107,16 @@ public class ConcretoTests
     }
 
     [Fact]
+    public void Placa_quadrada_da_os_momentos_da_teoria_de_placas()
+    {
+        const BordaDaPlaca A = BordaDaPlaca.Apoiada, E = BordaDaPlaca.Engastada;
+        // 4 m × 4 m com 10 kN/m² (q·l² = 160): apoiada, 0,0442·q·l² no centro (ν = 0,2); engastada,
+        // 0,0513·q·l² negativo no meio da borda.
+        Assert.InRange(PlacaRetangular.Resolver(4, 4, A, A, A, A, 10).MxNoCentro, 0.0442 * 160 * 0.97, 0.0442 * 160 * 1.03);
+        Assert.InRange(PlacaRetangular.Resolver(4, 4, E, E, E, E, 10).MxNegativoNaBorda, 0.0513 * 160 * 0.9, 0.0513 * 160 * 1.1);
+    }
+
+    [Fact]
     public void Estrutura_de_concreto_da_residencia_com_o_portico_espacial()
     {
         var r = EstruturaDeConcreto.Calcular(Casa(), DrawingUnit.Centimetro, new DadosDaResidencia());
