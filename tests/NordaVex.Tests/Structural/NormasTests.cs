@@ -38,6 +38,26 @@ public class NormasTests
     }
 
     [Fact]
+    public void Combinacoes_da_NBR_8681_usam_o_psi_proprio_do_vento_acompanhante()
+    {
+        var m = new Frame2D();
+        m.Caso(TipoDeCarga.Permanente, "G");
+        var q = m.Caso(TipoDeCarga.Sobrecarga, "Q");
+        var v = m.Caso(TipoDeCarga.Vento0, "V");
+        v.Coeficientes = new FatoresPsi(0.5, 0.2, 0);
+        var cs = Nbr8681.Gerar(m.Casos);
+        Assert.Contains(cs, c => c.Estado == EstadoLimite.Ultimo && c.Principal == q && Math.Abs(c.Fator(v) - 1.4 * 0.5) < 1e-9);
+        Assert.Contains(cs, c => c.Estado == EstadoLimite.Servico && c.Principal == q && Math.Abs(c.Fator(v) - 0.2) < 1e-9);
+    }
+
+    [Fact]
+    public void Cb_do_diagrama_em_curvatura_dupla_passa_de_2()
+    {
+        // De −M a +M: |M| nos quartos vale M/2 e no meio 0, então Cb = 12,5/(2,5 + 1,5 + 0 + 1,5) ≈ 2,27.
+        Assert.Equal(12.5 / 5.5, FatorCb.DoDiagrama([(0, -10), (4, 10)]), 6);
+    }
+
+    [Fact]
     public void Barra_de_aco_passa_na_carga_de_projeto_e_reprova_quando_sobrecarregada()
     {
         var m = new Frame2D();
