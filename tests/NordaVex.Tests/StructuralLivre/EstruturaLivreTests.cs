@@ -122,6 +122,34 @@ public class EstruturaLivreTests
     }
 
     [Fact]
+    public void Escada_pronta_nao_passa_do_espelho_maximo()
+    {
+        var escada = CatalogoDeModelos.Buscar("escada")!.Gerar();
+        var z = escada.Nos.Select(n => Math.Round(n.Posicao.Z, 6)).Distinct().OrderBy(x => x).ToList();
+        Assert.All(z.Zip(z.Skip(1)), p => Assert.True(p.Second - p.First <= 0.18 + 1e-6, $"espelho de {p.Second - p.First:0.###} m"));
+    }
+
+    [Fact]
+    public void Barra_desenhada_ao_contrario_sobre_outra_leva_a_carga_orientada()
+    {
+        // A segunda barra vai de B a A sobre a primeira; a normalização junta as duas numa só, de A a B.
+        var m = new ModeloLivre
+        {
+            Nos = [NoLivre.Em(Vetor3.Zero), NoLivre.Em(new Vetor3(4, 0, 0))],
+            Barras = [new BarraLivre(0, 1), new BarraLivre(1, 0)],
+            Casos = [new CasoLivre("Q", TipoDeCarga.Sobrecarga)
+            {
+                Cargas = [new CargaNaBarra(1, new Vetor3(0, 0, -2), new Vetor3(0, 0, -6)), new CargaPontual(1, 0.25, new Vetor3(0, 0, -1))],
+            }],
+        };
+        var n = m.Normalizado().Normalizado;
+        Assert.Single(n.Barras);
+        var distribuida = Assert.IsType<CargaNaBarra>(n.Casos[0].Cargas[0]);
+        Assert.Equal((-6.0, -2.0), (distribuida.WInicio.Z, distribuida.WFim.Z));
+        Assert.Equal(0.75, Assert.IsType<CargaPontual>(n.Casos[0].Cargas[1]).Fracao, 9);
+    }
+
+    [Fact]
     public void Fundacao_da_estrutura_livre_dimensiona_a_sapata_e_embute_o_pilar_engastado()
     {
         var sapata = FundacaoDaEstruturaLivre.Dimensionar(CalculoLivre.Calcular(
