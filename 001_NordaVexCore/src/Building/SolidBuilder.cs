@@ -496,6 +496,8 @@ public static class SolidBuilder
         double baseZ, double metrosPorUnidade)
     {
         var declives = area.InclinacoesEfetivas();
+        // The left normal points inward only on a counter-clockwise outline; a clockwise one turns it.
+        var lado = GeometryUtils.SignedPolygonArea(contornoEmMetros) < 0 ? -1.0 : 1.0;
 
         foreach (var agua in RoofBuilder.Aguas(contornoEmMetros, declives))
         {
@@ -513,8 +515,8 @@ public static class SolidBuilder
             var comprimento = Math.Sqrt(dx * dx + dy * dy);
             if (comprimento < 1e-12) continue;
 
-            var nx = -dy / comprimento;
-            var ny = dx / comprimento;
+            var nx = -dy / comprimento * lado;
+            var ny = dx / comprimento * lado;
             malha.Superficie(agua.Contorno,
                 ponto => baseZ +
                          Math.Max((ponto.X - p0.X) * nx + (ponto.Y - p0.Y) * ny, 0) * declive,
