@@ -58,6 +58,17 @@ public class ProjetoESaidaTests
     }
 
     [Fact]
+    public void Verga_da_porta_soma_a_folga_de_apoio_dos_dois_lados()
+    {
+        var modelo = ModeloTests.Sala();
+        var porta = ElementTypeCatalog.Buscar("POR-80")!;
+        modelo.Elementos.OfType<WallElement>().First().Vaos.Add(new OpeningElement { Tipo = porta, Posicao = 250 });
+
+        var verga = ModelTakeoff.Levantar(modelo, DrawingUnit.Centimetro).Single(i => i.ComposicaoId == "93197");
+        Assert.Equal(0.8 + 2 * porta.FolgaDeApoioM, verga.Quantidade, 6);
+    }
+
+    [Fact]
     public void Ambiente_e_achado_pelo_clique_dentro_das_linhas()
     {
         var linhas = new List<Entity>();
