@@ -75,4 +75,20 @@ public class ObraTests
         Assert.All(duas, a => Assert.Equal(30, a.InclinacaoPercentual));
         Assert.Empty(RoofBuilder.Aguas(quadrado, [0, 0, 0, 0]));
     }
+
+    [Fact]
+    public void Planta_do_pedido_abre_porta_em_cada_comodo_e_nao_sobrepoe_vaos()
+    {
+        var pedido = new PlanBrief();
+        pedido.Comodos.AddRange([new("SALA", 40, RoomRole.Social), new("QUARTO", 20, RoomRole.Intimo), new("QUARTO", 20, RoomRole.Intimo)]);
+        var planta = PlanComposer.Montar(pedido);
+        Assert.Equal("", planta.Aviso);
+        Assert.Equal(3, planta.Portas); // uma por quarto e a da rua
+
+        var saleta = new PlanBrief { LarguraM = 3, ProfundidadeM = 3 };
+        saleta.Comodos.Add(new("SALA", 9, RoomRole.Social));
+        var vaos = PlanComposer.Montar(saleta).Modelo.Elementos.OfType<WallElement>().SelectMany(p => p.Vaos.Select(v => (p, v))).ToList();
+        Assert.All(vaos, a => Assert.All(vaos.Where(b => b.p == a.p && b.v != a.v), b =>
+            Assert.True(Math.Abs(a.v.Posicao - b.v.Posicao) * 0.01 >= (a.v.LarguraEfetivaM + b.v.LarguraEfetivaM) / 2)));
+    }
 }
