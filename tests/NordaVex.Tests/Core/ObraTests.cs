@@ -91,4 +91,18 @@ public class ObraTests
         Assert.All(vaos, a => Assert.All(vaos.Where(b => b.p == a.p && b.v != a.v), b =>
             Assert.True(Math.Abs(a.v.Posicao - b.v.Posicao) * 0.01 >= (a.v.LarguraEfetivaM + b.v.LarguraEfetivaM) / 2)));
     }
+
+    [Fact]
+    public void Telhado_desenhado_no_sentido_horario_sobe_cada_agua_pela_sua_aresta()
+    {
+        var modelo = new BuildingModel();
+        modelo.GarantirPavimento("Térreo", 0, 2.8);
+        var telhado = new AreaElement { Tipo = ElementTypeCatalog.Buscar("COB-CER")! };
+        telhado.Contorno.AddRange([new(0, 0), new(0, 1000), new(1000, 1000), new(1000, 0)]);
+        telhado.InclinacoesPorAresta.AddRange([30, 0, 60, 0]);
+        modelo.Acrescentar(telhado);
+
+        // As águas de 30 % e 60 % se encontram a 6,67 m da primeira aresta, 2 m acima do apoio.
+        Assert.Equal(2.8 + 2.0, SolidBuilder.Gerar(modelo, new SolidOptions()).Caixa().MaxZ, 6);
+    }
 }
