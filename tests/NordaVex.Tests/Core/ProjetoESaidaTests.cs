@@ -39,6 +39,24 @@ public class ProjetoESaidaTests
     }
 
     [Fact]
+    public void Furos_proximos_na_viga_ficam_abertos_quando_o_furo_e_aceito()
+    {
+        var modelo = new BuildingModel();
+        modelo.Acrescentar(new BeamElement { Tipo = ElementTypeCatalog.Buscar("VIG-IL-12X30")!, Inicio = new(0, 0), Fim = new(600, 0) });
+        foreach (var x in new[] { 200.0, 220.0 })
+        {
+            var tubo = new NetworkElement { Tipo = ElementTypeCatalog.Buscar("GAS-TUBO-CU22")! };
+            tubo.Caminho.AddRange([new(x, -100), new(x, 100)]);
+            modelo.Acrescentar(tubo);
+        }
+
+        foreach (var furo in Compatibilizacao.Detectar(modelo, 0.01).Where(c => !c.Descricao.StartsWith("furos próximos")))
+            modelo.ConflitosAceitos.Add(furo.Chave);
+        var proximos = Compatibilizacao.Detectar(modelo, 0.01).Single(c => c.Descricao.StartsWith("furos próximos"));
+        Assert.Equal(EstadoDoConflito.Aberto, proximos.Estado);
+    }
+
+    [Fact]
     public void Quantitativo_do_modelo_e_do_desenho_em_metros()
     {
         var itens = ModelTakeoff.Levantar(ModeloTests.Sala(), DrawingUnit.Centimetro);
