@@ -103,6 +103,17 @@ public class ProjetoESaidaTests
     }
 
     [Fact]
+    public void Ambiente_ao_lado_de_outro_e_achado_sozinho_com_as_linhas_no_sentido_horario()
+    {
+        var linhas = new List<Entity> { new LineEntity { Layer = Camada, Start = new Point2(400, 0), End = new Point2(400, 300) } };
+        Point2[] cantos = [new(0, 0), new(0, 300), new(800, 300), new(800, 0)];
+        for (int i = 0; i < 4; i++)
+            linhas.Add(new LineEntity { Layer = Camada, Start = cantos[i], End = cantos[(i + 1) % 4] });
+
+        Assert.Equal(120000, RoomFinder.Achar(new Point2(600, 150), linhas, 1000)!.Area, 3);
+    }
+
+    [Fact]
     public void Arvore_do_projeto_lista_pavimentos_3d_vistas_e_pranchas()
     {
         var doc = new Document();
