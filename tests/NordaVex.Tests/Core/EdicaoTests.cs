@@ -84,6 +84,13 @@ public class EdicaoTests
     }
 
     [Fact]
+    public void Dividir_circulo_marca_um_ponto_por_parte()
+    {
+        var circulo = new CircleEntity { Layer = Camada, Center = new Point2(0, 0), Radius = 10 };
+        Assert.Equal(4, ModifyBuilders.Dividir(circulo, 4).Count);
+    }
+
+    [Fact]
     public void Alterar_linha_pela_paleta_desfaz()
     {
         var doc = new Document();
