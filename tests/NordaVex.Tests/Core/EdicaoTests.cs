@@ -138,6 +138,18 @@ public class EdicaoTests
     }
 
     [Fact]
+    public void Engate_de_intersecao_nao_pega_a_emenda_das_cordas_do_circulo()
+    {
+        var doc = new Document();
+        doc.Entities.Add(new CircleEntity { Layer = Camada, Center = new Point2(0, 0), Radius = 10 });
+        var indice = new SpatialIndex();
+        indice.Rebuild(doc);
+        var motor = new SnapEngine { Modes = SnapModes.Intersection };
+
+        Assert.Null(motor.Find(GeometryUtils.PointOnCircle(new Point2(0, 0), 10, Math.PI / 18), 0.5, indice));
+    }
+
+    [Fact]
     public void Auditoria_aponta_duplicada_comprimento_zero_e_texto_sem_altura()
     {
         var doc = new Document();
