@@ -84,6 +84,17 @@ public class EdicaoTests
     }
 
     [Fact]
+    public void Aparar_polilinha_fechada_tira_o_trecho_que_passa_pelo_primeiro_vertice()
+    {
+        var quadrado = new PolylineEntity { Layer = Camada, IsClosed = true };
+        quadrado.Vertices.AddRange([new(new Point2(0, 0)), new(new Point2(10, 0)), new(new Point2(10, 10)), new(new Point2(0, 10))]);
+
+        var pedacos = TrimBuilder.Trim(quadrado, new Point2(2, 0), [Linha(5, -5, 5, 15)], out var motivo);
+        var sobra = Assert.IsType<PolylineEntity>(Assert.Single(pedacos!));
+        Assert.Equal([new(5, 0), new(10, 0), new(10, 10), new(5, 10)], sobra.Vertices.Select(v => v.Point));
+    }
+
+    [Fact]
     public void Dividir_circulo_marca_um_ponto_por_parte()
     {
         var circulo = new CircleEntity { Layer = Camada, Center = new Point2(0, 0), Radius = 10 };
