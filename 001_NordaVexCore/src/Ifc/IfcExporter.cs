@@ -63,8 +63,8 @@ public static class IfcExporter
                 colocacaoDoMundo,
                 eixoDoMundo);
 
-            // The GUID comes from the storey name, so two storeys with the same name get the same
-            // GUID, and renaming a storey changes it.
+            // The GUID comes from the storey name, which the model keeps unique, so each storey
+            // gets its own GUID, and renaming a storey changes it.
             var storey = passo.Escrever(
                 "IFCBUILDINGSTOREY",
                 IfcStep.Texto(IfcStep.GuidIfc(Estavel("pavimento:" + pavimento.Nome))),
