@@ -210,7 +210,7 @@ public static class EsgotoDoModelo
         }
 
         // Tubos de queda: uma prumada por nome, somando os pavimentos em que aparece.
-        var torresDosPrediosQueAssobram = new List<DispositivoDoEsgoto>();
+        var dispositivos = new List<DispositivoDoEsgoto>();
         var numeroDeAndares = aparelhos.Select(a => a.Pavimento).Distinct().Count();
         // A riser is every stack sharing a name, over all floors. Its UHC is the sum of what each
         // floor's stack took in.
@@ -242,7 +242,7 @@ public static class EsgotoDoModelo
                     + "tubo de queda especial para pias, ligado a caixa de gordura coletiva (4.2.4.4).");
             }
             if (exigido is null) avisos.Add($"{pavimentosDaTorre[0].Nome}: {uhc:0.#} UHC passa do DN 300 da Tabela 6.");
-            torresDosPrediosQueAssobram.Add(new DispositivoDoEsgoto(DispositivoHidro.TuboDeQueda, pavimentosDaTorre[0].Nome,
+            dispositivos.Add(new DispositivoDoEsgoto(DispositivoHidro.TuboDeQueda, pavimentosDaTorre[0].Nome,
                 string.Join(", ", pavimentosDaTorre.Select(s => s.Pavimento).Distinct()), uhc,
                 ligados.Count, 0, exigido, complemento));
         }
@@ -259,7 +259,7 @@ public static class EsgotoDoModelo
             if (s.ProfundidadeMaxima > ProfundidadeMaximaDaCaixaM + 1e-9)
                 avisos.Add($"{s.Nome}: o fundo do tubo chega a {s.ProfundidadeMaxima:0.00} m de profundidade; caixa de "
                     + "inspeção vai até 1,00 m, acima disso é poço de visita (5.1.5.3).");
-            torresDosPrediosQueAssobram.Add(new DispositivoDoEsgoto(
+            dispositivos.Add(new DispositivoDoEsgoto(
                 DispositivoHidro.CaixaDeInspecao, s.Nome, s.Pavimento, s.Uhc, s.Ligados.Count, s.ProfundidadeMaxima, null, avisosDaCaixa));
         }
 
@@ -278,7 +278,7 @@ public static class EsgotoDoModelo
             var descricao = numero + $"{pias} cozinha(s): caixa {caixa} (5.1.5.1.1)";
             if (s.ProfundidadeMaxima > ProfundidadeMaximaDaCaixaM + 1e-9)
                 avisos.Add($"{s.Nome}: o fundo do tubo chega a {s.ProfundidadeMaxima:0.00} m de profundidade.");
-            torresDosPrediosQueAssobram.Add(new DispositivoDoEsgoto(DispositivoHidro.CaixaDeGordura,
+            dispositivos.Add(new DispositivoDoEsgoto(DispositivoHidro.CaixaDeGordura,
                 s.Nome, s.Pavimento, s.Uhc, s.Ligados.Count, s.ProfundidadeMaxima, null, descricao));
         }
 
@@ -324,7 +324,7 @@ public static class EsgotoDoModelo
             + "mínima da norma (2% até DN 75, 1% de DN 100 para cima, 4.2.3.2): conferir com o projeto e com o nível do terreno.");
         avisos.Add("Não conferidos: ventilação, fecho hídrico, zonas de sobrepressão (4.2.4.3) e a distância de 15 m ao ramal público (4.2.6.2-b).");
 
-        return new LevantamentoDoEsgoto(aparelhos, tubos, torresDosPrediosQueAssobram, distancias, dados.ProfundidadeInicialM, avisos);
+        return new LevantamentoDoEsgoto(aparelhos, tubos, dispositivos, distancias, dados.ProfundidadeInicialM, avisos);
     }
 
     /// <summary>
