@@ -518,7 +518,7 @@ public static class TrussBuilder
 
         // Bottom chord x positions of every tooth are collected and rounded, so adjacent teeth
         // share one node and the chord is drawn once across the whole span.
-        var banzoSuperiores = new SortedSet<double> { 0, c };
+        var xsDoBanzoInferior = new SortedSet<double> { 0, c };
         for (int k = 0; k < dentes; k++)
         {
             var xEsq = k * d;
@@ -528,29 +528,29 @@ public static class TrussBuilder
             var painéis = Paineis(p, comprimentoDaAgua, comprimentoDaAgua);
             var topo = Enumerable.Range(0, painéis + 1).Select(i =>
                 new Point2(xEsq + (pico - xEsq) * i / painéis, h0 + H * i / painéis)).ToList();
-            foreach (var t in topo) banzoSuperiores.Add(Math.Round(t.X, 9));
+            foreach (var t in topo) xsDoBanzoInferior.Add(Math.Round(t.X, 9));
 
-            banzoSuperiores.Add(Math.Round(xDir, 9));
-            var responde = topo.Select(q => m.No(q)).ToArray();
+            xsDoBanzoInferior.Add(Math.Round(xDir, 9));
+            var nosDoTopo = topo.Select(q => m.No(q)).ToArray();
             var base_ = topo.Select(q => m.No(q.X, 0)).ToArray();
-            for (int i = 0; i < responde.Length - 1; i++)
-                BarraNas(responde[i], responde[i + 1], EspecieDeBarra.BanzoSuperior, envoltoria: true);
-            foreach (var i in responde) m.Terca(i);
+            for (int i = 0; i < nosDoTopo.Length - 1; i++)
+                BarraNas(nosDoTopo[i], nosDoTopo[i + 1], EspecieDeBarra.BanzoSuperior, envoltoria: true);
+            foreach (var i in nosDoTopo) m.Terca(i);
 
             // Montantes em cada nó da água e diagonais do padrão entre eles.
-            for (int i = 0; i < responde.Length; i++)
+            for (int i = 0; i < nosDoTopo.Length; i++)
             {
                 // With a plumb face, the last roof node is the peak, whose vertical is built as
                 // the glass face below.
-                if (aPrumo && i == responde.Length - 1) continue; // a face a prumo fecha com o montante do fim do dente
-                if (responde[i] != base_[i])
-                    BarraNas(responde[i], base_[i], EspecieDeBarra.Montante);
+                if (aPrumo && i == nosDoTopo.Length - 1) continue; // a face a prumo fecha com o montante do fim do dente
+                if (nosDoTopo[i] != base_[i])
+                    BarraNas(nosDoTopo[i], base_[i], EspecieDeBarra.Montante);
             }
-            for (int i = 0; i < responde.Length - 1; i++)
+            for (int i = 0; i < nosDoTopo.Length - 1; i++)
             {
                 var metade = (topo[i].X + topo[i + 1].X) / 2;
                 // The pattern is mirrored at the centre of the whole span, not at each tooth.
-                var (de, para) = Diagonal(padrao, esquerda: metade < c / 2, i, responde.Length - 1, responde, base_);
+                var (de, para) = Diagonal(padrao, esquerda: metade < c / 2, i, nosDoTopo.Length - 1, nosDoTopo, base_);
                 m.Barra(de, para, EspecieDeBarra.Diagonal);
             }
 
@@ -560,7 +560,7 @@ public static class TrussBuilder
             // With a plumb face, the glass wall runs from the peak down through the h0 node as one
             // continuous member; the hinge is left off at that middle joint.
             var viradoPraCumeeira = aPrumo && paredeTopo != paredeBase; // a prumo, a face é contínua no nó do meio
-            BarraNas(responde[^1], paredeTopo, EspecieDeBarra.Montante, envoltoria: true, inicio: true, fim: !viradoPraCumeeira);
+            BarraNas(nosDoTopo[^1], paredeTopo, EspecieDeBarra.Montante, envoltoria: true, inicio: true, fim: !viradoPraCumeeira);
             if (paredeTopo != paredeBase)
                 BarraNas(paredeTopo, paredeBase, EspecieDeBarra.Montante, inicio: !viradoPraCumeeira, fim: true);
             if (!aPrumo)
@@ -571,9 +571,9 @@ public static class TrussBuilder
             }
         }
 
-        var atoca = banzoSuperiores.ToArray();
-        for (int i = 0; i < atoca.Length - 1; i++)
-            BarraNas(m.No(atoca[i], 0), m.No(atoca[i + 1], 0), EspecieDeBarra.BanzoInferior);
+        var xsDoBanzo = xsDoBanzoInferior.ToArray();
+        for (int i = 0; i < xsDoBanzo.Length - 1; i++)
+            BarraNas(m.No(xsDoBanzo[i], 0), m.No(xsDoBanzo[i + 1], 0), EspecieDeBarra.BanzoInferior);
 
         m.Apoios.Add(inicioDoBanzo);
         m.Apoios.Add(fimDoBanzo);
@@ -939,15 +939,15 @@ public static class TrussBuilder
         {
             double s = ny < -1e-9 ? v.X + nx * (v.Y / -ny) : v.X;
             // Afastado das pontas do intervalo.
-            var ruim = Math.Min(min, max);
+            var menor = Math.Min(min, max);
             // The crossing is kept at least 8 % of the interval inside each end, so no bottom
             // panel shrinks to nothing.
-            double limite = Math.Max(min, max), filtro = 0.08 * Math.Abs(limite - ruim);
-            return Math.Clamp(s, ruim + filtro, limite - filtro);
+            double limite = Math.Max(min, max), margem = 0.08 * Math.Abs(limite - menor);
+            return Math.Clamp(s, menor + margem, limite - margem);
         }
-        var xOk = apoioTopo.X;
-        var xCo = cumeeira.X;
-        var montAp = m.No(xOk, 0);
+        var xDoApoio = apoioTopo.X;
+        var xDaCumeeira = cumeeira.X;
+        var montAp = m.No(xDoApoio, 0);
 
         // O montante do apoio, com a diagonal do primeiro painel saindo do pé dele.
         if (topos[0] != montAp)
@@ -958,17 +958,17 @@ public static class TrussBuilder
 
         if (paineis == 2)
         {
-            int wAlto = m.No(Xs(pontos[1], xOk, xCo), 0);
-            m.Barra(montAp, wAlto, EspecieDeBarra.BanzoInferior);
-            m.Barra(topos[1], wAlto, EspecieDeBarra.Diagonal);
-            m.Barra(wAlto, topos[2], EspecieDeBarra.Diagonal);
-            return wAlto;
+            int noDoBanzo = m.No(Xs(pontos[1], xDoApoio, xDaCumeeira), 0);
+            m.Barra(montAp, noDoBanzo, EspecieDeBarra.BanzoInferior);
+            m.Barra(topos[1], noDoBanzo, EspecieDeBarra.Diagonal);
+            m.Barra(noDoBanzo, topos[2], EspecieDeBarra.Diagonal);
+            return noDoBanzo;
         }
 
         // Quatro painéis: dois nós no banzo inferior e um nó interno entre o do meio e a cumeeira.
-        var pOutraAgua = Xs(pontos[2], xOk, xCo);
-        int meio = m.No(pOutraAgua, 0);
-        int alto = m.No(Xs(pontos[1], xOk, pOutraAgua), 0);
+        var xDoMeio = Xs(pontos[2], xDoApoio, xDaCumeeira);
+        int meio = m.No(xDoMeio, 0);
+        int alto = m.No(Xs(pontos[1], xDoApoio, xDoMeio), 0);
         m.Barra(montAp, alto, EspecieDeBarra.BanzoInferior);
         m.Barra(alto, meio, EspecieDeBarra.BanzoInferior);
         m.Barra(topos[1], alto, EspecieDeBarra.Diagonal);
@@ -976,7 +976,7 @@ public static class TrussBuilder
         m.Barra(topos[2], meio, EspecieDeBarra.Diagonal);
 
         // O nó interno: onde a reta do nó do meio à cumeeira cruza a normal da água pelo quarto nó do banzo.
-        var ux = cumeeira.X - pOutraAgua;
+        var ux = cumeeira.X - xDoMeio;
         var uy = cumeeira.Y;
         // Cross products solve for where the line from the middle node to the ridge meets the
         // normal through the fourth top node; a line parallel to the normal keeps s = 0.5.
@@ -984,14 +984,14 @@ public static class TrussBuilder
         var s = 0.5;
         if (Math.Abs(tv) > 1e-12)
         {
-            var ppx = pontos[3].X - pOutraAgua;
+            var ppx = pontos[3].X - xDoMeio;
             var ppy = pontos[3].Y;
             s = (ppx * ny - ppy * nx) / tv; // parâmetro sobre a reta do meio à cumeeira
         }
         // s stays between 0.2 and 0.8, so the inner node never reaches the middle node or the
         // ridge.
         s = Math.Clamp(s, 0.2, 0.8);
-        var nóAgua = m.No(pOutraAgua + ux * s, uy * s);
+        var nóAgua = m.No(xDoMeio + ux * s, uy * s);
         m.Barra(meio, nóAgua, EspecieDeBarra.Diagonal);
         m.Barra(nóAgua, topos[4], EspecieDeBarra.Diagonal);
         m.Barra(topos[3], nóAgua, EspecieDeBarra.Diagonal);
