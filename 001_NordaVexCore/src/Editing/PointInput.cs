@@ -42,12 +42,12 @@ public static class PointInput
 
         // The '<' must have text before it. A leading '<' skips the polar branch, and then fails
         // as a plain number.
-        var ahi = sintaxe.IndexOf('<');
-        if (ahi > 0)
+        var separador = sintaxe.IndexOf('<');
+        if (separador > 0)
         {
             // The radius comes before '<' and the angle, in degrees, after it. For example, 500<90
             // gives about (0, 500) and @500<90 from (100, 0) gives about (100, 500).
-            if (!Numero(sintaxe[..ahi], out var raio) || !Numero(sintaxe[(ahi + 1)..], out var angulo)) return false;
+            if (!Numero(sintaxe[..separador], out var raio) || !Numero(sintaxe[(separador + 1)..], out var angulo)) return false;
             var rad = angulo * Math.PI / 180d;
             var delta = new Point2(Math.Cos(rad) * raio, Math.Sin(rad) * raio);
             if (!relativo)
