@@ -542,12 +542,12 @@ public static class SolidBuilder
         Point3 NoEspaco(Point2 local) =>
             new(origem.X + direcao.X * local.X, origem.Y + direcao.Y * local.X, apoio + local.Y);
 
-        var usina = tesoura.Geometria(m);
+        var geometria = tesoura.Geometria(m);
 
-        foreach (var barra in usina.Barras)
+        foreach (var barra in geometria.Barras)
         {
             var (largura, altura) = SecaoParaDesenho(tesoura, barra);
-            malha.Barra(NoEspaco(usina.Nos[barra.A]), NoEspaco(usina.Nos[barra.B]), largura, altura,
+            malha.Barra(NoEspaco(geometria.Nos[barra.A]), NoEspaco(geometria.Nos[barra.B]), largura, altura,
                 tesoura.Id, FaceKind.Estrutura);
         }
     }
