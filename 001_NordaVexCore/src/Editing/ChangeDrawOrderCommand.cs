@@ -38,17 +38,17 @@ public sealed class ChangeDrawOrderCommand : DrawingCommand
         var ficam = doc.Entities.Where(e => !alvos.Contains(e)).ToList();
         // Where, not the _alvos order, decides order, so moved entities keep their order from the
         // document.
-        var sobem = doc.Entities.Where(alvos.Contains).ToList();
+        var movem = doc.Entities.Where(alvos.Contains).ToList();
 
         doc.Entities.Clear();
         if (_paraFrente)
         {
             doc.Entities.AddRange(ficam);
-            doc.Entities.AddRange(sobem);
+            doc.Entities.AddRange(movem);
         }
         else
         {
-            doc.Entities.AddRange(sobem);
+            doc.Entities.AddRange(movem);
             doc.Entities.AddRange(ficam);
         }
     }
