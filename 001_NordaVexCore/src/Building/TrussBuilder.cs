@@ -382,18 +382,18 @@ public static class TrussBuilder
         // Named nodes reuse existing ones: m.No returns the node already within 1e-6 of the point,
         // so the cocho attaches to the truss's own bottom and top nodes at xTelha.
         var apoio = m.No(xTelha, 0);
-        var botica = m.No(xTelha, yFundo);
+        var fundoDoCocho = m.No(xTelha, yFundo);
         var topoDoCocho = m.No(xTelha, yTelha);
         var interno = m.No(xApoio, 0);
         var degrau = m.No(xApoio, yFundo);
 
         // O montante inteiro do nó da telha dá lugar a dois, com o nó do fundo do cocho no meio.
         m.TirarBarra(apoio, topoDoCocho);
-        m.Barra(apoio, botica, EspecieDeBarra.Montante);
-        m.Barra(botica, topoDoCocho, EspecieDeBarra.Montante);
+        m.Barra(apoio, fundoDoCocho, EspecieDeBarra.Montante);
+        m.Barra(fundoDoCocho, topoDoCocho, EspecieDeBarra.Montante);
         m.Barra(interno, apoio, EspecieDeBarra.BanzoInferior);
         m.Barra(interno, degrau, EspecieDeBarra.Montante);
-        m.Barra(degrau, botica, EspecieDeBarra.BanzoSuperior);
+        m.Barra(degrau, fundoDoCocho, EspecieDeBarra.BanzoSuperior);
         m.Barra(degrau, apoio, EspecieDeBarra.Diagonal);
     }
 
