@@ -53,7 +53,7 @@ public static class EsgotoDoModelo
         var aparelhos = new List<AparelhoLigado>();
         var tubos = new List<TuboDoEsgoto>();
         var distancias = new List<DistanciaDeInspecao>();
-        var torres = new List<Sumidouro>();
+        var sumidourosDoModelo = new List<Sumidouro>();
         var demaisDeTubo = 0;
         // Names are given over the whole model before the floor loop, so a stack at the same point
         // on several floors keeps one name and can be summed as one riser below.
@@ -96,7 +96,7 @@ public static class EsgotoDoModelo
                     No = noDeSumidouro[c],
                     Nome = nomes[c.Id],
                 });
-            torres.AddRange(sumidouros);
+            sumidourosDoModelo.AddRange(sumidouros);
 
             // MenorCaminho runs from all sinks at once, so each node gets its distance to the
             // nearest sink (raiz), the edge it came in through (anterior) and the sink node it
@@ -214,7 +214,7 @@ public static class EsgotoDoModelo
         var numeroDeAndares = aparelhos.Select(a => a.Pavimento).Distinct().Count();
         // A riser is every stack sharing a name, over all floors. Its UHC is the sum of what each
         // floor's stack took in.
-        foreach (var g in torres.Where(s => s.Tipo == DispositivoHidro.TuboDeQueda).GroupBy(s => s.Nome))
+        foreach (var g in sumidourosDoModelo.Where(s => s.Tipo == DispositivoHidro.TuboDeQueda).GroupBy(s => s.Nome))
         {
             // Floors missing from modelo.Pavimentos get index -1 and sort first, so
             // pavimentosDaTorre[0] may be one of those.
@@ -248,7 +248,7 @@ public static class EsgotoDoModelo
         }
 
         // Caixas de inspeção.
-        foreach (var s in torres.Where(t => t.Tipo == DispositivoHidro.CaixaDeInspecao))
+        foreach (var s in sumidourosDoModelo.Where(t => t.Tipo == DispositivoHidro.CaixaDeInspecao))
         {
             // A box deeper than 1,00 m gets the well note, and a box with no direct fixture gets
             // its own note. Depth wins when both apply. The 1e-9 margin keeps a depth of exactly
@@ -264,7 +264,7 @@ public static class EsgotoDoModelo
         }
 
         // Caixas de gordura: o tamanho pelo número de cozinhas ligadas (5.1.5.1.1).
-        var caixasDeGordura = torres.Where(s => s.Tipo == DispositivoHidro.CaixaDeGordura).ToList();
+        var caixasDeGordura = sumidourosDoModelo.Where(s => s.Tipo == DispositivoHidro.CaixaDeGordura).ToList();
         foreach (var s in caixasDeGordura)
         {
             // Kitchens are counted as distinct rooms with a sink or dishwasher, not as fixtures. A
@@ -286,7 +286,7 @@ public static class EsgotoDoModelo
         var piasSemCaixa = 0;
         // Grease appliances that reached a stack or inspection box are counted here. Unconnected
         // fixtures are not in any Ligados list, so they are left out.
-        foreach (var s in torres.Where(x => x.Tipo != DispositivoHidro.CaixaDeGordura))
+        foreach (var s in sumidourosDoModelo.Where(x => x.Tipo != DispositivoHidro.CaixaDeGordura))
             piasSemCaixa += s.Ligados.Count(l => l.Item1 == Aparelho.PiaDeCozinhaResidencial
                 || l.Item1 == Aparelho.MaquinaDeLavarLoucas);
         if (piasSemCaixa > 0)
