@@ -61,10 +61,10 @@ public sealed class HatchEntity : Entity
         var q = new Point2(Math.Cos(angRad), Math.Sin(angRad));
         // The perpendicular is used because the offset is stored in the line's own frame: along
         // the line, then between lines.
-        var escoador = new Point2(-Math.Sin(angRad), Math.Cos(angRad));
+        var perpendicular = new Point2(-Math.Sin(angRad), Math.Cos(angRad));
         var deslocamento = new Point2(
-            q.X * l.DeslocamentoAoLongo + escoador.X * l.DeslocamentoEntre,
-            q.Y * l.DeslocamentoAoLongo + escoador.Y * l.DeslocamentoEntre);
+            q.X * l.DeslocamentoAoLongo + perpendicular.X * l.DeslocamentoEntre,
+            q.Y * l.DeslocamentoAoLongo + perpendicular.Y * l.DeslocamentoEntre);
         var td = t.ApplyDirection(q);
         var fator = Math.Sqrt(td.X * td.X + td.Y * td.Y);
         if (fator < 1e-12) return l; // eixos degenerados: deixa como está
