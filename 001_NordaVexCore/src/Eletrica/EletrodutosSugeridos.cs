@@ -35,7 +35,7 @@ public static class EletrodutosSugeridos
         var sugeridos = new List<TrechoSugerido>();
         // Counts points left out because they sit on another floor, summed over every circuit that
         // is not already routed, even when none of its points is on the board's floor.
-        var demRisco = 0;
+        var foraDoPavimento = 0;
         foreach (var c in modelo.Circuitos.Where(c => c.Especie != CircuitKind.Reserva).OrderBy(c => c.Numero))
         {
             if (atendidos.Contains(c.Id)) continue;
@@ -45,7 +45,7 @@ public static class EletrodutosSugeridos
             // Floor names are compared case-insensitively, so "Térreo" and "térreo" count as the
             // same floor.
             var noPavimento = dele.Where(p => string.Equals(p.Pavimento, quadro.Pavimento, StringComparison.OrdinalIgnoreCase)).ToList();
-            demRisco += dele.Count - noPavimento.Count;
+            foraDoPavimento += dele.Count - noPavimento.Count;
             if (noPavimento.Count == 0) continue; // todos em outro pavimento: a prumada fica de fora (ver avisos)
 
             // Vizinho mais próximo: da partida para o ponto mais perto, depois deste para o próximo.
@@ -76,8 +76,8 @@ public static class EletrodutosSugeridos
             sugeridos.Add(new TrechoSugerido(c, rota, noPavimento.Count, [sugerido]));
         }
 
-        if (demRisco > 0)
-            avisos.Add($"{demRisco} ponto(s) em outro pavimento ficaram de fora: a prumada entre pavimentos não é modelada.");
+        if (foraDoPavimento > 0)
+            avisos.Add($"{foraDoPavimento} ponto(s) em outro pavimento ficaram de fora: a prumada entre pavimentos não é modelada.");
         if (sugeridos.Count == 0)
             avisos.Add("Não há circuito com ponto no pavimento do quadro e sem eletroduto: nada a sugerir.");
         else
