@@ -204,7 +204,7 @@ public static partial class ModelStore
             tipos[t.Id] = t;
             modelo.Tipos[t.Id] = t;
         }
-        foreach (var confilitoAceito in dto.ConflitosAceitos) modelo.ConflitosAceitos.Add(confilitoAceito);
+        foreach (var conflitoAceito in dto.ConflitosAceitos) modelo.ConflitosAceitos.Add(conflitoAceito);
         // Lookup order for an element's type: the file's own types first, then the built-in
         // catalog, then the default wall type. An unknown id therefore never fails the load.
         ElementType DoCatalogo(string id) =>
@@ -550,26 +550,26 @@ public static partial class ModelStore
                 return new BeamElement { Id = d.Id, Tipo = tipo(d.Tipo), Pavimento = d.Pavimento, AlturaM = d.Altura, Observacao = d.Observacao,
                     Inicio = Ponto(d.A), Fim = Ponto(d.B) };
             case "tesoura":
-                var troncos = new TrussElement { Id = d.Id, Tipo = tipo(d.Tipo), Pavimento = d.Pavimento, AlturaM = d.Altura, Observacao = d.Observacao,
+                var tesoura = new TrussElement { Id = d.Id, Tipo = tipo(d.Tipo), Pavimento = d.Pavimento, AlturaM = d.Altura, Observacao = d.Observacao,
                     Inicio = Ponto(d.A), Fim = Ponto(d.B) };
                 // When a "tesoura" object is present, the loose fields (aguas, inclinação, altura
                 // no apoio, espaçamento) are not applied, even though ParaDto writes both.
                 if (d.Tesoura is { } tj)
                 {
                     // A geometria vem inteira do JSON.
-                    troncos.Parametros = TrussJson.Parametros(tj, 15);
-                    troncos.Personalizada = TrussJson.Geometria(tj.Personalizada);
-                    troncos.Perfis = TrussJson.Perfis(tj);
+                    tesoura.Parametros = TrussJson.Parametros(tj, 15);
+                    tesoura.Personalizada = TrussJson.Geometria(tj.Personalizada);
+                    tesoura.Perfis = TrussJson.Perfis(tj);
                 }
                 else
                 {
                     // Sem a geometria, valem os campos soltos (ou os padrões).
-                    troncos.Aguas = d.Aguas > 0 ? d.Aguas : 2;
-                    troncos.InclinacaoPercentual = d.Inclinacao > 0 ? d.Inclinacao : 10;
-                    troncos.AlturaNoApoioM = d.AlturaNoApoio > 0 ? d.AlturaNoApoio : 0.2;
-                    troncos.EspacamentoDosNosM = d.EspacamentoDosNos > 0 ? d.EspacamentoDosNos : 2;
+                    tesoura.Aguas = d.Aguas > 0 ? d.Aguas : 2;
+                    tesoura.InclinacaoPercentual = d.Inclinacao > 0 ? d.Inclinacao : 10;
+                    tesoura.AlturaNoApoioM = d.AlturaNoApoio > 0 ? d.AlturaNoApoio : 0.2;
+                    tesoura.EspacamentoDosNosM = d.EspacamentoDosNos > 0 ? d.EspacamentoDosNos : 2;
                 }
-                return troncos;
+                return tesoura;
             case "terca":
                 return new PurlinElement { Id = d.Id, Tipo = tipo(d.Tipo), Pavimento = d.Pavimento, AlturaM = d.Altura, Observacao = d.Observacao,
                     Inicio = Ponto(d.A), Fim = Ponto(d.B), CotaM = d.Cota };
