@@ -14,7 +14,7 @@ namespace NordaVex.Structural.Building;
 /// <summary>Os auxiliares das ligações chamados pelas outras partes da classe.</summary>
 public static partial class LigacoesDoGalpao
 {
-    private sealed partial class ahi
+    private sealed partial class TracaoNaChapaDeTopo
     {
         public List<(double N, double V, double M)> esforcos = null!;
         public bool comMomento;
@@ -24,7 +24,7 @@ public static partial class LigacoesDoGalpao
     /// <summary>A maior tração num dos quatro parafusos da chapa de topo: a normal dividida por quatro e, com momento,
     /// o binário no braço hb + 2·pf tomado por dois parafusos.</summary>
     private static double TracaoPorParafuso(List<(double N, double V, double M)> esforcos, bool comMomento, double hb, double pf)
-        => new ahi { esforcos = esforcos, comMomento = comMomento, hb = hb }.MaiorTracao(pf);
+        => new TracaoNaChapaDeTopo { esforcos = esforcos, comMomento = comMomento, hb = hb }.MaiorTracao(pf);
 
     /// <summary>Modo da ancoragem que não passa.</summary>
     private static bool Reprovado(ModoVerificado m) => !m.V.Passa;

@@ -13,7 +13,7 @@ namespace NordaVex.Structural.Building;
 
 public static partial class LigacoesDoGalpao
 {
-    private sealed partial class ahi
+    private sealed partial class TracaoNaChapaDeTopo
     {
         internal double MaiorTracao(double pf)
         {
