@@ -31,7 +31,7 @@ public static class Nbr15200
     /// segundo o Método B.1.
     /// </summary>
     /// <param name="s">Seção transversal do pilar, em metros.</param>
-    /// <param name="bitola">Diâmetro da barra da armadura longitudinal, em mm.</param>
+    /// <param name="bitola">Diâmetro da barra da armadura longitudinal, em metros.</param>
     /// <param name="barras">Número de barras no perímetro da seção.</param>
     /// <param name="lef">Comprimento de flambagem do pilar em incêndio, em metros.</param>
     /// <param name="excentricidade">Excentricidade de cálculo em incêndio, em metros.</param>
