@@ -11,7 +11,7 @@ using NordaVex.Structural.Model;
 namespace NordaVex.Structural.Fabricacao;
 
 /// <summary>
-/// Detalhe de fabricação em folhas impressas (Fase 11.2).
+/// Detalhe de fabricação em folhas impressas.
 ///
 /// Cada prancha vira UMA planta do produto final do NordaVex — Block + SheetResult
 /// + Entities — com escala e comprimento REAIS. Não há ladrilho que transborda:
