@@ -25,7 +25,7 @@ public static class ConsoloNoPilarDeConcreto
             .OrderBy(p => p.MassaPorMetro).ThenBy(p => p.Nome, StringComparer.Ordinal).ToList();
         var cabe = todos.Where(p => p.I.Bf + FolgaDaChapa <= larguraLivre + 1e-9).ToList();
         // If no profile fits the column width, the three narrowest profiles are tried instead. The
-        // plate will then overhang the face, and line 51 warns about it.
+        // plate will then overhang the face, and a warning below says so.
         var opcoes = cabe.Count > 0 ? cabe : [.. todos.OrderBy(p => p.I.Bf).ThenBy(p => p.MassaPorMetro).Take(3)];
         // Only the first three lighter profiles whose bracket passes on a 16 mm plate go on to the
         // costly insert design.

@@ -22,7 +22,7 @@ public static partial class LigacoesDoGalpao
         double b = perfil.P.Altura, c = perfil.P.Largura;
         double tf = perfil.I?.Tf ?? EspessuraDaPeca(perfil), tw = perfil.I?.Tw ?? EspessuraDaPeca(perfil);
         // The flange length is 2·(2c − tw), so c = 0.100 and tw = 0.006 give 0.388 m. The web runs
-        // never drop below Folga, which keeps the shear division at line 31 away from zero.
+        // never drop below Folga, which keeps the shear division below away from zero.
         double lMesas = 2 * (2 * c - tw), lAlma = 2 * Math.Max(b - 2 * tf, Folga), comprimento = lMesas + lAlma;
         // The flange runs are treated as lines at d/2 and the two web runs as lines of height b −
         // 2tf. Dividing by d/2 gives the weld section modulus per unit thickness.
@@ -85,7 +85,7 @@ public static partial class LigacoesDoGalpao
         // Steel is counted by Quantidade, so every connection built here leaves as a single
         // complete unit.
         var lig = new LigacaoProjetada { Nome = nome, Tipo = tipo, Quantidade = 1, Verificacao = d };
-        // Only tension counts here. Compression is taken separately at line 76 and enters only the
+        // Only tension counts here. Compression is taken separately, as maiorHorizontal, and enters only the
         // weld check.
         double forca = esforcos.Select(x => Math.Max(0d, x.N)).DefaultIfEmpty(0d).Max();
 
@@ -110,7 +110,7 @@ public static partial class LigacoesDoGalpao
             // Shear is split equally among the four bolts.
             cortante = maiorVertical / 4;
             bitola = b0;
-            // The 0.67 factor is the 33% reduction for prying reported at line 108.
+            // The 0.67 factor is the 33% reduction for prying reported in the bolt tension check.
             double tracaoRd = 0.67 * Nbr8800Connections.TracaoDoParafuso(db, o.Classe);
             double cortanteRd = Nbr8800Connections.CisalhamentoDoParafuso(db, o.Classe, true, 1);
             if (Math.Pow(tracao / tracaoRd, 2) + Math.Pow(cortante / cortanteRd, 2) <= 1d)

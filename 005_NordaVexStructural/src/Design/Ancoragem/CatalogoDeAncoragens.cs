@@ -885,7 +885,7 @@ public static class CatalogoDeAncoragens
 
     /// <summary>
     /// Both sizes share the four hef rows. N10/V10 are the 10 mm loads and N12/V12 the 12 mm loads,
-    /// chosen at line 873 by size.
+    /// chosen by size in the loop below.
     /// </summary>
     private static List<ProdutoDeAncoragem> MontarIndufixPce()
     {
