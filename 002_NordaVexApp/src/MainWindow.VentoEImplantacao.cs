@@ -370,7 +370,7 @@ public partial class MainWindow : Window
         return result;
     }
 
-#if NORDAVEX_REPEAT_COPIES // repeats of the records in MainWindow.5.xaml.cs and MainWindow.6.xaml.cs, which are built
+#if NORDAVEX_REPEAT_COPIES // repeats of the records in MainWindow.PacoteEComparacao.cs and MainWindow.AuditoriaEGeometria.cs, which are built
     internal sealed record ItemDoPacote(string Tipo, string ComoEstaNoDesenho, string ArquivoAchado);
 
     internal sealed record AchadosDaAuditoria(List<Entity> NaoFinitas, List<Entity> SemCamada, int TextosVazios, int LinhasNulas, List<string> ReferenciasPerdidas);
