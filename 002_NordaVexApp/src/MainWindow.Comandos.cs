@@ -80,16 +80,16 @@ public partial class MainWindow
         double? ks = atual?.CoeficienteDeReacaoKnM3;
         if (comRigidez)
         {
-            var kq = await ctx.GetStringAsync(new StringPromptOptions(
+            var respostaDoKs = await ctx.GetStringAsync(new StringPromptOptions(
                 $"Coeficiente de reação vertical ks em kN/m³ (Enter = estimativa de referência de {(120 * tensaoNova).ToString("0", pt)}, 120·σadm; 0 = voltar à estimativa)") { PermiteVazio = true });
-            if (kq.Status != PromptStatus.OK) return "";
-            if (kq.Text.Trim().Length > 0)
+            if (respostaDoKs.Status != PromptStatus.OK) return "";
+            if (respostaDoKs.Text.Trim().Length > 0)
             {
                 // Zero is accepted as a request to go back to the estimate. Any other value must
                 // lie between 1000 and 500000, and a negative one is rejected.
-                if (!LerNumero(kq.Text, out var k) || k < 0 || (k > 0 && (k < 1000 || k > 500000)))
+                if (!LerNumero(respostaDoKs.Text, out var k) || k < 0 || (k > 0 && (k < 1000 || k > 500000)))
                 {
-                    Registrar($"SOLORESIDENCIAL: ks = \"{kq.Text.Trim()}\" fora da faixa usual (1.000 a 500.000 kN/m³)."); return "";
+                    Registrar($"SOLORESIDENCIAL: ks = \"{respostaDoKs.Text.Trim()}\" fora da faixa usual (1.000 a 500.000 kN/m³)."); return "";
                 }
                 ks = k == 0 ? null : k;
             }

@@ -376,7 +376,7 @@ public partial class MainWindow
         // the layer.
         string cor = e.OverrideColor is not null ? $"#{e.Color.R:X2}{e.Color.G:X2}{e.Color.B:X2}" : "segue a camada";
         var sb0 = $"{NomeDoTipo(e)} — camada {e.Layer.Name}, cor {cor}";
-        string sb = sb0 + (e.OwnerElement is not null ? " (geometria do modelo)" : "");
+        string cabecalho = sb0 + (e.OwnerElement is not null ? " (geometria do modelo)" : "");
         string detalhe = e switch
         {
             LineEntity l => $"de {P(l.Start)} a {P(l.End)}; comprimento {N(l.Start.DistanceTo(l.End))}; " +
@@ -393,7 +393,7 @@ public partial class MainWindow
             _ => ""
         };
 
-        return detalhe.Length > 0 ? sb + Environment.NewLine + "  " + detalhe : sb;
+        return detalhe.Length > 0 ? cabecalho + Environment.NewLine + "  " + detalhe : cabecalho;
     }
 
     private static string NomeDoTipo(Entity e)

@@ -412,10 +412,10 @@ public partial class MainWindow : Window
     {
         // Matching rule: a network type drawn on this command's layer (water, cabling, gas or the
         // conduit layer).
-        bool edp(ElementType t) => t.Especie == ElementKind.Rede && t.Camada == camada;
-        if (_tipoAtual.TryGetValue(ElementKind.Rede, out var tipo) && edp(tipo))
+        bool serveNaCamada(ElementType t) => t.Especie == ElementKind.Rede && t.Camada == camada;
+        if (_tipoAtual.TryGetValue(ElementKind.Rede, out var tipo) && serveNaCamada(tipo))
             return tipo;
-        return BibliotecaDeTipos.Todos(Modelo).FirstOrDefault(edp)
+        return BibliotecaDeTipos.Todos(Modelo).FirstOrDefault(serveNaCamada)
                ?? ElementTypeCatalog.PadraoDe(ElementKind.Rede);
     }
 
