@@ -375,8 +375,8 @@ public partial class MainWindow
         // The hex color is shown only when the entity overrides it; otherwise it says it follows
         // the layer.
         string cor = e.OverrideColor is not null ? $"#{e.Color.R:X2}{e.Color.G:X2}{e.Color.B:X2}" : "segue a camada";
-        var sb0 = $"{NomeDoTipo(e)} — camada {e.Layer.Name}, cor {cor}";
-        string cabecalho = sb0 + (e.OwnerElement is not null ? " (geometria do modelo)" : "");
+        string cabecalho = $"{NomeDoTipo(e)} — camada {e.Layer.Name}, cor {cor}" +
+                           (e.OwnerElement is not null ? " (geometria do modelo)" : "");
         string detalhe = e switch
         {
             LineEntity l => $"de {P(l.Start)} a {P(l.End)}; comprimento {N(l.Start.DistanceTo(l.End))}; " +
