@@ -19,7 +19,7 @@ namespace NordaVex.App.Structural
     public partial class JanelaEstrutural : Window
     {
         // ===== A lista de perfis permitidos de um grupo =====
-        private sealed partial class xc
+        private sealed partial class ListaDaFabrica
         {
             internal void AplicarMarcados(IEnumerable<string> novos)
             {
@@ -33,12 +33,12 @@ namespace NordaVex.App.Structural
                 // checked again.
                 if (conjunto.Count == 0)
                 {
-                    fsf();
-                    fsa.StatusText.Text = "Nenhum perfil marcado para o grupo: marque ao menos um — até lá vale a última lista salva.";
+                    refletir();
+                    janela.StatusText.Text = "Nenhum perfil marcado para o grupo: marque ao menos um — até lá vale a última lista salva.";
                     return;
                 }
                 Dictionary<string, IReadOnlyList<string>> permitidos =
-                    new Dictionary<string, IReadOnlyList<string>>(fsa._projeto.PerfisPermitidos, StringComparer.OrdinalIgnoreCase);
+                    new Dictionary<string, IReadOnlyList<string>>(janela._projeto.PerfisPermitidos, StringComparer.OrdinalIgnoreCase);
                 // A selection equal to the default drops the group's entry instead of storing a
                 // copy, so the group keeps following the default list. When padrao is null the
                 // list is always stored explicitly.
@@ -48,11 +48,11 @@ namespace NordaVex.App.Structural
                     permitidos[grupo] = ProfileCatalog.Todos.Where(p => conjunto.Contains(p.Nome)).Select(p => p.Nome).ToList();
                 // The project is immutable: the dictionary is copied above and the record
                 // replaced, never edited in place.
-                fsa._projeto = fsa._projeto with { PerfisPermitidos = permitidos };
-                // fsf runs before ProjetoMudou so the lists on screen already show the new
+                janela._projeto = janela._projeto with { PerfisPermitidos = permitidos };
+                // refletir runs before ProjetoMudou so the lists on screen already show the new
                 // selection when the rest of the window reacts.
-                fsf();
-                fsa.ProjetoMudou();
+                refletir();
+                janela.ProjetoMudou();
             }
 
             /// <summary>
@@ -82,7 +82,7 @@ namespace NordaVex.App.Structural
             public IReadOnlyList<SteelProfile> doTipo;
             public string chave;
             public Expander quadro;
-            public xc selecao;
+            public ListaDaFabrica selecao;
 
             /// <summary>
             /// Counts only this type's profiles; marks of other types in the same set are ignored.
@@ -93,9 +93,9 @@ namespace NordaVex.App.Structural
             /// Keyed by chave so an expander the user opened stays open when the lists are rebuilt
             /// after a change.
             /// </summary>
-            internal void QuadroAberto(object sender, RoutedEventArgs e) => selecao.fsa._listasAbertas.Add(chave);
+            internal void QuadroAberto(object sender, RoutedEventArgs e) => selecao.janela._listasAbertas.Add(chave);
 
-            internal void QuadroFechado(object sender, RoutedEventArgs e) => selecao.fsa._listasAbertas.Remove(chave);
+            internal void QuadroFechado(object sender, RoutedEventArgs e) => selecao.janela._listasAbertas.Remove(chave);
 
             internal void AtualizarCabecalho() =>
                 quadro.Header = $"{tipo.Nome()} — {ContarMarcados()} de {doTipo.Count}";
@@ -417,7 +417,7 @@ namespace NordaVex.App.Structural
         }
 
         // ===== A variação do estudo =====
-        private sealed partial class zg
+        private sealed partial class EdicaoDaVariacao
         {
             public JanelaEstrutural janela;
             public TextBlock contagem;

@@ -381,10 +381,10 @@ public partial class JanelaEstrutural
     /// <summary>Remonta a etapa, para a mensagem de verificação do perfil escolhido aparecer.</summary>
     private void AtualizarMensagemDeVerificacao() => MostrarEtapa(_etapa);
 
-    private sealed partial class xc
+    private sealed partial class ListaDaFabrica
     {
-        public JanelaEstrutural fsa;
-        public Action fsf;
+        public JanelaEstrutural janela;
+        public Action refletir;
         public HashSet<string> marcados;
         public IReadOnlyCollection<string>? padrao;
         public string grupo;
