@@ -177,8 +177,9 @@ internal static class Galpao3DSolido
 
         ey = ey.Normalizado();
         bool ladoDaFrente = b.Papel == PapelDaBarra.BanzoSuperior;
-        // Flip ey so the open side faces +Z for the front chord (Banzo) and -Z for the common
-        // chord (BanzoComum); the section's depth axis ey×d then follows from it.
+        // Flip ey so the open side of the U faces -Z (down, into the truss) for the top chord
+        // (BanzoSuperior) and +Z for the bottom chord (BanzoInferior); the section's depth axis
+        // ey×d then follows from it.
         if ((ey.Z < 0) != ladoDaFrente) ey = Vezes(ey, -1);
         return (ey.Vetorial(d), ey);
     }
