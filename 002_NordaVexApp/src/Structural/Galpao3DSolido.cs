@@ -176,11 +176,11 @@ internal static class Galpao3DSolido
         if (Math.Abs(ey.Z) < 1e-9 && Math.Abs(ey.X) < 1e-9) return null;
 
         ey = ey.Normalizado();
-        bool ladoDaFrente = b.Papel == PapelDaBarra.BanzoSuperior;
+        bool ehBanzoDeCima = b.Papel == PapelDaBarra.BanzoSuperior;
         // Flip ey so the open side of the U faces -Z (down, into the truss) for the top chord
         // (BanzoSuperior) and +Z for the bottom chord (BanzoInferior); the section's depth axis
         // ey×d then follows from it.
-        if ((ey.Z < 0) != ladoDaFrente) ey = Vezes(ey, -1);
+        if ((ey.Z < 0) != ehBanzoDeCima) ey = Vezes(ey, -1);
         return (ey.Vetorial(d), ey);
     }
 
