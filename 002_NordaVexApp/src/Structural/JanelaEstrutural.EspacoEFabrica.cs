@@ -339,8 +339,8 @@ public partial class JanelaEstrutural : Window
         // there and never reaches the 3D camera.
         if (_etapa == EtapaDoCalculo.EditarTesoura && _editor is not null)
         {
-            var llc = e.GetPosition(Desenho);
-            _editor.Livre.Vista.Zoom(e.Delta > 0 ? 1.15 : 1 / 1.15, llc.X * _pixelsPorDip, llc.Y * _pixelsPorDip);
+            var cursor = e.GetPosition(Desenho);
+            _editor.Livre.Vista.Zoom(e.Delta > 0 ? 1.15 : 1 / 1.15, cursor.X * _pixelsPorDip, cursor.Y * _pixelsPorDip);
             Desenho.InvalidateVisual();
             e.Handled = true;
             return;

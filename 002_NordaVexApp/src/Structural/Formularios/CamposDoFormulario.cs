@@ -218,7 +218,7 @@ internal sealed class CamposDoFormulario(Func<Panel> formulario)
         // Enter is marked handled so the key does not also reach a default button or the parent.
         caixa.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Aplicar(); e.Handled = true; } };
         // com valor padrão, a caixa ganha ao lado o "↺" que volta a ele.
-        FrameworkElement blo = caixa;
+        FrameworkElement campo = caixa;
         if (padrao is { } pd)
         {
             volta = new Button
@@ -233,12 +233,12 @@ internal sealed class CamposDoFormulario(Func<Panel> formulario)
             var linhaCx = new StackPanel { Orientation = Orientation.Horizontal };
             linhaCx.Children.Add(caixa);
             linhaCx.Children.Add(volta);
-            blo = linhaCx;
+            campo = linhaCx;
             AtualizaVolta();
         }
         // The error text goes right after the field: index 2 when a label TextBlock comes first,
         // index 1 when it does not, so it sits above the hint.
-        Linha(rotulo, blo, dica, onde).Children.Insert(rotulo.Length > 0 ? 2 : 1, erro);
+        Linha(rotulo, campo, dica, onde).Children.Insert(rotulo.Length > 0 ? 2 : 1, erro);
         return caixa;
     }
 
