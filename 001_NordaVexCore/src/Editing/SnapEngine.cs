@@ -364,8 +364,8 @@ public class SnapEngine {
         foreach (var tr in Trechos(p)) {
             Point2 q;
             if (tr.EhArco) {
-                // Mais próximo num ARCO RESOLVIDO com bulge: antes a defesa devolvia
-                // o endpoint em TODO caso (e o snap "mais próximo" ignorava o bulge).
+                // Mais próximo num ARCO RESOLVIDO com bulge: o ponto radial do arco,
+                // não só as pontas do trecho.
                 Point2? pc = tr.Arco.Center.DistanceTo(cursor) > 1e-9
                     ? GeometryUtils.PointOnCircle(tr.Arco.Center, tr.Arco.Radius,
                         Math.Atan2(cursor.Y - tr.Arco.Center.Y, cursor.X - tr.Arco.Center.X))
