@@ -120,24 +120,24 @@ public sealed class ArmacaoDoPilar
         var espacamentoMaximo = Math.Min(2 * Math.Min(larguraMm, alturaMm), 400);
         // Number of intermediate bars so that no gap exceeds the limit, e.g. larguraUtil 920 mm
         // and limit 400 mm give ceil(2.3) − 1 = 2 bars, three gaps of about 307 mm.
-        var qPintainhas = larguraUtil > espacamentoMaximo + 1e-9 ? (int)Math.Ceiling(larguraUtil / espacamentoMaximo - 1e-9) - 1 : 0;
-        var pintainhasMeio = new List<double>();
-        if (qPintainhas > 0)
+        var qIntermediarias = larguraUtil > espacamentoMaximo + 1e-9 ? (int)Math.Ceiling(larguraUtil / espacamentoMaximo - 1e-9) - 1 : 0;
+        var intermediariasDoH = new List<double>();
+        if (qIntermediarias > 0)
         {
-            for (var k = 1; k <= qPintainhas; k++)
+            for (var k = 1; k <= qIntermediarias; k++)
             {
-                var y = passo + k * larguraUtil / (qPintainhas + 1);
-                pintainhasMeio.Add(y);
+                var y = passo + k * larguraUtil / (qIntermediarias + 1);
+                intermediariasDoH.Add(y);
                 barras.Add(("N3", passo / 1000, y / 1000, 10));
                 barras.Add(("N3", (larguraMm - passo) / 1000, y / 1000, 10));
             }
             p.Add(new PosicaoDeArmadura("N3", "Construtiva (face longa)", 10,
-                2 * qPintainhas, comprimentoReto, "reta", 0));
+                2 * qIntermediarias, comprimentoReto, "reta", 0));
         }
 
         // uma barra intermediária fica protegida pelo canto do estribo se está a até 20 ϕ dele
         // e é uma das duas primeiras daquela ponta; as demais pedem grampo
-        var brota = 20 * diametroEstribo;
+        var alcanceDoCanto = 20 * diametroEstribo;
         List<(double X, bool Atravessa)> amarradasAqui = new();
         System.Collections.Generic.List<double> DesprotegidasEmFace(System.Collections.Generic.IEnumerable<double> medida, double inicio, double fim, bool atravessaH)
         {
@@ -150,8 +150,8 @@ public sealed class ArmacaoDoPilar
                 // more bars already stand between it and that corner.
                 var emPartida = k + 1;                      // 1ª, 2ª, 3ª... de uma ponta
                 var emChegada = lista.Count - k;            // última, penúltima... dela
-                var coberta = (x - inicio <= brota + 1e-9 && emPartida <= 2)
-                           || (fim - x <= brota + 1e-9 && emChegada <= 2);
+                var coberta = (x - inicio <= alcanceDoCanto + 1e-9 && emPartida <= 2)
+                           || (fim - x <= alcanceDoCanto + 1e-9 && emChegada <= 2);
                 if (!coberta)
                 {
                     sem.Add(x);
@@ -172,7 +172,7 @@ public sealed class ArmacaoDoPilar
 
         // The long-face bars are measured from the corner-bar centres, so the corner bars
         // themselves count as the ends of this face.
-        var verticaisDoH = DesprotegidasEmFace(pintainhasMeio, passo, alturaMm - passo, atravessaH: false);
+        var verticaisDoH = DesprotegidasEmFace(intermediariasDoH, passo, alturaMm - passo, atravessaH: false);
         if (verticaisDoH.Count > 0)
             p.Add(new PosicaoDeArmadura("N5", "Grampo (face longa)", diametroEstribo, verticaisDoH.Count * estribos,
                 NordaVex.Core.Building.RebarDetailing.ComprimentoDoGrampo(larguraMm - 2 * (recobrimentoMm + diametroEstribo), diametroEstribo, categoria), "grampo com ganchos a 45°", espacamentoEstribo));
