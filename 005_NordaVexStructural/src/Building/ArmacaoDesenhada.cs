@@ -185,7 +185,7 @@ public static class ArmacaoDesenhada
         bool duasCamadas, bool paraCima)
     {
         var raio = diametroMm / 1000.0 / 2;
-        var engomo = Cobrimento + BitolaDoEstribo;
+        var cobrimentoMaisEstribo = Cobrimento + BitolaDoEstribo;
         var espacamentoMin = Math.Max(0.02, diametroMm / 1000.0);
         void Linha(int quantas, double y)
         {
@@ -194,7 +194,7 @@ public static class ArmacaoDesenhada
                 // With more than one bar the first and last circles touch the stirrup on each
                 // side, and the rest share the width evenly. A single bar goes to the centre,
                 // which also avoids dividing by zero.
-                var x = quantas == 1 ? x0 + bw / 2 : x0 + engomo + raio + i * (bw - 2 * (engomo + raio)) / (quantas - 1);
+                var x = quantas == 1 ? x0 + bw / 2 : x0 + cobrimentoMaisEstribo + raio + i * (bw - 2 * (cobrimentoMaisEstribo + raio)) / (quantas - 1);
                 d.Circulo(x, y, raio);
             }
         }
@@ -203,10 +203,10 @@ public static class ArmacaoDesenhada
         var primeira = duasCamadas ? (n + 1) / 2 : n;              // a primeira camada leva a metade arredondada para cima
         var segunda = n - primeira;
         var sinal = paraCima ? 1.0 : -1.0;
-        Linha(primeira, yBordo + sinal * (engomo + raio));
+        Linha(primeira, yBordo + sinal * (cobrimentoMaisEstribo + raio));
         // The second layer sits one bar diameter plus a clear gap further in. The gap is at least
         // 2 cm, or the bar diameter if that is larger.
-        if (segunda > 0) Linha(segunda, yBordo + sinal * (engomo + raio + diametroMm / 1000.0 + espacamentoMin));
+        if (segunda > 0) Linha(segunda, yBordo + sinal * (cobrimentoMaisEstribo + raio + diametroMm / 1000.0 + espacamentoMin));
     }
 
     /// <summary>Pilar transversal: concreto e o perímetro de barras — várias em cada face, nas esquinas e nas metades.</summary>
@@ -222,9 +222,9 @@ public static class ArmacaoDesenhada
         d.Retangulo(Cobrimento, -dimY + Cobrimento, dimX - 0.06, dimY - 0.06);
 
         var raioB = diametroMm / 1000.0 / 2;
-        var engomo = Cobrimento + BitolaDoEstribo + raioB;          // barra no canto: a tangente ao estribo
-        var xa = engomo; var xb = dimX - engomo;                    // a coluna das barras da esquerda e da direita
-        var ya = -dimY + engomo; var yb = -engomo;                  // a fileira de baixo e a de cima
+        var cobrimentoMaisEstribo = Cobrimento + BitolaDoEstribo + raioB;          // barra no canto: a tangente ao estribo
+        var xa = cobrimentoMaisEstribo; var xb = dimX - cobrimentoMaisEstribo;                    // a coluna das barras da esquerda e da direita
+        var ya = -dimY + cobrimentoMaisEstribo; var yb = -cobrimentoMaisEstribo;                  // a fileira de baixo e a de cima
 
         // Quatro barras nas esquinas e as demais repartidas pelas faces.
         var posicoes = PosicoesDasBarras(Math.Max(barras, 4), xa, xb, ya, yb);
@@ -272,9 +272,9 @@ public static class ArmacaoDesenhada
         var deLado = sobram / 2 - paraCima;
         // This is 1 only when the leftover count is odd, because the integer division above drops
         // it. That bar goes to the bottom face, so the total always comes back to n.
-        var restanteHoT = sobram - 2 * (paraCima + deLado);
+        var sobraImpar = sobram - 2 * (paraCima + deLado);
 
-        Face(paraCima + restanteHoT, horizontal: true, fixo: ya);
+        Face(paraCima + sobraImpar, horizontal: true, fixo: ya);
         Face(paraCima, horizontal: true, fixo: yb);
         Face(deLado, horizontal: false, fixo: xa);
         Face(deLado, horizontal: false, fixo: xb);
