@@ -152,8 +152,8 @@ public static class ConsoloNoPilarDeConcreto
         var ligacao = a.Ligacao;
         double tracao = ConcretoNaLigacao.MaiorTracaoDoGrupo(ligacao, esforcos);
         // The largest shear over all combinations sizes the suspension stirrups.
-        double rofa = esforcos.Max(e => e.V);
-        string sugestao = LigacoesDoGalpao.ArmaduraDeSuspensao(total, tracao, rofa, ligacao.Chumbador.Hef, ligacao.Concreto.Espessura, ligacao.Concreto.Fck,
+        double maiorCortante = esforcos.Max(e => e.V);
+        string sugestao = LigacoesDoGalpao.ArmaduraDeSuspensao(total, tracao, maiorCortante, ligacao.Chumbador.Hef, ligacao.Concreto.Espessura, ligacao.Concreto.Fck,
             ligacao.Posicoes.Count, "pilar", "estribos horizontais adicionais do pilar");
         if (comAviso) total.Avisos.Add("O concreto do pilar sozinho não segura o inserto do consolo: ponha ESTRIBOS ADICIONAIS no pilar na região do inserto — "
             + $"{sugestao} (hipótese do programa: a armadura de suspensão da EN 1992-4, 7.2.1.9 e 7.2.2.6, não conferida no texto; "
@@ -198,17 +198,17 @@ public static class ConsoloNoPilarDeConcreto
 
             // Menor profundidade que passa.
             int baixo = 0, alto = passosHef.Count - 1;
-            var melhorDoDia = passo;
+            var maisRasa = passo;
             while (baixo < alto)
             {
                 int meio = (baixo + alto) / 2;
                 var a = Com(modelo with { Chumbador = Chumbador.Pino(dia, passosHef[meio]) });
-                if (PassaSemChapa(a)) { alto = meio; melhorDoDia = a; } else baixo = meio + 1;
+                if (PassaSemChapa(a)) { alto = meio; maisRasa = a; } else baixo = meio + 1;
             }
 
             // Chapa mais fina que bastar, de 8 mm para cima.
-            var l = melhorDoDia.Ligacao;
-            var original = melhorDoDia;
+            var l = maisRasa.Ligacao;
+            var original = maisRasa;
             // Thicknesses start at 8 mm and run in catalogue order. The first one that also passes
             // the plate modes is returned.
             foreach (double espessura in ElementosDeLigacao.EspessurasComerciais.Where(t => t >= 0.008 - 1e-9))
@@ -219,11 +219,11 @@ public static class ConsoloNoPilarDeConcreto
                 // A thinner plate that makes the non-plate modes fail stops the search. The last
                 // thickness that kept them passing is returned.
                 if (!PassaSemChapa(a)) break;
-                melhorDoDia = a;
+                maisRasa = a;
             }
             // This may return a plate that still fails its own modes; only the non-plate modes are
             // known to pass here.
-            return melhorDoDia;
+            return maisRasa;
         }
         // If no diameter passes, the one with the lowest utilisation at full depth is returned.
         return maisProximo!;
