@@ -55,12 +55,12 @@ public static class QuantitativoDaEstrutura
         }
 
         // VIGAS — in loco; fôrma pelo perímetro 2h + bw.
-        double virC = r.Vigas.Sum(v => v.Bw * v.H * v.ComprimentoTotalM);
+        double vigC = r.Vigas.Sum(v => v.Bw * v.H * v.ComprimentoTotalM);
         // Beam formwork counts the two sides plus the bottom, with no top face. For example, bw
         // 0.15, h 0.40 and 5 m long gives (0.80 + 0.15) × 5 = 4.75 m².
-        double virF = r.Vigas.Sum(v => (2 * v.H + v.Bw) * v.ComprimentoTotalM);
+        double vigF = r.Vigas.Sum(v => (2 * v.H + v.Bw) * v.ComprimentoTotalM);
 
-        if (virC > 0) { l.Add(new("Vigas", "VIGA-INLOCO", "Viga de concreto in loco", "m³", virC, false)); l.Add(new("Vigas", "FORM-VIGAS", "Fôrma para vigas", "m²", virF, false)); }
+        if (vigC > 0) { l.Add(new("Vigas", "VIGA-INLOCO", "Viga de concreto in loco", "m³", vigC, false)); l.Add(new("Vigas", "FORM-VIGAS", "Fôrma para vigas", "m²", vigF, false)); }
 
         // LAJES — pré-moldada (área em planta) + lançada (planta × H)
         double prMolda = r.Lajes.Where(x => x.Trelicada is not null).Sum(x => x.Lx * x.Ly);
@@ -93,7 +93,7 @@ public static class QuantitativoDaEstrutura
                 .Sum(s => 2 * (s.Sapata!.A + s.Sapata.B) * s.Sapata.AlturaDaBorda); // fôrma da lateral (altura da borda)
             // Excavation adds 0.20 m to each side of the footing's plan. For example, A 1.0, B 1.2
             // and 1.0 m deep gives 1.2 × 1.4 × 1.0 = 1.68 m³.
-            double sapu = r.Sapatas.Where(s => s.Sapata is not null)
+            double sapE = r.Sapatas.Where(s => s.Sapata is not null)
                 .Sum(s => (s.Sapata!.A + 0.2) * (s.Sapata.B + 0.2) * profundidadeDaFundacaoM); // escavação com 10 cm de folga em cada lado
             // Concrete and formwork for footings are always flagged as references, while the
             // excavation line never is.
@@ -101,7 +101,7 @@ public static class QuantitativoDaEstrutura
                 "sapata orçada como bloco de concreto armado: REFERÊNCIA"));
             l.Add(new("Sapatas", "96534", "Fôrma para bloco de fundação", "m²", sapF, true,
                 "REFERÊNCIA: fôrma de bloco para a lateral da sapata"));
-            l.Add(new("Sapatas", "93358", "Escavação manual de vala/blocos", "m³", sapu, false,
+            l.Add(new("Sapatas", "93358", "Escavação manual de vala/blocos", "m³", sapE, false,
                 "volume do bloco com 10 cm de folga em cada lado"));
         }
 
