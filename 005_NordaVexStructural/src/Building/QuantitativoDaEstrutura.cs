@@ -91,8 +91,8 @@ public static class QuantitativoDaEstrutura
         {
             double sapF = r.Sapatas.Where(s => s.Sapata is not null)
                 .Sum(s => 2 * (s.Sapata!.A + s.Sapata.B) * s.Sapata.AlturaDaBorda); // fôrma da lateral (altura da borda)
-            // Excavation adds 0.20 m to each side of the footing's plan. For example, A 1.0, B 1.2
-            // and 1.0 m deep gives 1.2 × 1.4 × 1.0 = 1.68 m³.
+            // Excavation adds 0.20 m to each dimension of the footing's plan, 0.10 m on each side.
+            // For example, A 1.0, B 1.2 and 1.0 m deep gives 1.2 × 1.4 × 1.0 = 1.68 m³.
             double sapE = r.Sapatas.Where(s => s.Sapata is not null)
                 .Sum(s => (s.Sapata!.A + 0.2) * (s.Sapata.B + 0.2) * profundidadeDaFundacaoM); // escavação com 10 cm de folga em cada lado
             // Concrete and formwork for footings are always flagged as references, while the
