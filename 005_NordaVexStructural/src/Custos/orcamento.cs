@@ -233,11 +233,11 @@ public static class Orcamento
         // The opening leaves 50 mm of clearance on each side of the column.
         var aberturaB = b + 0.100;
         var aberturaH = h + 0.100;
-        var freboB = aberturaB + 2 * parede;
-        var freboH = aberturaH + 2 * parede;
+        var externoB = aberturaB + 2 * parede;
+        var externoH = aberturaH + 2 * parede;
         // For example, a 0.40×0.50 m column with 0.8 m embedment and 0.15 m walls: the opening is
         // 0.5×0.6 and the outside is 0.8×0.9. The walls give (0.72 − 0.30)·0.8 = 0.336 m³, the
         // bottom gives 0.72·0.2 = 0.144 m³, and the total is 0.48 m³.
-        return (freboB * freboH - aberturaB * aberturaH) * embutimento + freboB * freboH * 0.200;
+        return (externoB * externoH - aberturaB * aberturaH) * embutimento + externoB * externoH * 0.200;
     }
 }
