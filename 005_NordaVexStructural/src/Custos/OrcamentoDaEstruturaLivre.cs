@@ -107,7 +107,7 @@ public static class OrcamentoDaEstruturaLivre
         var fundacoes = FundacaoDaEstruturaLivre.Dimensionar(c);
         // Footings and pile caps share one concrete price but stay as separate lines by whether
         // the foundation has a footing or piles.
-        double surgente = fundacoes.Where(f => f.Sapata is { }).Sum(f => f.VolumeDeConcretoM3 * f.Quantidade);
+        double porSapata = fundacoes.Where(f => f.Sapata is { }).Sum(f => f.VolumeDeConcretoM3 * f.Quantidade);
         double porBloco = fundacoes.Where(f => f.Estacas is { }).Sum(f => f.VolumeDeConcretoM3 * f.Quantidade);
         // Pile concrete and drilling metres are summed over every foundation; foundations without
         // piles are expected to add zero.
@@ -132,8 +132,8 @@ public static class OrcamentoDaEstruturaLivre
             itens.Add(new ItemDeCusto(Estrutura, $"Perfil enterrado no bloco — {perfis}", massaEmbutida, precoEmbutido));
         }
 
-        if (surgente > 1e-9)
-            itens.Add(new ItemDeCusto(Fundacao, "Sapatas em concreto armado (com a armadura)", surgente, t.ConcretoDoCalice,
+        if (porSapata > 1e-9)
+            itens.Add(new ItemDeCusto(Fundacao, "Sapatas em concreto armado (com a armadura)", porSapata, t.ConcretoDoCalice,
                                        ComposicaoErp: "BLOCO-CONC-USIN"));
         if (porBloco > 1e-9)
             itens.Add(new ItemDeCusto(Fundacao, "Blocos sobre estacas em concreto armado", porBloco, t.ConcretoDoCalice,
