@@ -72,7 +72,7 @@ public static class SegurancaDoGalpao
     }
 
     /// <summary>Área total (galpão mais mezanino), cota do piso do mezanino e se a edificação é térrea.</summary>
-    public static (double Pana, double CotaDoPiso, bool Simples) Edificacao(ProjetoDeGalpao p)
+    public static (double Area, double CotaDoPiso, bool Simples) Edificacao(ProjetoDeGalpao p)
     {
         DadosDoMezanino? m = p.Mezanino;
         // For example, 20 × 50 plus a mezzanine 8 deep gives 1000 + 400 = 1400 m². A building with
@@ -92,19 +92,19 @@ public static class SegurancaDoGalpao
             // Only combinations where live or use load has a positive factor are kept.
             // Combinations without that load are not listed.
             if (!resultado.Combinacao.Fatores.Any(kv => kv.Value > 0 && kv.Key.Tipo is TipoDeCarga.Sobrecarga or TipoDeCarga.SobrecargaDePiso)) continue;
-            double nEncurto = 0, nAlto = 0;
+            double nEncurto = 0, mMaximo = 0;
             foreach (Barra b in m.Pilares)
             {
                 // A column with no forces in this combination is skipped rather than counted as
                 // zero.
                 if (!resultado.Esforcos.TryGetValue(b.Id, out EsforcosDaBarra? e)) continue;
                 nEncurto = Math.Max(nEncurto, e.CompressaoMaxima);
-                nAlto = Math.Max(nAlto, e.MomentoMaximo);
+                mMaximo = Math.Max(mMaximo, e.MomentoMaximo);
             }
             // Compression and moment are each the largest over all columns, so they may come from
             // different columns. Both are multiplied by 0.7. For example, 500 and 80 become 350
             // and 56.
-            linhas.Add((resultado.Combinacao.Nome, 0.7 * nEncurto, 0.7 * nAlto));
+            linhas.Add((resultado.Combinacao.Nome, 0.7 * nEncurto, 0.7 * mMaximo));
         }
         return linhas;
     }
@@ -115,8 +115,8 @@ public static class SegurancaDoGalpao
         double? aproveitamentoDoPilar = null)
     {
         DadosDeIncendio d = p.Incendio ?? new();
-        (double pana, double cota, bool simples) = Edificacao(p);
-        TrrfDoGalpao trrf = Trrf.Determinar(d, pana, cota, simples);
+        (double area, double cota, bool simples) = Edificacao(p);
+        TrrfDoGalpao trrf = Trrf.Determinar(d, area, cota, simples);
         var resultado = new IncendioDoGalpao { Trrf = trrf };
         // An exempt building returns at once, with no column check and no open items.
         if (trrf.Isento) return resultado;
@@ -146,13 +146,13 @@ public static class SegurancaDoGalpao
                 return pior!;
             }
 
-            (double umportA, double umportAcaixa) = Nbr14323.Massividade(perfil);
+            (double uPorA, double uPorAEmCaixa) = Nbr14323.Massividade(perfil);
             if (d.Protecao == MaterialDeProtecao.Nenhum)
             {
                 // sem proteção
-                double ts = AquecimentoDoAco.SemProtecao(trrf.Minutos, umportA, Nbr14323.Ksh(perfil));
+                double ts = AquecimentoDoAco.SemProtecao(trrf.Minutos, uPorA, Nbr14323.Ksh(perfil));
                 ResultadoDaVerificacao cev = Conferir(ts);
-                cev.Avisos.Insert(0, $"TRRF {trrf.Minutos} min, sem proteção: u/A = {umportA:0} m⁻¹, ksh = {Nbr14323.Ksh(perfil):0.##} " +
+                cev.Avisos.Insert(0, $"TRRF {trrf.Minutos} min, sem proteção: u/A = {uPorA:0} m⁻¹, ksh = {Nbr14323.Ksh(perfil):0.##} " +
                                  $"→ θa = {ts:0} °C.");
                 if (!cev.Passa) cev.Avisos.Insert(0, "O pilar não resiste ao TRRF sem proteção: escolha um material de proteção na etapa Incêndio (o programa acha a espessura).");
                 // Metalico adds the connection item and then the mezzanine and roof items through
@@ -164,7 +164,7 @@ public static class SegurancaDoGalpao
             PropriedadesDaProtecao prot = Trrf.Propriedades(d.Protecao);
             // A box-type protection uses the box massivity. A contour protection uses the
             // section's own massivity.
-            double umportPerfil = prot.EmCaixa ? umportAcaixa : umportA;
+            double uPorADaProtecao = prot.EmCaixa ? uPorAEmCaixa : uPorA;
             // A fixed thickness gives a single candidate. Otherwise the list runs from thinnest to
             // thickest, so the first one that passes is the thinnest that works.
             double[] cand = d.EspessuraDaProtecaoMm is { } fixa ? [fixa] : Espessuras;
@@ -174,14 +174,14 @@ public static class SegurancaDoGalpao
             // is still returned as failing, and its warning is added below.
             foreach (double e in cand)
             {
-                double ts = AquecimentoDoAco.ComProtecao(trrf.Minutos, umportPerfil, prot, e / 1000);
+                double ts = AquecimentoDoAco.ComProtecao(trrf.Minutos, uPorADaProtecao, prot, e / 1000);
                 escolhido = Conferir(ts);
                 tempEsc = ts; espEsc = e;
                 if (escolhido.Passa) break;
             }
             escolhido!.Avisos.Insert(0, $"TRRF {trrf.Minutos} min, {prot.Nome} de {espEsc:0} mm " +
                                   $"({(d.EspessuraDaProtecaoMm is null ? "a menor que passa" : "informada")}): " +
-                                  $"um/A = {umportPerfil:0} m⁻¹ → θa = {tempEsc:0} °C. Propriedades de referência " +
+                                  $"um/A = {uPorADaProtecao:0} m⁻¹ → θa = {tempEsc:0} °C. Propriedades de referência " +
                                   "(ρ, λ, c da literatura): confira com as do fabricante.");
             // This warning appears only in automatic mode. With a given thickness, the failing
             // check speaks for itself.
