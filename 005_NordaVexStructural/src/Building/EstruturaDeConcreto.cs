@@ -62,7 +62,7 @@ public static class EstruturaDeConcreto
         var pilaresDasVigas = new List<VigaParaPortico>();
         var baldramesAbaixo = new List<BaldrameCalculado>();
         var resDasVigasDoPortico = new List<VigaCalculada>();
-        var painelPorto = new List<PainelParaPortico>();
+        var paineisDoPortico = new List<PainelParaPortico>();
         var balancos = new List<BalancoCalculado>();
 
         for (int i = 0; i < niveis.Count; i++)
@@ -99,7 +99,7 @@ public static class EstruturaDeConcreto
                 c.H = c.Vigas.Average(v => v.Tipo.LarguraM > 0 ? v.Tipo.LarguraM : 0.30);
             }
 
-            var balsDoNivel = new List<(Point2, Point2, double, double)>();                    // cada borda de laje ou parede: o trecho, a carga G e a carga Q por metro
+            var linhasDoNivel = new List<(Point2, Point2, double, double)>();                    // cada borda de laje ou parede: o trecho, a carga G e a carga Q por metro
             var torsoesDoNivel = new List<(Point2, Point2, double, double, Point2)>();         // idem com o momento de torção G e Q por metro e a normal do balanço
 
             foreach (var bal in LancamentoDeLajes.LancarBalancos(modelo, unidade, dados.Lajes, nivel))
@@ -110,7 +110,7 @@ public static class EstruturaDeConcreto
                 if (rb is null) continue;
                 double compBal = bal.ComprimentoDoApoioM;
                 // A reação e o torque são por metro de apoio.
-                balsDoNivel.Add((bal.A, bal.B, rb.ReacaoGKnPorM, rb.ReacaoQKnPorM));
+                linhasDoNivel.Add((bal.A, bal.B, rb.ReacaoGKnPorM, rb.ReacaoQKnPorM));
                 torsoesDoNivel.Add((bal.A, bal.B, rb.TorqueGKnMPorM, rb.TorqueQKnMPorM, bal.Normal));
                 cargaTotalDasLajes += (rb.ReacaoGKnPorM + rb.ReacaoQKnPorM) * compBal;
                 vol += rb.H * bal.BalancoM * compBal;
@@ -155,7 +155,7 @@ public static class EstruturaDeConcreto
                 }
                 cargaTotalDasLajes += (gKn + qKn) * area;
                 forma += area;
-                painelPorto.Add(new PainelParaPortico(nivel.Nome, ret.X0, ret.Y0, ret.X1, ret.Y1, hPainel));
+                paineisDoPortico.Add(new PainelParaPortico(nivel.Nome, ret.X0, ret.Y0, ret.X1, ret.Y1, hPainel));
 
                 var bordas = new[]
                 {
@@ -170,7 +170,7 @@ public static class EstruturaDeConcreto
                     // The edge's share of area becomes a line load along that edge. For example, 6
                     // m² on a 4 m edge with g = 5 kN/m² gives 7.5 kN/m. The order of bordas must
                     // match the order of areas: X0, XL, Y0, YL.
-                    balsDoNivel.Add((bordas[k].Item1, bordas[k].Item2, gKn * areas[k] / b, qKn * areas[k] / b));
+                    linhasDoNivel.Add((bordas[k].Item1, bordas[k].Item2, gKn * areas[k] / b, qKn * areas[k] / b));
                 }
             }
 
@@ -185,7 +185,7 @@ public static class EstruturaDeConcreto
                 double alt = p.AlturaEfetivaM(nivelAbaixo!.PeDireitoM);                  // a própria, não a do pavimento que a recebe
                 var b = ConcreteWallLoad(p, alt);
                 // Walls enter as permanent load only, with no live part.
-                balsDoNivel.Add((new Point2(p.Inicio.X * m, p.Inicio.Y * m), new Point2(p.Fim.X * m, p.Fim.Y * m), b, 0));
+                linhasDoNivel.Add((new Point2(p.Inicio.X * m, p.Inicio.Y * m), new Point2(p.Fim.X * m, p.Fim.Y * m), b, 0));
             }
 
             // — Vigas baldrame: um trecho contínuo sobre os pilares, descarregando o peso da parede (e sem ajuda do solo) —
@@ -203,9 +203,9 @@ public static class EstruturaDeConcreto
                 }
             }
 
-            foreach (var c in cadeias) DefinirApoiosECargas(c, pilaresDoNivel, balsDoNivel, torsoesDoNivel, m, dados, avisos, nivel.Nome);
+            foreach (var c in cadeias) DefinirApoiosECargas(c, pilaresDoNivel, linhasDoNivel, torsoesDoNivel, m, dados, avisos, nivel.Nome);
 
-            var cargasDosPilares = new Dictionary<ColumnElement, (double Nd, double Ns, double MTopo, string Via)>();
+            var cargasDosPilares = new Dictionary<ColumnElement, (double Nd, double Ns, double MTopo, string Direcao)>();
             foreach (var c in cadeias)
             {
                 var (viga, cargasDoPilar) = CalcularCadeia(c, concreto, dados, nivel);
@@ -277,7 +277,7 @@ public static class EstruturaDeConcreto
         ResultadoDoPortico? portico = null;
         if (dados.Vento is not null)
         {
-            var geo = new GeometriaParaPortico(pilaresDasVigas, painelPorto);
+            var geo = new GeometriaParaPortico(pilaresDasVigas, paineisDoPortico);
             IReadOnlyList<MolaDeSapata>? molasAnteriores = null;
             string? avisoGrelha = null;
             // Rigidez do solo (k_s): até 6 voltas entre o pórtico e as sapatas, até as medidas das sapatas pararem de mudar.
