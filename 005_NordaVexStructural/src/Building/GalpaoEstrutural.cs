@@ -54,7 +54,7 @@ public static class GalpaoEstrutural
         if (p.AlmaCheia && p.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto)
             avisos.Add("Pórtico de alma cheia sobre pilar pré-moldado: a ligação rígida viga–pilar de concreto pede detalhe próprio (consolo, chumbação). Confira a ligação.");
         var engasteDaBase = p.BaseEngastada ? Apoio.Engaste : Apoio.Fixo;
-        var perfilPilarCasos = p.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto ? PilarDeConcretoComoBarra(p) : PerfilDe("Pilares");
+        var perfilDosPilares = p.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto ? PilarDeConcretoComoBarra(p) : PerfilDe("Pilares");
 
         var barrasDosPilares = new List<Barra>();
         var bases = new List<No>();
@@ -96,11 +96,11 @@ public static class GalpaoEstrutural
                 if (parada == 0) consolos.Add(nosDaParada);
                 else if (parada == 1) noDoMezanino = nosDaParada;
                 else noDoPuxado = nosDaParada;
-                barrasDosPilares.Add(m.AcrescentarBarra(no, nosDaParada, perfilPilarCasos, PapelDaBarra.Pilar));
+                barrasDosPilares.Add(m.AcrescentarBarra(no, nosDaParada, perfilDosPilares, PapelDaBarra.Pilar));
                 no = nosDaParada;
             }
             // A barra que vai até o nó da tesoura no apoio.
-            var pilar = m.AcrescentarBarra(no, noTeso, perfilPilarCasos, PapelDaBarra.Pilar);
+            var pilar = m.AcrescentarBarra(no, noTeso, perfilDosPilares, PapelDaBarra.Pilar);
             barrasDosPilares.Add(pilar);
             // With a simply supported connection the hinge is placed at the top of the uppermost
             // column segment. Platibandas may later move it onto the truss bars.
@@ -115,7 +115,7 @@ public static class GalpaoEstrutural
                 if (no2 is { } a2)
                 {
                     if (IndiceDaBarra(g, apoio, a2) is var ib && ib >= 0) barrasDaTesouraNaoLigadasNaPilar.Add(ib);
-                    barrasDosPilares.Add(m.AcrescentarBarra(noTeso, noDe[a2], perfilPilarCasos, PapelDaBarra.Pilar));
+                    barrasDosPilares.Add(m.AcrescentarBarra(noTeso, noDe[a2], perfilDosPilares, PapelDaBarra.Pilar));
                 }
                 else avisos.Add("A tesoura não tem altura no apoio: o engaste no pilar fica só no banzo inferior, e o joelho é pouco rígido. Prefira altura no apoio.");
             }
@@ -149,7 +149,7 @@ public static class GalpaoEstrutural
 
         // Platibandas: um trecho de pilar sobre cada apoio das pontas.
         var platibandas = Platibandas(p, m, noDe,
-            apoios.Where(l => l.lado >= 0).Select(l => l.apoio), barrasDosPilares, perfilPilarCasos, ligacao, avisos);
+            apoios.Where(l => l.lado >= 0).Select(l => l.apoio), barrasDosPilares, perfilDosPilares, ligacao, avisos);
 
         // O puxado: pilar de fora engastado na base, viga rotulada entre o pilar do galpão e ele.
         var barrasDoPuxado = new List<Barra>();
@@ -404,7 +404,7 @@ public static class GalpaoEstrutural
         LigacaoTesouraPilar ligacao, List<string> avisos)
     {
         var hp = p.PeDireitoM;
-        var kTeso = 2.0;
+        var kDoPilar = 2.0;
 
         if (ligacao == LigacaoTesouraPilar.Rigida)
         {
@@ -439,7 +439,7 @@ public static class GalpaoEstrutural
             // push the bisection out of its bracket; a null beam stiffness gives the flexible
             // limit 50.
             var gTopo = gv > 1e-18 ? Math.Clamp(gg / gv, 0.05, 50) : 50;
-            kTeso = KDePorticoDeslocavel(gTopo, ge);
+            kDoPilar = KDePorticoDeslocavel(gTopo, ge);
         }
 
         // Ly pelo travamento informado do pilar ou, sem ele, pelo pé-direito.
@@ -449,7 +449,7 @@ public static class GalpaoEstrutural
             // Only the segment that starts at the base (y ≈ 0) buckles in the sway mode over the
             // full clear height; the upper segments, above a bracket, take K = 1 with LxLivre = 0.
             var engastadoNaBase = b.Inicio.Y < 1e-9;
-            b.Kx = engastadoNaBase ? kTeso : 1.0;
+            b.Kx = engastadoNaBase ? kDoPilar : 1.0;
             b.LxLivre = engastadoNaBase ? hp : 0;
             b.Ky = 1.0;
             // Ly never exceeds the segment itself, so a segment between brackets that is shorter
@@ -649,12 +649,12 @@ public static class GalpaoEstrutural
                 var naFachadaDir = Math.Abs(br.Inicio.X - g.Nos[g.Apoios[^1]].X) < 1e-6
                                 && Math.Abs(br.Fim.X - br.Inicio.X) < 1e-6;
 
-                double roxf;
+                double cargaDoVento;
                 if (naFachadaEsq || naFachadaDir)
                 {
                     var ff = naFachadaEsq ? faceLado : faceDir;
-                    roxf = -(vento.Cpe(ff, c) - c.Cpi) * vento.Pressao * a;
-                    CargaPerpendicular(wv, br, roxf, ff.NormalX, 0);
+                    cargaDoVento = -(vento.Cpe(ff, c) - c.Cpi) * vento.Pressao * a;
+                    CargaPerpendicular(wv, br, cargaDoVento, ff.NormalX, 0);
                 }
                 else if (barraDaGeometria.TryGetValue(br.Id, out var idg)) // barras de fechamento da tesoura
                 {
@@ -663,8 +663,8 @@ public static class GalpaoEstrutural
                     var ff = vento.Faces.FirstOrDefault(f => f.Tipo == TipoDeFace.Fechamento && f.Barras.Contains(idg));
                     if (ff is not null)
                     {
-                        roxf = -(vento.Cpe(ff, c) - c.Cpi) * vento.Pressao * a;
-                        CargaPerpendicular(wv, br, roxf, ff.NormalX, 0);
+                        cargaDoVento = -(vento.Cpe(ff, c) - c.Cpi) * vento.Pressao * a;
+                        CargaPerpendicular(wv, br, cargaDoVento, ff.NormalX, 0);
                     }
                 }
             }
@@ -1033,12 +1033,12 @@ public static class GalpaoEstrutural
         // Ecs / 200e6 assumes Ecs in kPa, the same unit as steel E = 200 GPa, so the ratio
         // converts the section into steel.
         var k = concreto.Ecs / 200e6;       // razão entre os módulos do concreto e do aço
-        var areaRigiz = b * h * k;
+        var areaEquivalente = b * h * k;
         var i = b * h * h * h / 12.0 * k * fatorDeFissuracao;
         var iy = h * b * b * b / 12.0 * k * fatorDeFissuracao;
         var sec = new SectionProperties
         {
-            A = areaRigiz, Ix = i, Iy = iy,
+            A = areaEquivalente, Ix = i, Iy = iy,
             // Seção retangular, simétrica nos dois eixos.
             WxSup = i / (h / 2.0), WxInf = i / (h / 2.0), WyDir = iy / (b / 2.0), WyEsq = iy / (b / 2.0),
             J = 0.2 * b * h * h * h * k, Cw = 0,
