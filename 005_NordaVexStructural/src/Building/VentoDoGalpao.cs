@@ -141,10 +141,10 @@ public sealed class VentoDoGalpao
         };
         // Single-slope is recognised only for these standard truss forms; any hand-drawn truss is
         // treated as two-slope.
-        var unaAgua = p.TesouraPersonalizada is null && p.Aguas == 1
+        var umaAgua = p.TesouraPersonalizada is null && p.Aguas == 1
             && p.Tesoura.Forma is FormaDaTesoura.Triangular or FormaDaTesoura.Trapezoidal;
         var duasMetades = p.TesouraPersonalizada is null && p.Tesoura.Forma == FormaDaTesoura.Plana;
-        var aguas = new List<(double XInicio, double XFim, bool SobeParadireita, double Inclinacao,
+        var aguas = new List<(double XInicio, double XFim, bool SobeParaADireita, double Inclinacao,
                 List<int> Barras)>();
         foreach (var cadeia in cadeias)
             aguas.AddRange(AguasDaCadeia(g, cadeia));
@@ -152,7 +152,7 @@ public sealed class VentoDoGalpao
         aguas.Sort((a, b) => a.XInicio.CompareTo(b.XInicio));
         // Uma água só, de uma água ou reta: divide-se no meio do galpão, cada metade
         // com o seu coeficiente.
-        if ((unaAgua || duasMetades) && aguas.Count == 1)
+        if ((umaAgua || duasMetades) && aguas.Count == 1)
         {
             var u = aguas[0];
             var meio = p.LarguraM / 2;
@@ -163,8 +163,8 @@ public sealed class VentoDoGalpao
             if (eEsq.Count > 0 && eDir.Count > 0)
                 aguas = new List<(double, double, bool, double, List<int>)>
                 {
-                    (u.XInicio, meio, u.SobeParadireita, u.Inclinacao, eEsq),
-                    (meio, u.XFim, u.SobeParadireita, u.Inclinacao, eDir)
+                    (u.XInicio, meio, u.SobeParaADireita, u.Inclinacao, eEsq),
+                    (meio, u.XFim, u.SobeParaADireita, u.Inclinacao, eDir)
                 };
         }
         for (var i = 0; i < aguas.Count; i++)
@@ -172,7 +172,7 @@ public sealed class VentoDoGalpao
             var a = aguas[i];
             // The left and right suffixes are added only when there are exactly two roof faces.
             var sufixo = aguas.Count == 2 ? (i == 0 ? " (esquerda)" : " (direita)") : "";
-            var nomeCobertura = (unaAgua || duasMetades) && aguas.Count == 2
+            var nomeCobertura = (umaAgua || duasMetades) && aguas.Count == 2
                 ? i == 0 ? "Cobertura — metade esquerda" : "Cobertura — metade direita"
                 : $"Água {i + 1}{sufixo}";
             faces.Add(new FaceDoVento
@@ -183,7 +183,7 @@ public sealed class VentoDoGalpao
                 InclinacaoGraus = a.Inclinacao,
                 XInicio = a.XInicio,
                 XFim = a.XFim,
-                SobeParaADireita = a.SobeParadireita,
+                SobeParaADireita = a.SobeParaADireita,
                 Barras = a.Barras
             });
         }
@@ -200,7 +200,7 @@ public sealed class VentoDoGalpao
             var c = g.Nos[b.B];
             var xMeio = (a.X + c.X) / 2;
             // LadoDeFora returns only -1 or +1, so each closure faces either left or right.
-            var naoHaPortao = LadoDeFora(g, i, xMeio);
+            var ladoDeFora = LadoDeFora(g, i, xMeio);
             // No shed, os fechamentos são os vidros.
             var vidroDoShed = p.TesouraPersonalizada is null
                 && p.Tesoura.Forma == FormaDaTesoura.Shed;
@@ -208,10 +208,10 @@ public sealed class VentoDoGalpao
             faces.Add(new FaceDoVento
             {
                 Chave = $"fech-{n}",
-                Nome = vidroDoShed ? $"Vidro {n}" : $"Fechamento {n} ({(naoHaPortao < 0 ? "à esquerda" : "à direita")})",
+                Nome = vidroDoShed ? $"Vidro {n}" : $"Fechamento {n} ({(ladoDeFora < 0 ? "à esquerda" : "à direita")})",
                 Tipo = TipoDeFace.Fechamento,
                 XInicio = Math.Min(a.X, c.X), XFim = Math.Max(a.X, c.X),
-                NormalX = naoHaPortao,
+                NormalX = ladoDeFora,
                 Barras = [i]
             });
         }
@@ -270,7 +270,7 @@ public sealed class VentoDoGalpao
         foreach (var face in faces)
             foreach (var caso in casos)
                 v._padrao[(face.Chave, caso.Chave)]
-                    = Padrao(p, faces, face, caso, unaAgua, hOverB, hOverBMaiorVao);
+                    = Padrao(p, faces, face, caso, umaAgua, hOverB, hOverBMaiorVao);
         return v;
     }
 
@@ -298,8 +298,8 @@ public sealed class VentoDoGalpao
             case TipoDeFace.ParedeEsquerda or TipoDeFace.ParedeDireita:
                 if (frontal) return to2;
                 // A parede do lado de onde vem o vento é a de barlavento; a outra, a de sotavento.
-                bool naMare = face.Tipo == TipoDeFace.ParedeEsquerda ? daEsquerda : !daEsquerda;
-                return naMare ? to : tb;
+                bool aBarlavento = face.Tipo == TipoDeFace.ParedeEsquerda ? daEsquerda : !daEsquerda;
+                return aBarlavento ? to : tb;
             case TipoDeFace.Fechamento:
                 if (frontal) return to2;
                 var sentidoDoVento = daEsquerda ? +1.0 : -1.0;
@@ -311,10 +311,10 @@ public sealed class VentoDoGalpao
                     && f.NormalX * sentidoDoVento < 0).ToList();
                 // The exposed one is the closure furthest upwind: the smallest mid X for wind from
                 // the left, the largest for wind from the right.
-                var recuada = daEsquerda ? folhas.MinBy(f => f.XMedio) : folhas.MaxBy(f => f.XMedio);
+                var maisExposta = daEsquerda ? folhas.MinBy(f => f.XMedio) : folhas.MaxBy(f => f.XMedio);
                 // The match is by reference, so it only works when this face instance is the same
                 // one held in the faces list.
-                return ReferenceEquals(recuada, face) ? to : -0.3;
+                return ReferenceEquals(maisExposta, face) ? to : -0.3;
         }
         // Cobertura.
         var (tgTel, tbTel, tgTel2, _) = Nbr6123.CoeficientesDoTelhado(face.InclinacaoGraus, hbDaCobertura);
@@ -459,7 +459,7 @@ public sealed class VentoDoGalpao
     /// Divide uma cadeia de telha em águas: uma nova água começa onde o sentido da
     /// inclinação se inverte.
     /// </summary>
-    private static List<(double XInicio, double XFim, bool SobeParadireita, double Inclinacao, List<int> Barras)>
+    private static List<(double XInicio, double XFim, bool SobeParaADireita, double Inclinacao, List<int> Barras)>
         AguasDaCadeia(TrussGeometry g, List<int> cadeia)
     {
         var aguas = new List<(double, double, bool, double, List<int>)>();
@@ -502,12 +502,12 @@ public sealed class VentoDoGalpao
             var dy = final.Y - inicial.Y;
             // A inclinação é a do trecho: o horizontal das barras sobre o comprimento
             // delas, assim uma água em curva dá a inclinação média.
-            var pontoso = barras.Sum(i => g.Comprimento(g.Barras[i]));
+            var comprimentoReal = barras.Sum(i => g.Comprimento(g.Barras[i]));
             var horizontal = barras.Sum(i => Math.Abs(g.Nos[g.Barras[i].B].X - g.Nos[g.Barras[i].A].X));
             // The angle is acos of the horizontal length over the true length. For example, 8 m
             // horizontal over 10 m gives about 36.9°.
-            var inclinacao = pontoso > 1e-9
-                ? Math.Acos(Math.Clamp(horizontal / pontoso, 0, 1)) * 180 / Math.PI
+            var inclinacao = comprimentoReal > 1e-9
+                ? Math.Acos(Math.Clamp(horizontal / comprimentoReal, 0, 1)) * 180 / Math.PI
                 : 0;
             // It rises to the right when dx and dy share a sign; a flat slope gives false.
             aguas.Add((Math.Min(inicial.X, final.X), Math.Max(inicial.X, final.X), dx * dy > 0,
