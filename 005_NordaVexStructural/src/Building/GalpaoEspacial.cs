@@ -698,10 +698,10 @@ public static class GalpaoEspacial
             var esquerda = i == 0 ? Math.Min(x, 0) : (g.Nos[alinhamentosDeCima[i - 1]].X + x) / 2;
             var direita = i == alinhamentosDeCima.Count - 1 ? Math.Max(x, p.LarguraM) : (x + g.Nos[alinhamentosDeCima[i + 1]].X) / 2;
             var largura = Math.Max(0, direita - esquerda);
-            var peDireitoMali = p.PeDireitoM + g.Nos[raiz].Y;
+            var peDireitoNaLinha = p.PeDireitoM + g.Nos[raiz].Y;
             // With no gable columns each strip is split into a triangle, half to the base and half
             // to the top. Only the top half is applied here, at the chord node of the end frames.
-            var area = largura * peDireitoMali / 2;
+            var area = largura * peDireitoNaLinha / 2;
             var noDaLinha = indiceDoNo[m2.NoDaGeometria[raiz].Id];
             // Barlavento na frente, sotavento na de trás.
             c3.Nodal(nos[0][noDaLinha], new Vetor3(0, barlaventoX2 * area, 0));
