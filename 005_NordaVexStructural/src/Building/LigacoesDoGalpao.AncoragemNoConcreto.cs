@@ -167,7 +167,7 @@ public static partial class LigacoesDoGalpao
         double d = secao.DLinha;
         double fbd = RebarDetailing.Fbd(
             secao.Concreto.Fck / 1000.0, CategoriaDoVergalhao.CA50, phi * 1000.0, false, 1.4) * 1000.0;
-        double tracap = ConcretoNaLigacao.MaiorTracaoDoGrupo(modelo, lista);
+        double maiorTracao = ConcretoNaLigacao.MaiorTracaoDoGrupo(modelo, lista);
         // Never shallower than the current hef, even when a third of the column is less than it.
         double hefMax = Math.Max(prof, Math.Min(1.2, alturaDoPilar / 3.0)); // até 1,20 m ou um terço do pilar
         double desce = prof;
@@ -198,7 +198,7 @@ public static partial class LigacoesDoGalpao
         {
             desce = deslocar;
             (ft, fg, barras) = MovidosPelaArmadura(desce);
-            if (barras > 0 && tracap <= Math.Min(ft, fg) + 1e-9) break;
+            if (barras > 0 && maiorTracao <= Math.Min(ft, fg) + 1e-9) break;
         }
         if (Math.Abs(desce - prof) > 1e-9)
         {
@@ -211,22 +211,22 @@ public static partial class LigacoesDoGalpao
         // Cone, edge and interaction modes are left out of the report here because the column
         // rebar covers them. They are listed only in the warning below.
         ConcretoNaLigacao.Acrescentar(r, v, "topo do pilar", m => !SubstituidoPelaArmadura(m));
-        string chama = $"{barras} de {2 * porFace} barras ø{phi * 1000.0:0.#} do pilar a até 0,75·hef = {desce * 750.0:0} mm de um chumbador";
+        string barrasDaSuspensao = $"{barras} de {2 * porFace} barras ø{phi * 1000.0:0.#} do pilar a até 0,75·hef = {desce * 750.0:0} mm de um chumbador";
         r.Acrescentar("Suspensão pela armadura do pilar — aço",
-            "NBR 6118:2014 (As·fyd); armadura de suspensão (hipótese)", tracap, ft, "kN",
-            $"{chama}; NEd = a maior tração do grupo");
+            "NBR 6118:2014 (As·fyd); armadura de suspensão (hipótese)", maiorTracao, ft, "kN",
+            $"{barrasDaSuspensao}; NEd = a maior tração do grupo");
         r.Acrescentar("Suspensão pela armadura do pilar — ancoragem acima do cone",
-            "NBR 6118:2014, 9.3.2.1 (fbd, má aderência); armadura de suspensão (hipótese)", tracap, fg, "kN",
-            $"{chama}; ℓ1 = hef − r/1,5 − cobrimento, fbd = {fbd / 1000.0:0.##} MPa");
+            "NBR 6118:2014, 9.3.2.1 (fbd, má aderência); armadura de suspensão (hipótese)", maiorTracao, fg, "kN",
+            $"{barrasDaSuspensao}; ℓ1 = hef − r/1,5 − cobrimento, fbd = {fbd / 1000.0:0.##} MPa");
         if (desce > prof + 1e-9)
             r.Avisos.Add($"O chumbador desce a {desce * 100.0:0} cm no pilar (a NBR 6118 pedia {prof * 100.0:0}) para alcançar a " +
                 $"armadura longitudinal dele, que suspende a tração abaixo do cone.");
-        var caiu = v.Modos.Where(SubstituidoPelaArmadura).Where(m => m.Familia == FamiliaDoModo.Concreto)
+        var substituidos = v.Modos.Where(SubstituidoPelaArmadura).Where(m => m.Familia == FamiliaDoModo.Concreto)
             .Select(m => $"{m.V.Nome} {m.V.Aproveitamento:P0}").ToList();
-        if (caiu.Count > 0)
+        if (substituidos.Count > 0)
             r.Avisos.Add("No topo do pilar, o cone e a borda da EN 1992-4 ficam com a armadura do " +
                 "pilar (suspensão, hipótese do programa) e com as distâncias da NBR 9062; sem " +
-                "armadura nenhuma eles dariam: " + string.Join("; ", caiu) + ".");
+                "armadura nenhuma eles dariam: " + string.Join("; ", substituidos) + ".");
         return desce;
     }
 
