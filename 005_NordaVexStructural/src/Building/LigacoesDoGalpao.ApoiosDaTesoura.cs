@@ -34,7 +34,7 @@ public static partial class LigacoesDoGalpao
         SteelGrade aco = o.AcoDasChapas;
 
         // Com esforço lateral, os chumbadores ficam só ao lado da peça
-        bool tem_tracao = esforcos.Any(x => Math.Abs(x.Vl) > 0.5);
+        bool temEsforcoLateral = esforcos.Any(x => Math.Abs(x.Vl) > 0.5);
 
         var check = new ResultadoDaVerificacao { Peca = nome, Perfil = "" };
         var ligacao = new LigacaoProjetada
@@ -56,22 +56,22 @@ public static partial class LigacoesDoGalpao
         // When lateral shear is present only the side-of-member layout with 4 bolts is tried;
         // otherwise the 4ø in-between layout is tried only after every side layout fails, and the
         // break below skips it once any side layout fitted the column.
-        foreach (bool tem_T in tem_tracao ? new[] { false } : new[] { false, true })
+        foreach (bool colunasJuntas in temEsforcoLateral ? new[] { false } : new[] { false, true })
         {
-            foreach (int n_esse in tem_tracao ? new[] { 4 } : new[] { 2, 4 })
+            foreach (int nChumbadores in temEsforcoLateral ? new[] { 4 } : new[] { 2, 4 })
             {
-                if (tem_T && tem_solucao) break;
+                if (colunasJuntas && tem_solucao) break;
                 foreach (double d in Diametros)
                 {
                     // Duas colunas: a 4ø entre si, ou uma de cada lado da peça
-                    double distanciaEntreColunas = tem_T
+                    double distanciaEntreColunas = colunasJuntas
                         ? 4 * d
                         : larguraDaPeca + 2 * (ElementosDeLigacao.FuroPadrao(d) / 2 + Graute);
                     // Duas linhas, com 4 chumbadores: no mínimo 4ø entre elas, bordas até 7ø
-                    double distanciaEntreLinhas = n_esse == 4
+                    double distanciaEntreLinhas = nChumbadores == 4
                         ? Math.Max(4 * d, h - 2 * Math.Min(7 * d, (h - 4 * d) / 2))
                         : 0;
-                    double bordaY = n_esse == 4 ? (h - distanciaEntreLinhas) / 2 : (tem_T ? Math.Min(7 * d, h / 2) : h / 2);
+                    double bordaY = nChumbadores == 4 ? (h - distanciaEntreLinhas) / 2 : (colunasJuntas ? Math.Min(7 * d, h / 2) : h / 2);
                     // O espaçamento entre colunas que dá o maior γm, com 4ø de borda de cada lado
                     double melhorGama = -1, melhorEntreColunas = 0, melhorBordaLateral = 0;
                     // Column spacing grows in 5 mm steps from the minimum until fewer than 4ø of
@@ -82,7 +82,7 @@ public static partial class LigacoesDoGalpao
                         double dlateral = (b - dc) / 2;
                         double cand = GamaM1(Math.Min(dlateral, bordaY) / d)
                                     * GamaM2(dc / d)
-                                    * (n_esse == 4 ? GamaM2(distanciaEntreLinhas / d) : 1);
+                                    * (nChumbadores == 4 ? GamaM2(distanciaEntreLinhas / d) : 1);
                         // The tolerance keeps the first spacing among equal γm values, so ties
                         // resolve to the tightest layout.
                         if (cand > melhorGama + 1e-12) { melhorBordaLateral = dlateral; melhorEntreColunas = dc; melhorGama = cand; }
@@ -92,24 +92,24 @@ public static partial class LigacoesDoGalpao
 
                     double resistenciaAtracao = melhorGama * Nbr8800Connections.TracaoDoParafuso(d, classe),
                            resistenciaCorte = Nbr8800Connections.CisalhamentoDoParafuso(d, classe, true, 1);
-                    double maiorExame = 0;
-                    string exame = "";
+                    double maiorAproveitamento = 0;
+                    string esforcoDoPior = "";
                     foreach (var (n, vt, vl) in esforcos)
                     {
                         // Each bolt takes an equal share of uplift only (compression is ignored);
                         // with 4 bolts the lateral moment Vl adds Vl / (2·distance between rows),
                         // e.g. Vl = 10, rows 0.2 m apart gives 25 kN per bolt.
-                        double t = Math.Max(0, n) / n_esse + (n_esse == 4 ? Math.Abs(vl) / (distanciaEntreLinhas * 2) : 0);
-                        double v = Math.Abs(vt) / n_esse;
+                        double t = Math.Max(0, n) / nChumbadores + (nChumbadores == 4 ? Math.Abs(vl) / (distanciaEntreLinhas * 2) : 0);
+                        double v = Math.Abs(vt) / nChumbadores;
                         // Quadratic tension-shear interaction; values up to 1 pass.
                         double aproveitamento = Math.Pow(t / resistenciaAtracao, 2) + Math.Pow(v / resistenciaCorte, 2);
-                        if (aproveitamento > maiorExame) { maiorExame = aproveitamento; exame = $"T = {t:0.##} kN, V = {v:0.##} kN"; }
+                        if (aproveitamento > maiorAproveitamento) { maiorAproveitamento = aproveitamento; esforcoDoPior = $"T = {t:0.##} kN, V = {v:0.##} kN"; }
                     }
 
                     // The last combination tried is always stored, so when none passes the report
                     // shows the largest diameter and layout reached, with its ratio above 1.
-                    piorCombinacao = exame;
-                    AproveitadoNoParafuso = maiorExame;
+                    piorCombinacao = esforcoDoPior;
+                    AproveitadoNoParafuso = maiorAproveitamento;
                     CisalhamentoAdotado = resistenciaCorte;
                     TracaoAdotada = resistenciaAtracao;
                     FatorGamaM = melhorGama;
@@ -117,12 +117,12 @@ public static partial class LigacoesDoGalpao
                     DistanciaABordaDoPilar = melhorBordaLateral;
                     DistanciaEntreLinhas = distanciaEntreLinhas;
                     DistanciaEntreColunas = melhorEntreColunas;
-                    QuantidadeEscolhida = n_esse;
+                    QuantidadeEscolhida = nChumbadores;
                     DiametroAdotado = d;
-                    chumbadoresAlemDoBanzo = tem_T;
+                    chumbadoresAlemDoBanzo = colunasJuntas;
                     // The first passing combination wins, so smaller diameters and 2 bolts are
                     // preferred over larger ones.
-                    if (maiorExame <= 1) { aprovado = true; break; }
+                    if (maiorAproveitamento <= 1) { aprovado = true; break; }
                 }
                 if (aprovado) break;
             }
