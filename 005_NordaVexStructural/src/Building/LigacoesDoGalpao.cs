@@ -37,7 +37,7 @@ public static partial class LigacoesDoGalpao
             }
 
             var perfil = b.Perfil;
-            var cs = new List<(double ZAtrativo, double H, double M)>();
+            var cs = new List<(double ZParaCima, double H, double M)>();
             foreach (int no in b.Nos)
             {
                 foreach (var r in ult)
@@ -63,11 +63,11 @@ public static partial class LigacoesDoGalpao
                 continue;
             }
 
-            // A negative ZAtrativo means compression on the base, so compression is the largest of
+            // A negative ZParaCima means compression on the base, so compression is the largest of
             // -Z and uplift is the largest of +Z. Each is floored at zero, which gives 0 when no
             // combination pulls that way.
-            double arr = cs.Max(x => System.Math.Max(0, -x.ZAtrativo));
-            double tr = cs.Max(x => System.Math.Max(0, x.ZAtrativo));
+            double arr = cs.Max(x => System.Math.Max(0, -x.ZParaCima));
+            double tr = cs.Max(x => System.Math.Max(0, x.ZParaCima));
             double h = cs.Max(x => x.H);
             double m = cs.Max(x => x.M);
             string nome = b.Nome;
