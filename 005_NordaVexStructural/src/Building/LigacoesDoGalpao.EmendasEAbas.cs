@@ -163,10 +163,10 @@ public static partial class LigacoesDoGalpao
 
         var shape = DesenhoDaLigacao.Retangulo(-L / 2, -ro / 2, L / 2, ro / 2);
         lig.Chapas.Add(new ChapaDaLigacao("Tala", tala, shape, pecas));
-        double espal = tala + tm;
+        double pega = tala + tm;
         // cx counts bolts on one side of one piece, so the total is doubled for both sides and
         // multiplied by pecas.
-        lig.Parafusos.Add(new ParafusosDaLigacao(o.Classe, db, ElementosDeLigacao.ComprimentoDoParafuso(db, espal), 2 * cx * pecas, bitola.Nome));
+        lig.Parafusos.Add(new ParafusosDaLigacao(o.Classe, db, ElementosDeLigacao.ComprimentoDoParafuso(db, pega), 2 * cx * pecas, bitola.Nome));
         lig.Resumo = $"{pecas} tala(s) {tala * 1000:0.##} × {ro * 1000:0} × {L * 1000:0}; {2 * cx * pecas} parafusos ø{bitola.Nome}";
         var de_ = lig.Desenho;          // No desenho: a barra e as talas de cada lado
         de_.Pecas.Add(DesenhoDaLigacao.Retangulo(-L / 2 - 0.15, -ix / 2, -0.005, ix / 2));
