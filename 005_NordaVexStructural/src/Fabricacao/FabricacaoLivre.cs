@@ -219,23 +219,23 @@ public static class FabricacaoLivre
             return (90, 0);
         }
 
-        var brutas = new List<(int K, double Largo, double Teorico, double NoComeco, double NoFim, string Assinatura)>();
+        var brutas = new List<(int K, double ComprimentoTeorico, double ComprimentoDeCorte, double AnguloComeco, double AnguloFim, string Assinatura)>();
         for (int k = 0; k < fisicas.Count; k++)
         {
             var f = fisicas[k];
-            double largo = f.Barras.Sum(Comprimento);
+            double comprimentoTeorico = f.Barras.Sum(Comprimento);
             Vetor3 eixo = (P(f.Nos[^1]) - P(f.Nos[0])).Normalizado();
             (double AnguloComeco, double FolgaComeco) = CortarPara(k, f.Nos[0], eixo);
             (double AnguloFim, double FolgaFim) = CortarPara(k, f.Nos[^1], -eixo);
             // The cut length is the centreline length minus the allowance at each end; it never
             // goes below 5 cm, and a warning is given when it would.
-            double teorico = largo - FolgaComeco - FolgaFim;
-            if (teorico < 0.05)
+            double comprimentoDeCorte = comprimentoTeorico - FolgaComeco - FolgaFim;
+            if (comprimentoDeCorte < 0.05)
             {
                 avisos.Add($"Uma peça de {Nome(f.Barras[0]).ToLowerInvariant()} fica com menos de 5 cm depois do encaixe: o nó precisa de detalhe próprio.");
-                teorico = Math.Max(teorico, 0.05);
+                comprimentoDeCorte = Math.Max(comprimentoDeCorte, 0.05);
             }
-            brutas.Add((k, largo, teorico, AnguloComeco, AnguloFim, Assinatura(perfil[f.Barras[0]].Nome, teorico, AnguloComeco, AnguloFim)));
+            brutas.Add((k, comprimentoTeorico, comprimentoDeCorte, AnguloComeco, AnguloFim, Assinatura(perfil[f.Barras[0]].Nome, comprimentoDeCorte, AnguloComeco, AnguloFim)));
         }
 
         foreach (string nome in semEncaixe)
@@ -293,10 +293,10 @@ public static class FabricacaoLivre
                 PerfilNome = p.Nome,
                 Perfil = p,
                 MassaPorMetro = p.MassaPorMetro,
-                ComprimentoTeoricoM = b.Largo,
-                ComprimentoDeCorteM = b.Teorico,
-                AnguloInicioGraus = b.NoComeco,
-                AnguloFimGraus = b.NoFim,
+                ComprimentoTeoricoM = b.ComprimentoTeorico,
+                ComprimentoDeCorteM = b.ComprimentoDeCorte,
+                AnguloInicioGraus = b.AnguloComeco,
+                AnguloFimGraus = b.AnguloFim,
                 Quantidade = g.Count(),
                 Aco = p.Familia == FamiliaDePerfil.BarraRedonda ? "barra redonda" : p.Aco.Nome,
             });
