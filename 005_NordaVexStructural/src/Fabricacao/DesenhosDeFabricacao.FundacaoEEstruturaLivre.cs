@@ -167,7 +167,7 @@ public static partial class DesenhosDeFabricacao
 
             // Note 4 names the reference survey only when the project survey matches the default
             // entry for entry; any edited or empty survey gets the generic note.
-            var transcrito = sondagem is not null
+            var sondagemPadrao = sondagem is not null
                 && sondagem.SequenceEqual(SondagensPadrao.Padrao);
             Notas(folha, folha.P(x0, 40), new[]
             {
@@ -175,7 +175,7 @@ public static partial class DesenhosDeFabricacao
                 $"2. Estaca {estaca}: comprimento pela sondagem (Aoki-Velloso e Décourt-Quaresma, NBR 6122:2019); o programa verifica a resistência estrutural do fuste, mas NÃO detalha a armadura do fuste nem o arranque na ligação com o bloco — são do projeto de fundações.",
                 $"3. Cobrimento do tirante de {N(50, "0")} mm e cabeça da estaca {N(50, "0")} mm dentro do bloco: valores " +
                 "usuais, referência (conferir a classe de agressividade). Armadura de pele e estribos do bloco: mínimos da NBR 6118, não detalhados.",
-                transcrito
+                sondagemPadrao
                     ? "4. Sondagem: Fundati, PSF-976, SPT 1 a 3 (Naviraí-MS, 06/2018) — três furos de um terreno só: referência, não substitui a sondagem da obra. Conferir com a sondagem do terreno desta obra."
                     : "4. Sondagem: a informada no projeto (ver a tabela)."
             }, 330);
