@@ -5,7 +5,7 @@ namespace NordaVex.Structural.Building;
 
 /// <summary>
 /// o que o usuário ensina do projeto já feito. são os mesmos campos do laje_fundacao, menos a carga
-/// acidental que agora vem da NBR 6120 pelo uso da laje, e menos apoio de vão (viga que vira apoio).
+/// acidental que vem da NBR 6120 pelo uso da laje, e menos apoio de vão (viga que vira apoio).
 /// </summary>
 public sealed record DadosDaResidencia(
     DadosDasLajes Lajes,
