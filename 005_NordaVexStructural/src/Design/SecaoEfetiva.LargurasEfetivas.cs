@@ -201,30 +201,30 @@ public static class SecaoEfetiva
         {
             // This first pass must run before the second, because it fills classeEnrij, which the
             // second pass reads by the stiffener's own index.
-            Trecho colar = trechos[i];
-            if (colar.Enrijecedor < 0) continue;
-            double s0 = colar.InicioDaParteReta,
-                   s1 = s0 + colar.Plana;
-            double c0 = tensao(colar.Em(s0)),
-                   c1 = tensao(colar.Em(s1));
+            Trecho mesa = trechos[i];
+            if (mesa.Enrijecedor < 0) continue;
+            double s0 = mesa.InicioDaParteReta,
+                   s1 = s0 + mesa.Plana;
+            double c0 = tensao(mesa.Em(s0)),
+                   c1 = tensao(mesa.Em(s1));
             double sigma = Math.Max(c0, c1);
             // A flange with no compression stays fully effective and records a fraction of 1 for
             // its stiffener, so the second pass does not reduce that stiffener.
-            if (sigma <= 0d) { perdas[i] = Perda.Nenhuma; elementos[i] = new LarguraEfetiva(colar.Papel, colar.Plana, colar.Plana, 4d, 0d, ""); classeEnrij[colar.Enrijecedor] = 1d; continue; }
-            Trecho mesa = trechos[colar.Enrijecedor];
-            var (kColar, frDs, zp) = EnrijecedorDeBorda(colar.Plana, mesa.Plana, forma.D, t, sigma);
-            classeEnrij[colar.Enrijecedor] = frDs;
-            double colarEf = zp <= 0.673 ? colar.Plana : Winter(colar.Plana, t, kColar, sigma);
-            double recuo = colarEf / 2d * frDs;
-            double dp = colarEf - recuo;
-            bool noInicio = colar.Enrijecedor < i;
+            if (sigma <= 0d) { perdas[i] = Perda.Nenhuma; elementos[i] = new LarguraEfetiva(mesa.Papel, mesa.Plana, mesa.Plana, 4d, 0d, ""); classeEnrij[mesa.Enrijecedor] = 1d; continue; }
+            Trecho enrijecedor = trechos[mesa.Enrijecedor];
+            var (kMesa, frDs, zp) = EnrijecedorDeBorda(mesa.Plana, enrijecedor.Plana, forma.D, t, sigma);
+            classeEnrij[mesa.Enrijecedor] = frDs;
+            double mesaEf = zp <= 0.673 ? mesa.Plana : Winter(mesa.Plana, t, kMesa, sigma);
+            double recuo = mesaEf / 2d * frDs;
+            double dp = mesaEf - recuo;
+            bool noInicio = mesa.Enrijecedor < i;
             // The stiffened flange loses material away from the side where its edge stiffener
-            // sits. The part next to the stiffener is colarEf/2·frDs and the rest is colarEf −
+            // sits. The part next to the stiffener is mesaEf/2·frDs and the rest is mesaEf −
             // recuo, so with frDs = 1 the split is half and half. noInicio is true when the
             // stiffener index is lower, which means it is attached at end A.
-            perdas[i] = colarEf >= colar.Plana - 1e-12 ? Perda.Nenhuma : noInicio ? new Perda(s0 + recuo, s1 - dp) : new Perda(s0 + dp, s1 - recuo);
+            perdas[i] = mesaEf >= mesa.Plana - 1e-12 ? Perda.Nenhuma : noInicio ? new Perda(s0 + recuo, s1 - dp) : new Perda(s0 + dp, s1 - recuo);
             elementos[i] = new LarguraEfetiva(
-                colar.Papel, colar.Plana, Math.Min(colarEf, colar.Plana), kColar, sigma,
+                mesa.Papel, mesa.Plana, Math.Min(mesaEf, mesa.Plana), kMesa, sigma,
                 zp <= 0.673 ? "enrijecedor dispensável" : $"Is/Ia = {frDs:0.##}");
         }
 
