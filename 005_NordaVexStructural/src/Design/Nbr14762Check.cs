@@ -488,18 +488,18 @@ public static class Nbr14762Check
         double Valor(SecaoEfetivaCalculada x) => comprimidaApenas ? x.WcEf : x.WEf;
 
         var forma = p.PecaDobrada!;
-        var limitadoAosApoios = SecaoEfetiva.Flexao(forma, sigma, EixoDeFlexao.X, true);
+        var positivoComprimido = SecaoEfetiva.Flexao(forma, sigma, EixoDeFlexao.X, true);
 
         // Vence a seção efetiva de menor módulo entre as duas hipóteses.
-        var pelaDeFato = SecaoEfetiva.Flexao(forma, sigma, EixoDeFlexao.X, false);
+        var negativoComprimido = SecaoEfetiva.Flexao(forma, sigma, EixoDeFlexao.X, false);
         // Both effective-width assumptions are evaluated and the one with the smaller modulus is
         // kept, so the choice follows the selected value, either WcEf or WEf.
-        var secaoMaisFraca = Valor(pelaDeFato) < Valor(limitadoAosApoios) ? pelaDeFato : limitadoAosApoios;
+        var secaoMaisFraca = Valor(negativoComprimido) < Valor(positivoComprimido) ? negativoComprimido : positivoComprimido;
 
         if (p.Composto is null) return (Valor(secaoMaisFraca), secaoMaisFraca);
 
         // Composto: a fração efetiva da peça aplicada ao módulo do conjunto.
-        var inteira = SecaoEfetiva.Flexao(forma, 1e-9, EixoDeFlexao.X, secaoMaisFraca == limitadoAosApoios);
+        var inteira = SecaoEfetiva.Flexao(forma, 1e-9, EixoDeFlexao.X, secaoMaisFraca == positivoComprimido);
         var fracao = Valor(inteira) > 1e-15 ? Valor(secaoMaisFraca) / Valor(inteira) : 1d;
         // The fraction is capped at 1, so a composite never gets more than its gross Wx.
         return (p.P.Wx * Math.Min(1d, fracao), secaoMaisFraca);
