@@ -61,12 +61,12 @@ public static class BlocoSobreEstacas
         // A null spacing means three pile diameters, so a 0.30 m pile gives s = 0.90 m.
         var s = espacamento ?? 3 * diametro;
         var pos = Posicoes(n, s);
-        var minhaX = pos.Min(p => p.X); var maxX = pos.Max(p => p.X);
-        var minhaY = pos.Min(p => p.Y); var maxY = pos.Max(p => p.Y);
+        var minX = pos.Min(p => p.X); var maxX = pos.Max(p => p.X);
+        var minY = pos.Min(p => p.Y); var maxY = pos.Max(p => p.Y);
         // The cap is never narrower than the column plus an edge on each side, even when the piles
         // sit closer than the column width.
-        var comprimento = Math.Max(maxX - minhaX + diametro + 2 * Borda, ap + 2 * Borda);
-        var largura = Math.Max(maxY - minhaY + diametro + 2 * Borda, bp + 2 * Borda);
+        var comprimento = Math.Max(maxX - minX + diametro + 2 * Borda, ap + 2 * Borda);
+        var largura = Math.Max(maxY - minY + diametro + 2 * Borda, bp + 2 * Borda);
 
         // Resistência do concreto nos nós (22.3.2)
         var fcd = concreto.Fcd; var redutorZona = 1.0 - Unidades.ParaMPa(concreto.Fck) / 250;

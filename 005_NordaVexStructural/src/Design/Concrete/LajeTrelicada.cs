@@ -42,20 +42,20 @@ public static class LajeTrelicada
         double Mneg = (continuaEsq || continuaDir) ? qSd * L * L / 12d : 0.0;
 
         // # 1. POSITIVO NO VÃO — a nervura é VIGA T: a MESA É A CAPA.
-        var porte = VigaContinua.Flexao(M, intereixo, d, 0.03, c, RebarGrade.Ca50);
-        double Astrac = porte.AsTracao;
+        var flexaoNoVao = VigaContinua.Flexao(M, intereixo, d, 0.03, c, RebarGrade.Ca50);
+        double Astrac = flexaoNoVao.AsTracao;
 
         // The compressed depth is the neutral axis depth times Lambda (the rectangular stress
         // block), so this checks that the compression zone stays inside the topping and that
         // treating the flange as a rectangle of width intereixo holds.
-        bool cabeNaMesa = porte.XSobreD * d * c.Lambda <= mesa + 1e-9;
+        bool cabeNaMesa = flexaoNoVao.XSobreD * d * c.Lambda <= mesa + 1e-9;
         if (!cabeNaMesa)
         {
-            avisos.Add($"a linha neutra passa da capa ({porte.XSobreD * d * 100d:0.0} cm > "
+            avisos.Add($"a linha neutra passa da capa ({flexaoNoVao.XSobreD * d * 100d:0.0} cm > "
                      + $"{mesa * 100d:0.0} cm): a nervura é T de verdade — aumente a altura");
         }
 
-        if (porte.ComDupla) avisos.Add("o positivo pede armadura dupla: aumente a altura");
+        if (flexaoNoVao.ComDupla) avisos.Add("o positivo pede armadura dupla: aumente a altura");
 
         // reforço da nervura: o que a armadura inferior da treliça (CA-60, equivalente em CA-50) não cobre
         double asTrelica = t.Trelica.AsInferiorCm2 * 1e-4 * (RebarGrade.Ca60.Fyd / RebarGrade.Ca50.Fyd);

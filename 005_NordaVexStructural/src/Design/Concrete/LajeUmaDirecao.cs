@@ -59,13 +59,13 @@ public static class LajeUmaDirecao
         // slightly from the final layout.
         var d = h - cobrimentoM - phi / 2000.0;                  // altura útil da laje
         var secoes = VigaContinua.Envoltoria(vaosPp);
-        var ruipk = secoes.Max(v => v.Max(s => s.MomentoMax));   // M+ máximo
-        var ruimk = -secoes.Min(v => v.Min(s => s.MomentoMin));  // M− máximo (módulo)
+        var mPositivo = secoes.Max(v => v.Max(s => s.MomentoMax));   // M+ máximo
+        var mNegativo = -secoes.Min(v => v.Min(s => s.MomentoMin));  // M− máximo (módulo)
         var asMin = VigaContinua.ArmaduraMinima(1.0, h, d, c, aco);
-        var fp = VigaContinua.Flexao(ruipk, 1.0, d, 0.030, c, aco);
+        var fp = VigaContinua.Flexao(mPositivo, 1.0, d, 0.030, c, aco);
         // The floor of 1e-9 keeps the flexure call from receiving a zero moment when no span has
         // hogging.
-        var fn = VigaContinua.Flexao(Math.Max(ruimk, 1e-9), 1.0, d, 0.030, c, aco);
+        var fn = VigaContinua.Flexao(Math.Max(mNegativo, 1e-9), 1.0, d, 0.030, c, aco);
         if (fp.ComDupla || fn.ComDupla)
             avisos.Add("A laje pede armadura dupla: aumente a espessura.");
         var aspCm2 = Math.Max(fp.AsTracao, asMin) * 1e4;

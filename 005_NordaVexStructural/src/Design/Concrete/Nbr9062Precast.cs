@@ -185,11 +185,11 @@ public static class Nbr9062Precast
         var embutimentoAdotado = Math.Ceiling(embutimento * 20 - 1e-9) / 20;   // nos 5 cm acima
 
         // --- Paredes e dimensões do cálice ---
-        var dentado = Math.Max(0.15, h / 3);
+        var espessuraDaParede = Math.Max(0.15, h / 3);
         // These are wall-based dimensions: h plus 10 cm clearance plus one or two wall
         // thicknesses, and the wall is at least 15 cm or h/3.
-        var lembAdotado = h + 0.10 + dentado;
-        var ladoFixo = h + 0.10 + 2 * dentado;
+        var lembAdotado = h + 0.10 + espessuraDaParede;
+        var ladoFixo = h + 0.10 + 2 * espessuraDaParede;
 
         var hsfd = 0.0;   // superior — entre os esforços de todas as combinações
         var hspd = 0.0;   // inferior
@@ -266,8 +266,8 @@ public static class Nbr9062Precast
                 $"Hsfd = {hsfd:0.#} kN (γn = {fator:0.0}) em 0,2·Lemb × b = {area * 10000:0} cm²: " +
                 $"σ = {Unidades.ParaMPa(hsfd / area):0.##} MPa ≤ 0,4·fcd = {Unidades.ParaMPa(0.4 * fcdBloco):0.##} MPa");
         }
-        r.Acrescentar("Espessura da parede", "NBR 9062:2017, 7.7.5.1", 0.15, dentado, "m",
-            $"parede de {dentado * 100:0} cm (mínimo 15 cm); fundo de 20 cm");
+        r.Acrescentar("Espessura da parede", "NBR 9062:2017, 7.7.5.1", 0.15, espessuraDaParede, "m",
+            $"parede de {espessuraDaParede * 100:0} cm (mínimo 15 cm); fundo de 20 cm");
         r.Avisos.Add($"Cálice {Nome(tipo)}, γn = {fator:0.0}" +
             (tesouraArticulada ? " (pilar engastado e tesoura articulada, 7.7.1.2)" : "") +
             $": " +
@@ -286,7 +286,7 @@ public static class Nbr9062Precast
             ArmaduraHorizontalSuperior = asHorizontal,
             ArmaduraVertical = av,
             ArmaduraDeSuspensao = aSuspensao,
-            EspessuraDaParede = dentado,
+            EspessuraDaParede = espessuraDaParede,
             Interface = tipo,
             Excentricidade = razaoCritica
         }, r);

@@ -83,9 +83,9 @@ public static class PilarMetalicoEmbutido
         double area = alturaM * larguraM;
         // Bearing uses only the maximum compression over the gross section, with no increase for a
         // larger loaded area.
-        double croSap = nMax / Math.Max(area, 1e-9), croMax = 0.85 * concreto.Fcd;
+        double tensaoDeContato = nMax / Math.Max(area, 1e-9), tensaoMaxima = 0.85 * concreto.Fcd;
         rel.Acrescentar("Contato do pé do pilar com o concreto", "NBR 6118:2014, 22.6.2.1 (sem o ganho da área maior)",
-            croSap, croMax, "kN/m²",
+            tensaoDeContato, tensaoMaxima, "kN/m²",
             $"N = {nMax:0.#} kN sobre {alturaM * 100:0} × {larguraM * 100:0} cm (chapa de fundo soldada no pé do perfil)");
         double fyd = aco.Fyk / 1.15;
         // F1 in kN over two legs at fyd in kN/m² gives m², and the factor 10000 turns it into cm².

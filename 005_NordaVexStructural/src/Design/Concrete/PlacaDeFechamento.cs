@@ -147,12 +147,12 @@ public static class PlacaDeFechamento
         double iBruta = faixa * t * t * t / 12.0;
         // Only the cracked inertia (Item2) is used from the stage II analysis.
         double iFissurada = VigaDeRolamentoDeConcreto.EstadioII(faixa, d, asPorMetro).Item2;
-        double mrFructus = 0.30 * p * vao * vao / 8.0;
+        double mServico = 0.30 * p * vao * vao / 8.0;
         double mr = 1.5 * concreto.Fctm * iBruta / (t / 2.0);
         // With zero pressure the service moment is zero and the gross inertia is used, which
         // avoids dividing by zero. The cube is capped at 1 so an uncracked strip never goes above
         // Ig.
-        double aGrau = mrFructus > 1e-12 ? Math.Min(1.0, Math.Pow(mr / mrFructus, 3.0)) : 1.0;
+        double aGrau = mServico > 1e-12 ? Math.Min(1.0, Math.Pow(mr / mServico, 3.0)) : 1.0;
         // The result is also capped at the gross inertia, so Ieq never exceeds Ig.
         double ieq = Math.Min(iBruta, aGrau * iBruta + (1.0 - aGrau) * iFissurada);
         // Here 1.5 is 5·ψ₁ = 5·0.30, the frequent-wind deflection for a simply supported strip.

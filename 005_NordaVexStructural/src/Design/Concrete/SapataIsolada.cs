@@ -60,16 +60,16 @@ public static class SapataIsolada
         var cLivre = Math.Max(0, (LadoMinimo - Math.Min(ap, bp)) / 2);
         double a = 0, b = 0;
         (double solo, double bal, double desl, double maxEcc) verS = default;
-        bool serA = false;
+        bool atende = false;
 
         // Each pass adds 2.5 cm per side, so 5 cm per dimension. The loop ends at the first size
-        // that passes, or at 6 m with serA left false.
+        // that passes, or at 6 m with atende left false.
         for (var l = cLivre; ; l += 0.025)
         {
             a = Math.Max(Math.Max(LadoMinimo, ap + 2 * l), ladoMinimoA);
             b = Math.Max(Math.Max(LadoMinimo, bp + 2 * l), ladoMinimoB);
             verS = Servico(a, b, servico, solo);
-            if (verS.solo <= solo.TensaoAdmissivel + 1e-9 && verS.bal <= 1.0 + 1e-9 && verS.desl <= 1.0 + 1e-9) { serA = true; break; }
+            if (verS.solo <= solo.TensaoAdmissivel + 1e-9 && verS.bal <= 1.0 + 1e-9 && verS.desl <= 1.0 + 1e-9) { atende = true; break; }
             if (Math.Max(a, b) >= 6.0 - 1e-9) { break; }
         }
         // Rounding to the 5 cm step happens only after the search. The service checks are not
@@ -132,7 +132,7 @@ public static class SapataIsolada
         v.Acrescentar("Compressão diagonal junto ao pilar", "NBR 6118:2014, 19.5.3.1", tau, tauR, "kN/m²", $"τSd = FSd/(u0·d), u0 = 2·(ap + bp) = {perim * 100:0} cm, d = {d * 100:0} cm; τRd2 = 0,27·(1 − fck/250)·fcd");
         v.Acrescentar("Armadura ao longo de A", "CEB-70 (Bastos, 2023)", as1a, nA * barraA.Area, "m²", $"M1A = p·xA²·B/2 = {m1a:0.#} kN·m (p = {maiorNu:0} kN/m², xA = cA + 0,15·ap); As = M/(0,85·d·fyd)");
         v.Acrescentar("Armadura ao longo de B", "CEB-70 (Bastos, 2023)", as1b, nB * barraB.Area, "m²", $"M1B = p·xB²·A/2 = {m1b:0.#} kN·m; a menor nunca abaixo de 1/5 da maior");
-        if (!serA) { v.Avisos.Add("Nem com 6 m de lado a sapata atende: a carga pede estacas, ou um solo melhor (confira a sondagem)."); }
+        if (!atende) { v.Avisos.Add("Nem com 6 m de lado a sapata atende: a carga pede estacas, ou um solo melhor (confira a sondagem)."); }
         if (ultimo.Any(u => u.N <= 0)) { v.Avisos.Add("Há combinação última com arrancamento: o peso da sapata e do solo segura (conferido em serviço), mas a armadura de cima, para o solo sobre a sapata, não é dimensionada aqui."); }
         v.Avisos.Add("Barras de ponta a ponta com gancho; cobrimento de 4 cm e lastro de 5 cm de concreto magro. A armadura mínima de flexão da sapata não é aplicada além da regra de 1/5 — confira no projeto de fundações.");
         return (dim, v);
@@ -151,9 +151,9 @@ public static class SapataIsolada
             var exB = Math.Abs(c.Mx) + Math.Abs(c.Hy) * solo.Profundidade;
             // Soil pressure uses the larger of 10% of N and the real weight. The compressed-area
             // and sliding checks use only the real weight (basico).
-            var otimista = c.N + Math.Max(PesoProprioMinimo * Math.Max(c.N, 0), pesoT);
+            var nComPesoMinimo = c.N + Math.Max(PesoProprioMinimo * Math.Max(c.N, 0), pesoT);
             var basico = c.N + pesoT;
-            if (otimista > 0) { pMax = Math.Max(pMax, PressaoNaBase(a, b, otimista, exA / otimista, exB / otimista).max); }
+            if (nComPesoMinimo > 0) { pMax = Math.Max(pMax, PressaoNaBase(a, b, nComPesoMinimo, exA / nComPesoMinimo, exB / nComPesoMinimo).max); }
             var fracao = basico > 0 ? PressaoNaBase(a, b, basico, exA / basico, exB / basico).fracao : 0;
             // A ratio above 1 means less than 2/3 of the base is compressed. No compression at all
             // gives infinity.
