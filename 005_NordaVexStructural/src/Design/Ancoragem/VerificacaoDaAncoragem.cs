@@ -394,19 +394,19 @@ public static class VerificacaoDaAncoragem
         // unchanged.
         if (menores.Count >= 3)
         {
-            var alvoX = menores.Max();
-            var franja = Math.Max(grupo.Max(i => x.P[i].X) - grupo.Min(i => x.P[i].X),
+            var cMax = menores.Max();
+            var sMax = Math.Max(grupo.Max(i => x.P[i].X) - grupo.Min(i => x.P[i].X),
                                   grupo.Max(i => x.P[i].Y) - grupo.Min(i => x.P[i].Y));
             // Reduced embedment, for example hef = 200, ccr = 300, cmáx = 150 and a group spread
             // of 0 gives 150/300·200 = 100 mm. It is used only when smaller than hef, and scr and
             // ccr are scaled by the same ratio so they stay proportional to the new h'ef.
-            var ampliado = Math.Max(alvoX / ccr * hef, franja / scr * hef);
+            var ampliado = Math.Max(cMax / ccr * hef, sMax / scr * hef);
             if (ampliado < hef)
             {
                 m.Nota($"Elemento estreito: {menores.Count} bordas a menos de ccr,N = {MemoriaDeCalculo.N(ccr, 0)} mm.");
                 m.Passo("h'ef", "máx(cmáx/ccr,N·hef; smáx/scr,N·hef)",
-                        $"máx({MemoriaDeCalculo.N(alvoX, 0)}/{MemoriaDeCalculo.N(ccr, 0)}·{MemoriaDeCalculo.N(hef, 0)}; " +
-                        $"{MemoriaDeCalculo.N(franja, 0)}/{MemoriaDeCalculo.N(scr, 0)}·{MemoriaDeCalculo.N(hef, 0)})",
+                        $"máx({MemoriaDeCalculo.N(cMax, 0)}/{MemoriaDeCalculo.N(ccr, 0)}·{MemoriaDeCalculo.N(hef, 0)}; " +
+                        $"{MemoriaDeCalculo.N(sMax, 0)}/{MemoriaDeCalculo.N(scr, 0)}·{MemoriaDeCalculo.N(hef, 0)})",
                         $"{MemoriaDeCalculo.N(ampliado, 1)} mm");
                 // The scaling order matters: scr and ccr must use the old hef before hef is
                 // overwritten.
