@@ -847,7 +847,7 @@ public static class CalculoLivre
                 // O travamento desta ponta pode estar só na outra direção.
                 if (Travado(m, porNo, no, veio, eixo, direcao)) break;
 
-                int abre = -1;
+                int seguinte = -1;
                 foreach (int outra in porNo[no]!)
                 {
                     if (outra == veio) continue;
@@ -856,15 +856,15 @@ public static class CalculoLivre
                     var dir = (m.Nos[longe].Posicao - m.Nos[no].Posicao).Normalizado();
                     // Only a bar almost collinear (cos > 0.9998, about 1.1°) and going the same
                     // way continues the chain.
-                    if (dir.Ponto(versor) > 0.9998) { abre = outra; break; }
+                    if (dir.Ponto(versor) > 0.9998) { seguinte = outra; break; }
                 }
-                if (abre < 0)
+                if (seguinte < 0)
                 { balanco = true; break; }
-                soma += m.Comprimento(abre);
+                soma += m.Comprimento(seguinte);
                 emendada = true;
-                var proxima = m.Barras[abre];
+                var proxima = m.Barras[seguinte];
                 no = proxima.A == no ? proxima.B : proxima.A;
-                veio = abre;
+                veio = seguinte;
             }
         }
         // Both ends are added to the same sum; a free end found at either one gives K = 2.1 for

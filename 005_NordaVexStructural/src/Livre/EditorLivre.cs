@@ -110,11 +110,11 @@ public static class EditorLivre
         double melhorD = tolerancia;
         for (int b = 0; b < m.Barras.Count; b++)
         {
-            (double perito, double t) = Distancia(m, b, p);
+            (double dist, double t) = Distancia(m, b, p);
             // A click whose closest point is clamped to an end of the bar falls outside the open
             // range (0,1) and is left to NoEm.
             if (t <= 0 || t >= 1) continue;          // as pontas são nós, não barras
-            if (perito <= melhorD) { melhorD = perito; melhor = b; }
+            if (dist <= melhorD) { melhorD = dist; melhor = b; }
         }
         return melhor;
     }

@@ -10,7 +10,7 @@ public static class ImportacaoDeBarras
         // Accents are stripped and the text upper-cased before matching, so "Terça" and "terca"
         // both hit "TERCA". The first matching key wins, so "VIGA CONTRAV" becomes
         // Contraventamento and never Viga.
-        var pior = SemAcento(camada).ToUpperInvariant();
+        var nome = SemAcento(camada).ToUpperInvariant();
         foreach (var (pred, papel) in new (string, PapelLivre)[]
         {
             ("CONTRAV", PapelLivre.Contraventamento), ("BRACE", PapelLivre.Contraventamento),
@@ -24,7 +24,7 @@ public static class ImportacaoDeBarras
             ("TRAVESSA", PapelLivre.Travessa), ("LONGARINA", PapelLivre.Travessa),
             ("VIGA", PapelLivre.Viga), ("BEAM", PapelLivre.Viga),
         })
-            if (pior.Contains(pred)) return papel;
+            if (nome.Contains(pred)) return papel;
         return null;
     }
 

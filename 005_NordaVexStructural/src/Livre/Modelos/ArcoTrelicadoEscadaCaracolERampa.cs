@@ -162,15 +162,15 @@ public sealed class EscadaCaracol : ModeloPronto
         var degrau = new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Degraus" };
 
         var pontas = new List<Vetor3>();                     // a longarina liga as PONTAS dos degraus
-        var axe = new List<Vetor3> { Vetor3.Zero };
+        var eixo = new List<Vetor3> { Vetor3.Zero };
         for (int i = 1; i <= n; i++)
         {
             double z = i * esp, θ = i * passo;
-            axe.Add(new Vetor3(0, 0, z));
+            eixo.Add(new Vetor3(0, 0, z));
             pontas.Add(new Vetor3(raio * Math.Cos(θ), raio * Math.Sin(θ), z));
         }
-        axe.Add(new Vetor3(0, 0, altura));
-        for (int i = 0; i + 1 < axe.Count; i++) m.Barra(axe[i], axe[i + 1], coluna);
+        eixo.Add(new Vetor3(0, 0, altura));
+        for (int i = 0; i + 1 < eixo.Count; i++) m.Barra(eixo[i], eixo[i + 1], coluna);
         m.Apoio(Vetor3.Zero, Apoio3D.Engaste);
         // Only Ux and Uy are restrained at the top. The slab holds the column sideways but takes
         // no vertical load or moment.
@@ -179,7 +179,7 @@ public sealed class EscadaCaracol : ModeloPronto
         double permanente = v["sobrecarga"], piso = v["revestimento"];
         for (int i = 0; i < n; i++)
         {
-            int b = m.Barra(axe[i + 1], pontas[i], degrau);   // do eixo (apoiado na coluna) à ponta (que é o balanço)
+            int b = m.Barra(eixo[i + 1], pontas[i], degrau);   // do eixo (apoiado na coluna) à ponta (que é o balanço)
             // The load per metre of step is the pressure times raio·passo. With 0.3 kN/m², a
             // radius of 0.8 and a turn of 24° (0.419 rad), that is about 0.10 kN/m.
             if (piso > 1e-9) m.Carga("Piso dos degraus", TipoDeCarga.Permanente, new CargaNaBarra(b, Vetor3.Zero, new Vetor3(0, 0, -piso * raio * passo), ReferenciaDaCarga3D.GlobalNoComprimento));

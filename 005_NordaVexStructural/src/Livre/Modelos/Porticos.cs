@@ -154,12 +154,12 @@ public sealed class Porticos : ModeloPronto
 
             // A cobertura: as barras do pórtico nesse y.
             foreach (var (A, B, molde) in barrasDaCobertura)
-                mb.Barra(Nudge(A, y), Nudge(B, y), molde);
+                mb.Barra(EmY(A, y), EmY(B, y), molde);
         }
 
         // As terças: corridas por todo o comprimento, passando pelos pórticos.
         foreach (Vetor3 p in noTerca)
-            mb.Linha(Nudge(p, 0), Nudge(p, comprimento), xs.Select(y => Nudge(p, y)), terca);
+            mb.Linha(EmY(p, 0), EmY(p, comprimento), xs.Select(y => EmY(p, y)), terca);
 
         // Bracing needs at least two frames to span between. The first bay is used on both walls.
         if (base_ && xs.Count >= 2)
@@ -203,8 +203,8 @@ public sealed class Porticos : ModeloPronto
             if (Math.Abs(ponta.X - caida.X) < 1e-6) continue;
             List<int> canto = new[]
             {
-                Nudge(ponta, 0), Nudge(caida, 0),
-                Nudge(caida, comprimento), Nudge(ponta, comprimento),
+                EmY(ponta, 0), EmY(caida, 0),
+                EmY(caida, comprimento), EmY(ponta, comprimento),
             }.Select(mb.No).ToList();
             CoberturaDeGaragem.CargasDaCobertura(mb, v, canto, Vetor3.EixoX, "pesoDaCobertura", "Telha");
         }
@@ -215,7 +215,7 @@ public sealed class Porticos : ModeloPronto
     /// <summary>
     /// This moves a frame-plane point (y = 0) to position y along the length, keeping X and Z.
     /// </summary>
-    internal static Vetor3 Nudge(Vetor3 p, double y) => new(p.X, y, p.Z);
+    internal static Vetor3 EmY(Vetor3 p, double y) => new(p.X, y, p.Z);
 }
 
 /// <summary>Auxiliares de barra dos modelos prontos.</summary>

@@ -88,8 +88,8 @@ public sealed class TorreTrelicada : ModeloPronto
                 // The face normal comes from the horizontal edge crossed with the leg going down.
                 // Its Z part tells whether the local axes are tilted, and that picks which moment
                 // is released at the strut ends.
-                var planoFoge = (Perna(prox, @as) - Perna(pn, @as)).Vetorial(Perna(pn, @as - 1) - Perna(pn, @as)).Normalizado();
-                var livre = Math.Abs(planoFoge.Z) < 0.5 ? Liberacao.Mz : Liberacao.My;
+                var normalDaFace = (Perna(prox, @as) - Perna(pn, @as)).Vetorial(Perna(pn, @as - 1) - Perna(pn, @as)).Normalizado();
+                var livre = Math.Abs(normalDaFace.Z) < 0.5 ? Liberacao.Mz : Liberacao.My;
                 mt.Barra(Perna(pn, @as), Perna(prox, @as), travessa with { LiberacoesNoInicio = livre, LiberacoesNoFim = livre });
 
                 (Vetor3 baixo, Vetor3 cima) = @as % 2 == 1 ? (Perna(pn, @as - 1), Perna(prox, @as)) : (Perna(prox, @as - 1), Perna(pn, @as));
