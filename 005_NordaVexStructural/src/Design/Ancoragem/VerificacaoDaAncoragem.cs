@@ -346,12 +346,12 @@ public static class VerificacaoDaAncoragem
         // Without a given fyk, the standard value for the bar category is used, divided by γs =
         // 1,15.
         var fyd = x.FykMPa > 0 ? x.FykMPa / 1.15 : RebarDetailing.FykMPa(categoria) / 1.15;
-        var aqG = Math.PI / 4 * x.D * x.D;
+        var areaDaBarra = Math.PI / 4 * x.D * x.D;
         // If the straight length is shorter than the minimum anchorage length, the capacity is
         // zero and the hook check fails. Otherwise bond plus hook is capped by bar yield. Units:
         // mm and MPa give N, and /1000 gives kN.
         var frd = x.Hef + 1e-9 >= lbMin
-            ? Math.Min(Math.PI * x.D * x.Hef * fbd / 0.7, aqG * fyd) / 1000.0
+            ? Math.Min(Math.PI * x.D * x.Hef * fbd / 0.7, areaDaBarra * fyd) / 1000.0
             : 0;
         Acrescentar(x, FamiliaDoModo.Concreto, EsforcoDoModo.Tracao, (pior + 1).ToString(),
             new Verificacao("Ancoragem do gancho", "NBR 6118:2014, 9.4.2", nPior, frd, "kN",

@@ -91,14 +91,14 @@ public static class PecaFletida
         var (estr, sw) = Cortante(verificacao, s, c, concreto, aco, d, 0, 0, md, pesoPorMetro, null);
 
         // fissuração pela tabela 17.2, com a tensão da combinação frequente no estádio II (αe = 15)
-        var sIL = s.LarguraEm(altura - 0.001);
+        var larguraNoTopo = s.LarguraEm(altura - 0.001);
         var mFreq = (g + c.Psi1 * q) * l * l / 8;
         // Stage II with αe = 15. This is αe·As/b, the length scale of the cracked-section
         // quadratic.
-        var asw = 15 * asMed / sIL;
-        // Root of b·x²/2 = αe·As·(d − x), written as asw·(−1 + √(1 + 2d/asw)).
-        var xII = asw * (-1 + Math.Sqrt(1 + 2 * d / asw));
-        var iiEstadio = sIL * xII * xII * xII / 3 + 15 * asMed * (d - xII) * (d - xII);
+        var alfaEAsSobreB = 15 * asMed / larguraNoTopo;
+        // Root of b·x²/2 = αe·As·(d − x), written as alfaEAsSobreB·(−1 + √(1 + 2d/alfaEAsSobreB)).
+        var xII = alfaEAsSobreB * (-1 + Math.Sqrt(1 + 2 * d / alfaEAsSobreB));
+        var iiEstadio = larguraNoTopo * xII * xII * xII / 3 + 15 * asMed * (d - xII) * (d - xII);
         var sigmaServ = 15 * mFreq * (d - xII) / iiEstadio;
         var (phiMm, espacamento) = Tabela172(Unidades.ParaMPa(sigmaServ));
         var s0 = EspacamentoDasBarras(s.LarguraEm(0.05), phi, barras, camadas, cobrimento + estribo.Diametro);
@@ -124,9 +124,9 @@ public static class PecaFletida
         // At 28 days, t0 ≈ 0.93 months.
         var fatorTempo = 2.0 - Xi(idadeNoCarregamentoDias / 30);
         // The immediate deflection times (1 + αf) gives the total long-term deflection.
-        var arow = flecha * (1 + fatorTempo);
-        verificacao.Acrescentar("Flecha", "NBR 6118:2014, 17.3.2.1 e tabela 13.3", arow, l / 250, "m", $"Branson: Mr = α·fctm·Ic/yt = {mt:0.#} kN·m, Ma (quase permanente) = {maQP:0.#} kN·m, Ieq = {ieq * 1e8:0} cm⁴; " +
-            $"imediata {flecha * 1000:0.#} mm × (1 + αf = {fatorTempo:0.##}) = {arow * 1000:0.#} mm ≤ ℓ/250 = {l / 250 * 1000:0.#} mm");
+        var flechaTotal = flecha * (1 + fatorTempo);
+        verificacao.Acrescentar("Flecha", "NBR 6118:2014, 17.3.2.1 e tabela 13.3", flechaTotal, l / 250, "m", $"Branson: Mr = α·fctm·Ic/yt = {mt:0.#} kN·m, Ma (quase permanente) = {maQP:0.#} kN·m, Ieq = {ieq * 1e8:0} cm⁴; " +
+            $"imediata {flecha * 1000:0.#} mm × (1 + αf = {fatorTempo:0.##}) = {flechaTotal * 1000:0.#} mm ≤ ℓ/250 = {l / 250 * 1000:0.#} mm");
 
         // Stirrup size and spacing come from the shear check.
         return (Peca(s, l, phi, barras, null, [], null, estr, sw, 0) with { CobrimentoM = cobrimento }, verificacao);
