@@ -469,14 +469,14 @@ public static class StiffnessSolver3D
     {
       int iteracoes = 0;
       double[]? anterior = null;
-      var ouLimite = 0;
+      var passosSemTroca = 0;
       while (true)
       {
         iteracoes++;
         Montar(out var fComNocional);
         // The buckling message applies only after a second-order pass has run; a first-pass
         // failure is reported as a mechanism.
-        Fatorar(_o.SegundaOrdem && ouLimite > 0);
+        Fatorar(_o.SegundaOrdem && passosSemTroca > 0);
         _u = Resolver(fComNocional);
         _resolvido = true;
         bool mudou = false;
@@ -530,7 +530,7 @@ public static class StiffnessSolver3D
         // the next pass.
         if (mudou)
           anterior = null;
-        else { ouLimite++; anterior = (double[])_u.Clone(); }
+        else { passosSemTroca++; anterior = (double[])_u.Clone(); }
       }
       return Resultado(iteracoes);
     }
