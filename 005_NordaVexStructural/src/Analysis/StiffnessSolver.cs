@@ -219,7 +219,7 @@ public static class StiffnessSolver
     private static DadosDaBarra Montar(Barra barra, Combinacao combinacao)
     {
         double L = barra.Comprimento;
-        double E = 2e8;
+        double E = Materials.SteelGrade.E;
         double A = barra.Perfil.P.A;
         double I = barra.InerciaNoPlano;
 
@@ -535,7 +535,7 @@ public static class StiffnessSolver
         Barra barra, DadosDaBarra d, double[] ul, double[] fl)
     {
         double L = barra.Comprimento;
-        double ei = 2e8 * barra.InerciaNoPlano;
+        double ei = Materials.SteelGrade.E * barra.InerciaNoPlano;
         if (ei < 1e-30 || L < 1e-12) return 0;
 
         double v1 = ul[1], r1 = ul[2];

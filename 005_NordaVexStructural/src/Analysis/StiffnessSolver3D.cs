@@ -1021,8 +1021,8 @@ public static class StiffnessSolver3D
       // Rigidez dada na barra ou, na falta dela, a do perfil com os módulos do aço.
       var kLocal = barra.Rigidez is { } custom
         ? RigidezLocal(L, custom.EA, custom.EIForte, custom.EIFraco, Math.Max(custom.GJ, 1e-12 * custom.EIForte))
-        : RigidezLocal(L, 2e8 * _o.FatorDeRigidez * barra.Perfil.P.A, 2e8 * _o.FatorDeRigidez * barra.Perfil.P.Ix,
-            2e8 * _o.FatorDeRigidez * barra.Perfil.P.Iy, 7.7e7 * _o.FatorDeRigidez * Math.Max(barra.Perfil.P.J, 1e-12 * barra.Perfil.P.Ix));
+        : RigidezLocal(L, Materials.SteelGrade.E * _o.FatorDeRigidez * barra.Perfil.P.A, Materials.SteelGrade.E * _o.FatorDeRigidez * barra.Perfil.P.Ix,
+            Materials.SteelGrade.E * _o.FatorDeRigidez * barra.Perfil.P.Iy, Materials.SteelGrade.G * _o.FatorDeRigidez * Math.Max(barra.Perfil.P.J, 1e-12 * barra.Perfil.P.Ix));
       // Cargas no sistema local da barra e, para o caso de a barra ser desativada, as parcelas
       // que cabem a cada nó no sistema global.
       double wa = 0, wb = 0, wyInicio = 0, wyFim = 0, wzInicio = 0, wzFim = 0;

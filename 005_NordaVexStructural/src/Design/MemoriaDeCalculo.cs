@@ -87,7 +87,7 @@ public sealed class MemoriaDeCalculo
     public static string E => G(KnCm2(2.0e8));
 
     /// <summary>G = 77 GPa, o módulo de elasticidade ao cisalhamento do aço, em kN/cm².</summary>
-    public static string Gc => G(KnCm2(7.7e7));
+    public static string Gc => G(KnCm2(Materials.SteelGrade.G));
 
     private readonly List<PassoDeCalculo> _passos = new();
     private static readonly CultureInfo Pt = CultureInfo.GetCultureInfo("pt-BR");

@@ -183,7 +183,7 @@ public static class Nbr14762Check
         // Zero or negative width, thickness or stress returns the full width unchanged, so a zero
         // stress never divides by zero below.
         if (b <= 0d || t <= 0d || sigma <= 0d) return b;
-        const double e = 2e8; // kN/m²
+        const double e = Materials.SteelGrade.E; // kN/m²
         var lambdaP = b / t / (0.95 * Math.Sqrt(k * e / sigma));
         // The clamp keeps the effective width within 0..b even for very slender plates, where the
         // Winter expression could otherwise leave that range.
@@ -278,7 +278,7 @@ public static class Nbr14762Check
         var p = barra.Perfil;
         var s = p.P;
         var fy = p.Aco.Fy;
-        const double e = 2e8; // kN/m²
+        const double e = Materials.SteelGrade.E; // kN/m²
         const double g = 7.7e7; // kN/m²
         const double limite = 200d;
         // Eixos locais ↔ eixos do perfil: achatada (SecaoGirada) os pares se trocam.
@@ -387,7 +387,7 @@ public static class Nbr14762Check
         var p = barra.Perfil;
         var s = p.P;
         var fy = p.Aco.Fy;
-        const double e = 2e8; // kN/m²
+        const double e = Materials.SteelGrade.E; // kN/m²
         const double g = 7.7e7; // kN/m²
 
         // Seção efetiva no escoamento.
@@ -541,7 +541,7 @@ public static class Nbr14762Check
     {
         var forma = p.PecaDobrada!;
         var fy = p.Aco.Fy;
-        const double e = 2e8; // kN/m²
+        const double e = Materials.SteelGrade.E; // kN/m²
         var t = forma.T;
         // Seção girada (banzo em U deitado): o cortante é resistido pelas duas mesas, com
         // h = largura da mesa − t.

@@ -1,3 +1,4 @@
+using NordaVex.Structural.Materials;
 using NordaVex.Structural.Model;
 using NordaVex.Structural.Sections;
 
@@ -47,9 +48,9 @@ public static class Nbr8800Check
     {
         // The divisor 1.1 is γa1 for yielding of the gross section. The divisor 1.35 in the next
         // line is γa2 for rupture.
-        double escoamento = p.P.A * p.Aco.Fy / 1.1;
+        double escoamento = p.P.A * p.Aco.Fy / SteelGrade.GamaA1;
         // Ct·An/Ag = 0,90·0,85
-        double ruptura = 0.765 * p.P.A * p.Aco.Fu / 1.35;
+        double ruptura = 0.765 * p.P.A * p.Aco.Fu / SteelGrade.GamaA2;
 
         // The smaller of the two governs. Yielding alone would overstate the capacity whenever the
         // net section ruptures first.
@@ -111,8 +112,8 @@ public static class Nbr8800Check
     {
         SteelProfile p = barra.Perfil;
         SectionProperties s = p.P;
-        // The value 2e8 is E in kN/m², consistent with forces in kN and lengths in m.
-        double e = 2e8;
+        // E is in kN/m², consistent with forces in kN and lengths in m.
+        double e = SteelGrade.E;
 
         // Cantoneira de treliça ligada por uma aba: esbeltez geométrica -> efetiva
         if (CantoneiraDeTrelica(barra))
@@ -170,7 +171,7 @@ public static class Nbr8800Check
         // The constant 7.7e7 is G in kN/m². A zero r0 gives an infinite Nez, which removes the
         // torsional mode from the minimum.
         double nez = s.R0 > 1e-12
-            ? (Math.PI * Math.PI * e * s.Cw / (lz * lz) + 7.7e7 * s.J) / (s.R0 * s.R0)
+            ? (Math.PI * Math.PI * e * s.Cw / (lz * lz) + SteelGrade.G * s.J) / (s.R0 * s.R0)
             : double.PositiveInfinity;
 
         // Ne is the smallest of the flexural, torsional and flexural-torsional loads, depending on
@@ -287,7 +288,7 @@ public static class Nbr8800Check
             ? Math.Pow(0.658, lambda0 * lambda0)
             : 0.877 / (lambda0 * lambda0);
 
-        double ncRd = chi * q * s.A * p.Aco.Fy / 1.1;
+        double ncRd = chi * q * s.A * p.Aco.Fy / SteelGrade.GamaA1;
 
         r.Acrescentar(
             "Compressão", "NBR 8800:2008, 5.3.2", ncSd, ncRd, "kN",
@@ -355,7 +356,7 @@ public static class Nbr8800Check
     internal static double FatorQ(SteelProfile p, ResultadoDaVerificacao r)
     {
         double fy = p.Aco.Fy;
-        double e = 2e8;
+        double e = SteelGrade.E;
         double root = Math.Sqrt(e / fy);
 
         // A double angle takes its angle from the composite shape. A null result falls through to
@@ -463,14 +464,14 @@ public static class Nbr8800Check
         SteelProfile p = barra.Perfil;
         SectionProperties s = p.P;
         double fy = p.Aco.Fy;
-        double e = 2e8;
+        double e = SteelGrade.E;
         double root = Math.Sqrt(e / fy);
 
         // Without Zx, the plastic modulus is taken as 1.12·Wx.
         double zx = s.Zx > 1e-12 ? s.Zx : s.Wx * 1.12;
         // Mpl never exceeds 1.5·Wx·fy, whatever Zx is.
         double mpl = Math.Min(zx * fy, 1.5 * s.Wx * fy);    // Mpl = Zx·fy ≤ 1,5·Wx·fy
-        double mrd = mpl / 1.1;
+        double mrd = mpl / SteelGrade.GamaA1;
 
         var listaMrk = new List<(string tipo, double md)>();
         var pecasMrk = new List<string>();
@@ -615,9 +616,9 @@ public static class Nbr8800Check
 
         // The smallest Mrk over all modes governs. With no modes, Mpl remains.
         double menor = listaMrk.Count > 0 ? listaMrk.Min(x => x.md) : mpl;
-        mrd = menor / 1.1;
+        mrd = menor / SteelGrade.GamaA1;
         // Each mode is shown already divided by γa1, so it compares directly with MRd.
-        var partesDoMrd = listaMrk.Count > 0 ? string.Join("; ", listaMrk.Select(x => $"{x.tipo} = {x.md / 1.1:0.##} kN·m")) : $"Mpl/γ = {mrd:0.##} kN·m";
+        var partesDoMrd = listaMrk.Count > 0 ? string.Join("; ", listaMrk.Select(x => $"{x.tipo} = {x.md / SteelGrade.GamaA1:0.##} kN·m")) : $"Mpl/γ = {mrd:0.##} kN·m";
         if (pecasMrk.Count > 0) partesDoMrd += " [" + string.Join("; ", pecasMrk) + "]";
 
         r.Acrescentar(
@@ -642,7 +643,7 @@ public static class Nbr8800Check
     {
         // Sem comprimento ou sem propriedades: devolve My.
         if (lb < 1e-9 || s.J < 1e-18 || s.Iy < 1e-18) return my;
-        const double E = 2e8, G = 7.7e7;
+        const double E = SteelGrade.E, G = SteelGrade.G;
         // B is negative, so B + √(1 + B²) lies between 0 and 1. For example, B = −1 gives ≈ 0.414.
         double cb = -2.3 * (s.Altura / lb) * Math.Sqrt(s.Iy / s.J); // B do perfil T
         double mel = Math.PI * Math.Sqrt(E * s.Iy * G * s.J) / lb * (cb + Math.Sqrt(1 + cb * cb));
@@ -668,7 +669,7 @@ public static class Nbr8800Check
 
         // Without Zy the fallback 1.5·Wy·fy equals the cap, so Mpl = 1.5·Wy·fy.
         double mpl = Math.Min(s.Zy > 1e-12 ? s.Zy * fy : s.Wy * 1.5 * fy, 1.5 * s.Wy * fy);
-        double mrd = mpl / 1.1;
+        double mrd = mpl / SteelGrade.GamaA1;
 
         // Tubo: flambagem local das paredes também em y
         if (p.Familia == FamiliaDePerfil.Tubular && p.Tubo != null && mySd > 1e-9)
@@ -676,7 +677,7 @@ public static class Nbr8800Check
             var locais = LocaisDoTubo(r, p.Tubo, s, fy, false, mpl);
             // If no local mode is found, Mpl governs.
             double menorLocal = locais.Count > 0 ? Math.Min(mpl, locais.Min(x => x.Mrk)) : mpl;
-            mrd = menorLocal / 1.1;
+            mrd = menorLocal / SteelGrade.GamaA1;
             r.Acrescentar(
                 "Flexão em y", "NBR 8800:2008, 5.4.2 e Anexo G", mySd, mrd, "kN·m",
                 $"Wy = {Unidades.ParaCm3(s.Wy):0.#} cm³; " +
@@ -706,7 +707,7 @@ public static class Nbr8800Check
     private static List<(string tipo, double Mrk, Action<MemoriaDeCalculo> receita, string Peca)>
         LocaisDoTubo(ResultadoDaVerificacao r, TubularShape t, SectionProperties s, double fy, bool emX, double mpl)
     {
-        double e = 2e8;
+        double e = SteelGrade.E;
         double root = Math.Sqrt(e / fy);
         var locais = new List<(string tipo, double Mrk, Action<MemoriaDeCalculo> receita, string Peca)>();
         // Eixo em torno do qual o momento gera a tensão de borda: x quando Mx
@@ -797,7 +798,7 @@ public static class Nbr8800Check
     {
         double fy = p.Aco.Fy;
         SectionProperties s = p.P;
-        double e = 2e8;
+        double e = SteelGrade.E;
 
         // Without a shear area, Aw is taken as 0.4·A.
         double aw = s.Aw > 1e-12 ? s.Aw : s.A * 0.4;
@@ -816,9 +817,9 @@ public static class Nbr8800Check
 
         double vrd;
         string regime;
-        if (lambda <= lp) { vrd = vpl / 1.1; regime = "escoamento"; }
-        else if (lambda <= lr) { vrd = (lp / lambda) * vpl / 1.1; regime = "inelástico"; }
-        else { vrd = 1.24 * (lp / lambda) * (lp / lambda) * vpl / 1.1; regime = "elástico"; }
+        if (lambda <= lp) { vrd = vpl / SteelGrade.GamaA1; regime = "escoamento"; }
+        else if (lambda <= lr) { vrd = (lp / lambda) * vpl / SteelGrade.GamaA1; regime = "inelástico"; }
+        else { vrd = 1.24 * (lp / lambda) * (lp / lambda) * vpl / SteelGrade.GamaA1; regime = "elástico"; }
 
         r.Acrescentar(
             "Cortante", "NBR 8800:2008, 5.4.3", vSd, vrd, "kN",

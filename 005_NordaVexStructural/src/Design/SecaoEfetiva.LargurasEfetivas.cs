@@ -135,7 +135,7 @@ public static class SecaoEfetiva
         // Degenerate or non-compressive input returns the gross width unchanged, including a
         // non-positive b.
         if (b <= 0 || t <= 0 || sigma <= 0 || k <= 0) return b;
-        double w = b / t / (0.95 * Math.Sqrt(k * 2e8 / sigma));
+        double w = b / t / (0.95 * Math.Sqrt(k * Materials.SteelGrade.E / sigma));
         if (w <= 0.673) return b;
         // The clamp keeps the result between 0 and b.
         return Math.Clamp(b * (1d - 0.22 / w) / w, 0d, b);
@@ -162,7 +162,7 @@ public static class SecaoEfetiva
         // With no compressive stress the plate k stays at 4 and the stiffener counts as fully
         // effective.
         if (sigma <= 0) return (4d, 1d, 0d);
-        double zp = bMesa / t / (0.623 * Math.Sqrt(2e8 / sigma));
+        double zp = bMesa / t / (0.623 * Math.Sqrt(Materials.SteelGrade.E / sigma));
         if (zp <= 0.673) return (4d, 1d, zp);
         double d4 = t * t * t * t;
         // The required stiffener value Ia is the smaller of the two expressions. The inner Max

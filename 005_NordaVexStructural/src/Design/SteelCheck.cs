@@ -1,4 +1,5 @@
 using NordaVex.Structural.Analysis;
+using NordaVex.Structural.Materials;
 using NordaVex.Structural.Model;
 using NordaVex.Structural.Sections;
 
@@ -47,10 +48,10 @@ public static class SteelCheck
         double fu = perfil.Aco.Fu;
         // Example with area in m² and fy, fu in kN/m²: A = 0.0002, fy = 250000 gives
         // 0.0002·250000/1.1 = 45.5 kN.
-        double escoamento = area * fy / 1.1;
+        double escoamento = area * fy / SteelGrade.GamaA1;
         // The threaded-end rupture uses 75% of the gross area. With fu = 400000:
         // 0.75·0.0002·400000/1.35 = 44.4 kN, which governs over 45.5.
-        double rosca = 0.75 * area * fu / 1.35;
+        double rosca = 0.75 * area * fu / SteelGrade.GamaA2;
         double ntRd = Math.Min(escoamento, rosca);
 
         resultado.Acrescentar("Tração", "NBR 8800:2008, 5.2 / 6.3", esforcos.NtSd, ntRd, "kN",

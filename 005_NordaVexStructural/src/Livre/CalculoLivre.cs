@@ -1099,7 +1099,7 @@ public static class CalculoLivre
     {
         // A fixed E = 2e8 (kN/m² for steel) is enough for ranking groups against each other. The
         // 1e-12 floors avoid dividing by zero.
-        const double e = 2e8;
+        const double e = SteelGrade.E;
         double total = 0;
         for (int b = 0; b < m.Barras.Count; b++)
         {

@@ -286,7 +286,7 @@ public static class MemorialDoGalpao
         s.Valor("Aço dos laminados e soldados", "conforme o perfil (ASTM A36, A572 Gr.50, A500)");
         // 2e8 is the steel modulus in the program's internal units. It is converted so the
         // memorial always prints it in MPa.
-        s.Valor("Módulo de elasticidade", $"{Unidades.ParaMPa(2e8):N0} MPa");
+        s.Valor("Módulo de elasticidade", $"{Unidades.ParaMPa(Materials.SteelGrade.E):N0} MPa");
         if (p.TipoDePilar == TipoDePilar.PreMoldadoDeConcreto)
         {
             s.Valor("Concreto do pilar", p.ConcretoDoPilar.ToString(), "");

@@ -158,7 +158,7 @@ public static class FaixasFinitas
         var cy = dy / largura;
 
         // Módulo de elasticidade do aço
-        const double e = 2e8;
+        const double e = Materials.SteelGrade.E;
         double ep = e / (1 - Poisson * Poisson);
         double emu = Poisson * ep;
         double eg = e / (2 * (1 + Poisson));

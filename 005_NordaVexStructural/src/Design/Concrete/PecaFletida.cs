@@ -268,7 +268,7 @@ public static class PecaFletida
         var dSup = nSup > 0 ? altura - superiores.Sum(k => k.Quantidade * k.Y) / nSup : 0;
         var forcaSup = apSup * perdas.TensaoFinal;
         // Prestrain from the final stress, with Ep = 2e8 kN/m² (200 GPa).
-        var e1 = perdas.TensaoFinal / 2e8;                                           // σp∞/Ep
+        var e1 = perdas.TensaoFinal / Cordoalha.Ep;                                           // σp∞/Ep
         var yCabo = yc - (altura - dpInf);
         // Concrete shortening at the level of the lower strands, released when the concrete
         // decompresses.

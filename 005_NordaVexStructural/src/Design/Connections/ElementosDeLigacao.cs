@@ -75,7 +75,7 @@ public static class ElementosDeLigacao
     {
         // Only bolted splices are capped at 0.85·Ag. Example: An = 0.9·Ag is reduced to 0.85·Ag.
         var ae = emendaParafusada ? Math.Min(an, 0.85 * ag) : an;
-        return Math.Min(ag * aco.Fy / 1.1, ae * aco.Fu / 1.35);
+        return Math.Min(ag * aco.Fy / SteelGrade.GamaA1, ae * aco.Fu / SteelGrade.GamaA2);
     }
 
     /// <summary>A chapa comprimida: sem redução até esbeltez 25; acima, a curva de flambagem da norma.
@@ -86,24 +86,24 @@ public static class ElementosDeLigacao
         // thickness gives infinite slenderness and a zero strength.
         var r = t / Math.Sqrt(12d);
         var esbeltez = r > 1e-12 ? kl / r : double.PositiveInfinity;
-        if (esbeltez <= 25d) return (ag * aco.Fy / 1.1, esbeltez, 1d);
+        if (esbeltez <= 25d) return (ag * aco.Fy / SteelGrade.GamaA1, esbeltez, 1d);
         // 2e8 kN/m² is the elastic modulus E; λ0 = (KL/r)/π·√(Fy/E).
-        var lambda0 = esbeltez / Math.PI * Math.Sqrt(aco.Fy / 2e8);
+        var lambda0 = esbeltez / Math.PI * Math.Sqrt(aco.Fy / SteelGrade.E);
         // The curve branches at λ0 = 1.5: 0.658^λ0² below it and 0.877/λ0² above it.
         var chi = lambda0 <= 1.5 ? Math.Pow(0.658, lambda0 * lambda0) : 0.877 / (lambda0 * lambda0);
-        return (chi * ag * aco.Fy / 1.1, esbeltez, chi);
+        return (chi * ag * aco.Fy / SteelGrade.GamaA1, esbeltez, chi);
     }
 
     /// <summary>A chapa ao cisalhamento: escoamento da seção bruta e ruptura da líquida.</summary>
     public static double CisalhamentoNaChapa(double ag, double anv, SteelGrade aco)
-        => Math.Min(0.6 * ag * aco.Fy / 1.1, 0.6 * anv * aco.Fu / 1.35);
+        => Math.Min(0.6 * ag * aco.Fy / SteelGrade.GamaA1, 0.6 * anv * aco.Fu / SteelGrade.GamaA2);
 
     /// <summary>O rasgamento (colapso por cisalhamento de bloco).</summary>
     public static double Rasgamento(double agv, double anv, double ant, SteelGrade aco, double cts = 1d)
     {
         // Both failure modes carry the same tension term Fu·Ant; cts scales only that term.
-        var ruptura = (0.6 * aco.Fu * anv + cts * aco.Fu * ant) / 1.35;
-        var escoamento = (0.6 * aco.Fy * agv + cts * aco.Fu * ant) / 1.35;
+        var ruptura = (0.6 * aco.Fu * anv + cts * aco.Fu * ant) / SteelGrade.GamaA2;
+        var escoamento = (0.6 * aco.Fy * agv + cts * aco.Fu * ant) / SteelGrade.GamaA2;
         return Math.Min(ruptura, escoamento);
     }
 

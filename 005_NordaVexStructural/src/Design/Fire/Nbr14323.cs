@@ -49,7 +49,7 @@ public static class Nbr14323
     public static double Chi(double lambda0Fi, double fy)
     {
         // ρθ scales with √(E/fy), using the ambient E of 2e8 kN/m².
-        double rhoTeta = 0.022 * Math.Sqrt(2e8 / fy);
+        double rhoTeta = 0.022 * Math.Sqrt(Materials.SteelGrade.E / fy);
         double phi = 0.5 * (1 + rhoTeta * lambda0Fi + lambda0Fi * lambda0Fi);
         // This expression requires phi ≥ lambda0Fi, which holds because ρθ·λ and the constant
         // terms are non-negative.
@@ -59,7 +59,7 @@ public static class Nbr14323
     /// <summary>A seção está esbelta na compressão uniforme (NBR 14323, eq. D.7 e D.10) — a partir do perfil frio.</summary>
     private static bool EsbeltaNaCompressao(SteelProfile p)
     {
-        double esbeltez = Math.Sqrt(2e8 / p.Aco.Fy);
+        double esbeltez = Math.Sqrt(Materials.SteelGrade.E / p.Aco.Fy);
         if (p.I is { } i)
             return i.Bf / 2 / i.Tf > 0.85 * 0.56 * esbeltez || i.H / i.Tw > 1.2665 * esbeltez;
         if (p.Tubo is { } tb)
