@@ -42,10 +42,10 @@ public sealed record ConcreteGrade(string Nome, double Fck, AgregadoGraudo Agreg
 	public double Fcd => Fck / 1.4;
 	public double EtaC {
 		get {
-			double num = Unidades.ParaMPa(Fck);
-			if (!(num <= 40.0)) {
+			double fckMPa = Unidades.ParaMPa(Fck);
+			if (!(fckMPa <= 40.0)) {
 				// Above 40 MPa the factor drops, e.g. 50 MPa gives (40/50)^(1/3) ≈ 0.928.
-				return Math.Pow(40.0 / num, 1.0 / 3.0);
+				return Math.Pow(40.0 / fckMPa, 1.0 / 3.0);
 			}
 			return 1.0;
 		}
@@ -66,34 +66,33 @@ public sealed record ConcreteGrade(string Nome, double Fck, AgregadoGraudo Agreg
 			}
 			// The first tuple item is the parabola exponent, not a safety factor, despite its
 			// name; it falls from 2.0 as fck rises above 50 MPa.
-			double gamaC = 1.4 + 23.4 * Math.Pow((90.0 - mPa) / 100.0, 4.0);
-			double epsilon = (2.0 + 0.085 * Math.Pow(mPa - 50.0, 0.53)) / 1000.0;
-			double epsilon2 = (2.6 + 35.0 * Math.Pow((90.0 - mPa) / 100.0, 4.0)) / 1000.0;
-			// The local names are shifted: epsilon goes to Epsilon2 and epsilon2 to Epsilon3.
-			return (GamaC: gamaC, Epsilon2: epsilon, Epsilon3: epsilon2);
+			double n = 1.4 + 23.4 * Math.Pow((90.0 - mPa) / 100.0, 4.0);
+			double epsilonC2 = (2.0 + 0.085 * Math.Pow(mPa - 50.0, 0.53)) / 1000.0;
+			double epsilonCu = (2.6 + 35.0 * Math.Pow((90.0 - mPa) / 100.0, 4.0)) / 1000.0;
+			return (GamaC: n, Epsilon2: epsilonC2, Epsilon3: epsilonCu);
 		}
 	}
 	public double AlfaC {
 		get {
-			double num = Unidades.ParaMPa(Fck);
-			if (!(num <= 50.0)) {
-				return 0.85 * (1.0 - (num - 50.0) / 200.0);
+			double fckMPa = Unidades.ParaMPa(Fck);
+			if (!(fckMPa <= 50.0)) {
+				return 0.85 * (1.0 - (fckMPa - 50.0) / 200.0);
 			}
 			return 0.85;
 		}
 	}
 	public double Lambda {
 		get {
-			double num = Unidades.ParaMPa(Fck);
-			if (!(num <= 50.0)) {
-				return 0.8 - (num - 50.0) / 400.0;
+			double fckMPa = Unidades.ParaMPa(Fck);
+			if (!(fckMPa <= 50.0)) {
+				return 0.8 - (fckMPa - 50.0) / 400.0;
 			}
 			return 0.8;
 		}
 	}
 	public override string ToString() => $"{Nome} (fck = {Unidades.ParaMPa(Fck):0} MPa)";
 	public static ConcreteGrade De(int fckMPa, AgregadoGraudo agregado = AgregadoGraudo.Granito) {
-		return new ConcreteGrade($"C{fckMPa}", (double)fckMPa * 1000.0, agregado);
+		return new ConcreteGrade($"C{fckMPa}", fckMPa * 1000.0, agregado);
 	}
 	public static ConcreteGrade? Buscar(string nome) {
 		return Catalogo.FirstOrDefault((ConcreteGrade c) => string.Equals(c.Nome, nome, StringComparison.OrdinalIgnoreCase));

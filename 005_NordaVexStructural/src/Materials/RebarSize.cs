@@ -23,7 +23,7 @@ public readonly record struct RebarSize(double DiametroMm) {
 	/// </summary>
 	public static (RebarSize Diametro, int Barras)? Escolher(double areaNecessaria, int minimoDeBarras = 4, int maximoDeBarras = 20, double diametroMinimoMm = 0.0) {
 		(RebarSize, int)? result = null;
-		double num = double.MaxValue;
+		double menorArea = double.MaxValue;
 		foreach (RebarSize comercial in Comerciais) {
 			// The tolerance lets a minimum equal to a catalogue diameter still match it exactly.
 			if (comercial.DiametroMm < diametroMinimoMm - 1E-09) {
@@ -31,17 +31,17 @@ public readonly record struct RebarSize(double DiametroMm) {
 			}
 			// The epsilon keeps an exact multiple from rounding up an extra bar; at least
 			// minimoDeBarras is used even for zero area.
-			int num2 = Math.Max(minimoDeBarras, (int)Math.Ceiling(areaNecessaria / comercial.Area - 1E-09));
+			int barras = Math.Max(minimoDeBarras, (int)Math.Ceiling(areaNecessaria / comercial.Area - 1E-09));
 			// Counts are rounded up to even, e.g. 5 bars become 6.
-			if (num2 % 2 != 0) {
-				num2++;
+			if (barras % 2 != 0) {
+				barras++;
 			}
-			if (num2 <= maximoDeBarras) {
-				double num3 = (double)num2 * comercial.Area;
+			if (barras <= maximoDeBarras) {
+				double area = barras * comercial.Area;
 				// Strict less-than keeps the smaller diameter when areas tie.
-				if (num3 < num) {
-					num = num3;
-					result = (comercial, num2);
+				if (area < menorArea) {
+					menorArea = area;
+					result = (comercial, barras);
 				}
 			}
 		}
