@@ -45,9 +45,8 @@ public static class PilarEsbelto
     {
         (double N, double ec2, double ecu) = s.Concreto.DiagramaParabolaRetangulo;
         double pico = GamaF3 * s.Concreto.Fcd;
-        // The lower bracket starts at the -0.01 tension limit; the zero-curvature term leaves the
-        // value unchanged.
-        double topoInf = -0.01 + curvatura * 0, topoSup = ecu;
+        // The lower bracket starts at the -0.01 tension limit.
+        double topoInf = -0.01, topoSup = ecu;
         double NormalEm(double e) => Resultante(s, e, curvatura, N, ec2, pico).n;
         // If even the largest top strain cannot reach the requested normal, the section cannot
         // carry it at this curvature.
