@@ -143,9 +143,9 @@ public static class Nbr6118Column
         }
         else if (lambda <= 90)
         {
-            var (md, curvatura, sim) = MomentoTotal(s, e, comprimentoEfetivo, alfaB);
+            var (md, curvatura, memoriaDoMomento) = MomentoTotal(s, e, comprimentoEfetivo, alfaB);
             mdTotal = md;
-            memoria = sim;
+            memoria = memoriaDoMomento;
         }
         else
         {

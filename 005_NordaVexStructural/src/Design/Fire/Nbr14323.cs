@@ -216,12 +216,12 @@ public static class Nbr14323
         double lex, double ley, double lb, double temperatura)
     {
         var fi = new ResultadoDaVerificacao { Peca = peca, Perfil = p.Nome };
-        var (nRdTeta, comprimir) = Compressao(p, lex, ley, temperatura);
+        var (nRdTeta, memoriaDaCompressao) = Compressao(p, lex, ley, temperatura);
         // The bending check runs with kappa = 1, so no correction factor is applied here.
-        var (mRdTeta, flextor) = Flexao(p, lb, temperatura);
+        var (mRdTeta, memoriaDaFlexao) = Flexao(p, lb, temperatura);
         fi.Acrescentar("Compressão em incêndio", "NBR 14323:2013, 6.7.2", nSd, nRdTeta, "kN",
-            $"θa = {temperatura:0} °C; {comprimir}");
-        fi.Acrescentar("Flexão em incêndio", "NBR 14323:2013, 6.7.3", mSd, mRdTeta, "kN·m", flextor);
+            $"θa = {temperatura:0} °C; {memoriaDaCompressao}");
+        fi.Acrescentar("Flexão em incêndio", "NBR 14323:2013, 6.7.3", mSd, mRdTeta, "kN·m", memoriaDaFlexao);
         // 6.7.5.2.1: interação flexo-compressão com os esforços de cálculo do incêndio
         double nr = nRdTeta > 1e-9 ? nSd / nRdTeta : double.PositiveInfinity;
         // With nr ≥ 0.2 the 8/9 linear form applies; below it, the axial ratio is halved.
