@@ -110,12 +110,12 @@ public static class CortanteDoPilarLivre
 
             // Armadura transversal mínima: Asw,mín/s = ρsw·bw = 0,2·(fct,m/fywk)·bw.
             var minimo = rhoSwMin * Math.Max(s.B, s.H);
-            var minAsw = Math.Max(maiorAsw, minimo);
-            var areaMinima = 2 * ramo.Area;
+            var aswNecessaria = Math.Max(maiorAsw, minimo);
+            var areaDeDoisRamos = 2 * ramo.Area;
             // Spacing is the two-leg area over the required Asw/s, floored to whole centimetres so
             // the provided steel is never below the demand. Example: 2·0.503 cm² over 6 cm²/m
             // gives 0.1676 m, rounded down to 0.16 m.
-            var espacamento = minAsw > 1e-12 ? Math.Floor(areaMinima / minAsw * 100 + 1e-9) / 100 : espacamentoMaximo;
+            var espacamento = aswNecessaria > 1e-12 ? Math.Floor(areaDeDoisRamos / aswNecessaria * 100 + 1e-9) / 100 : espacamentoMaximo;
             espacamento = Math.Min(espacamento, espacamentoMaximo);
             var atendeEspacamento = espacamento >= EspacamentoMinimoM - 1e-9;
             // The spacing is clamped to the construction minimum for reporting, but the diameter
@@ -125,7 +125,7 @@ public static class CortanteDoPilarLivre
             // The small margin above 1 keeps a ratio that is exactly 1 from failing because of
             // rounding.
             var passaBiela = maiorRazaoBiela <= 1.000000001;
-            var AswProvida = areaMinima / espacamento;   // dois ramos por espaçamento
+            var AswProvida = areaDeDoisRamos / espacamento;   // dois ramos por espaçamento
 
             var detalhamento = $"biela: VRd2 = 0,27·αv2·fcd·bw·d, αv2 = {αv2:0.###}; pior {ContaBiela}: VSd = {vsdBiela:0.#} kN de {vrd2Biela:0.#} kN. "
                              + $"Armadura: pior {ContaAsw}; Asw/s = (VSd − Vc)/(0,9·d·fywd) = {maiorAsw * 1e4:0.##} cm²/m, mínima ρsw,mín·bw = {minimo * 1e4:0.##} cm²/m; "
@@ -134,7 +134,7 @@ public static class CortanteDoPilarLivre
             var resultado = new CortanteDoPilar(
                 ramo.Diametro, espacamento, passaBiela, passaBiela && atendeEspacamento,
                 vsdBiela, vrd2Biela == double.MaxValue ? 0 : vrd2Biela,
-                ContaBiela, minAsw * 1e4, AswProvida * 1e4, vsdArmadura, vcArmadura,
+                ContaBiela, aswNecessaria * 1e4, AswProvida * 1e4, vsdArmadura, vcArmadura,
                 detalhamento);
             ruim = resultado;
             // The loop runs from the thinnest tie upward, so the first passing diameter is also

@@ -31,7 +31,7 @@ public static class DiagnosticoLivre
             "apague-os, ou ligue-os às barras.", nos: orfaos);
 
         // Barra quase nula: quase sempre um duplo-clique que virou dois nós colados.
-        List<int> curtas = [.. Enumerable.Range(0, m.Barras.Count).Where(i => ValidaA(m, i) && m.Comprimento(m.Barras[i]) < BarraCurtaDemaisM)];
+        List<int> curtas = [.. Enumerable.Range(0, m.Barras.Count).Where(i => PontasValidas(m, i) && m.Comprimento(m.Barras[i]) < BarraCurtaDemaisM)];
         if (curtas.Count > 0) add(GravidadeDoProblema.Aviso, $"{curtas.Count} barra(s) com menos de {BarraCurtaDemaisM * 100:0} cm ({Lista(curtas, "B")}): quase sempre " +
             "um clique duplo. Confira.", barras: curtas);
 
@@ -42,10 +42,10 @@ public static class DiagnosticoLivre
         (Vetor3, Vetor3)[] caixas = [.. Enumerable.Range(0, m.Barras.Count).Select(i => Caixa(m, i))];
         for (int i = 0; i < m.Barras.Count; i++)
         {
-            if (!ValidaA(m, i)) continue;
+            if (!PontasValidas(m, i)) continue;
             for (int j = i + 1; j < m.Barras.Count; j++)
             {
-                if (!ValidaA(m, j)) continue;
+                if (!PontasValidas(m, j)) continue;
                 if (!Encostam(caixas[i], caixas[j])) continue;
                 BarraLivre a = m.Barras[i], b = m.Barras[j];
                 // As duas ligam o mesmo par de nós: a mesma barra desenhada duas vezes.
@@ -122,7 +122,7 @@ public static class DiagnosticoLivre
         return lista;
     }
 
-    private static bool ValidaA(ModeloLivre m, int i)
+    private static bool PontasValidas(ModeloLivre m, int i)
     {
         BarraLivre b = m.Barras[i];
         return b.A >= 0 && b.B >= 0 && b.A < m.Nos.Count && b.B < m.Nos.Count;
@@ -133,7 +133,7 @@ public static class DiagnosticoLivre
 
     private static (Vetor3 Min, Vetor3 Max) Caixa(ModeloLivre m, int i)
     {
-        if (!ValidaA(m, i)) return (Vetor3.Zero, Vetor3.Zero);
+        if (!PontasValidas(m, i)) return (Vetor3.Zero, Vetor3.Zero);
         Vetor3 a = m.Nos[m.Barras[i].A].Posicao, b = m.Nos[m.Barras[i].B].Posicao;
         const double t = 1e-4;
         return (new(Math.Min(a.X, b.X) - t, Math.Min(a.Y, b.Y) - t, Math.Min(a.Z, b.Z) - t),

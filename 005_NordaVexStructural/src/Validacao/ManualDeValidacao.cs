@@ -326,7 +326,7 @@ public static class ManualDeValidacao
             "1%: com 5 cm de comprimento o χ não é exatamente 1"));
 
         // ============ concreto, contra o artigo do fator de fragilidade ============
-        foreach (var (fck, ex, h, ps, fonte) in new[]
+        foreach (var (fck, ex, h, asDoArtigo, fonte) in new[]
         {
             (40, 0.05, 0.20, 19.5845, "tabela 1"),
             (50, 0.05, 0.20, 16.1503, "tabela 1"),
@@ -339,7 +339,7 @@ public static class ManualDeValidacao
                 "Souza, Santos e Oliveira (2024), “Avaliação da influência do novo fator de fragilidade " +
                     $"ηc na taxa de armadura de pilares”, Contribuciones a las Ciencias Sociales v.17 n.8, " +
                     $"DOI 10.55905/revconv.17n.8-260, {fonte} (NBR 6118:2023, com ηc)",
-                TipoDeFonte.ExemploPublicado, "As (cm²)", ps, 0.04,
+                TipoDeFonte.ExemploPublicado, "As (cm²)", asDoArtigo, 0.04,
                 () => ArmaduraDoPilarDoArtigo(fck, ex, h),
                 "4%: o programa integra o diagrama parábola-retângulo e o artigo usa o retângulo " +
                     "simplificado — dá de 1,9% a 3,3% mais aço, nunca menos"));
