@@ -1161,7 +1161,6 @@ public static class StiffnessSolver3D
         var kgReduzida = ReduzirGeometrica(d.KLocal, kgLocal, d.Condensados);
         var rT = Transformacao(d.R);
         var kgGlobal = Multiplicar(Transpor(rT), Multiplicar(kgReduzida, rT));
-        var km_g = d.KGlobal;
         var equacoes = EquacoesDa(d);
         for (int i = 0; i < 12; i++)
         {
@@ -1170,7 +1169,7 @@ public static class StiffnessSolver3D
             if (equacoes[j] >= 0 && equacoes[i] <= equacoes[j])
             {
               kg.Somar(equacoes[i], equacoes[j], kgGlobal[i, j]);
-              km.Somar(equacoes[i], equacoes[j], km_g[i, j]);
+              km.Somar(equacoes[i], equacoes[j], d.KGlobal[i, j]);
             }
         }
       }
