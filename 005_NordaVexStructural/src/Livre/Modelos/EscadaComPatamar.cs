@@ -99,9 +99,9 @@ public sealed class EscadaComPatamar : ModeloPronto
         var degrau = new BarraLivre(0, 0) { Papel = PapelLivre.Viga, Grupo = "Degraus" };
         // os nós em que os lances chegam ao patamar, para as vigas de borda dele
         var nosNaBorda = new List<Vetor3>();
-        for (int ah = 0; ah < lances.Count; ah++)
+        for (int lance = 0; lance < lances.Count; lance++)
         {
-            var (o, u, w, l, n, z0, subida) = lances[ah];
+            var (o, u, w, l, n, z0, subida) = lances[lance];
             // Maps a plan position (s along the flight, t across it) to a point on the sloped
             // plane, rising linearly from z0 by subida over the length l.
             var em = new Func<double, double, Vetor3>((s, t) =>
@@ -117,7 +117,7 @@ public sealed class EscadaComPatamar : ModeloPronto
             // degraus de borda a borda, nos pontos internos do lance
             foreach (double s in quinas)
                 m.Barra(em(s, 0), em(s, L), degrau);
-            if (ah == 0)
+            if (lance == 0)
             {
                 // o primeiro lance se apoia no chão pelos dois cantos do pé
                 m.Apoio(em(0, 0), Apoio3D.Fixo);

@@ -42,22 +42,22 @@ public sealed class TorreTrelicada : ModeloPronto
         // The section choice is 0 or 1 passed as a double, so any value below 0.5 means four legs.
         bool quadrada = v["secao"] < 0.5;
 
-        // A posição da perna ap no nível @as (0 = base, n = topo).
-        Vetor3 Perna(int ap, int @as)
+        // A posição da perna pn no nível dado (0 = base, n = topo).
+        Vetor3 Perna(int pn, int nivel)
         {
-            double z = H * @as / n;
+            double z = H * nivel / n;
             // The edge varies linearly with level, for example b = 1.5, t = 0.8, n = 10 gives 1.15
             // m at level 5.
-            double aresta = b + (t - b) * @as / n;
+            double aresta = b + (t - b) * nivel / n;
             if (quadrada)
             {
                 double d = aresta / 2;
-                return ap switch { 0 => new(-d, -d, z), 1 => new(d, -d, z), 2 => new(d, d, z), _ => new(-d, d, z) };
+                return pn switch { 0 => new(-d, -d, z), 1 => new(d, -d, z), 2 => new(d, d, z), _ => new(-d, d, z) };
             }
             // The circumradius of an equilateral triangle with this edge puts the first leg on +Y
             // and the others 120° apart.
             double R = aresta / Math.Sqrt(3);
-            double angulo = Math.PI / 2 + ap * 2 * Math.PI / 3;
+            double angulo = Math.PI / 2 + pn * 2 * Math.PI / 3;
             return new Vetor3(R * Math.Cos(angulo), R * Math.Sin(angulo), z);
         }
 
@@ -73,14 +73,14 @@ public sealed class TorreTrelicada : ModeloPronto
         // Pernas e apoios.
         for (int pn = 0; pn < pernas; pn++)
         {
-            for (int @as = 0; @as < n; @as++) mt.Barra(Perna(pn, @as), Perna(pn, @as + 1), perna);
+            for (int nivel = 0; nivel < n; nivel++) mt.Barra(Perna(pn, nivel), Perna(pn, nivel + 1), perna);
             // Only level 0 of each leg gets a support; these are fixed supports, not clamped ones.
             mt.Apoio(Perna(pn, 0), Apoio3D.Fixo);
         }
 
         // Em cada nível: a travessa entre pernas vizinhas e a diagonal da face, com o sentido
         // alternando de um painel para o outro; no quadrado, mais uma travessa no plano do nível.
-        for (int @as = 1; @as <= n; @as++)
+        for (int nivel = 1; nivel <= n; nivel++)
         {
             for (int pn = 0; pn < pernas; pn++)
             {
@@ -88,15 +88,15 @@ public sealed class TorreTrelicada : ModeloPronto
                 // The face normal comes from the horizontal edge crossed with the leg going down.
                 // Its Z part tells whether the local axes are tilted, and that picks which moment
                 // is released at the strut ends.
-                var normalDaFace = (Perna(prox, @as) - Perna(pn, @as)).Vetorial(Perna(pn, @as - 1) - Perna(pn, @as)).Normalizado();
+                var normalDaFace = (Perna(prox, nivel) - Perna(pn, nivel)).Vetorial(Perna(pn, nivel - 1) - Perna(pn, nivel)).Normalizado();
                 var livre = Math.Abs(normalDaFace.Z) < 0.5 ? Liberacao.Mz : Liberacao.My;
-                mt.Barra(Perna(pn, @as), Perna(prox, @as), travessa with { LiberacoesNoInicio = livre, LiberacoesNoFim = livre });
+                mt.Barra(Perna(pn, nivel), Perna(prox, nivel), travessa with { LiberacoesNoInicio = livre, LiberacoesNoFim = livre });
 
-                (Vetor3 baixo, Vetor3 cima) = @as % 2 == 1 ? (Perna(pn, @as - 1), Perna(prox, @as)) : (Perna(prox, @as - 1), Perna(pn, @as));
+                (Vetor3 baixo, Vetor3 cima) = nivel % 2 == 1 ? (Perna(pn, nivel - 1), Perna(prox, nivel)) : (Perna(prox, nivel - 1), Perna(pn, nivel));
                 mt.Barra(baixo, cima, diagonal with { LiberacoesNoInicio = Liberacao.Mz, LiberacoesNoFim = Liberacao.Mz });
             }
             if (quadrada)
-                mt.Barra(Perna(0, @as), Perna(2, @as), travessa with { LiberacoesNoInicio = Liberacao.My, LiberacoesNoFim = Liberacao.My });
+                mt.Barra(Perna(0, nivel), Perna(2, nivel), travessa with { LiberacoesNoInicio = Liberacao.My, LiberacoesNoFim = Liberacao.My });
         }
 
         double cargaNoTopo = v["cargaNoTopo"];
@@ -113,17 +113,17 @@ public sealed class TorreTrelicada : ModeloPronto
         foreach (var (nome, tipo, dir) in new[] {
             ("Vento em X", TipoDeCarga.Vento0, Vetor3.EixoX), ("Vento em Y", TipoDeCarga.Vento90, Vetor3.EixoY) })
         {
-            for (int @as = 0; @as <= n; @as++)
+            for (int nivel = 0; nivel <= n; nivel++)
             {
                 // O vento por painel (q·Cf·área), metade para cada nível do painel: a força do
                 // topo é o que cabe de baixo mais o vento no que está lá em cima.
-                double area = H / n * (@as == 0 || @as == n ? 0.5 : 1);
+                double area = H / n * (nivel == 0 || nivel == n ? 0.5 : 1);
                 // With n = 10, H = 12 and 0.4 kN/m, inner levels get 0.48 kN and the base 0.24 kN.
                 // The top gets 0.24 kN plus the top wind.
-                double dePainel = ventoNaTorre * area + (@as == n ? ventoNoTopo : 0);
+                double dePainel = ventoNaTorre * area + (nivel == n ? ventoNoTopo : 0);
                 if (dePainel < 1e-12) continue;
                 for (int pn = 0; pn < pernas; pn++)
-                    mt.Carga(nome, tipo, new CargaNoNo(mt.No(Perna(pn, @as)), dePainel / pernas * dir, Vetor3.Zero));
+                    mt.Carga(nome, tipo, new CargaNoNo(mt.No(Perna(pn, nivel)), dePainel / pernas * dir, Vetor3.Zero));
             }
         }
         return mt.Modelo();
