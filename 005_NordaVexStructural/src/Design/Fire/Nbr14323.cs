@@ -20,12 +20,12 @@ public static class Nbr14323
         {
             // For tubes the profile perimeter and the box perimeter coincide, so both values are
             // equal.
-            double per = tb.Circular ? Math.PI * tb.D : 2 * (tb.B + tb.D);
-            return (per / a, per / a);
+            double perimetro = tb.Circular ? Math.PI * tb.D : 2 * (tb.B + tb.D);
+            return (perimetro / a, perimetro / a);
         }
         double aggExterno = 2 * (p.P.Altura + p.P.Largura) / a;
         if (p.Composto is { Tipo: TipoDeComposto.Caixa }) return (aggExterno, aggExterno);
-        double ag = p switch
+        double espessura = p switch
         {
             { PecaDobrada: { } cf } => cf.T,
             { Angulo: { } an } => an.T,
@@ -33,7 +33,7 @@ public static class Nbr14323
         };
         // For thin open shapes, Am/V is approximated as 2/t, since both faces are heated. A
         // thickness below 1e-9 falls back to the bounding box.
-        return (ag > 1e-9 ? 2 / ag : aggExterno, aggExterno);
+        return (espessura > 1e-9 ? 2 / espessura : aggExterno, aggExterno);
     }
 
     /// <summary>Fator k_sh da massividade da seção, ≤ 1 (NBR 14323, Anexo B.1.1).</summary>
