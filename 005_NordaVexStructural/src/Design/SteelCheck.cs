@@ -224,7 +224,7 @@ public static class SteelCheck
         if (barras.Count == 0 || candidatos.Count == 0) return null;
         // The bars are sorted from most to least severe. The heaviest demand raises the candidate
         // early, so later bars mostly confirm it.
-        var crescente = barras.OrderByDescending(b => Severidade(b, resultados)).ToList();
+        var porSeveridade = barras.OrderByDescending(b => Severidade(b, resultados)).ToList();
         int inicio = 0;     // o grupo avança sozinho, nunca recua
         bool mudou = true;
         int voltas = 0;     // limite de voltas de revisão do grupo
@@ -234,7 +234,7 @@ public static class SteelCheck
         while (mudou && voltas++ < 8)
         {
             mudou = false;
-            foreach (Barra b in crescente)
+            foreach (Barra b in porSeveridade)
             {
                 // The index only moves forward, so a bar's check never drops the group back to a
                 // lighter section.

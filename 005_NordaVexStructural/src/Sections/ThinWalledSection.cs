@@ -162,7 +162,7 @@ public static class ThinWalledSection
         }
         // Cw needs ω measured from its mean. A constant shift in ω would otherwise add A·shift² to
         // Cw.
-        double ZBandYDir = OmegaInt / A;
+        double omegaMedio = OmegaInt / A;
 
         // Cw = integral de (ω - ω-med)² dA por segmento reto:
         //   ∫₀ᴸ (a + (c - a)·s/L)² t ds = t·L·(a² + a·c + c²)/3
@@ -172,9 +172,9 @@ public static class ThinWalledSection
             double comp = Distancia(pR[i], pR[i + 1]);
             if (comp < 1e-12) continue;
 
-            double ob1 = omega[i] - ZBandYDir;
-            double ob2 = omega[i + 1] - ZBandYDir;
-            Cw += t * comp * (ob1 * ob1 + ob1 * ob2 + ob2 * ob2) / 3;
+            double omega1 = omega[i] - omegaMedio;
+            double omega2 = omega[i + 1] - omegaMedio;
+            Cw += t * comp * (omega1 * omega1 + omega1 * omega2 + omega2 * omega2) / 3;
         }
         // The sum of squares is never negative, so this only guards against rounding.
         if (Cw < 0) Cw = 0;
@@ -196,7 +196,7 @@ public static class ThinWalledSection
 
         // - Área da alma p/ cisalhamento -
 
-        double armaAlma = areaDaAlma > 0 ? areaDaAlma : t * alturaExterna;
+        double areaDeCisalhamento = areaDaAlma > 0 ? areaDaAlma : t * alturaExterna;
 
         // - Módulos de Resistência Elásticos Superior e Inferior -
 
@@ -239,7 +239,7 @@ public static class ThinWalledSection
             Yinf = yInf,
             Xdir = xSup,
             Xesq = xInf,
-            Aw = armaAlma,
+            Aw = areaDeCisalhamento,
         };
     }
 

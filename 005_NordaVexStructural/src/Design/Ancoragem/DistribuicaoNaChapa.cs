@@ -63,7 +63,7 @@ public static class DistribuicaoNaChapa
         // Axial stiffness of one anchor per unit of strain. The anchor length is not included.
         double es = Es * areaChumbador;
         // Sobre porcas, sem graute: a chapa não apoia no concreto e os chumbadores levam tração e compressão.
-        bool aphs = chapa.SobrePorcasSemGraute;
+        bool sobrePorcas = chapa.SobrePorcasSemGraute;
         double ec = Ecm(concreto.FckMPa);
         double dx = chapa.Largura / n;
         double dy = chapa.Altura / n;
@@ -73,7 +73,7 @@ public static class DistribuicaoNaChapa
         List<(double X, double Y)> fx = new(n * n);
         // For a plate on nuts without grout, no strips are created, so only the anchors carry
         // load.
-        if (!aphs)
+        if (!sobrePorcas)
         {
             for (int i = 0; i < n; i++)
                 for (int j = 0; j < n; j++)
@@ -132,7 +132,7 @@ public static class DistribuicaoNaChapa
             {
                 // On nuts without grout, every anchor stays active so it can carry compression as
                 // well as tension.
-                bool tem = aphs || Deformacao(uF, chumbadores[i].X, chumbadores[i].Y) > 0;
+                bool tem = sobrePorcas || Deformacao(uF, chumbadores[i].X, chumbadores[i].Y) > 0;
                 if (tem != chTem[i]) { chTem[i] = tem; mudou = true; }
             }
             if (!mudou) break;
@@ -148,7 +148,7 @@ public static class DistribuicaoNaChapa
             double d = Deformacao(u, chumbadores[i].X, chumbadores[i].Y);
             // Anchors that are on the compressed side of a bearing plate get zero force, not a
             // negative one.
-            ns[i] = aphs ? es * d : Math.Max(0, es * d);
+            ns[i] = sobrePorcas ? es * d : Math.Max(0, es * d);
         }
 
         // Reação do concreto: resultante, centro, área comprimida e tensão máxima.

@@ -86,15 +86,15 @@ public static class VigaContinua
         {
             double L = vaos[p].Comprimento;
             // Fixed-end moment of a uniform load. For example, w = 12 and L = 5 give 25.
-            double serv = w[p] * L * L / 12d;
+            double momentoDeEngaste = w[p] * L * L / 12d;
             m[p, p] += 4d / L;
             m[p, p + 1] += 2d / L;
             // The two ends of a span get opposite signs, matching the ∓q·L²/12 convention in the
             // remarks.
-            m[p, apoios] -= serv;
+            m[p, apoios] -= momentoDeEngaste;
             m[p + 1, p] += 2d / L;
             m[p + 1, p + 1] += 4d / L;
-            m[p + 1, apoios] += serv;
+            m[p + 1, apoios] += momentoDeEngaste;
         }
 
         double[] theta = Resolver(m, apoios);
@@ -103,11 +103,11 @@ public static class VigaContinua
         for (int p = 0; p < n; p++)
         {
             double L = vaos[p].Comprimento;
-            double serv = w[p] * L * L / 12d;
+            double momentoDeEngaste = w[p] * L * L / 12d;
             // The sign is flipped here so that Me feeds the sagging-positive formula in Envoltoria
             // directly.
-            Me[p] = -(4d * theta[p] / L + 2d * theta[p + 1] / L + serv);   // momento na secção junto ao apoio esquerdo
-            Md[p] = 2d * theta[p] / L + 4d * theta[p + 1] / L - serv;      // e ao apoio direito
+            Me[p] = -(4d * theta[p] / L + 2d * theta[p + 1] / L + momentoDeEngaste);   // momento na secção junto ao apoio esquerdo
+            Md[p] = 2d * theta[p] / L + 4d * theta[p + 1] / L - momentoDeEngaste;      // e ao apoio direito
         }
         return (Me, Md);
     }
