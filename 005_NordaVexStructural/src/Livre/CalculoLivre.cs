@@ -607,7 +607,7 @@ public static class CalculoLivre
                 DirecaoNocional = Vetor3.EixoX,
             };
             var opcoesY = opcoesX with { DirecaoNocional = Vetor3.EixoY };
-            var em2 = new List<ResultadoDaAnalise3D>();
+            var comNocional = new List<ResultadoDaAnalise3D>();
             var dimensionar = new List<Combinacao>();
             foreach (var c in combinacoes)
             {
@@ -615,7 +615,7 @@ public static class CalculoLivre
                 // sem imperfeição; as outras, com a força nocional em X e em Y.
                 if (!segundaOrdem && c.Estado != EstadoLimite.Ultimo)
                 {
-                    em2.Add(StiffnessSolver3D.Resolver(modelo, c, OpcoesDaAnalise3D.PrimeiraOrdem));
+                    comNocional.Add(StiffnessSolver3D.Resolver(modelo, c, OpcoesDaAnalise3D.PrimeiraOrdem));
                     dimensionar.Add(c);
                     continue;
                 }
@@ -624,11 +624,11 @@ public static class CalculoLivre
                 // copies back to the base.
                 var nomeX = Copia(c, c.Nome + " · nocional X");
                 var nomeY = Copia(c, c.Nome + " · nocional Y");
-                em2.Add(StiffnessSolver3D.Resolver(modelo, nomeX, opcoesX));
-                em2.Add(StiffnessSolver3D.Resolver(modelo, nomeY, opcoesY));
+                comNocional.Add(StiffnessSolver3D.Resolver(modelo, nomeX, opcoesX));
+                comNocional.Add(StiffnessSolver3D.Resolver(modelo, nomeY, opcoesY));
                 dimensionar.Add(nomeX); dimensionar.Add(nomeY);
             }
-            resultados = em2;
+            resultados = comNocional;
             combinacoes = dimensionar;
         }
         return new Montado

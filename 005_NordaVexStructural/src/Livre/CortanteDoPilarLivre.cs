@@ -44,11 +44,11 @@ public static class CortanteDoPilarLivre
         CortanteDoPilar? ruim = null;
         foreach (var ramo in estribosComerciais)
         {
-            var diametroFor = Altura(ramo.Diametro);
-            var Depthnum = s.H - diametroFor;
-            var BreadthDnum = s.B - diametroFor;
-            var Vrd2num = 0.27 * αv2 * c.Fcd * s.B * Depthnum;
-            var Vrd2num3 = 0.27 * αv2 * c.Fcd * s.H * BreadthDnum;
+            var dLinha = Altura(ramo.Diametro);
+            var dForte = s.H - dLinha;
+            var dFraco = s.B - dLinha;
+            var vrd2Forte = 0.27 * αv2 * c.Fcd * s.B * dForte;
+            var vrd2Fraco = 0.27 * αv2 * c.Fcd * s.H * dFraco;
             var rhoSwMin = 0.2 * c.Fctm / s.Aco.Fyk;
 
             var maiorAsw = 0.0;
@@ -67,8 +67,8 @@ public static class CortanteDoPilarLivre
                 var planos = new[]
                 {
                     // VForte: bw = b, d = h − d'; VFraco: bw = h, d = b − d'.
-                    (Vsd: e.VForte, Msd: e.MForte, Bw: s.B, d: Depthnum,   H: s.H, Vrd2: Vrd2num, Descrição: "plano forte (altura h)"),
-                    (Vsd: e.VFraco, Msd: e.MFraco, Bw: s.H, d: BreadthDnum, H: s.B, Vrd2: Vrd2num3, Descrição: "plano fraco (largura b)"),
+                    (Vsd: e.VForte, Msd: e.MForte, Bw: s.B, d: dForte,   H: s.H, Vrd2: vrd2Forte, Descrição: "plano forte (altura h)"),
+                    (Vsd: e.VFraco, Msd: e.MFraco, Bw: s.H, d: dFraco, H: s.B, Vrd2: vrd2Fraco, Descrição: "plano fraco (largura b)"),
                 };
                 foreach (var (Vsd, Msd, Bw, d, H, Vrd2, Descrição) in planos)
                 {
@@ -77,8 +77,8 @@ public static class CortanteDoPilarLivre
                     if (Vsd <= 1e-9) continue;
 
                     var Vc0 = 0.6 * fctkInf * Bw * d;
-                    double aux = 0;
-                    // Only compression adds to Vc; with zero or tensile Nd, aux stays 0 and the
+                    double vc = 0;
+                    // Only compression adds to Vc; with zero or tensile Nd, vc stays 0 and the
                     // steel carries all of Vsd.
                     if (e.Nd > 0)
                     {
@@ -86,16 +86,16 @@ public static class CortanteDoPilarLivre
                         var M0 = e.Nd / GamaFParaM0 * H / 6;
                         // With compression but no moment, M0/MSd has no bound, so Vc takes its
                         // 2·Vc0 ceiling directly.
-                        aux = Msd > 1e-9 ? Math.Min(Vc0 * (1 + M0 / Msd), 2 * Vc0) : 2 * Vc0;
+                        vc = Msd > 1e-9 ? Math.Min(Vc0 * (1 + M0 / Msd), 2 * Vc0) : 2 * Vc0;
                     }
 
-                    var asw = Math.Max(0, Vsd - aux) / (0.9 * d * fyd);
+                    var asw = Math.Max(0, Vsd - vc) / (0.9 * d * fyd);
                     // The tolerance lets a later plane or combination with equal Asw/s take over
                     // the reported worst case, so ties go to the last one checked.
                     if (asw > maiorAsw - 1e-15)
                     {
-                        maiorAsw = Math.Max(maiorAsw, asw); vsdArmadura = Vsd; vcArmadura = aux;
-                        ContaAsw = $"{e.Combinacao}, {Descrição}: Vsd = {Vsd:0.#} kN; Vc = {aux:0.#} kN"
+                        maiorAsw = Math.Max(maiorAsw, asw); vsdArmadura = Vsd; vcArmadura = vc;
+                        ContaAsw = $"{e.Combinacao}, {Descrição}: Vsd = {Vsd:0.#} kN; Vc = {vc:0.#} kN"
                                  + (e.Nd > 0 ? $" (Vc0 = {Vc0:0.#} kN, M0 = {e.Nd / GamaFParaM0 * H / 6:0.##} kN·m, MSd = {Msd:0.##} kN·m)" : " (tração: Vc = 0)");
                     }
                     if (Vsd / Vrd2 > maiorRazaoBiela)

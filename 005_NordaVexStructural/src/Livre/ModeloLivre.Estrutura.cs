@@ -63,14 +63,14 @@ public sealed record ModeloLivre
     public IReadOnlyList<GrupoLivre> GruposEmUso()
     {
         var nomes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var restadas = new List<GrupoLivre>();
+        var emUso = new List<GrupoLivre>();
         foreach (BarraLivre b in Barras)
         {
             // GrupoDa runs only for the first bar of each name, compared without regard to case.
             if (nomes.Add(GrupoEfetivo(b)))
-                restadas.Add(GrupoDa(b));
+                emUso.Add(GrupoDa(b));
         }
-        return restadas;
+        return emUso;
     }
 
     /// <summary>
