@@ -53,7 +53,7 @@ public static class CalculoLivre
             // Compression is negative N, so the design axial force is the largest compression as a
             // positive number; with no compression anywhere it becomes minus the smallest tension.
             // Example: N from -120 to -80 gives 120; N from 30 to 50 gives -30.
-            double mx = ncmax < 0 ? -ncmax : -nvmax;
+            double nd = ncmax < 0 ? -ncmax : -nvmax;
 
             // Momento nas pontas e o maior ao longo do vão; se o diagrama se afasta
             // da reta entre as pontas, há carga transversal no vão.
@@ -76,8 +76,8 @@ public static class CalculoLivre
 
             double mybase = secoes.Max(x => Math.Abs(x.My));
             lista.Add(new EsforcosNaCombinacao(
-                r.Combinacao.Nome, new EsforcosDoPilar(mx, md, me) { MyBase = mybase },
-                new EsforcosDeCortanteDoPilar(r.Combinacao.Nome, mx,
+                r.Combinacao.Nome, new EsforcosDoPilar(nd, md, me) { MyBase = mybase },
+                new EsforcosDeCortanteDoPilar(r.Combinacao.Nome, nd,
                     secoes.Max(x => Math.Abs(x.Vy)), secoes.Max(x => Math.Abs(x.Vz)),
                     secoes.Max(x => Math.Abs(x.Mz)), mybase)));
         }
