@@ -469,14 +469,14 @@ public static class StiffnessSolver3D
     {
       int iteracoes = 0;
       double[]? anterior = null;
-      var ouLimite = 0;
+      var passosSemTroca = 0;
       while (true)
       {
         iteracoes++;
         Montar(out var fComNocional);
         // The buckling message applies only after a second-order pass has run; a first-pass
         // failure is reported as a mechanism.
-        Fatorar(_o.SegundaOrdem && ouLimite > 0);
+        Fatorar(_o.SegundaOrdem && passosSemTroca > 0);
         _u = Resolver(fComNocional);
         _resolvido = true;
         bool mudou = false;
@@ -530,7 +530,7 @@ public static class StiffnessSolver3D
         // the next pass.
         if (mudou)
           anterior = null;
-        else { ouLimite++; anterior = (double[])_u.Clone(); }
+        else { passosSemTroca++; anterior = (double[])_u.Clone(); }
       }
       return Resultado(iteracoes);
     }
@@ -1021,8 +1021,8 @@ public static class StiffnessSolver3D
       // Rigidez dada na barra ou, na falta dela, a do perfil com os módulos do aço.
       var kLocal = barra.Rigidez is { } custom
         ? RigidezLocal(L, custom.EA, custom.EIForte, custom.EIFraco, Math.Max(custom.GJ, 1e-12 * custom.EIForte))
-        : RigidezLocal(L, 2e8 * _o.FatorDeRigidez * barra.Perfil.P.A, 2e8 * _o.FatorDeRigidez * barra.Perfil.P.Ix,
-            2e8 * _o.FatorDeRigidez * barra.Perfil.P.Iy, 7.7e7 * _o.FatorDeRigidez * Math.Max(barra.Perfil.P.J, 1e-12 * barra.Perfil.P.Ix));
+        : RigidezLocal(L, Materials.SteelGrade.E * _o.FatorDeRigidez * barra.Perfil.P.A, Materials.SteelGrade.E * _o.FatorDeRigidez * barra.Perfil.P.Ix,
+            Materials.SteelGrade.E * _o.FatorDeRigidez * barra.Perfil.P.Iy, Materials.SteelGrade.G * _o.FatorDeRigidez * Math.Max(barra.Perfil.P.J, 1e-12 * barra.Perfil.P.Ix));
       // Cargas no sistema local da barra e, para o caso de a barra ser desativada, as parcelas
       // que cabem a cada nó no sistema global.
       double wa = 0, wb = 0, wyInicio = 0, wyFim = 0, wzInicio = 0, wzFim = 0;
@@ -1161,7 +1161,6 @@ public static class StiffnessSolver3D
         var kgReduzida = ReduzirGeometrica(d.KLocal, kgLocal, d.Condensados);
         var rT = Transformacao(d.R);
         var kgGlobal = Multiplicar(Transpor(rT), Multiplicar(kgReduzida, rT));
-        var km_g = d.KGlobal;
         var equacoes = EquacoesDa(d);
         for (int i = 0; i < 12; i++)
         {
@@ -1170,7 +1169,7 @@ public static class StiffnessSolver3D
             if (equacoes[j] >= 0 && equacoes[i] <= equacoes[j])
             {
               kg.Somar(equacoes[i], equacoes[j], kgGlobal[i, j]);
-              km.Somar(equacoes[i], equacoes[j], km_g[i, j]);
+              km.Somar(equacoes[i], equacoes[j], d.KGlobal[i, j]);
             }
         }
       }

@@ -183,7 +183,7 @@ public static class Nbr14762Check
         // Zero or negative width, thickness or stress returns the full width unchanged, so a zero
         // stress never divides by zero below.
         if (b <= 0d || t <= 0d || sigma <= 0d) return b;
-        const double e = 2e8; // kN/m²
+        const double e = Materials.SteelGrade.E; // kN/m²
         var lambdaP = b / t / (0.95 * Math.Sqrt(k * e / sigma));
         // The clamp keeps the effective width within 0..b even for very slender plates, where the
         // Winter expression could otherwise leave that range.
@@ -278,7 +278,7 @@ public static class Nbr14762Check
         var p = barra.Perfil;
         var s = p.P;
         var fy = p.Aco.Fy;
-        const double e = 2e8; // kN/m²
+        const double e = Materials.SteelGrade.E; // kN/m²
         const double g = 7.7e7; // kN/m²
         const double limite = 200d;
         // Eixos locais ↔ eixos do perfil: achatada (SecaoGirada) os pares se trocam.
@@ -387,7 +387,7 @@ public static class Nbr14762Check
         var p = barra.Perfil;
         var s = p.P;
         var fy = p.Aco.Fy;
-        const double e = 2e8; // kN/m²
+        const double e = Materials.SteelGrade.E; // kN/m²
         const double g = 7.7e7; // kN/m²
 
         // Seção efetiva no escoamento.
@@ -488,18 +488,18 @@ public static class Nbr14762Check
         double Valor(SecaoEfetivaCalculada x) => comprimidaApenas ? x.WcEf : x.WEf;
 
         var forma = p.PecaDobrada!;
-        var limitadoAosApoios = SecaoEfetiva.Flexao(forma, sigma, EixoDeFlexao.X, true);
+        var positivoComprimido = SecaoEfetiva.Flexao(forma, sigma, EixoDeFlexao.X, true);
 
         // Vence a seção efetiva de menor módulo entre as duas hipóteses.
-        var pelaDeFato = SecaoEfetiva.Flexao(forma, sigma, EixoDeFlexao.X, false);
+        var negativoComprimido = SecaoEfetiva.Flexao(forma, sigma, EixoDeFlexao.X, false);
         // Both effective-width assumptions are evaluated and the one with the smaller modulus is
         // kept, so the choice follows the selected value, either WcEf or WEf.
-        var secaoMaisFraca = Valor(pelaDeFato) < Valor(limitadoAosApoios) ? pelaDeFato : limitadoAosApoios;
+        var secaoMaisFraca = Valor(negativoComprimido) < Valor(positivoComprimido) ? negativoComprimido : positivoComprimido;
 
         if (p.Composto is null) return (Valor(secaoMaisFraca), secaoMaisFraca);
 
         // Composto: a fração efetiva da peça aplicada ao módulo do conjunto.
-        var inteira = SecaoEfetiva.Flexao(forma, 1e-9, EixoDeFlexao.X, secaoMaisFraca == limitadoAosApoios);
+        var inteira = SecaoEfetiva.Flexao(forma, 1e-9, EixoDeFlexao.X, secaoMaisFraca == positivoComprimido);
         var fracao = Valor(inteira) > 1e-15 ? Valor(secaoMaisFraca) / Valor(inteira) : 1d;
         // The fraction is capped at 1, so a composite never gets more than its gross Wx.
         return (p.P.Wx * Math.Min(1d, fracao), secaoMaisFraca);
@@ -541,7 +541,7 @@ public static class Nbr14762Check
     {
         var forma = p.PecaDobrada!;
         var fy = p.Aco.Fy;
-        const double e = 2e8; // kN/m²
+        const double e = Materials.SteelGrade.E; // kN/m²
         var t = forma.T;
         // Seção girada (banzo em U deitado): o cortante é resistido pelas duas mesas, com
         // h = largura da mesa − t.

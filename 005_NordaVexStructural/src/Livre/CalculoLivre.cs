@@ -53,7 +53,7 @@ public static class CalculoLivre
             // Compression is negative N, so the design axial force is the largest compression as a
             // positive number; with no compression anywhere it becomes minus the smallest tension.
             // Example: N from -120 to -80 gives 120; N from 30 to 50 gives -30.
-            double mx = ncmax < 0 ? -ncmax : -nvmax;
+            double nd = ncmax < 0 ? -ncmax : -nvmax;
 
             // Momento nas pontas e o maior ao longo do vão; se o diagrama se afasta
             // da reta entre as pontas, há carga transversal no vão.
@@ -76,8 +76,8 @@ public static class CalculoLivre
 
             double mybase = secoes.Max(x => Math.Abs(x.My));
             lista.Add(new EsforcosNaCombinacao(
-                r.Combinacao.Nome, new EsforcosDoPilar(mx, md, me) { MyBase = mybase },
-                new EsforcosDeCortanteDoPilar(r.Combinacao.Nome, mx,
+                r.Combinacao.Nome, new EsforcosDoPilar(nd, md, me) { MyBase = mybase },
+                new EsforcosDeCortanteDoPilar(r.Combinacao.Nome, nd,
                     secoes.Max(x => Math.Abs(x.Vy)), secoes.Max(x => Math.Abs(x.Vz)),
                     secoes.Max(x => Math.Abs(x.Mz)), mybase)));
         }
@@ -607,7 +607,7 @@ public static class CalculoLivre
                 DirecaoNocional = Vetor3.EixoX,
             };
             var opcoesY = opcoesX with { DirecaoNocional = Vetor3.EixoY };
-            var em2 = new List<ResultadoDaAnalise3D>();
+            var comNocional = new List<ResultadoDaAnalise3D>();
             var dimensionar = new List<Combinacao>();
             foreach (var c in combinacoes)
             {
@@ -615,7 +615,7 @@ public static class CalculoLivre
                 // sem imperfeição; as outras, com a força nocional em X e em Y.
                 if (!segundaOrdem && c.Estado != EstadoLimite.Ultimo)
                 {
-                    em2.Add(StiffnessSolver3D.Resolver(modelo, c, OpcoesDaAnalise3D.PrimeiraOrdem));
+                    comNocional.Add(StiffnessSolver3D.Resolver(modelo, c, OpcoesDaAnalise3D.PrimeiraOrdem));
                     dimensionar.Add(c);
                     continue;
                 }
@@ -624,11 +624,11 @@ public static class CalculoLivre
                 // copies back to the base.
                 var nomeX = Copia(c, c.Nome + " · nocional X");
                 var nomeY = Copia(c, c.Nome + " · nocional Y");
-                em2.Add(StiffnessSolver3D.Resolver(modelo, nomeX, opcoesX));
-                em2.Add(StiffnessSolver3D.Resolver(modelo, nomeY, opcoesY));
+                comNocional.Add(StiffnessSolver3D.Resolver(modelo, nomeX, opcoesX));
+                comNocional.Add(StiffnessSolver3D.Resolver(modelo, nomeY, opcoesY));
                 dimensionar.Add(nomeX); dimensionar.Add(nomeY);
             }
-            resultados = em2;
+            resultados = comNocional;
             combinacoes = dimensionar;
         }
         return new Montado
@@ -847,7 +847,7 @@ public static class CalculoLivre
                 // O travamento desta ponta pode estar só na outra direção.
                 if (Travado(m, porNo, no, veio, eixo, direcao)) break;
 
-                int abre = -1;
+                int seguinte = -1;
                 foreach (int outra in porNo[no]!)
                 {
                     if (outra == veio) continue;
@@ -856,15 +856,15 @@ public static class CalculoLivre
                     var dir = (m.Nos[longe].Posicao - m.Nos[no].Posicao).Normalizado();
                     // Only a bar almost collinear (cos > 0.9998, about 1.1°) and going the same
                     // way continues the chain.
-                    if (dir.Ponto(versor) > 0.9998) { abre = outra; break; }
+                    if (dir.Ponto(versor) > 0.9998) { seguinte = outra; break; }
                 }
-                if (abre < 0)
+                if (seguinte < 0)
                 { balanco = true; break; }
-                soma += m.Comprimento(abre);
+                soma += m.Comprimento(seguinte);
                 emendada = true;
-                var proxima = m.Barras[abre];
+                var proxima = m.Barras[seguinte];
                 no = proxima.A == no ? proxima.B : proxima.A;
-                veio = abre;
+                veio = seguinte;
             }
         }
         // Both ends are added to the same sum; a free end found at either one gives K = 2.1 for
@@ -1099,7 +1099,7 @@ public static class CalculoLivre
     {
         // A fixed E = 2e8 (kN/m² for steel) is enough for ranking groups against each other. The
         // 1e-12 floors avoid dividing by zero.
-        const double e = 2e8;
+        const double e = SteelGrade.E;
         double total = 0;
         for (int b = 0; b < m.Barras.Count; b++)
         {

@@ -44,11 +44,11 @@ public static class CortanteDoPilarLivre
         CortanteDoPilar? ruim = null;
         foreach (var ramo in estribosComerciais)
         {
-            var diametroFor = Altura(ramo.Diametro);
-            var Depthnum = s.H - diametroFor;
-            var BreadthDnum = s.B - diametroFor;
-            var Vrd2num = 0.27 * αv2 * c.Fcd * s.B * Depthnum;
-            var Vrd2num3 = 0.27 * αv2 * c.Fcd * s.H * BreadthDnum;
+            var dLinha = Altura(ramo.Diametro);
+            var dForte = s.H - dLinha;
+            var dFraco = s.B - dLinha;
+            var vrd2Forte = 0.27 * αv2 * c.Fcd * s.B * dForte;
+            var vrd2Fraco = 0.27 * αv2 * c.Fcd * s.H * dFraco;
             var rhoSwMin = 0.2 * c.Fctm / s.Aco.Fyk;
 
             var maiorAsw = 0.0;
@@ -67,8 +67,8 @@ public static class CortanteDoPilarLivre
                 var planos = new[]
                 {
                     // VForte: bw = b, d = h − d'; VFraco: bw = h, d = b − d'.
-                    (Vsd: e.VForte, Msd: e.MForte, Bw: s.B, d: Depthnum,   H: s.H, Vrd2: Vrd2num, Descrição: "plano forte (altura h)"),
-                    (Vsd: e.VFraco, Msd: e.MFraco, Bw: s.H, d: BreadthDnum, H: s.B, Vrd2: Vrd2num3, Descrição: "plano fraco (largura b)"),
+                    (Vsd: e.VForte, Msd: e.MForte, Bw: s.B, d: dForte,   H: s.H, Vrd2: vrd2Forte, Descrição: "plano forte (altura h)"),
+                    (Vsd: e.VFraco, Msd: e.MFraco, Bw: s.H, d: dFraco, H: s.B, Vrd2: vrd2Fraco, Descrição: "plano fraco (largura b)"),
                 };
                 foreach (var (Vsd, Msd, Bw, d, H, Vrd2, Descrição) in planos)
                 {
@@ -77,8 +77,8 @@ public static class CortanteDoPilarLivre
                     if (Vsd <= 1e-9) continue;
 
                     var Vc0 = 0.6 * fctkInf * Bw * d;
-                    double aux = 0;
-                    // Only compression adds to Vc; with zero or tensile Nd, aux stays 0 and the
+                    double vc = 0;
+                    // Only compression adds to Vc; with zero or tensile Nd, vc stays 0 and the
                     // steel carries all of Vsd.
                     if (e.Nd > 0)
                     {
@@ -86,16 +86,16 @@ public static class CortanteDoPilarLivre
                         var M0 = e.Nd / GamaFParaM0 * H / 6;
                         // With compression but no moment, M0/MSd has no bound, so Vc takes its
                         // 2·Vc0 ceiling directly.
-                        aux = Msd > 1e-9 ? Math.Min(Vc0 * (1 + M0 / Msd), 2 * Vc0) : 2 * Vc0;
+                        vc = Msd > 1e-9 ? Math.Min(Vc0 * (1 + M0 / Msd), 2 * Vc0) : 2 * Vc0;
                     }
 
-                    var asw = Math.Max(0, Vsd - aux) / (0.9 * d * fyd);
+                    var asw = Math.Max(0, Vsd - vc) / (0.9 * d * fyd);
                     // The tolerance lets a later plane or combination with equal Asw/s take over
                     // the reported worst case, so ties go to the last one checked.
                     if (asw > maiorAsw - 1e-15)
                     {
-                        maiorAsw = Math.Max(maiorAsw, asw); vsdArmadura = Vsd; vcArmadura = aux;
-                        ContaAsw = $"{e.Combinacao}, {Descrição}: Vsd = {Vsd:0.#} kN; Vc = {aux:0.#} kN"
+                        maiorAsw = Math.Max(maiorAsw, asw); vsdArmadura = Vsd; vcArmadura = vc;
+                        ContaAsw = $"{e.Combinacao}, {Descrição}: Vsd = {Vsd:0.#} kN; Vc = {vc:0.#} kN"
                                  + (e.Nd > 0 ? $" (Vc0 = {Vc0:0.#} kN, M0 = {e.Nd / GamaFParaM0 * H / 6:0.##} kN·m, MSd = {Msd:0.##} kN·m)" : " (tração: Vc = 0)");
                     }
                     if (Vsd / Vrd2 > maiorRazaoBiela)
@@ -110,12 +110,12 @@ public static class CortanteDoPilarLivre
 
             // Armadura transversal mínima: Asw,mín/s = ρsw·bw = 0,2·(fct,m/fywk)·bw.
             var minimo = rhoSwMin * Math.Max(s.B, s.H);
-            var minAsw = Math.Max(maiorAsw, minimo);
-            var areaMinima = 2 * ramo.Area;
+            var aswNecessaria = Math.Max(maiorAsw, minimo);
+            var areaDeDoisRamos = 2 * ramo.Area;
             // Spacing is the two-leg area over the required Asw/s, floored to whole centimetres so
             // the provided steel is never below the demand. Example: 2·0.503 cm² over 6 cm²/m
             // gives 0.1676 m, rounded down to 0.16 m.
-            var espacamento = minAsw > 1e-12 ? Math.Floor(areaMinima / minAsw * 100 + 1e-9) / 100 : espacamentoMaximo;
+            var espacamento = aswNecessaria > 1e-12 ? Math.Floor(areaDeDoisRamos / aswNecessaria * 100 + 1e-9) / 100 : espacamentoMaximo;
             espacamento = Math.Min(espacamento, espacamentoMaximo);
             var atendeEspacamento = espacamento >= EspacamentoMinimoM - 1e-9;
             // The spacing is clamped to the construction minimum for reporting, but the diameter
@@ -125,7 +125,7 @@ public static class CortanteDoPilarLivre
             // The small margin above 1 keeps a ratio that is exactly 1 from failing because of
             // rounding.
             var passaBiela = maiorRazaoBiela <= 1.000000001;
-            var AswProvida = areaMinima / espacamento;   // dois ramos por espaçamento
+            var AswProvida = areaDeDoisRamos / espacamento;   // dois ramos por espaçamento
 
             var detalhamento = $"biela: VRd2 = 0,27·αv2·fcd·bw·d, αv2 = {αv2:0.###}; pior {ContaBiela}: VSd = {vsdBiela:0.#} kN de {vrd2Biela:0.#} kN. "
                              + $"Armadura: pior {ContaAsw}; Asw/s = (VSd − Vc)/(0,9·d·fywd) = {maiorAsw * 1e4:0.##} cm²/m, mínima ρsw,mín·bw = {minimo * 1e4:0.##} cm²/m; "
@@ -134,7 +134,7 @@ public static class CortanteDoPilarLivre
             var resultado = new CortanteDoPilar(
                 ramo.Diametro, espacamento, passaBiela, passaBiela && atendeEspacamento,
                 vsdBiela, vrd2Biela == double.MaxValue ? 0 : vrd2Biela,
-                ContaBiela, minAsw * 1e4, AswProvida * 1e4, vsdArmadura, vcArmadura,
+                ContaBiela, aswNecessaria * 1e4, AswProvida * 1e4, vsdArmadura, vcArmadura,
                 detalhamento);
             ruim = resultado;
             // The loop runs from the thinnest tie upward, so the first passing diameter is also

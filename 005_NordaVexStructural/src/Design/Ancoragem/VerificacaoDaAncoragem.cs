@@ -346,12 +346,12 @@ public static class VerificacaoDaAncoragem
         // Without a given fyk, the standard value for the bar category is used, divided by γs =
         // 1,15.
         var fyd = x.FykMPa > 0 ? x.FykMPa / 1.15 : RebarDetailing.FykMPa(categoria) / 1.15;
-        var aqG = Math.PI / 4 * x.D * x.D;
+        var areaDaBarra = Math.PI / 4 * x.D * x.D;
         // If the straight length is shorter than the minimum anchorage length, the capacity is
         // zero and the hook check fails. Otherwise bond plus hook is capped by bar yield. Units:
         // mm and MPa give N, and /1000 gives kN.
         var frd = x.Hef + 1e-9 >= lbMin
-            ? Math.Min(Math.PI * x.D * x.Hef * fbd / 0.7, aqG * fyd) / 1000.0
+            ? Math.Min(Math.PI * x.D * x.Hef * fbd / 0.7, areaDaBarra * fyd) / 1000.0
             : 0;
         Acrescentar(x, FamiliaDoModo.Concreto, EsforcoDoModo.Tracao, (pior + 1).ToString(),
             new Verificacao("Ancoragem do gancho", "NBR 6118:2014, 9.4.2", nPior, frd, "kN",
@@ -394,19 +394,19 @@ public static class VerificacaoDaAncoragem
         // unchanged.
         if (menores.Count >= 3)
         {
-            var alvoX = menores.Max();
-            var franja = Math.Max(grupo.Max(i => x.P[i].X) - grupo.Min(i => x.P[i].X),
+            var cMax = menores.Max();
+            var sMax = Math.Max(grupo.Max(i => x.P[i].X) - grupo.Min(i => x.P[i].X),
                                   grupo.Max(i => x.P[i].Y) - grupo.Min(i => x.P[i].Y));
             // Reduced embedment, for example hef = 200, ccr = 300, cmáx = 150 and a group spread
             // of 0 gives 150/300·200 = 100 mm. It is used only when smaller than hef, and scr and
             // ccr are scaled by the same ratio so they stay proportional to the new h'ef.
-            var ampliado = Math.Max(alvoX / ccr * hef, franja / scr * hef);
+            var ampliado = Math.Max(cMax / ccr * hef, sMax / scr * hef);
             if (ampliado < hef)
             {
                 m.Nota($"Elemento estreito: {menores.Count} bordas a menos de ccr,N = {MemoriaDeCalculo.N(ccr, 0)} mm.");
                 m.Passo("h'ef", "máx(cmáx/ccr,N·hef; smáx/scr,N·hef)",
-                        $"máx({MemoriaDeCalculo.N(alvoX, 0)}/{MemoriaDeCalculo.N(ccr, 0)}·{MemoriaDeCalculo.N(hef, 0)}; " +
-                        $"{MemoriaDeCalculo.N(franja, 0)}/{MemoriaDeCalculo.N(scr, 0)}·{MemoriaDeCalculo.N(hef, 0)})",
+                        $"máx({MemoriaDeCalculo.N(cMax, 0)}/{MemoriaDeCalculo.N(ccr, 0)}·{MemoriaDeCalculo.N(hef, 0)}; " +
+                        $"{MemoriaDeCalculo.N(sMax, 0)}/{MemoriaDeCalculo.N(scr, 0)}·{MemoriaDeCalculo.N(hef, 0)})",
                         $"{MemoriaDeCalculo.N(ampliado, 1)} mm");
                 // The scaling order matters: scr and ccr must use the old hef before hef is
                 // overwritten.

@@ -20,12 +20,12 @@ public static class Nbr14323
         {
             // For tubes the profile perimeter and the box perimeter coincide, so both values are
             // equal.
-            double per = tb.Circular ? Math.PI * tb.D : 2 * (tb.B + tb.D);
-            return (per / a, per / a);
+            double perimetro = tb.Circular ? Math.PI * tb.D : 2 * (tb.B + tb.D);
+            return (perimetro / a, perimetro / a);
         }
         double aggExterno = 2 * (p.P.Altura + p.P.Largura) / a;
         if (p.Composto is { Tipo: TipoDeComposto.Caixa }) return (aggExterno, aggExterno);
-        double ag = p switch
+        double espessura = p switch
         {
             { PecaDobrada: { } cf } => cf.T,
             { Angulo: { } an } => an.T,
@@ -33,7 +33,7 @@ public static class Nbr14323
         };
         // For thin open shapes, Am/V is approximated as 2/t, since both faces are heated. A
         // thickness below 1e-9 falls back to the bounding box.
-        return (ag > 1e-9 ? 2 / ag : aggExterno, aggExterno);
+        return (espessura > 1e-9 ? 2 / espessura : aggExterno, aggExterno);
     }
 
     /// <summary>Fator k_sh da massividade da seção, ≤ 1 (NBR 14323, Anexo B.1.1).</summary>
@@ -49,7 +49,7 @@ public static class Nbr14323
     public static double Chi(double lambda0Fi, double fy)
     {
         // ρθ scales with √(E/fy), using the ambient E of 2e8 kN/m².
-        double rhoTeta = 0.022 * Math.Sqrt(2e8 / fy);
+        double rhoTeta = 0.022 * Math.Sqrt(Materials.SteelGrade.E / fy);
         double phi = 0.5 * (1 + rhoTeta * lambda0Fi + lambda0Fi * lambda0Fi);
         // This expression requires phi ≥ lambda0Fi, which holds because ρθ·λ and the constant
         // terms are non-negative.
@@ -59,7 +59,7 @@ public static class Nbr14323
     /// <summary>A seção está esbelta na compressão uniforme (NBR 14323, eq. D.7 e D.10) — a partir do perfil frio.</summary>
     private static bool EsbeltaNaCompressao(SteelProfile p)
     {
-        double esbeltez = Math.Sqrt(2e8 / p.Aco.Fy);
+        double esbeltez = Math.Sqrt(Materials.SteelGrade.E / p.Aco.Fy);
         if (p.I is { } i)
             return i.Bf / 2 / i.Tf > 0.85 * 0.56 * esbeltez || i.H / i.Tw > 1.2665 * esbeltez;
         if (p.Tubo is { } tb)
@@ -216,12 +216,12 @@ public static class Nbr14323
         double lex, double ley, double lb, double temperatura)
     {
         var fi = new ResultadoDaVerificacao { Peca = peca, Perfil = p.Nome };
-        var (nRdTeta, comprimir) = Compressao(p, lex, ley, temperatura);
+        var (nRdTeta, memoriaDaCompressao) = Compressao(p, lex, ley, temperatura);
         // The bending check runs with kappa = 1, so no correction factor is applied here.
-        var (mRdTeta, flextor) = Flexao(p, lb, temperatura);
+        var (mRdTeta, memoriaDaFlexao) = Flexao(p, lb, temperatura);
         fi.Acrescentar("Compressão em incêndio", "NBR 14323:2013, 6.7.2", nSd, nRdTeta, "kN",
-            $"θa = {temperatura:0} °C; {comprimir}");
-        fi.Acrescentar("Flexão em incêndio", "NBR 14323:2013, 6.7.3", mSd, mRdTeta, "kN·m", flextor);
+            $"θa = {temperatura:0} °C; {memoriaDaCompressao}");
+        fi.Acrescentar("Flexão em incêndio", "NBR 14323:2013, 6.7.3", mSd, mRdTeta, "kN·m", memoriaDaFlexao);
         // 6.7.5.2.1: interação flexo-compressão com os esforços de cálculo do incêndio
         double nr = nRdTeta > 1e-9 ? nSd / nRdTeta : double.PositiveInfinity;
         // With nr ≥ 0.2 the 8/9 linear form applies; below it, the axial ratio is halved.
