@@ -86,17 +86,17 @@ public sealed class SessaoDaEstruturaLivre
 
     private async Task<string> CalcularAsync()
     {
-        var hoje = Rascunho;
+        var rascunho = Rascunho;
         try
         {
-            // Runs on the thread pool because the analysis is synchronous; hoje is captured so the
+            // Runs on the thread pool because the analysis is synchronous; rascunho is captured so the
             // run sees the draft as it was when the call arrived, even if Rascunho is replaced
             // meanwhile.
-            var calc = await Task.Run(() => NordaVex.Structural.Livre.CalculoLivre.Calcular(hoje));
+            var calc = await Task.Run(() => NordaVex.Structural.Livre.CalculoLivre.Calcular(rascunho));
             // Reference comparison, not content: any Trocar during the await swaps Rascunho for a
             // new instance, so a result computed for an older draft is still reported back but
             // never stored as Calculo.
-            if (ReferenceEquals(hoje, Rascunho)) // ninguém mexeu enquanto calculava
+            if (ReferenceEquals(rascunho, Rascunho)) // ninguém mexeu enquanto calculava
             {
                 Calculo = calc;
             }
@@ -107,7 +107,7 @@ public sealed class SessaoDaEstruturaLivre
             // A failed analysis is returned as normal text, not thrown, so ExecutarAsync marks it
             // Erro: false and the diagnosis of that same draft travels with the message.
             return "O cálculo não chegou ao fim: " + e.Message + "\n" +
-                   ResumoDaEstrutura.Diagnostico(NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(hoje, conferirEstabilidade: true));
+                   ResumoDaEstrutura.Diagnostico(NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(rascunho, conferirEstabilidade: true));
         }
     }
 
@@ -217,9 +217,9 @@ public sealed class SessaoDaEstruturaLivre
         // model identical.
         Trocar(m);
         // Os avisos de uma montagem pela metade, já prontos para falar.
-        var aberto = NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(m, conferirEstabilidade: false);
+        var avisos = NordaVex.Structural.Livre.DiagnosticoLivre.Diagnosticar(m, conferirEstabilidade: false);
         return $"Feito no rascunho ({string.Join(", ", feitas)}): {m.Nos.Count} nós, {m.Barras.Count} barras." +
-               (aberto.Count > 0 ? "\n" + ResumoDaEstrutura.Diagnostico(aberto) : "");
+               (avisos.Count > 0 ? "\n" + ResumoDaEstrutura.Diagnostico(avisos) : "");
     }
 
     // ---------------------------------------------------------------
