@@ -916,12 +916,12 @@ public partial class DwgExporter
     /// New entities keep ByLayer for lineweight and linetype unless one is set. The method never
     /// clears anything.
     /// </summary>
-    private static void AplicarTracoAoCriar(Entity flex, ACadSharp.Entities.Entity nova, CadDocument origem, Document doc)
+    private static void AplicarTracoAoCriar(Entity entidade, ACadSharp.Entities.Entity nova, CadDocument origem, Document doc)
     {
-        if (flex.LineWeightMm is { } espessura && espessura > 0)
-            nova.LineWeight = EspessuraDwg(flex.LineWeightMm);
+        if (entidade.LineWeightMm is { } espessura && espessura > 0)
+            nova.LineWeight = EspessuraDwg(entidade.LineWeightMm);
 
-        if (GarantirTipoDeLinha(origem, doc, flex.LineTypeName) is { } tipo)
+        if (GarantirTipoDeLinha(origem, doc, entidade.LineTypeName) is { } tipo)
             nova.LineType = tipo;
     }
 
@@ -983,22 +983,22 @@ public partial class DwgExporter
     /// the value to ByLayer. The linetype stays unchanged when the wanted type cannot be found or
     /// built.
     /// </summary>
-    private static bool AplicarTracoAoAlterar(Entity flex, ACadSharp.Entities.Entity original,
+    private static bool AplicarTracoAoAlterar(Entity entidade, ACadSharp.Entities.Entity original,
         CadDocument origem, Document doc)
     {
         var mudou = false;
-        var cor = Cor(flex);
+        var cor = Cor(entidade);
         if (!MesmaCor(original.Color, cor)) { original.Color = cor; mudou = true; }
 
-        var espessura = EspessuraDwg(flex.LineWeightMm);
+        var espessura = EspessuraDwg(entidade.LineWeightMm);
         if (original.LineWeight != espessura) { original.LineWeight = espessura; mudou = true; }
 
-        var tipo = flex.LineTypeName ?? "ByLayer";
+        var tipo = entidade.LineTypeName ?? "ByLayer";
         if (!string.Equals(original.LineType?.Name, tipo, StringComparison.OrdinalIgnoreCase))
         {
-            var novo = flex.LineTypeName is null
+            var novo = entidade.LineTypeName is null
                 ? (origem.LineTypes.TryGetValue("ByLayer", out var vazio) ? vazio : null)
-                : GarantirTipoDeLinha(origem, doc, flex.LineTypeName);
+                : GarantirTipoDeLinha(origem, doc, entidade.LineTypeName);
             if (novo is not null) { original.LineType = novo; mudou = true; }
         }
         return mudou;
