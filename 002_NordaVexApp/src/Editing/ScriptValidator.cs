@@ -240,25 +240,25 @@ public static class ScriptValidator
     /// <summary>Relatório de texto dos problemas achados no script.</summary>
     public static string Relatorio(IReadOnlyList<ScriptIssue> achados, int totalDeLinhas)
     {
-        var assinante = new System.Text.StringBuilder();
-        assinante.AppendLine($"O script tem {totalDeLinhas} linha(s) e {achados.Count} problema(s):");
-        assinante.AppendLine();
+        var relatorio = new System.Text.StringBuilder();
+        relatorio.AppendLine($"O script tem {totalDeLinhas} linha(s) e {achados.Count} problema(s):");
+        relatorio.AppendLine();
         foreach (var achado in achados)
         {
-            assinante.AppendLine($"  linha {achado.Linha,4}:  {achado.Texto}");
-            assinante.AppendLine($"            {achado.Problema}");
+            relatorio.AppendLine($"  linha {achado.Linha,4}:  {achado.Texto}");
+            relatorio.AppendLine($"            {achado.Problema}");
             if (achado.Sugestao.Length > 0)
             {
-                assinante.AppendLine($"            → {achado.Sugestao}");
+                relatorio.AppendLine($"            → {achado.Sugestao}");
             }
-            assinante.AppendLine();
+            relatorio.AppendLine();
         }
         // Closing note that running anyway stops at the first failure, shown after the list of
         // issues.
-        assinante.AppendLine(new string('-', 70));
-        assinante.AppendLine("Rodar assim mesmo executa até onde der e para no primeiro engasgo,");
-        assinante.AppendLine("deixando o desenho pela metade. Se o script veio de uma IA, cole");
-        assinante.AppendLine("este relatório de volta nela e peça a correção.");
-        return assinante.ToString();
+        relatorio.AppendLine(new string('-', 70));
+        relatorio.AppendLine("Rodar assim mesmo executa até onde der e para no primeiro engasgo,");
+        relatorio.AppendLine("deixando o desenho pela metade. Se o script veio de uma IA, cole");
+        relatorio.AppendLine("este relatório de volta nela e peça a correção.");
+        return relatorio.ToString();
     }
 }
