@@ -104,8 +104,8 @@ public partial class MainWindow : Window
             }
 
             // The seed is dropped 0.3 text heights below the name's insertion point, so it lands
-            // inside the glyphs rather than on their baseline edge. Line 139 repeats the same
-            // offset and must stay in step with this one.
+            // inside the glyphs rather than on their baseline edge. The point given to ElementoDoAmbiente
+            // below repeats the same offset and must stay in step with this one.
             Point2 centro = new(nome.Position.X, nome.Position.Y - nome.Height * 0.3);
             // Checking the pairs already adopted in this pass as well as the existing rooms keeps
             // two label pairs inside the same enclosure from producing two rooms.

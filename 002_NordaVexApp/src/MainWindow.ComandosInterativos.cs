@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             ctx => EntregarAoMotor(ctx, ferramenta));
     }
 
-    /// <summary>O corpo antigo de <see cref="IniciarFerramenta"/>, agora dentro do comando.</summary>
+    /// <summary>O corpo do comando que <see cref="IniciarFerramenta"/> abre: entrega a ferramenta ao motor.</summary>
     private async Task<string?> EntregarAoMotor(CommandContext ctx, Tool ferramenta)
     {
         // A handler already set by the tool is kept; only a missing one is filled with the model
@@ -517,7 +517,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Mostra o resumo da seleção: de que tipo, quantos, as medidas do primeiro objeto e em que camada —
-    /// e permite trocar a camada. Mudar cor, linetype e espessura por objeto continua fora (GAP-003).
+    /// e permite trocar a camada. Mudar cor, linetype e espessura por objeto não se faz aqui.
     /// </summary>
     private void MostrarPropriedades()
     {
