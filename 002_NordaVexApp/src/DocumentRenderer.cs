@@ -594,12 +594,12 @@ public static class DocumentRenderer
             // the line from the midpoint.
             if (posicaoManual.DistanceTo(naCota) > d.TextHeight * 2.2)
             {
-                var manha = posicaoManual.X - noMeio.X;
-                var tarde = posicaoManual.Y - noMeio.Y;
-                var tamanho = Math.Sqrt(manha * manha + tarde * tarde);
+                var dx = posicaoManual.X - noMeio.X;
+                var dy = posicaoManual.Y - noMeio.Y;
+                var tamanho = Math.Sqrt(dx * dx + dy * dy);
                 var folga = d.TextHeight * 0.8;
                 c.DrawLine((float)noMeio.X, (float)noMeio.Y,
-                    (float)(posicaoManual.X - manha / tamanho * folga), (float)(posicaoManual.Y - tarde / tamanho * folga), stroke);
+                    (float)(posicaoManual.X - dx / tamanho * folga), (float)(posicaoManual.Y - dy / tamanho * folga), stroke);
             }
         }
 

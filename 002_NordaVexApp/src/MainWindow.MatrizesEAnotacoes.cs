@@ -116,11 +116,11 @@ public partial class MainWindow : Window
 
         // The out flag says which axis was dimensioned, and the message reads the same coordinate
         // from the clicked point.
-        List<Entity> cota = MontarCotaDeOrdenada(alvo.Point, direcao.Point, AlturaDeAnotacao(), _session.ActiveLayer, out bool embocaneEmX);
+        List<Entity> cota = MontarCotaDeOrdenada(alvo.Point, direcao.Point, AlturaDeAnotacao(), _session.ActiveLayer, out bool ehX);
 
         _session.Run(new AddEntitiesCommand(cota.Select(x => _session.Estampar(x)).ToList(), "Cota de ordenada", false));
-        return "Cota de ordenada " + (embocaneEmX ? "X" : "Y") + ": "
-            + MeasurementUnits.Formatar(embocaneEmX ? alvo.Point.X : alvo.Point.Y) + ".";
+        return "Cota de ordenada " + (ehX ? "X" : "Y") + ": "
+            + MeasurementUnits.Formatar(ehX ? alvo.Point.X : alvo.Point.Y) + ".";
     }
 
     /// <summary>TOLERANCIA: desenha um quadro de tolerância geométrica (GD&amp;T) — símbolo, valor
@@ -220,19 +220,19 @@ public partial class MainWindow : Window
             return "DEGRADE: não achei uma área fechada em volta desse ponto.";
         }
 
-        PromptStringResult comoFica = await ctx.GetStringAsync(new StringPromptOptions("Cor inicial (nome, #RRGGBB ou R,G,B)"));
-        if (comoFica.Status != PromptStatus.OK)
+        PromptStringResult respostaInicial = await ctx.GetStringAsync(new StringPromptOptions("Cor inicial (nome, #RRGGBB ou R,G,B)"));
+        if (respostaInicial.Status != PromptStatus.OK)
         {
             return null;
         }
 
-        PromptStringResult eVai = await ctx.GetStringAsync(new StringPromptOptions("Cor final (nome, #RRGGBB ou R,G,B)"));
-        if (eVai.Status != PromptStatus.OK)
+        PromptStringResult respostaFinal = await ctx.GetStringAsync(new StringPromptOptions("Cor final (nome, #RRGGBB ou R,G,B)"));
+        if (respostaFinal.Status != PromptStatus.OK)
         {
             return null;
         }
 
-        if (!LerCor(comoFica.Text, out ColorRgb daBorda) || !LerCor(eVai.Text, out ColorRgb praDentro))
+        if (!LerCor(respostaInicial.Text, out ColorRgb corInicial) || !LerCor(respostaFinal.Text, out ColorRgb corFinal))
         {
             return "DEGRADE: não entendi a cor. Use um nome (vermelho, azul, verde, amarelo, cinza, branco, preto), #RRGGBB ou R,G,B.";
         }
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
 
         // Degrees are converted to radians, with 90 becoming π/2, and the fill is split into 24
         // bands.
-        List<HatchEntity> faixas = MontarDegrade(contorno, daBorda, praDentro, graus * Math.PI / 180, 24, _session.ActiveLayer);
+        List<HatchEntity> faixas = MontarDegrade(contorno, corInicial, corFinal, graus * Math.PI / 180, 24, _session.ActiveLayer);
         // When the bands come back empty, nothing is added to the drawing.
         if (faixas.Count == 0)
         {
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         }
 
         _session.Run(new AddEntitiesCommand(faixas.Select(f => _session.Estampar(f)).ToList(), "Degradê"));
-        return $"Degradê: {faixas.Count} faixa(s) sólida(s) de {daBorda.R},{daBorda.G},{daBorda.B} a {praDentro.R},{praDentro.G},{praDentro.B}.";
+        return $"Degradê: {faixas.Count} faixa(s) sólida(s) de {corInicial.R},{corInicial.G},{corInicial.B} a {corFinal.R},{corFinal.G},{corFinal.B}.";
     }
 
     /// <summary>ESCALAANOTATIVA: troca a escala de anotação do desenho e, se pedido, reescala
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
         string resposta = reescalar.Text.Trim().ToUpperInvariant();
         // Only S, SIM, Y or YES, in any case, mean yes. An empty answer or anything else keeps the
         // texts as they are.
-        bool faca = resposta is "S" or "SIM" or "Y" or "YES";
+        bool reescalarTextos = resposta is "S" or "SIM" or "Y" or "YES";
 
         // The old denominator must be read before AplicarEscalaDoDesenho runs, because after that
         // call DenominadorDaEscala already returns the new value and the factor would come out as
@@ -309,7 +309,7 @@ public partial class MainWindow : Window
         AplicarEscalaDoDesenho(novo);
 
         int reescalados = 0;
-        if (faca)
+        if (reescalarTextos)
         {
             // Heights scale by new over old. Going from 1:50 to 1:100 gives a factor of 2, so a
             // 2.5 text becomes 5.
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
         }
 
         return $"Escala de anotação: 1:{antiga:0.##} → 1:{novo:0.##}"
-               + (faca ? $"; {reescalados} texto(s) reescalado(s) por {novo / antiga:0.##}×." : ".");
+               + (reescalarTextos ? $"; {reescalados} texto(s) reescalado(s) por {novo / antiga:0.##}×." : ".");
     }
 
     /// <summary>CAMPO: um texto cujo valor vem do desenho (data, arquivo, área ou comprimento de um

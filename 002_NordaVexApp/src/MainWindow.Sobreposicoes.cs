@@ -43,13 +43,13 @@ public partial class MainWindow
         };
         if (opcoes.Count > 0)
         {
-            var com = new List<(string, SKColor)>();
+            var linhaDasOpcoes = new List<(string, SKColor)>();
             foreach (var opcao in opcoes)
             {
-                com.Add((opcao.Gatilho + " ", CorSelecao));
-                com.Add((opcao.Nome + "   ", new SKColor(0xC8, 0xC8, 0xC8)));
+                linhaDasOpcoes.Add((opcao.Gatilho + " ", CorSelecao));
+                linhaDasOpcoes.Add((opcao.Nome + "   ", new SKColor(0xC8, 0xC8, 0xC8)));
             }
-            linhas.Add(com);
+            linhas.Add(linhaDasOpcoes);
         }
 
         float altura = fonte.Size * 1.45f;
@@ -537,15 +537,15 @@ public partial class MainWindow
 
         // Direction is judged from the horizontal component only: dragging rightward, even
         // straight up or down, gives the solid window.
-        bool releAteADireita = x1 >= x0;
-        var cor = releAteADireita ? Tema.JanelaInteira : Tema.JanelaCerca;
+        bool paraADireita = x1 >= x0;
+        var cor = paraADireita ? Tema.JanelaInteira : Tema.JanelaCerca;
         using var fundo = new SKPaint { Style = SKPaintStyle.Fill, Color = cor.WithAlpha(40) };
         using var borda = new SKPaint
         {
             Style = SKPaintStyle.Stroke,
             StrokeWidth = 1,
             Color = cor,
-            PathEffect = releAteADireita ? null : SKPathEffect.CreateDash(new float[] { 6, 4 }, 0),
+            PathEffect = paraADireita ? null : SKPathEffect.CreateDash(new float[] { 6, 4 }, 0),
         };
         canvas.DrawRect(rect, fundo);
         canvas.DrawRect(rect, borda);

@@ -158,9 +158,9 @@ public partial class MainWindow : Window {
         if (!_orbitando && !_deslocando3D && !_arrastandoSecao) {
             CuboDeVistasSobOCursor(pos);
             var quemAlcaAntes = _alcaDeParede3DSobOCursor;
-            _alcaDeParede3DSobOCursor = AlcaDeParede3DSobOCursor(pos) is var leve && leve is { } ? (leve.Value.Item1.Id, leve.Value.Item2) : null;
+            _alcaDeParede3DSobOCursor = AlcaDeParede3DSobOCursor(pos) is var alcaDeParede && alcaDeParede is { } ? (alcaDeParede.Value.Item1.Id, alcaDeParede.Value.Item2) : null;
             var quemElementoAntes = _alcaDeElemento3DSobOCursor;
-            _alcaDeElemento3DSobOCursor = AlcaDeElemento3DSobOCursor(pos) is var leveElemento && leveElemento is { } ? (leveElemento.Value.Item1.Id, leveElemento.Value.Item2) : null;
+            _alcaDeElemento3DSobOCursor = AlcaDeElemento3DSobOCursor(pos) is var alcaDeElemento && alcaDeElemento is { } ? (alcaDeElemento.Value.Item1.Id, alcaDeElemento.Value.Item2) : null;
             // The cursor and repaint change only when the hovered handle changes, so plain mouse
             // movement does not redraw the scene on every event.
             if (quemAlcaAntes != _alcaDeParede3DSobOCursor || quemElementoAntes != _alcaDeElemento3DSobOCursor) {

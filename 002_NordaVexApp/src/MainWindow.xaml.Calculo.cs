@@ -67,12 +67,12 @@ public partial class MainWindow
             }
             for (int b = 0; b < r.Baldrames.Count; b++)
             {
-                var balda = r.Baldrames[b];
+                var baldrame = r.Baldrames[b];
                 // Spans are supports minus one, never less than one: 3 supports give 2 spans, and
                 // 0 or 1 support still draws a single span.
                 var bloco = ArmacaoDesenhada.Viga($"B{b + 1}",
-                    balda.ComprimentoM, Math.Max(balda.Apoios - 1, 1), balda.Bw, balda.H,
-                    balda.AsPositivaCm2, balda.AsNegativaCm2, balda.AswCm2PorM,
+                    baldrame.ComprimentoM, Math.Max(baldrame.Apoios - 1, 1), baldrame.Bw, baldrame.H,
+                    baldrame.AsPositivaCm2, baldrame.AsNegativaCm2, baldrame.AswCm2PorM,
                     concreto, new Point2(x, y - 1.2 / metros), camada, metros, altura, fonte);
                 EstamparBloco(bloco, novas);
                 y -= bloco.Altura + 1.2 / metros + folgaEmMetros;

@@ -715,9 +715,9 @@ namespace NordaVex.App
         {
             // An empty ACadSharp document supplies the default layer table, and its layers are
             // copied into the model with white colour.
-            ACadSharp.CadDocument dargacad = new ACadSharp.CadDocument();
+            ACadSharp.CadDocument cadVazio = new ACadSharp.CadDocument();
             NordaVex.Core.Model.Document documento = new NordaVex.Core.Model.Document();
-            foreach (ACadSharp.Tables.Layer camada in dargacad.Layers)
+            foreach (ACadSharp.Tables.Layer camada in cadVazio.Layers)
             {
                 documento.Layers.Add(new NordaVex.Core.Model.Layer { Name = camada.Name, Color = new NordaVex.Core.Model.ColorRgb(255, 255, 255) });
             }
@@ -732,7 +732,7 @@ namespace NordaVex.App
             string caminho = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), nomeDoArquivo);
             documento.FilePath = caminho;
             // A new drawing has nothing in the arrays and an empty id set, since no file was read.
-            NordaVex.App.Documents.CadSource origem = new NordaVex.App.Documents.CadSource(dargacad, caminho, System.Array.Empty<string>(), new System.Collections.Generic.HashSet<ulong>());
+            NordaVex.App.Documents.CadSource origem = new NordaVex.App.Documents.CadSource(cadVazio, caminho, System.Array.Empty<string>(), new System.Collections.Generic.HashSet<ulong>());
             NordaVex.App.Documents.DrawingTab aba = AcrescentarAba(new NordaVex.App.Editing.DrawingSession(documento), origem);
             aba.NuncaSalvo = true;
             // An explicit unit overrides the default that AcrescentarAba gave the tab.
@@ -839,10 +839,10 @@ namespace NordaVex.App
             foreach (NordaVex.Core.Model.Layout prancha in documento.Layouts) { AbasDeLayout.Children.Add(AbaDeEspaco(prancha.Name, documento.ActiveLayout == (object)prancha, prancha)); }
             // The "+" button runs the same NovoLayout command as the typed command, so both paths
             // create a sheet the same way.
-            System.Windows.Controls.Button novulo = new System.Windows.Controls.Button { Content = "+", Width = AlturaMinimaDoHistorico, Height = 20, Padding = new System.Windows.Thickness(0), Margin = new System.Windows.Thickness(4, 0, 0, 0), Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new System.Windows.Thickness(0), ToolTip = "Nova prancha (comando LAYOUT)" };
-            novulo.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "TextoApagado");
-            novulo.Click += new System.Windows.RoutedEventHandler((object _, System.Windows.RoutedEventArgs _) => { ExecutarComando(NordaVex.App.Editing.AppCommand.NovoLayout); return; });
-            AbasDeLayout.Children.Add(novulo);
+            System.Windows.Controls.Button botaoNovaPrancha = new System.Windows.Controls.Button { Content = "+", Width = AlturaMinimaDoHistorico, Height = 20, Padding = new System.Windows.Thickness(0), Margin = new System.Windows.Thickness(4, 0, 0, 0), Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new System.Windows.Thickness(0), ToolTip = "Nova prancha (comando LAYOUT)" };
+            botaoNovaPrancha.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "TextoApagado");
+            botaoNovaPrancha.Click += new System.Windows.RoutedEventHandler((object _, System.Windows.RoutedEventArgs _) => { ExecutarComando(NordaVex.App.Editing.AppCommand.NovoLayout); return; });
+            AbasDeLayout.Children.Add(botaoNovaPrancha);
         }
         System.Windows.Controls.Border AbaDeEspaco(string nome, bool emFoco, NordaVex.Core.Model.Layout? prancha)
         {

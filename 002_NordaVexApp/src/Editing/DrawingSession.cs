@@ -191,8 +191,8 @@ namespace NordaVex.App.Editing
             // throws.
             if (SpatialIndex.ModoDeProva)
             {
-                var rombo = ConferirDonos();
-                if (rombo != null) throw new InvalidOperationException("Modo de prova: o mapa dos donos aos pedaços divergiu do desenho — " + rombo);
+                var divergencia = ConferirDonos();
+                if (divergencia != null) throw new InvalidOperationException("Modo de prova: o mapa dos donos aos pedaços divergiu do desenho — " + divergencia);
             }
         }
 
