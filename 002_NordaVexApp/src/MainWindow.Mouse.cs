@@ -22,8 +22,8 @@ public partial class MainWindow
     private void OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // O clique no desenho dá a ele o foco do teclado.
-        ((UIElement)CanvasView).Focus();
-        Point screen = e.GetPosition((IInputElement)CanvasView);
+        CanvasView.Focus();
+        Point screen = e.GetPosition(CanvasView);
 
         // The 3D view gets the press first. When it handles it, none of the 2D panning, grip or
         // selection logic below runs.
@@ -118,7 +118,7 @@ public partial class MainWindow
 
     private void OnMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
     {
-        Point screen = e.GetPosition((IInputElement)CanvasView);
+        Point screen = e.GetPosition(CanvasView);
 
         if (Mouse3DMove(screen)) return;
 

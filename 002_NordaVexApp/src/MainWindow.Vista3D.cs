@@ -66,7 +66,7 @@ public partial class MainWindow : Window {
     }
 
     /// <summary>O modelo mudou: a malha antiga é descartada.</summary>
-    private void InvalidarMalha3D() { if (_aba is null) return; _aba.Malha = null; if (_aba.Vista3D) ((FrameworkElement) CanvasView).InvalidateVisual(); }
+    private void InvalidarMalha3D() { if (_aba is null) return; _aba.Malha = null; if (_aba.Vista3D) CanvasView.InvalidateVisual(); }
 
     /// <summary>A vista 3D: a cena do prédio, o realce das seleções e o cubo de vistas no canto.</summary>
     private void DesenharCena3D(SKCanvas canvas) {
@@ -165,7 +165,7 @@ public partial class MainWindow : Window {
             // movement does not redraw the scene on every event.
             if (quemAlcaAntes != _alcaDeParede3DSobOCursor || quemElementoAntes != _alcaDeElemento3DSobOCursor) {
                 CanvasView.Cursor = _alcaDeParede3DSobOCursor != null || _alcaDeElemento3DSobOCursor != null ? Cursors.SizeAll : null;
-                ((FrameworkElement) CanvasView).InvalidateVisual(); }
+                CanvasView.InvalidateVisual(); }
             return true; }
         // Deltas are converted from dips to device pixels, so orbit speed and pan distance follow
         // the physical pointer on high-DPI screens.
@@ -175,12 +175,12 @@ public partial class MainWindow : Window {
         // since the press.
         _mouse3D = pos;
         // a alça do corte: o arrasto vertical sobe ou desce o plano.
-        if (_arrastandoSecao) { AplicarArrastoDeSecao(y); ((FrameworkElement) CanvasView).InvalidateVisual(); return true; }
+        if (_arrastandoSecao) { AplicarArrastoDeSecao(y); CanvasView.InvalidateVisual(); return true; }
         // 0.008 per pixel is the orbit rate: a 100 px horizontal drag turns the camera by 0.8
         // (negated so dragging right turns the view the other way).
         if (_orbitando) _aba.Camera.Orbitar(-x * 0.008, y * 0.008);
         else _aba.Camera.Deslocar(x, y, CanvasView.ActualHeight * _pixelsPorDip);
-        ((FrameworkElement) CanvasView).InvalidateVisual();
+        CanvasView.InvalidateVisual();
         return true;
     }
 
@@ -188,7 +188,7 @@ public partial class MainWindow : Window {
         if (!Vista3DAtiva) return false;
         if (_alca3D is not null) { SoltarAlcaDeParede3D(); return true; }
         if (_alcaDeElemento3D is not null) { SoltarAlcaDeElemento3D(); return true; }
-        if (_arrastandoSecao) { _arrastandoSecao = false; CanvasView.ReleaseMouseCapture(); ((FrameworkElement) CanvasView).InvalidateVisual(); return true; }
+        if (_arrastandoSecao) { _arrastandoSecao = false; CanvasView.ReleaseMouseCapture(); CanvasView.InvalidateVisual(); return true; }
         if (_orbitando || _deslocando3D) {
             // Read before the flags are cleared, because the click test below needs to know the
             // gesture was an orbit.
@@ -198,7 +198,7 @@ public partial class MainWindow : Window {
             // |dy|) since the press, e.g. 3 + 1 = 4 selects, 3 + 2 = 5 orbits only. Panning never
             // selects, even without movement.
             if (comOrbita && Math.Abs(_mouse3D.X - _pressao3D.X) + Math.Abs(_mouse3D.Y - _pressao3D.Y) < 5) SelecionarNoTresDimensoes(_pressao3D);
-            ((FrameworkElement) CanvasView).InvalidateVisual();
+            CanvasView.InvalidateVisual();
         }
         return true;
     }
@@ -208,7 +208,7 @@ public partial class MainWindow : Window {
         // Each wheel notch zooms by 1.15 in or 1/1.15 out, so one notch in and one out return to
         // the same scale; only the sign of delta matters, not its size.
         _aba.Camera.Aproximar(delta > 0 ? 1.15 : 1 / 1.15);
-        ((FrameworkElement) CanvasView).InvalidateVisual();
+        CanvasView.InvalidateVisual();
         return true;
     }
 
@@ -221,7 +221,7 @@ public partial class MainWindow : Window {
         // Both the editor selection and the 3D highlight are cleared first, so a click on empty
         // space deselects everything.
         _session.Selection.Clear(); _realce3D.Clear();
-        if (sob is not { } elemento) { InfoText.Text = "Nada ali."; AtualizarPaletaDePropriedades(); ((FrameworkElement) CanvasView).InvalidateVisual(); return; }
+        if (sob is not { } elemento) { InfoText.Text = "Nada ali."; AtualizarPaletaDePropriedades(); CanvasView.InvalidateVisual(); return; }
         _realce3D.Add(elemento);
         // as entidades que o elemento tem por dono: fora do espaço de papel, pela sessão; no papel, as do
         // espaço do modelo.
@@ -232,7 +232,7 @@ public partial class MainWindow : Window {
         var box = Modelo?.Buscar(elemento);
         InfoText.Text = box is null ? "Elemento selecionado." : box.Resumo(MeasurementUnits.MetrosPorUnidade(_ultimaUnidade)) + " — veja a paleta Elemento do modelo (☰ → Exibir).";
         AtualizarPaletaDePropriedades();
-        ((FrameworkElement) CanvasView).InvalidateVisual();
+        CanvasView.InvalidateVisual();
     }
 
     /// <summary>A vista 3D realça o que o EDITOR tem selecionado: cada entidade que
@@ -280,7 +280,7 @@ public partial class MainWindow : Window {
     /// <summary>A altura do plano do corte.</summary>
     internal double? AlturaDoCorteDeTeste => _aba?.Secao.Origem.Z;
 
-    private void EnquadrarVista3D() { var malha = _aba?.Malha; if (malha is null) return; _aba.Camera.Enquadrar(malha.Caixa()); ((FrameworkElement) CanvasView).InvalidateVisual(); }
+    private void EnquadrarVista3D() { var malha = _aba?.Malha; if (malha is null) return; _aba.Camera.Enquadrar(malha.Caixa()); CanvasView.InvalidateVisual(); }
 
     private void ConfigurarVista3D() => ExecutarComandoInterativo("ESTILO3D", async ctx => {
         if (_aba is null) return "";
@@ -312,7 +312,7 @@ public partial class MainWindow : Window {
                         ? "Vista federada: " + Disciplinas.Nome(emFoco) + " em foco; as outras disciplinas ficam translúcidas. Só arquitetura e estrutura têm volume — as instalações ficam na planta (COMPATIBILIZAR)."
                         : "Vista federada: cada disciplina com a sua cor. Escolha uma disciplina na faixa para pô-la em foco. Só arquitetura e estrutura têm volume — as instalações ficam na planta (COMPATIBILIZAR).");
                 }
-                ((FrameworkElement) CanvasView).InvalidateVisual();
+                CanvasView.InvalidateVisual();
                 return "3D: federada " + (_aba.Federada ? "ligada" : "desligada") + ".";
             case "Corte":
                 _aba.Secao.Ativa = !_aba.Secao.Ativa;
@@ -320,7 +320,7 @@ public partial class MainWindow : Window {
                 // yet it turns on at its previous position.
                 if (_aba.Secao.Ativa && _aba.Malha is { } malha) _aba.Secao.IniciarSobre(malha.Caixa());
                 break; }
-        ((FrameworkElement) CanvasView).InvalidateVisual();
+        CanvasView.InvalidateVisual();
         return "3D: " + op.Keyword + ".";
     });
 
