@@ -46,7 +46,7 @@ public partial class MainWindow
                 else if (contorno.Count > 0) contorno.RemoveAt(contorno.Count - 1);
                 continue;
             }
-            // Enter closes the outline only once it has at least three corners. Earlier, the None
+            // Enter closes the outline only once it has at least three corners. With fewer, the None
             // status falls through to the check below.
             if (pt.Status == PromptStatus.None && contorno.Count >= 3) break;
             if (pt.Status != PromptStatus.OK)
