@@ -89,14 +89,14 @@ public static class BibliotecaDeTipos
     /// </summary>
     public static List<ElementType> Todos(BuildingModel? modelo)
     {
-        var por = new Dictionary<string, ElementType>(StringComparer.OrdinalIgnoreCase);
+        var porId = new Dictionary<string, ElementType>(StringComparer.OrdinalIgnoreCase);
         // The order sets the precedence: the factory catalog first, then the library, which
         // overwrites any matching Id. TryAdd then lets the open model fill only the gaps.
-        foreach (var t in ElementTypeCatalog.Padrao) por[t.Id] = t;
-        foreach (var t in Ler()) por[t.Id] = t;
+        foreach (var t in ElementTypeCatalog.Padrao) porId[t.Id] = t;
+        foreach (var t in Ler()) porId[t.Id] = t;
         if (modelo != null)
-            foreach (var t in modelo.Tipos.Values) por.TryAdd(t.Id, t);
-        return por.Values
+            foreach (var t in modelo.Tipos.Values) porId.TryAdd(t.Id, t);
+        return porId.Values
             .OrderBy(t => t.Especie)
             .ThenBy(t => t.Nome, StringComparer.CurrentCultureIgnoreCase)
             .ToList();

@@ -330,7 +330,7 @@ public partial class MainWindow
             if (_montandoBarra || combo.SelectedItem is not Core.Building.ElementType tipo) return;
             AdotarTipo(especie, tipo);
         };
-        var calibres = new Button
+        var botaoDeTipos = new Button
         {
             Content = "…",
             Margin = new Thickness(3, 0, 0, 0),
@@ -338,14 +338,14 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center,
             ToolTip = "Criar, duplicar ou editar tipos (o mesmo do TIPOELEMENTO)"
         };
-        calibres.Click += (_, _) =>
+        botaoDeTipos.Click += (_, _) =>
         {
             // For doors the current door/window choice is passed along; for other kinds null is
             // passed.
             EscolherTipo(especie, especie == Core.Building.ElementKind.Esquadria ? _barraPorta : null);
             AtualizarSuperficiesDoModelo();
         };
-        return Grupo("Tipo", combo, calibres);
+        return Grupo("Tipo", combo, botaoDeTipos);
     }
 
     /// <summary>Os tipos que servem a esta ferramenta — janela não aparece num comando de porta.</summary>

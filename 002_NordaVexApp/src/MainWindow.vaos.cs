@@ -735,12 +735,12 @@ public partial class MainWindow
 
             // O que se puxou da tabela de referência do NordaVex vai assinado como tal, para ninguém
             // tomar um preço de mercado do NordaVex por preço que conferiu.
-            var subst = composicao?.PrecoDeReferencia == true ? " (ref.)" : "";
+            var marcaDeReferencia = composicao?.PrecoDeReferencia == true ? " (ref.)" : "";
             // One reference-priced line is enough to add the warning below the table.
-            if (subst.Length > 0) algumPorReferencia = true;
+            if (marcaDeReferencia.Length > 0) algumPorReferencia = true;
 
             relatorio.AppendLine(
-                $"{grupo,-24} {Encurtar(item.ComposicaoId, 16),-16} {Encurtar(item.Descricao, 26),-26} {item.Sigla,-4} {MeasurementUnits.Formatar(item.Quantidade),10}  {(composicao == null ? "—" : MeasurementUnits.Formatar(custo) + subst),12}");
+                $"{grupo,-24} {Encurtar(item.ComposicaoId, 16),-16} {Encurtar(item.Descricao, 26),-26} {item.Sigla,-4} {MeasurementUnits.Formatar(item.Quantidade),10}  {(composicao == null ? "—" : MeasurementUnits.Formatar(custo) + marcaDeReferencia),12}");
         }
 
         relatorio.AppendLine(new string('-', 92));

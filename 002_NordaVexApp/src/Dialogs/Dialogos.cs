@@ -197,9 +197,9 @@ public static class Dialogos
         {
             // With no Padrao button, focus falls back to the last button in the row. With no
             // buttons at all, nothing is focused.
-            var parao = foco ?? linha.Children.OfType<Button>().LastOrDefault();
+            var focado = foco ?? linha.Children.OfType<Button>().LastOrDefault();
             // Foca no botão padrão (ou no último), para a tecla certa já acertar o destino.
-            parao?.Focus();
+            focado?.Focus();
         };
 
         return janela;

@@ -349,24 +349,24 @@ public static class EditorDeEstiloDeCota
             var documento = new Document();
             documento.Layers.Add(camada);
             // Os pontos das cotas parciais, em milímetros de papel.
-            var tantos = new[] { 0d, 30, 38, 70 };
+            var pontos = new[] { 0d, 30, 38, 70 };
             documento.ModelEntities.Add(new LineEntity { Layer = camada, Color = ColorRgb.Branco, Start = new Point2(0, 0), End = new Point2(70 * um, 0) });
             // O objeto medido embaixo — longe o bastante para o recuo aparecer entre ele e a cota.
             documento.ModelEntities.Add(new LineEntity { Layer = camada, Color = ColorRgb.Branco, Start = new Point2(0, -4 * um), End = new Point2(70 * um, -4 * um) });
             // Uma cota para cada trecho — mostra na hora se cabem casas decimais e onde o número cai.
-            for (int i = 0; i + 1 < tantos.Length; i++)
+            for (int i = 0; i + 1 < pontos.Length; i++)
             {
-                var tanto = new DimensionEntity
+                var cota = new DimensionEntity
                 {
                     Layer = camada,
                     Color = new ColorRgb(232, 232, 232),
-                    First = new Point2(tantos[i] * um, 0),
-                    Second = new Point2(tantos[i + 1] * um, 0),
-                    LinePosition = new Point2(tantos[i] * um, 10 * um),
+                    First = new Point2(pontos[i] * um, 0),
+                    Second = new Point2(pontos[i + 1] * um, 0),
+                    LinePosition = new Point2(pontos[i] * um, 10 * um),
                     MeasurementAngle = 0
                 };
-                tanto.AplicarEstilo(estilo);
-                documento.ModelEntities.Add(tanto);
+                cota.AplicarEstilo(estilo);
+                documento.ModelEntities.Add(cota);
             }
 
             var bounds = documento.CalculateBounds();

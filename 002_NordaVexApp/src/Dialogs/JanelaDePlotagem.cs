@@ -372,10 +372,10 @@ public static partial class JanelaDePlotagem {
             // Confirmation is asked only when the last preview paint marked the area as not
             // fitting.
             if (f.NaoCabe) {
-                bool cabemos = Dialogos.Confirmar(janela,
+                bool plotarMesmoAssim = Dialogos.Confirmar(janela,
                     "A área não cabe na folha nesta escala: o que passar da borda sai cortado.\n\n" +
                     "Plotar assim mesmo?", "Não cabe na folha", "Plotar assim mesmo", "Voltar");
-                if (!cabemos) {
+                if (!plotarMesmoAssim) {
                     return;
                 }
             }

@@ -159,7 +159,7 @@ public static class SceneRenderer3
         }
 
         // Null is returned when no eligible face contains the point.
-        Guid? garantido = null;
+        Guid? maisProximo = null;
         double menorProfundidade = double.MaxValue;
         foreach (Face3 face in malha.Faces)
         {
@@ -189,10 +189,10 @@ public static class SceneRenderer3
                 continue;
             }
             menorProfundidade = profundidade;
-            garantido = face.Elemento;
+            maisProximo = face.Elemento;
         }
 
-        return garantido;
+        return maisProximo;
     }
 
     /// <summary>

@@ -239,9 +239,9 @@ internal static class CentralDeSuporte
         {
             _falhasNaJanela.RemoveAll(t => (agora - t).TotalSeconds > 60);
             _falhasNaJanela.Add(agora);
-            var aindaCala = _falhasNaJanela.Count <= 3;
-            Guardar(Montar(erro), pendente: !aindaCala);
-            return aindaCala;
+            var tratada = _falhasNaJanela.Count <= 3;
+            Guardar(Montar(erro), pendente: !tratada);
+            return tratada;
         }
     }
 
