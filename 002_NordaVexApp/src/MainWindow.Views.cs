@@ -549,12 +549,11 @@ public partial class MainWindow
         // O desfazer devolve a geometria e o trecho antigos.
         var trechoAnterior = colocada.Trecho;
         var trechoNovo = TrechoDe(novas);
-        var essa = colocada;
         // Geometry and extent are swapped together in both directions, which keeps Trecho matching
         // the entities after undo and redo.
         _session.Run(new UndoableStateCommand(colocada.Titulo,
-            () => { essa.Geometria.Clear(); essa.Geometria.AddRange(novas); essa.Trecho = trechoNovo; },
-            () => { essa.Geometria.Clear(); essa.Geometria.AddRange(velhas); essa.Trecho = trechoAnterior; }));
+            () => { colocada.Geometria.Clear(); colocada.Geometria.AddRange(novas); colocada.Trecho = trechoNovo; },
+            () => { colocada.Geometria.Clear(); colocada.Geometria.AddRange(velhas); colocada.Trecho = trechoAnterior; }));
     }
 
     /// <summary>As vistas que já saíram de um projeto, para um teste conferir o que foi gerado.</summary>
