@@ -267,12 +267,12 @@ public static class DocumentRenderer
     {
         // a folha é sempre clara
         fundoClaro = true;
-        var modelo = doc.CalculateBounds();
+        var limites = doc.CalculateBounds();
         // The recording bounds come from the active layout, which is this sheet: its paper and its
         // entities, with a 50-unit margin on each side. The model's entities are not used for them.
         var area = new SKRect(
-            (float)modelo.MinX - 50, (float)modelo.MinY - 50,
-            (float)modelo.MaxX + 50, (float)modelo.MaxY + 50);
+            (float)limites.MinX - 50, (float)limites.MinY - 50,
+            (float)limites.MaxX + 50, (float)limites.MaxY + 50);
 
         using var recorder = new SKPictureRecorder();
         var canvas = recorder.BeginRecording(area);
