@@ -363,11 +363,11 @@ public partial class JanelaEstrutural : Window
         var ponto = PontoNaTela(e);
         if (_etapa == EtapaDoCalculo.EditarTesoura && _editor is not null)
         {
-            // Ctrl takes precedence: with both Ctrl and Shift held, the press stretches and does
-            // not draw.
-            bool estica = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
-            bool desenha = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
-            _editor.PressionarPx(ponto.X, ponto.Y, estica, desenha && !estica);
+            // Ctrl takes precedence: with both Ctrl and Shift held, the press adds to the selection and
+            // takes nothing from it.
+            bool somar = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
+            bool tirar = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
+            _editor.PressionarPx(ponto.X, ponto.Y, somar, tirar && !somar);
             // Captura o mouse durante o arrasto (ReleaseMouseCapture no AoSoltarNoDesenho) para a edição não
             // se perder ao soltar fora da área do desenho.
             Desenho.CaptureMouse();
@@ -447,9 +447,9 @@ public partial class JanelaEstrutural : Window
     /// <summary>Se o foco está num campo de texto (ou numa caixa editável), onde as teclas de comando do editor não valem.</summary>
     private static bool DigitandoNumCampo()
     {
-        var no_foco = Keyboard.FocusedElement;
-        return no_foco is System.Windows.Controls.Primitives.TextBoxBase
-            || (no_foco is ComboBox { IsEditable: true });
+        var emFoco = Keyboard.FocusedElement;
+        return emFoco is System.Windows.Controls.Primitives.TextBoxBase
+            || (emFoco is ComboBox { IsEditable: true });
     }
 
     /// <summary>Os atalhos de teclado: os gerais valem em qualquer etapa; os do editor, só na tesoura.</summary>
