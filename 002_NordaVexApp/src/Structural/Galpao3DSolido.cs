@@ -144,8 +144,8 @@ internal static class Galpao3DSolido
             var d = Menos(b, a).Normalizado();
             // The reference axis is Z unless the rod is nearly along Z, which would make the
             // projection degenerate; then X is used.
-            Vetor3 pista = Math.Abs(d.Z) > 0.9 ? Vetor3.EixoX : Vetor3.EixoZ;
-            var ey = (pista - pista.Ponto(d) * d).Normalizado();
+            Vetor3 referencia = Math.Abs(d.Z) > 0.9 ? Vetor3.EixoX : Vetor3.EixoZ;
+            var ey = (referencia - referencia.Ponto(d) * d).Normalizado();
             var ez = d.Vetorial(ey);
             Extrudar(malha, a, b, ey, ez, contorno, Estrutura, FaceKind.Estrutura);
         }
@@ -320,12 +320,12 @@ internal static class Galpao3DSolido
 
                 // Para fora do telhado, que é o plano deles; sem isso, chutar
                 // o sinal punha meia placa atravessada dentro do banzo.
-                var nA = Menos(banzoA.Fim.Posicao, banzoA.Inicio.Posicao);
-                var urA = Menos(banzoB.Inicio.Posicao, banzoA.Inicio.Posicao);
+                var eixoDoBanzo = Menos(banzoA.Fim.Posicao, banzoA.Inicio.Posicao);
+                var vaoAteB = Menos(banzoB.Inicio.Posicao, banzoA.Inicio.Posicao);
                 // The roof normal comes from this chord and the span to the next frame, and it is
                 // forced to point upward. Guessing the sign instead would leave half a sheet
                 // buried inside the chord.
-                var normal = nA.Vetorial(urA).Normalizado();
+                var normal = eixoDoBanzo.Vetorial(vaoAteB).Normalizado();
                 if (normal.Z < 0) normal = Vezes(normal, -1);
 
                 var deslocA = Vezes(normal, afasta);
@@ -337,7 +337,7 @@ internal static class Galpao3DSolido
                 var inicioB = Mais(banzoB.Inicio.Posicao, deslocA);
                 var fimB = Mais(banzoB.Fim.Posicao, deslocA);
 
-                double comprimento = Math.Sqrt(urA.X * urA.X + urA.Y * urA.Y + urA.Z * urA.Z);
+                double comprimento = Math.Sqrt(vaoAteB.X * vaoAteB.X + vaoAteB.Y * vaoAteB.Y + vaoAteB.Z * vaoAteB.Z);
                 // Zero or negative `placa` gives a single sheet. Otherwise the span is split into
                 // whole sheets, at least one. Example: a 5 m span with 0.75 m sheets gives
                 // ceil(6.67) = 7 strips.
