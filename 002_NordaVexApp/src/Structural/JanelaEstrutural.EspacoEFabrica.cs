@@ -48,7 +48,7 @@ public partial class JanelaEstrutural : Window
                     return;
                 }
 
-                if (!SameVaos(digitado, _opcoesDoEspaco.VaosContraventados))
+                if (!MesmosVaos(digitado, _opcoesDoEspaco.VaosContraventados))
                 {
                     AplicarOpcoesDoEspaco(_opcoesDoEspaco with { VaosContraventados = digitado });
                 }
@@ -133,11 +133,11 @@ public partial class JanelaEstrutural : Window
         }
 
         // Duplicates are removed and the list is sorted, so "3,1,3" and "1 3" become the same list
-        // and SameVaos does not apply a change that has no effect.
+        // and MesmosVaos does not apply a change that has no effect.
         return vaos.Distinct().OrderBy(v => v).ToList();
     }
 
-    private static bool SameVaos(IReadOnlyList<int> a, IReadOnlyList<int> b) =>
+    private static bool MesmosVaos(IReadOnlyList<int> a, IReadOnlyList<int> b) =>
         (a is null && b is null) || (a is not null && b is not null && a.SequenceEqual(b));
 
     /// <summary>O resultado do espaço: se passa, o aproveitamento, o tempo da análise, a comparação com o
@@ -245,13 +245,13 @@ public partial class JanelaEstrutural : Window
         var falta = _espacoEmCurso is not null ? "conferindo no espaço…" : espacial is null ? "modelo montado — clique em Conferir no espaço" : null;
         // Outside the Espaço step the 3D view shows only the building outline in colour, because
         // there is no per-bar result to draw.
-        var molde = _etapa != EtapaDoCalculo.Espaco;
-        if (_solido3D || molde)
+        var foraDoEspaco = _etapa != EtapaDoCalculo.Espaco;
+        if (_solido3D || foraDoEspaco)
         {
             canvas.Clear(_renderer.Fundo);
             canvas.Save();
             canvas.Translate(area.Left, area.Top);
-            Galpao3DSolido.Desenhar(canvas, modelo, molde ? VistaColorida(modelo) : VistaSolida(modelo), _renderer3D.Camera,
+            Galpao3DSolido.Desenhar(canvas, modelo, foraDoEspaco ? VistaColorida(modelo) : VistaSolida(modelo), _renderer3D.Camera,
                 area.Width, area.Height, fundoClaro: _renderer.Fundo.Red + _renderer.Fundo.Green + _renderer.Fundo.Blue > 384);
             canvas.Restore();
         }

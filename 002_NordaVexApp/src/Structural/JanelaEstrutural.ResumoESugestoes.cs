@@ -32,12 +32,12 @@ public partial class JanelaEstrutural : Window
         });
         var orc = Orcamento.Calcular(c, _custos);
         var areaT = c.Projeto.LarguraM * c.Projeto.ComprimentoM;
-        caixa.Children.Add(Texto11($"Aproveitamento máximo {c.Aproveitamento:P0}  ·  " +
+        caixa.Children.Add(TextoDoResumo($"Aproveitamento máximo {c.Aproveitamento:P0}  ·  " +
                                   $"aço {c.MassaDeAco:N0} kg ({c.ConsumoPorM2:N1} kg/m²)  ·  " +
                                   (orc.TudoSemPreco ? "custo: sem preços na tabela de custos" :
                                       $"custo direto R$ {orc.Total:N0} (R$ {orc.Total / Math.Max(areaT, 1e-9):N0}/m²)" +
                                       (orc.SemPreco.Count > 0 ? $", {orc.SemPreco.Count} item(ns) sem preço" : "")), true));
-        caixa.Children.Add(Texto11($"Topo do pilar {c.DeslocamentoDoTopo.Solicitante*1000:0.#} mm de {c.DeslocamentoDoTopo.Resistente*1000:0.#}  ·  " +
+        caixa.Children.Add(TextoDoResumo($"Topo do pilar {c.DeslocamentoDoTopo.Solicitante*1000:0.#} mm de {c.DeslocamentoDoTopo.Resistente*1000:0.#}  ·  " +
                                   $"flecha da tesoura {c.FlechaDaTesoura.Solicitante*1000:0.#} mm de {c.FlechaDaTesoura.Resistente*1000:0.#}" +
                                   (EspacialAtual() is { } esp ? $"  ·  fator de carga crítica {esp.FatorDeFlambagem:0.0} (3D)" : ""), true));
 
@@ -58,7 +58,7 @@ public partial class JanelaEstrutural : Window
         }
         caixa.Children.Add(fileira);
 
-        caixa.Children.Add(Texto11("As barras do pórtico mais carregadas (clique para ver a conta):", false));
+        caixa.Children.Add(TextoDoResumo("As barras do pórtico mais carregadas (clique para ver a conta):", false));
         var barras = new WrapPanel();
         foreach (var b in ResumoDoResultado.PioresBarras(c, 5))
         {
@@ -83,7 +83,7 @@ public partial class JanelaEstrutural : Window
         if (!passa) MontarSugestoes(c);
     }
 
-    private TextBlock Texto11(string texto, bool normal)
+    private TextBlock TextoDoResumo(string texto, bool normal)
     {
         var t = new TextBlock { Text = texto, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
         t.SetResourceReference(TextBlock.ForegroundProperty, normal ? "TextoNormal" : "TextoApagado");

@@ -364,8 +364,8 @@ public partial class JanelaEstrutural : Window
     /// <summary>Grava as pranchas do projeto num DWG.</summary>
     private void GravarPranchasEmDwg(string caminho)
     {
-        var prateleiras = PranchasParaONordaVex()
+        var pranchas = PranchasParaONordaVex()
             ?? throw new InvalidOperationException("as pranchas não podem sair");
-        PranchasEmArquivo.GravarDwg(prateleiras, caminho);
+        PranchasEmArquivo.GravarDwg(pranchas, caminho);
     }
 }

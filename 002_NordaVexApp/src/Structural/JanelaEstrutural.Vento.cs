@@ -205,7 +205,7 @@ public partial class JanelaEstrutural
     {
         // The standard's value is read before any override, so it can be shown in the tooltip and
         // used in the comparison that removes an override.
-        var delNorma = vento.CpePadrao(face, caso);
+        var daNorma = vento.CpePadrao(face, caso);
         var editada = vento.Editado(face, caso);
         var celula = new System.Windows.Controls.TextBox
         {
@@ -213,7 +213,7 @@ public partial class JanelaEstrutural
             Margin = new Thickness(4, 2, 4, 2),
             HorizontalContentAlignment = HorizontalAlignment.Right,
             FontWeight = editada ? FontWeights.Bold : FontWeights.Normal,
-            ToolTip = $"{face.Nome}, {caso.Nome.Split(',')[0]}. Da norma: {delNorma.ToString("+0.00;-0.00;0.00", Pt)}"
+            ToolTip = $"{face.Nome}, {caso.Nome.Split(',')[0]}. Da norma: {daNorma.ToString("+0.00;-0.00;0.00", Pt)}"
                 + (editada ? " — este valor foi digitado." : ""),
         };
         if (editada) celula.Foreground = (System.Windows.Media.Brush)FindResource("Destaque");
@@ -232,7 +232,7 @@ public partial class JanelaEstrutural
             // A cleared or unreadable field (null), or a value equal to the standard's within
             // 1e-6, removes the key. The dictionary then holds only real overrides, and its Count
             // is what the alert reports.
-            if (novo is null || Math.Abs(novo.Value - delNorma) < 1e-6) editados.Remove(chave);
+            if (novo is null || Math.Abs(novo.Value - daNorma) < 1e-6) editados.Remove(chave);
             else editados[chave] = novo.Value;
             _projeto = _projeto with { CpeEditados = editados };
             ProjetoMudou();
