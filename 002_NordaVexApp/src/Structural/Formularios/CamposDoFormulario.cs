@@ -173,10 +173,10 @@ internal sealed class CamposDoFormulario(Func<Panel> formulario)
         {
             // The finally refreshes the reset button on every exit path, including the early
             // returns and an exception thrown by aplicar.
-            try { Aplicar2(); }
+            try { AplicarOTexto(); }
             finally { AtualizaVolta(); }
         }
-        void Aplicar2()
+        void AplicarOTexto()
         {
             var veio = caixa.Text.Trim();
             if (veio.Length == 0)

@@ -237,9 +237,9 @@ internal sealed class ListaDeFases<TEtapa> where TEtapa : struct, Enum
         if (recolhida)
         {
             // Only failing steps are counted; warnings do not show on a collapsed header.
-            int precisam = fase.Etapas.Count(x => _sinal(x).Sinal == SinalDaEtapa.Reprova);
-            if (precisam > 0)
-                texto.Text += $"   ✗ {precisam}";
+            int reprovadas = fase.Etapas.Count(x => _sinal(x).Sinal == SinalDaEtapa.Reprova);
+            if (reprovadas > 0)
+                texto.Text += $"   ✗ {reprovadas}";
         }
 
         return new ListBoxItem
