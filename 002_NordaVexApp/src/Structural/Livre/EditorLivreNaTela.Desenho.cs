@@ -331,7 +331,7 @@ public sealed partial class EditorLivreNaTela
             var delta = novo0 - base0;
             // These are the nodes involved in the selection, including the ends of selected
             // members, so every moving node gets a ghost.
-            var aFixar = Selecao.NosEnvolvidos(modelo);
+            var envolvidos = Selecao.NosEnvolvidos(modelo);
             traco.Color = cores.Destaque.WithAlpha(170);
             traco.StrokeWidth = 2f;
             using (var tracejado = SKPathEffect.CreateDash([6f, 4f], 0))
@@ -342,12 +342,12 @@ public sealed partial class EditorLivreNaTela
                     var b = modelo.Barras[i];
                     // A member moves with the selection if it is selected itself, or if both of
                     // its nodes are among the nodes involved.
-                    if (!Selecao.Barras.Contains(i) && !(aFixar.Contains(b.A) && aFixar.Contains(b.B))) continue;
+                    if (!Selecao.Barras.Contains(i) && !(envolvidos.Contains(b.A) && envolvidos.Contains(b.B))) continue;
                     if (Vista.ProjetarXY(modelo.Nos[b.A].Posicao + delta) is not { } q1) continue;
                     if (Vista.ProjetarXY(modelo.Nos[b.B].Posicao + delta) is not { } q2) continue;
                     canvas.DrawLine((float)q1.X, (float)q1.Y, (float)q2.X, (float)q2.Y, traco);
                 }
-                foreach (var i in aFixar)
+                foreach (var i in envolvidos)
                     if (Vista.ProjetarXY(modelo.Nos[i].Posicao + delta) is { } p4)
                         canvas.DrawCircle((float)p4.X, (float)p4.Y, 3f, traco);
                 traco.PathEffect = null;

@@ -364,9 +364,9 @@ public sealed partial class EditorLivreNaTela
 		erro = null;
 		// Spaces are removed before the '@' test, so " @1;2" is still read as relative.
 		texto = texto.Replace(" ", "");
-		var caminha = texto.StartsWith('@');
+		var relativo = texto.StartsWith('@');
 
-		if (caminha)
+		if (relativo)
 		{
 			texto = texto[1..];
 		}
@@ -407,10 +407,10 @@ public sealed partial class EditorLivreNaTela
 
 		return numeros.Length switch
 		{
-			2 => caminha ? NoPlanoDe(origem, valores[0], valores[1]) : Vista.EhPlana
+			2 => relativo ? NoPlanoDe(origem, valores[0], valores[1]) : Vista.EhPlana
 				? Vista.DoPlano(valores[0], valores[1])
 				: new Vetor3(valores[0], valores[1], OrigemDasGuias?.Z ?? 0),
-			3 => caminha ? origem + new Vetor3(valores[0], valores[1], valores[2]) : new Vetor3(valores[0], valores[1], valores[2]),
+			3 => relativo ? origem + new Vetor3(valores[0], valores[1], valores[2]) : new Vetor3(valores[0], valores[1], valores[2]),
 			_ => Recusar(out erro, "Use x; y; z (ou u; v no plano), @dx; dy; dz para somar ao último ponto, ou distância<ângulo.")
 		};
 	}

@@ -340,14 +340,14 @@ public sealed partial class EditorLivreNaTela
             // Move and copy skip the picking step when something is already selected, and go
             // straight to asking for the base point.
             _selecaoPronta = value is FerramentaLivre.Mover or FerramentaLivre.Copiar && !Selecao.EhVazia;
-            var copiando = value == FerramentaLivre.Copiar ? "copiar" : "mover";
+            var verbo = value == FerramentaLivre.Copiar ? "copiar" : "mover";
             Recado = value switch
             {
                 FerramentaLivre.Mover or FerramentaLivre.Copiar when _selecaoPronta =>
                     (value == FerramentaLivre.Copiar ? "Copiar" : "Mover") +
                     ": clique no ponto de base (um nó, a origem, um eixo).",
                 FerramentaLivre.Mover or FerramentaLivre.Copiar =>
-                    $"Escolha o que vai {copiando}: clique nos nós e barras (Shift tira) ou arraste uma janela, e Enter.",
+                    $"Escolha o que vai {verbo}: clique nos nós e barras (Shift tira) ou arraste uma janela, e Enter.",
                 FerramentaLivre.GerarNos =>
                     $"Clique no primeiro nó e depois no segundo: o trecho entre eles sai em {Partes} " +
                     "barras iguais (a barra que já existe é partida; se não há, ela nasce).",
