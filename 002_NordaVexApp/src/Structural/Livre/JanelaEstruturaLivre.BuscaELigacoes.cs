@@ -43,41 +43,41 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 		// Each entry carries its own action; the lambdas capture the loop variable, which in C# is
 		// a fresh copy per iteration of foreach and of the deconstructed tuple, so each entry acts
 		// on its own stage, tool or model.
-		List<EntradaDaBusca> list = _lista.Etapas.Select((EtapaLivre e) => new EntradaDaBusca(NomeDaEtapa(e), "etapa · " + _lista.FaseDe(e), PalavrasDa(e), delegate
+		List<EntradaDaBusca> entradas = _lista.Etapas.Select((EtapaLivre e) => new EntradaDaBusca(NomeDaEtapa(e), "etapa · " + _lista.FaseDe(e), PalavrasDa(e), delegate
 		{
 			MostrarEtapa(e);
 		})).ToList();
-		(FerramentaLivre, string, string)[] tercos = NomesDasFerramentas;
-		for (int i = 0; i < tercos.Length; i++)
+		(FerramentaLivre, string, string)[] ferramentas = NomesDasFerramentas;
+		for (int i = 0; i < ferramentas.Length; i++)
 		{
-			var (ferramenta, nome, descricao) = tercos[i];
-			list.Add(new EntradaDaBusca(nome, "ferramenta" + Atalho(ferramenta), descricao, delegate
+			var (ferramenta, nome, descricao) = ferramentas[i];
+			entradas.Add(new EntradaDaBusca(nome, "ferramenta" + Atalho(ferramenta), descricao, delegate
 			{
 				EscolherFerramenta(ferramenta);
 			}));
 		}
 		foreach (ModeloPronto item in CatalogoDeModelos.Todos)
 		{
-			list.Add(new EntradaDaBusca(item.Nome, "modelo pronto", "modelo " + item.Descricao, delegate
+			entradas.Add(new EntradaDaBusca(item.Nome, "modelo pronto", "modelo " + item.Descricao, delegate
 			{
 				UsarModelo(item);
 				// Using a ready-made model replaces the structure, so the stage list is moved to
 				// the ready-made models stage; inserting keeps the current stage.
 				MostrarEtapa(EtapaLivre.ModelosProntos);
 			}));
-			list.Add(new EntradaDaBusca("Inserir: " + item.Nome, "modelo pronto, dentro da estrutura", "inserir " + item.Descricao, delegate
+			entradas.Add(new EntradaDaBusca("Inserir: " + item.Nome, "modelo pronto, dentro da estrutura", "inserir " + item.Descricao, delegate
 			{
 				InserirModelo(item);
 			}));
 		}
 		foreach (var (nome, caminho) in ModelosMeus())
 		{
-			list.Add(new EntradaDaBusca(nome, "modelo meu", "modelo meu guardado", delegate
+			entradas.Add(new EntradaDaBusca(nome, "modelo meu", "modelo meu guardado", delegate
 			{
 				UsarModeloMeu(caminho);
 			}));
 		}
-		list.AddRange(new EntradaDaBusca[12]
+		entradas.AddRange(new EntradaDaBusca[12]
 		{
 			new EntradaDaBusca("Calcular", "ação · F5", "calcular dimensionar rodar", PedirCalculo),
 			new EntradaDaBusca("Ligação aço × concreto", "ação", "chumbador ancoragem parabolt hardbolt químico chapa de base inserto fixação parede laje", delegate
@@ -118,7 +118,7 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 				GuardarEmModelosMeus(!_editor.Selecao.EhVazia);
 			})
 		});
-		return list;
+		return entradas;
 	}
 
 	/// <summary>Só para o teste: a busca com as entradas desta janela.</summary>
@@ -281,14 +281,14 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 			{
 				// Utilization is printed as a whole percent: 0.873 shows as 87%. A connection that
 				// does not pass is shown as an alert with the same text.
-				string text = $"{item.Nome} — {item.Quantidade} un: {item.Resumo} ({item.Aproveitamento:P0})";
+				string linha = $"{item.Nome} — {item.Quantidade} un: {item.Resumo} ({item.Aproveitamento:P0})";
 				if (item.Passa)
 				{
-					Explicacao(text);
+					Explicacao(linha);
 				}
 				else
 				{
-					Alerta(text + " — NÃO PASSA");
+					Alerta(linha + " — NÃO PASSA");
 				}
 				AncoragemVerificada ancoragem = item.Ancoragem;
 				if (ancoragem != null)
@@ -402,10 +402,10 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 			}, "", 120.0);
 			// A data problem stops the panel here, before any sizing, so no foundation is sized
 			// from invalid soil or pile values.
-			string text2 = fundacao.Problema();
-			if (text2 != null)
+			string problema = fundacao.Problema();
+			if (problema != null)
 			{
-				Alerta(text2);
+				Alerta(problema);
 				return;
 			}
 			if (calculo == null)
@@ -415,26 +415,26 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 			}
 			// One result per group of equal supports; an empty list means no steel column reaches
 			// a support.
-			IReadOnlyList<FundacaoDoApoioLivre> readOnlyList = FundacaoDaEstruturaLivre.Dimensionar(calculo);
-			if (readOnlyList.Count == 0)
+			IReadOnlyList<FundacaoDoApoioLivre> fundacoes = FundacaoDaEstruturaLivre.Dimensionar(calculo);
+			if (fundacoes.Count == 0)
 			{
 				Explicacao("Nenhum apoio com pilar de aço chegando nele.");
 			}
-			foreach (FundacaoDoApoioLivre item2 in readOnlyList)
+			foreach (FundacaoDoApoioLivre apoio in fundacoes)
 			{
-				string text3 = $"{item2.Nome} — {item2.Quantidade} un: {item2.Resumo} ({item2.Verificacao.Aproveitamento:P0})";
-				if (item2.Passa)
+				string linha = $"{apoio.Nome} — {apoio.Quantidade} un: {apoio.Resumo} ({apoio.Verificacao.Aproveitamento:P0})";
+				if (apoio.Passa)
 				{
-					Explicacao(text3);
+					Explicacao(linha);
 				}
 				else
 				{
-					Alerta(text3 + " — NÃO PASSA");
+					Alerta(linha + " — NÃO PASSA");
 				}
 				// At most two warnings per support are shown, to keep the panel short.
-				foreach (string item3 in item2.Verificacao.Avisos.Take(2))
+				foreach (string aviso in apoio.Verificacao.Avisos.Take(2))
 				{
-					Alerta(item3, grave: false);
+					Alerta(aviso, grave: false);
 				}
 			}
 		}
