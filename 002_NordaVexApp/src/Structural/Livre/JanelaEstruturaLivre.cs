@@ -210,7 +210,7 @@ public partial class JanelaEstruturaLivre : Window
 
     private static string DescreverChamada(ChamadaDeFerramenta c)
     {
-        var bruto = c.Nome switch
+        return c.Nome switch
         {
             "editar_estrutura" => "editar a estrutura · " + c.Texto("descricao", "(sem descrição)"),
             "modelo_pronto" when c.Texto("acao", "") == "listar" => "listar os modelos prontos",
@@ -221,7 +221,6 @@ public partial class JanelaEstruturaLivre : Window
             "diagnosticar" => "diagnosticar",
             _ => c.Nome
         };
-        return bruto;
     }
 
     private async Task<string?> PerguntarAIa(string? pedido)
