@@ -38,8 +38,8 @@ public partial class JanelaEstruturaLivre : Window
             : $"{barras.Count} barras escolhidas — {comprimento:0.##} m");
         if (barras.Count == 1)
         {
-            var evelope = m.Barras[barras[0]];
-            Explicacao($"Do nó N{evelope.A + 1} ao N{evelope.B + 1}.");
+            var barra = m.Barras[barras[0]];
+            Explicacao($"Do nó N{barra.A + 1} ao N{barra.B + 1}.");
         }
         var grupoComum = ComumTexto(barras.Select(i => m.Barras[i].Grupo));
         // A group is looked up only when all chosen bars share one group name; otherwise the
@@ -170,9 +170,9 @@ public partial class JanelaEstruturaLivre : Window
                 copiar.IsChecked == true && Acrescentar("Espelho " + NomeDoEixo(real) + " = " + Fmt(v)));
         }
 #endif
-        var hMirror = new WrapPanel();
-        Botao("Espelhar", () => EspelharSelecao(eixo, valor, copiar), onde: hMirror);
-        Destino.Children.Add(hMirror);
+        var filaDoEspelho = new WrapPanel();
+        Botao("Espelhar", () => EspelharSelecao(eixo, valor, copiar), onde: filaDoEspelho);
+        Destino.Children.Add(filaDoEspelho);
         var rotacao = new WrapPanel();
         var eixoDoGiro = new ComboBox { Width = 140, Margin = new Thickness(0, 14, 10, 6) };
         foreach (var t in new[] { "em torno de Z", "em torno de X", "em torno de Y" })

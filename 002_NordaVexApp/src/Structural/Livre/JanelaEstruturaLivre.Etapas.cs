@@ -50,8 +50,8 @@ public partial class JanelaEstruturaLivre
                 // The diagnosis counts only if it was taken of the model now on screen, compared
                 // by the same fingerprint as the calculation.
                 if (_diagnostico is null || _diagnosticoDe != JsonDoModelo(_editor.Modelo)) return (SinalDaEtapa.Nenhum, null);
-                bool gravidade = _diagnostico.Any(p => p.Gravidade == GravidadeDoProblema.Erro);
-                return gravidade ? (SinalDaEtapa.Reprova, "O diagnóstico achou erro no modelo")
+                bool temErro = _diagnostico.Any(p => p.Gravidade == GravidadeDoProblema.Erro);
+                return temErro ? (SinalDaEtapa.Reprova, "O diagnóstico achou erro no modelo")
                      : _diagnostico.Count > 0 ? (SinalDaEtapa.Aviso, "O diagnóstico tem avisos")
                      : (SinalDaEtapa.Ok, "Nada a apontar");
             case EtapaLivre.ListaDeMaterial:

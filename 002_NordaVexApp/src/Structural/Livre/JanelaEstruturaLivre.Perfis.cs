@@ -211,7 +211,7 @@ public partial class JanelaEstruturaLivre : Window
     private void EscolherPerfil(string? perfilFixo, bool redondaAtual, string textoDoAutomatico, Action<string?, bool> aplicar,
         bool emBranco = false, string rotulo = "Perfil")
     {
-        WrapPanel perfilSpaced = new();
+        WrapPanel filaDoPerfil = new();
         /* O tipo (família) e o perfil lado a lado; a caixaDoTipo é o seletor de tipo (família) de perfil, junto ao do perfil. */
         var caixaDoTipo = new ComboBox { Width = 190, Margin = new Thickness(0, 0, 8, 4) };
         caixaDoTipo.Items.Add(new ComboBoxItem { Content = "Automático", Tag = TiposDePerfil.Nenhum });
@@ -295,9 +295,9 @@ public partial class JanelaEstruturaLivre : Window
             // round-bar flag comes from the type box, not from the profile.
             aplicar(Equals(item.Tag, "") ? null : (string)item.Tag, caixaDoTipo.SelectedItem is ComboBoxItem i && Equals(i.Tag, TiposDePerfil.BarraRedonda));
         };
-        perfilSpaced.Children.Add(caixaDoTipo);
-        perfilSpaced.Children.Add(caixaDoPerfil);
-        Linha(rotulo, perfilSpaced);
+        filaDoPerfil.Children.Add(caixaDoTipo);
+        filaDoPerfil.Children.Add(caixaDoPerfil);
+        Linha(rotulo, filaDoPerfil);
     }
 
     /// <summary>Fixa o perfil de um grupo pelo nome, como a escolha na caixa de perfil.</summary>

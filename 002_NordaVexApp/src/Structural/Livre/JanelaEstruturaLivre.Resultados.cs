@@ -162,9 +162,9 @@ public partial class JanelaEstruturaLivre : Window
         var calculo = CalculoEmDia;
         if (calculo is null) return;
 
-        var fixoS = new List<string>();
+        var fixados = new List<string>();
         // Each ComGrupo returns a new model, so m is reassigned per group and the last one is
-        // returned. fixoS only counts the groups that had a calculated profile.
+        // returned. fixados only counts the groups that had a calculated profile.
         MudarModelo(m =>
         {
             foreach (var grupo in m.GruposEmUso().Where(g => g.Automatico || g.Concreto is { SecaoAutomatica: true }))
@@ -175,14 +175,14 @@ public partial class JanelaEstruturaLivre : Window
                         m = m.ComGrupo(grupo with { Concreto = concreto with { BM = perfil.P.Largura, HM = perfil.P.Altura } });
                     else
                         m = m.ComGrupo(grupo with { PerfilFixo = perfil.Nome, BarraRedonda = perfil.Familia == FamiliaDePerfil.BarraRedonda });
-                    fixoS.Add(grupo.Nome);
+                    fixados.Add(grupo.Nome);
                 }
             return m;
         });
         // O que acabou de sair do cálculo vira a verdade dele enquanto nada mudar: não avisa dele mesmo como “desatualizado”.
         _calculadoDe = JsonDoModelo(_editor.Modelo);
         AtualizarCoresDoResultado();
-        StatusText.Text = $"{fixoS.Count} grupo(s) fixados nos perfis calculados. Calcular agora confere esses perfis.";
+        StatusText.Text = $"{fixados.Count} grupo(s) fixados nos perfis calculados. Calcular agora confere esses perfis.";
         AgendarRemontar();
     }
 

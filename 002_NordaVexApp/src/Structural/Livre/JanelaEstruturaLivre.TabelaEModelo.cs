@@ -58,11 +58,11 @@ public partial class JanelaEstruturaLivre : Window
     internal void AplicarFiltro(FiltroDeBarras filtro, bool somar)
     {
         // só entra o que está visível na vista
-        var por = _editor.SoOVisivel(EditorLivre.Filtrar(_editor.Modelo, filtro, PerfilDoGrupo));
+        var achados = _editor.SoOVisivel(EditorLivre.Filtrar(_editor.Modelo, filtro, PerfilDoGrupo));
         // This selection keeps only what is visible in the view.
-        _editor.Selecionar(somar ? _editor.Selecao.Mais(por) : por);
+        _editor.Selecionar(somar ? _editor.Selecao.Mais(achados) : achados);
         // The count covers only the bars the filter found, not the total after adding.
-        StatusText.Text = $"{por.Barras.Count} barra(s) escolhida(s) pelo filtro.";
+        StatusText.Text = $"{achados.Barras.Count} barra(s) escolhida(s) pelo filtro.";
     }
 
     /// <summary>A caixa de escolher por algo: o que diferencia as barras e o desenho ganha uma forma de pedi-los.</summary>

@@ -376,9 +376,9 @@ public partial class JanelaEstruturaLivre : Window
                 var altura = Math.Max(1, (int)Math.Round(original.Height * escala));
                 // If Resize returns null, the unscaled copy is used, so the attachment still goes
                 // out, only at full size.
-                using var igual = escala == 1.0 ? original.Copy() : original.Resize(new SKImageInfo(largura, altura),
+                using var ajustado = escala == 1.0 ? original.Copy() : original.Resize(new SKImageInfo(largura, altura),
                     new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear)) ?? original.Copy();
-                using var imagem = SKImage.FromBitmap(igual);
+                using var imagem = SKImage.FromBitmap(ajustado);
                 // Every attachment is re-encoded as JPEG at quality 85, whatever its source
                 // format, so the MIME type sent below is always image/jpeg.
                 using var jpg = imagem.Encode(SKEncodedImageFormat.Jpeg, 85);

@@ -52,13 +52,13 @@ public partial class JanelaEstruturaLivre : Window
         var camadasDoDesenho = tracos.Select(t => t.Camada).ToHashSet();
         // This keeps only the layers that are not annotation layers. The condition below passes
         // null, meaning no filtering, when every layer is an annotation layer or none is.
-        var da_estrutura = camadasDoDesenho.Where(c => !ImportacaoDeBarras.EhCamadaDeAnotacao(c)).ToHashSet();
+        var daEstrutura = camadasDoDesenho.Where(c => !ImportacaoDeBarras.EhCamadaDeAnotacao(c)).ToHashSet();
         // Sem camada de anotação, ou só com elas, nenhuma camada é filtrada.
         _opcoesDaImportacao = new OpcoesDaImportacao
         {
             MetrosPorUnidade = metros ?? escalaSeguintePorFaixa,
             Plano = _desenho2D ? PlanoDoDesenho.Planta : PlanoDoDesenho.Espaco,
-            Camadas = da_estrutura.Count == 0 || da_estrutura.SetEquals(camadasDoDesenho) ? null : da_estrutura,
+            Camadas = daEstrutura.Count == 0 || daEstrutura.SetEquals(camadasDoDesenho) ? null : daEstrutura,
         };
         // The import is rebuilt before the status text and the remount, so the preview they show
         // already uses the new options.
@@ -207,11 +207,11 @@ public partial class JanelaEstruturaLivre : Window
         var usados = new HashSet<string>();
         foreach (var (assunto, chaves) in Assuntos)
         {
-            var da = chaves.Select(Modelos.CatalogoDeModelos.Buscar).OfType<Modelos.ModeloPronto>().ToList();
-            if (da.Count == 0) continue;
+            var doAssunto = chaves.Select(Modelos.CatalogoDeModelos.Buscar).OfType<Modelos.ModeloPronto>().ToList();
+            if (doAssunto.Count == 0) continue;
             Subtitulo(assunto);
             var l = new WrapPanel();
-            foreach (Modelos.ModeloPronto mp in da)
+            foreach (Modelos.ModeloPronto mp in doAssunto)
             {
                 usados.Add(mp.Chave);
                 // The foreach variable is fresh on each iteration, so each button captures its own
