@@ -269,7 +269,7 @@ public partial class JanelaEstrutural : Window
         Subtitulo("Cálculos recentes");
         // Files that no longer exist are dropped before the cap of 8 is applied, so up to 8
         // existing files are shown.
-        var arquivos = AppSettings.Carregar().CalculosRecentes.Where(File.Exists).Take(8).ToList();
+        var arquivos = AppSettings.Carregar().CalculosRecentes.Where(File.Exists).Take(TetoDosRecentes).ToList();
         if (arquivos.Count == 0)
         {
             Explicacao("Os cálculos que você abrir ou salvar aparecem aqui.");
@@ -323,7 +323,7 @@ public partial class JanelaEstrutural : Window
             // newest 8, which matches the 8 shown on the start page.
             s.CalculosRecentes.RemoveAll(c => string.Equals(c, caminho, StringComparison.OrdinalIgnoreCase));
             s.CalculosRecentes.Insert(0, caminho);
-            if (s.CalculosRecentes.Count > 8) s.CalculosRecentes.RemoveRange(8, s.CalculosRecentes.Count - 8);
+            if (s.CalculosRecentes.Count > TetoDosRecentes) s.CalculosRecentes.RemoveRange(TetoDosRecentes, s.CalculosRecentes.Count - TetoDosRecentes);
             s.Salvar();
         }
         catch { }

@@ -174,7 +174,7 @@ public sealed partial class EditorLivreNaTela
 		{
 			// Only bars within 12 px of the cursor are candidates, so a crossing is found only on
 			// a bar the cursor is actually over.
-			if (BarraVisivel(i) && BarraNoPlano(i) && DistanciaNaTela(i, x, y) < 12)
+			if (BarraVisivel(i) && BarraNoPlano(i) && DistanciaNaTela(i, x, y) < RaioDoCruzamento)
 			{
 				emQueEstou.Add(i);
 			}
@@ -188,7 +188,7 @@ public sealed partial class EditorLivreNaTela
 		Vetor3? melhor = null;
 		// Starting at 12 px means a crossing farther than that from the cursor on screen is never
 		// returned, even when one exists.
-		var melhorDistancia = 12.0;
+		var melhorDistancia = RaioDoCruzamento;
 
 		foreach (var i in emQueEstou)
 		{

@@ -205,7 +205,7 @@ public sealed partial class EditorLivreNaTela
         // The drag starts only after more than 5 pixels of Manhattan distance, so a small jitter
         // still counts as a click; for example, a move of 3 and 3 pixels gives 6 and starts it.
         if (_pressionado is (var ox, var oy) && !_arrastando
-            && Math.Abs(x - ox) + Math.Abs(y - oy) > 5
+            && Math.Abs(x - ox) + Math.Abs(y - oy) > LimiarDeArrasto
             && CliqueEscolhe)
         {
             _arrastando = true;

@@ -148,7 +148,7 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 	{
 		// The distance is the sum of the X and Y offsets, not the straight line: a move of 3 right
 		// and 3 down (6) already counts as a drag.
-		if (_direitoEm.HasValue && (Math.Abs(p.X - _direitoEm.Value.X) + Math.Abs(p.Y - _direitoEm.Value.Y) > 5.0))
+		if (_direitoEm.HasValue && (Math.Abs(p.X - _direitoEm.Value.X) + Math.Abs(p.Y - _direitoEm.Value.Y) > LimiarDoDireitoPx))
 		{
 			_direitoMoveu = true;
 		}
@@ -162,7 +162,7 @@ public partial class JanelaEstruturaLivre : Window, System.Windows.Markup.ICompo
 		// The menu opens only for a short click that stayed put: at most 5 pixels of summed X and
 		// Y movement since the press, and released under 400 ms after it. A longer or dragged
 		// right button is left to whatever the drag does.
-		bool mostrar = _direitoEm.HasValue && !_direitoMoveu && (DateTime.UtcNow - _direitoQuando).TotalMilliseconds < 400.0;
+		bool mostrar = _direitoEm.HasValue && !_direitoMoveu && (DateTime.UtcNow - _direitoQuando).TotalMilliseconds < TempoDoDireitoMs;
 		// The press is forgotten on every release, so a second release without a new press finds
 		// no position and never opens the menu.
 		_direitoEm = null;

@@ -284,7 +284,7 @@ public partial class JanelaEstruturaLivre : Window
             }
             catch { /* ilegível: some da lista sem reclamar */ }
             // The cap is checked after each accepted file, so at most eight are returned.
-            if (itens.Count >= 8) break;
+            if (itens.Count >= TetoDosRecentes) break;
         }
         return itens;
     }
@@ -300,8 +300,8 @@ public partial class JanelaEstruturaLivre : Window
             ajustes.CalculosRecentes.RemoveAll(c => string.Equals(c, caminho, StringComparison.OrdinalIgnoreCase));
             ajustes.CalculosRecentes.Insert(0, caminho);
             // The list is trimmed to the eight most recent, matching the cap in RecentesDaLivre.
-            if (ajustes.CalculosRecentes.Count > 8)
-                ajustes.CalculosRecentes.RemoveRange(8, ajustes.CalculosRecentes.Count - 8);
+            if (ajustes.CalculosRecentes.Count > TetoDosRecentes)
+                ajustes.CalculosRecentes.RemoveRange(TetoDosRecentes, ajustes.CalculosRecentes.Count - TetoDosRecentes);
             ajustes.Salvar();
         }
         catch { /* a lista é conveniência, não merece derrubar o cálculo */ }
