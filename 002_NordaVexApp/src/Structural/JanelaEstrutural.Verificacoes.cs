@@ -218,14 +218,14 @@ public partial class JanelaEstrutural : Window
             return b => e.Verificacoes.TryGetValue(b.Id, out var v) ? v.Aproveitamento : null;
         var porId = new Dictionary<int, double>();
         // With no calculation results, porId stays empty and only the purlins are coloured.
-        IReadOnlyDictionary<int, double> ag = AproveitamentosDoCalculo() ?? new Dictionary<int, double>();
+        IReadOnlyDictionary<int, double> aproveitamentos = AproveitamentosDoCalculo() ?? new Dictionary<int, double>();
         IReadOnlyList<Barra> barrasP = m.Plano.Modelo.Portico.Barras;
         // Index i of each frame polyline matches index i of the plane frame's bar list. The loop
         // stops at the shorter of the two lists, and bars with no utilisation in the calculation
         // are left out of porId.
         foreach (var poli in m.BarrasDosPorticos)
             for (int i = 0; i < poli.Count && i < barrasP.Count; i++)
-                if (ag.TryGetValue(barrasP[i].Id, out double apr))
+                if (aproveitamentos.TryGetValue(barrasP[i].Id, out double apr))
                     porId[poli[i].Id] = apr;
         double terca = m.Plano.Terca.Aproveitamento;
         return b =>
