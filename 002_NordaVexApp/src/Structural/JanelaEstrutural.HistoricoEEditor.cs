@@ -163,7 +163,7 @@ public partial class JanelaEstrutural
     }
 
     /// <summary>Enter no último campo da linha: o foco sai dela, e a saída confirma o que foi digitado.</summary>
-    private void ReleitorSeguro(Panel linha) => Desenho.Focus();
+    private void FocarNoDesenho(Panel linha) => Desenho.Focus();
 
     // ---------- o cálculo em segundo plano ----------
 

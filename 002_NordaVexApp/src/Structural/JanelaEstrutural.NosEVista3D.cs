@@ -88,10 +88,10 @@ public partial class JanelaEstrutural : Window
             string? erro = editor.MoverNoPara(no, new Point2(g.Nos[no].X, novoY));
             if (erro is not null) StatusText.Text = erro;
         };
-        // Enter in x only moves focus to y, and that LostFocus is what commits x. Enter in y hands
-        // the row to ReleitorSeguro rather than cycling back to x.
+        // Enter in x only moves focus to y, and that LostFocus is what commits x. Enter in y moves
+        // focus to the drawing through FocarNoDesenho rather than cycling back to x.
         cx.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) cy.Focus(); };
-        cy.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) ReleitorSeguro(linha); };
+        cy.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) FocarNoDesenho(linha); };
         Formulario.Children.Add(linha);
 
         CheckBox terca = new()

@@ -278,10 +278,10 @@ public partial class JanelaEstruturaLivre
 		// LerDasPartes is shared with LostFocus, so it must accept null sender and args.
 		_caixaDasPartes.KeyDown += (_, e) => { if (e.Key == Key.Enter) LerDasPartes(null, null); };
 		BarraDeFerramentas.Children.Add(_caixaDasPartes);
-		QuebraDe();
+		SeparadorDaBarra();
 		BotaoDaBarra("Desfazer", () => _editor.Desfazer(), "Ctrl+Z", BarraDeFerramentas);
 		BotaoDaBarra("Refazer", () => _editor.Refazer(), "Ctrl+Y", BarraDeFerramentas);
-		QuebraDe();
+		SeparadorDaBarra();
 		// Só para escolher: cada critério percorre a estrutura que está à vista
 		NovaLinha();
 		BarraDeFerramentas.Children.Add(new TextBlock { Text = "Escolha", FontSize = 11, VerticalAlignment = VerticalAlignment.Center,

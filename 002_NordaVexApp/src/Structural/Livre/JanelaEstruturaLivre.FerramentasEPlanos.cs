@@ -30,7 +30,7 @@ public partial class JanelaEstruturaLivre
     private void NovaLinha() => BarraDeFerramentas.Children.Add(new Border { Height = 8 });
 
     /// <summary>Um traço entre os blocos da pilha.</summary>
-    private void QuebraDe() => BarraDeFerramentas.Children.Add(new Separator { Margin = new Thickness(0, 6, 0, 6) });
+    private void SeparadorDaBarra() => BarraDeFerramentas.Children.Add(new Separator { Margin = new Thickness(0, 6, 0, 6) });
 
     /// <summary>O N da caixinha (2 a 100) vai ao editor; o que não for número volta ao valor de antes.</summary>
     private void LerDasPartes(object? sender, RoutedEventArgs? e)
