@@ -75,8 +75,8 @@ namespace NordaVex.App.Structural
             internal void DefinirPartes(double v)
             {
                 // The value is rounded to the nearest whole number of parts, then limited to at
-                // least 2 and at most 100; for example 7.6 becomes 8 and 1 becomes 2.
-                editor.Partes = System.Math.Clamp((int)System.Math.Round(v), 2, 100);
+                // least 2 and at most TetoDoHistorico; for example 7.6 becomes 8 and 1 becomes 2.
+                editor.Partes = System.Math.Clamp((int)System.Math.Round(v), 2, TetoDoHistorico);
             }
 
             internal void DefinirEspecieNova(NordaVex.Core.Building.EspecieDeBarra e)

@@ -311,7 +311,7 @@ public sealed partial class EditorLivreNaTela
         // A reta de alinhamento
         if (_alinhamento is { } al && Vista.ProjetarXY(al.Item2) is { } ad && Vista.ProjetarXY(al.Item1) is { } aa)
         {
-            traco.Color = cores.Destaque.WithAlpha(200);
+            traco.Color = cores.Destaque.WithAlpha((byte)PassosDeDesfazer);
             traco.StrokeWidth = 1.2f;
             using (var tracejado = SKPathEffect.CreateDash([4f, 4f], 0))
             {
