@@ -228,8 +228,8 @@ public partial class JanelaEstrutural : Window
                     seg.EscolherProtecao, "propriedades de referência — confira com as do fabricante", 340);
                 Numero("Espessura da proteção (mm) — 0: a menor que passa", inc.EspessuraDaProtecaoMm ?? 0, seg.DefinirEspessuraDaProtecao);
             }
-            var (altura, area, duasHall) = SegurancaDoGalpao.Edificacao(_projeto);
-            var t = Trrf.Determinar(inc, altura, area, duasHall);
+            var (area, cota, simples) = SegurancaDoGalpao.Edificacao(_projeto);
+            var t = Trrf.Determinar(inc, area, cota, simples);
             Explicacao(t.Isento ? $"Resultado: ISENTO — {t.Base}." : $"Resultado: TRRF {t.Minutos} min — {t.Base}.");
             foreach (var passo in t.Passos) Explicacao("• " + passo);
         }
