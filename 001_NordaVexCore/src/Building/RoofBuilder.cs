@@ -55,6 +55,8 @@ public static class RoofBuilder
             return resultado;
         }
 
+        // A clockwise outline was reversed above, so its edge indices are mapped back to the caller's order.
+        bool horario = GeometryUtils.SignedPolygonArea(contorno.ToList()) < 0.0;
         foreach (Plano plano in planos)
         {
             // O polígono inteiro, recortado contra cada um dos outros planos.
@@ -79,7 +81,7 @@ public static class RoofBuilder
             {
                 // The slope is stored as a fraction and is turned back into a percentage, so 0.5
                 // becomes 50.
-                var aresta = GeometryUtils.SignedPolygonArea(contorno.ToList()) < 0.0
+                var aresta = horario
                     ? (poligono.Count - 2 - plano.Aresta + poligono.Count) % poligono.Count
                     : plano.Aresta;
                 resultado.Add(new AguaDoTelhado(aresta, area, plano.Declive * 100.0));
