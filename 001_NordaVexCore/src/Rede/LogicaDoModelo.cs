@@ -49,14 +49,15 @@ public static class LogicaDoModelo
         // Row names come from named rooms plus every room name that network or automation devices
         // on this floor cite, merged ignoring case, so a device naming a room not drawn still gets
         // a row with zero area.
+        var logicosDoPavimento = todos.Where(p => IsLogico(p) && string.Equals(p.Pavimento, pavimentoAtual, StringComparison.OrdinalIgnoreCase)).ToList();
         var nomes = salas.Select(s => s.Nome)
-            .Concat(todos.Where(p => IsLogico(p) && string.Equals(p.Pavimento, pavimentoAtual, StringComparison.OrdinalIgnoreCase)).Select(NomeDoAmbiente))
+            .Concat(logicosDoPavimento.Select(NomeDoAmbiente))
             .Distinct(StringComparer.CurrentCultureIgnoreCase)
             .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase);
 
         foreach (var nome in nomes)
         {
-            var lote = todos.Where(p => IsLogico(p) && string.Equals(p.Pavimento, pavimentoAtual, StringComparison.OrdinalIgnoreCase) && string.Equals(NomeDoAmbiente(p), nome, StringComparison.CurrentCultureIgnoreCase)).ToList();
+            var lote = logicosDoPavimento.Where(p => string.Equals(NomeDoAmbiente(p), nome, StringComparison.CurrentCultureIgnoreCase)).ToList();
             var sala = salas.FirstOrDefault(s => string.Equals(s.Nome, nome, StringComparison.CurrentCultureIgnoreCase));
 
             double? distanciaMax = null;
