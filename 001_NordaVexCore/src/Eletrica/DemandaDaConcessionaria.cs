@@ -46,7 +46,7 @@ public static class DemandaDaConcessionaria
             UsoDaUnidade.Comercio => cargaKW * 0.86,
             UsoDaUnidade.Escritorio => Faixas(cargaKW, [(20, 0.86), (double.MaxValue, 0.70)]),
             UsoDaUnidade.Escola => Faixas(cargaKW, [(12, 0.86), (double.MaxValue, 0.50)]),
-            UsoDaUnidade.Hospital => Faixas(cargaKW, [(50, 0.40), (double.MaxValue, 0.50)]),
+            UsoDaUnidade.Hospital => Faixas(cargaKW, [(50, 0.40), (double.MaxValue, 0.20)]),
             UsoDaUnidade.Hotel => Faixas(cargaKW, [(20, 0.50), (100, 0.40), (double.MaxValue, 0.30)]),
             _ => cargaKW,
         };

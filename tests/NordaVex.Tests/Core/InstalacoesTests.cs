@@ -70,6 +70,14 @@ public class InstalacoesTests
     }
 
     [Fact]
+    public void Demanda_de_hospital_toma_20_por_cento_acima_de_50_kW()
+    {
+        var demanda = DemandaDaConcessionaria.Calcular(
+            [new CargaParaDemanda("Iluminação", GrupoDeDemanda.IluminacaoETomadas, 60000)], 127, UsoDaUnidade.Hospital);
+        Assert.Equal(22, demanda.DemandaKW, 6); // 50 kW × 40 % + 10 kW × 20 % (Tabela 5)
+    }
+
+    [Fact]
     public void Hidrossanitario_levanta_aparelhos_dimensiona_agua_fria_e_pluvial()
     {
         var modelo = new BuildingModel();
