@@ -122,7 +122,7 @@ public static class DivisaoDeCircuitos
         // This message always quotes 10 A and 16 A even when other ceilings were passed in.
         avisos.Add("Tetos usados: iluminação 10 A, tomadas 16 A (usuais de obra, não da norma). Interruptores e demais pontos não entram.");
 
-        return new ResultadoDaDivisao(propostos, avisos, jaAtribuidos);
+        return new ResultadoDaDivisao(propostos, avisos, jaAtribuidos, tensaoV);
     }
 
     /// <summary>
@@ -137,10 +137,9 @@ public static class DivisaoDeCircuitos
 
         foreach (var proposta in resultado.Circuitos)
         {
-            // The circuit is recorded at 127 V whatever voltage was passed to Propor; wire and
-            // breaker were sized at that other voltage.
+            // The circuit is recorded at the voltage Propor sized its wire and breaker for.
             var circuito = new Circuit(Guid.NewGuid(), proximo++, proposta.Nome, proposta.Especie,
-                proposta.DisjuntorA, proposta.SecaoMm2, 127);
+                proposta.DisjuntorA, proposta.SecaoMm2, resultado.TensaoV);
             modelo.Circuitos.Add(circuito);
 
             foreach (var entrada in proposta.Pontos)

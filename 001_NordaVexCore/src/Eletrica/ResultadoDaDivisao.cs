@@ -4,4 +4,5 @@ namespace NordaVex.Core.Eletrica;
 public sealed record ResultadoDaDivisao(
     IReadOnlyList<PropostaDeCircuito> Circuitos,
     IReadOnlyList<string> Avisos,
-    int PontosJaEmCircuito);
+    int PontosJaEmCircuito,
+    int TensaoV = 127);

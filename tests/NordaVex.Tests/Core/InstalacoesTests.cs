@@ -70,6 +70,15 @@ public class InstalacoesTests
     }
 
     [Fact]
+    public void Divisao_em_220_V_grava_os_circuitos_em_220_V()
+    {
+        var modelo = new BuildingModel();
+        Ponto(modelo, "ELE-TOM-B", "Sala", 0);
+        DivisaoDeCircuitos.Aplicar(modelo, DivisaoDeCircuitos.Propor(modelo, 220));
+        Assert.Equal(220, Assert.Single(modelo.Circuitos).TensaoV);
+    }
+
+    [Fact]
     public void Demanda_de_hospital_toma_20_por_cento_acima_de_50_kW()
     {
         var demanda = DemandaDaConcessionaria.Calcular(
