@@ -5,7 +5,7 @@ namespace NordaVex.Core.Editing;
 
 /// <summary>
 /// A fillet fills Arco, except when the radius is zero, which gives a sharp corner. A chamfer fills
-/// Chanfro. Ligacao assumes that one of the two is set.
+/// Chanfro. Ligacao is null when neither is set.
 /// </summary>
 public class FilletResult
 {
@@ -18,8 +18,8 @@ public class FilletResult
     /// <summary>O segmento do chanfro, quando se faz um chanfro em vez de um fillet.</summary>
     public LineEntity? Chanfro { get; init; }
 
-    /// <summary>O que liga as duas linhas: o arco do fillet ou o segmento do chanfro.</summary>
-    public Entity Ligacao => Arco ?? (Entity)Chanfro!;
+    /// <summary>O que liga as duas linhas: o arco do fillet ou o segmento do chanfro; nulo no canto vivo.</summary>
+    public Entity? Ligacao => Arco ?? (Entity?)Chanfro;
 }
 
 /// <summary>
@@ -96,8 +96,7 @@ public static class FilletBuilder
             };
         }
 
-        // Chanfro is not set here, so Ligacao for a fillet with zero radius relies on Chanfro
-        // being non-null.
+        // Chanfro is not set here, so a fillet with zero radius has no Ligacao.
         return new FilletResult
         {
             PrimeiraAjustada = AjustarAte(primeira, intersecao.Value, d1, tangencia1),
