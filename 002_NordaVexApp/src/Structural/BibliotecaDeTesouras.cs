@@ -36,8 +36,11 @@ public static class BibliotecaDeTesouras
     /// <summary>Lista o acervo. Arquivo ausente, ilegível ou sem tesouras válidas → vazio.</summary>
     public static List<TesouraGuardada> Ler() => LerOuNulo() ?? new List<TesouraGuardada>();
 
-    /// <summary>O acervo, ou <c>null</c> quando o arquivo existe mas não pôde ser lido.</summary>
-    private static List<TesouraGuardada>? LerOuNulo()
+    /// <summary>
+    /// O acervo, ou <c>null</c> quando o arquivo existe mas não pôde ser lido. As entradas
+    /// puladas vão, como estavam, para <paramref name="puladas"/>.
+    /// </summary>
+    private static List<TesouraGuardada>? LerOuNulo(List<TesouraJsonDaBiblioteca>? puladas = null)
     {
         try
         {
@@ -50,11 +53,12 @@ public static class BibliotecaDeTesouras
             {
                 // Entries without a name are skipped, since the name is the key for replace and
                 // remove.
-                if (string.IsNullOrWhiteSpace(t.Nome)) continue;
+                if (string.IsNullOrWhiteSpace(t.Nome)) { puladas?.Add(t); continue; }
                 var g = TrussJson.Geometria(t.Geometria);
-                // Geometry that fails to convert or is empty is dropped one entry at a time, so a
-                // single bad truss does not discard the rest.
+                // Geometry that fails to convert or is empty is skipped one entry at a time, so a
+                // single bad truss does not discard the rest; a rewrite keeps it in the file.
                 if (g != null && !g.EhVazia) lista.Add(new TesouraGuardada(t.Nome.Trim(), g));
+                else puladas?.Add(t);
             }
             return lista;
         }
@@ -77,27 +81,30 @@ public static class BibliotecaDeTesouras
 
         // Guardar rereads the file before changing it, so the whole list is rewritten each time;
         // the last writer wins if two windows save at once. An unreadable file is not rewritten.
-        var lista = LerOuNulo();
+        var puladas = new List<TesouraJsonDaBiblioteca>();
+        var lista = LerOuNulo(puladas);
         if (lista == null) return false;
         // Names match ignoring case in the current culture, so "Tesoura A" replaces "tesoura a"
         // rather than sitting next to it.
         lista.RemoveAll(t => string.Equals(t.Nome, nome, StringComparison.CurrentCultureIgnoreCase));
+        puladas.RemoveAll(t => string.Equals(t.Nome?.Trim(), nome, StringComparison.CurrentCultureIgnoreCase));
         lista.Add(new TesouraGuardada(nome, g));
-        return Gravar(lista);
+        return Gravar(lista, puladas);
     }
 
     /// <summary>Remove uma tesoura pelo nome (casa ignorando maiúsculas). <c>true</c> se gravou.</summary>
     public static bool Remover(string nome)
     {
-        var lista = Ler();
+        var puladas = new List<TesouraJsonDaBiblioteca>();
+        var lista = LerOuNulo(puladas) ?? new List<TesouraGuardada>();
         int antes = lista.Count;
         lista.RemoveAll(t => string.Equals(t.Nome, nome.Trim(), StringComparison.CurrentCultureIgnoreCase));
         // The file is written only when something was actually removed; an unknown name returns
         // false without touching the disk.
-        return lista.Count != antes && Gravar(lista);
+        return lista.Count != antes && Gravar(lista, puladas);
     }
 
-    private static bool Gravar(List<TesouraGuardada> lista)
+    private static bool Gravar(List<TesouraGuardada> lista, List<TesouraJsonDaBiblioteca> puladas)
     {
         try
         {
@@ -113,6 +120,7 @@ public static class BibliotecaDeTesouras
                         Nome      = t.Nome,
                         Geometria = TrussJson.DeGeometria(t.Geometria),
                     })
+                    .Concat(puladas)
                     .ToList(),
             };
             File.WriteAllText(Caminho, JsonSerializer.Serialize(raiz, new JsonSerializerOptions { WriteIndented = true }));
