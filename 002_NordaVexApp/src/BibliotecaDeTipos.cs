@@ -55,8 +55,11 @@ public static class BibliotecaDeTipos
         { return false; }
     }
 
-    /// <summary>Guarda um tipo, trocando o de mesmo Id. Devolve a lista inteira para o painel reusá-la.</summary>
-    public static List<ElementType> Guardar(ElementType tipo)
+    /// <summary>
+    /// Guarda um tipo, trocando o de mesmo Id. Devolve a lista inteira para o painel reusá-la;
+    /// <paramref name="gravou"/> false quando o disco não aceitou — diálogo dizendo que o tipo vale só hoje.
+    /// </summary>
+    public static List<ElementType> Guardar(ElementType tipo, out bool gravou)
     {
         // An unreadable file is left untouched; the type then lives only in this session's list.
         var lista = LerParaRegravar();
@@ -66,19 +69,19 @@ public static class BibliotecaDeTipos
         // by side.
         int i = lista.FindIndex(t => string.Equals(t.Id, tipo.Id, StringComparison.OrdinalIgnoreCase));
         if (i >= 0) lista[i] = tipo; else lista.Add(tipo);
-        // The result of Gravar is ignored. Even when the disk refuses the write, the caller gets
-        // the updated list as if it had been stored.
-        if (gravavel) Gravar(lista);
+        // The caller gets the updated list either way; gravou tells whether it was stored.
+        gravou = gravavel && Gravar(lista);
         return lista;
     }
 
-    public static List<ElementType> Remover(string id)
+    /// <summary>Tira um tipo pelo Id; <paramref name="gravou"/> false quando o disco não aceitou.</summary>
+    public static List<ElementType> Remover(string id, out bool gravou)
     {
         var lista = LerParaRegravar();
         bool gravavel = lista != null;
         lista ??= new List<ElementType>();
         lista.RemoveAll(t => string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase));
-        if (gravavel) Gravar(lista);
+        gravou = gravavel && Gravar(lista);
         return lista;
     }
 
