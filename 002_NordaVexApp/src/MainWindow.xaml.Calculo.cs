@@ -417,9 +417,10 @@ public partial class MainWindow
 
                 if (p.TomadasFaltam > 0)
                 {
-                    // General rooms (Comum) get the mid-height outlet; the other room types get
-                    // the low one.
-                    var tipo = p.Tipo == AmbienteDeHabitacao.Outro ? tomadaMedia : tomadaBaixa;
+                    // Kitchens, service areas and bathrooms get the mid-height outlet, over the
+                    // counter; the other room types get the low one.
+                    var tipo = p.Tipo is AmbienteDeHabitacao.CozinhaCopaServicoLavanderia or AmbienteDeHabitacao.Banheiro
+                        ? tomadaMedia : tomadaBaixa;
                     foreach (var (posicao, rotacao) in PrevisaoEletrica.PontosDeTomada(
                                  sala.Contorno, p.TomadasFaltam, 0.08 * metro, 0.30 * metro))
                     {
