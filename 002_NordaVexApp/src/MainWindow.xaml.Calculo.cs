@@ -201,7 +201,7 @@ public partial class MainWindow
             {
                 MarcaDoPilar(r, p), p.Pavimento, $"{p.B * 100:0.#}×{p.H * 100:0.#}",
                 $"{p.Barras}×Ø{DetalhamentoDeAco.DiametroDaBitola(p.Bitola):0.#}",
-                p.NdKn.ToString("0.#", br), p.Posicao.X.ToString("0.0"), p.Posicao.Y.ToString("0.0"),
+                p.NdKn.ToString("0.#", br), (p.Posicao.X * metros).ToString("0.0"), (p.Posicao.Y * metros).ToString("0.0"),
                 r.Sapatas.FirstOrDefault(s => s.Pilar == p.Nome) is { } sapata ? $"{sapata.Sapata.A * 100:0}×{sapata.Sapata.B * 100:0}" : "-",
             }).ToList()));
 
