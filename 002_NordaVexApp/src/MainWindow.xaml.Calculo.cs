@@ -201,7 +201,7 @@ public partial class MainWindow
             {
                 MarcaDoPilar(r, p), p.Pavimento, $"{p.B * 100:0.#}×{p.H * 100:0.#}",
                 $"{p.Barras}×Ø{DetalhamentoDeAco.DiametroDaBitola(p.Bitola):0.#}",
-                p.NdKn.ToString("0.#", br), p.Posicao.X.ToString("0.0"), p.Posicao.Y.ToString("0.0"),
+                p.NdKn.ToString("0.#", br), (p.Posicao.X * metros).ToString("0.0"), (p.Posicao.Y * metros).ToString("0.0"),
                 r.Sapatas.FirstOrDefault(s => s.Pilar == p.Nome) is { } sapata ? $"{sapata.Sapata.A * 100:0}×{sapata.Sapata.B * 100:0}" : "-",
             }).ToList()));
 
@@ -417,9 +417,10 @@ public partial class MainWindow
 
                 if (p.TomadasFaltam > 0)
                 {
-                    // General rooms (Comum) get the mid-height outlet; the other room types get
-                    // the low one.
-                    var tipo = p.Tipo == AmbienteDeHabitacao.Outro ? tomadaMedia : tomadaBaixa;
+                    // Kitchens, service areas and bathrooms get the mid-height outlet, over the
+                    // counter; the other room types get the low one.
+                    var tipo = p.Tipo is AmbienteDeHabitacao.CozinhaCopaServicoLavanderia or AmbienteDeHabitacao.Banheiro
+                        ? tomadaMedia : tomadaBaixa;
                     foreach (var (posicao, rotacao) in PrevisaoEletrica.PontosDeTomada(
                                  sala.Contorno, p.TomadasFaltam, 0.08 * metro, 0.30 * metro))
                     {
