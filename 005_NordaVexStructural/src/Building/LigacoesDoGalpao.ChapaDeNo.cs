@@ -44,7 +44,7 @@ public static partial class LigacoesDoGalpao
 		(double x, double y) v = (-u.y, u.x);
 		// Flips v to the side the web members leave on, so the plate always sits on +v in local
 		// coordinates.
-		if (travas.Sum((Barra t) => Saida(t, n).Ux) < 0.0)
+		if (travas.Sum((Barra t) => Saida(t, n).Ux * v.x + Saida(t, n).Uy * v.y) < 0.0)
 		{
 			v = (-v.x, -v.y);
 		}

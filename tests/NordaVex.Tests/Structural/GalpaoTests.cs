@@ -197,6 +197,18 @@ public class GalpaoTests
     }
 
     [Fact]
+    public void Chapas_de_no_ficam_do_lado_das_almas()
+    {
+        // Sem encaixe, cada nó da tesoura leva chapa. No banzo inferior (y = 4,5 m) as almas sobem, também onde a
+        // diagonal pende para −x, e a chapa sobe com elas.
+        var nos = CalculoDoGalpao.Calcular(Projeto with { EncaixeNoBanzo = false }).Ligacoes!.Itens
+            .Where(l => l.Tipo == TipoDeLigacao.NoDaTesoura).ToList();
+        var deBaixo = nos.Where(l => l.Nome.Contains($"y = {4.5:0.00} m", StringComparison.Ordinal)).ToList();
+        Assert.NotEmpty(deBaixo);
+        Assert.All(deBaixo, l => Assert.True(l.Chapas[0].Contorno.Max(q => q.Y) > 0.05, l.Nome));
+    }
+
+    [Fact]
     public void Ligacoes_do_galpao_e_chapa_de_base()
     {
         var l = Calculado.Value.Ligacoes!;
