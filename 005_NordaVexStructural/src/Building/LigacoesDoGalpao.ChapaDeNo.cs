@@ -62,7 +62,7 @@ public static partial class LigacoesDoGalpao
 		// the far edge. Otherwise it is the near face.
 		double baseDaChapa = duplaCantoneira ? (0.0 - faceOposta) : (girada ? (0.0 - (faceOposta - EspessuraDaPeca(perfilDoBanzo))) : face);
 		double linhaDaSolda = girada ? baseDaChapa : face;
-		List<BarraNoNo> barras = travas.Select((Barra t) => new BarraNoNo { Barra = t, Ux = Saida(t, n).Ux, Vy = Saida(t, n).Uy, N = ult.Select(r => NaPonta(r, t, n).N).ToArray() }).ToList();
+		List<BarraNoNo> barras = travas.Select((Barra t) => new BarraNoNo { Barra = t, Ux = Saida(t, n).Ux * u.x + Saida(t, n).Uy * u.y, Vy = Saida(t, n).Ux * v.x + Saida(t, n).Uy * v.y, N = ult.Select(r => NaPonta(r, t, n).N).ToArray() }).ToList();
 		foreach (BarraNoNo b in barras)
 		{
 			// The sine is floored at 0.2 so a web member almost parallel to the chord cannot push

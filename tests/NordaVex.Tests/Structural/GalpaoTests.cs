@@ -206,6 +206,8 @@ public class GalpaoTests
         var deBaixo = nos.Where(l => l.Nome.Contains($"y = {4.5:0.00} m", StringComparison.Ordinal)).ToList();
         Assert.NotEmpty(deBaixo);
         Assert.All(deBaixo, l => Assert.True(l.Chapas[0].Contorno.Max(q => q.Y) > 0.05, l.Nome));
+        // No banzo superior, inclinado, as almas descem: a chapa desce com elas e tem área.
+        Assert.All(nos.Except(deBaixo), l => Assert.True(l.Chapas[0].Contorno.Min(q => q.Y) < -0.05 && l.Chapas[0].Area > 0, l.Nome));
     }
 
     [Fact]
