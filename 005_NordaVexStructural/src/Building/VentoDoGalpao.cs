@@ -194,8 +194,7 @@ public sealed class VentoDoGalpao
         // bars renames them.
         foreach (var (b, i) in g.Barras.Select((b, i) => (b, i)))
         {
-            if (!b.Envoltoria || b.Especie is EspecieDeBarra.BanzoSuperior
-                or EspecieDeBarra.Montante) continue;
+            if (!b.Envoltoria || BarraDeTelha(g, b)) continue;
             var a = g.Nos[b.A];
             var c = g.Nos[b.B];
             var xMeio = (a.X + c.X) / 2;

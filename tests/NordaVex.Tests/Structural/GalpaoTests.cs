@@ -197,6 +197,16 @@ public class GalpaoTests
     }
 
     [Fact]
+    public void Vidros_do_shed_sao_fechamentos_no_vento()
+    {
+        // O shed padrão tem 3 dentes com o vidro a prumo: cada vidro é uma face de fechamento, voltada para +x.
+        var p = Projeto with { Tesoura = Projeto.Tesoura with { Forma = NordaVex.Core.Building.FormaDaTesoura.Shed } };
+        var vidros = VentoDoGalpao.Montar(p, p.GeometriaDaTesoura).Faces.Where(f => f.Tipo == TipoDeFace.Fechamento).ToList();
+        Assert.Equal(3, vidros.Count);
+        Assert.All(vidros, f => Assert.True(f.Nome.StartsWith("Vidro", StringComparison.Ordinal) && f.NormalX > 0, f.Nome));
+    }
+
+    [Fact]
     public void Chapas_de_no_ficam_do_lado_das_almas()
     {
         // Sem encaixe, cada nó da tesoura leva chapa. No banzo inferior (y = 4,5 m) as almas sobem, também onde a
