@@ -372,7 +372,7 @@ public sealed class VentoDoGalpao
 
     /// <summary>Barra de telha: barra de envoltória da cobertura que não é vertical.</summary>
     public static bool BarraDeTelha(TrussGeometry g, TrussBar b)
-        => b.Envoltoria && b.Especie is EspecieDeBarra.BanzoSuperior or EspecieDeBarra.Montante
+        => b.Envoltoria && b.Especie is EspecieDeBarra.BanzoSuperior or EspecieDeBarra.Montante or EspecieDeBarra.Viga
             && Math.Abs(g.Nos[b.A].X - g.Nos[b.B].X) > 1e-6;
 
     /// <summary>

@@ -197,13 +197,18 @@ public class GalpaoTests
     }
 
     [Fact]
-    public void Vidros_do_shed_sao_fechamentos_no_vento()
+    public void Faces_de_vento_do_shed_e_da_alma_cheia()
     {
         // O shed padrão tem 3 dentes com o vidro a prumo: cada vidro é uma face de fechamento, voltada para +x.
         var p = Projeto with { Tesoura = Projeto.Tesoura with { Forma = NordaVex.Core.Building.FormaDaTesoura.Shed } };
         var vidros = VentoDoGalpao.Montar(p, p.GeometriaDaTesoura).Faces.Where(f => f.Tipo == TipoDeFace.Fechamento).ToList();
         Assert.Equal(3, vidros.Count);
         Assert.All(vidros, f => Assert.True(f.Nome.StartsWith("Vidro", StringComparison.Ordinal) && f.NormalX > 0, f.Nome));
+        // Na alma cheia, as vigas da envoltória são a cobertura: duas águas e nenhum fechamento.
+        var alma = Projeto with { Tesoura = Projeto.Tesoura with { Forma = NordaVex.Core.Building.FormaDaTesoura.AlmaCheia } };
+        var faces = VentoDoGalpao.Montar(alma, alma.GeometriaDaTesoura).Faces;
+        Assert.Equal(2, faces.Count(f => f.Tipo == TipoDeFace.Cobertura));
+        Assert.DoesNotContain(faces, f => f.Tipo == TipoDeFace.Fechamento);
     }
 
     [Fact]
