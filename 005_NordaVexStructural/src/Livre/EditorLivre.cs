@@ -637,11 +637,15 @@ public static class EditorLivre
             var nos = m.Nos.ToList();
             foreach (int k in envolvidos)
                 nos[k] = nos[k].ComPosicao(t.Aplicar(nos[k].Posicao));
+            // As in the copy, a transform that inverts orientation negates the rotation of each
+            // bar that moves whole, so the section is mirrored as well.
+            var barras = m.Barras.Select(b => t.Inverte && envolvidos.Contains(b.A) && envolvidos.Contains(b.B)
+                ? b with { GiroGraus = -b.GiroGraus } : b).ToList();
             var casos = m.Casos.Select(c => c with
             {
                 Cargas = c.Cargas.Select(x => GirarCarga(x, m, sel, envolvidos, t)).ToList(),
             }).ToList();
-            var movido = (m with { Nos = nos, Casos = casos }).Normalizado().Normalizado;
+            var movido = (m with { Nos = nos, Barras = barras, Casos = casos }).Normalizado().Normalizado;
             return new EdicaoLivre(movido, Reencontrar(m, sel, movido, t));
         }
 

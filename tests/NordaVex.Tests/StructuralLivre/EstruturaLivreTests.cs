@@ -130,6 +130,15 @@ public class EstruturaLivreTests
     }
 
     [Fact]
+    public void Espelhar_e_girar_sem_copia_levam_o_giro_das_barras_e_o_pano_de_carga()
+    {
+        // Espelhado pelo plano x = 3 sem cópia, o pórtico inteiro troca de lado e a viga girada 30° passa a −30°, como na cópia.
+        var m = EditorLivre.AlterarBarras(Portico(), [1], b => b with { GiroGraus = 30 }).Modelo;
+        var espelhado = EditorLivre.Espelhar(m, Selecao.DeBarras(0, 1, 2), new Vetor3(3, 0, 0), Vetor3.EixoX, false).Modelo;
+        Assert.Equal(-30, espelhado.Barras.Single(b => b.GiroGraus != 0).GiroGraus, 9);
+    }
+
+    [Fact]
     public void Barra_desenhada_ao_contrario_sobre_outra_leva_a_carga_orientada()
     {
         // A segunda barra vai de B a A sobre a primeira; a normalização junta as duas numa só, de A a B.
