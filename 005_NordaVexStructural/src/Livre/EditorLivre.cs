@@ -724,7 +724,7 @@ public static class EditorLivre
 
     /// <summary>
     /// A carga que se move com o que está escolhido gira junto: a de nó sempre, a de barra só quando é global
-    /// e a barra inteira se move.
+    /// e a barra inteira se move, e a de pano quando todos os nós dele se movem.
     /// </summary>
     private static CargaLivre GirarCarga(CargaLivre x, ModeloLivre m, Selecao sel, HashSet<int> envolvidos, Transformacao3 t)
     {
@@ -741,6 +741,8 @@ public static class EditorLivre
                 b with { WInicio = t.Linear(b.WInicio), WFim = t.Linear(b.WFim) },
             CargaPontual p when p.Referencia != ReferenciaDaCarga3D.Local && barraInteira(p.Barra) =>
                 p with { P = t.Linear(p.P) },
+            PanoDeCarga pano when pano.Nos.All(envolvidos.Contains) =>
+                pano with { Vetor = t.Linear(pano.Vetor), DirecaoDoVao = t.Linear(pano.DirecaoDoVao) },
             _ => x,
         };
     }

@@ -136,6 +136,16 @@ public class EstruturaLivreTests
         var m = EditorLivre.AlterarBarras(Portico(), [1], b => b with { GiroGraus = 30 }).Modelo;
         var espelhado = EditorLivre.Espelhar(m, Selecao.DeBarras(0, 1, 2), new Vetor3(3, 0, 0), Vetor3.EixoX, false).Modelo;
         Assert.Equal(-30, espelhado.Barras.Single(b => b.GiroGraus != 0).GiroGraus, 9);
+
+        // Girado 90° em torno de Z sem cópia, o pano de 4 m × 2 m que vencia o vão em x passa a vencê-lo em y.
+        var laje = new ModeloLivre
+        {
+            Nos = [NoLivre.Em(Vetor3.Zero), NoLivre.Em(new Vetor3(4, 0, 0)), NoLivre.Em(new Vetor3(4, 2, 0)), NoLivre.Em(new Vetor3(0, 2, 0))],
+            Barras = [new BarraLivre(0, 1), new BarraLivre(1, 2), new BarraLivre(2, 3), new BarraLivre(3, 0)],
+            Casos = [new CasoLivre("Q", TipoDeCarga.Sobrecarga) { Cargas = [new PanoDeCarga([0, 1, 2, 3], 2) { Unidirecional = true }] }],
+        };
+        var girada = EditorLivre.Girar(laje, Selecao.DeBarras(0, 1, 2, 3), Vetor3.Zero, Vetor3.EixoZ, 90, false).Modelo;
+        Assert.Equal(1, Assert.IsType<PanoDeCarga>(girada.Casos[0].Cargas.Single()).DirecaoDoVao.Y, 9);
     }
 
     [Fact]
