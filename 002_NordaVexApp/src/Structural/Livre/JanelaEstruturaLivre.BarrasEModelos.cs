@@ -166,7 +166,7 @@ public partial class JanelaEstruturaLivre : Window
             if (!Leitura.NumeroTal(valor.Text, Leitura.Qualquer, out var v)) { MessageBox.Show("Número do valor do espelho.", "RaltaVik"); return; }
             var real = Tela.MapearEixo(eixoTransformado);
             Transformar(m,
-                posicao => posicao.Coordenada(real) > v ? posicao + 2 * (v - posicao.Coordenada(real)) * UnitVector(real) : (Vetor3?)null,
+                posicao => posicao.Coordenada(real) != v ? posicao + 2 * (v - posicao.Coordenada(real)) * UnitVector(real) : (Vetor3?)null,
                 copiar.IsChecked == true && Acrescentar("Espelho " + NomeDoEixo(real) + " = " + Fmt(v)));
         }
 #endif
