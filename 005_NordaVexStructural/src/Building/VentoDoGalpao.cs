@@ -194,8 +194,7 @@ public sealed class VentoDoGalpao
         // bars renames them.
         foreach (var (b, i) in g.Barras.Select((b, i) => (b, i)))
         {
-            if (!b.Envoltoria || b.Especie is EspecieDeBarra.BanzoSuperior
-                or EspecieDeBarra.Montante) continue;
+            if (!b.Envoltoria || BarraDeTelha(g, b)) continue;
             var a = g.Nos[b.A];
             var c = g.Nos[b.B];
             var xMeio = (a.X + c.X) / 2;
@@ -373,7 +372,7 @@ public sealed class VentoDoGalpao
 
     /// <summary>Barra de telha: barra de envoltória da cobertura que não é vertical.</summary>
     public static bool BarraDeTelha(TrussGeometry g, TrussBar b)
-        => b.Envoltoria && b.Especie is EspecieDeBarra.BanzoSuperior or EspecieDeBarra.Montante
+        => b.Envoltoria && b.Especie is EspecieDeBarra.BanzoSuperior or EspecieDeBarra.Montante or EspecieDeBarra.Viga
             && Math.Abs(g.Nos[b.A].X - g.Nos[b.B].X) > 1e-6;
 
     /// <summary>

@@ -637,11 +637,15 @@ public static class EditorLivre
             var nos = m.Nos.ToList();
             foreach (int k in envolvidos)
                 nos[k] = nos[k].ComPosicao(t.Aplicar(nos[k].Posicao));
+            // As in the copy, a transform that inverts orientation negates the rotation of each
+            // bar that moves whole, so the section is mirrored as well.
+            var barras = m.Barras.Select(b => t.Inverte && envolvidos.Contains(b.A) && envolvidos.Contains(b.B)
+                ? b with { GiroGraus = -b.GiroGraus } : b).ToList();
             var casos = m.Casos.Select(c => c with
             {
                 Cargas = c.Cargas.Select(x => GirarCarga(x, m, sel, envolvidos, t)).ToList(),
             }).ToList();
-            var movido = (m with { Nos = nos, Casos = casos }).Normalizado().Normalizado;
+            var movido = (m with { Nos = nos, Barras = barras, Casos = casos }).Normalizado().Normalizado;
             return new EdicaoLivre(movido, Reencontrar(m, sel, movido, t));
         }
 
@@ -720,7 +724,7 @@ public static class EditorLivre
 
     /// <summary>
     /// A carga que se move com o que está escolhido gira junto: a de nó sempre, a de barra só quando é global
-    /// e a barra inteira se move.
+    /// e a barra inteira se move, e a de pano quando todos os nós dele se movem.
     /// </summary>
     private static CargaLivre GirarCarga(CargaLivre x, ModeloLivre m, Selecao sel, HashSet<int> envolvidos, Transformacao3 t)
     {
@@ -737,6 +741,8 @@ public static class EditorLivre
                 b with { WInicio = t.Linear(b.WInicio), WFim = t.Linear(b.WFim) },
             CargaPontual p when p.Referencia != ReferenciaDaCarga3D.Local && barraInteira(p.Barra) =>
                 p with { P = t.Linear(p.P) },
+            PanoDeCarga pano when pano.Nos.All(envolvidos.Contains) =>
+                pano with { Vetor = t.Linear(pano.Vetor), DirecaoDoVao = t.Linear(pano.DirecaoDoVao) },
             _ => x,
         };
     }

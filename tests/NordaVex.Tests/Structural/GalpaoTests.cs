@@ -197,6 +197,35 @@ public class GalpaoTests
     }
 
     [Fact]
+    public void Faces_de_vento_do_shed_e_da_alma_cheia()
+    {
+        // O shed padrão tem 3 dentes com o vidro a prumo: cada vidro é uma face de fechamento, voltada para +x.
+        var p = Projeto with { Tesoura = Projeto.Tesoura with { Forma = NordaVex.Core.Building.FormaDaTesoura.Shed } };
+        var vidros = VentoDoGalpao.Montar(p, p.GeometriaDaTesoura).Faces.Where(f => f.Tipo == TipoDeFace.Fechamento).ToList();
+        Assert.Equal(3, vidros.Count);
+        Assert.All(vidros, f => Assert.True(f.Nome.StartsWith("Vidro", StringComparison.Ordinal) && f.NormalX > 0, f.Nome));
+        // Na alma cheia, as vigas da envoltória são a cobertura: duas águas e nenhum fechamento.
+        var alma = Projeto with { Tesoura = Projeto.Tesoura with { Forma = NordaVex.Core.Building.FormaDaTesoura.AlmaCheia } };
+        var faces = VentoDoGalpao.Montar(alma, alma.GeometriaDaTesoura).Faces;
+        Assert.Equal(2, faces.Count(f => f.Tipo == TipoDeFace.Cobertura));
+        Assert.DoesNotContain(faces, f => f.Tipo == TipoDeFace.Fechamento);
+    }
+
+    [Fact]
+    public void Chapas_de_no_ficam_do_lado_das_almas()
+    {
+        // Sem encaixe, cada nó da tesoura leva chapa. No banzo inferior (y = 4,5 m) as almas sobem, também onde a
+        // diagonal pende para −x, e a chapa sobe com elas.
+        var nos = CalculoDoGalpao.Calcular(Projeto with { EncaixeNoBanzo = false }).Ligacoes!.Itens
+            .Where(l => l.Tipo == TipoDeLigacao.NoDaTesoura).ToList();
+        var deBaixo = nos.Where(l => l.Nome.Contains($"y = {4.5:0.00} m", StringComparison.Ordinal)).ToList();
+        Assert.NotEmpty(deBaixo);
+        Assert.All(deBaixo, l => Assert.True(l.Chapas[0].Contorno.Max(q => q.Y) > 0.05, l.Nome));
+        // No banzo superior, inclinado, as almas descem: a chapa desce com elas e tem área.
+        Assert.All(nos.Except(deBaixo), l => Assert.True(l.Chapas[0].Contorno.Min(q => q.Y) < -0.05 && l.Chapas[0].Area > 0, l.Nome));
+    }
+
+    [Fact]
     public void Ligacoes_do_galpao_e_chapa_de_base()
     {
         var l = Calculado.Value.Ligacoes!;
